@@ -1,0 +1,71 @@
+using System;
+using Fenreria.Interfaces.Logger;
+using static Fenreria.Interfaces.Logger.LogType;
+
+namespace Fenreria.UI.Client.Controllers
+{
+    /// <summary>
+    /// Immutable description of which log outputs to write, where, and whether to stop the source
+    /// when logging completes.
+    /// </summary>
+    public class LogConfiguration
+    {
+        public LogConfiguration(string fileName, OverwriteMode overwriteMode, bool stopSourceOnCompletion, params LogType[] logTypes)
+        {
+            FileName = fileName ?? throw new ArgumentNullException(nameof(fileName));
+            OverwriteMode = overwriteMode;
+            StopSourceOnCompletion = stopSourceOnCompletion;
+
+            // Each listed type only switches its flag on; duplicates are harmless, unlisted types
+            // stay off and an empty list enables nothing.
+            foreach (var type in logTypes)
+            {
+                // Types without a case here are ignored silently.
+                switch (type)
+                {
+                    case BINARY_IMAGE:
+                        EnableBinaryLogging = true;
+                        break;
+                    case ASCII_IMAGE:
+                        EnableAsciiLogging = true;
+                        break;
+                    case RESULTS_ONLY:
+                        EnableResultsLogging = true;
+                        break;
+                    case CURSOR_ONLY:
+                        EnableCursorLogging = true;
+                        break;
+                    case SUMMING_ONLY:
+                        EnableSummingLogging = true;
+                        break;
+                    case IMAGE_2D:
+                        Enable2DImageLogging = true;
+                        break;
+                    case IMAGE_3D:
+                        Enable3DImageLogging = true;
+                        break;
+                }
+            }
+        }
+
+        public string FileName { get; }
+
+        public OverwriteMode OverwriteMode { get; }
+
+        public bool EnableBinaryLogging { get; }
+
+        public bool EnableAsciiLogging { get; }
+
+        public bool EnableResultsLogging { get; }
+
+        public bool EnableSummingLogging { get; }
+
+        public bool EnableCursorLogging { get; }
+
+        public bool Enable2DImageLogging { get; }
+
+        public bool Enable3DImageLogging { get; }
+
+        public bool StopSourceOnCompletion { get; }
+    }
+}

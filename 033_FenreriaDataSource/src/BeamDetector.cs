@@ -1,0 +1,44 @@
+using System.Runtime.CompilerServices;
+using Fenreria.Interfaces;
+using Fenreria.Interfaces.DataSource;
+
+namespace Fenreria.DataSource;
+/// <summary>
+/// Reports a beam when at least 50 pixels lie Threshold or more above the frame's minimum.
+/// </summary>
+public class BeamDetector : IBeamDetector
+{
+    public int Threshold { get; set; }
+
+    public BeamDetector()
+    {
+        Threshold = 645922816;
+    }
+    public bool IsBeamPresent(IFrame f)
+    {
+        int count = 0;
+        int[] data = f.Data;
+        // Only Width*Height pixels are scanned, not the allocated size.
+        int num = f.Width * f.Height;
+        int num2 = int.MaxValue;
+        for (int i = 0; i < num; i++)
+        {
+            if (data[i] < num2)
+            {
+                num2 = data[i];
+            }
+        }
+        for (int i = 0; i < num; i++)
+        {
+             // The subtraction is unchecked so an extreme difference wraps rather than throwing.
+             if (unchecked(data[i] - num2) >= Threshold)
+             {
+                if (++count == 50)
+                {
+                    return true;
+                }
+             }
+        }
+        return false;
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+
+namespace Fenreria.Interfaces.Applications
+{
+  /// <summary>
+  /// Each folder is created on first read of its property, not in the constructor, so building this
+  /// object touches no disk.
+  /// </summary>
+  [Serializable]
+  public sealed class ApplicationDirectoryInfo
+  {
+    /// <summary>
+    /// CTOR
+    /// </summary>
+    /// <param name="applicationData">Location of where the application program is stored</param>
+    /// <param name="userSettings">Location where the data is stored.  For example Standard products store data in the My Documents folder.</param>
+    /// <param name="logs">Location where logs are stored. If not specified, defaults to $applicationData$/Logs</param>
+    public ApplicationDirectoryInfo(string applicationData, string userSettings, string logs = null)
+    {
+      // The lambda captures the constructor argument; a null or invalid path fails only on the
+      // first read of ApplicationData, and Lazy then caches that exception.
+      _lazyApplicationData = new Lazy<string>(() =>
+        {
+          if (!Directory.Exists(applicationData))
+          {
+            Directory.CreateDirectory(applicationData);
+          }
+
+          return applicationData;
+        });
+
+      _lazyUserSettings = new Lazy<string>(() =>
+        {
+          if (!Directory.Exists(userSettings))
+          {
+            Directory.CreateDirectory(userSettings);
+          }
+          return userSettings;
+        });
+
+      _lazyLogs = new Lazy<string>(() =>
+      {
+        // When no logs folder is given, reading Logs first forces ApplicationData, so both folders
+        // get created, e.g. "C:\App" yields "C:\App\Logs".
+        var logsFolder = logs ?? Path.Combine(ApplicationData, "Logs");
+        if (!Directory.Exists(logsFolder))
+        {
+          Directory.CreateDirectory(logsFolder);
+        }
+
+        return logsFolder;
+      });
+    }
+
+    public string ApplicationData => _lazyApplicationData.Value;
+    public string UserSettings => _lazyUserSettings.Value;
+    public string Logs => _lazyLogs.Value;
+
+    private readonly Lazy<string> _lazyApplicationData;
+    private readonly Lazy<string> _lazyLogs;
+    private readonly Lazy<string> _lazyUserSettings;
+  }
+}

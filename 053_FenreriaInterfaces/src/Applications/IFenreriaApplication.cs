@@ -1,0 +1,10 @@
+using System;
+
+namespace Fenreria.Interfaces.Applications
+{
+  public interface IFenreriaApplication
+  {
+    ApplicationTypes ApplicationType { get; }
+    Version ApplicationVersion { get; }
+  }
+}

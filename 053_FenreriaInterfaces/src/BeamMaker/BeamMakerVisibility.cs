@@ -1,0 +1,20 @@
+namespace Fenreria.Interfaces.BeamMaker
+{
+    /// <summary>
+    /// Sections of the beam maker whose visibility can be controlled.
+    /// </summary>
+    public enum BeamMakerVisibility
+    {
+        MODEGENERATOR,
+        FRAMEFORMAT,
+        FRAMERATE,
+        BEAMSIZE,
+        NOISEGENERATOR,
+        // ReSharper disable once InconsistentNaming
+        LAGUERREVC,
+        // ReSharper disable once InconsistentNaming
+        HERMITEVC,
+        DONUTVC,
+        BEAMSELECTION
+    }
+}

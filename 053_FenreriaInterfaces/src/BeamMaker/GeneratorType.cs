@@ -1,0 +1,14 @@
+namespace Fenreria.Interfaces.BeamMaker
+{ 
+    public enum GeneratorType
+    {
+        /// <summary>
+        /// Numbers are explicit, so existing members must keep their values when members are added.
+        /// </summary>
+        None = 0,
+        Hermite = 1,
+        Laguerre = 2,
+        Donut = 3,
+        Caustic = 4,
+    }
+}

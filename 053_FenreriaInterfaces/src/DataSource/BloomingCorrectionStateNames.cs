@@ -1,0 +1,11 @@
+namespace Fenreria.Interfaces.DataSource
+{
+  /// <summary>
+  /// Keys for saved blooming-correction state.
+  /// </summary>
+  public enum BloomingCorrectionStateNames
+  {
+    WAVELENGTH,
+    ENABLED
+  }
+}

@@ -1,0 +1,18 @@
+using Fenreria.TreePattern.Interfaces;
+
+namespace Fenreria.Interfaces.DataSource
+{
+    /// <summary>
+    /// VERTICAL is 0, HORIZONTAL is 1.
+    /// </summary>
+    public enum SmearCorrectionDirection { VERTICAL, HORIZONTAL }
+
+    /// <summary>
+    /// Turns smear correction on or off and sets its direction.
+    /// </summary>
+    public interface ISmearCorrection : ISupportServerChange
+    {
+        bool On { get; set; }
+        SmearCorrectionDirection Direction { get; set; }
+    }
+}

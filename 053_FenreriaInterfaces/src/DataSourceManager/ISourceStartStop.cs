@@ -1,0 +1,22 @@
+using System;
+using Fenreria.TreePattern.Interfaces;
+using EvsaLix.Configuration;
+
+namespace Fenreria.Interfaces.DataSourceManager
+{
+    /// <summary>
+    /// Paused is 0, so it is the default value of an unset status.
+    /// </summary>
+    public enum DataSourceStatus { Paused, Running, Unavailable }
+
+    /// <summary>
+    /// Starts and stops the source. Exception holds the error raised by the source.
+    /// </summary>
+    public interface ISourceStartStop : ISupportServerChange
+    {
+        void Start();
+        void Stop();
+        DataSourceStatus Status { get; }
+        Exception Exception { get; }
+    }
+}

@@ -1,0 +1,63 @@
+using System.Collections.Generic;
+using System.Drawing.Imaging;
+using Fenreria.Interfaces.Logger;
+using Fenreria.TreePattern.Interfaces;
+
+namespace Fenreria.Interfaces.Exporting
+{
+
+    /// <summary>
+    /// Result of an export. GOOD is the only success value. Values follow alphabetical declaration
+    /// order, so adding a member can shift others.
+    /// </summary>
+    public enum ExportingStatus
+    {
+        BAD_FILE,
+        BAD_FRAME_NUM,
+        BASE_FILE_EXISTS,
+        BASE_FILE_IS_DIRECTORY,
+        GOOD,
+        NO_3D_WINDOW,
+        NO_FILE_NAME,
+        NO_IMAGE,
+        READ_ONLY,
+    }
+
+    /// <summary>
+    /// Exports frames as images or ASCII, chosen by frame number and buffer slot.
+    /// </summary>
+    public interface IExporting : ISupportServerChange
+    {
+        /// <summary>
+        /// The format is a System.Drawing.Imaging.ImageFormat.
+        /// </summary>
+        void Save2DImage(int frameNum, int fbSlot, ImageFormat format);
+        void Save3DImage(int frameNum, int fbSlot, ImageFormat format);
+        void SaveAscii(int frameNum, int fbSlot);
+        Dictionary<string, bool> ExtensionsUsed { get; set; }
+        string ExportFileName { get; set; }
+        /// <summary>
+        /// A set-only property, separate from ExportFileName.
+        /// </summary>
+        string ResetExportFileName { set; }
+        LogFileAccessMode ExistingLogFileAccessMode { get; set; }
+        /// <summary>
+        /// Read after a save to check the outcome; StatusMessage holds the text.
+        /// </summary>
+        ExportingStatus Status { get; }
+        string StatusMessage { get; }
+        bool Logging { get; set; }
+        bool Export2D { get; set; }
+        bool Export3D { get; set; }
+        bool SaveAllExportFrames { get; set; }
+        /// <summary>
+        /// One flag per format in ExportingExtensions.
+        /// </summary>
+        bool Ascii { get; set; }
+        bool Bmp { get; set; }
+        bool Gif { get; set; }
+        bool Jpeg { get; set; }
+        bool Png { get; set; }
+        bool Tiff { get; set; }
+    }
+}

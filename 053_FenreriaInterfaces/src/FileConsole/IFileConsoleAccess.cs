@@ -1,0 +1,13 @@
+namespace Fenreria.Interfaces.FileConsole
+{
+    /// <summary>
+    /// Turns each file console panel on or off.
+    /// </summary>
+    public interface IFileConsoleAccess
+    {
+        bool CaptureSettingsOn { get; set; }
+        bool FilePreviewOn { get; set; }
+        bool PlaybackFileOn { get; set; }
+        bool PlaybackRateOn { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace Fenreria.Interfaces.FileConsole
+{
+    /// <summary>
+    /// Playback pacing. In manual mode, frames advance through Next.
+    /// </summary>
+    public interface IPlaybackRate
+    {
+        bool Manual { get; set; }
+        bool Throttle { get; set; }
+        bool LoopContinuously { get; set; }
+        void StartTimer();
+        void StopTimer();
+        void Next();
+    }
+}

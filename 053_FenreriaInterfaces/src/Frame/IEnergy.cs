@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using EvsaLix.Results.Translation;
+
+namespace Fenreria.Interfaces.Frame
+{
+    /// <summary>
+    /// The numeric order of these members is a contract: ENERGYOFBEAM is pinned to zero and the
+    /// rest count up by one, so inserting a member shifts every later value.
+    /// </summary>
+    public enum EnergyState
+    { 
+        ENERGYOFBEAM=0, 
+        ENERGY_BASE, 
+        ENERGY_QUANTIFIER, 
+        ENERGYOFFRAME, 
+        ENERGYOFBEAMSTATUS,
+        POWER_CALIBRATION_MULTIPLIER,
+        ENERGYUNITS
+    }
+
+
+    /// <summary>
+    /// NONE is zero, so a default or uninitialised value reads as having no energy source.
+    /// </summary>
+    public enum EnergySource { NONE = 0, POWER_METER, INTERPOLATED}
+
+
+    public interface IEnergy
+    {
+        /// <summary>
+        /// Paired with Status, which tells whether this value came from a power meter or was
+        /// interpolated.
+        /// </summary>
+        double Beam { get; set; }
+        EnergySource Status { get; set; }
+        double PowerCalibrationMultiplier { get; set; }
+        IList<string> EnergyUnitStrings { get; }
+        EnergyUnitBase UnitBase { get; set; }
+        EnergyUnitQuantifier UnitQuantifier { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Fenreria.Interfaces.Logger
+{
+    public class AppLogLevelEventArgs : EventArgs
+    {
+        /// <summary>
+        /// Holds the log level as passed, so handlers see the level that was just set on the
+        /// factory.
+        /// </summary>
+        public AppLogLevelEventArgs(AppLogLevel logLevel)
+        {
+            LogLevel = logLevel;
+        }
+
+        public AppLogLevel LogLevel { get; }
+    }
+}

@@ -1,0 +1,68 @@
+namespace Fenreria.Interfaces.Logger
+{
+    public enum LoggerInterfaces
+    {
+        /// <summary>
+        /// These members carry implicit values from zero, so their order is a contract.
+        /// </summary>
+        LOG_TRUNK,
+        LOGGER,
+        LOGGING_PERSISTER_FACTORY,
+        LOGGER_SUBSCRIPTION,
+        PARTITION_LOGGER,
+        APP_LOGGER,
+        APP_LOGGER_FACTORY
+    };
+    public enum LoggerUIInterfaces
+    {
+        CONTROLS_RIBBON_LOGGING//Ribboned UI version of logging controls.
+    };
+    public enum LoggerPrivileges
+    {
+        LOGGER_FILESET_RIBBONBAR_PRIVILEGE,
+        LOGGER_RIBBONBAR_PRIVILEGE,
+        LOGGER_2DIMAGE_RIBBONBAR_PRIVILEGE,
+        LOGGER_3DIMAGE_RIBBONBAR_PRIVILEGE,
+        LOGGER_SUBSCRIPTION_RIBBONBAR_PRIVILEGE
+    };
+
+
+    public enum LogStatus
+    {
+        /// <summary>
+        /// GOOD is zero, so a default LogStatus reads as success.
+        /// </summary>
+        GOOD, NO_FILE_NAME, INVALID_FILENAME, FILE_EXISTS,
+        READ_ONLY, CORRUPTION, FILE_IN_USE, NO_VALID_IMAGE
+    }
+    /// <summary>
+    /// NONE is zero, so a default LogType means no log type is selected.
+    /// </summary>
+    public enum LogType { NONE = 0, BINARY, NONBINARY, RESULTS, CURSOR, SUMMING, IMAGE2D, IMAGE3D }
+
+    public enum LogFileAccessMode
+    {
+        /// <summary>
+        /// NONE is zero and so is the default when no access mode has been chosen.
+        /// </summary>
+        NONE,
+        OVERWRITE,
+        APPEND
+    }
+
+    public enum LogSubscriptionModes
+    {
+        /// <summary>
+        /// CONTINUOUS is zero, so an unset mode logs continuously.
+        /// </summary>
+        CONTINUOUS, NUM_FRAMES, TIMED
+    }
+
+    public enum LogPassFailModes
+    {
+        /// <summary>
+        /// OFF is zero, so pass/fail filtering is disabled by default.
+        /// </summary>
+        OFF, PASS, FAIL
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Linq;
+using System.Security.Permissions;
+using EvsaLix.Aspect.DataBinding;
+using EvsaLix.Application;
+using EvsaLix.Aspect.DataBinding.library;
+using EvsaLix.Configuration;
+using EvsaLix.CoreLogic;
+using Fenreria.Interfaces.Privilege;
+using Fenreria.TreePattern.Interfaces;
+
+namespace Fenreria.Interfaces.PowerMeter
+{
+    // implement IDispose on COM object to allow testing and closing opened network connections.
+    public interface IMivelinFastX : ISupportServerChange, IDisposable
+    {
+        /// <summary>
+        /// The warning argument is passed by ref, so callers must supply a variable.
+        /// </summary>
+        int OpenUSB(ref int warning); // Open ALL the power meters accesible by USB.  Use warnings or null.
+        int RefreshAllDevices();                                                  // Redetect all the powermeters available (If they're plugged in after opening. )
+
+        int CloseUSB();  // Close ALL the powermeters.
+
+        int GetNumberOfDevices(ref Int16 numberOfDevices);
+
+        /// <summary>
+        /// Handle and index hold the same value, so a device index can be passed wherever a handle
+        /// is expected.
+        /// </summary>
+        int GetDeviceHandle(Int16 deviceIndex, ref Int16 deviceHandle);            // convert index to handle, where handle = index
+        int GetDeviceInfo(Int16 deviceHandle, ref Int32 serialNumber, ref Object nameString);  // works with handle
+        int GetChannelInfo(Int16 deviceHandle, Int16 channel, ref Int32 serialNumber, ref Object idString, ref Object nameString);
+
+        int GetMeasurementMode(Int16 deviceHandle, Int16 channel, ref Int16 mode); // Returns either ENERGY or POWER <on error, unknown> 
+
+        int GetRanges(Int16 deviceHandle, Int16 channel, ref Int16 rangeIndex, ref Object rangeStrings); // Get available ranges as float, store as int. (CONVERSION)
+
+        /// <summary>
+        /// extTrigOnOff is a short that carries an on/off flag.
+        /// </summary>
+        int SetExtTrigOnOff(Int16 deviceHandle, Int16 channel, Int16 extTrigOnOff);     // Hopefully we can just upcast ExternalTrigger from bool to short.
+
+        int StartCS(Int16 deviceHandle);  // Start continuous reading from all channels which have constant streaming enabled.
+        int StopCS(Int16 deviceHandle);   // Stop constant streaming for all channels of this device.
+        int StopAllCS();                  // Stop constant streaming for ALL devices.
+        int EnableDisableChannelForCS(Int16 deviceHandle, Int16 channel, Int16 enable); // Enable/disable streaming for a specific channel.
+
+        /// <summary>
+        /// Per its contract, it returns data only on the first call.
+        /// </summary>
+        int GetData();   // Works ONCE.
+    };
+}

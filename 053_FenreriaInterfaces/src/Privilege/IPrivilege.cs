@@ -1,0 +1,29 @@
+using EvsaLix.Application;
+
+namespace Fenreria.Interfaces.Privilege
+{
+    public enum PrivilegeInterfaces
+    {
+        IPRIVILEGE
+    }
+
+    /// <summary>
+    /// The two GetEnabled overloads check whether a panel is allowed, one for a given application
+    /// type.
+    /// </summary>
+    public interface IPrivilege
+    {
+        IPrivilegeDictionary GetPrivilege();
+        
+        /// <summary>
+        /// Fills the dictionary passed by ref, unlike the overload that returns a new one.
+        /// </summary>
+        void GetPrivilege(ref IPrivilegeDictionary privileges);
+        
+        void SetPrivilege(IPrivilegeDictionary privilege);
+        
+        bool GetEnabled(ApplicationTypes applicationType, string panel);
+        
+        bool GetEnabled(string panel);
+    }
+}

@@ -1,0 +1,17 @@
+namespace Fenreria.Interfaces.ResultEngine
+{
+    /// <summary>
+    /// Indicates how Crosshair (CH) position is determined in
+    /// the BeamGage engine.
+    /// </summary>
+    public enum CrosshairTracking
+    {
+        /// <summary>
+        /// The explicit numbers keep stored values stable.
+        /// </summary>
+        DISABLED = 0,
+        PEAK = 1,
+        MANUAL = 2,
+        CENTROID = 3
+    }
+}

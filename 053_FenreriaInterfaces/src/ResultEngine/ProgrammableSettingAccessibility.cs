@@ -1,0 +1,13 @@
+namespace Fenreria.Interfaces.ResultEngine
+{
+    /// <summary>
+    /// The stored value is the ordinal position, so reordering changes the meaning of any stored
+    /// value.
+    /// </summary>
+    public enum ProgrammableSettingAccessibility
+    {
+        Normal,
+        NormalNotSaved,
+        Advanced
+    }
+}

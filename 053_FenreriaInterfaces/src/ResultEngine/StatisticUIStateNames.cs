@@ -1,0 +1,10 @@
+namespace Fenreria.Interfaces.ResultEngine
+{
+    /// <summary>
+    /// Keys for statistic UI state.
+    /// </summary>
+    public enum StatisticUIStateNames
+    {
+        PASSFAIL
+    }
+}

@@ -1,0 +1,42 @@
+using Fenreria.Interfaces.Analysis.Processing;
+using Fenreria.Interfaces.Analysis.Results;
+using Fenreria.Interfaces.Calibration;
+using Fenreria.Interfaces.Calibration.Filter;
+using Fenreria.Interfaces.Capture;
+using Fenreria.Interfaces.Display;
+using Fenreria.Interfaces.OperationMode;
+using Fenreria.Interfaces.RemoteServer;
+using Fenreria.Interfaces.ResultEngine;
+using Fenreria.Interfaces.ResultEngine.Translators;
+using Fenreria.Interfaces.Setup;
+using Fenreria.Interfaces.UI;
+using Fenreria.Interfaces.UI.Analysis;
+using Fenreria.Interfaces.UI.Graphing;
+using Fenreria.Interfaces.UI.Windows;
+using Fenreria.TreePattern.Interfaces;
+
+using Fenreria.TreePattern;
+
+namespace Fenreria.Interfaces.SP
+{
+    /// <summary>
+    /// Results of checking a custom video mode; zero alone means the mode passed, every other value
+    /// names the first rule it broke.
+    /// </summary>
+    public enum SPCustomValidation
+    {
+        // Class SPCustomVideoMode validation messages
+        SP_CustomValidation_OK                                   = 0,
+        /// <summary>
+        /// The numeric values are explicit, so existing codes keep their meaning when new ones are
+        /// added.
+        /// </summary>
+        SP_CustomValidation_INVALID_FRAME_RATE                   = 1,
+        SP_CustomValidation_INVALID_NUMBER_OF_BITS               = 2,
+        SP_CustomValidation_BOUNDARY_ERROR                       = 3,
+        SP_CustomValidation_ROI_TOO_LARGE                        = 4,
+        SP_CustomValidation_NOT_SUPPORTED_IN_CAMERA_SOFTWARE     = 5,
+        
+    } // SPCustomValidation
+
+} // namespace SP

@@ -1,0 +1,12 @@
+namespace Fenreria.Interfaces.Setup
+{
+    /// <summary>
+    /// How Save treats a file that already exists; NONE means no choice has been made.
+    /// </summary>
+    public enum AppendOverwrite
+    {
+        NONE,
+        APPEND,
+        OVERWRITE
+    }
+}

@@ -1,0 +1,30 @@
+namespace Fenreria.Interfaces.Setup
+{
+    public enum PersisterInterfaces
+    {
+        SETUP_MANAGER,
+        BG_PERSISTER,
+        SETTINGS_HELPER,
+        DATA_MANAGER,
+    }
+
+    /// <summary>
+    /// Result of a persister read or write; GOOD is the only success value.
+    /// </summary>
+    public enum PersisterStatus
+    {
+        GOOD, 
+        CORRUPT_FILE, 
+        BAD_DICTIONARY, 
+        DOESNT_EXIST, 
+        NOT_VALID_ISO_STORE, 
+        READ_ONLY,
+        LEGACY_ERROR,
+        FILE_EXISTS,
+        INVALID_FILE_NAME,
+        FILE_OPEN,
+        NO_VALID_IMAGE,
+        FAILURE,
+        ATTRIBUTE_ERROR
+    }
+}

@@ -1,0 +1,192 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.Runtime.Remoting.Channels.Tcp;
+using Fenreria.Interfaces.ConsoleService;
+namespace Fenreria.Remoting
+{
+  public class ChannelBuilder : IChannelBuilder
+  {
+    private const string NAME_KEY = "name";
+    private const string PORT_NAME_KEY = "portName";
+    private const string PORT_KEY = "port";
+    private const string AUTHORIZED_GROUP = "authorizedGroup";
+    private const string USERS_GROUP = "Everyone";
+    private const string EXLUSIVE_ADDRESS_USE_KEY = "exclusiveAddressUse";
+    private const string MACHINE_NAME_KEY = "machineName";
+    private const string BIND_TO_KEY = "bindTo";
+    private const string CONNECTION_TIMEOUT_KEY = "connectionTimeout";
+    private const int CONNECTION_TIMEOUT = 100;
+    private const string LOCALHOST = "localhost";
+    private static readonly object PortLock = new object();
+    private static int _lastUsedPort;
+    private static readonly Lazy<ChannelBuilder> DefaultInstance = new Lazy<ChannelBuilder>((Func<ChannelBuilder>) (() => new ChannelBuilder()));
+    private readonly Lazy<ChannelMode> _channelMode;
+
+    public ChannelBuilder()
+    {
+      this._channelMode = new Lazy<ChannelMode>((Func<ChannelMode>) (() =>
+      {
+        ChannelMode mode = ChannelRegistryHelper.GetChannelMode(ChannelMode.Tcp);
+        RemotingTrace.Source.Information(() => string.Format("channel mode={0}", (object) mode));
+        return mode;
+      }));
+    }
+
+    public static ChannelBuilder Default => ChannelBuilder.DefaultInstance.Value;
+
+    public IRemotingChannel BuildChannel(string channelName)
+    {
+      switch (this._channelMode.Value)
+      {
+        case ChannelMode.Tcp:
+          int availablePort = ChannelBuilder.GetNextAvailablePort();
+          return this.BuildChannel(channelName, availablePort.ToString());
+        case ChannelMode.Ipc:
+          return this.BuildChannel(channelName, Guid.NewGuid().ToString());
+        default:
+          throw new ArgumentOutOfRangeException();
+      }
+    }
+
+    public string GetUniquePortName()
+    {
+      switch (this._channelMode.Value)
+      {
+        case ChannelMode.Tcp:
+          return ChannelBuilder.GetNextAvailablePort().ToString();
+        case ChannelMode.Ipc:
+          return Guid.NewGuid().ToString();
+        default:
+          throw new ArgumentOutOfRangeException();
+      }
+    }
+
+    internal IRemotingChannel BuildChannel(string channelName, string portName)
+    {
+      string fullChannelName = ChannelBuilder.GetFullChannelName(channelName, portName);
+      switch (this._channelMode.Value)
+      {
+        case ChannelMode.Tcp:
+          string tcpHostName = ChannelBuilder.GetTcpHostName();
+          int port = int.Parse(portName);
+          return (IRemotingChannel) new MultiChannel(channelName + "@tcp://" + tcpHostName + ":" + portName, new IChannel[2]
+          {
+            this.BuildTcpChannel(fullChannelName + "." + tcpHostName + ".ipv4", port, tcpHostName, IPAddress.Loopback),
+            this.BuildTcpChannel(fullChannelName + "." + tcpHostName + ".ipv6", port, tcpHostName, IPAddress.IPv6Loopback)
+          });
+        case ChannelMode.Ipc:
+          string str = "fenreria." + channelName + "." + portName;
+          return (IRemotingChannel) new MultiChannel(channelName + "@ipc://" + str, new IChannel[2]
+          {
+            this.BuildIpcChannel(fullChannelName + ".1", str),
+            this.BuildIpcChannel(fullChannelName + ".2", str)
+          });
+        default:
+          throw new ArgumentOutOfRangeException();
+      }
+    }
+
+    internal string GetChannelUri(string channelName, string portName)
+    {
+      switch (this._channelMode.Value)
+      {
+        case ChannelMode.Tcp:
+          return string.Format("tcp://{0}:{1}", (object) ChannelBuilder.GetTcpHostName(), (object) int.Parse(portName));
+        case ChannelMode.Ipc:
+          return "ipc://fenreria." + channelName + "." + portName;
+        default:
+          throw new ArgumentOutOfRangeException();
+      }
+    }
+
+    internal static int GetNextAvailablePort()
+    {
+      lock (ChannelBuilder.PortLock)
+      {
+        ChannelBuilder._lastUsedPort = PortFinder.GetCCCPort(ChannelBuilder._lastUsedPort);
+        return ChannelBuilder._lastUsedPort;
+      }
+    }
+
+    internal static string GetTcpHostName() => ChannelBuilder.LOCALHOST;
+
+    internal bool IsChannelRegistered(string channelName, string portName) => ((IEnumerable<IChannel>) ChannelServices.RegisteredChannels).FirstOrDefault<IChannel>((Func<IChannel, bool>) (c => c.ChannelName.StartsWith(ChannelBuilder.GetFullChannelName(channelName, portName)))) != null;
+
+    private IChannel BuildIpcChannel(string channelName, string portName)
+    {
+      RemotingTrace.Source.Information(() => "request build channelName=" + channelName + " portName=" + portName);
+      IChannel channel = ChannelServices.GetChannel(channelName);
+      if (channel != null)
+      {
+        RemotingTrace.Source.Information(() => "removing existing channel with name " + channelName);
+        ChannelServices.UnregisterChannel(channel);
+      }
+      Hashtable props = new Hashtable()
+      {
+        ["name"] = (object) channelName,
+        ["portName"] = (object) portName,
+        ["authorizedGroup"] = (object) "Everyone",
+        ["exclusiveAddressUse"] = (object) false,
+        ["connectionTimeout"] = (object) 100
+      };
+      BinaryClientFormatterSinkProvider formatterSinkProvider = new BinaryClientFormatterSinkProvider();
+      BinaryServerFormatterSinkProvider formatterSinkProvider2 = new BinaryServerFormatterSinkProvider();
+      formatterSinkProvider2.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+      RemotingTrace.Source.Information(() => "built channel=" + channelName + Environment.NewLine + RemotingTrace.GetMessageTrace((IDictionary) props));
+      return (IChannel) new IpcChannel((IDictionary) props, ChannelBuilder.Trace((IClientChannelSinkProvider) formatterSinkProvider), ChannelBuilder.Trace((IServerChannelSinkProvider) formatterSinkProvider2));
+    }
+
+    private IChannel BuildTcpChannel(
+      string channelName,
+      int port,
+      string machineName,
+      IPAddress bindAddress)
+    {
+      RemotingTrace.Source.Information((Func<string>) (() => string.Format("request build channel={0} port={1}", (object) channelName, (object) port)));
+      IChannel channel = ChannelServices.GetChannel(channelName);
+      if (channel != null)
+      {
+        RemotingTrace.Source.Information((Func<string>) (() => "removing existing channel with name " + channelName));
+        ChannelServices.UnregisterChannel(channel);
+      }
+      Hashtable props = new Hashtable()
+      {
+        ["name"] = (object) channelName,
+        ["port"] = (object) port,
+        ["machineName"] = (object) machineName,
+        ["bindTo"] = (object) bindAddress.ToString()
+      };
+      BinaryClientFormatterSinkProvider formatterSinkProvider = new BinaryClientFormatterSinkProvider();
+      BinaryServerFormatterSinkProvider formatterSinkProvider2 = new BinaryServerFormatterSinkProvider();
+      formatterSinkProvider2.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+      RemotingTrace.Source.Information((Func<string>) (() => "built channel=" + channelName + Environment.NewLine + RemotingTrace.GetMessageTrace((IDictionary) props)));
+      return (IChannel) new TcpChannel((IDictionary) props, ChannelBuilder.Trace((IClientChannelSinkProvider) formatterSinkProvider), ChannelBuilder.Trace((IServerChannelSinkProvider) formatterSinkProvider2));
+    }
+
+    private static string GetFullChannelName(string channelName, string portName) => "fenreria." + channelName + "." + portName;
+
+    private static IClientChannelSinkProvider Trace(
+      IClientChannelSinkProvider provider)
+    {
+      if (!RemotingTrace.Source.IsEnabled)
+        return provider;
+      TraceClientSinkProvider clientSinkProvider = new TraceClientSinkProvider(provider);
+      provider.Next = (IClientChannelSinkProvider) new TraceClientSinkProvider(null);
+      return (IClientChannelSinkProvider) clientSinkProvider;
+    }
+
+    private static IServerChannelSinkProvider Trace(
+      IServerChannelSinkProvider provider)
+    {
+      if (!RemotingTrace.Source.IsEnabled)
+        return provider;
+      provider.Next = (IServerChannelSinkProvider) new TraceServerSinkProvider(null);
+      return provider;
+    }
+  }
+}

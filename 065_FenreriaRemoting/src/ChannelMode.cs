@@ -1,0 +1,11 @@
+namespace Fenreria.Remoting
+{
+	/// <summary>
+	/// Transport kinds matching the remoting TCP and IPC channels.
+	/// </summary>
+	public enum ChannelMode
+	{
+		Tcp,
+		Ipc
+	}
+}

@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using Fenreria.Interfaces.ConsoleService;
+
+namespace Fenreria.Remoting
+{
+  public sealed class DataServerLauncher
+  {
+    private const int MAX_DATASERVER_SPAWN_TRIES = 5;
+    private readonly IChannelBuilder _channelBuilder;
+    private readonly IConsoleLogger _logger;
+
+    public DataServerLauncher(IChannelBuilder channelBuilder, IConsoleLogger logger)
+    {
+      this._channelBuilder = channelBuilder ?? throw new ArgumentNullException(nameof (channelBuilder));
+      this._logger = logger;
+    }
+
+    public DataServerProcessHandler LaunchDataServer(DataServerRequest request)
+    {
+      string str = ConsoleRegistryHelper.TryFindProductRoot(request.AppPrefix, request.AppVersion);
+      if (string.IsNullOrEmpty(str))
+        throw new InvalidDataSourceException("\nUnable to find version " + request.AppPrefix + " of the Fenreria application installed on target machine");
+      string path2 = Path.Combine(str, "Fenreria.DataServer.exe");
+      if (!File.Exists(path2))
+        throw new InvalidDataSourceException("The product app root does not contain a data server.");
+      DataServerProcessHandler serverProcessHandler = new DataServerProcessHandler(path2, request, this._logger);
+      for (int index = 1; index <= 5; ++index)
+      {
+        string uniquePortName = this._channelBuilder.GetUniquePortName();
+        this._logger.Information(string.Format("Attempting to start a data server for {0} {1} at {2} with id {3}", (object) request.AppPrefix, (object) request.AppVersion, (object) path2, (object) uniquePortName));
+        try
+        {
+          serverProcessHandler.GetDataServerInstance(uniquePortName);
+          return serverProcessHandler;
+        }
+        catch
+        {
+          this._logger.Error(string.Format("Starting a data server for {0} {1} at {2} with id {3} was unsuccessful.", (object) request.AppPrefix, (object) request.AppVersion, (object) path2, (object) uniquePortName));
+        }
+      }
+      throw new InvalidDataSourceException("A data server could not be provided for the request");
+    }
+  }
+}

@@ -1,0 +1,223 @@
+using System;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+
+using Fenreria.Interfaces;
+using Fenreria.Interfaces.Logger;
+using Fenreria.Logger.UI.Properties;
+using Fenreria.Shared;
+using Fenreria.Shared.UI;
+using Fenreria.TreePattern.Interfaces;
+
+namespace Fenreria.Logger.UI
+{
+  /// <summary>
+  /// Interaction logic for LoggerRibbonBar3DImage.xaml
+  /// </summary>
+  public partial class LoggerRibbonBar3DImage : IVisibilityPersistence, IInitialized
+  {
+    /// <summary>
+    /// Set once the first logger state has been applied to the buttons on the UI thread.
+    /// InitializeDone waits on it.
+    /// </summary>
+    private readonly ManualResetEvent _loggingChangeInited = new ManualResetEvent(false);
+    private ILogger _logger;
+    private IImagePersister _imagePersister;
+    /// <summary>
+    /// Per-format choices kept by this panel. A choice survives only while 3D image logging stays
+    /// on; the change handler clears it otherwise.
+    /// </summary>
+    private Boolean _logBmp;
+    private Boolean _logGif;
+    private Boolean _logJpeg;
+    private Boolean _logPng;
+    private Boolean _logTiff;
+
+    /// <summary>
+    /// Resolves the logger and the 3D image persister from the trunk and subscribes to logger
+    /// changes. It throws InvalidOperationException if any of these is missing or registration
+    /// fails.
+    /// </summary>
+    public LoggerRibbonBar3DImage(ICoreLogicTrunk trunk)
+    {
+      // Culture is set before InitializeComponent so the XAML and resource lookups use the
+      // application culture.
+      var ci = SPGlobalization.GetGlobalization().GetCulture;
+      System.Threading.Thread.CurrentThread.CurrentCulture = ci;
+      System.Threading.Thread.CurrentThread.CurrentUICulture = ci;
+
+      this.InitializeComponent();
+
+      _logger = (ILogger)trunk.GetInterfaceX(LoggerInterfaces.Logger.ToString());
+      if (_logger == null)
+        throw new InvalidOperationException("Logging 3D image panel not able to get the logger");
+
+      var factory = (ILoggingPersisterFactory)trunk.GetInterfaceX(LoggerInterfaces.ILoggingPersisterFactory.ToString());
+      if (factory == null)
+        throw new InvalidOperationException("Logging 3D image panel not able to get the logging persister factory");
+      _imagePersister = (IImagePersister)factory.GetPersister(LogType.ImageShot3D);
+
+      var lRouter = new LoggerRouter();
+      // The handler is attached before AddCallback and EventRefresh, so the refresh below can
+      // already reach it.
+      lRouter.LoggingChange += lRouter_LoggingChange;
+      var ssc = _logger as ISupportServerChange;
+      if (ssc == null)
+        throw new InvalidOperationException("The logger needs to support server changes for 3D image logging");
+      if (!ssc.AddCallback(lRouter))
+        throw new InvalidOperationException("LoggerRibbonBar3DImage is unable to register for logging changes");
+      // Requests an immediate change notification so the buttons reflect the current logger state
+      // straight away.
+      ssc.EventRefresh(lRouter);
+    }
+
+    /// <summary>
+    /// Called with the logger as sender, possibly from a non-UI thread. Any other sender throws
+    /// ArgumentException.
+    /// </summary>
+    private void lRouter_LoggingChange(Object sender)
+    {
+      var logger = sender as ILogger;
+
+      if (logger == null)
+        throw new ArgumentException("Expecting an ILogger here for 3D image logging");
+
+      // Button and tooltip updates must run on the UI thread. BeginInvoke queues them, so the
+      // check state lags the notification.
+      Dispatcher.BeginInvoke(new ThreadStart
+      (
+        delegate
+        {
+          // A format shows as checked only if this panel chose it and the logger reports 3D
+          // logging on. For example, _logBmp true with logging off shows unchecked.
+          logBmp.IsChecked = _logBmp && logger.Image3DLoggingOn;
+          // Once shown unchecked, the stored choice is cleared too. Turning logging back on
+          // elsewhere does not restore any format.
+          if (!logBmp.IsChecked)
+            _logBmp = (Boolean)logBmp.IsChecked;
+          logBmpTip.Header = (Boolean)logBmp.IsChecked ? Properties.Resources.bmpLogOn3D : Properties.Resources.bmpLogOff3D;
+          logBmpTip.Content = (Boolean)logBmp.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
+
+          logGif.IsChecked = _logGif && logger.Image3DLoggingOn;
+          if (!logGif.IsChecked)
+            _logGif = (Boolean)logGif.IsChecked;
+          logGifTip.Header = (Boolean)logGif.IsChecked ? Properties.Resources.gifLogOn3D : Properties.Resources.gifLogOff3D;
+          logGifTip.Content = (Boolean)logGif.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
+
+          logJpeg.IsChecked = _logJpeg && logger.Image3DLoggingOn;
+          if (!logJpeg.IsChecked)
+            _logJpeg = (Boolean)logJpeg.IsChecked;
+          logJpegTip.Header = (Boolean)logJpeg.IsChecked ? Properties.Resources.jpgLogOn3D : Properties.Resources.jpgLogOff3D;
+          logJpegTip.Content = (Boolean)logJpeg.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
+
+          logPng.IsChecked = _logPng && logger.Image3DLoggingOn;
+          if (!logPng.IsChecked)
+            _logPng = (Boolean)logPng.IsChecked;
+          logPngTip.Header = (Boolean)logPng.IsChecked ? Properties.Resources.pngLogOn3D : Properties.Resources.pngLogOff3D;
+          logPngTip.Content = (Boolean)logPng.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
+
+          logTiff.IsChecked = _logTiff && logger.Image3DLoggingOn;
+          if (!logTiff.IsChecked)
+            _logTiff = (Boolean)logTiff.IsChecked;
+          logTiffTip.Header = (Boolean)logTiff.IsChecked ? Properties.Resources.tiffLogOn3D : Properties.Resources.tiffLogOff3D;
+          logTiffTip.Content = (Boolean)logTiff.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
+
+          // Signalled after every refresh. Only the first Set matters for InitializeDone.
+          _loggingChangeInited.Set();
+        }
+      ));
+    }
+
+    #region IVisibilityPersistence Members
+
+    public String VisibilityPersistenceString
+    {
+      get { return LoggerPrivileges.ImageLog3DRibbonBar.ToString(); }
+    }
+
+    #endregion IVisibilityPersistence Members
+
+    /// <summary>
+    /// Blocks for at most 10000 ms. It returns whether or not the first refresh arrived.
+    /// </summary>
+    public void InitializeDone()
+    {
+      _loggingChangeInited.WaitOne(10000);
+    }
+
+    /// <summary>
+    /// Logging stays on while at least one format is chosen. Clearing the last format switches 3D
+    /// image logging off.
+    /// </summary>
+    private void Set3DImageLoggingOnOff()
+    {
+      _logger.Image3DLoggingOn = _logBmp || _logGif || _logJpeg || _logPng || _logTiff;
+    }
+
+    /// <summary>
+    /// All other formats are pushed to the persister first, so it always holds the panel's full
+    /// set. The clicked format becomes the inverse of its current check mark, which only the change
+    /// handler writes.
+    /// </summary>
+    private void logBmp_Click(Object sender, RoutedEventArgs e)
+    {
+      _imagePersister.Gif = _logGif;
+      _imagePersister.Jpeg = _logJpeg;
+      _imagePersister.Png = _logPng;
+      _imagePersister.Tiff = _logTiff;
+      _logBmp = !logBmp.IsChecked;
+      _imagePersister.Bmp = _logBmp;
+
+      Set3DImageLoggingOnOff();
+    }
+
+    private void logGif_Click(Object sender, RoutedEventArgs e)
+    {
+      _imagePersister.Bmp = _logBmp;
+      _imagePersister.Jpeg = _logJpeg;
+      _imagePersister.Png = _logPng;
+      _imagePersister.Tiff = _logTiff;
+      _logGif = !logGif.IsChecked;
+      _imagePersister.Gif = _logGif;
+
+      Set3DImageLoggingOnOff();
+    }
+
+    private void logJpeg_Click(Object sender, RoutedEventArgs e)
+    {
+      _imagePersister.Bmp = _logBmp;
+      _imagePersister.Gif = _logGif;
+      _imagePersister.Png = _logPng;
+      _imagePersister.Tiff = _logTiff;
+      _logJpeg = !logJpeg.IsChecked;
+      _imagePersister.Jpeg = _logJpeg;
+
+      Set3DImageLoggingOnOff();
+    }
+
+    private void logPng_Click(Object sender, RoutedEventArgs e)
+    {
+      _imagePersister.Bmp = _logBmp;
+      _imagePersister.Gif = _logGif;
+      _imagePersister.Jpeg = _logJpeg;
+      _imagePersister.Tiff = _logTiff;
+      _logPng = !logPng.IsChecked;
+      _imagePersister.Png = _logPng;
+
+      Set3DImageLoggingOnOff();
+    }
+
+    private void logTiff_Click(Object sender, RoutedEventArgs e)
+    {
+      _imagePersister.Bmp = _logBmp;
+      _imagePersister.Gif = _logGif;
+      _imagePersister.Jpeg = _logJpeg;
+      _imagePersister.Png = _logPng;
+      _logTiff = !logTiff.IsChecked;
+      _imagePersister.Tiff = _logTiff;
+
+      Set3DImageLoggingOnOff();
+    }
+  }
+}

@@ -1,0 +1,412 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
+
+using Fenreria.Interfaces.ResultEngine;
+using Fenreria.TreePattern.Interfaces;
+using BG.ResultEngine;
+using Fenreria.Result.UI.Properties;
+using BG.Interfaces;
+using Fenreria.Interfaces.ResultEngine.ResultItemTypes;
+using Fenreria.Controls;
+
+
+using EvsaLix.Configuration;
+using EvsaLix.Extensions.Windows;
+using EvsaLix.Results;
+using EvsaLix.Results.Entities.Calculations;
+using EvsaLix.Results.Translation;
+
+namespace Fenreria.Result.UI
+{
+	/// <summary>
+	/// Interaction logic for PowerEnergyDialog.xaml
+	/// </summary>
+	public partial class PowerEnergyDialog : Window
+	{
+        #region Fields
+        /// <summary>
+        /// Names of calculations whose settings OK will write back.
+        /// </summary>
+        readonly List<String> _changedResults = new List<String>();
+        EnergyMonitorType _energyMonitorType;
+        bool _initializing;
+        Boolean _isPowerEnergy;
+        private LengthUnits _lengthUnits;
+        IManageProgrammableSettings _manager;
+        IPETranslator _peTranslator;
+        Int32 _shift = 0;
+        IEnergyMonitor _energyMonitor;
+
+        readonly Dictionary<EnergyUnitQuantifier, Double> _converters = new Dictionary<EnergyUnitQuantifier, Double>();
+
+        Double _converter = 1;
+        #endregion
+      
+        #region Constructor
+
+        public PowerEnergyDialog()
+		{
+            // Divisors that turn the stored expected input into the selected unit; each quantifier
+            // must have an entry or InitializeExpected throws.
+            _converters[EnergyUnitQuantifier.Milli] = 1e6;
+            _converters[EnergyUnitQuantifier.Kilo] = 1e3;
+            _converters[EnergyUnitQuantifier.Base] = 1.0;
+            _converters[EnergyUnitQuantifier.UNIT1000] = 1e-3;
+            _converters[EnergyUnitQuantifier.Micro] = 1e-6;
+            _converters[EnergyUnitQuantifier.UNIT1000_2] = 1e-9;
+            _converters[EnergyUnitQuantifier.UNIT1000_3] = 1e-12;
+
+			this.InitializeComponent();
+
+            _inputEnergy.Maximum = Int64.MaxValue;
+            _inputEnergy.Minimum = 0;
+            _inputEnergy.Precision = 4;
+
+            _pulseRate.Maximum = 9999;
+            _pulseRate.Minimum = 0;
+            _pulseRate.Precision = 4;
+
+            _pulseWidth.Maximum = 9999;
+            _pulseWidth.Minimum = 0;
+            _pulseWidth.Precision = 4;
+
+            _clipPercent.Precision = 2;
+            _clipPercent.Maximum = 100;
+            _clipPercent.Minimum = 0;
+        }
+        #endregion
+
+        #region Properties
+        public StackPanel StackPanel
+        {
+            get { return _esubStackPanel; }
+        }
+        #endregion
+
+        public async Task Attach(ISupportGetInterfaceX resultEngine, ISupportGetInterfaceX resultTranslator, EnergyUnitBase b, EnergyUnitQuantifier q, LengthUnits lengthUnits)
+        {
+            // The interface lookups run off the UI thread; control access is kept after the await
+            // so it runs back on the dialog's thread.
+            await Task.Run(() =>
+            {
+                _peTranslator = (resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.PETranslator.ToString())) as IPETranslator;
+                if (_peTranslator == null)
+                {
+                    throw new InvalidOperationException("PowerEnergyDialog is unable to find the power energy translator");
+                }
+                _peTranslator.ApplyEnergyMultiplier = true;
+
+
+                _isPowerEnergy = (b != EnergyUnitBase.none);
+                if (_isPowerEnergy)
+                {
+                    // _shift is only read when a power/energy unit is in use; in counts mode it
+                    // stays 0 and the threshold is not scaled.
+                    _shift = (Int32)(resultEngine.GetInterfaceX(ResultEngineInterfaces.Pulse + ".Shift") as IResult).Value.Value;
+                }
+                _manager = resultEngine.GetInterfaceX(ResultEngineInterfaces.ResultSettingsManager.ToString()) as IManageProgrammableSettings;
+                if (_manager == null)
+                {
+                    throw new InvalidOperationException("PowerEnergyDialog is unable to get the result settings manager from the result engine");
+                }
+
+                _energyMonitor = resultEngine.GetInterfaceX(ResultEngineInterfaces.EnergyMonitor.ToString()) as IEnergyMonitor;
+                if (_energyMonitor == null)
+                {
+                    throw new InvalidOperationException("PowerEnergyDialog was unable to find the energy monitor");
+                }
+
+                _lengthUnits = lengthUnits;
+            });
+            // Set after the background lookups so loading values into the controls below does not
+            // fire the change handlers and mark settings as changed.
+            _initializing = true;
+
+            var settings = _manager.GetSettings(BGProgrammableCalculationNames.ThresholdPowerEnergy.ToString());
+            _usePercent.IsChecked = (Boolean)settings[ThresholdPowerEnergySettings.UsePercent.ToString()];
+            _useEnergy.IsChecked = !_usePercent.IsChecked;
+            // Stored as a fraction, shown as a percent: 0.25 is shown as 25.
+            _clipPercent.Value = (Decimal)((Double)settings[ThresholdPowerEnergySettings.PercentAmount.ToString()] * 100.0);
+            var thresholdValue = (Double)settings[ThresholdPowerEnergySettings.EnergyAmount.ToString()];
+            // In power/energy mode the stored threshold is a raw count scaled down by _shift bits,
+            // so it is truncated to Int32, shifted back up and translated into display units.
+            // Example: stored 100 with _shift 4 becomes 1600 counts before translation. In counts
+            // mode the stored value is shown as is.
+            _clipEnergy.Value = (decimal)(_isPowerEnergy ? 
+                _peTranslator.Translate((Double)((Int32)thresholdValue << _shift)) : 
+                thresholdValue); 
+
+            _calibrationErrorImage.Visibility = CheckSettings(_energyMonitor.EMType,InitializeExpected(b,q));
+            SetBorder(_calibrationErrorImage.Visibility, this._efficiencyBorder);
+
+            // Records the meter type written with the efficiency settings on OK; Watts maps to
+            // EnergyMeter and every other base to PowerMeter.
+            this._energyMonitorType = b == EnergyUnitBase.Watts ? EnergyMonitorType.EnergyMeter : EnergyMonitorType.PowerMeter;
+            settings = this._manager.GetSettings(ProgrammableCalculationNames.Pulse.ToString());
+            this._pulseRate.Value = (Decimal)(Double)settings[PulseSettings.Frequency.ToString()];
+            // The pulse rate and pulse width warnings are shown for every meter type except
+            // PowerMeter.
+            this._pulseRateErrorImage.Visibility = this._energyMonitor.EMType == EnergyMonitorType.PowerMeter ? Visibility.Collapsed : Visibility.Visible;
+            SetBorder(this._pulseRateErrorImage.Visibility, this._avgPulsePwrBorder);
+
+            settings = this._manager.GetSettings(ProgrammableCalculationNames.PulsePower.ToString());
+            this._pulseWidth.Value = (Decimal)(Double)settings[PulseSettings.PulseWidth.ToString()];
+            this._pulseWidthErrorImage.Visibility = this._pulseRateErrorImage.Visibility;
+            SetBorder(this._pulseWidthErrorImage.Visibility, this._pulsePowerBorder);
+
+            // From here on, any control change records its calculation for saving on OK.
+            _initializing = false;
+        }
+
+        void SetBorder(Visibility v , GroupBox box)
+        {
+            if (v == Visibility.Visible)
+            {
+                box.BorderBrush = Brushes.Red;
+            }
+            else
+            {
+                // Restores the normal border color when the warning is not visible; Hidden and
+                // Collapsed both count as not visible.
+                SolidColorBrush p = new SolidColorBrush();
+                p.Color = Color.FromArgb(255, 0xd5, 0xdf, 0xe5);
+                box.BorderBrush = p;
+             }
+        }
+
+
+        private EnergyMonitorType InitializeExpected(EnergyUnitBase b, EnergyUnitQuantifier q)
+        {
+            var settings = this._manager.GetSettings(ProgrammableCalculationNames.Efficiency.ToString());
+            Double inputEnergy = (Double)settings[EfficiencySettings.IbtsEnergy.ToString()];
+
+            // Throws KeyNotFoundException for a quantifier missing from _converters.
+            _converter = _converters[q];
+
+            _inputEnergy.Value = (Decimal)(inputEnergy / _converter);
+            _inputEnergyUnits.Text = Units(b, q);
+            if (b == EnergyUnitBase.none)
+            {
+                this._topHatEnergyUnitType.Text = Units(b, q);
+            }
+            else
+            {
+                // In power/energy mode the threshold is an areal density, so the unit gets a
+                // per-length-squared suffix.
+                this._topHatEnergyUnitType.Text = Units(b, q) + "/" + _lengthUnits.ToString() + "²";
+            }
+
+            return (EnergyMonitorType)settings[EfficiencySettings.IbtsMeasurement.ToString()];
+        }
+
+        private Visibility CheckSettings(EnergyMonitorType EorM, EnergyMonitorType current)
+        {
+            Boolean b = false;
+            switch (EorM)
+            {
+                case EnergyMonitorType.Uncalibrated:
+                    this._effErrToolTip.Header = Fenreria.Result.UI.Properties.Resources.EffErrorNotCalibratedHeader;
+                    this._effErrToolTip.Content = Fenreria.Result.UI.Properties.Resources.EffErrNotCalibrated;
+                    // Returns before the units header is set, so the not-calibrated header and
+                    // text stay in the tooltip.
+                    return Visibility.Visible;
+                case EnergyMonitorType.PowerMeter:
+                    this._effErrToolTip.Content = Fenreria.Result.UI.Properties.Resources.EffErrUnitsEgrPwr;
+                    // Any calibrated meter type marks Efficiency as changed, so OK always writes
+                    // the expected input and _energyMonitorType even when the user edited nothing
+                    // in that box.
+                    this.AddChangeSetting(ProgrammableCalculationNames.Efficiency.ToString());
+                    break;
+                case EnergyMonitorType.EnergyMeter:
+                    this._effErrToolTip.Content = Fenreria.Result.UI.Properties.Resources.EffErrUnitsPwrEgr;
+                    this.AddChangeSetting(ProgrammableCalculationNames.Efficiency.ToString());
+                    break;
+            }
+            // The mismatch is judged only when the stored measurement type is calibrated; an
+            // uncalibrated stored type never shows the unit error.
+            if (current != EnergyMonitorType.Uncalibrated)
+            {
+                b = !(current == EorM);
+            }
+
+            this._effErrToolTip.Header = Fenreria.Result.UI.Properties.Resources.EffErrorUnitsHeader;
+
+            // Only show error if outputs mismatch
+            if (b)
+            {
+                return Visibility.Visible;
+            }
+            return Visibility.Hidden;
+        }
+
+        private String Units(EnergyUnitBase b, EnergyUnitQuantifier q)
+        {
+            String s = String.Empty;
+
+            switch (q)
+            {
+                case EnergyUnitQuantifier.Milli:
+                    s += "M";
+                    break;
+                case EnergyUnitQuantifier.Kilo:
+                    s += "k";
+                    break;
+                case EnergyUnitQuantifier.Micro:
+                    s += "u";
+                    break;
+                case EnergyUnitQuantifier.UNIT1000:
+                    s += "m";
+                    break;
+                case EnergyUnitQuantifier.UNIT1000_2:
+                    s += "n";
+                    break;
+                case EnergyUnitQuantifier.UNIT1000_3:
+                    s += "p";
+                    break;
+            }
+
+            switch (b)
+            {
+                case EnergyUnitBase.none:
+                    // Counts mode ignores the quantifier prefix built above.
+                    return "cnts";
+                case EnergyUnitBase.Watts:
+                    s += "W";
+                    break;
+                default:
+                    s += "J";
+                    break;
+            }
+
+            return s;
+        }
+
+        #region Non-Public Methods
+
+        private void OnOK(object sender, EventArgs e)
+        {
+            foreach (var calc in this._changedResults)
+            {
+                IPersistentStateDictionary settings = new PersistentStateDictionary();
+                if (calc == BGProgrammableCalculationNames.ThresholdPowerEnergy.ToString())
+                {
+                    settings[ThresholdPowerEnergySettings.UsePercent.ToString()] = this._usePercent.IsChecked.Value;
+                    // Percent is turned back into a fraction, so 25 is saved as 0.25.
+                    settings[ThresholdPowerEnergySettings.PercentAmount.ToString()] = (Double)this._clipPercent.Value / 100.0;
+                    // This reverses the load path: the displayed value is translated back to base
+                    // counts, truncated to Int32, then shifted right by _shift. Low bits below
+                    // 2^_shift are dropped, so a value can round down on save, e.g. 1615 counts
+                    // with _shift 4 stores 100.
+                    var energy = (Int32)_peTranslator.TranslateToBase((Double)this._clipEnergy.Value);
+                    settings[ThresholdPowerEnergySettings.EnergyAmount.ToString()] = (Double)(this._isPowerEnergy ? 
+                        (Decimal)(energy >> this._shift) : 
+                        this._clipEnergy.Value);
+                }
+                else if (calc == ProgrammableCalculationNames.Efficiency.ToString())
+                {
+                    // The spin edit shows the stored energy divided by _converter, so multiplying
+                    // here restores the stored scale. Example: Kilo uses 1e3, so a shown 2.5 is
+                    // saved as 2500.
+                    settings[EfficiencySettings.IbtsEnergy.ToString()] = (Double)this._inputEnergy.Value * _converter;
+                    settings[EfficiencySettings.IbtsMeasurement.ToString()] = this._energyMonitorType;
+                }
+                else if (calc == ProgrammableCalculationNames.Pulse.ToString())
+                {
+                    settings[PulseSettings.Frequency.ToString()] = (Double)this._pulseRate.Value;
+                }
+                else if (calc == ProgrammableCalculationNames.PulsePower.ToString())
+                {
+                    settings[PulseSettings.PulseWidth.ToString()] = (Double)this._pulseWidth.Value;
+                }
+
+                // Each changed calculation is saved on its own thread and the dialog closes
+                // without waiting, so save order between calculations is not fixed and a failing
+                // AddSettings is never reported here.
+                var ts = new ThreadStart(() => { this._manager.AddSettings(calc, settings); });
+                var t = new Thread(ts);
+                t.Start();
+            }
+
+            this.Close();
+        }
+
+        private void OnCancel(object sender, EventArgs e)
+        {
+            this.Close();
+        }
+
+        private void ClipPercentValueChanged(object sender, RoutedEventArgs e)
+        {
+            if (this._initializing)
+            {
+                return;
+            }
+
+            // Editing either threshold value also selects its radio button, so the saved
+            // UsePercent flag follows the last field touched.
+            this._usePercent.IsChecked = true;
+            this.AddChangeSetting(BGProgrammableCalculationNames.ThresholdPowerEnergy.ToString());
+        }
+
+        private void ClipEnergyValueChanged(object sender, RoutedEventArgs e)
+        {
+            if (this._initializing)
+            {
+                return;
+            }
+
+            this._useEnergy.IsChecked = true;
+            this.AddChangeSetting(BGProgrammableCalculationNames.ThresholdPowerEnergy.ToString());
+        }
+
+        private void ExpectedOutputValueChange(object sender, RoutedPropertyChangedEventArgs<Decimal> e)
+        {
+            if (this._initializing)
+            {
+                return;
+            }
+
+            this.AddChangeSetting(ProgrammableCalculationNames.Efficiency.ToString());
+        }
+
+        private void PulseRateChanged(object sender, RoutedPropertyChangedEventArgs<Decimal> e)
+        {
+            if (this._initializing)
+            {
+                return;
+            }
+
+            this.AddChangeSetting(ProgrammableCalculationNames.Pulse.ToString());
+        }
+
+        private void PulseWidthChanged(object sender, RoutedPropertyChangedEventArgs<Decimal> e)
+        {
+            if (this._initializing)
+            {
+                return;
+            }
+
+            this.AddChangeSetting(ProgrammableCalculationNames.PulsePower.ToString());
+        }
+
+        private void AddChangeSetting(String calculationName)
+        {
+            // Keeps each calculation at most once so OK saves it a single time.
+            if (this._changedResults.Contains(calculationName))
+            {
+                return;
+            }
+
+            this._changedResults.Add(calculationName);
+        }
+
+        #endregion
+    }
+}
