@@ -1,0 +1,53 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Fenreria.Tests
+{
+    /// <summary> Runs a built program of the suite under mono, as a user starts it here. </summary>
+    public static class ProgramRunner
+    {
+        public static string RepositoryRoot
+        {
+            get
+            {
+                var dir = new DirectoryInfo(AppContext.BaseDirectory);
+                while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Fenreria.sln"))) dir = dir.Parent;
+                return dir?.FullName ?? throw new InvalidOperationException("Fenreria.sln not found above the tests");
+            }
+        }
+
+        public static string BinFolder => Path.Combine(RepositoryRoot, "bin");
+
+        public static string NewTempFolder()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "fenreria-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary> Runs exePath under mono in workingDir; returns the exit code and what it printed. </summary>
+        public static (int ExitCode, string Output) Run(string exePath, string arguments, string workingDir, Action<ProcessStartInfo> configure = null, int timeoutMs = 60000)
+        {
+            var info = new ProcessStartInfo("mono", $"\"{exePath}\" {arguments}")
+            {
+                WorkingDirectory = workingDir,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            configure?.Invoke(info);
+            using (var process = Process.Start(info))
+            {
+                var stderr = process.StandardError.ReadToEndAsync();
+                var stdout = process.StandardOutput.ReadToEnd();
+                if (!process.WaitForExit(timeoutMs))
+                {
+                    process.Kill();
+                    throw new TimeoutException($"{exePath} did not end");
+                }
+                return (process.ExitCode, stdout + stderr.Result);
+            }
+        }
+    }
+}
