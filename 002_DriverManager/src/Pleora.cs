@@ -174,7 +174,7 @@ namespace DriverManager
                 Paragraph productCompatibilityBlock = null;
                 productCompatibilityBlock =
                     new Paragraph(new Run(string.Format(Resources.ProductCompatibilityIssuesBlock,
-                        Version.ToString())));
+                        Version.ToString(), string.Join(", ", productInfos.Where(pi => pi.ProductState == ProductState.RequiresOldDriver).Select(pi => pi.Name)))));
 
                 productCompatibilityBlock.Inlines.Add(new LineBreak());
                 productCompatibilityBlock.Inlines.Add(new LineBreak());
@@ -215,7 +215,7 @@ namespace DriverManager
         {
             List<string> productMessages = new List<string>();
             productInfos = productInfos
-                .Where(pi => pi.CompatibilityMessage != CompatibilityMessage.None).ToList();
+                .Where(pi => pi.CompatibilityMessage != CompatibilityMessage.NoMessage).ToList();
             if(productInfos.Count == 0)
             {
                 return productMessages;

@@ -1,16 +1,21 @@
-using CameraSeries;
 using DriverManager.Properties;
 using System;
 
 namespace DriverManager
 {
-    public class LTM2020 : QuabevelCameraSeries
+    public class SP932U : QuabevelCameraSeries
     {
         private const PlatformBitness BITNESS = PlatformBitness.x64;
+        private const string DISPLAYNAME = "SP932U";
+        private readonly string BASETEXT = Resources.SP932UDetailText;
 
-        public LTM2020(MainWindow window) : base(window, Resources.LTM2020SP932UDetailText)
+        public SP932U(MainWindow window) : base(window)
         {
         }
+
+        public override string DisplayName => DISPLAYNAME;
+
+        public override string BaseText => BASETEXT;
 
         public override PlatformBitness SupportedPlatformBitness => PlatformBitness.x64;
 
