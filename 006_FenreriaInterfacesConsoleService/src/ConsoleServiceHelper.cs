@@ -33,7 +33,7 @@ namespace Fenreria.Interfaces.ConsoleService
         public static ConsoleServiceStatus GetConsoleServiceStatus()
         {
             // The service is matched by its exact service name; the display name is not checked.
-            var consoleService = ServiceController.GetServices(Environment.MachineName)
+            var consoleService = GetServices()
                 .FirstOrDefault(s => s.ServiceName == ConsoleRegistryHelper.CONSOLE_SERVICE_IDENTIFER);
 
             var consoleStatus = ServiceControllerStatus.Stopped;
@@ -77,6 +77,10 @@ namespace Fenreria.Interfaces.ConsoleService
                     }
                     catch (NullReferenceException)
                     {
+                    }
+                    catch (NotImplementedException)
+                    {
+                        // Mono has no WMI off Windows: the command line stays unknown.
                     }
                 }
             }
@@ -298,6 +302,19 @@ namespace Fenreria.Interfaces.ConsoleService
                 // The wait result is ignored, so after 45 seconds this returns whether or not the
                 // console reported ready. The process is not killed.
                 consoleReadyEvent.Wait(TimeSpan.FromSeconds(45));
+            }
+        }
+
+        private static ServiceController[] GetServices()
+        {
+            try
+            {
+                return ServiceController.GetServices(Environment.MachineName);
+            }
+            catch (NotImplementedException)
+            {
+                // Mono off Windows has no service manager, so no service is installed there.
+                return new ServiceController[0];
             }
         }
 
