@@ -1,4 +1,4 @@
-namespace Fenreria.Interfaces.Logger
+namespace EvsaLix.Diagnostics
 {
     /// <summary>
     /// Each level takes a message template plus values to fill it, with an overload that also

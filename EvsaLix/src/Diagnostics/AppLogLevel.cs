@@ -1,4 +1,4 @@
-namespace Fenreria.Interfaces.Logger
+namespace EvsaLix.Diagnostics
 {
     /// <summary>
     /// The numbers rise with severity from 0 to 5, so a level compares by value as a threshold.
@@ -37,6 +37,11 @@ namespace Fenreria.Interfaces.Logger
         /// <summary>
         ///     Service is not responsive or unavailable.
         /// </summary>
-        Fatal = 5
+        Fatal = 5,
+
+        /// <summary>
+        ///     Nothing is logged; also the level of a factory that is not set up yet.
+        /// </summary>
+        None = 6
     }
 }

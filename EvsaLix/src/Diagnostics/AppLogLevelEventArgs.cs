@@ -1,6 +1,6 @@
 using System;
 
-namespace Fenreria.Interfaces.Logger
+namespace EvsaLix.Diagnostics
 {
     public class AppLogLevelEventArgs : EventArgs
     {
