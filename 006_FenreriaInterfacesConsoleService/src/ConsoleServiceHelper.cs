@@ -55,7 +55,7 @@ namespace Fenreria.Interfaces.ConsoleService
                 }
             }
 
-            var process = Process.GetProcessesByName(FENRERIA_CONSOLESERVICE_PROCESS_NAME).FirstOrDefault();
+            var process = FindConsoleProcess();
             string consolePath = null;
             if (process != null)
             {
@@ -207,8 +207,7 @@ namespace Fenreria.Interfaces.ConsoleService
         {
             try
             {
-                var standaloneProcess = Process.GetProcessesByName(FENRERIA_CONSOLESERVICE_PROCESS_NAME)
-                    .FirstOrDefault();
+                var standaloneProcess = FindConsoleProcess();
                 if (standaloneProcess == null)
                 {
                     return true;
@@ -302,6 +301,30 @@ namespace Fenreria.Interfaces.ConsoleService
                 // The wait result is ignored, so after 45 seconds this returns whether or not the
                 // console reported ready. The process is not killed.
                 consoleReadyEvent.Wait(TimeSpan.FromSeconds(45));
+            }
+        }
+
+        private static Process FindConsoleProcess()
+        {
+            return Process.GetProcessesByName(FENRERIA_CONSOLESERVICE_PROCESS_NAME).FirstOrDefault()
+                   ?? Process.GetProcesses().FirstOrDefault(RunsConsoleUnderMono);
+        }
+
+        /// <summary>
+        /// Under Mono the console runs as the mono runtime, by that name; its command line (read from
+        /// /proc on Linux) names the console's exe.
+        /// </summary>
+        private static bool RunsConsoleUnderMono(Process process)
+        {
+            try
+            {
+                return process.ProcessName.StartsWith("mono")
+                       && File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0')
+                           .Any(argument => Path.GetFileName(argument) == FENRERIA_CONSOLESERVICE_EXE);
+            }
+            catch
+            {
+                return false;
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace Fenreria.Interfaces.ConsoleService
 {
@@ -22,6 +23,12 @@ namespace Fenreria.Interfaces.ConsoleService
         /// <inheritdoc />
         public V5AppServerException(string message, Exception inner)
             : base(message, inner)
+        {
+        }
+
+        /// <inheritdoc />
+        protected V5AppServerException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
         {
         }
     }

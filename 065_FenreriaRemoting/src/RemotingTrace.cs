@@ -46,7 +46,7 @@ namespace Fenreria.Remoting
     /// <summary>
     /// Throws on a null table. An empty table gives an empty string with no "props=" header.
     /// </summary>
-    public static string GetMessageTrace(Hashtable props)
+    public static string GetMessageTrace(IDictionary props)
     {
       var stringBuilder = new StringBuilder();
       bool first = true;

@@ -8,6 +8,11 @@ using Topshelf.Runtime;
 
 namespace Topshelf.Hosts
 {
+    public interface Host
+    {
+        TopshelfExitCode Run();
+    }
+
     public sealed class ConsoleRunHost : Host, HostControl
     {
         private readonly HostSettings _settings;

@@ -18,11 +18,6 @@ namespace Topshelf
     {
     }
 
-    public interface Host
-    {
-        TopshelfExitCode Run();
-    }
-
     public enum TopshelfExitCode
     {
         Ok = 0,
