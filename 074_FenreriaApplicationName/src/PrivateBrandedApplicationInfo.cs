@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Fenreria.Interfaces.Applications;
+using EvsaLix.Application;
 
 namespace Fenreria.ApplicationName
 {
@@ -61,7 +61,7 @@ namespace Fenreria.ApplicationName
         }
 
         /// <inheritdoc />
-        protected override ApplicationFileInfo GetDataFileInfo()
+        protected override ApplicationFileInfo BuildDataFileInfo()
         {
             return new ApplicationFileInfo(
                 SerializedInfo.DataFileInfo.DisplayName,
@@ -70,7 +70,7 @@ namespace Fenreria.ApplicationName
         }
 
         /// <inheritdoc />
-        protected override ApplicationDirectoryInfo GetDirectoryInfo()
+        protected override ApplicationDirectoryInfo BuildDirectoryInfo()
         {
             // No third folder is given for branded applications.
             return new ApplicationDirectoryInfo(
@@ -80,7 +80,7 @@ namespace Fenreria.ApplicationName
         }
 
         /// <inheritdoc />
-        protected override ApplicationGraphicsInfo GetGraphicsInfo()
+        protected override ApplicationGraphicsInfo BuildGraphicsInfo()
         {
             var iconUri = string.IsNullOrEmpty(SerializedInfo.GraphicsInfo.IconSource) ? null : new Uri(Expand(SerializedInfo.GraphicsInfo.IconSource));
             var splashUri = string.IsNullOrEmpty(SerializedInfo.GraphicsInfo.SplashSource) ? null : new Uri(Expand(SerializedInfo.GraphicsInfo.SplashSource));
@@ -90,7 +90,7 @@ namespace Fenreria.ApplicationName
         }
 
         /// <inheritdoc />
-        protected override ApplicationFileInfo GetSetupFileInfo()
+        protected override ApplicationFileInfo BuildSetupFileInfo()
         {
             return new ApplicationFileInfo(
                 SerializedInfo.SetupFileInfo.DisplayName,
@@ -99,7 +99,7 @@ namespace Fenreria.ApplicationName
         }
 
         /// <inheritdoc />
-        protected override ApplicationVersionInfo GetVersionInfo(Version applicationVersion, string informationalVersion)
+        protected override ApplicationVersionInfo BuildVersionInfo(Version applicationVersion, string informationalVersion)
         {
             return new ApplicationVersionInfo(
                 applicationVersion,
@@ -108,7 +108,7 @@ namespace Fenreria.ApplicationName
         }
 
         /// <inheritdoc />
-        protected override ApplicationUserGuideInfo GetUserGuideInfo()
+        protected override ApplicationUserGuideInfo BuildUserGuideInfo()
         {
             // The extra Expand has no effect once all variables are replaced, since the values
             // hold no "${" markers of their own.
@@ -118,6 +118,13 @@ namespace Fenreria.ApplicationName
             return new ApplicationUserGuideInfo(new Uri(Expand(SerializedInfo.UserGuideInfo.EnglishUserGuideSource)),
                 jpUri,
                 cnUri);
+        }
+
+        /// <inheritdoc />
+        protected override string BuildReadMeInfo()
+        {
+            // The branding file names no read-me document.
+            return null;
         }
 
         /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using Fenreria.Interfaces.Applications;
+using EvsaLix.Application;
 
 namespace Fenreria.ApplicationName
 {
@@ -22,6 +22,7 @@ namespace Fenreria.ApplicationName
             DataFileInfo = applicationInfo.DataFileInfo;
             SetupFileInfo = applicationInfo.SetupFileInfo;
             UserGuideInfo = applicationInfo.UserGuideInfo;
+            ReadMeInfo = applicationInfo.ReadMeInfo;
             // Graphics are not copied, so GraphicsInfo is always null on this type.
             DirectoryInfo = applicationInfo.DirectoryInfo;
         }
@@ -46,6 +47,8 @@ namespace Fenreria.ApplicationName
         public ApplicationFileInfo SetupFileInfo { get; }
 
         public ApplicationUserGuideInfo UserGuideInfo { get; }
+
+        public string ReadMeInfo { get; }
 
         /// <inheritdoc />
         public ApplicationDirectoryInfo DirectoryInfo { get; }

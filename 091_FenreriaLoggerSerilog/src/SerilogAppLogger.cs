@@ -1,6 +1,7 @@
 using System;
 using Serilog;
 using Fenreria.Interfaces.Logger;
+using EvsaLix.Diagnostics;
 
 namespace Fenreria.Logger.Serilog
 {

@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using Serilog;
 using Serilog.Core;
 using Fenreria.Interfaces.Logger;
+using EvsaLix.Diagnostics;
 using Fenreria.Interfaces.ResultEngine;
 using static System.Environment;
 

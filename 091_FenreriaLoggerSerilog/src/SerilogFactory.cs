@@ -6,6 +6,7 @@ using Serilog.Enrichers;
 using Serilog.Events;
 using Serilog.Filters;
 using Fenreria.Interfaces.Logger;
+using EvsaLix.Diagnostics;
 
 namespace Fenreria.Logger.Serilog
 {

@@ -1,3 +1,4 @@
+using EvsaLix.Application;
 using System;
 using System.Linq;
 

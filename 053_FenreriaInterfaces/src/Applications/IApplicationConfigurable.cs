@@ -1,3 +1,4 @@
+using EvsaLix.Application;
 namespace Fenreria.Interfaces.Applications
 {
   public interface IApplicationConfigurable

@@ -1,3 +1,4 @@
+using EvsaLix.Application;
 using System;
 
 namespace Fenreria.Interfaces.Applications

@@ -4,8 +4,7 @@ namespace Fenreria.Application
 using System;
 using System.IO;
 
-using Fenreria.ApplicationName;
-using Fenreria.Interfaces.Applications;
+using EvsaLix.Application;
 #endregion
 
 [Serializable()]
@@ -37,7 +36,7 @@ public class ModeCheckApplicationInfo : ApplicationInfoBase
 #endregion
 
 #region Methods
-   protected override ApplicationFileInfo GetDataFileInfo()
+   protected override ApplicationFileInfo BuildDataFileInfo()
    {
       // Data and setups share the folder under the user's documents named by
       // FILE_TYPE_DISPLAY_NAME, so renaming that constant moves both and leaves existing files
@@ -46,7 +45,7 @@ public class ModeCheckApplicationInfo : ApplicationInfoBase
       return new ApplicationFileInfo(FILE_TYPE_DISPLAY_NAME, filePath, new String[] { @"mcData" });
    }
 
-   protected override ApplicationDirectoryInfo GetDirectoryInfo()
+   protected override ApplicationDirectoryInfo BuildDirectoryInfo()
    {
       String commonPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), APPLICATION_RELATIVE_PATH);
       String userPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), APPLICATION_RELATIVE_PATH);
@@ -54,7 +53,7 @@ public class ModeCheckApplicationInfo : ApplicationInfoBase
       return new ApplicationDirectoryInfo(commonPath, userPath, null);
    }
    
-   protected override ApplicationGraphicsInfo GetGraphicsInfo()
+   protected override ApplicationGraphicsInfo BuildGraphicsInfo()
    {
       Uri iconUri = new Uri(@"pack://application:,,,/Fenreria.Version5;component/Resources/ModeCheck.ico");
       Uri splashUri = new Uri(@"pack://application:,,,/Fenreria.Version5;component/Resources/Images/ModeCheck_splash.png");
@@ -64,13 +63,13 @@ public class ModeCheckApplicationInfo : ApplicationInfoBase
       return new ApplicationGraphicsInfo(iconUri, splashUri, aboutUri, imageUri);
    }
    
-   protected override ApplicationFileInfo GetSetupFileInfo()
+   protected override ApplicationFileInfo BuildSetupFileInfo()
    {
       String filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), FILE_TYPE_DISPLAY_NAME, @"Setups");
       return new ApplicationFileInfo(FILE_TYPE_DISPLAY_NAME, filePath, new String[] { @"mcSetup" });
    }
 
-   protected override ApplicationUserGuideInfo GetUserGuideInfo()
+   protected override ApplicationUserGuideInfo BuildUserGuideInfo()
    {
       // The guide is looked up beside the running executable, so the PDF must ship with this exact
       // name.
@@ -78,7 +77,13 @@ public class ModeCheckApplicationInfo : ApplicationInfoBase
       return new ApplicationUserGuideInfo(userGuideUri, null, null);
    }
 
-   protected override ApplicationVersionInfo GetVersionInfo(Version applicationVersion, String informationalVersion)
+   protected override String BuildReadMeInfo()
+   {
+      // No read-me is supplied for this application.
+      return null;
+   }
+
+   protected override ApplicationVersionInfo BuildVersionInfo(Version applicationVersion, String informationalVersion)
    {
       return new ApplicationVersionInfo(applicationVersion, informationalVersion, FileVersion);
    }

@@ -3,9 +3,8 @@ using System.ComponentModel.Design;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using Fenreria.Interfaces.Applications;
 
-namespace Fenreria.ApplicationName
+namespace EvsaLix.Application
 {
     /// <summary>
     /// Base for application descriptions: every detail is built on first read through Lazy, so
@@ -24,6 +23,8 @@ namespace Fenreria.ApplicationName
 
         private readonly Lazy<ApplicationGraphicsInfo> _graphicsInfo;
 
+        private readonly Lazy<string> _readMeInfo;
+
         private readonly Lazy<ApplicationFileInfo> _setupFileInfo;
 
         private readonly Lazy<ApplicationUserGuideInfo> _userGuideInfo;
@@ -37,19 +38,20 @@ namespace Fenreria.ApplicationName
             // Version or the first read throws.
             _versionInfo = new Lazy<ApplicationVersionInfo>(() =>
             {
-                return GetVersionInfo(
+                return BuildVersionInfo(
                     new Version(FileVersionInfo.GetVersionInfo(GetType().Assembly.Location).FileVersion),
                     GetType().Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion);
             });
             // Method-group Lazy instances call virtual or abstract members later, so overrides run
             // only after construction completes, not from this constructor.
-            _dataFileInfo = new Lazy<ApplicationFileInfo>(GetDataFileInfo);
-            _setupFileInfo = new Lazy<ApplicationFileInfo>(GetSetupFileInfo);
+            _dataFileInfo = new Lazy<ApplicationFileInfo>(BuildDataFileInfo);
+            _setupFileInfo = new Lazy<ApplicationFileInfo>(BuildSetupFileInfo);
             _copyright = new Lazy<string>(GetCopyright);
-            _graphicsInfo = new Lazy<ApplicationGraphicsInfo>(GetGraphicsInfo);
+            _graphicsInfo = new Lazy<ApplicationGraphicsInfo>(BuildGraphicsInfo);
             _companyInfo = new Lazy<CompanyInfo>(GetCompanyInfo);
-            _directoryInfo = new Lazy<ApplicationDirectoryInfo>(GetDirectoryInfo);
-            _userGuideInfo = new Lazy<ApplicationUserGuideInfo>(GetUserGuideInfo);
+            _directoryInfo = new Lazy<ApplicationDirectoryInfo>(BuildDirectoryInfo);
+            _userGuideInfo = new Lazy<ApplicationUserGuideInfo>(BuildUserGuideInfo);
+            _readMeInfo = new Lazy<string>(BuildReadMeInfo);
         }
 
         // ------------------   Unique Info that must be overriden by specific icnstance:   ------------------ //
@@ -63,16 +65,16 @@ namespace Fenreria.ApplicationName
         public abstract string Prefix { get; }
 
         // Data file add-on extensions
-        protected abstract ApplicationFileInfo GetDataFileInfo();
+        protected abstract ApplicationFileInfo BuildDataFileInfo();
 
         // Directory paths
-        protected abstract ApplicationDirectoryInfo GetDirectoryInfo();
+        protected abstract ApplicationDirectoryInfo BuildDirectoryInfo();
 
         // Icon/splash/logo sources
-        protected abstract ApplicationGraphicsInfo GetGraphicsInfo();
+        protected abstract ApplicationGraphicsInfo BuildGraphicsInfo();
 
         // Setup file add-on extensions
-        protected abstract ApplicationFileInfo GetSetupFileInfo();
+        protected abstract ApplicationFileInfo BuildSetupFileInfo();
         
         // Combine a relative path with the app-running path
         protected string CombinePathWithRunningDirectory(string path)
@@ -83,10 +85,13 @@ namespace Fenreria.ApplicationName
         }
 
         // Load user guide information
-        protected abstract ApplicationUserGuideInfo GetUserGuideInfo();
+        protected abstract ApplicationUserGuideInfo BuildUserGuideInfo();
+
+        // Path of the read-me document, or null
+        protected abstract string BuildReadMeInfo();
 
         // Load version information
-        protected abstract ApplicationVersionInfo GetVersionInfo(Version applicationVersion, string informationalVersion);
+        protected abstract ApplicationVersionInfo BuildVersionInfo(Version applicationVersion, string informationalVersion);
 
         // Unique Info that must be overriden by specific icnstance ^ ^ ^ //
 
@@ -105,6 +110,9 @@ namespace Fenreria.ApplicationName
 
         /// <inheritdoc />
         public ApplicationUserGuideInfo UserGuideInfo => _userGuideInfo.Value;
+
+        /// <inheritdoc />
+        public string ReadMeInfo => _readMeInfo.Value;
 
         /// <inheritdoc />
         public ApplicationDirectoryInfo DirectoryInfo => _directoryInfo.Value;

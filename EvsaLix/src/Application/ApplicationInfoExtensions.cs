@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
-using Fenreria.Interfaces.Applications;
 
-namespace Fenreria.ApplicationName
+namespace EvsaLix.Application
 {
     public static class ApplicationInfoExtensions
     {

@@ -1,15 +1,14 @@
 using System;
 using System.IO;
-using Fenreria.Interfaces.Applications;
 using System.Linq;
 using System.Reflection;
 
-namespace Fenreria.ApplicationName
+namespace EvsaLix.Application
 {
     /// <summary>
     /// Locates the application's description in a fixed library beside the running program.
     /// </summary>
-    public sealed class ApplicationInfo
+    public static class EvsaLixApplication
     {
         private const string FENRERIA_APPLICATION_DLL_NAME = "Fenreria.Application.dll";
 

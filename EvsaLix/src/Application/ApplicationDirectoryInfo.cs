@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace Fenreria.Interfaces.Applications
+namespace EvsaLix.Application
 {
   /// <summary>
   /// Each folder is created on first read of its property, not in the constructor, so building this
@@ -15,8 +15,9 @@ namespace Fenreria.Interfaces.Applications
     /// </summary>
     /// <param name="applicationData">Location of where the application program is stored</param>
     /// <param name="userSettings">Location where the data is stored.  For example Standard products store data in the My Documents folder.</param>
+    /// <param name="userDocuments">Location of the user's own documents of the application, if it has one.</param>
     /// <param name="logs">Location where logs are stored. If not specified, defaults to $applicationData$/Logs</param>
-    public ApplicationDirectoryInfo(string applicationData, string userSettings, string logs = null)
+    public ApplicationDirectoryInfo(string applicationData, string userSettings, string userDocuments = null, string logs = null)
     {
       // The lambda captures the constructor argument; a null or invalid path fails only on the
       // first read of ApplicationData, and Lazy then caches that exception.
@@ -39,6 +40,15 @@ namespace Fenreria.Interfaces.Applications
           return userSettings;
         });
 
+      _lazyUserDocuments = new Lazy<string>(() =>
+      {
+        if (!string.IsNullOrEmpty(userDocuments) && !Directory.Exists(userDocuments))
+        {
+          Directory.CreateDirectory(userDocuments);
+        }
+        return userDocuments;
+      });
+
       _lazyLogs = new Lazy<string>(() =>
       {
         // When no logs folder is given, reading Logs first forces ApplicationData, so both folders
@@ -55,10 +65,12 @@ namespace Fenreria.Interfaces.Applications
 
     public string ApplicationData => _lazyApplicationData.Value;
     public string UserSettings => _lazyUserSettings.Value;
+    public string UserDocuments => _lazyUserDocuments.Value;
     public string Logs => _lazyLogs.Value;
 
     private readonly Lazy<string> _lazyApplicationData;
     private readonly Lazy<string> _lazyLogs;
     private readonly Lazy<string> _lazyUserSettings;
+    private readonly Lazy<string> _lazyUserDocuments;
   }
 }

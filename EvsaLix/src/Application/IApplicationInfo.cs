@@ -1,4 +1,4 @@
-namespace Fenreria.Interfaces.Applications
+namespace EvsaLix.Application
 {
   public interface IApplicationInfo
   {
@@ -11,6 +11,10 @@ namespace Fenreria.Interfaces.Applications
     ApplicationFileInfo DataFileInfo { get; }
     ApplicationFileInfo SetupFileInfo { get; }
     ApplicationUserGuideInfo UserGuideInfo { get; }
+    /// <summary>
+    /// Path of the read-me document, or null where the application has none.
+    /// </summary>
+    string ReadMeInfo { get; }
     /// <summary>
     /// Folders are created lazily on first access to each of its properties.
     /// </summary>
