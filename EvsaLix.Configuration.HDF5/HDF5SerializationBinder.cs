@@ -1,7 +1,8 @@
 using System;
+using System.ComponentModel;
 using System.Text.RegularExpressions;
 
-namespace Fenreria.HDF5Persister
+namespace EvsaLix.Configuration.HDF5
 {
     /// <summary>
     /// This SerializationBinder will attempt to correct any type identifier names from an old namespace to a newer namespace.
@@ -67,5 +68,44 @@ namespace Fenreria.HDF5Persister
         {
             return serializationTypeIdentifier.CreateType();
         }
+
+        #region Values kept as text
+        /// <summary>
+        /// Whether values of this type are stored as the text SerializeAsString gives rather than in
+        /// binary form; a subclass names the types it writes as text.
+        /// </summary>
+        public virtual bool PreferSerializeAsString(Type type)
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// The text that the type's converter makes of the value, in the invariant culture.
+        /// </summary>
+        public virtual string SerializeAsString(Type type, object value)
+        {
+            return TypeDescriptor.GetConverter(type).ConvertToInvariantString(value);
+        }
+
+        /// <summary>
+        /// The value that the type's converter reads from the text, or null when it can read none.
+        /// </summary>
+        public virtual object TryDeserializeFromString(Type type, string stringValue)
+        {
+            var converter = TypeDescriptor.GetConverter(type);
+            if (!converter.CanConvertFrom(typeof(string)))
+            {
+                return null;
+            }
+            try
+            {
+                return converter.ConvertFromInvariantString(stringValue);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+        #endregion
     }
 }

@@ -1,6 +1,6 @@
 using System;
 
-namespace Fenreria.HDF5Persister
+namespace EvsaLix.Configuration.HDF5
 {
     /// <summary>
     /// A project class used to describe a type used during serialization, comprised of the type name and the assembly name.
