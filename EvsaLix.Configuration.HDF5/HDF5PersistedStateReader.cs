@@ -28,7 +28,7 @@ namespace EvsaLix.Configuration.HDF5
         /// </summary>
         public Task<IPersistentStateDictionary> ReadState(SettingPath path)
         {
-            return Task.FromResult(InGroup(path, ReadNode));
+            return InGroup(path, ReadNode);
         }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace EvsaLix.Configuration.HDF5
         /// </summary>
         public Task<long> GetKeyCount(SettingPath path)
         {
-            return Task.FromResult(InGroup(path, H5G.getNumObjects));
+            return InGroup(path, H5G.getNumObjects);
         }
 
         /// <summary>
@@ -44,21 +44,31 @@ namespace EvsaLix.Configuration.HDF5
         /// </summary>
         public Task<T> ReadStateValue<T>(SettingPath path, string key)
         {
-            return Task.FromResult((T)InGroup(path, group => HDF5Values.Read(group, key, _serializer)));
+            return InGroup(path, group => (T)HDF5Values.Read(group, key, _serializer));
         }
 
-        private TResult InGroup<TResult>(SettingPath path, Func<H5GroupId, TResult> read)
+        /// <summary>
+        /// What read gives for the group at the path, or the failure, as a finished task.
+        /// </summary>
+        private Task<TResult> InGroup<TResult>(SettingPath path, Func<H5GroupId, TResult> read)
         {
             lock (HDF5Persister.Sync)
             {
-                var group = H5G.open(_file, path.AbsolutePath);
                 try
                 {
-                    return read(group);
+                    var group = H5G.open(_file, path.AbsolutePath);
+                    try
+                    {
+                        return Task.FromResult(read(group));
+                    }
+                    finally
+                    {
+                        H5G.close(group);
+                    }
                 }
-                finally
+                catch (Exception ex)
                 {
-                    H5G.close(group);
+                    return Task.FromException<TResult>(ex);
                 }
             }
         }

@@ -30,31 +30,43 @@ namespace EvsaLix.Configuration.HDF5
         {
             lock (HDF5Persister.Sync)
             {
-                var group = H5G.open(_file, "/");
                 try
                 {
-                    foreach (var name in path.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
-                    {
-                        H5GroupId child;
-                        try
-                        {
-                            child = H5G.open(group, name);
-                        }
-                        catch (H5GopenException)
-                        {
-                            child = H5G.create(group, name);
-                        }
-                        H5G.close(group);
-                        group = child;
-                    }
-                    WriteNode(group, state);
+                    Persist(path, state);
                 }
-                finally
+                catch (Exception ex)
                 {
-                    H5G.close(group);
+                    return Task.FromException(ex);
                 }
             }
             return Task.CompletedTask;
+        }
+
+        private void Persist(SettingPath path, IPersistentStateDictionary state)
+        {
+            var group = H5G.open(_file, "/");
+            try
+            {
+                foreach (var name in path.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    H5GroupId child;
+                    try
+                    {
+                        child = H5G.open(group, name);
+                    }
+                    catch (H5GopenException)
+                    {
+                        child = H5G.create(group, name);
+                    }
+                    H5G.close(group);
+                    group = child;
+                }
+                WriteNode(group, state);
+            }
+            finally
+            {
+                H5G.close(group);
+            }
         }
 
         private void WriteNode(H5GroupId group, IPersistentStateDictionary state)

@@ -29,7 +29,7 @@ namespace Fenreria.HDF5Persister
         /// <param name="logger"></param>
         /// <param name="serializer"></param>
         /// <param name="applicationInfo"></param>
-        public CommonHDF5Persister(IAppLogger logger, IHDF5Serializer serializer, IApplicationInfo applicationInfo)
+        public CommonHDF5Persister(IAppLogger logger, IHDF5Serializer serializer, IApplicationInfo applicationInfo = null)
         {
             _logger = logger;
             // Only the serializer is required; a null logger is tolerated because every logging
@@ -66,14 +66,14 @@ namespace Fenreria.HDF5Persister
         {
             if (state == null)
             {
-                return PersisterStatus.InvalidDictionary;
+                return PersisterStatus.BAD_DICTIONARY;
             }
             
             // A missing file passes this check and is created below, unlike the frame and data
             // writers, which require the file to exist.
             if (File.Exists(_filePath) && new FileInfo(_filePath).IsReadOnly)
             {
-                return PersisterStatus.FileIsReadOnly;
+                return PersisterStatus.READ_ONLY;
             }
             
             var fileName = _filePath;
@@ -89,32 +89,32 @@ namespace Fenreria.HDF5Persister
                     AsyncHelper.RunSync(() => writer.PersistState(SetupPath, state));
                 }
                 
-                return PersisterStatus.HDF5Success;
+                return PersisterStatus.GOOD;
             }
             catch (Exception ex)
             {
                 _logger?.Error(ex, "Failed to write setup file");
-                return PersisterStatus.HDF5Failure;
+                return PersisterStatus.FAILURE;
             }
         }
 
         public PersisterStatus WriteFrame(IPersistentStateDictionary state)
         {
             // Per-device setup files in the user settings folder hold setup only; frame and data
-            // calls return HDF5Generic for them instead of touching the file.
+            // calls return NOT_VALID_ISO_STORE for them instead of touching the file.
             if (_toFromIso)
             {
-                return PersisterStatus.HDF5Generic;
+                return PersisterStatus.NOT_VALID_ISO_STORE;
             }
 
             if (!File.Exists(_filePath))
             {
-                return PersisterStatus.FileDoesNotExist;
+                return PersisterStatus.DOESNT_EXIST;
             }
 
             if (new FileInfo(_filePath).IsReadOnly)
             {
-                return PersisterStatus.FileIsReadOnly;
+                return PersisterStatus.READ_ONLY;
             }
             
             try
@@ -122,13 +122,13 @@ namespace Fenreria.HDF5Persister
                 using (HDF5StatePersister writer = global::EvsaLix.Configuration.HDF5.HDF5Persister.OpenForWrite(_filePath, _logger, _serializer))
                 {
                     AsyncHelper.RunSync(() => writer.PersistState(DataPath, state));
-                    return PersisterStatus.HDF5Success;
+                    return PersisterStatus.GOOD;
                 }
             }
             catch (Exception ex)
             {
                 _logger?.Error(ex, "Failed to write frame to a HDF5 file");
-                return PersisterStatus.HDF5Failure;
+                return PersisterStatus.FAILURE;
             }
         }
 
@@ -136,17 +136,17 @@ namespace Fenreria.HDF5Persister
         {
             if (_toFromIso)
             {
-                return PersisterStatus.HDF5Generic;
+                return PersisterStatus.NOT_VALID_ISO_STORE;
             }
 
             if (!File.Exists(_filePath))
             {
-                return PersisterStatus.FileDoesNotExist;
+                return PersisterStatus.DOESNT_EXIST;
             }
             
             if (new FileInfo(_filePath).IsReadOnly)
             {
-                return PersisterStatus.FileIsReadOnly;
+                return PersisterStatus.READ_ONLY;
             }
 
             try
@@ -154,13 +154,13 @@ namespace Fenreria.HDF5Persister
                 using (HDF5StatePersister writer = global::EvsaLix.Configuration.HDF5.HDF5Persister.OpenForWrite(_filePath, _logger, _serializer))
                 {
                     AsyncHelper.RunSync(() => writer.PersistState(OtherDataPath, state));
-                    return PersisterStatus.HDF5Success;
+                    return PersisterStatus.GOOD;
                 }
             }
             catch (Exception ex)
             {
                 _logger?.Error(ex, "Failed to write data");
-                return PersisterStatus.HDF5Failure;
+                return PersisterStatus.FAILURE;
             }
         }
 
@@ -172,13 +172,13 @@ namespace Fenreria.HDF5Persister
         {
             if (state == null)
             {
-                return PersisterStatus.InvalidDictionary;
+                return PersisterStatus.BAD_DICTIONARY;
             }
 
             var filePath = _filePath;
             if (!File.Exists(filePath))
             {
-                return PersisterStatus.FileDoesNotExist;
+                return PersisterStatus.DOESNT_EXIST;
             }
 
             try
@@ -196,13 +196,13 @@ namespace Fenreria.HDF5Persister
                         state[k] = readState[k];
                     }
 
-                    return PersisterStatus.HDF5Success;
+                    return PersisterStatus.GOOD;
                 }
             }
             catch (Exception ex)
             {
                 _logger?.Error(ex, "Failed to read setup");
-                return PersisterStatus.HDF5Failure;
+                return PersisterStatus.FAILURE;
             }
         }
         
@@ -216,24 +216,24 @@ namespace Fenreria.HDF5Persister
         {
             if (_toFromIso)
             {
-                return PersisterStatus.HDF5Generic;
+                return PersisterStatus.NOT_VALID_ISO_STORE;
             }
             
             if (state == null)
             {
-                return PersisterStatus.InvalidDictionary;
+                return PersisterStatus.BAD_DICTIONARY;
             }
 
             if (!File.Exists(_filePath))
             {
-                return PersisterStatus.FileDoesNotExist;
+                return PersisterStatus.DOESNT_EXIST;
             }
 
             // Frames are numbered from 1, so key 0 or any key above the stored count is reported
             // as a missing file rather than as an error.
             if ((key < 1) || (key > NumFramesPersisted))
             {
-                return PersisterStatus.FileDoesNotExist;
+                return PersisterStatus.DOESNT_EXIST;
             }
 
             try
@@ -251,13 +251,13 @@ namespace Fenreria.HDF5Persister
                         state[k] = readState[k];
                     }
 
-                    return PersisterStatus.HDF5Success;
+                    return PersisterStatus.GOOD;
                 }
             }
             catch (Exception ex)
             {
                 _logger?.Error(ex, "Failed to read frame");
-                return PersisterStatus.HDF5Failure;
+                return PersisterStatus.FAILURE;
             }
         }
 
@@ -270,17 +270,17 @@ namespace Fenreria.HDF5Persister
         {
             if (_toFromIso)
             {
-                return PersisterStatus.HDF5Generic;
+                return PersisterStatus.NOT_VALID_ISO_STORE;
             }
             
             if (!File.Exists(_filePath))
             {
-                return PersisterStatus.FileDoesNotExist;
+                return PersisterStatus.DOESNT_EXIST;
             }
 
             if (state == null)
             {
-                return PersisterStatus.InvalidDictionary;
+                return PersisterStatus.BAD_DICTIONARY;
             }
 
             try
@@ -296,13 +296,13 @@ namespace Fenreria.HDF5Persister
                         state[k] = readState[k];
                     }
 
-                    return PersisterStatus.HDF5Success;
+                    return PersisterStatus.GOOD;
                 }
             }
             catch (Exception ex)
             {
                 _logger?.Error(ex, "Failed to read data");
-                return PersisterStatus.HDF5Failure;
+                return PersisterStatus.FAILURE;
             }
         }
 
@@ -406,8 +406,8 @@ namespace Fenreria.HDF5Persister
                         // The value is read from the setup group at BG_SETUP/Cameras/FrameBuffer
                         // under the PhysicalBufferSize key.
                         return AsyncHelper.RunSync(() => reader.ReadStateValue<int>(SetupPath
-                            .Combine(DataSourceInterfaces.Cameras.ToString())
-                            .Combine(DataSourceInterfaces.FrameBuffer.ToString()), FrameBufferState.PhysicalBufferSize.ToString()));
+                            .Combine(DataSourceInterfaces.DATA_SOURCE_MANAGER.ToString())
+                            .Combine(DataSourceInterfaces.FRAMEBUFFER.ToString()), FrameBufferState.NUM_FRAMES.ToString()));
                     }
                 }
                 catch (Exception ex)

@@ -1,5 +1,4 @@
 using HDF5DotNet;
-using Fenreria.ThreadSafeInterfaces;
 using System;
 
 namespace Fenreria.HDF5Persister

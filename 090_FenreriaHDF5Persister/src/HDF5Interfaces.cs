@@ -1,3 +1,4 @@
+using System;
 using HDF5DotNet;
 
 namespace Fenreria.HDF5Persister
