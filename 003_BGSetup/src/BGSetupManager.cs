@@ -38,7 +38,7 @@ namespace BG.Setup
             }
             // The source is stopped before new settings are applied. It is restarted near the end
             // only if the load leaves a usable, licensed source.
-            if (_sourceStartStop.Status == Fenreria.Interfaces.DataSourceManager.DataSourceStatus.Started)
+            if (_sourceStartStop.Status == Fenreria.Interfaces.DataSourceManager.DataSourceStatus.Running)
             {
                 _sourceStartStop.Stop();
             }
@@ -56,10 +56,10 @@ namespace BG.Setup
             IPersistentStateDictionary settings = new PersistentStateDictionary();
             PersisterStatus status = _persister.ReadSetup(settings);
             // A failed read marks this as a default load from here on.
-            _loadingDefault = status != PersisterStatus.Success;
+            _loadingDefault = status != PersisterStatus.GOOD;
             _persistedType = ApplicationTypes.Standard;
 
-            if (status == PersisterStatus.Success)
+            if (status == PersisterStatus.GOOD)
             {
                 _persistedType = ExtractApplicationType(settings);
                 Version version = ExtractFileVersion(settings);
@@ -144,7 +144,7 @@ namespace BG.Setup
                 }
             }
 
-            if (status == PersisterStatus.Success)
+            if (status == PersisterStatus.GOOD)
             {
                 _mainApplication.SetState(settings);
                 _mainApplication.UpdateState(settings);
@@ -187,7 +187,7 @@ namespace BG.Setup
                 // camera starts usable.
                 if (_loadingDefault && _appInfo.ApplicationType == ApplicationTypes.Microscope)
                 {
-                    var autoX = (IAutoX)_DsTrunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.AutoX.ToString());
+                    var autoX = (IAutoX)_DsTrunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.AUTOX.ToString());
                     if (!autoX.AutoXOn)
                     {
                         autoX.ToggleStart();
@@ -206,7 +206,7 @@ namespace BG.Setup
         private static ApplicationTypes ExtractApplicationType(IPersistentStateDictionary settings)
         {
             ApplicationTypes appType = ApplicationTypes.Profiler;
-            string appTypeKey = ApplicationVersionState.ApplicationType.ToString();
+            string appTypeKey = ApplicationVersionState.SETUP_APPLICATION_TYPE.ToString();
             if (!settings.ContainsKey(appTypeKey))
                 return appType;
 
@@ -215,7 +215,7 @@ namespace BG.Setup
             {
                 // A failed parse resets appType to its default, so the numeric path below starts
                 // from that value rather than Profiler.
-                if (Enum.TryParse((settings[ApplicationVersionState.ApplicationType.ToString()] as string), out appType))
+                if (Enum.TryParse((settings[ApplicationVersionState.SETUP_APPLICATION_TYPE.ToString()] as string), out appType))
                     return appType;
             }
             try

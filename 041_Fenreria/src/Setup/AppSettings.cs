@@ -1,4 +1,5 @@
-using Fenreria.Abstractions;
+using EvsaLix.Extensions;
+using EvsaLix.Configuration;
 using Fenreria.Interfaces.Setup;
 using Fenreria.Shared;
 using System;

@@ -7,7 +7,6 @@ using System.Reflection;
 using EvsaLix.Application;
 using EvsaLix.Configuration;
 using EvsaLix.Extensions;
-using EvsaLix.Library;
 
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.Applications;
@@ -130,7 +129,7 @@ namespace Fenreria.Setup
             }
 
             // Stop current operation if the source is starting.
-            if(_sourceStartStop.Status == DataSourceStatus.Starting)
+            if(_sourceStartStop.Status == DataSourceStatus.Running)
             { // When this happens we do need to stop the source before we can manipulate the buffer.
                 _sourceStartStop.Stop();
             }
@@ -494,7 +493,7 @@ namespace Fenreria.Setup
         public void Save(string fileName, AppendOverwrite overWrite)
         {
             // Stop current operation if the source is starting.
-            if (_sourceStartStop.Status == DataSourceStatus.Starting)
+            if (_sourceStartStop.Status == DataSourceStatus.Running)
             {  // When this happens we do need to stop the source before we can manipulate the buffer.
                 _sourceStartStop.Stop();
             }
@@ -596,7 +595,7 @@ namespace Fenreria.Setup
                     TranslateStatus(stat);
                     // On a write error the file is dropped from the recent list, and saving stops
                     // with the frames written so far.
-                    if (stat != PersisterStatus.Ok)
+                    if (stat != PersisterStatus.GOOD)
                     {
                         _recentFiles.Remove(_currentWorkingFile);
                         _failedFileName = _currentWorkingFile;

@@ -95,19 +95,19 @@ namespace Fenreria.Setup
         {
             switch (pStatus)
             {
-                case PersisterStatus.Normal:            // The beamgage settings file is encompassed in this result
+                case PersisterStatus.GOOD:            // The beamgage settings file is encompassed in this result
                     if (_status != FileManagerStatus.StatesAreDifferent)
                     {
                         _status = FileManagerStatus.Loaded;
                     }
                     break;
-                case PersisterStatus.LegacySetup:
+                case PersisterStatus.LEGACY_ERROR:
                     _status = FileManagerStatus.LoadedLegacy;
                     break;
-                case PersisterStatus.UnspecifiedFailure:
+                case PersisterStatus.FAILURE:
                     _status = FileManagerStatus.SaveError;
                     break;
-                case PersisterStatus.InvalidOrCorruptedFile:
+                case PersisterStatus.CORRUPT_FILE:
                     _status = FileManagerStatus.LoadError;
                     break;
                 default:

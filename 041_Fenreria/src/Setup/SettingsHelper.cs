@@ -93,12 +93,12 @@ namespace Fenreria.Setup
         /// </summary>
         private T GetFromJson<T>(SettingPath settingPath, string section,T defaultValue)
         {
-            return _jsonSettings.TryGetValue(settingPath, section, out T value) ? value : defaultValue;
+            return _jsonSettings.TryGet(settingPath, section, out T value) ? value : defaultValue;
         }
 
         private  void WriteToJson<T>(SettingPath settingPath, string section, T value)
         {
-           _jsonSettings.SetValue(settingPath, section, value);
+           _jsonSettings.Set(settingPath, section, value);
         }
 
         public void WriteInteger(string section, int value)
@@ -131,7 +131,7 @@ namespace Fenreria.Setup
            var root = SettingPath.Root;
             if (_jsonSettings.HasSetting(root, sectionStart))
             {
-           foreach (var text in _jsonSettings.GetValue<IList<String>>(root, sectionStart))
+           foreach (var text in _jsonSettings.Get<IList<String>>(root, sectionStart))
            {
                list.Add(text);
            }
@@ -141,7 +141,7 @@ namespace Fenreria.Setup
         public void WriteStringList(string sectionStart, IList<String> list)
         {
             var root = SettingPath.Root;
-            _jsonSettings.SetValue(root, sectionStart, list);
+            _jsonSettings.Set(root, sectionStart, list);
         }
 
         public void ReadWindowSettings(Window window)

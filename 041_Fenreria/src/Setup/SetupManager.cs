@@ -189,7 +189,7 @@ namespace Fenreria.Setup
             IPersistentStateDictionary state = new PersistentStateDictionary();
             // If no stored settings exist for this source, nothing is restored, but a first-time
             // source is still started.
-            if (_persister.ReadSetup(state) != PersisterStatus.Normal)
+            if (_persister.ReadSetup(state) != PersisterStatus.GOOD)
             {
                 if (firstTimeDataSource)
                 {
@@ -327,13 +327,13 @@ namespace Fenreria.Setup
 
             switch (persisterStatus)
             {
-                case PersisterStatus.Normal:            // All is well with the world, add it to the recent files lists
+                case PersisterStatus.GOOD:            // All is well with the world, add it to the recent files lists
                     // Only a successful write clears the default-setup flag, both in memory and in
                     // stored preferences.
                     _settingsHelper.WriteBoolean("loading_default_setup", false);           // not loading default, IF you are able to save the current settings
                     _loadingDefault = false;
                     break;
-                case PersisterStatus.UnspecifiedFailure:
+                case PersisterStatus.FAILURE:
                     _saving = false;
                     _callbackImp.CallAll(cb => cb.SetupManagerSaveError(this));
                     break;
@@ -479,7 +479,7 @@ namespace Fenreria.Setup
             // set again.
             _persister.Set(CurrentWorkingFile);
 
-            if (_persister.ReadSetup(diskSetup) != PersisterStatus.Normal)
+            if (_persister.ReadSetup(diskSetup) != PersisterStatus.GOOD)
                 return true;
 
 

@@ -29,7 +29,7 @@ namespace Fenreria.Shared
         public Persister(ICoreLogicTrunk trunk)
         {
             _trunk = trunk;
-            _logger = trunk?.GetInterface<IAppLogger>(LoggerInterfaces.Logger.ToString()) ?? EmptyAppLogger.Default;
+            _logger = trunk?.GetInterface<IAppLogger>(Fenreria.Interfaces.Logger.LoggerInterfaces.APP_LOGGER.ToString()) ?? EmptyAppLogger.Default;
             _hdf5Serializer = trunk?.GetInterface<IHDF5Serializer>(nameof(IHDF5Serializer)) ?? new HDF5Serializer(_logger, new CommonHDF5SerializationBinder());
         }
         /// <summary>
@@ -49,7 +49,7 @@ namespace Fenreria.Shared
         }
         private void CreateHDF5Persister()
         {
-            _persister = new CommonHDF5Persister(_logger, _hdf5Serializer, _trunk?.GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString()));
+            _persister = new CommonHDF5Persister(_logger, _hdf5Serializer, _trunk?.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString()));
         }
         /// <summary>
         /// Picks the storage format from the file header; any missing file, unreadable file or
@@ -169,10 +169,10 @@ namespace Fenreria.Shared
                 case TPersister.LBA:
                     // Unlike the HDF5 path, this needs a trunk; a Persister built with a null
                     // trunk throws here.
-                    _persister = new LBAPersister(_trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString()));
+                    _persister = new LBAPersister(_trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString()));
                     break;
                 case TPersister.M2:
-                    _persister = new M2Persister(_trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString()));
+                    _persister = new M2Persister(_trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString()));
                     break;
             }
             ((IRestoreSettings)_persister).Set(fileName);
