@@ -1,7 +1,11 @@
+using System.IO;
 using System.Text.RegularExpressions;
 
 namespace EvsaLix.Application
 {
+    /// <summary>
+    /// Extension helpers that derive version text and user folders from IApplicationInfo.
+    /// </summary>
     public static class ApplicationInfoExtensions
     {
         /// <summary>
@@ -14,12 +18,25 @@ namespace EvsaLix.Application
                 RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>
+        /// Gets the name of the data server version.
         /// Same text as the major.minor.patch form; kept separate so the server version can change
         /// on its own.
         /// </summary>
+        /// <param name="applicationInfo">The application information.</param>
+        /// <returns>The major.minor.build string.</returns>
         public static string GetDataServerVersion(this IApplicationInfo applicationInfo)
         {
+            // Only three parts are used, so version 2.5.1234.7 gives "2.5.1234" and the revision
+            // is dropped.
             return $"{applicationInfo.VersionInfo.Version.Major}.{applicationInfo.VersionInfo.Version.Minor}.{applicationInfo.VersionInfo.Version.Build}";
+        }
+
+        public static string GetCustomCalculationsDirectory(this IApplicationInfo applicationInfo)
+        {
+            // Returns an empty string when no user documents folder is set, so callers must check
+            // before using the path.
+            return string.IsNullOrEmpty(applicationInfo.DirectoryInfo.UserDocuments) ? string.Empty :
+                Path.Combine(applicationInfo.DirectoryInfo.UserDocuments, "CustomCalculations");
         }
         /// <summary>
         /// Patch is shown only when nonzero, e.g. 2.1.0 shows as "2.1" and 2.1.3 as "2.1.3".
