@@ -5,10 +5,10 @@ namespace Fenreria.Shared
     using System.Windows.Controls;
     using Fenreria.Interfaces;
     using Fenreria.Interfaces.DataSource;
+    using Events = Fenreria.Interfaces.Events;
     using Fenreria.TreePattern;
     using Fenreria.TreePattern.Interfaces;
     using System.Reactive.Subjects;
-    using Fenreria.TreePattern.Pattern.Extensions;
     using System.Reactive.Linq;
 
     /// <summary>

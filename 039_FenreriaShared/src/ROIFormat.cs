@@ -10,7 +10,6 @@ namespace Fenreria.Shared
     using Fenreria.Interfaces;
     using Fenreria.Interfaces.DataSource;
     using Fenreria.TreePattern;
-    using Fenreria.TreePattern.Pattern.Extensions;
 
     /// <summary>
     /// A region of interest in pixels. The maximums are write-only and only scale the percent

@@ -14,7 +14,6 @@ namespace Fenreria.Shared
     using Fenreria.TreePattern;
     using Fenreria.TreePattern.Interfaces;
     using System.Reactive.Subjects;
-    using Fenreria.TreePattern.Pattern.Extensions;
     using System.Reactive.Linq;
 
     /// <summary>
