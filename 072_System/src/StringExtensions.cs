@@ -31,6 +31,23 @@ namespace System
         }
 
         /// <summary>
+        /// Replaces every occurrence of oldValue, compared ordinally without case.
+        /// </summary>
+        public static string CaseInsensitiveReplace(this string source, string oldValue, string newValue)
+        {
+            var builder = new StringBuilder();
+            var start = 0;
+            int index;
+            while ((index = source.IndexOf(oldValue, start, StringComparison.OrdinalIgnoreCase)) > -1)
+            {
+                builder.Append(source, start, index - start).Append(newValue);
+                start = index + oldValue.Length;
+            }
+
+            return builder.Append(source, start, source.Length - start).ToString();
+        }
+
+        /// <summary>
         /// The stream wraps the whole encoded byte array and starts at position zero.
         /// </summary>
         public static Stream ToMemoryStream(this string value, Encoding encoding)
