@@ -1,0 +1,98 @@
+namespace EvsaLix.Results.Translation
+{
+    /// <summary>
+    /// Units of lengths. The values are saved with the setup: add new units at the end. The short
+    /// names are the same units under the names of the older translators.
+    /// </summary>
+    public enum LengthUnits
+    {
+        Pixels = 1,
+        Microns,
+        Millimeters,
+        Centimeters,
+        Meters,
+        Inches,
+        Mils,
+        Nanometer,
+
+        MM = Millimeters,
+        CM = Centimeters,
+        Inch = Inches,
+        Mil = Mils,
+    }
+
+    /// <summary>
+    /// Units of divergence angles; saved with the setup.
+    /// </summary>
+    public enum AngleUnits
+    {
+        Milliradians = 1,
+        Degrees,
+
+        MilliRad = Milliradians,
+        Degree = Degrees,
+    }
+
+    /// <summary>
+    /// SI prefixes of power units; no prefix is the watt itself.
+    /// </summary>
+    public enum PowerUnits
+    {
+        None,
+        Mega,
+        Kilo,
+        Milli,
+        Micro,
+        Nano,
+        Pico,
+    }
+
+    /// <summary>
+    /// SI prefix of power and energy values; saved with the setup. Unity, BASE and the upper case
+    /// names are the same prefixes under the names of the older result engine and translators.
+    /// </summary>
+    public enum EnergyUnitQuantifier
+    {
+        None,
+        Mega,
+        Kilo,
+        Milli,
+        Micro,
+        Nano,
+        Pico,
+
+        Unity = None,
+        BASE = None,
+        MEGA = Mega,
+        KILO = Kilo,
+        MILLI = Milli,
+        MICRO = Micro,
+        NANO = Nano,
+        PICO = Pico,
+    }
+
+    /// <summary>
+    /// Whether a power meter reads power or energy; saved with the setup.
+    /// </summary>
+    public enum EnergyUnitBase
+    {
+        None,
+        Energy,
+        Power,
+    }
+
+    /// <summary>
+    /// What the energy monitor measures: nothing (values stay in counts), energy (J) or power (W).
+    /// Beam, Energy and Power are the same under the names of the older result engine.
+    /// </summary>
+    public enum EnergyMonitorType
+    {
+        None,
+        Joules,
+        Watts,
+
+        Beam = None,
+        Energy = Joules,
+        Power = Watts,
+    }
+}
