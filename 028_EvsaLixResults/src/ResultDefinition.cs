@@ -44,22 +44,6 @@ namespace EvsaLix.Results
     }
 
     /// <summary>
-    /// A result definition of the older result factory, which lists results by group. Its display
-    /// name and description are the result's name until the display resources name it.
-    /// </summary>
-    public class GroupedResultDefinition : ResultDefinition
-    {
-        public GroupedResultDefinition(ResultIdentifier identifier, ResultType resultType, CalculationDefinition calculation, string group,
-            bool statisticsSupported, bool isHidden, IsoReference isoReference)
-            : base(identifier, resultType, identifier?.Name, identifier?.Name, calculation, statisticsSupported, isHidden, isoReference)
-        {
-            Group = group;
-        }
-
-        public string Group { get; }
-    }
-
-    /// <summary>
     /// A calculation of a result library.
     /// </summary>
     public sealed class CalculationDefinition
