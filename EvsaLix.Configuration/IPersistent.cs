@@ -32,6 +32,8 @@ namespace EvsaLix.Configuration
 
         bool ContainsKey(string key);
 
+        bool TryGetValue(string key, out object value);
+
         bool Remove(string key);
     }
 }
