@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using EvsaLix.Profiling;
-using EvsaLix.Interfaces.Settings;
 using EvsaLix.Results.Apertures;
 
 namespace EvsaLix.Results;

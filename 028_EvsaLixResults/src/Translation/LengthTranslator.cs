@@ -1,4 +1,3 @@
-using EvsaLix.Interfaces;
 using EvsaLix.Results.Properties;
 
 namespace EvsaLix.Results.Translation
