@@ -232,7 +232,7 @@ namespace Fenreria.Interfaces
     /// Names read return type, then parameters. For example, Void_Bool takes a bool and returns
     /// nothing, while String_Void takes nothing and returns a string.
     /// </summary>
-    public static class Events
+    namespace Events
     {
         public delegate String String_Void();
         public delegate void Void_Bool(Boolean b);

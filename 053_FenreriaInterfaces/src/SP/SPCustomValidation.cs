@@ -1,18 +1,5 @@
-using Fenreria.Interfaces.Analysis.Processing;
-using Fenreria.Interfaces.Analysis.Results;
-using Fenreria.Interfaces.Calibration;
-using Fenreria.Interfaces.Calibration.Filter;
-using Fenreria.Interfaces.Capture;
-using Fenreria.Interfaces.Display;
-using Fenreria.Interfaces.OperationMode;
-using Fenreria.Interfaces.RemoteServer;
 using Fenreria.Interfaces.ResultEngine;
-using Fenreria.Interfaces.ResultEngine.Translators;
 using Fenreria.Interfaces.Setup;
-using Fenreria.Interfaces.UI;
-using Fenreria.Interfaces.UI.Analysis;
-using Fenreria.Interfaces.UI.Graphing;
-using Fenreria.Interfaces.UI.Windows;
 using Fenreria.TreePattern.Interfaces;
 
 using Fenreria.TreePattern;
