@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Fenreria.TreePattern.Interfaces;
+using EvsaLix.Results;
 
 
 namespace Fenreria.Interfaces.ResultEngine

@@ -1,4 +1,4 @@
-using Fenreria.Interfaces.Frame;
+using EvsaLix.Results.Translation;
 
 namespace Fenreria.Interfaces.ResultEngine
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using EvsaLix.Configuration;
 
 namespace Fenreria.Interfaces.Setup
 {
