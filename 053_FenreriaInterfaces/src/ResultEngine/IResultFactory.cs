@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Fenreria.TreePattern.Interfaces;
-using EvsaLix.Results;
 
 namespace Fenreria.Interfaces.ResultEngine
 {
