@@ -5,7 +5,6 @@ using System.Windows;
 using System.Runtime.Remoting.Messaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Media.Imaging;
-using EvsaLix.Exceptions;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.TreePattern.Interfaces;
 using EvsaLix.Configuration;

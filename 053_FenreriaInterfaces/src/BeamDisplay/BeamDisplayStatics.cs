@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using EvsaLix.Results;
+using Fenreria.Interfaces.ResultEngine;
 
 namespace Fenreria.Interfaces.BeamDisplay
 {

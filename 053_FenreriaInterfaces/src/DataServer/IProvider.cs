@@ -2,7 +2,6 @@ namespace Fenreria.Interfaces.DataServer
 {
   using Fenreria.Interfaces.DataSource;
   using Fenreria.TreePattern.Interfaces;
-  using EvsaLix.Logging;
   using System.Collections.Generic;
 
   /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using EvsaLix.Configuration;
-using EvsaLix.CoreLogic;
 using EvsaLix.Results;
 using EvsaLix.Results.Translation;
 using Fenreria.TreePattern.Interfaces;

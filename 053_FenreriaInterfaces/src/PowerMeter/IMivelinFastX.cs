@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
 using System.Security.Permissions;
-using EvsaLix.Aspect.DataBinding;
 using EvsaLix.Application;
-using EvsaLix.Aspect.DataBinding.library;
 using EvsaLix.Configuration;
-using EvsaLix.CoreLogic;
 using Fenreria.Interfaces.Privilege;
 using Fenreria.TreePattern.Interfaces;
 

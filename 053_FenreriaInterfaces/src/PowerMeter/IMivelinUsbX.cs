@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using EvsaLix.Configuration;
-using EvsaLix.CoreLogic;
 using EvsaLix.Results.Translation;
 using Fenreria.Interfaces.Privilege;
 using Fenreria.TreePattern.Interfaces;

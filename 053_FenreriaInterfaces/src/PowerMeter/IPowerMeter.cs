@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Remoting.Messaging;
 using EvsaLix.Configuration;
-using EvsaLix.CoreLogic;
 using EvsaLix.Results.Translation;
 using Fenreria.Interfaces.Privilege;
 using Fenreria.TreePattern.Interfaces;

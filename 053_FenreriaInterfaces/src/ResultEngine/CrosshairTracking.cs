@@ -12,6 +12,12 @@ namespace Fenreria.Interfaces.ResultEngine
         DISABLED = 0,
         PEAK = 1,
         MANUAL = 2,
-        CENTROID = 3
+        CENTROID = 3,
+
+        // The same modes under the names that the beam display and automation use.
+        Disabled = DISABLED,
+        Peak = PEAK,
+        Manual = MANUAL,
+        Centroid = CENTROID
     }
 }

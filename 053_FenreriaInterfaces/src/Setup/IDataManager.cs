@@ -1,5 +1,4 @@
 using EvsaLix.Application;
-using EvsaLix.BaseClasses;
 using EvsaLix.Configuration;
 
 namespace Fenreria.Interfaces.Setup

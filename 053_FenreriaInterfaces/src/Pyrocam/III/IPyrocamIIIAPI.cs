@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using EvsaLix.Configuration;
-using EvsaLix.CoreLogic;
 using Fenreria.Interfaces.Privilege;
 using Fenreria.TreePattern.Interfaces;
 

@@ -1,6 +1,3 @@
-using EvsaLix.Aspect.DataBinding;
-using EvsaLix.CoreLogic;
-using EvsaLix.Triggering;
 
 namespace Fenreria.Interfaces.Pyrocam.III
 {
