@@ -46,6 +46,14 @@ namespace Fenreria.Interfaces.PowerMeter
         POWER_METER
     }
 
+    /// <summary>
+    /// The trunk of a power meter driver library: the power meter trunk loads one per library and
+    /// hands out its services by name.
+    /// </summary>
+    public interface IPowerMeterCoreLogicTrunk : ICoreLogicTrunk
+    {
+    }
+
     public interface IPowerMeterEnumerator
     {
         IList<IPMInfo> EnumeratePowerMeters();
