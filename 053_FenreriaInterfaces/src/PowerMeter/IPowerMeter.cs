@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Remoting.Messaging;
 using EvsaLix.Configuration;
-using EvsaLix.CoreLogic;
 using EvsaLix.Results.Translation;
 using Fenreria.Interfaces.Privilege;
 using Fenreria.TreePattern.Interfaces;
@@ -45,6 +44,14 @@ namespace Fenreria.Interfaces.PowerMeter
     public enum PowerMeterSelectConnectState
     {
         POWER_METER
+    }
+
+    /// <summary>
+    /// The trunk of a power meter driver library: the power meter trunk loads one per library and
+    /// hands out its services by name.
+    /// </summary>
+    public interface IPowerMeterCoreLogicTrunk : ICoreLogicTrunk
+    {
     }
 
     public interface IPowerMeterEnumerator
