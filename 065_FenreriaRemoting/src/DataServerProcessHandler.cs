@@ -313,6 +313,8 @@ namespace Fenreria.Remoting
           {
             dataServerProcess.Kill();
           }
+          // Lets its output reader reach the end before the process is disposed below.
+          dataServerProcess.WaitForExit();
         }
         catch (Exception ex)
         {
