@@ -3,14 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using EvsaLix.Configuration;
+using EvsaLix.Results.Translation;
 using Xunit;
 
 namespace Fenreria.Tests.Configuration
 {
     /// <summary>
-    /// The state dictionary as the parts' GetState and SetState use it. The round trip through an
-    /// IPersistent of the first commit waits for 028_EvsaLixResults (TranslationProvider); until then
-    /// Trunk below is written the way the parts' trunks hand each child its own node.
+    /// The state dictionary as the parts' GetState and SetState use it: through 028's
+    /// TranslationProvider, and through Trunk below, written the way the parts' trunks hand each
+    /// child its own node.
     /// </summary>
     public class PersistentStateTests
     {
@@ -57,18 +58,22 @@ namespace Fenreria.Tests.Configuration
         [Fact]
         public void AStateWithChildren_RestoresAnEqualObjectThroughItsOwnSetState()
         {
-            var saved = new Trunk { Name = "saved" };
-            saved.Egb.Gain = 3.5;
-            saved.Trigger.Direction = Direction.Vertical;
-            saved.Trigger.Table = new[] { 7, 8, 9 };
+            // 028's TranslationProvider keeps its unit settings in a child state of several enum types.
+            var saved = new TranslationProvider();
+            saved.Settings.PowerEnergyQuantifier = EnergyUnitQuantifier.Micro;
+            saved.Settings.PowerEnergyBase = EnergyUnitBase.Energy;
+            saved.Settings.BeamWidthUnits = LengthUnits.Microns;
+            saved.Settings.DistanceUnits = LengthUnits.Meters;
+            saved.Settings.DivergenceAngleUnits = AngleUnits.Degrees;
 
-            var restored = new Trunk();
+            var restored = new TranslationProvider();
             restored.SetState(saved.GetState());
 
-            Assert.Equal("saved", restored.Name);
-            Assert.Equal(3.5, restored.Egb.Gain);
-            Assert.Equal(Direction.Vertical, restored.Trigger.Direction);
-            Assert.Equal(new[] { 7, 8, 9 }, restored.Trigger.Table);
+            Assert.Equal(EnergyUnitQuantifier.Micro, restored.Settings.PowerEnergyQuantifier);
+            Assert.Equal(EnergyUnitBase.Energy, restored.Settings.PowerEnergyBase);
+            Assert.Equal(LengthUnits.Microns, restored.Settings.BeamWidthUnits);
+            Assert.Equal(LengthUnits.Meters, restored.Settings.DistanceUnits);
+            Assert.Equal(AngleUnits.Degrees, restored.Settings.DivergenceAngleUnits);
             Assert.True(new PersistentStateDictionaryComparer().Compare(saved.GetState(), restored.GetState()).AreEqual);
         }
 
