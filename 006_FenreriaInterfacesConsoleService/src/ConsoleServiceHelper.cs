@@ -307,20 +307,20 @@ namespace Fenreria.Interfaces.ConsoleService
         private static Process FindConsoleProcess()
         {
             return Process.GetProcessesByName(FENRERIA_CONSOLESERVICE_PROCESS_NAME).FirstOrDefault()
-                   ?? Process.GetProcesses().FirstOrDefault(RunsConsoleUnderMono);
+                   ?? Process.GetProcesses().FirstOrDefault(process => RunsUnderMono(process, FENRERIA_CONSOLESERVICE_EXE));
         }
 
         /// <summary>
-        /// Under Mono the console runs as the mono runtime, by that name; its command line (read from
-        /// /proc on Linux) names the console's exe.
+        /// Under Mono a program of the suite (the console, a data server) runs as the mono runtime, by
+        /// that name; its command line (read from /proc on Linux) names the program's exe.
         /// </summary>
-        private static bool RunsConsoleUnderMono(Process process)
+        public static bool RunsUnderMono(Process process, string exeName)
         {
             try
             {
                 return process.ProcessName.StartsWith("mono")
                        && File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0')
-                           .Any(argument => Path.GetFileName(argument) == FENRERIA_CONSOLESERVICE_EXE);
+                           .Any(argument => Path.GetFileName(argument) == exeName);
             }
             catch
             {

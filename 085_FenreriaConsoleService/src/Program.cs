@@ -3,6 +3,7 @@ namespace Fenreria.ConsoleService
     using System;
     using System.Diagnostics;
     using System.Linq;
+    using Fenreria.Interfaces.ConsoleService;
     using Fenreria.Remoting;
     using Topshelf;
 
@@ -18,7 +19,8 @@ namespace Fenreria.ConsoleService
         {
             // The name is matched as a substring, so every process whose name contains it is
             // ended.
-            var dataServers = Process.GetProcesses().Where(p => p.ProcessName.Contains("Fenreria.DataServer"));
+            var dataServers = Process.GetProcesses().Where(p => p.ProcessName.Contains("Fenreria.DataServer")
+                                                                || ConsoleServiceHelper.RunsUnderMono(p, "Fenreria.DataServer.exe"));
             foreach (var dataServer in dataServers)
             {
                 try
