@@ -11,13 +11,11 @@ using System.Threading.Tasks;
 using EvsaLix.Extensions;
 using EvsaLix.Diagnostics;
 using Fenreria.Interfaces.ConsoleService;
-using Fenreria.Interfaces.Remoting;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
-using Fenreria.Diagnostics;
 using Fenreria.Shared;
 
 namespace Fenreria.DataServer

@@ -13,12 +13,9 @@ using Fenreria.Interfaces.DataSource;
 using Fenreria.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
-using EvsaLix.Interfaces;
 using EvsaLix.Extensions;
 using Fenreria.Interfaces.Events;
-using Fenreria.Interfaces.Simulation;
 using EvsaLix.Diagnostics;
-using LogEventLevel = EvsaLix.Diagnostics.LogEventLevel;
 
 namespace Fenreria.DataServer
 {
