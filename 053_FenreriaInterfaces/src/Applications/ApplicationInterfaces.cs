@@ -8,5 +8,7 @@ namespace Fenreria.Interfaces.Applications
 		MAIN_APPLICATION,
 		GUI_MANAGER,
 		APPLICATION_INFO,
+		// The name under which the data server (014) hands a source's trunk the application's description.
+		ApplicationInfo,
 	}
 }

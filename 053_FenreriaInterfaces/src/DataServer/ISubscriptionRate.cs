@@ -10,7 +10,12 @@ using Fenreria.TreePattern.Interfaces;
   {
     GOOD,
     INVALID_RATE,
-    PROCESSING_SLOW
+    PROCESSING_SLOW,
+    // What the data server's SubscriptionRate (014) reports: the rate holds, asks for more frames
+    // than the camera gives, or a frame came past the expected sequence id (frames were missed).
+    VALID,
+    EXCEEDS_CAM_RATE,
+    SEQ_ID_ALIAS
   }
 
   public interface ISubscriptionRate: ISupportServerChange, System.IDisposable, EvsaLix.Configuration.IPersistent

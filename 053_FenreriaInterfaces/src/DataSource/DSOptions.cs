@@ -6,6 +6,13 @@ namespace Fenreria.Interfaces.DataSource
     public enum DSOptions
     {
         Local_CCC,
-        Local_VCC
+        Local_VCC,
+        // None is a source's default (039's DSInfo, DataSourceInfo); Display is what the data
+        // server's provider (014) gives back at shut down; ActiveOnNetwork and FILE_FORMAT_V10 put
+        // the option in front of a source's text (039).
+        None,
+        Display,
+        ActiveOnNetwork,
+        FILE_FORMAT_V10
     }
 }

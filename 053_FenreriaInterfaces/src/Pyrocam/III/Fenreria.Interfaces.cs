@@ -493,6 +493,15 @@ namespace Fenreria.Interfaces.RawDataSource
 		USB_SPEEDSUPER = 19,
 		POINT_SPREAD = 20,
 		TEMPERATURE = 21,
+		// The names under which the data server (014) finds a source's enumerator, raw data source
+		// and capture in its trunk, and hands it the remote services.
+		IRawDataSourceEnumerator = 22,
+		IRawDataSourceEnumeratorFileName = 23,
+		IRawDataSource = 24,
+		RawDataSource = 25,
+		RawCapture = 26,
+		RemoteServices = 27,
+		IFrameFormatChangeCallback = 28,
 	}
 
 	public enum RawDataSourceState : int
