@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using System.Runtime.InteropServices;
+using System.Diagnostics;
 
 namespace Fenreria.Shared
 {
@@ -8,10 +8,19 @@ namespace Fenreria.Shared
 	/// </summary>
 	public class HiPerfTimer
     {
-        [DllImport("Kernel32.dll")]
-        private static extern bool QueryPerformanceCounter(out long lpPerformanceCount);
-        [DllImport("Kernel32.dll")]
-        private static extern bool QueryPerformanceFrequency(out long lpFrequency);
+        // Stopwatch reads the same performance counter (QueryPerformanceCounter on Windows) and has a
+        // clock of its own where Kernel32 isn't there (Mono).
+        private static bool QueryPerformanceCounter(out long lpPerformanceCount)
+        {
+            lpPerformanceCount = Stopwatch.GetTimestamp();
+            return true;
+        }
+
+        private static bool QueryPerformanceFrequency(out long lpFrequency)
+        {
+            lpFrequency = Stopwatch.Frequency;
+            return true;
+        }
 
         private long _startTime, _stopTime;
         private long _lapTime;
