@@ -40,7 +40,7 @@ namespace Fenreria.DataServer
                 // {LogName} is left in the path for the logger factory to fill in. It is not
                 // string interpolation.
                 string logPath = Path.Combine(Environment.GetFolderPath(
-                    Environment.SpecialFolder.CommonApplicationData), @"Fenreria\DataServer\Logs\Startup\{LogName}-Log.txt");
+                    Environment.SpecialFolder.CommonApplicationData), "Fenreria", "DataServer", "Logs", "Startup", "{LogName}-Log.txt");
                 // Log files roll at 10 * 1024 * 1024 = 10485760 bytes, with 15 passed as the file
                 // count.
                 var loggerFactory = SerilogFactory.BuildLogger("DataServer", logPath, "[{Timestamp:yyyyMMdd:HH:mm:ss.fff}][{Level}][{ProcessId:D5}][{ThreadId:D4}][{SourceContext}] {Message}{NewLine}{Exception}", 10 * 1024 * 1024, 15, true, AppLogLevel.Information);

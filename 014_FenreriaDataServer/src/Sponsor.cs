@@ -4,6 +4,7 @@ namespace Fenreria.DataServer
     using System.Threading;
     using System.Threading.Tasks;
     using EvsaLix.Diagnostics;
+    using EvsaLix.Extensions;
     using Fenreria.Interfaces;
     using Fenreria.Interfaces.DataServer;
     using Fenreria.Interfaces.Events;
