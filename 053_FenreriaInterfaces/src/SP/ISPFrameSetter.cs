@@ -1,4 +1,5 @@
 using System;
+using EvsaLix.Configuration;
 using Fenreria.Interfaces.Setup;
 using Fenreria.TreePattern.Interfaces;
 
