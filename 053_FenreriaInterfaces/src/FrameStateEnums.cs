@@ -9,7 +9,10 @@ namespace Fenreria.Interfaces
     public enum BinType
     {
         Binning,
-        Sample
+        Sample,
+
+        // The name that 039's raw frame uses.
+        Binary = Binning,
     }
 
     /// <summary>
@@ -35,6 +38,26 @@ namespace Fenreria.Interfaces
         R16_10, /*Reformat from 12 camera to 10*/
         R16_12, /*Reformat from 12 camera to 12*/
         R16_14, /*Reformat from 12 camera to 14*/
+
+        // The names that 039's raw frame and frame use: the same encodings, and those that have
+        // none above (big-endian, packed 13 bit, 18 bit, floating point).
+        Mono8 = L8,
+        TenBits = L16_10,
+        TwelveBits = L16_12,
+        PackedTwelveBits = L12,
+        FourteenBits = L16_14,
+        MonoSixteenBits = L16,
+        ThirtyTwoBits = S32,
+        int16 = S16,
+        int32 = S32,
+        BigEndianTenBits = R16_14 + 1,
+        BigEndianTwelveBits,
+        BigEndianFourteenBits,
+        BigEndianSixteenBits,
+        PackedThirteenBits,
+        PinnacleEighteenBits,
+        float16,
+        float32,
     }
 
     /// <summary>
@@ -69,6 +92,10 @@ namespace Fenreria.Interfaces
     {
         IntegerArray, // Native Nightview data type or TIFF converted to Nightview data type.
         Tiff,
+
+        // The names that 039's frame uses: its pixels as ints, or as a TIFF bitmap.
+        RawData = IntegerArray,
+        Bitmap = Tiff,
     }
 
     /// <summary>
@@ -104,13 +131,40 @@ namespace Fenreria.Interfaces
 
         BLOOMING_CORRECTED,
         CAMERA_TEMPERATURE,
+
+        // The names that 039's frame and its metadata keys use.
+        FrameData = DATA,
+        Comment = COMMENT,
+        DataSourceName = DATASOURCENAME,
+        DataSourceSerialNumber = DATASOURCESERIALNUMBER,
+        HasData = HASDATA,
+        Ultracaled = ULTRACALED,
+        GammaCorrected = GAMMACORRECTED,
+        ReferenceSubtracted = REFERENCESUBTRACTED,
+        GainCorrected = GAINCORRECTED,
+        AutoX = AUTOX,
+        BadPixelCorrected = BADPIXELCORRECTED,
+        RawFrame = RAWFRAME,
+        Metadata = METADATA,
+        FrameDataType = DATA_TYPE,
+        Multitap = MULTITAP,
+        SmearCorrected = SMEAR_CORRECTED,
+        SmearCorrectedDirection = SMEAR_CORRECTION_DIRECTION,
+        Saturated = SATURATED,
+        BloomingCorrected = BLOOMING_CORRECTED,
+        CameraTemperature = CAMERA_TEMPERATURE,
     };
 
     public enum M2FrameState
     {
         CURRENT_Z_LOCATION,
         ULTRACAL_STDDEV,
-        MANUAL_APERTURE
+        MANUAL_APERTURE,
+
+        // The names that 039's metadata keys use.
+        ZLocation = CURRENT_Z_LOCATION,
+        UltracalStandardDeviation = ULTRACAL_STDDEV,
+        ManualAperture = MANUAL_APERTURE,
     }
 
     /// <summary>
@@ -135,6 +189,9 @@ namespace Fenreria.Interfaces
         NotDoneFrameRate,
         NotDoneLens,
         NotDonePyrocam,
+
+        // The name that 039's metadata keys use for a step that was not asked for.
+        Nothing = NotOn,
     }
 
     public enum RawFrameOptions
@@ -179,6 +236,35 @@ namespace Fenreria.Interfaces
 
         SUBTRACTION_OFFSET,
         ULTRACAL_OFFSET,
+
+        // The names that 039's raw frame uses; the beam keys, the percent, the over-exposure and
+        // the background offset are those of older files, which it reads into its energy.
+        SequenceID = SEQUENCEID,
+        Height = HEIGHT,
+        Width = WIDTH,
+        TimeStamp = TIMESTAMP,
+        Energies = ENERGY,
+        BeamEnergy = ENERGYOFBEAM,
+        BeamStatus = ENERGYOFBEAMSTATUS,
+        CalibrationMultiplier = POWER_CALIBRATION_MULTIPLIER,
+        GainStamp = GAINSTAMP,
+        ExposureStamp = EXPOSURESTAMP,
+        BlackLevelStamp = BLACKLEVELSTAMP,
+        PixelScaleXum = PIXELSCALEXUM,
+        PixelScaleYum = PIXELSCALEYUM,
+        OriginalGamma = ORIGINALGAMMA,
+        MaxWidth = MAXWIDTH,
+        MaxHeight = MAXHEIGHT,
+        OffsetX = OFFSETX,
+        OffsetY = OFFSETY,
+        BinningX = BINNINGX,
+        BinningY = BINNINGY,
+        BinType = BINTYPE,
+        BitEncoding = BITENCODING,
+        SubtractionOffset = SUBTRACTION_OFFSET,
+        BeamPercent = ULTRACAL_OFFSET + 1,
+        BeamOverExposed,
+        BackgroundOffset,
     };
 
     public enum SystemInterfaces

@@ -51,7 +51,11 @@ namespace Fenreria.Interfaces.DataSource
     {
         FRAME,
         RESULT,
-        DISPLAY
+        DISPLAY,
+        /// <summary>
+        /// A consumer that takes frames without asking for them to be computed (039's single frame grabber).
+        /// </summary>
+        Ignore
     }
 
     /// <summary>

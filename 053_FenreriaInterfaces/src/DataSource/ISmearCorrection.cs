@@ -5,7 +5,9 @@ namespace Fenreria.Interfaces.DataSource
     /// <summary>
     /// VERTICAL is 0, HORIZONTAL is 1.
     /// </summary>
-    public enum SmearCorrectionDirection { VERTICAL, HORIZONTAL }
+    public enum SmearCorrectionDirection { VERTICAL, HORIZONTAL,
+        // A frame that was not smear corrected (039's frame metadata keys).
+        None }
 
     /// <summary>
     /// Turns smear correction on or off and sets its direction.

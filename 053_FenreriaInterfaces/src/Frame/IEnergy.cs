@@ -15,14 +15,30 @@ namespace Fenreria.Interfaces.Frame
         ENERGYOFFRAME, 
         ENERGYOFBEAMSTATUS,
         POWER_CALIBRATION_MULTIPLIER,
-        ENERGYUNITS
+        ENERGYUNITS,
+
+        // The names that 039's energy uses, and those that its raw frame gives the keys of older
+        // files (Raw is the beam's energy, IdBadge the units as one string).
+        Beam = ENERGYOFBEAM,
+        UnitBase = ENERGY_BASE,
+        Quantifier = ENERGY_QUANTIFIER,
+        Frame = ENERGYOFFRAME,
+        Status = ENERGYOFBEAMSTATUS,
+        PowerCalibrationMultiplier = POWER_CALIBRATION_MULTIPLIER,
+        IdBadge = ENERGYUNITS,
+        Raw = ENERGYOFBEAM,
+        CalibrationMultiplier = POWER_CALIBRATION_MULTIPLIER,
+        Percent = ENERGYUNITS + 1,
+        OverExposed,
     }
 
 
     /// <summary>
     /// NONE is zero, so a default or uninitialised value reads as having no energy source.
     /// </summary>
-    public enum EnergySource { NONE = 0, POWER_METER, INTERPOLATED}
+    public enum EnergySource { NONE = 0, POWER_METER, INTERPOLATED,
+        // The names that 039's energy uses; it reads the upper case ones of older files as these.
+        Unknown = NONE, PowerMeter = POWER_METER, UserEntered = INTERPOLATED }
 
 
     public interface IEnergy

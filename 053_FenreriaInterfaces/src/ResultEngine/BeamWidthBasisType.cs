@@ -10,6 +10,17 @@ namespace Fenreria.Interfaces.ResultEngine
     PercentEnergy,
     PercentPeak,
     MovingSlit,
-    SAProg
+    SAProg,
+
+    // The names that 039's display texts use; no basis and the second moment have none above.
+    EpssShort = EPSS954,
+    KEt = KnifeEdge1090,
+    KEc = KnifeEdge1684,
+    KeProg = KnifeEdgeProg,
+    PercentOfTotalEnergy = PercentEnergy,
+    PercentOfPeakCount = PercentPeak,
+    EpsaProg = SAProg,
+    None,
+    SecondMoment,
   }
 }

@@ -9,6 +9,9 @@ namespace Fenreria.Interfaces.ResultEngine
     {
         HORIZONTAL,
         VERTICAL,
-        SLANTED
+        SLANTED,
+
+        // The name that 039's line definition gives a horizontal line (along x).
+        X = HORIZONTAL,
     }
 }

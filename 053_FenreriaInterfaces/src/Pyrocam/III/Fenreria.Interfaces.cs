@@ -872,6 +872,8 @@ namespace Fenreria.Interfaces.RawDataSource.Config
 		None = 0,
 		Single = 1,
 		Multitap = 2,
+		// The name that 039's frame metadata keys use.
+		Nothing = None,
 	}
 
 	public enum TriggerPolarity : int
