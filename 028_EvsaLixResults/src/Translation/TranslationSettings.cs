@@ -11,6 +11,15 @@ namespace EvsaLix.Results.Translation
 
         public EnergyUnitBase PowerEnergyBase { get; set; } = EnergyUnitBase.None;
 
+        /// <summary>
+        /// PowerEnergyQuantifier under the power units' names: the same prefixes in the same order.
+        /// </summary>
+        public PowerUnits PowerUnits
+        {
+            get => (PowerUnits)PowerEnergyQuantifier;
+            set => PowerEnergyQuantifier = (EnergyUnitQuantifier)value;
+        }
+
         public LengthUnits BeamWidthUnits { get; set; } = LengthUnits.Pixels;
 
         public LengthUnits DistanceUnits { get; set; } = LengthUnits.Millimeters;

@@ -69,6 +69,8 @@ namespace EvsaLix.Results.Translation
         MICRO = Micro,
         NANO = Nano,
         PICO = Pico,
+        // 039's energy with no meter: no prefix.
+        Unknown = None,
     }
 
     /// <summary>
@@ -79,6 +81,11 @@ namespace EvsaLix.Results.Translation
         None,
         Energy,
         Power,
+
+        // The names that 039's energy uses: no meter, joules, watts.
+        Unknown = None,
+        J = Energy,
+        W = Power,
     }
 
     /// <summary>
