@@ -39,6 +39,14 @@ namespace System.Windows.Media.Imaging
 
         public static BitmapContext GetBitmapContext(this WriteableBitmap bmp) => new BitmapContext(bmp);
 
+        /// <summary> The pixels' bytes, row after row. </summary>
+        public static byte[] ToByteArray(this WriteableBitmap bmp)
+        {
+            var bytes = new byte[bmp.BackBufferStride * bmp.PixelHeight];
+            bmp.CopyPixels(bytes, bmp.BackBufferStride, 0);
+            return bytes;
+        }
+
         public static void Clear(this WriteableBitmap bmp, Color color)
         {
             var a = color.A + 1;
