@@ -4,7 +4,6 @@ using System.Linq;
 using EvsaLix.Configuration;
 using EvsaLix.Results.Translation;
 using Fenreria.Interfaces.Frame;
-using Fenreria.Interfaces.ResultsTable;
 using Fenreria.TreePattern;
 
 namespace Fenreria.Shared

@@ -4,7 +4,6 @@ using Fenreria.Interfaces;
 using EvsaLix.Configuration;
 using Fenreria.Interfaces.RawDataSource.Config;
 using static Fenreria.Interfaces.FrameConstants;
-using static Fenreria.Interfaces.FrameState;
 
 namespace Fenreria.Shared
 {

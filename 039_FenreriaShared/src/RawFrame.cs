@@ -8,7 +8,7 @@ namespace Fenreria.Shared
     using System.Windows.Controls;
     using Fenreria.Interfaces;
     using System.Text;
-    using static Interfaces.Frame;
+    using Fenreria.Interfaces.Frame;
     using EvsaLix.Configuration;
     using static EvsaLix.Configuration.PersistentStateDictionaryExtensions;
     using Fenreria.TreePattern;

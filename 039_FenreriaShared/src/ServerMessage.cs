@@ -2,6 +2,7 @@ using Fenreria.TreePattern;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.TreePattern.Interfaces;
 using System.Threading.Tasks;
+using EvsaLix.Extensions;
 
 namespace Fenreria.Shared
 {

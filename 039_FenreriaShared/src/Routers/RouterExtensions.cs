@@ -18,6 +18,7 @@ using Fenreria.TreePattern.Interfaces;
 using System.Runtime.Remoting;
 using System.Net.Sockets;
 using Fenreria.Interfaces;
+using IChannelInfo = Fenreria.Interfaces.PowerMeter.IChannelInfo;
 
 namespace Fenreria.Shared.Routers
 {

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Fenreria.Shared
+{
+    public static class EnumerableExtensions
+    {
+        /// <summary>
+        /// True when the sequence holds nothing (a data source finder's model filter, a list of
+        /// licensed applications).
+        /// </summary>
+        public static bool IsEmpty<T>(this IEnumerable<T> source) => !source.Any();
+    }
+}
