@@ -7,6 +7,11 @@ namespace Fenreria.Interfaces.Setup
     {
         NONE,
         APPEND,
-        OVERWRITE
+        OVERWRITE,
+
+        // The names that the data manager (041) uses; Configuration writes the settings and no frames.
+        Append = APPEND,
+        Overwrite = OVERWRITE,
+        Configuration,
     }
 }

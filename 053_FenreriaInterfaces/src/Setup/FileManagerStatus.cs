@@ -23,6 +23,31 @@ namespace Fenreria.Interfaces.Setup
         FUTURE_VERSION,
         WRITE_PROTECTED,
         APPEND_OVERWRITE,
-        LEGACY_ERROR
+        LEGACY_ERROR,
+
+        // The names that the setup and data managers (041, 003) use. A good read or write leaves
+        // Loaded, which the recent file list and the data manager's checks test as Ok and Success.
+        Loaded = SUCCESS,
+        Ok = SUCCESS,
+        Success = SUCCESS,
+        Loading = LOADING,
+        Reading = LOADING,
+        Saving = SAVING,
+        SaveError = PERSISTENCE_ERROR,
+        LoadError = FILETYPE_ERROR,
+        ReadError = FILETYPE_ERROR,
+        LoadedLegacy = LEGACY_ERROR,
+        LoadFailure = DS_ERROR,
+        EntryPointNotFound = INCOMPATIBLE_APPTYPE,
+        PersistedAppTypeWrong = INCOMPATIBLE_APPTYPE,
+        WrongVersion = FUTURE_VERSION,
+        DFANotFound = DOESNT_EXIST,
+        DFAInvalidName = READ_ONLY,
+        DFARecentFile = APPEND_OVERWRITE,
+        FrameBufferWriteProtected = WRITE_PROTECTED,
+        UnspecifiedFailure = LEGACY_ERROR + 1,
+        StatesAreDifferent,
+        DFANoFrames,
+        ParamInvalid,
     }
 }

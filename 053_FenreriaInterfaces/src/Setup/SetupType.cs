@@ -8,5 +8,11 @@ namespace Fenreria.Interfaces.Setup
         ALL,
         BG,
         SOURCE,
+
+        // Where the main application's setup came from, as the setup and data managers (003, 041)
+        // set it: the edition's defaults, a user's setup file, or a data file's settings.
+        Default,
+        UserSaved,
+        File,
     }
 }
