@@ -197,7 +197,8 @@ namespace Fenreria.Setup
 						return true;
 					}
 
-					value = (T)o;
+					// JSON reads whole numbers back as Int64, so an int setting is converted.
+					value = o is T t ? t : (T)Convert.ChangeType(o, type);
 					return true;
 				}
 				catch (Exception)

@@ -283,7 +283,7 @@ namespace Fenreria.Setup
             DataPercentage = 0;
             for (ulong i = 1; i <= numFramesLoaded; ++i)
             {
-                IFrame frame = _frameBuffer.GetFrame(startingSlot);
+                var frame = (IFrameExtended)_frameBuffer.GetFrame(startingSlot);
                 if (RetrieveFrame(loadKey++, frame) != FileManagerStatus.Ok)
                 {
                     _status = FileManagerStatus.ReadError;
@@ -354,10 +354,10 @@ namespace Fenreria.Setup
             //for some reason we store the selected device info under CameraSourceDataAsDSInfo or DataSource__CameraSource (depending
             //on when the setup was created). The keys are named the same, but have different casing.
             IPersistentStateDictionary dataSourceInterface;
-            if (settings.TryGetValue(DataSourceInterfaces.CAMERA_SOURCE.ToString(), out dataSourceInterface))
+            if (settings.TryGetValue(DataSourceInterfaces.DATA_SOURCE_MANAGER.ToString(), out dataSourceInterface))
             {
                 IPersistentStateDictionary dataSourceAsDSInfo;
-                if (dataSourceInterface.TryGetValue(DataSourceInterfaces.DataSourceAsDSInfo.ToString(), out dataSourceAsDSInfo))
+                if (dataSourceInterface.TryGetValue(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString(), out dataSourceAsDSInfo))
                 {
                     var dsInfoOrTrueName = dataSourceAsDSInfo["SELECTED_DATA_SOURCE"];
                     if (dsInfoOrTrueName is DSInfo)

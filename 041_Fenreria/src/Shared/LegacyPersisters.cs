@@ -1,5 +1,5 @@
-// Stand-ins for the readers of the data files of the older products (LBA and M2 beam
-// propagation), which this commit lacks and whose formats are not known here. Persister hands them
+// Minimal readers of the data files of the older products (LBA and M2 beam propagation): this
+// commit lacks them and does not give their formats. Persister hands them
 // the files whose header names such a version; they read nothing from them and write nothing,
 // answering LEGACY_ERROR, so such a file fails to load the way a file that cannot be read fails.
 using EvsaLix.Application;
