@@ -84,13 +84,13 @@ namespace BG.Setup
             {
                 _recentFiles.Remove(_currentWorkingFile);
                 _failedFileName = _currentWorkingFile;
-                TranslateStatus(status);
                 // Skips the second error callback when the version check above has already raised
                 // one.
                 if (fileName != string.Empty && _status != FileManagerStatus.EntryPointNotFound)
                 {
                     _callbackImp.CallAll(cb => cb.SetupManagerLoadError(this));
                 }
+                TranslateStatus(status);
                 (_mainApplication as Fenreria.Interfaces.Applications.IMVCManager).SetupType = SetupType.Default;
             }
 
