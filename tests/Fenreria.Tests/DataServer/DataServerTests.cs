@@ -1,0 +1,158 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using Fenreria.Interfaces.ConsoleService;
+using Fenreria.Interfaces.DataServer;
+using Fenreria.Interfaces.RawDataSource;
+using Fenreria.Remoting;
+using Fenreria.Tests.ConsoleService;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Fenreria.Tests.DataServer
+{
+    /// <summary>
+    /// The data server (014) as the console service starts it: from the product root that the registry
+    /// names, here the tests' output folder, where the build put both programs beside their parts.
+    /// </summary>
+    [Collection(PortSettings.Collection)]
+    public sealed class DataServerTests : IDisposable
+    {
+        private static readonly Version AppVersion = new Version(5, 0);
+        private readonly PortSettings _ports = new PortSettings();
+        private readonly ProductKey _product = new ProductKey(AppContext.BaseDirectory, AppVersion);
+        private readonly string _eventLogFolder = ProgramRunner.NewTempFolder();
+        private readonly StringBuilder _output = new StringBuilder();
+        private Process _service;
+        private int? _dataServerId;
+
+        private static string DataServerExe => Path.Combine(AppContext.BaseDirectory, "Fenreria.DataServer.exe");
+
+        private string Output
+        {
+            get { lock (_output) return _output.ToString(); }
+        }
+
+        private void StartService()
+        {
+            var exe = Path.Combine(AppContext.BaseDirectory, "Fenreria.ConsoleService.exe");
+            var info = new ProcessStartInfo("mono", $"\"{exe}\" --nokill")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + _eventLogFolder;
+            var ready = new ManualResetEventSlim();
+            _service = Process.Start(info);
+            DataReceivedEventHandler collect = (sender, args) =>
+            {
+                if (args.Data == null) return;
+                lock (_output) _output.AppendLine(args.Data);
+                if (args.Data.Contains("Server is running with channel")) ready.Set();
+            };
+            _service.OutputDataReceived += collect;
+            _service.ErrorDataReceived += collect;
+            _service.BeginOutputReadLine();
+            _service.BeginErrorReadLine();
+            Assert.True(ready.Wait(TimeSpan.FromSeconds(60)), "the service did not open its channel:\n" + Output);
+        }
+
+        public void Dispose()
+        {
+            if (_service != null && !_service.HasExited)
+            {
+                _service.Kill();
+                _service.WaitForExit(10000);
+            }
+            _service?.Dispose();
+            if (_dataServerId is int id)
+            {
+                try { Process.GetProcessById(id).Kill(); } catch { /* it has ended */ }
+            }
+            _product.Dispose();
+            _ports.Dispose();
+        }
+
+        [Fact]
+        public void ConsoleServiceStartsADataServer_WhoseDataServerAnswersTheClient_UntilItShutsDown()
+        {
+            StartService();
+            var agent = new ConsoleChannel().GetServiceAgent();
+
+            var dataServer = agent.RequestDataServer(DataServerRequest.CreateForEnumeration(_product.Prefix, AppVersion));
+
+            var instance = Assert.Single(agent.ActiveDataServers);
+            _dataServerId = instance.ProcessId;
+            Assert.Contains($"Attempting to start a data server for {_product.Prefix} {AppVersion} at {DataServerExe} with id {instance.ServerId}", Output);
+            // No source plug-in (Fenreria.Source.*.dll) stands beside this data server, so it finds none.
+            Assert.Empty(((IRawDataSourceEnumerator)dataServer).EnumerateDataSources());
+
+            ((IDataServer)dataServer).ShutDown();
+            Assert.True(SpinWait.SpinUntil(() => agent.ActiveDataServers.Count == 0, TimeSpan.FromSeconds(30)), "the data server did not end:\n" + Output);
+            _service.StandardInput.Close();
+            Assert.True(_service.WaitForExit(30000), "the service did not stop:\n" + Output);
+        }
+
+        [Fact]
+        public void Launcher_RefusesAProductRootWithoutADataServer()
+        {
+            using (var emptyRoot = new ProductKey(ProgramRunner.NewTempFolder(), AppVersion))
+            {
+                var launcher = new DataServerLauncher(ChannelBuilder.Default, new Logger(new Lazy<EventLog>(() => null)));
+
+                var error = Assert.Throws<InvalidDataSourceException>(
+                    () => launcher.LaunchDataServer(DataServerRequest.CreateForEnumeration(emptyRoot.Prefix, AppVersion)));
+                Assert.Equal("The product app root does not contain a data server.", error.Message);
+            }
+        }
+
+        [Fact]
+        public void DataServerWithoutAnId_PrintsItsFailureAndExits()
+        {
+            var (exitCode, output) = ProgramRunner.Run(DataServerExe, "", ProgramRunner.NewTempFolder());
+
+            Assert.Equal(0, exitCode);
+            Assert.Equal("DataServer Failed", output.Trim());
+        }
+    }
+
+    /// <summary>
+    /// The product's registry entry as the installer writes it on Windows (here in Mono's registry):
+    /// the prefix's key name under the console service's node, and under that key the product root
+    /// and version. A prefix of its own keeps it apart from other tests; it is removed again.
+    /// </summary>
+    public sealed class ProductKey : IDisposable
+    {
+        public ProductKey(string root, Version version)
+        {
+            using (var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            {
+                using (var map = hive.CreateSubKey(ConsoleRegistryHelper.CONSOLE_REGISTRY_NODE))
+                    map.SetValue(Prefix, KeyName);
+                using (var product = hive.CreateSubKey(ConsoleRegistryHelper.FENRERIA_REGISTRY_NODE + "\\" + KeyName))
+                {
+                    product.SetValue(ConsoleRegistryHelper.ROOT_REGISTRY_VALUE_NAME, root);
+                    product.SetValue(ConsoleRegistryHelper.APP_VERSION_REGISTRY_VALUE_NAME, version.ToString());
+                }
+            }
+        }
+
+        public string Prefix { get; } = "T" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        private string KeyName => "Fenreria Tests " + Prefix;
+
+        public void Dispose()
+        {
+            using (var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            {
+                hive.DeleteSubKeyTree(ConsoleRegistryHelper.FENRERIA_REGISTRY_NODE + "\\" + KeyName, false);
+                using (var map = hive.OpenSubKey(ConsoleRegistryHelper.CONSOLE_REGISTRY_NODE, true))
+                    map?.DeleteValue(Prefix, false);
+            }
+        }
+    }
+}
