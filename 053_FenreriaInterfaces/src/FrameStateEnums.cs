@@ -13,6 +13,9 @@ namespace Fenreria.Interfaces
 
         // The name that 039's raw frame uses.
         Binary = Binning,
+
+        // A frame that is not binned (033's capture's default frame).
+        None,
     }
 
     /// <summary>
@@ -58,6 +61,43 @@ namespace Fenreria.Interfaces
         PinnacleEighteenBits,
         float16,
         float32,
+
+        // The names that 033's processor, AutoX, video trigger and reference use. Each switch there
+        // takes every name once, so each stands for its own encoding: N bits at the bottom of a 16
+        // bit word (Fenreria_ColorMonoN, U16, I16, N16), signed 16 bit ones (ColorMono16,
+        // ColorMonoN_16, UInt16), 32 bit ones (Mono32bpp, Int32), and those that have none above:
+        // N bits at the top of a 16 bit word (ColorMonoN_GapM), 8 bits in the upper byte (Color15),
+        // and one camera's own (SpiricIP).
+        U8 = L8,
+        ColorRGB_8 = L16_8,
+        Fenreria_ColorMono10 = L16_10,
+        Fenreria_ColorMono10_Gap6 = L16_10,
+        U16 = L16_10,
+        Fenreria_ColorMono12 = L16_12,
+        Fenreria_ColorMono12_Gap4 = L16_12,
+        I16 = L16_12,
+        Fenreria_ColorMono14 = L16_14,
+        Fenreria_ColorMono14_Gap2 = L16_14,
+        N16 = L16_14,
+        ColorRGB_16 = L16,
+        U12L = L16,
+        I12 = L12,
+        ColorMono16 = S16,
+        SignedInt16 = S16,
+        UInt16 = S16,
+        ColorMono14_16 = S16_14,
+        ColorMono13_16 = S16_13,
+        Mono32bpp = S32,
+        Int32 = S32,
+        ColorMono10 = float32 + 1,
+        ColorMono10_Gap6 = ColorMono10,
+        ColorMono12,
+        ColorMono12_Gap4 = ColorMono12,
+        U12 = ColorMono12,
+        ColorMono14,
+        ColorMono14_Gap2 = ColorMono14,
+        Color15,
+        SpiricIP,
     }
 
     /// <summary>
@@ -192,12 +232,50 @@ namespace Fenreria.Interfaces
 
         // The name that 039's metadata keys use for a step that was not asked for.
         Nothing = NotOn,
+
+        // The names that 033's processor, smear and blooming correction use: a step that was not
+        // asked for, one that was applied, and the reason a stored frame (ultracal, reference) did
+        // not match the frame and was not applied.
+        None = NotOn,
+        Applied = Done,
+        Completed = Done,
+        Processed = Done,
+        Ultracaled = Done,
+        Ultracal = Done,
+        Reference = Done,
+        GainCorrect = Done,
+        Gamma = Done,
+        BadPixelCorrect = Done,
+        NotProcessed = NotDone,
+        AutoX = NotDoneAutoX,
+        FrameSize = NotDoneSize,
+        FrameOffset = NotDoneLocation,
+        Gain = NotDoneGain,
+        Exposure = NotDoneExposure,
+        NBB = NotDoneBlackLevel,
+        Bpp = NotDoneBitsPerPixel,
+        Binning = NotDoneBinning,
+        Encoding = NotDoneBitEncoding,
+        FrameRate = NotDoneFrameRate,
+        Lens = NotDoneLens,
+
+        // What 033's exposure and gain calculator and its AutoX report of a step: the peak is in
+        // range, exposure or gain was set, one of them changed, no calculator is there, the black
+        // level is being moved.
+        Default = NotDonePyrocam + 1,
+        Manual,
+        ExposureChanged,
+        GainChanged,
+        NotFullInRange,
+        LowLightConditions,
     }
 
     public enum RawFrameOptions
     {
         None,
         FileConsoleFrame,
+        // A colour frame of 24 bit pixels, which 033's processor takes as 32 bit data.
+        Color24,
     }
 
     /// <summary>

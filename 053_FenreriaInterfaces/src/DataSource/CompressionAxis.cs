@@ -7,6 +7,12 @@ namespace Fenreria.Interfaces.DataSource
     {
         X,
         Y,
-        NONE
+        NONE,
+
+        // The names that 033's processor uses: compressing vertically removes columns (along X),
+        // horizontally rows (along Y).
+        Vertical = X,
+        Horizontal = Y,
+        None = NONE,
     }
 }

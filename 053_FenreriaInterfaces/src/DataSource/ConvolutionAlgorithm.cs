@@ -10,6 +10,10 @@ namespace Fenreria.Interfaces.DataSource
         LPF1_5X5,
         LPF1_7X7,
         LPF2_3X3,
-        LPF3_3X3
+        LPF3_3X3,
+
+        // The names under which 033's processor, ultracal and gain table turn filtering off.
+        None = LPF_None,
+        Disabled = LPF_None,
     }
 }

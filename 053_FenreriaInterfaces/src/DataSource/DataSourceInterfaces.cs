@@ -55,7 +55,15 @@ namespace Fenreria.Interfaces.DataSource
         /// <summary>
         /// A consumer that takes frames without asking for them to be computed (039's single frame grabber).
         /// </summary>
-        Ignore
+        Ignore,
+
+        // The names that 033's capture sorts its frame computers by, and those of the computers
+        // that take every frame (exposure and gain setup) or compute with the display (ultracal).
+        Regular = FRAME,
+        Results = RESULT,
+        Display = DISPLAY,
+        NoPriority = FRAME,
+        Preview = DISPLAY,
     }
 
     /// <summary>
@@ -85,8 +93,13 @@ namespace Fenreria.Interfaces.DataSource
         CONTROLS_RIBBON_SOURCE_RESIDENT,
         MASTER_SLAVE_RIBBON_PANEL,
         LICENSE_RIBBON_PANEL,
-        FRAME_FORMAT_RIBBON_PANEL
-        
+        FRAME_FORMAT_RIBBON_PANEL,
+
+        // The keys under which the data source manager (086) offers its source and capture panels.
+        SOURCE_SELECT_CONNECT,
+        SOURCE_SELECT_CONNECT_RIBBON,
+        CAPTURE_RIBBON,
+        CAPTURE,
     }
 
     /// <summary>
@@ -105,7 +118,11 @@ namespace Fenreria.Interfaces.DataSource
         VIDEO_TRIGGER,
         AUTOX,
         SMEAR_CORRECTION,
-        BLOOMING_CORRECTION
+        BLOOMING_CORRECTION,
+
+        // The crop states that a minimal setup leaves as they are (086).
+        CROP,
+        CROP_RECTANGLE,
     }
 
     /// <summary>
@@ -135,6 +152,12 @@ namespace Fenreria.Interfaces.DataSource
     {
         Ultracal,
         Reference,
-        GainCorrect
+        GainCorrect,
+
+        // The names that 033's reference subtraction and multi-channel processor and ultracal use.
+        NegativeFrame = Ultracal,
+        ReferenceFrame = Reference,
+        ReferenceForSubtraction = Reference,
+        GainCorrectionFrame = GainCorrect,
     }
 }

@@ -11,6 +11,9 @@ namespace Fenreria.Interfaces.DataSource
 	{
 		WAVELENGTH
 		, ENABLED
+		// The names under which 033's BloomingCorrectionEnabler keeps its state.
+		, WaveLength
+		, Enabled
 	}
 
 	public interface IBloomingCorrectionEnabler : IPersistent, ISupportServerChange

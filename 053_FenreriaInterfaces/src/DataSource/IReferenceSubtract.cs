@@ -12,5 +12,7 @@ namespace Fenreria.Interfaces.DataSource
     /// <summary>
     /// None is 0, and is therefore the default value of the enum.
     /// </summary>
-    public enum ReferenceSubtraction { None, Current, Gauss }
+    public enum ReferenceSubtraction { None, Current, Gauss,
+        // The name that 033's reference subtraction uses.
+        Gaussian = Gauss }
 }

@@ -6,7 +6,9 @@ namespace Fenreria.Interfaces.DataSource
 	/// <summary>
 	/// SINGLE, ROW and COLUMN take values 0, 1 and 2 in that order.
 	/// </summary>
-	public enum SWBadPixelCorrectionMode { SINGLE, ROW, COLUMN }
+	public enum SWBadPixelCorrectionMode { SINGLE, ROW, COLUMN,
+		// The names that 033's software bad pixel correction uses.
+		PixelMode = SINGLE, RowMode = ROW, ColumnMode = COLUMN }
 	
 	/// <summary>
 	/// List of bad pixels for software correction. Changes are kept only after PersistPixelList, or

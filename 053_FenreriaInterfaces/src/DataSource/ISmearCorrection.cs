@@ -7,7 +7,9 @@ namespace Fenreria.Interfaces.DataSource
     /// </summary>
     public enum SmearCorrectionDirection { VERTICAL, HORIZONTAL,
         // A frame that was not smear corrected (039's frame metadata keys).
-        None }
+        None,
+        // The names that 033's smear correction and line fits use.
+        Vertical = VERTICAL, Horizontal = HORIZONTAL }
 
     /// <summary>
     /// Turns smear correction on or off and sets its direction.

@@ -7,7 +7,10 @@ namespace Fenreria.Interfaces.DataSourceManager
     /// <summary>
     /// Paused is 0, so it is the default value of an unset status.
     /// </summary>
-    public enum DataSourceStatus { Paused, Running, Unavailable }
+    public enum DataSourceStatus { Paused, Running, Unavailable,
+        // The names that 033's consumer sets and its ultracal and exposure setup read: no source is
+        // online, or one is there and not running.
+        Offline = Unavailable, Ready = Paused, Stopped = Paused }
 
     /// <summary>
     /// Starts and stops the source. Exception holds the error raised by the source.

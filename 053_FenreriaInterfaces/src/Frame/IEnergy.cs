@@ -38,7 +38,9 @@ namespace Fenreria.Interfaces.Frame
     /// </summary>
     public enum EnergySource { NONE = 0, POWER_METER, INTERPOLATED,
         // The names that 039's energy uses; it reads the upper case ones of older files as these.
-        Unknown = NONE, PowerMeter = POWER_METER, UserEntered = INTERPOLATED }
+        Unknown = NONE, PowerMeter = POWER_METER, UserEntered = INTERPOLATED,
+        // The names that a source (033's RawDataSourceBase) stamps its frames with.
+        NoPowerMeterReadingAvailable = NONE, PowerMeterReadingAvailable = POWER_METER }
 
 
     public interface IEnergy

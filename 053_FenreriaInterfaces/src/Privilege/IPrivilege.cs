@@ -15,11 +15,6 @@ namespace Fenreria.Interfaces.Privilege
     {
         IPrivilegeDictionary GetPrivilege();
         
-        /// <summary>
-        /// Fills the dictionary passed by ref, unlike the overload that returns a new one.
-        /// </summary>
-        void GetPrivilege(ref IPrivilegeDictionary privileges);
-        
         void SetPrivilege(IPrivilegeDictionary privilege);
         
         bool GetEnabled(ApplicationTypes applicationType, string panel);

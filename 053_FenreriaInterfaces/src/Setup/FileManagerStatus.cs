@@ -49,5 +49,10 @@ namespace Fenreria.Interfaces.Setup
         StatesAreDifferent,
         DFANoFrames,
         ParamInvalid,
+
+        // The names that 033's source selection gives a failed connection and a USB3 camera on a
+        // USB2 port.
+        FILE_OPEN_FAILED = DS_ERROR,
+        USB3_IN_USB2 = USB_SPEED,
     }
 }

@@ -14,5 +14,11 @@ namespace Fenreria.Interfaces.Setup
         Default,
         UserSaved,
         File,
+
+        // The names that the data source manager (086) reads: a setup of all parts restores the
+        // source, one of the source part keeps crop and capture, one without it (BG) no source state.
+        NORMAL = ALL,
+        MINIMAL = SOURCE,
+        STANDALONE = BG,
     }
 }
