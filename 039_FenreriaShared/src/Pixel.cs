@@ -6,18 +6,18 @@ namespace Fenreria.Shared
   /// A pixel position with value equality on X and Y.
   /// </summary>
   [System.Serializable]
-  public class BadPixel : IPixel
+  public class Pixel : IPixel
   {
     private int _x;
     private int _y;
 
-    public BadPixel()
+    public Pixel()
     {
       _x = 0;
       _y = 0;
     }
 
-    public BadPixel(int X, int Y)
+    public Pixel(int X, int Y)
     {
       _x = X;
       _y = Y;
@@ -54,7 +54,7 @@ namespace Fenreria.Shared
       }
     }
 
-    public static bool operator ==(BadPixel one, BadPixel two)
+    public static bool operator ==(Pixel one, Pixel two)
     {
       // Covers the same instance and both sides being null. The object casts below avoid recursing
       // into this operator.
@@ -71,7 +71,7 @@ namespace Fenreria.Shared
       return ((one.X == two.X) && (one.Y == two.Y));
     }
 
-    public static bool operator !=(BadPixel one, BadPixel two)
+    public static bool operator !=(Pixel one, Pixel two)
     {
       return !(one == two);
     }
@@ -90,11 +90,11 @@ namespace Fenreria.Shared
 
     public override bool Equals(object obj)
     {
-      if (!(obj is BadPixel))
+      if (!(obj is Pixel))
       {
         return false;
       }
-      return (this == ((BadPixel)obj));
+      return (this == ((Pixel)obj));
     }
 
     /// <summary>

@@ -14,6 +14,9 @@ namespace Fenreria.Shared
         /// 0x1f sets bits beyond Copy, Write and Read together.
         /// </summary>
         AllAccess = 0x1f,
+        // The names that 033's processors read frames with.
+        FILE_MAP_READ = Read,
+        FileMapRead = Read,
     }
 
     internal enum AccessBits : uint

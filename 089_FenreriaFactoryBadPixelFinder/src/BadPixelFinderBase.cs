@@ -55,14 +55,14 @@ namespace Fenreria.Factory.BadPixelFinder
             Finding = false;
         }
 
-        public List<BadPixel> GetBadPixels()
+        public List<Pixel> GetBadPixels()
         {
             // IndexToPixel returns null before any frame arrives, so the list can hold nulls at
             // that point.
             return BadIndexes.Select(IndexToPixel).ToList();
         }
 
-        public BadPixel IndexToPixel(int index)
+        public Pixel IndexToPixel(int index)
         {
             if (_frame == null)
                 return null;
@@ -73,7 +73,7 @@ namespace Fenreria.Factory.BadPixelFinder
             var x = (index % _frame.Width) + _frame.OffsetX;
             var y = (_frame.Height - (index / _frame.Width)) - 1 + _frame.OffsetY;
 
-            return new BadPixel(x, y);
+            return new Pixel(x, y);
         }
 
         public virtual void ReceiveFrame(IFrame frame)
