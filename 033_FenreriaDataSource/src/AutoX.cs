@@ -1,6 +1,5 @@
 using System;
 using EvsaLix.Configuration;
-using EvsaLix.Interfaces.ScriptingWrapper;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.ConsoleService;
 using Fenreria.Interfaces.DataServer;

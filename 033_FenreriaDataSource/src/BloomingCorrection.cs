@@ -23,9 +23,9 @@ public class BloomingCorrection : IBloomingCorrection, IPersistent, ISupportServ
     {
         // (1, 0) is an empty range, so correction is unavailable until real limits are set.
         WavelengthLimits = (1, 0);
-        Wavelength = WavelengthLimits.minValue;
+        Wavelength = WavelengthLimits.min;
     }
-    public (int minValue, int maxValue) WavelengthLimits
+    public (int min, int max) WavelengthLimits
     {
         get
         {
@@ -53,7 +53,7 @@ public class BloomingCorrection : IBloomingCorrection, IPersistent, ISupportServ
         }
         set
         {
-            CorrectionIsAvailable = value >= WavelengthLimits.minValue && value <= WavelengthLimits.maxValue;
+            CorrectionIsAvailable = value >= WavelengthLimits.min && value <= WavelengthLimits.max;
             // Leaving the range forces correction off.
             if (Enabled && !CorrectionIsAvailable)
             {

@@ -31,10 +31,10 @@ namespace Fenreria.DataSource
       // A one-second interval makes the count reported on each tick a frames-per-second rate.
       _timer= new System.Timers.Timer(1000);
 
-      var captureManagerObject = CoreObs.GetInterfaceX(DataSourceInterfaces.CaptureManager.ToString());
+      var captureManagerObject = CoreObs.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString());
       var frameComputers = captureManagerObject as IManageFrameComputers;
       frameComputers.AddFrameComputer(this);
-      var dataSourceObject = CoreObs.GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString());
+      var dataSourceObject = CoreObs.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString());
       var ssr = new SourceStartStopChangeRouter();
       ssr.SourceStatusChange += UpdateStatus;
       var dataSourceAsUpdatable = dataSourceObject as ISourceStartStop;

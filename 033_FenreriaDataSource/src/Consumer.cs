@@ -169,7 +169,7 @@ namespace Fenreria.DataSource
                         var myDataSource =
                             (ISupportServerChange)
                             _rawDataSourceTrunk.GetInterfaceX(
-                                Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE);
+                                Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
                         myDataSource.AddCallback(_onlineRouter);
                         // Registration success is taken to mean the camera is online until the
                         // router reports otherwise.
@@ -190,11 +190,11 @@ namespace Fenreria.DataSource
                 // Licensed is the default. It only becomes false when the source exposes a
                 // licensing interface that rejects this application type.
                 _isDataSourceLicensed = true;
-                var rawDataSourceLicense = (IRawDataSourceLicense)_rawDataSourceTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.LICENSING);
+                var rawDataSourceLicense = (IRawDataSourceLicense)_rawDataSourceTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.LICENSING.ToString());
                 if (rawDataSourceLicense != null)
                 {
                     _isDataSourceLicensed = rawDataSourceLicense.IsLicensed(((IApplicationInfo)
-                        _rawDataSourceTrunk.GetInterfaceX(Interfaces.ApplicationInfo.ApplicationInfoInterfaces.APPLICATION_INFO)).ApplicationType);
+                        _rawDataSourceTrunk.GetInterfaceX(Interfaces.Applications.ApplicationInterfaces.ApplicationInfo.ToString())).ApplicationType);
                 }
             }
         }
@@ -270,7 +270,7 @@ namespace Fenreria.DataSource
                 // switch would not be suppressed.
                 if (_dsTrunk != null && !_addedDSChangeRouterToSSC)
                 {
-                    if (_dsTrunk.GetInterfaceX(SourceSelectConnectInterfaces.SOURCE_SELECT_CONNECT) is ISupportServerChange ssc)
+                    if (_dsTrunk.GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) is ISupportServerChange ssc)
                     {
                         _addedDSChangeRouterToSSC = ssc.AddCallback(_sscRouter);
                         if (!_addedDSChangeRouterToSSC)
@@ -355,7 +355,7 @@ namespace Fenreria.DataSource
                 {
                     var myDataSource =
                         _rawDataSourceTrunk.GetInterfaceX(
-                        Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE) as IRawDataSource;
+                        Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
                     var myFormat = myDataSource.CurrentFrameFormatName;
                 }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using EvsaLix;
 using Fenreria.Interfaces.ConsoleService;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;

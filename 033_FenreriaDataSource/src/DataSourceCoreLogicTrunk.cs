@@ -2,31 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Fenreria.TreePattern;
+using Fenreria.TreePattern.Interfaces;
 using Fenreria.Shared;
-using Fenreria.Shared.Base;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
-using Fenreria.Interfaces.DataImage;
 using Fenreria.Interfaces.Privilege;
-using Fenreria.Interfaces.Misc;
-using Fenreria.Interfaces.Global;
-using Fenreria.Interfaces.Plot;
 using Fenreria.Interfaces.Report;
 using Fenreria.Interfaces.ConsoleService;
-using Fenreria.Interfaces.Hardware;
 using Fenreria.Interfaces.PowerMeter;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.RawDataSource.Config;
-using Fenreria.Interfaces.StatusBar;
-using Fenreria.Interfaces.ExposureGainCalculation;
-using EvsaLix.Remoting;
-using Remoting;
 using EvsaLix.Diagnostics;
 using EvsaLix.Configuration;
-using Fenreria.Features.Messaging.Interfaces;
 using EvsaLix.Application;
-using Fenreria.Features.Messaging.DataModel;
 using Fenreria.Remoting;
+using Fenreria.Privileges;
 
 namespace Fenreria.DataSource
 {
@@ -59,27 +49,27 @@ namespace Fenreria.DataSource
             _bloomingCoordinator = new PointSpreadCoordinator(this);
         }
 
-        protected IManageFrameComputers FrameComputerManager => GetInterface<IManageFrameComputers>("FRAME_COMPUTER_MANAGER");
+        protected IManageFrameComputers FrameComputerManager => this.GetInterface<IManageFrameComputers>("FRAME_COMPUTER_MANAGER");
 
-        protected ISourceStartStop SourceStartStop => GetInterface<ISourceStartStop>("START_STOP_SOURCE");
+        protected ISourceStartStop SourceStartStop => this.GetInterface<ISourceStartStop>("START_STOP_SOURCE");
 
-        protected ISourceSelectConnect SourceSelectConnect => GetInterface<ISourceSelectConnect>("SOURCE_SELECT_CONNECT");
+        protected ISourceSelectConnect SourceSelectConnect => this.GetInterface<ISourceSelectConnect>("SOURCE_SELECT_CONNECT");
 
-        protected IFrameBuffer FrameBuffer => GetInterface<IFrameBuffer>("FRAMEBUFFER");
+        protected IFrameBuffer FrameBuffer => this.GetInterface<IFrameBuffer>("FRAMEBUFFER");
 
-        protected IProcessor Processor => GetInterface<IProcessor>("PROCESSOR");
+        protected IProcessor Processor => this.GetInterface<IProcessor>("PROCESSOR");
 
-        protected ICapture Capture => GetInterface<ICapture>("CAPTURE");
+        protected ICapture Capture => this.GetInterface<ICapture>("CAPTURE");
 
-        protected IConsumer Consumer => GetInterface<IConsumer>("CONSUMER");
+        protected IConsumer Consumer => this.GetInterface<IConsumer>("CONSUMER");
 
-        protected IAutoX AutoX => GetInterface<IAutoX>("AUTOX");
+        protected IAutoX AutoX => this.GetInterface<IAutoX>("AUTOX");
 
-        protected IVideoTrigger VideoTrigger => GetInterface<IVideoTrigger>("VIDEO_TRIGGER");
+        protected IVideoTrigger VideoTrigger => this.GetInterface<IVideoTrigger>("VIDEO_TRIGGER");
 
-        protected IUltracalNotification UltracalNotification => GetInterface<IUltracalNotification>("ULTRACAL_CLIENT");
+        protected IUltracalNotification UltracalNotification => this.GetInterface<IUltracalNotification>("ULTRACAL_CLIENT");
 
-        protected ISmearCorrection SmearCorrection => GetInterface<ISmearCorrection>("SMEAR_CORRECTOR");
+        protected ISmearCorrection SmearCorrection => this.GetInterface<ISmearCorrection>("SMEAR_CORRECTOR");
 
         private readonly PointSpreadCoordinator _bloomingCoordinator;
 
@@ -246,7 +236,7 @@ namespace Fenreria.DataSource
                 if (interfaceX == "POINT_SPREAD_COORDINATOR")
                     return _bloomingCoordinator;
 
-                if (interfaceX == DataSourceInterfaces.ExposureGainCalculator.ToString())
+                if (interfaceX == DataSourceInterfaces.EG_CALCULATOR.ToString())
                     _interfaceDict[interfaceX] = new ExposureGainCalculator(this);
             }
 

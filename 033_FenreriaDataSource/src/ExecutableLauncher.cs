@@ -51,7 +51,7 @@ namespace Fenreria.DataSource
             if (_trunk == null) throw new InvalidOperationException("No Fenreria.Process object was found in the trunk");
 
             var process = _trunk != null
-                              ? (_trunk as ISupportGetInterfaceX).GetInterfaceX(SysInterfaces.Process.ToString()) as IProcess
+                              ? (_trunk as ISupportGetInterfaceX).GetInterfaceX(SysInterfaces.PROCESS.ToString()) as IProcess
                               : new Process();
 
             // The trunk may hold no process interface, or one of another type, and both cases

@@ -40,16 +40,16 @@ namespace Fenreria.DataSource
 
             // The processor is required because software correction on/off state lives there; the
             // raw source trunk is optional and only adds trigger and camera correction listeners.
-            _processor = (IProcessor)trunk.GetInterfaceX(DataSourceInterfaces.Processor.ToString());
+            _processor = (IProcessor)trunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString());
 
 			if (_processor == null)
 				throw new InvalidOperationException("GainTable was unable to find the processor in the trunk");
 
-			var rawSourceTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrunk.ToString());
+			var rawSourceTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             if (rawSourceTrunk != null)
 			{
 				
-				var hTrigger = (ISupportServerChange)rawSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.Trigger.ToString());
+				var hTrigger = (ISupportServerChange)rawSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
 				if(hTrigger == null)
 					throw new InvalidOperationException("GainTable unable to find Trigger in RawDataSourceTrunk");
 
@@ -60,7 +60,7 @@ namespace Fenreria.DataSource
 				if (!hTrigger.AddCallback(tRouter))
 					throw new InvalidOperationException("GainTable unable to register for Trigger change events");
 
-				var hCorrect = (ISupportServerChange) rawSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.GainCorrection.ToString());
+				var hCorrect = (ISupportServerChange) rawSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.GAIN_CORRECTION.ToString());
 
 				if (hCorrect != null)
 				{
@@ -151,12 +151,12 @@ namespace Fenreria.DataSource
 			}
 			read.Close();
 
-			var dataSourceTrunk = (ICoreLogicTrunk)_trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrunk.ToString());
+			var dataSourceTrunk = (ICoreLogicTrunk)_trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
 			if (dataSourceTrunk == null)
 				throw new InvalidOperationException("GainTable was unable to find the raw data source trunk in the trunk");
 
-			var rawDataSource = (IRawDataSource)dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
+			var rawDataSource = (IRawDataSource)dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
 			if (rawDataSource == null)
 				throw new InvalidOperationException("Unable to get the raw data source");
@@ -186,12 +186,12 @@ namespace Fenreria.DataSource
 			get
 			{
 	
-				var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrunk.ToString());
+				var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
 				if (dataSourceTrunk == null)
 					throw new InvalidOperationException("GainTable was unable to find the raw data source trunk in the trunk");
 
-				var rawDataSource = (IRawDataSource) dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
+				var rawDataSource = (IRawDataSource) dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
 				if (rawDataSource == null)
 					return false;
@@ -199,11 +199,11 @@ namespace Fenreria.DataSource
 				var lens = rawDataSource.Lens;
 				rawDataSource.Lens = true; //use an unlensed frame for the data source
 
-				var fcm = (IManageFrameComputers) _trunk.GetInterfaceX(DataSourceInterfaces.FrameComputerManager.ToString());
+				var fcm = (IManageFrameComputers) _trunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString());
 				if (fcm == null)
 					throw new InvalidOperationException("GainTable was unable to find the Frame Computer Manager in the trunk");
 
-				var ssStop = (ISourceStartStop) _trunk.GetInterfaceX(DataSourceInterfaces.Status.ToString());
+				var ssStop = (ISourceStartStop) _trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString());
 				if (ssStop == null)
 					throw new InvalidOperationException("GainTable was unable to find SourceStartStop in the trunk");
 				var running = ssStop.Status == DataSourceStatus.Running;
@@ -254,9 +254,9 @@ namespace Fenreria.DataSource
 				if (_data == null)
 					return false;
 
-				var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrunk.ToString());
+				var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
-				var cc = (IPyrocamIVGainCorrection)dataSourceTrunk?.GetInterfaceX(RawDataSourceInterfaces.GainCorrection.ToString());
+				var cc = (IPyrocamIVGainCorrection)dataSourceTrunk?.GetInterfaceX(RawDataSourceInterfaces.GAIN_CORRECTION.ToString());
 				if (cc == null)
 					return false;
 
@@ -285,9 +285,9 @@ namespace Fenreria.DataSource
 				if (!value)  // not supported
 					return;
 
-				var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrunk.ToString());
+				var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 			
-				var cc = (IPyrocamIVGainCorrection) dataSourceTrunk?.GetInterfaceX(RawDataSourceInterfaces.GainCorrection.ToString());
+				var cc = (IPyrocamIVGainCorrection) dataSourceTrunk?.GetInterfaceX(RawDataSourceInterfaces.GAIN_CORRECTION.ToString());
 				var corrTbl = cc?.Table;
 				if (corrTbl == null)
 					return;
@@ -394,12 +394,12 @@ namespace Fenreria.DataSource
 				if (value && _data == null)
 					return;
 
-				var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrunk.ToString());
+				var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
 				if (dataSourceTrunk == null)
 					throw new InvalidOperationException("GainTable was unable to find the raw data source trunk in the trunk");
 
-				var cc = (IPyrocamIVGainCorrection)dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.GainCorrection.ToString());
+				var cc = (IPyrocamIVGainCorrection)dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.GAIN_CORRECTION.ToString());
 				if (cc == null)
 					throw new InvalidOperationException("Unable to find the gain correction object in the trunk");
 
@@ -420,12 +420,12 @@ namespace Fenreria.DataSource
 
 		public void SetValue(IPixel p, float correctionValue)
 		{
-			var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrunk.ToString());
+			var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
 			if (dataSourceTrunk == null)
 				throw new InvalidOperationException("GainTable was unable to find the raw data source trunk in the trunk");
 
-			var rawDataSource = (IRawDataSource) dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
+			var rawDataSource = (IRawDataSource) dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
 			if (rawDataSource == null)
 				throw new InvalidOperationException("Unable to get the raw data source");
@@ -468,12 +468,12 @@ namespace Fenreria.DataSource
 
 		public void Reset()
 		{
-			var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrunk.ToString());
+			var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
 			if (dataSourceTrunk == null)
 				throw new InvalidOperationException("GainTable was unable to find the raw data source trunk in the trunk");
 
-			var rawDataSource = (IRawDataSource) dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
+			var rawDataSource = (IRawDataSource) dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
 			if (rawDataSource == null)
 				throw new InvalidOperationException("Unable to get the raw data source");
@@ -499,12 +499,12 @@ namespace Fenreria.DataSource
 
 		public float GetCorrectionValue(IPixel p)
 		{
-			var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrunk.ToString());
+			var dataSourceTrunk = (ICoreLogicTrunk) _trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
 			if (dataSourceTrunk == null)
 				throw new InvalidOperationException("GainTable was unable to find the raw data source trunk in the trunk");
 
-			var rawDataSource = (IRawDataSource) dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
+			var rawDataSource = (IRawDataSource) dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
 			if (rawDataSource == null)
 				throw new InvalidOperationException("Unable to get the raw data source");

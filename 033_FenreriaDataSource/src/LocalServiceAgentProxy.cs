@@ -6,7 +6,7 @@ using Fenreria.Shared;
 
 namespace Fenreria.DataSource
 {
-	public class LocalServiceAgentProxy : IServiceAgent2
+	public class LocalServiceAgentProxy : IServiceAgent, IServiceAgent2
 	{
 		#region Fields
 
@@ -32,10 +32,10 @@ namespace Fenreria.DataSource
 		/// agent.
 		/// </summary>
 		Dictionary<string, DataServerStruct> IServiceAgent.GetDataServers
-			=> _consoleChannel.GetServiceAgent().GetDataServers;
+			=> ((IServiceAgent)_consoleChannel.GetServiceAgent()).GetDataServers;
 
 		object IServiceAgent.GetDataServer(string dsInfoString, string version)
-			=> _consoleChannel.GetServiceAgent().GetDataServer(dsInfoString, version);
+			=> ((IServiceAgent)_consoleChannel.GetServiceAgent()).GetDataServer(dsInfoString, version);
 
 		public IReadOnlyList<DataServerInstance> ActiveDataServers => _consoleChannel.GetServiceAgent().ActiveDataServers;
 

@@ -52,7 +52,7 @@ namespace Fenreria.DataSource
 
         protected IPowerMeter _powerMeter = null;
 
-        protected IApplicationInfo ApplicationInfo => _dsTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.App.ToString());
+        protected IApplicationInfo ApplicationInfo => _dsTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString());
         
 
 		#endregion
@@ -69,7 +69,7 @@ namespace Fenreria.DataSource
 			if (!SupportsPowerMeter) return;
 
 			///We need to register for powermeter_selectconnect changes because the current one may be disconnected when the DS is constructed
-			IPowerMeterSelectConnect pmSelect = _dsTrunk.GetInterfaceX(PowerMeterInterfaces.PowerMeterSelectConnect.ToString()) as IPowerMeterSelectConnect;
+			IPowerMeterSelectConnect pmSelect = _dsTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()) as IPowerMeterSelectConnect;
 			if (pmSelect == null)
 				throw new InvalidOperationException("No PowerMeterSelectConnect found in the trunk");
 
@@ -88,7 +88,7 @@ namespace Fenreria.DataSource
 		{
 			// The meter is fetched from the trunk on every change notification. It may be null if
 			// none is connected.
-			_powerMeter = (IPowerMeter)_dsTrunk.GetInterfaceX(PowerMeterInterfaces.PowerMeter.ToString());
+			_powerMeter = (IPowerMeter)_dsTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER.ToString());
 		}
 
 		#endregion
@@ -110,7 +110,7 @@ namespace Fenreria.DataSource
 		/// <returns></returns>
 		public virtual bool Connect(string serialNumber)
 		{
-			IRawDataSourceEnumerator rdsEnum = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSourceEnumerator.ToString()) as IRawDataSourceEnumerator;
+			IRawDataSourceEnumerator rdsEnum = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.ENUMERATOR.ToString()) as IRawDataSourceEnumerator;
 			IList<Interfaces.DataSource.IDSInfo> list = rdsEnum.EnumerateDataSources();
 			// Each entry is cast to DataSourceInfo, so the enumerator's items must be of that
 			// type.

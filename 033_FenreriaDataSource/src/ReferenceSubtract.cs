@@ -28,7 +28,7 @@ namespace Fenreria.DataSource
             // trunk cannot supply them yet; a missing interface throws on first access instead.
             _frameBuffer = new Lazy<IFrameBuffer>(() =>
             {
-                var frameBuffer = (IFrameBuffer)trunk.GetInterfaceX(DataSourceInterfaces.IFrameBuffer.ToString());
+                var frameBuffer = (IFrameBuffer)trunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
                 if (frameBuffer == null)
                 {
                     throw new ReferenceSubtractException("ReferenceSubtract was unable to locate the Framebuffer in the given trunk");
@@ -40,7 +40,7 @@ namespace Fenreria.DataSource
                                                                     var resultEngine =
                                                                         trunk.GetInterfaceX(
                                                                             ResultEngineInterfaces.
-                                                                                ResultEngine.ToString()) as
+                                                                                RESULT_ENGINE.ToString()) as
                                                                         ISupportGetInterfaceX;
                                                                     if (resultEngine == null)
                                                                     {
@@ -139,7 +139,7 @@ namespace Fenreria.DataSource
 
             // Casting to long truncates the height; a fitted 1234.7 becomes 1234.
             var height = (long)a;
-            var orient = resultEngine.GetInterfaceX(ResultEngineInterfaces.IIndicateOnAxis.ToString()) as IIndicateOnAxis ??
+            var orient = resultEngine.GetInterfaceX(ResultEngineInterfaces.OFF_AXIS_INDICATOR.ToString()) as IIndicateOnAxis ??
                          throw new ReferenceSubtractException("Unable to assertian orientation");
 
             // The rotation angle is used only when the engine reports off-axis; on axis it is
@@ -218,7 +218,7 @@ namespace Fenreria.DataSource
 
         private IResult GetResult(ISupportGetInterfaceX engine, string name)
         {
-            var retval = engine.GetInterfaceX(ResultEngineInterfaces.Result + "." + name) as IResult;
+            var retval = engine.GetInterfaceX(ResultEngineInterfaces.RESULT + "." + name) as IResult;
             if (retval == null)
             {
                 throw new InvalidOperationException("Reference subtract was unable to find the result: " + name);

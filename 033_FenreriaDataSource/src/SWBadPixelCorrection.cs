@@ -1,4 +1,3 @@
-using EvsaLix.Diagnostics.CodeContracts;
 using System;
 using System.IO;
 using System.Collections.Generic;

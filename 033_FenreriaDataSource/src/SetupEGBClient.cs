@@ -26,7 +26,7 @@ namespace Fenreria.DataSource
             _uniqueKey = Guid.NewGuid().ToString();
             _callbackImp = new ServerChangeCollection<ISetupEGBChange>();
             _coreObs = coreTrunk;
-            var dSource = _coreObs.GetInterfaceX(DataSourceInterfaces.DataSourceTrunk.ToString()) as ISupportServerChange;
+            var dSource = _coreObs.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ISupportServerChange;
             if (dSource == null)
             {
                 throw new SetupEGBException("SetupEGBClient is unable to register for Data Source changes");
@@ -43,7 +43,7 @@ namespace Fenreria.DataSource
 
         private void ConnectToServer()
         {
-            var dataServer = _coreObs.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+            var dataServer = _coreObs.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             if (dataServer == null)
             {
                 return;
@@ -53,7 +53,7 @@ namespace Fenreria.DataSource
             {
                 return;
             }
-            var egbServer = trunk.GetInterfaceX(RawDataSourceInterfaces.EGBServer.ToString()) as ISupportServerChange;
+            var egbServer = trunk.GetInterfaceX(RawDataSourceInterfaces.EGB_SERVER.ToString()) as ISupportServerChange;
             if (egbServer != null)
             {
                 egbServer.AddCallback(_sRouter);
@@ -82,7 +82,7 @@ namespace Fenreria.DataSource
             {
                 // Looked up again on every access, so a replaced frame buffer is always the one
                 // used.
-                var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.IFrameBuffer.ToString());
+                var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
                 if (fb == null)
                 {
                     throw new SetupEGBException("Frame Buffer unavailable");

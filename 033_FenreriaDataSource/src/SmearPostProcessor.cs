@@ -34,7 +34,7 @@ public class SmearPostProcessor : IPostProcessor, ISmearCorrection
             throw new ArgumentNullException($"{nameof(dsTrunk)}");
         }
 
-        _processor = _dsTrunk.GetInterfaceX(DataSourceInterfaces.PROCESSORIF_109.ToString()) as IProcessor;
+        _processor = _dsTrunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor;
         if(_processor is null)
         {
             throw new InvalidOperationException("SmearPostProcessor was unable to find the core processor");
@@ -136,8 +136,8 @@ public class SmearPostProcessor : IPostProcessor, ISmearCorrection
             // Vertical uses the column fit, horizontal the row fit; a missing fit throws and
             // leaves _direction already changed.
             _lineFit = _dsTrunk.GetInterfaceX(_direction == SmearCorrectionDirection.Vertical
-                                                  ? DataSourceInterfaces.COLUMNFITIF_141.ToString()
-                                                  : DataSourceInterfaces.ROWFITIF_140.ToString()) as ILineFit;
+                                                  ? DataSourceInterfaces.VERTICAL_LINE_FIT.ToString()
+                                                  : DataSourceInterfaces.HORIZONTAL_LINE_FIT.ToString()) as ILineFit;
             if(_lineFit is null)
             {
                 throw new InvalidOperationException("SmearPostProcessor was unable to find the line fit");

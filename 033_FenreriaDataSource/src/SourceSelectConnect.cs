@@ -126,7 +126,7 @@ namespace Fenreria.DataSource
 						dsInfo = dsInfo_data;
 						break;
 					case string stringData:
-						dsInfo = DataSourceInfo.FromString(stringData);
+						dsInfo = Shared.DataSourceInfo.FromString(stringData);
 						break;
 					case DSInfo dsInfo_legacy:
 						dsInfo = dsInfo_legacy;

@@ -6,7 +6,6 @@ using Fenreria.DataSource.Properties;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.Privilege;
-using Fenreria.Interfaces.RawDataSource.Gain;
 using Fenreria.Interfaces.Setup;
 using Fenreria.Shared;
 using Fenreria.Shared.Routers;
@@ -264,7 +263,7 @@ namespace Fenreria.DataSource
 				}
 			}
 
-			IPrivilegeHelper ph = _dataSourceCoreLogicTrunk.GetInterfaceX(ApplicationTypeInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
+			IPrivilegeHelper ph = _dataSourceCoreLogicTrunk.GetInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
 			if (ph != null)
 			{
 				foreach (string panel in _appPrivilege.Keys)
