@@ -27,7 +27,6 @@ using Fenreria.Result.UI;
 using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.Axes;
 using Arction.Wpf.Charting.SeriesXY;
-using Arction.Wpf.Charting.SeriesXY.ConstantLines;
 using Arction.Wpf.Charting.Views.ViewXY;
 using EvsaLix.Results.Translation;
 
