@@ -15,7 +15,6 @@ namespace Fenreria.Result.UI
   using EvsaLix.Configuration;
   using EvsaLix.Extensions;
   using Dev = DevComponents.WpfRibbon;
-  using Infragistics;
   using Infragistics.DragDrop;
   using Infragistics.Windows.DataPresenter;
   using Infragistics.Windows.DataPresenter.Events;
