@@ -9,7 +9,6 @@ using EvsaLix.UI.Ribbon;
 using EvsaLix.UI.Templating;
 using EvsaLix.UI.Views;
 
-using RibbonLib.Controls;
 
 using Fenreria.UI.Client.ViewModels;
 using RingCoreProfiler.Source.Vimba.UI.ViewModels;

@@ -8,7 +8,6 @@ using EvsaLix.UI;
 using EvsaLix.UI.Ribbon;
 using EvsaLix.UI.Templating;
 using EvsaLix.UI.Views;
-using RibbonLib.Controls;
 using Fenreria.UI.Client.ViewModels;
 using Fenreria.UI.Client.Templates;
 
