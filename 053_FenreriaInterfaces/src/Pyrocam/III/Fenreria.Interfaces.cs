@@ -967,6 +967,11 @@ namespace Fenreria.Interfaces.Report
 		REPORT_SAVER = 3,
 		REPORT_SETTINGS = 4,
 		REPORT_CREATOR = 5,
+
+		// The names that the report manager (013) keeps its trunk and its user interface under.
+		REPORT_UI = 6,
+		ReportCoreLogicTrunk = REPORT_TRUNK,
+		ReportAbstractGui = REPORT_UI,
 	}
 
 	/// <summary>
@@ -999,6 +1004,9 @@ namespace Fenreria.Interfaces.Report
 	public enum ReportStateNames : int
 	{
 		REPORT_TRUNK = 0,
+
+		// The name that the report manager (013) saves its trunk's state under.
+		ReportCoreLogicTrunk = REPORT_TRUNK,
 	}
 }
 
