@@ -19,6 +19,14 @@ namespace EvsaLix.Results.Translation
         CM = Centimeters,
         Inch = Inches,
         Mil = Mils,
+        // The names that the older setups' loader and the translators' unit conversions use.
+        pixels = Pixels,
+        microns = Microns,
+        millimeters = Millimeters,
+        centimeters = Centimeters,
+        meters = Meters,
+        inches = Inches,
+        mils = Mils,
     }
 
     /// <summary>
@@ -101,5 +109,9 @@ namespace EvsaLix.Results.Translation
         Beam = None,
         Energy = Joules,
         Power = Watts,
+        // The same under the names of the result engine's contracts and translators.
+        NONE = None,
+        ENERGY = Joules,
+        POWER = Watts,
     }
 }

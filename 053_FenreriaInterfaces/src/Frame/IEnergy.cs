@@ -38,7 +38,12 @@ namespace Fenreria.Interfaces.Frame
     /// </summary>
     public enum EnergySource { NONE = 0, POWER_METER, INTERPOLATED,
         // The names that 039's energy uses; it reads the upper case ones of older files as these.
-        Unknown = NONE, PowerMeter = POWER_METER, UserEntered = INTERPOLATED }
+        Unknown = NONE, PowerMeter = POWER_METER, UserEntered = INTERPOLATED,
+        // The names that the result engine's energy monitor uses for its source: none, a reading
+        // that the frame carries, a value the user entered (a calibration); and two sources that
+        // it treats apart (a fixed value, a pyroelectric camera that measures energy itself).
+        None = NONE, Frame = POWER_METER, User = INTERPOLATED, Calibrated = INTERPOLATED,
+        Fixed = INTERPOLATED + 1, PYROELECTRIC }
 
 
     public interface IEnergy

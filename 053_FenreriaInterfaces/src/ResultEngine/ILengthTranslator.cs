@@ -1,3 +1,5 @@
+using EvsaLix.Results.Translation;
+
 namespace Fenreria.Interfaces.ResultEngine
 {
   public interface ILengthTranslator : ITranslateResults, IScaleTranslator

@@ -8,13 +8,28 @@ namespace Fenreria.Interfaces.ResultEngine
     {
         RECTANGLE,
         ELLIPSE,
-        CURSOR
+        CURSOR,
+
+        // The names that the result engine's formats and line collections use (a cursor's lines
+        // are drawn for a circle).
+        Rectangle = RECTANGLE,
+        Rect = RECTANGLE,
+        Ellipse = ELLIPSE,
+        Circle = CURSOR,
     }
 
     public enum LimitingType
     {
         PARTITION,
         APERTURE,
-        CURSOR
+        CURSOR,
+
+        // The names that the result engine's formats use: the whole partition, an aperture, the
+        // line through a centre; and the regions sized by a beam width.
+        ShowAll = PARTITION,
+        Inclusive = APERTURE,
+        Center = CURSOR,
+        Width,
+        OneOverE2Width,
     }
 }

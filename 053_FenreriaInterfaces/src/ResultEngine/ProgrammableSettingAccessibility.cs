@@ -8,6 +8,9 @@ namespace Fenreria.Interfaces.ResultEngine
     {
         Normal,
         NormalNotSaved,
-        Advanced
+        Advanced,
+
+        // The result engine's name for a setting read and written as usual.
+        ReadWrite = Normal,
     }
 }
