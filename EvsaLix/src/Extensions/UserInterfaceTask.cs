@@ -1,0 +1,53 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+
+namespace EvsaLix.Extensions
+{
+    /// <summary>
+    /// Runs work on the program's user interface thread, the thread of WPF's application; where
+    /// there is no application (a console program, a test), on the calling thread.
+    /// </summary>
+    public static class UserInterfaceTask
+    {
+        public static UserInterfaceDispatcher OnMain { get; } = new UserInterfaceDispatcher();
+    }
+
+    public sealed class UserInterfaceDispatcher
+    {
+        /// <summary>
+        /// WPF's application, looked for among the loaded assemblies: this library stands below the
+        /// user interface, and runs where WPF is not (as 019's ServerChangeCollection finds it).
+        /// </summary>
+        private static Dispatcher ApplicationDispatcher
+        {
+            get
+            {
+                var wpf = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "PresentationFramework");
+                var application = wpf?.GetType("System.Windows.Application")?.GetProperty("Current")?.GetValue(null);
+                return (application as DispatcherObject)?.Dispatcher;
+            }
+        }
+
+        /// <summary>
+        /// Runs the asynchronous work on the user interface thread and waits for its result. Called
+        /// on that thread, it keeps the thread's messages going while it waits, so the work's own
+        /// continuations there can run.
+        /// </summary>
+        public T Invoke<T>(Func<Task<T>> work)
+        {
+            var dispatcher = ApplicationDispatcher;
+            if (dispatcher == null)
+                return work().GetAwaiter().GetResult();
+            if (!dispatcher.CheckAccess())
+                return dispatcher.Invoke(work).GetAwaiter().GetResult();
+
+            var task = work();
+            var frame = new DispatcherFrame();
+            task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+            Dispatcher.PushFrame(frame);
+            return task.GetAwaiter().GetResult();
+        }
+    }
+}
