@@ -21,6 +21,19 @@ namespace Fenreria.Interfaces.Exporting
         NO_FILE_NAME,
         NO_IMAGE,
         READ_ONLY,
+
+        // The names that export (088) gives them: ready is a good state; an image or a frame that
+        // is missing, a file that cannot be written, a base name that is a folder or whose files
+        // exist or are read-only, and frame buffer slot zero.
+        Ready = GOOD,
+        NoCamera = NO_IMAGE,
+        No3DData = NO_3D_WINDOW,
+        SaveError = BAD_FILE,
+        BadFileName = BASE_FILE_IS_DIRECTORY,
+        ExportFileExists = BASE_FILE_EXISTS,
+        ExportFileIsReadOnly = READ_ONLY,
+        NoFileName = NO_FILE_NAME,
+        FBIsZero = BAD_FRAME_NUM,
     }
 
     /// <summary>

@@ -43,7 +43,10 @@ namespace Fenreria.Interfaces.Frame
         // that the frame carries, a value the user entered (a calibration); and two sources that
         // it treats apart (a fixed value, a pyroelectric camera that measures energy itself).
         None = NONE, Frame = POWER_METER, User = INTERPOLATED, Calibrated = INTERPOLATED,
-        Fixed = INTERPOLATED + 1, PYROELECTRIC }
+        Fixed = INTERPOLATED + 1, PYROELECTRIC,
+        // The source that export (088) tells apart from all others: frames from it are not
+        // calibrated, so their values are written as counts.
+        Analog }
 
 
     public interface IEnergy

@@ -47,7 +47,11 @@ namespace Fenreria.Interfaces.Logger
         /// </summary>
         NONE,
         OVERWRITE,
-        APPEND
+        APPEND,
+
+        // The names that export (088) uses.
+        Overwrite = OVERWRITE,
+        Append = APPEND,
     }
 
     public enum LogSubscriptionModes
