@@ -15,6 +15,8 @@ using Fenreria.Interfaces.Logger;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Shared;
 using Fenreria.TreePattern.Interfaces;
+using EnergyMonitorSource = Fenreria.Interfaces.Frame.EnergySource;
+using IPETranslator = EvsaLix.Results.Translation.IPETranslator;
 
 namespace Fenreria.Export
 {
