@@ -353,10 +353,9 @@ namespace Fenreria.Export
                 lines.Data = this._currentFrame.Data;
                 lines.Direction = Orientation.Horizontal;
                 // The left edge of the first horizontal line becomes the column origin, so every
-                // vertical line below is padded relative to it and the CSV columns stay aligned
-                // with pixel X positions.
+                // horizontal line (a row of the file) is padded relative to it and the CSV columns
+                // stay aligned with pixel X positions.
                 int minX = (int)Math.Round(lines.Lines[0].Start.X);
-                lines.Direction = Orientation.Vertical;
                 int[] rawData = this._currentFrame.Data;
                 int dataWidth = this._currentFrame.Width;
                 foreach (ILineDef line in lines.Lines)
