@@ -36,7 +36,7 @@ namespace WebSupergoo.ABCpdf9
     /// <summary> A colour as text: red, green and blue from 0 to 255, apart by spaces or commas. </summary>
     public class XColor
     {
-        public XColor(string rgb = "0 0 0") => String = rgb;
+        internal XColor(string rgb = "0 0 0") => String = rgb;
 
         internal PdfSharp.Drawing.XColor Value { get; private set; }
 
@@ -125,7 +125,7 @@ namespace WebSupergoo.ABCpdf9
         }
     }
 
-    public class Doc : IDisposable
+    public class Doc
     {
         private const double PAGE_WIDTH = 612, PAGE_HEIGHT = 792;
 
@@ -304,7 +304,7 @@ namespace WebSupergoo.ABCpdf9
             save(Pdf);
         }
 
-        public void Dispose()
+        internal void Dispose()
         {
             foreach (var graphics in _graphics.Values)
                 graphics.Dispose();

@@ -90,9 +90,9 @@ namespace WebSupergoo.ABCpdf9.Drawing
             Width = width;
         }
 
-        public Color Color { get; }
+        internal Color Color { get; }
 
-        public double Width { get; }
+        internal double Width { get; }
     }
 
     public struct Color
