@@ -51,6 +51,11 @@ namespace EvsaLix.Extensions
             }
         }
 
+        /// <summary>
+        /// Ties the item to this object, as DisposeWith does.
+        /// </summary>
+        protected void AddDisposable(IDisposable disposable) => Own(disposable);
+
         internal void Own(IDisposable disposable)
         {
             lock (_owned)
@@ -73,6 +78,7 @@ namespace EvsaLix.Extensions
     /// </summary>
     public abstract class AsyncDisposableBase : IAsyncDisposable
     {
+        private readonly List<IDisposable> _owned = new List<IDisposable>();
         private int _disposed;
 
         public async ValueTask DisposeAsync()
@@ -86,9 +92,41 @@ namespace EvsaLix.Extensions
             GC.SuppressFinalize(this);
         }
 
+        /// <summary>
+        /// Disposes what was tied to the object with DisposeWith, in the reverse order of tying.
+        /// </summary>
         protected virtual ValueTask DisposeAsync(bool disposing)
         {
+            if (disposing)
+            {
+                IDisposable[] owned;
+                lock (_owned)
+                {
+                    owned = _owned.ToArray();
+                    _owned.Clear();
+                }
+
+                for (var i = owned.Length - 1; i >= 0; i--)
+                {
+                    owned[i].Dispose();
+                }
+            }
+
             return default;
+        }
+
+        internal void Own(IDisposable disposable)
+        {
+            lock (_owned)
+            {
+                if (_disposed == 0)
+                {
+                    _owned.Add(disposable);
+                    return;
+                }
+            }
+
+            disposable.Dispose();
         }
     }
 
@@ -98,6 +136,13 @@ namespace EvsaLix.Extensions
         /// Ties the item to the owner, which disposes it when it is disposed itself.
         /// </summary>
         public static T DisposeWith<T>(this T item, DisposableBase owner) where T : IDisposable
+        {
+            if (owner == null) throw new ArgumentNullException(nameof(owner));
+            owner.Own(item);
+            return item;
+        }
+
+        public static T DisposeWith<T>(this T item, AsyncDisposableBase owner) where T : IDisposable
         {
             if (owner == null) throw new ArgumentNullException(nameof(owner));
             owner.Own(item);
