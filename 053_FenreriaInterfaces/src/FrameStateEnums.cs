@@ -95,6 +95,8 @@ namespace Fenreria.Interfaces
 
         // The names that 039's frame uses: its pixels as ints, or as a TIFF bitmap.
         RawData = IntegerArray,
+        // The second program's frame export (018): frames stored as their pixels, not as TIFF.
+        Binary = IntegerArray,
         Bitmap = Tiff,
     }
 

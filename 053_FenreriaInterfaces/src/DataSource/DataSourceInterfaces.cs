@@ -55,7 +55,11 @@ namespace Fenreria.Interfaces.DataSource
         /// <summary>
         /// A consumer that takes frames without asking for them to be computed (039's single frame grabber).
         /// </summary>
-        Ignore
+        Ignore,
+
+        // The names that the second program's client (018) uses: a display's frames, a result's.
+        Low = DISPLAY,
+        Normal = RESULT
     }
 
     /// <summary>

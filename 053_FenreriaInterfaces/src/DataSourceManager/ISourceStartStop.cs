@@ -7,7 +7,17 @@ namespace Fenreria.Interfaces.DataSourceManager
     /// <summary>
     /// Paused is 0, so it is the default value of an unset status.
     /// </summary>
-    public enum DataSourceStatus { Paused, Running, Unavailable }
+    public enum DataSourceStatus
+    {
+        Paused,
+        Running,
+        Unavailable,
+
+        // The names that the second program's client (018, 022) uses.
+        Started = Running,
+        Capturing = Running,
+        NotCapturing = Paused
+    }
 
     /// <summary>
     /// Starts and stops the source. Exception holds the error raised by the source.

@@ -22,5 +22,15 @@ namespace Fenreria.Interfaces.ResultEngine
     EpsaProg = SAProg,
     None,
     SecondMoment,
+    // The bases of the second program's result engine, as its client (018) names them; its knife edge and percent
+    // clip are the programmable ones above.
+    StandardDeviation,
+    Separated4Sigma,
+    SeparatedDerivative,
+    KnifeEdgeX,
+    KnifeEdgeY,
+    ThresholdClip,
+    KnifeEdge = KnifeEdgeProg,
+    PercentClip = SAProg,
   }
 }

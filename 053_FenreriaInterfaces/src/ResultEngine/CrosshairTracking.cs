@@ -18,6 +18,10 @@ namespace Fenreria.Interfaces.ResultEngine
         Disabled = DISABLED,
         Peak = PEAK,
         Manual = MANUAL,
-        Centroid = CENTROID
+        Centroid = CENTROID,
+
+        // The second program's client (018): no tracking, or following the beam on each frame.
+        None = DISABLED,
+        Auto = PEAK
     }
 }

@@ -11,6 +11,11 @@ namespace Fenreria.Interfaces.ResultEngine
     public interface IPartition : ILimit, ISupportServerChange
     {
         /// <summary>
+        /// Names the partition in the keys of its result engine interfaces ("AUTO_APERTURE.&lt;Id&gt;").
+        /// </summary>
+        string Id { get; }
+
+        /// <summary>
         /// Width of the partition, in pixels.  Note that this value may exceed the actual width of the frame.  In that case it will be 
         /// limited during use.
         /// </summary>

@@ -27,6 +27,10 @@ namespace Fenreria.Interfaces.ResultEngine
         CALIBRATION_OFFSETS,
         XOFFSET,
         YOFFSET,
-        FOCALPLANEOFFSET
+        FOCALPLANEOFFSET,
+
+        // The names that the second program's client (018) uses.
+        BeamWidthTypes = BEAM_WIDTH_BASIS,
+        KINFE_EDGE = KNIFE_EDGE
     }
 }

@@ -41,6 +41,10 @@ namespace Fenreria.Interfaces.ResultEngine
         PARTITION_DELTA_RESULT,
         SOURCE_START_STOP_MONITOR,
         CALCULATION_LOCKER,
-        LEGACY_ORIENTATION
+        LEGACY_ORIENTATION,
+
+        // The names that the second program's client (018) uses for the apertures of a partition.
+        AutoAperture = AUTO_APERTURE,
+        ManualAperture = MANUAL_APERTURE
     }
 }

@@ -41,6 +41,12 @@ namespace Fenreria.Interfaces.ResultEngine
         BLACKLEVEL_TRANSLATOR,
         WAVELENGTH_TRANSLATOR,
         TEMPERATURE_TRANSLATOR,
-        OBJECT_TRANSLATOR
+        OBJECT_TRANSLATOR,
+
+        // The names that the second program's client (018) uses.
+        Intensity = INTENSITY_TRANSLATOR,
+        CoordX = XCOORD_TRANSLATOR,
+        CoordY = YCOORD_TRANSLATOR,
+        Degree = DEGREE_TRANSLATOR
     }
 }
