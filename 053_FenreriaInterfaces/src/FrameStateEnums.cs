@@ -136,6 +136,9 @@ namespace Fenreria.Interfaces
 
         // The names that 039's frame and its metadata keys use.
         FrameData = DATA,
+        // The names that the second program's frame import (018) uses.
+        DataArray = DATA,
+        DataType = DATA_TYPE,
         Comment = COMMENT,
         DataSourceName = DATASOURCENAME,
         DataSourceSerialNumber = DATASOURCESERIALNUMBER,
@@ -194,6 +197,9 @@ namespace Fenreria.Interfaces
 
         // The name that 039's metadata keys use for a step that was not asked for.
         Nothing = NotOn,
+        // The names that the second program's calibration status (018) uses: not run yet, and under way.
+        Unknown = NotOn,
+        Busy = NotDone,
     }
 
     public enum RawFrameOptions

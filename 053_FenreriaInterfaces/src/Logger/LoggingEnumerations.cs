@@ -38,7 +38,16 @@ namespace Fenreria.Interfaces.Logger
     /// <summary>
     /// NONE is zero, so a default LogType means no log type is selected.
     /// </summary>
-    public enum LogType { NONE = 0, BINARY, NONBINARY, RESULTS, CURSOR, SUMMING, IMAGE2D, IMAGE3D }
+    public enum LogType { NONE = 0, BINARY, NONBINARY, RESULTS, CURSOR, SUMMING, IMAGE2D, IMAGE3D,
+
+        // The names that the second program's log configuration (018) uses.
+        BINARY_IMAGE = BINARY,
+        ASCII_IMAGE = NONBINARY,
+        RESULTS_ONLY = RESULTS,
+        CURSOR_ONLY = CURSOR,
+        SUMMING_ONLY = SUMMING,
+        IMAGE_2D = IMAGE2D,
+        IMAGE_3D = IMAGE3D }
 
     public enum LogFileAccessMode
     {

@@ -11,6 +11,10 @@ namespace Fenreria.Interfaces.ResultEngine
         /// </summary>
         CLIP_LEVEL,
         MULTIPLIER,
-        USE_PRIMARY_SECONDARY_AXES
+        USE_PRIMARY_SECONDARY_AXES,
+
+        // The names that the second program's client (018) uses.
+        LowClipThreshold = CLIP_LEVEL,
+        Multiplier = MULTIPLIER
     }
 }

@@ -26,6 +26,9 @@ namespace Fenreria.Interfaces.ResultEngine
         /// <summary>
         /// System could not determine pass/fail conditions
         /// </summary>
-        INCONCLUSIVE
+        INCONCLUSIVE,
+
+        // The name that the second program's result listeners (018) use for a result without limits.
+        NotApplicable = NOT_ENABLED
     }
 }

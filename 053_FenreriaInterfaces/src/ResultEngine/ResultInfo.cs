@@ -33,7 +33,10 @@ namespace Fenreria.Interfaces.ResultEngine
         DATE_TIME,
         OBJECT,
         STERADIAN,
-        BPP
+        BPP,
+
+        // The name that the second program's result listeners (018) use for results with an object value.
+        OValues = OBJECT
     }
 
     /// <summary>
