@@ -34,7 +34,7 @@ namespace EvsaLix.Configuration
         /// The stored value, or defaultValue when the key is missing. A value of another type
         /// throws InvalidCastException.
         /// </summary>
-        public static T GetValue<T>(this IPersistentStateDictionary state, string key, T defaultValue)
+        public static T GetValue<T>(this IPersistentStateDictionary state, string key, T defaultValue = default)
         {
             return state.ContainsKey(key) ? (T)state[key] : defaultValue;
         }
