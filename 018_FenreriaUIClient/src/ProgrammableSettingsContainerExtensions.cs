@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 
 
-using EvsaLix.Extensions.Validation;
 using EvsaLix.Results;
 using Fenreria.UI.Client.Results;
 using EvsaLix.UI.ViewModels;

@@ -1,5 +1,4 @@
 using EvsaLix.Extensions;
-using EvsaLix.Interfaces.Extensions;
 using Fenreria.Shared;
 using Fenreria.Shared.Routers;
 using Fenreria.TreePattern.Interfaces;

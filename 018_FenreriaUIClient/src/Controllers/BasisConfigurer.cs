@@ -8,8 +8,6 @@ using Fenreria.TreePattern.Interfaces;
 using System;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using EvsaLix.Interfaces.Configuration;
-using EvsaLix.Interfaces.Extensions;
 
 namespace Fenreria.UI.Client.Controllers
 {

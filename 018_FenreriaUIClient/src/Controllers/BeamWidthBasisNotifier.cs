@@ -1,7 +1,5 @@
 using EvsaLix.Configuration;
 using EvsaLix.Extensions;
-using EvsaLix.Interfaces.Configuration;
-using EvsaLix.Interfaces.Extensions;
 using EvsaLix.Results;
 using Fenreria.Interfaces.Events;
 using Fenreria.Interfaces.ResultEngine;

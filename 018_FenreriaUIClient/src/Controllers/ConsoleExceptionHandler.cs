@@ -1,5 +1,7 @@
 using EvsaLix;
 using EvsaLix.UI.UserInput;
+using EvsaLix.Extensions;
+using Application = EvsaLix.Application;
 using System;
 using System.Threading.Tasks;
 using EvsaLix.UI;
@@ -7,7 +9,6 @@ using Fenreria.Interfaces.ConsoleService;
 using Fenreria.Interfaces.DataServer;
 using System.IO;
 using System.Reactive.Linq;
-using EvsaLix.Interfaces.Extensions;
 using EvsaLix.UI.Icons;
 
 namespace Fenreria.UI.Client.Controllers

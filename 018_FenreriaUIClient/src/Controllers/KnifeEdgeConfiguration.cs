@@ -1,9 +1,6 @@
 using System;
 using System.Reactive.Linq;
 using EvsaLix.Extensions;
-using EvsaLix.Extensions.UI.Values;
-using EvsaLix.Extensions.Validation;
-using FluentValidation;
 
 namespace Fenreria.UI.Client.Controllers {
     /// <summary>

@@ -4,8 +4,6 @@ using System.Reactive.Subjects;
 using EvsaLix.Application;
 using EvsaLix.Extensions;
 using EvsaLix.UI.Controllers;
-using EvsaLix.Validation;
-using FluentValidation;
 using Fenreria.Interfaces.DataSource;
 using static Fenreria.Interfaces.RawDataSource.RawDataSourceInterfaces;
 using Fenreria.Interfaces.RawDataSource;

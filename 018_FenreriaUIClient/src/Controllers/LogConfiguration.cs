@@ -1,6 +1,7 @@
 using System;
 using Fenreria.Interfaces.Logger;
 using static Fenreria.Interfaces.Logger.LogType;
+using OverwriteMode = Fenreria.Interfaces.Logger.LogFileAccessMode;
 
 namespace Fenreria.UI.Client.Controllers
 {

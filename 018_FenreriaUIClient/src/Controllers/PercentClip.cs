@@ -1,5 +1,4 @@
 using System;
-using Fenreria.Interfaces.Results;
 
 namespace Fenreria.UI.Client.Controllers
 {

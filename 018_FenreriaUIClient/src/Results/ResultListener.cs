@@ -5,6 +5,7 @@ using EvsaLix.Results;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Shared.ResultEngine;
 using Fenreria.TreePattern.Interfaces;
+using ResultType = Fenreria.Interfaces.ResultEngine.ResultType;
 
 namespace Fenreria.UI.Client.Results
 {

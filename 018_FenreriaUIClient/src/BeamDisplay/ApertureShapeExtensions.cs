@@ -1,0 +1,15 @@
+using EvsaLix.UI.BeamDisplay;
+using Fenreria.Interfaces.ResultEngine;
+
+namespace Fenreria.UI.Client.BeamDisplay
+{
+    public static class ApertureShapeExtensions
+    {
+        /// <summary>
+        /// How the beam display draws an aperture of the shape: squares and rectangles as rectangles, circles and
+        /// ellipses as ellipses.
+        /// </summary>
+        public static DisplayApertureType ToDisplayApertureType(this ApertureShape shape) =>
+            shape == ApertureShape.Circle || shape == ApertureShape.Ellipse ? DisplayApertureType.Ellipse : DisplayApertureType.Rectangle;
+    }
+}
