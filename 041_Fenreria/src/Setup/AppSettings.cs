@@ -1,6 +1,7 @@
 using EvsaLix.Extensions;
 using EvsaLix.Configuration;
 using Fenreria.Interfaces.Setup;
+using IAppSettings = Fenreria.Interfaces.Setup.IAppSettings;
 using Fenreria.Shared;
 using System;
 using System.Collections.Generic;
