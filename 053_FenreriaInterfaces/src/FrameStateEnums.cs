@@ -135,6 +135,8 @@ namespace Fenreria.Interfaces
 
         // The names that 039's frame uses: its pixels as ints, or as a TIFF bitmap.
         RawData = IntegerArray,
+        // The second program's frame export (018): frames stored as their pixels, not as TIFF.
+        Binary = IntegerArray,
         Bitmap = Tiff,
     }
 
@@ -174,6 +176,9 @@ namespace Fenreria.Interfaces
 
         // The names that 039's frame and its metadata keys use.
         FrameData = DATA,
+        // The names that the second program's frame import (018) uses.
+        DataArray = DATA,
+        DataType = DATA_TYPE,
         Comment = COMMENT,
         DataSourceName = DATASOURCENAME,
         DataSourceSerialNumber = DATASOURCESERIALNUMBER,
@@ -268,6 +273,9 @@ namespace Fenreria.Interfaces
         GainChanged,
         NotFullInRange,
         LowLightConditions,
+        // The names that the second program's calibration status (018) uses: not run yet, and under way.
+        Unknown = NotOn,
+        Busy = NotDone,
     }
 
     public enum RawFrameOptions

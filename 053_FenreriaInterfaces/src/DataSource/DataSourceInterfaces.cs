@@ -64,6 +64,9 @@ namespace Fenreria.Interfaces.DataSource
         Display = DISPLAY,
         NoPriority = FRAME,
         Preview = DISPLAY,
+        // The names that the second program's client (018) uses: a display's frames, a result's.
+        Low = DISPLAY,
+        Normal = RESULT
     }
 
     /// <summary>

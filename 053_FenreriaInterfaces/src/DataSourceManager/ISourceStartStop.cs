@@ -10,7 +10,9 @@ namespace Fenreria.Interfaces.DataSourceManager
     public enum DataSourceStatus { Paused, Running, Unavailable,
         // The names that 033's consumer sets and its ultracal and exposure setup read: no source is
         // online, or one is there and not running.
-        Offline = Unavailable, Ready = Paused, Stopped = Paused }
+        Offline = Unavailable, Ready = Paused, Stopped = Paused,
+        // The names that the second program's client (018, 022) uses.
+        Started = Running, Capturing = Running, NotCapturing = Paused }
 
     /// <summary>
     /// Starts and stops the source. Exception holds the error raised by the source.

@@ -3,7 +3,7 @@ using System;
 namespace Fenreria.Interfaces.ResultEngine
 {
     // The kind of value a result holds is EvsaLix.Results.ResultType, which the results and their
-    // libraries use; the older twin of it that stood here is gone (README).
+    // libraries use; the older twin of it that stood here is in ResultType.cs, out of the build (README).
 
     /// <summary>
     /// A Wrapper class. Wraps things like ResultChange, ResultItem, ResultChild, XyzResultalgorithm,
