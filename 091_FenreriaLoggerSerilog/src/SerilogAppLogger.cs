@@ -1,6 +1,5 @@
 using System;
 using Serilog;
-using Fenreria.Interfaces.Logger;
 using EvsaLix.Diagnostics;
 
 namespace Fenreria.Logger.Serilog

@@ -4,7 +4,6 @@ using System.IO;
 using Newtonsoft.Json;
 using Serilog;
 using Serilog.Core;
-using Fenreria.Interfaces.Logger;
 using EvsaLix.Diagnostics;
 using Fenreria.Interfaces.ResultEngine;
 using static System.Environment;
@@ -44,6 +43,12 @@ namespace Fenreria.Logger.Serilog
         public string LogName { get; }
 
         public ILogger Logger { get; }
+
+        /// <summary>
+        /// The factory's own logger for the program's parts, in the global context, as
+        /// SerilogFactory.SetDefaultFactory routes Serilog's static log.
+        /// </summary>
+        IAppLogger IAppLoggerFactory.Logger => new SerilogAppLogger(Logger.ForContext("SourceContext", "Global"));
 
         public bool SyncLogLevel
         {

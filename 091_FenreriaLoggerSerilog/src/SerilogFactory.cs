@@ -5,7 +5,6 @@ using Serilog.Core;
 using Serilog.Enrichers;
 using Serilog.Events;
 using Serilog.Filters;
-using Fenreria.Interfaces.Logger;
 using EvsaLix.Diagnostics;
 
 namespace Fenreria.Logger.Serilog
