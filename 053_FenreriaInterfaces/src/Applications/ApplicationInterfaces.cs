@@ -10,5 +10,11 @@ namespace Fenreria.Interfaces.Applications
 		APPLICATION_INFO,
 		// The name under which the data server (014) hands a source's trunk the application's description.
 		ApplicationInfo,
+
+		// The names that the logger (052) and its manager (035) use.
+		Application = MAIN_APPLICATION,
+		IAPPLICATION = MAIN_APPLICATION,
+		SA = MAIN_APPLICATION,
+		IAPPLICATIONINFO = APPLICATION_INFO,
 	}
 }

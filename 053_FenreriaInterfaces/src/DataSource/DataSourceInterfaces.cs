@@ -40,7 +40,15 @@ namespace Fenreria.Interfaces.DataSource
         BLOOMING_CORRECTION,
         BLOOMING_CORRECTOR,
         POINT_SPREAD_COORDINATOR,
-        EG_CALCULATOR
+        EG_CALCULATOR,
+
+        // The names that the logger (052) and its manager (035) use.
+        DataSourceTrunk = DATA_SOURCE_TRUNK,
+        IDATASOURCE = DATA_SOURCE_TRUNK,
+        FrameDataSource = DATA_SOURCE_TRUNK,
+        SD = DATA_SOURCE_TRUNK,
+        FrameBuffer = FRAMEBUFFER,
+        ISOURCESTARTSTOP = START_STOP_SOURCE,
     }
 
     /// <summary>
@@ -55,7 +63,10 @@ namespace Fenreria.Interfaces.DataSource
         /// <summary>
         /// A consumer that takes frames without asking for them to be computed (039's single frame grabber).
         /// </summary>
-        Ignore
+        Ignore,
+
+        // The name that the logger (052) uses: it takes each frame first.
+        HighestPriority = FRAME,
     }
 
     /// <summary>

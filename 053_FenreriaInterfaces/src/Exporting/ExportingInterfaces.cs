@@ -5,7 +5,11 @@ namespace Fenreria.Interfaces.Exporting
     /// </summary>
     public enum ExportingInterfaces
     {
-        EXPORTING
+        EXPORTING,
+
+        // The names that the logger's persisters (052) use.
+        Exporting = EXPORTING,
+        ExportingTrunk = EXPORTING,
     }
 
     /// <summary>

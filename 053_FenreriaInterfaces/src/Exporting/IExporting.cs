@@ -21,6 +21,22 @@ namespace Fenreria.Interfaces.Exporting
         NO_FILE_NAME,
         NO_IMAGE,
         READ_ONLY,
+
+        // The names that the logger's persisters (052) read.
+        NoError = GOOD,
+        FileInexDir = BAD_FILE,
+        FileNotExtes = BASE_FILE_EXISTS,
+        AlreadyExists = BASE_FILE_EXISTS,
+        FileExistReadOnly = READ_ONLY,
+        ReadOnlyFile = READ_ONLY,
+        NoFile = NO_FILE_NAME,
+        Logging = READ_ONLY + 1,
+        Running = Logging,
+        Opened,
+        Done,
+        RecordPointsNeeded,
+        DiskFull,
+        NotLicensed,
     }
 
     /// <summary>

@@ -11,11 +11,22 @@ namespace Fenreria.Interfaces.Logger
         LOGGER_SUBSCRIPTION,
         PARTITION_LOGGER,
         APP_LOGGER,
-        APP_LOGGER_FACTORY
+        APP_LOGGER_FACTORY,
+
+        // The names that the logger (052) and its manager (035) use; Logger is the program's application logger.
+        ILOGGER = LOGGER,
+        ILOGGERPERSISTERFACTORY = LOGGING_PERSISTER_FACTORY,
+        ILOGGERSUBSCRIPTION = LOGGER_SUBSCRIPTION,
+        IPARTITIONLOGGER = PARTITION_LOGGER,
+        Logger = APP_LOGGER,
+        LM = LOG_TRUNK,
     };
     public enum LoggerUIInterfaces
     {
-        CONTROLS_RIBBON_LOGGING//Ribboned UI version of logging controls.
+        CONTROLS_RIBBON_LOGGING,//Ribboned UI version of logging controls.
+
+        // The name that the logger manager (035) loads its user interface under.
+        LMUI = CONTROLS_RIBBON_LOGGING,
     };
     public enum LoggerPrivileges
     {
@@ -33,12 +44,29 @@ namespace Fenreria.Interfaces.Logger
         /// GOOD is zero, so a default LogStatus reads as success.
         /// </summary>
         GOOD, NO_FILE_NAME, INVALID_FILENAME, FILE_EXISTS,
-        READ_ONLY, CORRUPTION, FILE_IN_USE, NO_VALID_IMAGE
+        READ_ONLY, CORRUPTION, FILE_IN_USE, NO_VALID_IMAGE,
+
+        // The names that the logger (052) uses; a file that exists already is a matching file name found.
+        OK = GOOD,
+        NoFileName = NO_FILE_NAME,
+        InvalidName = INVALID_FILENAME,
+        MatchingFileNameFound = FILE_EXISTS,
+        FileOpen = FILE_IN_USE,
+        CanNotCreateFile = NO_VALID_IMAGE + 1,
+        FileClosed,
+        NonMatchingData,
     }
     /// <summary>
     /// NONE is zero, so a default LogType means no log type is selected.
     /// </summary>
-    public enum LogType { NONE = 0, BINARY, NONBINARY, RESULTS, CURSOR, SUMMING, IMAGE2D, IMAGE3D }
+    public enum LogType
+    {
+        NONE = 0, BINARY, NONBINARY, RESULTS, CURSOR, SUMMING, IMAGE2D, IMAGE3D,
+
+        // The names that the logger (052) uses: the binary log is the HDF5 data file, the non-binary one the ASCII image.
+        Binary = BINARY, HDF5 = BINARY, NonBinary = NONBINARY, Image = NONBINARY, Results = RESULTS,
+        Cursor = CURSOR, Summing = SUMMING, Image2D = IMAGE2D, Image3D = IMAGE3D,
+    }
 
     public enum LogFileAccessMode
     {
@@ -47,7 +75,18 @@ namespace Fenreria.Interfaces.Logger
         /// </summary>
         NONE,
         OVERWRITE,
-        APPEND
+        APPEND,
+
+        // The names that the logger (052) uses: a new file only (an existing one is an error), overwrite, or go on appending matching data.
+        AlwaysCreateNew = NONE,
+        ACCESS_ERROR = NONE,
+        Create = NONE,
+        OverWriteExistingFile = OVERWRITE,
+        Overwrite = OVERWRITE,
+        RecordFile = OVERWRITE,
+        MatchingDataOnlyWhenAcquiring = APPEND,
+        ACCESS_APPEND = APPEND,
+        SaveEach = APPEND,
     }
 
     public enum LogSubscriptionModes
@@ -55,7 +94,12 @@ namespace Fenreria.Interfaces.Logger
         /// <summary>
         /// CONTINUOUS is zero, so an unset mode logs continuously.
         /// </summary>
-        CONTINUOUS, NUM_FRAMES, TIMED
+        CONTINUOUS, NUM_FRAMES, TIMED,
+
+        // The names that the logging subscription (052) uses.
+        LOG_CONTINUOUS = CONTINUOUS,
+        LOG_NUM_FRAMES = NUM_FRAMES,
+        LOG_TIMED = TIMED,
     }
 
     public enum LogPassFailModes
@@ -63,6 +107,11 @@ namespace Fenreria.Interfaces.Logger
         /// <summary>
         /// OFF is zero, so pass/fail filtering is disabled by default.
         /// </summary>
-        OFF, PASS, FAIL
+        OFF, PASS, FAIL,
+
+        // The names that the logging subscription (052) uses; logging both is no filter.
+        LOG_PASSFAIL_BOTH = OFF,
+        LOG_PASSFAIL_PASS_ONLY = PASS,
+        LOG_PASSFAIL_FAIL_ONLY = FAIL,
     }
 }

@@ -5,7 +5,10 @@ namespace Fenreria.Interfaces.Privilege
 {
     public enum PrivilegeHelperInterfaces
     {
-        PRIVILEGE_HELPER
+        PRIVILEGE_HELPER,
+
+        // The name that the logger (052) uses.
+        IPRIVILEGEHELPER = PRIVILEGE_HELPER,
     }
 
     /// <summary>

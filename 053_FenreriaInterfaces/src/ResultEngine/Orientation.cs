@@ -13,5 +13,8 @@ namespace Fenreria.Interfaces.ResultEngine
 
         // The name that 039's line definition gives a horizontal line (along x).
         X = HORIZONTAL,
+
+        // The name that the logger's cursor persister (052) uses.
+        Vertical = VERTICAL,
     }
 }

@@ -41,6 +41,13 @@ namespace Fenreria.Interfaces.ResultEngine
         BLACKLEVEL_TRANSLATOR,
         WAVELENGTH_TRANSLATOR,
         TEMPERATURE_TRANSLATOR,
-        OBJECT_TRANSLATOR
+        OBJECT_TRANSLATOR,
+
+        // The names that the logger's persisters (052) use.
+        CameraPowerEnergy = PE_TRANSLATOR,
+        Translator = PE_TRANSLATOR,
+        RawResultNames = ENUMERATOR,
+        ResultEngine = RESULT_ENGINE,
+        RootLink = RESULT_ENGINE,
     }
 }
