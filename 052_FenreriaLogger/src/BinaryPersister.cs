@@ -128,13 +128,14 @@ namespace Fenreria.Logger
         /// <returns></returns>
         public PersisterStatus InitializeFile(IDictionary<string, object> header, LogFileAccessMode logFileAccessMode)
         {
-            // For an existing file that is not read-only, Overwrite gives FileExists and any other
-            // mode gives OK. A file that does not exist keeps the status from SetFileName.
+            // For an existing file that is not read-only, a new file only gives FileExists, while
+            // overwriting or appending gives OK. A file that does not exist keeps the status from
+            // SetFileName.
             if (System.IO.File.Exists(this._fileName))
             {
                 if (_status != PersisterStatus.ReadOnly)
                 {
-                    _status = logFileAccessMode != LogFileAccessMode.Overwrite ? PersisterStatus.OK : PersisterStatus.FileExists; // overwrite
+                    _status = logFileAccessMode != LogFileAccessMode.AlwaysCreateNew ? PersisterStatus.OK : PersisterStatus.FileExists; // overwrite
                 }
             }
 

@@ -97,10 +97,10 @@ namespace Fenreria.Logger
 
             // Index 0 is read twice, with Direction set to Vertical before the second read. Each
             // frame therefore appends two lines, and Direction stays Vertical afterwards.
-            tw.WriteLine(CreateLine(cursors.Lines[0]));
+            tw.WriteLine(CreateLine((IScanLine)cursors.Lines[0]));
             cursors.Direction = Orientation.Vertical;
 
-            tw.WriteLine(CreateLine(cursors.Lines[0]));
+            tw.WriteLine(CreateLine((IScanLine)cursors.Lines[0]));
 
             tw.Close();
 

@@ -11,10 +11,13 @@ using System.IO;
 using Fenreria.Interfaces.ResultEngine;
 using System.Collections.Immutable;
 using EvsaLix.Application;
+using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
+using Fenreria.Shared.Routers;
+using Fenreria.Shared.Routers.ResultEngine;
 using Fenreria.Shared.Routers.Result_Engine;
-using Fenreria.Interfaces.Results;
+using Fenreria.TreePattern;
 using EvsaLix.Configuration;
 
 namespace Fenreria.Logger
@@ -98,6 +101,75 @@ namespace Fenreria.Logger
         private IDSInfo _dsInfoBeforeOffline;
         private LogFileAccessMode _existingLogFileAccessMode;
         public string UniqueKey { get; }
+
+        #endregion
+
+        #region Constructor
+
+        /// <summary>
+        /// Finds the services of a run through the logger trunk: the application (its state heads
+        /// the binary file), the data source's frames and start/stop, the result engine's
+        /// partitions, start/stop monitor and end of processing, and the logger's own factory,
+        /// subscription and partition logger. Frames are written when the result engine has
+        /// finished with them.
+        /// </summary>
+        public Logger(ICoreLogicTrunk trunk)
+        {
+            UniqueKey = Guid.NewGuid().ToString();
+            _allowReceive = new ManualResetEvent(true);
+            _filesInitialized = new ManualResetEvent(true);
+            _callbackImp = new ServerChangeCollection<ILoggerChange>();
+            _recentFilesLock = new object();
+            _loggingIDs = new List<string>();
+
+            var application = trunk.GetInterfaceX(ApplicationInterfaces.IAPPLICATION.ToString()) as ISupportGetInterfaceX
+                ?? throw new InvalidOperationException("Logger is unable to get the application");
+            _beamGage = application as IPersistentUpdate;
+            _applicationInfo = trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.IAPPLICATIONINFO.ToString());
+            var dsTrunk = application.GetInterfaceX(DataSourceInterfaces.IDATASOURCE.ToString()) as ISupportGetInterfaceX
+                ?? throw new InvalidOperationException("Logger is unable to get the data source");
+            _frameComputerManager = dsTrunk.GetInterface<IManageFrameComputers>(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString());
+            _sourceStartStop = dsTrunk.GetInterface<ISourceStartStop>(DataSourceInterfaces.ISOURCESTARTSTOP.ToString());
+            _sourceSelectConnect = dsTrunk.GetInterface<ISourceSelectConnect>(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString());
+            var resultEngine = application.GetInterfaceX(ResultEngineInterfaces.IRESULTENGINE.ToString()) as ISupportGetInterfaceX
+                ?? throw new InvalidOperationException("Logger is unable to get the result engine");
+            _partitionManager = resultEngine.GetInterface<IPartitionManager>(ResultEngineInterfaces.PartitionManager.ToString());
+            _sourceStartStopMonitor = resultEngine.GetInterface<ISourceStartStopMonitor>(ResultEngineInterfaces.SOURCE_START_STOP_MONITOR.ToString());
+            if (_frameComputerManager == null || _sourceStartStop == null || _partitionManager == null || _sourceStartStopMonitor == null)
+            {
+                throw new InvalidOperationException("Logger is unable to find the frame computers, start/stop, partitions or start/stop monitor");
+            }
+
+            _settingsHelper = trunk.GetInterfaceX(PersisterInterfaces.SETTINGS_HELPER.ToString()) as ISettingsHelper;
+            var recentFiles = new List<string>();
+            _settingsHelper?.ReadStringList("Recent_LogFileList", recentFiles);
+            _recentLogFiles = ImmutableList.CreateRange(recentFiles);
+
+            _loggingPersisterFactory = trunk.GetInterface<ILoggingPersisterFactory>(LoggerInterfaces.ILOGGERPERSISTERFACTORY.ToString());
+            _lSubscription = trunk.GetInterface<ILoggerSubscription>(LoggerInterfaces.ILOGGERSUBSCRIPTION.ToString());
+            _partitionLogger = trunk.GetInterface<IPartitionLogger>(LoggerInterfaces.IPARTITIONLOGGER.ToString());
+
+            _sourceStartStopRouter = new SourceStartStopMonitorChangeRouter();
+            _sourceStartStopRouter.StatusChange += SourceStatusChanged;
+
+            var partitionRouter = new PartitionLoggingChangeRouter();
+            partitionRouter.PartitionLoggingChange += PartitionLoggingChange;
+            if (!((ISupportServerChange)_partitionLogger).AddCallback(partitionRouter))
+            {
+                throw new InvalidOperationException("Logger unable to register for partition logging events");
+            }
+            ((ISupportServerChange)_partitionLogger).EventRefresh(partitionRouter);
+
+            var processingRouter = new ResultProcessingChangeRouter();
+            processingRouter.ProcessingFinish += ProcessingFinished;
+            var processorMonitor = resultEngine.GetInterfaceX(ResultEngineInterfaces.PROCESSOR_MONITOR.ToString()) as ISupportServerChange;
+            if (processorMonitor == null || !processorMonitor.AddCallback(processingRouter))
+            {
+                throw new InvalidOperationException("Logger unable to register for the end of result processing");
+            }
+
+            _lSubscription.RegisteredLogger = this;
+        }
 
         #endregion
 
@@ -464,7 +536,7 @@ namespace Fenreria.Logger
             {
                 Type = LogType.Binary;
                 InitFile(_binaryPersister,
-                         _beamGage.GetState(),
+                         (IDictionary<string, object>)_beamGage.GetState(),
                          BinaryFileName + DATA_FILE_EXTENSION);
 
 

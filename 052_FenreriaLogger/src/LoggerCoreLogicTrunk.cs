@@ -1,3 +1,4 @@
+using System;
 using EvsaLix.Application;
 using EvsaLix.Extensions;
 using Fenreria.Interfaces.Applications;
@@ -84,6 +85,11 @@ namespace Fenreria.Logger
             return _userPrivilege;
         }
 
+        public void GetPrivilege(ref IPrivilegeDictionary privileges)
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// Creates the Default Application Privileges
         /// </summary>
@@ -118,7 +124,7 @@ namespace Fenreria.Logger
                 _userPrivilege = new PrivilegeDictionary();
                 // One empty user entry per application key means SetPrivilege can always index
                 // _userPrivilege by any application key.
-                foreach (var key in _appPrivilege.Keys)
+                foreach (string key in _appPrivilege.Keys)
                 {
                     _userPrivilege[key] = new PrivilegeDictionary();
                 }
@@ -138,7 +144,7 @@ namespace Fenreria.Logger
             {
                 // Only keys the application defines are copied. Extra keys in the incoming
                 // dictionary are ignored, and keys it lacks keep their current user value.
-                foreach (var key in _appPrivilege.Keys)
+                foreach (string key in _appPrivilege.Keys)
                 {
                     if (privilege.ContainsKey(key))
                     {
@@ -156,7 +162,7 @@ namespace Fenreria.Logger
             }
             // Requesting the helper through GetInterfaceX creates and registers it on first use.
             var authChecker = GetInterfaceX(PrivilegeHelperInterfaces.IPRIVILEGEHELPER.ToString()) as IPrivilegeHelper;
-            foreach (var key in _appPrivilege.Keys)
+            foreach (string key in _appPrivilege.Keys)
             {
                 // With no helper available, every privilege key is treated as authorized.
                 var authorized = true;
@@ -191,6 +197,11 @@ namespace Fenreria.Logger
                 //Ignore the error if the panel is not defined.
             }
             return true;
+        }
+
+        public bool GetEnabled(ApplicationTypes applicationType, String panel)
+        {
+            throw new NotImplementedException();
         }
         #endregion
     }

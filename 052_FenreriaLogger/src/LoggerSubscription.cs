@@ -1,3 +1,4 @@
+using EvsaLix.Extensions;
 using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;

@@ -337,14 +337,14 @@ namespace Fenreria.Logger
         /// Initializes the log file, header needs to be (re)created when this method is called
         /// </summary>
         /// <param name="header">The Results Subscriber specific header dictionary, not used internally</param>
-        /// <param name="overwrite">if set to <c>true</c> will overwrite the previous file.</param>
+        /// <param name="logFileAccessMode">How an existing file is treated.</param>
         /// <returns>Operational Status</returns>
-        public override PersisterStatus InitializeFile(IDictionary<string, object> header, bool overwrite)
+        public override PersisterStatus InitializeFile(IDictionary<string, object> header, LogFileAccessMode logFileAccessMode)
         {
             // Every newly opened file gets a header, with no blank line in front of it.
             _headerNeeded = true;
             _newHeader = false;
-            return base.InitializeFile(header, overwrite);
+            return base.InitializeFile(header, logFileAccessMode);
         }
 
 		/// <summary>
