@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security.Principal;
 using EvsaLix.Application;
 using Fenreria.Interfaces.Privilege;
@@ -56,7 +57,18 @@ namespace Fenreria.Privileges
                 if (this._userGroups == null)
                 {
                     WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
-                    IdentityReferenceCollection ntAccountSids = currentIdentity.Groups.Translate(typeof (NTAccount));
+                    IdentityReferenceCollection ntAccountSids;
+                    try
+                    {
+                        ntAccountSids = currentIdentity.Groups.Translate(typeof (NTAccount));
+                    }
+                    catch (NotImplementedException)
+                    {
+                        // Mono does not list a Windows identity's groups (nor walk such a list):
+                        // under it the user is in no group that a privilege names, so the
+                        // application's privileges decide.
+                        ntAccountSids = null;
+                    }
 
                     this._userGroups = ntAccountSids;
                 }
@@ -104,7 +116,7 @@ namespace Fenreria.Privileges
             bool isAuthorizedUser = false;
             bool userMatch = false;
 
-            foreach (IdentityReference irUserGroup in UserGroups)
+            foreach (IdentityReference irUserGroup in (IEnumerable<IdentityReference>)UserGroups ?? new IdentityReference[0])
             {
                 string sUserGroup = "";
 
