@@ -316,7 +316,7 @@ namespace Fenreria.Shared
             }
             else
             {
-                basenode[FrameState.FrameData.ToString()] = this.FillBitmapWithFrame().SaveAsTiffRaw(TiffCompressOption.Lzw);
+                basenode[FrameState.FrameData.ToString()] = SaveAsTiff();
             }
 
             retval[FrameState.FrameDataType.ToString()] = FrameDataStorageType;
@@ -362,15 +362,24 @@ namespace Fenreria.Shared
                 // given buffer when its length matches.
                 if (state.TryGetValue(FrameState.FrameData.ToString(), out byte[] data))
                 {
-                    using (var ms = new System.IO.MemoryStream(data))
-                    {
-                        var frame = ms.ReadTiffFrame(0);
-                        return frame.GetFrameData(possibleBuffer);
-                    }
+                    return ReadTiff(data, possibleBuffer);
                 }
             }
 
             return null;
+        }
+
+        // The TIFF forms stand apart, so that a frame of raw data keeps and reads its state where
+        // the imaging types are not there (Mono has no WPF).
+        private byte[] SaveAsTiff() => this.FillBitmapWithFrame().SaveAsTiffRaw(TiffCompressOption.Lzw);
+
+        private static int[] ReadTiff(byte[] data, int[] possibleBuffer)
+        {
+            using (var ms = new System.IO.MemoryStream(data))
+            {
+                var frame = ms.ReadTiffFrame(0);
+                return frame.GetFrameData(possibleBuffer);
+            }
         }
 
         public override void SetState(IPersistentStateDictionary nodes)
