@@ -15,7 +15,7 @@ namespace EvsaLix.Diagnostics
 
         private const int DEFAULT_RETAINED_FILE_COUNT = 15;
 
-        public static SerilogAppLoggerFactory DefaultFactory { get; private set; }
+        public static IAppLoggerFactory DefaultFactory { get; private set; }
 
         /// <summary>
         /// "{LogName}" in the path takes the log's name, e.g. "Logs\{LogName}-Log.txt" becomes
@@ -47,11 +47,17 @@ namespace EvsaLix.Diagnostics
             return new SerilogAppLoggerFactory(logName, logger, levelSwitch);
         }
 
-        public static void SetDefaultFactory(SerilogAppLoggerFactory factory)
+        /// <summary>
+        /// The main program hands its own application log's factory (Fenreria.Logger.Serilog).
+        /// </summary>
+        public static void SetDefaultFactory(IAppLoggerFactory factory)
         {
             DefaultFactory = factory ?? throw new ArgumentNullException(nameof(factory));
             // Code that logs through Serilog's static Log class writes to the same files.
-            Log.Logger = factory.SerilogLogger;
+            if (factory is SerilogAppLoggerFactory own)
+            {
+                Log.Logger = own.SerilogLogger;
+            }
         }
     }
 }
