@@ -36,9 +36,9 @@ namespace Fenreria.BeamGage.UI
             // Logging is set up before the crash handlers are attached, because HandleFatalError
             // writes through Logger.
             var logPath = Path.Combine(_applicationInfo.DirectoryInfo.ApplicationData, "Logs", "{LogName}-Log.txt");
-            _loggerFactory = SerilogFactory.BuildLogger("BeamGage", logPath,
+            _loggerFactory = Fenreria.Logger.Serilog.SerilogFactory.BuildLogger("BeamGage", logPath,
                 "[{Timestamp:yyyyMMdd:HH:mm:ss.fff}][{Level}][{ProcessId:D5}][{ThreadId:D4}][{SourceContext}] {Message}{NewLine}{Exception}",
-                10485760, 15, false, AppLogLevel.Debug);
+                10485760, 15, AppLogLevel.Debug);
             EvsaLix.Diagnostics.SerilogFactory.SetDefaultFactory(_loggerFactory);
             Logger = _loggerFactory.CreateLogger(GetType());
 
@@ -415,7 +415,7 @@ namespace Fenreria.BeamGage.UI
         private readonly ManualResetEvent _verboseEvent = new ManualResetEvent(true);
         private readonly ManualResetEvent _shutdownEvent = new ManualResetEvent(true);
         private bool _automated;
-        private readonly SerilogAppLoggerFactory _loggerFactory;
+        private readonly Fenreria.Logger.Serilog.SerilogAppLoggerFactory _loggerFactory;
         private readonly IApplicationInfo _applicationInfo;
 
         #endregion Instance Data
