@@ -17,7 +17,7 @@ namespace Fenreria.Tests.ConsoleService
     {
         private readonly PortSettings _ports = new PortSettings();
         private readonly string _folder = ProgramRunner.NewTempFolder();
-        private readonly Logger _logger = new Logger(new Lazy<EventLog>(() => null));
+        private readonly Remoting.Logger _logger = new Remoting.Logger(new Lazy<EventLog>(() => null));
 
         public void Dispose() => _ports.Dispose();
 

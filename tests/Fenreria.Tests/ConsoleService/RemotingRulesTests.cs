@@ -57,7 +57,7 @@ namespace Fenreria.Tests.ConsoleService
         [Fact]
         public void ServiceAgent_GetDataServer_TakesOnlyPrefixUnderscoreVersion()
         {
-            IServiceAgent agent = new ServiceAgent(ChannelBuilder.Default, new Logger(new Lazy<EventLog>(() => null)));
+            IServiceAgent agent = new ServiceAgent(ChannelBuilder.Default, new Remoting.Logger(new Lazy<EventLog>(() => null)));
 
             Assert.Null(agent.GetDataServer("cam1", "BGP-5.0"));
             Assert.Null(agent.GetDataServer("cam1", "BGP_5.0_x"));

@@ -102,7 +102,7 @@ namespace Fenreria.Tests.DataServer
         {
             using (var emptyRoot = new ProductKey(ProgramRunner.NewTempFolder(), AppVersion))
             {
-                var launcher = new DataServerLauncher(ChannelBuilder.Default, new Logger(new Lazy<EventLog>(() => null)));
+                var launcher = new DataServerLauncher(ChannelBuilder.Default, new Remoting.Logger(new Lazy<EventLog>(() => null)));
 
                 var error = Assert.Throws<InvalidDataSourceException>(
                     () => launcher.LaunchDataServer(DataServerRequest.CreateForEnumeration(emptyRoot.Prefix, AppVersion)));
