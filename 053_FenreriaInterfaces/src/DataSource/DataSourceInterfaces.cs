@@ -40,7 +40,15 @@ namespace Fenreria.Interfaces.DataSource
         BLOOMING_CORRECTION,
         BLOOMING_CORRECTOR,
         POINT_SPREAD_COORDINATOR,
-        EG_CALCULATOR
+        EG_CALCULATOR,
+
+        // The names that the logger (052) and its manager (035) use.
+        DataSourceTrunk = DATA_SOURCE_TRUNK,
+        IDATASOURCE = DATA_SOURCE_TRUNK,
+        FrameDataSource = DATA_SOURCE_TRUNK,
+        SD = DATA_SOURCE_TRUNK,
+        FrameBuffer = FRAMEBUFFER,
+        ISOURCESTARTSTOP = START_STOP_SOURCE,
     }
 
     /// <summary>
@@ -66,7 +74,9 @@ namespace Fenreria.Interfaces.DataSource
         Preview = DISPLAY,
         // The names that the second program's client (018) uses: a display's frames, a result's.
         Low = DISPLAY,
-        Normal = RESULT
+        Normal = RESULT,
+        // The name that the logger (052) uses: it takes each frame first.
+        HighestPriority = FRAME
     }
 
     /// <summary>

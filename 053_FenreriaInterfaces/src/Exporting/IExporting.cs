@@ -34,6 +34,21 @@ namespace Fenreria.Interfaces.Exporting
         ExportFileIsReadOnly = READ_ONLY,
         NoFileName = NO_FILE_NAME,
         FBIsZero = BAD_FRAME_NUM,
+        // The names that the logger's persisters (052) read.
+        NoError = GOOD,
+        FileInexDir = BAD_FILE,
+        FileNotExtes = BASE_FILE_EXISTS,
+        AlreadyExists = BASE_FILE_EXISTS,
+        FileExistReadOnly = READ_ONLY,
+        ReadOnlyFile = READ_ONLY,
+        NoFile = NO_FILE_NAME,
+        Logging = READ_ONLY + 1,
+        Running = Logging,
+        Opened,
+        Done,
+        RecordPointsNeeded,
+        DiskFull,
+        NotLicensed,
     }
 
     /// <summary>

@@ -47,6 +47,12 @@ namespace Fenreria.Interfaces.ResultEngine
         Intensity = INTENSITY_TRANSLATOR,
         CoordX = XCOORD_TRANSLATOR,
         CoordY = YCOORD_TRANSLATOR,
-        Degree = DEGREE_TRANSLATOR
+        Degree = DEGREE_TRANSLATOR,
+        // The names that the logger's persisters (052) use.
+        CameraPowerEnergy = PE_TRANSLATOR,
+        Translator = PE_TRANSLATOR,
+        RawResultNames = ENUMERATOR,
+        ResultEngine = RESULT_ENGINE,
+        RootLink = RESULT_ENGINE,
     }
 }
