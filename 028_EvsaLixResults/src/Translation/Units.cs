@@ -71,6 +71,8 @@ namespace EvsaLix.Results.Translation
         PICO = Pico,
         // 039's energy with no meter: no prefix.
         Unknown = None,
+        // The power meters' name (036): a unit of one letter has no prefix.
+        NONE = None,
     }
 
     /// <summary>
@@ -86,6 +88,10 @@ namespace EvsaLix.Results.Translation
         Unknown = None,
         J = Energy,
         W = Power,
+        // The names that the power meters (036) use: no reading yet, joules, watts.
+        ERROR_UNIT = None,
+        JOULE = Energy,
+        WATT = Power,
     }
 
     /// <summary>
