@@ -1,5 +1,3 @@
-using System.Windows;
-
 using System;
 
 namespace Fenreria.Interfaces.PowerMeter
@@ -45,9 +43,11 @@ namespace Fenreria.Interfaces.PowerMeter
         }
     }
     /// <summary>
-    /// Routed event arguments that carry the measurement through the WPF event route.
+    /// Event arguments that carry one measurement from a power meter's driver to its selector. No
+    /// WPF event route takes them, so they are plain event arguments, which the drivers can raise
+    /// where WPF is not there (Mono).
     /// </summary>
-    public class MeasureArrivedEventArgs : RoutedEventArgs
+    public class MeasureArrivedEventArgs : EventArgs
     { 
 		public _MeasureArrivedStruct Measurement;
 	}
