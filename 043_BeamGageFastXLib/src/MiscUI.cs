@@ -266,8 +266,29 @@ namespace BeamGageFastXLib
 
 		public void Dispose()
 		{
-			Finalize();
+			ReleaseConnectionPoint();
 			GC.SuppressFinalize(this);
+		}
+
+		~_DMivelinFastXEvents_EventProvider()
+		{
+			ReleaseConnectionPoint();
+		}
+
+		// What Dispose and the finalizer do: every sink still connected is unadvised and the
+		// connection point released, as the last remove_ does.
+		private void ReleaseConnectionPoint()
+		{
+			lock (this)
+			{
+				if (m_ConnectionPoint == null)
+					return;
+				foreach (_DMivelinFastXEvents_SinkHelper helper in m_aEventSinkHelpers)
+					m_ConnectionPoint.Unadvise(helper.m_dwCookie);
+				System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
+				m_ConnectionPoint = null;
+				m_aEventSinkHelpers = null;
+			}
 		}
 
 		#endregion
