@@ -34,7 +34,7 @@ namespace Fenreria.PowerMeter
         /// Latest reading; it is kept after the list is emptied so a reading can still be returned
         /// when nothing new has arrived.
         /// </summary>
-        private _MeasureArrivedStruct _reading;
+        protected _MeasureArrivedStruct _reading;
         public _MeasureArrivedStruct Reading
         {
             get { return (_MeasureArrivedStruct)_reading; }

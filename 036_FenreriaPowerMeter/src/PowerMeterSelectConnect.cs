@@ -425,6 +425,17 @@ namespace Fenreria.PowerMeter
         {
         }
 
+        /// <summary>
+        /// The power meter adds no privileges to the dictionary, and none of them disables a panel.
+        /// </summary>
+        public void GetPrivilege(ref IPrivilegeDictionary privileges)
+        {
+        }
+
+        public bool GetEnabled(EvsaLix.Application.ApplicationTypes applicationType, string panel) => true;
+
+        public bool GetEnabled(string panel) => true;
+
         #endregion
     }
 }
