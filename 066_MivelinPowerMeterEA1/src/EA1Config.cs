@@ -29,9 +29,9 @@ namespace Mivelin.PowerMeter.EA1
 		public EA1Config(ICoreLogicTrunk eA1Trunk)
 		{
 			_ea1Trunk = eA1Trunk ?? throw new ArgumentNullException(nameof(eA1Trunk));
-			// The trunk key is MivelinPowerMeterConfig, not PowerMeterConfig; construction fails
-			// unless the trunk returns an IEA1PowerMeter for it.
-			_ea1PowerMeter = _ea1Trunk.GetInterfaceX(MivelinPowerMeterInterfaces.MivelinPowerMeterConfig.ToString()) as IEA1PowerMeter;
+			// The trunk key is MIVELIN_EA1, not POWERMETER_CONFIG: the connected meter, which
+			// EA1SelectConnect registers there. Construction fails unless a meter is connected.
+			_ea1PowerMeter = _ea1Trunk.GetInterfaceX(MivelinPowerMeterInterfaces.MIVELIN_EA1.ToString()) as IEA1PowerMeter;
 			if (_ea1PowerMeter == null)
 				throw new InvalidOperationException("EA1Config is unable to get the EA1PowerMeter from the trunk");
 		}
@@ -214,7 +214,7 @@ namespace Mivelin.PowerMeter.EA1
 			return new PersistentStateDictionary
 			{
 				{ PowerMeterConfigurationState.RANGE.ToString(), Range},
-				{ PowerMeterConfigurationState.WAVELENGTH_VALUE.ToString(), WaveLength}
+				{ PowerMeterConfigurationState.WAVELENGTH.ToString(), WaveLength}
 			};
 		}
 
@@ -231,8 +231,8 @@ namespace Mivelin.PowerMeter.EA1
 			if (state.ContainsKey(PowerMeterConfigurationState.RANGE.ToString()))
 				Range = (string)state[PowerMeterConfigurationState.RANGE.ToString()];
 
-			if (state.ContainsKey(PowerMeterConfigurationState.WAVELENGTH_VALUE.ToString()))
-				WaveLength = (string)state[PowerMeterConfigurationState.WAVELENGTH_VALUE.ToString()];
+			if (state.ContainsKey(PowerMeterConfigurationState.WAVELENGTH.ToString()))
+				WaveLength = (string)state[PowerMeterConfigurationState.WAVELENGTH.ToString()];
 		}
 
 		#endregion

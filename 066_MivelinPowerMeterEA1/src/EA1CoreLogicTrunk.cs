@@ -36,7 +36,7 @@ namespace Mivelin.PowerMeter.EA1
 			if (_interfaceDict.ContainsKey(interfaceX))
 				return (base.GetInterfaceX(interfaceX));
 
-			if (interfaceX == PowerMeterInterfaces.PowerMeterEnumerator.ToString())
+			if (interfaceX == PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString())
 			{
 				// ReSharper disable once HeapView.PossibleBoxingAllocation
 				if (Enumerator == null) Enumerator = new EA1Enumerator(this);
@@ -44,14 +44,14 @@ namespace Mivelin.PowerMeter.EA1
 				return Enumerator;
 			}
 
-			if (interfaceX == PowerMeterInterfaces.PowerMeterSelectConnect.ToString())
+			if (interfaceX == PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString())
 			{
 				object obj = new EA1SelectConnect(this);
 				AddInterfaceX(interfaceX, obj);
 				return obj;
 			}
 
-			if (interfaceX == PowerMeterInterfaces.PowerMeterConfig.ToString())
+			if (interfaceX == PowerMeterInterfaces.POWERMETER_CONFIG.ToString())
 			{
 				// A new EA1Config replaces any earlier entry for this key.
 				_interfaceDict[interfaceX] = new EA1Config(this);

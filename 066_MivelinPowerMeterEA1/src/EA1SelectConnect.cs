@@ -263,6 +263,35 @@ namespace Mivelin.PowerMeter.EA1
         }
         #endregion
 
+        #region IPrivilege Members
+        // As the other drivers' selectors (068, 069): the power meter's privileges are the main
+        // program's power meter selector's (036), which does not ask the driver.
+        public Fenreria.Interfaces.Privilege.IPrivilegeDictionary GetPrivilege()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void GetPrivilege(ref Fenreria.Interfaces.Privilege.IPrivilegeDictionary privileges)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SetPrivilege(Fenreria.Interfaces.Privilege.IPrivilegeDictionary privilege)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool GetEnabled(EvsaLix.Application.ApplicationTypes applicationType, string panel)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool GetEnabled(string panel)
+        {
+            throw new NotImplementedException();
+        }
+        #endregion
+
 
         #region legacy mapping
         /// <summary>
