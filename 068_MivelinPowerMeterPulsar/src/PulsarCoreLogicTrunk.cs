@@ -23,15 +23,15 @@ namespace Mivelin.PowerMeter.Pulsar
             // Each check creates and caches the requested interface on first use, and later
             // requests return the same instance from _interfaceDict. Unknown names fall through to
             // the base class.
-            if (interfaceX == PowerMeterInterfaces.IPowerMeterEnumerator.ToString())
+            if (interfaceX == PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString())
             {
                 CreatePulsarEnumerator();
             }
-            if (interfaceX == PowerMeterInterfaces.IPowerMeterSelectConnect.ToString())
+            if (interfaceX == PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString())
             {
                 CreatePulsarSelectConnect();
             }
-            if (interfaceX == MivelinPowerMeterInterfaces.MivelinFastX.ToString())
+            if (interfaceX == MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString())
             {
                 CreateMivelinFastX();
             }
@@ -47,18 +47,18 @@ namespace Mivelin.PowerMeter.Pulsar
 
         private void CreatePulsarEnumerator()
         {
-            if (!_interfaceDict.ContainsKey(PowerMeterInterfaces.IPowerMeterEnumerator.ToString()))
+            if (!_interfaceDict.ContainsKey(PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString()))
             {
-                _interfaceDict.Add(PowerMeterInterfaces.IPowerMeterEnumerator.ToString(),
+                _interfaceDict.Add(PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString(),
                     new PulsarEnumerator(this));
             }
         }
 
         private void CreatePulsarSelectConnect()
         {
-            if (!_interfaceDict.ContainsKey(PowerMeterInterfaces.IPowerMeterSelectConnect.ToString()))
+            if (!_interfaceDict.ContainsKey(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()))
             {
-                _interfaceDict.Add(PowerMeterInterfaces.IPowerMeterSelectConnect.ToString(),
+                _interfaceDict.Add(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString(),
                     new PulsarSelectConnect(this));
             }
         }
@@ -68,9 +68,9 @@ namespace Mivelin.PowerMeter.Pulsar
         /// </summary>
         private void CreateMivelinFastX()
         {
-            if (!_interfaceDict.ContainsKey(MivelinPowerMeterInterfaces.MivelinFastX.ToString()))
+            if (!_interfaceDict.ContainsKey(MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString()))
             {
-                _interfaceDict.Add(MivelinPowerMeterInterfaces.MivelinFastX.ToString(),
+                _interfaceDict.Add(MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString(),
                     new MivelinFastX());
             }
         }
@@ -83,12 +83,12 @@ namespace Mivelin.PowerMeter.Pulsar
         /// </summary>
         public new void Dispose()
         {
-            if (!_interfaceDict.ContainsKey(MivelinPowerMeterInterfaces.MivelinFastX.ToString()))
+            if (!_interfaceDict.ContainsKey(MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString()))
             {
                 return;
             }
 
-            var mivelin = _interfaceDict[MivelinPowerMeterInterfaces.MivelinFastX.ToString()] as IMivelinFastX;
+            var mivelin = _interfaceDict[MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString()] as IMivelinFastX;
             if (mivelin == null)
             {
                 return;

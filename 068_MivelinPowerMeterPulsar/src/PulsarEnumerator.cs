@@ -37,7 +37,7 @@ namespace Mivelin.PowerMeter.Pulsar
             IMivelinFastX opiphirFastX = null;
             try
             {
-                opiphirFastX = (_pulsarCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(MivelinPowerMeterInterfaces.MivelinFastX.ToString()) as IMivelinFastX;
+                opiphirFastX = (_pulsarCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString()) as IMivelinFastX;
             }
             catch
             {

@@ -25,7 +25,7 @@ namespace Mivelin.PowerMeter.Pulsar
         public PulsarSelectConnect(Fenreria.TreePattern.Interfaces.ICoreLogicTrunk pulsarCoreLogicTrunk)
         {
             _pulsarCoreLogicTrunk = pulsarCoreLogicTrunk;
-            _mivelinFastX = _pulsarCoreLogicTrunk.GetInterfaceX(MivelinPowerMeterInterfaces.Pulsar.ToString()) as IMivelinFastX;
+            _mivelinFastX = _pulsarCoreLogicTrunk.GetInterfaceX(MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString()) as IMivelinFastX;
             _measureArrivedRouter = new MeasureArrivedRouter();
             // The router is only registered with the device when a channel is set.
             _measureArrivedRouter.MeasureArrivedEvent += MeasureArrivedEvent;
@@ -35,7 +35,7 @@ namespace Mivelin.PowerMeter.Pulsar
 
         public void SelectPowerMeter(IPMInfo pmInfo)
         {
-            var pmEnum = _pulsarCoreLogicTrunk.GetInterfaceX(PowerMeterInterfaces.PowerMeterEnumerator.ToString()) as IPowerMeterEnumerator;
+            var pmEnum = _pulsarCoreLogicTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString()) as IPowerMeterEnumerator;
             var list = pmEnum != null ? pmEnum.EnumeratePowerMeters() : new List<IPMInfo>();
             // The position in the enumerated list is used as the device index, so it must match
             // the order the device handles use.
@@ -183,9 +183,9 @@ namespace Mivelin.PowerMeter.Pulsar
             var states = new PersistentStateDictionary();
             if (_pmInfo == null)
                 throw new PowerMeterNotSelectedException("You must Select a Power Meter before you can save the state");
-            states[ChannelInfoState.Channel.ToString()] = _channel;
-            states[PMInfoState.Trigger.ToString()] = _trigger;
-            states[PMInfoState.Scale.ToString()] = _scale;
+            states[ChannelInfoState.CHANNELNUMBER.ToString()] = _channel;
+            states[PMInfoState.TRIGGER.ToString()] = _trigger;
+            states[PMInfoState.SCALE.ToString()] = _scale;
             return states;
         }
 
@@ -195,17 +195,17 @@ namespace Mivelin.PowerMeter.Pulsar
             {
                 // Channel is restored first because Trigger applies to the current channel. Each
                 // setting is restored on its own, and a missing or wrongly typed entry is skipped.
-                Channel = (Int16)nodes[ChannelInfoState.Channel.ToString()];
+                Channel = (Int16)nodes[ChannelInfoState.CHANNELNUMBER.ToString()];
             }
             catch { }
             try
             {
-                Trigger = (Boolean)nodes[PMInfoState.Trigger.ToString()];
+                Trigger = (Boolean)nodes[PMInfoState.TRIGGER.ToString()];
             }
             catch { }
             try
             {
-                Scale = (Double)nodes[PMInfoState.Scale.ToString()];
+                Scale = (Double)nodes[PMInfoState.SCALE.ToString()];
             }
             catch { }
         }
