@@ -14,19 +14,19 @@ namespace Mivelin.PowerMeter.UsbX
         public override object GetInterfaceX(string interfaceX)
         {
 
-            if (interfaceX == PowerMeterInterfaces.Enumerator.ToString())
+            if (interfaceX == PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString())
             {
                 CreateUsbXEnumerator();
             }
 
-            if (interfaceX == PowerMeterInterfaces.PowerMeterSelectConnect.ToString())
+            if (interfaceX == PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString())
             {
                 CreateUsbXSelectConnect();
             }
 
             // The MivelinUsbX constructor starts a thread and opens USB. If it throws, nothing is
             // stored, so the next request tries again.
-            if (interfaceX == MivelinPowerMeterInterfaces.MivelinPowerMeter.ToString())
+            if (interfaceX == MivelinPowerMeterInterfaces.MIVELIN_USBX.ToString())
             {
                 CreateMivelinUsbX();
             }
@@ -38,27 +38,27 @@ namespace Mivelin.PowerMeter.UsbX
 
         private void CreateUsbXEnumerator()
         {
-            if (!_interfaceDict.ContainsKey(PowerMeterInterfaces.Enumerator.ToString()))
+            if (!_interfaceDict.ContainsKey(PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString()))
             {
-                _interfaceDict.Add(PowerMeterInterfaces.Enumerator.ToString(),
+                _interfaceDict.Add(PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString(),
                     new UsbXEnumerator(this));
             }
         }
 
         private void CreateUsbXSelectConnect()
         {
-            if (!_interfaceDict.ContainsKey(PowerMeterInterfaces.PowerMeterSelectConnect.ToString()))
+            if (!_interfaceDict.ContainsKey(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()))
             {
-                _interfaceDict.Add(PowerMeterInterfaces.PowerMeterSelectConnect.ToString(),
+                _interfaceDict.Add(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString(),
                     new UsbXSelectConnect(this));
             }
         }
 
         private void CreateMivelinUsbX()
         {
-            if (!_interfaceDict.ContainsKey(MivelinPowerMeterInterfaces.MivelinPowerMeter.ToString()))
+            if (!_interfaceDict.ContainsKey(MivelinPowerMeterInterfaces.MIVELIN_USBX.ToString()))
             {
-                _interfaceDict.Add(MivelinPowerMeterInterfaces.MivelinPowerMeter.ToString(),
+                _interfaceDict.Add(MivelinPowerMeterInterfaces.MIVELIN_USBX.ToString(),
                     new MivelinUsbX());
             }
         }
@@ -69,11 +69,11 @@ namespace Mivelin.PowerMeter.UsbX
         /// </summary>
         public void Dispose()
         {
-            if (!_interfaceDict.ContainsKey(MivelinPowerMeterInterfaces.MivelinPowerMeter.ToString()))
+            if (!_interfaceDict.ContainsKey(MivelinPowerMeterInterfaces.MIVELIN_USBX.ToString()))
             {
                 return;
             }
-            (_interfaceDict[MivelinPowerMeterInterfaces.MivelinPowerMeter.ToString()] as IMivelinUsbX)?.Dispose();
+            (_interfaceDict[MivelinPowerMeterInterfaces.MIVELIN_USBX.ToString()] as IMivelinUsbX)?.Dispose();
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Mivelin.PowerMeter.UsbX
             try
             {
                 // If driver creation throws, the result is an empty list.
-                driver = _usbxCoreLogicTrunk.GetInterfaceX(MivelinPowerMeterInterfaces.MivelinPowerMeter.ToString()) as IMivelinUsbX;
+                driver = _usbxCoreLogicTrunk.GetInterfaceX(MivelinPowerMeterInterfaces.MIVELIN_USBX.ToString()) as IMivelinUsbX;
             }
             catch
             {

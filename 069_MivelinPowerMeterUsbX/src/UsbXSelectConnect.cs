@@ -28,7 +28,7 @@ namespace Mivelin.PowerMeter.UsbX
         public UsbXSelectConnect(ICoreLogicTrunk usbxCoreLogicTrunk) 
         {
             _usbxCoreLogicTrunk = usbxCoreLogicTrunk;
-           _mivelinUsbX = _usbxCoreLogicTrunk.GetInterfaceX(MivelinPowerMeterInterfaces.MivelinUsbX.ToString()) as
+           _mivelinUsbX = _usbxCoreLogicTrunk.GetInterfaceX(MivelinPowerMeterInterfaces.MIVELIN_USBX.ToString()) as
                         IMivelinUsbX;
 
            // Driver events reach this class through the router, and the same router instance is
@@ -45,7 +45,7 @@ namespace Mivelin.PowerMeter.UsbX
         public void SelectPowerMeter(IPMInfo pmInfo)
         {
             IList<IPMInfo> pmInfoList = new List<IPMInfo>();
-            var usbXEnumerator = _usbxCoreLogicTrunk.GetInterfaceX(PowerMeterInterfaces.PowerMeterEnumerator.ToString()) as
+            var usbXEnumerator = _usbxCoreLogicTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString()) as
                                  IPowerMeterEnumerator;
 
             pmInfoList = usbXEnumerator.EnumeratePowerMeters();
@@ -216,8 +216,8 @@ namespace Mivelin.PowerMeter.UsbX
                 throw new PowerMeterNotSelectedException("You must Select a Power Meter before you can save the state");
             }
 
-            state[ChannelInfoState.Channel.ToString()] = _channel;
-            state[PMInfoState.Scale.ToString()] = _scale;
+            state[ChannelInfoState.CHANNELNUMBER.ToString()] = _channel;
+            state[PMInfoState.SCALE.ToString()] = _scale;
             return state;
         }
 
@@ -231,7 +231,7 @@ namespace Mivelin.PowerMeter.UsbX
             {
                 // The unboxing cast needs a boxed short exactly, as GetState stores it.
                 Channel =
-                    (short)nodes[ChannelInfoState.Channel.ToString()];
+                    (short)nodes[ChannelInfoState.CHANNELNUMBER.ToString()];
             }
             catch
             {
@@ -239,7 +239,7 @@ namespace Mivelin.PowerMeter.UsbX
 
             try
             {
-                Scale = (double)nodes[PMInfoState.Scale.ToString()];
+                Scale = (double)nodes[PMInfoState.SCALE.ToString()];
             }
             catch
             {
