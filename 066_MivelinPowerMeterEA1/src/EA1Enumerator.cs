@@ -47,7 +47,12 @@ namespace Mivelin.PowerMeter.EA1
 		private const string BROADCAST_RESPONSE = "Mivelin's Sensor";
 		private const string CONFIGURE_RESPONSE = "OPHIRMKS";
 		private const string COMMAND_RESPONSE = "OPHRSP";
-		private static IPEndPoint _broadcastEndpoint = new IPEndPoint(IPAddress.Broadcast, EA1_PORT);
+		/// <summary>
+		/// Where the discovery goes: the network's broadcast address, unless the EA1_DISCOVERY_ADDRESS
+		/// environment variable names another (this machine, where the EA-1 stand-in answers).
+		/// </summary>
+		private static IPEndPoint _broadcastEndpoint = new IPEndPoint(
+			IPAddress.Parse(Environment.GetEnvironmentVariable("EA1_DISCOVERY_ADDRESS") ?? IPAddress.Broadcast.ToString()), EA1_PORT);
 		private static List<UdpClient> _broadcastClients = new List<UdpClient>();
 		private UdpClient _discoveryClient;
 		/// <summary>
