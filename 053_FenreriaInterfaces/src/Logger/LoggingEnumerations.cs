@@ -11,7 +11,10 @@ namespace Fenreria.Interfaces.Logger
         LOGGER_SUBSCRIPTION,
         PARTITION_LOGGER,
         APP_LOGGER,
-        APP_LOGGER_FACTORY
+        APP_LOGGER_FACTORY,
+
+        // The name under which the data server and its trunks (014, 033) hand on the logger factory.
+        IAppLoggerFactory = APP_LOGGER_FACTORY
     };
     public enum LoggerUIInterfaces
     {

@@ -38,7 +38,15 @@ namespace Fenreria.Interfaces.PowerMeter
         POWERMETER_SELECT_CONNECT,
         POWERMETER,
         POWERMETER_PARENT,
-        POWERMETER_CONFIG
+        POWERMETER_CONFIG,
+
+        // The names under which the data server's trunk (033) keeps the power meters' trunk and
+        // hands on to it the recorders and devices.
+        POWERMETER_SETTINGS,
+        IAPP_RECORDERS,
+        IPERSISTENT_RECORDERS,
+        GET_RECORDERS_BADGED_CALLBACK,
+        IAPP_DEVICES
     }
 
     public enum PowerMeterSelectConnectState
