@@ -17,6 +17,8 @@ namespace Fenreria.Shared
         // The names that 033's processors read frames with.
         FILE_MAP_READ = Read,
         FileMapRead = Read,
+        // The name that the simulated beam's generator (029) writes frames through.
+        Map = AllAccess,
     }
 
     internal enum AccessBits : uint

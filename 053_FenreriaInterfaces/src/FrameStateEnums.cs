@@ -98,6 +98,30 @@ namespace Fenreria.Interfaces
         ColorMono14_Gap2 = ColorMono14,
         Color15,
         SpiricIP,
+
+        // The names that the simulated beam source (021) gives its frame formats and its
+        // generator (029) writes by: a byte (U8), 12 and 16 bits at the bottom of a 16 bit word,
+        // 8 bits in the upper byte and 12 bits at the top (the normed formats); the generator's
+        // left shifts of 8, 6, 4 and 2 are those of 8, 10, 12 and 14 bits at the top of a 16 bit
+        // word. Its top hat and signed encodings have none above.
+        dencUINT8 = L8,
+        dencUINT12 = L16_12,
+        dencUINT16 = L16,
+        dencUINT12Normed = ColorMono12,
+        dencUINT8Norm16 = Color15,
+        Grayscale8 = L8,
+        Intensity12BitLeftJustified = L16_12,
+        Intensity16BitLeftJustified = L16,
+        Intensity10BitLeftJustified = Color15,
+        Intensity8BitLeftJustified = ColorMono10,
+        Intensity6BitLeftJustified = ColorMono12,
+        Intensity4BitLeftJustified = ColorMono14,
+        TopHatRat1 = SpiricIP + 1,
+        TopHatRat2,
+        TopHatRat3,
+        Signed16Bit31,
+        Signed16Bit21,
+        Signed16Bit20,
     }
 
     /// <summary>
