@@ -196,7 +196,7 @@ namespace Fenreria.Source.BeamMaker
                 // reflects the current trunk contents.
                 var beamMaker =
                     _bmTrunk.GetInterfaceX(
-                        Fenreria.Interfaces.BeamMaker.BeamMakerInterfaces.IBeamMaker.ToString()) as
+                        Fenreria.Interfaces.BeamMaker.BeamMakerInterfaces.BEAMMAKER.ToString()) as
                             IBeamMaker;
                 // With auto zero off, ultracal leaves the intensity untouched and nothing is saved
                 // or restored.

@@ -14,13 +14,13 @@ namespace Fenreria.Source.BeamMaker
   public class BMLaguerre : SingletonRefObject, Fenreria.Interfaces.BeamMaker.ILaguerre, Fenreria.TreePattern.Interfaces.ISupportServerChange
   {
     /// <summary>
-    /// Starts as a Cycle mode while the reported default uses Decay, so the initial mode differs
+    /// Starts as a Laguerre mode while the reported default uses SinSqrCosSqr, so the initial mode differs
     /// from the default handed out by the range getters.
     /// </summary>
-    private LaguerreStruct _value = new LaguerreStruct(1, 1, LModeType.Cycle);
-    private readonly LaguerreStruct _max = new LaguerreStruct(10, 10, LModeType.Decay);
-    private readonly LaguerreStruct _min = new LaguerreStruct(0, 0, LModeType.Cycle);
-    private readonly LaguerreStruct _default = new LaguerreStruct(1, 1, LModeType.Decay);
+    private LaguerreStruct _value = new LaguerreStruct(1, 1, LModeType.Laguerre);
+    private readonly LaguerreStruct _max = new LaguerreStruct(10, 10, LModeType.SinSqrCosSqr);
+    private readonly LaguerreStruct _min = new LaguerreStruct(0, 0, LModeType.Laguerre);
+    private readonly LaguerreStruct _default = new LaguerreStruct(1, 1, LModeType.SinSqrCosSqr);
 
     protected ICoreLogicTrunk _bmTrunk;
     protected ServerChangeCollection<ILaguerreChange> _callbackImp;

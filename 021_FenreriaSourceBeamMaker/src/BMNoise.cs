@@ -26,7 +26,7 @@ namespace Fenreria.Source.BeamMaker
 
     private NoiseStruct _value = new NoiseStruct(60, NoiseDistribution.Gaussian, 0);
     private NoiseStruct _max = new NoiseStruct(70, NoiseDistribution.Gaussian, 0.1);
-    private NoiseStruct _min = new NoiseStruct(30, NoiseDistribution.NoNoise, -0.1);
+    private NoiseStruct _min = new NoiseStruct(30, NoiseDistribution.None, -0.1);
     private NoiseStruct _default = new NoiseStruct(60, NoiseDistribution.Gaussian, 0);
 
     protected ServerChangeCollection<INoiseChange> _noiseCallbacks;
@@ -125,7 +125,7 @@ namespace Fenreria.Source.BeamMaker
     /// </summary>
     public IDictionary<string, NoiseDistribution> SupportedNoiseTypes => new Dictionary<string, NoiseDistribution>
                                                                          {
-                                                                           { Resources.None, NoiseDistribution.NoNoise },
+                                                                           { Resources.None, NoiseDistribution.None },
                                                                            { Resources.Gaussian, NoiseDistribution.Gaussian }
                                                                          };
 

@@ -152,20 +152,20 @@ namespace Fenreria.Source.BeamMaker
     {
       // Marked Off first, so any failure while reading the power leaves the reading marked as
       // unavailable.
-      frame.Energy.Status = EnergySource.Off;
+      frame.Energy.Status = EnergySource.NoPowerMeterReadingAvailable;
       try
       {
         if (_beamMaker == null)
           _beamMaker = _bmTrunk.GetInterfaceX(@"BEAMMAKER") as IBeamMaker;
 
-        frame.Energy.Status = EnergySource.Real;
+        frame.Energy.Status = EnergySource.PowerMeterReadingAvailable;
         frame.Energy.Beam = _beamMaker.BeamPower + NoiseDeviation(ref frame);
         frame.Energy.UnitQuantifier = EnergyUnitQuantifier.None;
-        frame.Energy.UnitBase = EnergyUnitBase.Joules;
+        frame.Energy.UnitBase = EnergyUnitBase.J;
       }
       catch
       {
-        frame.Energy.Status = EnergySource.Off;
+        frame.Energy.Status = EnergySource.NoPowerMeterReadingAvailable;
       }
     }
 

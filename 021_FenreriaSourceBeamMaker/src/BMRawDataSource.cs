@@ -305,7 +305,7 @@ namespace Fenreria.Source.BeamMaker
                 int i = 0;
                 foreach (var f in _frameSetterObjDict.Values)
                 {
-                    primitiveDictionary[BMRawDataSourceState.FRAME_FORMAT_OBJECT + i.ToString()] = f.GetState();
+                    primitiveDictionary[BMRawDataSourceState.FRAME_FORMAT_OBJECT + i.ToString()] = (f as IPersistent).GetState();
                     ++i;
                 }
                 primitiveDictionary[BMRawDataSourceState.CURRENT_FORMAT_NAME + ""] =

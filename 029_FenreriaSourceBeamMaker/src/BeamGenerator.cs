@@ -85,7 +85,7 @@ namespace Fenreria.Source.BeamMaker
 
             if (_beamMaker == null)
             {
-                _beamMaker = trunk.GetInterfaceX(BeamMakerInterfaces.BeamMaker.ToString()) as IBeamMaker;
+                _beamMaker = trunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString()) as IBeamMaker;
             }
           
             var h = rawFrame.Height;
@@ -100,11 +100,11 @@ namespace Fenreria.Source.BeamMaker
                 {
                     switch (_beamMaker.Beams[i])
                     {
-                        case GeneratorType.HermiteGaussian:
+                        case GeneratorType.Hermite:
                             _beamLayers.Add(new HermiteGenerator());
                             break;
 
-                        case GeneratorType.LaguerreGaussian:
+                        case GeneratorType.Laguerre:
                             _beamLayers.Add(new LaguerreGenerator());
                             break;
 
@@ -126,7 +126,7 @@ namespace Fenreria.Source.BeamMaker
             // Each layer is paired with the entry at the same index in _beamMaker.Beams.
             for (int i = 0; i < _beamLayers.Count; i++)
             {
-                if (_beamMaker.Beams[i] == GeneratorType.HermiteGaussian)
+                if (_beamMaker.Beams[i] == GeneratorType.Hermite)
                 {
                     if (!(_beamLayers[i] is HermiteGenerator))
                     {
@@ -134,7 +134,7 @@ namespace Fenreria.Source.BeamMaker
                     }
                     (_beamLayers[i] as HermiteGenerator).BuildBeam(_beamMaker.GetBeamSetting(i), ref rawFrame, _beamMaker.GetBeamShapeSetting(i) as HermiteStruct);
                 }
-                else if (_beamMaker.Beams[i] == GeneratorType.LaguerreGaussian)
+                else if (_beamMaker.Beams[i] == GeneratorType.Laguerre)
                 {
                     if (!(_beamLayers[i] is LaguerreGenerator))
                     {
@@ -636,6 +636,13 @@ namespace Fenreria.Source.BeamMaker
         }
     }
 
+    /// <summary>
+    /// Structure containing the Hermite beam data - <br/>
+    /// M                  N
+    /// Beam = Exp( - Iy^2 / w_y^2 ) * Hm(Iy) 
+    ///        Exp( - Ix^2 / w_x^2 ) * Hn(Ix) 
+    ///        
+    /// </summary>
     [Serializable]
     public class HermiteStruct : IBeamShape
     {
@@ -709,7 +716,7 @@ namespace Fenreria.Source.BeamMaker
 
             // TEM keeps the helical phase e^(i·LTerms·φ). The other mode multiplies by
             // cos²(LTerms·φ) instead, which gives 2·LTerms petals and no phase twist.
-            if (_laguerre.ModeType == LModeType.TEM)
+            if (_laguerre.ModeType == LModeType.Laguerre)
             {
                 return new ComplexPhase(LPoly, 0) * _cPhase * rFac;
             }
@@ -720,6 +727,20 @@ namespace Fenreria.Source.BeamMaker
         }
     }
 
+    /// <summary>
+    /// Structure containing the Laguerre beam data -<br/>
+    /// L                        P          2z            2r
+    ///     Beam = a*FAC^2 *  Sum  ( Cl * L_p(2r/w^2) * (----)^l* Exp(-----)  self interfered with a conj)
+    ///                      p=0                        w0^2          w^2<br/>
+    /// 
+    ///     where:       <br/>
+    ///             L_p(2r/w^2) - The complex (hertzian?) laguerre polynomial    <br/>
+    ///             Cl - Complex coefficient for each polynomial                 <br/>
+    ///             a  - Amplitude of the printed summation                      <br/>
+    ///             FAC^2 - a dimensionless constant = w(0)^2p!(p+l)!/ (w^2p!(p+l)!)
+    ///                 FAC = ( w(z)^2 / w(0)^2 * p!*(p+l)!/ (w^2p!(p+l))!) = (w(0)^p * ((p+l)!) / (w_(0)^(p+l)) * (p+ l)!))^(1/2)<br/>
+    ///
+    /// </summary>
     [Serializable]
     public class LaguerreStruct : IBeamShape
     {
@@ -973,7 +994,7 @@ namespace Fenreria.Source.BeamMaker
         {
             if (_noise == null)
             {
-                _noise = trunk.GetInterfaceX(BeamMakerInterfaces.Noise.ToString()) as INoise;
+                _noise = trunk.GetInterfaceX(BeamMakerInterfaces.NOISE.ToString()) as INoise;
             }
          
             // Cached values refresh only when the noise settings string or the bit depth changes.
@@ -1027,25 +1048,6 @@ namespace Fenreria.Source.BeamMaker
                 _firstPass = false;
                 return _secondResult;
             }
-        }
-    }
-
-    public struct NoiseStruct
-    {
-        public double NoiseDB;
-        public NoiseDistribution NoiseType;
-        public double OffsetDC;        
-        
-        public NoiseStruct(double dBNoise, NoiseDistribution type, double dcOffset)   
-        {
-            NoiseDB = dBNoise;
-            NoiseType = type;
-            OffsetDC = dcOffset;
-        }
-
-        public override string ToString()
-        {
-            return NoiseDB.ToString(System.Globalization.CultureInfo.InvariantCulture) + NoiseType.ToString() + OffsetDC.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 
