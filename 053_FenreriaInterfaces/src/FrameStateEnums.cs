@@ -122,6 +122,14 @@ namespace Fenreria.Interfaces
         Signed16Bit31,
         Signed16Bit21,
         Signed16Bit20,
+
+        // The names under which the GigE camera core (108) translates a camera's pixel format: 12
+        // bits at the bottom of a 16 bit word, packed 12 bit, 16 bit, and a 16 bit Bayer mosaic,
+        // which has none above.
+        Mono12 = L16_12,
+        Mono12Packed = L12,
+        Mono16 = L16,
+        BayerRG16 = Signed16Bit20 + 1,
     }
 
     /// <summary>
