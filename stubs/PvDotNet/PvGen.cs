@@ -1,0 +1,250 @@
+// Stand-in for PvDotNet's GenICam parameters (the SDK is not served): a parameter array that finds a
+// parameter by name and type, and the integer, float, string, boolean, command, enumeration and register
+// parameters, which hold their values as set and refuse a value outside their range.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace PvDotNet
+{
+    public sealed class PvGenParameterArray : IDisposable
+    {
+        private readonly Dictionary<string, PvGenParameter> _parameters;
+
+        internal PvGenParameterArray(params PvGenParameter[] parameters)
+        {
+            _parameters = parameters.ToDictionary(p => p.Name);
+        }
+
+        /// <summary> Each getter gives null for a name that the array lacks or that is of another type. </summary>
+        public PvGenInteger GetInteger(string name) => Get(name) as PvGenInteger;
+
+        public PvGenFloat GetFloat(string name) => Get(name) as PvGenFloat;
+
+        public PvGenString GetString(string name) => Get(name) as PvGenString;
+
+        public PvGenBoolean GetBoolean(string name) => Get(name) as PvGenBoolean;
+
+        public PvGenCommand GetCommand(string name) => Get(name) as PvGenCommand;
+
+        public PvGenEnum GetEnum(string name) => Get(name) as PvGenEnum;
+
+        public PvGenRegister GetRegister(string name) => Get(name) as PvGenRegister;
+
+        /// <summary> The parameters belong to the device and keep their values after the array is let go. </summary>
+        public void Dispose()
+        {
+        }
+
+        private PvGenParameter Get(string name)
+        {
+            return name != null && _parameters.TryGetValue(name, out var parameter) ? parameter : null;
+        }
+    }
+
+    public abstract class PvGenParameter
+    {
+        internal PvGenParameter(string name)
+        {
+            Name = name;
+        }
+
+        internal string Name { get; }
+
+        internal PvException OutOfRange(object value)
+        {
+            return new PvException(PvResultCode.INVALID_PARAMETER, $"{value} is not a valid value of {Name}");
+        }
+    }
+
+    public sealed class PvGenInteger : PvGenParameter
+    {
+        private long _value;
+
+        internal PvGenInteger(string name, long value, long min, long max, long increment)
+            : base(name)
+        {
+            _value = value;
+            Min = min;
+            Max = max;
+            Increment = increment;
+        }
+
+        public long Min { get; }
+
+        public long Max { get; }
+
+        public long Increment { get; }
+
+        /// <summary> A value below Min, above Max or off the Increment's steps from Min is refused. </summary>
+        public long Value
+        {
+            get => _value;
+            set
+            {
+                if (value < Min || value > Max || (value - Min) % Increment != 0)
+                {
+                    throw OutOfRange(value);
+                }
+
+                _value = value;
+            }
+        }
+    }
+
+    public sealed class PvGenFloat : PvGenParameter
+    {
+        private double _value;
+
+        internal PvGenFloat(string name, double value, double min, double max)
+            : base(name)
+        {
+            _value = value;
+            Min = min;
+            Max = max;
+        }
+
+        public double Min { get; }
+
+        public double Max { get; }
+
+        public double Value
+        {
+            get => _value;
+            set
+            {
+                if (value < Min || value > Max)
+                {
+                    throw OutOfRange(value);
+                }
+
+                _value = value;
+            }
+        }
+    }
+
+    public sealed class PvGenString : PvGenParameter
+    {
+        internal PvGenString(string name, string value)
+            : base(name)
+        {
+            Value = value;
+        }
+
+        public string Value { get; set; }
+    }
+
+    public sealed class PvGenBoolean : PvGenParameter
+    {
+        internal PvGenBoolean(string name, bool value)
+            : base(name)
+        {
+            Value = value;
+        }
+
+        public bool Value { get; set; }
+    }
+
+    public sealed class PvGenCommand : PvGenParameter
+    {
+        private readonly Action _action;
+
+        internal PvGenCommand(string name, Action action)
+            : base(name)
+        {
+            _action = action;
+        }
+
+        public void Execute() => _action();
+    }
+
+    public sealed class PvGenEnumEntry
+    {
+        internal PvGenEnumEntry(string name, long value)
+        {
+            DisplayName = name;
+            ValueString = name;
+            ValueInt = value;
+        }
+
+        public string DisplayName { get; }
+
+        public string ValueString { get; }
+
+        public long ValueInt { get; }
+    }
+
+    public sealed class PvGenEnum : PvGenParameter
+    {
+        private readonly PvGenEnumEntry[] _entries;
+        private long _value;
+
+        internal PvGenEnum(string name, long value, params PvGenEnumEntry[] entries)
+            : base(name)
+        {
+            _value = value;
+            _entries = entries;
+        }
+
+        public long EntriesCount => _entries.Length;
+
+        /// <summary> Only the value of one of its entries is taken. </summary>
+        public long ValueInt
+        {
+            get => _value;
+            set
+            {
+                if (_entries.All(e => e.ValueInt != value))
+                {
+                    throw OutOfRange(value);
+                }
+
+                _value = value;
+            }
+        }
+
+        public PvGenEnumEntry GetEntryByIndex(long index)
+        {
+            if (index < 0 || index >= _entries.Length)
+            {
+                throw OutOfRange(index);
+            }
+
+            return _entries[index];
+        }
+    }
+
+    public sealed unsafe class PvGenRegister : PvGenParameter
+    {
+        private readonly byte[] _bytes;
+
+        internal PvGenRegister(string name, int length)
+            : base(name)
+        {
+            _bytes = new byte[length];
+        }
+
+        public long Length => _bytes.Length;
+
+        public void Get(byte* data, long length)
+        {
+            for (var i = 0; i < Math.Min(length, _bytes.Length); i++)
+            {
+                data[i] = _bytes[i];
+            }
+        }
+
+        public void Set(byte* data, long length)
+        {
+            if (length > _bytes.Length)
+            {
+                throw OutOfRange(length + " bytes");
+            }
+
+            for (var i = 0; i < length; i++)
+            {
+                _bytes[i] = data[i];
+            }
+        }
+    }
+}
