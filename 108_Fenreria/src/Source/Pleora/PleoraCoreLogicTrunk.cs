@@ -1,6 +1,7 @@
 using EvsaLix.Diagnostics;
 using EvsaLix.Extensions;
 using Fenreria.DataSource;
+using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Source.Pleora.API;
 
 using Fenreria.TreePattern.Interfaces;
@@ -47,7 +48,7 @@ namespace Fenreria.Source.Pleora
             if (!_interfaceDict.ContainsKey(interfaceX))
             {
 
-                if (interfaceX == "DEVICE_ENUMERATOR" || interfaceX == "ENUMERATOR")
+                if (interfaceX == "DEVICE_ENUMERATOR" || interfaceX == "ENUMERATOR" || interfaceX == nameof(RawDataSourceInterfaces.IRawDataSourceEnumerator))
                 {
                     _interfaceDict[interfaceX] = new PleoraRawDataSourceEnumerator(this);
                 }

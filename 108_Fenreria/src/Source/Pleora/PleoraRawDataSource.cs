@@ -13,15 +13,13 @@ using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Shared;
 using Fenreria.Source.Pleora.API;
-using Fenreria.TreePattern.Cores;
 using Fenreria.TreePattern.Interfaces;
 using EvsaLix.Configuration;
 using Fenreria.Interfaces.DataSourceManager;
-using Fenreria.Interfaces.Converter;
 
 namespace Fenreria.Source.Pleora
 {
-    public class PleoraRawDataSource : RawDataSourceBase, IPleoraRawDataSource, IPersistent
+    public class PleoraRawDataSource : RawDataSourceBase, IPleoraRawDataSource, IRawCapture, IPersistent
     {
         #region Locals
 
