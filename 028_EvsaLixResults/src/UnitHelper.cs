@@ -174,6 +174,7 @@ namespace EvsaLix.Results
                     return 1e3;
 
                 case LengthUnits.Millimeters:
+                case LengthUnits.mm2:
                     return 1e-3;
 
                 case LengthUnits.Centimeters:

@@ -27,6 +27,11 @@ namespace EvsaLix.Results.Translation
         meters = Meters,
         inches = Inches,
         mils = Mils,
+        // The area units of the fixed area translator (011): square millimetres and microns; a beam
+        // width in microns gives its areas in square microns.
+        mm2 = 100,
+        um2,
+        micron2 = Microns,
     }
 
     /// <summary>

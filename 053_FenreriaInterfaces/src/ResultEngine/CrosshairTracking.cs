@@ -18,6 +18,13 @@ namespace Fenreria.Interfaces.ResultEngine
         Disabled = DISABLED,
         Peak = PEAK,
         Manual = MANUAL,
-        Centroid = CENTROID
+        Centroid = CENTROID,
+
+        // The result engine's further modes: a crosshair kept at the frame's centre; a cursor that
+        // follows its crosshair (or does so while zoomed), or stays where it was locked.
+        CenterStationary = 4,
+        Track,
+        TrackOnZooming,
+        CrosshairLocked
     }
 }

@@ -1,12 +1,14 @@
+using EvsaLix.Results.Translation;
+
 namespace Fenreria.Interfaces.ResultEngine
 {
   public interface IAngleTranslator : ITranslateResults
   {
-    AngleUnits AngleUnit         { get; }
+    AngleUnits AngleUnits        { get; }
     /// <summary>
-    /// A null override leaves AngleUnit to the translator's own choice.
+    /// A null override leaves AngleUnits to the translator's own choice.
     /// </summary>
     AngleUnits? AngleUnitOverride { get; set; }
-    AngleUnits DefaultUnit       { get; }
+    AngleUnits DefaultUnits      { get; }
   }
 }

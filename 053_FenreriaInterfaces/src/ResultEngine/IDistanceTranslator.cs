@@ -1,5 +1,3 @@
-using EvsaLix.Results.Translation;
-
 namespace Fenreria.Interfaces.ResultEngine
 {
   public interface IDistanceTranslator : ITranslateResults

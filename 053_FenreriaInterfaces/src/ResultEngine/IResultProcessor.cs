@@ -6,7 +6,7 @@ namespace Fenreria.Interfaces.ResultEngine
     /// <summary>
     /// Processes frames for one partition.
     /// </summary>
-    public interface IResultProcessor : IFrameComputer, IReceiveFrames
+    public interface IResultProcessor : IFrameComputer, IReceiveFrames, ISupportServerChange
     {
         IPartition Partition { get; set; }
     }

@@ -27,6 +27,15 @@ namespace Fenreria.Interfaces.ResultEngine
         CALIBRATION_OFFSETS,
         XOFFSET,
         YOFFSET,
-        FOCALPLANEOFFSET
+        FOCALPLANEOFFSET,
+
+        // The pulse width and rate calculations, whose settings the result engine keeps too.
+        PulseWidth,
+        PulseRate,
+
+        // The user calculations and the reference spot, whose settings the BG result engine keeps.
+        USER1,
+        USER3,
+        REFERENCESPOT
     }
 }
