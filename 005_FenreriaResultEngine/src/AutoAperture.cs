@@ -66,7 +66,7 @@ namespace Fenreria.ResultEngine
 			return new PersistentStateDictionary
 			{
 				{
-					ApertureStateNames.Enabled.ToString(),
+					ApertureStateNames.IsEnabled.ToString(),
 					base.IsEnabled
 				}
 			};
@@ -77,7 +77,7 @@ namespace Fenreria.ResultEngine
 			// A missing or non-boolean entry leaves IsEnabled unchanged.
 			try
 			{
-				base.IsEnabled = (bool)nodes[ApertureStateNames.Enabled.ToString()];
+				base.IsEnabled = (bool)nodes[ApertureStateNames.IsEnabled.ToString()];
 			}
 			catch
 			{
@@ -109,7 +109,7 @@ namespace Fenreria.ResultEngine
 				{
 					throw new InvalidOperationException("_ke1090X should be null if we are enabling the autoaperture");
 				}
-				_ke1090X = _engine.GetInterfaceX(ResultEngineInterfaces.ResultEngineCLT.ToString() + ".knifeEdge1090_XM_" + _activePartitionId) as IResult;
+				_ke1090X = _engine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".knifeEdge1090_XM_" + _activePartitionId) as IResult;
 				if (_ke1090X == null)
 				{
 					throw new InvalidOperationException("Engine was unable to get KE1090_X from resultEngineCLT");
@@ -117,25 +117,25 @@ namespace Fenreria.ResultEngine
 				// The dummy router only keeps the results subscribed so they keep being computed;
 				// their values are read on each frame.
 				_ke1090X.AddCallback(_dummyRouter);
-				_ke1090Y = _engine.GetInterfaceX(ResultEngineInterfaces.ResultEngineCLT.ToString() + ".knifeEdge1090_Ym_" + _activePartitionId) as IResult;
+				_ke1090Y = _engine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".knifeEdge1090_Ym_" + _activePartitionId) as IResult;
 				if (_ke1090Y == null)
 				{
 					throw new InvalidOperationException("Engine was unable to get KE1090_Y from resultEngineCLT");
 				}
 				_ke1090Y.AddCallback(_dummyRouter);
-				_centroidX = _engine.GetInterfaceX(ResultEngineInterfaces.ResultEngineCLT.ToString() + ".centroidX" + _activePartitionId) as IResult;
+				_centroidX = _engine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".centroidX" + _activePartitionId) as IResult;
 				if (_centroidX == null)
 				{
 					throw new InvalidOperationException("Engine was unable to get CENTROID_X from resultEngineCLT");
 				}
 				_centroidX.AddCallback(_dummyRouter);
-				_centroidY = _engine.GetInterfaceX(ResultEngineInterfaces.ResultEngineCLT.ToString() + ".centroidY" + _activePartitionId) as IResult;
+				_centroidY = _engine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".centroidY" + _activePartitionId) as IResult;
 				if (_centroidY == null)
 				{
 					throw new InvalidOperationException("Engine was unable to get CENTROID_Y from resultEngineCLT");
 				}
 				_centroidY.AddCallback(_dummyRouter);
-				_offAxisIndicator = (_engine.GetInterfaceX(ResultEngineInterfaces.AutoApertureMgr.ToString()) as ISupportServerChange);
+				_offAxisIndicator = (_engine.GetInterfaceX(ResultEngineInterfaces.AUTO_APERTURE_MANAGER.ToString()) as ISupportServerChange);
 				if (_offAxisIndicator == null)
 				{
 					throw new InvalidOperationException("Cursor cannot find the OffAxisIndicator");
@@ -225,7 +225,7 @@ namespace Fenreria.ResultEngine
 				{
 					return;
 				}
-				_orientation = (_engine.GetInterfaceX(ResultEngineInterfaces.ResultEngineCLT.ToString() + ".Orientation_DoesNotForceOffAxis" + _activePartitionId) as IResult);
+				_orientation = (_engine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".Orientation_DoesNotForceOffAxis" + _activePartitionId) as IResult);
 				if (_orientation == null)
 				{
 					throw new InvalidOperationException("Engine was unable to get ORIENTATION from resultEngineCLT");

@@ -72,7 +72,7 @@ namespace Fenreria.ResultEngine
 				{
 					// Enhanced mode applies only to the master frame partition and only while the
 					// manual aperture is off.
-					return _activePartitionId == "." + MasterFrameName.MasterFrame;
+					return _activePartitionId == "." + MasterFrameName.FULL_FRAME;
 				}
 				return false;
 			}
@@ -97,7 +97,7 @@ namespace Fenreria.ResultEngine
 			}
 			// The manual aperture is looked up on every enable, so Enhanced requires a prior
 			// enable to avoid a null dereference.
-			_manualAperture = (_engine.GetInterfaceX(ResultEngineInterfaces.MasterManualAperture.ToString() + _activePartitionId) as IManualAperture);
+			_manualAperture = (_engine.GetInterfaceX(ResultEngineInterfaces.MANUAL_APERTURE.ToString() + _activePartitionId) as IManualAperture);
 			if (_manualAperture == null)
 			{
 				throw new InvalidOperationException("AutoAperture failed to find the manual aperture");

@@ -27,7 +27,7 @@ namespace Fenreria.ResultEngine
 			{
 				throw new ArgumentNullException("resultEngine");
 			}
-			IPartitionManager partitionManager = _engine.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
+			IPartitionManager partitionManager = _engine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
 			if (partitionManager == null)
 			{
 				throw new InvalidOperationException("AutoApertureManager failed to locate the PartitionManager");
@@ -66,7 +66,7 @@ namespace Fenreria.ResultEngine
 					aperture.IsEnabled = false;
 				}
 			}
-			_currAperture = (_engine.GetInterfaceX(ResultEngineInterfaces.AutoAperture.ToString() + "." + partitionManager.ActiveID) as ISupportServerChange);
+			_currAperture = (_engine.GetInterfaceX(ResultEngineInterfaces.AUTO_APERTURE.ToString() + "." + partitionManager.ActiveID) as ISupportServerChange);
 			if (_currAperture == null)
 			{
 				throw new InvalidOperationException("AutoApertureManager cannot find the active Auto Aperture");

@@ -56,7 +56,7 @@ namespace Fenreria.ResultEngine
 		{
 			_engine = resultEngine;
 			_partitionManager =
-				_engine.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
+				_engine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
 			if (_partitionManager == null)
 			{
 				throw new InvalidOperationException(
@@ -139,7 +139,7 @@ namespace Fenreria.ResultEngine
 							string partID = GetPartitionIdInterfaceName();
 							_beamWidthX =
 								_engine.GetInterfaceX(
-									ResultEngineInterfaces.MainAresResults + ".BeamWidthX" + partID) as IResult;
+									ResultEngineInterfaces.RESULT + ".BeamWidthX" + partID) as IResult;
 							if (_beamWidthX == null)
 							{
 								throw new InvalidOperationException(
@@ -155,7 +155,7 @@ namespace Fenreria.ResultEngine
 							_beamWidthX.EventRefresh(_beamWidthXRouter);
 							_beamWidthY =
 								_engine.GetInterfaceX(
-									ResultEngineInterfaces.MainAresResults + ".BeamWidthY" + partID) as IResult;
+									ResultEngineInterfaces.RESULT + ".BeamWidthY" + partID) as IResult;
 							if (_beamWidthY == null)
 							{
 								throw new InvalidOperationException(
@@ -167,7 +167,7 @@ namespace Fenreria.ResultEngine
 
 							_centroidX =
 								_engine.GetInterfaceX(
-									ResultEngineInterfaces.MainAresResults + ".centroidX" + partID) as IResult;
+									ResultEngineInterfaces.RESULT + ".centroidX" + partID) as IResult;
 							if (_centroidX == null)
 							{
 								throw new InvalidOperationException(
@@ -179,7 +179,7 @@ namespace Fenreria.ResultEngine
 
 							_centroidY =
 								_engine.GetInterfaceX(
-									ResultEngineInterfaces.MainAresResults + ".centroidY" + partID) as IResult;
+									ResultEngineInterfaces.RESULT + ".centroidY" + partID) as IResult;
 							if (_centroidY == null)
 							{
 								throw new InvalidOperationException(
@@ -189,7 +189,7 @@ namespace Fenreria.ResultEngine
 							_centroidYRouter.ResultChange += _centroidYRouter_ResultChange;
 							_centroidY.EventRefresh(_centroidYRouter);
 							//now add the OffAxisIndicator fields
-							_offAxisIndicator = _engine.GetInterfaceX(ResultEngineInterfaces.OffAxisIndicator.ToString()) as ISupportServerChange;
+							_offAxisIndicator = _engine.GetInterfaceX(ResultEngineInterfaces.OFF_AXIS_INDICATOR.ToString()) as ISupportServerChange;
 							if (_offAxisIndicator == null)
 							{
 								throw new InvalidOperationException("Cursor cannot find the OffAxisIndicator");
@@ -220,7 +220,7 @@ namespace Fenreria.ResultEngine
 			const string dot = ".";
 			// With no active partition the master frame name is used, giving a suffix such as
 			// ".Master".
-			string partID = _partitionManager.ActiveID ?? MasterFrameName.Master.ToString();
+			string partID = _partitionManager.ActiveID ?? MasterFrameName.FULL_FRAME.ToString();
 			return dot + partID;
 		}
 
@@ -372,7 +372,7 @@ namespace Fenreria.ResultEngine
                     //make sure current server is available
                     if (_orientation != null) { return; }
                     _orientation =
-                        _engine.GetInterfaceX(ResultEngineInterfaces.MainAresResults +
+                        _engine.GetInterfaceX(ResultEngineInterfaces.RESULT +
                                               ".Orientation_DoesNotForceOffAxis") as IResult;
                     if (_orientation == null)
                     {
@@ -438,11 +438,11 @@ namespace Fenreria.ResultEngine
 		public void SetState(IPersistentStateDictionary nodes)
 		{
 			//IsEnabled
-			if (nodes.ContainsKey(ApertureStateNames.Enabled.ToString()))
+			if (nodes.ContainsKey(ApertureStateNames.IsEnabled.ToString()))
 			{
 				try
 				{
-					IsEnabled = (bool)nodes[ApertureStateNames.Enabled.ToString()];
+					IsEnabled = (bool)nodes[ApertureStateNames.IsEnabled.ToString()];
 				}
 				catch { ; }
 			}
@@ -460,7 +460,7 @@ namespace Fenreria.ResultEngine
 			var retVal = new PersistentStateDictionary();
 			// Only the enabled flag and the shape are saved. The dimensions always come from live
 			// results.
-			retVal[ApertureStateNames.Enabled.ToString()] = _isEnabled;
+			retVal[ApertureStateNames.IsEnabled.ToString()] = _isEnabled;
 			retVal[ApertureStateNames.Shape.ToString()] = _shape;
 			return retVal;
 		}

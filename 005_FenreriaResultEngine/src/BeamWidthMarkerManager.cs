@@ -24,7 +24,7 @@ namespace Fenreria.ResultEngine
 			{
 				throw new ArgumentNullException("resultEngine");
 			}
-			var prt = _engine.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
+			var prt = _engine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
 			if (prt == null)
 			{
 				throw new InvalidOperationException(
@@ -63,7 +63,7 @@ namespace Fenreria.ResultEngine
 				}
 			}
 			_currMarker =
-				_engine.GetInterfaceX(ResultEngineInterfaces.BeamWidthMarkerContainer + "." + pm.ActiveID) as ISupportServerChange;
+				_engine.GetInterfaceX(ResultEngineInterfaces.BEAM_WIDTH_APERTURE + "." + pm.ActiveID) as ISupportServerChange;
 			if (_currMarker == null)
 			{
 				throw new InvalidOperationException(

@@ -11,7 +11,6 @@ namespace Fenreria.ResultEngine
     using EvsaLix.Configuration;
     using EvsaLix.Results;
     using System;
-    using Fenreria.Shared.Utilities;
     using System.Windows;
     
     /// <summary>
@@ -19,7 +18,7 @@ namespace Fenreria.ResultEngine
     /// frame pixels and frame fractions. When tracking is not CenterStationary it registers with
     /// the partition's result processor and follows centroid or peak results.
     /// </summary>
-    public class Crosshair : ICrosshair, IDisposable
+    public class Crosshair : ICrosshair, ICalculate, IUniqueKey, IDisposable
     {
         #region Fields
 
@@ -139,7 +138,7 @@ namespace Fenreria.ResultEngine
             _engine = resultEngine;
             // Construction fails fast if the partition manager is missing or refuses the callback,
             // so a constructed crosshair always has a partition router attached.
-            _partitionManager = _engine.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
+            _partitionManager = _engine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
             if (_partitionManager == null)
                 throw new InvalidOperationException("Crosshair/Cursor is unable to locate find the IPartitionManager");
             _partitionRouter = new PartitionsChangeRouter();
@@ -181,8 +180,8 @@ namespace Fenreria.ResultEngine
             }
             // Peak and centroid result names include the partition name, so tracking results must
             // be looked up again for the new partition.
-            if (_tracking == CrosshairTracking.BeamCenter ||
-                _tracking == CrosshairTracking.BeamPeak ||
+            if (_tracking == CrosshairTracking.CENTROID ||
+                _tracking == CrosshairTracking.PEAK ||
                  !_onAxis)
             {
                 SetPositionalResults();
@@ -273,8 +272,8 @@ namespace Fenreria.ResultEngine
                 if (_tracking == CrosshairTracking.CenterStationary)
                     UnregisterWithProcessor();
                 else RegisterWithProcessor();
-                if (_tracking == CrosshairTracking.BeamCenter ||
-                    _tracking == CrosshairTracking.BeamPeak ||
+                if (_tracking == CrosshairTracking.CENTROID ||
+                    _tracking == CrosshairTracking.PEAK ||
                      !_onAxis)
                 {
                     SetPositionalResults();
@@ -337,21 +336,21 @@ namespace Fenreria.ResultEngine
 #pragma warning restore 612,618
             else
             {
-                if (nodes.ContainsKey(CrosshairStateNames.CT.ToString()))
+                if (nodes.ContainsKey(CrosshairStateNames.TRACKING.ToString()))
                 {
                     try
                     {
                         // A bad or mistyped stored value is ignored, and the current setting is
                         // kept.
-                        Tracking = (CrosshairTracking) nodes[CrosshairStateNames.CT.ToString()];
+                        Tracking = (CrosshairTracking) nodes[CrosshairStateNames.TRACKING.ToString()];
                     }
                     catch { } // not a fatal error
                 }
-                if (nodes.ContainsKey(CrosshairStateNames.CP.ToString()))
+                if (nodes.ContainsKey(CrosshairStateNames.LOCATION.ToString()))
                 {
                     try
                     {
-                        PercentageCenter = (Point) nodes[CrosshairStateNames.CP.ToString()];
+                        PercentageCenter = (Point) nodes[CrosshairStateNames.LOCATION.ToString()];
                     }
                     catch { } // not a fatal error
                 }
@@ -361,11 +360,11 @@ namespace Fenreria.ResultEngine
         public virtual IPersistentStateDictionary GetState()
         {
             var d = new PersistentStateDictionary();
-            d[CrosshairStateNames.CT.ToString()] = _tracking;
+            d[CrosshairStateNames.TRACKING.ToString()] = _tracking;
             // The position is saved only for UserSelected, because tracked and stationary
             // positions are recomputed.
-            if (_tracking == CrosshairTracking.UserSelected)
-                d[CrosshairStateNames.CP.ToString()] = _center;
+            if (_tracking == CrosshairTracking.MANUAL)
+                d[CrosshairStateNames.LOCATION.ToString()] = _center;
             return d;
         }
 
@@ -375,13 +374,13 @@ namespace Fenreria.ResultEngine
 
         protected virtual void SetPositionalResults()
         {
-            var resultX = ResultEngineInterfaces.PeakResults.ToString() + ".peakLocX";
-            var resultY = ResultEngineInterfaces.PeakResults.ToString() + ".peakLocY";
+            var resultX = ResultEngineInterfaces.RESULT.ToString() + ".peakLocX";
+            var resultY = ResultEngineInterfaces.RESULT.ToString() + ".peakLocY";
             // Peak location is the default. BeamCenter switches to the centroid results.
-            if (_tracking == CrosshairTracking.BeamCenter)
+            if (_tracking == CrosshairTracking.CENTROID)
             {
-                resultX = ResultEngineInterfaces.PeakResults + ".centroidX";
-                resultY = ResultEngineInterfaces.PeakResults + ".centroidY";
+                resultX = ResultEngineInterfaces.RESULT + ".centroidX";
+                resultY = ResultEngineInterfaces.RESULT + ".centroidY";
             }
             // Result ids have the form "<PeakResults>.<measure>.<partition>". If either result is
             // missing an exception is thrown, and the old results are already overwritten.
@@ -406,7 +405,7 @@ namespace Fenreria.ResultEngine
         protected virtual void RegisterWithProcessor()
         {
             if (_resultProcessor != null) return;
-            _resultProcessor = _engine.GetInterfaceX(ResultEngineInterfaces.ResultsEngine.ToString()
+            _resultProcessor = _engine.GetInterfaceX(ResultEngineInterfaces.RESULT_PROCESSOR.ToString()
                                                      + "." + _partitionName) as IResultProcessor;
             if (_resultProcessor == null)
                 throw new InvalidOperationException("Crosshair/Cursor unable to find the partitioned processor");
@@ -442,7 +441,7 @@ namespace Fenreria.ResultEngine
             // Serializes position updates from the result callbacks.
             lock (_calculateLock)
             {
-                if (_tracking == CrosshairTracking.UserSelected) return;
+                if (_tracking == CrosshairTracking.MANUAL) return;
                 // may be in the middle of changing trackers
                 if (_slavedToX == null || _slavedToY == null) return;
                 if (!_slavedToX.Value.HasValue || !_slavedToY.Value.HasValue) return;

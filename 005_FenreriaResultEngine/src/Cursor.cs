@@ -104,7 +104,7 @@ namespace Fenreria.ResultEngine
             // The off-axis indicator is required; without it the cursor could never learn when to
             // switch between centre tracking and orientation tracking, so construction fails
             // instead of running half-wired.
-            _offAxisIndicator = resultEngine.GetInterfaceX(ResultEngineInterfaces.ResultEngineOffAxisIndicator.ToString()) as ISupportServerChange;
+            _offAxisIndicator = resultEngine.GetInterfaceX(ResultEngineInterfaces.OFF_AXIS_INDICATOR.ToString()) as ISupportServerChange;
             if (_offAxisIndicator == null)
             {
                 throw new InvalidOperationException("Cursor cannot find the OffAxisIndicator");
@@ -117,7 +117,7 @@ namespace Fenreria.ResultEngine
                 throw new InvalidOperationException("Cursor failed to register for offAxis change events");
             }
 
-            var coreLogic = resultEngine.GetInterfaceX(ResultEngineInterfaces.ResultEngineCLT.ToString()) as ICoreLogicTrunk;
+            var coreLogic = resultEngine.GetInterfaceX(ResultEngineInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
             if (coreLogic == null)
             {
                 throw new InvalidOperationException("Cursor is unable to get the DataSourceTrunk from the ResultEngineCLT");
@@ -125,7 +125,7 @@ namespace Fenreria.ResultEngine
 
             // The frame buffer is reached through the core logic trunk, not the result engine
             // directly, so both lookups must succeed in this order.
-            var frameBuffer = coreLogic.GetInterfaceX(DataSourceInterfaces.DataSourceFrameBuffer.ToString()) as IFrameBuffer;
+            var frameBuffer = coreLogic.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as IFrameBuffer;
             if (frameBuffer == null)
             {
                 throw new InvalidOperationException("Cursor is unable to get the FrameBuffer from the DataSourceTrunk");
@@ -179,7 +179,7 @@ namespace Fenreria.ResultEngine
             {
                 // The result name is built from the partition, so each partition's cursor follows
                 // its own orientation result.
-                _orientation = _engine.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString() + ".Orientation_DoesNotForceOffAxis." + _partitionName) as IResult;
+                _orientation = _engine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".Orientation_DoesNotForceOffAxis." + _partitionName) as IResult;
                 if (_orientation == null)
                 {
                     throw new InvalidOperationException("Cursor is unable to get the orientation result");
@@ -224,7 +224,7 @@ namespace Fenreria.ResultEngine
                 }
 
                 _orientation =
-                    _engine.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString() + ".Orientation_DoesNotForceOffAxis." + _partitionName) as IResult;
+                    _engine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".Orientation_DoesNotForceOffAxis." + _partitionName) as IResult;
                 _orientation.AddCallback(_orientationCallback);
 
                 base.SetPositionalResults();
@@ -381,7 +381,7 @@ namespace Fenreria.ResultEngine
 
                 // Off unregisters from the processor; every other mode registers, including
                 // CrosshairLocked.
-                if (_tracking == CrosshairTracking.Off)
+                if (_tracking == CrosshairTracking.DISABLED)
                 {
                     UnregisterWithProcessor();
                 }
@@ -580,7 +580,7 @@ namespace Fenreria.ResultEngine
 
             // No lines are given while tracking is off, or when the requested frame has not
             // arrived yet.
-            if (_tracking == CrosshairTracking.Off) { return null; }
+            if (_tracking == CrosshairTracking.DISABLED) { return null; }
             IFrame f = isReferenceFrame ? _referenceFrame : _currentFrame;
             if (f == null) { return null; }
 
@@ -658,48 +658,48 @@ namespace Fenreria.ResultEngine
                     }
                 }
 
-                if (nodes.ContainsKey(CrosshairStateNames.ZoomToCrosshair.ToString()))
+                if (nodes.ContainsKey(CrosshairStateNames.ZOOM_TO_CURSOR.ToString()))
                 {
                     try
                     {
-                        ZoomToCursor = (bool)nodes[CrosshairStateNames.ZoomToCrosshair.ToString()];
+                        ZoomToCursor = (bool)nodes[CrosshairStateNames.ZOOM_TO_CURSOR.ToString()];
                     }
                     catch { }
                 }
             }
             else
             {
-                if (nodes.ContainsKey(CrosshairStateNames.TrackingMode.ToString()))
+                if (nodes.ContainsKey(CrosshairStateNames.TRACKING.ToString()))
                 {
                     try
                     {
                         // Tracking is restored before the centre so that any registration and axis
                         // refresh it triggers happens first, and the saved centre is applied last.
-                        Tracking = (CrosshairTracking)nodes[CrosshairStateNames.TrackingMode.ToString()];
+                        Tracking = (CrosshairTracking)nodes[CrosshairStateNames.TRACKING.ToString()];
                     }
                     catch { }
                 }
-                if (nodes.ContainsKey(CrosshairStateNames.CrosshairCenter.ToString()))
+                if (nodes.ContainsKey(CrosshairStateNames.LOCATION.ToString()))
                 {
                     try
                     {
-                        PercentageCenter = (Point)nodes[CrosshairStateNames.CrosshairCenter.ToString()];
+                        PercentageCenter = (Point)nodes[CrosshairStateNames.LOCATION.ToString()];
                     }
                     catch { }
                 }
-                if (nodes.ContainsKey(CrosshairStateNames.ZoomToCrosshair.ToString()))
+                if (nodes.ContainsKey(CrosshairStateNames.ZOOM_TO_CURSOR.ToString()))
                 {
                     try
                     {
-                        ZoomToCursor = (bool)nodes[CrosshairStateNames.ZoomToCrosshair.ToString()];
+                        ZoomToCursor = (bool)nodes[CrosshairStateNames.ZOOM_TO_CURSOR.ToString()];
                     }
                     catch { }
                 }
-                if (nodes.ContainsKey(CrosshairStateNames.ShowProfiles.ToString()))
+                if (nodes.ContainsKey(CrosshairStateNames.SHOW_PROFILES.ToString()))
                 {
                     try
                     {
-                        ShowProfiles = (bool)nodes[CrosshairStateNames.ShowProfiles.ToString()];
+                        ShowProfiles = (bool)nodes[CrosshairStateNames.SHOW_PROFILES.ToString()];
                     }
                     catch { }
                 }
@@ -717,17 +717,17 @@ namespace Fenreria.ResultEngine
             var newNodes = new PersistentStateDictionary
                 {
                     {
-                        CrosshairStateNames.TrackingMode.ToString(), _tracking
+                        CrosshairStateNames.TRACKING.ToString(), _tracking
                     }
                 };
             // The centre is only saved when locked, since in tracking modes it is recomputed from
             // the beam.
             if (_tracking == CrosshairTracking.CrosshairLocked)
             {
-                newNodes[CrosshairStateNames.CrosshairCenter.ToString()] = _center;
+                newNodes[CrosshairStateNames.LOCATION.ToString()] = _center;
             }
-            newNodes.Add(CrosshairStateNames.ZoomToCrosshair.ToString(), _zoomToCursor);
-            newNodes.Add(CrosshairStateNames.ShowProfiles.ToString(), _showProfiles);
+            newNodes.Add(CrosshairStateNames.ZOOM_TO_CURSOR.ToString(), _zoomToCursor);
+            newNodes.Add(CrosshairStateNames.SHOW_PROFILES.ToString(), _showProfiles);
 
             return newNodes;
         }

@@ -504,7 +504,7 @@ namespace Fenreria.ResultEngine
         {
             get
             {
-                var r = _resultEngine.GetInterfaceX(string.Format("{0}.{1}", ResultEngineInterfaces.ResultEngine, "powerEnergyTotal"));
+                var r = _resultEngine.GetInterfaceX(string.Format("{0}.{1}", ResultEngineInterfaces.RESULT, "powerEnergyTotal"));
                 var t = r as IResult;
                 // A missing or null total counts as 0, which callers treat as no total yet.
                 return t?.Value ?? 0.0;

@@ -534,12 +534,12 @@ namespace Fenreria.ResultEngine
 			{
 				switch (_shape)
 				{
-				case ApertureShape.Rect:
+				case ApertureShape.Rectangle:
 				case ApertureShape.Square:
 					_currentLimitingFormat = new LimitingFormat(Width, Height, new Point(CenterX, CenterY), LimitingType.Inclusive, LimitingShape.Rect, _rotation);
 					break;
 				case ApertureShape.Circle:
-				case ApertureShape.Circle_Min:
+				case ApertureShape.Ellipse:
 					_currentLimitingFormat = new LimitingFormat(Width, Height, new Point(CenterX, CenterY), LimitingType.Inclusive, LimitingShape.Ellipse, _rotation);
 					break;
 				}

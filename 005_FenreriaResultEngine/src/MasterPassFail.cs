@@ -1,7 +1,6 @@
 using EvsaLix.Configuration;
 using EvsaLix.Results;
 using Fenreria.Interfaces.Events;
-using Fenreria.Interfaces.Properties;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Shared;
 using Fenreria.Shared.Routers;
@@ -18,8 +17,13 @@ namespace Fenreria.ResultEngine
 {
 	public class Beeper
 	{
-		[DllImport("Kernel32.dll", CallingConvention = CallingConvention.Winapi)]
-		public static extern bool Beep(uint frequency, uint duration);
+		// Console.Beep sounds the same tone (Kernel32's Beep on Windows) and has a sound of its own
+		// where Kernel32 isn't there (Mono).
+		public static bool Beep(uint frequency, uint duration)
+		{
+			Console.Beep((int)frequency, (int)duration);
+			return true;
+		}
 	}
 
 
@@ -30,7 +34,7 @@ namespace Fenreria.ResultEngine
 	public class MasterPassFail : IMasterPassFail, ISupportServerChange, IPersistent
 	{
 		private bool _enabled = false;
-		private PassFailActionTrigger _actionTrigger = PassFailActionTrigger.OnAnyChange;
+		private PassFailActionTrigger _actionTrigger = PassFailActionTrigger.Pass;
 		private bool _isBeepEnabled = false;
 		private bool _isStopEnabled = false;
 		private IMonitorProcesses _processMonitor;
@@ -55,14 +59,14 @@ namespace Fenreria.ResultEngine
 			_resultEngine = resultEngine;
 			// The process monitor is required, but the TTL manager is not checked; the
 			// IsTTLEnabled members dereference it.
-			_processMonitor = resultEngine.GetInterfaceX(ResultEngineInterfaces.ProcessMonitor.ToString()) as IMonitorProcesses;
+			_processMonitor = resultEngine.GetInterfaceX(ResultEngineInterfaces.PROCESSOR_MONITOR.ToString()) as IMonitorProcesses;
 			if (_processMonitor == null)
 			{
 				throw new InvalidOperationException("MasterPassFail failed to get the processMonitor from the resultEngine");
 			}
 			processingRouter.ProcessingFinish += ProcessingFinished;
 			processingRouter.ProcessingStart += ProcessingStarted;
-			_ttlManager = resultEngine.GetInterfaceX(ResultEngineInterfaces.ManageTTl.ToString()) as IManageTTL;
+			_ttlManager = resultEngine.GetInterfaceX(ResultEngineInterfaces.TTL_MANAGER.ToString()) as IManageTTL;
 		}
 
 		private void ProcessingStarted(object sender)
@@ -196,11 +200,11 @@ namespace Fenreria.ResultEngine
 			switch (ActionTrigger)
 			{
 				// OnAnyChange acts only on a passing run, and OnFail only on a failing one.
-				case PassFailActionTrigger.OnAnyChange:
+				case PassFailActionTrigger.Pass:
 					if (Passed)
 						doActions();
 					break;
-				case PassFailActionTrigger.OnFail:
+				case PassFailActionTrigger.Fail:
 					if (!Passed)
 						doActions();
 					break;
@@ -216,7 +220,7 @@ namespace Fenreria.ResultEngine
 			{
 				foreach (IResult result in _results)
 				{
-					if (result.Passed == PassFail.Fail)
+					if (result.Passed == PassFail.FAILED)
 						return false;
 				}
 				return true;
@@ -249,7 +253,7 @@ namespace Fenreria.ResultEngine
 			}
 			if (IsStopEnabled)
 			{
-				IManageFrameComputers frameComputer = _dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FrameComputer.ToString()) as IManageFrameComputers;
+				IManageFrameComputers frameComputer = _dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
 				if (frameComputer != null)
 					frameComputer.StopFrames();
 			}
@@ -261,43 +265,43 @@ namespace Fenreria.ResultEngine
 		/// </summary>
 		public void SetState(IPersistentStateDictionary nodes)
 		{
-			if (nodes.ContainsKey(PassFailStateNames.actionTrigger.ToString()))
+			if (nodes.ContainsKey(PassFailStateNames.ACTION_ON_PASS.ToString()))
 			{
 				try
 				{
-					ActionTrigger = (PassFailActionTrigger)nodes[PassFailStateNames.actionTrigger.ToString()];
+					ActionTrigger = (PassFailActionTrigger)nodes[PassFailStateNames.ACTION_ON_PASS.ToString()];
 				}
 				catch { }
 			}
-			if (nodes.ContainsKey(PassFailStateNames.isBeepEnabled.ToString()))
+			if (nodes.ContainsKey(PassFailStateNames.BEEP.ToString()))
 			{
 				try
 				{
-					IsBeepEnabled = (bool)nodes[PassFailStateNames.isBeepEnabled.ToString()];
+					IsBeepEnabled = (bool)nodes[PassFailStateNames.BEEP.ToString()];
 				}
 				catch { }
 			}
-			if (nodes.ContainsKey(PassFailStateNames.isStopEnabled.ToString()))
+			if (nodes.ContainsKey(PassFailStateNames.STOP.ToString()))
 			{
 				try
 				{
-					IsStopEnabled = (bool)nodes[PassFailStateNames.isStopEnabled.ToString()];
+					IsStopEnabled = (bool)nodes[PassFailStateNames.STOP.ToString()];
 				}
 				catch { }
 			}
-			if (nodes.ContainsKey(PassFailStateNames.isTtlEnabled.ToString()))
+			if (nodes.ContainsKey(PassFailStateNames.TTL.ToString()))
 			{
 				try
 				{
-					IsTTLEnabled = (bool)nodes[PassFailStateNames.isTtlEnabled.ToString()];
+					IsTTLEnabled = (bool)nodes[PassFailStateNames.TTL.ToString()];
 				}
 				catch { }
 			}
-			if (nodes.ContainsKey(PassFailStateNames.enabled.ToString()))
+			if (nodes.ContainsKey(PassFailStateNames.ENABLED.ToString()))
 			{
 				try
 				{
-					Enabled = (bool)nodes[PassFailStateNames.enabled.ToString()];
+					Enabled = (bool)nodes[PassFailStateNames.ENABLED.ToString()];
 				}
 				catch { }
 			}
@@ -307,12 +311,12 @@ namespace Fenreria.ResultEngine
 		public IPersistentStateDictionary GetState()
 		{
 			IPersistentStateDictionary state = new PersistentStateDictionary();
-			state.Add(PassFailStateNames.actionTrigger.ToString(), _actionTrigger);
-			state.Add(PassFailStateNames.isBeepEnabled.ToString(), IsBeepEnabled);
-			state.Add(PassFailStateNames.enabled.ToString(), Enabled);
-			state.Add(PassFailStateNames.isStopEnabled.ToString(), IsStopEnabled);
+			state.Add(PassFailStateNames.ACTION_ON_PASS.ToString(), _actionTrigger);
+			state.Add(PassFailStateNames.BEEP.ToString(), IsBeepEnabled);
+			state.Add(PassFailStateNames.ENABLED.ToString(), Enabled);
+			state.Add(PassFailStateNames.STOP.ToString(), IsStopEnabled);
 			// Saves the live open state of the port, not the requested one.
-			state.Add(PassFailStateNames.isTtlEnabled.ToString(), IsTTLEnabled);
+			state.Add(PassFailStateNames.TTL.ToString(), IsTTLEnabled);
 			return state;
 		}
 

@@ -24,7 +24,7 @@ namespace Fenreria.ResultEngine
 		/// </summary>
 		public MasterStatistic(ISupportGetInterfaceX engine)
 		{
-			_sssMonitor = engine.GetInterfaceX(ResultEngineInterfaces.SSSMonitor.ToString()) as ISourceStartStopMonitor;
+			_sssMonitor = engine.GetInterfaceX(ResultEngineInterfaces.SOURCE_START_STOP_MONITOR.ToString()) as ISourceStartStopMonitor;
 			if (_sssMonitor == null) throw new InvalidOperationException("Statistic unable to get SourceStartStopMonitor from result engine");
 			_sssMonitorChangeRouter = new SourceStartStopMonitorChangeRouter();
 			_sssMonitorChangeRouter.StatusChange += _sssMonitorChangeRouter_StatusChange;
@@ -34,7 +34,7 @@ namespace Fenreria.ResultEngine
 			_sssMonitor.EventRefresh(_sssMonitorChangeRouter); //Init state at load
 
 			_processingChangeRouter = new ResultProcessingChangeRouter();
-			_processorMonitor = engine.GetInterfaceX(ResultEngineInterfaces.ProcessorMonitor.ToString()) as IMonitorProcesses;
+			_processorMonitor = engine.GetInterfaceX(ResultEngineInterfaces.PROCESSOR_MONITOR.ToString()) as IMonitorProcesses;
 			if (_processorMonitor == null) throw new InvalidOperationException("MasterStatistic unable to get ProcessorMonitor");
 			_processingChangeRouter.ProcessingFinish += _processingChangeRouter_ProcessingFinish;
 			if (!_processorMonitor.AddCallback(_processingChangeRouter)) throw new InvalidOperationException("MasterStatistic unable to register for ProcessorMonitor change events");
@@ -48,7 +48,7 @@ namespace Fenreria.ResultEngine
 		{
 			var sssM = sender as ISourceStartStopMonitor;
 			if (sssM == null) throw new ArgumentException("Expecting and ISourceStartStopMonitor here");
-			if (sssM.Status == DataSourceStatus.Connected)
+			if (sssM.Status == DataSourceStatus.Running)
 			{
 				if (ResetOnStart) Reset();
 				else Enabled = true;
@@ -135,7 +135,7 @@ namespace Fenreria.ResultEngine
 				if (_enabled == value) return;
 				// Enabling is ignored silently while the source is not connected, and the value
 				// stays false.
-				if (value && _sssMonitor.Status != DataSourceStatus.Connected) return; //Ignore if no data source
+				if (value && _sssMonitor.Status != DataSourceStatus.Running) return; //Ignore if no data source
 				_enabled = value;
 				// Any explicit enable change cancels a disable that is still pending from
 				// StatisticCapacityFilled.
@@ -167,7 +167,7 @@ namespace Fenreria.ResultEngine
 			set {
 				// In UnlimitedAccumulation and Time modes the capacity is always null, whatever
 				// value is given.
-				if (_mode == StatisticMode.UnlimitedAccumulation || _mode == StatisticMode.Time) value = null;
+				if (_mode == StatisticMode.Continuous || _mode == StatisticMode.Time) value = null;
 				if (value == _capacity) return;
 				_capacity = value;
 				_callbacks.CallAll(cb => cb.CapacityChanged(this));
@@ -234,7 +234,7 @@ namespace Fenreria.ResultEngine
 		/// </summary>
 		public void StatisticCapacityFilled()
 		{
-			if (_mode == StatisticMode.FiniteAccumulation)
+			if (_mode == StatisticMode.Frames)
 				disableWhenProcessingFinished = true;
 		}
 
@@ -260,7 +260,7 @@ namespace Fenreria.ResultEngine
 			catch { }
 			try
 			{
-				if (nodes.ContainsKey(MasterStatisticStateNames.FRAMECOUNT.ToString())) FrameCount = (int)nodes[MasterStatisticStateNames.FRAMECOUNT.ToString()];
+				if (nodes.ContainsKey(MasterStatisticStateNames.FRAME_COUNT.ToString())) FrameCount = (int)nodes[MasterStatisticStateNames.FRAME_COUNT.ToString()];
 			}
 			catch { }
 			try
@@ -288,7 +288,7 @@ namespace Fenreria.ResultEngine
 		{
 			var result = new PersistentStateDictionary();
             result.Add(MasterStatisticStateNames.MODE.ToString(), _mode);
-            result.Add(MasterStatisticStateNames.FRAMECOUNT.ToString(), _frameCount);
+            result.Add(MasterStatisticStateNames.FRAME_COUNT.ToString(), _frameCount);
 			// Saved as a double in milliseconds, which matches the conversion in SetState.
 			result.Add(MasterStatisticStateNames.TIME.ToString(), _time.TotalMilliseconds);
 			result.Add(MasterStatisticStateNames.RESET_ON_START.ToString(), _resetOnStart);
@@ -296,7 +296,7 @@ namespace Fenreria.ResultEngine
 		}
 
 		bool _enabled = false;
-        StatisticMode _mode = StatisticMode.UnlimitedAccumulation;
+        StatisticMode _mode = StatisticMode.Continuous;
 		int _frameCount = 100;
 		TimeSpan _time = new TimeSpan(hours: 0, minutes: 1, seconds: 0);
 		int? _capacity;

@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using EvsaLix.Diagnostics;
 using EvsaLix.Extensions;
-using EvsaLix.Logging;
 using EvsaLix.Results;
-using EvsaLix.Diagnostics.Instrumentation;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Shared;
@@ -48,7 +46,7 @@ namespace Fenreria.ResultEngine {
             DependentResultName = dependentResultName;
             // The engine must expose the partition interface; without it no dependent results can
             // be resolved, so construction fails early.
-            _partitionManager = (IPartitionManager)resultEngine.GetInterfaceX(ResultEngineInterfaces.Partitions.ToString());
+            _partitionManager = (IPartitionManager)resultEngine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString());
             if (_partitionManager == null)
                 throw new InvalidOperationException("PartitionDeltaCalculation was unable to get the partitionManager");
 
@@ -56,7 +54,7 @@ namespace Fenreria.ResultEngine {
             _partitionsChangeRouter = new PartitionsChangeRouter();
             _partitionsChangeRouter.NumPartitionsChange += _partitionsChangeRouter_NumPartitionsChange;
 
-            _processMonitor = resultEngine.GetInterfaceX(ResultEngineInterfaces.ResultProcessing.ToString()) as IMonitorProcesses;
+            _processMonitor = resultEngine.GetInterfaceX(ResultEngineInterfaces.PROCESSOR_MONITOR.ToString()) as IMonitorProcesses;
             if (_processMonitor == null)
                 throw new InvalidOperationException(
                     "MasterPassFail failed to get the processMonitor from the resultEngine");
@@ -275,7 +273,7 @@ namespace Fenreria.ResultEngine {
         private string GetDependentResultKey(string partitionId)
         {
             // Key has the form "<Results>.<DependentResultName>.<partitionId>".
-            return ResultEngineInterfaces.Results.ToString() + "."
+            return ResultEngineInterfaces.RESULT.ToString() + "."
                     + DependentResultName + "."
                     + partitionId;
         }
@@ -295,7 +293,7 @@ namespace Fenreria.ResultEngine {
             {
                 // The full-frame master partition takes part in no comparison, so no dependent
                 // result is acquired for it.
-                if (partitionId != MasterFrameName.Master.ToString())
+                if (partitionId != MasterFrameName.FULL_FRAME.ToString())
                 {
                     var key = GetDependentResultKey(partitionId);
                     if (oldDependentResults.Contains(key))
@@ -332,7 +330,7 @@ namespace Fenreria.ResultEngine {
                     var p1 = partitionIds[i];
                     var p2 = partitionIds[j];
 
-                    if (p1 == MasterFrameName.Master.ToString() || p2 == MasterFrameName.Master.ToString())
+                    if (p1 == MasterFrameName.FULL_FRAME.ToString() || p2 == MasterFrameName.FULL_FRAME.ToString())
                         continue;
 
                     var deltaKey = GetDeltaKey(p1, p2);

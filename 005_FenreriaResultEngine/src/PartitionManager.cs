@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using EvsaLix.Configuration;
 using EvsaLix.Diagnostics;
-using EvsaLix.Diagnostics.Instrumentation;
-using EvsaLix.Logging;
 using EvsaLix.Results;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.ResultEngine;
@@ -215,7 +213,7 @@ namespace Fenreria.ResultEngine
             {
                 p = new Partition(this, isFullFrame);
                 // The full frame always gets the master id; others get the lowest free "Pn".
-                string id = isFullFrame ? MasterFrameName.Master.ToString() : FindNextId;
+                string id = isFullFrame ? MasterFrameName.FULL_FRAME.ToString() : FindNextId;
                 // Without a name, the id doubles as the name.
                 var pName = isFullFrame ? @"Full Frame" : name ?? id;
                 _partitionToName[p] = pName;
@@ -425,7 +423,7 @@ namespace Fenreria.ResultEngine
             var possibleIds = new Dictionary<int, string>();
             foreach (string n in nodes.Keys)
             {
-                if (n.Equals(PartitionManagerStateNames.ActivePartition.ToString()) ||
+                if (n.Equals(PartitionManagerStateNames.ACTIVE_PARTITION.ToString()) ||
                     n.Equals(@"Full Frame"))
                     continue;
 
@@ -479,7 +477,7 @@ namespace Fenreria.ResultEngine
             }
 
             // Without a saved active partition the full frame becomes active.
-            ActivePartition = nodes.ContainsKey(PartitionManagerStateNames.ActivePartition.ToString()) ? (string)nodes[PartitionManagerStateNames.ActivePartition.ToString()] : @"Full Frame";
+            ActivePartition = nodes.ContainsKey(PartitionManagerStateNames.ACTIVE_PARTITION.ToString()) ? (string)nodes[PartitionManagerStateNames.ACTIVE_PARTITION.ToString()] : @"Full Frame";
             _callbacks.CallAll(cb => cb.NumPartitionsChanged(this));
         }
 
@@ -507,7 +505,7 @@ namespace Fenreria.ResultEngine
                     // under its own key.
                     nodes[n] = (_nameToPartition[n] as IPersistent).GetState();
                 }
-                nodes[PartitionManagerStateNames.ActivePartition.ToString()] = ActivePartition;
+                nodes[PartitionManagerStateNames.ACTIVE_PARTITION.ToString()] = ActivePartition;
                 return nodes;
             }
         }

@@ -94,46 +94,46 @@ namespace Fenreria.ResultEngine
         {
             // not all result types have result settings
 
-            IProgrammableCalculation currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.BeamWidthBasis.ToString()) as IProgrammableCalculation;
+            IProgrammableCalculation currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
-                _settings[ProgrammableCalculationNames.BeamWidthBasis.ToString()] = currentCalculation.GetProgrammableSettings();
+                _settings[ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.KnifeEdge.ToString()) as IProgrammableCalculation;
+            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.KNIFE_EDGE.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
-                _settings[ProgrammableCalculationNames.KnifeEdge.ToString()] = currentCalculation.GetProgrammableSettings();
+                _settings[ProgrammableCalculationNames.KNIFE_EDGE.ToString()] = currentCalculation.GetProgrammableSettings();
             }
             
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.PercentTotal.ToString()) as IProgrammableCalculation;
+            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.PERCENT_TOTAL_CLIP.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
-                _settings[ProgrammableCalculationNames.PercentTotal.ToString()] = currentCalculation.GetProgrammableSettings();
+                _settings[ProgrammableCalculationNames.PERCENT_TOTAL_CLIP.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.PercentPeak.ToString()) as IProgrammableCalculation;
+            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.PERCENT_PEAK_CLIP.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
-                _settings[ProgrammableCalculationNames.PercentPeak.ToString()] = currentCalculation.GetProgrammableSettings();
+                _settings[ProgrammableCalculationNames.PERCENT_PEAK_CLIP.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.MovingSlit.ToString()) as IProgrammableCalculation;
+            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.MOVING_SLIT.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
-                _settings[ProgrammableCalculationNames.MovingSlit.ToString()] = currentCalculation.GetProgrammableSettings();
+                _settings[ProgrammableCalculationNames.MOVING_SLIT.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.SmallestAperture.ToString()) as IProgrammableCalculation;
+            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.SMALLEST_APERTURE.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
-                _settings[ProgrammableCalculationNames.SmallestAperture.ToString()] = currentCalculation.GetProgrammableSettings();
+                _settings[ProgrammableCalculationNames.SMALLEST_APERTURE.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.Efficiency.ToString()) as IProgrammableCalculation;
+            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.EFFICIENCY.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
-                _settings[ProgrammableCalculationNames.Efficiency.ToString()] = currentCalculation.GetProgrammableSettings();
+                _settings[ProgrammableCalculationNames.EFFICIENCY.ToString()] = currentCalculation.GetProgrammableSettings();
             }
             
             currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.PulseWidth.ToString()) as IProgrammableCalculation;
@@ -150,10 +150,10 @@ namespace Fenreria.ResultEngine
 
             // The optical scale entry is always created with a scale factor of 1.0, whether or not
             // the factory returned a calculation.
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.OpticalScale.ToString()) as IProgrammableCalculation;           
+            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.OPTICAL_SCALE.ToString()) as IProgrammableCalculation;           
             IPersistentStateDictionary node = new PersistentStateDictionary();
-            _settings[ProgrammableCalculationNames.OpticalScale.ToString()] = node;
-            node[OpticalScaleSettings.ScaleFactor.ToString()] = 1.0;
+            _settings[ProgrammableCalculationNames.OPTICAL_SCALE.ToString()] = node;
+            node[OpticalScaleSettings.OPTICAL_SCALE.ToString()] = 1.0;
         }
         #endregion
 
@@ -189,25 +189,25 @@ namespace Fenreria.ResultEngine
 
             switch (pcKey)
             {
-                case ProgrammableCalculationNames.CalibrationOffset:
+                case ProgrammableCalculationNames.CALIBRATION_OFFSETS:
                     _changeCallbacks.CallAll(cb => cb.CalibrationOffsetSettingsChanged(this));
                     break;
-                case ProgrammableCalculationNames.BeamWidthBasis:
+                case ProgrammableCalculationNames.BEAM_WIDTH_BASIS:
                     _changeCallbacks.CallAll(cb => cb.BeamWidthBasisSettingsChanged(this));
                     break;
-                case ProgrammableCalculationNames.KnifeEdge:
+                case ProgrammableCalculationNames.KNIFE_EDGE:
                     _changeCallbacks.CallAll(cb => cb.KnifeEdgeSettingsChanged(this));
                     break;
-                case ProgrammableCalculationNames.PercentTotal:
+                case ProgrammableCalculationNames.PERCENT_TOTAL_CLIP:
                     _changeCallbacks.CallAll(cb => cb.PercentTotalSettingsChanged(this));
                     break;
-                case ProgrammableCalculationNames.PercentPeak:
+                case ProgrammableCalculationNames.PERCENT_PEAK_CLIP:
                     _changeCallbacks.CallAll(cb => cb.PercentPeakSettingsChanged(this));
                     break;
-                case ProgrammableCalculationNames.MovingSlit:
+                case ProgrammableCalculationNames.MOVING_SLIT:
                     _changeCallbacks.CallAll(cb => cb.MovingSlitSettingsChanged(this));
                     break;
-                case ProgrammableCalculationNames.SmallestAperture:
+                case ProgrammableCalculationNames.SMALLEST_APERTURE:
                     _changeCallbacks.CallAll(cb => cb.SmallestApertureSettingsChanged(this));
                     break;
                 case ProgrammableCalculationNames.PulseWidth:
@@ -216,24 +216,24 @@ namespace Fenreria.ResultEngine
                 case ProgrammableCalculationNames.PulseRate:
                     _changeCallbacks.CallAll(cb => cb.PulseRateSettingsChanged(this));
                     break;
-                case ProgrammableCalculationNames.Efficiency:
+                case ProgrammableCalculationNames.EFFICIENCY:
                     _changeCallbacks.CallAll(cb => cb.EfficiencySettingsChanged(this));
                     break;
-                case ProgrammableCalculationNames.OpticalScale:
+                case ProgrammableCalculationNames.OPTICAL_SCALE:
                     _changeCallbacks.CallAll(cb => cb.OpticalScaleSettingsChanged(this));
                     break;
-                case ProgrammableCalculationNames.PositionalStability:
+                case ProgrammableCalculationNames.POSITIONAL_STABILITY:
                     _changeCallbacks.CallAll(cb => cb.PositionalStabilitySettingsChanged(this));
                     break;
-                case ProgrammableCalculationNames.PositionalStabilityLoad:
+                case ProgrammableCalculationNames.POSITIONAL_STABILITY_LOAD:
                     // The load, reset and save names act as commands. They are stored like
                     // settings but raise the matching command callbacks.
                     _changeCallbacks.CallAll(cb => cb.PositionalStabilityLoadCalled(this));
                     break;
-                case ProgrammableCalculationNames.PositionalStabilityReset:
+                case ProgrammableCalculationNames.POSITIONAL_STABILITY_RESET:
                     _changeCallbacks.CallAll(cb => cb.PositionalStabilityResetCalled());
                     break;
-                case ProgrammableCalculationNames.PositionalStabilitySave:
+                case ProgrammableCalculationNames.POSITIONAL_STABILITY_SAVE:
                     _changeCallbacks.CallAll(cb => cb.PositionalStabilitySaveCalled());
                     break;
                 default:

@@ -45,7 +45,7 @@ namespace Fenreria.ResultEngine
         private double? _minPassFail;
         private object _oValue;
         private int _passFailListeners;
-        private PassFail _passed = PassFail.NoLimits;
+        private PassFail _passed = PassFail.NOT_ENABLED;
         private ResultType _resultType;
         private double? _value;
         private ImmutableDictionary<string, IStatistic> _statistics = ImmutableDictionary<string, IStatistic>.Empty;
@@ -483,7 +483,7 @@ namespace Fenreria.ResultEngine
         {
             if (!PassFailEnabled)
             {
-                return (PassFail.NoLimits, String.Empty);
+                return (PassFail.NOT_ENABLED, String.Empty);
             }
 
             // Limits are ignored until the master pass/fail has reported itself enabled through
@@ -491,13 +491,13 @@ namespace Fenreria.ResultEngine
             // arrives.
             if ((!_masterPassFailEnabled) || ((!_minEnabled) && (!_maxEnabled)))
             {
-                return (PassFail.NoLimits, String.Empty);
+                return (PassFail.NOT_ENABLED, String.Empty);
             }
             // A missing numeric value yields NotResults rather than Fail, but only once limits are
             // active; without limits NoLimits wins.
             if (_value == null)
             {
-                return (PassFail.NotResults, String.Empty);
+                return (PassFail.INCONCLUSIVE, String.Empty);
             }
 
             bool minFailed;
@@ -526,7 +526,7 @@ namespace Fenreria.ResultEngine
                     SharedResources.ResultPassFailLessThanFailureMessageFormat,
                     _minPassFail);
 
-                return (PassFail.Fail, message);
+                return (PassFail.FAILED, message);
 
             }
 
@@ -536,10 +536,10 @@ namespace Fenreria.ResultEngine
                     CultureInfo.CurrentCulture,
                     SharedResources.ResultPassFailGreaterThanFailureMessageFormat,
                     _maxPassFail);
-                return (PassFail.Fail, message);
+                return (PassFail.FAILED, message);
             }
 
-            return (PassFail.Pass, String.Empty);
+            return (PassFail.PASSED, String.Empty);
         }
 
         private void _passFailRouter_EnableChange(object sender)
@@ -589,7 +589,7 @@ namespace Fenreria.ResultEngine
 
         private void RegisterWithMasterStatistic(string partitionName, IStatistic statistic)
         {
-            var master = (IMasterStatistic) _engine.GetInterfaceX($"{ResultEngineInterfaces.MASTER_STATISTICS}.{partitionName}")
+            var master = (IMasterStatistic) _engine.GetInterfaceX($"{ResultEngineInterfaces.MASTER_STATISTIC}.{partitionName}")
                          ?? throw new InvalidOperationException(@"Result is unable to find the master stat in the ResultEngine");
 
             statistic.MasterStat = master;

@@ -10,6 +10,7 @@ using Fenreria.Interfaces.Setup;
 using Fenreria.Shared;
 using Fenreria.Shared.Routers;
 using Fenreria.Shared.Routers.Result_Engine;
+using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -206,16 +207,16 @@ namespace Fenreria.ResultEngine
         /// </summary>
         public virtual void SetState(IPersistentStateDictionary nodes)
         {
-            if (nodes.ContainsKey(ResultPersistentState.CursorState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.CURSOR.ToString()))
             {
                 try
                 {
                     ICursor cursor;
                     // Don't kill the graphical engine if they aren't using the cursors
-                    if (_cursors.TryGetValue(MasterFrameName.MasterFrameName_0.ToString(), out cursor))
+                    if (_cursors.TryGetValue(MasterFrameName.FULL_FRAME.ToString(), out cursor))
                     {
                         (cursor as IPersistent)?.SetState(
-                            nodes[ResultPersistentState.CursorState.ToString()] as IPersistentStateDictionary);
+                            nodes[ResultPersistentState.CURSOR.ToString()] as IPersistentStateDictionary);
                     }
                 }
                 catch
@@ -223,7 +224,7 @@ namespace Fenreria.ResultEngine
                 }
             }
 
-            if (nodes.ContainsKey(ResultPersistentState.MasterStatisticState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.MASTER_STATISTIC.ToString()))
             {
                 try
                 {
@@ -231,16 +232,16 @@ namespace Fenreria.ResultEngine
                     // something to restore into.
                     if (!_masterStatistics.Any())
                     {
-                        GetInterfaceX(ResultEngineInterfaces.MasterStatistic.ToString());
+                        GetInterfaceX(ResultEngineInterfaces.MASTER_STATISTIC.ToString());
                     }
 
                     IMasterStatistic masterStatistic;
                     // Not all the graphical engine needs these.  Simulator and Settings Tool don't
                     // don't blow up if they aren't using this.
-                    if (_masterStatistics.TryGetValue(MasterFrameName.MasterFrameName_0.ToString(), out masterStatistic))
+                    if (_masterStatistics.TryGetValue(MasterFrameName.FULL_FRAME.ToString(), out masterStatistic))
                     {
                         (masterStatistic as IPersistent)?.SetState(
-                            nodes[ResultPersistentState.MasterStatisticState.ToString()] as IPersistentStateDictionary);
+                            nodes[ResultPersistentState.MASTER_STATISTIC.ToString()] as IPersistentStateDictionary);
                     }
                 }
                 catch
@@ -249,34 +250,34 @@ namespace Fenreria.ResultEngine
             }
 
 
-            if (nodes.ContainsKey(ResultPersistentState.PassFailState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.MASTER_PASSFAIL.ToString()))
             {
                 try
                 {
                     (MasterPassFail as IPersistent)?.SetState(
-                        nodes[ResultPersistentState.PassFailState.ToString()] as IPersistentStateDictionary);
+                        nodes[ResultPersistentState.MASTER_PASSFAIL.ToString()] as IPersistentStateDictionary);
                 }
                 catch
                 {
                 }
             }
 
-            if (nodes.ContainsKey(ResultPersistentState.ManualApertureState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.MANUAL_APERTURE.ToString()))
             {
                 try
                 {
                     if (!_manualApertures.Any())
                     {
-                        GetInterfaceX(ResultEngineInterfaces.ManualAperture.ToString());
+                        GetInterfaceX(ResultEngineInterfaces.MANUAL_APERTURE.ToString());
                     }
 
                     IManualAperture manualAperture;
                     // Not all the graphical engine needs these.  Simulator and Settings Tool don't
                     // don't blow up if they aren't using this.
-                    if (_manualApertures.TryGetValue(MasterFrameName.MasterFrameName_0.ToString(), out manualAperture))
+                    if (_manualApertures.TryGetValue(MasterFrameName.FULL_FRAME.ToString(), out manualAperture))
                     {
                         (manualAperture as IPersistent)?.SetState(
-                            nodes[ResultPersistentState.ManualApertureState.ToString()] as IPersistentStateDictionary);
+                            nodes[ResultPersistentState.MANUAL_APERTURE.ToString()] as IPersistentStateDictionary);
                     }
                 }
                 catch
@@ -286,7 +287,7 @@ namespace Fenreria.ResultEngine
 
             // Notifications are switched back on only if SetState returns normally; an exception
             // leaves them suspended because the catch below does not reset the flag.
-            if (nodes.ContainsKey(ResultPersistentState.PartitionState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.PARTITION_MANAGER.ToString()))
             {
                 try
                 {
@@ -299,7 +300,7 @@ namespace Fenreria.ResultEngine
                     }
 
                     (PartitionManager as IPersistent)?.SetState(
-                        nodes[ResultPersistentState.PartitionState.ToString()] as IPersistentStateDictionary);
+                        nodes[ResultPersistentState.PARTITION_MANAGER.ToString()] as IPersistentStateDictionary);
 
                     if (suspendable != null)
                     {
@@ -311,7 +312,7 @@ namespace Fenreria.ResultEngine
                 }
             }
 
-            if (nodes.ContainsKey(ResultPersistentState.AutoApertureState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.AUTO_APERTURE.ToString()))
             {
                 try
                 {
@@ -319,12 +320,12 @@ namespace Fenreria.ResultEngine
                     // aperture to restore into.
                     if (!_autoApertures.Any())
                     {
-                        GetInterfaceX(ResultEngineInterfaces.AutoAperture.ToString());
+                        GetInterfaceX(ResultEngineInterfaces.AUTO_APERTURE.ToString());
                     }
 
                     if (AutoApertureManager.CurrentAutoAperture is IPersistent current)
                     {
-                        current.SetState(nodes[ResultPersistentState.AutoApertureState.ToString()] as
+                        current.SetState(nodes[ResultPersistentState.AUTO_APERTURE.ToString()] as
                                          IPersistentStateDictionary);
                     }
                 }
@@ -333,18 +334,18 @@ namespace Fenreria.ResultEngine
                 }
             }
 
-            if (nodes.ContainsKey(ResultPersistentState.BeamWidthMarkerState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.BEAM_WIDTH_APERTURE.ToString()))
             {
                 try
                 {
                     if (!_beamWidthMarkers.Any())
                     {
-                        GetInterfaceX(ResultEngineInterfaces.BeamWidthAperture.ToString());
+                        GetInterfaceX(ResultEngineInterfaces.BEAM_WIDTH_APERTURE.ToString());
                     }
 
                     if (BeamWidthMarkerManager.CurrentBeamWidthMarker is IPersistent current)
                     {
-                        current.SetState(nodes[ResultPersistentState.BeamWidthMarkerState.ToString()] as
+                        current.SetState(nodes[ResultPersistentState.BEAM_WIDTH_APERTURE.ToString()] as
                                          IPersistentStateDictionary);
                     }
                 }
@@ -353,12 +354,12 @@ namespace Fenreria.ResultEngine
                 }
             }
 
-            if (nodes.ContainsKey(ResultPersistentState.EnergyMonitorState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.ENERGY_MONITOR.ToString()))
             {
                 try
                 {
                     (EnergyMonitor as IPersistent)?.SetState(
-                        nodes[ResultPersistentState.EnergyMonitorState.ToString()] as IPersistentStateDictionary);
+                        nodes[ResultPersistentState.ENERGY_MONITOR.ToString()] as IPersistentStateDictionary);
                 }
                 catch
                 {
@@ -367,12 +368,12 @@ namespace Fenreria.ResultEngine
 
             // Unlike the other sections this cast is not null-conditional, so a manager that is
             // not IPersistent throws and is swallowed by the catch.
-            if (nodes.ContainsKey(ResultPersistentState.Crosshairs.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.CROSSHAIR_MANAGER.ToString()))
             {
                 try
                 {
                     (CrosshairManager as IPersistent).SetState(
-                        nodes[ResultPersistentState.Crosshairs.ToString()] as IPersistentStateDictionary);
+                        nodes[ResultPersistentState.CROSSHAIR_MANAGER.ToString()] as IPersistentStateDictionary);
                 }
                 catch
                 {
@@ -381,7 +382,7 @@ namespace Fenreria.ResultEngine
 
             // Replaces the whole saved-state table, then pushes matching entries into calculations
             // that already exist. Calculations created later get theirs from PrepareCalculation.
-            if (nodes.ContainsKey(ResultPersistentState.CalculationState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.CALCULATIONS.ToString()))
             {
                 try
                 {
@@ -390,7 +391,7 @@ namespace Fenreria.ResultEngine
                     {
                         // A missing or wrongly typed entry becomes an empty table, so later
                         // lookups simply find nothing.
-                        _calculationState = nodes[ResultPersistentState.CalculationState.ToString()] as
+                        _calculationState = nodes[ResultPersistentState.CALCULATIONS.ToString()] as
                                             IPersistentStateDictionary ?? new PersistentStateDictionary();
                     }
 
@@ -412,25 +413,25 @@ namespace Fenreria.ResultEngine
                 }
             }
 
-            if (nodes.ContainsKey(ResultPersistentState.ProgrammableSettingsState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.PROGRAMMABLE_SETTINGS_MANAGER.ToString()))
             {
                 try
                 {
                     (ProgrammableSettingsManager as IPersistent)?.SetState(
-                        nodes[ResultPersistentState.ProgrammableSettingsState.ToString()] as IPersistentStateDictionary);
+                        nodes[ResultPersistentState.PROGRAMMABLE_SETTINGS_MANAGER.ToString()] as IPersistentStateDictionary);
                 }
                 catch
                 {
                 }
             }
 
-            if (nodes.ContainsKey(ResultPersistentState.ProgrammableSettingsContainerState.ToString()))
+            if (nodes.ContainsKey(ResultPersistentState.PROGRAMMABLE_SETTINGS_CONTAINER.ToString()))
             {
                 try
                 {
                     (SettingsContainer as IPersistent)?.SetState(nodes[
                                                               ResultPersistentState
-                                                                .ProgrammableSettingsContainerState.ToString()] as
+                                                                .PROGRAMMABLE_SETTINGS_CONTAINER.ToString()] as
                                                           IPersistentStateDictionary);
                 }
                 catch
@@ -448,55 +449,55 @@ namespace Fenreria.ResultEngine
         {
             var result = new PersistentStateDictionary();
             result.Add(
-                ResultPersistentState.ProgrammableSettingsState.ToString(),
+                ResultPersistentState.PROGRAMMABLE_SETTINGS_MANAGER.ToString(),
                 (ProgrammableSettingsManager as IPersistent)?.GetState());
             result.Add(
-                ResultPersistentState.ProgrammableSettingsContainerState.ToString(),
+                ResultPersistentState.PROGRAMMABLE_SETTINGS_CONTAINER.ToString(),
                 (SettingsContainer as IPersistent).GetState());
             result.Add(
-                ResultPersistentState.Crosshairs.ToString(),
+                ResultPersistentState.CROSSHAIR_MANAGER.ToString(),
                 (CrosshairManager as IPersistent).GetState());
 
-            if (_cursors.TryGetValue(MasterFrameName.MasterFrameName_0.ToString(), out ICursor cursor))
+            if (_cursors.TryGetValue(MasterFrameName.FULL_FRAME.ToString(), out ICursor cursor))
             {
-                result.Add(ResultPersistentState.CursorState.ToString(), (cursor as IPersistent)?.GetState());
+                result.Add(ResultPersistentState.CURSOR.ToString(), (cursor as IPersistent)?.GetState());
             }
 
             if (_masterStatistics.TryGetValue(
-                    MasterFrameName.MasterFrameName_0.ToString(),
+                    MasterFrameName.FULL_FRAME.ToString(),
                     out IMasterStatistic masterStatistic))
             {
                 result.Add(
-                    ResultPersistentState.MasterStatisticState.ToString(),
+                    ResultPersistentState.MASTER_STATISTIC.ToString(),
                     (masterStatistic as IPersistent)?.GetState());
             }
 
-            if (_manualApertures.TryGetValue(MasterFrameName.MasterFrameName_0.ToString(), out IManualAperture manualAperture))
+            if (_manualApertures.TryGetValue(MasterFrameName.FULL_FRAME.ToString(), out IManualAperture manualAperture))
             {
                 result.Add(
-                    ResultPersistentState.ManualApertureState.ToString(),
+                    ResultPersistentState.MANUAL_APERTURE.ToString(),
                     (manualAperture as IPersistent)?.GetState());
             }
 
-            result.Add(ResultPersistentState.PartitionState.ToString(), (PartitionManager as IPersistent)?.GetState());
+            result.Add(ResultPersistentState.PARTITION_MANAGER.ToString(), (PartitionManager as IPersistent)?.GetState());
 
             if (_autoApertures.TryGetValue(PartitionManager.ActiveID, out IAutoAperture autoAperture))
             {
-                result.Add(ResultPersistentState.AutoApertureState.ToString(), (autoAperture as IPersistent)?.GetState());
+                result.Add(ResultPersistentState.AUTO_APERTURE.ToString(), (autoAperture as IPersistent)?.GetState());
             }
 
             if (_beamWidthMarkers.ContainsKey(PartitionManager.ActiveID))
             {
                 result.Add(
-                    ResultPersistentState.BeamWidthMarkerState.ToString(),
+                    ResultPersistentState.BEAM_WIDTH_APERTURE.ToString(),
                     (_beamWidthMarkers[PartitionManager.ActiveID] as IPersistent)?.GetState());
             }
 
             result.Add(
-                ResultPersistentState.PassFailState.ToString(),
+                ResultPersistentState.MASTER_PASSFAIL.ToString(),
                 (MasterPassFail as IPersistent)?.GetState());
             result.Add(
-                ResultPersistentState.EnergyMonitorState.ToString(),
+                ResultPersistentState.ENERGY_MONITOR.ToString(),
                 (EnergyMonitor as IPersistent)?.GetState());
 
             // Do a cast to IPersistent instead of using Get LogicIdentityX
@@ -518,7 +519,7 @@ namespace Fenreria.ResultEngine
 
                     // The live table itself is stored, not a copy, so later changes to it show
                     // through the returned result.
-                    result[ResultPersistentState.CalculationState.ToString()] = _calculationState;
+                    result[ResultPersistentState.CALCULATIONS.ToString()] = _calculationState;
                 }
 
                 // Returning inside the lock keeps the table from being swapped by SetState while
@@ -542,22 +543,22 @@ namespace Fenreria.ResultEngine
 
             switch (interfaceX)
             {
-                case var x when x == LoggerInterfaces.AppLoggerFactory.ToString():
-                    return this._dsTrunk.GetInterfaceX(LoggerInterfaces.AppLoggerFactory.ToString()) as
+                case var x when x == LoggerInterfaces.APP_LOGGER_FACTORY.ToString():
+                    return this._dsTrunk.GetInterfaceX(LoggerInterfaces.APP_LOGGER_FACTORY.ToString()) as
                         IAppLoggerFactory;
 
-                case var x when x == LoggerInterfaces.AppLogger.ToString() || x == "IAppLogger":
+                case var x when x == LoggerInterfaces.APP_LOGGER.ToString() || x == "IAppLogger":
                     var factory =
-                        this._dsTrunk.GetInterfaceX(LoggerInterfaces.AppLoggerFactory.ToString()) as IAppLoggerFactory;
+                        this._dsTrunk.GetInterfaceX(LoggerInterfaces.APP_LOGGER_FACTORY.ToString()) as IAppLoggerFactory;
                     var logger = factory != null ? factory.CreateLogger("ResultEngine") : null;
                     // Callers always get a logger; without a factory they get an EmptyAppLogger.
                     return logger ?? new EmptyAppLogger();
 
-                case var x when x == ApplicationInterfaces.Application_ApplicationInfo.ToString():
+                case var x when x == ApplicationInterfaces.APPLICATION_INFO.ToString():
                     return this._dsTrunk
-                        .GetInterface<IApplicationInfo>(ApplicationInterfaces.Application_ApplicationInfo.ToString());
+                        .GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
 
-                case var x when x == ResultEngineInterfaces.OrientationLegacyCalculation.ToString():
+                case var x when x == ResultEngineInterfaces.LEGACY_ORIENTATION.ToString():
                     return new OrientationLegacyCalculation();
             }
 
@@ -575,7 +576,7 @@ namespace Fenreria.ResultEngine
             // With no second segment the master frame is used, e.g. "Cursor" means partition
             // MasterFrameName_0. Extra segments are folded back into key, e.g.
             // "PartitionDelta.a.b" gives key "a.b" while requestedPartition stays "a".
-            var key = parts.Length > 1 ? parts[1] : MasterFrameName.MasterFrameName_0.ToString();
+            var key = parts.Length > 1 ? parts[1] : MasterFrameName.FULL_FRAME.ToString();
 
             var requestedPartition = key;
             for (var i = 2; i < parts.Length; i++)
@@ -587,7 +588,7 @@ namespace Fenreria.ResultEngine
             {
                 // Form is "Calculation.resultName[.partition]". parts[1] is read unconditionally,
                 // so a bare "Calculation" throws IndexOutOfRangeException.
-                case ResultEngineInterfaces.Calculation:
+                case ResultEngineInterfaces.RESULT:
                     {
                         var resultName = parts[1];
 
@@ -599,7 +600,7 @@ namespace Fenreria.ResultEngine
                             return null;
                         }
 
-                        requestedPartition = parts.Length > 2 ? parts[2] : MasterFrameName.MasterFrameName_0.ToString();
+                        requestedPartition = parts.Length > 2 ? parts[2] : MasterFrameName.FULL_FRAME.ToString();
 
                         ResultTrace.Source.Verbose(
                             () => $"Result with name {resultName} for partition with name or id {requestedPartition} requested.");
@@ -641,25 +642,25 @@ namespace Fenreria.ResultEngine
                         return GetResultFromCalculation(calculation, resultName);
                     }
 
-                case ResultEngineInterfaces.CalculationOutput:
+                case ResultEngineInterfaces.RESULT_PROCESSOR:
                     {
                         // Resolving the partition through GetInterface creates it if missing, so
                         // the processor always has a partition.
-                        var id = GetInterface<IPartition>($"{ResultEngineInterfaces.Partition}.{requestedPartition}");
+                        var id = this.GetInterface<IPartition>($"{ResultEngineInterfaces.PARTITION}.{requestedPartition}");
                         var partitionId = PartitionManager.IDOf(id);
                         return ResultProcessors.GetOrAddProcessor(partitionId, id);
                     }
 
-                case ResultEngineInterfaces.MasterStatistic:
+                case ResultEngineInterfaces.MASTER_STATISTIC:
                     return ImmutableInterlocked.GetOrAdd(ref _masterStatistics, key, currKey => new MasterStatistic(this));
 
-                case ResultEngineInterfaces.MasterPasFail:
+                case ResultEngineInterfaces.MASTER_PASSFAIL:
                     return this.MasterPassFail;
 
-                case ResultEngineInterfaces.ResultFactory:
+                case ResultEngineInterfaces.RESULT_FACTORY:
                     return _resultFactory;
 
-                case ResultEngineInterfaces.OnAxisIndicator:
+                case ResultEngineInterfaces.OFF_AXIS_INDICATOR:
                     // Lookup does not create the partition; an unknown partition yields null
                     // rather than a new indicator. The same holds for Cursor, AutoAperture,
                     // ManualAperture and BeamWidthAperture below.
@@ -676,25 +677,25 @@ namespace Fenreria.ResultEngine
                         statisticsAndIndicationIndex,
                         d => CreateOnAxisIndicatorInternal(statisticsAndIndicationIndex));
 
-                case ResultEngineInterfaces.Partition:
+                case ResultEngineInterfaces.PARTITION:
                     return this.PartitionManager.GetOrCreatePartition(requestedPartition);
 
-                case ResultEngineInterfaces.ProcessorMonitor:
+                case ResultEngineInterfaces.PROCESSOR_MONITOR:
                     return this.ProcessorMonitor;
 
-                case ResultEngineInterfaces.RefLogicCLT:
+                case ResultEngineInterfaces.DATA_SOURCE_TRUNK:
                     return _dsTrunk;
 
-                case ResultEngineInterfaces.ProgrammableSettingManager:
+                case ResultEngineInterfaces.RESULT_SETTINGS:
                     return this.ProgrammableSettingsManager;
 
-                case ResultEngineInterfaces.ProgrammableSettingsContainer:
+                case ResultEngineInterfaces.RESULT_SETTINGS_CONTAINER:
                     return SettingsContainer;
 
-                case ResultEngineInterfaces.EnergyMonitor:
+                case ResultEngineInterfaces.ENERGY_MONITOR:
                     return this.EnergyMonitor;
 
-                case ResultEngineInterfaces.Cursor:
+                case ResultEngineInterfaces.CURSOR:
                     var partitionKey = GetPartitionInfo(requestedPartition).Item2;
                     if (partitionKey == null)
                     {
@@ -706,7 +707,7 @@ namespace Fenreria.ResultEngine
                         partitionKey,
                         x => CreateCursorInternal(partitionKey));
 
-                case ResultEngineInterfaces.Crosshairs:
+                case ResultEngineInterfaces.CROSSHAIR:
                     // Cursors are little strange in that they can be created without calling
                     // GetInterfaceX.  When paired with SetState, the result of GetInterfaceX is
                     // ignored and the one coming into SetState is used.  SetState needs an initialized
@@ -721,7 +722,7 @@ namespace Fenreria.ResultEngine
                     // Any other key goes to the manager, which owns crosshair lookup and caching.
                     return this.CrosshairManager.GetCrosshair(key);
 
-                case ResultEngineInterfaces.AutoAperture:
+                case ResultEngineInterfaces.AUTO_APERTURE:
                     var autoApertureKey = GetPartitionInfo(requestedPartition).Item2;
                     if (autoApertureKey == null)
                     {
@@ -731,10 +732,10 @@ namespace Fenreria.ResultEngine
                     return ImmutableInterlocked.GetOrAdd(
                         ref _autoApertures, autoApertureKey, x => CreateAutoApertureInternal(autoApertureKey));
 
-                case ResultEngineInterfaces.AutoApertureManager:
+                case ResultEngineInterfaces.AUTO_APERTURE_MANAGER:
                     return this.AutoApertureManager;
 
-                case ResultEngineInterfaces.ManualAperture:
+                case ResultEngineInterfaces.MANUAL_APERTURE:
                     var manualPartitionKey = GetPartitionInfo(requestedPartition).Item2;
                     if (manualPartitionKey == null)
                     {
@@ -744,7 +745,7 @@ namespace Fenreria.ResultEngine
                     return ImmutableInterlocked.GetOrAdd(
                         ref _manualApertures, manualPartitionKey, x => CreateManualApertureInternal(manualPartitionKey));
 
-                case ResultEngineInterfaces.BeamWidthAperture:
+                case ResultEngineInterfaces.BEAM_WIDTH_APERTURE:
                     var beamWidthApertureKey = GetPartitionInfo(requestedPartition).Item2;
                     if (beamWidthApertureKey == null)
                     {
@@ -754,23 +755,23 @@ namespace Fenreria.ResultEngine
                     return ImmutableInterlocked.GetOrAdd(
                         ref _beamWidthMarkers, beamWidthApertureKey, x => CreateBeamWidthApertureInternal(beamWidthApertureKey));
 
-                case ResultEngineInterfaces.BeamWidthMarker:
+                case ResultEngineInterfaces.BEAM_WIDTH_MARKER_MANAGER:
                     return this.BeamWidthMarkerManager;
 
-                case ResultEngineInterfaces.TtlManager:
+                case ResultEngineInterfaces.TTL_MANAGER:
                     return TtlManager;
 
-                case ResultEngineInterfaces.PartitionManager:
+                case ResultEngineInterfaces.PARTITION_MANAGER:
                     return this.PartitionManager;
 
-                case ResultEngineInterfaces.CrosshairManager:
+                case ResultEngineInterfaces.CROSSHAIR_MANAGER:
                     return this.CrosshairManager;
 
-                case ResultEngineInterfaces.PartitionDelta:
+                case ResultEngineInterfaces.PARTITION_DELTA:
                     // Keyed by the full remaining key, not only the partition segment.
                     return ImmutableInterlocked.GetOrAdd(ref _partitionDeltas, key, id => CreatePartitionDeltaInternal(key));
 
-                case ResultEngineInterfaces.DeltaResult:
+                case ResultEngineInterfaces.PARTITION_DELTA_RESULT:
                     {
                         // Form is "DeltaResult.deltaId.resultName"; both segments are required. A
                         // delta that was never created yields null rather than being created here.
@@ -784,10 +785,10 @@ namespace Fenreria.ResultEngine
                         return pd.Results.ContainsKey(resultName) ? pd.Results[resultName] : null;
                     }
 
-                case ResultEngineInterfaces.SourceStartStopMonitor:
+                case ResultEngineInterfaces.SOURCE_START_STOP_MONITOR:
                     return this.SourceStartStopMonitor;
 
-                case ResultEngineInterfaces.CalculationLocker:
+                case ResultEngineInterfaces.CALCULATION_LOCKER:
                     return _calculationLocker.Value;
             }
 
@@ -925,7 +926,7 @@ namespace Fenreria.ResultEngine
         protected virtual ProgrammableSettingsContainer CreateProgrammableSettingsContainer()
         {
             return new ProgrammableSettingsContainer(
-                GetInterfaceX(LoggerInterfaces.AppLogger.ToString()) as IAppLogger);
+                GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString()) as IAppLogger);
         }
 
         protected virtual IManageProgrammableSettings CreateProgrammableSettingsManager()
@@ -973,7 +974,7 @@ namespace Fenreria.ResultEngine
         {
             // An empty or null partition maps to the master frame, e.g. ("Width", "") gives
             // "Width.MasterFrameName_0".
-            return $"{calculationName}.{(string.IsNullOrEmpty(partition) ? MasterFrameName.MasterFrameName_0.ToString() : partition)}";
+            return $"{calculationName}.{(string.IsNullOrEmpty(partition) ? MasterFrameName.FULL_FRAME.ToString() : partition)}";
         }
 
         protected string GetPartitionId(IPartition partition)
@@ -1191,7 +1192,7 @@ namespace Fenreria.ResultEngine
             var cursor = this.CreateCursor(partitionId);
             // The cursor is attached to the partition, which is created if missing.
             cursor.Partition = this.GetInterface<IPartition>(
-                $"{ResultEngineInterfaces.Partition}.{partitionId}");
+                $"{ResultEngineInterfaces.PARTITION}.{partitionId}");
 
             return cursor;
         }
@@ -1223,10 +1224,10 @@ namespace Fenreria.ResultEngine
         private ResultProcessorCollection CreateResultProcessorCollection()
         {
             var settings = this.GetInterface<IProgrammableSettingsContainer>(
-                ResultEngineInterfaces.ProgrammableSettingsContainer.ToString());
+                ResultEngineInterfaces.RESULT_SETTINGS_CONTAINER.ToString());
 
             var manager = this.GetInterface<IManageProgrammableSettings>(
-                ResultEngineInterfaces.ProgrammableSettingManager.ToString());
+                ResultEngineInterfaces.RESULT_SETTINGS.ToString());
 
             var collection = new ResultProcessorCollection(settings, manager, this.CreateResultProcessor);
 
@@ -1246,8 +1247,8 @@ namespace Fenreria.ResultEngine
                     $"The {calculationName} calculation contains off axis results; will notify the on/off axis indicator");
                 // Requesting the indicator creates it if its partition still exists; the
                 // null-conditional covers a partition already gone.
-                GetInterface<IIndicateOnAxis>(
-                        $"{ResultEngineInterfaces.OnAxisIndicator}.{partitionName}")
+                this.GetInterface<IIndicateOnAxis>(
+                        $"{ResultEngineInterfaces.OFF_AXIS_INDICATOR}.{partitionName}")
                    ?.OffAxisResultRemoved();
             }
 
@@ -1322,8 +1323,8 @@ namespace Fenreria.ResultEngine
                 ResultTrace.Source.Information(
                     () =>
                     $"The {calculation.Name} calculation contains off axis results; will notify the on/off axis indicator");
-                GetInterface<IIndicateOnAxis>(
-                        $"{ResultEngineInterfaces.OnAxisIndicator}.{partitionId}")
+                this.GetInterface<IIndicateOnAxis>(
+                        $"{ResultEngineInterfaces.OFF_AXIS_INDICATOR}.{partitionId}")
                    ?.OffAxisResultCreated();
             }
 
@@ -1344,7 +1345,7 @@ namespace Fenreria.ResultEngine
 
             // Ask the result processor to tell the listen when it gets new data
             this.GetInterface<IResultProcessor>(
-                    $"{ResultEngineInterfaces.CalculationOutput}.{partitionId}")
+                    $"{ResultEngineInterfaces.RESULT_PROCESSOR}.{partitionId}")
                .AddCallback(calculation);
         }
 

@@ -133,7 +133,7 @@ namespace Fenreria.ResultEngine
             {
                 throw new InvalidOperationException("PETranslator is unable to register for Power Energy changes");
             }
-            if (!energy.AddCallback(routerToReceive: rtr))
+            if (!energy.AddCallback(rtr))
             {
                 throw new InvalidOperationException("PETranslator is unable to register for Power Energy changes");
             }
@@ -412,7 +412,7 @@ namespace Fenreria.ResultEngine
 
         #region IFrameComputingImmediate Interface
 
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.PreDataUpdate;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.RESULT;
 
         /// <summary>
         /// Order matters. The scan lines are rebuilt on any size change, then the manual aperture,
@@ -717,7 +717,7 @@ namespace Fenreria.ResultEngine
             {
                 throw new InvalidOperationException("ResultProcessor is unable to get the partition manager");
             }
-            _autoAperture = _engine.GetInterfaceX($"{ResultEngineInterfaces.AutoAperture}.{partitionManager.IDOf(_partition)}") as IManualAperture;
+            _autoAperture = _engine.GetInterfaceX($"{ResultEngineInterfaces.AUTO_APERTURE}.{partitionManager.IDOf(_partition)}") as IManualAperture;
             if (_autoAperture == null)
             {
                 throw new InvalidOperationException("The ResultProcessor is unable to find the AutoAperture");

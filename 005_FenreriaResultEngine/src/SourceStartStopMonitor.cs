@@ -19,7 +19,7 @@ namespace Fenreria.ResultEngine
 		ISupportServerChange _sss = null;
 		ISupportServerChange _pm = null;
         protected Shared.ServerChangeCollection<ISourceStartStopMonitorChange> _callbacks = new ServerChangeCollection<ISourceStartStopMonitorChange>();
-        protected DataSourceStatus _status = DataSourceStatus.Unknown;
+        protected DataSourceStatus _status = DataSourceStatus.Unavailable;
         private SourceStartStopChangeRouter _startStopRouter = new SourceStartStopChangeRouter();
         private ResultProcessingChangeRouter _pmRouter = new ResultProcessingChangeRouter();
 		
@@ -27,15 +27,15 @@ namespace Fenreria.ResultEngine
 		{
 			_resultEngine = resultEngine;
 
-			ISupportGetInterfaceX ds = _resultEngine.GetInterfaceX( ResultEngineInterfaces.DataSource.ToString() ) as ISupportGetInterfaceX;
+			ISupportGetInterfaceX ds = _resultEngine.GetInterfaceX( ResultEngineInterfaces.DATA_SOURCE_TRUNK.ToString() ) as ISupportGetInterfaceX;
 			if (ds == null)
 				throw new InvalidOperationException("SourceStartStopMonitor was unable to find the data source trunk");
 
-            _sss = ds.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.ControlConsumer.ToString()) as ISupportServerChange;
+            _sss = ds.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISupportServerChange;
 			if (_sss == null)
 				throw new InvalidOperationException("SourceStartStopMonitor was unable to get the consumer from the data source trunk");
 
-            _pm = resultEngine.GetInterfaceX( ResultEngineInterfaces.ProcessorMonitor.ToString() ) as ISupportServerChange;
+            _pm = resultEngine.GetInterfaceX( ResultEngineInterfaces.PROCESSOR_MONITOR.ToString() ) as ISupportServerChange;
 			if (_pm == null)
 				throw new InvalidOperationException("SourceStartStopMoniter was unable to get the processor monitor");
 
@@ -72,7 +72,7 @@ namespace Fenreria.ResultEngine
 			waitingForProcessing = false;
             // A deferred change is always reported as Stopped, whichever non-started status caused
             // it.
-            _status = DataSourceStatus.Stopped;
+            _status = DataSourceStatus.Paused;
             _callbacks.CallAll(cb => cb.DataSourceStatusChange(this));
 		}
 
@@ -84,7 +84,7 @@ namespace Fenreria.ResultEngine
 
             // Only non-started statuses can be deferred. A Started status is applied at once and
             // keeps any earlier waiting flag.
-            if( sss.Status != DataSourceStatus.Started )
+            if( sss.Status != DataSourceStatus.Running )
                 waitingForProcessing = (_pm as IMonitorProcesses).Processing;
 
             // While processing is pending the new status is held back, so subscribers never see a

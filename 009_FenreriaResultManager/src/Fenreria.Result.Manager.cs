@@ -76,7 +76,7 @@ namespace Fenreria.Result.Manager
 			{
 				AddInterfaceX("PRIVILEGE_HELPER", PrivilegeHelper.GetPrivilegeHelper());
 			}
-			if (interfaceX == PrivilegeInterfaces.PRIVILEGE.ToString())
+			if (interfaceX == PrivilegeInterfaces.IPRIVILEGE.ToString())
 			{
 				return this;
 			}
@@ -294,6 +294,19 @@ namespace Fenreria.Result.Manager
 				// answers with that bool, and GetEnabled relies on this.
 				AddInterfaceX(name, isAuthorized);
 			}
+		}
+
+		public void GetPrivilege(ref IPrivilegeDictionary privileges)
+		{
+			privileges = GetPrivilege();
+		}
+
+		/// <summary>
+		/// The groups were authorized for this program's application type when they were set.
+		/// </summary>
+		public bool GetEnabled(ApplicationTypes applicationType, string panel)
+		{
+			return GetEnabled(panel);
 		}
 
 		/// <summary>

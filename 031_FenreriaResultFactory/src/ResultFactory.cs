@@ -1,6 +1,7 @@
 using EvsaLix.Application;
 using EvsaLix.Results;
 using Fenreria.Interfaces;
+using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Shared;
 using Fenreria.TreePattern.Interfaces;
@@ -304,7 +305,7 @@ namespace Fenreria.Result.Factory
                                         var calcDef = new CalculationDefinition(
                                           calc.Name,
                                           CalculationMode.Dynamic,
-                                          new ResultLibrary(fi.FullName));
+                                          new ResultLibrary((EvsaLix.FilePath)fi.FullName));
 
                                         var isoRef = calculationResult.ISO
                                             ? new IsoReference(calculationResult.ISOReference)
@@ -356,7 +357,7 @@ namespace Fenreria.Result.Factory
                     // cannot be loaded, are only logged. Either way the whole library is skipped.
                     if (e is DuplicateException)
                     {
-                        new Error(ErrorCriticality.Error, e);
+                        new Error(ErrorCriticality.Information, e, ErrorMessage.UnableToLoad);
                     }
                     else
                     {
