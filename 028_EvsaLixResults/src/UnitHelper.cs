@@ -120,7 +120,7 @@ namespace EvsaLix.Results
             return value == Resources.NanometerAbbreviation ? LengthUnits.Nanometer : LengthUnits.Microns;
         }
 
-        public static string GetLengthUnitString(LengthUnits lengthUnits)
+        public static string GetLengthUnitString(this LengthUnits lengthUnits)
         {
             switch (lengthUnits)
             {
@@ -201,14 +201,14 @@ namespace EvsaLix.Results
         /// Reciprocal of the millimeter-to-unit factor, for example Centimeters gives 1 / 0.1 = 10
         /// millimeters per centimeter.
         /// </summary>
-        public static double GetLengthUnitToMillimeterMultiplier(LengthUnits lengthUnits) =>
+        public static double GetLengthUnitToMillimeterMultiplier(this LengthUnits lengthUnits) =>
             1/GetMillimeterToLengthUnitMultiplier(lengthUnits);
 
         /// <summary>
         /// Factor to multiply a millimeter value by to get the unit, for example 25.4 mm times
         /// 0.0393700787 is about 1 inch.
         /// </summary>
-        public static double GetMillimeterToLengthUnitMultiplier(LengthUnits lengthUnits)
+        public static double GetMillimeterToLengthUnitMultiplier(this LengthUnits lengthUnits)
         {
             switch (lengthUnits)
             {

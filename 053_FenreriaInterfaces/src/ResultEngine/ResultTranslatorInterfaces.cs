@@ -41,6 +41,16 @@ namespace Fenreria.Interfaces.ResultEngine
         BLACKLEVEL_TRANSLATOR,
         WAVELENGTH_TRANSLATOR,
         TEMPERATURE_TRANSLATOR,
-        OBJECT_TRANSLATOR
+        OBJECT_TRANSLATOR,
+
+        // Names that the result translator hands out under and no member had: results shown in a
+        // results window, text of ellipse results, and the translators of the kinds of object
+        // results.
+        DISPLAYEDRESULT,
+        ELLIPSE_STRING,
+        IntASNUMBER, DblASNUMBER, CmplxASNUMBER, DipoleASNUMBER, PointASNUMBER, RectASNUMBER, SizeASNUMBER,
+        BoolASNUMBER, IntASINT, DoubleAsInt, RectAsInt, MatrixAsNumber, StringAsString, ColorAsColor,
+        IPointAsString, FPointAsString, BoolMatrixAsBool, TimeSpanAsString, DoubleArrayAsNumber,
+        IntArrayAsNumber, StringArrayAsString, PointArrayAsNumber, ImageAsNumber
     }
 }
