@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Resources;
 using EvsaLix.Results;
+using EvsaLix.Results.Translation;
 using Fenreria.Interfaces.Events;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Shared;
@@ -75,7 +76,7 @@ namespace Fenreria.Result.Translator
             }
             _energyRouter.PowerEnergyChange += _energyRouter_PowerEnergyChange;
             
-            _axisIndicator = resultEngine.GetInterfaceX(ResultEngineInterfaces.INDICATES_ON_AXIS.ToString()) as IIndicateOnAxis;
+            _axisIndicator = resultEngine.GetInterfaceX(ResultEngineInterfaces.OFF_AXIS_INDICATOR.ToString()) as IIndicateOnAxis;
             if (_axisIndicator == null)
             {
                 throw new InvalidOperationException("The Enumerator was unable to get the axisIndicator from the ResultEngine trunk");
@@ -338,10 +339,10 @@ namespace Fenreria.Result.Translator
             // "powerEnergyTotalPower", or "powerEnergyTotal" for any other monitor type.
             switch (_energyMonitor.EMType)
             {
-                case EnergyMonitorType.PROGRAMMABLE_ENERGY:
+                case EnergyMonitorType.ENERGY:
                     resourceName = resourceName.Replace("_PE_", "Energy");
                     break;
-                case EnergyMonitorType.PROGRAMMABLE_POWER:
+                case EnergyMonitorType.POWER:
                     resourceName = resourceName.Replace("_PE_", "Power");
                     break;
                 default:

@@ -53,7 +53,7 @@ namespace Fenreria.Result.Translator
             {
                 throw new InvalidOperationException("TranslatedResult was unable to register for TranslatorState change events");
             }
-            _areaTranslator = ((ISupportGetInterfaceX)translatorTrunk).GetInterfaceX(ResultTranslatorInterfaces.FIXED_AREA.ToString()) as ILengthTranslator;
+            _areaTranslator = ((ISupportGetInterfaceX)translatorTrunk).GetInterfaceX(ResultTranslatorInterfaces.FIXED_AREA_TRANSLATOR.ToString()) as ILengthTranslator;
             if(_areaTranslator == null)
             {
                 throw new InvalidOperationException("AreaPETranslator needs to use the fixed area Translator");
@@ -76,7 +76,7 @@ namespace Fenreria.Result.Translator
 
         public override double Translate(double value)
         {
-            if (_peType == EnergyMonitorType.NotPhotoMonitor)
+            if (_peType == EnergyMonitorType.NONE)
             {
                 return base.Translate(value);
             }
@@ -92,7 +92,7 @@ namespace Fenreria.Result.Translator
 
         public override double TranslateToBase(double value, EnergyUnitQuantifier energyUnitQuantifier)
         {
-            if (_peType == EnergyMonitorType.NotPhotoMonitor)
+            if (_peType == EnergyMonitorType.NONE)
             {
                 return base.TranslateToBase(value, energyUnitQuantifier);
             }
@@ -108,7 +108,7 @@ namespace Fenreria.Result.Translator
         {
             get
             {
-                if (_peType == EnergyMonitorType.NotPhotoMonitor)
+                if (_peType == EnergyMonitorType.NONE)
                 {
                     return base.Units;
                 }

@@ -46,7 +46,7 @@ namespace Fenreria.Result.Translator
             {
                 throw new InvalidOperationException("LengthTranslator needs a the Result engine trunk to get the pixel pitch value");
             }
-            _pixelPitchResult = ((ISupportGetInterfaceX)resultEngine).GetInterfaceX(string.Format("{0}.{1}", ResultEngineInterfaces.result, ResultEngineInterfaces.frameInfoPixelScale)) as IResult;
+            _pixelPitchResult = ((ISupportGetInterfaceX)resultEngine).GetInterfaceX(string.Format("{0}.{1}", ResultEngineInterfaces.RESULT, ResultNames.PIXEL_PITCH)) as IResult;
             if (_pixelPitchResult == null)
             {
                 throw new InvalidOperationException("LengthTranslator is unable to get the pixel pitch value");

@@ -11,7 +11,7 @@ using Fenreria.Shared.Routers;
 
 namespace Fenreria.Result.Translator
 {
-    public class Origin : IOrigin, ISupportServerChange
+    public class Origin : IOrigin, ISupportServerChange, ICalculate, IUniqueKey
     {
         private ServerChangeCollection<IOriginChange> _callbacks = new ServerChangeCollection<IOriginChange>();
         private string _uniqueKey;
@@ -79,19 +79,19 @@ namespace Fenreria.Result.Translator
             }
             set
             {
-                if(value == _originType && value != OriginTypes.MarkedOrigin/* MarkedOrigin always needs updating */)
+                if(value == _originType && value != OriginTypes.CURRENT_CROSSHAIR/* MarkedOrigin always needs updating */)
                     return;
 
                 _originType = value;
                 switch (_originType)
                 {
-                    case OriginTypes.CenterOrigin:
+                    case OriginTypes.CENTER:
                         // CenterOrigin and MarkedOrigin go through OriginCenter, which divides by
                         // the current size, so both end up stored as fractions in _originCenter.
                         OriginCenter = new Point( (_currentWidth + 1) / 2, (_currentHeight + 1) /  2 );
                         break;
 
-                    case OriginTypes.MarkedOrigin:
+                    case OriginTypes.CURRENT_CROSSHAIR:
                         // _crosshairPosition holds fractions of the image, so scaling by (width+1)
                         // gives pixels. OriginCenter then divides by _currentWidth (width-1 of the
                         // frame), so the stored fraction comes out slightly above the crosshair

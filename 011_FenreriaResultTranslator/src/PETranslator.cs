@@ -16,7 +16,7 @@ namespace Fenreria.Result.Translator
     /// by the SI prefix of the current quantifier; otherwise they are raw counts, scaled down by a
     /// power of two from the Shift result.
     /// </summary>
-    public class PETranslator : IPETranslator
+    public class PETranslator : IPETranslator, ITranslateResults
     {
         private readonly ISupportServerChange _peMonitor;
         private readonly EnergyMonitorChangeRouter _eRouter = new EnergyMonitorChangeRouter();
@@ -48,7 +48,7 @@ namespace Fenreria.Result.Translator
             // _shift.Value on the counts path, and the cast just below needs it non-null.
             _shift =
                 resultEngine.GetInterfaceX(
-                    ResultEngineInterfaces.RESULT + "." + ResultInterfaces.Shift) as IResult;
+                    ResultEngineInterfaces.RESULT + "." + ResultNames.SHIFT) as IResult;
 
             _router.ResultChange += _shiftChangeRouter_ResultChange;
             ((ISupportServerChange) _shift).AddCallback(_router);

@@ -1,6 +1,7 @@
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.TreePattern.Interfaces;
 using EvsaLix.Results;
+using EvsaLix.Results.Translation;
 
 namespace Fenreria.Result.Translator
 {

@@ -63,17 +63,17 @@ namespace Fenreria.Result.Translator {
             }
 
             var parts = interfaceX.Split('.');
-            var translator = ResultTranslatorInterfaces.CORE_ENUMERATE_RESULTS;
+            var translator = ResultTranslatorInterfaces.ENUMERATOR;
             if (!Enum.TryParse(parts[0], out translator)) {
                 throw new InvalidOperationException("ResultTranslatorCLT objects must come from the names in ResultTranslatorInterfaces: " + parts[0]);
             }
 
             switch (translator) {
-                case ResultTranslatorInterfaces.CORE_ENUMERATE_RESULTS: return _enumerator;
-                case ResultTranslatorInterfaces.CORE_RESULT_ORIGIN: return _origin;
-                case ResultTranslatorInterfaces.CORE_RESULTTRANSLATOR_STATE: return _translatorState;
+                case ResultTranslatorInterfaces.ENUMERATOR: return _enumerator;
+                case ResultTranslatorInterfaces.ORIGIN: return _origin;
+                case ResultTranslatorInterfaces.STATE: return _translatorState;
                 case ResultTranslatorInterfaces.OPTICAL_SCALE: return _opticalScale;
-                case ResultTranslatorInterfaces.RESULTENGINE: return _resultEngine;
+                case ResultTranslatorInterfaces.RESULT_ENGINE: return _resultEngine;
                 case ResultTranslatorInterfaces.RESULT:
                 case ResultTranslatorInterfaces.DISPLAYEDRESULT: {
                         var created = false;
@@ -128,31 +128,31 @@ namespace Fenreria.Result.Translator {
                         }
                         return res;
                     }
-                case ResultTranslatorInterfaces.LENGTH: return GetTranslator(parts, () => new LengthTranslator(_resultEngine, this));
-                case ResultTranslatorInterfaces.DISTANCE: return GetTranslator(parts, () => new DistanceTranslator(this));
-                case ResultTranslatorInterfaces.AREA: return GetTranslator(parts, () => new AreaTranslator(_resultEngine, this));
-                case ResultTranslatorInterfaces.FIXED_AREA: return GetTranslator(parts, () => new FixedAreaTranslator(_resultEngine, this));
-                case ResultTranslatorInterfaces.XCOORD: return GetTranslator(parts, () => new XCoordTranslator(_resultEngine, this));
-                case ResultTranslatorInterfaces.YCOORD: return GetTranslator(parts, () => new YCoordTranslator(_resultEngine, this));
-                case ResultTranslatorInterfaces.PE: return GetTranslator(parts, () => new PETranslator(_resultEngine, this));
-                case ResultTranslatorInterfaces.FLUENCE: return GetTranslator(parts, () => new FluenceTranslator(_resultEngine, this));
-                case ResultTranslatorInterfaces.POWER: return GetTranslator(parts, () => new PTranslator(_resultEngine, this));
-                case ResultTranslatorInterfaces.PEPERCENTAGE: return GetTranslator(parts, () => new PEPercentageTranslator(_resultEngine, this));
-                case ResultTranslatorInterfaces.PERCENTAGE: return GetTranslator(parts, () => new PercentageTranslator());
-                case ResultTranslatorInterfaces.STRING: return GetTranslator(parts, () => new BaseTranslator());
+                case ResultTranslatorInterfaces.LENGTH_TRANSLATOR: return GetTranslator(parts, () => new LengthTranslator(_resultEngine, this));
+                case ResultTranslatorInterfaces.DISTANCE_TRANSLATOR: return GetTranslator(parts, () => new DistanceTranslator(this));
+                case ResultTranslatorInterfaces.AREA_TRANSLATOR: return GetTranslator(parts, () => new AreaTranslator(_resultEngine, this));
+                case ResultTranslatorInterfaces.FIXED_AREA_TRANSLATOR: return GetTranslator(parts, () => new FixedAreaTranslator(_resultEngine, this));
+                case ResultTranslatorInterfaces.XCOORD_TRANSLATOR: return GetTranslator(parts, () => new XCoordTranslator(_resultEngine, this));
+                case ResultTranslatorInterfaces.YCOORD_TRANSLATOR: return GetTranslator(parts, () => new YCoordTranslator(_resultEngine, this));
+                case ResultTranslatorInterfaces.PE_TRANSLATOR: return GetTranslator(parts, () => new PETranslator(_resultEngine, this));
+                case ResultTranslatorInterfaces.FLUENCE_TRANSLATOR: return GetTranslator(parts, () => new FluenceTranslator(_resultEngine, this));
+                case ResultTranslatorInterfaces.POWER_TRANSLATOR: return GetTranslator(parts, () => new PTranslator(_resultEngine, this));
+                case ResultTranslatorInterfaces.PE_PERCENTAGE_TRANSLATOR: return GetTranslator(parts, () => new PEPercentageTranslator(_resultEngine, this));
+                case ResultTranslatorInterfaces.PERCENTAGE_TRANSLATOR: return GetTranslator(parts, () => new PercentageTranslator());
+                case ResultTranslatorInterfaces.BASE_TRANSLATOR: return GetTranslator(parts, () => new BaseTranslator());
                 case ResultTranslatorInterfaces.ELLIPSE_STRING: return GetTranslator(parts, () => new BaseTranslator());
-                case ResultTranslatorInterfaces.ANGLE: return GetTranslator(parts, () => new DegreeTranslator());
-                case ResultTranslatorInterfaces.ANGLE_RAW: return GetTranslator(parts, () => new AngleTranslator(this));
-                case ResultTranslatorInterfaces.SCALE: return GetTranslator(parts, () => new ScaleTranslator(this));
-                case ResultTranslatorInterfaces.INTEGER: return GetTranslator(parts, () => new IntegerTranslator());
-                case ResultTranslatorInterfaces.STERADIAN: return GetTranslator(parts, () => new SteradianTranslator(_resultEngine, this));
-                case ResultTranslatorInterfaces.BPP: return GetTranslator(parts, () => new BppTranslator());
-                case ResultTranslatorInterfaces.INTENSITY: return GetTranslator(parts, () => new IntensityTranslator(_resultEngine));
-                case ResultTranslatorInterfaces.EXPOSURE: return GetTranslator(parts, () => new ExposureTranslator());
-                case ResultTranslatorInterfaces.GAIN: return GetTranslator(parts, () => new GainTranslator());
-                case ResultTranslatorInterfaces.BLACKLEVEL: return GetTranslator(parts, () => new BlacklevelTranslator());
-                case ResultTranslatorInterfaces.WAVELENGTH: return GetTranslator(parts, () => new FixedTranslator("nm", "0.0"));
-                case ResultTranslatorInterfaces.TEMPERATURE: return GetTranslator(parts, () => new TemperatureTranslator());
+                case ResultTranslatorInterfaces.DEGREE_TRANSLATOR: return GetTranslator(parts, () => new DegreeTranslator());
+                case ResultTranslatorInterfaces.ANGLE_TRANSLATOR: return GetTranslator(parts, () => new AngleTranslator(this));
+                case ResultTranslatorInterfaces.SCALE_TRANSLATOR: return GetTranslator(parts, () => new ScaleTranslator(this));
+                case ResultTranslatorInterfaces.INT_TRANSLATOR: return GetTranslator(parts, () => new IntegerTranslator());
+                case ResultTranslatorInterfaces.STERADIAN_TRANSLATOR: return GetTranslator(parts, () => new SteradianTranslator(_resultEngine, this));
+                case ResultTranslatorInterfaces.BPP_TRANSLATOR: return GetTranslator(parts, () => new BppTranslator());
+                case ResultTranslatorInterfaces.INTENSITY_TRANSLATOR: return GetTranslator(parts, () => new IntensityTranslator(_resultEngine));
+                case ResultTranslatorInterfaces.EXPOSURE_TRANSLATOR: return GetTranslator(parts, () => new ExposureTranslator());
+                case ResultTranslatorInterfaces.GAIN_TRANSLATOR: return GetTranslator(parts, () => new GainTranslator());
+                case ResultTranslatorInterfaces.BLACKLEVEL_TRANSLATOR: return GetTranslator(parts, () => new BlacklevelTranslator());
+                case ResultTranslatorInterfaces.WAVELENGTH_TRANSLATOR: return GetTranslator(parts, () => new FixedTranslator("nm", "0.0"));
+                case ResultTranslatorInterfaces.TEMPERATURE_TRANSLATOR: return GetTranslator(parts, () => new TemperatureTranslator());
                 default: break;
             }
             throw new InvalidOperationException("ResultTranslatorCLT objects must come from the names in ResultTranslatorInterfaces");
@@ -343,7 +343,7 @@ namespace Fenreria.Result.Translator {
                 partition = partition = "FULL_FRAME";
             }
 
-            return String.Format("{0}.{1}.{2}", ResultEngineInterfaces.ORIGIN, result, partition);
+            return String.Format("{0}.{1}.{2}", ResultEngineInterfaces.RESULT, result, partition);
         }
 
         /// <summary>

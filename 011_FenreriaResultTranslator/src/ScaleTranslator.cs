@@ -30,7 +30,7 @@ namespace Fenreria.Result.Translator
                 throw new InvalidOperationException("Scale Translator needs a valid Translator trunk");
 
             _opticalScale =
-                translatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.OpticalScale.ToString()) as IOpticalScale;
+                translatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.OPTICAL_SCALE.ToString()) as IOpticalScale;
             if (_opticalScale == null)
                 throw new InvalidOperationException("LengthTranslator needs a valid Optical Scale");
 

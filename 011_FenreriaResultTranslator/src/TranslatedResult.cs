@@ -71,7 +71,7 @@ namespace Fenreria.Result.Translator
 				_statName = statNamePieces[2];
 				// A statistic is looked up on the plain calculation result, "STATISTIC.Width.Mean"
 				// becomes Calculation.Width. An optional piece 3 is carried over as a sub-name.
-				resultName = string.Format("{0}.{1}", ResultEngineInterfaces.Calculation, _resultOnlyName);
+				resultName = string.Format("{0}.{1}", ResultEngineInterfaces.RESULT, _resultOnlyName);
 				if (statNamePieces.Length > 3)
 				{
 					resultName += "." + statNamePieces[3];
@@ -273,7 +273,7 @@ namespace Fenreria.Result.Translator
 
 		private readonly TranslatedResultStateChangeRouter _translatorStateChangeRouter = new TranslatedResultStateChangeRouter();
 
-		private PassFail _passed = PassFail.Undefined;
+		private PassFail _passed = PassFail.INCONCLUSIVE;
 		public PassFail Passed
 		{
 			get { return _passed; }
@@ -429,7 +429,7 @@ namespace Fenreria.Result.Translator
 					_myCalcType = CalcType.DATE_TIME;
 					break;
 				case ResultType.ObjectResultType:
-					_translator = _resultTranslatorCLT.GetInterfaceX(string.Format("{0}.{1}", ResultTranslatorInterfaces.ObjectAsString, _resultOnlyName)) as ITranslateResults;
+					_translator = _resultTranslatorCLT.GetInterfaceX(string.Format("{0}.{1}", ResultTranslatorInterfaces.OBJECT_TRANSLATOR, _resultOnlyName)) as ITranslateResults;
 					_myCalcType = CalcType.OBJECT;
 					// Object results show no numeric format, so the format starts empty.
 					_format = string.Empty;

@@ -20,7 +20,7 @@ namespace Fenreria.Result.Translator
             : base(resultEngine, resultTranslatorTrunk)
         {
             _origin =
-                resultTranslatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.Origin.ToString()) as IOrigin;
+                resultTranslatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.ORIGIN.ToString()) as IOrigin;
             if (_origin == null)
                 throw new InvalidOperationException("XCoordTranslator needs the origin");
             _originChangeRouter.OriginChange += OriginChanged;

@@ -24,7 +24,7 @@ namespace Fenreria.Result.Translator
                 throw new InvalidOperationException(
                     "YCoordTranslator needs the result translator trunk to get the origin");
             _origin =
-                resultTranslatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.Origin.ToString()) as IOrigin;
+                resultTranslatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.ORIGIN.ToString()) as IOrigin;
             if (_origin == null)
                 throw new InvalidOperationException("YCoordTranslator needs the origin");
             _originChangeRouter.OriginChange += OriginChanged;

@@ -14,7 +14,7 @@ namespace Fenreria.Result.Translator.Translators
     /// state, optionally through the optical scale multiplier, and notifies listeners when the unit
     /// changes.
     /// </summary>
-    public class DistanceTranslator : ScaleTranslator, EvsaLix.Results.Translation.IDistanceTranslator, EvsaLix.Results.Translation.IResultValueTranslator
+    public class DistanceTranslator : Fenreria.Result.Translator.ScaleTranslator, EvsaLix.Results.Translation.IDistanceTranslator, EvsaLix.Results.Translation.IResultValueTranslator
     {
         private readonly ISupportServerChange _translatorState;
         private readonly TranslatorStateRouter _tStateRouter;
@@ -44,7 +44,7 @@ namespace Fenreria.Result.Translator.Translators
         /// Until the first state event arrives, _units is null and millimetres are reported.
         /// </summary>
         public LengthUnits DistanceUnits => this._units ?? this.DefaultUnits;
-        public LengthUnits DefaultUnits => LengthUnits.mm;
+        public LengthUnits DefaultUnits => LengthUnits.MM;
 
         public virtual double Translate(double value, LengthUnits distanceUnits)
         {

@@ -11,7 +11,7 @@ namespace Fenreria.Result.Translator.Translators
     /// Squares the length scale for areas. The unit starts at mm2 and follows the beam width unit
     /// setting in area form.
     /// </summary>
-    public class FixedAreaTranslator : LengthTranslator
+    public class FixedAreaTranslator : Fenreria.Result.Translator.LengthTranslator
     {
         private LengthUnits? LengthUnitOverride { get; set; }
         public override LengthUnits LengthUnits => LengthUnitOverride ?? base.LengthUnits;
