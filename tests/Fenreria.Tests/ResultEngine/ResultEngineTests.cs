@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using BG.ResultEngine;
+using EvsaLix.Application;
+using EvsaLix.Results.Translation;
+using Fenreria.Interfaces;
+using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.ResultEngine;
+using Fenreria.Result.Factory;
+using Fenreria.Result.Translator;
+using Fenreria.Shared;
+using Fenreria.Shared.ResultEngine;
+using Fenreria.Tests.Shared;
+using Fenreria.TreePattern;
+using Fenreria.TreePattern.Interfaces;
+using Xunit;
+
+namespace Fenreria.Tests.ResultEngine
+{
+    /// <summary>
+    /// The result engine as the main program sets it up: the BG engine on the data source trunk
+    /// with the result factory, which loads the result libraries beside it, and the translator on
+    /// the engine. The data source trunk holds what the engine's processors take from it: the
+    /// source selection, the frame computers that are handed each frame, and the processor.
+    /// </summary>
+    public class ResultEngineTests
+    {
+        private readonly FrameComputers _frameComputers = new FrameComputers();
+        private readonly BGResultEngineCLT _engine;
+        private readonly ResultTranslatorCLT _translator;
+
+        public ResultEngineTests()
+        {
+            var dataSourceTrunk = new CoreLogicTrunk();
+            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString(), new SourceSelection());
+            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString(), _frameComputers);
+            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.PROCESSOR.ToString(), new Processor());
+            _engine = new BGResultEngineCLT(dataSourceTrunk, new ResultFactory(EvsaLixApplication.FindApplicationInfo()));
+            _translator = new ResultTranslatorCLT(_engine);
+        }
+
+        private IResult Listen(string resultName)
+        {
+            var result = (IResult)_engine.GetInterfaceX($"{ResultEngineInterfaces.RESULT}.{resultName}");
+            result.AddCallback(new ResultChangeRouter());
+            return result;
+        }
+
+        /// <summary>
+        /// A Gaussian beam of σ 4 by 3 pixels, centred on (30, 20) in a 64 by 48 frame.
+        /// </summary>
+        private static Frame Beam()
+        {
+            var frame = new Frame(64, 48) { HasData = true };
+            for (var y = 0; y < 48; y++)
+            for (var x = 0; x < 64; x++)
+            {
+                frame.Data[y * 64 + x] = (int)Math.Round(1000 * Math.Exp(-(x - 30) * (x - 30) / 32.0 - (y - 20) * (y - 20) / 18.0));
+            }
+
+            return frame;
+        }
+
+        [Fact]
+        public void A_frame_of_a_known_beam_gives_its_centroid_peak_and_width()
+        {
+            var centroidX = Listen(ResultNames.CENTROID_X);
+            var centroidY = Listen(ResultNames.CENTROID_Y);
+            var peak = Listen(ResultNames.PEAK);
+            var widthX = Listen(ResultNames.D4SIGMA_X);
+            var widthY = Listen(ResultNames.D4SIGMA_Y);
+
+            _frameComputers.Compute(Beam());
+
+            Assert.Equal(30, centroidX.Value.Value, 6);
+            Assert.Equal(20, centroidY.Value.Value, 6);
+            Assert.Equal(1000, peak.Value);
+            // D4σ is four σ; the counts are rounded to whole numbers, so it holds to 0.1 %.
+            Assert.Equal(16, widthX.Value.Value, 1);
+            Assert.Equal(12, widthY.Value.Value, 1);
+        }
+
+        [Fact]
+        public void A_frame_without_data_clears_the_results_of_the_last_one()
+        {
+            var centroidX = Listen(ResultNames.CENTROID_X);
+            _frameComputers.Compute(Beam());
+
+            _frameComputers.Compute(new Frame(64, 48) { HasData = false });
+
+            Assert.Null(centroidX.Value);
+        }
+
+        [Fact]
+        public void A_distance_is_shown_in_the_unit_the_user_chose()
+        {
+            var distance = (ITranslateResults)_translator.GetInterfaceX($"{ResultTranslatorInterfaces.DISTANCE_TRANSLATOR}.zLocation");
+            var state = (TranslatorState)_translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
+
+            state.DistanceUnits = LengthUnits.Inches;
+
+            Assert.Equal(2, distance.Translate(50.8), 6);
+            Assert.Equal("in", distance.Units);
+        }
+
+        /// <summary>
+        /// The data source's frame processor, which tells of a changed offset angle (not here).
+        /// </summary>
+        private sealed class Processor : ISupportServerChange
+        {
+            public bool AddCallback(IServerChange callback) => true;
+
+            public bool RemoveCallback(IServerChange callback) => true;
+
+            public void EventRefresh(IServerChange callback)
+            {
+            }
+        }
+
+        /// <summary>
+        /// The data source trunk's frame computers as the engine's result processors use them:
+        /// a processor adds itself when its first calculation arrives, and is handed each frame.
+        /// </summary>
+        private sealed class FrameComputers : IManageFrameComputersImmediate
+        {
+            private readonly List<IFrameComputer> _computers = new List<IFrameComputer>();
+
+            public void AddFrameComputerImmediate(IFrameComputer computer) => _computers.Add(computer);
+
+            public void RemoveFrameComputerImmediate(IFrameComputer computer) => _computers.Remove(computer);
+
+            public void Compute(IFrame frame)
+            {
+                foreach (var computer in _computers.ToArray())
+                {
+                    computer.ReceiveFrame(frame);
+                    computer.ComputeFrame();
+                }
+            }
+        }
+    }
+}
