@@ -36,6 +36,10 @@ namespace Fenreria.Interfaces.ResultEngine
         // The user calculations and the reference spot, whose settings the BG result engine keeps.
         USER1,
         USER3,
-        REFERENCESPOT
+        REFERENCESPOT,
+
+        // The names that the second program's client (018) uses.
+        BeamWidthTypes = BEAM_WIDTH_BASIS,
+        KINFE_EDGE = KNIFE_EDGE
     }
 }
