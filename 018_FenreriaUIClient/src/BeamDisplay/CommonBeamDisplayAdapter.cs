@@ -15,7 +15,7 @@ using Fenreria.Shared;
 using Fenreria.Shared.Routers.Result_Engine;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.UI.Client.Results;
-using IPETranslator = Fenreria.Interfaces.ResultEngine.IPETranslator;
+using IPETranslator = EvsaLix.Results.Translation.IPETranslator;
 
 
 namespace Fenreria.UI.Client.BeamDisplay
