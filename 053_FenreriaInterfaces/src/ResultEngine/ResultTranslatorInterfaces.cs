@@ -43,6 +43,16 @@ namespace Fenreria.Interfaces.ResultEngine
         TEMPERATURE_TRANSLATOR,
         OBJECT_TRANSLATOR,
 
+        // Names that the result translator hands out under and no member had: results shown in a
+        // results window, text of ellipse results, and the translators of the kinds of object
+        // results.
+        DISPLAYEDRESULT,
+        ELLIPSE_STRING,
+        IntASNUMBER, DblASNUMBER, CmplxASNUMBER, DipoleASNUMBER, PointASNUMBER, RectASNUMBER, SizeASNUMBER,
+        BoolASNUMBER, IntASINT, DoubleAsInt, RectAsInt, MatrixAsNumber, StringAsString, ColorAsColor,
+        IPointAsString, FPointAsString, BoolMatrixAsBool, TimeSpanAsString, DoubleArrayAsNumber,
+        IntArrayAsNumber, StringArrayAsString, PointArrayAsNumber, ImageAsNumber,
+
         // The names that the second program's client (018) uses.
         Intensity = INTENSITY_TRANSLATOR,
         CoordX = XCOORD_TRANSLATOR,
