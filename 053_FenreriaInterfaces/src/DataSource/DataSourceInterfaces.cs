@@ -76,7 +76,9 @@ namespace Fenreria.Interfaces.DataSource
         Low = DISPLAY,
         Normal = RESULT,
         // The name that the logger (052) uses: it takes each frame first.
-        HighestPriority = FRAME
+        HighestPriority = FRAME,
+        // The name that the factory's bad pixel finders (089) use: they take every frame.
+        LowLatency = FRAME
     }
 
     /// <summary>
