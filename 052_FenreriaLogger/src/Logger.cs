@@ -129,7 +129,7 @@ namespace Fenreria.Logger
             var dsTrunk = application.GetInterfaceX(DataSourceInterfaces.IDATASOURCE.ToString()) as ISupportGetInterfaceX
                 ?? throw new InvalidOperationException("Logger is unable to get the data source");
             _frameComputerManager = dsTrunk.GetInterface<IManageFrameComputers>(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString());
-            _sourceStartStop = dsTrunk.GetInterface<ISourceStartStop>(DataSourceInterfaces.ISOURCESTARTSTOP.ToString());
+            _sourceStartStop = dsTrunk.GetInterface<ISourceStartStop>(DataSourceInterfaces.START_STOP_SOURCE.ToString());
             _sourceSelectConnect = dsTrunk.GetInterface<ISourceSelectConnect>(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString());
             var resultEngine = application.GetInterfaceX(ResultEngineInterfaces.IRESULTENGINE.ToString()) as ISupportGetInterfaceX
                 ?? throw new InvalidOperationException("Logger is unable to get the result engine");

@@ -90,7 +90,7 @@ namespace Fenreria.Logger
             if (_resultEngine == null)
                 throw new InvalidOperationException("Logger subscription is unable to get the result engine");
 
-            _sourceStartStop = _dsTrunk.GetInterfaceX(DataSourceInterfaces.ISOURCESTARTSTOP.ToString()) as
+            _sourceStartStop = _dsTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as
                                ISourceStartStop;
 
             if (_sourceStartStop == null)

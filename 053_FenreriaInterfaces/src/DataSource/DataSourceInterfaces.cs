@@ -48,7 +48,6 @@ namespace Fenreria.Interfaces.DataSource
         FrameDataSource = DATA_SOURCE_TRUNK,
         SD = DATA_SOURCE_TRUNK,
         FrameBuffer = FRAMEBUFFER,
-        ISOURCESTARTSTOP = START_STOP_SOURCE,
     }
 
     /// <summary>
