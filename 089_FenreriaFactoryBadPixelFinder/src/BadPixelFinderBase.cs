@@ -29,7 +29,7 @@ namespace Fenreria.Factory.BadPixelFinder
         protected BadPixelFinderBase(ICoreLogicTrunk dataSourceTrunk)
         {
             // The frame source registered here later drives ComputeFrame while Finding is true.
-            _mfc = (IManageFrameComputers)dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.MULTI_FRAME_COMPUTERS.ToString());
+            _mfc = (IManageFrameComputers)dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString());
         }
 
         protected virtual void Finish()
