@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using EvsaLix.Application;
+using Fenreria.DataSource;
+using Fenreria.Factory.BadPixelFinder;
+using Fenreria.Interfaces.Applications;
+using Fenreria.Interfaces.DataSource;
+using Fenreria.Shared;
+using Fenreria.TreePattern;
+using Xunit;
+
+namespace Fenreria.Tests.Factory
+{
+    /// <summary>
+    /// The factory's bad pixel finders on the data source's frames: each runs as a frame computer of
+    /// the data source trunk's frame computer manager (the capture), as the factory starts them.
+    /// </summary>
+    public class BadPixelFinderTests
+    {
+        private const int Size = 32;
+        private const int Base = 1000;
+        // A hot pixel: far brighter than the rest in every frame.
+        private const int Hot = 16 * Size + 16;
+        private const int HotValue = 300000000;
+        // A stuck pixel: dark in every frame, within every finder's range of the mean.
+        private const int Stuck = 3 * Size + 3;
+
+        /// <summary>
+        /// Frame k: the planted pixels, and one pixel a little brighter and one a little darker that
+        /// move from frame to frame (rows 24 to 31 and 6 to 9, away from the planted ones), as a
+        /// camera's noise moves the brightest and darkest of its other pixels.
+        /// </summary>
+        private static Frame MakeFrame(int k)
+        {
+            var frame = new Frame(Size, Size) { HasData = true };
+            var data = frame.Data;
+            for (var i = 0; i < data.Length; i++)
+                data[i] = Base;
+            data[Hot] = HotValue;
+            data[Stuck] = 0;
+            data[24 * Size + k % 256] = Base + 100;
+            data[6 * Size + k % 128] = Base - 100;
+            return frame;
+        }
+
+        private static (BadPixelFinderBase finder, IManageFrameComputers capture) Create(Type finderType)
+        {
+            var program = new CoreLogicTrunk();
+            program.AddInterfaceX(ApplicationInterfaces.APPLICATION_INFO.ToString(), EvsaLixApplication.FindApplicationInfo());
+            var trunk = new DataSourceCoreLogicTrunk(program);
+            var capture = (IManageFrameComputers)trunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString());
+            return ((BadPixelFinderBase)Activator.CreateInstance(finderType, trunk), capture);
+        }
+
+        /// <summary>
+        /// Starts the finder with the pixels known bad and hands the capture frames until it
+        /// finishes (the capture registers it on a worker thread, so the first frames may pass it by).
+        /// </summary>
+        private static bool Run(BadPixelFinderBase finder, IManageFrameComputers capture, HashSet<int> known, Func<int, Frame> frames, int count)
+        {
+            var finished = new ManualResetEventSlim();
+            finder.Finished += (s, e) => finished.Set();
+            finder.Start(known);
+            Thread.Sleep(200);
+            for (var k = 0; k < count && !finished.IsSet; k++)
+                capture.ComputeFrame(frames(k));
+            return finished.IsSet;
+        }
+
+        public static IEnumerable<object[]> Finders => new[]
+        {
+            new object[] { typeof(PercentageMeanPixelFinder), new int[0], new[] { Hot } },
+            new object[] { typeof(SummingMeanPixelFinder), new int[0], new[] { Hot } },
+            new object[] { typeof(StdDevMeanPixelFinder), new int[0], new[] { Hot } },
+            new object[] { typeof(StdDevNeighborsPixelFinder), new int[0], new[] { Hot } },
+            new object[] { typeof(ResponseLevelPixelFinder), new int[0], new[] { Hot } },
+            // The sticky finder runs after the others, with the hot pixel known, and finds the
+            // stuck one, always the darkest of the rest.
+            new object[] { typeof(StickyPixelFinder), new[] { Hot }, new[] { Hot, Stuck } },
+        };
+
+        [Theory]
+        [MemberData(nameof(Finders))]
+        public void AFinder_ListsThePixelItsRuleFinds_AndNotTheOthers(Type finderType, int[] known, int[] expected)
+        {
+            var (finder, capture) = Create(finderType);
+
+            Assert.True(Run(finder, capture, new HashSet<int>(known), k => MakeFrame(k), 200));
+
+            Assert.Equal(expected.OrderBy(i => i), finder.BadIndexes.OrderBy(i => i));
+            Assert.False(finder.Finding);
+            // As the data source's bad pixel correction lists them: columns from the left, rows
+            // from the bottom.
+            Assert.Equal(expected.Select(i => new Pixel(i % Size, Size - 1 - i / Size)).OrderBy(p => p.Y * Size + p.X),
+                finder.GetBadPixels().OrderBy(p => p.Y * Size + p.X));
+        }
+
+        [Fact]
+        public void TheResponseLevelFinder_CorrectsAFoundPixelWithTheMedianOfItsBlock()
+        {
+            var (finder, capture) = Create(typeof(ResponseLevelPixelFinder));
+            var responseLevel = (ResponseLevelPixelFinder)finder;
+            // An 8 by 8 frame of four 4 by 4 blocks, each holding 100 to 115, with a hot pixel
+            // in place of 105 in the first.
+            Frame MakeSmallFrame(int k)
+            {
+                var frame = new Frame(8, 8) { HasData = true };
+                for (var i = 0; i < 64; i++)
+                    frame.Data[i] = 100 + (i / 8 % 4) * 4 + i % 4;
+                frame.Data[9] = 1000000;
+                return frame;
+            }
+
+            Assert.True(Run(finder, capture, new HashSet<int>(), MakeSmallFrame, 100));
+
+            Assert.Contains(9, finder.BadIndexes);
+            // Sixteen values: the median is the mean of the eighth and ninth, 108 and 109 with the
+            // hot pixel, 107 and 108 without, taken whole.
+            Assert.Equal(108, responseLevel.CorrectedFrame[9]);
+            Assert.Equal(108, responseLevel.SectionMedian[0]);
+            Assert.Equal(107, responseLevel.SectionMedian[63]);
+        }
+
+        [Fact]
+        public void AFinder_CountsOnlyFramesWithData_AndEndsWithNothingFoundWhenTheFrameSizeChanges()
+        {
+            var (finder, capture) = Create(typeof(PercentageMeanPixelFinder));
+            Frame Empty(int k)
+            {
+                var frame = MakeFrame(k);
+                frame.HasData = false;
+                return frame;
+            }
+
+            // Twenty frames without data and fifteen with: too few for its sixteen.
+            Assert.False(Run(finder, capture, new HashSet<int>(), k => k < 20 ? Empty(k) : MakeFrame(k), 35));
+            Assert.True(finder.Finding);
+            Assert.Empty(finder.BadIndexes);
+
+            capture.ComputeFrame(new Frame(8, 8) { HasData = true });
+
+            Assert.False(finder.Finding);
+            Assert.Equal(finder.MaxProgress, finder.Progress);
+            Assert.Empty(finder.BadIndexes);
+        }
+    }
+}
