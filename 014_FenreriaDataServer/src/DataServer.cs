@@ -376,13 +376,13 @@ namespace Fenreria.DataServer
                 {
                     coreLogicTrunk = enumeratorAssembly.CreateInstance(attr.ObjectName) as ICoreLogicTrunk;
                     coreLogicTrunk?.AddInterfaceX(nameof(IAppLoggerFactory), _enumeratingLogConfig.Value.Factory);
-                    rawDataSourceEnumerator = coreLogicTrunk?.GetInterfaceX(nameof(RawDataSourceInterfaces.IRawDataSourceEnumerator)) as IRawDataSourceEnumerator;
+                    rawDataSourceEnumerator = coreLogicTrunk?.GetInterfaceX(RawDataSourceInterfaces.ENUMERATOR.ToString()) as IRawDataSourceEnumerator;
                     if (rawDataSourceEnumerator != null || parent == false)
                     {
                         return;
                     }
 
-                    var path = coreLogicTrunk?.GetInterfaceX(nameof(RawDataSourceInterfaces.IRawDataSourceEnumeratorFileName)) as string;
+                    var path = coreLogicTrunk?.GetInterfaceX(RawDataSourceInterfaces.ENUMERATOR_ASSEMBLY.ToString()) as string;
                     if (path != null)
                     {
                         GetSourceEnumerator(path, out rawDataSourceEnumerator, out coreLogicTrunk, parent: false);

@@ -46,8 +46,8 @@ namespace Fenreria.DataServer
 
                 _rawDataSourceRouter = new RawDataSourceRouter("SubscriptionRate");
                 _rawDataSourceRouter.FrameFormatChange += Reset;
-                var frameFormatChangeCallback = ( consumer.RawDataSourceTrunk.GetInterfaceX( RawDataSourceInterfaces.IFrameFormatChangeCallback.ToString() ) as ISupportServerChange );
-                if( !( consumer.RawDataSourceTrunk.GetInterfaceX( RawDataSourceInterfaces.IFrameFormatChangeCallback.ToString() ) as ISupportServerChange ).AddCallback( _rawDataSourceRouter ) )
+                var frameFormatChangeCallback = ( consumer.RawDataSourceTrunk.GetInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ) as ISupportServerChange );
+                if( !( consumer.RawDataSourceTrunk.GetInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ) as ISupportServerChange ).AddCallback( _rawDataSourceRouter ) )
                 {
                     throw new System.Exception( "SubscriptionRate unable to register for FrameFormatChange Events" );
                 }
