@@ -56,7 +56,11 @@ namespace Fenreria.Privileges
                 if (this._userGroups == null)
                 {
                     WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
-                    IdentityReferenceCollection ntAccountSids = currentIdentity.Groups.Translate(typeof (NTAccount));
+                    // Mono knows no Windows groups of a user (it does not implement Groups), so there
+                    // the user is in none and the application's groups alone decide.
+                    IdentityReferenceCollection ntAccountSids = Type.GetType("Mono.Runtime") != null
+                        ? new IdentityReferenceCollection()
+                        : currentIdentity.Groups.Translate(typeof (NTAccount));
 
                     this._userGroups = ntAccountSids;
                 }
@@ -104,6 +108,8 @@ namespace Fenreria.Privileges
             bool isAuthorizedUser = false;
             bool userMatch = false;
 
+            // Mono enumerates no IdentityReferenceCollection, not even an empty one.
+            if (UserGroups.Count > 0)
             foreach (IdentityReference irUserGroup in UserGroups)
             {
                 string sUserGroup = "";
