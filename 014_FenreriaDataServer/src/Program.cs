@@ -62,7 +62,9 @@ namespace Fenreria.DataServer
                 var evt = new ManualResetEventSlim(false);
                 _dataServer = new DataServer(evt, ConsoleChannel.Default, ChannelBuilder.Default, serverId);
                 _dataServer.ProgramLogger = loggerFactory.CreateLogger<DataServer>();
-                channel.RegisterService(_dataServer, "CCC_VCC.rem");
+                // Under its id as well as its name: a Mono client keeps one proxy per object URI, whichever
+                // data server it came from, so two servers' references must not share one.
+                channel.RegisterService(_dataServer, serverId + "/CCC_VCC.rem");
                 Logger.Information(serverMessage);
                 Logger.Information("Data server running with channel " + channel.DescriptiveName);
                 Console.WriteLine(serverMessage);
