@@ -14,8 +14,8 @@ namespace Fenreria.Source.BeamMaker
   public class BMLaguerre : SingletonRefObject, Fenreria.Interfaces.BeamMaker.ILaguerre, Fenreria.TreePattern.Interfaces.ISupportServerChange
   {
     /// <summary>
-    /// Starts as a Laguerre mode while the reported default uses SinSqrCosSqr, so the initial mode differs
-    /// from the default handed out by the range getters.
+    /// Starts as a Laguerre mode while the reported default uses SinSqrCosSqr, so the initial mode
+    /// differs from the default handed out by the range getters.
     /// </summary>
     private LaguerreStruct _value = new LaguerreStruct(1, 1, LModeType.Laguerre);
     private readonly LaguerreStruct _max = new LaguerreStruct(10, 10, LModeType.SinSqrCosSqr);
