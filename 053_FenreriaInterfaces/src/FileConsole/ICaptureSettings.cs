@@ -9,7 +9,7 @@ namespace Fenreria.Interfaces.FileConsole
     /// Read-only record of the processing settings used at capture time, mirroring the IProcessor
     /// options.
     /// </summary>
-    public interface ICaptureSettings 
+    public interface ICaptureSettings : IPersistent, ISupportServerChange
     {
         int FramesSummed { get; }
         int FramesAveraged { get; }

@@ -1,9 +1,12 @@
+using EvsaLix.Configuration;
+using Fenreria.TreePattern.Interfaces;
+
 namespace Fenreria.Interfaces.FileConsole
 {
     /// <summary>
     /// Turns each file console panel on or off.
     /// </summary>
-    public interface IFileConsoleAccess
+    public interface IFileConsoleAccess : IPersistent, ISupportServerChange
     {
         bool CaptureSettingsOn { get; set; }
         bool FilePreviewOn { get; set; }

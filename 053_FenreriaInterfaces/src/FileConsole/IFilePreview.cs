@@ -1,3 +1,4 @@
+using EvsaLix.Configuration;
 using System;
 using Fenreria.TreePattern.Interfaces;
 
@@ -7,7 +8,7 @@ namespace Fenreria.Interfaces.FileConsole
     /// Steps through the frames of a file. The indices are ulong and bounded by FirstFrameIndex and
     /// LastFrameIndex.
     /// </summary>
-    public interface IFilePreview
+    public interface IFilePreview : IPersistent, ISupportServerChange
     {
         void Next();
         void Previous();

@@ -1,3 +1,4 @@
+using EvsaLix.Configuration;
 using System;
 using System.Collections;
 using Fenreria.TreePattern.Interfaces;
@@ -8,7 +9,7 @@ namespace Fenreria.Interfaces.FileConsole
     /// File playback settings. Record counts are ulong, and the run takes NumberOfRecords records
     /// beginning at StartRecord.
     /// </summary>
-    public interface IPlaybackFile
+    public interface IPlaybackFile : IPersistent, ISupportServerChange
     {
         string PlaybackFileName { get; set; }
         IList PlaybackFileRecentList { get; }
