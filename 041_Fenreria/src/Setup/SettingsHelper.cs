@@ -144,8 +144,9 @@ namespace Fenreria.Setup
             _jsonSettings.Set(root, sectionStart, list);
         }
 
-        public void ReadWindowSettings(Window window)
+        public void ReadWindowSettings(object windowObject)
         {
+            var window = (Window)windowObject;
             string windowState = ReadString(window.Name + "WindowState");
             WindowState FinalState = WindowState.Normal;
 
@@ -249,8 +250,9 @@ namespace Fenreria.Setup
             }
         }
 
-        public void WriteWindowSettings(Window window)
+        public void WriteWindowSettings(object windowObject)
         {
+            var window = (Window)windowObject;
             // The window name is the settings key, so an unnamed window would collide with other
             // entries.
             if (window.Name.Length < 1)

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Windows;
 
 namespace Fenreria.Interfaces.Setup
 {
@@ -9,7 +8,11 @@ namespace Fenreria.Interfaces.Setup
     /// </summary>
     public interface ISettingsHelper
     {
-        void WriteWindowSettings(Window window);
+        /// <summary>
+        /// The window (WPF's Window) is passed as an object, so that the contract and its
+        /// implementers load where WPF is not there (the data server's file source under Mono).
+        /// </summary>
+        void WriteWindowSettings(object window);
 
         void WriteInteger(string section, int value);
 
@@ -23,7 +26,7 @@ namespace Fenreria.Interfaces.Setup
         /// </summary>
         void WriteStringList(string sectionStart, IList<string> list);
 
-        void ReadWindowSettings(Window window);
+        void ReadWindowSettings(object window);
 
         /// <summary>
         /// The overload without a default applies one of its own when the section is missing.
