@@ -8,7 +8,12 @@ namespace Fenreria.HDF5Persister
 {
     public class CommonHDF5SerializationBinder : global::EvsaLix.Configuration.HDF5.HDF5SerializationBinder
     {
-        public override string SerializeAsString(Type type, object value)
+        // WPF's 3D types are told by their namespace and handled in methods of their own, so that
+        // the other types are written and read where WPF's 3D assembly (PresentationCore) is not
+        // there: under Mono, which runs the data server and its file source here.
+        private static bool IsMedia3D(Type type) => type.Namespace == "System.Windows.Media.Media3D";
+
+        private static string Media3DToString(Type type, object value)
         {
             if (type == typeof(Point3D))
             {
@@ -20,6 +25,38 @@ namespace Fenreria.HDF5Persister
             {
                 Vector3D vect3D = (Vector3D)value;
                 return TupleToString(vect3D.X, vect3D.Y, vect3D.Z);
+            }
+            return null;
+        }
+
+        private static bool IsPointOrVector3D(Type type) => type == typeof(Point3D) || type == typeof(Vector3D);
+
+        private static object Media3DFromString(Type type, string stringValue)
+        {
+            if (type == typeof(Point3D))
+            {
+                double[] results = TupleFromString(stringValue, 3);
+                if (results != null)
+                {
+                    return new Point3D(results[0], results[1], results[2]);
+                }
+            }
+            if (type == typeof(Vector3D))
+            {
+                double[] results = TupleFromString(stringValue, 3);
+                if (results != null)
+                {
+                    return new Vector3D(results[0], results[1], results[2]);
+                }
+            }
+            return null;
+        }
+
+        public override string SerializeAsString(Type type, object value)
+        {
+            if (IsMedia3D(type) && Media3DToString(type, value) is string media3D)
+            {
+                return media3D;
             }
 
             if (type == typeof(Point))
@@ -39,11 +76,7 @@ namespace Fenreria.HDF5Persister
             {
                 return true;
             }
-            if (type == typeof(Point3D))
-            {
-                return true;
-            }
-            if (type == typeof(Vector3D))
+            if (IsMedia3D(type) && IsPointOrVector3D(type))
             {
                 return true;
             }
@@ -71,21 +104,9 @@ namespace Fenreria.HDF5Persister
                     return new Point(results[0], results[1]);
                 }
             }
-            if (type == typeof(Point3D))
+            if (IsMedia3D(type) && Media3DFromString(type, stringValue) is object media3D)
             {
-                double[] results = TupleFromString(stringValue, 3);
-                if (results != null)
-                {
-                    return new Point3D(results[0], results[1], results[2]);
-                }
-            }
-            if (type == typeof(Vector3D))
-            {
-                double[] results = TupleFromString(stringValue, 3);
-                if (results != null)
-                {
-                    return new Vector3D(results[0], results[1], results[2]);
-                }
+                return media3D;
             }
             return base.TryDeserializeFromString(type, stringValue);
         }
