@@ -31,6 +31,22 @@ namespace Fenreria.Source.FileConsole
         }
 
 
+        #region ICaptureSettings Members
+
+        // The playback holds no processing settings of its own, so each reads as unset.
+        public int FramesSummed { get; }
+        public int FramesAveraged { get; }
+        public bool BadPixelCorrected { get; }
+        public ConvolutionAlgorithm Convolved { get; }
+        public bool Inverted { get; }
+        public bool Clipped { get; }
+        public bool UltracalSubtracted { get; }
+        public bool ReferenceSubtracted { get; }
+        public bool GainCorrected { get; }
+        public int RealTimeRate { get; }
+
+        #endregion
+
         #region ISupportServerChange Members
 
         public bool AddCallback(IServerChange callback)

@@ -1,8 +1,11 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces;
 using Fenreria.Interfaces.FileConsole;
+using Fenreria.Interfaces.Setup;
 using EvsaLix.Configuration;
 using EvsaLix.Diagnostics;
 using Fenreria.TreePattern.Interfaces;
@@ -38,7 +41,7 @@ namespace Fenreria.Source.FileConsole
       _trunk= trunk;
       // The playback file must be registered on the trunk before this is built, since it is looked
       // up once here and kept.
-      _playbackFile = (IPlaybackFile)_trunk.GetInterfaceX(FileConsoleInterfaces.PlaybackFile.ToString());
+      _playbackFile = (IPlaybackFile)_trunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString());
       _callbackImp = new ServerChangeCollection<IFilePreviewChange>();
       //Init
       _firstFrameIndex = 1;
@@ -182,6 +185,26 @@ namespace Fenreria.Source.FileConsole
           _playbackFile.CurrentRecord = _currentFrameIndex;
           _callbackImp.CallAll(cb => cb.CurrentFrameIndexChanged(this));
         }
+      }
+    }
+
+    /// <summary>
+    /// The time stamp that the previewed record was saved with, read from the open file;
+    /// DateTime.MinValue when the record can't be read.
+    /// </summary>
+    public DateTime CurrentFrameDateTime
+    {
+      get
+      {
+        var persister = (IRestoreSettings)_trunk.GetInterfaceX(PersisterInterfaces.BG_PERSISTER.ToString());
+        IPersistentStateDictionary frameNode = new PersistentStateDictionary();
+        if (persister.ReadFrame(_currentFrameIndex, frameNode) == PersisterStatus.GOOD
+            && frameNode.TryGetValue(FrameState.RawFrame.ToString(), out IPersistentStateDictionary rawFrame)
+            && rawFrame.TryGetValue(RawFrameState.TimeStamp.ToString(), out string timeStamp))
+        {
+          return DateTime.Parse(timeStamp, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+        }
+        return DateTime.MinValue;
       }
     }
 

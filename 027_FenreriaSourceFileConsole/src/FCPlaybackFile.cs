@@ -13,8 +13,6 @@ using Fenreria.Interfaces.Setup;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Shared;
-using Fenreria.Interfaces.PluginConfiguration;
-using Fenreria.Interfaces.DevicePlugin;
 using Fenreria.Interfaces.DataSource;
 
 namespace Fenreria.Source.FileConsole
@@ -48,13 +46,13 @@ namespace Fenreria.Source.FileConsole
     public FCPlaybackFile(ICoreLogicTrunk trunk)
     {
       _fcTrunk = trunk;
-      _persister = (IRestoreSettings)_fcTrunk.GetInterfaceX(PersisterInterfaces.IPersister.ToString());
+      _persister = (IRestoreSettings)_fcTrunk.GetInterfaceX(PersisterInterfaces.BG_PERSISTER.ToString());
       if (_persister == null)
       {
         throw new InvalidOperationException("FCPlaybackFile was unable to find a FCPersister");
       }
       //Retain interfaces
-      _settingsHelper = (ISettingsHelper)_fcTrunk.GetInterfaceX(PersisterInterfaces.ISettingsHelper.ToString());
+      _settingsHelper = (ISettingsHelper)_fcTrunk.GetInterfaceX(PersisterInterfaces.SETTINGS_HELPER.ToString());
       if (_settingsHelper == null)
       {
         throw new InvalidOperationException("FCPlaybackFile was unable to find a SettingsHelper");
@@ -252,7 +250,7 @@ namespace Fenreria.Source.FileConsole
     /// </summary>
     public void AbortRun()
     {
-      ISourceStartStop sss = (ISourceStartStop)_fcTrunk.GetInterfaceX(Interfaces.DataSource.DataSourceInterfaces.DataSourceStartStop.ToString());
+      ISourceStartStop sss = (ISourceStartStop)_fcTrunk.GetInterfaceX(Interfaces.DataSource.DataSourceInterfaces.START_STOP_SOURCE.ToString());
       if (sss == null)
       {
         throw new InvalidOperationException("Can't find the interface to call stop");
@@ -275,7 +273,7 @@ namespace Fenreria.Source.FileConsole
 
     public void FileNotFoundAbortRun()
     {
-      ISourceStartStop sss = (ISourceStartStop)_fcTrunk.GetInterfaceX(Interfaces.DataSource.DataSourceInterfaces.DataSourceStartStop.ToString());
+      ISourceStartStop sss = (ISourceStartStop)_fcTrunk.GetInterfaceX(Interfaces.DataSource.DataSourceInterfaces.START_STOP_SOURCE.ToString());
       if (sss == null)
       {
         throw new InvalidOperationException("Expecting an ISourceStartStop");
@@ -312,7 +310,7 @@ namespace Fenreria.Source.FileConsole
         _firedFileNotFound = false;
         return;
       }
-      ISourceStartStop sss = (ISourceStartStop)_fcTrunk.GetInterfaceX(Interfaces.DataSource.DataSourceInterfaces.DataSourceStartStop.ToString());
+      ISourceStartStop sss = (ISourceStartStop)_fcTrunk.GetInterfaceX(Interfaces.DataSource.DataSourceInterfaces.START_STOP_SOURCE.ToString());
       if (sss == null)
       {
         throw new InvalidOperationException("Can't find the interface to call start and stop");

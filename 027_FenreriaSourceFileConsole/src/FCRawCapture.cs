@@ -40,8 +40,8 @@ namespace Fenreria.Source.FileConsole
 		public FCRawCapture(ICoreLogicTrunk trunk)
 		{
 			_fcTrunk = trunk;
-			_playbackFile = (IPlaybackFile)trunk.GetInterfaceX(FileConsoleInterfaces.IPlaybackFile.ToString());
-			_persister = (IRestoreSettings)trunk.GetInterfaceX(PersisterInterfaces.IRestoreSettings.ToString());
+			_playbackFile = (IPlaybackFile)trunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString());
+			_persister = (IRestoreSettings)trunk.GetInterfaceX(PersisterInterfaces.BG_PERSISTER.ToString());
 			_startRecord = _playbackFile.StartRecord;
 			_readRecNum = _startRecord;
 			_numRecordsInFile = _playbackFile.TotalRecords;
@@ -131,7 +131,7 @@ namespace Fenreria.Source.FileConsole
 			}
             if (_running)
 			{
-				var playbackRate = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.IPlaybackRate.ToString()) as IPlaybackRate;
+				var playbackRate = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_RATE.ToString()) as IPlaybackRate;
 				playbackRate?.StartTimer();		// Will make IsRunning true
 			}
 		}
@@ -236,17 +236,17 @@ namespace Fenreria.Source.FileConsole
 				}
 
                 IPersistentStateDictionary frameState = new PersistentStateDictionary();
-                if (frameNode[FrameState.RawFrameState.ToString()] != null)
+                if (frameNode[FrameState.RawFrame.ToString()] != null)
                 {
-                    frameState = (PersistentStateDictionary)frameNode[FrameState.RawFrameState.ToString()];
+                    frameState = (PersistentStateDictionary)frameNode[FrameState.RawFrame.ToString()];
                 }
 
                 // Don't go sending old one's
-                if (frameNode[FrameState.CaptureOptions.ToString()] != null)
+                if (frameNode[FrameState.HasData.ToString()] != null)
                 {
                     // Records whose flag is false are skipped but still count toward the number
                     // played.
-                    if (!(bool)frameNode[FrameState.CaptureOptions.ToString()])
+                    if (!(bool)frameNode[FrameState.HasData.ToString()])
                     {
                         MoveToNextRecord();
                         return false;
@@ -256,12 +256,12 @@ namespace Fenreria.Source.FileConsole
                 // Change format if needed (Do this before loading the data)
                 IRawFrameFormat readFrameFormat = new RawFrame((int)frameState[RawFrameState.Width.ToString()],
                     (int)frameState[RawFrameState.Height.ToString()],
-                    DataEncoding.UINT16, // Everything is forced as 16-bit pixel format
+                    DataEncoding.S32, // Everything is forced as a 32-bit pixel format, one int a pixel as the file holds them
                     (int)frameState[RawFrameState.BinningX.ToString()],
                     (int)frameState[RawFrameState.BinningY.ToString()],
-                    (BinType)frameState[RawFrameState.BinningType.ToString()]);
+                    (BinType)frameState[RawFrameState.BinType.ToString()]);
 
-                var rds = _fcTrunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as IRawDataSource;
+                var rds = _fcTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IRawDataSource;
                 IRawFrameFormat currentFrameFormat = null;
                 if (rds is not null)
                 {
@@ -301,9 +301,9 @@ namespace Fenreria.Source.FileConsole
 
                 // Fix the data
                 DataEncoding frameEncoding = rawFrame.BitEncoding;
-                // The stored pixels are copied as UINT16 whatever encoding the state holds. The
+                // The stored pixels are copied as 32-bit ints whatever encoding the state holds. The
                 // original encoding is put back after the copy.
-                rawFrame.BitEncoding = DataEncoding.UINT16;  // We know due to format that this is UINT16
+                rawFrame.BitEncoding = DataEncoding.S32;  // We know due to format that this is S32
                 int[] pixels = Frame.ReadDataFromState(frameNode);
 
                 unsafe
@@ -321,7 +321,7 @@ namespace Fenreria.Source.FileConsole
 
                 // Message things up
                 rawFrame.SequenceID = _sequenceId++;
-				rawFrame.Options = RawFrameOptions.PixelVelocity;
+				rawFrame.Options = RawFrameOptions.FileConsoleFrame;
 				rawFrame.SkipNewData = false;
 
 				// Load Data Source info
@@ -365,8 +365,8 @@ namespace Fenreria.Source.FileConsole
 		private (string?, string?) GetCameraModelAndSerialFromSettings(IPersistentStateDictionary settings)
 		{
 			// Get Data Source Details
-			if (settings.TryGetValue(DataSourceInterfaces.DataSource.ToString(), out IPersistentStateDictionary dataSourceSettings)
-                && dataSourceSettings.TryGetValue(DataSourceInterfaces.SelectedDataSource.ToString(), out IPersistentStateDictionary dataSourceInfo))
+			if (settings.TryGetValue(DataSourceInterfaces.DATA_SOURCE_MANAGER.ToString(), out IPersistentStateDictionary dataSourceSettings)
+                && dataSourceSettings.TryGetValue(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString(), out IPersistentStateDictionary dataSourceInfo))
             {
                 var info = dataSourceInfo["SELECTED_DATA_SOURCE"];
 
@@ -427,7 +427,7 @@ namespace Fenreria.Source.FileConsole
 				// Already started, but might need to restart the timer
 				if (_playbackFile.PlaybackFileName != string.Empty)
 				{
-					var playbackRate = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.IPlaybackRate.ToString()) as IPlaybackRate;
+					var playbackRate = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_RATE.ToString()) as IPlaybackRate;
 					playbackRate?.StartTimer();
 				}
                 return;
@@ -443,7 +443,7 @@ namespace Fenreria.Source.FileConsole
             _readNextFrameEvent.Reset();
 			if (_playbackFile.PlaybackFileName != string.Empty)
 			{
-				var playbackRate = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.IPlaybackRate.ToString()) as IPlaybackRate;
+				var playbackRate = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_RATE.ToString()) as IPlaybackRate;
 				playbackRate?.StartTimer();		// Will make IsRunning true
 			}
             else
@@ -468,7 +468,7 @@ namespace Fenreria.Source.FileConsole
 		{
 			_running = false;
 			_aborting = false;
-			var playbackRate = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.IPlaybackRate.ToString()) as IPlaybackRate;
+			var playbackRate = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_RATE.ToString()) as IPlaybackRate;
 			playbackRate?.StopTimer();
 			_readNextFrameEvent.Set();
             // Waits until any Read in progress has returned, so shutdown does not race a frame

@@ -20,7 +20,7 @@ namespace Fenreria.Source.FileConsole
 	public class FCRawDataSource : RawDataSourceBase, IPersistent
 	{
 		private bool _formatExists;
-		private IRawFrameFormat _frameFormat = new RawFrame(100, 100, DataEncoding.UINT8, 1, 1, BinType.Sum);
+		private IRawFrameFormat _frameFormat = new RawFrame(100, 100, DataEncoding.L8, 1, 1, BinType.Binning);
 		private readonly ServerChangeCollection<IRawDataSourceChange> _frameFormatCallbacks = new ServerChangeCollection<IRawDataSourceChange>();
 		private readonly IDictionary<string, IRawFrameFormat> _supportedFormats = new Dictionary<string, IRawFrameFormat>();
 

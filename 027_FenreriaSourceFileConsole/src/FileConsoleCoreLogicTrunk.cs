@@ -122,20 +122,20 @@ namespace Fenreria.Source.FileConsole
                 // rate and playback rate share one state.
                 FCPlaybackRate playbackRate;
 
-				if (true != _interfaceDict.ContainsKey(PersisterInterfaces.CORELOGIC.ToString()))
+				if (true != _interfaceDict.ContainsKey(PersisterInterfaces.SETTINGS_HELPER.ToString()))
 				{
                     //IApplicationInfo
-					var appInfo = GetInterfaceX(ApplicationInterfaces.APPINFO.ToString()) as EvsaLix.Application.IApplicationInfo;
+					var appInfo = GetInterfaceX(ApplicationInterfaces.ApplicationInfo.ToString()) as EvsaLix.Application.IApplicationInfo;
 
 					// Reading the application info goes back through GetInterfaceX; the settings
 					// helper is rooted in the user settings directory, and appInfo must not be
 					// null here.
-					AddInterfaceX(PersisterInterfaces.CORELOGIC.ToString(), new SettingsHelper(appInfo.DirectoryInfo.UserSettings));
+					AddInterfaceX(PersisterInterfaces.SETTINGS_HELPER.ToString(), new SettingsHelper(appInfo.DirectoryInfo.UserSettings));
 				}
 
-				if (true != _interfaceDict.ContainsKey(PersisterInterfaces.PERSISTER.ToString()))
+				if (true != _interfaceDict.ContainsKey(PersisterInterfaces.BG_PERSISTER.ToString()))
 				{
-					AddInterfaceX(PersisterInterfaces.PERSISTER.ToString(), new Persister(this));
+					AddInterfaceX(PersisterInterfaces.BG_PERSISTER.ToString(), new Persister(this));
 				}
 
 				if (true != _interfaceDict.ContainsKey(FileConsoleInterfaces.FILECONSOLE_ACCESS.ToString()))
@@ -156,10 +156,10 @@ namespace Fenreria.Source.FileConsole
 				// not stored.
 				playbackRate = new FCPlaybackRate();
 
-				if (true != _interfaceDict.ContainsKey(FileConsoleInterfaces.FRAMERATE.ToString()))
+				if (true != _interfaceDict.ContainsKey(FileConsoleInterfaces.FRAME_RATE.ToString()))
 				{
                     //Add FCPlaybackRate as IFrameRate
-                    AddInterfaceX(FileConsoleInterfaces.FRAMERATE.ToString(), playbackRate as IFrameRate);
+                    AddInterfaceX(FileConsoleInterfaces.FRAME_RATE.ToString(), playbackRate as IFrameRate);
 				}
 
 				if (true != _interfaceDict.ContainsKey(FileConsoleInterfaces.PLAYBACK_RATE.ToString()))
@@ -173,14 +173,22 @@ namespace Fenreria.Source.FileConsole
 					AddInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString(), new FCFilePreview(this) as IFilePreview);
 				}
 
-				if (!_interfaceDict.ContainsKey(RawDataSourceInterfaces.I_RAWCAPTURE.ToString()))
+				if (!_interfaceDict.ContainsKey(RawDataSourceInterfaces.RawCapture.ToString()))
 				{
-					AddInterfaceX(RawDataSourceInterfaces.I_RAWCAPTURE.ToString(), new FCRawCapture(this));
+					// Under the data server's name for it and the contract's own.
+					var rawCapture = new FCRawCapture(this);
+					AddInterfaceX(RawDataSourceInterfaces.RawCapture.ToString(), rawCapture);
+					AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rawCapture);
 				}
 
-				if (!_interfaceDict.ContainsKey(RawDataSourceInterfaces.I_RAWDATASOURCE.ToString()))
+				if (!_interfaceDict.ContainsKey(RawDataSourceInterfaces.RawDataSource.ToString()))
 				{
-					AddInterfaceX(RawDataSourceInterfaces.I_RAWDATASOURCE.ToString(), new FCRawDataSource(this));
+					// One source under each name it is asked for: the data server's provider uses
+					// the first two, the main program's consumer the third.
+					var rawDataSource = new FCRawDataSource(this);
+					AddInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString(), rawDataSource);
+					AddInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString(), rawDataSource);
+					AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), rawDataSource);
 				}
 			}
 		}
@@ -196,11 +204,11 @@ namespace Fenreria.Source.FileConsole
 		{
 			//===========================================
 			//Logger
-			if (interfaceX == LoggerInterfaces.I_LOGGER.ToString() || interfaceX == "IAppLogger")
+			if (interfaceX == LoggerInterfaces.APP_LOGGER.ToString() || interfaceX == "IAppLogger")
 			{
 				// A logger is made on every request, not cached; when no factory is registered or
 				// it returns null, an empty logger is used so callers need no null check.
-				IAppLogger logger = (GetInterfaceX(LoggerInterfaces.I_LOGGERFACTORY.ToString()) as IAppLoggerFactory)?.CreateLogger("FileConsole");
+				IAppLogger logger = (GetInterfaceX(nameof(IAppLoggerFactory)) as IAppLoggerFactory)?.CreateLogger("FileConsole");
 				if (logger is null)
 				{
 					logger = new EmptyAppLogger();
@@ -217,7 +225,8 @@ namespace Fenreria.Source.FileConsole
 				// initialization.
 				return _interfaceDict[interfaceX];
 			}
-            else if (interfaceX == RawDataSourceInterfaces.I_RAWDATASOURCEENUMERATOR.ToString())
+            // The data server enumerates through the first name, RawDataSourceBase.Connect the second.
+            else if (interfaceX == RawDataSourceInterfaces.IRawDataSourceEnumerator.ToString() || interfaceX == RawDataSourceInterfaces.ENUMERATOR.ToString())
             {
                 // The enumerator is created on its own and cached, so asking only for it does not
                 // build the other parts.
@@ -269,7 +278,7 @@ namespace Fenreria.Source.FileConsole
 
 			if (callback is IFrameRateChange)
 			{
-				rv |= (GetInterfaceX(FileConsoleInterfaces.FRAMERATE.ToString()) as ISupportServerChange).AddCallback(callback);
+				rv |= (GetInterfaceX(FileConsoleInterfaces.FRAME_RATE.ToString()) as ISupportServerChange).AddCallback(callback);
 			}
 
 			if (callback is IPlaybackRateChange)
@@ -279,7 +288,7 @@ namespace Fenreria.Source.FileConsole
 
 			if(callback is IRawDataSourceChange)
 			{
-				rv |= (GetInterfaceX(RawDataSourceInterfaces.I_RAWDATASOURCE.ToString()) as ISupportServerChange).AddCallback(callback);
+				rv |= (GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as ISupportServerChange).AddCallback(callback);
 			}
 
 			return rv;
@@ -319,7 +328,7 @@ namespace Fenreria.Source.FileConsole
 
 			if (callback is IFrameRateChange)
 			{
-				rv |= (GetInterfaceX(FileConsoleInterfaces.FRAMERATE.ToString()) as ISupportServerChange).RemoveCallback(callback);
+				rv |= (GetInterfaceX(FileConsoleInterfaces.FRAME_RATE.ToString()) as ISupportServerChange).RemoveCallback(callback);
 			}
 
 			if (callback is IPlaybackRateChange)
@@ -329,7 +338,7 @@ namespace Fenreria.Source.FileConsole
 
 			if (callback is IRawDataSourceChange)
 			{
-				rv |= (GetInterfaceX(RawDataSourceInterfaces.I_RAWDATASOURCE.ToString()) as ISupportServerChange).RemoveCallback(callback);
+				rv |= (GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as ISupportServerChange).RemoveCallback(callback);
 			}
 
 			return rv;
@@ -367,7 +376,7 @@ namespace Fenreria.Source.FileConsole
 
 			if (callback is IFrameRateChange)
 			{
-				(GetInterfaceX(FileConsoleInterfaces.FRAMERATE.ToString()) as ISupportServerChange).EventRefresh(callback);
+				(GetInterfaceX(FileConsoleInterfaces.FRAME_RATE.ToString()) as ISupportServerChange).EventRefresh(callback);
 			}
 
 			if (callback is IPlaybackRateChange)
@@ -377,7 +386,7 @@ namespace Fenreria.Source.FileConsole
 
 			if (callback is IRawDataSourceChange)
 			{
-				(GetInterfaceX(RawDataSourceInterfaces.I_RAWDATASOURCE.ToString()) as ISupportServerChange).EventRefresh(callback);
+				(GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as ISupportServerChange).EventRefresh(callback);
 			}
 		}
 
@@ -397,7 +406,7 @@ namespace Fenreria.Source.FileConsole
 			state.Add(FileConsoleCoreLogicTrunkState.PLAYBACK_RATE.ToString(), (GetInterfaceX(FileConsoleInterfaces.PLAYBACK_RATE.ToString()) as IPlaybackRate).GetState());
 			// Raw data source state is saved, but SetState does not read the RAWDATASOURCE key
 			// back.
-			state.Add(FileConsoleCoreLogicTrunkState.RAWDATASOURCE.ToString(), (GetInterfaceX(RawDataSourceInterfaces.I_RAWDATASOURCE.ToString()) as IRawDataSource).GetState());
+			state.Add(FileConsoleCoreLogicTrunkState.RAWDATASOURCE.ToString(), (GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IPersistent).GetState());
 
 			return state;
 		}

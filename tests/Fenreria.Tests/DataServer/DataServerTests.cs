@@ -88,8 +88,8 @@ namespace Fenreria.Tests.DataServer
             var instance = Assert.Single(agent.ActiveDataServers);
             _dataServerId = instance.ProcessId;
             Assert.Contains($"Attempting to start a data server for {_product.Prefix} {AppVersion} at {DataServerExe} with id {instance.ServerId}", Output);
-            // No source plug-in (Fenreria.Source.*.dll) stands beside this data server, so it finds none.
-            Assert.Empty(((IRawDataSourceEnumerator)dataServer).EnumerateDataSources());
+            // The file source (027) stands beside this data server as a source plug-in (Fenreria.Source.*.dll).
+            Assert.Contains(((IRawDataSourceEnumerator)dataServer).EnumerateDataSources(), source => source.DataSourceName == "FileConsole");
 
             ((IDataServer)dataServer).ShutDown();
             Assert.True(SpinWait.SpinUntil(() => agent.ActiveDataServers.Count == 0, TimeSpan.FromSeconds(30)), "the data server did not end:\n" + Output);
