@@ -20,6 +20,9 @@ namespace Fenreria.Interfaces.Logger
         IPARTITIONLOGGER = PARTITION_LOGGER,
         Logger = APP_LOGGER,
         LM = LOG_TRUNK,
+
+        // The name under which the data server and its trunks (014, 033) hand on the logger factory.
+        IAppLoggerFactory = APP_LOGGER_FACTORY
     };
     public enum LoggerUIInterfaces
     {
