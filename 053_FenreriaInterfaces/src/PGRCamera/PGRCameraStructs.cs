@@ -30,7 +30,12 @@ namespace Fenreria.Interfaces.PGRCamera
         EGB_PRIVILEGE,
         TRIGGER_RIBBONBAR_PRIVILEGE,
         CAPTURE_PRIVILEGE,
-        INFO_PRIVILEGE
+        INFO_PRIVILEGE,
+
+        // The privileges of the PGR2 raw data source (102): exposure, gain and black level apart.
+        Exposure,
+        Gain,
+        Blacklevel,
     }
     public enum PGRTriggerPrivileges
     {
