@@ -32,9 +32,9 @@ namespace Fenreria.Source.PGR2
         {
             // A logger is created on every request and never cached. When no factory or logger is
             // available, an EmptyAppLogger is returned, so callers never get null.
-            if (interfaceX == LoggerInterfaces.AppLogger.ToString() || interfaceX == "IAppLogger")
+            if (interfaceX == LoggerInterfaces.APP_LOGGER.ToString() || interfaceX == "IAppLogger")
             {
-                var factory = GetInterfaceX(LoggerInterfaces.ApplicationLoggerFactory.ToString()) as IAppLoggerFactory;
+                var factory = GetInterfaceX(LoggerInterfaces.IAppLoggerFactory.ToString()) as IAppLoggerFactory;
                 var logger = factory?.CreateLogger("PGRDataSource");
                 if (logger == null)
                 {
@@ -53,67 +53,72 @@ namespace Fenreria.Source.PGR2
                     AddInterfaceX(PGRInterfaces.PGRAPI.ToString(), _pgr2Api);
                 }
 
-                if (interfaceX == RawDataSourceInterfaces.RawDataSourceInterface.ToString())
+                if (interfaceX == RawDataSourceInterfaces.ENUMERATOR.ToString() ||
+                    interfaceX == RawDataSourceInterfaces.IRawDataSourceEnumerator.ToString())
                 {
-                    AddInterfaceX(RawDataSourceInterfaces.RawDataSourceInterface.ToString(), new PGRRawDataSourceEnumerator(this));
+                    var enumerator = new PGRRawDataSourceEnumerator(this);
+                    AddInterfaceX(RawDataSourceInterfaces.ENUMERATOR.ToString(), enumerator);
+                    AddInterfaceX(RawDataSourceInterfaces.IRawDataSourceEnumerator.ToString(), enumerator);
                 }
 
-                if (interfaceX == RawDataSourceInterfaces.RawDataSourceGeometry.ToString() ||
+                if (interfaceX == RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ||
                     interfaceX == RawDataSourceInterfaces.RawDataSource.ToString() ||
-                    interfaceX == RawDataSourceInterfaces.RawDataSourceLoader.ToString())
+                    interfaceX == RawDataSourceInterfaces.IRawDataSource.ToString() ||
+                    interfaceX == RawDataSourceInterfaces.RawCapture.ToString())
                 {
                     // One instance serves all three keys, so loader, source and geometry share one
                     // state. Requesting any of the keys registers all of them.
                     object rawDataSource = new PGRRawDataSource(this);
 
-                    AddInterfaceX(RawDataSourceInterfaces.RawDataSourceLoader.ToString(), rawDataSource);
+                    AddInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString(), rawDataSource);
                     AddInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString(), rawDataSource);
-                    AddInterfaceX(RawDataSourceInterfaces.RawDataSourceGeometry.ToString(), rawDataSource);
+                    AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), rawDataSource);
+                    AddInterfaceX(RawDataSourceInterfaces.RawCapture.ToString(), rawDataSource);
                 }
 
-                if (interfaceX == RawDataSourceInterfaces.RawDataSourceBinning.ToString())
+                if (interfaceX == RawDataSourceInterfaces.BINNING.ToString())
                 {
-                    AddInterfaceX(RawDataSourceInterfaces.RawDataSourceBinning.ToString(), new PGRBinning(this));
+                    AddInterfaceX(RawDataSourceInterfaces.BINNING.ToString(), new PGRBinning(this));
                 }
 
-                if (interfaceX == RawDataSourceInterfaces.RawDataSourceBitsPerPixel.ToString())
+                if (interfaceX == RawDataSourceInterfaces.BITSPERPIXEL.ToString())
                 {
-                    AddInterfaceX(RawDataSourceInterfaces.RawDataSourceBitsPerPixel.ToString(), new PGRBitsPerPixel(this));
+                    AddInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString(), new PGRBitsPerPixel(this));
                 }
 
-                if (interfaceX == RawDataSourceInterfaces.RawDataSourceEGB.ToString())
+                if (interfaceX == RawDataSourceInterfaces.EGB.ToString())
                 {
-                    AddInterfaceX(RawDataSourceInterfaces.RawDataSourceEGB.ToString(), new PGREGB(this));
+                    AddInterfaceX(RawDataSourceInterfaces.EGB.ToString(), new PGREGB(this));
                 }
 
-                if (interfaceX == RawDataSourceInterfaces.RawDataSourceTrigger.ToString())
+                if (interfaceX == RawDataSourceInterfaces.TRIGGER.ToString())
                 {
-                    AddInterfaceX(RawDataSourceInterfaces.RawDataSourceTrigger.ToString(), new PGRTrigger(this));
+                    AddInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString(), new PGRTrigger(this));
                 }
 
-                if (interfaceX == RawDataSourceInterfaces.RawDataSourceFrameRate.ToString())
+                if (interfaceX == RawDataSourceInterfaces.FRAMERATE.ToString())
                 {
-                    AddInterfaceX(RawDataSourceInterfaces.RawDataSourceFrameRate.ToString(), new PGRFrameRate(this));
+                    AddInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString(), new PGRFrameRate(this));
                 }
 
-                if (interfaceX == RawDataSourceInterfaces.RawDataSourceRecord.ToString() ||
-                    interfaceX == RawDataSourceInterfaces.RawDataSourceRecordLive.ToString())
+                if (interfaceX == RawDataSourceInterfaces.BAD_PIXEL_CORRECTION.ToString() ||
+                    interfaceX == RawDataSourceInterfaces.FACTORY_BAD_PIXEL_CORRECTION.ToString())
                 {
                     // Record and live record share a single instance.
                     var rec = new PGRBadPixelCorrection(this);
 
-                    AddInterfaceX(RawDataSourceInterfaces.RawDataSourceRecord.ToString(), rec);
-                    AddInterfaceX(RawDataSourceInterfaces.RawDataSourceRecordLive.ToString(), rec);
+                    AddInterfaceX(RawDataSourceInterfaces.BAD_PIXEL_CORRECTION.ToString(), rec);
+                    AddInterfaceX(RawDataSourceInterfaces.FACTORY_BAD_PIXEL_CORRECTION.ToString(), rec);
                 }
 
-                if (interfaceX == PrivilegeHelperInterfaces.PrivilegeHelper.ToString())
+                if (interfaceX == PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString())
                 {
-                    AddInterfaceX(PrivilegeHelperInterfaces.PrivilegeHelper.ToString(), PrivilegeHelper.GetPrivilegeHelper());
+                    AddInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString(), PrivilegeHelper.GetPrivilegeHelper());
                 }
 
                 // The privilege interface is this object itself and is not cached. It is resolved
                 // here on every request.
-                if (interfaceX == PrivilegeInterfaces.PrivilegeInterface.ToString())
+                if (interfaceX == PrivilegeInterfaces.IPRIVILEGE.ToString())
                 {
                     return this;
                 }
@@ -131,7 +136,7 @@ namespace Fenreria.Source.PGR2
             // EGB only. Returns false when no component matches.
             if (callback is IEGBChange)
             {
-                serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceEGB.ToString()) as ISupportServerChange;
+                serverChange = GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as ISupportServerChange;
                 if (serverChange != null)
                 {
                     return serverChange.AddCallback(callback as IEGBChange);
@@ -139,7 +144,7 @@ namespace Fenreria.Source.PGR2
             }
             if (callback is IFrameRateChange)
             {
-                serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceFrameRate.ToString()) as ISupportServerChange;
+                serverChange = GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as ISupportServerChange;
                 if (serverChange != null)
                 {
                     return serverChange.AddCallback(callback as IFrameRateChange);
@@ -147,7 +152,7 @@ namespace Fenreria.Source.PGR2
             }
             if (callback is ITriggerChange)
             {
-                serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrigger.ToString()) as ISupportServerChange;
+                serverChange = GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as ISupportServerChange;
                 if (serverChange != null)
                 {
                     return serverChange.AddCallback(callback as ITriggerChange);
@@ -155,7 +160,7 @@ namespace Fenreria.Source.PGR2
             }
             if (callback is IBitsPerPixelChange)
             {
-                serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceBitsPerPixel.ToString()) as ISupportServerChange;
+                serverChange = GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as ISupportServerChange;
                 if (serverChange != null)
                 {
                     return serverChange.AddCallback(callback as IBitsPerPixelChange);
@@ -163,7 +168,7 @@ namespace Fenreria.Source.PGR2
             }
             if (callback is IBinningChange)
             {
-                serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceBinning.ToString()) as ISupportServerChange;
+                serverChange = GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString()) as ISupportServerChange;
                 if (serverChange != null)
                 {
                     return serverChange.AddCallback(callback as IBinningChange);
@@ -173,7 +178,7 @@ namespace Fenreria.Source.PGR2
                 callback is IGammaChange ||
                 callback is ILensChange)
             {
-                serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceGeometry.ToString()) as ISupportServerChange;
+                serverChange = GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ISupportServerChange;
                 if (serverChange != null)
                 {
                     return serverChange.AddCallback(callback);
@@ -191,32 +196,32 @@ namespace Fenreria.Source.PGR2
 
             // Looking up a component through GetInterfaceX creates and caches it if it does not
             // exist yet. Removing a callback can therefore instantiate components.
-            ISupportServerChange serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceEGB.ToString()) as ISupportServerChange;
+            ISupportServerChange serverChange = GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as ISupportServerChange;
             if (serverChange != null)
             {
                 changed |= serverChange.RemoveCallback(callback as IEGBChange);
             }
-            serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceFrameRate.ToString()) as ISupportServerChange;
+            serverChange = GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as ISupportServerChange;
             if (serverChange != null)
             {
                 changed |= serverChange.RemoveCallback(callback as IFrameRateChange);
             }
-            serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrigger.ToString()) as ISupportServerChange;
+            serverChange = GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as ISupportServerChange;
             if (serverChange != null)
             {
                 changed |= serverChange.RemoveCallback(callback as ITriggerChange);
             }
-            serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceBitsPerPixel.ToString()) as ISupportServerChange;
+            serverChange = GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as ISupportServerChange;
             if (serverChange != null)
             {
                 changed |= serverChange.RemoveCallback(callback as IBitsPerPixelChange);
             }
-            serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceBinning.ToString()) as ISupportServerChange;
+            serverChange = GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString()) as ISupportServerChange;
             if (serverChange != null)
             {
                 changed |= serverChange.RemoveCallback(callback as IBinningChange);
             }
-            serverChange = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceGeometry.ToString()) as ISupportServerChange;
+            serverChange = GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ISupportServerChange;
             if (serverChange != null)
             {
                 changed |= serverChange.RemoveCallback(callback);
@@ -229,28 +234,28 @@ namespace Fenreria.Source.PGR2
             // Unlike AddCallback, every matching component is refreshed, not only the first.
             if (callback is IEGBChange)
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceEGB.ToString()) as ISupportServerChange)?.EventRefresh(callback);
+                (GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as ISupportServerChange)?.EventRefresh(callback);
             }
             if (callback is IFrameRateChange)
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceFrameRate.ToString()) as ISupportServerChange)?.EventRefresh(callback);
+                (GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as ISupportServerChange)?.EventRefresh(callback);
             }
             if (callback is ITriggerChange)
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrigger.ToString()) as ISupportServerChange)?.EventRefresh(callback);
+                (GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as ISupportServerChange)?.EventRefresh(callback);
             }
             if (callback is IBitsPerPixelChange)
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceBitsPerPixel.ToString()) as ISupportServerChange)?.EventRefresh(callback);
+                (GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as ISupportServerChange)?.EventRefresh(callback);
             }
             if (callback is IBinningChange)
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceBinning.ToString()) as ISupportServerChange)?.EventRefresh(callback);
+                (GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString()) as ISupportServerChange)?.EventRefresh(callback);
             }
             if (callback is IRawDataSourceChange ||
                 callback is IGammaChange)
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceGeometry.ToString()) as ISupportServerChange)?.EventRefresh(callback);
+                (GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ISupportServerChange)?.EventRefresh(callback);
             }
         }
 
@@ -271,25 +276,25 @@ namespace Fenreria.Source.PGR2
             // components leave no key.
             var dictionary = new PersistentStateDictionary();
 
-            var persistentRawDataSource = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceGeometry.ToString()) as IPersistent;
+            var persistentRawDataSource = GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPersistent;
             if (persistentRawDataSource != null)
             {
                 dictionary[PGRCoreLogicTrunkState.RAWDATASOURCE.ToString()] = persistentRawDataSource.GetState();
             }
 
-            var persistentEGB = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceEGB.ToString()) as IPersistent;
+            var persistentEGB = GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IPersistent;
             if (persistentEGB != null)
             {
                 dictionary[PGRCoreLogicTrunkState.EGB.ToString()] = persistentEGB.GetState();
             }
 
-            var persistentTrigger = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrigger.ToString()) as IPersistent;
+            var persistentTrigger = GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPersistent;
             if (persistentTrigger != null)
             {
                 dictionary[PGRCoreLogicTrunkState.TRIGGER.ToString()] = persistentTrigger.GetState();
             }
 
-            var persistentFramerate = GetInterfaceX(RawDataSourceInterfaces.RawDataSourceFrameRate.ToString()) as IPersistent;
+            var persistentFramerate = GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IPersistent;
             if (persistentFramerate != null)
             {
                 dictionary[PGRCoreLogicTrunkState.FRAMERATE.ToString()] = persistentFramerate.GetState();
@@ -322,7 +327,7 @@ namespace Fenreria.Source.PGR2
             // Eingesteckte Kamera ist beim Laden der Welt nicht immer vorhanden deshalb try -> catch {};
             try
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceGeometry.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.RAWDATASOURCE.ToString()]);
+                (GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.RAWDATASOURCE.ToString()]);
             }
             catch
             {
@@ -332,7 +337,7 @@ namespace Fenreria.Source.PGR2
             // da es in Manual andere Kameraparameter als Auto gibt und Gain/Exposure im AUTO mode 'active' sind!
             try
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceFrameRate.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.FRAMERATE.ToString()]);
+                (GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.FRAMERATE.ToString()]);
             }
             catch
             {
@@ -342,7 +347,7 @@ namespace Fenreria.Source.PGR2
             // land in the mode they were saved for.
             try
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceEGB.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.EGB.ToString()]);
+                (GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.EGB.ToString()]);
             }
             catch
             {
@@ -350,7 +355,7 @@ namespace Fenreria.Source.PGR2
 
             try
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrigger.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.TRIGGER.ToString()]);
+                (GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.TRIGGER.ToString()]);
             }
             catch
             {
@@ -360,7 +365,7 @@ namespace Fenreria.Source.PGR2
             // component or its saved entry is absent, and the empty catch swallows them.
             try
             {
-                var persistentPowerMeter = GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterConnect.ToString()) as IPersistent;
+                var persistentPowerMeter = GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()) as IPersistent;
                 if (persistentPowerMeter == null)
                 {
                     throw new Exception();
@@ -388,14 +393,14 @@ namespace Fenreria.Source.PGR2
 
             // An entry is null when its component does not exist or does not implement IPrivilege.
             // Frame rate is not included here.
-            dictionary[RawDataSourceState.RawDataSourceGeometry.ToString()] =
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceGeometry.ToString()) as IPrivilege)?.GetPrivilege();
-            dictionary[RawDataSourceState.RawDataSourceEGB.ToString()] =
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceEGB.ToString()) as IPrivilege)?.GetPrivilege();
-            dictionary[RawDataSourceState.RawDataSourceTrigger.ToString()] =
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrigger.ToString()) as IPrivilege)?.GetPrivilege();
-            dictionary[Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterConnect.ToString()] =
-                (GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterConnect.ToString()) as IPrivilege)?.GetPrivilege();
+            dictionary[RawDataSourceState.RAWDATASOURCE.ToString()] =
+                (GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPrivilege)?.GetPrivilege();
+            dictionary[RawDataSourceState.EGB.ToString()] =
+                (GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IPrivilege)?.GetPrivilege();
+            dictionary[RawDataSourceState.TRIGGER.ToString()] =
+                (GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPrivilege)?.GetPrivilege();
+            dictionary[Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()] =
+                (GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()) as IPrivilege)?.GetPrivilege();
 
             return dictionary;
         }
@@ -410,7 +415,7 @@ namespace Fenreria.Source.PGR2
             // skips it.
             try
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceGeometry.ToString()) as IPrivilege)
+                (GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPrivilege)
                     .SetPrivilege(privileges);
             }
             catch
@@ -419,8 +424,8 @@ namespace Fenreria.Source.PGR2
 
             try
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceEGB.ToString()) as IPrivilege).
-                    SetPrivilege((IPrivilegeDictionary)privileges[RawDataSourceState.RawDataSourceEGB.ToString()]);
+                (GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IPrivilege).
+                    SetPrivilege((IPrivilegeDictionary)privileges[RawDataSourceState.EGB.ToString()]);
             }
             catch
             {
@@ -428,16 +433,16 @@ namespace Fenreria.Source.PGR2
 
             try
             {
-                (GetInterfaceX(RawDataSourceInterfaces.RawDataSourceTrigger.ToString()) as IPrivilege).
-                    SetPrivilege((IPrivilegeDictionary)privileges[RawDataSourceState.RawDataSourceTrigger.ToString()]);
+                (GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPrivilege).
+                    SetPrivilege((IPrivilegeDictionary)privileges[RawDataSourceState.TRIGGER.ToString()]);
             }
             catch
             {
             }
             try
             {
-                (GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterConnect.ToString()) as IPrivilege)
-                    .SetPrivilege((IPrivilegeDictionary)privileges[Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterConnect.ToString()]);
+                (GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()) as IPrivilege)
+                    .SetPrivilege((IPrivilegeDictionary)privileges[Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()]);
             }
             catch
             {

@@ -23,7 +23,7 @@ namespace Fenreria.Source.PGR2
     /// <summary>
     /// The PGC camera class.
     /// </summary>
-    public class PGRRawDataSource : RawDataSourceBase, IPGR2RawDataSource
+    public class PGRRawDataSource : RawDataSourceBase, IPGR2RawDataSource, IRawCapture
     {
         [StructLayout(LayoutKind.Explicit)]
         public struct UintCharUnion
@@ -132,7 +132,7 @@ namespace Fenreria.Source.PGR2
             var bppRouter = new BitsPerPixelRouter( "PGRRawDataSource" );
             bppRouter.BitsPerPixelChange += bppRouter_BitsPerPixelChange;
 
-            var bpp = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.IBitsPerPixel.ToString() ) as PGRBitsPerPixel;
+            var bpp = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.BITSPERPIXEL.ToString() ) as PGRBitsPerPixel;
             bpp?.AddCallback( bppRouter );
         }
 
@@ -223,10 +223,10 @@ namespace Fenreria.Source.PGR2
                     }
                 }
 
-                _pgrEGB = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.IEGB.ToString() ) as IEGB;
+                _pgrEGB = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.EGB.ToString() ) as IEGB;
 
-                _pgrFrameRate = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.IFrameRate.ToString() ) as IPGR2FrameRate;
-                _pgrTrigger = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.ITrigger.ToString() ) as ITrigger;
+                _pgrFrameRate = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.FRAMERATE.ToString() ) as IPGR2FrameRate;
+                _pgrTrigger = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.TRIGGER.ToString() ) as ITrigger;
             }
             catch ( Exception error )
             {
@@ -313,7 +313,7 @@ namespace Fenreria.Source.PGR2
 
             _frameFormatCallbacks.CallAll( cb => cb.FrameFormatChanged( this ) );
             _frameFormatCallbacks.CallAll( cb => cb.FrameFormatPostChanged( this ) );
-            _ = _pgrFrameRate.SetFormat();
+            _pgrFrameRate.SetFormat();
 
             return success;
         }
@@ -491,7 +491,7 @@ namespace Fenreria.Source.PGR2
 
         public void Start()
         {
-            _ = _pgr2API.StartCapture();
+            _pgr2API.StartCapture();
             _baseTime = DateTime.Now;
             _hiPerfTimerObj.Start();
 
@@ -602,7 +602,7 @@ namespace Fenreria.Source.PGR2
             }
 
             // helper
-            if ( !( _dsTrunk.GetInterfaceX( PrivilegeHelperInterfaces.IPrivilegeHelper.ToString() ) is IPrivilegeHelper helper ) )
+            if ( !( _dsTrunk.GetInterfaceX( PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString() ) is IPrivilegeHelper helper ) )
             {
                 return;
             }
@@ -648,18 +648,18 @@ namespace Fenreria.Source.PGR2
             // get curent state
             var rdsnodes = new PersistentStateDictionary
             {
-                [PGRRawDataSourceState.CURRENT_FORMAT.ToString()] = CurrentFrameFormatName,
+                [PGRRawDataSourceState.CURRENT_FRAME_FORMAT.ToString()] = CurrentFrameFormatName,
                 ["ROIFORMAT"] = _pgr2API.CurrentFrameFormat.Width + "," + _pgr2API.CurrentFrameFormat.Height + "," + _pgr2API.CurrentFrameFormat.OffsetX + "," + _pgr2API.CurrentFrameFormat.OffsetY + "," + _pgr2API.CurrentFrameFormat.BinningX
             };
 
-            var bpp = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.IBitsPerPixel.ToString() ) as IPGRBitsPerPixel;
+            var bpp = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.BITSPERPIXEL.ToString() ) as IPGRBitsPerPixel;
 
             if ( bpp != null )
             {
-                rdsnodes[PGRRawDataSourceState.BITSPERPIXEL.ToString()] = bpp.BitsPerPixel;
+                rdsnodes[PGRRawDataSourceState.BITS_PER_PIXEL.ToString()] = bpp.BitsPerPixel;
             }
 
-            var binning = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.IBinning.ToString() ) as IPGRBinning;
+            var binning = _dsTrunk.GetInterfaceX( RawDataSourceInterfaces.BINNING.ToString() ) as IPGRBinning;
             if ( binning != null )
             {
                 rdsnodes[PGRRawDataSourceState.BINNING.ToString()] = binning.Binning;
@@ -668,7 +668,7 @@ namespace Fenreria.Source.PGR2
             rdsnodes[PGRRawDataSourceState.LENS.ToString()] = _lens;
             rdsnodes[PGRRawDataSourceState.GAMMA.ToString()] = _gamma;
 
-            rdsnodes[VideoTriggerState.VT_LEVEL.ToString()] = _videoTriggerLevel;
+            rdsnodes[VideoTriggerState.VIDEOTRIGGERLEVEL.ToString()] = _videoTriggerLevel;
 
             return rdsnodes;
         }
@@ -686,7 +686,7 @@ namespace Fenreria.Source.PGR2
             // restore system capability
 
             // Format
-            if ( !SetFrameFormatByName( nodes[PGRRawDataSourceState.CURRENT_FORMAT.ToString()] as string ) )
+            if ( !SetFrameFormatByName( nodes[PGRRawDataSourceState.CURRENT_FRAME_FORMAT.ToString()] as string ) )
             {
                 // If names have changed... assume ROI
                 if ( nodes["ROIFORMAT"] is string roiFormat )
@@ -709,8 +709,8 @@ namespace Fenreria.Source.PGR2
             // BPP
             try
             {
-                ( (IBitsPerPixel)_dsTrunk.GetInterfaceX( RawDataSourceInterfaces.IBitsPerPixel.ToString() ) )
-                    .BitsPerPixel = GetInt( nodes[PGRRawDataSourceState.BITSPERPIXEL.ToString()] );
+                ( (IBitsPerPixel)_dsTrunk.GetInterfaceX( RawDataSourceInterfaces.BITSPERPIXEL.ToString() ) )
+                    .BitsPerPixel = GetInt( nodes[PGRRawDataSourceState.BITS_PER_PIXEL.ToString()] );
             }
             catch
             {
@@ -732,9 +732,9 @@ namespace Fenreria.Source.PGR2
             {
             }
 
-            if ( nodes.ContainsKey( VideoTriggerState.VT_LEVEL.ToString() ) )
+            if ( nodes.ContainsKey( VideoTriggerState.VIDEOTRIGGERLEVEL.ToString() ) )
             {
-                VideoTriggerLevel = (int)nodes[VideoTriggerState.VT_LEVEL.ToString()];
+                VideoTriggerLevel = (int)nodes[VideoTriggerState.VIDEOTRIGGERLEVEL.ToString()];
             }
         }
 

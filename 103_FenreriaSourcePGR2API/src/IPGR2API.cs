@@ -218,6 +218,13 @@ namespace Fenreria.Source.PGR2.API
         ///</summary>
         bool IsSP932 { get; }
 
+        /// <summary>
+        /// The older families that the PGR camera plug-in (105) names: FX (BC10x) and Firefly.
+        /// </summary>
+        bool IsFX { get; }
+
+        bool IsFirefly { get; }
+
         ///<summary>
         /// Generic GS3 support
         ///</summary>
