@@ -130,6 +130,9 @@ namespace Fenreria.Interfaces
         Mono12Packed = L12,
         Mono16 = L16,
         BayerRG16 = Signed16Bit20 + 1,
+
+        // The Pyrocam III's (111) frames: 14 bits at the bottom of a 16 bit word.
+        UNCALIBRATED_MONO = L16_14,
     }
 
     /// <summary>
@@ -308,6 +311,10 @@ namespace Fenreria.Interfaces
         // The names that the second program's calibration status (018) uses: not run yet, and under way.
         Unknown = NotOn,
         Busy = NotDone,
+        // The names that the Pyrocam III (111) gives a frame that its camera is still correcting, and
+        // one that it has corrected.
+        Underway = NotDone,
+        Complete = Done,
     }
 
     public enum RawFrameOptions

@@ -49,6 +49,9 @@ namespace Fenreria.Interfaces.DataSource
         SD = DATA_SOURCE_TRUNK,
         FrameBuffer = FRAMEBUFFER,
         ISOURCESTARTSTOP = START_STOP_SOURCE,
+
+        // The name under which the Pyrocam III's raw data source (111) adds itself to its trunk.
+        NotUsed,
     }
 
     /// <summary>

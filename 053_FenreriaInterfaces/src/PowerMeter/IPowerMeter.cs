@@ -46,7 +46,13 @@ namespace Fenreria.Interfaces.PowerMeter
         IAPP_RECORDERS,
         IPERSISTENT_RECORDERS,
         GET_RECORDERS_BADGED_CALLBACK,
-        IAPP_DEVICES
+        IAPP_DEVICES,
+
+        // The names that the Pyrocam III's trunk (111) asks its power meters' trunk for.
+        IPowerMeterFactor,
+        IPowerMeterCoefficient,
+        IPowerMeterPmAtten,
+        IPowerMeterUserdata,
     }
 
     public enum PowerMeterSelectConnectState

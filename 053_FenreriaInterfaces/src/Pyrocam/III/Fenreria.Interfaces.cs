@@ -504,6 +504,9 @@ namespace Fenreria.Interfaces.RawDataSource
 		RawCapture = 26,
 		RemoteServices = 27,
 		IFrameFormatChangeCallback = 28,
+		// The names under which the Pyrocam III's raw data source (111) adds itself to its trunk.
+		ICameraSupportsTriggerMethod = 29,
+		ICameraSupportsPowerMeter = 30,
 	}
 
 	public enum RawDataSourceState : int

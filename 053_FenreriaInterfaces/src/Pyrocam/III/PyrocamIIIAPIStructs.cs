@@ -77,6 +77,20 @@ namespace Fenreria.Interfaces.Pyrocam.III
         /// Covers bits 8 to 11, which take in SPEED, SYMMETRY and PID.
         /// </summary>
         STATUS_CHOP_MASK = 0x00000f00,  // Mask for chop status
+
+        // The names that the Pyrocam III's raw data source (111) uses: calibration running, valid bad
+        // pixel and gain frames of either trigger method, no trigger yet; and those that have none
+        // above: the console's freeze and cooler power, and a frame that the camera corrected.
+        IMMEDIATE_CAL_ON = STATUS_BUSY,
+        BAD_PIX_VALID = STATUS_VALID_FLASH_PULSE_BADPIX,
+        CHOP_BAD_PIX_VALID = STATUS_VALID_FLASH_CHOP_BADPIX,
+        GAIN_VALID = STATUS_VALID_FLASH_PULSE_GAINFRAME,
+        CHOP_GAIN_VALID = STATUS_VALID_FLASH_CHOP_GAINFRAME,
+        EXTERN_TRIG_WAIT = STATUS_NO_TRIGGER,
+        FREEZE = 0x00010000,
+        TEC_POWER = 0x00020000,
+        BAD_PIX_CORRECT = 0x00040000,
+        GAIN_CORRECT = 0x00080000,
     }
 
     /// <summary>
@@ -103,7 +117,11 @@ namespace Fenreria.Interfaces.Pyrocam.III
     public enum PyrocamConsoleStructTriggerMethod
     {
         PULSE    = 0,
-        CHOP     = 1
+        CHOP     = 1,
+
+        // The names that the Pyrocam III's raw data source (111) uses.
+        CONTINUOUS = PULSE,
+        CHOPPER = CHOP,
     }
 
     public enum PyrocamConsoleStructChopRate
