@@ -1,17 +1,12 @@
 using Fenreria.Source.Pyrocam.III.API;
 
 using Fenreria.DataSource;
-using Fenreria.DataSource.Functions;
-using Fenreria.Interfaces.Common;
 using Fenreria.Interfaces.PowerMeter;
-using Fenreria.Interfaces.EnumX;
-using Fenreria.Interfaces.Configuration;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.Pyrocam.III;
 using Fenreria.PowerMeter;
 
 using Fenreria.TreePattern;
-using Fenreria.TreePattern.Functions;
 using Fenreria.TreePattern.Interfaces;
 
 using EvsaLix.Configuration;
@@ -39,7 +34,8 @@ namespace Fenreria.Source.Pyrocam.III
       {
         return _interfaceDict[interfaceX];
       }
-      else if (interfaceX == (RawDataSourceInterfaces.IPushBufferEnumerator).ToString())
+      else if (interfaceX == (RawDataSourceInterfaces.ENUMERATOR).ToString() ||
+        interfaceX == (RawDataSourceInterfaces.IRawDataSourceEnumerator).ToString())
       {
         // The enumerator is created lazily on first request; once added, later requests are
         // answered by the dictionary lookup above.
@@ -93,8 +89,8 @@ namespace Fenreria.Source.Pyrocam.III
       CreateRawDataSource();
 
       // This trunk itself is registered as the privilege interface.
-      AddInterfaceX(Fenreria.Interfaces.Privilege.PrivilegeInterfaces.IPrivilege.ToString(), this);
-      AddInterfaceX(Fenreria.Interfaces.Privilege.PrivilegeHelperInterfaces.IPrivilegeHelper.ToString(), Fenreria.Privileges.PrivilegeHelper.GetPrivilegeHelper());
+      AddInterfaceX(Fenreria.Interfaces.Privilege.PrivilegeInterfaces.IPRIVILEGE.ToString(), this);
+      AddInterfaceX(Fenreria.Interfaces.Privilege.PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString(), Fenreria.Privileges.PrivilegeHelper.GetPrivilegeHelper());
     }
 
     /// <summary>
@@ -104,6 +100,9 @@ namespace Fenreria.Source.Pyrocam.III
     {
       object rawDataSource = new PyrocamIIIRawDataSource(this);
       AddInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString(), rawDataSource);
+      AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), rawDataSource);
+      AddInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString(), rawDataSource);
+      AddInterfaceX(RawDataSourceInterfaces.RawCapture.ToString(), rawDataSource);
     }
 
     /// <summary>
@@ -112,7 +111,7 @@ namespace Fenreria.Source.Pyrocam.III
     private void CreateRawDataSourceEnumerator()
     {
       object pushBufferEnumerator = new PyrocamIIIRawDataSourceEnumerator(this);
-      AddInterfaceX(RawDataSourceInterfaces.IPushBufferEnumerator.ToString(), pushBufferEnumerator);
+      AddInterfaceX(RawDataSourceInterfaces.ENUMERATOR.ToString(), pushBufferEnumerator);
     }
 
     /// <summary>
@@ -124,7 +123,7 @@ namespace Fenreria.Source.Pyrocam.III
     {
       // The server-change interface is looked up through GetInterfaceX, which initializes the
       // members on first use; a missing entry gives a null reference here.
-      return (GetInterfaceX(RawDataSourceInterfaces.IServerChange.ToString()) as ISupportServerChange).AddCallback(callback);
+      return (GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as ISupportServerChange).AddCallback(callback);
     }
 
     /// <summary>
@@ -134,7 +133,7 @@ namespace Fenreria.Source.Pyrocam.III
     /// <returns>True if the callback was removed, otherwise false.</returns>
     public override bool RemoveCallback(IServerChange callback)
     {
-      return (GetInterfaceX(RawDataSourceInterfaces.IServerChange.ToString()) as ISupportServerChange).RemoveCallback(callback);
+      return (GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as ISupportServerChange).RemoveCallback(callback);
     }
 
     /// <summary>
@@ -143,7 +142,7 @@ namespace Fenreria.Source.Pyrocam.III
     /// <param name="callback">The callback to be refreshed.</param>
     public override void EventRefresh(IServerChange callback)
     {
-      (GetInterfaceX(RawDataSourceInterfaces.IServerChange.ToString()) as ISupportServerChange).EventRefresh(callback);
+      (GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as ISupportServerChange).EventRefresh(callback);
     }
 
     /// <summary>
@@ -155,7 +154,7 @@ namespace Fenreria.Source.Pyrocam.III
       // The server-change state is written first and base state is copied over it, so a base key
       // with the same name wins.
       IPersistentStateDictionary childNode = new PersistentStateDictionary();
-      childNode[RawDataSourceInterfaces.IServerChange.ToString()] = (GetInterfaceX(RawDataSourceInterfaces.IServerChange.ToString()) as IPersistent).GetState();
+      childNode[RawDataSourceInterfaces.IRawDataSource.ToString()] = (GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as IPersistent).GetState();
 
       IPersistentStateDictionary state = base.GetState();
 
@@ -176,8 +175,8 @@ namespace Fenreria.Source.Pyrocam.III
       // state is still restored.
       try
       {
-        (GetInterfaceX(RawDataSourceInterfaces.IServerChange.ToString()) as IPersistent).SetState(
-          (IPersistentStateDictionary)nodes[RawDataSourceInterfaces.IServerChange.ToString()]
+        (GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as IPersistent).SetState(
+          (IPersistentStateDictionary)nodes[RawDataSourceInterfaces.IRawDataSource.ToString()]
         );
       }
       catch { }

@@ -72,14 +72,14 @@ namespace Fenreria.Source.Pyrocam.III
         {
             Resources.Culture  = SPGlobalization.GetGlobalization().GetCulture;
             _dsTrunk.AddInterfaceX(DataSourceInterfaces.NotUsed.ToString(), this);
-            _dsTrunk.AddInterfaceX(RawDataSourceInterfaces.ICameraSupportsEGB.ToString(), this);
+            _dsTrunk.AddInterfaceX(RawDataSourceInterfaces.EGB.ToString(), this);
             _dsTrunk.AddInterfaceX(RawDataSourceInterfaces.ICameraSupportsTriggerMethod.ToString(), this);
 
             _pyrocamIIIAPI = _dsTrunk.GetInterfaceX(PyrocamIIIInterfaces.IPyrocamIIITriggerChopper.ToString()) as IPyrocamIIIAPI;
             if (_pyrocamIIIAPI == null)
                 throw new ArgumentNullException("Pyrocam III API");
 
-            _rawFrameFormat = new RawFrame(124, 124, DataEncoding.UNCALIBRATED_MONO, 1, 1, BinType.NOT_BINNED, 1024);
+            _rawFrameFormat = new RawFrame(124, 124, DataEncoding.UNCALIBRATED_MONO, 1, 1, BinType.None, 1024);
             _isOnline = false;
             trunk.AddInterfaceX(RawDataSourceInterfaces.ICameraSupportsPowerMeter.ToString(), this);
         }
@@ -111,7 +111,7 @@ namespace Fenreria.Source.Pyrocam.III
                     _videoTriggerLevel = _consoleStruct.VideoTrigger ? _consoleStruct.VideoTriggerThreshold + 1 : 0;
                     _gain = _pyrocamIIIAPI.Gain;
 
-                    _rawFrameFormat = new RawFrame(124, 124, DataEncoding.UNCALIBRATED_MONO, 1, 1, BinType.NOT_BINNED, 1024);
+                    _rawFrameFormat = new RawFrame(124, 124, DataEncoding.UNCALIBRATED_MONO, 1, 1, BinType.None, 1024);
                     // Both correction settings are turned on exactly when the device reports a
                     // valid calibration frame of that kind, in non-chopper mode.
                     SetBadPixCorrection((_consoleStruct.Status & PyrocamConsoleStructStatusFlags.BAD_PIX_VALID) != 0);
@@ -498,7 +498,7 @@ namespace Fenreria.Source.Pyrocam.III
                 }
 
                 _triggerMethod = value;
-                _rawFrameFormat = new RawFrame(124, 124, DataEncoding.UNCALIBRATED_MONO, 1, 1, BinType.NOT_BINNED, 1024);
+                _rawFrameFormat = new RawFrame(124, 124, DataEncoding.UNCALIBRATED_MONO, 1, 1, BinType.None, 1024);
                 // Calibration frames are broken out by trigger mode.  Just sending the frame format changed event will cause the save/calibrate menu items
                 // to regenerate themselves.
                 _rawDataSourceCallbacks.CallAll(delegate(IRawDataSourceChange cb) { cb.FrameFormatChanged(this); });

@@ -26,8 +26,8 @@ namespace Fenreria.Source.Pyrocam.III
 			this._pIIITrunk = trunk;
 
 			// The key is the enum member's name, so lookups must pass the same
-			// RawDataSourceEnumerator name as a string.
-			this._pIIITrunk.AddInterfaceX(Fenreria.Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataSourceEnumerator.ToString(), this);
+			// IRawDataSourceEnumerator name as a string, as the data server does.
+			this._pIIITrunk.AddInterfaceX(Fenreria.Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSourceEnumerator.ToString(), this);
 		}
 
 
