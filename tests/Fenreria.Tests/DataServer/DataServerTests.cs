@@ -88,8 +88,11 @@ namespace Fenreria.Tests.DataServer
             var instance = Assert.Single(agent.ActiveDataServers);
             _dataServerId = instance.ProcessId;
             Assert.Contains($"Attempting to start a data server for {_product.Prefix} {AppVersion} at {DataServerExe} with id {instance.ServerId}", Output);
-            // No source plug-in (Fenreria.Source.*.dll) stands beside this data server, so it finds none.
-            Assert.Empty(((IRawDataSourceEnumerator)dataServer).EnumerateDataSources());
+            // The source plug-ins (Fenreria.Source.*.dll) that stand beside this data server find their
+            // stand-in cameras; each source found names its plug-in there.
+            var sources = ((IRawDataSourceEnumerator)dataServer).EnumerateDataSources();
+            Assert.NotEmpty(sources);
+            Assert.All(sources, source => Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, source.FileName)), source.FileName));
 
             ((IDataServer)dataServer).ShutDown();
             Assert.True(SpinWait.SpinUntil(() => agent.ActiveDataServers.Count == 0, TimeSpan.FromSeconds(30)), "the data server did not end:\n" + Output);
