@@ -42,6 +42,9 @@ namespace Fenreria.Interfaces.DataSource
         POINT_SPREAD_COORDINATOR,
         EG_CALCULATOR,
 
+        // The name under which the Pyrocam III's raw data source (111) adds itself to its trunk.
+        NotUsed,
+
         // The names that the logger (052) and its manager (035) use.
         DataSourceTrunk = DATA_SOURCE_TRUNK,
         IDATASOURCE = DATA_SOURCE_TRUNK,

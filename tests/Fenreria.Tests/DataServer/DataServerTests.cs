@@ -88,8 +88,11 @@ namespace Fenreria.Tests.DataServer
             var instance = Assert.Single(agent.ActiveDataServers);
             _dataServerId = instance.ProcessId;
             Assert.Contains($"Attempting to start a data server for {_product.Prefix} {AppVersion} at {DataServerExe} with id {instance.ServerId}", Output);
-            // The file source (027) stands beside this data server as a source plug-in (Fenreria.Source.*.dll).
-            Assert.Contains(((IRawDataSourceEnumerator)dataServer).EnumerateDataSources(), source => source.DataSourceName == "FileConsole");
+            // The source plug-ins (Fenreria.Source.*.dll) that stand beside this data server find their
+            // stand-in cameras and the file source (027); each source found names its plug-in there.
+            var sources = ((IRawDataSourceEnumerator)dataServer).EnumerateDataSources();
+            Assert.Contains(sources, source => source.DataSourceName == "FileConsole");
+            Assert.All(sources, source => Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, source.FileName)), source.FileName));
 
             ((IDataServer)dataServer).ShutDown();
             Assert.True(SpinWait.SpinUntil(() => agent.ActiveDataServers.Count == 0, TimeSpan.FromSeconds(30)), "the data server did not end:\n" + Output);
