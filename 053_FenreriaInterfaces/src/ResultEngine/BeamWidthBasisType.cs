@@ -32,5 +32,7 @@ namespace Fenreria.Interfaces.ResultEngine
     ThresholdClip,
     KnifeEdge = KnifeEdgeProg,
     PercentClip = SAProg,
+    // A basis of the user's own, which the static results' beam width basis (012) refuses to take directly.
+    User,
   }
 }
