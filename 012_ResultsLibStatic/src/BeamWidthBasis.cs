@@ -47,7 +47,7 @@ namespace ResultsLib.Static
 
 			_settingsChangeRouter = new ProgrammableCalculationChangeRouter();
 
-			Name = ProgrammableCalculationNames.BeamWidthBasis.ToString();
+			Name = ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString();
 
             // General use results
 			_beamWidthX = AddResult("BeamWidthX", ResultType.ResultBeamWidth);
@@ -76,9 +76,9 @@ namespace ResultsLib.Static
                 // don't allow someone to set "User" directly
 				if (value == BeamWidthBasisType.User)
 				{
-					// User cannot be chosen through this property; it falls back to Unknown, which
+					// User cannot be chosen through this property; it falls back to None (no basis), which
 					// the switch maps to the d4Sigma default.
-					value = BeamWidthBasisType.Unknown;
+					value = BeamWidthBasisType.None;
 				}
 
 				// check for needed changes
@@ -111,10 +111,10 @@ namespace ResultsLib.Static
 			var bSetDefaults = false;
 
 			// does the node have a key for the beamWidthType?
-			if (nodes.ContainsKey(BeamWidthBasisSettings.BeamWidthType.ToString()))
+			if (nodes.ContainsKey(BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString()))
 			{
                 // initialize the property
-				BeamWidthType = (BeamWidthBasisType) nodes[BeamWidthBasisSettings.BeamWidthType.ToString()];
+				BeamWidthType = (BeamWidthBasisType) nodes[BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString()];
 			}
 			else
 			{
@@ -130,7 +130,7 @@ namespace ResultsLib.Static
 				_settingsChangeRouter.BeamWidthBasisSettingsChange -= _settingsChangeRouter_BeamWidthBasisSettingsChange;
 
                 // add the current settings to the result settings manager
-				_settingsManager.AddSettings(ProgrammableCalculationNames.BeamWidthBasis.ToString(), GetProgrammableSettings());
+				_settingsManager.AddSettings(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString(), GetProgrammableSettings());
 
                 // reconnect
                 _settingsChangeRouter.BeamWidthBasisSettingsChange += _settingsChangeRouter_BeamWidthBasisSettingsChange;
@@ -146,7 +146,7 @@ namespace ResultsLib.Static
 		{
 			var node = new PersistentStateDictionary();
 
-			node[BeamWidthBasisSettings.BeamWidthType.ToString()] = _beamWidthType;
+			node[BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString()] = _beamWidthType;
 
 			return node;
 		}
@@ -190,7 +190,7 @@ namespace ResultsLib.Static
 				{
 					// Throws if the engine cannot supply the settings manager, since settings
 					// changes could never be received.
-					_settingsManager = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.ResultSettings.ToString());
+					_settingsManager = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
 
 					if (_settingsManager == null)
 					{
@@ -229,7 +229,7 @@ namespace ResultsLib.Static
 
 					switch (_beamWidthType)
 					{
-						case BeamWidthBasisType.SmallestSlit954:
+						case BeamWidthBasisType.EPSS954:
 							_dependentResultX = GetDependentResult("smallestSlit954_XM_");
 							_dependentResultY = GetDependentResult("smallestSlit954_Ym_");
 							_dependentResultD = GetDependentResult("smallestAperture865");
@@ -249,12 +249,12 @@ namespace ResultsLib.Static
 							_dependentResultY = GetDependentResult("knifeEdgeProg_Ym_");
 							_dependentResultD = GetDependentResult("knifeEdgeProg");
 							break;
-						case BeamWidthBasisType.PercentOfTotal:
+						case BeamWidthBasisType.PercentEnergy:
 							_dependentResultX = GetDependentResult("percentOfTotal_XM_");
 							_dependentResultY = GetDependentResult("percentOfTotal_Ym_");
 							_dependentResultD = GetDependentResult("percentOfTotal");
 							break;
-						case BeamWidthBasisType.PercentOfPeak:
+						case BeamWidthBasisType.PercentPeak:
 							_dependentResultX = GetDependentResult("percentOfPeak_XM_");
 							_dependentResultY = GetDependentResult("percentOfPeak_Ym_");
 							_dependentResultD = GetDependentResult("percentOfPeak");
@@ -264,7 +264,7 @@ namespace ResultsLib.Static
 							_dependentResultY = GetDependentResult("movingSlit_Ym_");
 							_dependentResultD = GetDependentResult("movingSlit");
 							break;
-						case BeamWidthBasisType.Pix2Pix:
+						case BeamWidthBasisType.SAProg:
 							// Pix2Pix uses one result for all three widths, so X, Y and D report
 							// the same value.
 							_dependentResultX = _dependentResultY = _dependentResultD = GetDependentResult("smallestAperatureProg");
@@ -300,7 +300,7 @@ namespace ResultsLib.Static
 
 			// Re-reads the whole settings entry, which may in turn set BeamWidthType and rebind
 			// dependents.
-			SetProgrammableSettings(settings.GetSettings(ProgrammableCalculationNames.BeamWidthBasis.ToString()));
+			SetProgrammableSettings(settings.GetSettings(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString()));
 		}
 
 		#endregion

@@ -93,10 +93,10 @@ namespace ResultsLib.Static
 			var bSetDefaults = false;
 
 			// does the node have a key for the beamWidthType?
-			if (nodes.ContainsKey(BeamWidthBasisSettings.BeamWidthType.ToString()))
+			if (nodes.ContainsKey(BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString()))
 			{
                 // initialize the property
-				BeamWidthType = (BeamWidthBasisType) nodes[BeamWidthBasisSettings.BeamWidthType.ToString()];
+				BeamWidthType = (BeamWidthBasisType) nodes[BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString()];
 			}
 			else
 			{
@@ -112,7 +112,7 @@ namespace ResultsLib.Static
 				_settingsChangeRouter.BeamWidthBasisSettingsChange -= _settingsChangeRouter_BeamWidthBasisSettingsChange;
 
 				// add the current settings to the result settings manager
-				_settingsManager.AddSettings(ProgrammableCalculationNames.BeamWidthBasis.ToString(), GetProgrammableSettings());
+				_settingsManager.AddSettings(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString(), GetProgrammableSettings());
 
                 // reconnect
                 _settingsChangeRouter.BeamWidthBasisSettingsChange += _settingsChangeRouter_BeamWidthBasisSettingsChange;
@@ -129,7 +129,7 @@ namespace ResultsLib.Static
 			// Stored under the BeamWidthBasis name, the same key the 2D calculation uses.
 			var node = new PersistentStateDictionary
                 {
-                    {BeamWidthBasisSettings.BeamWidthType.ToString(), _beamWidthType}
+                    {BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString(), _beamWidthType}
                 };
 
 			return node;
@@ -169,7 +169,7 @@ namespace ResultsLib.Static
 				{
 					// The first call only locates and subscribes to the settings manager; binding
 					// happens on the re-entrant call triggered by the settings refresh.
-					_settingsManager = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.ResultSettings.ToString());
+					_settingsManager = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
 
 					if (_settingsManager == null)
 					{
@@ -244,7 +244,7 @@ namespace ResultsLib.Static
 				throw new InvalidOperationException("Expecting a ProgrammableSettingsManager here");
 			}
 
-			SetProgrammableSettings(settings.GetSettings(ProgrammableCalculationNames.BeamWidthBasis.ToString()));
+			SetProgrammableSettings(settings.GetSettings(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString()));
 		}
 
 		#endregion

@@ -1,6 +1,7 @@
 using System;
 
 using Fenreria.Interfaces;
+using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.ResultEngine;
@@ -93,7 +94,7 @@ namespace ResultsLib.Static
         public override void SetPartitionName(ISupportInterfaceX engine, string partitionName)
         {
             // Throws because FrameInfoFull needs the partition's size and offsets for every frame.
-            Partition = (IPartition)engine.GetInterfaceX(ResultEngineInterfaces.Partition + "." + partitionName);
+            Partition = (IPartition)engine.GetInterfaceX(ResultEngineInterfaces.PARTITION + "." + partitionName);
             if(Partition == null) throw new InvalidOperationException("FrameInfo unable to find the needed partition: " + partitionName);
 
             base.SetPartitionName(engine, partitionName);

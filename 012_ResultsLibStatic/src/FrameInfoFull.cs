@@ -1,6 +1,7 @@
 using System;
 
 using Fenreria.Interfaces;
+using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.ResultEngine;
 
 using EvsaLix.Application;
