@@ -121,13 +121,13 @@ namespace ResultsLib.PositionalStability
 			_centroidX = GetDependentResult("centroidX");
 			_centroidY = GetDependentResult("centroidY");
 
-			_settingsManager = _engine.GetInterfaceX(ResultEngineInterfaces.ProgrammableSettings.ToString()) as IManageProgrammableSettings;
+			_settingsManager = _engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString()) as IManageProgrammableSettings;
 			if (_settingsManager == null) throw new InvalidOperationException(Name + " calculation is unable to find the result settings");
 			if (!_settingsManager.AddCallback(_settingsChangeRouter))
 				throw new InvalidOperationException(Name + " calculation failed to register for settings change events");
 			_settingsManager.EventRefresh(_settingsChangeRouter);
 
-			_sourceStartStopMonitor = _engine.GetInterfaceX(ResultEngineInterfaces.SourceStartStopMonitor.ToString()) as ISupportServerChange;
+			_sourceStartStopMonitor = _engine.GetInterfaceX(ResultEngineInterfaces.SOURCE_START_STOP_MONITOR.ToString()) as ISupportServerChange;
 			if (_sourceStartStopMonitor == null)
 				throw new InvalidOperationException("Statistic unable to get SourceStartStopMonitor from result engine");
 
@@ -146,13 +146,13 @@ namespace ResultsLib.PositionalStability
 				throw new InvalidOperationException("Expecting a ProgrammableSettingsManager here");
 			}
 
-			IPersistentStateDictionary settings = settingsManager.GetSettings(ProgrammableCalculationNames.ResultPositionalStability.ToString());
-			if (!(settings[PositionalStabilitySettings.PsFrame.ToString()] is IFrame frame))
+			IPersistentStateDictionary settings = settingsManager.GetSettings(ProgrammableCalculationNames.POSITIONAL_STABILITY_LOAD.ToString());
+			if (!(settings[PositionalStabilitySettings.PS_FRAME.ToString()] is IFrame frame))
 			{
 				throw new InvalidOperationException("Expecting a BSFrame in the settings, none found or the frame is null");
 			}
 
-			if (!(settings[PositionalStabilitySettings.PsPoints.ToString()] is Queue<Point> points))
+			if (!(settings[PositionalStabilitySettings.PS_POINTS.ToString()] is Queue<Point> points))
 			{
 				throw new InvalidOperationException("Expecting a queue of PositionalStability points in the settings, none found or not a queue");
 			}
@@ -183,16 +183,16 @@ namespace ResultsLib.PositionalStability
 					}
 				}
 				_psPoints = points;
-				_positionalStabilityCentroidX.Value = (double)settings[PositionalStabilitySettings.PsCentroidX.ToString()];
-				_positionalStabilityCentroidY.Value = (double)settings[PositionalStabilitySettings.PsCentroidY.ToString()];
-				_positionalStabilityCentroidMeanX.Value = (double)settings[PositionalStabilitySettings.PsCentroidMeanX.ToString()];
-				_positionalStabilityCentroidMeanY.Value = (double)settings[PositionalStabilitySettings.PsCentroidMeanY.ToString()];
+				_positionalStabilityCentroidX.Value = (double)settings[PositionalStabilitySettings.PS_LAST_X.ToString()];
+				_positionalStabilityCentroidY.Value = (double)settings[PositionalStabilitySettings.PS_LAST_Y.ToString()];
+				_positionalStabilityCentroidMeanX.Value = (double)settings[PositionalStabilitySettings.PS_CENTER_X.ToString()];
+				_positionalStabilityCentroidMeanY.Value = (double)settings[PositionalStabilitySettings.PS_CENTER_Y.ToString()];
 				// The stored orientation is in degrees and the result value is in radians. For
 				// example, 90 becomes π/2.
-				_positionalStabilityOrientation.Value = (double)settings[PositionalStabilitySettings.PsOrientation.ToString()] * (Math.PI / 180.0);
-				_positionalStabilityD4Sigma.Value = (double)settings[PositionalStabilitySettings.PsD4Sigma.ToString()];
-				_positionalStabilityD4SigmaX.Value = (double)settings[PositionalStabilitySettings.PsD4SigmaX.ToString()];
-				_positionalStabilityD4SigmaY.Value = (double)settings[PositionalStabilitySettings.PsD4SigmaY.ToString()];
+				_positionalStabilityOrientation.Value = (double)settings[PositionalStabilitySettings.PS_AZIMUTH.ToString()] * (Math.PI / 180.0);
+				_positionalStabilityD4Sigma.Value = (double)settings[PositionalStabilitySettings.PS_DELTA_S.ToString()];
+				_positionalStabilityD4SigmaX.Value = (double)settings[PositionalStabilitySettings.PS_DELTA_X.ToString()];
+				_positionalStabilityD4SigmaY.Value = (double)settings[PositionalStabilitySettings.PS_DELTA_Y.ToString()];
 				_positionalStabilityPeak.Value = _highestCentroidPixelPeakValue;
 				_positionalStabilityFrame.OValue = _psFrame;
 				_positionalStabilitySampleCount.Value = points.Count;
@@ -214,7 +214,7 @@ namespace ResultsLib.PositionalStability
 			}
 			_saveMapCalled = true;
 
-			_settingsManager.AddSettings(ProgrammableCalculationNames.ResultPositionalStabilityMap.ToString(), GetProgrammableSettings());
+			_settingsManager.AddSettings(ProgrammableCalculationNames.POSITIONAL_STABILITY_SAVE.ToString(), GetProgrammableSettings());
 		}
 
 		private void PositionalStabilitySettingsChanged(object sender)
@@ -224,7 +224,7 @@ namespace ResultsLib.PositionalStability
 				throw new InvalidOperationException("Expecting a ProgrammableSettingsManager here");
 			}
 
-			IPersistentStateDictionary settings = settingsManager.GetSettings(ProgrammableCalculationNames.IntervalSettings.ToString());
+			IPersistentStateDictionary settings = settingsManager.GetSettings(ProgrammableCalculationNames.POSITIONAL_STABILITY.ToString());
 
 			SetProgrammableSettings(settings);
 
@@ -434,13 +434,13 @@ namespace ResultsLib.PositionalStability
 		public void SetProgrammableSettings(IPersistentStateDictionary nodes)
 		{
 			// Just because we saved a map, doesn't mean settings did not change
-			if (!nodes.ContainsKey(PositionalStabilitySettings.SampleSize.ToString()) || !nodes.ContainsKey(PositionalStabilitySettings.UseSampleSize.ToString()))
+			if (!nodes.ContainsKey(PositionalStabilitySettings.SAMPLE_SIZE.ToString()) || !nodes.ContainsKey(PositionalStabilitySettings.USE_SAMPLE_SIZE.ToString()))
 			{
 				_settingsChangeRouter.PositionalStabilityReset -= PositionalStabilityResetFired;
 				_settingsChangeRouter.PositionalStabilitySettingsChange -= PositionalStabilitySettingsChanged;
 				_settingsChangeRouter.PositionalStabilitySaveMap -= PositionalStabilitySaveMap;
 				_settingsChangeRouter.PositionalStabilityLoadMap -= PositionalStabilityLoadMap;
-				_settingsManager.AddSettings(ProgrammableCalculationNames.IntervalSettings.ToString(), GetProgrammableSettings());
+				_settingsManager.AddSettings(ProgrammableCalculationNames.POSITIONAL_STABILITY.ToString(), GetProgrammableSettings());
 				_settingsChangeRouter.PositionalStabilityReset += PositionalStabilityResetFired;
 				_settingsChangeRouter.PositionalStabilitySettingsChange += PositionalStabilitySettingsChanged;
 				_settingsChangeRouter.PositionalStabilitySaveMap += PositionalStabilitySaveMap;
@@ -449,8 +449,8 @@ namespace ResultsLib.PositionalStability
 
 			// A key that is still absent leaves the field at its default. The default is
 			// _sampleSize 1000 and _useSampleSize true.
-			nodes.TryGetValue(PositionalStabilitySettings.SampleSize.ToString(), out _sampleSize);
-			nodes.TryGetValue(PositionalStabilitySettings.UseSampleSize.ToString(), out _useSampleSize);
+			nodes.TryGetValue(PositionalStabilitySettings.SAMPLE_SIZE.ToString(), out _sampleSize);
+			nodes.TryGetValue(PositionalStabilitySettings.USE_SAMPLE_SIZE.ToString(), out _useSampleSize);
 
 			// A larger window than the current sample count needs no recalculation, since nothing
 			// would be dropped. A smaller one leaves _upToDate false, so the next Calculate trims
@@ -467,13 +467,13 @@ namespace ResultsLib.PositionalStability
 			// written out. The sample-size settings go out in every other case.
 			if (_saveMapCalled)
 			{
-				nodes[PositionalStabilitySettings.PsFrame.ToString()] = _psFrame;
-				nodes[PositionalStabilitySettings.PsPoints.ToString()] = _psPoints;
+				nodes[PositionalStabilitySettings.PS_FRAME.ToString()] = _psFrame;
+				nodes[PositionalStabilitySettings.PS_POINTS.ToString()] = _psPoints;
 				return nodes;
 			}
 
-			nodes[PositionalStabilitySettings.SampleSize.ToString()] = _sampleSize;
-			nodes[PositionalStabilitySettings.UseSampleSize.ToString()] = _useSampleSize;
+			nodes[PositionalStabilitySettings.SAMPLE_SIZE.ToString()] = _sampleSize;
+			nodes[PositionalStabilitySettings.USE_SAMPLE_SIZE.ToString()] = _useSampleSize;
 			return nodes;
 		}
 
