@@ -106,7 +106,7 @@ namespace Fenreria.Tests.ResultEngine
         /// <summary>
         /// The data source's frame processor, which tells of a changed offset angle (not here).
         /// </summary>
-        private sealed class Processor : ISupportServerChange
+        internal sealed class Processor : ISupportServerChange
         {
             public bool AddCallback(IServerChange callback) => true;
 
@@ -121,7 +121,7 @@ namespace Fenreria.Tests.ResultEngine
         /// The data source trunk's frame computers as the engine's result processors use them:
         /// a processor adds itself when its first calculation arrives, and is handed each frame.
         /// </summary>
-        private sealed class FrameComputers : IManageFrameComputersImmediate
+        internal sealed class FrameComputers : IManageFrameComputersImmediate
         {
             private readonly List<IFrameComputer> _computers = new List<IFrameComputer>();
 

@@ -1,0 +1,114 @@
+using System;
+using BG.ResultEngine;
+using EvsaLix.Application;
+using Fenreria.Interfaces;
+using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.DataSourceManager;
+using Fenreria.Interfaces.ResultEngine;
+using Fenreria.Result.Factory;
+using Fenreria.Shared;
+using Fenreria.Shared.ResultEngine;
+using Fenreria.Tests.Shared;
+using Fenreria.TreePattern;
+using Fenreria.TreePattern.Interfaces;
+using Xunit;
+
+namespace Fenreria.Tests.ResultEngine
+{
+    /// <summary>
+    /// The result libraries (ResultsLib.*.dll beside the result factory) through the engine as the
+    /// main program sets it up, each on a frame built for it; the data source is running.
+    /// </summary>
+    public class ResultsLibrariesTests
+    {
+        private readonly ResultEngineTests.FrameComputers _frameComputers = new ResultEngineTests.FrameComputers();
+        private readonly BGResultEngineCLT _engine;
+
+        public ResultsLibrariesTests()
+        {
+            var dataSourceTrunk = new CoreLogicTrunk();
+            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString(), new SourceSelection());
+            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString(), _frameComputers);
+            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.PROCESSOR.ToString(), new ResultEngineTests.Processor());
+            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString(), new RunningSource());
+            _engine = new BGResultEngineCLT(dataSourceTrunk, new ResultFactory(EvsaLixApplication.FindApplicationInfo()));
+        }
+
+        private IResult Listen(string resultName)
+        {
+            var result = (IResult)_engine.GetInterfaceX($"{ResultEngineInterfaces.RESULT}.{resultName}");
+            Assert.NotNull(result);
+            result.AddCallback(new ResultChangeRouter());
+            return result;
+        }
+
+        /// <summary>
+        /// A frame of the given size whose counts the function gives, binned as given.
+        /// </summary>
+        private static Frame Build(int width, int height, Func<int, int, double> counts, int binning = 1, double pixelScale = 0)
+        {
+            var frame = new Frame(new RawFrame(width, height, DataEncoding.S32, binning, binning, BinType.Binning))
+            {
+                HasData = true,
+                PixelScaleXum = pixelScale,
+                PixelScaleYum = pixelScale,
+            };
+            for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+            {
+                frame.Data[y * width + x] = (int)Math.Round(counts(x, y));
+            }
+
+            return frame;
+        }
+
+        /// <summary>
+        /// A Gaussian spot of the given σ, centred on (cx, cy).
+        /// </summary>
+        private static Func<int, int, double> Spot(double cx, double cy, double sigma, double peak = 1000) =>
+            (x, y) => peak * Math.Exp(-((x - cx) * (x - cx) + (y - cy) * (y - cy)) / (2 * sigma * sigma));
+
+        [Fact]
+        public void Static_the_pixel_pitch_is_the_cameras_pixel_scale_times_its_binning()
+        {
+            var pitch = Listen(ResultNames.PIXEL_PITCH);
+
+            _frameComputers.Compute(Build(32, 24, Spot(16, 12, 3), binning: 2, pixelScale: 5.5));
+
+            Assert.Equal(11, pitch.Value.Value, 9);
+        }
+
+        [Fact]
+        public void PositionalStability_gives_the_mean_and_spread_of_the_centroids_of_frames_that_move()
+        {
+            var meanX = Listen(PositionalStabilityResultNames.POSITIONAL_STABILITY_CENTROID_MEAN_X);
+            var widthX = Listen(PositionalStabilityResultNames.POSITIONAL_STABILITY_D4_SIGMA_X);
+            var count = Listen(PositionalStabilityResultNames.POSITIONAL_STABILITY_SAMPLE_COUNT);
+
+            // The spot moves along x by 2 pixels a frame: centroids 20, 22, 24, 26, 28.
+            for (var i = 0; i < 5; i++)
+            {
+                _frameComputers.Compute(Build(64, 32, Spot(20 + 2 * i, 16, 3)));
+            }
+
+            Assert.Equal(5, count.Value);
+            Assert.Equal(24, meanX.Value.Value, 6);
+            // The sample variance of 20..28 in steps of 2 is 10; along the axis of the motion D4σ is 4√10.
+            Assert.Equal(4 * Math.Sqrt(10), widthX.Value.Value, 6);
+        }
+
+        /// <summary>
+        /// The data source's start and stop, running.
+        /// </summary>
+        private sealed class RunningSource : ISourceStartStop
+        {
+            public DataSourceStatus Status => DataSourceStatus.Running;
+            public Exception Exception => null;
+            public void Start() { }
+            public void Stop() { }
+            public bool AddCallback(IServerChange callback) => true;
+            public bool RemoveCallback(IServerChange callback) => true;
+            public void EventRefresh(IServerChange callback) { }
+        }
+    }
+}
