@@ -109,7 +109,7 @@ namespace ResultsLib.HistogramResult
       // Missing count: the current value is published back instead. The change handler is detached
       // around AddSettings so that publishing does not re-enter this method through
       // HistogramBinningChanged.
-      if ( !nodes.ContainsKey( HistorgramSettings.Number.ToString() ) == true )
+      if ( !nodes.ContainsKey( HistorgramSettings.BINNING.ToString() ) == true )
       {
         _settingsChangeRouter.HistogramBinningChange -= HistogramBinningChanged;
         _settingsManager.AddSettings( BGProgrammableCalculationNames.Histogram.ToString(), GetProgrammableSettings() );
@@ -118,7 +118,7 @@ namespace ResultsLib.HistogramResult
       }
 
       // The stored value is assumed to be an int; a value of another type makes this cast throw.
-      int number = (int)nodes[HistorgramSettings.Number.ToString()];
+      int number = (int)nodes[HistorgramSettings.BINNING.ToString()];
 
       //Update the histogram with the bin number
       if ( _histogram.BinsPerBucket != number )
@@ -142,7 +142,7 @@ namespace ResultsLib.HistogramResult
     {
       IPersistentStateDictionary node = new PersistentStateDictionary();
 
-      node[HistorgramSettings.Number.ToString()] = _histogram.BinsPerBucket;
+      node[HistorgramSettings.BINNING.ToString()] = _histogram.BinsPerBucket;
 
       return node;
     }
@@ -152,7 +152,7 @@ namespace ResultsLib.HistogramResult
     /// </summary>
     public override void InitializeDependentResults()
     {
-      _settingsManager = ( (ISupportGetInterfaceX)_engine ).GetInterfaceX( ResultEngineInterfaces.IProgrammableSettings.ToString() ) as IManageProgrammableSettings;
+      _settingsManager = ( (ISupportGetInterfaceX)_engine ).GetInterfaceX( ResultEngineInterfaces.RESULT_SETTINGS.ToString() ) as IManageProgrammableSettings;
 
       if ( _settingsManager == null )
       {
