@@ -50,7 +50,7 @@ namespace ResultsLib.TopHat
             //Programmable Settings related
             _settingsChangeRouter.ThresholdPercentEnergySettingsChange += ThresholdPercentEnergySettingsChange;
             _settingsManager = (ISupportServerChange)((ISupportGetInterfaceX)_engine).
-                                                        GetInterfaceX(ResultEngineInterfaces.ProgrammableCalculation.
+                                                        GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.
                                                         ToString());
             // Initialization cannot continue without the settings manager, so a missing manager or
             // a failed registration throws.
@@ -182,28 +182,28 @@ namespace ResultsLib.TopHat
             // either case the full, corrected set is pushed back to the manager.
             bool bAddToManager = false;
 
-            if (nodes.ContainsKey(ThresholdPowerEnergySettings.UsePercentClip.ToString()))
+            if (nodes.ContainsKey(ThresholdPowerEnergySettings.USE_PERCENT.ToString()))
                 {
                 // A mode change does not set bAddToManager by itself, since a boolean needs no
                 // clamping.
-                UsePercentClip = (Boolean) nodes[ThresholdPowerEnergySettings.UsePercentClip.ToString()];
+                UsePercentClip = (Boolean) nodes[ThresholdPowerEnergySettings.USE_PERCENT.ToString()];
                 }
             else
                 {
                 bAddToManager = true;
                 }
-            if (nodes.ContainsKey(ThresholdPowerEnergySettings.EnergyClipLevel.ToString()))
+            if (nodes.ContainsKey(ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()))
                 {
-                bAddToManager |= EnergyClip((double)nodes[ThresholdPowerEnergySettings.EnergyClipLevel.ToString()]);
+                bAddToManager |= EnergyClip((double)nodes[ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()]);
                 }
             else
                 {
                 bAddToManager = true;
                 }
 
-            if (nodes.ContainsKey(ThresholdPowerEnergySettings.PercentClipLevel.ToString()))
+            if (nodes.ContainsKey(ThresholdPowerEnergySettings.PERCENT_CLIP.ToString()))
                 {
-                bAddToManager |= PercentClip((double)nodes[ThresholdPowerEnergySettings.PercentClipLevel.ToString()]);
+                bAddToManager |= PercentClip((double)nodes[ThresholdPowerEnergySettings.PERCENT_CLIP.ToString()]);
                 }
             else
                 {
@@ -228,9 +228,9 @@ namespace ResultsLib.TopHat
             {
             IPersistentStateDictionary nodes = new PersistentStateDictionary();
 
-            nodes[ThresholdPowerEnergySettings.EnergyClipLevel.ToString()] = _energyClipLevel;
-            nodes[ThresholdPowerEnergySettings.PercentClipLevel.ToString()] = _percentClipLevel;
-            nodes[ThresholdPowerEnergySettings.UsePercentClip.ToString()] = _usePercentClip;
+            nodes[ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()] = _energyClipLevel;
+            nodes[ThresholdPowerEnergySettings.PERCENT_CLIP.ToString()] = _percentClipLevel;
+            nodes[ThresholdPowerEnergySettings.USE_PERCENT.ToString()] = _usePercentClip;
 
             return nodes;
             }
