@@ -602,9 +602,9 @@ namespace Fenreria.ResultEngine
         /// </summary>
         protected virtual void InitializeFormat()
         {
-            // A unit-size ellipse at the current centre and rotation; rebuilt whenever the centre
-            // or rotation clears _format.
-            _format = new LimitingFormat(1.0, 1.0, Center, LimitingType.Width, LimitingShape.Ellipse, Rotation);
+            // The cursor's shape at the current centre and rotation, whose lines are the crosshair's
+            // two arms through it; rebuilt whenever the centre or rotation clears _format.
+            _format = new LimitingFormat(1.0, 1.0, Center, LimitingType.Width, LimitingShape.CURSOR, Rotation);
         }
         #endregion ICursor
 
