@@ -4,6 +4,7 @@ using EvsaLix.Application;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
+using Fenreria.DataSource;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Result.Factory;
 using Fenreria.Shared;
@@ -31,6 +32,7 @@ namespace Fenreria.Tests.ResultEngine
             dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString(), _frameComputers);
             dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.PROCESSOR.ToString(), new ResultEngineTests.Processor());
             dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString(), new RunningSource());
+            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString(), new FrameBuffer(null, null));
             _engine = new BGResultEngineCLT(dataSourceTrunk, new ResultFactory(EvsaLixApplication.FindApplicationInfo()));
         }
 
@@ -45,9 +47,9 @@ namespace Fenreria.Tests.ResultEngine
         /// <summary>
         /// A frame of the given size whose counts the function gives, binned as given.
         /// </summary>
-        private static Frame Build(int width, int height, Func<int, int, double> counts, int binning = 1, double pixelScale = 0)
+        private static Frame Build(int width, int height, Func<int, int, double> counts, int binning = 1, double pixelScale = 0, DataEncoding encoding = DataEncoding.S32)
         {
-            var frame = new Frame(new RawFrame(width, height, DataEncoding.S32, binning, binning, BinType.Binning))
+            var frame = new Frame(new RawFrame(width, height, encoding, binning, binning, BinType.Binning))
             {
                 HasData = true,
                 PixelScaleXum = pixelScale,
@@ -95,6 +97,36 @@ namespace Fenreria.Tests.ResultEngine
             Assert.Equal(24, meanX.Value.Value, 6);
             // The sample variance of 20..28 in steps of 2 is 10; along the axis of the motion D4σ is 4√10.
             Assert.Equal(4 * Math.Sqrt(10), widthX.Value.Value, 6);
+        }
+
+        [Fact]
+        public void Histogram_counts_the_pixels_in_buckets_of_128_levels()
+        {
+            var histogram = Listen(HistorgramResultNames.HISTOGRAM);
+
+            // An 8 bit camera's frame, its counts scaled up to the engine's 32 bits as the data
+            // source normalizes them: 96 pixels at level 50 and 64 at level 200.
+            var frame = Build(16, 10, (x, y) => (y < 6 ? 50 : 200) << 23, encoding: DataEncoding.L8);
+            _frameComputers.Compute(frame);
+
+            var counts = (IHistogram)histogram.OValue;
+            Assert.Equal(160, counts.SampleSize);
+            // Levels 0 to 127 fall in the first bucket, 128 to 255 in the next.
+            Assert.Equal(96, counts[1]);
+            Assert.Equal(64, counts[2]);
+        }
+
+        [Fact]
+        public void OneD_the_D4Sigma_of_the_profile_along_the_cursors_horizontal_line()
+        {
+            var width = Listen(ResultNames.D4SIGMA_1D_X);
+            // The beam display's cursor, which the 1D results follow; it starts at the frame's centre.
+            Assert.NotNull(_engine.GetInterfaceX(ResultEngineInterfaces.CURSOR.ToString()));
+
+            _frameComputers.Compute(Build(64, 48, Spot(32, 24, 4)));
+
+            // Along the row through the spot's centre the profile is a Gaussian of σ 4: D4σ is 16.
+            Assert.Equal(16, width.Value.Value, 1);
         }
 
         /// <summary>
