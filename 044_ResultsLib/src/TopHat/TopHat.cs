@@ -183,7 +183,7 @@ namespace ResultsLib.TopHat
 
             // Settings must be reachable before registering; a missing manager fails
             // initialization rather than running with stale defaults.
-            _settingsManager = (ISupportServerChange)((ISupportGetInterfaceX)_engine).GetInterfaceX(ResultEngineInterfaces.IManageProgrammableSettings.ToString());
+            _settingsManager = (ISupportServerChange)((ISupportGetInterfaceX)_engine).GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
             if (_settingsManager == null)
             {
                 throw new InvalidOperationException(Name + " calculation is unable to find the result settings manager");
@@ -279,25 +279,25 @@ namespace ResultsLib.TopHat
         public void SetProgrammableSettings(EvsaLix.Configuration.IPersistentStateDictionary nodes)
         {
             bool add = false;
-            if (nodes.ContainsKey(ThresholdPowerEnergySettings.KEY_USE_PERCENT.ToString()))
+            if (nodes.ContainsKey(ThresholdPowerEnergySettings.USE_PERCENT.ToString()))
             {
-                UsePercentClip = (bool)nodes[ThresholdPowerEnergySettings.KEY_USE_PERCENT.ToString()];
+                UsePercentClip = (bool)nodes[ThresholdPowerEnergySettings.USE_PERCENT.ToString()];
             }
             else
             {
                 add = true;
             }
-            if (nodes.ContainsKey(ThresholdPowerEnergySettings.KEY_PERCENT_ENERGY_ABS.ToString()))
+            if (nodes.ContainsKey(ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()))
             {
-                add |= EnergyClip((double)nodes[ThresholdPowerEnergySettings.KEY_PERCENT_ENERGY_ABS.ToString()]);
+                add |= EnergyClip((double)nodes[ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()]);
             }
             else
             {
                 add = true;
             }
-            if (nodes.ContainsKey(ThresholdPowerEnergySettings.KEY_PERCENT_ENERGY.ToString()))
+            if (nodes.ContainsKey(ThresholdPowerEnergySettings.PERCENT_CLIP.ToString()))
             {
-                add |= PercentClip((double)nodes[ThresholdPowerEnergySettings.KEY_PERCENT_ENERGY.ToString()]);
+                add |= PercentClip((double)nodes[ThresholdPowerEnergySettings.PERCENT_CLIP.ToString()]);
             }
             else
             {
@@ -317,9 +317,9 @@ namespace ResultsLib.TopHat
         public EvsaLix.Configuration.IPersistentStateDictionary GetProgrammableSettings()
         {
             EvsaLix.Configuration.IPersistentStateDictionary nodes = new EvsaLix.Configuration.PersistentStateDictionary();
-            nodes[ThresholdPowerEnergySettings.KEY_PERCENT_ENERGY_ABS.ToString()] = _energyClipLevel;
-            nodes[ThresholdPowerEnergySettings.KEY_PERCENT_ENERGY.ToString()] = _percentClipLevel;
-            nodes[ThresholdPowerEnergySettings.KEY_USE_PERCENT.ToString()] = _usePercentClip;
+            nodes[ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()] = _energyClipLevel;
+            nodes[ThresholdPowerEnergySettings.PERCENT_CLIP.ToString()] = _percentClipLevel;
+            nodes[ThresholdPowerEnergySettings.USE_PERCENT.ToString()] = _usePercentClip;
             return nodes;
         }
        
