@@ -1,5 +1,7 @@
 using System;
+using BG.Interfaces;
 using BG.ResultEngine;
+using EvsaLix.Configuration;
 using EvsaLix.Application;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
@@ -127,6 +129,28 @@ namespace Fenreria.Tests.ResultEngine
 
             // Along the row through the spot's centre the profile is a Gaussian of σ 4: D4σ is 16.
             Assert.Equal(16, width.Value.Value, 1);
+        }
+
+        [Fact]
+        public void TopHat_flatness_is_the_mean_of_the_pixels_above_the_clip_level_over_the_peak()
+        {
+            var flatness = Listen(ResultNames.FLATNESS_FACTOR);
+            // The user clips at half the peak, as the power/energy dialog sets it.
+            var settings = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
+            settings.AddSettings(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString(), new PersistentStateDictionary
+            {
+                [ThresholdPowerEnergySettings.USE_PERCENT.ToString()] = true,
+                [ThresholdPowerEnergySettings.PERCENT_CLIP.ToString()] = 0.5,
+                [ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()] = 0.0,
+            });
+
+            // A 20 pixel square top whose columns are 1000 and 800 counts, in an edge of 300 that
+            // lies under the clip level.
+            _frameComputers.Compute(Build(40, 40, (x, y) =>
+                x >= 10 && x < 30 && y >= 10 && y < 30 ? (x % 2 == 0 ? 1000 : 800) :
+                x >= 8 && x < 32 && y >= 8 && y < 32 ? 300 : 0));
+
+            Assert.Equal(0.9, flatness.Value.Value, 9);
         }
 
         /// <summary>
