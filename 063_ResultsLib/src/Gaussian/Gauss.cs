@@ -75,7 +75,7 @@ namespace ResultsLib.Gaussian
             // Calculate reads _orientation whenever the beam is off axis, and only
             // _axisChangeRouter_AxisChange obtains it. A failed registration therefore throws here
             // rather than failing later.
-            _axisIndicator = (IIndicateOnAxis)_engine.GetInterfaceX(ResultEngineInterfaces.IIndicateOnAxis.ToString());
+            _axisIndicator = (IIndicateOnAxis)_engine.GetInterfaceX(ResultEngineInterfaces.OFF_AXIS_INDICATOR.ToString());
 
             _axisChangeRouter.AxisChange += new Fenreria.Interfaces.Events.Void_Bool(_axisChangeRouter_AxisChange);
             if (!_axisIndicator.AddCallback(_axisChangeRouter))
