@@ -8,7 +8,7 @@ namespace ResultsLib.Spatial
     /// <summary>
     /// The beam's basic results from the pixels inside the partition or aperture: its total and
     /// peak counts, where the peak lies, its centroid, and its second-moment (D4σ) widths along
-    /// x and y, all in pixels. The other libraries depend on these (ResultNames gives the names).
+    /// x and y and diameter, all in pixels. The other libraries depend on these (ResultNames gives the names).
     /// </summary>
     public class Spatial : Calculation2D
     {
@@ -20,6 +20,7 @@ namespace ResultsLib.Spatial
         private readonly IResult _centroidY;
         private readonly IResult _d4SigmaX;
         private readonly IResult _d4SigmaY;
+        private readonly IResult _d4Sigma;
 
         public Spatial()
         {
@@ -33,6 +34,7 @@ namespace ResultsLib.Spatial
             _centroidY = AddResult(ResultNames.CENTROID_Y, ResultType.CentroidY);
             _d4SigmaX = AddResult(ResultNames.D4SIGMA_X, ResultType.ResultBeamWidth);
             _d4SigmaY = AddResult(ResultNames.D4SIGMA_Y, ResultType.ResultBeamWidth);
+            _d4Sigma = AddResult(ResultNames.D4SIGMA, ResultType.ResultBeamWidth);
         }
 
         /// <summary>
@@ -75,7 +77,7 @@ namespace ResultsLib.Spatial
             _peakY.Value = peak == int.MinValue ? (double?)null : peakY;
             if (total <= 0)
             {
-                _centroidX.Value = _centroidY.Value = _d4SigmaX.Value = _d4SigmaY.Value = null;
+                _centroidX.Value = _centroidY.Value = _d4SigmaX.Value = _d4SigmaY.Value = _d4Sigma.Value = null;
                 return;
             }
 
@@ -83,9 +85,13 @@ namespace ResultsLib.Spatial
             var cy = sumY / total;
             _centroidX.Value = cx;
             _centroidY.Value = cy;
-            // D4σ is four times the standard deviation of the counts about the centroid.
-            _d4SigmaX.Value = 4 * Math.Sqrt(Math.Max(0, sumXX / total - cx * cx));
-            _d4SigmaY.Value = 4 * Math.Sqrt(Math.Max(0, sumYY / total - cy * cy));
+            // D4σ is four times the standard deviation of the counts about the centroid; the beam's
+            // D4σ diameter is 2√2 times the root of the two variances' sum.
+            var varianceX = Math.Max(0, sumXX / total - cx * cx);
+            var varianceY = Math.Max(0, sumYY / total - cy * cy);
+            _d4SigmaX.Value = 4 * Math.Sqrt(varianceX);
+            _d4SigmaY.Value = 4 * Math.Sqrt(varianceY);
+            _d4Sigma.Value = 2 * Math.Sqrt(2) * Math.Sqrt(varianceX + varianceY);
         }
     }
 }
