@@ -153,6 +153,19 @@ namespace Fenreria.Tests.ResultEngine
             Assert.Equal(0.9, flatness.Value.Value, 9);
         }
 
+        [Fact]
+        public void Gaussian_fit_gives_the_1_over_e2_widths_of_a_Gaussian_beam()
+        {
+            var widthX = Listen(ResultNames.DG_X);
+            var widthY = Listen(ResultNames.DG_Y);
+
+            // σ 4 by 3 pixels: the 1/e² widths of the fitted Gaussian are 4σ, 16 by 12.
+            _frameComputers.Compute(Build(64, 48, (x, y) => 1000 * Math.Exp(-(x - 30) * (x - 30) / 32.0 - (y - 20) * (y - 20) / 18.0)));
+
+            Assert.Equal(16, widthX.Value.Value, 1);
+            Assert.Equal(12, widthY.Value.Value, 1);
+        }
+
         /// <summary>
         /// The data source's start and stop, running.
         /// </summary>
