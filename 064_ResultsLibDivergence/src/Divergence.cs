@@ -4,7 +4,6 @@ using BG.Interfaces;
 using BG.ResultEngine;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Shared.Routers.ResultEngine;
-using Fenreria.Shared.Services;
 using Fenreria.TreePattern.Interfaces;
 using System;
 
@@ -73,7 +72,7 @@ namespace ResultsLib.Divergence
 
             // The settings manager is only reachable through the engine's string-keyed interface
             // lookup, so a null means the host lacks it.
-            _settingsManager = (IManageProgrammableSettings)((ISupportGetInterfaceX)_engine).GetInterfaceX(ResultEngineInterfaces.ProgrammableCalculationSettings.ToString());
+            _settingsManager = (IManageProgrammableSettings)((ISupportGetInterfaceX)_engine).GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
             if (_settingsManager == null)
             {
                 throw (new InvalidOperationException(Name + " calculation is unable to find the result settings"));
@@ -109,11 +108,11 @@ namespace ResultsLib.Divergence
                 throw (new InvalidOperationException("Expecting a ProgrammableSettingsManager here"));
             }
 
-            IPersistentStateDictionary dictionary = opticalScaleSettingsManager.GetSettings(ProgrammableCalculationNames.OpticalScaleCalculation.ToString());
+            IPersistentStateDictionary dictionary = opticalScaleSettingsManager.GetSettings(ProgrammableCalculationNames.OPTICAL_SCALE.ToString());
             // Keeps the previous optical scale when the key is absent.
-            if (dictionary.ContainsKey(OpticalScaleSettings.OpticalScale.ToString()))
+            if (dictionary.ContainsKey(OpticalScaleSettings.OPTICAL_SCALE.ToString()))
             {
-                _opticalScale = (double)dictionary[OpticalScaleSettings.OpticalScale.ToString()];
+                _opticalScale = (double)dictionary[OpticalScaleSettings.OPTICAL_SCALE.ToString()];
             }
             // Forces recalculation because pixel size depends on the optical scale.
             _upToDate = false;
@@ -153,7 +152,7 @@ namespace ResultsLib.Divergence
                         _divD.Value = null;
                     }
                     break;
-                case DivergenceMethod.FFWideAngle:
+                case DivergenceMethod.FarFieldWideAngle:
                     pixelSize = _pixelScale.Value.Value * _opticalScale;
                     // Full angle subtending the physical width at the detector distance; width
                     // 2000 at distance 1000 gives 2*atan(1), about 1.571.
@@ -161,7 +160,7 @@ namespace ResultsLib.Divergence
                     _divY.Value = 2.0 * Math.Atan2(_beamWidthY.Value.Value * pixelSize / 2.0, _detectorDistance);
                     _divD.Value = 2.0 * Math.Atan2(_beamWidthD.Value.Value * pixelSize / 2.0, _detectorDistance);
                     break;
-                case DivergenceMethod.FF2Point:
+                case DivergenceMethod.FarField2Point:
                     pixelSize = _pixelScale.Value.Value * _opticalScale;
                     // Uses the width change from the stored first point over the separation; Abs
                     // keeps the angle positive when the beam shrinks.
@@ -201,57 +200,57 @@ namespace ResultsLib.Divergence
             // Set when any expected key is missing, so a complete settings set is stored back
             // afterwards.
             bool addSettings = false;
-            if (nodes.ContainsKey(DivergenceSettings.Method.ToString()))
+            if (nodes.ContainsKey(DivergenceSettings.DIVERGENCE_METHOD.ToString()))
             {
-                _method = (DivergenceMethod)nodes[DivergenceSettings.Method.ToString()];
+                _method = (DivergenceMethod)nodes[DivergenceSettings.DIVERGENCE_METHOD.ToString()];
             }
             else
             {
                 addSettings = true;
             }
-            if (nodes.ContainsKey(DivergenceSettings.DetectorDistance.ToString()))
+            if (nodes.ContainsKey(DivergenceSettings.DETECTOR_DISTANCE.ToString()))
             {
-                _detectorDistance = (double)nodes[DivergenceSettings.DetectorDistance.ToString()];
+                _detectorDistance = (double)nodes[DivergenceSettings.DETECTOR_DISTANCE.ToString()];
             }
             else
             {
                 addSettings = true;
             }
-            if (nodes.ContainsKey(DivergenceSettings.FocalLength.ToString()))
+            if (nodes.ContainsKey(DivergenceSettings.FOCAL_LENGTH.ToString()))
             {
-                _focalLength = (double)nodes[DivergenceSettings.FocalLength.ToString()];
+                _focalLength = (double)nodes[DivergenceSettings.FOCAL_LENGTH.ToString()];
             }
             else
             {
                 addSettings = true;
             }
-            if (nodes.ContainsKey(DivergenceSettings.TwoPointSeparation.ToString()))
+            if (nodes.ContainsKey(DivergenceSettings.SEPARATION_DISTANCE.ToString()))
             {
-                _separationDistance = (double)nodes[DivergenceSettings.TwoPointSeparation.ToString()];
+                _separationDistance = (double)nodes[DivergenceSettings.SEPARATION_DISTANCE.ToString()];
             }
             else
             {
                 addSettings = true;
             }
-            if (nodes.ContainsKey(DivergenceSettings.FirstPointX.ToString()))
+            if (nodes.ContainsKey(DivergenceSettings.FIRST_POINT_X.ToString()))
             {
-                _firstPointX = (double)nodes[DivergenceSettings.FirstPointX.ToString()];
+                _firstPointX = (double)nodes[DivergenceSettings.FIRST_POINT_X.ToString()];
             }
             else
             {
                 addSettings = true;
             }
-            if (nodes.ContainsKey(DivergenceSettings.FirstPointY.ToString()))
+            if (nodes.ContainsKey(DivergenceSettings.FIRST_POINT_Y.ToString()))
             {
-                _firstPointY = (double)nodes[DivergenceSettings.FirstPointY.ToString()];
+                _firstPointY = (double)nodes[DivergenceSettings.FIRST_POINT_Y.ToString()];
             }
             else
             {
                 addSettings = true;
             }
-            if (nodes.ContainsKey(DivergenceSettings.FirstPointD.ToString()))
+            if (nodes.ContainsKey(DivergenceSettings.FIRST_POINT_D.ToString()))
             {
-                _firstPointD = (double)nodes[DivergenceSettings.FirstPointD.ToString()];
+                _firstPointD = (double)nodes[DivergenceSettings.FIRST_POINT_D.ToString()];
             }
             else
             {
@@ -277,13 +276,13 @@ namespace ResultsLib.Divergence
         {
             // Keys must match those read in SetProgrammableSettings for round-tripping.
             IPersistentStateDictionary dictionary = new PersistentStateDictionary();
-            dictionary[DivergenceSettings.DetectorDistance.ToString()] = _detectorDistance;
-            dictionary[DivergenceSettings.Method.ToString()] = _method;
-            dictionary[DivergenceSettings.FirstPointX.ToString()] = _firstPointX;
-            dictionary[DivergenceSettings.FirstPointY.ToString()] = _firstPointY;
-            dictionary[DivergenceSettings.FirstPointD.ToString()] = _firstPointD;
-            dictionary[DivergenceSettings.FocalLength.ToString()] = _focalLength;
-            dictionary[DivergenceSettings.TwoPointSeparation.ToString()] = _separationDistance;
+            dictionary[DivergenceSettings.DETECTOR_DISTANCE.ToString()] = _detectorDistance;
+            dictionary[DivergenceSettings.DIVERGENCE_METHOD.ToString()] = _method;
+            dictionary[DivergenceSettings.FIRST_POINT_X.ToString()] = _firstPointX;
+            dictionary[DivergenceSettings.FIRST_POINT_Y.ToString()] = _firstPointY;
+            dictionary[DivergenceSettings.FIRST_POINT_D.ToString()] = _firstPointD;
+            dictionary[DivergenceSettings.FOCAL_LENGTH.ToString()] = _focalLength;
+            dictionary[DivergenceSettings.SEPARATION_DISTANCE.ToString()] = _separationDistance;
             return dictionary;
         }
     }
