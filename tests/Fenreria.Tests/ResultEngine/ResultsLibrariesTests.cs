@@ -166,6 +166,36 @@ namespace Fenreria.Tests.ResultEngine
             Assert.Equal(12, widthY.Value.Value, 1);
         }
 
+        [Fact]
+        public void Divergence_from_two_planes_is_the_full_angle_of_the_widths_growth_over_their_separation()
+        {
+            var divergenceX = Listen(ResultNames.DIVERGENCE_X);
+            var beamWidthX = Listen(ResultNames.BEAM_WIDTH_X);
+
+            // At the first plane the beam is 8 pixels of 5 µm wide (σ 2); the user keeps that width.
+            _frameComputers.Compute(Build(64, 48, Spot(32, 24, 2), pixelScale: 5));
+            var firstWidth = beamWidthX.Value.Value * 5;
+            var settings = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
+            settings.AddSettings(BGProgrammableCalculationNames.DIVERGENCE.ToString(), new PersistentStateDictionary
+            {
+                [DivergenceSettings.DIVERGENCE_METHOD.ToString()] = DivergenceMethod.FarField2Point,
+                [DivergenceSettings.FIRST_POINT_X.ToString()] = firstWidth,
+                [DivergenceSettings.FIRST_POINT_Y.ToString()] = firstWidth,
+                [DivergenceSettings.FIRST_POINT_D.ToString()] = firstWidth,
+                [DivergenceSettings.SEPARATION_DISTANCE.ToString()] = 1000.0,
+                [DivergenceSettings.FOCAL_LENGTH.ToString()] = 1000.0,
+                [DivergenceSettings.DETECTOR_DISTANCE.ToString()] = 1000.0,
+            });
+
+            // 1000 µm further on it is 16 pixels wide (σ 4): it grew by 40 µm, 20 µm a side.
+            _frameComputers.Compute(Build(64, 48, Spot(32, 24, 4), pixelScale: 5));
+
+            var secondWidth = beamWidthX.Value.Value * 5;
+            Assert.Equal(2 * Math.Atan((secondWidth - firstWidth) / 2 / 1000), divergenceX.Value.Value, 9);
+            // The counts are whole numbers, so the widths hold to 0.1 %.
+            Assert.Equal(2 * Math.Atan(20 / 1000.0), divergenceX.Value.Value, 3);
+        }
+
         /// <summary>
         /// The data source's start and stop, running.
         /// </summary>
