@@ -199,7 +199,7 @@ namespace ResultsLib.RingCore
                 var logVals = vals.Select(n => Math.Pow(n / (double)max, gamma)).ToList();
                 double[] blurredLine;
 
-                if (_ringApertureSettings.Mode == AutoApertureMode.LaplacianOfGaussian)
+                if (_ringApertureSettings.Mode == AutoApertureMode.Curvature)
                 {
                     blurredLine = Convolve1D(logVals, LoGKernal);
                 }
