@@ -9,6 +9,9 @@ using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.DataSource;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Result.Factory;
+using Fenreria.ResultEngine;
+using RingCoreProfiler.Interfaces;
+using RingCoreProfiler.Interfaces.ResultEngine;
 using Fenreria.Shared;
 using Fenreria.Shared.ResultEngine;
 using Fenreria.Tests.Shared;
@@ -25,11 +28,12 @@ namespace Fenreria.Tests.ResultEngine
     public class ResultsLibrariesTests
     {
         private readonly ResultEngineTests.FrameComputers _frameComputers = new ResultEngineTests.FrameComputers();
+        private readonly CoreLogicTrunk _dataSourceTrunk = new CoreLogicTrunk();
         private readonly BGResultEngineCLT _engine;
 
         public ResultsLibrariesTests()
         {
-            var dataSourceTrunk = new CoreLogicTrunk();
+            var dataSourceTrunk = _dataSourceTrunk;
             dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString(), new SourceSelection());
             dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString(), _frameComputers);
             dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.PROCESSOR.ToString(), new ResultEngineTests.Processor());
@@ -38,9 +42,9 @@ namespace Fenreria.Tests.ResultEngine
             _engine = new BGResultEngineCLT(dataSourceTrunk, new ResultFactory(EvsaLixApplication.FindApplicationInfo()));
         }
 
-        private IResult Listen(string resultName)
+        private IResult Listen(string resultName, ResultEngineCLT engine = null)
         {
-            var result = (IResult)_engine.GetInterfaceX($"{ResultEngineInterfaces.RESULT}.{resultName}");
+            var result = (IResult)(engine ?? _engine).GetInterfaceX($"{ResultEngineInterfaces.RESULT}.{resultName}");
             Assert.NotNull(result);
             result.AddCallback(new ResultChangeRouter());
             return result;
@@ -196,6 +200,35 @@ namespace Fenreria.Tests.ResultEngine
             Assert.Equal(2 * Math.Atan(20 / 1000.0), divergenceX.Value.Value, 3);
         }
 
+        [Fact]
+        public void RingCore_the_rings_mean_diameter_is_twice_its_mean_radius_about_the_fitted_centre()
+        {
+            var engine = new RingCoreEngine(_dataSourceTrunk, new ResultFactory(EvsaLixApplication.FindApplicationInfo()));
+            var diameter = Listen(RingCoreResultNames.RING_DIAMETER, engine);
+            var centreX = Listen(RingCoreResultNames.RING_FITTED_CENTER_X, engine);
+            var centreY = Listen(RingCoreResultNames.RING_FITTED_CENTER_Y, engine);
+
+            // A ring of radius 25 about (48, 48), 1.5 pixels σ across, its 8 bit levels scaled up as
+            // the data source normalizes them.
+            Func<int, int, double> ring = (x, y) => (int)Math.Round(255 * Math.Exp(-Math.Pow(Math.Sqrt((x - 48) * (x - 48) + (y - 48) * (y - 48)) - 25, 2) / 4.5)) << 23;
+            _frameComputers.Compute(Build(96, 96, ring, encoding: DataEncoding.L8));
+
+            // The mean radius is the total over the sum of each pixel's counts over its radius.
+            double total = 0, overRadius = 0;
+            for (var y = 0; y < 96; y++)
+            for (var x = 0; x < 96; x++)
+            {
+                var radius = Math.Sqrt((x - centreX.Value.Value) * (x - centreX.Value.Value) + (y - centreY.Value.Value) * (y - centreY.Value.Value));
+                total += ring(x, y);
+                overRadius += radius >= 0.5 ? ring(x, y) / radius : 0;
+            }
+
+            Assert.Equal(48, centreX.Value.Value, 1);
+            Assert.Equal(48, centreY.Value.Value, 1);
+            Assert.Equal(2 * total / overRadius, diameter.Value.Value, 6);
+            Assert.Equal(50, diameter.Value.Value, 0);
+        }
+
         /// <summary>
         /// The data source's start and stop, running.
         /// </summary>
@@ -208,6 +241,32 @@ namespace Fenreria.Tests.ResultEngine
             public bool AddCallback(IServerChange callback) => true;
             public bool RemoveCallback(IServerChange callback) => true;
             public void EventRefresh(IServerChange callback) { }
+        }
+
+        /// <summary>
+        /// The result engine with the ring and core aperture settings that the second program's
+        /// engine (034, not built yet) hands the ring-core estimate, in the mode that places the
+        /// core's aperture at the minimum between ring and core.
+        /// </summary>
+        private sealed class RingCoreEngine : ResultEngineCLT
+        {
+            private readonly ApertureSettings _apertureSettings = new ApertureSettings();
+
+            public RingCoreEngine(ICoreLogicTrunk dataSourceTrunk, IResultFactory factory) : base(dataSourceTrunk, factory)
+            {
+            }
+
+            public override object GetInterfaceX(string interfaceX) =>
+                interfaceX == RingCoreInterfaces.RING_CORE_APERTURE_SETTINGS.ToString() ? _apertureSettings : base.GetInterfaceX(interfaceX);
+
+            private sealed class ApertureSettings : IRingCoreApertureSettings
+            {
+                public bool AutoEnabled { get; set; } = true;
+                public AutoApertureMode Mode { get; set; } = AutoApertureMode.Minima;
+                public bool AddCallback(IServerChange callback) => true;
+                public bool RemoveCallback(IServerChange callback) => true;
+                public void EventRefresh(IServerChange callback) { }
+            }
         }
     }
 }
