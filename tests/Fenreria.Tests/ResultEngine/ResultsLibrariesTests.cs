@@ -1,22 +1,22 @@
 using System;
 using BG.Interfaces;
 using BG.ResultEngine;
-using EvsaLix.Configuration;
 using EvsaLix.Application;
+using EvsaLix.Configuration;
+using Fenreria.DataSource;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
-using Fenreria.DataSource;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Result.Factory;
 using Fenreria.ResultEngine;
-using RingCoreProfiler.Interfaces;
-using RingCoreProfiler.Interfaces.ResultEngine;
 using Fenreria.Shared;
 using Fenreria.Shared.ResultEngine;
 using Fenreria.Tests.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
+using RingCoreProfiler.Interfaces;
+using RingCoreProfiler.Interfaces.ResultEngine;
 using Xunit;
 
 namespace Fenreria.Tests.ResultEngine
@@ -33,13 +33,12 @@ namespace Fenreria.Tests.ResultEngine
 
         public ResultsLibrariesTests()
         {
-            var dataSourceTrunk = _dataSourceTrunk;
-            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString(), new SourceSelection());
-            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString(), _frameComputers);
-            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.PROCESSOR.ToString(), new ResultEngineTests.Processor());
-            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString(), new RunningSource());
-            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString(), new FrameBuffer(null, null));
-            _engine = new BGResultEngineCLT(dataSourceTrunk, new ResultFactory(EvsaLixApplication.FindApplicationInfo()));
+            _dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString(), new SourceSelection());
+            _dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString(), _frameComputers);
+            _dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.PROCESSOR.ToString(), new ResultEngineTests.Processor());
+            _dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString(), new RunningSource());
+            _dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString(), new FrameBuffer(null, null));
+            _engine = new BGResultEngineCLT(_dataSourceTrunk, new ResultFactory(EvsaLixApplication.FindApplicationInfo()));
         }
 
         private IResult Listen(string resultName, ResultEngineCLT engine = null)
