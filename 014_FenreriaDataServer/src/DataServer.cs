@@ -183,6 +183,10 @@ namespace Fenreria.DataServer
             public IAppLogger DefaultLogger { get; }
         }
 
+        // One-way as IDataServer declares it: under Mono the client's proxy has this class's type and
+        // calls this method, so the attribute must stand here too, or the caller waits for the
+        // answer of a server that has ended.
+        [System.Runtime.Remoting.Messaging.OneWay]
         public void ShutDown()
         {
             ProgramLogger?.Information("Shutting down data server on port " + _portName);

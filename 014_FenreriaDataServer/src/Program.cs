@@ -62,7 +62,9 @@ namespace Fenreria.DataServer
                 var evt = new ManualResetEventSlim(false);
                 _dataServer = new DataServer(evt, ConsoleChannel.Default, ChannelBuilder.Default, serverId);
                 _dataServer.ProgramLogger = loggerFactory.CreateLogger<DataServer>();
-                channel.RegisterService(_dataServer, "CCC_VCC.rem");
+                // Published under its own id (DataServerChannel finds it there): a client that
+                // holds two data servers must not see one object URI twice.
+                channel.RegisterService(_dataServer, serverId + "/CCC_VCC.rem");
                 Logger.Information(serverMessage);
                 Logger.Information("Data server running with channel " + channel.DescriptiveName);
                 Console.WriteLine(serverMessage);

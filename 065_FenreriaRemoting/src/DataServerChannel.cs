@@ -12,7 +12,9 @@ namespace Fenreria.Remoting
     public DataServerChannel(string portName)
     {
       this.PortName = portName;
-      this._uri = new Lazy<string>((Func<string>) (() => ChannelBuilder.Default.GetChannelUri("dataserver", this.PortName) + "/CCC_VCC.rem"));
+      // Each data server publishes under its own id, since Mono knows the proxies that a process holds
+      // by object URI alone and took a second data server for the first.
+      this._uri = new Lazy<string>((Func<string>) (() => ChannelBuilder.Default.GetChannelUri("dataserver", this.PortName) + "/" + this.PortName + "/CCC_VCC.rem"));
     }
 
     public string PortName { get; }
