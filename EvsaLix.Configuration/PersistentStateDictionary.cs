@@ -20,5 +20,15 @@ namespace EvsaLix.Configuration
         }
 
         ICollection<string> IPersistentStateDictionary.Keys => Keys;
+
+        /// <summary>
+        /// A key that is not there reads as null, as the states' readers test it (a source selection
+        /// saved while no source was connected, a child state that an older setup lacks).
+        /// </summary>
+        public new object this[string key]
+        {
+            get => TryGetValue(key, out var value) ? value : null;
+            set => base[key] = value;
+        }
     }
 }

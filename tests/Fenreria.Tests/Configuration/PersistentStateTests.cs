@@ -96,7 +96,7 @@ namespace Fenreria.Tests.Configuration
             var state = new PersistentStateDictionary();
             Assert.Equal(4d, state.GetValue("Z", 4d));
             Assert.False(state.TryApplyValue("ON", (bool on) => throw new InvalidOperationException()));
-            Assert.Throws<KeyNotFoundException>(() => ((IPersistentStateDictionary)state)["ON"]);
+            Assert.Null(((IPersistentStateDictionary)state)["ON"]);
         }
 
         [Fact]
