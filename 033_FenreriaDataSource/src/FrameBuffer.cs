@@ -118,9 +118,15 @@ namespace Fenreria.DataSource
 
         public List<string> GetSpecialFrameList() => _specialFrames.Keys.Select(k => k.ToString()).ToList();
 
+        /// <summary>
+        /// Keeps a copy: the frame handed in is often a slot of the ring (the current frame taken as
+        /// the reference), which the next capture overwrites.
+        /// </summary>
         public void SetSpecialFrame(SpecialFrame frameType, IFrame frame)
         {
-            _specialFrames[frameType] = frame;
+            var copy = new Frame(frame);
+            copy.CopyFrameData(frame);
+            _specialFrames[frameType] = copy;
             if (frameType == SpecialFrame.Ultracal)
                 _callbacks.CallAll(cb => cb.UltracalSet(this));
             else if (frameType == SpecialFrame.Reference)

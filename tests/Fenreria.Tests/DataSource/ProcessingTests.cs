@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using EvsaLix.Application;
+using Fenreria.DataSource;
+using Fenreria.Interfaces;
+using Fenreria.Interfaces.DataServer;
+using Fenreria.Interfaces.DataSource;
+using Fenreria.Shared;
+using Fenreria.TreePattern;
+using Fenreria.TreePattern.Interfaces;
+using Xunit;
+
+namespace Fenreria.Tests.DataSource
+{
+    /// <summary>
+    /// The processing chain of the main program's data source trunk (033) on small 12 bit frames, as
+    /// the data server hands them to the consumer: capture takes each into the frame buffer and the
+    /// processor puts every pixel on the 31 bit scale (value &lt;&lt; 19), subtracting the ultracal
+    /// baseline or the reference and replacing listed bad pixels on the way.
+    /// </summary>
+    public sealed class ProcessingTests : IDisposable
+    {
+        private const int Scale = 19;
+        private readonly DataSourceCoreLogicTrunk _trunk = NewTrunk(EvsaLixApplication.FindApplicationInfo());
+
+        public ProcessingTests()
+        {
+            // Capture is built as the program asks for it; it takes the consumer's frames from then on.
+            Assert.NotNull(_trunk.GetInterfaceX("CAPTURE"));
+        }
+
+        public void Dispose() => _trunk.Dispose();
+
+        /// <summary> The trunk as the data source manager (086) makes it under the program's main trunk. </summary>
+        public static DataSourceCoreLogicTrunk NewTrunk(IApplicationInfo applicationInfo)
+        {
+            var mainTrunk = new CoreLogicTrunk();
+            mainTrunk.AddInterfaceX("APPLICATION_INFO", applicationInfo);
+            return new DataSourceCoreLogicTrunk(mainTrunk);
+        }
+
+        private IProcessor Processor => _trunk.GetInterface<IProcessor>("PROCESSOR");
+
+        private IFrameBuffer Buffer => _trunk.GetInterface<IFrameBuffer>("FRAMEBUFFER");
+
+        /// <summary> A 5x3 frame of 12 bit pixels in 16 bit words, row by row, as a source sends it. </summary>
+        private static RawFrame Raw(params int[] pixels)
+        {
+            var raw = new RawFrame(5, 3, DataEncoding.TwelveBits, 1, 1, BinType.None) { Lens = true };
+            for (int i = 0; i < pixels.Length; i++)
+                raw.Data[i / 2] |= pixels[i] << (16 * (i % 2));
+            return raw;
+        }
+
+        private IFrame Receive(RawFrame raw)
+        {
+            _trunk.GetInterface<IConsumer>("CONSUMER").ReceiveData(raw);
+            var frame = Buffer.GetFrame(Buffer.CurrentFrameNum);
+            Assert.True(frame.HasData);
+            return frame;
+        }
+
+        [Fact]
+        public void UltracalBaseline_IsSubtractedFromEachPixel()
+        {
+            var baseline = new Frame(Raw()) { HasData = true };
+            for (int i = 0; i < 15; i++)
+                baseline.Data[i] = (10 + i) << Scale;
+            // What the ultracal client does with the data server's finished ultracal frame.
+            Buffer.SetSpecialFrame(SpecialFrame.Ultracal, baseline);
+            Processor.UltracalSubtractionOn = true;
+
+            var frame = Receive(Raw(Enumerable.Range(0, 15).Select(i => 100 + 2 * i).ToArray()));
+
+            Assert.Equal(Enumerable.Range(0, 15).Select(i => (90 + i) << Scale), frame.Data.Take(15));
+        }
+
+        [Fact]
+        public void ListedBadPixel_IsReplacedFromItsNeighbours()
+        {
+            var list = Path.Combine(ProgramRunner.NewTempFolder(), "badpixels.txt");
+            File.WriteAllText(list, "2,1\n");
+            _trunk.GetInterface<ISWBadPixelCorrection>("BAD_PIXEL_CORRECTION").Read(list);
+            Processor.BadPixelCorrection = true;
+
+            // (2,1) is hot; across it the row rises from 90 to 110 and the column is flat at 100, so
+            // the flat pair gives its value.
+            var frame = Receive(Raw(100, 100, 100, 100, 100,
+                                    100, 90, 4000, 110, 100,
+                                    100, 100, 100, 100, 100));
+
+            Assert.Equal(100 << Scale, frame.Data[7]);
+            Assert.Equal(90 << Scale, frame.Data[6]);
+        }
+
+        [Fact]
+        public void ReferenceOfTheCurrentFrame_IsSubtractedFromLaterFrames()
+        {
+            var first = Receive(Raw(Enumerable.Repeat(100, 15).ToArray()));
+            Assert.True(SpinWait.SpinUntil(() => Buffer.LastDistributedFrame == first, TimeSpan.FromSeconds(10)));
+            _trunk.GetInterface<IReferenceSubtract>("REFERENCE_SUBTRACT").Subtract = ReferenceSubtraction.Current;
+            Processor.ReferenceSubtractionOn = true;
+
+            // The buffer has one frame: the next one is captured into the slot that the reference came from.
+            var frame = Receive(Raw(Enumerable.Range(0, 15).Select(i => 100 + i).ToArray()));
+
+            Assert.Same(first, frame);
+            Assert.Equal(Enumerable.Range(0, 15).Select(i => i << Scale), frame.Data.Take(15));
+        }
+    }
+}
