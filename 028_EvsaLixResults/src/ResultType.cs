@@ -109,5 +109,8 @@ namespace EvsaLix.Results
         ImageType,
         DateTimeType,
         ObjectResultType,
+
+        // The name that the second program's result listeners (018) use for results with an object value.
+        OValues = ObjectResultType,
     }
 }

@@ -19,6 +19,19 @@ namespace EvsaLix.Results.Translation
         CM = Centimeters,
         Inch = Inches,
         Mil = Mils,
+        // The names that the older setups' loader and the translators' unit conversions use.
+        pixels = Pixels,
+        microns = Microns,
+        millimeters = Millimeters,
+        centimeters = Centimeters,
+        meters = Meters,
+        inches = Inches,
+        mils = Mils,
+        // The area units of the fixed area translator (011): square millimetres and microns; a beam
+        // width in microns gives its areas in square microns.
+        mm2 = 100,
+        um2,
+        micron2 = Microns,
     }
 
     /// <summary>
@@ -71,6 +84,8 @@ namespace EvsaLix.Results.Translation
         PICO = Pico,
         // 039's energy with no meter: no prefix.
         Unknown = None,
+        // The power meters' name (036): a unit of one letter has no prefix.
+        NONE = None,
     }
 
     /// <summary>
@@ -86,6 +101,10 @@ namespace EvsaLix.Results.Translation
         Unknown = None,
         J = Energy,
         W = Power,
+        // The names that the power meters (036) use: no reading yet, joules, watts.
+        ERROR_UNIT = None,
+        JOULE = Energy,
+        WATT = Power,
     }
 
     /// <summary>
@@ -101,5 +120,9 @@ namespace EvsaLix.Results.Translation
         Beam = None,
         Energy = Joules,
         Power = Watts,
+        // The same under the names of the result engine's contracts and translators.
+        NONE = None,
+        ENERGY = Joules,
+        POWER = Watts,
     }
 }

@@ -18,6 +18,17 @@ namespace Fenreria.Interfaces.ResultEngine
         Disabled = DISABLED,
         Peak = PEAK,
         Manual = MANUAL,
-        Centroid = CENTROID
+        Centroid = CENTROID,
+
+        // The second program's client (018): no tracking, or following the beam on each frame.
+        None = DISABLED,
+        Auto = PEAK,
+
+        // The result engine's further modes: a crosshair kept at the frame's centre; a cursor that
+        // follows its crosshair (or does so while zoomed), or stays where it was locked.
+        CenterStationary = 4,
+        Track,
+        TrackOnZooming,
+        CrosshairLocked
     }
 }

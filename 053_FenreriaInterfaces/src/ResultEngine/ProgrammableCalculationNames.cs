@@ -27,6 +27,19 @@ namespace Fenreria.Interfaces.ResultEngine
         CALIBRATION_OFFSETS,
         XOFFSET,
         YOFFSET,
-        FOCALPLANEOFFSET
+        FOCALPLANEOFFSET,
+
+        // The pulse width and rate calculations, whose settings the result engine keeps too.
+        PulseWidth,
+        PulseRate,
+
+        // The user calculations and the reference spot, whose settings the BG result engine keeps.
+        USER1,
+        USER3,
+        REFERENCESPOT,
+
+        // The names that the second program's client (018) uses.
+        BeamWidthTypes = BEAM_WIDTH_BASIS,
+        KINFE_EDGE = KNIFE_EDGE
     }
 }

@@ -484,6 +484,8 @@ namespace Fenreria.Interfaces.RawDataSource
 		IP_CONFIGURATOR = 10,
 		IP_INVALID = 11,
 		LICENSING = 12,
+		// The name that the second program's licensing controller (018) uses.
+		LICENSE = LICENSING,
 		MULTITAP = 13,
 		RAW_CAPTURE = 14,
 		RAW_DATA_SOURCE = 15,
@@ -969,6 +971,11 @@ namespace Fenreria.Interfaces.Report
 		REPORT_SAVER = 3,
 		REPORT_SETTINGS = 4,
 		REPORT_CREATOR = 5,
+
+		// The names that the report manager (013) keeps its trunk and its user interface under.
+		REPORT_UI = 6,
+		ReportCoreLogicTrunk = REPORT_TRUNK,
+		ReportAbstractGui = REPORT_UI,
 	}
 
 	/// <summary>
@@ -1001,6 +1008,9 @@ namespace Fenreria.Interfaces.Report
 	public enum ReportStateNames : int
 	{
 		REPORT_TRUNK = 0,
+
+		// The name that the report manager (013) saves its trunk's state under.
+		ReportCoreLogicTrunk = REPORT_TRUNK,
 	}
 }
 
@@ -1041,6 +1051,8 @@ namespace Fenreria.Interfaces.ResultEngine
 	public enum BeamWidthBasisSettings : int
 	{
 		BEAM_WIDTH_TYPE = 0,
+		// The name that the second program's client (018) uses.
+		CurrentBasisType = BEAM_WIDTH_TYPE,
 	}
 
 	public enum CalculationStateNames : int
