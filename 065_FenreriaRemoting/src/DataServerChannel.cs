@@ -12,8 +12,6 @@ namespace Fenreria.Remoting
     public DataServerChannel(string portName)
     {
       this.PortName = portName;
-      // Each data server publishes under its own id, since Mono knows the proxies that a process holds
-      // by object URI alone and took a second data server for the first.
       this._uri = new Lazy<string>((Func<string>) (() => ChannelBuilder.Default.GetChannelUri("dataserver", this.PortName) + "/" + this.PortName + "/CCC_VCC.rem"));
     }
 
