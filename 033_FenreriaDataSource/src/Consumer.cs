@@ -190,7 +190,7 @@ namespace Fenreria.DataSource
                 // Licensed is the default. It only becomes false when the source exposes a
                 // licensing interface that rejects this application type.
                 _isDataSourceLicensed = true;
-                var rawDataSourceLicense = (IRawDataSourceLicense)_rawDataSourceTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.LICENSING.ToString());
+                var rawDataSourceLicense = (IRawDataSourceLicense)_rawDataSourceTrunk.GetInterfaceX(nameof(Interfaces.RawDataSource.RawDataSourceInterfaces.LICENSING));
                 if (rawDataSourceLicense != null)
                 {
                     _isDataSourceLicensed = rawDataSourceLicense.IsLicensed(((IApplicationInfo)

@@ -203,7 +203,7 @@ namespace Fenreria.DataSource
 				if (fcm == null)
 					throw new InvalidOperationException("GainTable was unable to find the Frame Computer Manager in the trunk");
 
-				var ssStop = (ISourceStartStop) _trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString());
+				var ssStop = (ISourceStartStop) _trunk.GetInterfaceX(nameof(DataSourceInterfaces.START_STOP_SOURCE));
 				if (ssStop == null)
 					throw new InvalidOperationException("GainTable was unable to find SourceStartStop in the trunk");
 				var running = ssStop.Status == DataSourceStatus.Running;

@@ -28,7 +28,7 @@ namespace Fenreria.DataSource
             // trunk cannot supply them yet; a missing interface throws on first access instead.
             _frameBuffer = new Lazy<IFrameBuffer>(() =>
             {
-                var frameBuffer = (IFrameBuffer)trunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
+                var frameBuffer = (IFrameBuffer)trunk.GetInterfaceX(nameof(DataSourceInterfaces.FRAMEBUFFER));
                 if (frameBuffer == null)
                 {
                     throw new ReferenceSubtractException("ReferenceSubtract was unable to locate the Framebuffer in the given trunk");
