@@ -29,7 +29,7 @@ namespace Fenreria.Tests.BeamMaker
     [Collection(PortSettings.Collection)]
     public sealed class SimulatedSourceTests : IDisposable
     {
-        private readonly PortSettings _ports = new PortSettings();
+        private readonly PortSettings _ports = new PortSettings(start: PortSettings.DefaultChannelPort);
         private readonly ProductKey _product;
         private readonly DataSourceCoreLogicTrunk _trunk;
         private readonly IRemotingChannel _channel;

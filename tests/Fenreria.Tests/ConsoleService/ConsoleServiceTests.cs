@@ -142,12 +142,15 @@ namespace Fenreria.Tests.ConsoleService
     {
         public const string Collection = "PortFinder.config.xml";
 
-        public PortSettings(int count = 100)
+        /// <summary>
+        /// The one console port of the tests that reach the service as the main program does, through
+        /// its data source trunk: that trunk's ConsoleChannel.Default keeps the first port it reads.
+        /// </summary>
+        public static readonly int DefaultChannelPort = FreePort();
+
+        public PortSettings(int count = 100, int start = 0)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Start = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Start = start != 0 ? start : FreePort();
             File.WriteAllText(Path,
                 $"<?xml version=\"1.0\" encoding=\"utf-8\" ?><portSettings><start>{Start}</start><count>{count}</count></portSettings>");
         }
@@ -157,5 +160,14 @@ namespace Fenreria.Tests.ConsoleService
         public string Path { get; } = ConsoleRegistryHelper.GetPortFinderConfigPath();
 
         public void Dispose() => File.Delete(Path);
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
     }
 }

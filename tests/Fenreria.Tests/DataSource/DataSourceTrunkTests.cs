@@ -23,12 +23,13 @@ namespace Fenreria.Tests.DataSource
     /// <summary>
     /// The main program's data source trunk (033), as its data source manager (086) makes it, reaching
     /// the data servers through the console service that runs here (as in DataServerTests), for a
-    /// product whose registry entry names the tests' output folder, where the data server stands
-    /// with no source plug-in beside it.
+    /// product whose registry entry names bin/, where the source plug-ins are built: the simulated
+    /// beam source, and the GigE camera core, whose stand-in camera calls for no plug-in unless told.
     /// </summary>
     [Collection(PortSettings.Collection)]
-    public sealed class DataSourceTrunkTests : IDisposable, IClassFixture<DataSourceTrunkTests.ServicePort>
+    public sealed class DataSourceTrunkTests : IDisposable
     {
+        private readonly PortSettings _ports = new PortSettings(start: PortSettings.DefaultChannelPort);
         private readonly ProductKey _product;
         private readonly Manager _manager;
         private readonly IRemotingChannel _channel;
@@ -39,7 +40,7 @@ namespace Fenreria.Tests.DataSource
         public DataSourceTrunkTests()
         {
             var program = new Product(EvsaLixApplication.FindApplicationInfo());
-            _product = new ProductKey(AppContext.BaseDirectory, Version.Parse(program.GetDataServerVersion()));
+            _product = new ProductKey(ProgramRunner.BinFolder, Version.Parse(program.GetDataServerVersion()));
             program.Prefix = _product.Prefix;
             var mainTrunk = new CoreLogicTrunk();
             mainTrunk.AddInterfaceX("APPLICATION_INFO", program);
@@ -48,18 +49,7 @@ namespace Fenreria.Tests.DataSource
             _channel = Trunk.GetInterface<IChannelBuilder>("CHANNEL_BUILDER").BuildChannel("BeamGage");
         }
 
-        /// <summary>
-        /// The console service's port for all tests here: the trunk reaches the service through
-        /// ConsoleChannel.Default, as the program does, which keeps the first port it reads.
-        /// </summary>
-        public sealed class ServicePort : IDisposable
-        {
-            private readonly PortSettings _ports = new PortSettings();
-
-            public void Dispose() => _ports.Dispose();
-        }
-
-        private ICoreLogicTrunk Trunk => (ICoreLogicTrunk)_manager.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
+        private ICoreLogicTrunk Trunk => (ICoreLogicTrunk)_manager.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
 
         private ISourceSelectConnect SourceSelectConnect => Trunk.GetInterface<ISourceSelectConnect>("SOURCE_SELECT_CONNECT");
 
@@ -96,31 +86,31 @@ namespace Fenreria.Tests.DataSource
 
         public void Dispose()
         {
+            _manager.Dispose();
             if (_service != null && !_service.HasExited)
             {
                 _service.Kill();
                 _service.WaitForExit(10000);
             }
             _service?.Dispose();
-            _manager.Dispose();
             _channel.Dispose();
             _product.Dispose();
+            _ports.Dispose();
         }
 
         [Fact]
-        public void UnconnectedSelection_IsRestoredByListingTheSourcesOfADataServerThatTheConsoleServiceStarts()
+        public void UnconnectedSetup_ListsTheSourcesOfADataServerThatTheConsoleServiceStarts_AndTakesNoSimulatedOne()
         {
             StartService();
             var finder = Trunk.GetInterface<IDataSourceFinder>("DATA_SOURCE_FINDER");
 
             // A setup saved with no source connected: the selection lists the sources and takes the
-            // first camera among them.
+            // first camera among them, not the simulated source or a file.
             ((IPersistentUpdate)SourceSelectConnect).UpdateState(((IPersistent)SourceSelectConnect).GetState());
 
-            Assert.Contains($"Attempting to start a data server for {_product.Prefix}", Output);
-            // No source plug-in stands beside the data server, so it enumerates none, and none is taken.
-            Assert.Empty(finder.LastEnumeratedDataSources);
-            Assert.Null(SourceSelectConnect.DataSourceInfo);
+            var simulated = Assert.Single(finder.LastEnumeratedDataSources, s => s.DataSourceName == "BeamMaker");
+            Assert.Equal("Fenreria.Source.BeamMaker.dll", simulated.FileName);
+            Assert.NotEqual("BeamMaker", SourceSelectConnect.DataSourceInfo?.DataSourceName);
         }
 
         [Fact]
