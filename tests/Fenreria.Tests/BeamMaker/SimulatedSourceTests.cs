@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Text;
-using System.Threading;
-using EvsaLix.Application;
 using Fenreria.DataSource;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.BeamMaker;
@@ -14,8 +9,7 @@ using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Tests.ConsoleService;
-using Fenreria.Tests.DataServer;
-using Fenreria.TreePattern;
+using Fenreria.Tests.DataSource;
 using Fenreria.TreePattern.Interfaces;
 using Xunit;
 
@@ -30,65 +24,22 @@ namespace Fenreria.Tests.BeamMaker
     public sealed class SimulatedSourceTests : IDisposable
     {
         private readonly PortSettings _ports = new PortSettings(start: PortSettings.DefaultChannelPort);
-        private readonly ProductKey _product;
+        private readonly ProgramProduct _product = new ProgramProduct(ProgramRunner.BinFolder);
         private readonly DataSourceCoreLogicTrunk _trunk;
         private readonly IRemotingChannel _channel;
-        private readonly string _eventLogFolder = ProgramRunner.NewTempFolder();
-        private readonly StringBuilder _output = new StringBuilder();
-        private Process _service;
+        private readonly ConsoleServiceProcess _service = new ConsoleServiceProcess();
 
         public SimulatedSourceTests()
         {
-            var program = new Product(EvsaLixApplication.FindApplicationInfo());
-            _product = new ProductKey(ProgramRunner.BinFolder, Version.Parse(program.GetDataServerVersion()));
-            program.Prefix = _product.Prefix;
-            var mainTrunk = new CoreLogicTrunk();
-            mainTrunk.AddInterfaceX("APPLICATION_INFO", program);
-            _trunk = new DataSourceCoreLogicTrunk(mainTrunk);
+            _trunk = _product.NewDataSourceTrunk();
             // The main program's channel, on which the console service and data servers call it back.
             _channel = _trunk.GetInterface<IChannelBuilder>("CHANNEL_BUILDER").BuildChannel("BeamGage");
-        }
-
-        private string Output
-        {
-            get { lock (_output) return _output.ToString(); }
-        }
-
-        private void StartService()
-        {
-            var info = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "Fenreria.ConsoleService.exe")}\" --nokill")
-            {
-                UseShellExecute = false,
-                // The service serves until its input ends.
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + _eventLogFolder;
-            var ready = new ManualResetEventSlim();
-            _service = Process.Start(info);
-            DataReceivedEventHandler collect = (sender, args) =>
-            {
-                if (args.Data == null) return;
-                lock (_output) _output.AppendLine(args.Data);
-                if (args.Data.Contains("Server is running with channel")) ready.Set();
-            };
-            _service.OutputDataReceived += collect;
-            _service.ErrorDataReceived += collect;
-            _service.BeginOutputReadLine();
-            _service.BeginErrorReadLine();
-            Assert.True(ready.Wait(TimeSpan.FromSeconds(60)), "the service did not open its channel:\n" + Output);
         }
 
         public void Dispose()
         {
             _trunk.GetInterface<ISourceSelectConnect>("SOURCE_SELECT_CONNECT").SelectDataSource(null);
-            if (_service != null && !_service.HasExited)
-            {
-                _service.Kill();
-                _service.WaitForExit(10000);
-            }
-            _service?.Dispose();
+            _service.Dispose();
             _trunk.Dispose();
             _channel.Dispose();
             _product.Dispose();
@@ -98,7 +49,6 @@ namespace Fenreria.Tests.BeamMaker
         [Fact]
         public void TheDataServerListsTheSimulatedSource_WhichSendsTheClientTheFramesOfItsSettings()
         {
-            StartService();
             var select = _trunk.GetInterface<ISourceSelectConnect>("SOURCE_SELECT_CONNECT");
             var sources = _trunk.GetInterface<IDataSourceFinder>("DATA_SOURCE_FINDER").EnumerateDataSources();
             var beamMaker = Assert.Single(sources, s => s.DataSourceName == "BeamMaker");
@@ -120,7 +70,7 @@ namespace Fenreria.Tests.BeamMaker
             ulong previous = 0;
             for (var i = 0; i < 2; i++)
             {
-                Assert.True(frames.TryTake(out var frame, TimeSpan.FromSeconds(30)), "no frame came:\n" + Output);
+                Assert.True(frames.TryTake(out var frame, TimeSpan.FromSeconds(30)), "no frame came:\n" + _service.Output);
                 Assert.True(frame.SequenceID > previous);
                 previous = frame.SequenceID;
                 Assert.Equal((250, 250, DataEncoding.dencUINT12), (frame.Width, frame.Height, frame.BitEncoding));
@@ -131,25 +81,6 @@ namespace Fenreria.Tests.BeamMaker
                 Assert.InRange(brightest % 250, 58, 66);
                 Assert.InRange(brightest / 250, 120, 128);
             }
-        }
-
-        /// <summary> The program's own description, under the prefix of the tests' registry entry. </summary>
-        private sealed class Product : IApplicationInfo
-        {
-            private readonly IApplicationInfo _program;
-            public Product(IApplicationInfo program) => _program = program;
-            public string Prefix { get; set; }
-            public ApplicationTypes ApplicationType => _program.ApplicationType;
-            public CompanyInfo CompanyInfo => _program.CompanyInfo;
-            public string DisplayName => _program.DisplayName;
-            public ApplicationVersionInfo VersionInfo => _program.VersionInfo;
-            public string Copyright => _program.Copyright;
-            public ApplicationFileInfo DataFileInfo => _program.DataFileInfo;
-            public ApplicationFileInfo SetupFileInfo => _program.SetupFileInfo;
-            public ApplicationUserGuideInfo UserGuideInfo => _program.UserGuideInfo;
-            public string ReadMeInfo => _program.ReadMeInfo;
-            public ApplicationDirectoryInfo DirectoryInfo => _program.DirectoryInfo;
-            public ApplicationGraphicsInfo GraphicsInfo => _program.GraphicsInfo;
         }
     }
 }

@@ -22,57 +22,16 @@ namespace Fenreria.Tests.ConsoleService
     public sealed class ConsoleServiceTests : IDisposable
     {
         private readonly PortSettings _ports = new PortSettings();
-        private readonly string _eventLogFolder = ProgramRunner.NewTempFolder();
-        private readonly StringBuilder _output = new StringBuilder();
-        private Process _service;
+        private ConsoleServiceProcess _service;
 
-        private string Output
-        {
-            get { lock (_output) return _output.ToString(); }
-        }
+        private string Output => _service.Output;
 
-        private void StartService()
-        {
-            var exe = Path.Combine(AppContext.BaseDirectory, "Fenreria.ConsoleService.exe");
-            var info = new ProcessStartInfo("mono", $"\"{exe}\" --nokill")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + _eventLogFolder;
-            var ready = new ManualResetEventSlim();
-            _service = Process.Start(info);
-            DataReceivedEventHandler collect = (sender, args) =>
-            {
-                if (args.Data == null) return;
-                lock (_output) _output.AppendLine(args.Data);
-                if (args.Data.Contains("Server is running with channel")) ready.Set();
-            };
-            _service.OutputDataReceived += collect;
-            _service.ErrorDataReceived += collect;
-            _service.BeginOutputReadLine();
-            _service.BeginErrorReadLine();
-            Assert.True(ready.Wait(TimeSpan.FromSeconds(60)), "the service did not open its channel:\n" + Output);
-        }
+        private void StartService() => _service = new ConsoleServiceProcess();
 
-        /// <summary> Ends the service as end of input does at a console; returns its exit code. </summary>
-        private int StopService()
-        {
-            _service.StandardInput.Close();
-            Assert.True(_service.WaitForExit(30000), "the service did not stop:\n" + Output);
-            _service.WaitForExit();
-            return _service.ExitCode;
-        }
+        private int StopService() => _service.Stop();
 
         public void Dispose()
         {
-            if (_service != null && !_service.HasExited)
-            {
-                _service.Kill();
-                _service.WaitForExit(10000);
-            }
             _service?.Dispose();
             _ports.Dispose();
         }

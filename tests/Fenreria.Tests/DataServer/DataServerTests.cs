@@ -23,51 +23,17 @@ namespace Fenreria.Tests.DataServer
         private static readonly Version AppVersion = new Version(5, 0);
         private readonly PortSettings _ports = new PortSettings();
         private readonly ProductKey _product = new ProductKey(AppContext.BaseDirectory, AppVersion);
-        private readonly string _eventLogFolder = ProgramRunner.NewTempFolder();
-        private readonly StringBuilder _output = new StringBuilder();
-        private Process _service;
+        private ConsoleServiceProcess _service;
         private int? _dataServerId;
 
         private static string DataServerExe => Path.Combine(AppContext.BaseDirectory, "Fenreria.DataServer.exe");
 
-        private string Output
-        {
-            get { lock (_output) return _output.ToString(); }
-        }
+        private string Output => _service.Output;
 
-        private void StartService()
-        {
-            var exe = Path.Combine(AppContext.BaseDirectory, "Fenreria.ConsoleService.exe");
-            var info = new ProcessStartInfo("mono", $"\"{exe}\" --nokill")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + _eventLogFolder;
-            var ready = new ManualResetEventSlim();
-            _service = Process.Start(info);
-            DataReceivedEventHandler collect = (sender, args) =>
-            {
-                if (args.Data == null) return;
-                lock (_output) _output.AppendLine(args.Data);
-                if (args.Data.Contains("Server is running with channel")) ready.Set();
-            };
-            _service.OutputDataReceived += collect;
-            _service.ErrorDataReceived += collect;
-            _service.BeginOutputReadLine();
-            _service.BeginErrorReadLine();
-            Assert.True(ready.Wait(TimeSpan.FromSeconds(60)), "the service did not open its channel:\n" + Output);
-        }
+        private void StartService() => _service = new ConsoleServiceProcess();
 
         public void Dispose()
         {
-            if (_service != null && !_service.HasExited)
-            {
-                _service.Kill();
-                _service.WaitForExit(10000);
-            }
             _service?.Dispose();
             if (_dataServerId is int id)
             {
@@ -93,8 +59,7 @@ namespace Fenreria.Tests.DataServer
 
             ((IDataServer)dataServer).ShutDown();
             Assert.True(SpinWait.SpinUntil(() => agent.ActiveDataServers.Count == 0, TimeSpan.FromSeconds(30)), "the data server did not end:\n" + Output);
-            _service.StandardInput.Close();
-            Assert.True(_service.WaitForExit(30000), "the service did not stop:\n" + Output);
+            _service.Stop();
         }
 
         [Fact]
