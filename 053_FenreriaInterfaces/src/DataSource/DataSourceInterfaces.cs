@@ -48,7 +48,6 @@ namespace Fenreria.Interfaces.DataSource
         FrameDataSource = DATA_SOURCE_TRUNK,
         SD = DATA_SOURCE_TRUNK,
         FrameBuffer = FRAMEBUFFER,
-        ISOURCESTARTSTOP = START_STOP_SOURCE,
     }
 
     /// <summary>
@@ -76,7 +75,9 @@ namespace Fenreria.Interfaces.DataSource
         Low = DISPLAY,
         Normal = RESULT,
         // The name that the logger (052) uses: it takes each frame first.
-        HighestPriority = FRAME
+        HighestPriority = FRAME,
+        // The name that the factory's bad pixel finders (089) use: they take every frame.
+        LowLatency = FRAME
     }
 
     /// <summary>
