@@ -504,6 +504,8 @@ namespace Fenreria.Interfaces.RawDataSource
 		RawCapture = 26,
 		RemoteServices = 27,
 		IFrameFormatChangeCallback = 28,
+		// The name that a camera plug-in's trunk (096) answers with no object.
+		CAMERA_LIST_REFRESH = 29,
 	}
 
 	public enum RawDataSourceState : int
