@@ -81,6 +81,15 @@ namespace Fenreria.Shared
             _bitEncoding = DataEncoding.Mono8;
         }
 
+        /// <summary>
+        /// The forms that the camera plug-ins (096, 099, 117) call: an 8 bit, unbinned frame unless they name
+        /// the encoding and binning.
+        /// </summary>
+        public RawFrame(int width, int height, DataEncoding encoding = DataEncoding.Mono8, int binningX = 1, int binningY = 1)
+            : this(width, height, encoding, binningX, binningY, default(BinType))
+        {
+        }
+
         public RawFrame(int width, int height, DataEncoding encoding, int binningX, int binningY, BinType binType)
         {
             _width = width;
