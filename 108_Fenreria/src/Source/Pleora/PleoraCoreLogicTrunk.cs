@@ -43,6 +43,13 @@ namespace Fenreria.Source.Pleora
                 return result;
             }
 
+            // The data server's provider (014) asks for the raw data source, and captures through it, under
+            // its own names; the camera plug-ins create it as RAW_DATA_SOURCE.
+            if (interfaceX == RawDataSourceInterfaces.RawDataSource.ToString() || interfaceX == RawDataSourceInterfaces.RawCapture.ToString() || interfaceX == RawDataSourceInterfaces.IRawDataSource.ToString())
+            {
+                return GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
+            }
+
             // Each key is created once and cached in _interfaceDict; later requests fall through
             // to the base lookup, so repeated calls return the same object.
             if (!_interfaceDict.ContainsKey(interfaceX))
