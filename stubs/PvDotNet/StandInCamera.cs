@@ -1,9 +1,12 @@
 // The one device of the PvDotNet stand-in (no camera is attached here): a GigE camera on this machine's
 // loopback adapter. Its vendor, model name and serial come from PVDOTNET_VENDOR, PVDOTNET_MODEL and
 // PVDOTNET_SERIAL, its first address from PVDOTNET_ADDRESS (README); they are read each time the SDK looks
-// for devices, so that a test can present each camera kind in turn. Its parameters are held as set, and
-// while it acquires, each frame is a ramp of the size and bit depth that they set.
+// for devices, so that a test can present each camera kind in turn. Its parameters, the core's (108, 109) and
+// those that the camera plug-ins read, are held as set; its files are read and written through the file access
+// parameters; while it acquires, each frame is a ramp of the size and bit depth that they set.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 
 namespace PvDotNet
@@ -42,8 +45,32 @@ namespace PvDotNet
                 new PvGenInteger("GevCurrentDefaultGateway", 0, 0, uint.MaxValue, 1),
                 new PvGenInteger("GevPersistentIPAddress", 0, 0, uint.MaxValue, 1),
                 new PvGenInteger("GevPersistentSubnetMask", 0, 0, uint.MaxValue, 1),
-                new PvGenInteger("GevPersistentDefaultGateway", 0, 0, uint.MaxValue, 1));
+                new PvGenInteger("GevPersistentDefaultGateway", 0, 0, uint.MaxValue, 1),
+                // The rows that the camera plug-ins read beyond the core's (096: AlliedVision).
+                new PvGenInteger("FirmwareVersionMajor", 1, 0, 255, 1),
+                new PvGenInteger("FirmwareVersionMinor", 0, 0, 255, 1),
+                new PvGenEnum("DPCMode", 0, new PvGenEnumEntry("Off", 0), new PvGenEnumEntry("On", 1)),
+                new PvGenEnum("DeviceTemperatureSelector", 0, new PvGenEnumEntry("MainBoard", 0), new PvGenEnumEntry("Sensor", 1)),
+                new PvGenFloat("ExposureTime", 1000, 10, 50000),
+                new PvGenEnum("SensorGain", 0, new PvGenEnumEntry("Gain0", 0), new PvGenEnumEntry("Gain1", 1)),
+                new PvGenFloat("AcquisitionFrameRateLimit", 60, 1, 1000),
+                new PvGenEnum("TriggerSource", 0, new PvGenEnumEntry("Freerun", 0), new PvGenEnumEntry("Line1", 1), new PvGenEnumEntry("Line2", 2), new PvGenEnumEntry("FixedRate", 9)),
+                new PvGenFloat("TriggerDelay", 0, 0, 100000),
+                // The camera's files (the bad pixel list), read and written through a buffer of FileAccessLength bytes.
+                new PvGenEnum("FileSelector", 1, new PvGenEnumEntry("UserData", 1), new PvGenEnumEntry("UserData2", 2)),
+                new PvGenEnum("FileOpenMode", 0, new PvGenEnumEntry("Read", 0), new PvGenEnumEntry("ReadWrite", 1)),
+                new PvGenEnum("FileOperationSelector", 0, new PvGenEnumEntry("Open", 0), new PvGenEnumEntry("Close", 1), new PvGenEnumEntry("Read", 2), new PvGenEnumEntry("Write", 3)),
+                new PvGenCommand("FileOperationExecute", FileOperation),
+                new PvGenEnum("FileOperationStatus", 0, new PvGenEnumEntry("Success", 0), new PvGenEnumEntry("Failure", 1)),
+                new PvGenEnum("FileStatus", 0, new PvGenEnumEntry("Closed", 0), new PvGenEnumEntry("Opened", 1)),
+                new PvGenInteger("FileSize", 0, 0, int.MaxValue, 1),
+                new PvGenInteger("FileAccessOffset", 0, 0, int.MaxValue, 1),
+                new PvGenInteger("FileAccessLength", FileAccessMax, 1, FileAccessMax, 1),
+                new PvGenRegister("FileAccessBuffer", FileAccessMax));
         }
+
+        private const int FileAccessMax = 512;
+        private readonly Dictionary<long, List<byte>> _files = new Dictionary<long, List<byte>>();
 
         internal string Vendor { get; }
 
@@ -126,6 +153,62 @@ namespace PvDotNet
             }
 
             return PvResultCode.OK;
+        }
+
+        /// <summary>
+        /// Runs the FileOperationSelector's operation on the selected file: opening starts at its first byte, a
+        /// read or write moves FileAccessLength bytes between the file and FileAccessBuffer and advances the
+        /// offset; only an open file is read or written, and only when opened for writing is it written.
+        /// </summary>
+        private unsafe void FileOperation()
+        {
+            var selector = Features.GetEnum("FileSelector").ValueInt;
+            var opened = Features.GetEnum("FileStatus").ValueInt == 1;
+            var offset = Features.GetInteger("FileAccessOffset");
+            var length = (int)Features.GetInteger("FileAccessLength").Value;
+            if (!_files.TryGetValue(selector, out var file))
+            {
+                _files[selector] = file = new List<byte>();
+            }
+
+            var done = true;
+            var buffer = new byte[FileAccessMax];
+            switch (Features.GetEnum("FileOperationSelector").ValueInt)
+            {
+                case 0:
+                    Features.GetEnum("FileStatus").ValueInt = 1;
+                    offset.Value = 0;
+                    break;
+                case 1:
+                    Features.GetEnum("FileStatus").ValueInt = 0;
+                    break;
+                case 2 when opened:
+                    var count = Math.Min(length, file.Count - (int)offset.Value);
+                    file.CopyTo((int)offset.Value, buffer, 0, count);
+                    fixed (byte* data = buffer)
+                    {
+                        Features.GetRegister("FileAccessBuffer").Set(data, FileAccessMax);
+                    }
+
+                    offset.Value += count;
+                    break;
+                case 3 when opened && Features.GetEnum("FileOpenMode").ValueInt == 1:
+                    fixed (byte* data = buffer)
+                    {
+                        Features.GetRegister("FileAccessBuffer").Get(data, FileAccessMax);
+                    }
+
+                    file.RemoveRange((int)offset.Value, Math.Min(length, file.Count - (int)offset.Value));
+                    file.InsertRange((int)offset.Value, buffer.Take(length));
+                    offset.Value += length;
+                    break;
+                default:
+                    done = false;
+                    break;
+            }
+
+            Features.GetInteger("FileSize").Value = file.Count;
+            Features.GetEnum("FileOperationStatus").ValueInt = done ? 0 : 1;
         }
 
         internal static long ToNumber(string address)

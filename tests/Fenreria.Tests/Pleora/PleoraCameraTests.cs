@@ -96,8 +96,8 @@ namespace Fenreria.Tests.Pleora
             Assert.False(new PleoraResult(refused.Result).OK);
             Assert.Contains("Width", refused.Message);
             // A parameter that the camera lacks.
-            var missing = Assert.Throws<ArgumentException>(() => source.UseFloatParameter("ExposureTime", p => p.Value = 1));
-            Assert.Equal("ExposureTime", missing.ParamName);
+            var missing = Assert.Throws<ArgumentException>(() => source.UseFloatParameter("DeviceTemperature", p => p.Value = 1));
+            Assert.Equal("DeviceTemperature", missing.ParamName);
         }
     }
 }
