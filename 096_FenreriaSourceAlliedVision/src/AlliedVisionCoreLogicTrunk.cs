@@ -18,24 +18,24 @@ namespace Fenreria.Source.AlliedVision
 			if (_interfaceDict.ContainsKey(interfaceX)) return base.GetInterfaceX(interfaceX);
 
 			//Add interfaces (maybe)
-			if (interfaceX == RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() || interfaceX == RawDataSourceInterfaces.REFRESH_RAW_DATA_SOURCE.ToString() || interfaceX == RawDataSourceInterfaces.CONNECT_TO_CAMERA_BY_INDEX.ToString())
+			if (interfaceX == RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() || interfaceX == RawDataSourceInterfaces.RAW_CAPTURE.ToString() || interfaceX == RawDataSourceInterfaces.LICENSING.ToString())
 			{
 				// One AlliedVisionRawDataSource instance is registered under both
-				// REFRESH_RAW_DATA_SOURCE and CONNECT_TO_CAMERA_BY_INDEX, so both names resolve to
+				// RAW_CAPTURE and LICENSING, so both names resolve to
 				// the same object.
 				var realPleoraRawDataSourceIntf = new AlliedVisionRawDataSource(this);
-				AddInterfaceX(RawDataSourceInterfaces.REFRESH_RAW_DATA_SOURCE.ToString(), realPleoraRawDataSourceIntf);
-				AddInterfaceX(RawDataSourceInterfaces.CONNECT_TO_CAMERA_BY_INDEX.ToString(), realPleoraRawDataSourceIntf);
+				AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), realPleoraRawDataSourceIntf);
+				AddInterfaceX(RawDataSourceInterfaces.LICENSING.ToString(), realPleoraRawDataSourceIntf);
 			}
 
-			// The EGB constructor looks up RAW_DATA_SOURCE and CAMERA_MODEL_NUMBER through this
+			// The EGB constructor looks up RAW_DATA_SOURCE and MODEL_NUMBER through this
 			// trunk, so those must already resolve when EGB is first requested.
 			if (interfaceX == RawDataSourceInterfaces.EGB.ToString())
 			{
 				AddInterfaceX(interfaceX, new AlliedVisionEGB(this));
 			}
 
-			if (interfaceX == RawDataSourceInterfaces.BITS_PER_PIXEL.ToString())
+			if (interfaceX == RawDataSourceInterfaces.BITSPERPIXEL.ToString())
 			{
 				AddInterfaceX(interfaceX, new AlliedVisionBitsPerPixel(this));
 			}
@@ -47,13 +47,13 @@ namespace Fenreria.Source.AlliedVision
 
 			// The frame rate constructor also requests EGB, which creates EGB first if it is not
 			// yet registered.
-			if (interfaceX == RawDataSourceInterfaces.FRAME_RATE.ToString())
+			if (interfaceX == RawDataSourceInterfaces.FRAMERATE.ToString())
 			{
 				AddInterfaceX(interfaceX, new AlliedVisionFrameRate(this));
 			}
 
-			if (interfaceX == RawDataSourceInterfaces.GREENJET_BADPIXELCORRECTION.ToString() ||
-				interfaceX == RawDataSourceInterfaces.NORMAL_SETTINGS_BADPIXELCORRECTION.ToString())
+			if (interfaceX == RawDataSourceInterfaces.FACTORY_BAD_PIXEL_CORRECTION.ToString() ||
+				interfaceX == RawDataSourceInterfaces.BAD_PIXEL_CORRECTION.ToString())
 			{
 				AddInterfaceX(interfaceX, new AlliedVisionBadPixelCorrection(this));
 			}
@@ -75,8 +75,8 @@ namespace Fenreria.Source.AlliedVision
 			var myState = base.GetState();
 			myState.Add(AlliedVisionCoreLogicTrunkState.TRIGGER.ToString(), (GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPersistent)?.GetState());
 			myState.Add(AlliedVisionCoreLogicTrunkState.EGB.ToString(), (GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IPersistent)?.GetState());
-			myState.Add(AlliedVisionCoreLogicTrunkState.BITSPERPIXEL.ToString(), (GetInterfaceX(RawDataSourceInterfaces.BITS_PER_PIXEL.ToString()) as IPersistent)?.GetState());
-			myState.Add(AlliedVisionCoreLogicTrunkState.FRAMERATE.ToString(), (GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as IPersistent)?.GetState());
+			myState.Add(AlliedVisionCoreLogicTrunkState.BITSPERPIXEL.ToString(), (GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IPersistent)?.GetState());
+			myState.Add(AlliedVisionCoreLogicTrunkState.FRAMERATE.ToString(), (GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IPersistent)?.GetState());
 			myState.Add(AlliedVisionCoreLogicTrunkState.RAW_DATA_SOURCE.ToString(), (GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPersistent)?.GetState());
 			return myState;
 		}
@@ -94,8 +94,8 @@ namespace Fenreria.Source.AlliedVision
 
 			(GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)state[AlliedVisionCoreLogicTrunkState.TRIGGER.ToString()]);
 			(GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)state[AlliedVisionCoreLogicTrunkState.EGB.ToString()]);
-			(GetInterfaceX(RawDataSourceInterfaces.BITS_PER_PIXEL.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)state[AlliedVisionCoreLogicTrunkState.BITSPERPIXEL.ToString()]);
-			(GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)state[AlliedVisionCoreLogicTrunkState.FRAMERATE.ToString()]);
+			(GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)state[AlliedVisionCoreLogicTrunkState.BITSPERPIXEL.ToString()]);
+			(GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)state[AlliedVisionCoreLogicTrunkState.FRAMERATE.ToString()]);
 			(GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPersistent)?.SetState((IPersistentStateDictionary)state[AlliedVisionCoreLogicTrunkState.RAW_DATA_SOURCE.ToString()]);
 		}
 	}

@@ -32,7 +32,7 @@ namespace Fenreria.Source.AlliedVision
 				throw new ArgumentNullException("alliedVisionCoreLogicTrunk missing IPleoraRawDataSource");
 
 			// The model number decides every range below; 1201 selects a different set of limits.
-			_modelNumber = (int)alliedVisionCoreLogicTrunk.GetInterfaceX(AlliedVisionInterfaces.CAMERA_MODEL_NUMBER.ToString());
+			_modelNumber = (int)alliedVisionCoreLogicTrunk.GetInterfaceX(AlliedVisionInterfaces.MODEL_NUMBER.ToString());
 
 			InitEGBValues();
 		}
@@ -211,7 +211,7 @@ namespace Fenreria.Source.AlliedVision
 			{
 				[EGBState.EXPOSURE.ToString()] = Exposure,
 				[EGBState.GAIN.ToString()] = Gain,
-				[EGBState.BLACKLEVEL.ToString()] = Blacklevel
+				[EGBState.BLACK_LEVEL.ToString()] = Blacklevel
 			};
 		}
 
@@ -227,7 +227,7 @@ namespace Fenreria.Source.AlliedVision
 			// The stored gain is cast to double even though GetState wrote the value of the double
 			// Gain property.
 			if (nodes.ContainsKey(EGBState.GAIN.ToString())) Gain = (double)nodes[EGBState.GAIN.ToString()];
-			if (nodes.ContainsKey(EGBState.BLACKLEVEL.ToString())) Blacklevel = (int)nodes[EGBState.BLACKLEVEL.ToString()];
+			if (nodes.ContainsKey(EGBState.BLACK_LEVEL.ToString())) Blacklevel = (int)nodes[EGBState.BLACK_LEVEL.ToString()];
 		}
 	}
 }

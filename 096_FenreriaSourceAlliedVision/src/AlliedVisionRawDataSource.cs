@@ -47,7 +47,7 @@ namespace Fenreria.Source.AlliedVision
 
             // Any source name without "1201" is treated as the high-resolution model.
             _modelNumber = dsInfo.DataSourceName.Contains("1201") ? LOW_RES_MODEL : HIGH_RES_MODEL;
-            _dsTrunk.AddInterfaceX(AlliedVisionInterfaces.ALLIEDVISION_INFO.ToString(), _modelNumber);
+            _dsTrunk.AddInterfaceX(AlliedVisionInterfaces.MODEL_NUMBER.ToString(), _modelNumber);
 
             if (_modelNumber == LOW_RES_MODEL)
             {
@@ -118,7 +118,7 @@ namespace Fenreria.Source.AlliedVision
 
             // Correction applies only to unsigned-integer data on the affected firmware.
             _applyTemperatureCorrection =
-                (beamstarPixelFormat == DataEncoding.UNSIGNED_INT && _firmwareVersionNeedsTempAdj);
+                (beamstarPixelFormat == DataEncoding.Mono16 && _firmwareVersionNeedsTempAdj);
 
             _currentFormat = new RawFrame(width, height, beamstarPixelFormat, 1, 1);
             // Pixel pitch is 30 µm on the 1201 model and 15 µm otherwise; the same value is also

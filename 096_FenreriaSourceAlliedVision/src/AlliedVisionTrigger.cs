@@ -99,7 +99,7 @@ namespace Fenreria.Source.AlliedVision
 
         public TriggerPolarity TriggerInPolarity
         {
-            get { return TriggerPolarity.TRIGGER_POLARITY_POSITIVE; }
+            get { return TriggerPolarity.Positive; }
             // Polarity is fixed at positive, so assignments are ignored.
             set { return; }
         }
@@ -152,11 +152,11 @@ namespace Fenreria.Source.AlliedVision
             {
                 return;
             }
-            if (nodes.ContainsKey(TriggerState.TRIGGER_IN_ENABLED.ToString()))
+            if (nodes.ContainsKey(TriggerState.TRIGGER_IN.ToString()))
             {
                 // Trigger-in is restored before the delay, so the delay change notifies listeners
                 // when trigger-in is on.
-                TriggerIn = (bool)nodes[TriggerState.TRIGGER_IN_ENABLED.ToString()];
+                TriggerIn = (bool)nodes[TriggerState.TRIGGER_IN.ToString()];
             }
 
             if (nodes.ContainsKey(TriggerState.TRIGGER_IN_DELAY.ToString()))
@@ -171,7 +171,7 @@ namespace Fenreria.Source.AlliedVision
         public IPersistentStateDictionary GetState()
         {
             IPersistentStateDictionary node = new PersistentStateDictionary();
-            node[TriggerState.TRIGGER_IN_ENABLED.ToString()] = TriggerIn;
+            node[TriggerState.TRIGGER_IN.ToString()] = TriggerIn;
             node[TriggerState.TRIGGER_IN_DELAY.ToString()] = TriggerInDelay;
             return node;
         }

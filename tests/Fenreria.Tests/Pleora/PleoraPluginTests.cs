@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.Pleora;
+using Fenreria.Interfaces.RawDataSource;
+using Fenreria.Interfaces.RawDataSource.Config;
+using Fenreria.Remoting;
+using Fenreria.Shared;
+using Fenreria.TreePattern.Interfaces;
+using Xunit;
+
+namespace Fenreria.Tests.Pleora
+{
+    /// <summary>
+    /// The camera plug-ins on the GigE camera core, each found by the data server's enumeration while the
+    /// PvDotNet stand-in presents its camera, then loaded and connected as the data server's provider does.
+    /// </summary>
+    public sealed class PleoraPluginTests : IDisposable
+    {
+        private static readonly string[] Settings = { "PVDOTNET_VENDOR", "PVDOTNET_MODEL", "PVDOTNET_SERIAL" };
+        private static readonly string[] Plugins = { "Fenreria.Source.AlliedVision.dll" };
+        private readonly Fenreria.DataServer.DataServer _server = new Fenreria.DataServer.DataServer(new ManualResetEventSlim(), new ConsoleChannel(), ChannelBuilder.Default);
+        private ICoreLogicTrunk _trunk;
+
+        public void Dispose()
+        {
+            (_trunk?.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IRawDataSource)?.Disconnect();
+            (_trunk as IDisposable)?.Dispose();
+            _server.Dispose();
+            foreach (var setting in Settings)
+            {
+                Environment.SetEnvironmentVariable(setting, null);
+            }
+        }
+
+        [Fact]
+        public void AlliedVision_TakesTheCameraAndCountsItsBitsPerPixelFromThePixelFormat()
+        {
+            var source = Connect("Allied Vision Technologies", "Goldeye G-008", "AV0012345", "Fenreria.Source.AlliedVision.dll");
+            Assert.Equal("SP1201", source.DataSourceInfo.ModelNumber);
+
+            source.UseEnumParameter("PixelFormat", p => p.Value = 0x01100025);
+            var bitsPerPixel = (IBitsPerPixel)_trunk.GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString());
+            Assert.Equal(14, bitsPerPixel.BitsPerPixel);
+        }
+
+        [Fact]
+        public void UnrecognisedModel_IsTakenByNoPlugin()
+        {
+            Present("Stand-in", "GigE camera", "100001");
+
+            Assert.Empty(Plugins.SelectMany(plugin => _server.EnumerateParentDll(Beside(plugin))));
+        }
+
+        private void Present(string vendor, string model, string serial)
+        {
+            Environment.SetEnvironmentVariable("PVDOTNET_VENDOR", vendor);
+            Environment.SetEnvironmentVariable("PVDOTNET_MODEL", model);
+            Environment.SetEnvironmentVariable("PVDOTNET_SERIAL", serial);
+        }
+
+        /// <summary>
+        /// Enumerates the plug-in with the stand-in presenting that camera, and connects the raw data source of
+        /// the trunk that the found source's file names, created as the provider (014) creates it.
+        /// </summary>
+        private IPleoraRawDataSource Connect(string vendor, string model, string serial, string plugin)
+        {
+            Present(vendor, model, serial);
+            var info = Assert.Single(_server.EnumerateParentDll(Beside(plugin)));
+            Assert.Equal(plugin, info.FileName);
+
+            var assembly = Assembly.LoadFrom(Beside(info.FileName).FullName);
+            _trunk = (ICoreLogicTrunk)assembly.CreateInstance(assembly.GetCustomAttribute<NamedObjectAttribute>().ObjectName);
+            var source = (IPleoraRawDataSource)_trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
+            Assert.True(source.Connect(info));
+            return source;
+        }
+
+        private static FileInfo Beside(string plugin)
+        {
+            return new FileInfo(Path.Combine(Path.GetDirectoryName(typeof(Fenreria.DataServer.DataServer).Assembly.Location), plugin));
+        }
+    }
+}
