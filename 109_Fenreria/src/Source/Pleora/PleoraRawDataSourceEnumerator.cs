@@ -90,6 +90,11 @@ namespace Fenreria.Source.Pleora {
                             IDSInfo alliedVisionInfo = KnownDataSources.CreateAlliedVisionDataSource(nameModel, connectionId, devInfo.SerialNumber.Substring(devInfo.SerialNumber.Length - 5));
                             ret.Add(alliedVisionInfo);
                         }
+                        //Elreno
+                        if (devInfo.VendorName.ToLower().Contains("elreno")) {
+                            logger?.Debug("Found elreno with id " + devInfo.ConnectionID + ", model name '" + devInfo.ModelName + "', serial " + devInfo.SerialNumber);
+                            ret.Add(KnownDataSources.CreateElrenoDataSource(devInfo.ModelName, connectionId, devInfo.SerialNumber));
+                        }
                         //PyroCam
                         if (devInfo.ModelName.ToLower().Contains("pyrocam")) {    
                             logger?.Debug(devInfo.isPvDeviceInfoU3V ? "Found pyrocam U3V with id " + devInfo.ConnectionID + ", model name '" + devInfo.ModelName + "', model '" + devInfo.Model + "', serial " + devInfo.SerialNumber : "Found pyrocam GEV with id " + devInfo.ConnectionID + ", model name '" + devInfo.ModelName + "', model '" + devInfo.Model + "', serial " +
