@@ -1,6 +1,7 @@
 // Stand-in for PvDotNet's devices and their serial ports (the SDK is not served): a connection to the
 // stand-in camera (StandInCamera) that reaches its parameters, lets it stream, and sets its address.
 using System;
+using System.Collections.Generic;
 
 namespace PvDotNet
 {
@@ -107,12 +108,14 @@ namespace PvDotNet
     }
 
     /// <summary>
-    /// A serial port of the camera. The stand-in camera takes what is written and answers nothing, so a
-    /// read times out: the cameras' own serial protocols are not modelled.
+    /// A serial port of the camera: what is written goes to the stand-in camera (StandInCamera.Answer), and
+    /// its answers wait to be read; a read with no answer waiting times out.
     /// </summary>
     public sealed class PvDeviceSerialPort : IDisposable
     {
+        private readonly Queue<byte[]> _answers = new Queue<byte[]>();
         private PvDevice _device;
+        private PvDeviceSerial _port;
 
         public bool IsOpened => _device != null;
 
@@ -122,37 +125,48 @@ namespace PvDotNet
         {
             device.Connected();
             _device = device;
+            _port = port;
         }
 
         public void Close()
         {
             _device = null;
+            _answers.Clear();
         }
 
-        public void FlushRxBuffer() => Opened();
+        public void FlushRxBuffer()
+        {
+            Opened();
+            _answers.Clear();
+        }
 
         public uint Write(byte[] bytes)
         {
-            Opened();
+            var answer = Opened().Answer(_port, bytes);
+            if (answer != null)
+            {
+                _answers.Enqueue(answer);
+            }
+
             return (uint)bytes.Length;
         }
 
         public byte[] Read(uint timeout)
         {
             Opened();
-            throw new PvException(PvResultCode.TIMEOUT, $"Nothing was received within {timeout} ms");
+            return _answers.Count > 0 ? _answers.Dequeue() : throw new PvException(PvResultCode.TIMEOUT, $"Nothing was received within {timeout} ms");
         }
 
         public void Dispose() => Close();
 
-        private void Opened()
+        private StandInCamera Opened()
         {
             if (_device == null)
             {
                 throw new PvException(PvResultCode.STATE_ERROR, "The serial port is not open");
             }
 
-            _device.Connected();
+            return _device.Connected();
         }
     }
 }

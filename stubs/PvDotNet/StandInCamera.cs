@@ -3,7 +3,8 @@
 // PVDOTNET_SERIAL, its first address from PVDOTNET_ADDRESS (README); they are read each time the SDK looks
 // for devices, so that a test can present each camera kind in turn. Its parameters, the core's (108, 109) and
 // those that the camera plug-ins read, are held as set; its files are read and written through the file access
-// parameters; while it acquires, each frame is a ramp of the size and bit depth that they set.
+// parameters, and its registers through the register commands of its serial port (Answer); while it acquires,
+// each frame is a ramp of the size and bit depth that they set.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -66,10 +67,31 @@ namespace PvDotNet
                 new PvGenInteger("FileSize", 0, 0, int.MaxValue, 1),
                 new PvGenInteger("FileAccessOffset", 0, 0, int.MaxValue, 1),
                 new PvGenInteger("FileAccessLength", FileAccessMax, 1, FileAccessMax, 1),
-                new PvGenRegister("FileAccessBuffer", FileAccessMax));
+                new PvGenRegister("FileAccessBuffer", FileAccessMax),
+                // 099: Elreno.
+                Numbered("LineSelector", 0, 0, 9),
+                new PvGenInteger("TimerDurationRaw", 0, 0, 65535, 1),
+                new PvGenInteger("TimerDelayRaw", 0, 0, 65535, 1),
+                Numbered("TimerTriggerSource", 0, 0, 1),
+                new PvGenInteger("TimerGranularityFactor", 1, 1, 1023, 1),
+                Numbered("PLC_Q0_Variable0", 0, 0, 2),
+                Numbered("PLC_I0", 0, 0, 11),
+                new PvGenBoolean("LineInverter", false),
+                Numbered("BinningMode", 1, 1, 2, 3, 4),
+                new PvGenInteger("WidthMax", 2048, 2048, 2048, 1),
+                new PvGenInteger("HeightMax", 2048, 2048, 2048, 1),
+                new PvGenInteger("OffsetX", 0, 0, 2047, 1),
+                new PvGenInteger("OffsetY", 0, 0, 2047, 1),
+                Numbered("ExposureMode", 1, 1, 2, 3, 4),
+                new PvGenInteger("ExposureTimeRaw", 1250, 1, 2778, 1),
+                new PvGenInteger("GainRaw", 0, 0, 1023, 1),
+                new PvGenInteger("BlackLevelRaw", 0, 0, 255, 1));
         }
 
         private const int FileAccessMax = 512;
+        private const byte Ack = 0x06;
+        private readonly Dictionary<uint, byte> _registers = new Dictionary<uint, byte>();
+        private uint? _writeAddress;
         private readonly Dictionary<long, List<byte>> _files = new Dictionary<long, List<byte>>();
 
         internal string Vendor { get; }
@@ -209,6 +231,57 @@ namespace PvDotNet
 
             Features.GetInteger("FileSize").Value = file.Count;
             Features.GetEnum("FileOperationStatus").ValueInt = done ? 0 : 1;
+        }
+
+        /// <summary>
+        /// Answers what is written to one of its serial ports, or null while it waits for more. On the main port
+        /// its IP engine takes register commands: 'R' and a 16 bit address answers the command, the byte there
+        /// and an ACK (0x06); 'r', a 32 bit address and a 32 bit count answers an ACK and the bytes from there;
+        /// 'W' and a 16 bit address, or 'w', a 32 bit address and a count, take the next write as the bytes
+        /// from there and answer an ACK. Registers never written hold 0.
+        /// </summary>
+        internal byte[] Answer(PvDeviceSerial port, byte[] bytes)
+        {
+            lock (_registers)
+            {
+                if (_writeAddress.HasValue)
+                {
+                    for (var i = 0; i < bytes.Length; i++)
+                    {
+                        _registers[_writeAddress.Value + (uint)i] = bytes[i];
+                    }
+
+                    _writeAddress = null;
+                    return new byte[] { Ack };
+                }
+
+                switch ((char)bytes[0])
+                {
+                    case 'R' when bytes.Length == 3:
+                        return new[] { bytes[0], bytes[1], bytes[2], Register((uint)(bytes[1] << 8 | bytes[2])), Ack };
+                    case 'r' when bytes.Length == 9:
+                        var address = BigEndian(bytes, 1);
+                        return new[] { Ack }.Concat(Enumerable.Range(0, (int)BigEndian(bytes, 5)).Select(i => Register(address + (uint)i))).ToArray();
+                    case 'W' when bytes.Length == 6:
+                        _writeAddress = (uint)(bytes[1] << 8 | bytes[2]);
+                        return null;
+                    case 'w' when bytes.Length == 9:
+                        _writeAddress = BigEndian(bytes, 1);
+                        return null;
+                    default:
+                        return null;
+                }
+            }
+        }
+
+        private byte Register(uint address) => _registers.TryGetValue(address, out var value) ? value : (byte)0;
+
+        private static uint BigEndian(byte[] bytes, int index) => (uint)(bytes[index] << 24 | bytes[index + 1] << 16 | bytes[index + 2] << 8 | bytes[index + 3]);
+
+        /// <summary> An enumeration whose entries are named by their values. </summary>
+        private static PvGenEnum Numbered(string name, long value, params long[] values)
+        {
+            return new PvGenEnum(name, value, values.Select(v => new PvGenEnumEntry(v.ToString(), v)).ToArray());
         }
 
         internal static long ToNumber(string address)
