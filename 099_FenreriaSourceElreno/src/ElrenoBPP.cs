@@ -40,7 +40,7 @@ namespace Fenreria.Source.Elreno
                 throw new ArgumentNullException("trunk");
             }
 
-            _ds = (IPleoraRawDataSource)trunk.GetInterfaceX(RawDataSourceInterfaces.IRAWDATASOURCE.ToString());
+            _ds = (IPleoraRawDataSource)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
             _bppToEnum[8] = 0x01080001;
             _bppToEnum[10] = 0x01100003;

@@ -34,7 +34,7 @@ namespace Fenreria.Source.Elreno
                 throw new ArgumentException("ElrenoBadPixelCorrection received a null trunk");
             }
 
-            _serialPort = (IPleoraSerialPortIPEngine)trunk.GetInterfaceX(PleoraInterfaces.IPLEORA_SERIALPORT_IPENGINE.ToString());
+            _serialPort = (IPleoraSerialPortIPEngine)trunk.GetInterfaceX(PleoraInterfaces.SERIAL_PORT.ToString());
             if (_serialPort == null)
             {
                 throw new InvalidOperationException("GeivicamBadPixelCorrection was unable to find IPleoraSerialPortIPEngine in the trunk");

@@ -28,7 +28,7 @@ namespace Fenreria.Source.Elreno
                 throw new ArgumentNullException("trunk");
             }
 
-            _ds = (IPleoraRawDataSource)trunk.GetInterfaceX(RawDataSourceInterfaces.IRAWDATASOURCE.ToString());
+            _ds = (IPleoraRawDataSource)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
             if (_ds == null)
             {
                 throw new InvalidOperationException("No raw data source found in the trunk");

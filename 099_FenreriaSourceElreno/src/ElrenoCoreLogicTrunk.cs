@@ -14,8 +14,8 @@ namespace Fenreria.Source.Elreno
 
         public override object GetInterfaceX(string interfaceX)
         {
-            // Gain is never offered for this camera.
-            if (interfaceX == RawDataSourceInterfaces.IGAIN.ToString())
+            // Gain correction is never offered for this camera.
+            if (interfaceX == RawDataSourceInterfaces.GAIN_CORRECTION.ToString())
             {
                 return null;
             }
@@ -25,40 +25,40 @@ namespace Fenreria.Source.Elreno
                 return base.GetInterfaceX(interfaceX);
             }
 
-            if (interfaceX == RawDataSourceInterfaces.IRAWDATASOURCE.ToString() ||
-                interfaceX == RawDataSourceInterfaces.IFRAMEPROCESS.ToString() ||
-                interfaceX == RawDataSourceInterfaces.ICAMERAACQUISITION.ToString())
+            if (interfaceX == RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ||
+                interfaceX == RawDataSourceInterfaces.RAW_CAPTURE.ToString() ||
+                interfaceX == RawDataSourceInterfaces.LICENSING.ToString())
             {
-                // One data source object serves both frame processing and acquisition; the raw
-                // data source key is presumably filled by the base call below.
+                // One data source object serves as the capture and the licensing as well; the raw
+                // data source key is filled by its constructor.
                 var rds = new ElrenoRawDataSource(this);
-                AddInterfaceX(RawDataSourceInterfaces.IFRAMEPROCESS.ToString(), rds);
-                AddInterfaceX(RawDataSourceInterfaces.ICAMERAACQUISITION.ToString(), rds);
+                AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rds);
+                AddInterfaceX(RawDataSourceInterfaces.LICENSING.ToString(), rds);
             }
-            if (interfaceX == RawDataSourceInterfaces.IPLEORA_SERIALPORT_IPENGINE.ToString())
+            if (interfaceX == RawDataSourceInterfaces.EGB.ToString())
             {
                 AddInterfaceX(interfaceX, new ElrenoEGB(this));
             }
-            if (interfaceX == RawDataSourceInterfaces.IBITSPERPIXEL.ToString())
+            if (interfaceX == RawDataSourceInterfaces.BITSPERPIXEL.ToString())
             {
                 AddInterfaceX(interfaceX, new ElrenoBPP(this));
             }
-            if (interfaceX == RawDataSourceInterfaces.ITRIGGER1394.ToString())
+            if (interfaceX == RawDataSourceInterfaces.TRIGGER.ToString())
             {
                 AddInterfaceX(interfaceX, new ElrenoTrigger(this));
             }
-            if (interfaceX == RawDataSourceInterfaces.IFRAMERATE.ToString())
+            if (interfaceX == RawDataSourceInterfaces.FRAMERATE.ToString())
             {
                 AddInterfaceX(interfaceX, new ElrenoFrameRate(this));
             }
-            if (interfaceX == RawDataSourceInterfaces.IBINNING.ToString())
+            if (interfaceX == RawDataSourceInterfaces.BINNING.ToString())
             {
                 AddInterfaceX(interfaceX, new ElrenoBinning(this));
             }
             // Both keys create their own bad-pixel object, so the two lookups can return different
             // instances.
-            if (interfaceX == RawDataSourceInterfaces.IEZBPC.ToString() ||
-                interfaceX == RawDataSourceInterfaces.IBADPIXELCORRECTION.ToString())
+            if (interfaceX == RawDataSourceInterfaces.FACTORY_BAD_PIXEL_CORRECTION.ToString() ||
+                interfaceX == RawDataSourceInterfaces.BAD_PIXEL_CORRECTION.ToString())
             {
                 AddInterfaceX(interfaceX, new ElrenoBadPixelCorrection(this));
             }
@@ -83,23 +83,23 @@ namespace Fenreria.Source.Elreno
 
             // first EGB
             var node = (IPersistentStateDictionary)nodes[ElrenoCoreLogicTrunkState.EGB.ToString()];
-            (GetInterfaceX(RawDataSourceInterfaces.IPLEORA_SERIALPORT_IPENGINE.ToString()) as IPersistent).SetState(node);
+            (GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IPersistent).SetState(node);
 
             // set the bit per pixel
             node = (IPersistentStateDictionary)nodes[ElrenoCoreLogicTrunkState.BPP.ToString()];
-            (GetInterfaceX(RawDataSourceInterfaces.IBITSPERPIXEL.ToString()) as IPersistent).SetState(node);
+            (GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IPersistent).SetState(node);
 
             // set the frame rate
             node = (IPersistentStateDictionary)nodes[ElrenoCoreLogicTrunkState.FRAMERATE.ToString()];
-            (GetInterfaceX(RawDataSourceInterfaces.IFRAMERATE.ToString()) as IPersistent).SetState(node);
+            (GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IPersistent).SetState(node);
 
             // Every key is indexed directly, so a saved state missing one of these nodes fails
             // here.
             node = (IPersistentStateDictionary)nodes[ElrenoCoreLogicTrunkState.RAWDATASOURCE.ToString()];
-            (GetInterfaceX(RawDataSourceInterfaces.IRAWDATASOURCE.ToString()) as IPersistent).SetState(node);
+            (GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPersistent).SetState(node);
 
             node = (IPersistentStateDictionary)nodes[ElrenoCoreLogicTrunkState.TRIGGER.ToString()];
-            (GetInterfaceX(RawDataSourceInterfaces.ITRIGGER1394.ToString()) as IPersistent).SetState(node);
+            (GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPersistent).SetState(node);
 
             base.SetState(nodes);
         }
@@ -108,7 +108,7 @@ namespace Fenreria.Source.Elreno
         {
             var state = new PersistentStateDictionary();
 
-            var pleoraCamera = GetInterfaceX(RawDataSourceInterfaces.IRAWDATASOURCE.ToString()) as IRawDataSource;
+            var pleoraCamera = GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
             // When offline the state is empty, which the restore path would not accept because it
             // needs every key.
             if (!pleoraCamera.IsOnline)
@@ -119,12 +119,12 @@ namespace Fenreria.Source.Elreno
 
             // trigger needs to happen first
             state[ElrenoCoreLogicTrunkState.TRIGGER.ToString()] =
-                (GetInterfaceX(RawDataSourceInterfaces.ITRIGGER1394.ToString()) as IPersistent).GetState();
-            state[ElrenoCoreLogicTrunkState.EGB.ToString()] = (GetInterfaceX(RawDataSourceInterfaces.IPLEORA_SERIALPORT_IPENGINE.ToString()) as IPersistent).GetState();
-            state[ElrenoCoreLogicTrunkState.FRAMERATE.ToString()] = (GetInterfaceX(RawDataSourceInterfaces.IFRAMERATE.ToString()) as IPersistent).GetState();
+                (GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPersistent).GetState();
+            state[ElrenoCoreLogicTrunkState.EGB.ToString()] = (GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IPersistent).GetState();
+            state[ElrenoCoreLogicTrunkState.FRAMERATE.ToString()] = (GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IPersistent).GetState();
             // Trigger state is taken a second time here and replaces the entry stored first.
-            state[ElrenoCoreLogicTrunkState.TRIGGER.ToString()] = (GetInterfaceX(RawDataSourceInterfaces.ITRIGGER1394.ToString()) as IPersistent).GetState();
-            state[ElrenoCoreLogicTrunkState.BPP.ToString()] = (GetInterfaceX(RawDataSourceInterfaces.IBITSPERPIXEL.ToString()) as IPersistent).GetState();
+            state[ElrenoCoreLogicTrunkState.TRIGGER.ToString()] = (GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPersistent).GetState();
+            state[ElrenoCoreLogicTrunkState.BPP.ToString()] = (GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IPersistent).GetState();
             state[ElrenoCoreLogicTrunkState.RAWDATASOURCE.ToString()] = (pleoraCamera as IPersistent).GetState();
 
             var baseState = base.GetState();

@@ -19,7 +19,7 @@ namespace Fenreria.Source.Elreno
   /// camera"; the getters read the device lazily the first time they are asked while it is
   /// connected.
   /// </summary>
-  public class ElrenoEGB : SingletonRefObject, IEGB
+  public class ElrenoEGB : SingletonRefObject, IEGB, ISupportServerChange, IPersistent
   {
     private const double DBMIN = 5.3;
     private const double GAINSHIFT = 7.505;
@@ -49,15 +49,15 @@ namespace Fenreria.Source.Elreno
         // an entry and lookups in GetExposureRange never miss.
         switch (ndx)
         {
-          case PleoraBinningModes.Binning2x2:
+          case PleoraBinningModes.BINNING_2X2:
             _incrs[ndx] = 0.051625;
             _maxIntExposure[ndx] = 633;
             break;
-          case PleoraBinningModes.Binning3x3:
+          case PleoraBinningModes.BINNING_3X3:
             _incrs[ndx] = 0.055225;
             _maxIntExposure[ndx] = 427;
             break;
-          case PleoraBinningModes.Binning4x4:
+          case PleoraBinningModes.BINNING_4X4:
             _incrs[ndx] = 0.058825;
             _maxIntExposure[ndx] = 324;
             break;
@@ -116,7 +116,7 @@ namespace Fenreria.Source.Elreno
       {
         if (_pleoraRawDataSource == null)
         {
-          _pleoraRawDataSource = (IPleoraRawDataSource)_rawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.PLEORA_RawDataSource.ToString());
+          _pleoraRawDataSource = (IPleoraRawDataSource)_rawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
         }
         if (_pleoraRawDataSource == null)
         {
@@ -206,17 +206,17 @@ namespace Fenreria.Source.Elreno
         throw new InvalidOperationException("Exposure range is dependent on binning");
       }
 
-      PleoraBinningModes pbm = PleoraBinningModes.Binning1x1;
+      PleoraBinningModes pbm = PleoraBinningModes.BINNING_1X1;
       switch (binning.Binning)
       {
         case "2x2":
-          pbm = PleoraBinningModes.Binning2x2;
+          pbm = PleoraBinningModes.BINNING_2X2;
           break;
         case "3x3":
-          pbm = PleoraBinningModes.Binning3x3;
+          pbm = PleoraBinningModes.BINNING_3X3;
           break;
         case "4x4":
-          pbm = PleoraBinningModes.Binning4x4;
+          pbm = PleoraBinningModes.BINNING_4X4;
           break;
       }
 

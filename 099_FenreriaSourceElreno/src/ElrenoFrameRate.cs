@@ -16,7 +16,7 @@ namespace Fenreria.Source.Elreno
   /// Offers 17 Hz always and 7.5 Hz only without binning or triggering; 7.5 Hz is reached by
   /// switching the exposure mode during a frame format change.
   /// </summary>
-  public class ElrenoFrameRate : SingletonRefObject, IFrameRate, IAmConcernedWithFormatChanges
+  public class ElrenoFrameRate : SingletonRefObject, IFrameRate, IAmConcernedWithFormatChanges, ISupportServerChange, IPersistent
   {
     private readonly IPleoraRawDataSource _ds;
     private double _frameRate;
@@ -30,7 +30,7 @@ namespace Fenreria.Source.Elreno
     public ElrenoFrameRate(ICoreLogicTrunk trunk)
     {
       _dsTrunk = trunk ?? throw new ArgumentNullException("trunk");
-      _ds = (IPleoraRawDataSource)trunk.GetInterfaceX(RawDataSourceInterfaces.PLEORA_RawDataSource.ToString());
+      _ds = (IPleoraRawDataSource)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
       if (_ds == null)
       {
         throw new InvalidOperationException("No raw data source found in the trunk");
@@ -110,12 +110,12 @@ namespace Fenreria.Source.Elreno
         {
           // 11 ReadOut Active pg 189: GigE Vision Device Setup Approach
           case true:
-            expMode.Value = (int)PleoraExposureModes.ExposureTimeRaw;
+            expMode.Value = (int)PleoraExposureModes.INTERNAL_TRIGGER;
             line.Value = 11;
             break;
           // no need to explicitly set Line0 10 = Exposure Active
           default:
-            expMode.Value = (int)PleoraExposureModes.Timed;
+            expMode.Value = (int)PleoraExposureModes.TIMED;
             line.Value = 0;
             break;
         }
@@ -134,11 +134,11 @@ namespace Fenreria.Source.Elreno
         // back to the maximum rate for the binning.
         double? framerate = _ds.UseEnumParameter("ExposureMode", expMode =>
         {
-          if (expMode.Value == (int)PleoraExposureModes.ExposureTimeRaw)
+          if (expMode.Value == (int)PleoraExposureModes.INTERNAL_TRIGGER)
           {
             return 7.5;
           }
-          else if (expMode.Value == (int)PleoraExposureModes.TriggerControlled && Math.Abs(_frameRate - 7.5) < double.Epsilon)
+          else if (expMode.Value == (int)PleoraExposureModes.TRIGGER_CONTROLLED && Math.Abs(_frameRate - 7.5) < double.Epsilon)
           {
             return _frameRate;
           }
@@ -183,13 +183,13 @@ namespace Fenreria.Source.Elreno
         {
           // In timed mode only a change to 7.5 goes ahead; in raw mode only a change away from
           // 7.5, so a request for the current mode returns early with no notice.
-          case (int)PleoraExposureModes.Timed:
+          case (int)PleoraExposureModes.TIMED:
             if (Math.Abs(value - 7.5) > double.Epsilon)
             {
               return;
             }
             break;
-          case (int)PleoraExposureModes.ExposureTimeRaw:
+          case (int)PleoraExposureModes.INTERNAL_TRIGGER:
             if (Math.Abs(value - 7.5) < double.Epsilon)
             {
               return;

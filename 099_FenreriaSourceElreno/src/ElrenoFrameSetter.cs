@@ -59,11 +59,11 @@ namespace Fenreria.Source.Elreno
                             // Binning and frame rate must be present in the trunk; without them
                             // the format cannot be applied, so this throws instead of returning
                             // false.
-                            var bin = (IBinning)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.IBinning.ToString());
+                            var bin = (IBinning)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString());
                             if (bin == null)
                                 throw new System.InvalidOperationException("Need to set the binning here");
                             
-                            var frameRate = (IFrameRate)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.IFrameRate.ToString());
+                            var frameRate = (IFrameRate)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
                             if (frameRate == null)
                                 throw new System.InvalidOperationException("May need to set the frame rate here");
                             
@@ -150,7 +150,7 @@ namespace Fenreria.Source.Elreno
         {
             _dsTrunk = trunk;
             // Every constructor needs a raw data source in the trunk and throws if there is none.
-            _dataSource = (IPleoraRawDataSource)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.IDataSource.ToString());
+            _dataSource = (IPleoraRawDataSource)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
             if (_dataSource == null)
                 throw new System.InvalidOperationException("No Raw Data Source was found in the trunk");
 

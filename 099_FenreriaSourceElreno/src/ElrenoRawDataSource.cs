@@ -44,7 +44,7 @@ namespace Fenreria.Source.Elreno
                 SetFrameFormatByName(frameFormatName);
 
                 //correct gain
-                var iEgb = (IEGB)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.IEGB2.ToString());
+                var iEgb = (IEGB)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString());
                 // A missing EGB object makes the whole connect throw, even though the camera is
                 // already configured.
                 if (iEgb == null)
@@ -79,7 +79,7 @@ namespace Fenreria.Source.Elreno
                 SetFrameFormatByName(frameFormatName);
 
                 //correct gain
-                var iEgb = (IEGB)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.IEGB2.ToString());
+                var iEgb = (IEGB)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString());
                 if (iEgb == null)
                     throw new System.InvalidOperationException("No EGB object found when connecting to the Elreno");
                 iEgb.Gain = 0.0;
@@ -195,11 +195,11 @@ namespace Fenreria.Source.Elreno
                 // ignored
             }
 
-            _currentFormat = new ElrenoFrameSetter(_dsTrunk, maxWidth, maxHeight, offsetX, offsetY, width, height, binningMode, binningMode, BinType.Average, TranslateBitEncoding(format));
+            _currentFormat = new ElrenoFrameSetter(_dsTrunk, maxWidth, maxHeight, offsetX, offsetY, width, height, binningMode, binningMode, BinType.Binning, TranslateBitEncoding(format));
 
             // The scale is copied from the new frame setter, so it is always 4.4 µm.
-            _xScale = _currentFormat.PixelScaleXum;
-            _yScale = _currentFormat.PixelScaleYum;
+            _xScale = ((IRawFrame)_currentFormat).PixelScaleXum;
+            _yScale = ((IRawFrame)_currentFormat).PixelScaleYum;
         }
 
         protected override char[] LicenseChars
@@ -215,7 +215,7 @@ namespace Fenreria.Source.Elreno
                 // The serial port interface is looked up once and then reused. If the trunk lacks
                 // it, the ReadChar call below throws.
                 if (_serialPort == null)
-                    _serialPort = (IPleoraSerialPortIPEngine)_dsTrunk.GetInterfaceX(PleoraInterfaces.IPleoraSerialPortIPEngine.ToString());
+                    _serialPort = (IPleoraSerialPortIPEngine)_dsTrunk.GetInterfaceX(PleoraInterfaces.SERIAL_PORT.ToString());
                
                 for (var i = 0; i < buffer.Length; i++)
                     buffer[i] = _serialPort.ReadChar((uint)(0xAF00 + i));

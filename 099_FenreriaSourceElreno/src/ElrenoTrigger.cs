@@ -8,7 +8,7 @@ using Fenreria.TreePattern;
 
 namespace Fenreria.Source.Elreno
 {
-    public class ElrenoTrigger : SingletonRefObject, ITrigger
+    public class ElrenoTrigger : SingletonRefObject, ITrigger, TreePattern.Interfaces.ISupportServerChange
     {
         #region Private data
         private readonly IPleoraRawDataSource _ds;
@@ -72,7 +72,7 @@ namespace Fenreria.Source.Elreno
                 if (!testSet) return;
 
                 var sgx = (TreePattern.Interfaces.ISupportGetInterfaceX)_dsTrunk;
-                var fr = (IFrameRate) sgx.GetInterfaceX(RawDataSourceInterfaces.FrameRate.ToString());
+                var fr = (IFrameRate) sgx.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
                 if (fr == null)
                     throw new InvalidOperationException("Trigger is unable to get FrameRate control");
                 var egb = (IEGB) sgx.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString());
@@ -122,7 +122,7 @@ namespace Fenreria.Source.Elreno
 
         public TriggerPolarity TriggerInPolarity
         {
-            get { return TriggerPolarity.NEGATIVE; }
+            get { return TriggerPolarity.Negative; }
             set {}
         }
 

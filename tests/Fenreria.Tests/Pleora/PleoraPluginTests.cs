@@ -21,7 +21,7 @@ namespace Fenreria.Tests.Pleora
     public sealed class PleoraPluginTests : IDisposable
     {
         private static readonly string[] Settings = { "PVDOTNET_VENDOR", "PVDOTNET_MODEL", "PVDOTNET_SERIAL" };
-        private static readonly string[] Plugins = { "Fenreria.Source.AlliedVision.dll" };
+        private static readonly string[] Plugins = { "Fenreria.Source.AlliedVision.dll", "Fenreria.Source.Elreno.dll" };
         private readonly Fenreria.DataServer.DataServer _server = new Fenreria.DataServer.DataServer(new ManualResetEventSlim(), new ConsoleChannel(), ChannelBuilder.Default);
         private ICoreLogicTrunk _trunk;
 
@@ -45,6 +45,19 @@ namespace Fenreria.Tests.Pleora
             source.UseEnumParameter("PixelFormat", p => p.Value = 0x01100025);
             var bitsPerPixel = (IBitsPerPixel)_trunk.GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString());
             Assert.Equal(14, bitsPerPixel.BitsPerPixel);
+        }
+
+        [Fact]
+        public void Elreno_TakesTheCameraAndBinsAFrameFormatOfHalfItsWidth()
+        {
+            var source = Connect("Elreno", "EL1600", "EL0067", "Fenreria.Source.Elreno.dll");
+
+            // The frame setter picks the binning that a format of 800 pixels across calls for.
+            Assert.True(source.SetFrameFormatByName("800,600,0,0"));
+            var binning = (IBinning)_trunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString());
+            Assert.Equal("2x2", binning.Binning);
+            Assert.Equal(2, source.UseEnumParameter("BinningMode", p => p.Value));
+            Assert.Equal(2, source.CurrentFrameFormat.BinningX);
         }
 
         [Fact]
