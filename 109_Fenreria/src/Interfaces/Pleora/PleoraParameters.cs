@@ -164,7 +164,9 @@ namespace Fenreria.Interfaces.Pleora
         /// <summary>Reserved</summary>
         Bulk7,
         /// <summary>Invalid number - internal</summary>
-        Unknown = -1
+        Unknown = -1,
+        /// <summary>The camera head's own UART behind the Pleora engine (the SWIR camera's, 117), on Bulk2 as its BulkSelector sets it</summary>
+        DEV_INTERNAL_CAMERA = Bulk2
     }
 
     #endregion Access Control
