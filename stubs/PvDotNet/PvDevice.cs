@@ -104,7 +104,9 @@ namespace PvDotNet
     {
         Serial0,
         Serial1,
-        Bulk0
+        Bulk0,
+        Bulk1,
+        Bulk2
     }
 
     /// <summary>

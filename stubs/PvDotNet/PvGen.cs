@@ -9,36 +9,39 @@ namespace PvDotNet
 {
     public sealed class PvGenParameterArray : IDisposable
     {
-        private readonly Dictionary<string, PvGenParameter> _parameters;
+        private readonly PvGenParameter[] _parameters;
 
         internal PvGenParameterArray(params PvGenParameter[] parameters)
         {
-            _parameters = parameters.ToDictionary(p => p.Name);
+            _parameters = parameters;
         }
 
-        /// <summary> Each getter gives null for a name that the array lacks or that is of another type. </summary>
-        public PvGenInteger GetInteger(string name) => Get(name) as PvGenInteger;
+        /// <summary>
+        /// Each getter gives null for a name that the array lacks or that is of another type. A name may stand
+        /// for one parameter of each type, as cameras of two makers give TriggerDelay two types.
+        /// </summary>
+        public PvGenInteger GetInteger(string name) => Get<PvGenInteger>(name);
 
-        public PvGenFloat GetFloat(string name) => Get(name) as PvGenFloat;
+        public PvGenFloat GetFloat(string name) => Get<PvGenFloat>(name);
 
-        public PvGenString GetString(string name) => Get(name) as PvGenString;
+        public PvGenString GetString(string name) => Get<PvGenString>(name);
 
-        public PvGenBoolean GetBoolean(string name) => Get(name) as PvGenBoolean;
+        public PvGenBoolean GetBoolean(string name) => Get<PvGenBoolean>(name);
 
-        public PvGenCommand GetCommand(string name) => Get(name) as PvGenCommand;
+        public PvGenCommand GetCommand(string name) => Get<PvGenCommand>(name);
 
-        public PvGenEnum GetEnum(string name) => Get(name) as PvGenEnum;
+        public PvGenEnum GetEnum(string name) => Get<PvGenEnum>(name);
 
-        public PvGenRegister GetRegister(string name) => Get(name) as PvGenRegister;
+        public PvGenRegister GetRegister(string name) => Get<PvGenRegister>(name);
 
         /// <summary> The parameters belong to the device and keep their values after the array is let go. </summary>
         public void Dispose()
         {
         }
 
-        private PvGenParameter Get(string name)
+        private T Get<T>(string name) where T : PvGenParameter
         {
-            return name != null && _parameters.TryGetValue(name, out var parameter) ? parameter : null;
+            return _parameters.OfType<T>().FirstOrDefault(p => p.Name == name);
         }
     }
 

@@ -52,7 +52,7 @@ namespace PvDotNet
                 new PvGenInteger("FirmwareVersionMinor", 0, 0, 255, 1),
                 new PvGenEnum("DPCMode", 0, new PvGenEnumEntry("Off", 0), new PvGenEnumEntry("On", 1)),
                 new PvGenEnum("DeviceTemperatureSelector", 0, new PvGenEnumEntry("MainBoard", 0), new PvGenEnumEntry("Sensor", 1)),
-                new PvGenFloat("ExposureTime", 1000, 10, 50000),
+                new PvGenFloat("ExposureTime", 1000, 10, 200000),
                 new PvGenEnum("SensorGain", 0, new PvGenEnumEntry("Gain0", 0), new PvGenEnumEntry("Gain1", 1)),
                 new PvGenFloat("AcquisitionFrameRateLimit", 60, 1, 1000),
                 new PvGenEnum("TriggerSource", 0, new PvGenEnumEntry("Freerun", 0), new PvGenEnumEntry("Line1", 1), new PvGenEnumEntry("Line2", 2), new PvGenEnumEntry("FixedRate", 9)),
@@ -85,7 +85,19 @@ namespace PvDotNet
                 Numbered("ExposureMode", 1, 1, 2, 3, 4),
                 new PvGenInteger("ExposureTimeRaw", 1250, 1, 2778, 1),
                 new PvGenInteger("GainRaw", 0, 0, 1023, 1),
-                new PvGenInteger("BlackLevelRaw", 0, 0, 255, 1));
+                new PvGenInteger("BlackLevelRaw", 0, 0, 255, 1),
+                // 117: the SWIR camera, whose head's UART is behind the engine's Bulk2.
+                Numbered("DnucEnable", 0, 0, 1, 2, 3),
+                Numbered("RoicGain", 0, 0, 1),
+                Numbered("BadPixelReplacement", 0, 0, 1),
+                Numbered("Mirror", 0, 0, 1, 2, 3),
+                new PvGenEnum("TriggerMode", 3, new PvGenEnumEntry("Internal", 0), new PvGenEnumEntry("External", 1), new PvGenEnumEntry("ExternalPWM", 2), new PvGenEnumEntry("Freerun", 3)),
+                new PvGenInteger("TriggerDelay", 0, 0, 10000000, 1),
+                new PvGenEnum("BulkSelector", 0, new PvGenEnumEntry("Bulk0", 0), new PvGenEnumEntry("Bulk1", 1), new PvGenEnumEntry("Bulk2", 2)),
+                new PvGenEnum("BulkBaudRate", 0, new PvGenEnumEntry("Baud9600", 0), new PvGenEnumEntry("Baud115200", 1)),
+                new PvGenEnum("BulkMode", 0, new PvGenEnumEntry("UART", 0)),
+                new PvGenEnum("BulkNumOfStopBits", 0, new PvGenEnumEntry("One", 0), new PvGenEnumEntry("Two", 1)),
+                new PvGenEnum("BulkParity", 0, new PvGenEnumEntry("None", 0), new PvGenEnumEntry("Odd", 1), new PvGenEnumEntry("Even", 2)));
         }
 
         private const int FileAccessMax = 512;
@@ -244,6 +256,11 @@ namespace PvDotNet
         {
             lock (_registers)
             {
+                if (port == PvDeviceSerial.Bulk2)
+                {
+                    return HeadCommand(bytes);
+                }
+
                 if (_writeAddress.HasValue)
                 {
                     for (var i = 0; i < bytes.Length; i++)
@@ -272,6 +289,28 @@ namespace PvDotNet
                         return null;
                 }
             }
+        }
+
+        /// <summary>
+        /// The camera head's answer to a command on its UART: 0x02, 0x01, 0x00, the command's code (low byte
+        /// first) and a value byte. A code with 0x100 set reads the head's register of the lower byte, any other
+        /// sets its register to the value; the answer is 0x02, 0x01, 0x00 and the register's value, in seven
+        /// bytes.
+        /// </summary>
+        private byte[] HeadCommand(byte[] bytes)
+        {
+            if (bytes.Length < 6 || bytes[0] != 0x02)
+            {
+                return null;
+            }
+
+            var register = 0x80000000u | bytes[3];
+            if ((bytes[4] & 0x01) == 0)
+            {
+                _registers[register] = bytes[5];
+            }
+
+            return new byte[] { 0x02, 0x01, 0x00, Register(register), 0x00, 0x00, 0x00 };
         }
 
         private byte Register(uint address) => _registers.TryGetValue(address, out var value) ? value : (byte)0;
