@@ -166,7 +166,7 @@ namespace Fenreria.Source.Swir
         public IPersistentStateDictionary GetState()
         {
             IPersistentStateDictionary egbState = new PersistentStateDictionary();
-            egbState[EGBState.Exposure.ToString()] = Exposure;
+            egbState[EGBState.EXPOSURE.ToString()] = Exposure;
             return egbState;
         }
 
@@ -177,9 +177,9 @@ namespace Fenreria.Source.Swir
                 return;
             }
 
-            if (nodes.ContainsKey(EGBState.Exposure.ToString()))
+            if (nodes.ContainsKey(EGBState.EXPOSURE.ToString()))
             {
-                Exposure = (double)nodes[EGBState.Exposure.ToString()];
+                Exposure = (double)nodes[EGBState.EXPOSURE.ToString()];
             }
         }
 

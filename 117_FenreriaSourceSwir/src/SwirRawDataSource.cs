@@ -16,7 +16,7 @@ namespace Fenreria.Source.Swir
     /// Camera source that adds serial-link cooler control, fixed full-sensor geometry and a 15 um
     /// pixel scale on top of the Pleora frame-grabber source.
     /// </summary>
-    public class SwirRawDataSource : PleoraRawDataSource, ISwirRawDataSource
+    public class SwirRawDataSource : PleoraRawDataSource, ISwirRawCapture
     {
         #region Private Variables
 

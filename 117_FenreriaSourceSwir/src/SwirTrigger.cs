@@ -94,13 +94,13 @@ namespace Fenreria.Source.Swir
                 }
 
                 //check if put into trigger mode
-                SwirTriggerMode swirTriggerMode = SwirTriggerMode.SWIR_TRIGGER_OFF;
+                SwirTriggerMode swirTriggerMode = SwirTriggerMode.Freerun;
 
                 // The flag comes from reading the mode back, not from the request, so a write the
                 // camera rejects leaves TriggerIn false.
                 UseTriggerMode(p => swirTriggerMode = (SwirTriggerMode)p.Value);
 
-                _triggerIn = swirTriggerMode == SwirTriggerMode.SWIR_TRIGGER_EXTERNAL;
+                _triggerIn = swirTriggerMode == SwirTriggerMode.External;
                 if (_triggerIn)
                 {
                     UseTriggerDelay(p =>
@@ -143,7 +143,7 @@ namespace Fenreria.Source.Swir
         {
             get
             {
-                return TriggerPolarity.POSITIVE;
+                return TriggerPolarity.Positive;
             }
             set
             {

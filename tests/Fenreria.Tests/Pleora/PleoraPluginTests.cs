@@ -21,7 +21,7 @@ namespace Fenreria.Tests.Pleora
     public sealed class PleoraPluginTests : IDisposable
     {
         private static readonly string[] Settings = { "PVDOTNET_VENDOR", "PVDOTNET_MODEL", "PVDOTNET_SERIAL" };
-        private static readonly string[] Plugins = { "Fenreria.Source.AlliedVision.dll", "Fenreria.Source.Elreno.dll" };
+        private static readonly string[] Plugins = { "Fenreria.Source.AlliedVision.dll", "Fenreria.Source.Elreno.dll", "Fenreria.Source.Swir.dll" };
         private readonly Fenreria.DataServer.DataServer _server = new Fenreria.DataServer.DataServer(new ManualResetEventSlim(), new ConsoleChannel(), ChannelBuilder.Default);
         private ICoreLogicTrunk _trunk;
 
@@ -58,6 +58,21 @@ namespace Fenreria.Tests.Pleora
             Assert.Equal("2x2", binning.Binning);
             Assert.Equal(2, source.UseEnumParameter("BinningMode", p => p.Value));
             Assert.Equal(2, source.CurrentFrameFormat.BinningX);
+        }
+
+        [Fact]
+        public void Swir_TakesTheCameraAndHoldsItsExposureInItsRange()
+        {
+            var source = Connect("SWIR Vision Systems", "Acuros CQD 640", "SW0042", "Fenreria.Source.Swir.dll");
+            Assert.Equal("SP301Q", source.DataSourceInfo.ModelNumber);
+
+            var egb = (IEGB)_trunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString());
+            egb.GetExposureRange(out var min, out var max, out var increment, out var units);
+            Assert.Equal((0.01, 200.0, 0.01, "ms"), (min, max, increment, units));
+            // A longer exposure is held at the range's end, which the camera takes in microseconds.
+            egb.Exposure = 500;
+            Assert.Equal(200, egb.Exposure, 3);
+            Assert.Equal(200000, source.UseFloatParameter("ExposureTime", p => p.Value), 1);
         }
 
         [Fact]
