@@ -1,4 +1,5 @@
 using Fenreria.Source.Pleora;
+using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
 using EvsaLix.Configuration;
 using EvsaLix.Diagnostics;
@@ -26,12 +27,12 @@ namespace Fenreria.Source.Swir
             // registers the same instance under each, and they can never drift apart.
             if (interfaceX == "RAW_DATA_SOURCE" ||
                 interfaceX == "RAW_CAPTURE" ||
-                interfaceX == "LICENSING")
+                interfaceX == RawDataSourceInterfaces.LICENSING.ToString())
             {
                 var rds = new SwirRawDataSource(this);
                 AddInterfaceX("RAW_DATA_SOURCE", rds);
                 AddInterfaceX("RAW_CAPTURE", rds);
-                AddInterfaceX("LICENSING", rds);
+                AddInterfaceX(RawDataSourceInterfaces.LICENSING.ToString(), rds);
             }
             // Each service is created only on first request and afterwards comes from the
             // dictionary check above.

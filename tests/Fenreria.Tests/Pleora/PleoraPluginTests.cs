@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using EvsaLix.Application;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.Pleora;
 using Fenreria.Interfaces.RawDataSource;
@@ -16,7 +17,8 @@ namespace Fenreria.Tests.Pleora
 {
     /// <summary>
     /// The camera plug-ins on the GigE camera core, each found by the data server's enumeration while the
-    /// PvDotNet stand-in presents its camera, then loaded and connected as the data server's provider does.
+    /// PvDotNet stand-in presents its camera, then loaded and connected as the data server's provider does,
+    /// behind the licence check that the data source's consumer makes.
     /// </summary>
     public sealed class PleoraPluginTests : IDisposable
     {
@@ -104,6 +106,9 @@ namespace Fenreria.Tests.Pleora
             _trunk = (ICoreLogicTrunk)assembly.CreateInstance(assembly.GetCustomAttribute<NamedObjectAttribute>().ObjectName);
             var source = (IPleoraRawDataSource)_trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
             Assert.True(source.Connect(info));
+            // The consumer (033) checks the licence under this name; the stand-in's camera holds none.
+            var licence = (IRawDataSourceLicense)_trunk.GetInterfaceX(RawDataSourceInterfaces.LICENSING.ToString());
+            Assert.False(licence.IsLicensed(ApplicationTypes.BeamGage));
             return source;
         }
 
