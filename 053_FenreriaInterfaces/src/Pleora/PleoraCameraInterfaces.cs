@@ -11,7 +11,9 @@ namespace Fenreria.Interfaces.Pleora
         BUFFER_FACTORY,
         SERIAL_PORT,
         DRIVER_CHECKER,
-        DEVICE_ENUMERATOR
+        DEVICE_ENUMERATOR,
+        // The name that the Pyrocam IV plug-in's trunk (112) answers with no object.
+        MESSAGE
     }
 
     public enum PleoraPrivileges
