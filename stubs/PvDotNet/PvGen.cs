@@ -139,13 +139,22 @@ namespace PvDotNet
 
     public sealed class PvGenBoolean : PvGenParameter
     {
-        internal PvGenBoolean(string name, bool value)
+        private readonly bool _selfClearing;
+        private bool _value;
+
+        /// <summary> A self-clearing flag starts what it names when set, which here is done at once, and reads false. </summary>
+        internal PvGenBoolean(string name, bool value, bool selfClearing = false)
             : base(name)
         {
-            Value = value;
+            _value = value;
+            _selfClearing = selfClearing;
         }
 
-        public bool Value { get; set; }
+        public bool Value
+        {
+            get => _value;
+            set => _value = value && !_selfClearing;
+        }
     }
 
     public sealed class PvGenCommand : PvGenParameter

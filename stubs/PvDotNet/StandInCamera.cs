@@ -97,7 +97,32 @@ namespace PvDotNet
                 new PvGenEnum("BulkBaudRate", 0, new PvGenEnumEntry("Baud9600", 0), new PvGenEnumEntry("Baud115200", 1)),
                 new PvGenEnum("BulkMode", 0, new PvGenEnumEntry("UART", 0)),
                 new PvGenEnum("BulkNumOfStopBits", 0, new PvGenEnumEntry("One", 0), new PvGenEnumEntry("Two", 1)),
-                new PvGenEnum("BulkParity", 0, new PvGenEnumEntry("None", 0), new PvGenEnumEntry("Odd", 1), new PvGenEnumEntry("Even", 2)));
+                new PvGenEnum("BulkParity", 0, new PvGenEnumEntry("None", 0), new PvGenEnumEntry("Odd", 1), new PvGenEnumEntry("Even", 2)),
+                // 112: the Pyrocam IV, whose factory record the IP engine's registers hold.
+                new PvGenEnum("CameraMode", 0, new PvGenEnumEntry("Normal", 0), new PvGenEnumEntry("Test", 1), new PvGenEnumEntry("Simulation", 2)),
+                new PvGenEnum("HeatCool", 0, new PvGenEnumEntry("Heat", 0), new PvGenEnumEntry("Cool", 1)),
+                new PvGenBoolean("DieMode", false),
+                new PvGenBoolean("BadPixCorrection", false),
+                new PvGenBoolean("GainCorrection", false),
+                new PvGenInteger("CameraStatus", 0, 0, uint.MaxValue, 1),
+                new PvGenBoolean("Calibrate", false, true),
+                new PvGenInteger("CalibrateAverage", 0, 0, 65535, 1),
+                new PvGenInteger("FirmwareVersion", 0x010000, 0, uint.MaxValue, 1),
+                new PvGenInteger("FPGAChecksum", 0, 0, uint.MaxValue, 1),
+                new PvGenEnum("TriggerMethod", 0, new PvGenEnumEntry("Internal", 0), new PvGenEnumEntry("External", 1)),
+                new PvGenEnum("ChopperSpeed", 0, new PvGenEnumEntry("Slow", 0), new PvGenEnumEntry("Fast", 1)),
+                new PvGenInteger("TriggerPeriod", 0, 0, 10000000, 1),
+                new PvGenInteger("PreTrigger", 0, 0, 1000, 1),
+                new PvGenEnum("TriggerSrc", 0, new PvGenEnumEntry("Hardware", 0), new PvGenEnumEntry("Software", 1)),
+                new PvGenInteger("SWTriggerPeriod", 100000, 1000, 1000000, 1),
+                new PvGenInteger("ChopperPhaseOffset", 0, 0, 1023, 1),
+                new PvGenInteger("ChopperParkOffset", 0, 0, 1023, 1),
+                new PvGenInteger("ChopOffset50", 0, 0, 1023, 1),
+                new PvGenInteger("ChopOffset25", 0, 0, 1023, 1),
+                new PvGenInteger("FrameOffsetX", 0, 0, 2047, 1),
+                new PvGenInteger("FrameOffsetY", 0, 0, 2047, 1),
+                new PvGenFloat("VRESET", 1, 0, 5),
+                new PvGenFloat("VTEST", 1, 0, 5));
         }
 
         private const int FileAccessMax = 512;
