@@ -49,7 +49,7 @@ namespace Fenreria.Source.Pyrocam.IV
                 throw new InvalidOperationException("PyrocamIVBadPixelCorrection unable to find Trigger in trunk");
             }
 
-            _serial = (IPleoraSerialPortIPEngine)_rawDSTrunk.GetInterfaceX(PleoraInterfaces.SERIALINTERFACE.ToString());
+            _serial = (IPleoraSerialPortIPEngine)_rawDSTrunk.GetInterfaceX(PleoraInterfaces.SERIAL_PORT.ToString());
             if (_serial == null)
             {
                 throw new InvalidOperationException("PyrocamIVBadPixelCorrection unable to find Serial Controller in trunk");
@@ -79,7 +79,7 @@ namespace Fenreria.Source.Pyrocam.IV
                 _trigger.SuspendTriggerRate = true;
                 // The map address depends on the trigger mode, so the list is read from the map
                 // that matches the current mode.
-                _serial.Read((uint)(_trigger.TriggerMode == PyrocamTriggerModes.INTERNAL ? 0x003C0000 : 0x00340000), iptr, sz);
+                _serial.Read((uint)(_trigger.TriggerMode == PyrocamTriggerModes.PULSED ? 0x003C0000 : 0x00340000), iptr, sz);
                 _trigger.SuspendTriggerRate = false;
                 Marshal.Copy(iptr, buf, 0, buf.Length);
                 // Stops at the first X outside 0..319, which marks the end of the list; a full map
@@ -155,7 +155,7 @@ namespace Fenreria.Source.Pyrocam.IV
 
                 Marshal.Copy(bad, 0, ptr, j /*number of shorts*/);
                 // Written to the same trigger mode dependent address that the getter reads.
-                _serial.Write((uint)(_trigger.TriggerMode == PyrocamTriggerModes.INTERNAL ? 0x003C0000 : 0x00340000), ptr, sz);
+                _serial.Write((uint)(_trigger.TriggerMode == PyrocamTriggerModes.PULSED ? 0x003C0000 : 0x00340000), ptr, sz);
                 Marshal.FreeHGlobal(ptr);
               
             }
@@ -226,7 +226,7 @@ namespace Fenreria.Source.Pyrocam.IV
             {
                 if (_ds == null)
                 {
-                    _ds = (IPleoraRawDataSource)_rawDSTrunk.GetInterfaceX(RAW.ToString());
+                    _ds = (IPleoraRawDataSource)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
                 }
                 if (_ds == null)
                 {

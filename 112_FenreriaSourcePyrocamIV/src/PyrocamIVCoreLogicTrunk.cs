@@ -32,7 +32,7 @@ namespace Fenreria.Source.Pyrocam.IV
                 return base.GetInterfaceX(interfaceX);
             }
 
-            if (interfaceX == RAWSERVER.ToString())
+            if (interfaceX == IRawDataSourceEnumeratorFileName.ToString())
             {
                string assemblyPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 // The raw server is loaded from the Pleora assembly in the same folder as this
@@ -41,9 +41,9 @@ namespace Fenreria.Source.Pyrocam.IV
 
             }
 
-            if (interfaceX == RawDataSourceInterfaces.RAW.ToString() ||
-                interfaceX == RawDataSourceInterfaces.RAWDATASOURCEINTERFACE.ToString() ||
-                interfaceX == RawDataSourceInterfaces.RAWDATASOURCE.ToString())
+            if (interfaceX == RAW_DATA_SOURCE.ToString() ||
+                interfaceX == RAW_CAPTURE.ToString() ||
+                interfaceX == LICENSING.ToString())
             {
                 // The following inversion of control is done to make sure the 
                 // Camera ones get used.  The Pleora interface does not create
@@ -53,15 +53,14 @@ namespace Fenreria.Source.Pyrocam.IV
 
                 PyrocamIVRawDataSource rawds = new PyrocamIVRawDataSource(this);
                 // One data source instance is registered under both names so the interfaces share
-                // state; RAW itself is left to the base trunk.
-                AddInterfaceX(RAWDATASOURCEINTERFACE.ToString(), rawds);
-                AddInterfaceX(RAWDATASOURCE.ToString(), rawds);
+                // state; RAW_DATA_SOURCE itself is registered by its constructor.
+                AddInterfaceX(RAW_CAPTURE.ToString(), rawds);
+                AddInterfaceX(LICENSING.ToString(), rawds);
             }
 
-            if (interfaceX == SERIALINTERFACE.ToString())
+            if (interfaceX == EGB.ToString())
             {
-                // The serial interface is registered before anything asks for it, because the bad
-                // pixel constructor throws when it is missing.
+                // The EGB, whose state the trunk saves under its EGB key.
                 AddInterfaceX(interfaceX, new PyrocamIVEGB(this));
             }
 
@@ -75,14 +74,14 @@ namespace Fenreria.Source.Pyrocam.IV
                 AddInterfaceX(interfaceX, new PyrocamIVFrameRate(this));
             }
 
-            if(interfaceX == BADPIXELCORRECTION.ToString())
+            if(interfaceX == BAD_PIXEL_CORRECTION.ToString())
             {
-                // Creating this also resolves TRIGGER and SERIALINTERFACE through this method, so
-                // those are created first if needed.
+                // Creating this also resolves TRIGGER and the core's SERIAL_PORT through this method,
+                // so those are created first if needed.
                 AddInterfaceX(interfaceX, new PyrocamIVBadPixelCorrection(this));
             }
 
-            if (interfaceX == RawDataSourceInterfaces.GAINCORRECTION.ToString())
+            if (interfaceX == GAIN_CORRECTION.ToString())
             {
                 AddInterfaceX(interfaceX, new PyrocamIVGainCorrection(this));
             }
@@ -126,19 +125,19 @@ namespace Fenreria.Source.Pyrocam.IV
             // Serial port state is restored first and the data source last, before the base
             // trunk's own state.
             IPersistentStateDictionary item = (IPersistentStateDictionary)nodes[PyrocamIVCoreLogicTrunkState.EGB.ToString()];
-            (GetInterfaceX(SERIALINTERFACE.ToString()) as IPersistent)?.SetState(item);
+            (GetInterfaceX(EGB.ToString()) as IPersistent)?.SetState(item);
 
             item = (IPersistentStateDictionary)nodes[PyrocamIVCoreLogicTrunkState.TRIGGER.ToString()];
             (GetInterfaceX(TRIGGER.ToString()) as IPersistent)?.SetState(item);
 
             item = (IPersistentStateDictionary)nodes[PyrocamIVCoreLogicTrunkState.BAD_PIXEL_CORRECTION.ToString()];
-            (GetInterfaceX(BADPIXELCORRECTION.ToString()) as IPersistent)?.SetState(item);
+            (GetInterfaceX(BAD_PIXEL_CORRECTION.ToString()) as IPersistent)?.SetState(item);
 
             item = (IPersistentStateDictionary)nodes[PyrocamIVCoreLogicTrunkState.GAIN_CORRECTION.ToString()];
-            (GetInterfaceX(GAINCORRECTION.ToString()) as IPersistent)?.SetState(item);
+            (GetInterfaceX(GAIN_CORRECTION.ToString()) as IPersistent)?.SetState(item);
 
             item = (IPersistentStateDictionary)nodes[PyrocamIVCoreLogicTrunkState.RAWDATASOURCE.ToString()];
-            (GetInterfaceX(RAW.ToString()) as IPersistent)?.SetState(item);
+            (GetInterfaceX(RAW_DATA_SOURCE.ToString()) as IPersistent)?.SetState(item);
 
             // A missing key in nodes may throw from the indexer before base.SetState runs.
             base.SetState(nodes);      
@@ -148,7 +147,7 @@ namespace Fenreria.Source.Pyrocam.IV
         {
             IPersistentStateDictionary node = new PersistentStateDictionary();
 
-            var pic = GetInterfaceX(RAW.ToString()) as IRawDataSource;
+            var pic = GetInterfaceX(RAW_DATA_SOURCE.ToString()) as IRawDataSource;
             // While the camera is offline an empty state is returned, so nothing is saved for the
             // components.
             if (!pic.IsOnline)
@@ -157,9 +156,9 @@ namespace Fenreria.Source.Pyrocam.IV
             }
 
             node[PyrocamIVCoreLogicTrunkState.TRIGGER.ToString()] = (GetInterfaceX(TRIGGER.ToString()) as IPersistent).GetState();
-            node[PyrocamIVCoreLogicTrunkState.EGB.ToString()] = (GetInterfaceX(SERIALINTERFACE.ToString()) as IPersistent).GetState();
-            node[PyrocamIVCoreLogicTrunkState.BAD_PIXEL_CORRECTION.ToString()] = (GetInterfaceX(BADPIXELCORRECTION.ToString()) as IPersistent).GetState();
-            node[PyrocamIVCoreLogicTrunkState.GAIN_CORRECTION.ToString()] = (GetInterfaceX(GAINCORRECTION.ToString()) as IPersistent).GetState();
+            node[PyrocamIVCoreLogicTrunkState.EGB.ToString()] = (GetInterfaceX(EGB.ToString()) as IPersistent).GetState();
+            node[PyrocamIVCoreLogicTrunkState.BAD_PIXEL_CORRECTION.ToString()] = (GetInterfaceX(BAD_PIXEL_CORRECTION.ToString()) as IPersistent).GetState();
+            node[PyrocamIVCoreLogicTrunkState.GAIN_CORRECTION.ToString()] = (GetInterfaceX(GAIN_CORRECTION.ToString()) as IPersistent).GetState();
             node[PyrocamIVCoreLogicTrunkState.RAWDATASOURCE.ToString()] = (pic as IPersistent).GetState();
 
             // Base trunk keys are copied in last and overwrite any key with the same name.

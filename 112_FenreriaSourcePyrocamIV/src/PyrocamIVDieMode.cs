@@ -64,7 +64,7 @@ namespace Fenreria.Source.Pyrocam.IV
             {
                 if (_ds == null)
                 {
-                    _ds = (IPleoraRawDataSource)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW.ToString());
+                    _ds = (IPleoraRawDataSource)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
                 }
                 if (_ds == null)
                 {

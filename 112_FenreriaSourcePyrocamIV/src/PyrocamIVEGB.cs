@@ -234,7 +234,7 @@ namespace Fenreria.Source.Pyrocam.IV
                 {
                     // Cached once found; a null lookup is retried on every access and throws each
                     // time.
-                    _ds = (IPleoraRawDataSource)_rawDsTrunk.GetInterfaceX(RawDataSourceInterfaces.PLEORA_RAW_IP_DS.ToString());
+                    _ds = (IPleoraRawDataSource)_rawDsTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
                 }
 
                 return _ds ?? throw new InvalidOperationException("Unable to find the PleaoraRawDataSource");

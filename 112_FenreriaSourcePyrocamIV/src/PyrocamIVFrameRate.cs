@@ -28,7 +28,7 @@ namespace Fenreria.Source.Pyrocam.IV
         {
             get
             {
-                var test = (IPyrocamTrigger)_dsTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.PYROCAM_IV_TRIG.ToString());
+                var test = (IPyrocamTrigger)_dsTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString());
 
                 // No trigger interface reads as 0 rather than throwing.
                 var newRate = test != null ? test.TriggerRate : 0;

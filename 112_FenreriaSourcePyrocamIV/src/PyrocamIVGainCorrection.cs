@@ -138,7 +138,7 @@ namespace Fenreria.Source.Pyrocam.IV
                     return false;
                 }
 
-                var trig = (IPyrocamTrigger)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.PYROCAM_IV_TRIG.ToString());
+                var trig = (IPyrocamTrigger)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
 
                 if (trig is null)
                 {
@@ -147,14 +147,14 @@ namespace Fenreria.Source.Pyrocam.IV
 
                 switch (trig.TriggerMode)
                 {
-                    case PyrocamTriggerModes.INTERNAL_TRIGGER:
+                    case PyrocamTriggerModes.PULSED:
 
                         // Internal trigger uses the pulse gain frame bit (16384) of the status
                         // register.
                         return ((((long)DS.UseIntegerParameter("CameraStatus", (p) => p.Value)) &  // pulse mode gain frame available if the pskip bit is set in the status register
                                 GAIN_FRAME_PULSE) != 0);
 
-                    case PyrocamTriggerModes.PULSE_CHOP_TRIGGER:
+                    case PyrocamTriggerModes.CHOPPED:
 
                         // Pulse-chop trigger uses the chop bit (32768); any other trigger mode has
                         // no gain frame.
@@ -214,7 +214,7 @@ namespace Fenreria.Source.Pyrocam.IV
             // since it is okay to return a null gain frame, we need to determine that there was a failure
             // so the message popup can be written to the user
 
-            var trigSource = (IPyrocamTrigger)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.PYROCAM_IV_TRIG.ToString());
+            var trigSource = (IPyrocamTrigger)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
             var com = _rawDSTrunk.GetInterfaceX(PleoraInterfaces.SERIAL_PORT.ToString()) as IPleoraSerialPortIPEngine;
 
             if (com is null)
@@ -233,9 +233,9 @@ namespace Fenreria.Source.Pyrocam.IV
             // the failure and success paths.
             trigSource.SuspendTriggerRate = true;
 
-            if (!com.Read((uint)(trigSource.TriggerMode == PyrocamTriggerModes.PULSE_CHOP_TRIGGER ?
-                                                            GainBufferIds.CHOP_GAIN :
-                                                            GainBufferIds.PULSE_GAIN),
+            if (!com.Read((uint)(trigSource.TriggerMode == PyrocamTriggerModes.CHOPPED ?
+                                                            Flash.FLASH_GAINCHOP :
+                                                            Flash.FLASH_GAINPULSE),
                           dataBufferL,
                           size * sizeof(Int16)))
             {
@@ -293,7 +293,7 @@ namespace Fenreria.Source.Pyrocam.IV
                 // hardware write fails.
                 _table = value;
 
-                var trigSource = (IPyrocamTrigger)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.PYROCAM_IV_TRIG.ToString());
+                var trigSource = (IPyrocamTrigger)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
 
                 if (trigSource is null)
                 {
@@ -327,9 +327,9 @@ namespace Fenreria.Source.Pyrocam.IV
 
                 // The buffer is picked by trigger mode the opposite way from the read: here
                 // anything other than internal trigger goes to the chop buffer.
-                if (com.Write((uint)(trigSource.TriggerMode == PyrocamTriggerModes.INTERNAL_TRIGGER ?
-                                                            GainBufferIds.PULSE_GAIN :
-                                                            GainBufferIds.CHOP_GAIN),
+                if (com.Write((uint)(trigSource.TriggerMode == PyrocamTriggerModes.PULSED ?
+                                                            Flash.FLASH_GAINPULSE :
+                                                            Flash.FLASH_GAINCHOP),
                               convPtr,
                               size * sizeof(Int16)))
                 {
@@ -352,7 +352,7 @@ namespace Fenreria.Source.Pyrocam.IV
             get
             {
                 // Cached once found; a null lookup is retried and throws each time.
-                _ds ??= (IPleoraRawDataSource)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.PLEORA_RAW_IP_DS.ToString());
+                _ds ??= (IPleoraRawDataSource)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
                 return _ds ?? throw new InvalidOperationException("Unable to find the PleaoraRawDataSource");
             }

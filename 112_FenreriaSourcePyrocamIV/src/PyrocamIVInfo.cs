@@ -39,7 +39,7 @@ namespace Fenreria.Source.Pyrocam.IV
 					case 'A': return PIVDetectorGrades.A;
 					case 'B': return PIVDetectorGrades.B;
 					case 'C': return PIVDetectorGrades.C;
-					default: return PIVDetectorGrades.None;
+					default: return PIVDetectorGrades.NULL;
 				}
 			}
 			set
@@ -66,7 +66,7 @@ namespace Fenreria.Source.Pyrocam.IV
 			{
 				// If the stored name does not parse as a PIVModelNames value, this model is
 				// reported instead.
-				PIVModelNames mod = PIVModelNames.PyroCAM_IV_4096; 
+				PIVModelNames mod = PIVModelNames.NULL; 
                 try
 				{
 					mod = (PIVModelNames)Enum.Parse(typeof(PIVModelNames), InfoToString(FactoryInfo.ModelName));
@@ -93,11 +93,11 @@ namespace Fenreria.Source.Pyrocam.IV
 				// show "??? x ???".
 				switch (ModelName)
 				{
-					case PIVModelNames.PyroCAM_IV25_4096:
-					case PIVModelNames.PyroCAM_IV1_4096:
+					case PIVModelNames.PYIV_Cs:
+					case PIVModelNames.PYIV_Ps:
 						return "160 x 160";
-					case PIVModelNames.PyroCAM_IV25_1024:
-					case PIVModelNames.PyroCAM_IV1_1024:
+					case PIVModelNames.PYIV_C:
+					case PIVModelNames.PYIV_P:
 						return "320 x 320";
 					default:
 						return "??? x ???";
@@ -118,7 +118,7 @@ namespace Fenreria.Source.Pyrocam.IV
 					case (int)FPGAVersions.D: return FPGAVersions.D;
 					case (int)FPGAVersions.E: return FPGAVersions.E;
 					case (int)FPGAVersions.F: return FPGAVersions.F;
-					default: return FPGAVersions.None;
+					default: return FPGAVersions.X;
 				}
 			}
 		}
@@ -127,7 +127,7 @@ namespace Fenreria.Source.Pyrocam.IV
 		{
 			get
 			{
-				return FactoryInfo.PixelHSize;
+				return (int)FactoryInfo.PixelHSize;
 			}
 			set
 			{
@@ -600,7 +600,7 @@ namespace Fenreria.Source.Pyrocam.IV
 			if (!_infoChanged) // If nothing relevant to write to flash, do not do anything.
 				return false;
 
-			IPleoraSerialPortIPEngine ipEng = (IPleoraSerialPortIPEngine)_dsTrunk.GetInterfaceX(PleoraInterfaces.IPleoraSerialPortIPEngine.ToString());
+			IPleoraSerialPortIPEngine ipEng = (IPleoraSerialPortIPEngine)_dsTrunk.GetInterfaceX(PleoraInterfaces.SERIAL_PORT.ToString());
 			if (null == ipEng) throw new InvalidOperationException("No serial communication established");
 
 			int size = Marshal.SizeOf(_factoryInfo);
@@ -711,7 +711,7 @@ namespace Fenreria.Source.Pyrocam.IV
 			{
 				if (!_infoRead)
 				{
-					IPleoraSerialPortIPEngine ipEng = (IPleoraSerialPortIPEngine)_dsTrunk.GetInterfaceX(PleoraInterfaces.IPleoraSerialPortIPEngine.ToString());
+					IPleoraSerialPortIPEngine ipEng = (IPleoraSerialPortIPEngine)_dsTrunk.GetInterfaceX(PleoraInterfaces.SERIAL_PORT.ToString());
 					if (null == ipEng) throw new InvalidOperationException("No serial communication established");
 
 					int size = Marshal.SizeOf(_factoryInfo);
@@ -830,7 +830,7 @@ namespace Fenreria.Source.Pyrocam.IV
 				// access until it can be found.
 				if (_ds == null)
 				{
-					_ds = (IPleoraRawDataSource)_dsTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IPleoraRawDataSource.ToString());
+					_ds = (IPleoraRawDataSource)_dsTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 				}
 
 				if (_ds == null)

@@ -36,13 +36,13 @@ namespace Fenreria.Source.Pyrocam.IV
 			// trigger mode is OFF.
 			_startStopMRE = new ManualResetEventSlim(true);
 
-			_stream = (IPleoraStream)_dsTrunk.GetInterfaceX(PleoraInterfaces.PLEORA_STREAM.ToString());
+			_stream = (IPleoraStream)_dsTrunk.GetInterfaceX(PleoraInterfaces.STREAM.ToString());
 			if (_stream == null)
 				throw new InvalidOperationException("No Stream object found in the trunk");
 
-			(_dsTrunk as ISupportInterfaceX).AddInterfaceX(RawDataSourceInterfaces.RD_SOURCE.ToString(), this);
+			(_dsTrunk as ISupportInterfaceX).AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), this);
 
-			_trigger = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER_STATE.ToString()) as IPyrocamTrigger;
+			_trigger = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPyrocamTrigger;
 
 			var testModeRouter = new PyrocamIVTestModeRouter();
 			testModeRouter.PyrocamIVTestModeChange += OnTestModeChange;
@@ -88,7 +88,7 @@ namespace Fenreria.Source.Pyrocam.IV
 
 		public override void Stop()
 		{
-			if (_trigger.TriggerMode == PyrocamTriggerModes.OFF)
+			if (_trigger.TriggerMode == PyrocamTriggerModes.PULSED)
 				_startStopMRE.Reset();
 
 			base.Stop();
@@ -132,8 +132,8 @@ namespace Fenreria.Source.Pyrocam.IV
 			_currentFormat = new RawFrame(
 				(int)this.UseIntegerParameter("Width", p => p.Value),
 				(int)this.UseIntegerParameter("Height", p => p.Value),
-				_testMode.TestMode == TestModes.THERMAL ? DataEncoding.MonoK14 : DataEncoding.Mono15,
-				1, 1, BinType.BF_NONE);
+				_testMode.TestMode == TestModes.NORMAL ? DataEncoding.ColorMono14_16 : DataEncoding.ColorMono16,
+				1, 1, BinType.None);
 
 			var cameraInfo = (IPyrocamIVInfo)_dsTrunk.GetInterfaceX(PIVDataSourceInterfaces.CAMERA_INFO.ToString());
 			if (cameraInfo == null)
@@ -185,11 +185,11 @@ namespace Fenreria.Source.Pyrocam.IV
 			// With the trigger OFF the exposure stamp is divided by 1000; otherwise the rate is
 			// fixed by chopper speed (HIGH gives 25, else 50) and exposure is marked unknown with
 			// -1.
-			if (_trigger.TriggerMode == PyrocamTriggerModes.OFF)
+			if (_trigger.TriggerMode == PyrocamTriggerModes.PULSED)
 				rawFrame.ExposureStamp /= 1000.0;
 			else
 			{
-				rawFrame.FrameRate = (double)(_trigger.ChopperSpeed == PyrocamChopperSpeeds.HIGH ? 25 : 50);
+				rawFrame.FrameRate = (double)(_trigger.ChopperSpeed == PyrocamChopperSpeeds.CHOPPER_SPEED_50 ? 25 : 50);
 				rawFrame.ExposureStamp = -1.0;
 			}
 

@@ -42,7 +42,7 @@ namespace Fenreria.Source.Pyrocam.IV
 			get
 			{
 				if (_ds == null)
-					_ds = (IPleoraRawDataSource)_rawDsTrunk.GetInterfaceX(RawDataSourceInterfaces.RD_SOURCE.ToString());
+					_ds = (IPleoraRawDataSource)_rawDsTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
 				if (_ds == null)
 					throw new InvalidOperationException("Unable to find the PleaoraRawDataSource");
@@ -56,7 +56,7 @@ namespace Fenreria.Source.Pyrocam.IV
 		public TestModes TestMode
 		{
 			// Reports AUTO while disconnected.
-			get { return DS.IsConnected ? (TestModes)DS.UseEnumParameter("CameraMode", p => p.Value) : TestModes.AUTO; }
+			get { return DS.IsConnected ? (TestModes)DS.UseEnumParameter("CameraMode", p => p.Value) : TestModes.NORMAL; }
 
 			set
 			{

@@ -70,10 +70,10 @@ namespace Fenreria.Source.Pyrocam.IV
 			{
 				// Check to see if we have to bail, not connected
 				if (!PleoraRawDataSource.IsConnected)
-					return PyrocamTriggerModes.Internal;
+					return PyrocamTriggerModes.PULSED;
 
 				// Any raw value other than 0 is read as External.
-				return PleoraRawDataSource.UseEnumParameter<PyrocamTriggerModes>("TriggerMethod", p => p.Value == 0 ? PyrocamTriggerModes.Internal : PyrocamTriggerModes.External);
+				return PleoraRawDataSource.UseEnumParameter<PyrocamTriggerModes>("TriggerMethod", p => p.Value == 0 ? PyrocamTriggerModes.PULSED : PyrocamTriggerModes.CHOPPED);
 			}
 
 			set
@@ -86,7 +86,7 @@ namespace Fenreria.Source.Pyrocam.IV
 				if (TriggerMode == value)
 					return;
 
-				PleoraRawDataSource.UseEnumParameter<int>("TriggerMethod", p => p.Value = value == PyrocamTriggerModes.Internal ? 0 : 1);
+				PleoraRawDataSource.UseEnumParameter<int>("TriggerMethod", p => p.Value = value == PyrocamTriggerModes.PULSED ? 0 : 1);
 
 				_callbacks.CallAll(cb => cb.TriggerTypeChanged(this));
 			}
@@ -101,7 +101,7 @@ namespace Fenreria.Source.Pyrocam.IV
 					return default(PyrocamChopperSpeeds);
 
 				// Any raw value other than 0 is read as Fast.
-				return PleoraRawDataSource.UseEnumParameter<PyrocamChopperSpeeds>("ChopperSpeed", p => p.Value == 0 ? PyrocamChopperSpeeds.Slow : PyrocamChopperSpeeds.Fast);
+				return PleoraRawDataSource.UseEnumParameter<PyrocamChopperSpeeds>("ChopperSpeed", p => p.Value == 0 ? PyrocamChopperSpeeds.CHOPPER_SPEED_25 : PyrocamChopperSpeeds.CHOPPER_SPEED_50);
 			}
 
 			set
@@ -114,7 +114,7 @@ namespace Fenreria.Source.Pyrocam.IV
 				if (ChopperSpeed == value)
 					return;
 
-				PleoraRawDataSource.UseEnumParameter<int>("ChopperSpeed", p => p.Value = value == PyrocamChopperSpeeds.Slow ? 0 : 1);
+				PleoraRawDataSource.UseEnumParameter<int>("ChopperSpeed", p => p.Value = value == PyrocamChopperSpeeds.CHOPPER_SPEED_25 ? 0 : 1);
 
 				_callbacks.CallAll(cb => cb.TriggerInChanged(this));
 			}

@@ -88,7 +88,7 @@ namespace Fenreria.Source.Pyrocam.IV
 			get
 			{
 				if (_ds == null)
-					_ds = (IPleoraRawDataSource)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.VOLTAGE.ToString());
+					_ds = (IPleoraRawDataSource)_rawDSTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
 				if (_ds == null)
 					throw new InvalidOperationException("Unable to find the PleaoraRawDataSource");

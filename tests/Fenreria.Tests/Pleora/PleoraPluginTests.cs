@@ -6,6 +6,7 @@ using System.Threading;
 using EvsaLix.Application;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.Pleora;
+using Fenreria.Interfaces.Pyrocam.IV;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Remoting;
@@ -23,7 +24,7 @@ namespace Fenreria.Tests.Pleora
     public sealed class PleoraPluginTests : IDisposable
     {
         private static readonly string[] Settings = { "PVDOTNET_VENDOR", "PVDOTNET_MODEL", "PVDOTNET_SERIAL" };
-        private static readonly string[] Plugins = { "Fenreria.Source.AlliedVision.dll", "Fenreria.Source.Elreno.dll", "Fenreria.Source.Swir.dll" };
+        private static readonly string[] Plugins = { "Fenreria.Source.AlliedVision.dll", "Fenreria.Source.Elreno.dll", "Fenreria.Source.Swir.dll", "Fenreria.Source.Pyrocam.IV.dll" };
         private readonly Fenreria.DataServer.DataServer _server = new Fenreria.DataServer.DataServer(new ManualResetEventSlim(), new ConsoleChannel(), ChannelBuilder.Default);
         private ICoreLogicTrunk _trunk;
 
@@ -75,6 +76,26 @@ namespace Fenreria.Tests.Pleora
             egb.Exposure = 500;
             Assert.Equal(200, egb.Exposure, 3);
             Assert.Equal(200000, source.UseFloatParameter("ExposureTime", p => p.Value), 1);
+        }
+
+        [Fact]
+        public void PyrocamIV_TakesTheCameraAndParsesTheFactoryRecordItWroteOverTheSerialPort()
+        {
+            Connect("Fenreria", "Pyrocam IV", "40077", "Fenreria.Source.Pyrocam.IV.dll");
+            var info = (IPyrocamIVInfo)_trunk.GetInterfaceX(Source.Pyrocam.IV.PIVDataSourceInterfaces.CAMERA_INFO.ToString());
+            Assert.Equal(PIVModelNames.NULL, info.ModelName);
+
+            // The record goes to the camera's flash and comes back through the IP engine's register commands.
+
+            info.ModelName = PIVModelNames.PYIV_C;
+            info.DetectorGrade = PIVDetectorGrades.B;
+            Assert.True(info.WriteInfo());
+            info.ForceReadFromFlash();
+
+            Assert.Equal("320 x 320", info.Format);
+            Assert.Equal(PIVDetectorGrades.B, info.DetectorGrade);
+            // Licence slots that the record leaves empty read as '?'.
+            Assert.Equal("????????????????", new string(info.Licenses));
         }
 
         [Fact]
