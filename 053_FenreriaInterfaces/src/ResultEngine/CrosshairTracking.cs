@@ -29,6 +29,10 @@ namespace Fenreria.Interfaces.ResultEngine
         CenterStationary = 4,
         Track,
         TrackOnZooming,
-        CrosshairLocked
+        CrosshairLocked,
+
+        // The shared user interface's gain correction (095): the crosshair follows the frame's
+        // lowest point.
+        MinimumPoint
     }
 }
