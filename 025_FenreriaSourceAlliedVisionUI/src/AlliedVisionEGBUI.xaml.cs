@@ -58,7 +58,7 @@ namespace Fenreria.Source.AlliedVision.UI
             InitializeComponent();
             _alliedVisionCoreLogicTrunk = alliedVisionCoreLogicTrunk ?? throw new InvalidOperationException("alliedVisionCoreLogicTrunk");
 
-            _consumer = _alliedVisionCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+            _consumer = _alliedVisionCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             if (_consumer == null)
                 throw new InvalidOperationException(@"alliedVisionCoreLogicTrunk missing CONSUMER");
 
@@ -108,7 +108,7 @@ namespace Fenreria.Source.AlliedVision.UI
                 if (_egb != null)
                     return _egb;
 
-                _egb = _alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.Egb.ToString()) as IEGB;
+                _egb = _alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
                 if (_egb == null)
                     throw new InvalidOperationException("Can't get the IEGB from the trunk");
 
@@ -325,6 +325,6 @@ namespace Fenreria.Source.AlliedVision.UI
         #endregion
 
         public string VisibilityPersistenceString =>
-            PleoraPrivileges.ViewAwareCameraSettings.ToString();
+            PleoraPrivileges.EGB.ToString();
     }
 }

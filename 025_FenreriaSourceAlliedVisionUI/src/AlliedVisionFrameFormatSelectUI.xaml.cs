@@ -36,7 +36,7 @@ namespace Fenreria.Source.AlliedVision.UI
             InitializeComponent();
 
             _alliedVisionCoreLogicTrunk = alliedVisionCoreLogicTrunk ?? throw new ArgumentNullException("alliedVisionCoreLogicTrunk");
-            _consumer = alliedVisionCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+            _consumer = alliedVisionCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             // The frame format header is read once here. No change notification for it is
             // subscribed.
             UpdateFrameFormatHeader();
@@ -48,7 +48,7 @@ namespace Fenreria.Source.AlliedVision.UI
             // A missing or non-callback frame rate object throws, and so does a failed
             // registration.
             var client =
-                alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.FrameRate.ToString()) as
+                alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as
                     ISupportServerChange
                 ?? throw new ArgumentNullException("alliedVisionCoreLogicTrunk missing FRAMERATE object");
 
@@ -64,7 +64,7 @@ namespace Fenreria.Source.AlliedVision.UI
             bitsPerPixelRouter.SupportedBitsPerPixelChange += SupportedBitsPerPixelChange;
             // The concrete AlliedVisionBitsPerPixel type is required, because
             // GetSupportedBitsPerPixel and the setter are used on it directly.
-            _bitsPerPixel = alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.BitsPerPixel.ToString()) as AlliedVisionBitsPerPixel ?? throw new ArgumentNullException("alliedVisionCoreLogicTrunk missing BITSPERPIXEL object");
+            _bitsPerPixel = alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as AlliedVisionBitsPerPixel ?? throw new ArgumentNullException("alliedVisionCoreLogicTrunk missing BITSPERPIXEL object");
             _bitsPerPixel.AddCallback(bitsPerPixelRouter);
             _bitsPerPixel.EventRefresh(bitsPerPixelRouter);
         }
@@ -81,7 +81,7 @@ namespace Fenreria.Source.AlliedVision.UI
                 if (_rawDataSource != null)
                     return _rawDataSource;
 
-                _rawDataSource = _alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.BaseFrameFormat.ToString()) as IRawDataSource;
+                _rawDataSource = _alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
                 if (_rawDataSource == null)
                     throw new InvalidOperationException("Unable to get the Raw Data Source");
 
@@ -281,7 +281,7 @@ namespace Fenreria.Source.AlliedVision.UI
         }
 
         public string VisibilityPersistenceString =>
-            PleoraPrivileges.ViewAwareFrameRateAndFrameFormatOptions.ToString();
+            PleoraPrivileges.FORMAT.ToString();
 
         #region IInitialized Members
 

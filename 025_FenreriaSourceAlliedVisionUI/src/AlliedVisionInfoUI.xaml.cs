@@ -22,13 +22,13 @@ namespace Fenreria.Source.AlliedVision.UI
             Visibility = System.Windows.Visibility.Visible;
             // If there is no raw data source or no IRawFrame, the null-conditionals give null and
             // each label shows only " µm".
-            var rawDataSource = (trunk as ISupportGetInterfaceX).GetInterfaceX(RawDataSourceInterfaces.BaseFrameFormat.ToString()) as IRawDataSource;
+            var rawDataSource = (trunk as ISupportGetInterfaceX).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
             _pixelScaleXString.Text = (rawDataSource?.CurrentFrameFormat as IRawFrame)?.PixelScaleXum.ToString() + " µm";
             _pixelScaleYString.Text = (rawDataSource?.CurrentFrameFormat as IRawFrame)?.PixelScaleYum.ToString() + " µm";
         }
 
         public string VisibilityPersistenceString =>
-            PleoraPrivileges.ViewAwareCameraInfo.ToString();
+            PleoraPrivileges.INFORMATION.ToString();
 
         #region IInitialized Members
 

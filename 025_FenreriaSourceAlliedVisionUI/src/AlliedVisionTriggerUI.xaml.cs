@@ -52,7 +52,7 @@ namespace Fenreria.Source.AlliedVision.UI
             _alliedVisionCoreLogicTrunk = alliedVisionCoreLogicTrunk ??
                                           throw new InvalidOperationException("alliedVisionCoreLogicTrunk");
             _consumer =
-                _alliedVisionCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+                _alliedVisionCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             _cameraTriggerSelection.SelectionChanged += TriggerSelectionChanged;
 
             try
@@ -110,7 +110,7 @@ namespace Fenreria.Source.AlliedVision.UI
             try
             {
 
-                if (!(_alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.Trigger.ToString()) is ITrigger trigger))
+                if (!(_alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) is ITrigger trigger))
                     throw new InvalidOperationException("Need to get the trigger here");
 
                 // Matches the selected item's text. Any other text takes the default branch and
@@ -252,7 +252,7 @@ namespace Fenreria.Source.AlliedVision.UI
 
         #region Implementation of IVisibilityPersistence
 
-        public string VisibilityPersistenceString => PGRPrivileges.Hardware.ToString();
+        public string VisibilityPersistenceString => Interfaces.Pleora.PleoraPrivileges.TRIGGER.ToString();
 
         #endregion
 
@@ -274,7 +274,7 @@ namespace Fenreria.Source.AlliedVision.UI
         /// </summary>
         private ITrigger Trigger =>
             _trigger ?? (_trigger =
-                (_alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.Trigger.ToString()) as
+                (_alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as
                     ITrigger) ??
                 throw new InvalidOperationException("Need get the trigger from the trunk"));
     }

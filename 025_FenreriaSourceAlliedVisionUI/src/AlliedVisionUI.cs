@@ -33,7 +33,7 @@ namespace Fenreria.Source.AlliedVision.UI
         public AlliedVisionUI(ICoreLogicTrunk dataSourcecoreLogicTrunk) : base(dataSourcecoreLogicTrunk)
         {
             var sourceStartStop =
-                dataSourcecoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString())
+                dataSourcecoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString())
                     as ISourceStartStop;
 
             if (_sourceStartStopChangeRouter != null)
@@ -51,12 +51,12 @@ namespace Fenreria.Source.AlliedVision.UI
 
             _alliedVisiCoreLogicTrunk =
                 (ICoreLogicTrunk)dataSourcecoreLogicTrunk.GetInterfaceX(
-                    RawDataSourceInterfaces.SourceAlliedVisionLogicTrunk.ToString());
+                    RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
             // Copies the consumer into the camera trunk. The panels look it up there to report
             // errors.
-            _alliedVisiCoreLogicTrunk.AddInterfaceX(DataSourceInterfaces.Consumer.ToString(),
-                dataSourcecoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()));
+            _alliedVisiCoreLogicTrunk.AddInterfaceX(DataSourceInterfaces.CONSUMER.ToString(),
+                dataSourcecoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()));
 
             _panels = new List<UIElement>();
 
@@ -79,7 +79,7 @@ namespace Fenreria.Source.AlliedVision.UI
                 // when the panels are already built.
                 var badPixelCorrection =
                     (ISWBadPixelCorrection)base.CoreLogicTrunk.GetInterfaceX(DataSourceInterfaces
-                        .SoftwareBadPixelCorrection.ToString());
+                        .BAD_PIXEL_CORRECTION.ToString());
 
                 badPixelCorrection.SWBadPixCorrect = true;
 

@@ -49,11 +49,11 @@ namespace Fenreria.Source.AlliedVision.UI
             InitializeComponent();
 
             _rawDataSourceBase =
-                alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.BaseRawDataSource.ToString()) as
+                alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as
                     RawDataSourceBase ?? throw new ArgumentNullException("AlliedCoreLogicTrunk missing RawDataSourceBase");
 
             _consumer =
-                alliedVisionCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+                alliedVisionCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             _lensRouter.LensChange += LensChange;
             // Callbacks are registered before EventRefresh below, so the refreshed values reach
@@ -165,7 +165,7 @@ namespace Fenreria.Source.AlliedVision.UI
 
         #region Implementation of IVisibilityPersistence
 
-        public string VisibilityPersistenceString => TalnezoVisibility.Parameters.ToString();
+        public string VisibilityPersistenceString => Interfaces.Pleora.PleoraPrivileges.CAPTURE.ToString();
 
         #endregion
 
