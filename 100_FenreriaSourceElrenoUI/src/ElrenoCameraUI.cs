@@ -29,7 +29,7 @@ namespace Fenreria.Source.Elreno.UI
         {
             _panels = new List<UIElement>();
 
-            var isss = trunk.GetInterfaceX(DataSourceInterfaces.ISourceStartStop.ToString()) as ISourceStartStop;
+            var isss = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             // _router is readonly and only assigned below, so inside the constructor it is always
             // null here and this removal never runs.
             if (_router != null)
@@ -43,10 +43,10 @@ namespace Fenreria.Source.Elreno.UI
             // panels begin in the right enabled state instead of waiting for the first change.
             isss.EventRefresh(_router);
 
-            _elrenoCoreLogicTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as ICoreLogicTrunk;
+            _elrenoCoreLogicTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
             // Panels created later look up the consumer on the raw data source trunk, so it is
             // copied there from the outer trunk before any panel exists.
-            _elrenoCoreLogicTrunk.AddInterfaceX(DataSourceInterfaces.IConsumer.ToString(), trunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()));
+            _elrenoCoreLogicTrunk.AddInterfaceX(DataSourceInterfaces.CONSUMER.ToString(), trunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()));
 
             var c = SPGlobalization.GetGlobalization().GetCulture;
             // Culture is set only on the thread running the constructor, so number formatting in
@@ -61,8 +61,8 @@ namespace Fenreria.Source.Elreno.UI
         /// </summary>
         public void UpdateStatus(object sender)
         {
-            // Panels stay enabled for every status except SourceMustStop.
-            var b = !((sender as ISourceStartStop).Status == DataSourceStatus.SourceMustStop);
+            // Panels stay enabled for every status except Running.
+            var b = !((sender as ISourceStartStop).Status == DataSourceStatus.Running);
 
             // Without a WPF application there is no dispatcher, and the status change is dropped.
             if (Application.Current != null)

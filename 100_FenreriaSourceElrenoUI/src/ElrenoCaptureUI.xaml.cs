@@ -43,12 +43,12 @@ namespace Fenreria.Source.Elreno.UI
         {
             InitializeComponent();
 
-            _elrenoTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString());
+            _elrenoTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             if (_elrenoTrunk == null)
             {
                 throw new ArgumentException("Unable to find Raw Data Source Trunk in the trunk for ElrenoCaptureUI");
             }
-            _consumer = (IConsumer)_elrenoTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString());
+            _consumer = (IConsumer)_elrenoTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString());
             if (_consumer == null)
             {
                 throw new ArgumentException("Unable to find Consumer in trunk for ElrenoCaptureUI");
@@ -57,7 +57,7 @@ namespace Fenreria.Source.Elreno.UI
             // Both lens and gamma notifications come from the frame format interface; failing to
             // register for either makes the panel unusable, so the constructor throws.
             _lensRouter.LensChange += LensChanged;
-            var ac = (ISupportServerChange)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.IFrameFormat.ToString());
+            var ac = (ISupportServerChange)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
             if (!ac.AddCallback(_lensRouter))
             {
                 throw new InvalidOperationException("Unable to register for lens change events for ElrenoCaptureUI");
@@ -122,7 +122,7 @@ namespace Fenreria.Source.Elreno.UI
 
             try
             {
-                var k = (IRawDataSource)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.IFrameFormat.ToString());
+                var k = (IRawDataSource)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
                 // A three-state checkbox can report null, and then nothing is sent to the camera.
                 if (_lens.IsChecked != null)
                 {
@@ -178,7 +178,7 @@ namespace Fenreria.Source.Elreno.UI
 
             try
             {
-                var k = (IRawDataSource)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.IFrameFormat.ToString());
+                var k = (IRawDataSource)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
                 // Reading Gamma back after setting it shows whether the camera took the new value.
                 var oldVal = k.Gamma;
                 k.Gamma = (double)_spinGamma.Value;
@@ -197,7 +197,7 @@ namespace Fenreria.Source.Elreno.UI
 
         #region IVisibilityPersistence Members
 
-        public string VisibilityPersistenceString => PleoraPrivileges.Operator.ToString();
+        public string VisibilityPersistenceString => PleoraPrivileges.CAPTURE.ToString();
 
         #endregion
 

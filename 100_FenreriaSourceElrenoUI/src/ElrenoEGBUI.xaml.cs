@@ -40,12 +40,12 @@ namespace Fenreria.Source.Elreno.UI
         {
             InitializeComponent();
 
-            _elrenoTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString());
+            _elrenoTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             if (_elrenoTrunk == null)
             {
                 throw new InvalidOperationException("No Raw Data Source Trunk found");
             }
-            _consumer = _elrenoTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+            _consumer = _elrenoTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             if (_consumer == null)
             {
                 throw new InvalidOperationException("Unable to find the consumer");
@@ -61,7 +61,7 @@ namespace Fenreria.Source.Elreno.UI
 
             var router = new FrameRateRouter("ElrenoEGBUI");
             router.FrameRateChange += rateRouter_FrameRateChange;
-            var sch = (ISupportServerChange) _elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.IFrameRate.ToString());
+            var sch = (ISupportServerChange) _elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
             if (sch == null)
             {
                 throw new InvalidOperationException("ElrenoEGBUI needs to register for FrameRate changes");
@@ -75,7 +75,7 @@ namespace Fenreria.Source.Elreno.UI
             // A binning change is handled like a frame-rate change: both reload the exposure range
             // and value.
             binningRouter.BinningChange += rateRouter_FrameRateChange;
-            var schb = (ISupportServerChange)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.IBinner.ToString());
+            var schb = (ISupportServerChange)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString());
             if (schb == null)
             {
                 throw new InvalidOperationException("ElrenoEGB UI needs to register for binning changes");
@@ -138,7 +138,7 @@ namespace Fenreria.Source.Elreno.UI
 
         #region IVisibilityPersistence Members
 
-        public string VisibilityPersistenceString => PleoraPrivileges.Everyone.ToString();
+        public string VisibilityPersistenceString => PleoraPrivileges.EGB.ToString();
 
         #endregion
 
@@ -402,7 +402,7 @@ namespace Fenreria.Source.Elreno.UI
             get
             {
                 if (_egb != null) return _egb;
-                _egb = _elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.IEGB.ToString()) as IEGB;
+                _egb = _elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
                 if (_egb == null)
                 {
                     throw new InvalidOperationException("Can't get the IEGB from the trunk");

@@ -29,8 +29,8 @@ namespace Fenreria.Source.Elreno.UI
         public ElrenoTriggerUI(ICoreLogicTrunk trunk)
         {
             InitializeComponent();
-            var rds = (ICoreLogicTrunk)((ISupportGetInterfaceX)trunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSourceCoreLogicTrunk.ToString());
-            _trigger = (ITrigger) ((ISupportGetInterfaceX) rds).GetInterfaceX(RawDataSourceInterfaces.Trigger.ToString());
+            var rds = (ICoreLogicTrunk)((ISupportGetInterfaceX)trunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+            _trigger = (ITrigger) ((ISupportGetInterfaceX) rds).GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
             if (_trigger == null) throw new InvalidOperationException(GetType().Name+" was unable to get the trigger from the raw data source");
 
             var triggerRouter = new TriggerRouter(GetType().Name);
@@ -81,7 +81,7 @@ namespace Fenreria.Source.Elreno.UI
         /// </summary>
         public string VisibilityPersistenceString
         {
-            get { return PleoraPrivileges.ChangeHardware.ToString(); }
+            get { return PleoraPrivileges.TRIGGER.ToString(); }
         }
 
         #endregion
