@@ -128,8 +128,8 @@ namespace Fenreria.Source.Swir.UI
 
         public void UpdateStatus(Object sender)
         {
-            // Panels are enabled for every status except RUNNING.
-            bool isEnabled = !((sender as ISourceStartStop).Status == DataSourceStatus.RUNNING);
+            // Panels are enabled for every status except Running.
+            bool isEnabled = !((sender as ISourceStartStop).Status == DataSourceStatus.Running);
             if (Application.Current != null)
             {
                 // Status changes can arrive off the UI thread, so IsEnabled is changed through the

@@ -179,7 +179,7 @@ namespace Fenreria.Source.Swir.UI
             _gainEvent.WaitOne(10000);
         }
 
-        public string VisibilityPersistenceString => PleoraPrivileges.PUBLIC.ToString();
+        public string VisibilityPersistenceString => PleoraPrivileges.EGB.ToString();
 
         // Private Methods (2) 
 

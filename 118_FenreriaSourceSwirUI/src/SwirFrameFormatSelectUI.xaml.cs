@@ -251,7 +251,7 @@ namespace Fenreria.Source.Swir.UI
 
         }
 
-        public string VisibilityPersistenceString => PleoraPrivileges.MEUP.ToString();
+        public string VisibilityPersistenceString => PleoraPrivileges.FORMAT.ToString();
 
         #endregion
     }

@@ -44,7 +44,7 @@ namespace Fenreria.Source.Swir.UI
             // do nothing
         }
 
-        public string VisibilityPersistenceString => PleoraPrivileges.INFO.ToString();
+        public string VisibilityPersistenceString => PleoraPrivileges.INFORMATION.ToString();
 
         #endregion Properties
     }

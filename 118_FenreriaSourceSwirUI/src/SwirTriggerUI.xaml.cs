@@ -72,7 +72,7 @@ namespace Fenreria.Source.Swir.UI
             {
                 // The delay can only be edited while acquisition is stopped; any other status
                 // disables the spin edit.
-                spinTriggerInDelay.IsEnabled = (sss.Status == DataSourceStatus.StoppedAcquistion);
+                spinTriggerInDelay.IsEnabled = (sss.Status == DataSourceStatus.Stopped);
             }));
         }
 
@@ -195,7 +195,7 @@ namespace Fenreria.Source.Swir.UI
         /// Looked up once and cached; a failed lookup is not cached, so every later access retries
         /// and throws again.
         /// </summary>
-        private ITrigger Trigger => _trigger ?? (_trigger = _dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.Trigger.ToString()) as ITrigger ??
+        private ITrigger Trigger => _trigger ?? (_trigger = _dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as ITrigger ??
                          throw new InvalidOperationException("SwirTriggerUI was unable to get the trigger from the raw data source"));
 
         public void InitializeDone()
