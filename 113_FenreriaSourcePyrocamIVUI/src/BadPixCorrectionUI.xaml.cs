@@ -73,7 +73,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 
             // Bad Pixel Correction
             var ds = (ICoreLogicTrunk)((ISupportGetInterfaceX)_trunk).GetInterfaceX(
-                Interfaces.RawDataSource.RawDataSourceInterfaces.DS_TRUNK_RESOURCE.ToString());
+                Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
             // The correction object is reached through the data source trunk, not through the
             // trunk passed in, so both lookups must succeed before any callback can be registered.
@@ -163,7 +163,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
                 // thread the click handler runs on, so a click cannot interleave with it.
                 _bBadPixCorrectionFiredFromServer = true;
                 this.BadPixCorrectionBtn.IsChecked = correctionOn;
-                this.BadPixelToolTipText.Text = correctionOn ? Resources.DisableBadPixelCorrection : Resources.EnableBadPixelCorrection;
+                this.BadPixelToolTipText.Text = correctionOn ? Properties.Resources.DisableBadPixelCorrection : Properties.Resources.EnableBadPixelCorrection;
                 _bBadPixCorrectionFiredFromServer = false;
                 // Marks that at least one server state has reached the UI; InitializeDone waits on
                 // this.

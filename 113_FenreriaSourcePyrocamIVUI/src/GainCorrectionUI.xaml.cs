@@ -71,7 +71,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 
             // Gain Correction
             var ds = (ICoreLogicTrunk)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(
-                Interfaces.RawDataSource.RawDataSourceInterfaces.DS_TRUNK_RESOURCE.ToString());
+                Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
             _pyrocamIVGainCorrection = (IPyrocamIVGainCorrection)
                                            ((ISupportGetInterfaceX)ds).GetInterfaceX(
@@ -115,7 +115,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 
             // Trigger
             var ds2 = (ICoreLogicTrunk)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(
-                Interfaces.RawDataSource.RawDataSourceInterfaces.DS_TRUNK_RESOURCE.ToString());
+                Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
             IPyrocamTrigger trigger = (IPyrocamTrigger)((ISupportGetInterfaceX)ds2).GetInterfaceX(
                 Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString());
@@ -209,7 +209,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
                 // GainCorrection is read here on the UI thread, so both lines show the server
                 // value at the time the update runs, not at the time of the event.
                 this._gainCorrectionBtn.IsChecked = gainCorrection.GainCorrection;
-                this.GainCorrectionToolTipText.Text = gainCorrection.GainCorrection ? Resources.DisableGainCorrection : Resources.EnableGainCorrection;
+                this.GainCorrectionToolTipText.Text = gainCorrection.GainCorrection ? Properties.Resources.DisableGainCorrection : Properties.Resources.EnableGainCorrection;
                 _bGainCorrectionFiredFromServer = false;
                 _gainCorrectionEvent.Set();
             }));

@@ -20,11 +20,11 @@ namespace Fenreria.Source.Pyrocam.IV.UI
         {
             InitializeComponent();
 
-            var consumer = trunk.GetInterfaceX(DataSourceInterfaces.IConsumerEnum.ToString()) as IConsumer;
+            var consumer = trunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
-            var pleoraRDS = (IPleoraRawDataSource)((ISupportGetInterfaceX)consumer!.RawDataSourceTrunk).GetInterfaceX(RawDataSourceInterfaces.IPleoraRawDataSourceEnum.ToString())!;
+            var pleoraRDS = (IPleoraRawDataSource)((ISupportGetInterfaceX)consumer!.RawDataSourceTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString())!;
             var rdsCLT = consumer.RawDataSourceTrunk;
-            var info = (IPyrocamIVInfo)((ISupportGetInterfaceX)rdsCLT).GetInterfaceX(PIVDataSourceInterfaces.IPyrocamIVInfoEnum.ToString())!;
+            var info = (IPyrocamIVInfo)((ISupportGetInterfaceX)rdsCLT).GetInterfaceX(PIVDataSourceInterfaces.CAMERA_INFO.ToString())!;
 
             try
             {

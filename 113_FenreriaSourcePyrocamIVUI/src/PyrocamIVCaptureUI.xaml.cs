@@ -31,7 +31,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
         {
             InitializeComponent();
 
-            _pyrocamIVCoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.ICoreRawDataTrunkEnum.ToString())!;
+            _pyrocamIVCoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString())!;
 
             
             if (_pyrocamIVCoreLogicTrunk == null)
@@ -39,7 +39,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
                 throw new ArgumentException("Unable to find Raw Data Source Trunk in the trunk for PyrocamIVCaptureUI");
             }
 
-            _consumer = _pyrocamIVCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.IConsumerEnum.ToString())! as IConsumer;
+            _consumer = _pyrocamIVCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString())! as IConsumer;
 
             if (_consumer == null)
             {
@@ -54,7 +54,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
             lensRouter.LensChange += LensChanged;
             lensRouter.EnabledChange += lensRouter_EnabledChange;
 
-            var serverChange = (ISupportServerChange)_pyrocamIVCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.IPleoraRawDataSourceEnum.ToString())!;
+            var serverChange = (ISupportServerChange)_pyrocamIVCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString())!;
 
             // Failing to register is fatal here, because without it the checkbox could never
             // follow lens changes made elsewhere.
@@ -79,7 +79,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 
             try
             {
-                var dataSource = _pyrocamIVCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.IPleoraRawDataSourceEnum.ToString()) as IRawDataSource;
+                var dataSource = _pyrocamIVCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
                 if (Lens.IsChecked != null)
                 {
                     var fire = (bool)Lens.IsChecked;

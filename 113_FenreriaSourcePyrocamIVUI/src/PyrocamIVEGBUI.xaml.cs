@@ -46,9 +46,9 @@ public partial class PyrocamIVEGBUI : IVisibilityPersistence, IInitialized
 
         InitializeComponent();
 
-        _pyrocamIVCoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.ICoreRawDataTrunkEnum.ToString())!;
+        _pyrocamIVCoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString())!;
 
-        _consumer = _pyrocamIVCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.IConsumerEnum.ToString()) as IConsumer;
+        _consumer = _pyrocamIVCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
         // Handlers are attached before the Init calls; the _constructing flag, not the order, is
         // what keeps those initial values from being sent back.
@@ -327,10 +327,10 @@ public partial class PyrocamIVEGBUI : IVisibilityPersistence, IInitialized
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new ThreadStart(() =>
                                                                                                 {
                                                                                                     spinEditGain.Maximum = (decimal)Math.Round(max, 2);
-                                                                                                    // Exposure can be edited only in Free trigger mode;
+                                                                                                    // Exposure can be edited only in pulsed trigger mode;
                                                                                                     // in any other mode both exposure controls are
                                                                                                     // disabled.
-                                                                                                    bool enabled = triggerMethod == PyrocamConsoleStructTriggerMethod.Free;
+                                                                                                    bool enabled = triggerMethod == PyrocamConsoleStructTriggerMethod.PULSE;
                                                                                                     exposureSlider.IsEnabled = enabled;
                                                                                                     spinEditExposure.IsEnabled = enabled;
                                                                                                 }));
@@ -341,7 +341,7 @@ public partial class PyrocamIVEGBUI : IVisibilityPersistence, IInitialized
 
     #region IVisibilityPersistence Members
 
-    public string VisibilityPersistenceString => PyrocamIIIPrivileges.SuperUser.ToString();
+    public string VisibilityPersistenceString => PyrocamIIIPrivileges.EGB_PRIVILEGE.ToString();
 
     #endregion IVisibilityPersistence Members
 
@@ -373,7 +373,7 @@ public partial class PyrocamIVEGBUI : IVisibilityPersistence, IInitialized
                 return _egb;
             }
 
-            _egb = _pyrocamIVCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.IEGBEnum.ToString()) as IEGB;
+            _egb = _pyrocamIVCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
             if (_egb == null)
             {
                 throw new InvalidOperationException("Unable to find the EGB object");

@@ -10,16 +10,6 @@ using Fenreria.Interfaces.Pyrocam.III;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataServer;
-using Fenreria.Interfaces.Spatial2D;
-using Fenreria.Interfaces.Temporal1D;
-using Fenreria.Interfaces.Temporal;
-using Fenreria.Interfaces.Fiscal;
-using Fenreria.Interfaces.Statistics;
-using Fenreria.Interfaces.Acquisition1D;
-using Fenreria.Interfaces.Acquisition2D;
-using Fenreria.Interfaces.ApertureTool;
-using Fenreria.Interfaces.Wavefront;
-using Fenreria.Shared.GenericDataServer;
 using Fenreria.Shared.UI;
 using DevComponents.WpfRibbon;
 using Fenreria.TreePattern.Interfaces;
@@ -30,19 +20,8 @@ using Fenreria.Interfaces.Pyrocam.III;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataServer;
-using Fenreria.Interfaces.Spatial2D;
-using Fenreria.Interfaces.ODetect;
-using Fenreria.Interfaces.Temporal1D;
-using Fenreria.Interfaces.Temporal;
-using Fenreria.Interfaces.Fiscal;
-using Fenreria.Interfaces.Statistics;
-using Fenreria.Interfaces.Acquisition1D;
-using Fenreria.Interfaces.Acquisition2D;
-using Fenreria.Interfaces.ApertureTool;
-using Fenreria.Interfaces.Wavefront;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.TreePattern.Interfaces;
-using Fenreria.Shared.GenericDataServer;
 using Fenreria.Source.Pyrocam.IV.UI.Properties;
 namespace Fenreria.Source.Pyrocam.IV.UI
 {
@@ -63,19 +42,19 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 			UniqueKey = Guid.NewGuid().ToString();
 			Properties.Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
 			InitializeComponent();
-			ICoreLogicTrunk col = (ICoreLogicTrunk) trunk.GetInterfaceX(RawDataSourceInterfaces.PyrocamIV.ToString());
+			ICoreLogicTrunk col = (ICoreLogicTrunk) trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
-            _consumer = col.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+            _consumer = col.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
 			TriggerRouter tr = new TriggerRouter("PyrocamIVTriggerMethodUI");
 			tr.TriggerInChange += TriggerInChange;
 			tr.TriggerTypeChange += TriggerTypeChange;
-			_trigger = (IPyrocamTrigger) col.GetInterfaceX(RawDataSourceInterfaces.PyrocamIVTrigger.ToString());
+			_trigger = (IPyrocamTrigger) col.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
 			if(_trigger == null)
 			{
 				 _consumer.CoreErrorHandler(new InvalidOperationException("PyrocamIVTriggerMethodUI is unable to find the trigger object"));
 			}
-			IPyrocamIVInfo cinfo = (IPyrocamIVInfo) col.GetInterfaceX(PIVDataSourceInterfaces.Info.ToString());
+			IPyrocamIVInfo cinfo = (IPyrocamIVInfo) col.GetInterfaceX(PIVDataSourceInterfaces.CAMERA_INFO.ToString());
 			if (cinfo != null)
 			{
 				if(!cinfo.ChopperAvailable)
@@ -113,7 +92,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 				// While this flag is set, TriggerMethod_Click ignores the IsChecked changes below,
 				// so a server update is not written back to the camera.
 				_bTriggerTypeFiredFromServer = true;
-				if(triggerMode == PyrocamTriggerModes.Pulsed)
+				if(triggerMode == PyrocamTriggerModes.PULSED)
 				{
 					btnTriggerMethod.Header = Properties.Resources.pulsed;
 					(btnTriggerMethod.Image as Image).Source = (FindResource("Pulsed") as Image).Source;
@@ -194,7 +173,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 			}
 			// These strings must equal the btnChopRate item headers exactly. Any speed other than
 			// 25 Hz shows as "50 Hz".
-			string rate = (trigger.ChopperSpeed == PyrocamChopperSpeeds._25Hz) ? "25 Hz" : "50 Hz";
+			string rate = (trigger.ChopperSpeed == PyrocamChopperSpeeds.CHOPPER_SPEED_25) ? "25 Hz" : "50 Hz";
 			btnTriggerMethod.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new ThreadStart(delegate()
 			{
 				// This flag blocks the ValueChanged and ChopRate_Click handlers from echoing the
@@ -228,7 +207,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 			{
 				try
 				{
-					PyrocamTriggerModes tmode = ((triggerMethod == "Pulsed")? PyrocamTriggerModes.Pulsed : PyrocamTriggerModes.Chopped);
+					PyrocamTriggerModes tmode = ((triggerMethod == "Pulsed")? PyrocamTriggerModes.PULSED : PyrocamTriggerModes.CHOPPED);
 					_trigger.TriggerMode = tmode;
 				}
 				catch(Exception err)
@@ -256,8 +235,8 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 				try
 				{
 					_trigger.ChopperSpeed =	(chopRate == "25 Hz")? 
-						PyrocamChopperSpeeds._25Hz:
-                        PyrocamChopperSpeeds._50Hz;
+						PyrocamChopperSpeeds.CHOPPER_SPEED_25:
+                        PyrocamChopperSpeeds.CHOPPER_SPEED_50;
 				}
 				catch(Exception err)
 				{
@@ -270,7 +249,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 		#region IVisibilityPersistence Members
 		public string VisibilityPersistenceString
 		{
-			get{return PyrocamIIIPrivileges.None.ToString();}
+			get{return PyrocamIIIPrivileges.TRIGGERMETHOD_PRIVILEGE.ToString();}
 		}
 		#endregion
 

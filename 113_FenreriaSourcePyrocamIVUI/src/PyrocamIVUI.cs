@@ -8,16 +8,6 @@ using Fenreria.Interfaces.Pyrocam.IV;
 using Fenreria.Interfaces.Pyrocam.III;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.DataSource;
-using Fenreria.Interfaces.Spatial2D;
-using Fenreria.Interfaces.Temporal1D;
-using Fenreria.Interfaces.Temporal;
-using Fenreria.Interfaces.Fiscal;
-using Fenreria.Interfaces.Statistics;
-using Fenreria.Interfaces.Acquisition1D;
-using Fenreria.Interfaces.Acquisition2D;
-using Fenreria.Interfaces.ApertureTool;
-using Fenreria.Interfaces.Wavefront;
-using Fenreria.Shared.GenericDataServer;
 using Fenreria.Shared.UI;
 using Fenreria.Shared;
 using Fenreria.Interfaces;
@@ -25,19 +15,8 @@ using Fenreria.Interfaces.Pyrocam.IV;
 using Fenreria.Interfaces.Pyrocam.III;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.DataSource;
-using Fenreria.Interfaces.Spatial2D;
-using Fenreria.Interfaces.ODetect;
-using Fenreria.Interfaces.Temporal1D;
-using Fenreria.Interfaces.Temporal;
-using Fenreria.Interfaces.Fiscal;
-using Fenreria.Interfaces.Statistics;
-using Fenreria.Interfaces.Acquisition1D;
-using Fenreria.Interfaces.Acquisition2D;
-using Fenreria.Interfaces.ApertureTool;
-using Fenreria.Interfaces.Wavefront;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.TreePattern.Interfaces;
-using Fenreria.Shared.GenericDataServer;
 using System.Globalization;
 
 namespace Fenreria.Source.Pyrocam.IV.UI
@@ -49,7 +28,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 		private readonly SourceStartStopChangeRouter _router;
 		public PyrocamIVUI(ICoreLogicTrunk trunk) : base(trunk)
 		{
-			ISourceStartStop sourcestartstop = trunk.GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as ISourceStartStop;
+			ISourceStartStop sourcestartstop = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
 
 			if(_router !=  null)
 			{
@@ -61,11 +40,11 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 			// with the current status.
 			sourcestartstop.AddCallback(_router);
 			sourcestartstop.EventRefresh(_router);
-			_pyrocamIVCoreLogicTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.PyrocamIV.ToString()) as ICoreLogicTrunk;
+			_pyrocamIVCoreLogicTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
 
             // The panels look up the consumer on the PyrocamIV trunk, so it is copied there from
             // the outer trunk before any panel is built.
-            _pyrocamIVCoreLogicTrunk.AddInterfaceX(DataSourceInterfaces.Consumer.ToString(), trunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()));
+            _pyrocamIVCoreLogicTrunk.AddInterfaceX(DataSourceInterfaces.CONSUMER.ToString(), trunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()));
 			_panels = new List<UIElement>();
 			// Set the global culture
 			CultureInfo ci = SPGlobalization.GetGlobalization().GetCulture;
