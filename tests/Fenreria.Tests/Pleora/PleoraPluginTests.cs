@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using EvsaLix.Application;
-using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.Pleora;
 using Fenreria.Interfaces.Pyrocam.IV;
 using Fenreria.Interfaces.RawDataSource;
@@ -86,7 +85,6 @@ namespace Fenreria.Tests.Pleora
             Assert.Equal(PIVModelNames.NULL, info.ModelName);
 
             // The record goes to the camera's flash and comes back through the IP engine's register commands.
-
             info.ModelName = PIVModelNames.PYIV_C;
             info.DetectorGrade = PIVDetectorGrades.B;
             Assert.True(info.WriteInfo());
