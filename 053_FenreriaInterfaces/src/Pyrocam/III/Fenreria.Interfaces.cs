@@ -272,6 +272,9 @@ namespace Fenreria.Interfaces.Pyrocam.IV
 	{
 		PULSED = 0,
 		CHOPPED = 1,
+		// The name that the shared user interface's gain correction (095) gives the pulsed mode, whose
+		// frames come on the trigger's edge.
+		Edge = PULSED,
 	}
 
 	public enum SettingsNames : int
@@ -507,6 +510,8 @@ namespace Fenreria.Interfaces.RawDataSource
 		// The names under which the Pyrocam III's raw data source (111) adds itself to its trunk.
 		ICameraSupportsTriggerMethod = 29,
 		ICameraSupportsPowerMeter = 30,
+		// The name that a camera plug-in's trunk (096) answers with no object.
+		CAMERA_LIST_REFRESH = 31,
 	}
 
 	public enum RawDataSourceState : int
