@@ -42,9 +42,11 @@ namespace Fenreria.DataSource
             if (interfaceX == PowerMeterInterfaces.POWERMETER_SETTINGS.ToString())
                 AddInterfaceX(PowerMeterInterfaces.POWERMETER_SETTINGS.ToString(),
                     new PowerMeterCoreLogicTrunk());
-            // These recorder and device interfaces are delegated to the power-meter trunk, which
-            // is itself created on demand by the recursive call.
-            if (interfaceX == PowerMeterInterfaces.IAPP_RECORDERS.ToString() ||
+            // These recorder, device and selected power meter interfaces are delegated to the
+            // power-meter trunk, which is itself created on demand by the recursive call.
+            if (interfaceX == PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString() ||
+                interfaceX == PowerMeterInterfaces.POWERMETER.ToString() ||
+                interfaceX == PowerMeterInterfaces.IAPP_RECORDERS.ToString() ||
                 interfaceX == PowerMeterInterfaces.IPERSISTENT_RECORDERS.ToString() ||
                 interfaceX == PowerMeterInterfaces.GET_RECORDERS_BADGED_CALLBACK.ToString() ||
                 interfaceX == PowerMeterInterfaces.IAPP_DEVICES.ToString())
