@@ -60,7 +60,7 @@ namespace Fenreria.DataServer
 
                 // A trunk without the raw data source interface is accepted without a connect
                 // call.
-                if (_rawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) is IRawDataSource source)
+                if (_rawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) is IRawDataSource source)
                 {
                     if (!source.Connect(info))
                     {
@@ -112,7 +112,7 @@ namespace Fenreria.DataServer
                 // A failure here is only logged so that ShutDown and Dispose still run.
                 try
                 {
-                    if (RawDataSourceTrunk?.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) is IRawDataSource source)
+                    if (RawDataSourceTrunk?.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) is IRawDataSource source)
                     {
                         source.Disconnect();
                     }
@@ -132,7 +132,7 @@ namespace Fenreria.DataServer
             base.PostConnect(consumer);
             if (RawDataSourceTrunk != null)
             {
-                _capture = RawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RawCapture.ToString()) as IRawCapture;
+                _capture = RawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString()) as IRawCapture;
             }
         }
 

@@ -376,7 +376,7 @@ namespace Fenreria.DataServer
                 {
                     coreLogicTrunk = enumeratorAssembly.CreateInstance(attr.ObjectName) as ICoreLogicTrunk;
                     coreLogicTrunk?.AddInterfaceX(nameof(IAppLoggerFactory), _enumeratingLogConfig.Value.Factory);
-                    rawDataSourceEnumerator = coreLogicTrunk?.GetInterfaceX(nameof(RawDataSourceInterfaces.IRawDataSourceEnumerator)) as IRawDataSourceEnumerator;
+                    rawDataSourceEnumerator = coreLogicTrunk?.GetInterfaceX(RawDataSourceInterfaces.ENUMERATOR.ToString()) as IRawDataSourceEnumerator;
                     if (rawDataSourceEnumerator != null || parent == false)
                     {
                         return;

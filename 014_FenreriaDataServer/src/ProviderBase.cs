@@ -261,7 +261,7 @@ namespace Fenreria.DataServer
 
             IRawDataSource ids =
                 ((ISupportGetInterfaceX)auxTrunk).GetInterfaceX(
-                         RawDataSourceInterfaces.IRawDataSource.ToString()) as
+                         RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as
                              IRawDataSource;
 
             if (ids == null)
