@@ -10,5 +10,11 @@ namespace Fenreria.Shared
         /// licensed applications).
         /// </summary>
         public static bool IsEmpty<T>(this IEnumerable<T> source) => !source.Any();
+
+        /// <summary>
+        /// Stores the value under the key, replacing one stored before (the Quabevel enumerator's
+        /// data sources by serial number).
+        /// </summary>
+        public static void SetOrAddValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value) => dictionary[key] = value;
     }
 }

@@ -14,6 +14,11 @@ namespace Fenreria.Interfaces
         // The name that 039's raw frame uses.
         Binary = Binning,
 
+        // The names that the Quabevel plug-in (026) gives a 1x1 format (fast) and a binned one
+        // (pixels summed).
+        BIN_TYPE_FAST = Sample,
+        BIN_TYPE_SUM = Binning,
+
         // A frame that is not binned (033's capture's default frame).
         None,
     }
@@ -61,6 +66,14 @@ namespace Fenreria.Interfaces
         PinnacleEighteenBits,
         float16,
         float32,
+
+        // The names that the Quabevel plug-in (026) uses: a byte, and 12 or 14 bits in a 16 bit
+        // word (its 16 bit pixel format holding the camera's 12 bits).
+        ENCODING_UINT = L8,
+        ENCODING_UINT_LG12 = L16_12,
+        ENCODING_UINT_LG14 = L16_14,
+        LUCAM_PF_8 = L8,
+        LUCAM_PF_16 = L16_12,
 
         // The names that 033's processor, AutoX, video trigger and reference use. Each switch there
         // takes every name once, so each stands for its own encoding: N bits at the bottom of a 16

@@ -82,7 +82,13 @@ namespace Fenreria.Interfaces.Quabevel
         LUCAM_PROP_FLAG_USE_CLC = 0x10000000,
         LUCAM_PROP_FLAG_USE_SW_DTC_ON_SNAPS = 0x08000000,
         LUCAM_PROP_FLAG_USE_MONO_GRID_COR = 0x04000000,
-        LUCAM_PROP_FLAG_USE_UBPC = 0x400000
+        LUCAM_PROP_FLAG_USE_UBPC = 0x400000,
+
+        // The names that the Quabevel API (046) and plug-in (026) use for a value set by hand, in
+        // the property's own units: no flag.
+        None = 0,
+        FLAGS_MANUAL = 0,
+        IsAbsoluteValue = 0,
     }
     /// <summary>
     /// Explicit numbers mirror native property IDs, and several names share a value, so ToString on
@@ -211,6 +217,22 @@ namespace Fenreria.Interfaces.Quabevel
         LUCAM_PROP_STILL_GAIN_MAGENTA = 52,
         LUCAM_PROP_STILL_GAIN_YELLOW1 = 53,
         LUCAM_PROP_STILL_GAIN_YELLOW2 = 54,
-        LUCAM_PROP_STILL_GAIN_CYAN = 55
+        LUCAM_PROP_STILL_GAIN_CYAN = 55,
+
+        // The names that the Quabevel API (046) and plug-in (026) use: the same properties (the
+        // sensor's full width, the camera's own and its second, external, temperature), and those
+        // that have none above.
+        PROP_EXPOSURE = LUCAM_PROP_EXPOSURE,
+        PROP_SHARPNESS = LUCAM_PROP_SHARPNESS,
+        Exposure = LUCAM_PROP_EXPOSURE,
+        Gain = LUCAM_PROP_GAIN,
+        GainRed = LUCAM_PROP_GAIN_RED,
+        Blacklevel = LUCAM_PROP_BLACK_LEVEL,
+        PixelX = LUCAM_PROP_MAX_WIDTH,
+        PROPERTY_TEMPERATURE = LUCAM_PROP_TEMPERATURE,
+        LUCAM_PROP_DEVICE_TEMPERATURE = LUCAM_PROP_TEMPERATURE,
+        PROPERTY_TEMPERATURE_EXT = LUCAM_PROP_TEMPERATURE2,
+        PROP_SEARCH = LUCAM_PROP_JPEG_QUALITY + 1,
+        ExposureBackground,
     }
 }

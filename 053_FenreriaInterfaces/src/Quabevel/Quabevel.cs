@@ -15,6 +15,9 @@ public enum QuabevelInterfaces
     PHOSPHOR_COATED,
     QUABEVEL_FRAMESETTER,
     ROI_CONTROL,
+
+    // The name under which the Quabevel trunk (026) holds its exposure, gain and black level.
+    EGB,
 }
 
 public enum QuabevelBitsPerPixelState
@@ -48,6 +51,14 @@ public enum PhosphorCoatedErrors
     NO_ERROR,
     CAMERA_WRITE_FAILED,
     CAMERA_READ_FAILED,
+
+    // The names that the Quabevel API (046) and plug-in (026) give them, and 026's failure of
+    // either kind.
+    None = NO_ERROR,
+    PC_OK = NO_ERROR,
+    CouldNotOpenTheComponentRegistryToSetTheSetting = CAMERA_WRITE_FAILED,
+    CouldNotOpenTheComponentRegistryToReadTheSetting = CAMERA_READ_FAILED,
+    Failed,
 }
 
 /// <summary>
@@ -73,6 +84,44 @@ public enum LucamModel
     // The names that 039's data source list and extensions give these models.
     L11059 = LW11050,
     LU405 = SP402S,
+
+    // The names that the Quabevel API (046) gives a camera that it does not know, and that 026
+    // skips.
+    NONE = UNKNOWN,
+    Unknown = UNKNOWN,
+
+    // The models that the Quabevel API (046) tells apart by the camera's id, and those that 026
+    // and its user interface (101) tell apart; the data source takes its name from these.
+    OEM_P1,
+    GENCP,
+    GENCS,
+    CMYK,
+    CHERRYPICKER,
+    CHERRYPICKERMOD,
+    OEM_PC307,
+    OEM_PC300,
+    OEM_PC300C,
+    BENCH,
+    NEARIR,
+    VISIBLE,
+    BG01,
+    BG02,
+    LT25,
+    LT38,
+    LCM5,
+    LCM6,
+    LCM7,
+    LCM8,
+    LCM9,
+    LU120M_NIR_SENSE,
+    QUABEVEL_LCM_FALCON,
+    QUABEVEL_LCM_WHITEFOX,
+    QUABEVEL_LCM_MINIFOX,
+    QUABEVEL_LCM_SCIENCE_FOX_SYSTEM,
+    QUABEVEL_LCM_GOLD_SST,
+    QUABEVEL_LCM_GOLD_SST_BETA,
+    QUABEVEL_LCM_NAVY_CAM,
+    QUABEVEL_LCM_ORANGE_OR_ARCTIC_CLOVE,
 }
 
 [Serializable]
@@ -91,6 +140,11 @@ public enum LucamPixelFormat
     LUCAM_PF_8,
     LUCAM_PF_16,
     LUCAM_PF_NONE,
+
+    // The names that the Quabevel plug-in (026) gives them: 8 bits, and the 16 bit pixel that
+    // holds 12 (or the camera's true depth).
+    Mono8 = LUCAM_PF_8,
+    Mono12 = LUCAM_PF_16,
 }
 
 /// <summary>
@@ -105,6 +159,9 @@ public enum LucamRegisteredEventFlags : uint
     LUCAM_EVENT_GPI3_CHANGED = 0x6,
     LUCAM_EVENT_GPI4_CHANGED = 0x7,
     LUCAM_EVENT_DEVICE_SURPRISE_REMOVAL = 0x20,
+
+    // The name under which the Quabevel plug-in (026) waits for a camera's removal.
+    LUCAM_EVENT_DISCONNECT = LUCAM_EVENT_DEVICE_SURPRISE_REMOVAL,
 }
 
 public enum QuabevelTriggerMode
@@ -112,6 +169,16 @@ public enum QuabevelTriggerMode
     None,
     TriggerIn,
     StrobeOut,
+
+    // The names that the Quabevel plug-in (026) and its user interface (101) use: no trigger, a
+    // frame taken on the hardware trigger input (fast frames), and the modes that have none above.
+    NONE = None,
+    Off = None,
+    FRAME = TriggerIn,
+    Hardware = TriggerIn,
+    Software = StrobeOut + 1,
+    LevelHi,
+    LevelLo,
 }
 
 /// <summary>
@@ -161,10 +228,26 @@ public enum QuabevelAccessState
     LUCAM_INFO_ON,
     LUCAM_FWINFO_ON,
     TRIGGER_ON,
+
+    // The keys under which the Quabevel plug-in (026) saves which of its panels are shown.
+    Capture,
+    External_Gain_and_Black_Ref,
+    Frame_Format,
+    Frame_Rate,
+    Lucam_FW_Info,
+    Lucam_Info,
+    Trigger,
 }
 
 public enum LucamStreamingVideoModes
 {
     STOP_STREAMING,
     START_STREAMING,
+
+    // The names that the Quabevel API (046) and plug-in (026) use.
+    START = START_STREAMING,
+    LucamStartStreaming = START_STREAMING,
+    StartStreamingVideo = START_STREAMING,
+    LucamStopStreaming = STOP_STREAMING,
+    StopStreamingVideo = STOP_STREAMING,
 }

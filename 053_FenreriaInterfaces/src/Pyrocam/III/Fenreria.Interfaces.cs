@@ -467,6 +467,12 @@ namespace Fenreria.Interfaces.RawDataSource
 		INVALID_DATA_FORMAT = 2,
 		CAMERA_WRITE_FAILED = 3,
 		CAMERA_READ_FAILED = 4,
+		// The names that the Quabevel plug-in's point spread (026) uses.
+		NoError = NO_ERROR,
+		NoFile = FILE_NOT_FOUND,
+		BlockLength = INVALID_DATA_FORMAT,
+		FlashWriteFailure = CAMERA_WRITE_FAILED,
+		FlashReadFailure = CAMERA_READ_FAILED,
 	}
 
 	public enum RawDataSourceInterfaces : int
@@ -878,12 +884,17 @@ namespace Fenreria.Interfaces.RawDataSource.Config
 		Nothing = None,
 		// The name that 033's smear correction uses for a multi-tap frame.
 		Active = Multitap,
+		// The names that the Quabevel capture (026) stamps on a frame.
+		MultiTapOn = Multitap,
+		MultiTapOff = Single,
 	}
 
 	public enum TriggerPolarity : int
 	{
 		Negative = 0,
 		Positive = 1,
+		// The Quabevel trigger's (026) constant polarity, the enum's default.
+		OUTPUT_DEFAULT = Negative,
 	}
 
 	public enum TriggerState : int
