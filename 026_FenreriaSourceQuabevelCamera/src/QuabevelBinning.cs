@@ -7,10 +7,8 @@ using Fenreria.TreePattern.Interfaces;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
-using Fenreria.Interfaces.Observatory;
 using Fenreria.Interfaces.Quabevel;
 
-using static Fenreria.Interfaces.Common.CommonInterfaces;
 
 namespace Fenreria.Source.QuabevelCamera
 {

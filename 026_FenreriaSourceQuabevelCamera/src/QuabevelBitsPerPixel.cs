@@ -44,7 +44,7 @@ namespace Fenreria.Source.QuabevelCamera
 			if (!_rds.AddCallback(cameraChangeRouter))
 				throw new InvalidOperationException("QuabevelBitsPerPixel unable to add callback to rds");
 
-			_lucamAPI = (trunk as ISupportGetInterfaceX).GetInterfaceX(QuabevelSourceInterfaces.LUCAM_CAMERA_API.ToString()) as IQuabevelAPI;
+			_lucamAPI = (trunk as ISupportGetInterfaceX).GetInterfaceX(QuabevelInterfaces.LUCAM_CAMERA_API.ToString()) as IQuabevelAPI;
 			if (_lucamAPI == null)
 				throw new InvalidOperationException("QuabevelBitsPerPixel unable to find QuabevelCameraAPI in trunk");
 		}
@@ -192,7 +192,7 @@ namespace Fenreria.Source.QuabevelCamera
 			IPersistentStateDictionary _treeStateInfo = new PersistentStateDictionary();
 			// This reads the live depth, so it throws if the camera has never come online and the
 			// list is still empty.
-			_treeStateInfo[QuabevelBPPState.BPP_Value.ToString()] = BitsPerPixel;
+			_treeStateInfo[QuabevelBitsPerPixelState.BPP_Value.ToString()] = BitsPerPixel;
 			return _treeStateInfo;
 		}
 
@@ -202,7 +202,7 @@ namespace Fenreria.Source.QuabevelCamera
 			{
 				// Restoring goes through the setter, so a saved depth the camera does not support
 				// is ignored, and so is any restore made before the list is filled.
-				BitsPerPixel = (int)nodes[QuabevelBPPState.BPP_Value.ToString()];
+				BitsPerPixel = (int)nodes[QuabevelBitsPerPixelState.BPP_Value.ToString()];
 			}
 			catch
 			{

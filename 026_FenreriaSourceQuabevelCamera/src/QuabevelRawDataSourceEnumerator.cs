@@ -32,7 +32,7 @@ namespace Fenreria.Source.QuabevelCamera
                 throw new InvalidOperationException(
                     "QuabevelRawDataSourceEnumerator was unable to find QuabevelCameraAPI in trunk");
 
-            _logger = trunk.GetInterfaceX(LoggerInterfaces.SourceLogger.ToString()) as IAppLogger;
+            _logger = trunk.GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString()) as IAppLogger;
         }
 
         public IList<IDSInfo> EnumerateDataSources()

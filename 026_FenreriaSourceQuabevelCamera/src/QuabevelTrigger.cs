@@ -8,7 +8,7 @@ using System;
 
 namespace Fenreria.Source.QuabevelCamera
 {
-    public class QuabevelTrigger : SingletonRefObject, IQuabevelTrigger
+    public class QuabevelTrigger : SingletonRefObject, IQuabevelTrigger, ISupportServerChange
     {
 
         // Quabevel API is the only way to communicate with camera

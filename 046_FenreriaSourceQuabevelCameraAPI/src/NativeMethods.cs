@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace Fenreria.Source.QuabevelCamera.API
@@ -5,9 +6,19 @@ namespace Fenreria.Source.QuabevelCamera.API
     public static class NativeMethods
     {
         /// <summary>
+        /// Adds the folder to those that Windows searches for LUCAMAPI.dll. Elsewhere (Mono) there is
+        /// no kernel32 and no such search path: the assembly's dllmap finds the library, and this
+        /// does nothing, as 039's NativeMethods does.
+        /// </summary>
+        internal static bool SetDllDirectory(string lpPathName)
+        {
+            return Environment.OSVersion.Platform != PlatformID.Win32NT || SetDllDirectoryW(lpPathName);
+        }
+
+        /// <summary>
         /// SetLastError lets callers read Marshal.GetLastWin32Error when this returns false.
         /// </summary>
-        [DllImport("kernel32.dll", SetLastError = true)]
-        internal static extern bool SetDllDirectory(string lpPathName);
+        [DllImport("kernel32.dll", EntryPoint = "SetDllDirectory", SetLastError = true)]
+        private static extern bool SetDllDirectoryW(string lpPathName);
     }
 }

@@ -47,7 +47,7 @@ namespace Fenreria.DataSource.Quabevel
          get { TryLoadFromCamera(); return _values; }
       }
 
-      public (ushort min, ushort max) WaveLengthLimits
+      public (ushort start, ushort end) WaveLengthLimits
       {
          get
          {
