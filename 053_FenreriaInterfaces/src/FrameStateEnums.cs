@@ -21,6 +21,11 @@ namespace Fenreria.Interfaces
 
         // A frame that is not binned (033's capture's default frame).
         None,
+
+        // The names that the SP plug-in (114) gives a format that is not binned, and the binning
+        // of its video modes (written "s" in a frame's name, as its format names have it).
+        BIN_1x1 = None,
+        Adjacent = None + 1,
     }
 
     /// <summary>
@@ -74,6 +79,12 @@ namespace Fenreria.Interfaces
         ENCODING_UINT_LG14 = L16_14,
         LUCAM_PF_8 = L8,
         LUCAM_PF_16 = L16_12,
+
+        // The names that the SP plug-in (114) uses: a byte, and 12 bits in a 16 bit word, as the
+        // camera's packed pixels are unpacked.
+        INT08 = L8,
+        UnsignedIntegerMsbAligned8Bits = L8,
+        UnsignedIntegerMsbAligned12Bits = L16_12,
 
         // The names that 033's processor, AutoX, video trigger and reference use. Each switch there
         // takes every name once, so each stands for its own encoding: N bits at the bottom of a 16

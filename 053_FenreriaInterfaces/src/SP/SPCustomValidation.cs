@@ -23,6 +23,9 @@ namespace Fenreria.Interfaces.SP
         SP_CustomValidation_BOUNDARY_ERROR                       = 3,
         SP_CustomValidation_ROI_TOO_LARGE                        = 4,
         SP_CustomValidation_NOT_SUPPORTED_IN_CAMERA_SOFTWARE     = 5,
+
+        // The name that the SP plug-in's frame setter (114) uses.
+        SP_CAPTURE_CUSTOM_OK = SP_CustomValidation_OK,
         
     } // SPCustomValidation
 

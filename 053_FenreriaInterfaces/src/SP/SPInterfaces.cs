@@ -17,7 +17,13 @@ namespace Fenreria.Interfaces.SP
          CAMERA_API,
         BITSPERPIXEL,
         BINNING,
-        MESSAGE
+        MESSAGE,
+
+        // The names under which the SP cameras' trunk (114) holds its API, its message to the user
+        // and its bits per pixel.
+        SP_CAMERA_API,
+        SERVER_MESSAGE,
+        BITS_PER_PIXEL,
     };
 
     #region Enums
@@ -140,6 +146,19 @@ namespace Fenreria.Interfaces.SP
         /// </summary>
         SP_CAPTURE_MUTEX_CREATION_FAILED,        /* CreateMutex Failed */
         SP_CAPTURE_MUTEX_ABANDONED,        /* Wait for mutex failed due to abandoned */
+
+        // The names that the SP plug-in (114, 115) gives success and a grab not done yet, and the
+        // results of the trigger's photo trigger set-up that have none above.
+        None = SP_CAPTURE_OK,
+        ERROR_NONE = SP_CAPTURE_OK,
+        ERROR_SUCCESS = SP_CAPTURE_OK,
+        SP_CAPTURE_SUCCESS = SP_CAPTURE_OK,
+        SPCAP_ERROR_NONE = SP_CAPTURE_OK,
+        SP_CAPTURE_GRAB_IN_PROGRESS = SP_CAPTURE_NOT_DONE_YET,
+        SPCAP_ERROR_UNSUPPORTED_OPTION = SP_CAPTURE_MUTEX_ABANDONED + 1,
+        SPCAP_ERROR_NO_SENSOR,
+        SPCAP_ERROR_AUTOWHITE_AWBError,
+        SPCAP_ERROR_PROCESS_INTERRUPTED,
     }
 
     /// <summary>
@@ -171,7 +190,9 @@ namespace Fenreria.Interfaces.SP
         /// </summary>
         SP_CAPTURE_NUM_FRAMERATES='\x8',
         SP_CAPTURE_FRAMERATE_MAX='\x9',
-        SP_CAPTURE_FRAMERATE_ANY='\xa'
+        SP_CAPTURE_FRAMERATE_ANY='\xa',
+        // The name that the SP plug-in (114) gives a camera's free run, at no fixed rate.
+        SP_CAPTURE_FRAMERATE_CONTINUOUS = SP_CAPTURE_FRAMERATE_ANY,
     }
 
     /// <summary>
@@ -189,7 +210,10 @@ namespace Fenreria.Interfaces.SP
         /// Y8 is 8 bits per pixel. Y12 is 12-bit data, which SPCaptureUnpack12 expands.
         /// </summary>
         SP_CAPTURE_Y8,
-        SP_CAPTURE_Y12
+        SP_CAPTURE_Y12,
+        // The names that the SP plug-in's frame setter (114) uses.
+        SP_CAPTURE_PIXEL_FORMAT_M08 = SP_CAPTURE_Y8,
+        SP_CAPTURE_PIXEL_FORMAT_M12 = SP_CAPTURE_Y12,
     }
 
     /// <summary>

@@ -20,7 +20,28 @@ namespace Fenreria.Interfaces.SP
         /// <summary>
         /// The only mode that drives a signal out instead of waiting for one coming in.
         /// </summary>
-        StrobeOut = 4          // Strobe Out
+        StrobeOut = 4,         // Strobe Out
+
+        // The names that the SP plug-in's trigger (114) uses: no trigger, input on, output on, and
+        // the modes that have none above (input on, released by hand; the photo trigger that
+        // subtracts the background).
+        Off = None,
+        SP_TRIGGERMODE_OFF = None,
+        OnDirect = TriggerIn,
+        OnContinuous = StrobeOut,
+        OnManual = 5,
+        OptimizedBackgroundSubtraction = 6,
+    }
+
+    /// <summary>
+    /// The trigger modes that the SP camera takes (SPCaptureSetCameraTrigger): none, a trigger
+    /// released by hand, and the photo trigger with background subtraction.
+    /// </summary>
+    public enum SPTriggerModes
+    {
+        OFF = 0,
+        MANUAL = 1,
+        OBPT = 2,
     }
 
 } // namespace SP

@@ -510,6 +510,12 @@ namespace Fenreria.Interfaces.RawDataSource
 		RawCapture = 26,
 		RemoteServices = 27,
 		IFrameFormatChangeCallback = 28,
+		// The names under which the SP cameras' trunk (114) holds its frame rate, its trigger and,
+		// beside RAW_DATA_SOURCE, its raw data source.
+		FRAME_RATE = 100,
+		FREERUN_TRIGGER = 101,
+		RAW_DATA_SOURCE_EX = 102,
+		RAW_DATA_SOURCE_0 = 103,
 	}
 
 	public enum RawDataSourceState : int
@@ -895,6 +901,9 @@ namespace Fenreria.Interfaces.RawDataSource.Config
 		Positive = 1,
 		// The Quabevel trigger's (026) constant polarity, the enum's default.
 		OUTPUT_DEFAULT = Negative,
+		// The SP trigger's (114) edges.
+		EdgeFalling = Negative,
+		EdgeRising = Positive,
 	}
 
 	public enum TriggerState : int
