@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.Remoting;
 
 namespace Fenreria.TreePattern
@@ -13,5 +14,11 @@ namespace Fenreria.TreePattern
         {
             return null;
         }
+
+        /// <summary>
+        /// The source file of the calling class, the debug name that the SP camera's features (114)
+        /// give their callback collections.
+        /// </summary>
+        protected static string Get__SourceFileName([CallerFilePath] string path = "") => path;
     }
 }
