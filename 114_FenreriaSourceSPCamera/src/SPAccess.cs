@@ -14,7 +14,7 @@ namespace Fenreria.Source.SPCamera
     /// GetState/SetState, and notifies ISPAccessChange listeners whenever a switch actually
     /// changes.
     /// </summary>
-    public class SPAccess : SingletonRefObject, ISPAccess, IPersistent
+    public class SPAccess : SingletonRefObject, ISPAccess, IPersistent, ISupportServerChange
     {
         protected ICoreLogicTrunk _spTrunk;
         protected ServerChangeCollection<ISPAccessChange> _callbackImp;

@@ -110,7 +110,7 @@ namespace Fenreria.Source.SPCamera
 		public void SyncToHardware()
 		{
 			// Check the hardware - we should be in sync here...
-			var rds = _spTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IRawDataSource;
+			var rds = _spTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
 			// by convention, all binnings are the same for X and Y
 			var binX = rds.CurrentFrameFormat.BinningX;
 			if (binX == 2)

@@ -2,7 +2,6 @@ using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Source.SPCamera.Properties;
 using System;
 using System.Collections.Generic;
-using Fenreria.Source.SPCamera.API;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.SP;
 using Fenreria.Shared;
@@ -28,7 +27,7 @@ namespace Fenreria.Source.SPCamera
             _spTrunk = trunk;
             _bitsPerPixelCallbacks = new ServerChangeCollection<IBitsPerPixelChange>(Get__SourceFileName());
             _supportedBitsPerPixel = new List<int>();
-            _camAPI = trunk.GetInterfaceX(SPCameraInterfaces.API.ToString()) as ISPAPI;
+            _camAPI = trunk.GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
         }
 
         // Conversion functions
@@ -130,7 +129,7 @@ namespace Fenreria.Source.SPCamera
                     return;
 
                 // Check first to make sure the value being given is ok
-                var rds = _spTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as ISPRawDataSource;
+                var rds = _spTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ISPRawDataSource;
                 SPCaptureVideoMode videoMode = 0;
                 SPCaptureFrameRate frameRate = 0;
                 lock (_supportedBitsPerPixel)

@@ -1,13 +1,10 @@
 using System;
 using EvsaLix.Configuration;
-using Fenreria.Data;
 using Fenreria.DataSource;
 using Fenreria.Interfaces;
-using Fenreria.Interfaces.IPP;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Interfaces.SP;
-using Fenreria.Interfaces.SP.Config;
 using Fenreria.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
@@ -50,6 +47,8 @@ namespace Fenreria.Source.SPCamera
             AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), ds);
             AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_EX.ToString(), ds);
             AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_0.ToString(), ds);
+            // The raw data source is also the capture, through which the data server's provider reads frames.
+            AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), ds);
 
 
             AddInterfaceX(RawDataSourceInterfaces.EGB.ToString(), new SPEGB(this));
@@ -72,7 +71,7 @@ namespace Fenreria.Source.SPCamera
             // The enumerator is not created during initialization. It is built on first request
             // and cached, and the API entry is made sure to exist before the enumerator is
             // constructed.
-            if (interfaceX == RawDataSourceInterfaces.RAW_DATA_SOURCE_ENUMERATOR.ToString())
+            if (interfaceX == RawDataSourceInterfaces.ENUMERATOR.ToString())
             {
                 if (!_interfaceDict.ContainsKey(SPCameraInterfaces.SP_CAMERA_API.ToString()))
                 {

@@ -47,7 +47,7 @@ namespace Fenreria.Source.SPCamera
 
             _supportedRates = new List<double>();
 
-            _camAPI = ((ISupportGetInterfaceX) trunk).GetInterfaceX(SPCameraInterfaces.SPAPI.ToString()) as ISPAPI;
+            _camAPI = ((ISupportGetInterfaceX) trunk).GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
         }
         
         /// <summary>
@@ -147,7 +147,7 @@ namespace Fenreria.Source.SPCamera
                                 .GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
                             
                             var bits = ((ISupportGetInterfaceX)_spTrunk)
-                                .GetInterfaceX(SPCameraInterfaces.BitsPerPixel.ToString()) as IBitsPerPixel;
+                                .GetInterfaceX(SPCameraInterfaces.BITS_PER_PIXEL.ToString()) as IBitsPerPixel;
                             
                             SPCaptureVideoMode video = 0;
                             SPCaptureFrameRate fram = 0;

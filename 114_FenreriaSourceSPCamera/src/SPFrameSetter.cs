@@ -80,7 +80,7 @@ namespace Fenreria.Source.SPCamera
         {
             // Every camera call and every lock in this class uses _camAPI, so the trunk must
             // expose the API interface as ISPAPI. Otherwise the as-cast leaves it null.
-            _camAPI = ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.SPCAMERAINTERFACES_API.ToString()) as ISPAPI;
+            _camAPI = ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
         }
 
         /// <summary>
@@ -117,11 +117,11 @@ namespace Fenreria.Source.SPCamera
         {
             // cache instances of the various interfaces
             ISPFrameRate frameRate =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.RDS_IF_FRAMERATE.ToString()) as ISPFrameRate;
+                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as ISPFrameRate;
             IBitsPerPixel bitsPixel =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.SPCAMERAINTERFACES_BITSPERPIXEL.ToString()) as IBitsPerPixel;
+                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.BITS_PER_PIXEL.ToString()) as IBitsPerPixel;
             IBinning binning =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.SPCAMERAINTERFACES_BINNING.ToString()) as IBinning;
+                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.BINNING.ToString()) as IBinning;
 
             SPCaptureVideoMode currVideoMode = 0;
             SPCaptureFrameRate currVideoFR = 0;
@@ -153,7 +153,7 @@ namespace Fenreria.Source.SPCamera
 
                 // The mode is always requested at 60 fps, and the rate is then corrected through
                 // the frame rate interface below.
-                rc = _camAPI.SPCaptureSetCurrentVideoMode(ConvertToVideoMode(this), SPCaptureFrameRate.SP_CAPTURE_FRAMERATE_60);
+                rc = _camAPI.SPCaptureSetCurrentVideoMode(ConvertToVideoMode(this), SPCaptureFrameRate.SP_CAPTURE_FRAMERATE_60_0);
                 if (rc != SPCaptureError.ERROR_SUCCESS)
                 {
                     throw new SPAPIException("Failed call to \"SPCaptureSetCurrentVideoMode()\" returned " + rc.ToString());
@@ -215,13 +215,13 @@ namespace Fenreria.Source.SPCamera
         public bool SetCustomFormat()
         {
             ISPFrameRate frameRate =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.RDS_IF_FRAMERATE.ToString()) as ISPFrameRate;
+                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as ISPFrameRate;
             IBitsPerPixel bitsPixel =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.SPCAMERAINTERFACES_BITSPERPIXEL.ToString()) as IBitsPerPixel;
+                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.BITS_PER_PIXEL.ToString()) as IBitsPerPixel;
             IBinning binning =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.SPCAMERAINTERFACES_BINNING.ToString()) as IBinning;
+                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.BINNING.ToString()) as IBinning;
             ISPTrigger trigger =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.RDS_IF_TRIGGER.ToString()) as ISPTrigger;
+                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.FREERUN_TRIGGER.ToString()) as ISPTrigger;
 
             var validation = SPCustomValidation.SP_CAPTURE_CUSTOM_OK;
             SPCaptureVideoMode currVideoMode = 0;
@@ -366,7 +366,7 @@ namespace Fenreria.Source.SPCamera
         public bool CheckCustomFormat()
         {
             ISPFrameRate frameRate =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.RDS_IF_FRAMERATE.ToString()) as ISPFrameRate;
+                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as ISPFrameRate;
 
             var validation = SPCustomValidation.SP_CAPTURE_CUSTOM_OK;
             SPCaptureVideoMode currVideoMode = 0;

@@ -22,7 +22,7 @@ namespace Fenreria.Source.SPCamera
     /// <summary>
     /// RawDataSource class added to the TreePattern system.
     /// </summary>
-    public class SPRawDataSource : RawDataSourceBase, ISPRawDataSource
+    public class SPRawDataSource : RawDataSourceBase, ISPRawDataSource, IRawCapture
     {
         /// <summary>
         /// Held in a field so the delegate passed to SPCaptureModifyCallback stays reachable for as
@@ -38,7 +38,7 @@ namespace Fenreria.Source.SPCamera
         /// </summary>
         public void SPCallbackMethod(IntPtr pParam, int iMessage, uint ulParam)
         {
-            if (iMessage == (int)SPCaptureEventMessage.SP_CAPTURE_EVENT_FTDI_DISCON)
+            if (iMessage == (int)SPCaptureBusEvents.SP_CAPTURE_MESSAGE_DEVICE_REMOVAL)
             {
                 _isOnline = false;
                 _frameFormatCallbacks.CallAll(cb => cb.CameraOnlineChanged(this));
@@ -67,7 +67,7 @@ namespace Fenreria.Source.SPCamera
                 }){Name = "SP Wait to notify of reconnect Thread"};
                 waitNotifyThread.Start();
             }
-            else if (iMessage == (int)SPCaptureEventMessage.SP_CAPTURE_EVENT_FTDI_RECON)
+            else if (iMessage == (int)SPCaptureBusEvents.SP_CAPTURE_MESSAGE_DEVICE_ARRIVAL)
             {
                 // This must be set before taking the lock: the wait thread holds the lock until
                 // the event is set, so taking the lock first would deadlock.
@@ -99,10 +99,10 @@ namespace Fenreria.Source.SPCamera
             _gammaCallbacks = new ServerChangeCollection<IGammaChange>();
             _licenseCallbacks = new ServerChangeCollection<IRawDataSourceLicenseChange>();
             _supportedFormats = new Dictionary<string,IFrameSetter>();
-            _camAPI = _dsTrunk.GetInterfaceX(SPCameraInterfaces.CameraAPI.ToString()) as ISPAPI;
+            _camAPI = _dsTrunk.GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
             // This assignment keeps the delegate rooted; see _spCallbackMethod.
             _spCallbackMethod = SPCallbackMethod;
-            trunk.AddInterfaceX(RawDataSourceInterfaces.RawDataSourceSetting.ToString(), this);
+            trunk.AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), this);
         }
 
         private readonly Dictionary<string,IFrameSetter> _supportedFormats;
@@ -352,16 +352,16 @@ namespace Fenreria.Source.SPCamera
             // Every dependent interface is fetched again from the trunk on each connect, so a
             // reconnect picks up the current instances.
             _isOnline = false;
-            _camAPI = _dsTrunk.GetInterfaceX(SPCameraInterfaces.CameraAPI.ToString()) as ISPAPI;
-            _egb = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.EGBCapability.ToString()) as IEGB;
+            _camAPI = _dsTrunk.GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
+            _egb = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
             _trigger =
-                _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.TriggerSetting.ToString()) as ISPTrigger;
+                _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.FREERUN_TRIGGER.ToString()) as ISPTrigger;
             _bitsPerPixel =
-                _dsTrunk.GetInterfaceX(SPCameraInterfaces.BitsPerPixel.ToString()) as IBitsPerPixel;
+                _dsTrunk.GetInterfaceX(SPCameraInterfaces.BITS_PER_PIXEL.ToString()) as IBitsPerPixel;
             _frameRate =
-                _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.FrameRateSetting.ToString()) as ISPFrameRate;
+                _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as ISPFrameRate;
             _binning =
-                _dsTrunk.GetInterfaceX(SPCameraInterfaces.Binning.ToString()) as IBinning;
+                _dsTrunk.GetInterfaceX(SPCameraInterfaces.BINNING.ToString()) as IBinning;
 
             uint numCameras = 0;
             // The camera count is requested but not used; the null-conditional call skips it when
@@ -393,9 +393,9 @@ namespace Fenreria.Source.SPCamera
         /// <returns></returns>
         public override bool Connect(string serialNumber)
         {
-            _camAPI = _dsTrunk.GetInterfaceX(SPCameraInterfaces.CameraAPI.ToString()) as ISPAPI;
+            _camAPI = _dsTrunk.GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
             var enumerator =
-                _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.DataSourceEnumerator.ToString()) as
+                _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.ENUMERATOR.ToString()) as
                 IRawDataSourceEnumerator;
             var enumeratedSources = enumerator?.EnumerateDataSources();
             // If the enumerator is missing, enumeratedSources is null and this loop throws.

@@ -22,7 +22,7 @@ namespace Fenreria.Source.SPCamera
         {
             // Both camera calls go through the API looked up from the trunk by name; the count is
             // read first and passed by reference to the enumeration.
-            ISPAPI camAPI = _spTrunk.GetInterfaceX((SPCameraInterfaces.SPAPI).ToString()) as ISPAPI;
+            ISPAPI camAPI = _spTrunk.GetInterfaceX((SPCameraInterfaces.SP_CAMERA_API).ToString()) as ISPAPI;
             uint count = 0;
             camAPI.SPCaptureBusCameraCount(ref count);
 

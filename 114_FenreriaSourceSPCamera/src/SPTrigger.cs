@@ -16,7 +16,7 @@ namespace Fenreria.Source.SPCamera
     /// Cached trigger state is only a request until SyncToHardware reads the camera back, which
     /// overwrites every field with what the hardware accepted.
     /// </summary>
-    public class SPTrigger : SingletonRefObject, ISPTrigger, IPersistent
+    public class SPTrigger : SingletonRefObject, ISPTrigger, IPersistent, IHardwareSync, ISupportServerChange
     {
         private readonly ISPAPI _camAPI;
         private readonly ICoreLogicTrunk _spTrunk;
@@ -60,8 +60,8 @@ namespace Fenreria.Source.SPCamera
             _spTriggerCallbackImp = new ServerChangeCollection<ISPTriggerChange>();
             _videoTriggerCallbacks = new ServerChangeCollection<IVideoTriggerChange>();
 
-            _camAPI = _spTrunk.GetInterfaceX(SPCameraInterfaces.SPAPI.ToString()) as ISPAPI;
-            _message = _spTrunk.GetInterfaceX(SPCameraInterfaces.Message.ToString()) as IServerMessage;
+            _camAPI = _spTrunk.GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
+            _message = _spTrunk.GetInterfaceX(SPCameraInterfaces.SERVER_MESSAGE.ToString()) as IServerMessage;
 
             // The router forwards dialog changes to MessageChange while SetupOBPT has it
             // registered with the trunk.
