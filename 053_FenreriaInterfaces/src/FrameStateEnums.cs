@@ -26,6 +26,9 @@ namespace Fenreria.Interfaces
         // of its video modes (written "s" in a frame's name, as its format names have it).
         BIN_1x1 = None,
         Adjacent = None + 1,
+
+        // The Talnezo frame setter's (119) binning, set by the user.
+        UserSet,
     }
 
     /// <summary>
@@ -85,6 +88,11 @@ namespace Fenreria.Interfaces
         INT08 = L8,
         UnsignedIntegerMsbAligned8Bits = L8,
         UnsignedIntegerMsbAligned12Bits = L16_12,
+
+        // The names that the Talnezo plug-in (119) gives its cameras' raw 12 and 14 bits in a 16 bit
+        // word.
+        Raw12INSB = L16_12,
+        Raw14INSB = L16_14,
 
         // The names that 033's processor, AutoX, video trigger and reference use. Each switch there
         // takes every name once, so each stands for its own encoding: N bits at the bottom of a 16

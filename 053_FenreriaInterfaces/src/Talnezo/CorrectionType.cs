@@ -6,6 +6,8 @@ namespace Fenreria.Interfaces.Talnezo
     public enum CorrectionType
     {
         None,
-        TwoPoint
+        TwoPoint,
+        // The correction that the Talnezo plug-in (119) loads from a correction pack file.
+        NUCPack,
     }
 }

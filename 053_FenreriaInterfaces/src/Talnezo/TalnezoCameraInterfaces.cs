@@ -28,6 +28,14 @@ namespace Fenreria.Interfaces.Talnezo
         /// <summary>
         /// Data model interface
         /// </summary>
-        TALNEZO_CAM
+        TALNEZO_CAM,
+
+        // The names under which the Talnezo cameras' trunk (119) holds its API, its message to the
+        // user, its extended control and the connected camera's serial number and model interface.
+        TALNEZO_API,
+        TALNEZO_SERVER_MESSAGE,
+        TALNEZO_EXCONTROL,
+        TALNEZO_SERIAL_NUMBER,
+        XENETH_INTERFACE,
     }
 }

@@ -516,6 +516,11 @@ namespace Fenreria.Interfaces.RawDataSource
 		FREERUN_TRIGGER = 101,
 		RAW_DATA_SOURCE_EX = 102,
 		RAW_DATA_SOURCE_0 = 103,
+		// The names under which the Talnezo cameras' trunk (119) holds its bits per pixel and, beside
+		// RAW_DATA_SOURCE, its raw data source.
+		BITS_PER_PIXEL = 104,
+		RAW_DATA_SOURCE_LICENSE_INFO = 105,
+		RAW_DATA_CRITICAL_SECTION = 106,
 	}
 
 	public enum RawDataSourceState : int
@@ -904,6 +909,8 @@ namespace Fenreria.Interfaces.RawDataSource.Config
 		// The SP trigger's (114) edges.
 		EdgeFalling = Negative,
 		EdgeRising = Positive,
+		// The Talnezo trigger's (119) constant polarity.
+		High = Positive,
 	}
 
 	public enum TriggerState : int
