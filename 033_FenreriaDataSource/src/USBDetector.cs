@@ -26,6 +26,13 @@ namespace Fenreria.DataSource
 			_vendorId = vendorId;
 			_productId = productId;
 
+			// The watchers are WMI's, which is Windows': elsewhere (Mono has none) no plug event
+			// comes.
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+			{
+				return;
+			}
+
 			// The two-second WITHIN interval means WMI checks for new devices at that rate, so
 			// events can arrive up to about two seconds late.
 			var plugInQuery = new WqlEventQuery(PlugEventName, TimeSpan.FromSeconds(2), FilterQuery);
