@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Linq;
@@ -15,6 +16,14 @@ namespace Fenreria.Shared
     {
         public static bool DeviceConnected(string vid, string pid = null)
         {
+            // WMI, which lists the attached devices, is Windows': elsewhere (Mono has none) this
+            // cannot tell, and answers that the device may be there, so that the caller asks the
+            // device's own library (the Talnezo enumeration, 119).
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return true;
+            }
+
             IList<string> deviceAddresses = LookUpUsbDeviceAddresses();
             foreach (string deviceAddress in deviceAddresses)
             {
