@@ -32,6 +32,8 @@ namespace Talnezo.Xeneth
         Gray8Bpp = 1,
         Gray16Bpp = 2,
         Gray32Bpp = 3,
+        // The name that the Talnezo plug-in (119) gives the camera's own data (as it is, unconverted).
+        Raw = Native,
         Rgba32Bpp = 4,
         Rgb32Bpp = 5,
         Bgra32Bpp = 6,
@@ -57,6 +59,9 @@ namespace Talnezo.Xeneth
     public enum XErrorCodes : int
     {
         Ok = 0,
+        // The names that the Talnezo plug-in (119) gives success.
+        Success = Ok,
+        XEN_API_OK = Ok,
         Dirty = 1,
         Bug = 10000,
         NoInit = 10001,
@@ -145,6 +150,8 @@ namespace Talnezo.Xeneth
         Blocking = 1,
         NoConversion = 2,
         FetchPFF = 4,
+        // The name that the Talnezo plug-in (119) gives no flags.
+        Default = None,
     }
 
     /// <summary>
@@ -159,6 +166,8 @@ namespace Talnezo.Xeneth
     {
         None = 0,
         StartSoftwareCorrection = 1,
+        // The name that the Talnezo plug-in (119) gives no flags.
+        Default = None,
     }
 
     /// <summary>
@@ -223,5 +232,14 @@ namespace Talnezo.Xeneth
         SelfStart = 5,
         Message = 6,
         LoadGrabber = 7,
+
+        // The names under which the Talnezo plug-in (119) logs the reports.
+        LoadLogicStatus = LoadLogic,
+        LoadVideoLogicStatus = LoadVideoLogic,
+        DataStorageStatus = DataStorage,
+        CorrectionStatus = Correction,
+        SelfStartStatus = SelfStart,
+        MessageStatus = Message,
+        LoadGrabberStatus = LoadGrabber,
     }
 }

@@ -10,6 +10,8 @@ namespace Fenreria.Source.TalnezoCamera
     using System.Runtime.InteropServices;
     using System.Text;
     using Fenreria.Interfaces.Talnezo;
+    // The SDK's status reports, which its status callback takes (the contracts' twin is the camera's).
+    using XStatusMessage = Talnezo.Xeneth.XStatusMessage;
 
     /// <summary>
     /// Wraps one connected XCamera. Every camera call goes through UseCamera, which holds

@@ -48,6 +48,8 @@ namespace Fenreria.Source.TalnezoCamera
 			AddInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), _rawcap );
 			AddInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE_LICENSE_INFO.ToString(), _rawcap ); 
 			AddInterfaceX( RawDataSourceInterfaces.RAW_DATA_CRITICAL_SECTION.ToString(), _rawcap ); 
+			// The raw data source is also the capture, through which the data server's provider and the trigger read frames.
+			AddInterfaceX( RawDataSourceInterfaces.RAW_CAPTURE.ToString(), _rawcap );
 
             AddInterfaceX( TalnezoCameraInterfaces.TALNEZO_EXCONTROL.ToString(), new TalnezoExControl(this) );
 
@@ -70,9 +72,9 @@ namespace Fenreria.Source.TalnezoCamera
 		{
             // Both key spellings get a new logger on each call. It comes from the logger factory
             // if one can be reached, otherwise a no-op logger is used, so callers never get null.
-            if (interfaceX == Logger.LoggerInterfaces.APP_LOGGER.ToString() || interfaceX == "IAppLogger")
+            if (interfaceX == LoggerInterfaces.APP_LOGGER.ToString() || interfaceX == "IAppLogger")
             {
-                var logger = (GetInterfaceX(Logger.LoggerInterfaces.APP_LOGGER_FACTORY.ToString()) as IAppLoggerFactory)?.CreateLogger("TalnezoDataSource");
+                var logger = (GetInterfaceX(LoggerInterfaces.APP_LOGGER_FACTORY.ToString()) as IAppLoggerFactory)?.CreateLogger("TalnezoDataSource");
                 if (logger == null)
                     logger = new EmptyAppLogger();
 

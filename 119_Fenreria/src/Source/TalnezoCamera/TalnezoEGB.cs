@@ -1,7 +1,6 @@
 using System;
 using EvsaLix.Configuration;
 using EvsaLix.Diagnostics;
-using EvsaLix.Tracing;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Interfaces.Talnezo;
@@ -36,9 +35,9 @@ namespace Fenreria.Source.TalnezoCamera
         {
             Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
             _xenTrunk = trunk;
-            _talnezoAPI = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.SpTalnezoAPI.ToString()) as ITalnezoAPI;
-            _talnezoExControl = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.SpTalnezoEx.ToString()) as ITalnezoExControl;
-            _frameRate = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.SpFrameRate.ToString()) as IFrameRate;
+            _talnezoAPI = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
+            _talnezoExControl = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_EXCONTROL.ToString()) as ITalnezoExControl;
+            _frameRate = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as IFrameRate;
 
             _exRouter.ADCVinChange += _exRouter_ADCVinChange;
             _exRouter.LowGainChange += LowGainChange;
@@ -156,7 +155,7 @@ namespace Fenreria.Source.TalnezoCamera
             uint integrationTime = _talnezoAPI.GetIntegrationTime();
    
             // The camera interface is looked up on first sync and kept for later syncs.
-            _talnezoCam ??= _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.SpTalnezoCam.ToString()) as ITalnezoCam;
+            _talnezoCam ??= _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.XENETH_INTERFACE.ToString()) as ITalnezoCam;
             _exposureLG.min = _talnezoCam.LowGainMin;
             _exposureLG.max = _talnezoCam.LowGainMax;
             _exposureHG.min = _talnezoCam.HighGainMin;

@@ -1,7 +1,6 @@
 using System;
 using EvsaLix.Configuration;
 using EvsaLix.Diagnostics;
-using EvsaLix.Tracing;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Interfaces.Talnezo;
@@ -53,7 +52,7 @@ namespace Fenreria.Source.TalnezoCamera
         {
             Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
             _xenTrunk = trunk;
-            _camAPI = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.SpTalnezoAPI.ToString()) as ITalnezoAPI;
+            _camAPI = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
 
             _callbackImp = new ServerChangeCollection<ITalnezoExControlChange>();
             _nucFileRecentList = new List<string>();
@@ -308,8 +307,8 @@ namespace Fenreria.Source.TalnezoCamera
         {
             if (NUCFileName == "" || NUCFileName == string.Empty) return;
 
-            var cam = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.SpRawCapture.ToString()) as ITalnezoRawCapture;
-            var egb = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.SpEGB.ToString()) as IEGB;
+            var cam = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ITalnezoRawCapture;
+            var egb = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
             // Gain mode and cooling setpoint are read before loading because loading a pack can
             // change them; with KeepSettingsOnNUCLoad they are put back after.
             var capturing = _camAPI.IsCapturing;
@@ -367,7 +366,7 @@ namespace Fenreria.Source.TalnezoCamera
 
         public void SetNUCFileName(string name)
         {
-            var serverInterface = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.SpServerMessage.ToString()) as IServerMessage;
+            var serverInterface = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_SERVER_MESSAGE.ToString()) as IServerMessage;
             // A missing file is reported through the server message and the old name is kept; an
             // empty name skips this check and clears the current name.
             if (!File.Exists(name) && serverInterface != null && name != "" && name != string.Empty)

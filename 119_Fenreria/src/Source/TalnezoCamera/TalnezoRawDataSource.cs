@@ -66,7 +66,7 @@ namespace Fenreria.Source.TalnezoCamera
         {
             // Get the talnezo camera API interface from the Trunk.
             _talnezoAPI =
-                (_dsTrunk.GetInterfaceX(TalnezoCameraInterfaces.XENETH_API.ToString()) as ITalnezoAPI);
+                (_dsTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI);
 
             _frameFormatCallbacks = new ServerChangeCollection<IRawDataSourceChange>();
             _licenseCallbacks = new ServerChangeCollection<IRawDataSourceLicenseChange>();
@@ -88,7 +88,7 @@ namespace Fenreria.Source.TalnezoCamera
                     dataEncoding = DataEncoding.Raw14INSB;
                     break;
                 case 16:
-                    dataEncoding = DataEncoding.Mono16;
+                    dataEncoding = DataEncoding.MonoSixteenBits;
                     break;
                 default:
                     // Only 12, 14 and 16 bits per pixel are mapped; any other depth throws, which
@@ -266,7 +266,7 @@ namespace Fenreria.Source.TalnezoCamera
             _deviceNumber = 0;
 
             // Set the exposure box.  This will allow you to access Exposure and Gain values
-            _talnezoExControl = _dsTrunk.GetInterfaceX("EX_CONTROL") as ITalnezoExControl;
+            _talnezoExControl = _dsTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_EXCONTROL.ToString()) as ITalnezoExControl;
 
             // metric list needs to get initialized regardless because it is a convinience interface
             // to get camera configuration settings.
@@ -339,7 +339,7 @@ namespace Fenreria.Source.TalnezoCamera
 
                     // Camera timed out during initialize.  Display error message and exit loop.
                     IServerMessage message =
-                        _dsTrunk.GetInterfaceX(TalnezoCameraInterfaces.XENETH_MESSAGE.ToString()) as IServerMessage;
+                        _dsTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_SERVER_MESSAGE.ToString()) as IServerMessage;
 
                     // The shared message object is locked so the four properties are set together
                     // before it is shown.
@@ -652,8 +652,8 @@ namespace Fenreria.Source.TalnezoCamera
             // Get the hardware interface controls
             _egb = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
             _trigger = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as ITrigger;
-            _bitsPerPixel = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IBitsPerPixel;
-            _frameRate = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IFrameRate;
+            _bitsPerPixel = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BITS_PER_PIXEL.ToString()) as IBitsPerPixel;
+            _frameRate = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as IFrameRate;
             _binning = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString()) as IBinning;        
 
             // We are syncing with the camera on initialization so the current Frame Format 
@@ -1160,7 +1160,7 @@ namespace Fenreria.Source.TalnezoCamera
             key = TalnezoRawDataSourceState.GAMMA.ToString();
             states[key] = _gamma;
         
-            key = VideoTriggerState.MIN.ToString();
+            key = VideoTriggerState.VIDEOTRIGGERLEVEL.ToString();
             states[key] = _videoTriggerLevel;
 
             return states;
@@ -1190,11 +1190,11 @@ namespace Fenreria.Source.TalnezoCamera
                 //changing from defaults if found, and nothing if not.
             }
 
-            if (nodes.ContainsKey(VideoTriggerState.MIN.ToString()))
+            if (nodes.ContainsKey(VideoTriggerState.VIDEOTRIGGERLEVEL.ToString()))
             {
                 // The cast requires the stored value to be a boxed int; any other type throws
                 // here, because this step has no catch.
-                VideoTriggerLevel = (int) nodes[VideoTriggerState.MIN.ToString()];
+                VideoTriggerLevel = (int) nodes[VideoTriggerState.VIDEOTRIGGERLEVEL.ToString()];
             }
         }
 

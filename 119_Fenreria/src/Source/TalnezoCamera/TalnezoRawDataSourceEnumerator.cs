@@ -22,7 +22,7 @@ namespace Fenreria.Source.TalnezoCamera
         public TalnezoRawDataSourceEnumerator(ICoreLogicTrunk trunk)
         {
             _xenTrunk = trunk;
-            _logger = ((ISupportGetInterfaceX)trunk).GetInterfaceX(LoggerInterfaces.APPLICATION_LOGGER.ToString()) as IAppLogger;
+            _logger = ((ISupportGetInterfaceX)trunk).GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString()) as IAppLogger;
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace Fenreria.Source.TalnezoCamera
         /// </summary>
         public IList<IDSInfo> EnumerateDataSources(bool force)
         {
-            var camAPI = ((ISupportGetInterfaceX)_xenTrunk).GetInterfaceX(TalnezoCameraInterfaces.XENETH_API.ToString()) as ITalnezoAPI;
+            var camAPI = ((ISupportGetInterfaceX)_xenTrunk).GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
             if (camAPI == null) { throw new InvalidOperationException("Could not find the Talnezo API in the Talnezo trunk."); }
 
             IList<IDSInfo> dsInfoList = new List<IDSInfo>();
@@ -105,7 +105,7 @@ namespace Fenreria.Source.TalnezoCamera
                 }
             }
 
-            _logger?.Information(dsInfoList.Any() ? "Talnezo enumeration found the following" + Environment.NewLine + string.Join(Environment.NewLine, dsInfoList.Select(ds => ds.DisplayName())) : "Talnezo enumeration found 0 devices.", Array.Empty<object>());
+            _logger?.Information(dsInfoList.Any() ? "Talnezo enumeration found the following" + Environment.NewLine + string.Join(Environment.NewLine, dsInfoList.Select(ds => ds.DisplayName(false))) : "Talnezo enumeration found 0 devices.", Array.Empty<object>());
             return dsInfoList;
         }
 

@@ -44,7 +44,7 @@ namespace Fenreria.Source.TalnezoCamera
         public TalnezoTrigger(ICoreLogicTrunk trunk)
         {
             _xenTrunk = trunk;
-            _camAPI = ((ISupportGetInterfaceX)_xenTrunk).GetInterfaceX(TalnezoCameraInterfaces.XENETH_API.ToString()) as ITalnezoAPI;
+            _camAPI = ((ISupportGetInterfaceX)_xenTrunk).GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
 
             _callbackImp = new ServerChangeCollection<ITriggerChange>();
             _xenCallbackImp = new ServerChangeCollection<ITalnezoTriggerChange>();
