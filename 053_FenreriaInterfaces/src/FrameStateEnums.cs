@@ -158,6 +158,11 @@ namespace Fenreria.Interfaces
         UnableToSave,
 
         ElevatedPrivilegesNeeded,
+
+        // The names that the shared user interface's error display (095) uses: the same message,
+        // and its test message.
+        StartStopReSelectDS = SourceStartStopReSelectDS,
+        SomeTestString = ElevatedPrivilegesNeeded + 1,
     }
 
     public enum FrameDataType

@@ -22,6 +22,10 @@ namespace Fenreria.Interfaces.ResultEngine
 
         // The second program's client (018): no tracking, or following the beam on each frame.
         None = DISABLED,
-        Auto = PEAK
+        Auto = PEAK,
+
+        // The shared user interface's gain correction (095): the crosshair follows the frame's
+        // lowest point.
+        MinimumPoint = 4,
     }
 }

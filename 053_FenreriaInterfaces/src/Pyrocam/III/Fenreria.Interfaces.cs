@@ -272,6 +272,9 @@ namespace Fenreria.Interfaces.Pyrocam.IV
 	{
 		PULSED = 0,
 		CHOPPED = 1,
+		// The name that the shared user interface's gain correction (095) gives the pulsed mode, whose
+		// frames come on the trigger's edge.
+		Edge = PULSED,
 	}
 
 	public enum SettingsNames : int
