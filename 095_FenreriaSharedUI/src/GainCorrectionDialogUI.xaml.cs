@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.Pyrocam.IV;
 using Fenreria.Interfaces.ResultEngine;
-using Fenreria.Interfaces.Window;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.Interfaces.RawDataSource;
 using EvsaLix.Results;
