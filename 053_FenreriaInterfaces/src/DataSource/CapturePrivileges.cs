@@ -14,6 +14,9 @@ namespace Fenreria.Interfaces.DataSource
         SUMMINGAVERAGE_RIBBONBAR_PRIVILEGE              ,
         CAMERAOFFSET_RIBBONBAR_PRIVILEGE                ,
         SMEAR_CORRECTION_PRIVELEGE                      ,
-        BLOOMING_CORRECTION_PRIVELEGE                   
+        BLOOMING_CORRECTION_PRIVELEGE                   ,
+
+        // The name that the Quabevel user interface's blooming correction panel (101) gives it.
+        BloomingCorrectionUI = BLOOMING_CORRECTION_PRIVELEGE,
     }
 }

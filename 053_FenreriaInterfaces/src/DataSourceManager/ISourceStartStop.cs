@@ -12,7 +12,9 @@ namespace Fenreria.Interfaces.DataSourceManager
         // online, or one is there and not running.
         Offline = Unavailable, Ready = Paused, Stopped = Paused,
         // The names that the second program's client (018, 022) uses.
-        Started = Running, Capturing = Running, NotCapturing = Paused }
+        Started = Running, Capturing = Running, NotCapturing = Paused,
+        // The status during which the Quabevel user interface (101) disables its panels.
+        Recording = Unavailable + 1 }
 
     /// <summary>
     /// Starts and stops the source. Exception holds the error raised by the source.

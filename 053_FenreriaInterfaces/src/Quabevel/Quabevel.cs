@@ -217,6 +217,12 @@ public enum QuabevelPrivileges
     TRIGGER_RIBBONBAR_PRIVILEGE,
     CAPTURE_PRIVILEGE,
     INFO_PRIVILEGE,
+
+    // The names under which the Quabevel user interface's panels (101) keep whether they are shown.
+    CaptureUI = CAPTURE_PRIVILEGE,
+    QuabevelEGBUI = EGB_PRIVILEGE,
+    QuabevelInfoUI = INFO_PRIVILEGE,
+    Ribbon = TRIGGER_RIBBONBAR_PRIVILEGE,
 }
 
 public enum QuabevelAccessState
