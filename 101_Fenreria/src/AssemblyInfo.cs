@@ -6,6 +6,8 @@ using System.Runtime.InteropServices;
 // set of attributes. Change these attribute values to modify the information
 // associated with an assembly.
 [assembly: AssemblyTitle("Fenreria.Source.QuabevelCamera.UI")]
+// The ribbon panels that the main program's data source manager (060) loads for this source.
+[assembly: Fenreria.TreePattern.Interfaces.NamedObject("CONTROLS_RIBBON_SOURCE", "Fenreria.Source.QuabevelCamera.UI.QuabevelCameraUI")]
 [assembly: AssemblyDescription("")]
 [assembly: AssemblyConfiguration("")]
 [assembly: AssemblyCompany("Fenreria, Inc.")]

@@ -33,7 +33,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 		#region Constructor
 		public QuabevelCameraUI( ICoreLogicTrunk trunk ) : base( trunk )
 		{
-			var sss = (ISourceStartStop)trunk.GetInterfaceX( DataSourceInterfaces.SourceStartStop.ToString() );
+			var sss = (ISourceStartStop)trunk.GetInterfaceX( DataSourceInterfaces.START_STOP_SOURCE.ToString() );
 
 			// A router left by an earlier instance is unregistered first, so UpdateStatus is not
 			// raised twice per status change.
@@ -46,14 +46,14 @@ namespace Fenreria.Source.QuabevelCamera.UI
 			// waiting for the next change.
 			sss.EventRefresh( _router );
 
-			_lucamTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX( RawDataSourceInterfaces.RawDataSourceTrunk.ToString() );
+			_lucamTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString() );
 			// Copies the Spc interface onto the raw-source trunk so that code handed only that
 			// trunk can still reach it.
-			_lucamTrunk.AddInterfaceX( DataSourceInterfaces.Spc.ToString(), trunk.GetInterfaceX( DataSourceInterfaces.Spc.ToString() ) );
+			_lucamTrunk.AddInterfaceX( DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString(), trunk.GetInterfaceX( DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString() ) );
 
 			_panels = new List<UIElement>();
 
-			GlobalizationManager myManager = SPGlobalization.GetGlobalization();
+			SPGlobalization myManager = SPGlobalization.GetGlobalization();
 			CultureInfo culture = myManager.GetCulture;
 			Thread.CurrentThread.CurrentCulture = culture;
 			Thread.CurrentThread.CurrentUICulture = culture;

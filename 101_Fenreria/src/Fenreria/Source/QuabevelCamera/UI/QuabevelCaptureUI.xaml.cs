@@ -52,7 +52,42 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
 		#region Constructor and Destructor
 
-		
+		/// <summary>
+		/// Finds the camera's trunk and the consumer in the data source trunk, and follows the
+		/// camera's lens, gamma, capture panel and multi-tap, as the other panels follow theirs; the
+		/// refresh brings the first values, for which InitializeDone waits.
+		/// </summary>
+		public QuabevelCaptureUI(ISupportGetInterfaceX dsTrunk)
+		{
+			InitializeComponent();
+
+			_lucamTrunk = (ICoreLogicTrunk)dsTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+			_consumer = (IConsumer)dsTrunk.GetInterfaceX(Interfaces.DataSource.DataSourceInterfaces.CONSUMER.ToString());
+			_sourceStartStop = (ISourceStartStop)dsTrunk.GetInterfaceX(Interfaces.DataSource.DataSourceInterfaces.START_STOP_SOURCE.ToString());
+
+			_lensEvent = new ManualResetEvent(false);
+			_gammaEvent = new ManualResetEvent(false);
+			_captureOnEvent = new ManualResetEvent(false);
+			_multiTapEvent = new ManualResetEvent(false);
+
+			IsVisibleChanged += QuabevelCaptureUI_IsVisibleChanged;
+
+			_lensRouter = new LensRouter(nameof(QuabevelCaptureUI));
+			_lensRouter.LensChange += LensChanged;
+			_gammaRouter = new GammaRouter(nameof(QuabevelCaptureUI));
+			_gammaRouter.GammaChange += GammaChanged;
+			_accessRouter = new QuabevelAccessRouter(nameof(QuabevelCaptureUI));
+			_accessRouter.CaptureOnChange += CaptureOnChanged;
+			_multiTapRouter = new MultiTapRouter(nameof(QuabevelCaptureUI));
+			_multiTapRouter.MultiTapChange += MultiTapChanged;
+			_multiTapRouter.MultiTapEnabledChange += MultiTapEnabledChanged;
+
+			foreach (IServerChange router in new IServerChange[] { _lensRouter, _gammaRouter, _accessRouter, _multiTapRouter })
+			{
+				_lucamTrunk.AddCallback(router);
+				_lucamTrunk.EventRefresh(router);
+			}
+		}
 
 		private void QuabevelCaptureUI_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{
@@ -67,7 +102,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 			{
 				try
 				{
-					var quabevel = (IQuabevelAccess)_lucamTrunk.GetInterfaceX(QuabevelInterfaces.QuabevelAccess.ToString());
+					var quabevel = (IQuabevelAccess)_lucamTrunk.GetInterfaceX(QuabevelInterfaces.QUABEVEL_ACCESS.ToString());
 					// Showing the panel turns capture on and hiding or collapsing it turns capture
 					// off.
 					quabevel.CaptureOn = Visibility == Visibility.Visible;
@@ -177,7 +212,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 				return;
 			try
 			{
-				var source = (IRawDataSource)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
+				var source = (IRawDataSource)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 				// A null IsChecked (indeterminate) sends nothing to the server.
 				if (_lens.IsChecked != null)
 				{
@@ -229,7 +264,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 				return;
 			try
 			{
-				var source = (IRawDataSource)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
+				var source = (IRawDataSource)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 				double oldGamma = source.Gamma;
 				source.Gamma = (double)_spinGamma.Value;
 				// When the server keeps the old gamma, the spinner is put back to the server's
@@ -324,7 +359,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 							_sourceStartStop.Stop();
 					});
 					var multiTap =
-						(IMultiTap)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.MultiTap.ToString());
+						(IMultiTap)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.MULTITAP.ToString());
 					// Starting multitap capture mode can take a bit of time
 					multiTap.MultiTap = (bool)_multiTap.IsChecked;
 					await Task.Run(() => _sourceStartStop.Start());

@@ -55,9 +55,9 @@ namespace Fenreria.Source.QuabevelCamera.UI
         {
             InitializeComponent();
 
-            _lucamTrunk = (ICoreLogicTrunk) dsTrunk.GetInterfaceX(RawDataSourceInterfaces.QuabevelRawDataSourceQPSF.ToString());
+            _lucamTrunk = (ICoreLogicTrunk) dsTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             
-            _consumer = (IConsumer) dsTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString());
+            _consumer = (IConsumer) dsTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString());
 
             IsVisibleChanged += QuabevelEGBUI_IsVisibleChanged;
             
@@ -143,7 +143,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
             {
                 try
                 {
-                    var lucamAccess = (IQuabevelAccess) _lucamTrunk.GetInterfaceX(QuabevelInterfaces.IQuabevelAccess.ToString());
+                    var lucamAccess = (IQuabevelAccess) _lucamTrunk.GetInterfaceX(QuabevelInterfaces.QUABEVEL_ACCESS.ToString());
                     // Visibility is read on the worker thread when it runs, so it gives the state
                     // at that moment and not at the time of the event.
                     lucamAccess.EGBOn = Visibility == Visibility.Visible;
@@ -301,7 +301,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
             {
                 // This fetches IEGB from the trunk on every write instead of using the cached Egb
                 // property. Both reach the same interface name.
-                var gainAccess = (IEGB) _lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.IEGB.ToString());
+                var gainAccess = (IEGB) _lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString());
                 gainAccess.Gain = value2;
             }
             catch (Exception e)
@@ -427,7 +427,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
             // A null IEGB here throws out of the constructor and is not routed to the error
             // handler like the other failures.
-            var egb = (IEGB)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.IEGB.ToString());
+            var egb = (IEGB)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString());
             if (egb == null)
                 throw new InvalidOperationException("QuabevelEGBUI unable to initialize blacklevel control");
             
@@ -476,7 +476,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
                 if (_egb != null)
                     return _egb;
 
-                _egb = _lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.IEGB.ToString()) as IEGB;
+                _egb = _lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
                 if (_egb == null)
                     throw new InvalidOperationException("Need to be able to get the EGB object");
                 return _egb;

@@ -39,11 +39,11 @@ namespace Fenreria.Source.QuabevelCamera.UI
             if (_dsTrunk == null)
                 throw new ArgumentException("A null trunk was passed to QuabevelInfoUI");
 
-            _lucamTrunk = (ICoreLogicTrunk)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.QuabevelRawDataSourceQPSF.ToString());
+            _lucamTrunk = (ICoreLogicTrunk)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             if (_lucamTrunk == null)
                 throw new InvalidOperationException("QuabevelInfoUI was unable to get the RawDataSource Trunk out of the trunk");
 
-            _consumer = (Fenreria.Interfaces.DataServer.IConsumer)_dsTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString());
+            _consumer = (Fenreria.Interfaces.DataServer.IConsumer)_dsTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString());
             if (_consumer == null)
                 throw new InvalidOperationException("QuabevelInfoUI was unable to get the Consumer out of the trunk");
 
@@ -79,7 +79,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
             {
                 try
                 {
-                    var lucamAccess = (IQuabevelAccess)_lucamTrunk.GetInterfaceX(QuabevelInterfaces.IQuabevelAccess.ToString());
+                    var lucamAccess = (IQuabevelAccess)_lucamTrunk.GetInterfaceX(QuabevelInterfaces.QUABEVEL_ACCESS.ToString());
                     lucamAccess.LucamInfoOn = Visibility == System.Windows.Visibility.Visible;
                 }
                 catch (System.Runtime.Remoting.RemotingException)
@@ -131,7 +131,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
         private void PopulateTab()
         {
-            var rawDataSource = (IRawDataSource)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.QuabevelRawDataSource.ToString());
+            var rawDataSource = (IRawDataSource)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
             if (rawDataSource == null)
                 throw new InvalidOperationException("Unable to get RawDataSource out of RawDataSoruceTrunk");
 

@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using Fenreria.Controls;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
-using Fenreria.Interfaces.DataSource.Config;
 using Fenreria.Interfaces.Events;
 using Fenreria.Interfaces.Quabevel;
 using Fenreria.Interfaces.DataServer;
@@ -28,12 +27,12 @@ namespace Fenreria.Source.QuabevelCamera.UI
 		public QuabevelTriggerUI(ISupportGetInterfaceX trunk)
 		{
 			InitializeComponent();
-			_lucamTrunk = (ICoreLogicTrunk) ((ISupportGetInterfaceX) trunk).GetInterfaceX(RawDataSourceInterfaces.quabevelSource.ToString());
+			_lucamTrunk = (ICoreLogicTrunk) ((ISupportGetInterfaceX) trunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 			if (_lucamTrunk == null)
 			{
 				throw new ArgumentException("LucamTriggerUI unable to get RawDataSourceTrunk out of trunk");
 			}
-			_consumer = (IConsumer) _lucamTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString());
+			_consumer = (IConsumer) _lucamTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString());
 			if (_consumer == null)
 			{
 				throw new InvalidOperationException("LucamTriggerUI unable to get Consumer from trunk");
@@ -197,7 +196,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 			           		try
 			           		{
 			           			var access =
-			           				((ISupportGetInterfaceX) _lucamTrunk).GetInterfaceX(QuabevelInterfaces.QuabevelAccess.ToString()) as
+			           				((ISupportGetInterfaceX) _lucamTrunk).GetInterfaceX(QuabevelInterfaces.QUABEVEL_ACCESS.ToString()) as
 			           				IQuabevelAccess;
 			           			access.TriggerOn = visible;
 			           		}
@@ -264,7 +263,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 			{
 				if (_trigger != null)
 					return _trigger;
-				var o = _lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.quabevelTrigger.ToString());
+				var o = _lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
 				_trigger = o as IQuabevelTrigger;
 				if (_trigger == null)
 					throw new InvalidOperationException("Unable to get the trigger");
