@@ -94,6 +94,24 @@ namespace Fenreria.Tests.Cameras
     }
 
     /// <summary>
+    /// The Quabevel camera's user interface (101) as the main program's data source manager (060)
+    /// loads it: the assembly beside the plug-in, whose name adds UI to the plug-in's, names under
+    /// CONTROLS_RIBBON_SOURCE the class it creates on the data source trunk (no WPF type is touched).
+    /// </summary>
+    public sealed class QuabevelCameraUITests
+    {
+        [Fact]
+        public void TheUserInterfaceBesideThePlugin_NamesItsRibbonPanels_UnderTheManagersKey()
+        {
+            var assembly = Assembly.LoadFrom(Path.Combine(ProgramRunner.BinFolder, "Fenreria.Source.QuabevelCamera.UI.dll"));
+
+            var named = Assert.Single(assembly.GetCustomAttributes<NamedObjectAttribute>(), a => a.AttributeName == "CONTROLS_RIBBON_SOURCE");
+            var type = assembly.GetType(named.ObjectName, true);
+            Assert.NotNull(type.GetConstructor(new[] { typeof(ICoreLogicTrunk) }));
+        }
+    }
+
+    /// <summary>
     /// What the camera tests share: one camera stand-in at a time, named by environment variables;
     /// a plug-in's trunk created from bin/ as the data server's provider creates it; a frame read as
     /// the provider reads it.
