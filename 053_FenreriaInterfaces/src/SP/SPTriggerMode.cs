@@ -31,6 +31,15 @@ namespace Fenreria.Interfaces.SP
         OnContinuous = StrobeOut,
         OnManual = 5,
         OptimizedBackgroundSubtraction = 6,
+
+        // The names that the SP user interface's trigger panel (116) gives them: free run, the
+        // trigger input, an external photodiode, the on-board photodiode's photo trigger, the
+        // strobe output.
+        FREERUN = None,
+        HARDWARE = TriggerIn,
+        PHOTODIODE = ExtPhotodiodeIn,
+        OBPT = OptimizedBackgroundSubtraction,
+        STROBEOUT = StrobeOut,
     }
 
     /// <summary>

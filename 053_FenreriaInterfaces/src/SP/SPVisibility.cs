@@ -15,6 +15,10 @@ namespace Fenreria.Interfaces.SP
         CAPTURE_PRIVILEGE,
         INFO_PRIVILEGE,
         FW_INFO_PRIVILEGE,
+
+        // The names under which the SP user interface's panels (116) keep whether they are shown.
+        CaptureUI = CAPTURE_PRIVILEGE,
+        TRIGGER = TRIGGER_RIBBONBAR_PRIVILEGE,
     } //SPVisibility
 
 } // namespace SP

@@ -912,6 +912,9 @@ namespace Fenreria.Interfaces.RawDataSource.Config
 		// The SP trigger's (114) edges.
 		EdgeFalling = Negative,
 		EdgeRising = Positive,
+		// The SP user interface's (116) names for them.
+		FALLING = Negative,
+		RISING = Positive,
 		// The Talnezo trigger's (119) constant polarity.
 		High = Positive,
 	}
