@@ -55,7 +55,7 @@ namespace Fenreria.Source.SPCamera.UI
         {
             Guid guid = Guid.NewGuid();
             _uniqueKey = guid.ToString();
-            ISourceStartStop sourceStartStop = base.GetInterfaceX(DataSourceInterfaces.ISourceStartStop.ToString()) as ISourceStartStop;
+            ISourceStartStop sourceStartStop = base.CoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             // _router is still null when this runs in the constructor, so no earlier callback is
             // ever removed here.
             if (_router != null)
@@ -68,10 +68,10 @@ namespace Fenreria.Source.SPCamera.UI
             // Requests an immediate status callback so the panels start in the current state
             // instead of waiting for the next start or stop.
             sourceStartStop.EventRefresh(_router);
-            _spTrunk = (base.GetInterfaceX(RawDataSourceInterfaces.ICoreRawDataSource.ToString()) as ICoreLogicTrunk);
+            _spTrunk = (base.CoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk);
             // Passes the consumer to the raw source trunk, since the panels look it up there to
             // report errors.
-            _spTrunk.AddInterfaceX(DataSourceInterfaces.IConsumer.ToString(), base.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()));
+            _spTrunk.AddInterfaceX(DataSourceInterfaces.CONSUMER.ToString(), base.CoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()));
             _panels = new List<UIElement>();
             CultureInfo getCulture = SPGlobalization.GetGlobalization().GetCulture;
             // Panels created after this point pick up the source's culture for formatting and

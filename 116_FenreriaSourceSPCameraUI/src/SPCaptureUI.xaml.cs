@@ -51,8 +51,8 @@ namespace Fenreria.Source.SPCamera.UI
             InitializeComponent();
             // The cast throws if the trunk does not expose ICoreRawDataSource as an
             // ICoreLogicTrunk.
-            _spTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.ICoreRawDataSource.ToString());
-            _consumer = (_spTrunk.GetInterfaceX(Interfaces.DataSource.DataSourceInterfaces.IConsumer.ToString()) as Interfaces.DataServer.IConsumer);
+            _spTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+            _consumer = (_spTrunk.GetInterfaceX(Interfaces.DataSource.DataSourceInterfaces.CONSUMER.ToString()) as Interfaces.DataServer.IConsumer);
             base.IsVisibleChanged += SPCaptureUI_IsVisibleChanged;
             _lensRouter.LensChange += LensChanged;
             _spTrunk.AddCallback(_lensRouter);
@@ -85,7 +85,7 @@ namespace Fenreria.Source.SPCamera.UI
             {
                 try
                 {
-                    ISPAccess spAccess1 = (ISPAccess)_spTrunk.GetInterfaceX(Interfaces.SP.SPCameraInterfaces.ISPAccess.ToString());
+                    ISPAccess spAccess1 = (ISPAccess)_spTrunk.GetInterfaceX(Interfaces.SP.SPCameraInterfaces.SP_ACCESS.ToString());
                     ((ISPAccess)spAccess1).CaptureOn = captureOn;
                 }
                 catch (RemotingException)

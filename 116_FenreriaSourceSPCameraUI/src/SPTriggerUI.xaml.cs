@@ -36,8 +36,8 @@ namespace Fenreria.Source.SPCamera.UI
         public SPTriggerUI(ISupportGetInterfaceX trunk)
         {
             InitializeComponent();
-            _spTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.IVideoRawDataSource.ToString());
-            _consumer = _spTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+            _spTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+            _consumer = _spTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             IsVisibleChanged += SPTriggerUI_IsVisibleChanged;
             _spinTriggerInDelay.ValueChanged += spinTriggerInDelay_ValueChanged;
             _spinStrobeOutDelay.ValueChanged += spinStrobeOutDelay_ValueChanged;
@@ -68,7 +68,7 @@ namespace Fenreria.Source.SPCamera.UI
             {
                 try
                 {
-                    ISPAccess sa = (ISPAccess)_spTrunk.GetInterfaceX(SPCameraInterfaces.ISPAccess.ToString());
+                    ISPAccess sa = (ISPAccess)_spTrunk.GetInterfaceX(SPCameraInterfaces.SP_ACCESS.ToString());
                     sa.TriggerOn = Visibility == System.Windows.Visibility.Visible;
                 }
                 catch (System.Runtime.Remoting.RemotingException)
@@ -480,7 +480,7 @@ namespace Fenreria.Source.SPCamera.UI
             {
                 if (null != _trigger)
                     return _trigger;
-                _trigger = _spTrunk.GetInterfaceX(RawDataSourceInterfaces.ISPTrigger.ToString()) as ISPTrigger;
+                _trigger = _spTrunk.GetInterfaceX(RawDataSourceInterfaces.FREERUN_TRIGGER.ToString()) as ISPTrigger;
                 if (null == _trigger)
                     throw new System.InvalidOperationException("Unable to find the trigger");
                 return _trigger;

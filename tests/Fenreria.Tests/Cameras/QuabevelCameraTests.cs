@@ -94,20 +94,23 @@ namespace Fenreria.Tests.Cameras
     }
 
     /// <summary>
-    /// The Quabevel camera's user interface (101) as the main program's data source manager (060)
-    /// loads it: the assembly beside the plug-in, whose name adds UI to the plug-in's, names under
+    /// The cameras' user interfaces (101, 116) as the main program's data source manager (060) loads
+    /// them: the assembly beside the plug-in, whose name adds UI to the plug-in's, names under
     /// CONTROLS_RIBBON_SOURCE the class it creates on the data source trunk (no WPF type is touched).
     /// </summary>
-    public sealed class QuabevelCameraUITests
+    public sealed class CameraUITests
     {
         [Fact]
-        public void TheUserInterfaceBesideThePlugin_NamesItsRibbonPanels_UnderTheManagersKey()
+        public void TheUserInterfacesBesideThePlugins_NameTheirRibbonPanels_UnderTheManagersKey()
         {
-            var assembly = Assembly.LoadFrom(Path.Combine(ProgramRunner.BinFolder, "Fenreria.Source.QuabevelCamera.UI.dll"));
+            foreach (var plugin in new[] { "Fenreria.Source.QuabevelCamera.dll", "Fenreria.Source.SPCamera.dll" })
+            {
+                var assembly = Assembly.LoadFrom(Path.Combine(ProgramRunner.BinFolder, Path.GetFileNameWithoutExtension(plugin) + ".UI.dll"));
 
-            var named = Assert.Single(assembly.GetCustomAttributes<NamedObjectAttribute>(), a => a.AttributeName == "CONTROLS_RIBBON_SOURCE");
-            var type = assembly.GetType(named.ObjectName, true);
-            Assert.NotNull(type.GetConstructor(new[] { typeof(ICoreLogicTrunk) }));
+                var named = Assert.Single(assembly.GetCustomAttributes<NamedObjectAttribute>(), a => a.AttributeName == "CONTROLS_RIBBON_SOURCE");
+                var type = assembly.GetType(named.ObjectName, true);
+                Assert.NotNull(type.GetConstructor(new[] { typeof(ICoreLogicTrunk) }));
+            }
         }
     }
 
