@@ -35,6 +35,19 @@ namespace EvsaLix.Extensions
         /// on that thread, it keeps the thread's messages going while it waits, so the work's own
         /// continuations there can run.
         /// </summary>
+        /// <summary>
+        /// Runs the action on the user interface thread and waits for it (the Talnezo correction
+        /// panel, 120, sets its controls so).
+        /// </summary>
+        public void Invoke(Action action)
+        {
+            var dispatcher = ApplicationDispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess())
+                action();
+            else
+                dispatcher.Invoke(action);
+        }
+
         public T Invoke<T>(Func<Task<T>> work)
         {
             var dispatcher = ApplicationDispatcher;
