@@ -37,5 +37,12 @@ namespace Fenreria.Interfaces.Talnezo
         /// Visibility of CORRECTION_FILE_PRIVILEGE
         /// </summary>
         CORRECTION_FILE_PRIVILEGE,
+
+        // The names under which the Talnezo user interface's panels (120) keep whether they are
+        // shown.
+        Capture = CAPTURE_PRIVILEGE,
+        Cooling = EX_CONTROL_PRIVILEGE,
+        TalnezoCorrectionVisibility = CORRECTION_FILE_PRIVILEGE,
+        TalnezoEGBUI = EGB_PRIVILEGE,
     }
 }
