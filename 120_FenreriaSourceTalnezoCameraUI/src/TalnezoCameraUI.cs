@@ -36,7 +36,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
             _uniqueKey = Guid.NewGuid().ToString();
 
             // Enable or disable the ribbon.
-            var ss = trunk.GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as Interfaces.DataSourceManager.IDataSourceManager;
+            var ss = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
 
             // Unsubscribe the previous instance's router first, or an older UI would keep
             // receiving status changes.
@@ -51,10 +51,10 @@ namespace Fenreria.Source.TalnezoCamera.UI
 
                     // All panels talk to the camera preview trunk, and the consumer interface is
                     // copied onto it so panels can reach the error handler through it.
-                    _xenTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.CameraPreview.ToString()) as ICoreLogicTrunk;
+                    _xenTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
 
                     // Adding Consumer interface
-                    _xenTrunk.AddInterfaceX(DataSourceInterfaces.ConsumerInterface.ToString(), trunk.GetInterfaceX(DataSourceInterfaces.ConsumerInterface.ToString()));
+                    _xenTrunk.AddInterfaceX(DataSourceInterfaces.CONSUMER.ToString(), trunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()));
 
                     _panels = new List<UIElement>();
 
@@ -83,7 +83,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
                     }
 
                     // Getting Talnezo camera interface
-                    ITalnezoCam xenCam = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TalnezoCamera.ToString()) as ITalnezoCam;
+                    ITalnezoCam xenCam = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.XENETH_INTERFACE.ToString()) as ITalnezoCam;
 
                     // The USB type gets no cooling or trigger panel; any type not listed throws
                     // instead of showing a partial ribbon.
@@ -121,7 +121,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
 
         public void UpdateStatus(object sender)
         {
-            var ss = sender as IDataSourceManager;
+            var ss = sender as ISourceStartStop;
 
             // Controls are enabled only while the source is Stopped; every other status disables
             // them.

@@ -54,9 +54,9 @@ namespace Fenreria.Source.TalnezoCamera.UI
             InitializeComponent();
 
             // Save the core logic trunk
-            _xenTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.CameraPreview.ToString());
+            _xenTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
-            _consumer = _xenTrunk.GetInterfaceX(DataSourceInterfaces.ConsumerInterface.ToString()) as IConsumer;
+            _consumer = _xenTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             IsVisibleChanged += TalnezoCaptureUI_IsVisibleChanged;
 
@@ -91,7 +91,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
             {
                 try
                 {
-                    ITalnezoAccess xenAccess = (ITalnezoAccess)_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TalnezoAccess.ToString());
+                    ITalnezoAccess xenAccess = (ITalnezoAccess)_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_ACCESS.ToString());
 
                     // Visibility is read from this worker thread, not from the UI thread.
                     xenAccess.CaptureOn = (Visibility == Visibility.Visible);
@@ -152,7 +152,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
 
             try
             {
-                IRawDataSource dataSource = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IRawDataSource;
+                IRawDataSource dataSource = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
                 // A null (indeterminate) check state sends nothing.
                 if (Lens.IsChecked.HasValue)
                     dataSource.Lens = Lens.IsChecked.Value;
@@ -206,7 +206,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
 
             try
             {
-                IRawDataSource rds = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IRawDataSource;
+                IRawDataSource rds = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
                 // SpinEdit works in decimal and the service in double. The reverse cast at the
                 // server update can throw for NaN or out-of-range doubles.
                 rds.Gamma = (double)spinGamma.Value;

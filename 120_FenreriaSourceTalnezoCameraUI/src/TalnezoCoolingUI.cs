@@ -47,9 +47,9 @@ namespace Fenreria.Source.TalnezoCamera.UI
         public TalnezoCoolingUI(ISupportGetInterfaceX trunk)
         {
             InitializeComponent();
-            _xenTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.CameraPreview.ToString());
+            _xenTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
-            _consumer = _xenTrunk.GetInterfaceX(DataSourceInterfaces.ConsumerInterface.ToString()) as IConsumer;
+            _consumer = _xenTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             IsVisibleChanged += TalnezoCoolingUI_IsVisibleChanged;
 
             _accessRouter.TalnezoCoolingOnChange += TalnezoCoolingOnChange;
@@ -92,7 +92,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
             {
                 try
                 {
-                    ITalnezoAccess xenAccess = (ITalnezoAccess)_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TalnezoAccess.ToString());
+                    ITalnezoAccess xenAccess = (ITalnezoAccess)_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_ACCESS.ToString());
                     // Hiding the panel switches the service's cooling flag off, and showing it
                     // switches the flag on; this is the same pattern the capture panel uses.
                     xenAccess.TalnezoCoolingOn = (Visibility == Visibility.Visible);
@@ -144,7 +144,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
 
         private void InitCoolingTempControl()
         {
-            ITalnezoExControl xenExControl = (ITalnezoExControl)_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TalnezoExControl.ToString());
+            ITalnezoExControl xenExControl = (ITalnezoExControl)_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_EXCONTROL.ToString());
             if (null == xenExControl)
             {
                 throw new TalnezoCameraException("TalnezoCoolingUI is unable to initilize the Cooling Temp control");

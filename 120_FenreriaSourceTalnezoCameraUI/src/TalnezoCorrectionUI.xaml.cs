@@ -62,11 +62,11 @@ namespace Fenreria.Source.TalnezoCamera.UI
             // The camera trunk is resolved from the shared trunk, and every later interface lookup
             // goes through it.
             _xenTrunk = (ICoreLogicTrunk)((ISupportGetInterfaceX)trunk)
-                            .GetInterfaceX(RawDataSourceInterfaces.ITalnezoCamera.ToString());
-            Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
+                            .GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+            Properties.Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
             InitializeComponent();
             _consumer = (IConsumer)((ISupportGetInterfaceX)trunk).GetInterfaceX(
-                Fenreria.Interfaces.DataSource.DataSourceInterfaces.IConsumer.ToString());
+                Fenreria.Interfaces.DataSource.DataSourceInterfaces.CONSUMER.ToString());
             //Try to broadcast only when the UI is visible
             IsVisibleChanged += TalnezoCorrectionUI_IsVisibleChanged;
             _correctionFileDropDown.SelectionChanged += _correctionFileDropDown_SelectionChanged;
@@ -113,7 +113,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
             {
                 try
                 {
-                    if (!(_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.ITalnezoAccess.ToString()) is
+                    if (!(_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_ACCESS.ToString()) is
                               ITalnezoAccess talnezoAccess))
                         throw new InvalidOperationException("Can't find the TalnezoAccess");
 
@@ -189,8 +189,8 @@ namespace Fenreria.Source.TalnezoCamera.UI
                 // choosing either opens the file dialog instead of loading.
                 string selectedItem = comboBox.SelectedItem?.ToString();
                 if (selectedItem != null)
-                    if (selectedItem == Resources.browse ||
-                        selectedItem == Resources.invalidCal)
+                    if (selectedItem == Properties.Resources.browse ||
+                        selectedItem == Properties.Resources.invalidCal)
                     {
                         bool browse = Browse_Click(sender, e);
                         if (!browse)
@@ -278,7 +278,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
                 // Inserting at Items.Count appends, so the browse entry is always the last item.
                 // With an empty recent list it is the only item.
                 _correctionFileDropDown.Items.Insert(
-                    _correctionFileDropDown.Items.Count, Resources.browse);
+                    _correctionFileDropDown.Items.Count, Properties.Resources.browse);
                 _recentListEvent.Set();
             });
         }
@@ -379,7 +379,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
                 {
                     try
                     {
-                        if (_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.ITalnezoExControl.ToString()) is
+                        if (_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_EXCONTROL.ToString()) is
                                 ITalnezoExControl exControl)
                         {
                             // Checked selects TwoPoint and unchecked selects Uniformity. The
@@ -445,7 +445,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
         /// <param name="fileName">The file couldnt be found name</param>
         private void HandleFileNotFound(string fileName)
         {
-            ErrorDisplay.DisplayBox(DisplayBoxMessage.FileNotFound, fileName, @"File Not Found",
+            ErrorDisplay.DisplayBox(DisplayBoxMessage.NoFileFound, fileName, @"File Not Found",
                                     MessageBoxButton.OK, MessageBoxImage.Hand);
             // The displayed text is cleared only when it shows the missing file. A different
             // current selection is left alone.
@@ -467,9 +467,9 @@ namespace Fenreria.Source.TalnezoCamera.UI
             {
                 Multiselect = false,
                 DefaultExt = "." + _calibrationFileExtension,
-                Filter = "Talnezo Camera " + Resources.correctionFiles +
+                Filter = "Talnezo Camera " + Properties.Resources.correctionFiles +
                          " (." + _calibrationFileExtension + ")| *." + _calibrationFileExtension + "|" +
-                         Resources.allFiles + " (*.*)|*.*"
+                         Properties.Resources.allFiles + " (*.*)|*.*"
             };
             // The starting folder is the directory of the most recent file. For example,
             // "C:\Cal\a.xca" gives "C:\Cal". With an empty list, the previous default is kept.
@@ -570,7 +570,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
                 // callers inside try blocks report the error.
                 if (_exControl != null)
                     return _exControl;
-                _exControl = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.ITalnezoExControl.ToString())
+                _exControl = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_EXCONTROL.ToString())
                                       as ITalnezoExControl;
                 if (null == _exControl)
                     throw new InvalidOperationException("Can't find the ExControl");

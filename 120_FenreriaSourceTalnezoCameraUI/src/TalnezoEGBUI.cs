@@ -55,9 +55,9 @@ public partial class TalnezoEGBUI : RibbonBar, IVisibilityPersistence, IInitiali
     InitializeComponent();
 
     _xenTrunk =
-      dsTrunktrunk.GetInterfaceX(RawDataSourceInterfaces.Talnezo.ToString()) as ICoreLogicTrunk;
+      dsTrunktrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
     _consumer =
-      _xenTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+      _xenTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
     IsVisibleChanged += TalnezoEGBUI_IsVisibleChanged;
 
     spinEditExposure.ValueChanged +=
@@ -117,7 +117,7 @@ public partial class TalnezoEGBUI : RibbonBar, IVisibilityPersistence, IInitiali
         {
           var access =
             (ITalnezoAccess)_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces
-              .TalnezoAccess.ToString());
+              .TALNEZO_ACCESS.ToString());
           access.EGBOn = visible;
         }
         catch (RemotingException)
@@ -508,7 +508,7 @@ public partial class TalnezoEGBUI : RibbonBar, IVisibilityPersistence, IInitiali
       }
 
       _access = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces
-        .TalnezoExControl.ToString()) as ITalnezoExControl;
+        .TALNEZO_EXCONTROL.ToString()) as ITalnezoExControl;
       if (_access is null)
       {
         throw new InvalidOperationException(
@@ -529,7 +529,7 @@ public partial class TalnezoEGBUI : RibbonBar, IVisibilityPersistence, IInitiali
       }
 
       _egb =
-        _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.EGBControl.ToString()) as
+        _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as
           IEGB;
       if (_egb is null)
       {

@@ -14,6 +14,12 @@ namespace Fenreria.Interfaces.Talnezo
         XEVA,
         XS,
         CL,
+
+        // The names that the Talnezo user interface (120) gives them: the cooled camera with trigger
+        // (the default), the camera link one, and the plain USB one.
+        Default = XEVA,
+        Ninox640 = CL,
+        USB = XS,
     }    
 
     /// <summary>
