@@ -470,6 +470,12 @@ namespace Fenreria.Interfaces.RawDataSource
 		INVALID_DATA_FORMAT = 2,
 		CAMERA_WRITE_FAILED = 3,
 		CAMERA_READ_FAILED = 4,
+		// The names that the Quabevel plug-in's point spread (026) uses.
+		NoError = NO_ERROR,
+		NoFile = FILE_NOT_FOUND,
+		BlockLength = INVALID_DATA_FORMAT,
+		FlashWriteFailure = CAMERA_WRITE_FAILED,
+		FlashReadFailure = CAMERA_READ_FAILED,
 	}
 
 	public enum RawDataSourceInterfaces : int
@@ -512,6 +518,17 @@ namespace Fenreria.Interfaces.RawDataSource
 		ICameraSupportsPowerMeter = 30,
 		// The name that a camera plug-in's trunk (096) answers with no object.
 		CAMERA_LIST_REFRESH = 31,
+		// The names under which the SP cameras' trunk (114) holds its frame rate, its trigger and,
+		// beside RAW_DATA_SOURCE, its raw data source.
+		FRAME_RATE = 100,
+		FREERUN_TRIGGER = 101,
+		RAW_DATA_SOURCE_EX = 102,
+		RAW_DATA_SOURCE_0 = 103,
+		// The names under which the Talnezo cameras' trunk (119) holds its bits per pixel and, beside
+		// RAW_DATA_SOURCE, its raw data source.
+		BITS_PER_PIXEL = 104,
+		RAW_DATA_SOURCE_LICENSE_INFO = 105,
+		RAW_DATA_CRITICAL_SECTION = 106,
 	}
 
 	public enum RawDataSourceState : int
@@ -886,12 +903,25 @@ namespace Fenreria.Interfaces.RawDataSource.Config
 		Nothing = None,
 		// The name that 033's smear correction uses for a multi-tap frame.
 		Active = Multitap,
+		// The names that the Quabevel capture (026) stamps on a frame.
+		MultiTapOn = Multitap,
+		MultiTapOff = Single,
 	}
 
 	public enum TriggerPolarity : int
 	{
 		Negative = 0,
 		Positive = 1,
+		// The Quabevel trigger's (026) constant polarity, the enum's default.
+		OUTPUT_DEFAULT = Negative,
+		// The SP trigger's (114) edges.
+		EdgeFalling = Negative,
+		EdgeRising = Positive,
+		// The SP user interface's (116) names for them.
+		FALLING = Negative,
+		RISING = Positive,
+		// The Talnezo trigger's (119) constant polarity.
+		High = Positive,
 	}
 
 	public enum TriggerState : int
