@@ -17,5 +17,9 @@ namespace Fenreria.Interfaces.ConsoleService
         /// Beam Maker
         /// </summary>
         BM_=2,
+        /// <summary>
+        /// The product that the automation client (075) looks for before BGP
+        /// </summary>
+        BSTONE=3,
     }
 }
