@@ -49,6 +49,8 @@ namespace Fenreria.Interfaces.Exporting
         RecordPointsNeeded,
         DiskFull,
         NotLicensed,
+        // A failure inside the exporter, as the automation's export (075) tells it apart.
+        INTERNAL_ERROR,
     }
 
     /// <summary>
