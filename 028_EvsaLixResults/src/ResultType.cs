@@ -110,6 +110,12 @@ namespace EvsaLix.Results
         DateTimeType,
         ObjectResultType,
 
+        /// <summary>
+        /// A result that describes a partition rather than measuring the beam (the automation's results, 075,
+        /// read no value of it).
+        /// </summary>
+        PartitionInfo,
+
         // The name that the second program's result listeners (018) use for results with an object value.
         OValues = ObjectResultType,
     }
