@@ -240,7 +240,7 @@ namespace Fenreria.BeamGage
             switch (ApplicationInfo.ApplicationType)
             {
                 case ApplicationTypes.BeamGage:
-                    return "Fenreria.BeamGage.Automation.dll";
+                    return "Fenreria.Automation.dll";
                 case ApplicationTypes.BeamMic:
                     return "Fenreria.BeamMic.Automation.dll";
                 default:
