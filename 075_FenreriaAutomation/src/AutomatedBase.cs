@@ -1,6 +1,3 @@
-using Fenreria.AutomationInterface;
-using Fenreria.AutomationInterfaces;
-using Fenreria.Common;
 using System;
 using System.Security.Cryptography;
 

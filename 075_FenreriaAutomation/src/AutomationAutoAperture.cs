@@ -101,10 +101,10 @@ namespace Fenreria.Automation
             {
                 // Fetched each time so a change of current auto aperture is picked up; throws if
                 // there is none.
-                _autoAperture = (_resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE_AUTO_APERTURE_MANAGER.ToString()) as IManageAutoApertures).CurrentAutoAperture;
+                _autoAperture = (_resultEngine.GetInterfaceX(ResultEngineInterfaces.AUTO_APERTURE_MANAGER.ToString()) as IManageAutoApertures).CurrentAutoAperture;
                 if (_autoAperture == null) //REQUIRED
                 {
-                    throw new AutomationCoreCorruptionException(ResultEngineInterfaces.RESULT_ENGINE_MANUAL_APRTURE.ToString());
+                    throw new AutomationCoreCorruptionException(ResultEngineInterfaces.MANUAL_APERTURE.ToString());
                 }
                 return _autoAperture;
             }

@@ -52,7 +52,7 @@ namespace Fenreria.Automation
             {
                 throw new InvalidOperationException("Expected an IUltracalNotification here");
             }
-            Status = notification.UltracalInProcess ? CalibrationStatus.RUNNING : CalibrationStatus.READY;
+            Status = notification.UltracalInProcess ? CalibrationStatus.CALIBRATING : CalibrationStatus.READY;
             FireStatusChanged();
         }
 
@@ -133,10 +133,10 @@ namespace Fenreria.Automation
                 if (_coreDSTrunk != null)
                     return _coreDSTrunk;
 
-                _coreDSTrunk = (ICoreLogicTrunk)_coreTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
+                _coreDSTrunk = (ICoreLogicTrunk)_coreTrunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
 
                 if (_coreDSTrunk == null)
-                    throw new AutomationCoreCorruptionException(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
+                    throw new AutomationCoreCorruptionException(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
 
                 return _coreDSTrunk;
             }
@@ -183,10 +183,10 @@ namespace Fenreria.Automation
                 {
                     throw new AutomationCoreCorruptionException(DataSourceInterfaces.ULTRACAL.ToString());
                 }
-                _uNotifier = (IUltracalNotification)CoreDsTrunk.GetInterfaceX(DataSourceInterfaces.ULTRACAL_NOTIFICATION.ToString());
+                _uNotifier = (IUltracalNotification)CoreDsTrunk.GetInterfaceX(DataSourceInterfaces.ULTRACAL_CLIENT.ToString());
                 if (_uNotifier == null)
                 {
-                    throw new AutomationCoreCorruptionException(DataSourceInterfaces.ULTRACAL_NOTIFICATION.ToString());
+                    throw new AutomationCoreCorruptionException(DataSourceInterfaces.ULTRACAL_CLIENT.ToString());
                 }
                 _uNotifier.AddCallback(_router);
                 _uNotifier.EventRefresh(_router);
@@ -200,10 +200,10 @@ namespace Fenreria.Automation
             get
             {
                 if (_autoX != null) return _autoX;
-                _autoX = (IAutoX)CoreDsTrunk.GetInterfaceX(DataSourceInterfaces.AUTO_X.ToString());
+                _autoX = (IAutoX)CoreDsTrunk.GetInterfaceX(DataSourceInterfaces.AUTOX.ToString());
                 if (_autoX == null)
                 {
-                    throw new AutomationCoreCorruptionException(DataSourceInterfaces.AUTO_X.ToString());
+                    throw new AutomationCoreCorruptionException(DataSourceInterfaces.AUTOX.ToString());
                 }
                 return _autoX;
             }

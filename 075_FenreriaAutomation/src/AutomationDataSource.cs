@@ -136,15 +136,15 @@ namespace Fenreria.Automation
             {
                 switch (CoreSourceStartStop.Status)
                 {
-                    case DataSourceStatus.PAUSED:
+                    case DataSourceStatus.Paused:
 					{
 					return ADataSourceStatus.PAUSED;
 					}
-                    case DataSourceStatus.RUNNING:
+                    case DataSourceStatus.Running:
 					{
 					return ADataSourceStatus.RUNNING;
 					}
-                    case DataSourceStatus.UNAVAILABLE:
+                    case DataSourceStatus.Unavailable:
 					{
 					return ADataSourceStatus.UNAVAILABLE;
 					}

@@ -24,9 +24,9 @@ namespace Fenreria.Automation
 
         public AutomationDataSourceEGB(ISupportGetInterfaceX trunk)
         {
-            _dsTrunk = trunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            _dsTrunk = trunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
             if (_dsTrunk == null)
-                throw new AutomationCoreCorruptionException(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
+                throw new AutomationCoreCorruptionException(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
         }
 
         public double RangeMax(EGBDesignator egb)

@@ -1,6 +1,7 @@
 using System;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
@@ -18,10 +19,10 @@ namespace Fenreria.Automation
 
         public AutomationDataSourceExternalTrigger(ICoreLogicTrunk trunk)
         {
-            _dsTrunk = trunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            _dsTrunk = trunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
 
             if (_dsTrunk == null)
-                throw new AutomationCoreCorruptionException(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
+                throw new AutomationCoreCorruptionException(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
         }
 
         public double DelayMax
@@ -78,9 +79,9 @@ namespace Fenreria.Automation
             {
                 if (Trigger != null)
                 {
-                    // Any polarity other than NEGATIVE is reported as Positive, and with no
+                    // Any polarity other than Negative is reported as Positive, and with no
                     // trigger the answer defaults to Negative.
-                    if (Trigger.TriggerInPolarity != TriggerPolarity.NEGATIVE)
+                    if (Trigger.TriggerInPolarity != TriggerPolarity.Negative)
                         return ATriggerPolarity.Positive;
                 }
                 return ATriggerPolarity.Negative;
@@ -88,10 +89,10 @@ namespace Fenreria.Automation
             set
             {
                 if ( Trigger != null )
-                    Trigger.TriggerInPolarity = ((int) value == 0) ? TriggerPolarity.NEGATIVE : TriggerPolarity.POSITIVE;
+                    Trigger.TriggerInPolarity = ((int) value == 0) ? TriggerPolarity.Negative : TriggerPolarity.Positive;
             }
         }
-        private ITrigger Trigger => Consumer.RawDataSourceTrunk?.GetInterfaceX(RawDataSourceConfigInterfaces.TRIGGER.ToString()) as ITrigger;
+        private ITrigger Trigger => Consumer.RawDataSourceTrunk?.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as ITrigger;
         
         private IConsumer Consumer
         {

@@ -41,10 +41,10 @@ namespace Fenreria.Automation
 			get
 			{
 				if (_coreDSTrunk != null) return _coreDSTrunk;
-				_coreDSTrunk = (ICoreLogicTrunk)_coreTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
+				_coreDSTrunk = (ICoreLogicTrunk)_coreTrunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
 				if (_coreDSTrunk == null)
 				{
-					throw new AutomationCoreCorruptionException(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
+					throw new AutomationCoreCorruptionException(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
 				}
 				return _coreDSTrunk;
 			}
@@ -164,7 +164,7 @@ namespace Fenreria.Automation
 		/// <summary>
 		/// Either Ultracal or AutoX succeeding counts as baseline calibrated.
 		/// </summary>
-		public bool IsBaselineCalibrated => FrameIsValid && (_frame.Ultracaled == ProcessingStatus.SUCCESSFUL || _frame.AutoX == ProcessingStatus.SUCCESSFUL);
+		public bool IsBaselineCalibrated => FrameIsValid && (_frame.Ultracaled == ProcessingStatus.Done || _frame.AutoX == ProcessingStatus.Done);
 
 		public BaselineCalibrationStatus BaselineCalibrationStatus
 		{
@@ -175,36 +175,36 @@ namespace Fenreria.Automation
 				// it failed and AutoX is running.
 				switch (_frame.Ultracaled)
 				{
-					case ProcessingStatus.NOT_ON:
+					case ProcessingStatus.NotOn:
 						return AutoXStatus;
-					case ProcessingStatus.SUCCESSFUL:
+					case ProcessingStatus.Done:
 						return Fenreria.Automation.BaselineCalibrationStatus.Successful;
-					case ProcessingStatus.ADJUSTING:
+					case ProcessingStatus.NotDoneAutoX:
 						return Fenreria.Automation.BaselineCalibrationStatus.AutoXAdjusting;
-					case ProcessingStatus.FAILED:
+					case ProcessingStatus.NotDone:
 						// A failed Ultracal with AutoX off is treated as an inconsistent core
 						// state and raises an exception rather than returning a status.
-						if (AutoXStatus == Fenreria.Automation.BaselineCalibrationStatus.NotOn) throw new CoreLogicException("Invalid core state frame.Ultracal = " + ProcessingStatus.FAILED + " and frame.AutoX = " + ProcessingStatus.NOT_ON);
+						if (AutoXStatus == Fenreria.Automation.BaselineCalibrationStatus.NotOn) throw new CoreLogicException("Invalid core state frame.Ultracal = " + ProcessingStatus.NotDone + " and frame.AutoX = " + ProcessingStatus.NotOn);
 						return AutoXStatus;
-					case ProcessingStatus.SIZE:
+					case ProcessingStatus.NotDoneSize:
 						return Fenreria.Automation.BaselineCalibrationStatus.Size;
-					case ProcessingStatus.LOCATION:
+					case ProcessingStatus.NotDoneLocation:
 						return Fenreria.Automation.BaselineCalibrationStatus.Location;
-					case ProcessingStatus.GAIN:
+					case ProcessingStatus.NotDoneGain:
 						return Fenreria.Automation.BaselineCalibrationStatus.Gain;
-					case ProcessingStatus.EXPOSURE:
+					case ProcessingStatus.NotDoneExposure:
 						return Fenreria.Automation.BaselineCalibrationStatus.Exposure;
-					case ProcessingStatus.BLACK_LEVEL:
+					case ProcessingStatus.NotDoneBlackLevel:
 						return Fenreria.Automation.BaselineCalibrationStatus.BlackLevel;
-					case ProcessingStatus.BITS_PER_PIXEL:
+					case ProcessingStatus.NotDoneBitsPerPixel:
 						return Fenreria.Automation.BaselineCalibrationStatus.BitsPerPixel;
-					case ProcessingStatus.BINNING:
+					case ProcessingStatus.NotDoneBinning:
 						return Fenreria.Automation.BaselineCalibrationStatus.Binning;
-					case ProcessingStatus.BIT_ENCODING:
+					case ProcessingStatus.NotDoneBitEncoding:
 						return Fenreria.Automation.BaselineCalibrationStatus.BitEncoding;
-					case ProcessingStatus.FRAME_RATE:
+					case ProcessingStatus.NotDoneFrameRate:
 						return Fenreria.Automation.BaselineCalibrationStatus.FrameRate;
-					case ProcessingStatus.LENS:
+					case ProcessingStatus.NotDoneLens:
 						return Fenreria.Automation.BaselineCalibrationStatus.Lens;
 				}
 				// Any ProcessingStatus added later must get a case above, or reading this property
@@ -215,10 +215,10 @@ namespace Fenreria.Automation
 
 		public int BaseLineOffset => !FrameIsValid ? 0 : _frame.SubtractionOffset;
 		/// <summary>
-		/// Any energy source other than EMPTY counts as calibrated, which gates both calibrated
+		/// Any energy source other than NONE counts as calibrated, which gates both calibrated
 		/// data accessors.
 		/// </summary>
-		public bool IsFrameCalibrated => FrameIsValid && _frame.Energy.Status != EnergySource.EMPTY;
+		public bool IsFrameCalibrated => FrameIsValid && _frame.Energy.Status != EnergySource.NONE;
 
 		public FrameCalibrationStatus Calibration
 		{
@@ -227,12 +227,12 @@ namespace Fenreria.Automation
 				if (!FrameIsValid) return FrameCalibrationStatus.NONE;
 				switch (_frame.Energy.Status)
 				{
-					case EnergySource.INPUT:
+					case EnergySource.POWER_METER:
 						return FrameCalibrationStatus.POWER_METER;
-					case EnergySource.CALIBRATION:
+					case EnergySource.INTERPOLATED:
 						return FrameCalibrationStatus.INTERPOLATED;
 				}
-				// EMPTY and any unmapped source both report NONE.
+				// NONE and any unmapped source both report NONE.
 				return FrameCalibrationStatus.NONE;
 			}
 		}
@@ -245,9 +245,9 @@ namespace Fenreria.Automation
 				if (!FrameIsValid) return AutomationPwrEngyUnitBase.NONE;
 				switch (_frame.Energy.UnitBase)
 				{
-					case EvsaLix.Results.Translation.EnergyUnitBase.JOULES:
+					case EvsaLix.Results.Translation.EnergyUnitBase.Energy:
 						return AutomationPwrEngyUnitBase.JOULES;
-					case EvsaLix.Results.Translation.EnergyUnitBase.WATTS:
+					case EvsaLix.Results.Translation.EnergyUnitBase.Power:
 						return AutomationPwrEngyUnitBase.WATTS;
 				}
 				return AutomationPwrEngyUnitBase.NONE;
@@ -292,9 +292,9 @@ namespace Fenreria.Automation
 			{
 				switch (_frame.AutoX)
 				{
-					case ProcessingStatus.NOT_ON:
+					case ProcessingStatus.NotOn:
 						return Fenreria.Automation.BaselineCalibrationStatus.NotOn;
-					case ProcessingStatus.SUCCESSFUL:
+					case ProcessingStatus.Done:
 						return Fenreria.Automation.BaselineCalibrationStatus.Successful;
 				}
 				return Fenreria.Automation.BaselineCalibrationStatus.AutoXAdjusting;
@@ -326,7 +326,7 @@ namespace Fenreria.Automation
 		/// Live capture frames are computed at normal priority, whereas results frames use
 		/// PRIORITY.
 		/// </summary>
-		public override FrameComputingPriority ComputingPriority => FrameComputingPriority.NORMAL;
+		public override FrameComputingPriority ComputingPriority => FrameComputingPriority.FRAME;
 	}
 
     #endregion
@@ -337,7 +337,7 @@ namespace Fenreria.Automation
         public AutomationResultsCapture(ICoreLogicTrunk trunk): base(trunk)
         {}
     
-        public override FrameComputingPriority ComputingPriority => FrameComputingPriority.PRIORITY;
+        public override FrameComputingPriority ComputingPriority => FrameComputingPriority.RESULT;
     }
     #endregion
 }

@@ -17,10 +17,10 @@ namespace Fenreria.Automation
 
 		public AutomationFrameBuffer(ICoreLogicTrunk Trunk)
 		{
-			_dsTrunk = Trunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+			_dsTrunk = Trunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
 			if (_dsTrunk == null)
 			{
-				throw new AutomationCoreCorruptionException(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
+				throw new AutomationCoreCorruptionException(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
 			}
 		}
 
@@ -93,10 +93,10 @@ namespace Fenreria.Automation
 			{
 				if (_frameBuffer == null)
 				{
-					_frameBuffer = (IFrameBuffer)_dsTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
+					_frameBuffer = (IFrameBuffer)_dsTrunk.GetInterfaceX(nameof(DataSourceInterfaces.FRAMEBUFFER));
 					if (_frameBuffer == null)
 					{
-						throw new AutomationCoreCorruptionException(DataSourceInterfaces.FRAMEBUFFER.ToString());
+						throw new AutomationCoreCorruptionException(nameof(DataSourceInterfaces.FRAMEBUFFER));
 					}
 				}
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Fenreria.Interfaces;
-using Fenreria.Interfaces.Collections;
 
 namespace Fenreria.Automation
 {

@@ -18,9 +18,9 @@ namespace Fenreria.Automation
 
 		public AutomationManualAperture(ISupportGetInterfaceX trunk)
 		{
-			_resultEngine = (trunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX) ?? throw new AutomationCoreCorruptionException(ResultEngineInterfaces.RESULT_ENGINE.ToString());
-			var datasource = (trunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk) ?? throw new AutomationCoreCorruptionException(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
-			_framebuffer = (datasource.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as IFrameBuffer) ?? throw new AutomationCoreCorruptionException(DataSourceInterfaces.FRAMEBUFFER.ToString());
+			_resultEngine = (trunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX) ?? throw new AutomationCoreCorruptionException(nameof(ResultEngineInterfaces.RESULT_ENGINE));
+			var datasource = (trunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk) ?? throw new AutomationCoreCorruptionException(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
+			_framebuffer = (datasource.GetInterfaceX(nameof(DataSourceInterfaces.FRAMEBUFFER)) as IFrameBuffer) ?? throw new AutomationCoreCorruptionException(nameof(DataSourceInterfaces.FRAMEBUFFER));
 		}
 
 		public bool IsEnabled
@@ -34,11 +34,9 @@ namespace Fenreria.Automation
 			get
 			{
 				var aperture = Aperture;
-				// Both ellipse variants are reported to clients as Ellipse.
-				return aperture.Shape == ApertureShape.Ellipse || aperture.Shape == ApertureShape.EllipseAmp ? AApertureShape.Ellipse : AApertureShape.Rectangle;
+				return aperture.Shape == ApertureShape.Ellipse ? AApertureShape.Ellipse : AApertureShape.Rectangle;
 			}
-			// Setting Ellipse always stores EllipseAmp, so reading it back maps to Ellipse again.
-			set => Aperture.Shape = (value == AApertureShape.Ellipse) ? ApertureShape.EllipseAmp : ApertureShape.Rectangle;
+			set => Aperture.Shape = (value == AApertureShape.Ellipse) ? ApertureShape.Ellipse : ApertureShape.Rectangle;
 		}
 
 		public int CenterX

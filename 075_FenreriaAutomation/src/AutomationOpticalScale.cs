@@ -9,10 +9,10 @@ namespace Fenreria.Automation
 		private IOpticalScale _os;
 		public AutomationOpticalScale(ISupportGetInterfaceX _trunk)
 		{
-			ISupportGetInterfaceX resultEngine = _trunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
+			ISupportGetInterfaceX resultEngine = _trunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX;
 			if (resultEngine == null)
 			{
-				throw new AutomationCoreCorruptionException(ResultEngineInterfaces.RESULT_ENGINE.ToString());
+				throw new AutomationCoreCorruptionException(nameof(ResultEngineInterfaces.RESULT_ENGINE));
 			}
 			// Both interfaces are resolved at construction, so a missing optical scale fails
 			// early, not on first access.

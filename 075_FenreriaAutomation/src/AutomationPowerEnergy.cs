@@ -20,14 +20,14 @@ namespace Fenreria.Automation
 
         public AutomationPowerEnergy(ICoreLogicTrunk Trunk)
         {
-            _resultEngine = Trunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
+            _resultEngine = Trunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX;
             if (_resultEngine == null)
             {
-                throw new AutomationCoreCorruptionException(ResultEngineInterfaces.RESULT_ENGINE.ToString());
+                throw new AutomationCoreCorruptionException(nameof(ResultEngineInterfaces.RESULT_ENGINE));
             }
-            _bases[AutomationPwrEngyUnitBase.NONE] = EnergyUnitBase.NONE;
-            _bases[AutomationPwrEngyUnitBase.JOULES] = EnergyUnitBase.JOULES;
-            _bases[AutomationPwrEngyUnitBase.WATTS] = EnergyUnitBase.WATTS;
+            _bases[AutomationPwrEngyUnitBase.NONE] = EnergyUnitBase.None;
+            _bases[AutomationPwrEngyUnitBase.JOULES] = EnergyUnitBase.Energy;
+            _bases[AutomationPwrEngyUnitBase.WATTS] = EnergyUnitBase.Power;
 
             _quants[AutomationPwrEngyUnitQuantifier.NONE] = EnergyUnitQuantifier.NONE;
             _quants[AutomationPwrEngyUnitQuantifier.MEGA] = EnergyUnitQuantifier.MEGA;
@@ -40,9 +40,9 @@ namespace Fenreria.Automation
 
         public void RemoveCalibration()
         {
-            // Setting EMPTY makes AutomationFrame.IsFrameCalibrated false and its calibrated data
+            // Setting NONE makes AutomationFrame.IsFrameCalibrated false and its calibrated data
             // all zeros.
-            EnergyMonitor.Source = EnergySource.EMPTY;
+            EnergyMonitor.Source = EnergySource.NONE;
         }
 
         /// <summary>

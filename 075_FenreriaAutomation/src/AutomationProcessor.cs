@@ -44,10 +44,10 @@ namespace Fenreria.Automation
 			{
 				if (_coreDSTrunk == null)
 				{
-					_coreDSTrunk = _coreTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ISupportGetInterfaceX;
+					_coreDSTrunk = _coreTrunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ISupportGetInterfaceX;
 					if (_coreDSTrunk == null)
 					{
-						throw new AutomationCoreCorruptionException(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
+						throw new AutomationCoreCorruptionException(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
 					}
 				}
 				return _coreDSTrunk;

@@ -2,7 +2,6 @@ using EvsaLix.Configuration;
 using EvsaLix.Results.Translation;
 using BG.Interfaces;
 using Fenreria.Interfaces.ResultEngine;
-using Fenreria.Interfaces.Shared.Views;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
 
@@ -20,13 +19,13 @@ namespace Fenreria.Automation
 			// The trunk must expose ISupportGetInterfaceX; if it does not, the "as" cast yields
 			// null and this line throws a null reference exception rather than the corruption
 			// exception below.
-			_resultEngine = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportGetInterfaceX;
+			_resultEngine = (trunk as ISupportGetInterfaceX).GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX;
 			if (_resultEngine == null)
-				throw new AutomationCoreCorruptionException(ResultEngineInterfaces.ResultEngine.ToString());
+				throw new AutomationCoreCorruptionException(nameof(ResultEngineInterfaces.RESULT_ENGINE));
 
-			_translatorTrunk = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as ISupportGetInterfaceX;
+			_translatorTrunk = (trunk as ISupportGetInterfaceX).GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ISupportGetInterfaceX;
 			if (_translatorTrunk == null)
-				throw new AutomationCoreCorruptionException(ResultEngineInterfaces.ResultTranslator.ToString());
+				throw new AutomationCoreCorruptionException(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR));
 		}
 
 		/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="GetValue"]'/>
@@ -67,7 +66,7 @@ namespace Fenreria.Automation
 		{
 			ISupportGetInterfaceX translator = _translatorTrunk;
 			ITranslatorState trunk =
-				translator.GetInterfaceX(ResultTranslatorInterfaces.TranslatorState.ToString()) as ITranslatorState;
+				translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ITranslatorState;
 
 			if (trunk == null)
 			{
@@ -98,7 +97,7 @@ namespace Fenreria.Automation
 			if (name == AProgrammableSettingsNames.DivergenceUnitDeg ||
 				name == AProgrammableSettingsNames.DivergenceUnitMRad)
 			{
-				ITranslatorState translatorState = _translatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.TranslatorState.ToString()) as ITranslatorState;
+				ITranslatorState translatorState = _translatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ITranslatorState;
 				if (translatorState != null)
 					translatorState.DivergenceAngleUnits = name == AProgrammableSettingsNames.DivergenceUnitDeg ? AngleUnits.Degrees : AngleUnits.Milliradians;
 				return;
@@ -114,17 +113,17 @@ namespace Fenreria.Automation
 			PersistentStateDictionary settings = new PersistentStateDictionary();
 			if (_topHatThresholdSetting)
 			{
-				settings[ThresholdPowerEnergySettings.PowerEnergySetting.ToString()] = _usePercentage;
+				settings[ThresholdPowerEnergySettings.USE_PERCENT.ToString()] = _usePercentage;
 				if (_usePercentage)
 				{
 					// The field written here is the opposite one from the field being set, so both
 					// threshold fields are sent; the value being set is then overwritten by the
 					// assignment after these blocks.
-					settings[ThresholdPowerEnergySettings.PowerEnergyValue.ToString()] = GetValue(AProgrammableSettingsNames.ThresholdPEValue);
+					settings[ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()] = GetValue(AProgrammableSettingsNames.ThresholdPEValue);
 				}
 				else
 				{//use value
-					settings[ThresholdPowerEnergySettings.PowerEnergyPercent.ToString()] = GetValue(AProgrammableSettingsNames.ThresholdPEPercent);
+					settings[ThresholdPowerEnergySettings.PERCENT_CLIP.ToString()] = GetValue(AProgrammableSettingsNames.ThresholdPEPercent);
 				}
 			}
 
@@ -132,21 +131,21 @@ namespace Fenreria.Automation
 			{
 				// The method follows the field being set, e.g. setting FocalLength sends the Focal
 				// method and setting any first-point value sends TwoPoint.
-				settings[DivergenceSettings.Method.ToString()] = _divergenceMethod;
-				settings[DivergenceSettings.DetectorDistance.ToString()] = GetValue(AProgrammableSettingsNames.DetectorDistance);
-				settings[DivergenceSettings.FirstPointD.ToString()] = GetValue(AProgrammableSettingsNames.FirstPointD);
-				settings[DivergenceSettings.FirstPointX.ToString()] = GetValue(AProgrammableSettingsNames.FirstPointX);
-				settings[DivergenceSettings.FirstPointY.ToString()] = GetValue(AProgrammableSettingsNames.FirstPointY);
-				settings[DivergenceSettings.FocalLength.ToString()] = GetValue(AProgrammableSettingsNames.FocalLength);
-				settings[DivergenceSettings.SeperationDistance.ToString()] = GetValue(AProgrammableSettingsNames.SeparationDistance);
+				settings[DivergenceSettings.DIVERGENCE_METHOD.ToString()] = _divergenceMethod;
+				settings[DivergenceSettings.DETECTOR_DISTANCE.ToString()] = GetValue(AProgrammableSettingsNames.DetectorDistance);
+				settings[DivergenceSettings.FIRST_POINT_D.ToString()] = GetValue(AProgrammableSettingsNames.FirstPointD);
+				settings[DivergenceSettings.FIRST_POINT_X.ToString()] = GetValue(AProgrammableSettingsNames.FirstPointX);
+				settings[DivergenceSettings.FIRST_POINT_Y.ToString()] = GetValue(AProgrammableSettingsNames.FirstPointY);
+				settings[DivergenceSettings.FOCAL_LENGTH.ToString()] = GetValue(AProgrammableSettingsNames.FocalLength);
+				settings[DivergenceSettings.SEPARATION_DISTANCE.ToString()] = GetValue(AProgrammableSettingsNames.SeparationDistance);
 			}
 
 			// Both knife-edge values are re-sent together; the one being changed is then
 			// overwritten with the new value below.
 			if (name == AProgrammableSettingsNames.KnifeEdgeMultiplier || name == AProgrammableSettingsNames.KnifeEdgeLowClip)
 			{
-				settings[KnifeEdgeSettings.Multiplier.ToString()] = GetValue(AProgrammableSettingsNames.KnifeEdgeMultiplier);
-				settings[KnifeEdgeSettings.LowClip.ToString()] = GetValue(AProgrammableSettingsNames.KnifeEdgeLowClip);
+				settings[nameof(KnifeEdgeSettings.MULTIPLIER)] = GetValue(AProgrammableSettingsNames.KnifeEdgeMultiplier);
+				settings[nameof(KnifeEdgeSettings.CLIP_LEVEL)] = GetValue(AProgrammableSettingsNames.KnifeEdgeLowClip);
 			}
 
 			// Written last so the new value replaces the current stored value copied in above.
@@ -173,7 +172,7 @@ namespace Fenreria.Automation
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="ThresholdPEValue"]'/>
 				case AProgrammableSettingsNames.ThresholdPEValue:
 					settingsName = BGProgrammableCalculationNames.TopHatSettings.ToString();
-					valueName = ThresholdPowerEnergySettings.PowerEnergyValue.ToString();
+					valueName = ThresholdPowerEnergySettings.ENERGY_CLIP.ToString();
 					_usePercentage = false;
 					_topHatThresholdSetting = true;
 					return;
@@ -182,7 +181,7 @@ namespace Fenreria.Automation
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="ThresholdPEPercent"]'/>
 				case AProgrammableSettingsNames.ThresholdPEPercent:
 					settingsName = BGProgrammableCalculationNames.TopHatSettings.ToString();
-					valueName = ThresholdPowerEnergySettings.PowerEnergyPercent.ToString();
+					valueName = ThresholdPowerEnergySettings.PERCENT_CLIP.ToString();
 					_usePercentage = true;
 					_topHatThresholdSetting = true;
 					return;
@@ -191,17 +190,17 @@ namespace Fenreria.Automation
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="DetectorDistance"]'/>
 				case AProgrammableSettingsNames.DetectorDistance:
 					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
-					valueName = DivergenceSettings.DetectorDistance.ToString();
+					valueName = DivergenceSettings.DETECTOR_DISTANCE.ToString();
 					_divergenceSetting = true;
-					_divergenceMethod = DivergenceMethod.Delta;
+					_divergenceMethod = DivergenceMethod.FarFieldWideAngle;
 					return;
 
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FirstPointD"]'/>
 				case AProgrammableSettingsNames.FirstPointD:
 					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
-					valueName = DivergenceSettings.FirstPointD.ToString();
-					_divergenceMethod = DivergenceMethod.TwoPoint;
+					valueName = DivergenceSettings.FIRST_POINT_D.ToString();
+					_divergenceMethod = DivergenceMethod.FarField2Point;
 					_divergenceSetting = true;
 					return;
 
@@ -209,8 +208,8 @@ namespace Fenreria.Automation
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FirstPointX"]'/>
 				case AProgrammableSettingsNames.FirstPointX:
 					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
-					valueName = DivergenceSettings.FirstPointX.ToString();
-					_divergenceMethod = DivergenceMethod.TwoPoint;
+					valueName = DivergenceSettings.FIRST_POINT_X.ToString();
+					_divergenceMethod = DivergenceMethod.FarField2Point;
 					_divergenceSetting = true;
 					return;
 
@@ -218,8 +217,8 @@ namespace Fenreria.Automation
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FirstPointY"]'/>
 				case AProgrammableSettingsNames.FirstPointY:
 					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
-					valueName = DivergenceSettings.FirstPointY.ToString();
-					_divergenceMethod = DivergenceMethod.TwoPoint;
+					valueName = DivergenceSettings.FIRST_POINT_Y.ToString();
+					_divergenceMethod = DivergenceMethod.FarField2Point;
 					_divergenceSetting = true;
 					return;
 
@@ -227,54 +226,54 @@ namespace Fenreria.Automation
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FocalLength"]'/>
 				case AProgrammableSettingsNames.FocalLength:
 					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
-					valueName = DivergenceSettings.FocalLength.ToString();
+					valueName = DivergenceSettings.FOCAL_LENGTH.ToString();
 					_divergenceSetting = true;
-					_divergenceMethod = DivergenceMethod.Focal;
+					_divergenceMethod = DivergenceMethod.FocalLength;
 					return;
 
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="SeparationDistance"]'/>
 				case AProgrammableSettingsNames.SeparationDistance:
 					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
-					valueName = DivergenceSettings.SeperationDistance.ToString();
+					valueName = DivergenceSettings.SEPARATION_DISTANCE.ToString();
 					_divergenceSetting = true;
-					_divergenceMethod = DivergenceMethod.TwoPoint;
+					_divergenceMethod = DivergenceMethod.FarField2Point;
 					return;
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="PercentPeakClip"]'/>
 				case AProgrammableSettingsNames.PercentPeakClip:
-					settingsName = ProgrammableCalculationNames.KSquare.ToString();
-					valueName = PercentPeakSettings.ClipValue.ToString();
+					settingsName = ProgrammableCalculationNames.PERCENT_PEAK_CLIP.ToString();
+					valueName = PercentPeakSettings.PERCENT_PEAK.ToString();
 					return;
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="PercentTotalClip"]'/>
 				case AProgrammableSettingsNames.PercentTotalClip:
-					settingsName = ProgrammableCalculationNames.PowerEnergyClip.ToString();
-					valueName = PercentTotalClipSettings.ClipValue.ToString();
+					settingsName = ProgrammableCalculationNames.PERCENT_TOTAL_CLIP.ToString();
+					valueName = PercentTotalClipSettings.PERCENT_TOTAL.ToString();
 					return;
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="MovingSlit"]'/>
 				case AProgrammableSettingsNames.MovingSlit:
-					settingsName = ProgrammableCalculationNames.MovingSlit.ToString();
-					valueName = MovingSlitSettings.SlitWidth.ToString();
+					settingsName = ProgrammableCalculationNames.MOVING_SLIT.ToString();
+					valueName = MovingSlitSettings.CLIP_LEVEL.ToString();
 					return;
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="SmallestAperture"]'/>
 				case AProgrammableSettingsNames.SmallestAperture:
-					settingsName = ProgrammableCalculationNames.SmallAperture.ToString();
-					valueName = SmallestApertureSettings.ClearAperture.ToString();
+					settingsName = ProgrammableCalculationNames.SMALLEST_APERTURE.ToString();
+					valueName = SmallestApertureSettings.CLIP_LEVEL.ToString();
 					return;
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="KnifeEdgeLowClip"]'/>
 				case AProgrammableSettingsNames.KnifeEdgeLowClip:
-					settingsName = ProgrammableCalculationNames.KnifeEdge.ToString();
-					valueName = KnifeEdgeSettings.LowClip.ToString();
+					settingsName = nameof(ProgrammableCalculationNames.KNIFE_EDGE);
+					valueName = nameof(KnifeEdgeSettings.CLIP_LEVEL);
 					return;
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="KnifeEdgeMultiplier"]'/>
 				case AProgrammableSettingsNames.KnifeEdgeMultiplier:
-					settingsName = ProgrammableCalculationNames.KnifeEdge.ToString();
-					valueName = KnifeEdgeSettings.Multiplier.ToString();
+					settingsName = nameof(ProgrammableCalculationNames.KNIFE_EDGE);
+					valueName = nameof(KnifeEdgeSettings.MULTIPLIER);
 					return;
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="DivergenceUnitMRad"]'/>
@@ -305,10 +304,10 @@ namespace Fenreria.Automation
 					return _manager;
 				}
 				_manager =
-					_resultEngine.GetInterfaceX(ResultEngineInterfaces.ResultEngineProgrammableSettings.ToString()) as IManageProgrammableSettings;
+					_resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString()) as IManageProgrammableSettings;
 				if (_manager == null)
 				{
-					throw new AutomationCoreCorruptionException(ResultEngineInterfaces.ResultEngineProgrammableSettings.ToString());
+					throw new AutomationCoreCorruptionException(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
 				}
 				return _manager;
 			}

@@ -4,7 +4,6 @@ using System.Reflection;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.TreePattern.Interfaces;
 using EvsaLix.Results;
-using Fenreria.Interfaces.Shared.Views;
 using Fenreria.TreePattern;
 using Fenreria.Shared.Routers;
 
@@ -81,7 +80,7 @@ namespace Fenreria.Automation
 
 			// The partition is part of the key, so the same result read under two partitions is
 			// cached and subscribed twice.
-			return $"{ResultTranslatorInterfaces.TranslatedResult}.{mappedName}.{_partitionID}";
+			return $"{ResultTranslatorInterfaces.RESULT}.{mappedName}.{_partitionID}";
 		}
 
 		protected ITranslatedResult GetResult(string name)
@@ -167,12 +166,12 @@ namespace Fenreria.Automation
 		/// The method name plus the axis letter forms the key, e.g. DeltaCentroid with Axis.Y gives
 		/// "DeltaCentroidY"; renaming a method breaks its map entry.
 		/// </summary>
-		public double DeltaCentroid(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
-		public double Dg(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
-		public double GaussCentroid(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
-		public double GaussHeightZg(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
-		public double GoodnessOfFit(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
-		public double RoughnessOfFit(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
+		public double DeltaCentroid(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
+		public double Dg(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
+		public double GaussCentroid(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
+		public double GaussHeightZg(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
+		public double GoodnessOfFit(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
+		public double RoughnessOfFit(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
 	}
 
 	public class AutomationResults1DTopHat : AutomationResults, IAResults1DTopHat
@@ -194,12 +193,12 @@ namespace Fenreria.Automation
 			_resultNameMap["EdgeSteepnessY"] = "edgeSteepness1D_Ym_";
 		}
 
-		public double Flatness(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
-		public double Effective(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
-		public double Fractional(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
-		public double Uniformity(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
-		public double PlateauUniformity(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
-		public double EdgeSteepness(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X ? "X" : "Y"))); }
+		public double Flatness(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
+		public double Effective(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
+		public double Fractional(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
+		public double Uniformity(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
+		public double PlateauUniformity(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
+		public double EdgeSteepness(Axis a) { return Result(GetResult(MethodInfo.GetCurrentMethod().Name + (a == Axis.X_Major ? "X" : "Y"))); }
 	}
 
 	public class AutomationResultsFrameInfoBase : AutomationResults, IAResultsFrameInfoBase

@@ -40,7 +40,7 @@ namespace Fenreria.Automation
 		{
 			// The format is set before SetRange and Save so that this save uses the requested
 			// format and not one left over from an earlier call.
-			this.CoreDataManager.DataType = compressedFormat ? FrameDataType.Compressed : FrameDataType.Raw;
+			this.CoreDataManager.DataType = compressedFormat ? FrameDataType.Tiff : FrameDataType.IntegerArray;
 			// The third argument is the start index cast to int. A start above int.MaxValue does
 			// not fit in that cast.
 			this.CoreDataManager.SetRange(start, count, (int)start);
@@ -82,17 +82,17 @@ namespace Fenreria.Automation
 				// statuses collapse into READ_ONLY. Any status not listed here throws.
 				switch (this.CoreDataManager.Status)
 				{
-					case FileManagerStatus.OK:
+					case FileManagerStatus.SUCCESS:
 						return ASaveLoadStatus.SUCCESS;
-					case FileManagerStatus.FileNotFound:
+					case FileManagerStatus.DOESNT_EXIST:
 						return ASaveLoadStatus.DOESNT_EXIST;
-					case FileManagerStatus.Error:
-					case FileManagerStatus.SaveFailed:
+					case FileManagerStatus.UnspecifiedFailure:
+					case FileManagerStatus.PERSISTENCE_ERROR:
 						return ASaveLoadStatus.PERSISTENCE_ERROR;
-					case FileManagerStatus.ReadOnly:
-					case FileManagerStatus.IsReadOnly:
+					case FileManagerStatus.READ_ONLY:
+					case FileManagerStatus.WRITE_PROTECTED:
 						return ASaveLoadStatus.READ_ONLY;
-					case FileManagerStatus.IncorrectFileType:
+					case FileManagerStatus.FILETYPE_ERROR:
 						return ASaveLoadStatus.FILETYPE_ERROR;
 					default:
 						throw new InvalidOperationException(string.Format("Unexpected status from SetupManager: {0}", this.CoreDataManager.Status));

@@ -48,17 +48,17 @@ namespace Fenreria.Automation
 				FileManagerStatus status = this.CoreSetupManager.Status;
 				switch (status)
 				{
-					case FileManagerStatus.OK:
+					case FileManagerStatus.SUCCESS:
 						return ASaveLoadStatus.SUCCESS;
-					case FileManagerStatus.FileNotFound:
+					case FileManagerStatus.DOESNT_EXIST:
 						return ASaveLoadStatus.DOESNT_EXIST;
-					case FileManagerStatus.Error:
-					case FileManagerStatus.SaveFailed:
+					case FileManagerStatus.UnspecifiedFailure:
+					case FileManagerStatus.PERSISTENCE_ERROR:
 						return ASaveLoadStatus.PERSISTENCE_ERROR;
-					case FileManagerStatus.ReadOnly:
-					case FileManagerStatus.IsReadOnly:
+					case FileManagerStatus.READ_ONLY:
+					case FileManagerStatus.WRITE_PROTECTED:
 						return ASaveLoadStatus.READ_ONLY;
-					case FileManagerStatus.IncorrectFileType:
+					case FileManagerStatus.FILETYPE_ERROR:
 						return ASaveLoadStatus.FILETYPE_ERROR;
 					default:
 						throw new InvalidOperationException("Unexpected status from SetupManager: " + this.CoreSetupManager.Status.ToString());

@@ -116,7 +116,7 @@ namespace Fenreria.Automation
 
 		public IAutomationCLT GetV5Instance(string id, bool showGui)
 		{
-			// BSTONE is tried first. BEAMGAGE is used only when no BSTONE instance could be found
+			// BSTONE is tried first. BGP is used only when no BSTONE instance could be found
 			// or started.
 			IAutomationCLT ret = this.GetV5Instance(id, ServerTypes.BSTONE, showGui);
 			if (ret != null)
@@ -124,7 +124,7 @@ namespace Fenreria.Automation
 				return ret;
 			}
 
-			return this.GetV5Instance(id, ServerTypes.BEAMGAGE, showGui);
+			return this.GetV5Instance(id, ServerTypes.BGP_, showGui);
 		}
 
 		/// <summary>

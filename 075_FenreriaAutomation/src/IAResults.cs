@@ -17,6 +17,14 @@ namespace Fenreria.Automation
     }
 
     /// <summary>
+    /// The results of the custom calculations, which have no tab of their own: read and switched
+    /// off by name.
+    /// </summary>
+    public interface IAResultsCustomCalculation : IAResultName, IAResults
+    {
+    }
+
+    /// <summary>
     /// interface to all 1D gaussian tab results
     /// </summary>
     public interface IAResults1DGaussian : IAResults

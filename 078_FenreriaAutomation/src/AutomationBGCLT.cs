@@ -1,7 +1,5 @@
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
-using Fenreria.View.BeamGage.Automation;
-using Fenreria.TreePattern.Incubator;
 
 
 namespace Fenreria.Automation

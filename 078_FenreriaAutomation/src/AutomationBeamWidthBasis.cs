@@ -27,34 +27,34 @@ namespace Fenreria.Automation
          // The result engine trunk is required; construction fails rather than leaving a
          // half-built object.
          _resultEngine = coreTrunk.GetInterfaceX(
-               ResultEngineInterfaces.RESULTENGINE_TRUNK.ToString())
+               nameof(ResultEngineInterfaces.RESULT_ENGINE))
             as ISupportGetInterfaceX;
          if (null == _resultEngine) {
             throw new
                AutomationCoreCorruptionException(
-                  ResultEngineInterfaces.RESULTENGINE_TRUNK.ToString());
+                  nameof(ResultEngineInterfaces.RESULT_ENGINE));
          }
 
          // The two dictionaries must stay mirror images; adding a basis to one but not the other
          // makes the getter or setter throw KeyNotFoundException.
          _aBeamWidthToCoreBeamWidth = new Dictionary<ABeamWidthBasisNames, BeamWidthBasisType>() {
             { ABeamWidthBasisNames.D4Sigma,        BeamWidthBasisType.D4Sigma },
-            { ABeamWidthBasisNames.EPSA,           BeamWidthBasisType.EPSA },
-            { ABeamWidthBasisNames.EPSS_95_4,      BeamWidthBasisType.EPSS_95_4 },
-            { ABeamWidthBasisNames.KnifeEdge_10_90,BeamWidthBasisType.KnifeEdge_10_90 },
-            { ABeamWidthBasisNames.KnifeEdge_ISO,  BeamWidthBasisType.KnifeEdge_ISO },
-            { ABeamWidthBasisNames.KnifeEdge_Prog, BeamWidthBasisType.KnifeEdge_Prog },
+            { ABeamWidthBasisNames.EPSA,           BeamWidthBasisType.SAProg },
+            { ABeamWidthBasisNames.EPSS_95_4,      BeamWidthBasisType.EPSS954 },
+            { ABeamWidthBasisNames.KnifeEdge_10_90,BeamWidthBasisType.KnifeEdge1090 },
+            { ABeamWidthBasisNames.KnifeEdge_ISO,  BeamWidthBasisType.KnifeEdge1684 },
+            { ABeamWidthBasisNames.KnifeEdge_Prog, BeamWidthBasisType.KnifeEdgeProg },
             { ABeamWidthBasisNames.MovingSlit,     BeamWidthBasisType.MovingSlit},
             { ABeamWidthBasisNames.PercentEnergy,  BeamWidthBasisType.PercentEnergy },
             { ABeamWidthBasisNames.PercentPeak,    BeamWidthBasisType.PercentPeak }
          };
          _coreBeamWidthToABeamWidth = new Dictionary<BeamWidthBasisType, ABeamWidthBasisNames>() {
             { BeamWidthBasisType.D4Sigma,       ABeamWidthBasisNames.D4Sigma},
-            { BeamWidthBasisType.EPSA,          ABeamWidthBasisNames.EPSA},
-            { BeamWidthBasisType.EPSS_95_4,     ABeamWidthBasisNames.EPSS_95_4},
-            { BeamWidthBasisType.KnifeEdge_10_90,ABeamWidthBasisNames.KnifeEdge_10_90},
-            { BeamWidthBasisType.KnifeEdge_ISO, ABeamWidthBasisNames.KnifeEdge_ISO},
-            { BeamWidthBasisType.KnifeEdge_Prog,ABeamWidthBasisNames.KnifeEdge_Prog},
+            { BeamWidthBasisType.SAProg,          ABeamWidthBasisNames.EPSA},
+            { BeamWidthBasisType.EPSS954,     ABeamWidthBasisNames.EPSS_95_4},
+            { BeamWidthBasisType.KnifeEdge1090,ABeamWidthBasisNames.KnifeEdge_10_90},
+            { BeamWidthBasisType.KnifeEdge1684, ABeamWidthBasisNames.KnifeEdge_ISO},
+            { BeamWidthBasisType.KnifeEdgeProg,ABeamWidthBasisNames.KnifeEdge_Prog},
             { BeamWidthBasisType.MovingSlit,    ABeamWidthBasisNames.MovingSlit},
             { BeamWidthBasisType.PercentEnergy, ABeamWidthBasisNames.PercentEnergy},
             { BeamWidthBasisType.PercentPeak,   ABeamWidthBasisNames.PercentPeak}
@@ -91,14 +91,14 @@ namespace Fenreria.Automation
                return _manager;
             }
             _manager = _resultEngine.GetInterfaceX(
-                  ResultEngineInterfaces.RESULTENGINE_MANAGE_PROGRAMMABLE_SETTINGS.ToString())
+                  ResultEngineInterfaces.RESULT_SETTINGS.ToString())
                as IManageProgrammableSettings;
             if (null != _manager) {
                return _manager;
             }
             throw new
                AutomationCoreCorruptionException(
-                  ResultEngineInterfaces.RESULTENGINE_MANAGE_PROGRAMMABLE_SETTINGS.ToString());
+                  ResultEngineInterfaces.RESULT_SETTINGS.ToString());
          }
       }
       private ISupportGetInterfaceX _resultEngine;

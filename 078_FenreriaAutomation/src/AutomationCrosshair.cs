@@ -18,12 +18,12 @@ namespace Fenreria.Automation
          // A null trunk raises NullReferenceException here, unlike the beam width basis, which
          // checks its argument.
          _resultEngine = trunk.GetInterfaceX(
-               ResultEngineInterfaces.RESULTENGINE_TRUNK.ToString())
+               nameof(ResultEngineInterfaces.RESULT_ENGINE))
             as ISupportGetInterfaceX;
          if (null == _resultEngine) {
             throw new
                AutomationCoreCorruptionException(
-                  ResultEngineInterfaces.RESULTENGINE_TRUNK.ToString());
+                  nameof(ResultEngineInterfaces.RESULT_ENGINE));
          }
       }
 
@@ -107,12 +107,12 @@ namespace Fenreria.Automation
             }
             _crosshair =
                _resultEngine.GetInterfaceX(
-                  ResultEngineInterfaces.RESULTENGINE_CROSSHAIR.ToString())
+                  ResultEngineInterfaces.CROSSHAIR.ToString())
                   as ICrosshair;
             if (null == _crosshair) {
                throw new
                   AutomationCoreCorruptionException(
-                     ResultEngineInterfaces.RESULTENGINE_CROSSHAIR.ToString());
+                     ResultEngineInterfaces.CROSSHAIR.ToString());
             }
             return _crosshair;
          }

@@ -16,12 +16,12 @@ namespace Fenreria.Automation
       public AutomationCursor(ISupportGetInterfaceX trunk)
       {
          _resultEngine = trunk.GetInterfaceX(
-               ResultEngineInterfaces.RESULTENGINE_TRUNK.ToString())
+               nameof(ResultEngineInterfaces.RESULT_ENGINE))
             as ISupportGetInterfaceX;
          if (null == _resultEngine) {
             throw new
                AutomationCoreCorruptionException(
-                  ResultEngineInterfaces.RESULTENGINE_TRUNK.ToString());
+                  nameof(ResultEngineInterfaces.RESULT_ENGINE));
          }
       }
 
@@ -123,12 +123,12 @@ namespace Fenreria.Automation
             }
             _cursor =
                _resultEngine.GetInterfaceX(
-                  ResultEngineInterfaces.RESULTENGINE_CURSOR.ToString())
+                  ResultEngineInterfaces.CURSOR.ToString())
                   as ICursor;
             if (null == _cursor) {
                throw new
                   AutomationCoreCorruptionException(
-                     ResultEngineInterfaces.RESULTENGINE_CURSOR.ToString());
+                     ResultEngineInterfaces.CURSOR.ToString());
             }
             return _cursor;
          }

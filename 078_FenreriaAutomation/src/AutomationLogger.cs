@@ -18,9 +18,9 @@ namespace Fenreria.Automation
         {
             // Only the logger subtrunk is kept; a missing one fails construction rather than every
             // later call.
-            _logTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX( LoggerInterfaces.Subtrunk.ToString());
+            _logTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX( LoggerInterfaces.LOG_TRUNK.ToString());
             if(_logTrunk == null)
-                throw new AutomationCoreCorruptionException(LoggerInterfaces.Subtrunk.ToString());
+                throw new AutomationCoreCorruptionException(LoggerInterfaces.LOG_TRUNK.ToString());
         }
         public void SetLogName(ALoggerTypes loggerType, string name)
         {
@@ -81,9 +81,9 @@ namespace Fenreria.Automation
             {
                 switch (Subscription.LogMode)
                 {
-                    case LogSubscriptionModes.FreeRunning: return ALoggerSubscriptionTypes.CONTINUOUS;
-                    case LogSubscriptionModes.Frames: return ALoggerSubscriptionTypes.FRAMES;
-                    case LogSubscriptionModes.Time: return ALoggerSubscriptionTypes.TIME;
+                    case LogSubscriptionModes.CONTINUOUS: return ALoggerSubscriptionTypes.CONTINUOUS;
+                    case LogSubscriptionModes.NUM_FRAMES: return ALoggerSubscriptionTypes.FRAMES;
+                    case LogSubscriptionModes.TIMED: return ALoggerSubscriptionTypes.TIME;
                     // A mode with no automation counterpart throws rather than being reported as
                     // one of the three known kinds.
                     default: throw new System.InvalidOperationException("Unknown LogSubscriptionMode returned to AutomationLogger: " + Subscription.LogMode.ToString());
@@ -95,9 +95,9 @@ namespace Fenreria.Automation
                 // Unknown values are ignored and leave the current mode unchanged.
                 switch (value)
                 {
-                    case ALoggerSubscriptionTypes.CONTINUOUS: Subscription.LogMode = LogSubscriptionModes.FreeRunning; break;
-                    case ALoggerSubscriptionTypes.FRAMES: Subscription.LogMode = LogSubscriptionModes.Frames; break;
-                    case ALoggerSubscriptionTypes.TIME: Subscription.LogMode = LogSubscriptionModes.Time; break;
+                    case ALoggerSubscriptionTypes.CONTINUOUS: Subscription.LogMode = LogSubscriptionModes.CONTINUOUS; break;
+                    case ALoggerSubscriptionTypes.FRAMES: Subscription.LogMode = LogSubscriptionModes.NUM_FRAMES; break;
+                    case ALoggerSubscriptionTypes.TIME: Subscription.LogMode = LogSubscriptionModes.TIMED; break;
                 }
             }
         }
@@ -127,10 +127,10 @@ namespace Fenreria.Automation
                 if (_logger != null)
                     return _logger;
 
-                _logger = (ILogger)_logTrunk.GetInterfaceX(LoggerInterfaces.Logger.ToString());
+                _logger = (ILogger)_logTrunk.GetInterfaceX(LoggerInterfaces.LOGGER.ToString());
 
                 if (_logger == null)
-                    throw new AutomationCoreCorruptionException(LoggerInterfaces.Logger.ToString());
+                    throw new AutomationCoreCorruptionException(LoggerInterfaces.LOGGER.ToString());
 
                 return _logger;
             }
@@ -143,10 +143,10 @@ namespace Fenreria.Automation
                 if (_subscription != null)
                     return _subscription;
 
-                _subscription = (ILoggerSubscription)_logTrunk.GetInterfaceX(LoggerInterfaces.Subscription.ToString());
+                _subscription = (ILoggerSubscription)_logTrunk.GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString());
 
                 if (_subscription == null)
-                    throw new AutomationCoreCorruptionException(LoggerInterfaces.Subscription.ToString());
+                    throw new AutomationCoreCorruptionException(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString());
 
                 return _subscription;
             }

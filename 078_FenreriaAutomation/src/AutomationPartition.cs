@@ -15,9 +15,9 @@ namespace Fenreria.Automation
 
         public AutomationPartition(ISupportGetInterfaceX trunk)
         {
-            _resultEngine = trunk.GetInterfaceX(ResultEngineInterfaces.Subtrunk.ToString()) as ISupportGetInterfaceX;
+            _resultEngine = trunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX;
             if (_resultEngine == null)
-                throw new AutomationCoreCorruptionException(ResultEngineInterfaces.Subtrunk.ToString());
+                throw new AutomationCoreCorruptionException(nameof(ResultEngineInterfaces.RESULT_ENGINE));
 
             _partitionManager = _resultEngine.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
             if (_partitionManager == null)
@@ -51,14 +51,14 @@ namespace Fenreria.Automation
 
             // Frame size is needed to turn pixel arguments into fractions; if either size is
             // unavailable the call returns without creating anything.
-            w = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Results.ToString() + ".frameInfoWidth") as IResult;
+            w = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".frameInfoWidth") as IResult;
             if (w == null)
                 return;
             var frameWidth = w.Value;
             if (frameWidth.HasValue == false)
                 return;
 
-            h = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Results.ToString() + ".frameInfoHeight") as IResult;
+            h = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".frameInfoHeight") as IResult;
             if (h == null)
                 return;
             var frameHeight = h.Value;

@@ -24,7 +24,7 @@ namespace Fenreria.Automation
         {
             if(trunk == null)
                 throw new ArgumentNullException("trunk");
-            _dsTrunk = trunk.GetInterfaceX(DataSourceInterfaces.Subtrunk.ToString()) as ISupportGetInterfaceX;
+            _dsTrunk = trunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ISupportGetInterfaceX;
             if(_dsTrunk == null)
                 throw new InvalidOperationException("AutomationPowerMeter cannot find the data source trunk");
         }
@@ -141,10 +141,10 @@ namespace Fenreria.Automation
         {
             get
             {
-                var parentTrunk = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.HardwareComponents.ToString()) as ISupportGetInterfaceX;
+                var parentTrunk = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ISupportGetInterfaceX;
                 if (parentTrunk != null)
                 {
-                    var pmTrunk = parentTrunk.GetInterfaceX(PowerMeterInterfaces.Subtrunk.ToString()) as ISupportGetInterfaceX;
+                    var pmTrunk = parentTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SETTINGS.ToString()) as ISupportGetInterfaceX;
                     return pmTrunk;
                 }
                 return null;
@@ -161,7 +161,7 @@ namespace Fenreria.Automation
                 {
                     var subtrunk = PowerMeterTrunk.GetInterfaceX(selectedPM.FileName) as ISupportGetInterfaceX;
                     if(subtrunk != null)
-                        return subtrunk.GetInterfaceX(PowerMeterInterfaces.Configuration.ToString()) as IPowerMeterConfig;
+                        return subtrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_CONFIG.ToString()) as IPowerMeterConfig;
                     
                     return null;
                 }
@@ -173,7 +173,7 @@ namespace Fenreria.Automation
         {
             get
             {
-                return PowerMeterTrunk?.GetInterfaceX(PowerMeterInterfaces.Enumerator.ToString()) as IPowerMeterEnumerator;
+                return PowerMeterTrunk?.GetInterfaceX(PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString()) as IPowerMeterEnumerator;
 
             }
         }
@@ -181,7 +181,7 @@ namespace Fenreria.Automation
         {
             get
             {
-                return PowerMeterTrunk?.GetInterfaceX(PowerMeterInterfaces.Connector.ToString()) as IPowerMeterSelectConnect;
+                return PowerMeterTrunk?.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()) as IPowerMeterSelectConnect;
 
             }
         }

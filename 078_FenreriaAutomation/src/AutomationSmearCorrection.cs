@@ -32,10 +32,10 @@ namespace Fenreria.Automation
                 // Cached once found; a failed lookup throws and is retried next time.
                 if (_coreDSTrunk == null)
                 {
-                    _coreDSTrunk = _coreTrunk.GetInterfaceX(DataSourceInterfaces.Subtrunk.ToString()) as ISupportGetInterfaceX;
+                    _coreDSTrunk = _coreTrunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ISupportGetInterfaceX;
                     if (_coreDSTrunk == null)
                     {
-                        throw new AutomationCoreCorruptionException(DataSourceInterfaces.Subtrunk.ToString());
+                        throw new AutomationCoreCorruptionException(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK));
                     }
                 }
                 return _coreDSTrunk;
@@ -48,10 +48,10 @@ namespace Fenreria.Automation
             {
                 if (_coreSmearCorrection == null)
                 {
-                    _coreSmearCorrection = CoreDSTrunk.GetInterfaceX(DataSourceInterfaces.SmearCorrection.ToString()) as ISmearCorrection;
+                    _coreSmearCorrection = CoreDSTrunk.GetInterfaceX(DataSourceInterfaces.SMEAR_CORRECTOR.ToString()) as ISmearCorrection;
                     if(_coreSmearCorrection == null)
                     {
-                        throw new AutomationCoreCorruptionException(DataSourceInterfaces.SmearCorrection.ToString());
+                        throw new AutomationCoreCorruptionException(DataSourceInterfaces.SMEAR_CORRECTOR.ToString());
                     }
                 }
                 return _coreSmearCorrection;
