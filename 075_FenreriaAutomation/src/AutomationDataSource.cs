@@ -86,7 +86,12 @@ namespace Fenreria.Automation
                 var processList = Process.GetProcesses();
                 foreach (var process in processList)
                 {
-                    if (process.ProcessName.Contains("DataServer"))
+                    // Mono reads a process's name when it is asked for, not with the list as Windows
+                    // does: a process that has ended since the list was taken has none.
+                    string name;
+                    try { name = process.ProcessName; }
+                    catch (InvalidOperationException) { continue; }
+                    if (name.Contains("DataServer"))
                     {
                         count++;
                     }
