@@ -134,7 +134,7 @@ namespace Fenreria.Tests.BeamMaker
         }
 
         /// <summary> The program's own description, under the prefix of the tests' registry entry. </summary>
-        private sealed class Product : IApplicationInfo
+        internal sealed class Product : IApplicationInfo
         {
             private readonly IApplicationInfo _program;
             public Product(IApplicationInfo program) => _program = program;

@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Remoting;
+using System.Text;
+using System.Threading;
+using BG.ResultEngine;
+using EvsaLix.Application;
+using Fenreria.Automation;
+using Fenreria.DataSource;
+using Fenreria.Interfaces;
+using Fenreria.Interfaces.Applications;
+using Fenreria.Interfaces.ConsoleService;
+using Fenreria.Interfaces.DataServer;
+using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.ResultEngine;
+using Fenreria.Remoting;
+using Fenreria.Result.Factory;
+using Fenreria.Result.Translator;
+using Fenreria.Source.Pleora;
+using Fenreria.Tests.BeamMaker;
+using Fenreria.Tests.ConsoleService;
+using Fenreria.Tests.DataServer;
+using Fenreria.TreePattern;
+using Fenreria.TreePattern.Interfaces;
+using Xunit;
+
+namespace Fenreria.Tests.Automation
+{
+    /// <summary>
+    /// The main program's automation (075, 078) as its core (004) joins it: the core holds the data source
+    /// trunk (033), the result engine and the translator, creates the automation trunk that the assembly beside
+    /// it names, and registers it with the running console service's automation app manager. A client reaches
+    /// it as another program does, by its id through the console service (AutomatedBeamGage).
+    /// </summary>
+    [Collection(PortSettings.Collection)]
+    public sealed class AutomationTests : IDisposable
+    {
+        private const string Id = "bench";
+        private readonly PortSettings _ports = new PortSettings();
+        private readonly ProductKey _product;
+        private readonly CoreLogicTrunk _core = new CoreLogicTrunk();
+        private readonly ConsoleChannel _console = new ConsoleChannel();
+        private readonly DataSourceCoreLogicTrunk _dataSource;
+        private readonly IRemotingChannel _channel;
+        private readonly ManualResetEvent _shutdown = new ManualResetEvent(false);
+        private readonly string _eventLogFolder = ProgramRunner.NewTempFolder();
+        private readonly StringBuilder _output = new StringBuilder();
+        private Process _service;
+        private AppDomain _clientDomain;
+
+        public AutomationTests()
+        {
+            var program = new SimulatedSourceTests.Product(EvsaLixApplication.FindApplicationInfo());
+            _product = new ProductKey(ProgramRunner.BinFolder, Version.Parse(program.GetDataServerVersion()));
+            program.Prefix = _product.Prefix;
+            _core.AddInterfaceX(nameof(ApplicationInterfaces.APPLICATION_INFO), program);
+            _dataSource = new DataSourceCoreLogicTrunk(_core);
+            // The program's channel to the console service: a process keeps the port that its default
+            // channel read first, and each test's service takes a port of its own.
+            _dataSource.AddInterfaceX("CONSOLE_CHANNEL", _console);
+            _core.AddInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK), _dataSource);
+            var engine = new BGResultEngineCLT(_dataSource, new ResultFactory(program));
+            _core.AddInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE), engine);
+            _core.AddInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR), new ResultTranslatorCLT(engine));
+            // The program's channel, on which the console service and its clients call it back.
+            _channel = _dataSource.GetInterface<IChannelBuilder>("CHANNEL_BUILDER").BuildChannel("BeamGage");
+        }
+
+        private string Output
+        {
+            get { lock (_output) return _output.ToString(); }
+        }
+
+        private void StartService()
+        {
+            var info = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "Fenreria.ConsoleService.exe")}\" --nokill")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + _eventLogFolder;
+            var ready = new ManualResetEventSlim();
+            _service = Process.Start(info);
+            DataReceivedEventHandler collect = (sender, args) =>
+            {
+                if (args.Data == null) return;
+                lock (_output) _output.AppendLine(args.Data);
+                if (args.Data.Contains("Server is running with channel")) ready.Set();
+            };
+            _service.OutputDataReceived += collect;
+            _service.ErrorDataReceived += collect;
+            _service.BeginOutputReadLine();
+            _service.BeginErrorReadLine();
+            Assert.True(ready.Wait(TimeSpan.FromSeconds(60)), "the service did not open its channel:\n" + Output);
+        }
+
+        /// <summary>
+        /// As the core does (004, CreateAutomationTrunk and EnableAutomation): the trunk that the automation
+        /// assembly in the program's folder names is created on the core, told the shutdown event and id, and
+        /// added to the console service's automation app manager (through the program's console channel).
+        /// </summary>
+        private void EnableAutomation()
+        {
+            var assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Fenreria.Automation.dll"));
+            var named = assembly.GetCustomAttributes<NamedObjectAttribute>().First(n => n.AttributeName == "AUTOMATION_TRUNK");
+            var type = Type.GetType($"{named.ObjectName}, {assembly.GetName()}", true);
+            var trunk = (ICoreLogicTrunk)Activator.CreateInstance(type, _core);
+            ((IAutomationConfigurer)trunk.GetInterfaceX("AUTOMATION_CONFIGURER")).Configure(_shutdown, Id);
+            _console.GetAutomationAppManager().AddV5Instance(Id, trunk);
+        }
+
+        /// <summary> Another program: a client in an application domain of its own. </summary>
+        private Client StartClient()
+        {
+            _clientDomain = AppDomain.CreateDomain("client", null, AppDomain.CurrentDomain.SetupInformation);
+            return (Client)_clientDomain.CreateInstanceAndUnwrap(typeof(Client).Assembly.FullName, typeof(Client).FullName);
+        }
+
+        public void Dispose()
+        {
+            if (_clientDomain != null) AppDomain.Unload(_clientDomain);
+            if (_service != null && !_service.HasExited)
+            {
+                _service.Kill();
+                _service.WaitForExit(10000);
+            }
+            _service?.Dispose();
+            _dataSource.Dispose();
+            _channel.Dispose();
+            _product.Dispose();
+            _ports.Dispose();
+        }
+
+        [Fact]
+        public void A_client_reaches_the_registered_program_whose_data_source_reports_that_none_is_connected()
+        {
+            StartService();
+            EnableAutomation();
+
+            var (reachedRemotely, name, online, status) = StartClient().DataSourceState(Id);
+
+            Assert.True(reachedRemotely);
+            Assert.Null(name);
+            Assert.False(online);
+            Assert.Equal(ADataSourceStatus.UNAVAILABLE, status);
+
+            // A client that is done shuts the program down through the event the core handed its automation.
+            Assert.True(_shutdown.WaitOne(TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public void Choosing_a_data_source_is_refused_while_the_connected_source_is_not_licensed_for_the_program()
+        {
+            StartService();
+            EnableAutomation();
+
+            var client = StartClient();
+            using (var camera = new LicensedCamera(_core.GetInterface<IApplicationInfo>(nameof(ApplicationInterfaces.APPLICATION_INFO))))
+            {
+                // No source is connected: there is no licence to check.
+                client.ChooseDataSource(Id, "GigE camera");
+
+                _dataSource.GetInterface<IConsumer>("CONSUMER").Provider = camera;
+
+                var error = Assert.Throws<InvalidDataSourceException>(() => client.ChooseDataSource(Id, "GigE camera"));
+                Assert.Equal("License is invalid for the selected Data Source", error.Message);
+            }
+        }
+
+        /// <summary> A program that drives the main program by its id, as a script does. </summary>
+        public sealed class Client : MarshalByRefObject
+        {
+            public (bool ReachedRemotely, string Name, bool Online, ADataSourceStatus Status) DataSourceState(string id)
+            {
+                using (var program = new AutomatedBeamGage(id, false))
+                {
+                    var dataSource = program.DataSource;
+                    return (RemotingServices.IsTransparentProxy(dataSource), dataSource.DataSource, dataSource.Online, dataSource.Status);
+                }
+            }
+
+            public void ChooseDataSource(string id, string name)
+            {
+                using (var program = new AutomatedBeamGage(id, false))
+                {
+                    program.DataSource.DataSource = name;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The data server's provider of a camera whose plug-in keeps a licence, as the licensed plug-ins'
+        /// trunks (026, 117) serve their raw data source under LICENSING; here the GigE camera core (108) on the
+        /// PvDotNet stand-in's one camera, whose licence is read from the camera, which holds none.
+        /// </summary>
+        private sealed class LicensedCamera : SingletonRefObject, IProvider, IDisposable
+        {
+            private readonly PleoraCoreLogicTrunk _trunk = new PleoraCoreLogicTrunk();
+            private readonly PleoraRawDataSource _source;
+
+            public LicensedCamera(IApplicationInfo program)
+            {
+                _source = new PleoraRawDataSource(_trunk);
+                Assert.True(_source.Connect("100001"));
+                _trunk.AddInterfaceX("LICENSING", _source);
+                // As the data server hands a source's trunk the program's description.
+                _trunk.AddInterfaceX(ApplicationInterfaces.ApplicationInfo.ToString(), program);
+            }
+
+            public ICoreLogicTrunk RawDataSourceTrunk => _trunk;
+
+            public string UniqueKey { get; set; } = Guid.NewGuid().ToString();
+
+            public IDataServer DataServer { get; set; }
+
+            public IDSInfo DataSourceInfo => null;
+
+            public List<string> SubscribersList => new List<string>();
+
+            public void Connect(IConsumer consumer, IDSInfo info) { }
+
+            public void Disconnect(IConsumer consumer, bool stopSendingToConsumer) { }
+
+            public void StartSending(IConsumer consumer) { }
+
+            public void StopSending(IConsumer consumer) { }
+
+            public void ShutDown() { }
+
+            public void Dispose()
+            {
+                _source.Disconnect();
+                _trunk.Dispose();
+            }
+        }
+    }
+}
