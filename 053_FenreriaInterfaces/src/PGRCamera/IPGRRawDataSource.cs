@@ -14,4 +14,8 @@ public interface IPGRRawDataSource : RawDataSource.IRawDataSource, ISupportServe
     string FirmwareVersion { get; }
 
     bool IsUSB3 { get; }
+
+    bool IsFX { get; }
+
+    bool IsFirefly { get; }
 }

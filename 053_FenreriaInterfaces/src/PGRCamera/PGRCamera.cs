@@ -165,6 +165,9 @@ public enum FlyCaptureCameraModel
     FLYCAPTURE_BUMBLEBEEXB3,
     FLYCAPTURE_GRASSHOPPER,
     FLYCAPTURE_CHAMELEON3,
+    // The Firefly models that the PGR cameras' raw data source (105) tells apart.
+    FLYCAPTURE_FIREFLY,
+    FLYCAPTURE_FIREFLY_MV,
     /// <summary>
     /// -1 and int.MaxValue pin the enum to a full 32-bit signed range so it marshals as four bytes.
     /// </summary>
@@ -419,8 +422,9 @@ public struct FlyCapture2ImageSettings
     public int pixelFormat;
 
     /// <summary>
-    /// No MarshalAs size, so this field does not marshal inline like the other reserved arrays.
+    /// Eight reserved words inline, as the callers size it.
     /// </summary>
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
     public uint[] reserved;
 }
 

@@ -36,12 +36,21 @@ namespace Fenreria.Interfaces.PGRCamera
         Exposure,
         Gain,
         Blacklevel,
+
+        // The privileges of the PGR raw data source (105): the region of interest set and changed.
+        SET_ROI,
+        TEST1,
+        MODIFY_ROI_AREA,
     }
     public enum PGRTriggerPrivileges
     {
         TRIGGERNONE_PRIVILEGE,
         TRIGGERIN_PRIVILEGE, 
         STROBEOUT_PRIVILEGE,
+
+        // The trigger input's delay and polarity apart, as the PGR trigger (105) grants them.
+        TRIGGERINDELAY,
+        TRIGGERINPOLARITY,
     }
 
     /// <summary>
@@ -102,8 +111,7 @@ namespace Fenreria.Interfaces.PGRCamera
     }
 
     /// <summary>
-    /// The reserved array has no MarshalAs size, so this struct as written does not marshal to a
-    /// fixed-size native block.
+    /// Eight reserved words inline, as the callers size them.
     /// </summary>
     [Serializable]
     public struct fc2Format7PacketInfo
@@ -111,6 +119,7 @@ namespace Fenreria.Interfaces.PGRCamera
         public uint recommendedBytesPerPacket;
         public uint maxBytesPerPacket;
         public uint unitBytesPerPacket;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
         public uint[] reserved;
     }
     [Serializable]
@@ -143,8 +152,9 @@ namespace Fenreria.Interfaces.PGRCamera
         // Percentage of total bus speed that this mode will take.
         public float percentage;
         /// <summary>
-        /// No SizeConst is set, unlike the fixed char arrays in the structs above.
+        /// Sixteen reserved words inline, as the callers size them.
         /// </summary>
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
         public uint[] reserved;
     }
 }
