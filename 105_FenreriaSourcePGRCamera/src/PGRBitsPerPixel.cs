@@ -31,7 +31,7 @@ namespace Fenreria.Source.PGRCamera
             }
 
             _callbackImp = new ServerChangeCollection<IBitsPerPixelChange>();
-            _masterEncoding = DataEncoding.Gray;
+            _masterEncoding = DataEncoding.Mono8;
             CalculateSupportedBitsPerPixel();
             // The last entry is the deepest depth offered, so plain Gray starts at 8.
             _bitsPerPixel = _bitsPerPixelList[_bitsPerPixelList.Count - 1];
@@ -44,13 +44,13 @@ namespace Fenreria.Source.PGRCamera
             _bitsPerPixelList = new List<int> { 8 };
             switch (_masterEncoding)
             {
-                case DataEncoding.GrayWord:
+                case DataEncoding.TenBits:
                     _bitsPerPixelList.Add(10);
                     break;
-                case DataEncoding.GrayLongWord:
+                case DataEncoding.TwelveBits:
                     _bitsPerPixelList.Add(12);
                     break;
-                case DataEncoding.GrayQuadWord:
+                case DataEncoding.FourteenBits:
                     _bitsPerPixelList.Add(14);
                     break;
             }

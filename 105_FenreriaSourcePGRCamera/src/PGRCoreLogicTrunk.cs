@@ -30,7 +30,7 @@ namespace Fenreria.Source.PGRCamera
         {
             // A privilege entry registered as null is stored directly and returns early. Because
             // the key then exists, GetInterfaceX will not build a privilege helper for it later.
-            if( interfaceX == Interfaces.Privilege.PrivilegeHelperInterfaces.Privilege.ToString() && o == null )
+            if( interfaceX == Interfaces.Privilege.PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString() && o == null )
             {
                 _interfaceDict[interfaceX] = null;
                 return;
@@ -57,28 +57,30 @@ namespace Fenreria.Source.PGRCamera
             // the base.
             if (!_interfaceDict.ContainsKey(interfaceX))
             { 
-                if (interfaceX == Interfaces.PGRCamera.PGRInterfaces.PGRCameraAPI.ToString())
+                if (interfaceX == Interfaces.PGRCamera.PGRInterfaces.PGR_CAMERA_API.ToString())
                 {
                     // The API object is also kept in a field so that Dispose can release it. The
                     // dictionary entry alone would not be disposed here.
                     _pgrApi = new PGRCameraAPI();
-                    AddInterfaceX(Interfaces.PGRCamera.PGRInterfaces.PGRCameraAPI.ToString(), _pgrApi);
+                    AddInterfaceX(Interfaces.PGRCamera.PGRInterfaces.PGR_CAMERA_API.ToString(), _pgrApi);
                 }
                 if (
-                    (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.CameraManager.ToString()) ||
-                    (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.Driver.ToString()) ||
+                    (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString()) ||
+                    (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RawCapture.ToString()) ||
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataSource.ToString()) ||
-                    (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataCallback.ToString())
+                    (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) ||
+                    (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.ENUMERATOR.ToString()) ||
+                    (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSourceEnumerator.ToString())
                     )
                 {
-                    // All four raw-data keys share one PGRRawDataSource instance. Asking for any
-                    // of them registers all four.
+                    // All these raw-data keys share one PGRRawDataSource instance. Asking for any
+                    // of them registers them all.
                     CreateRawDataSource();
                 }
                 if (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.EGB.ToString())
                 {
                     //  We need the CameraHandle to get this interface
-                    if (!_interfaceDict.ContainsKey(Interfaces.PGRCamera.PGRInterfaces.CameraHandle.ToString()))
+                    if (!_interfaceDict.ContainsKey(Interfaces.PGRCamera.PGRInterfaces.FLYCAPTURE_CONTEXT.ToString()))
                     {
                         // EGB, Trigger and FrameRate all need the CameraHandle entry, which is
                         // added elsewhere by connecting. Requesting them before that throws
@@ -87,38 +89,38 @@ namespace Fenreria.Source.PGRCamera
                     }
                     AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.EGB.ToString(), new PGREGB(this));
                 }
-                if (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.Trigger.ToString())
+                if (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString())
                 {
                     //  We need the CameraHandle to get this interface
-                    if (!_interfaceDict.ContainsKey(Interfaces.PGRCamera.PGRInterfaces.CameraHandle.ToString()))
+                    if (!_interfaceDict.ContainsKey(Interfaces.PGRCamera.PGRInterfaces.FLYCAPTURE_CONTEXT.ToString()))
                     {
                         throw new Exception("Connect must be called before getting a TRIGGER object");
                     }
-                    AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Trigger.ToString(), new PGRTrigger(this));
+                    AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString(), new PGRTrigger(this));
                 }
-                if (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.FrameRate.ToString())
+                if (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.FRAMERATE.ToString())
                 {
                     //  We need the CameraHandle to get this interface
-                    if (!_interfaceDict.ContainsKey(Interfaces.PGRCamera.PGRInterfaces.CameraHandle.ToString()))
+                    if (!_interfaceDict.ContainsKey(Interfaces.PGRCamera.PGRInterfaces.FLYCAPTURE_CONTEXT.ToString()))
                     {
                         throw new Exception("Connect must be called before getting a FRAMERATE object");
                     }
-                    AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FrameRate.ToString(), new PGRFrameRate(this));
+                    AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FRAMERATE.ToString(), new PGRFrameRate(this));
                 }
-                if (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.BitsPerPixel.ToString())
+                if (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.BITSPERPIXEL.ToString())
                 {
                     // BitsPerPixel and Binning have no CameraHandle check, so they can be created
                     // before a connection exists.
                     AddInterfaceX(interfaceX, new PGRBitsPerPixel(this));
                 }
-                if (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.Binning.ToString())
+                if (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.BINNING.ToString())
                 {
                     AddInterfaceX(interfaceX, new PGRBinning(this));
                 }
                 if (
-                   (interfaceX == Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterCore.ToString()) ||
-                   (interfaceX == Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterAPI.ToString()) ||
-                   (interfaceX == Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterDriver.ToString())
+                   (interfaceX == Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()) ||
+                   (interfaceX == Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString()) ||
+                   (interfaceX == Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER.ToString())
                    )
                 {
                     // Power meter requests are delegated to a separate trunk created on first use.
@@ -132,11 +134,11 @@ namespace Fenreria.Source.PGRCamera
                     // decides what comes back.
                     return _powerMeterCoreLogicTrunk.GetInterfaceX(interfaceX);
                 }
-                if (interfaceX == Interfaces.Privilege.PrivilegeHelperInterfaces.Privilege.ToString())
+                if (interfaceX == Interfaces.Privilege.PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString())
                 {
-                    AddInterfaceX(Interfaces.Privilege.PrivilegeHelperInterfaces.Privilege.ToString(), PrivilegeHelper.GetPrivilegeHelper());
+                    AddInterfaceX(Interfaces.Privilege.PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString(), PrivilegeHelper.GetPrivilegeHelper());
                 }
-                if (interfaceX == Interfaces.Privilege.PrivilegeInterfaces.Privilege.ToString())
+                if (interfaceX == Interfaces.Privilege.PrivilegeInterfaces.IPRIVILEGE.ToString())
                 {
                     // The privilege-interface key maps to this trunk itself, which implements
                     // IPrivilege. It is never stored in the dictionary.
@@ -161,13 +163,16 @@ namespace Fenreria.Source.PGRCamera
                 object rds = new PGRCamera.PGRRawDataSource(this);
 
                 //  The IRawDataCallback is used to connect the RawDataThread to the Driver
-                AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataCallback.ToString(), rds);
+                AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), rds);
 
                 // The same object is registered under every raw-data key. A second call cannot
                 // create a second instance, because creation is guarded by the RawDataSource key.
                 AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataSource.ToString(), rds);
-                AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Driver.ToString(), rds);
-                AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.CameraManager.ToString(), rds);
+                AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RawCapture.ToString(), rds);
+                AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString(), rds);
+                // The raw data source enumerates the cameras too, as the data server asks its trunk.
+                AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.ENUMERATOR.ToString(), rds);
+                AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSourceEnumerator.ToString(), rds);
             }
         }
         /// <summary>
@@ -189,22 +194,22 @@ namespace Fenreria.Source.PGRCamera
             }
             if (callback is Interfaces.RawDataSource.Config.IFrameRateChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FrameRate.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FRAMERATE.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 ret |= persistent.AddCallback(callback);
             }
             if (callback is Interfaces.RawDataSource.Config.ITriggerChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Trigger.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 ret |= persistent.AddCallback(callback);
             }
             if (callback is Interfaces.RawDataSource.Config.IBitsPerPixelChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BitsPerPixel.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 ret |= persistent.AddCallback(callback);
             }
             if (callback is Interfaces.RawDataSource.Config.IBinningChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Binning.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BINNING.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 ret |= persistent.AddCallback(callback);
             }
             {
@@ -230,22 +235,22 @@ namespace Fenreria.Source.PGRCamera
             }
             if (callback is Interfaces.RawDataSource.Config.IFrameRateChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FrameRate.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FRAMERATE.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 ret |= persistent.RemoveCallback(callback);
             }
             if (callback is Interfaces.RawDataSource.Config.ITriggerChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Trigger.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 ret |= persistent.RemoveCallback(callback);
             }
             if (callback is Interfaces.RawDataSource.Config.IBitsPerPixelChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BitsPerPixel.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 ret |= persistent.RemoveCallback(callback);
             }
             if (callback is Interfaces.RawDataSource.Config.IBinningChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Binning.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BINNING.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 ret |= persistent.RemoveCallback(callback);
             }
             {
@@ -269,22 +274,22 @@ namespace Fenreria.Source.PGRCamera
             }
             if (callback is Interfaces.RawDataSource.Config.IFrameRateChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FrameRate.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FRAMERATE.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 persistent.EventRefresh(callback);
             }
             if (callback is Interfaces.RawDataSource.Config.ITriggerChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Trigger.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 persistent.EventRefresh(callback);
             }
             if (callback is Interfaces.RawDataSource.Config.IBitsPerPixelChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BitsPerPixel.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 persistent.EventRefresh(callback);
             }
             if (callback is Interfaces.RawDataSource.Config.IBinningChange)
             {
-                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Binning.ToString()) as TreePattern.Interfaces.ISupportServerChange;
+                var persistent = GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BINNING.ToString()) as TreePattern.Interfaces.ISupportServerChange;
                 persistent.EventRefresh(callback);
             }
             {
@@ -311,10 +316,10 @@ namespace Fenreria.Source.PGRCamera
             nodesCLT[PGRCoreLogicTrunkState.EGB.ToString()] = (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.EGB.ToString()) as Configuration.IPersistent)?.GetState();
 
             // Get the Trigger
-            nodesCLT[PGRCoreLogicTrunkState.TRIGGER.ToString()] = (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Trigger.ToString()) as Configuration.IPersistent)?.GetState();
+            nodesCLT[PGRCoreLogicTrunkState.TRIGGER.ToString()] = (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString()) as Configuration.IPersistent)?.GetState();
 
             // Get the FrameRate
-            nodesCLT[PGRCoreLogicTrunkState.FRAMERATE.ToString()] = (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FrameRate.ToString()) as Configuration.IPersistent)?.GetState();
+            nodesCLT[PGRCoreLogicTrunkState.FRAMERATE.ToString()] = (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FRAMERATE.ToString()) as Configuration.IPersistent)?.GetState();
 
             //Store the values that are handled by the base
             var nodes = nodesCLT;
@@ -347,7 +352,7 @@ namespace Fenreria.Source.PGRCamera
 
             // Retrieve FrameRate
             try
-            { (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FrameRate.ToString()) as Configuration.IPersistent)?.SetState((Configuration.IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.FRAMERATE.ToString()]); }
+            { (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FRAMERATE.ToString()) as Configuration.IPersistent)?.SetState((Configuration.IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.FRAMERATE.ToString()]); }
             catch { }
 
             // Retrieve EGB
@@ -357,7 +362,7 @@ namespace Fenreria.Source.PGRCamera
 
             //Retrieve Trigger
             try
-            { (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Trigger.ToString()) as Configuration.IPersistent)?.SetState((Configuration.IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.TRIGGER.ToString()]); }
+            { (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString()) as Configuration.IPersistent)?.SetState((Configuration.IPersistentStateDictionary)nodes[PGRCoreLogicTrunkState.TRIGGER.ToString()]); }
             catch { }
 
             //Retrieve Power Meter SerialConnect
@@ -365,7 +370,7 @@ namespace Fenreria.Source.PGRCamera
             {
                 // Each object is restored in its own try block. A missing key, a failed cast, or
                 // the throw before Connect only skips that one object.
-                Configuration.IPersistent pm = GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterCore.ToString()) as Configuration.IPersistent;
+                Configuration.IPersistent pm = GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()) as Configuration.IPersistent;
                 if (pm is null)
                 {
                     // Throwing jumps to the empty catch, so a power meter core without IPersistent
@@ -397,8 +402,8 @@ namespace Fenreria.Source.PGRCamera
             // lookup.
             prive[Interfaces.RawDataSource.RawDataSourceState.RAWDATASOURCE.ToString()] = (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataSource.ToString()) as IPrivilege).GetPrivilege();
             prive[Interfaces.RawDataSource.RawDataSourceState.EGB.ToString()] = (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.EGB.ToString()) as IPrivilege).GetPrivilege();
-            prive[Interfaces.RawDataSource.RawDataSourceState.TRIGGER.ToString()] = (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Trigger.ToString()) as IPrivilege).GetPrivilege();
-            prive[Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterCore.ToString()] = (GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterCore.ToString()) as IPrivilege).GetPrivilege();
+            prive[Interfaces.RawDataSource.RawDataSourceState.TRIGGER.ToString()] = (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString()) as IPrivilege).GetPrivilege();
+            prive[Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()] = (GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()) as IPrivilege).GetPrivilege();
             return prive;
         }
         /// <summary>
@@ -417,9 +422,9 @@ namespace Fenreria.Source.PGRCamera
             // Retrieve EGB
             try { (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.EGB.ToString()) as IPrivilege).SetPrivilege((IPrivilegeDictionary)privileges[Interfaces.RawDataSource.RawDataSourceState.EGB.ToString()]); } catch { }
             //Retrieve Trigger
-            try { (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Trigger.ToString()) as IPrivilege).SetPrivilege((IPrivilegeDictionary)privileges[Interfaces.RawDataSource.RawDataSourceState.TRIGGER.ToString()]); } catch { }
+            try { (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString()) as IPrivilege).SetPrivilege((IPrivilegeDictionary)privileges[Interfaces.RawDataSource.RawDataSourceState.TRIGGER.ToString()]); } catch { }
             //Retrieve power meter
-            try { (GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterCore.ToString()) as IPrivilege).SetPrivilege((IPrivilegeDictionary)privileges[Interfaces.PowerMeter.PowerMeterInterfaces.PowerMeterCore.ToString()]); } catch { }
+            try { (GetInterfaceX(Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()) as IPrivilege).SetPrivilege((IPrivilegeDictionary)privileges[Interfaces.PowerMeter.PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()]); } catch { }
         }
         #region IApplicationTypes Members
         /// <summary>

@@ -26,7 +26,7 @@ namespace Fenreria.Source.PGRCamera
         {
             _pgrCoreLogicTrunk = trunk;
             _pgrCamAPI =  (_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(PGRInterfaces.PGRAPI.ToString()) as IPGRAPI;
-            _isFX = ((_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(RawDataSource.RawDataSourceInterfaces.PGRRawDataSource.ToString()) as IPGRRawDataSource).IsFX;
+            _isFX = ((_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString()) as IPGRRawDataSource).IsFX;
 
             // Publishing privileges needs _pgrCamAPI and the trunk in place. An empty dictionary
             // keeps only the application-level defaults.
@@ -39,7 +39,7 @@ namespace Fenreria.Source.PGRCamera
             Gain = _gain.min;
             GetExposureRange();
             // Firefly cameras start at 13.5 ms; all other cameras start at the maximum exposure.
-            Exposure = ((_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(RawDataSource.RawDataSourceInterfaces.PGRRawDataSource.ToString()) as IPGRRawDataSource).IsFirefly ? 13.5f : _exposure.max;
+            Exposure = ((_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString()) as IPGRRawDataSource).IsFirefly ? 13.5f : _exposure.max;
             Blacklevel = 0;
 
             _frameRateRouter.FrameRateChange    += ProcessChange;
@@ -76,7 +76,7 @@ namespace Fenreria.Source.PGRCamera
 
         private IntPtr FlyCaptureContext
         {
-            get { return (IntPtr)(_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(PGRInterfaces.FlyCaptureContext.ToString()); }
+            get { return (IntPtr)(_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(PGRInterfaces.FLYCAPTURE_CONTEXT.ToString()); }
         }
 
         private readonly PropertyFloatStruct _exposure = new PropertyFloatStruct();
@@ -413,7 +413,7 @@ namespace Fenreria.Source.PGRCamera
 
             return state;
         }
-        public void SetState(IPersistentStateDictionary nodes, IUniqueKey obj)
+        public void SetState(IPersistentStateDictionary nodes)
         {
             // Each setting is restored independently. A missing key or an unconvertible value
             // leaves that property unchanged and does not stop the others.
@@ -452,7 +452,7 @@ namespace Fenreria.Source.PGRCamera
                                 {
                                     {
                                         // Camera
-                                        PGRPrivileges.PGRCamera.ToString(),
+                                        PGRPrivileges.EGB_PRIVILEGE.ToString(),
                                         new PrivilegeDictionary
                                             {
                                                 {ApplicationTypes.Full.ToString(),        false},
@@ -472,7 +472,7 @@ namespace Fenreria.Source.PGRCamera
             if (_userPrivilege == null)
             {
                 _userPrivilege = new PrivilegeDictionary();
-                foreach (var key in _appPrivilege.Keys)
+                foreach (string key in _appPrivilege.Keys)
                     _userPrivilege[key] = new PrivilegeDictionary();
             }
         }
@@ -484,7 +484,7 @@ namespace Fenreria.Source.PGRCamera
             {
                 // Only keys defined at application level are taken from the caller. Other keys in
                 // the supplied dictionary are ignored.
-                foreach (var key in _appPrivilege.Keys)
+                foreach (string key in _appPrivilege.Keys)
                     if (privilege.ContainsKey(key))
                     {
                         try{_userPrivilege.Remove(key);}catch{}
@@ -492,10 +492,10 @@ namespace Fenreria.Source.PGRCamera
                         
                     }
             }
-            var helper = (_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(PrivilegeHelperInterfaces.PrivilegeHelper.ToString()) as IPrivilegeHelper;
+            var helper = (_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
             if (helper != null)
             {
-                foreach (var key in _appPrivilege.Keys)
+                foreach (string key in _appPrivilege.Keys)
                 {
                     // For each privilege key, authorization is evaluated for every edition and
                     // published on the trunk under "<Edition>_<key>".

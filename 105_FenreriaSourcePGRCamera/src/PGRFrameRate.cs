@@ -38,14 +38,14 @@ namespace Fenreria.Source.PGRCamera
         public PGRFrameRate(ICoreLogicTrunk trunk)
         {
             _pgrCoreLogicTrunk = trunk;
-            _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.SerialNumber.ToString());
+            _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString());
             _pgrCamAPI = _pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGRAPI.ToString()) as IPGRAPI;
             _callbacks = new ServerChangeCollection<IFrameRateChange>();
         }
 
         IntPtr FlyCaptureContext
         {
-            get { return (IntPtr)_pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.FlyCaptureContext.ToString()); }
+            get { return (IntPtr)_pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.FLYCAPTURE_CONTEXT.ToString()); }
         }
 
         public void SetFormat(IPGRFrameFormat pgrFrameFormat)
@@ -55,7 +55,7 @@ namespace Fenreria.Source.PGRCamera
             _rawVideoMode = pgrFrameFormat.RawVideoMode;
 
             _frameRateBitMask = 0;
-            if (_videoMode != FlyCaptureVideoMode.CUSTOM)
+            if (_videoMode != FlyCaptureVideoMode.FLYCAPTURE_VIDEOMODE_CUSTOM)
             {
                 // Register 0x200 plus 0x20 per format plus 4 per mode holds the frame rate bits
                 // for that format and mode. For example, format 1 and mode 2 read register 0x228.
@@ -82,7 +82,7 @@ namespace Fenreria.Source.PGRCamera
         void CalculateSupportedFrameRates()
         {
             _frameRateList.Clear();
-            if (_videoMode != FlyCaptureVideoMode.CUSTOM)
+            if (_videoMode != FlyCaptureVideoMode.FLYCAPTURE_VIDEOMODE_CUSTOM)
             {
                 int packetSize = 0;
                 FlyCaptureBusSpeed busSpeed;
@@ -91,19 +91,19 @@ namespace Fenreria.Source.PGRCamera
                 // size check and the list stays empty.
                 switch (busSpeed)
                 {
-                    case FlyCaptureBusSpeed.SPEED_200:
+                    case FlyCaptureBusSpeed.FLYCAPTURE_S200:
                         packetSize = 1024;
                         break;
-                    case FlyCaptureBusSpeed.SPEED_400:
+                    case FlyCaptureBusSpeed.FLYCAPTURE_S400:
                         packetSize = 2048;
                         break;
-                    case FlyCaptureBusSpeed.SPEED_800:
+                    case FlyCaptureBusSpeed.FLYCAPTURE_S800:
                         packetSize = 4096;
                         break;
-                    case FlyCaptureBusSpeed.S1600:
+                    case FlyCaptureBusSpeed.FLYCAPTURE_S1600:
                         packetSize = 8192;
                         break;
-                    case FlyCaptureBusSpeed.S3200:
+                    case FlyCaptureBusSpeed.FLYCAPTURE_S3200:
                         packetSize = 16384;
                         break;
                 }
@@ -111,7 +111,7 @@ namespace Fenreria.Source.PGRCamera
                 // A new list replaces the one cleared above, so a list that GetSupportedFrameRates
                 // returned earlier no longer changes afterwards.
                 _frameRateList = new List<double>();
-                FlyCaptureFrameRateGetPacketInfo getInfo = FlyCaptureFrameRateGetPacketInfo._1P875;
+                FlyCaptureFrameRateGetPacketInfo getInfo = FlyCaptureFrameRateGetPacketInfo.FLYCAPTURE_FRAMERATE_1_875;
                 double rate = 1.875;
                 // Bit 31 stands for 1.875 fps. Each step down one bit doubles the rate, in step
                 // with getInfo.
@@ -124,7 +124,7 @@ namespace Fenreria.Source.PGRCamera
                         // The enum has an extra entry at this point, so getInfo moves past it.
                         // Because of that extra step, every later rate also asks about the entry
                         // one place further on.
-                        if(getInfo == FlyCaptureFrameRateGetPacketInfo._1P875_120P000)
+                        if(getInfo == FlyCaptureFrameRateGetPacketInfo.FLYCAPTURE_FRAMERATE_UNUSED)
                         {
                             // Need "120P000_1P875" instead of "120P000" here
                             getInfo++;
@@ -177,7 +177,7 @@ namespace Fenreria.Source.PGRCamera
                     return;
                 }
 
-                if (_videoMode != FlyCaptureVideoMode.CUSTOM)
+                if (_videoMode != FlyCaptureVideoMode.FLYCAPTURE_VIDEOMODE_CUSTOM)
                 {
                     lock (_callbacks)
                     {
@@ -223,14 +223,14 @@ namespace Fenreria.Source.PGRCamera
         /// because line 169 turns each value into register bits.
         /// </summary>
         readonly _FlyCaptureFrameRateStruct[] _FlyCaptureFrameRate = new _FlyCaptureFrameRateStruct[] {
-            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate._1_875FPS,   1.875),
-            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate._3_75FPS,    3.75),
-            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate._7_5FPS,     7.5),
-            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate._15FPS,      15),
-            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate._30FPS,      30),
-            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate._60FPS,      60),
-            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate._120FPS,     120),
-            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate._240FPS,     240),
+            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_1_875,   1.875),
+            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_3_75,    3.75),
+            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_7_5,     7.5),
+            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_15,      15),
+            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_30,      30),
+            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_60,      60),
+            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_120,     120),
+            new _FlyCaptureFrameRateStruct(FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_240,     240),
         };
 
 

@@ -99,9 +99,9 @@ namespace Fenreria.Source.PGRCamera
             _maxWidth = (int)(size >> 16) & 0xffff;
             _maxHeight = (int)size & 0xffff;
 
-            BinningType = BinType.NORMAL;
+            BinningType = BinType.Binning;
 
-            if (_flyCaptureVideoMode != FlyCaptureVideoMode.CUSTOM)
+            if (_flyCaptureVideoMode != FlyCaptureVideoMode.FLYCAPTURE_VIDEOMODE_CUSTOM)
             {
                 // A fixed mode that is at most half the sensor width is treated as 2x2 binning.
                 // For example, 640 against 1280 gives 2.
@@ -122,12 +122,12 @@ namespace Fenreria.Source.PGRCamera
             // Modes of 8 bits or fewer always use one byte per pixel. Deeper modes take the
             // encoding the caller supplies.
             BitEncoding = PGRDef.V_MODE_INQ[rawVideoformat][_rawVideoMode][4] <= 8 ?
-                DataEncoding.UNSIGNED_CHAR : masterEncoding;
+                DataEncoding.Mono8 : masterEncoding;
         }
 
         IntPtr FlyCaptureContext
         {
-            get { return (IntPtr)_pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.FlyCaptureContext.ToString()); }
+            get { return (IntPtr)_pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.FLYCAPTURE_CONTEXT.ToString()); }
         }
         #region IPGRFrameFormat
         /// <summary>
@@ -288,16 +288,16 @@ namespace Fenreria.Source.PGRCamera
                 // frame byte size is worked out again from them.
                 switch (_bitEncoding)
                 {
-                    case DataEncoding.UNSIGNED_CHAR:
+                    case DataEncoding.Mono8:
                         _bitsPerPixel = 8; _pixelByteSize = 1;
                         break;
-                    case DataEncoding.UNSIGNED_INT_10BIT:
+                    case DataEncoding.TenBits:
                         _bitsPerPixel = 10; _pixelByteSize = 2;
                         break;
-                    case DataEncoding.UNSIGNED_INT_12BIT:
+                    case DataEncoding.TwelveBits:
                         _bitsPerPixel = 12; _pixelByteSize = 2;
                         break;
-                    case DataEncoding.UNSIGNED_INT_14BIT:
+                    case DataEncoding.FourteenBits:
                         _bitsPerPixel = 14; _pixelByteSize = 2;
                         break;
                 }
@@ -440,7 +440,7 @@ namespace Fenreria.Source.PGRCamera
         /// <returns>bool</returns>
         public bool SetFormat()
         {
-            if (_flyCaptureVideoMode != FlyCaptureVideoMode.CUSTOM) // FORMAT_SCALABLE
+            if (_flyCaptureVideoMode != FlyCaptureVideoMode.FLYCAPTURE_VIDEOMODE_CUSTOM) // FORMAT_SCALABLE
             {
                 // The format and mode are written into the top three bits of registers 0x608 and
                 // 0x604. The start and stop that follow let the camera apply them.
@@ -450,12 +450,12 @@ namespace Fenreria.Source.PGRCamera
                 _pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, 0x608u, rvf);
                 _pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, 0x604u, rvm);
 
-                _pgrCamAPI.FlycaptureStart(FlyCaptureContext, _flyCaptureVideoMode, FlyCaptureFrameRate.ANY);
+                _pgrCamAPI.FlycaptureStart(FlyCaptureContext, _flyCaptureVideoMode, FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_ANY);
                 _pgrCamAPI.FlycaptureStop(FlyCaptureContext);
             }
             else
             {
-                IPGRRawDataSource rds = _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.SerialNumber.ToString()) as IPGRRawDataSource;
+                IPGRRawDataSource rds = _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as IPGRRawDataSource;
                 if (rds == null) throw new InvalidOperationException("No Raw data source available");
                 _pgrCamAPI.Fc2GetFormat7Configuration(rds.DataSourceInfo.SerialNumber,
                     out FlyCapture2ImageSettings imageSettings, out _, out _);
@@ -472,7 +472,7 @@ namespace Fenreria.Source.PGRCamera
 
             // The frame rate list depends on the format set above, so it has to be rebuilt after
             // the camera registers change.
-            IPGRFrameRate fr = _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.FrameRate.ToString()) as IPGRFrameRate;
+            IPGRFrameRate fr = _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IPGRFrameRate;
             fr.SetFormat(this);
 
             return true;
@@ -486,7 +486,7 @@ namespace Fenreria.Source.PGRCamera
         {
             if (_bitsPerPixel == 8)
             {
-                return FlyCapturePixelFormat.MONO8;
+                return FlyCapturePixelFormat.FLYCAPTURE_MONO8;
             }
             else
             {
@@ -494,11 +494,11 @@ namespace Fenreria.Source.PGRCamera
                 // USB3.
                 if (!rds.IsUSB3)
                 {
-                    return FlyCapturePixelFormat.MONO16;
+                    return FlyCapturePixelFormat.FLYCAPTURE_MONO16;
                 }
                 else
                 {
-                    return FlyCapturePixelFormat.MONO12;
+                    return FlyCapturePixelFormat.FLYCAPTURE_MONO12;
                 }
             }
         }

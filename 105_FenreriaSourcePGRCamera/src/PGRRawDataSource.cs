@@ -25,7 +25,7 @@ using System.IO;
 
 namespace Fenreria.Source.PGRCamera
 {
-    public class PGRRawDataSource : RawDataSourceBase, IPGRRawDataSource
+    public class PGRRawDataSource : RawDataSourceBase, IPGRRawDataSource, IRawCapture, IRawDataSourceEnumerator
     {
         private const string FENRERIA_SOURCE_PGRCAMERA_DLL = "Fenreria.Source.PGRCamera.dll";
 
@@ -71,13 +71,13 @@ namespace Fenreria.Source.PGRCamera
         public PGRRawDataSource(ICoreLogicTrunk trunk) : base(trunk)
         {
             Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
-            _pgrCamAPI = this._dsTrunk.GetInterfaceX(PGRInterfaces.PGR_API.ToString()) as IPGRAPI;
+            _pgrCamAPI = this._dsTrunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGRAPI;
             if (_pgrCamAPI == null)
             {
                 throw new ArgumentNullException("PGR Camera API");
             }
 
-            _settingsHelper = trunk.GetInterface<ISettingsHelper>(PersisterInterfaces.SETTINGS.ToString());
+            _settingsHelper = trunk.GetInterface<ISettingsHelper>(PersisterInterfaces.SETTINGS_HELPER.ToString());
             this._strCamInfo = this.BuildDSInfo("Unknown", String.Empty, "Unknown");
             this.SetPrivilege(new PrivilegeDictionary());
             this.UniqueKey = Guid.NewGuid().ToString();
@@ -104,10 +104,10 @@ namespace Fenreria.Source.PGRCamera
             }
 
             _flyCaptureArrivalCallback = new FlyCapture2Callback(ArrivalCallback);
-            _pgrCamAPI.Fc2RegisterCallback(_flyCaptureArrivalCallback, fc2BusCallbackType.FC2_BUS_ARRIVAL, IntPtr.Zero);
+            _pgrCamAPI.Fc2RegisterCallback(_flyCaptureArrivalCallback, fc2BusCallbackType.FC2_ARRIVAL, IntPtr.Zero);
 
             _flyCaptureRemovalCallback = new FlyCapture2Callback(RemovalCallback);
-            _pgrCamAPI.Fc2RegisterCallback(_flyCaptureRemovalCallback, fc2BusCallbackType.FC2_BUS_REMOVAL, IntPtr.Zero);
+            _pgrCamAPI.Fc2RegisterCallback(_flyCaptureRemovalCallback, fc2BusCallbackType.FC2_REMOVAL, IntPtr.Zero);
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace Fenreria.Source.PGRCamera
                     {
                         _pgrCamAPI.FlycaptureGetCameraRegister(flyCaptureContext, 4676u, out uint licenseOffset);
                         FlyCaptureError readError = _pgrCamAPI.FlycaptureReadRegisterBlock(flyCaptureContext, 65535, 4026531840u + licenseOffset * 4, out byte[] buffer, 8u);
-                        if (readError == FlyCaptureError.FCE_NONE)
+                        if (readError == FlyCaptureError.FLYCAPTURE_OK)
                         {
                             for (int m = 0; m < 8; m++)
                             {
@@ -302,8 +302,8 @@ namespace Fenreria.Source.PGRCamera
                 _CameraListStruct _cameraListStruct = cameraListStruct;
                 switch (flyCaptureInfo.CameraModel)
                 {
-                    case FlyCaptureCameraModel.FCM_UNKNOWN:
-                    case FlyCaptureCameraModel.FCM_DRAGONFLY:
+                    case FlyCaptureCameraModel.FLYCAPTURE_UNKNOWN:
+                    case FlyCaptureCameraModel.FLYCAPTURE_DRAGONFLY:
                         {
                             string modelName = new string(flyCaptureInfo.pszModelName);
                             // Unrecognised model names return before the entry is added. Such a
@@ -335,13 +335,13 @@ namespace Fenreria.Source.PGRCamera
                             }
                             break;
                         }
-                    case FlyCaptureCameraModel.FCM_FIREFLY:
-                    case FlyCaptureCameraModel.FCM_AIM:
+                    case FlyCaptureCameraModel.FLYCAPTURE_FIREFLY:
+                    case FlyCaptureCameraModel.FLYCAPTURE_AIM:
                         {
                             _cameraListStruct._cameraModel = uint.MaxValue;
                             break;
                         }
-                    case FlyCaptureCameraModel.FCM_SCORPION:
+                    case FlyCaptureCameraModel.FLYCAPTURE_SCORPION:
                         {
                             _cameraListStruct._cameraName = "Scorpion";
                             this._pgrCamAPI.FlycaptureGetCameraRegister(MyIPtr(), 7976u, out uint scorpionModel);
@@ -365,13 +365,13 @@ namespace Fenreria.Source.PGRCamera
                         {
                             switch (flyCaptureInfo.CameraModel)
                             {
-                                case FlyCaptureCameraModel.FCM_FIREFLY_MV:
+                                case FlyCaptureCameraModel.FLYCAPTURE_FIREFLY_MV:
                                     _cameraListStruct._cameraModel = 8u;
                                     _cameraListStruct._Firefly = true;
                                     _cameraListStruct._cameraName = "FIREFLY_MV";
                                     _cameraListStruct._pixelScale = 6.0;
                                     break;
-                                case FlyCaptureCameraModel.FCM_GRASSHOPPER:
+                                case FlyCaptureCameraModel.FLYCAPTURE_GRASSHOPPER:
                                     {
                                         _cameraListStruct._cameraName = "Grasshopper";
                                         this._pgrCamAPI.FlycaptureGetCameraRegister(MyIPtr(), 7976u, out uint grasshopperModel);
@@ -556,7 +556,7 @@ namespace Fenreria.Source.PGRCamera
         {
             switch ((FlyCaptureBusEvent)iMessage)
             {
-                case FlyCaptureBusEvent.FCBE_ARRIVAL:
+                case FlyCaptureBusEvent.FLYCAPTURE_MESSAGE_DEVICE_ARRIVAL:
                     {
                         if (this._cameraList.ContainsKey(ulParam))
                         {
@@ -587,7 +587,7 @@ namespace Fenreria.Source.PGRCamera
                         }
                         break;
                     }
-                case FlyCaptureBusEvent.FCBE_REMOVAL:
+                case FlyCaptureBusEvent.FLYCAPTURE_MESSAGE_DEVICE_REMOVAL:
                     {
                         if (this._cameraList.ContainsKey(ulParam))
                         {
@@ -619,25 +619,25 @@ namespace Fenreria.Source.PGRCamera
         private void InitializeFrameFormats(uint serialNumber)
         {
             this._frameFormatList = new List<string>();
-            var masterEncoding = DataEncoding.MONO_8;
+            var masterEncoding = DataEncoding.Mono8;
             switch (_cameraList[serialNumber]._cameraModel)
             {
                 case 8:
-                    masterEncoding = DataEncoding.MONO_8;
+                    masterEncoding = DataEncoding.Mono8;
                     break;
                 case 29360141:
-                    masterEncoding = DataEncoding.MONO_10;
+                    masterEncoding = DataEncoding.TenBits;
                     break;
                 case 5242893:
                 case 8388621:
-                    masterEncoding = DataEncoding.MONO_16;
+                    masterEncoding = DataEncoding.TwelveBits;
                     break;
                 case 5242883:
                 case 8388611:
-                    masterEncoding = DataEncoding.MONO_10;
+                    masterEncoding = DataEncoding.TenBits;
                     break;
                 default:
-                    masterEncoding = DataEncoding.MONO_8;
+                    masterEncoding = DataEncoding.Mono8;
                     break;
             }
             this._pgrFrameFormatObjectDictionary.Clear();
@@ -853,7 +853,7 @@ namespace Fenreria.Source.PGRCamera
             this._pgrCamAPI.FlycaptureCreateContext(out this._flyCaptureContext);
             // The context is published to the trunk before the zero check, so a failed create
             // publishes IntPtr.Zero.
-            this._dsTrunk.AddInterfaceX(PGRInterfaces.PGR_RAWDATASOURCE.ToString(), this._flyCaptureContext);
+            this._dsTrunk.AddInterfaceX(PGRInterfaces.FLYCAPTURE_CONTEXT.ToString(), this._flyCaptureContext);
             if (this._flyCaptureContext.Equals(IntPtr.Zero))
             {
                 return false;
@@ -890,31 +890,31 @@ namespace Fenreria.Source.PGRCamera
             int valueA, valueB;
             if (this._cameraList[serialNumber]._cameraModel == 29360141u)
             {
-                this._pgrCamAPI.FlycaptureGetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FCP_FRAME_RATE, out isOnePush, out isOn, out isAuto, out valueA, out valueB);
-                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FCP_FRAME_RATE, false, true, true, valueA,
+                this._pgrCamAPI.FlycaptureGetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_FRAME_RATE, out isOnePush, out isOn, out isAuto, out valueA, out valueB);
+                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_FRAME_RATE, false, true, true, valueA,
                     valueB);
             }
-            this._pgrCamAPI.FlycaptureGetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FCP_SHUTTER, out isOnePush, out isOn, out isAuto, out valueA, out valueB);
+            this._pgrCamAPI.FlycaptureGetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_SHUTTER, out isOnePush, out isOn, out isAuto, out valueA, out valueB);
             // When shutter control is on or automatic, shutter, exposure and white balance are
             // switched to manual, and gain and brightness are set on in manual mode. Brightness is
             // set to an absolute value of 0.
             if (isOn || isAuto)
             {
-                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FCP_SHUTTER, false, false, false, valueA,
+                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_SHUTTER, false, false, false, valueA,
                     valueB);
                 // The values read for brightness are then reused for exposure and white balance,
                 // which both have their control turned off.
-                this._pgrCamAPI.FlycaptureGetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FCP_GAIN, out isOnePush, out isOn, out isAuto, out valueA, out valueB);
-                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FCP_GAIN, false, true, false, valueA,
+                this._pgrCamAPI.FlycaptureGetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_GAIN, out isOnePush, out isOn, out isAuto, out valueA, out valueB);
+                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_GAIN, false, true, false, valueA,
                     valueB);
-                this._pgrCamAPI.FlycaptureGetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FCP_BRIGHTNESS, out isOnePush, out isOn, out isAuto, out valueA, out valueB);
-                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FCP_BRIGHTNESS, false, true, false, valueA,
+                this._pgrCamAPI.FlycaptureGetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_BRIGHTNESS, out isOnePush, out isOn, out isAuto, out valueA, out valueB);
+                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_BRIGHTNESS, false, true, false, valueA,
                     valueB);
-                this._pgrCamAPI.FlycaptureSetCameraAbsProperty(this._flyCaptureContext, FlyCaptureProperty.FCP_BRIGHTNESS, 0f);
+                this._pgrCamAPI.FlycaptureSetCameraAbsProperty(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_BRIGHTNESS, 0f);
 
-                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FCP_EXPOSURE, false, false, false, valueA,
+                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_AUTO_EXPOSURE, false, false, false, valueA,
                     valueB);
-                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FCP_WHITE_BALANCE, false, false, false, valueA,
+                this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_WHITE_BALANCE, false, false, false, valueA,
                     valueB);
             }
             this.InitializeFrameFormats(serialNumber);
@@ -929,13 +929,13 @@ namespace Fenreria.Source.PGRCamera
             // A format already chosen survives reconnects. Otherwise the first listed format is
             // used, which throws if the list is empty.
             this.SetFrameFormatByName(_pgrCurrentFrameFormat?.ToString() ?? _frameFormatList[0]);
-            this._pgrEGB = this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.PGR_CONFIG_EGB.ToString()) as IEGB;
-            this._pgrFrameRate = this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.PGR_CONFIG_FRAME_RATE.ToString()) as IPGRFrameRate;
+            this._pgrEGB = this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
+            this._pgrFrameRate = this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IPGRFrameRate;
             IList<double> supportedFrameRates = this._pgrFrameRate.GetSupportedFrameRates();
             // The highest supported rate is chosen, taking the last entry as the fastest. An empty
             // list throws.
             this._pgrFrameRate.FrameRate = supportedFrameRates[supportedFrameRates.Count - 1];
-            this._pgrTrigger = this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.PGR_CONFIG_TRIGGER.ToString()) as ITrigger;
+            this._pgrTrigger = this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as ITrigger;
             FrameRateRouter frameRateRouter = new FrameRateRouter("PGRRawDataSource");
             if (this._pgrFrameRate is ISupportServerChange supportServerChange && !supportServerChange.AddCallback(frameRateRouter))
             {
@@ -953,7 +953,7 @@ namespace Fenreria.Source.PGRCamera
 
         public override void Disconnect()
         {
-            FlyCaptureError flyCaptureError = FlyCaptureError.FCE_NONE;
+            FlyCaptureError flyCaptureError = FlyCaptureError.FLYCAPTURE_OK;
             if (this._flyCaptureContext.Equals(IntPtr.Zero))
             {
                 return;
@@ -986,7 +986,7 @@ namespace Fenreria.Source.PGRCamera
             currentFrameFormat.Height = Math.Min((int)(format.Height / binning / (double)roiPixelUnitVert + 0.5) * roiPixelUnitVert, this._pgrCurrentFrameFormat.MaxHeight / binning);
             currentFrameFormat.OffsetX = Math.Min((int)(format.XOffset / binning / (double)roiOffsetUnitHorz + 0.5) * roiOffsetUnitHorz, currentFrameFormat.MaxWidth / binning - currentFrameFormat.Width);
             currentFrameFormat.OffsetY = Math.Min((int)(format.YOffset / binning / (double)roiOffsetUnitVert + 0.5) * roiOffsetUnitVert, currentFrameFormat.MaxHeight / binning - currentFrameFormat.Height);
-            IBinning binning2 = (IBinning)this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.PGR_CONFIG_BINNING.ToString());
+            IBinning binning2 = (IBinning)this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString());
             binning2.Binning = format.Binning.ToString() + "x" + format.Binning;
             return this.SetFrameFormatByName(Resources.CustomROI);
         }
@@ -1029,7 +1029,7 @@ namespace Fenreria.Source.PGRCamera
             // that changing bit depth or binning does not reset it.
             if (_pgrCurrentFrameFormat != null
                 && frameSetter != _pgrCurrentFrameFormat
-                && _pgrCurrentFrameFormat.VideoMode == FlyCaptureVideoMode.FCVM_FORMAT7
+                && _pgrCurrentFrameFormat.VideoMode == FlyCaptureVideoMode.FLYCAPTURE_VIDEOMODE_CUSTOM
                 && frameSetter.ToFormatString().Contains(Resources.Custom))
             {
                 frameSetter.Width = _pgrCurrentFrameFormat.Width;
@@ -1115,7 +1115,7 @@ namespace Fenreria.Source.PGRCamera
                         _pgrCamAPI.FlycaptureInitialize(flyCaptureContext, this._cameraList[this._currentSerialNumber]._busIndex);
                         _pgrCamAPI.FlycaptureGetCameraRegister(flyCaptureContext, 4676u, out uint licenseOffset);
                         FlyCaptureError flyCaptureError = _pgrCamAPI.FlycaptureWriteRegisterBlock(flyCaptureContext, 65535, 4026531840u + licenseOffset * 4, ref licenseBytes, 8u);
-                        if (flyCaptureError == FlyCaptureError.FCE_NONE)
+                        if (flyCaptureError == FlyCaptureError.FLYCAPTURE_OK)
                         {
                             _pgrCamAPI.FlycaptureGetCameraRegister(flyCaptureContext, 4672u, out uint controlValue);
                             // Bit 25 of register 4672 is set only after the block write succeeds.
@@ -1284,7 +1284,7 @@ namespace Fenreria.Source.PGRCamera
         {
             EnumerateCameras();
             _logger?.Information(_attachedCameras.Any() ?
-                $"PGR (Legacy) enumeration found the following{Environment.NewLine}{string.Join(Environment.NewLine, _attachedCameras.Select(ds => ds.DisplayName()))}" :
+                $"PGR (Legacy) enumeration found the following{Environment.NewLine}{string.Join(Environment.NewLine, _attachedCameras.Select(ds => ds.DisplayName(false)))}" :
                 $"PGR (Legacy) enumeration found 0 devices");
             return _attachedCameras;
         }
@@ -1303,8 +1303,8 @@ namespace Fenreria.Source.PGRCamera
             {
                 return PersistentStateDictionary;
             }
-            PersistentStateDictionary[PGRRawDataSourceState.FRAMEFORMAT.ToString()] = this._pgrCurrentFrameFormat.ToString();
-            PersistentStateDictionary[PGRRawDataSourceState.DETAILEDFRAMEFORMAT.ToString()] = this._pgrCurrentFrameFormat.GetState();
+            PersistentStateDictionary[PGRRawDataSourceState.CURRENT_FRAME_FORMAT.ToString()] = this._pgrCurrentFrameFormat.ToString();
+            PersistentStateDictionary[PGRRawDataSourceState.FRAME_FORMAT_OBJ.ToString()] = this._pgrCurrentFrameFormat.GetState();
             try
             {
                 foreach (IFrameSetter frameSetter in this._pgrFrameFormatObjectDictionary.Values)
@@ -1325,7 +1325,7 @@ namespace Fenreria.Source.PGRCamera
             }
             if (this.BPP != null)
             {
-                PersistentStateDictionary[PGRRawDataSourceState.BITPERPIXEL.ToString()] = this.BPP.BitsPerPixel.ToString();
+                PersistentStateDictionary[PGRRawDataSourceState.BITS_PER_PIXEL.ToString()] = this.BPP.BitsPerPixel.ToString();
             }
             if (this.Binning != null)
             {
@@ -1359,7 +1359,7 @@ namespace Fenreria.Source.PGRCamera
             }
             try
             {
-                this._pgrBitsPerPixel.BitsPerPixel = int.Parse(nodes[PGRRawDataSourceState.BITPERPIXEL.ToString()] as string);
+                this._pgrBitsPerPixel.BitsPerPixel = int.Parse(nodes[PGRRawDataSourceState.BITS_PER_PIXEL.ToString()] as string);
             }
             catch
             {
@@ -1371,9 +1371,9 @@ namespace Fenreria.Source.PGRCamera
             catch
             {
             }
-            IPersistentStateDictionary persistentStateDictionary = nodes[PGRRawDataSourceState.DETAILEDFRAMEFORMAT.ToString()] as IPersistentStateDictionary;
+            IPersistentStateDictionary persistentStateDictionary = nodes[PGRRawDataSourceState.FRAME_FORMAT_OBJ.ToString()] as IPersistentStateDictionary;
             FlyCaptureVideoMode flyCaptureVideoMode = (FlyCaptureVideoMode)persistentStateDictionary[PGRFrameSetter.PGRFrameSetterState.CAPTURE_VIDEO_MODE.ToString()];
-            if (flyCaptureVideoMode == FlyCaptureVideoMode.FCVM_FORMAT7)
+            if (flyCaptureVideoMode == FlyCaptureVideoMode.FLYCAPTURE_VIDEOMODE_CUSTOM)
             {
                 try
                 {
@@ -1389,8 +1389,8 @@ namespace Fenreria.Source.PGRCamera
                 {
                 }
             }
-            this._pgrCurrentFrameFormat.SetState((IPersistentStateDictionary)nodes[PGRRawDataSourceState.DETAILEDFRAMEFORMAT.ToString()]);
-            if (flyCaptureVideoMode == FlyCaptureVideoMode.FCVM_FORMAT7)
+            this._pgrCurrentFrameFormat.SetState((IPersistentStateDictionary)nodes[PGRRawDataSourceState.FRAME_FORMAT_OBJ.ToString()]);
+            if (flyCaptureVideoMode == FlyCaptureVideoMode.FLYCAPTURE_VIDEOMODE_CUSTOM)
             {
                 // Passing the plain custom name makes SetFrameFormatByName rebuild the key from
                 // the restored bits per pixel and binning.
@@ -1398,7 +1398,7 @@ namespace Fenreria.Source.PGRCamera
             }
             else
             {
-                this.SetFrameFormatByName(nodes[PGRRawDataSourceState.FRAMEFORMAT.ToString()] as string);
+                this.SetFrameFormatByName(nodes[PGRRawDataSourceState.CURRENT_FRAME_FORMAT.ToString()] as string);
             }
             try
             {
@@ -1435,7 +1435,7 @@ namespace Fenreria.Source.PGRCamera
             {
                 if (sharedBuffers[i] != null)
                 {
-                    bufferPointers[i] = sharedBuffers[i].GetMemoryPointer(FileMapAccessType.ReadWrite);
+                    bufferPointers[i] = MemoryMap.GetMemoryPointer(sharedBuffers[i], FileMapAccessType.Write);
                     this._buffersAvailable += 1u;
                     this._sharedBuffers[i].SequenceID = 0uL;
                     this._sharedBuffers[i].DataSourceName = this.DataSourceInfo.DataSourceName;
@@ -1513,18 +1513,18 @@ namespace Fenreria.Source.PGRCamera
                 gain = this._pgrEGB.Gain;
                 blacklevel = this._pgrEGB.Blacklevel;
                 FlyCaptureImagePlus flyCaptureImagePlus = default;
-                if (this._pgrCamAPI.FlycaptureGrabImage2(this._flyCaptureCaptureContext, out flyCaptureImagePlus.image) != FlyCaptureError.FCE_NONE)
+                if (this._pgrCamAPI.FlycaptureGrabImage2(this._flyCaptureCaptureContext, out flyCaptureImagePlus.image) != FlyCaptureError.FLYCAPTURE_OK)
                 {
                     return false;
                 }
                 else
                 {
-                    IntPtr memoryPointer = frame.GetMemoryPointer(FileMapAccessType.ReadWrite);
+                    IntPtr memoryPointer = MemoryMap.GetMemoryPointer(frame, FileMapAccessType.Write);
                     short* destination = (short*)memoryPointer.ToPointer();
                     int bytesPerPixel = (frame.BitsPerPixel == 8) ? 1 : 2;
                     if (this.IsUSB3 && bytesPerPixel == 2)
                     {
-                        byte* source = (byte*)flyCaptureImagePlus.image.pData.ToPointer();
+                        byte* source = (byte*)flyCaptureImagePlus.image.pData;
                         // The packed source holds two pixels in every three bytes, so the byte
                         // count is width times height times 3 / 2. For a 640 x 480 frame that is
                         // 460800 bytes, which unpacks to 307200 sixteen-bit pixels.
@@ -1578,7 +1578,7 @@ namespace Fenreria.Source.PGRCamera
             // square pixel pitch.
             frame.PixelScaleXum = (frame.PixelScaleYum = this._cameraList[this._currentSerialNumber]._pixelScale);
             frame.FrameRate = 0.0;
-            IFrameRate frameRate = (IFrameRate)this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.PGR_CONFIG_FRAME_RATE.ToString());
+            IFrameRate frameRate = (IFrameRate)this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
             if (frameRate != null)
             {
                 frame.FrameRate = frameRate.FrameRate;
@@ -1595,8 +1595,8 @@ namespace Fenreria.Source.PGRCamera
         /// </summary>
         public void Start()
         {
-            FlyCaptureError flyCaptureError = this._pgrCamAPI.FlycaptureStart(this._flyCaptureCaptureContext, FlyCaptureVideoMode.FCVM_ANY,
-                FlyCaptureFrameRate.FCFR_MAX);
+            FlyCaptureError flyCaptureError = this._pgrCamAPI.FlycaptureStart(this._flyCaptureCaptureContext, FlyCaptureVideoMode.FLYCAPTURE_VIDEOMODE_ANY,
+                FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_ANY);
             if (flyCaptureError != 0)
             {
                 // The three status registers are read before throwing, but their values are not
@@ -1789,7 +1789,7 @@ namespace Fenreria.Source.PGRCamera
             {
                 if (this._pgrBitsPerPixel == null)
                 {
-                    this._pgrBitsPerPixel = this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.PGR_CONFIG_BPP.ToString()) as IPGRBitsPerPixel;
+                    this._pgrBitsPerPixel = this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IPGRBitsPerPixel;
                 }
                 if (this._pgrBitsPerPixel == null)
                 {
@@ -1805,7 +1805,7 @@ namespace Fenreria.Source.PGRCamera
             {
                 if (this._pgrBinning == null)
                 {
-                    this._pgrBinning = this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.PGR_CONFIG_BINNING.ToString()) as IPGRBinning;
+                    this._pgrBinning = this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString()) as IPGRBinning;
                 }
                 if (this._pgrBinning == null)
                 {

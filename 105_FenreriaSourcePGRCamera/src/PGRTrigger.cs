@@ -45,7 +45,7 @@ namespace Fenreria.Source.PGRCamera
 		{
 			Properties.Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
 			_pgrCoreLogicTrunk = trunk;
-			_pgrCamAPI = _pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGR_API_INTERFACE.ToString()) as IPGRAPI;
+			_pgrCamAPI = _pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGRAPI;
 			var rawDataSource = (_pgrCoreLogicTrunk.GetInterfaceX(Fenreria.Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as Fenreria.Interfaces.PGRCamera.IPGRRawDataSource);
 			// Read once here; every setter branches on it afterwards.
 			IsFX = rawDataSource.IsFX;
@@ -63,7 +63,7 @@ namespace Fenreria.Source.PGRCamera
 		{
 			get
 			{
-				return (IntPtr)_pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGR_FLYCAPTURECONTEXT_INTERFACE.ToString());
+				return (IntPtr)_pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.FLYCAPTURE_CONTEXT.ToString());
 			}
 		}
 
@@ -74,7 +74,7 @@ namespace Fenreria.Source.PGRCamera
 		private int BuildTriggerSetupWord()
 		{
 			bool bigDelay = false;
-			IFrameRate iFrameRate = _pgrCoreLogicTrunk.GetInterfaceX(Fenreria.Interfaces.RawDataSource.RawDataSourceInterfaces.FRAME_RATE.ToString()) as IFrameRate;
+			IFrameRate iFrameRate = _pgrCoreLogicTrunk.GetInterfaceX(Fenreria.Interfaces.RawDataSource.RawDataSourceInterfaces.FRAMERATE.ToString()) as IFrameRate;
 			IEGB iEGB = _pgrCoreLogicTrunk.GetInterfaceX(Fenreria.Interfaces.RawDataSource.RawDataSourceInterfaces.EGB.ToString()) as IEGB;
 			// FramePeriod in ms rounded up, plus exposure with 20 percent safety factor
 			int triggerDelay = (int)Math.Ceiling(1000.0/iFrameRate.FrameRate + iEGB.Exposure*1.2);
@@ -92,7 +92,7 @@ namespace Fenreria.Source.PGRCamera
 			}
 			int triggerWord = triggerDelay;
 
-			if (_triggerInPolarity == TriggerPolarity.INVERTED)
+			if (_triggerInPolarity == TriggerPolarity.Negative)
 			{
 				// prepare polarity setting to trigger setup word
 				triggerWord |= (int)Convert.ChangeType(0x400,typeof(int));
@@ -287,7 +287,7 @@ namespace Fenreria.Source.PGRCamera
 				}
 				else
 				{
-					_triggerInPolarityIndex = _triggerInPolarity == TriggerPolarity.INVERTED ? 1 : 0;
+					_triggerInPolarityIndex = _triggerInPolarity == TriggerPolarity.Negative ? 1 : 0;
 					_pgrCamAPI.FlycaptureSetTrigger(FlyCaptureContext, TriggerIn,
 						_triggerInPolarityIndex, (int)TriggerMode.TriggerMode0, (int)TriggerSource.TriggerSource0, (int)TriggerParameter.TriggerParameter0);
 					if (TriggerIn)
@@ -384,7 +384,7 @@ namespace Fenreria.Source.PGRCamera
 						// The trigger is disabled with the old polarity index before being enabled
 						// with the new one.
 						_pgrCamAPI.FlycaptureSetTrigger(FlyCaptureContext, false, _triggerInPolarityIndex, (int)TriggerMode.TriggerMode0, (int)TriggerSource.TriggerSource0, (int)TriggerParameter.TriggerParameter0);
-						_triggerInPolarityIndex = _triggerInPolarity == TriggerPolarity.INVERTED ? 1 : 0;
+						_triggerInPolarityIndex = _triggerInPolarity == TriggerPolarity.Negative ? 1 : 0;
 
 						_pgrCamAPI.FlycaptureSetTrigger(FlyCaptureContext, TriggerIn,
 							_triggerInPolarityIndex, (int)TriggerMode.TriggerMode0, (int)TriggerSource.TriggerSource0, (int)TriggerParameter.TriggerParameter0);
@@ -666,7 +666,7 @@ namespace Fenreria.Source.PGRCamera
 			_appPrivilege = new PrivilegeDictionary()
 			{
 				{
-					PGRPrivileges.TRIGGER.ToString(), new PrivilegeDictionary()
+					PGRPrivileges.TRIGGER_RIBBONBAR_PRIVILEGE.ToString(), new PrivilegeDictionary()
 					{
 						{ ApplicationTypes.SDK.ToString(), false},
 						{ ApplicationTypes.SpotROI.ToString(), true },
@@ -674,7 +674,7 @@ namespace Fenreria.Source.PGRCamera
 					}
 				},
 				{
-					( PGRTriggerPrivileges.TRIGGERIN).ToString(), new PrivilegeDictionary()
+					( PGRTriggerPrivileges.TRIGGERIN_PRIVILEGE).ToString(), new PrivilegeDictionary()
 					{
 						{ ApplicationTypes.SDK.ToString(), true },
 						{ ApplicationTypes.SpotROI.ToString(), true },
@@ -755,6 +755,16 @@ namespace Fenreria.Source.PGRCamera
 				enabled = prHelper.IsAuthorized(ApplicationTypes.Fenreria, _appPrivilege[name] as IPrivilegeDictionary, _userPrivilege[name] as IPrivilegeDictionary);
 				_pgrCoreLogicTrunk.AddInterfaceX(ApplicationTypes.Fenreria + "_" + name, enabled);
 			}
+		}
+
+		public bool GetEnabled(ApplicationTypes applicationType, string panel)
+		{
+			throw new NotSupportedException();
+		}
+
+		public bool GetEnabled(string panel)
+		{
+			throw new NotSupportedException();
 		}
 
 		#endregion IPrivilege Interface

@@ -34,4 +34,23 @@ namespace Fenreria.Source.PGRCamera
 		FX_PHOTODIODEACCESSORY,
 		TRIGGEROUT
 	}; 
+
+	/// <summary>
+	/// The trigger mode, source and parameter that the trigger hands FlycaptureSetTrigger: the
+	/// camera's first of each (mode 0, the standard external trigger, on its first input).
+	/// </summary>
+	public enum TriggerMode
+	{
+		TriggerMode0,
+	}
+
+	public enum TriggerSource
+	{
+		TriggerSource0,
+	}
+
+	public enum TriggerParameter
+	{
+		TriggerParameter0,
+	}
 }
