@@ -338,6 +338,8 @@ namespace Fenreria.Interfaces.Vimba
         TimestampLatchValue,
         TimestampReset,
         TriggerDelay,
-        UserSetDefault
+        UserSetDefault,
+        // The white balance's automatic mode, which the EGB (038) turns off.
+        BalanceWhiteAuto,
     }
 }
