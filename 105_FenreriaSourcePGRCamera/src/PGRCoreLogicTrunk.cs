@@ -67,6 +67,7 @@ namespace Fenreria.Source.PGRCamera
                 if (
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString()) ||
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RawCapture.ToString()) ||
+                    (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_CAPTURE.ToString()) ||
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataSource.ToString()) ||
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) ||
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.ENUMERATOR.ToString()) ||
@@ -169,6 +170,7 @@ namespace Fenreria.Source.PGRCamera
                 // create a second instance, because creation is guarded by the RawDataSource key.
                 AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataSource.ToString(), rds);
                 AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RawCapture.ToString(), rds);
+                AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rds);
                 AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString(), rds);
                 // The raw data source enumerates the cameras too, as the data server asks its trunk.
                 AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.ENUMERATOR.ToString(), rds);

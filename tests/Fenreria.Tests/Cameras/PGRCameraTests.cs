@@ -36,7 +36,7 @@ namespace Fenreria.Tests.Cameras
 
         private IRawDataSource Connect()
         {
-            var source = (IRawDataSource)_trunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString());
+            var source = (IRawDataSource)_trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
             Assert.True(source.Connect(Serial));
             return source;
         }
@@ -53,7 +53,7 @@ namespace Fenreria.Tests.Cameras
             Assert.True(source.SetROIFormat(new ROIFormat(200, 100, 40, 20, 1)));
             var frames = Enumerable.Range(0, 2).Select(_ => CameraFrames.Allocate(source.CurrentFrameFormat)).ToArray();
             // As the data server's provider (014) captures: shared buffers, start, read.
-            var capture = (IRawCapture)_trunk.GetInterfaceX(RawDataSourceInterfaces.RawCapture.ToString());
+            var capture = (IRawCapture)_trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString());
             capture.SetSharedBuffers(frames);
             capture.Start();
             var frame = frames[0];
