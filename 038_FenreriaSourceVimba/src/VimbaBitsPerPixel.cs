@@ -41,7 +41,7 @@ namespace Fenreria.Source.Vimba
         {
             _trunk = trunk;
             _vimbaAPI = (_trunk as ISupportGetInterfaceX).GetInterfaceX
-                (VimbaInterfaces.IVimbaAPI.ToString()) as IVimbaAPI;
+                (VimbaInterfaces.API.ToString()) as IVimbaAPI;
 
             _bppCallbacks = new ServerChangeCollection<IBitsPerPixelChange>();
             _rdsRouter = new RawDataSourceRouter("VimbaBitsPerPixel");
@@ -66,7 +66,7 @@ namespace Fenreria.Source.Vimba
                 List<int> supportedBPPs = GetSupportedBitsPerPixel();
                 if (supportedBPPs == null || supportedBPPs.Count() == 0) return;
                 var rds = (_trunk as ISupportGetInterfaceX).GetInterfaceX(
-                        RawDataSourceInterfaces.IDevice.ToString()
+                        RawDataSourceInterfaces.RawDataSource.ToString()
                         ) as IVimbaRawDataSource;
                 int originalValue = BitsPerPixel;
                 // _bpp must be set before the frame format is reapplied, because
@@ -181,11 +181,11 @@ namespace Fenreria.Source.Vimba
                 switch (_vimbaAPI.GetVimbaEnum(VimbaFeature.PixelFormat))
                 {
                     case "Mono10":
-                        return DataEncoding.Word10;
+                        return DataEncoding.TenBits;
                     case "Mono12":
-                        return DataEncoding.Word12;
+                        return DataEncoding.TwelveBits;
                     default:
-                        return DataEncoding.Byte8;
+                        return DataEncoding.Mono8;
                 }
             }
         }

@@ -1,6 +1,5 @@
 using Fenreria.DataSource;
 using Fenreria.Interfaces.RawDataSource;
-using Fenreria.Interfaces.RawDataSource.RawData;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Interfaces.Vimba;
 using Fenreria.TreePattern;
@@ -26,10 +25,10 @@ namespace Fenreria.Source.Vimba
             // Only this branch and the core-logic alias return directly; the other branches
             // register the new object and fall through to the base lookup at the end, which
             // returns what was just added.
-            if (interfaceX == RawDataSourceInterfaces.IRAWDATASOURCEENUMERATOR.ToString())
+            if (interfaceX == RawDataSourceInterfaces.ENUMERATOR.ToString())
             {
                 IRawDataSourceEnumerator rds = new VimbaRawDataSourceEnumerator(this);
-                AddInterfaceX(RawDataSourceInterfaces.IRAWDATASOURCEENUMERATOR.ToString(), rds);
+                AddInterfaceX(RawDataSourceInterfaces.ENUMERATOR.ToString(), rds);
                 return rds;
             }
 
@@ -41,35 +40,40 @@ namespace Fenreria.Source.Vimba
                 AddInterfaceX(VimbaInterfaces.API.ToString(), api);
             }
 
-            if (interfaceX == VimbaInterfaces.VIMBAFRAMEAQUISITION.ToString())
+            if (interfaceX == VimbaInterfaces.ACQUISITION.ToString())
             {
                 IVimbaFrameAcquisition aquisition = new VimbaFrameAcquisiton(this);
-                AddInterfaceX(VimbaInterfaces.VIMBAFRAMEAQUISITION.ToString(), aquisition);
+                AddInterfaceX(VimbaInterfaces.ACQUISITION.ToString(), aquisition);
             }
 
-            if (interfaceX == VimbaInterfaces.VIMBA_IFRAMESETTER.ToString())
+            if (interfaceX == VimbaInterfaces.FRAMESETTER.ToString())
             {
                 IVimbaFrameSetter frameSetter = new VimbaFrameSetter(this);
-                AddInterfaceX(VimbaInterfaces.VIMBA_IFRAMESETTER.ToString(), frameSetter);
+                AddInterfaceX(VimbaInterfaces.FRAMESETTER.ToString(), frameSetter);
             }
 
-            if (interfaceX == RawDataSourceInterfaces.RAWDATASOURCE.ToString())
+            if (interfaceX == VimbaInterfaces.ACCESS.ToString())
+            {
+                AddInterfaceX(VimbaInterfaces.ACCESS.ToString(), new VimbaAccess(this));
+            }
+
+            if (interfaceX == RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString())
             {
                 VimbaRawDataSource rds = new VimbaRawDataSource(this);
-                AddInterfaceX(RawDataSourceInterfaces.RAWDATASOURCE.ToString(), rds);
+                AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), rds);
             }
 
             // An alias, not a separate object: the core-logic request resolves to the same raw
             // data source instance, created on first use if needed.
-            if (interfaceX == RawDataSourceInterfaces.RAWDATASOURCE_CORELOGIC.ToString())
+            if (interfaceX == RawDataSourceInterfaces.RawDataSource.ToString())
             {
-                return GetInterfaceX(RawDataSourceInterfaces.RAWDATASOURCE.ToString());
+                return GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
             }
 
-            if (interfaceX == RawDataSourceInterfaces.IRAWCAPTURE.ToString())
+            if (interfaceX == RawDataSourceInterfaces.RAW_CAPTURE.ToString())
             {
                 VimbaRawCapture rawCapture = new VimbaRawCapture(this);
-                AddInterfaceX(RawDataSourceInterfaces.IRAWCAPTURE.ToString(), rawCapture);
+                AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rawCapture);
             }
 
             // EGB, frame rate and the other services pull the API and raw data source from this
@@ -80,7 +84,7 @@ namespace Fenreria.Source.Vimba
                 AddInterfaceX(interfaceX, new VimbaEGB(this));
             }
 
-            if (interfaceX == RawDataSourceInterfaces.BIT_DEPTH.ToString())
+            if (interfaceX == RawDataSourceInterfaces.BITSPERPIXEL.ToString())
             {
                 AddInterfaceX(interfaceX, new VimbaBitsPerPixel(this));
             }
@@ -90,7 +94,7 @@ namespace Fenreria.Source.Vimba
                 AddInterfaceX(interfaceX, new VimbaTrigger(this));
             }
 
-            if (interfaceX == RawDataSourceInterfaces.FRAME_RATE.ToString())
+            if (interfaceX == RawDataSourceInterfaces.FRAMERATE.ToString())
             {
                 AddInterfaceX(interfaceX, new VimbaFrameRate(this));
             }
@@ -117,8 +121,6 @@ namespace Fenreria.Source.Vimba
 
             if (callback is IVimbaAccessChange)
             {
-                // ACCESS is not created in this override, so it must already be registered by the
-                // base trunk or this cast yields null and the call throws.
                 ret |= (GetInterfaceX(VimbaInterfaces.ACCESS.ToString()) as ISupportServerChange).AddCallback(callback);
             }
 
@@ -127,17 +129,17 @@ namespace Fenreria.Source.Vimba
                 || (callback is IGammaChange)
                 || (callback is IRawDataSourceLicenseChange))
             {
-                ret |= ((IVimbaRawDataSource) GetInterfaceX(RawDataSourceInterfaces.RAWDATASOURCE.ToString())).AddCallback(callback);
+                ret |= ((IVimbaRawDataSource) GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString())).AddCallback(callback);
             }
 
             if (callback is IFrameRateChange)
             {
-                ret |= ((VimbaFrameRate)GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString())).AddCallback(callback);
+                ret |= ((VimbaFrameRate)GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString())).AddCallback(callback);
             }
 
             if (callback is IBitsPerPixelChange)
             {
-                ret |= ((VimbaBitsPerPixel)GetInterfaceX(RawDataSourceInterfaces.BIT_DEPTH.ToString())).AddCallback(callback);
+                ret |= ((VimbaBitsPerPixel)GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString())).AddCallback(callback);
             }
 
             if (callback is IEGBChange)
@@ -168,9 +170,9 @@ namespace Fenreria.Source.Vimba
 
             ret.Add(VimbaCoreLogicTrunkState.TRIGGER.ToString(), (GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPersistent)?.GetState());
             ret.Add(VimbaCoreLogicTrunkState.EGB.ToString(), (GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IPersistent)?.GetState());
-            ret.Add(VimbaCoreLogicTrunkState.BITSPERPIXEL.ToString(), (GetInterfaceX(RawDataSourceInterfaces.BIT_DEPTH.ToString()) as IPersistent)?.GetState());
-            ret.Add(VimbaCoreLogicTrunkState.FRAMERATE.ToString(), (GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as IPersistent)?.GetState());
-            ret.Add(VimbaCoreLogicTrunkState.RAWDATASOURCE.ToString(), (GetInterfaceX(RawDataSourceInterfaces.RAWDATASOURCE.ToString()) as IPersistent)?.GetState());
+            ret.Add(VimbaCoreLogicTrunkState.BITSPERPIXEL.ToString(), (GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IPersistent)?.GetState());
+            ret.Add(VimbaCoreLogicTrunkState.FRAMERATE.ToString(), (GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IPersistent)?.GetState());
+            ret.Add(VimbaCoreLogicTrunkState.RAWDATASOURCE.ToString(), (GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPersistent)?.GetState());
             return ret;
         }
 
@@ -186,11 +188,11 @@ namespace Fenreria.Source.Vimba
                 (IPersistentStateDictionary)state[VimbaCoreLogicTrunkState.TRIGGER.ToString()]);
             (GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IPersistent)?.SetState(
                 (IPersistentStateDictionary)state[VimbaCoreLogicTrunkState.EGB.ToString()]);
-            (GetInterfaceX(RawDataSourceInterfaces.BIT_DEPTH.ToString()) as IPersistent)?.SetState(
+            (GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IPersistent)?.SetState(
                 (IPersistentStateDictionary)state[VimbaCoreLogicTrunkState.BITSPERPIXEL.ToString()]);
-            (GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as IPersistent)?.SetState(
+            (GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IPersistent)?.SetState(
                 (IPersistentStateDictionary)state[VimbaCoreLogicTrunkState.FRAMERATE.ToString()]);
-            (GetInterfaceX(RawDataSourceInterfaces.RAWDATASOURCE.ToString()) as IPersistent)?.SetState(
+            (GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPersistent)?.SetState(
                 (IPersistentStateDictionary)state[VimbaCoreLogicTrunkState.RAWDATASOURCE.ToString()]);
 
             // The base state is applied after the services have restored their own settings.

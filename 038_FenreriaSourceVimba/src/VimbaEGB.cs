@@ -6,7 +6,6 @@ using Fenreria.TreePattern.Interfaces;
 using Fenreria.Interfaces.RawDataSource.Config;
 using EvsaLix.Configuration;
 using System;
-using Fenreria.Interfaces.RawDataSource.RawData;
 using Fenreria.Interfaces.RawDataSource;
 
 namespace Fenreria.Source.Vimba
@@ -33,7 +32,7 @@ namespace Fenreria.Source.Vimba
         public VimbaEGB(ICoreLogicTrunk trunk)
         {
             _vimbaAPI = trunk.GetInterfaceX(VimbaInterfaces.API.ToString()) as IVimbaAPI;
-            _rds = trunk.GetInterfaceX(RawDataSourceInterfaces.RAWDATASOURCE.ToString()) as IVimbaRawDataSource;
+            _rds = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IVimbaRawDataSource;
             _egbChangeCallbacks = new ServerChangeCollection<IEGBChange>();
 
             // The constructor starts exposure, gain and black level at the minimum of their
@@ -306,8 +305,8 @@ namespace Fenreria.Source.Vimba
             switch (_vimbaAPI.Camera.InterfaceType)
             {
                 case VimbaInterfaceType.Firewire:
-                    return VimbaFeature.FWExposureTimeAbs;
-                case VimbaInterfaceType.GigE:
+                    return VimbaFeature.ExposureTime;
+                case VimbaInterfaceType.Ethernet:
                     return VimbaFeature.ExposureTimeAbs;
                 default:
                     throw new NotImplementedException(

@@ -42,7 +42,7 @@ namespace Fenreria.Source.Vimba
         public override string ToString()
         {
             // Reports binning as automatic whenever BinningX is above 1; BinningY is not checked.
-            var binType = BinningX > 1 ? BinType.Automatic.ToString() : BinType.Off.ToString();
+            var binType = BinningX > 1 ? BinType.Binning.ToString() : BinType.None.ToString();
             return $"{Width},{Height},{OffsetX},{OffsetY},{BinningX},{BinningY},{binType}";
         }
 

@@ -7,7 +7,6 @@ using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
 using System.Collections.Generic;
 using System;
-using Fenreria.Interfaces.RawDataSource.RawData;
 
 namespace Fenreria.Source.Vimba
 {
@@ -30,7 +29,7 @@ namespace Fenreria.Source.Vimba
             _vimbaAPI = _vimbaTrunk.GetInterfaceX(VimbaInterfaces.API.ToString()) as IVimbaAPI;
 
             _frameRateCallbacks = new ServerChangeCollection<IFrameRateChange>();
-            _rds = _vimbaTrunk.GetInterfaceX(RawDataSourceInterfaces.RAWDATASOURCE.ToString()) as IVimbaRawDataSource;
+            _rds = _vimbaTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IVimbaRawDataSource;
 
             // Registering with the raw data source is required; construction fails rather than
             // leaving the frame rate service unable to react to frame format changes.

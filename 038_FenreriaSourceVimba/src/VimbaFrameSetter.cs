@@ -21,9 +21,9 @@ namespace Fenreria.Source.Vimba
             _vimbaTrunk = trunk;
             // The trunk lookups use "as", so a missing or mismatched interface leaves the field
             // null and the first use below throws.
-            _vimbaAPI = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(VimbaInterfaces.VimbaAPIControl.ToString()) as IVimbaAPI;
-            _vimbaFrameAcquisition = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(VimbaInterfaces.VimbaFrameAcquisition.ToString()) as IVimbaFrameAcquisition;
-            _vimbaBinning = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.Binning.ToString()) as IVimbaBinning;
+            _vimbaAPI = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(VimbaInterfaces.API.ToString()) as IVimbaAPI;
+            _vimbaFrameAcquisition = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(VimbaInterfaces.ACQUISITION.ToString()) as IVimbaFrameAcquisition;
+            _vimbaBinning = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BINNING.ToString()) as IVimbaBinning;
             
             //  Synchronize with connected camera on invocation.
             if (_vimbaAPI.VimbaCameraIsOnline)
@@ -153,10 +153,10 @@ namespace Fenreria.Source.Vimba
             switch (pixelFormat)
             {
                 case "Mono10":
-                    encoding = DataEncoding.Mono_10_inMono16;
+                    encoding = DataEncoding.TenBits;
                     break;
                 case "Mono12" :
-                    encoding = DataEncoding.Mono_12_inMono16;
+                    encoding = DataEncoding.TwelveBits;
                     break;
                 default:
                     encoding = default(DataEncoding);

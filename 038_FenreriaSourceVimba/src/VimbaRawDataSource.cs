@@ -39,7 +39,7 @@ namespace Fenreria.Source.Vimba
             base(trunk)
         {
             _vimbaTrunk = trunk;
-            _vimbaAPI = _vimbaTrunk.GetInterfaceX(VimbaInterfaces.VIMBA_API.ToString()) as IVimbaAPI;
+            _vimbaAPI = _vimbaTrunk.GetInterfaceX(VimbaInterfaces.API.ToString()) as IVimbaAPI;
             if (_vimbaAPI == null)
                 throw new ArgumentException("VimbaRawDataSource cannnot get VIMBA_API from core logic trunk");
 
@@ -66,7 +66,7 @@ namespace Fenreria.Source.Vimba
                 _vimbaAPI.VimbaConnect(dsInfo.MachineName);
                 // The frame setter is fetched after VimbaConnect, so it belongs to the camera just
                 // opened.
-                _frameSetter = _vimbaTrunk.GetInterfaceX(VimbaInterfaces.VIMBA_FRAMESETTER.ToString()) as IVimbaFrameSetter;
+                _frameSetter = _vimbaTrunk.GetInterfaceX(VimbaInterfaces.FRAMESETTER.ToString()) as IVimbaFrameSetter;
 
                 _currentDSInfo = dsInfo;
                 IsOnline = _vimbaAPI.VimbaCameraIsOnline;
@@ -103,7 +103,7 @@ namespace Fenreria.Source.Vimba
                     // Takes the second entry in the dictionary's enumeration order, so the order
                     // of the preset list matters here.
                     SetFrameFormatByName(GetSupportedFrameFormats()[1]);
-                    (_vimbaTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IVimbaBitsPerPixel).BitsPerPixel = 10;
+                    (_vimbaTrunk.GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IVimbaBitsPerPixel).BitsPerPixel = 10;
                 }
                 else
                 {
@@ -288,7 +288,7 @@ namespace Fenreria.Source.Vimba
                 _licenses = new char[] { '?', '?', '?', '?', '?', '?', '?', '?' };
                 try
                 {
-                    empty_license = _vimbaAPI.GetVimbaString(VimbaFeature.Empty);
+                    empty_license = _vimbaAPI.GetVimbaString(VimbaFeature.DeviceUserID);
                     // A value shorter than 8 characters makes Substring throw; the catch then
                     // returns the blank license.
                     empty_license = empty_license.Substring(0, 8).ToUpper(); // expecting 8 hex chars
@@ -397,7 +397,7 @@ namespace Fenreria.Source.Vimba
                 {
                     preserveNonLicense = new String(value.SubArray(8, value.Length - 8));
                 }
-                _vimbaAPI.SetVimbaString(VimbaFeature.Empty, sendString + preserveNonLicense);
+                _vimbaAPI.SetVimbaString(VimbaFeature.DeviceUserID, sendString + preserveNonLicense);
             }
         }
 
@@ -562,7 +562,7 @@ namespace Fenreria.Source.Vimba
             {
                 Thread.Sleep(1000); // yes, this takes a while to fully recover.
 
-                var enumerator = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.DSENUMERATOR.ToString()) as IRawDataSourceEnumerator;
+                var enumerator = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.ENUMERATOR.ToString()) as IRawDataSourceEnumerator;
                 var dataSourceList = enumerator.EnumerateDataSources();
                 foreach (var ds in dataSourceList)
                 {

@@ -22,7 +22,7 @@ public class VimbaRawDataSourceEnumerator : SingletonRefObject, IRawDataSourceEn
 
     public VimbaRawDataSourceEnumerator(ICoreLogicTrunk trunk)
     {
-        _vimbaAPI = trunk.GetInterfaceX(VimbaInterfaces.VIMBA_API.ToString()) as IVimbaAPI;
+        _vimbaAPI = trunk.GetInterfaceX(VimbaInterfaces.API.ToString()) as IVimbaAPI;
         _logger = trunk.GetInterfaceX("IAppLogger") as IAppLogger;
     }
 

@@ -20,7 +20,7 @@ namespace Fenreria.Source.Vimba
             _binningX = binningX;
             _binningY = binningY;
             // Any horizontal binning above 1 is labelled 2X.
-            _binType = binningX > 1 ? BinType.Binned_2X : BinType.Standard;
+            _binType = binningX > 1 ? BinType.Binning : BinType.None;
 
             // e.g. FrameIntSize 1000 gives 4000 bytes; with a payload of 4096, 96 bytes are left
             // as extra buffer.

@@ -35,10 +35,10 @@ namespace Fenreria.Source.Vimba
 
         public bool TriggerIn
         {
-            get => TriggerMode == VimbaTriggerMode.On;
+            get => TriggerMode == VimbaTriggerMode.TriggerIn;
             set
             {
-                var mode = value == true ? VimbaTriggerMode.On : VimbaTriggerMode.Off;
+                var mode = value == true ? VimbaTriggerMode.TriggerIn : VimbaTriggerMode.None;
                 if (TriggerMode == mode) return;
 
                 TriggerMode = mode;
@@ -63,7 +63,7 @@ namespace Fenreria.Source.Vimba
         /// </summary>
         public TriggerPolarity TriggerInPolarity
         {
-            get => TriggerPolarity.RisingEdge;
+            get => TriggerPolarity.Positive;
             set
             {
                 
@@ -156,9 +156,9 @@ namespace Fenreria.Source.Vimba
             // reads as Off.
             get
             {
-                return (_vimbaAPI.GetVimbaEnum(VimbaFeature.TriggerMode) == VimbaTriggerMode.On.ToString() &&
+                return (_vimbaAPI.GetVimbaEnum(VimbaFeature.TriggerMode) == "On" &&
                         _vimbaAPI.GetVimbaEnum(VimbaFeature.TriggerSource) == VimbaTriggerSource.Line2.ToString()) ?
-                    VimbaTriggerMode.On : VimbaTriggerMode.Off;
+                    VimbaTriggerMode.TriggerIn : VimbaTriggerMode.None;
             }
             set
             {
@@ -168,9 +168,9 @@ namespace Fenreria.Source.Vimba
                 if (TriggerMode == value)
                     return;
 
-                if (value == VimbaTriggerMode.Off)
+                if (value == VimbaTriggerMode.None)
                 {
-                    _vimbaAPI.SetVimbaEnum(VimbaFeature.TriggerMode, VimbaTriggerMode.Off.ToString());         // Source: Freerun, Line1, Line2, Software
+                    _vimbaAPI.SetVimbaEnum(VimbaFeature.TriggerMode, "Off");         // Source: Freerun, Line1, Line2, Software
                     _vimbaAPI.SetVimbaEnum(VimbaFeature.TriggerSource, VimbaTriggerSource.Freerun.ToString());
                 }
                 else
@@ -180,7 +180,7 @@ namespace Fenreria.Source.Vimba
                     switch (_vimbaAPI.Camera.InterfaceType)
                     {
                         case VimbaInterfaceType.Ethernet:
-                            _vimbaAPI.SetVimbaEnum(VimbaFeature.TriggerMode, VimbaTriggerMode.On.ToString());
+                            _vimbaAPI.SetVimbaEnum(VimbaFeature.TriggerMode, "On");
                             _vimbaAPI.SetVimbaEnum(VimbaFeature.TriggerSource, VimbaTriggerSource.Line2.ToString());
                             break;
                         default:
