@@ -64,7 +64,8 @@ namespace Fenreria.Source.PGR2
                 if (interfaceX == RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ||
                     interfaceX == RawDataSourceInterfaces.RawDataSource.ToString() ||
                     interfaceX == RawDataSourceInterfaces.IRawDataSource.ToString() ||
-                    interfaceX == RawDataSourceInterfaces.RawCapture.ToString())
+                    interfaceX == RawDataSourceInterfaces.RawCapture.ToString() ||
+                    interfaceX == RawDataSourceInterfaces.RAW_CAPTURE.ToString())
                 {
                     // One instance serves all three keys, so loader, source and geometry share one
                     // state. Requesting any of the keys registers all of them.
@@ -74,6 +75,7 @@ namespace Fenreria.Source.PGR2
                     AddInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString(), rawDataSource);
                     AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), rawDataSource);
                     AddInterfaceX(RawDataSourceInterfaces.RawCapture.ToString(), rawDataSource);
+                    AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rawDataSource);
                 }
 
                 if (interfaceX == RawDataSourceInterfaces.BINNING.ToString())

@@ -103,6 +103,7 @@ namespace Fenreria.Source.Pyrocam.III
       AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), rawDataSource);
       AddInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString(), rawDataSource);
       AddInterfaceX(RawDataSourceInterfaces.RawCapture.ToString(), rawDataSource);
+      AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rawDataSource);
     }
 
     /// <summary>

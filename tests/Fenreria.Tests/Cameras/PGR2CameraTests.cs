@@ -54,7 +54,7 @@ namespace Fenreria.Tests.Cameras
             ((IBitsPerPixel)_trunk.GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString())).BitsPerPixel = 8;
             Assert.True(source.SetROIFormat(new ROIFormat(200, 100, 40, 20, 1)));
             var frame = CameraFrames.Allocate(source.CurrentFrameFormat);
-            var capture = (IRawCapture)_trunk.GetInterfaceX(RawDataSourceInterfaces.RawCapture.ToString());
+            var capture = (IRawCapture)_trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString());
             capture.Start();
             var read = capture.Read(ref frame);
             capture.Stop();

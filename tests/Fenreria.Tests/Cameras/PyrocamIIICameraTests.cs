@@ -52,7 +52,7 @@ namespace Fenreria.Tests.Cameras
             Assert.Equal(("PyrocamIII", "3105", "Fenreria.Source.Pyrocam.III.dll"), (camera.ModelNumber, camera.SerialNumber, camera.FileName));
 
             var source = Connect("3105");
-            var frame = ReadFrame((IRawCapture)_trunk.GetInterfaceX(RawDataSourceInterfaces.RawCapture.ToString()), source.CurrentFrameFormat);
+            var frame = ReadFrame((IRawCapture)_trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString()), source.CurrentFrameFormat);
 
             Assert.Equal((124, 124, 14), (frame.Width, frame.Height, frame.BitsPerPixel));
             // The camera's ramp of 16 bit pixels: each its column plus the frame's number.
