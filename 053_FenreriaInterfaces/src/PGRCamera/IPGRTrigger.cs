@@ -11,4 +11,10 @@ public interface IPGRTrigger : ITrigger, IPersistent, ISupportServerChange
 {
     bool PreTrigger { get; set; }
     bool PhotodiodeAccessory { get; set; }
+
+    /// <summary>
+    /// Whether the camera is an FX, whose trigger is set up through its own setup word (the PGR
+    /// cameras' trigger panel, 107, reads it).
+    /// </summary>
+    bool IsFX { get; }
 }
