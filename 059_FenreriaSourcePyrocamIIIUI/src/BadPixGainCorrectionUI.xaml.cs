@@ -38,8 +38,8 @@ namespace Fenreria.Source.Pyrocam.III.UI
 
             // The trunk must expose IRawDataSource as an ICoreLogicTrunk; the cast throws
             // InvalidCastException otherwise.
-            var rawDataSource = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString());
-            _pyrocamIIIRawDataSource = rawDataSource.GetInterfaceX(RawDataSourceInterfaces.IPyrocamIIIRawDataSource.ToString()) as IPyrocamIIIRawDataSource;
+            var rawDataSource = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+            _pyrocamIIIRawDataSource = rawDataSource.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPyrocamIIIRawDataSource;
             if (_pyrocamIIIRawDataSource == null)
             {
                 throw new NullReferenceException("PyrocamIIITriggerMethodUI::PyrocamIIITriggerMethodUI() - IPyrocamIIIRawDataSource is null");
@@ -147,7 +147,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
         }
         #endregion
 
-        public string VisibilityPersistenceString => PyrocamIIIPrivileges.PyrocamIIIBadPixGainCorrectionUI.ToString();
+        public string VisibilityPersistenceString => PyrocamIIIPrivileges.BADPIXEL_GAIN_CORRECTION_PRIVILEGE.ToString();
 
         /// <summary>
         /// Blocks the calling thread up to 10 s per event, 30 s at worst; a timeout is ignored, so

@@ -8,7 +8,6 @@ using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.Pyrocam.III;
 using Fenreria.Interfaces.RawDataSource;
-using Fenreria.Interfaces.SpatialSettings;
 using Fenreria.Shared;
 using Fenreria.Shared.UI;
 using Fenreria.TreePattern.Interfaces;
@@ -46,9 +45,9 @@ namespace Fenreria.Source.Pyrocam.III.UI
 
             // Resolved with "as", so _consumer may be null and the error handlers below would then
             // throw.
-            _consumer = _pyrocamIIICoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+            _consumer = _pyrocamIIICoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
-            _pyrocamIIIRawDataSource = _pyrocamIIICoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.IPyrocamIIIRawDataSource.ToString()) as IPyrocamIIIRawDataSource;
+            _pyrocamIIIRawDataSource = _pyrocamIIICoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPyrocamIIIRawDataSource;
             if (_pyrocamIIIRawDataSource == null)
             {
                 throw new NullReferenceException("PyrocamIIITriggerMethodUI::PyrocamIIITriggerMethodUI() - IPyrocamIIIRawDataSource is null");
@@ -77,6 +76,6 @@ namespace Fenreria.Source.Pyrocam.III.UI
         }
         #endregion
 
-        public string VisibilityPersistenceString => PyrocamIIIPrivileges.PyrocamIIICameraInfoUI.ToString();
+        public string VisibilityPersistenceString => PyrocamIIIPrivileges.CAMERAINFO_PRIVILEGE.ToString();
     }
 }

@@ -11,7 +11,6 @@ using Fenreria.Interfaces.Pyrocam.III;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
-using Fenreria.Interfaces.SpatialSettings;
 using Fenreria.Shared;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.Shared.UI;
@@ -42,9 +41,9 @@ namespace Fenreria.Source.Pyrocam.III.UI
 
             // The trunk must expose IRawDataSource as an ICoreLogicTrunk; the cast throws
             // InvalidCastException otherwise.
-            _pyrocamIIICoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString());
+            _pyrocamIIICoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
-            _consumer = _pyrocamIIICoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+            _consumer = _pyrocamIIICoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             _lensRouter.LensChange += _lensRouter_LensChanged;
             _pyrocamIIICoreLogicTrunk.AddCallback(_lensRouter);
@@ -168,7 +167,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
         }
 
         #region IVisibilityPersistence
-        public string VisibilityPersistenceString => PyrocamIIIPrivileges.PyrocamIIICaptureUI.ToString();
+        public string VisibilityPersistenceString => PyrocamIIIPrivileges.CAPTURE_PRIVILEGE.ToString();
 
         /// <summary>
         /// Up to 10 s per event, 20 s at worst; timeouts are not reported.
@@ -190,7 +189,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
                 // Pyrocam III source as IRawDataSource.
                 if (_rawDataSource == null)
                 {
-                    _rawDataSource = _pyrocamIIICoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.IPyrocamIIIRawDataSource.ToString()) as IRawDataSource;
+                    _rawDataSource = _pyrocamIIICoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
                     if (_rawDataSource == null)
                     {
                         throw new InvalidOperationException("Can't get the rawDataSource");

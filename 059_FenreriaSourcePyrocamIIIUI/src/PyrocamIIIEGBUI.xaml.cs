@@ -3,7 +3,6 @@
 using Fenreria.Interfaces.Pyrocam.III;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.DataServer;
-using Fenreria.Interfaces.Images;
 using System;
 using System.Threading;
 using System.Windows;
@@ -11,12 +10,7 @@ using System.Windows.Controls;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.Interfaces;
-using Fenreria.Interfaces.Messaging;
-using Fenreria.Interfaces.OperationalState;
 using Fenreria.Shared;
-using Fenreria.Interfaces.Exceptions;
-using Fenreria.UI.Utility;
-using Fenreria.Interfaces.Interfaces.RawDataSource;
 using DevComponents.WpfRibbon;
 
 #endregion using
@@ -43,11 +37,11 @@ namespace Fenreria.Source.Pyrocam.III.UI
 
 			InitializeComponent();
 
-			_pyrocamIIICoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.Pyrocam3.ToString());
+			_pyrocamIIICoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             // The consumer is resolved through the trunk, so it is null if the trunk lacks a
             // consumer interface; every error path below calls into it.
             _consumer = ((ISupportGetInterfaceX)_pyrocamIIICoreLogicTrunk)
-                .GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.ConsumerInterface.ToString()) as IConsumer;
+                .GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
 			// Handlers are attached before the Init calls, so the initial Value assignments raise
 			// ValueChanged; _constructing and the FiredByServer flags keep those from being
@@ -333,7 +327,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
 				spinEditGain.Maximum = (decimal)(Math.Round(max, 2));
 
 				// Exposure is editable only in automatic trigger mode.
-				bool b = triggerMethod == PyrocamConsoleStructTriggerMethod.Auto;
+				bool b = triggerMethod == PyrocamConsoleStructTriggerMethod.PULSE;
 
 				exposureSlider.IsEnabled = b;
 				spinEditExposure.IsEnabled = b;
@@ -343,7 +337,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
 			_triggerMethodEvent.Set();
 		}
 
-		public string VisibilityPersistenceString => PyrocamIIIPrivileges.EGB.ToString();
+		public string VisibilityPersistenceString => PyrocamIIIPrivileges.EGB_PRIVILEGE.ToString();
 
 		/// <summary>
 		/// Each wait is capped at 10 seconds and the result is ignored, so initialization continues
@@ -370,7 +364,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
 					return _egb;
 				}
 
-				_egb = ((ISupportGetInterfaceX)_pyrocamIIICoreLogicTrunk).GetInterfaceX(RawDataSourceInterfaces.ExtendedGainBooster.ToString()) as IEGB;
+				_egb = ((ISupportGetInterfaceX)_pyrocamIIICoreLogicTrunk).GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
 				if (_egb == null)
 				{
 					throw new InvalidOperationException("Unable to find the EGB object");

@@ -35,7 +35,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
         readonly ManualResetEvent _lockinEvent;
         readonly ManualResetEvent _lockinPeriodEvent;
 
-        public String VisibilityPersistenceString { get { return PyrocamIIIPrivileges.TriggerMethod.ToString(); } }
+        public String VisibilityPersistenceString { get { return PyrocamIIIPrivileges.TRIGGERMETHOD_PRIVILEGE.ToString(); } }
 
         public PyrocamIIITriggerMethodUI(ISupportGetInterfaceX trunk)
         {
@@ -53,10 +53,10 @@ namespace Fenreria.Source.Pyrocam.III.UI
             Properties.Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
             InitializeComponent();
 
-            var coreLogicTrunk = (ICoreLogicTrunk) trunk.GetInterfaceX(RawDataSourceInterfaces.IPyrocamIIIX.ToString());
-            _consumer = coreLogicTrunk.GetInterfaceX(DataSourceInterfaces.IConsumerX.ToString()) as IConsumer;
+            var coreLogicTrunk = (ICoreLogicTrunk) trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+            _consumer = coreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
-            _pyrocamIIIRawDataSource = coreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.IPyrocamIIIRawDataSourceX.ToString()) as IPyrocamIIIRawDataSource;
+            _pyrocamIIIRawDataSource = coreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPyrocamIIIRawDataSource;
 
             // The panel cannot work without the raw data source, so construction fails here
             // instead of at the first click.
@@ -130,14 +130,14 @@ namespace Fenreria.Source.Pyrocam.III.UI
                 // Pulsed is sent here. The chopped check below then returns, so only one method is
                 // written per click.
                 if (header == Properties.Resources.pulsed)
-                    _pyrocamIIIRawDataSource.TriggerMethod = PyrocamConsoleStructTriggerMethod.PyrocamWaitingForPulseTrigger;
+                    _pyrocamIIIRawDataSource.TriggerMethod = PyrocamConsoleStructTriggerMethod.PULSE;
 
                 if (header != Properties.Resources.chopped) return;
 
                 // The whole bar stays disabled until ChopSyncChanged reports that the chopper has
                 // synchronised.
                 IsEnabled = false;
-                _pyrocamIIIRawDataSource.TriggerMethod = PyrocamConsoleStructTriggerMethod.PyrocamWaitingForChopping;
+                _pyrocamIIIRawDataSource.TriggerMethod = PyrocamConsoleStructTriggerMethod.CHOP;
             }
             catch (Exception ex)
             {
@@ -173,13 +173,13 @@ namespace Fenreria.Source.Pyrocam.III.UI
                 // but the event is still set.
                 switch (triggerMethod)
                 {
-                    case PyrocamConsoleStructTriggerMethod.PyrocamWaitingForPulseTrigger:
+                    case PyrocamConsoleStructTriggerMethod.PULSE:
                         btnTriggerMethod.Header = Properties.Resources.pulsed;
                         (this.btnTriggerMethod.Image as System.Windows.Controls.Image).Source = (this.FindResource("Pulsed") as System.Windows.Controls.Image).Source;
                         PulsedPanel.Visibility = System.Windows.Visibility.Visible;
                         ChoppedPanel.Visibility = System.Windows.Visibility.Collapsed;
                         break;
-                    case PyrocamConsoleStructTriggerMethod.PyrocamWaitingForChopping:
+                    case PyrocamConsoleStructTriggerMethod.CHOP:
                         btnTriggerMethod.Header = Properties.Resources.chopped;
                         (this.btnTriggerMethod.Image as System.Windows.Controls.Image).Source = (this.FindResource("Chopped") as System.Windows.Controls.Image).Source;
                         PulsedPanel.Visibility = System.Windows.Visibility.Collapsed;
@@ -203,7 +203,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
             {
                 // Headers are the literal XAML strings, not resources. Any header other than "24
                 // Hz" selects 48 Hz.
-                _pyrocamIIIRawDataSource.ChopRate = ((header == "24 Hz") ? PyrocamConsoleStructChopRate.PyrocamChopRate24Hz : PyrocamConsoleStructChopRate.PyrocamChopRate48Hz);
+                _pyrocamIIIRawDataSource.ChopRate = ((header == "24 Hz") ? PyrocamConsoleStructChopRate.CHOPRATE_24 : PyrocamConsoleStructChopRate.CHOPRATE_48);
             }
             catch (Exception ex)
             {
@@ -234,10 +234,10 @@ namespace Fenreria.Source.Pyrocam.III.UI
                 _bChopRateFiredFromServer = true;
                 switch (chopRate)
                 {
-                    case PyrocamConsoleStructChopRate.PyrocamChopRate24Hz:
+                    case PyrocamConsoleStructChopRate.CHOPRATE_24:
                         btnChopRate.Header = "24 Hz";
                         break;
-                    case PyrocamConsoleStructChopRate.PyrocamChopRate48Hz:
+                    case PyrocamConsoleStructChopRate.CHOPRATE_48:
                         btnChopRate.Header = "48 Hz";
                         break;
                 }

@@ -24,7 +24,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
         public PyrocamIIIUI(ICoreLogicTrunk trunk) : base(trunk)
         {
             // Add a message router incase the camera is started/stopped by an outside source
-            var dataSourceManager = trunk.GetInterfaceX(DataSourceInterfaces.IDataSourceHandlerX.ToString()) as ISourceStartStop;
+            var dataSourceManager = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             if (_router != null)
                 dataSourceManager.RemoveCallback(_router);
             // The refresh queues UpdateStatus at once. It only affects panels already in _panels,
@@ -34,7 +34,9 @@ namespace Fenreria.Source.Pyrocam.III.UI
             dataSourceManager.AddCallback(_router);
             dataSourceManager.EventRefresh(_router);
 
-            _pyrocamIIICoreLogicTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.IPyrocamIIIX.ToString()) as ICoreLogicTrunk;
+            _pyrocamIIICoreLogicTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            // The panels take the data source's consumer (their error handler) from the camera's trunk.
+            _pyrocamIIICoreLogicTrunk?.AddInterfaceX(DataSourceInterfaces.CONSUMER.ToString(), trunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()));
 
             _panels = new List<UIElement>();
         }

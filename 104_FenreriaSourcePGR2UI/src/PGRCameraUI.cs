@@ -45,7 +45,7 @@ namespace Fenreria.Source.PGR2.UI
         {
             var g = Guid.NewGuid();
             _uniqueKey = g.ToString();
-            var sssc = trunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.IDataSourceStartStop.ToString())
+            var sssc = trunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.START_STOP_SOURCE.ToString())
                 as ISourceStartStop;
             // Always false here, because nothing assigns _router before this point in the
             // constructor.
@@ -58,11 +58,11 @@ namespace Fenreria.Source.PGR2.UI
             // enabled state instead of waiting for the next start or stop.
             sssc.EventRefresh(_router);
 
-            _pgrCoreLogicTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.IRawSource.ToString()) as ICoreLogicTrunk;
+            _pgrCoreLogicTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
             // Registers the data source consumer on the raw source trunk; the panels get their
             // error handler from that trunk, so this must come before any panel is built.
-            _pgrCoreLogicTrunk.AddInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.IConsumer.ToString(),
-                trunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.IConsumer.ToString()));
+            _pgrCoreLogicTrunk.AddInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.CONSUMER.ToString(),
+                trunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.CONSUMER.ToString()));
 
             _panels = new List<UIElement>();
 
@@ -86,7 +86,7 @@ namespace Fenreria.Source.PGR2.UI
 
                 // Switches on software bad pixel correction and marks it current on every read,
                 // not only the first.
-                var swc = (ISWBadPixelCorrection)CoreLogicTrunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.IBadPixelSW.ToString());
+                var swc = (ISWBadPixelCorrection)CoreLogicTrunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.BAD_PIXEL_CORRECTION.ToString());
                 swc.SWBadPixCorrect = true;
                 swc.IsCurrent = true;
 
@@ -102,24 +102,24 @@ namespace Fenreria.Source.PGR2.UI
                     // the UI accordingly. Depending on
                     // the model of camera.
                     var privileges =
-                        _pgrCoreLogicTrunk.GetInterfaceX(PrivilegeInterfaces.IPrivilege.ToString()) as IPrivilege;
+                        _pgrCoreLogicTrunk.GetInterfaceX(PrivilegeInterfaces.IPRIVILEGE.ToString()) as IPrivilege;
                     // If no privilege interface exists, the trigger list keeps whatever items
                     // PGRTriggerUI put in it; if it does exist, only the enabled modes are listed.
                     if (privileges != null)
                     {
                         triggerUI._cameraTriggerSelection.Items.Clear();
 
-                        if (privileges.GetEnabled(PGRTriggerPrivileges.None.ToString()))
+                        if (privileges.GetEnabled(PGRTriggerPrivileges.TRIGGERNONE_PRIVILEGE.ToString()))
                         {
                             triggerUI._cameraTriggerSelection.Items.Add("None");
                         }
 
-                        if (privileges.GetEnabled(PGRTriggerPrivileges.TriggerIn.ToString()))
+                        if (privileges.GetEnabled(PGRTriggerPrivileges.TRIGGERIN_PRIVILEGE.ToString()))
                         {
                             triggerUI._cameraTriggerSelection.Items.Add("Trigger In");
                         }
 
-                        if (privileges.GetEnabled(PGRTriggerPrivileges.StrobeOut.ToString()))
+                        if (privileges.GetEnabled(PGRTriggerPrivileges.STROBEOUT_PRIVILEGE.ToString()))
                         {
                             triggerUI._cameraTriggerSelection.Items.Add("Strobe Out");
                         }

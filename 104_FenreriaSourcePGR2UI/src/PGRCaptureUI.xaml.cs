@@ -48,10 +48,10 @@ namespace Fenreria.Source.PGR2.UI
 
             _pgrCoreLogicTrunk =
                 (ICoreLogicTrunk)
-                    trunk.GetInterfaceX(RawDataSourceInterfaces.IRawSource.ToString());
+                    trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             _consumer =
                 _pgrCoreLogicTrunk.GetInterfaceX(
-                    Fenreria.Interfaces.DataSource.DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+                    Fenreria.Interfaces.DataSource.DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             _lensRouter.LensChange += LensChanged;
             _pgrCoreLogicTrunk.AddCallback(_lensRouter);
             _gammaRouter.GammaChange += GammaChanged;
@@ -188,7 +188,7 @@ namespace Fenreria.Source.PGR2.UI
 
         public string VisibilityPersistenceString
         {
-            get { return PGRPrivileges.CaptureUI.ToString(); }
+            get { return PGRPrivileges.CAPTURE_PRIVILEGE.ToString(); }
         }
 
         #endregion

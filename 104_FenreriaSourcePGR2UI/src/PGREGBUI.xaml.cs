@@ -50,10 +50,10 @@ namespace Fenreria.Source.PGR2.UI
             InitializeComponent();
 
             _pgrTrunk =
-                (ICoreLogicTrunk) dsTrunk.GetInterfaceX(RawDataSourceInterfaces.IRawSource.ToString());
+                (ICoreLogicTrunk) dsTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             if (_pgrTrunk == null)
                 throw new InvalidOperationException("No Raw Data Source Trunk found");
-            _consumer = _pgrTrunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+            _consumer = _pgrTrunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             // define event handlers
             spinEditExposure.ValueChanged += Control_ExposureChanged;
             spinEditGain.ValueChanged += Control_GainChanged;
@@ -355,7 +355,7 @@ namespace Fenreria.Source.PGR2.UI
 
         public string VisibilityPersistenceString
         {
-            get { return PGRPrivileges.EGBUI.ToString(); }
+            get { return PGRPrivileges.EGB_PRIVILEGE.ToString(); }
         }
 
         #endregion
@@ -380,7 +380,7 @@ namespace Fenreria.Source.PGR2.UI
             {
                 if (_egb != null) return _egb;
 
-                _egb = _pgrTrunk.GetInterfaceX(RawDataSourceInterfaces.IBlemishSW.ToString()) as IEGB;
+                _egb = _pgrTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
 
                 if (_egb == null)
                     throw new InvalidOperationException("Unable to find the EGB object");

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 
+using Fenreria.Interfaces;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.PGRCamera;
 using Fenreria.Shared;
@@ -47,7 +48,7 @@ namespace Fenreria.Source.PGR2.UI
 
         public string VisibilityPersistenceString
         {
-            get { return PGRPrivileges.InfoUI.ToString(); }
+            get { return PGRPrivileges.INFO_PRIVILEGE.ToString(); }
         }
 
         #endregion

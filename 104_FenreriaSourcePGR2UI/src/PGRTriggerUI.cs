@@ -52,9 +52,9 @@ namespace Fenreria.Source.PGR2.UI
 
             // Get our trunk.
             var sgi = trunk;
-            _pgrCoreLogicTrunk = (ICoreLogicTrunk)(sgi.GetInterfaceX(RawDataSourceInterfaces.PGRCoreLogic.ToString()));
+            _pgrCoreLogicTrunk = (ICoreLogicTrunk)(sgi.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()));
 
-            _consumer = _pgrCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.DataServerConsumer.ToString()) as IConsumer;
+            _consumer = _pgrCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             // Attached in code rather than in XAML, so selection events raised while the component
             // initializes are not handled.
@@ -135,7 +135,7 @@ namespace Fenreria.Source.PGR2.UI
             {
                 // The interface is fetched again here rather than through the cached Trigger
                 // property.
-                var trig = _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.PGRTrigger.ToString()) as IPGRTrigger;
+                var trig = _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPGRTrigger;
                 if (trig == null)
                 {
                     throw new InvalidOperationException("Need to get the trigger here");
@@ -247,7 +247,7 @@ namespace Fenreria.Source.PGR2.UI
 
                       // Index 0 is rising and 1 is falling, which matches the item order in the
                       // XAML and the handler that writes polarity back.
-                      _polaritySelection.SelectedIndex = polarity == TriggerPolarity.rising ? 0 : 1;
+                      _polaritySelection.SelectedIndex = polarity == TriggerPolarity.Positive ? 0 : 1;
 
                       // set pretrigger checkmark
                       _preTrigger.IsChecked = preTrigger;
@@ -287,7 +287,7 @@ namespace Fenreria.Source.PGR2.UI
             {
                 // Index 0 maps to rising and any other index to falling.
                 Trigger.TriggerInPolarity = _polaritySelection.SelectedIndex == 0
-                  ? TriggerPolarity.rising : TriggerPolarity.falling;
+                  ? TriggerPolarity.Positive : TriggerPolarity.Negative;
             }
             catch (Exception e)
             {
@@ -368,7 +368,7 @@ namespace Fenreria.Source.PGR2.UI
         /// <returns>The persistence specifiers.</returns>
         public string VisibilityPersistenceString
         {
-            get{return PGRPrivileges.SourceTrigger.ToString(); }
+            get{return PGRPrivileges.TRIGGER_RIBBONBAR_PRIVILEGE.ToString(); }
         }
 
         /// <summary>
@@ -427,7 +427,7 @@ namespace Fenreria.Source.PGR2.UI
 
                 // Only a successful lookup is cached. A failed lookup throws and is tried again on
                 // the next access.
-                _trigger = _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.PGRTrigger.ToString()) as IPGRTrigger;
+                _trigger = _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPGRTrigger;
 
                 if (_trigger == null)
                 {

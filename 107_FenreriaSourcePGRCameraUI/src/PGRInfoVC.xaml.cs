@@ -34,7 +34,7 @@ namespace Fenreria.Source.PGRCamera.UI
                 throw new ArgumentException("Valid trunk object required to create SPInfoVC");
             }
 
-            var consumer = trunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+            var consumer = trunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             this.Visibility = Visibility.Visible;
 
@@ -56,7 +56,7 @@ namespace Fenreria.Source.PGRCamera.UI
             {
                 // The key under which this panel's shown or hidden state is persisted; it must
                 // stay distinct from the trigger panel's key.
-                return PGRPrivileges.InfoBucket.ToString();
+                return PGRPrivileges.INFO_PRIVILEGE.ToString();
             }
         }
     }

@@ -51,9 +51,9 @@ namespace Fenreria.Source.PGRCamera.UI
         {
             this.InitializeComponent();
 
-            this._pgrCoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.PGR.ToString());
+            this._pgrCoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             this._consumer = this._pgrCoreLogicTrunk.GetInterfaceX(
-                DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+                DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             this._cameraTriggerSelection.SelectionChanged += this.TriggerSelectionChanged;
 
             // If the camera cannot be queried, the error is reported and construction continues;
@@ -323,7 +323,7 @@ namespace Fenreria.Source.PGRCamera.UI
         {
             get
             {
-                return PGRPrivileges.TriggerBucket.ToString();
+                return PGRPrivileges.TRIGGER_RIBBONBAR_PRIVILEGE.ToString();
             }
         }
 
@@ -352,7 +352,7 @@ namespace Fenreria.Source.PGRCamera.UI
                 }
 
                 this._trigger =
-                    this._pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.PGRTrigger.ToString()) as IPGRTrigger;
+                    this._pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPGRTrigger;
                 if (this._trigger == null)
                 {
                      throw new InvalidOperationException("Need to find the trigger in the trunk");

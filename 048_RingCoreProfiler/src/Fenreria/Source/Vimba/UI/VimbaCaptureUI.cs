@@ -36,7 +36,7 @@ namespace Fenreria.Source.Vimba.UI
 
         #region IVisibilityPersistence Members
 
-        public string VisibilityPersistenceString => VimbaVisibility.CaptureUI.ToString();
+        public string VisibilityPersistenceString => VimbaVisibility.CAPTURE.ToString();
 
         #endregion
 
@@ -59,7 +59,7 @@ namespace Fenreria.Source.Vimba.UI
             // null.
             _rawDataSourceBase = ((ISupportGetInterfaceX)trunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as RawDataSourceBase ?? throw new System.ArgumentNullException("VimbaCLT missing RawDataSourceBase");
 
-            _consumer = ((ISupportGetInterfaceX)trunk).GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+            _consumer = ((ISupportGetInterfaceX)trunk).GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             _lensRouter.LensChange += LensChange;
             _rawDataSourceBase.AddCallback(_lensRouter);

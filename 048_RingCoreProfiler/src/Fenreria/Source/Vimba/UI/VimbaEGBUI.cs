@@ -40,7 +40,7 @@ namespace Fenreria.Source.Vimba.UI
             _vimbaCoreLogicTrunk = vimbaCoreLogicTrunk ??
                                    throw new System.InvalidOperationException("vimbaCoreLogicTrunk");
 
-            _consumer = _vimbaCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+            _consumer = _vimbaCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             if (_consumer == null)
             {
@@ -367,7 +367,7 @@ namespace Fenreria.Source.Vimba.UI
 
         #region IVisibilityPersistence Members
 
-        public string VisibilityPersistenceString => PleoraPrivileges.EGBUI.ToString();
+        public string VisibilityPersistenceString => PleoraPrivileges.EGB.ToString();
 
         #endregion
     }

@@ -15,7 +15,7 @@ namespace Fenreria.Source.Vimba.UI
     {
         #region IVisibilityPersistence Members
 
-        public string VisibilityPersistenceString => PleoraPrivileges.InfoUI.ToString();
+        public string VisibilityPersistenceString => PleoraPrivileges.INFORMATION.ToString();
 
         #endregion
 

@@ -44,7 +44,7 @@ namespace Fenreria.Source.Vimba.UI
             DataContext = this;
 
             _trigger = (((ISupportGetInterfaceX)vimbaCoreLogicTrunk)
-                .GetInterfaceX(RawDataSourceInterfaces.Trigger.ToString()) as IVimbaTrigger);
+                .GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IVimbaTrigger);
 
             if (_trigger == null)
                 throw new
@@ -105,7 +105,7 @@ namespace Fenreria.Source.Vimba.UI
 
         #region IVisibilityPersistence Members
 
-        public string VisibilityPersistenceString => VimbaVisibility.TriggerUI.ToString();
+        public string VisibilityPersistenceString => VimbaVisibility.TRIGGER.ToString();
 
         #endregion
 
