@@ -244,7 +244,7 @@ namespace Fenreria.DataServer
                     }
 
                     result.AddInterfaceX("IAppLoggerFactory", LoggerFactory);
-                    result.AddInterfaceX(Fenreria.Interfaces.Applications.ApplicationInterfaces.ApplicationInfo.ToString(), new RemotableApplicationInfo(EvsaLixApplication.FindApplicationInfo()));
+                    result.AddInterfaceX(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString(), new RemotableApplicationInfo(EvsaLixApplication.FindApplicationInfo()));
                     result.AddInterfaceX(RawDataSourceInterfaces.EGB_SERVER.ToString(), new EGBServer());
                     break;
                 }

@@ -272,7 +272,7 @@ namespace Fenreria.Report.UI
       // Get the ReportCoreLogicTrunk.
       _applicationInfo =
         reportCoreLogicTrunk.GetInterface<EvsaLix.Application.IApplicationInfo>(
-          ApplicationInterfaces.ApplicationInfo.ToString());
+          ApplicationInterfaces.APPLICATION_INFO.ToString());
 
       // Get the report settings.
       _reportSettings = reportCoreLogicTrunk.GetInterfaceX(ReportInterfaces.ReportSettings.ToString()) as IReportSettings;
@@ -390,7 +390,7 @@ namespace Fenreria.Report.UI
         throw new InvalidOperationException("ReportsRibbonBar was unable to get the FrameComputerManager from the DataSourceTrunk");
 
       // Get the frame buffer manager.
-      _frameBuffer = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString()) as IFrameBuffer;
+      _frameBuffer = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as IFrameBuffer;
       if (_frameBuffer == null)
         throw new InvalidOperationException("ReportsRibbonBar was unable to get the FrameBuffer from the DataSourceTrunk");
 
@@ -2611,7 +2611,7 @@ namespace Fenreria.Report.UI
 
       // Saving and printing are disabled while the source runs. Frame serve events are also
       // ignored during that time.
-      _dsRunning = source.Status == DataSourceStatus.Started;
+      _dsRunning = source.Status == DataSourceStatus.Running;
 
       // Invoke a task.
       UserInterfaceTask.OnMain.Invoke(async () =>

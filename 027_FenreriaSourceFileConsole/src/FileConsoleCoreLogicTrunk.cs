@@ -125,7 +125,7 @@ namespace Fenreria.Source.FileConsole
 				if (true != _interfaceDict.ContainsKey(PersisterInterfaces.SETTINGS_HELPER.ToString()))
 				{
                     //IApplicationInfo
-					var appInfo = GetInterfaceX(ApplicationInterfaces.ApplicationInfo.ToString()) as EvsaLix.Application.IApplicationInfo;
+					var appInfo = GetInterfaceX(ApplicationInterfaces.APPLICATION_INFO.ToString()) as EvsaLix.Application.IApplicationInfo;
 
 					// Reading the application info goes back through GetInterfaceX; the settings
 					// helper is rooted in the user settings directory, and appInfo must not be

@@ -144,11 +144,11 @@ namespace Fenreria.DataSource
         {
             var state = new PersistentStateDictionary();
 
-            var waveLengthKey = BloomingCorrectionEnablerStateNames.WaveLength.ToString();
+            var waveLengthKey = BloomingCorrectionEnablerStateNames.WAVELENGTH.ToString();
 
             state[waveLengthKey] = WaveLength;
 
-            var enabledKey = BloomingCorrectionEnablerStateNames.Enabled.ToString();
+            var enabledKey = BloomingCorrectionEnablerStateNames.ENABLED.ToString();
 
             state[enabledKey] = Enabled;
 
@@ -164,12 +164,12 @@ namespace Fenreria.DataSource
             if (state == null)
                 return;
 
-            var waveLengthKey = BloomingCorrectionEnablerStateNames.WaveLength.ToString();
+            var waveLengthKey = BloomingCorrectionEnablerStateNames.WAVELENGTH.ToString();
 
             if (state.ContainsKey(waveLengthKey))
                 WaveLength = (int)state[waveLengthKey];
 
-            var enabledKey = BloomingCorrectionEnablerStateNames.Enabled.ToString();
+            var enabledKey = BloomingCorrectionEnablerStateNames.ENABLED.ToString();
 
             if (state.ContainsKey(enabledKey))
             {

@@ -272,13 +272,13 @@ namespace Fenreria.DataSource
       {
         switch (frameComputer.ComputingPriority)
         {
-          case FrameComputingPriority.Regular:
+          case FrameComputingPriority.FRAME:
             _frameComputers = _frameComputers.Remove(frameComputer);
             break;
-          case FrameComputingPriority.Results:
+          case FrameComputingPriority.RESULT:
             _resultComputers = _resultComputers.Remove(frameComputer);
             break;
-          case FrameComputingPriority.Display:
+          case FrameComputingPriority.DISPLAY:
             _displayComputers = _displayComputers.Remove(frameComputer);
             break;
         }
@@ -292,7 +292,7 @@ namespace Fenreria.DataSource
       {
         switch (frameComputer.ComputingPriority)
         {
-          case FrameComputingPriority.Regular:
+          case FrameComputingPriority.FRAME:
             if (!_frameComputers.Contains(frameComputer))
             {
               _frameComputers = _frameComputers.Add(frameComputer);
@@ -300,7 +300,7 @@ namespace Fenreria.DataSource
             }
             
             break;
-          case FrameComputingPriority.Results:
+          case FrameComputingPriority.RESULT:
             if (!_resultComputers.Contains(frameComputer))
             {
               _resultComputers = _resultComputers.Add(frameComputer);
@@ -308,7 +308,7 @@ namespace Fenreria.DataSource
             }
             
             break;
-          case FrameComputingPriority.Display:
+          case FrameComputingPriority.DISPLAY:
             if (!_displayComputers.Contains(frameComputer))
             {
               _displayComputers = _displayComputers.Add(frameComputer);

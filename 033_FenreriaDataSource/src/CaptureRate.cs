@@ -34,7 +34,7 @@ namespace Fenreria.DataSource
       var captureManagerObject = CoreObs.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString());
       var frameComputers = captureManagerObject as IManageFrameComputers;
       frameComputers.AddFrameComputer(this);
-      var dataSourceObject = CoreObs.GetInterfaceX(nameof(DataSourceInterfaces.START_STOP_SOURCE));
+      var dataSourceObject = CoreObs.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString());
       var ssr = new SourceStartStopChangeRouter();
       ssr.SourceStatusChange += UpdateStatus;
       var dataSourceAsUpdatable = dataSourceObject as ISourceStartStop;
@@ -58,7 +58,7 @@ namespace Fenreria.DataSource
     }
     public FrameComputingPriority ComputingPriority
     {
-      get { return FrameComputingPriority.Regular; }
+      get { return FrameComputingPriority.FRAME; }
     }
     public void ReceiveFrame(IFrame frame)
     {

@@ -38,7 +38,7 @@ namespace Fenreria.DataSource
         private readonly string _uniqueKey = $"{Guid.NewGuid()}@{Environment.MachineName}";
 
         private ICoreLogicTrunk _rawDataSourceTrunk;
-        private DataSourceStatus _status = DataSourceStatus.Offline;
+        private DataSourceStatus _status = DataSourceStatus.Unavailable;
 
         //routes ICameraOnlineChange callbacks from _onlineRouter
         // to interested parties
@@ -93,18 +93,18 @@ namespace Fenreria.DataSource
                     // online event can restart the stream instead of only going to Ready.
                     _resumeAfterReconnect = _status == DataSourceStatus.Running;
                     _provider.StopSending(this);
-                    SetStatus(DataSourceStatus.Offline);
+                    SetStatus(DataSourceStatus.Unavailable);
                 }
                 else
                 {
                     // Online events only act when we are Offline, so a repeated online
                     // notification never restarts a stream that is already Ready or Running.
-                    if (_status == DataSourceStatus.Offline)
+                    if (_status == DataSourceStatus.Unavailable)
                     {
                         if (_resumeAfterReconnect)
                             Start();
                         else
-                            SetStatus(DataSourceStatus.Ready);
+                            SetStatus(DataSourceStatus.Paused);
                     }
                 }
             }
@@ -190,11 +190,11 @@ namespace Fenreria.DataSource
                 // Licensed is the default. It only becomes false when the source exposes a
                 // licensing interface that rejects this application type.
                 _isDataSourceLicensed = true;
-                var rawDataSourceLicense = (IRawDataSourceLicense)_rawDataSourceTrunk.GetInterfaceX(nameof(Interfaces.RawDataSource.RawDataSourceInterfaces.LICENSING));
+                var rawDataSourceLicense = (IRawDataSourceLicense)_rawDataSourceTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.LICENSING.ToString());
                 if (rawDataSourceLicense != null)
                 {
                     _isDataSourceLicensed = rawDataSourceLicense.IsLicensed(((IApplicationInfo)
-                        _rawDataSourceTrunk.GetInterfaceX(Interfaces.Applications.ApplicationInterfaces.ApplicationInfo.ToString())).ApplicationType);
+                        _rawDataSourceTrunk.GetInterfaceX(Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString())).ApplicationType);
                 }
             }
         }
@@ -281,7 +281,7 @@ namespace Fenreria.DataSource
                 // The trunk is refreshed and status forced to Ready even when value is null. In
                 // that case _rawDataSourceTrunk becomes null.
                 SetRawDataSource();
-                SetStatus(DataSourceStatus.Ready);
+                SetStatus(DataSourceStatus.Paused);
             }
         }
 
@@ -311,7 +311,7 @@ namespace Fenreria.DataSource
 
             try
             {
-                SetStatus(DataSourceStatus.Offline);
+                SetStatus(DataSourceStatus.Unavailable);
             }
             catch
             {
@@ -370,7 +370,7 @@ namespace Fenreria.DataSource
                 Reset();
             }
 
-            SetStatus(DataSourceStatus.Offline);
+            SetStatus(DataSourceStatus.Unavailable);
             _sourceStartStopImp.CallAll(cb =>
             {
                 cb.DataSourceExcepted(this);
@@ -430,7 +430,7 @@ namespace Fenreria.DataSource
                     if (_provider != null)
                     {
                         _provider.StopSending(this);
-                        SetStatus(DataSourceStatus.Ready);
+                        SetStatus(DataSourceStatus.Paused);
                     }
                 }
             }

@@ -43,7 +43,7 @@ namespace Fenreria.DataSource
 
         public string UniqueKey { get; } = Guid.NewGuid().ToString();
 
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.Regular;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.FRAME;
 
         public int CurrentFrameNum { get; private set; }
 

@@ -203,7 +203,7 @@ namespace Fenreria.DataSource
 				if (fcm == null)
 					throw new InvalidOperationException("GainTable was unable to find the Frame Computer Manager in the trunk");
 
-				var ssStop = (ISourceStartStop) _trunk.GetInterfaceX(nameof(DataSourceInterfaces.START_STOP_SOURCE));
+				var ssStop = (ISourceStartStop) _trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString());
 				if (ssStop == null)
 					throw new InvalidOperationException("GainTable was unable to find SourceStartStop in the trunk");
 				var running = ssStop.Status == DataSourceStatus.Running;
@@ -301,7 +301,7 @@ namespace Fenreria.DataSource
 
 		public void ComputeFrame() { }
 
-		public FrameComputingPriority ComputingPriority => FrameComputingPriority.Regular;
+		public FrameComputingPriority ComputingPriority => FrameComputingPriority.FRAME;
 
 		/// <summary>
 		/// The first frame after registration is skipped and the second is used, so a frame already

@@ -88,9 +88,9 @@ namespace Fenreria.DataSource
                 _tempData = new long[rawFrame.Width * rawFrame.Height];
 
             //  Point to the correction frames.
-            var sub = _frameBuffer.GetSpecialFrame(SpecialFrame.NegativeFrame.ToString());
-            var back = _frameBuffer.GetSpecialFrame(SpecialFrame.ReferenceFrame.ToString());
-            var grs = _frameBuffer.GetSpecialFrame(SpecialFrame.GainCorrectionFrame.ToString());
+            var sub = _frameBuffer.GetSpecialFrame(SpecialFrame.Ultracal.ToString());
+            var back = _frameBuffer.GetSpecialFrame(SpecialFrame.Reference.ToString());
+            var grs = _frameBuffer.GetSpecialFrame(SpecialFrame.GainCorrect.ToString());
 
             _sumAvgFrameCount++;
 
@@ -310,9 +310,9 @@ namespace Fenreria.DataSource
         /// </summary>
         protected override unsafe void DoProcessOther(IRawFrame rawFrame, IFrame frame)
         {
-            var backNull = _frameBuffer.GetSpecialFrame(SpecialFrame.ReferenceFrame.ToString());
-            var negNull = _frameBuffer.GetSpecialFrame(SpecialFrame.NegativeFrame.ToString());
-            var normMatrixNull = _frameBuffer.GetSpecialFrame(SpecialFrame.GainCorrectionFrame.ToString());
+            var backNull = _frameBuffer.GetSpecialFrame(SpecialFrame.Reference.ToString());
+            var negNull = _frameBuffer.GetSpecialFrame(SpecialFrame.Ultracal.ToString());
+            var normMatrixNull = _frameBuffer.GetSpecialFrame(SpecialFrame.GainCorrect.ToString());
 
             double maxValue = this._maxValue;
             double gamma = 1.0 / rawFrame.Gamma;

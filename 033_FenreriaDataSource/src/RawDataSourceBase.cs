@@ -52,7 +52,7 @@ namespace Fenreria.DataSource
 
         protected IPowerMeter _powerMeter = null;
 
-        protected IApplicationInfo ApplicationInfo => _dsTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString());
+        protected IApplicationInfo ApplicationInfo => _dsTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
         
 
 		#endregion

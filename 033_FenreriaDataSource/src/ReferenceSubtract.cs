@@ -28,7 +28,7 @@ namespace Fenreria.DataSource
             // trunk cannot supply them yet; a missing interface throws on first access instead.
             _frameBuffer = new Lazy<IFrameBuffer>(() =>
             {
-                var frameBuffer = (IFrameBuffer)trunk.GetInterfaceX(nameof(DataSourceInterfaces.FRAMEBUFFER));
+                var frameBuffer = (IFrameBuffer)trunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
                 if (frameBuffer == null)
                 {
                     throw new ReferenceSubtractException("ReferenceSubtract was unable to locate the Framebuffer in the given trunk");
@@ -85,7 +85,7 @@ namespace Fenreria.DataSource
                 // still told the selection changed.
                 if (newFrame.HasData)
                 {
-                    _frameBuffer.Value.SetSpecialFrame(SpecialFrame.ReferenceForSubtraction, newFrame);
+                    _frameBuffer.Value.SetSpecialFrame(SpecialFrame.Reference, newFrame);
                 }
                 _callbackImp.CallAll(cb => cb.SubtractionChanged(this));
             }

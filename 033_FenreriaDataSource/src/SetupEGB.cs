@@ -94,7 +94,7 @@ namespace Fenreria.DataSource
         {
             _frameComputerManager.RemoveFrameComputer(this);
             // _dataSourceStatus holds the status captured before tuning started.
-            if(_dataSourceStatus == DataSourceStatus.Stopped)
+            if(_dataSourceStatus == DataSourceStatus.Paused)
             {
                 _sourceStartStop.Stop();
             }       
@@ -207,7 +207,7 @@ namespace Fenreria.DataSource
 
         #region IFrameComputer Members
 
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.NoPriority;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.FRAME;
 
         public void ReceiveFrame(IFrame frame)
         {

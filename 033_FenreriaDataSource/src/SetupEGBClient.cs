@@ -26,7 +26,7 @@ namespace Fenreria.DataSource
             _uniqueKey = Guid.NewGuid().ToString();
             _callbackImp = new ServerChangeCollection<ISetupEGBChange>();
             _coreObs = coreTrunk;
-            var dSource = _coreObs.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ISupportServerChange;
+            var dSource = _coreObs.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ISupportServerChange;
             if (dSource == null)
             {
                 throw new SetupEGBException("SetupEGBClient is unable to register for Data Source changes");
@@ -82,7 +82,7 @@ namespace Fenreria.DataSource
             {
                 // Looked up again on every access, so a replaced frame buffer is always the one
                 // used.
-                var fb = (IFrameBuffer)_coreObs.GetInterfaceX(nameof(DataSourceInterfaces.FRAMEBUFFER));
+                var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
                 if (fb == null)
                 {
                     throw new SetupEGBException("Frame Buffer unavailable");

@@ -196,7 +196,7 @@ namespace Fenreria.DataSource
 
             CheckResources();
 
-            if (_dsStatus == DataSourceStatus.Stopped)
+            if (_dsStatus == DataSourceStatus.Paused)
             {
                 _startSource.Start();
             }
@@ -367,7 +367,7 @@ namespace Fenreria.DataSource
 
             (_startSource as ISupportServerChange)?.RemoveCallback(_startStopRouter);
 
-            if (_dsStatus == DataSourceStatus.Stopped)
+            if (_dsStatus == DataSourceStatus.Paused)
             {
                 _startSource.Stop();
             }
@@ -853,7 +853,7 @@ namespace Fenreria.DataSource
 
         public FrameComputingPriority ComputingPriority
         {
-            get { return FrameComputingPriority.Preview; }
+            get { return FrameComputingPriority.DISPLAY; }
         }
 
         #endregion IFrameComputer implementation

@@ -44,7 +44,7 @@ namespace Fenreria.DataSource
 
             _frameComputerManager.AddFrameComputer(this);
 
-            if (_dsStatus == DataSourceStatus.Stopped)
+            if (_dsStatus == DataSourceStatus.Paused)
                 _startSource.Start();
 
             _frameReceived.Reset();
@@ -256,7 +256,7 @@ namespace Fenreria.DataSource
             _generatedFrame.HasData = true;
             _generatedFrame.SubtractionOffset = CalculateOffset();
 
-            _frameBuffer.SetSpecialFrame(SpecialFrame.NegativeFrame, _generatedFrame);
+            _frameBuffer.SetSpecialFrame(SpecialFrame.Ultracal, _generatedFrame);
 
             _lockData = false;
         }

@@ -263,7 +263,7 @@ namespace Fenreria.DataSource
 				}
 			}
 
-			IPrivilegeHelper ph = _dataSourceCoreLogicTrunk.GetInterfaceX(nameof(PrivilegeHelperInterfaces.PRIVILEGE_HELPER)) as IPrivilegeHelper;
+			IPrivilegeHelper ph = _dataSourceCoreLogicTrunk.GetInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
 			if (ph != null)
 			{
 				foreach (string panel in _appPrivilege.Keys)

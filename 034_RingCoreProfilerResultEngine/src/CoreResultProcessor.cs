@@ -111,7 +111,7 @@ namespace RingCoreProfiler.ResultEngine
             // Recalculation happens only for a held, frozen frame: a live source or a frame in
             // progress will recalculate anyway. A null start/stop source throws here once a frame
             // is held.
-            if (_currentFrame == null || _sourceStartStop.Status == DataSourceStatus.Started || _receivingFrame)
+            if (_currentFrame == null || _sourceStartStop.Status == DataSourceStatus.Running || _receivingFrame)
             {
                 return;
             }

@@ -336,7 +336,7 @@ namespace RingCoreProfiler.ResultEngine
         /// <summary>
         /// Our ComputingPriority is low, since this is just a convenience result engine object.
         /// </summary>
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.Low;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.DISPLAY;
 
         /// <summary>
         /// Converts the cross section line into a format we can pass to the ResultEngine.Graphics

@@ -24,9 +24,9 @@ namespace Fenreria.Logger.Manager
             _loggerCoreLogicTrunk = new LoggerCoreLogicTrunk(dataSourceTrunk);  
             // The data source trunk is registered under both the SA and SD keys, so either lookup
             // returns the same object.
-            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.Applications.ApplicationInterfaces.SA.ToString(), dataSourceTrunk);
+            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.Applications.ApplicationInterfaces.MAIN_APPLICATION.ToString(), dataSourceTrunk);
             // Needs acccess to SourceData
-            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.DataSource.DataSourceInterfaces.SD.ToString(), dataSourceTrunk);
+            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), dataSourceTrunk);
             // Needs access to the translated source data
             _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.ResultEngine.ResultEngineInterfaces.TRD.ToString(), translatedResultsTrunk);
 

@@ -49,7 +49,7 @@ namespace Fenreria.Shared
 
         public static IDSInfo SP402S(string serialNumber, string cameraId)
         {
-            return CreateQuabevelDataSource(LucamModel.LU405, serialNumber);
+            return CreateQuabevelDataSource(LucamModel.SP402S, serialNumber);
         }
 
         public static IDSInfo SP504S(string cameraModel, string serialNumber, string cameraId)

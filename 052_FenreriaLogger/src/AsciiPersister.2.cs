@@ -28,10 +28,10 @@ namespace Fenreria.Logger
 			if (beamGage == null)
 				throw new ArgumentException("AsciiPersister recieved a null parameter for ICoreLogicTrunk");
 
-			ICoreLogicTrunk dsTrunk = (ICoreLogicTrunk)beamGage.GetInterfaceX(DataSourceInterfaces.DataSourceTrunk.ToString());
+			ICoreLogicTrunk dsTrunk = (ICoreLogicTrunk)beamGage.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
 			if (dsTrunk == null)
 				throw new InvalidOperationException("Unable to find DataSourceTrunk in trunk for AsciiPersister");
-			_frameBuffer = dsTrunk.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString()) as IFrameBuffer;
+			_frameBuffer = dsTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as IFrameBuffer;
 			if (_frameBuffer == null)
 				throw new InvalidOperationException("Unable to find FrameBuffer in trunk for AsciiPerisister");
 			_exporting = beamGage.GetInterfaceX(ExportingInterfaces.Exporting.ToString()) as IExporting;

@@ -46,13 +46,13 @@ namespace Fenreria.Logger
             // The frame buffer sits under the data source trunk, not the trunk passed in. A lookup
             // of the wrong type throws on this cast, so the null check only catches a missing
             // entry.
-            ISupportGetInterfaceX clt = (ICoreLogicTrunk)beamGage.GetInterfaceX(DataSrcI.FrameDataSource.ToString());
+            ISupportGetInterfaceX clt = (ICoreLogicTrunk)beamGage.GetInterfaceX(DataSrcI.DATA_SOURCE_TRUNK.ToString());
             if (clt == null)
             {
                 throw new InvalidOperationException("Unable to find DataSourceTrunk in trunk for AsciiPersister");
             }
 
-            _frameBuffer = clt.GetInterfaceX(DataSrcI.FrameBuffer.ToString()) as FrameI;
+            _frameBuffer = clt.GetInterfaceX(DataSrcI.FRAMEBUFFER.ToString()) as FrameI;
             if (_frameBuffer == null)
             {
                 throw new InvalidOperationException("Unable to find FrameBuffer in trunk for AsciiPerisister");

@@ -43,13 +43,13 @@ namespace Fenreria.Logger
 
             // A lookup of the wrong type throws on this cast, so the null check only catches a
             // missing entry.
-            ISupportGetInterfaceX cltB = (ICoreLogicTrunk)beamGage.GetInterfaceX(DataSrcI.FrameDataSource.ToString());
+            ISupportGetInterfaceX cltB = (ICoreLogicTrunk)beamGage.GetInterfaceX(DataSrcI.DATA_SOURCE_TRUNK.ToString());
             if (cltB == null)
             {
                 throw new InvalidOperationException("Unable to find DataSourceTrunk in trunk for Image2DPersister");
             }
             // The direct cast throws for a wrong type rather than giving null.
-            _frameBuffer = (IFrameBuffer)cltB.GetInterfaceX(DataSrcI.FrameBuffer.ToString());
+            _frameBuffer = (IFrameBuffer)cltB.GetInterfaceX(DataSrcI.FRAMEBUFFER.ToString());
             if (_frameBuffer == null)
             {
                 throw new InvalidOperationException("Unable to find Frame Buffer in dsTrunk for Image2DPersister");

@@ -28,10 +28,10 @@ namespace Fenreria.Logger
 		{
 			if (beamGage == null) 
 				throw new ArgumentException("Image3DPersister recieved a null parameter for ICoreLogicTrunk");
-			ICoreLogicTrunk dsTrunk = (ICoreLogicTrunk)beamGage.GetInterfaceX(DataSourceInterfaces.DataSourceTrunk.ToString());
+			ICoreLogicTrunk dsTrunk = (ICoreLogicTrunk)beamGage.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
 			if (dsTrunk == null)
 				throw new InvalidOperationException("Unable to find DataSourceTrunk in trunk for Image3DPersister");
-			_frameBuffer = (IFrameBuffer)dsTrunk.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString());
+			_frameBuffer = (IFrameBuffer)dsTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
 			if (_frameBuffer == null)
 				throw new InvalidOperationException("Unable to find Frame Buffer in dsTrunk for Image3DPersister");
 			_exporting = (IExporting)beamGage.GetInterfaceX(ExportingInterfaces.Exporting.ToString());

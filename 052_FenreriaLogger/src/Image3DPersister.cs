@@ -30,7 +30,7 @@ namespace Fenreria.Logger
       }
 
       //DataSource Trunk
-      var dsTrunk = (ICoreLogicTrunk)beamGage.GetInterfaceX(DataSourceInterfaces.DataSourceTrunk.ToString());
+      var dsTrunk = (ICoreLogicTrunk)beamGage.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString());
 
       if (dsTrunk == null)
       {
@@ -38,7 +38,7 @@ namespace Fenreria.Logger
       }
 
       //FrameBuffer
-      _frameBuffer = (IFrameBuffer)dsTrunk.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString());
+      _frameBuffer = (IFrameBuffer)dsTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
 
       if (_frameBuffer == null)
       {

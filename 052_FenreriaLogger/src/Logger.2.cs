@@ -717,7 +717,7 @@ namespace Fenreria.Logger
 
         public IReadOnlyList<string> LogFileList => _recentLogFiles;
 
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.Normal;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.RESULT;
 
         /// <summary>
         /// Frames are dropped unless some log type is on and the source is running.

@@ -122,11 +122,11 @@ namespace Fenreria.Logger
             _recentFilesLock = new object();
             _loggingIDs = new List<string>();
 
-            var application = trunk.GetInterfaceX(ApplicationInterfaces.IAPPLICATION.ToString()) as ISupportGetInterfaceX
+            var application = trunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ISupportGetInterfaceX
                 ?? throw new InvalidOperationException("Logger is unable to get the application");
             _beamGage = application as IPersistentUpdate;
-            _applicationInfo = trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.IAPPLICATIONINFO.ToString());
-            var dsTrunk = application.GetInterfaceX(DataSourceInterfaces.IDATASOURCE.ToString()) as ISupportGetInterfaceX
+            _applicationInfo = trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
+            var dsTrunk = application.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ISupportGetInterfaceX
                 ?? throw new InvalidOperationException("Logger is unable to get the data source");
             _frameComputerManager = dsTrunk.GetInterface<IManageFrameComputers>(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString());
             _sourceStartStop = dsTrunk.GetInterface<ISourceStartStop>(DataSourceInterfaces.START_STOP_SOURCE.ToString());
@@ -477,7 +477,7 @@ namespace Fenreria.Logger
             {
                 throw new InvalidOperationException("Expected an ISourceStartStopMonitor here");
             }
-            _running = dataSourceMonitor.Status == DataSourceStatus.Connected;
+            _running = dataSourceMonitor.Status == DataSourceStatus.Running;
             if (!_running)
             {
                 // Matching-data mode set on the last start lasts for one run. It falls back to
@@ -496,7 +496,7 @@ namespace Fenreria.Logger
                 if (!_dsRan) return; // Stop before any data
                 
                 _dsRan = false;
-                if (dataSourceMonitor.Status == DataSourceStatus.Disconnected)
+                if (dataSourceMonitor.Status == DataSourceStatus.Unavailable)
                 {
                     // Really bad error, disconnected while acquiring data. Turn all logging persisters off
                     TurnOffAllLoggingPersisters();
@@ -1184,7 +1184,7 @@ namespace Fenreria.Logger
         /// </summary>
         public FrameComputingPriority ComputingPriority
         {
-            get { return FrameComputingPriority.HighestPriority; }
+            get { return FrameComputingPriority.FRAME; }
         }
 
         /// <summary>

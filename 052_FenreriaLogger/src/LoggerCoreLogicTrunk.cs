@@ -40,7 +40,7 @@ namespace Fenreria.Logger
                     CreateLogger();
             }
 
-            if (interfaceX == PrivilegeHelperInterfaces.IPRIVILEGEHELPER.ToString())
+            if (interfaceX == PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString())
                 CreatePrivilegeHelper();
 
             // The trunk implements IPrivilege itself, so it is returned directly rather than
@@ -67,8 +67,8 @@ namespace Fenreria.Logger
 
         private void CreatePrivilegeHelper()
         {
-            if (!_interfaceDict.ContainsKey(PrivilegeHelperInterfaces.IPRIVILEGEHELPER.ToString()))
-                AddInterfaceX(PrivilegeHelperInterfaces.IPRIVILEGEHELPER.ToString(),
+            if (!_interfaceDict.ContainsKey(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()))
+                AddInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString(),
                               PrivilegeHelper.GetPrivilegeHelper());
         }
 
@@ -161,14 +161,14 @@ namespace Fenreria.Logger
                 }
             }
             // Requesting the helper through GetInterfaceX creates and registers it on first use.
-            var authChecker = GetInterfaceX(PrivilegeHelperInterfaces.IPRIVILEGEHELPER.ToString()) as IPrivilegeHelper;
+            var authChecker = GetInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
             foreach (string key in _appPrivilege.Keys)
             {
                 // With no helper available, every privilege key is treated as authorized.
                 var authorized = true;
                 if (authChecker != null)
                 {
-                    var cur = this.GetInterface<IApplicationInfo>(ApplicationInterfaces.IAPPLICATIONINFO.ToString());
+                    var cur = this.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
                     authorized = authChecker.IsAuthorized(cur.ApplicationType, _appPrivilege[key] as IPrivilegeDictionary,
                                                           _userPrivilege[key] as IPrivilegeDictionary);
                 }

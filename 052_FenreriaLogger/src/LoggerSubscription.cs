@@ -79,10 +79,10 @@ namespace Fenreria.Logger
         public LoggerSubscription(ICoreLogicTrunk trunk)
         {
             var application =
-                ((ISupportGetInterfaceX)trunk).GetInterfaceX(ApplicationInterfaces.IAPPLICATION.ToString()) as
+                ((ISupportGetInterfaceX)trunk).GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as
                 ISupportGetInterfaceX;
 
-            _dsTrunk = application.GetInterfaceX(DataSourceInterfaces.IDATASOURCE.ToString()) as
+            _dsTrunk = application.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as
                 ISupportGetInterfaceX;
 
             _resultEngine = application.GetInterfaceX(ResultEngineInterfaces.IRESULTENGINE.ToString()) as ISupportGetInterfaceX;
@@ -174,16 +174,16 @@ namespace Fenreria.Logger
                 throw new InvalidOperationException("Expecting a ISourceStartStop here");
 
             // Any status other than DS_START counts as not running.
-            _running = start.Status == DataSourceStatus.DS_START;
+            _running = start.Status == DataSourceStatus.Running;
 
             if (!_running)
             {
                 _timer.Stop();
                 // A stop restores the full count or time. A pause keeps the seconds left, so a 10
                 // s run paused with 4 s left resumes as a 4 s run.
-                if (start.Status == DataSourceStatus.DS_STOP)
+                if (start.Status == DataSourceStatus.Paused)
                     Reset();
-                if (start.Status == DataSourceStatus.DS_PAUSE)
+                if (start.Status == DataSourceStatus.Paused)
                     _timeToLog = _remaining;
 
                 _stopping = false;

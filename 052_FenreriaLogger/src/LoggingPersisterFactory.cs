@@ -47,7 +47,7 @@ namespace Fenreria.Logger
                         _persisters[dictionaryKey] = new BinaryPersister(hdf5Persister);
                         break;
                     case LogType.Image:
-                        appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.Application.ToString()) as ICoreLogicTrunk;
+                        appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ICoreLogicTrunk;
                         if (appTrunk == null)
                         {
                             throw new InvalidOperationException("LoggingPersisterFactory unable to get the application CoreLogicTrunk for ascii image persisting");
@@ -57,7 +57,7 @@ namespace Fenreria.Logger
                     case LogType.Results:
                         // The application trunk must be present or this throws, although the
                         // results persister below is built from the factory's own trunk.
-                        appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.Application.ToString()) as ICoreLogicTrunk;
+                        appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ICoreLogicTrunk;
                         if (appTrunk == null)
                         {
                             throw new InvalidOperationException("LoggingPersisterFactory unable to get the application CoreLogicTrunk");
@@ -71,7 +71,7 @@ namespace Fenreria.Logger
                         _persisters[dictionaryKey] = new SummingPersister(_trunk);
                         break;
                     case LogType.Image2D:
-                        appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.Application.ToString()) as ICoreLogicTrunk;
+                        appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ICoreLogicTrunk;
                         if (appTrunk == null)
                         {
                             throw new InvalidOperationException("LoggingPersisterFactory unable to get the application CoreLogicTrunk for 2D Image persisting");
@@ -79,7 +79,7 @@ namespace Fenreria.Logger
                         _persisters[dictionaryKey] = new Image2DPersister(appTrunk);
                         break;
                     case LogType.Image3D:
-                        appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.Application.ToString()) as ICoreLogicTrunk;
+                        appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ICoreLogicTrunk;
                         if (appTrunk == null)
                         {
                             throw new InvalidOperationException("LoggingPersisterFactory unable to get the application CoreLogicTrunk for 3D Image persisting");

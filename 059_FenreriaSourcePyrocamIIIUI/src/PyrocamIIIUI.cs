@@ -67,7 +67,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
         {
             // The panels are editable whenever the source is not Started, which includes any
             // stopped or intermediate status.
-            var bEnabled = ((sender as ISourceStartStop).Status != DataSourceStatus.Started);
+            var bEnabled = ((sender as ISourceStartStop).Status != DataSourceStatus.Running);
 
             // There is no dispatcher to post to without a running application, so the update is
             // skipped.

@@ -186,7 +186,7 @@ namespace Fenreria.BeamDisplay
                 {
                     // The application type comes from the main trunk, so it must provide
                     // ApplicationInfo whenever a helper is present.
-                    v = privilegeHelper.IsAuthorized(_mainTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString()).ApplicationType, _appPrivilege[key] as IPrivilegeDictionary, _userPrivilege[key] as IPrivilegeDictionary);
+                    v = privilegeHelper.IsAuthorized(_mainTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString()).ApplicationType, _appPrivilege[key] as IPrivilegeDictionary, _userPrivilege[key] as IPrivilegeDictionary);
                 }
                 AddInterfaceX(key, v);
             }

@@ -434,7 +434,7 @@ namespace Fenreria.BeamDisplay.UI
         /// </summary>
         public FrameComputingPriority ComputingPriority
         {
-            get { return FrameComputingPriority.Low; }
+            get { return FrameComputingPriority.DISPLAY; }
         }
 
         /// <summary>

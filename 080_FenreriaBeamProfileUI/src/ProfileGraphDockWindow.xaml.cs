@@ -133,7 +133,7 @@ namespace Fenreria.BeamProfile.UI
             _beamProfileRouter.RangeChange += new Void_Object(_beamProfileRouter_RangeChange);
             _beamProfileRouter.VisibleRangeChange += new Void_Object(_beamProfileRouter_VisibleRangeChange);
 
-            var applicationInfo = trunk.GetInterface<EvsaLix.Application.IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString());
+            var applicationInfo = trunk.GetInterface<EvsaLix.Application.IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
             _defaultDirectory = applicationInfo.DataFileInfo.DefaultDirectory;
             _lastSaveDirectory = _defaultDirectory;
 

@@ -282,7 +282,7 @@ namespace Fenreria.Capture.UI
             UpdateSize(FB.NumFrames);
         }
 
-        private IFrameBuffer FB => _coreObjs.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString()) as IFrameBuffer;
+        private IFrameBuffer FB => _coreObjs.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as IFrameBuffer;
 
         private ICapture Capture => _coreObjs.GetInterfaceX(DataSourceInterfaces.Capture.ToString()) as ICapture;
 

@@ -73,7 +73,7 @@ namespace Fenreria.Capture.UI
 
         private void Click_btnSetFrameComment(object sender, RoutedEventArgs args)
         {
-            var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString());
+            var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
             fb.CommentFrame(commentText.Text);
         }
 
@@ -90,7 +90,7 @@ namespace Fenreria.Capture.UI
                                                                    var buffer =
                                                                        (IFrameBuffer)
                                                                        _coreObs.GetInterfaceX(
-                                                                           DataSourceInterfaces.FrameBuffer.ToString());
+                                                                           DataSourceInterfaces.FRAMEBUFFER.ToString());
                                                                    commentNewFrames.IsChecked = buffer.CommentOn;
                                                                    _statusInited.Set();
                                                                })
@@ -176,7 +176,7 @@ namespace Fenreria.Capture.UI
         private void commentAllFramesPlus_Click(object sender, RoutedEventArgs e)
         {
             commentAllFrames_Click(sender, e);
-            var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString());
+            var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
             // Turns on commenting of new frames only when it is off, because
             // commentNewFrames_Click toggles it.
             if (!fb.CommentOn)
@@ -185,6 +185,6 @@ namespace Fenreria.Capture.UI
             }
         }
 
-        private IFrameBuffer FB => (IFrameBuffer) _coreObs.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString());
+        private IFrameBuffer FB => (IFrameBuffer) _coreObs.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
     }
 }

@@ -509,7 +509,7 @@ namespace Fenreria.Capture.UI
         public void UpdateStatus(object sender)
         {
             // The controls are enabled for any source status other than Stopped.
-            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new UpdateEnableItems(EnableEm), (sender as ISourceStartStop).Status != DataSourceStatus.Stopped);
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new UpdateEnableItems(EnableEm), (sender as ISourceStartStop).Status != DataSourceStatus.Paused);
         }
 
         private delegate void UpdateEnableItems(bool Enable);

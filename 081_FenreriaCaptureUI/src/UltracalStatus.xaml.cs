@@ -41,7 +41,7 @@ namespace Fenreria.Capture.UI
             RegisterAsFrameComputer();
         }
 
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.Low;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.DISPLAY;
 
         public void ReceiveFrame(IFrame frame)
         {

@@ -130,7 +130,7 @@ namespace Fenreria.DataSource
             // DataSourceTrunk here can itself add the SOURCE_SELECT_CONNECT entry on first use.
             if (!_supportInterfaceDict.ContainsKey(interfaceX))
             {
-                if (interfaceX == nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) return DataSourceTrunk;
+                if (interfaceX == DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) return DataSourceTrunk;
             }
             if (!_supportInterfaceDict.ContainsKey(interfaceX))
                 return null;

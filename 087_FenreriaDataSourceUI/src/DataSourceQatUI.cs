@@ -54,7 +54,7 @@ namespace Fenreria.DataSource.UI
                     bool licensedForAPL = true;
                     IRawDataSourceLicense license = ((ISupportGetInterfaceX)ultracalTrunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSourceLicenseKey.ToString()) as IRawDataSourceLicense;
                     if (license != null)
-                        licensedForAPL = license.IsLicensed(((ISupportGetInterfaceX)CoreLogicTrunk).GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString()).ApplicationType);
+                        licensedForAPL = license.IsLicensed(((ISupportGetInterfaceX)CoreLogicTrunk).GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString()).ApplicationType);
 
                     // Unlicensed application types get no start/stop button and no Ultracal
                     // button.

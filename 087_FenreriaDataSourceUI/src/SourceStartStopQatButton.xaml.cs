@@ -42,7 +42,7 @@ namespace Fenreria.DataSource.UI
 
 		private void UpdateImage()
 		{
-			if (_status == DataSourceStatus.Started)
+			if (_status == DataSourceStatus.Running)
 			{
 				Image = FindResource("pauseImage");
 				ToolTip = FindResource("pauseTip");
@@ -76,7 +76,7 @@ namespace Fenreria.DataSource.UI
 			var startStopThread = new System.Threading.Thread(new System.Threading.ThreadStart(() =>
 				{
 					// Any status other than Stopped, including Invalid, leads to Stop.
-					if (_status == DataSourceStatus.Stopped)
+					if (_status == DataSourceStatus.Paused)
 					{
 						_sourceStartStop.Start();
 					}

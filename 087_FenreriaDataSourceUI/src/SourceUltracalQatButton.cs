@@ -44,7 +44,7 @@ namespace Fenreria.DataSource.UI
 
             // Load button parametrs
             // Status
-            var appInfo = dataSourceTrunk.GetInterface<EvsaLix.Application.IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.ApplicationInfo.ToString());
+            var appInfo = dataSourceTrunk.GetInterface<EvsaLix.Application.IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString());
 
             var _ss = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as ISourceStartStop;
             SourceStartStopChangeRouter ssRouter = new SourceStartStopChangeRouter();

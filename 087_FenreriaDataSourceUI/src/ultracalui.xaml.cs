@@ -80,7 +80,7 @@ namespace Fenreria.DataSource.UI
             routeFB.UltracalAvailable += FBRouter_UltracalAvailable;//ultracal enabled
             if (!_trunk.AddCallback(routeFB))
                 throw new InvalidOperationException("No data source objects registered the callback for a FBRouter");
-            (_trunk.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString()) as ISupportServerChange).EventRefresh(routeFB);
+            (_trunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as ISupportServerChange).EventRefresh(routeFB);
 
             var routePR = new ProcessorRouter();
             routePR.UltracalChange += UltracalChange;
@@ -106,7 +106,7 @@ namespace Fenreria.DataSource.UI
             // DO UI init
             RibbonBar.Header = "  " + Properties.Resources.ultracalBtnHeaderBeamGage;
 
-            _applicationInfo = trunk.GetInterface<EvsaLix.Application.IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.ApplicationInfo.ToString());
+            _applicationInfo = trunk.GetInterface<EvsaLix.Application.IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString());
 
             CalibrationToolTip.Header = _tipHeader;
             CalibrationToolTipText.Text = _tipText;

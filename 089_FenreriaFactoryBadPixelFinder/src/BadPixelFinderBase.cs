@@ -151,7 +151,7 @@ namespace Fenreria.Factory.BadPixelFinder
 
         public abstract string ProgressMessage { get; }
         public abstract void HandleNewFrame(IFrame frame);
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.LowLatency;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.FRAME;
 
         public string UniqueKey { get; } = Guid.NewGuid().ToString();
     }

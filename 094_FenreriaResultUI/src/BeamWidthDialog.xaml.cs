@@ -111,7 +111,7 @@ namespace Fenreria.Result.UI
             }
 
             //Setting UI exposure based on the application type
-            var appInfo = resultEngine.GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString());
+            var appInfo = resultEngine.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
             // For EPSA applications the smallest-aperture group is hidden. Its value is still
             // saved by OnOK.
             if (appInfo.ApplicationType == ApplicationTypes.EPSA)

@@ -124,7 +124,7 @@ namespace Fenreria.Result.UI
       this._windowDisplayOptions = new ResultDisplayOptions();
       (this._windowDisplayOptions as ISupportServerChange).AddCallback(this._windowDisplayOptionsRouter);
 
-      IApplicationInfo appInfo = beamGageTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.Application.ToString());
+      IApplicationInfo appInfo = beamGageTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.MAIN_APPLICATION.ToString());
       this._appType = appInfo.ApplicationType;
 
       // Hidden rather than collapsed, so the partition controls keep their space in the toolbar.

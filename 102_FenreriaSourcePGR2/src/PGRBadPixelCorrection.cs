@@ -24,7 +24,7 @@ namespace Fenreria.Source.PGR2
         {
             // The API is looked up by name from the trunk; a trunk without it makes construction
             // fail at once.
-            _pgr2API = trunk.GetInterfaceX(PGRInterfaces.IPGR2API.ToString()) as IPGR2API;
+            _pgr2API = trunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGR2API;
             if (_pgr2API == null)
             {
                 throw new ArgumentNullException("IPGR2API");

@@ -22,7 +22,7 @@ namespace Fenreria.Source.PGR2
 
         public PGRBitsPerPixel(ISupportGetInterfaceX trunk)
         {
-            _pgr2API       =  trunk.GetInterfaceX(PGRInterfaces.IPGR2API.ToString()) as IPGR2API;
+            _pgr2API       =  trunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGR2API;
             if (_pgr2API == null) { throw new ArgumentNullException(nameof(IPGR2API)); }
 
             // Fixed supported list, built once; callers get this same list object.

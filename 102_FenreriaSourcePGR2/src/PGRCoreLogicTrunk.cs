@@ -47,10 +47,10 @@ namespace Fenreria.Source.PGR2
             // cached by AddInterfaceX. Later requests fall through to the base lookup.
             if (!_interfaceDict.ContainsKey(interfaceX))
             {
-                if (interfaceX == PGRInterfaces.PGRAPI.ToString())
+                if (interfaceX == PGRInterfaces.PGR_CAMERA_API.ToString())
                 {
                     _pgr2Api = new PGR2API(this);
-                    AddInterfaceX(PGRInterfaces.PGRAPI.ToString(), _pgr2Api);
+                    AddInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString(), _pgr2Api);
                 }
 
                 if (interfaceX == RawDataSourceInterfaces.ENUMERATOR.ToString() ||

@@ -39,7 +39,7 @@ namespace Fenreria.Source.PGR2
 		{
             // The camera API is the only source of values and ranges, so construction fails at
             // once if the trunk cannot supply it.
-            _pgr2API = coreLogicTrunk.GetInterfaceX(PGRInterfaces.IPGR2API.ToString()) as IPGR2API;
+            _pgr2API = coreLogicTrunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGR2API;
             if (_pgr2API == null)
             {
                 throw new ArgumentNullException(nameof(IPGR2API));

@@ -117,7 +117,7 @@ namespace Fenreria.Source.PGR2
         {
             UniqueKey = Guid.NewGuid().ToString();
 
-            _pgr2API = _dsTrunk.GetInterfaceX( PGRInterfaces.IPGR2API.ToString() ) as IPGR2API;
+            _pgr2API = _dsTrunk.GetInterfaceX( PGRInterfaces.PGR_CAMERA_API.ToString() ) as IPGR2API;
             
             if ( _pgr2API == null )
             {

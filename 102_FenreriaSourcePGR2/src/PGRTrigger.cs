@@ -28,7 +28,7 @@ namespace Fenreria.Source.PGR2
 
         public PGRTrigger(ICoreLogicTrunk trunk)
         {
-            _pgr2API = trunk.GetInterfaceX(PGRInterfaces.PgrApi.ToString()) as IPGR2API;
+            _pgr2API = trunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGR2API;
             if (_pgr2API == null)
                 throw new ArgumentNullException("IPGR2API");
 

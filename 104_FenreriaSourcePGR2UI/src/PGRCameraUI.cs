@@ -140,7 +140,7 @@ namespace Fenreria.Source.PGR2.UI
         {
             // Any status except Stopped enables the panels. The sender must be an
             // ISourceStartStop, or the property read throws a NullReferenceException.
-            bool enabled = !((sender as ISourceStartStop).Status == DataSourceStatus.Stopped);
+            bool enabled = !((sender as ISourceStartStop).Status == DataSourceStatus.Paused);
 
             // Can run on a non-UI thread, so the change is sent to the dispatcher. With no WPF
             // application the update is skipped.

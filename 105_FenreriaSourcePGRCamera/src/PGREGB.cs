@@ -25,7 +25,7 @@ namespace Fenreria.Source.PGRCamera
         public PGREGB(ICoreLogicTrunk trunk)
         {
             _pgrCoreLogicTrunk = trunk;
-            _pgrCamAPI =  (_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(PGRInterfaces.PGRAPI.ToString()) as IPGRAPI;
+            _pgrCamAPI =  (_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGRAPI;
             _isFX = ((_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(RawDataSource.RawDataSourceInterfaces.PGRRawDataSource.ToString()) as IPGRRawDataSource).IsFX;
 
             // Publishing privileges needs _pgrCamAPI and the trunk in place. An empty dictionary

@@ -39,7 +39,7 @@ namespace Fenreria.Source.PGRCamera
         {
             _pgrCoreLogicTrunk = trunk;
             _pgrCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.SerialNumber.ToString());
-            _pgrCamAPI = _pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGRAPI.ToString()) as IPGRAPI;
+            _pgrCamAPI = _pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGRAPI;
             _callbacks = new ServerChangeCollection<IFrameRateChange>();
         }
 

@@ -61,7 +61,7 @@ namespace Fenreria.Source.PGRCamera
             Guid guid = System.Guid.NewGuid();
             UniqueKey = guid.ToString();
             _pgrCoreLogicTrunk = trunk;
-            _pgrCamAPI = _pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGRAPI.ToString()) as IPGRAPI;
+            _pgrCamAPI = _pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGRAPI;
             _rawVideoFormat = rawVideoformat;
             _rawVideoMode = rawVideomode;
 

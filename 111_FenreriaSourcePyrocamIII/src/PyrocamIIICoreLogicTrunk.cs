@@ -84,7 +84,7 @@ namespace Fenreria.Source.Pyrocam.III
       // Set before the registrations below, so any GetInterfaceX call made while they run is not
       // sent back into InitializeMembers.
       _initialized = true;
-      AddInterfaceX(PyrocamIIIInterfaces.API.ToString(), new PyrocamIIIAPI());
+      AddInterfaceX(PyrocamIIIInterfaces.PYROCAM_III_API.ToString(), new PyrocamIIIAPI());
 
       CreateRawDataSource();
 

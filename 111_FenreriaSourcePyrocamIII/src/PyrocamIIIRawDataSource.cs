@@ -75,7 +75,7 @@ namespace Fenreria.Source.Pyrocam.III
             _dsTrunk.AddInterfaceX(RawDataSourceInterfaces.EGB.ToString(), this);
             _dsTrunk.AddInterfaceX(RawDataSourceInterfaces.ICameraSupportsTriggerMethod.ToString(), this);
 
-            _pyrocamIIIAPI = _dsTrunk.GetInterfaceX(PyrocamIIIInterfaces.IPyrocamIIITriggerChopper.ToString()) as IPyrocamIIIAPI;
+            _pyrocamIIIAPI = _dsTrunk.GetInterfaceX(PyrocamIIIInterfaces.PYROCAM_III_API.ToString()) as IPyrocamIIIAPI;
             if (_pyrocamIIIAPI == null)
                 throw new ArgumentNullException("Pyrocam III API");
 
@@ -991,15 +991,15 @@ namespace Fenreria.Source.Pyrocam.III
         {
             IPersistentStateDictionary nodes = new PersistentStateDictionary();
 
-            nodes[PyrocamIIIIRawDataSourceState.TriggerMethod.ToString()] = (int)_triggerMethod;
-            nodes[PyrocamIIIIRawDataSourceState.ChopRate.ToString()] = (int)ChopRate;
-            nodes[PyrocamIIIIRawDataSourceState.Exposure.ToString()] = _exposure;
-            nodes[PyrocamIIIIRawDataSourceState.PulseLockin.ToString()] = _pulseLockin;
-            nodes[PyrocamIIIIRawDataSourceState.Gain.ToString()] = _gain;
-            nodes[PyrocamIIIIRawDataSourceState.BadPixCorrection.ToString()] = _badPixCorrection;
-            nodes[PyrocamIIIIRawDataSourceState.GainCorrection.ToString()] = _gainCorrection;
-            nodes[PyrocamIIIIRawDataSourceState.Lens.ToString()] = _lens;
-            nodes[PyrocamIIIIRawDataSourceState.Gamma.ToString()] = _gamma;
+            nodes[PyrocamIIIIRawDataSourceState.TRIGGER_METHOD.ToString()] = (int)_triggerMethod;
+            nodes[PyrocamIIIIRawDataSourceState.CHOP_RATE.ToString()] = (int)ChopRate;
+            nodes[PyrocamIIIIRawDataSourceState.EXPOSURE.ToString()] = _exposure;
+            nodes[PyrocamIIIIRawDataSourceState.PULSE_LOCKIN.ToString()] = _pulseLockin;
+            nodes[PyrocamIIIIRawDataSourceState.GAIN.ToString()] = _gain;
+            nodes[PyrocamIIIIRawDataSourceState.BADPIX_CORRECTION.ToString()] = _badPixCorrection;
+            nodes[PyrocamIIIIRawDataSourceState.GAIN_CORRECTION.ToString()] = _gainCorrection;
+            nodes[PyrocamIIIIRawDataSourceState.LENS.ToString()] = _lens;
+            nodes[PyrocamIIIIRawDataSourceState.GAMMA.ToString()] = _gamma;
             return nodes;
         }
 
@@ -1012,23 +1012,23 @@ namespace Fenreria.Source.Pyrocam.III
             // Each setting is restored on its own. A missing key or wrong type skips only that
             // setting. The trigger method is applied first because gain range and validity depend
             // on it.
-            try { TriggerMethod = (PyrocamConsoleStructTriggerMethod)nodes[PyrocamIIIIRawDataSourceState.TriggerMethod.ToString()]; }catch{}
+            try { TriggerMethod = (PyrocamConsoleStructTriggerMethod)nodes[PyrocamIIIIRawDataSourceState.TRIGGER_METHOD.ToString()]; }catch{}
 
-            try { ChopRate = (PyrocamConsoleStructChopRate)nodes[PyrocamIIIIRawDataSourceState.ChopRate.ToString()]; }catch{}
+            try { ChopRate = (PyrocamConsoleStructChopRate)nodes[PyrocamIIIIRawDataSourceState.CHOP_RATE.ToString()]; }catch{}
 
-            try { Exposure = (double)nodes[PyrocamIIIIRawDataSourceState.Exposure.ToString()]; }catch{}
+            try { Exposure = (double)nodes[PyrocamIIIIRawDataSourceState.EXPOSURE.ToString()]; }catch{}
 
-            try { SetPulseLockin((bool)nodes[PyrocamIIIIRawDataSourceState.PulseLockin.ToString()]); }catch{}
+            try { SetPulseLockin((bool)nodes[PyrocamIIIIRawDataSourceState.PULSE_LOCKIN.ToString()]); }catch{}
 
-            try { Gain = (double)nodes[PyrocamIIIIRawDataSourceState.Gain.ToString()]; }catch{}
+            try { Gain = (double)nodes[PyrocamIIIIRawDataSourceState.GAIN.ToString()]; }catch{}
             
-            try { SetBadPixCorrection((bool)nodes[PyrocamIIIIRawDataSourceState.BadPixCorrection.ToString()]); }catch{}
+            try { SetBadPixCorrection((bool)nodes[PyrocamIIIIRawDataSourceState.BADPIX_CORRECTION.ToString()]); }catch{}
 
-            try { SetGainCorrection((bool)nodes[PyrocamIIIIRawDataSourceState.GainCorrection.ToString()]); }catch{}
+            try { SetGainCorrection((bool)nodes[PyrocamIIIIRawDataSourceState.GAIN_CORRECTION.ToString()]); }catch{}
 
-            try { Lens = (bool)nodes[PyrocamIIIIRawDataSourceState.Lens.ToString()]; }catch{}
+            try { Lens = (bool)nodes[PyrocamIIIIRawDataSourceState.LENS.ToString()]; }catch{}
 
-            try { Gamma = (double)nodes[PyrocamIIIIRawDataSourceState.Gamma.ToString()]; }catch{}
+            try { Gamma = (double)nodes[PyrocamIIIIRawDataSourceState.GAMMA.ToString()]; }catch{}
         }
         #endregion
 

@@ -49,7 +49,7 @@ namespace Fenreria.Source.Pyrocam.III
 		public IList<IDSInfo> EnumerateDataSources()
 		{
 			// The camera API is resolved from the same trunk by its PyrocamIIIAPI interface name.
-			IPyrocamIIIAPI pIIIAPI = _pIIITrunk.GetInterfaceX(PyrocamIIIInterfaces.PyrocamIIIAPI.ToString()) as IPyrocamIIIAPI;
+			IPyrocamIIIAPI pIIIAPI = _pIIITrunk.GetInterfaceX(PyrocamIIIInterfaces.PYROCAM_III_API.ToString()) as IPyrocamIIIAPI;
 			IList<IPyrocamFactory> cameras = pIIIAPI.EnumerateCameras();
 			(_pIIITrunk as System.IDisposable)?.Dispose();
 

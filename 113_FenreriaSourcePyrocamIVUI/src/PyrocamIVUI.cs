@@ -101,7 +101,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 		public void UpdateStatus(Object sender)
 		{
 			// Panels are enabled for every status except Stopped.
-			bool enabled = !((sender as ISourceStartStop).Status == DataSourceStatus.Stopped);
+			bool enabled = !((sender as ISourceStartStop).Status == DataSourceStatus.Paused);
 			// Without a WPF application there is no dispatcher to marshal to, so the status change
 			// is skipped.
 			if(Application.Current != null)

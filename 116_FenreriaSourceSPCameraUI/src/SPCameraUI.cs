@@ -83,7 +83,7 @@ namespace Fenreria.Source.SPCamera.UI
         public void UpdateStatus(object sender)
         {
             // Any status other than Stopped enables the panels.
-            bool enabled = ((sender as ISourceStartStop).Status == DataSourceStatus.Stopped) ? false : true;
+            bool enabled = ((sender as ISourceStartStop).Status == DataSourceStatus.Paused) ? false : true;
             // Without a WPF application there is no dispatcher, so the status change is ignored.
             if (System.Windows.Application.Current != null)
             {

@@ -125,7 +125,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
 
             // Controls are enabled only while the source is Stopped; every other status disables
             // them.
-            bool enabled = (ss.Status == DataSourceStatus.Stopped);
+            bool enabled = (ss.Status == DataSourceStatus.Paused);
 
             // No dispatcher is available without a running application, for example during
             // shutdown, so the update is skipped.

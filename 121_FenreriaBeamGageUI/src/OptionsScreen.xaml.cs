@@ -95,7 +95,7 @@ namespace Fenreria.BeamGage.UI
             throw new InvalidOperationException("Expecting an ISetupManager from _BeamGage trunk");
          }
 
-         _dataSourceCoreLogicTrunk = _beamGage.GetInterfaceX(DataSourceInterfaces.DataSourceTrunk.ToString()) as ICoreLogicTrunk;
+         _dataSourceCoreLogicTrunk = _beamGage.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
          if (_dataSourceCoreLogicTrunk == null)
          {
             throw new InvalidOperationException("Expecting an ICoreLogicTrunk for DSTrunk from _BeamGage trunk");

@@ -73,7 +73,7 @@ namespace Fenreria.UI.Client.BeamDisplay
         {
             get
             {
-                return FrameComputingPriority.Low;
+                return FrameComputingPriority.DISPLAY;
                 }
         }
 

@@ -53,7 +53,7 @@ namespace Fenreria.UI.Client.Controllers
 
     public IObservable<bool> AutoXInProcessChange { get; }
 
-    public FrameComputingPriority ComputingPriority => FrameComputingPriority.Normal;
+    public FrameComputingPriority ComputingPriority => FrameComputingPriority.RESULT;
 
     public string UniqueKey => _uniqueId.ToString();
 

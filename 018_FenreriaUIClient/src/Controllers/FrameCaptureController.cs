@@ -72,7 +72,7 @@ namespace Fenreria.UI.Client.Controllers {
 
         public IObservable<int> FrameBufferSizeChange { get; private set; }
 
-        public bool IsCapturing => _sourceStartStop.Status == DataSourceStatus.Started;
+        public bool IsCapturing => _sourceStartStop.Status == DataSourceStatus.Running;
 
         public IObservable<bool> IsCapturingChange { get; private set; }
 
@@ -192,7 +192,7 @@ namespace Fenreria.UI.Client.Controllers {
             var sourceStartStopChangeRouter = new SourceStartStopChangeRouter();
 
             var statusChange = sourceStartStopChangeRouter.ObserveStatusChange();
-            IsCapturingChange = statusChange.Select(s => s == DataSourceStatus.Started);
+            IsCapturingChange = statusChange.Select(s => s == DataSourceStatus.Running);
 
             // Every status change re-checks the consumer's raw trunk, since the trunk can differ
             // after a start or stop.

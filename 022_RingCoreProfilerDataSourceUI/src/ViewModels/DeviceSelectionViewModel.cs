@@ -111,7 +111,7 @@ namespace RingCoreProfiler.DataSource.UI.ViewModels
             var connected = this.WhenAnyValue(x => x.Status).Select(s => s == DataSourceConnectionStatus.CONNECTED);
             // The current status is seeded so the capture button is enabled correctly before the
             // first change arrives.
-            var statusIsGood = DataSourceController.CurrentDataSourceStatusChange.StartWith(DataSourceController.CurrentDataSourceStatus).Select(s => s == DataSourceStatus.Capturing || s == DataSourceStatus.NotCapturing);
+            var statusIsGood = DataSourceController.CurrentDataSourceStatusChange.StartWith(DataSourceController.CurrentDataSourceStatus).Select(s => s == DataSourceStatus.Running || s == DataSourceStatus.Paused);
             var online = DataSourceController.CurrentDataSourceOnlineChange.StartWith(DataSourceController.CurrentDataSourceOnline).Select(isOnline => isOnline);
             // When IsLicensed returns null, capture is treated as licensed.
             var licensed = Controller.LicenseChange.StartWith(System.Reactive.Unit.Default).Select(_ => Controller.IsLicensed() ?? true);
@@ -267,11 +267,11 @@ namespace RingCoreProfiler.DataSource.UI.ViewModels
                     return;
 
                 // Any status other than Capturing or NotCapturing leaves capture unchanged.
-                if (DataSourceController.CurrentDataSourceStatus == DataSourceStatus.Capturing)
+                if (DataSourceController.CurrentDataSourceStatus == DataSourceStatus.Running)
                 {
                     await Task.Run(() => DataSourceController.DisableCapture());
                 }
-                else if (DataSourceController.CurrentDataSourceStatus == DataSourceStatus.NotCapturing)
+                else if (DataSourceController.CurrentDataSourceStatus == DataSourceStatus.Paused)
                 {
                     await Task.Run(() => DataSourceController.EnableCapture());
                 }

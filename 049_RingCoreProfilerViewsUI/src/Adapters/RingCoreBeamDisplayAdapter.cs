@@ -380,7 +380,7 @@ public class RingCoreBeamDisplayAdapter : AsyncDisposableBase, IBeamDisplayAdapt
     #region FrameComputer
 
     /// <inheritdoc />
-    public FrameComputingPriority ComputingPriority => FrameComputingPriority.Normal;
+    public FrameComputingPriority ComputingPriority => FrameComputingPriority.RESULT;
 
     /// <inheritdoc />
     public void ReceiveFrame(IFrame frame)

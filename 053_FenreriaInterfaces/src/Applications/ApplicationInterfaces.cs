@@ -8,13 +8,5 @@ namespace Fenreria.Interfaces.Applications
 		MAIN_APPLICATION,
 		GUI_MANAGER,
 		APPLICATION_INFO,
-		// The name under which the data server (014) hands a source's trunk the application's description.
-		ApplicationInfo,
-
-		// The names that the logger (052) and its manager (035) use.
-		Application = MAIN_APPLICATION,
-		IAPPLICATION = MAIN_APPLICATION,
-		SA = MAIN_APPLICATION,
-		IAPPLICATIONINFO = APPLICATION_INFO,
 	}
 }

@@ -44,13 +44,6 @@ namespace Fenreria.Interfaces.DataSource
 
         // The name under which the Pyrocam III's raw data source (111) adds itself to its trunk.
         NotUsed,
-
-        // The names that the logger (052) and its manager (035) use.
-        DataSourceTrunk = DATA_SOURCE_TRUNK,
-        IDATASOURCE = DATA_SOURCE_TRUNK,
-        FrameDataSource = DATA_SOURCE_TRUNK,
-        SD = DATA_SOURCE_TRUNK,
-        FrameBuffer = FRAMEBUFFER,
     }
 
     /// <summary>
@@ -66,21 +59,6 @@ namespace Fenreria.Interfaces.DataSource
         /// A consumer that takes frames without asking for them to be computed (039's single frame grabber).
         /// </summary>
         Ignore,
-
-        // The names that 033's capture sorts its frame computers by, and those of the computers
-        // that take every frame (exposure and gain setup) or compute with the display (ultracal).
-        Regular = FRAME,
-        Results = RESULT,
-        Display = DISPLAY,
-        NoPriority = FRAME,
-        Preview = DISPLAY,
-        // The names that the second program's client (018) uses: a display's frames, a result's.
-        Low = DISPLAY,
-        Normal = RESULT,
-        // The name that the logger (052) uses: it takes each frame first.
-        HighestPriority = FRAME,
-        // The name that the factory's bad pixel finders (089) use: they take every frame.
-        LowLatency = FRAME
     }
 
     /// <summary>
@@ -169,12 +147,6 @@ namespace Fenreria.Interfaces.DataSource
     {
         Ultracal,
         Reference,
-        GainCorrect,
-
-        // The names that 033's reference subtraction and multi-channel processor and ultracal use.
-        NegativeFrame = Ultracal,
-        ReferenceFrame = Reference,
-        ReferenceForSubtraction = Reference,
-        GainCorrectionFrame = GainCorrect,
+        GainCorrect
     }
 }

@@ -11,9 +11,6 @@ namespace Fenreria.Interfaces.DataSource
 	{
 		WAVELENGTH
 		, ENABLED
-		// The names under which 033's BloomingCorrectionEnabler keeps its state.
-		, WaveLength
-		, Enabled
 	}
 
 	public interface IBloomingCorrectionEnabler : IPersistent, ISupportServerChange

@@ -7,14 +7,7 @@ namespace Fenreria.Interfaces.DataSourceManager
     /// <summary>
     /// Paused is 0, so it is the default value of an unset status.
     /// </summary>
-    public enum DataSourceStatus { Paused, Running, Unavailable,
-        // The names that 033's consumer sets and its ultracal and exposure setup read: no source is
-        // online, or one is there and not running.
-        Offline = Unavailable, Ready = Paused, Stopped = Paused,
-        // The names that the second program's client (018, 022) uses.
-        Started = Running, Capturing = Running, NotCapturing = Paused,
-        // The names that the logger (052) uses.
-        Connected = Running, DS_START = Running, DS_PAUSE = Paused, DS_STOP = Stopped, Disconnected = Unavailable }
+    public enum DataSourceStatus { Paused, Running, Unavailable }
 
     /// <summary>
     /// Starts and stops the source. Exception holds the error raised by the source.

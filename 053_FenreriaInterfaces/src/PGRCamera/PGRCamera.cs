@@ -9,12 +9,6 @@ public enum PGRInterfaces
     BINNING,
     BITSPERPIXEL,
     FLYCAPTURE_CONTEXT,
-
-    // The names under which the PGR2 cameras (102, 103) keep and find their camera API.
-    PGRAPI = PGR_CAMERA_API,
-    IPGR2API = PGR_CAMERA_API,
-    PGR2API = PGR_CAMERA_API,
-    PgrApi = PGR_CAMERA_API,
 }
 
 /// <summary>

@@ -5,10 +5,7 @@ namespace Fenreria.Interfaces.Privilege
 {
     public enum PrivilegeHelperInterfaces
     {
-        PRIVILEGE_HELPER,
-
-        // The name that the logger (052) uses.
-        IPRIVILEGEHELPER = PRIVILEGE_HELPER,
+        PRIVILEGE_HELPER
     }
 
     /// <summary>

@@ -69,10 +69,6 @@ public enum LucamModel
     /// Pinned at 9 so it stays one past the last listed model.
     /// </summary>
     UNKNOWN = 9,
-
-    // The names that 039's data source list and extensions give these models.
-    L11059 = LW11050,
-    LU405 = SP402S,
 }
 
 [Serializable]

@@ -34,7 +34,7 @@ namespace Fenreria.Tests.FileSource
         private FileConsoleCoreLogicTrunk NewTrunk()
         {
             var trunk = new FileConsoleCoreLogicTrunk();
-            trunk.AddInterfaceX(ApplicationInterfaces.ApplicationInfo.ToString(), new Folders(_folder));
+            trunk.AddInterfaceX(ApplicationInterfaces.APPLICATION_INFO.ToString(), new Folders(_folder));
             trunk.AddInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString(), _startStop);
             return trunk;
         }
@@ -198,7 +198,7 @@ namespace Fenreria.Tests.FileSource
             public void Start() => Status = DataSourceStatus.Running;
             public void Stop()
             {
-                Status = DataSourceStatus.Stopped;
+                Status = DataSourceStatus.Paused;
                 Interlocked.Increment(ref Stops);
             }
             public bool AddCallback(IServerChange callback) => true;

@@ -75,11 +75,11 @@ namespace Fenreria.Tests.Logging
         private readonly List<IServerChange> _callbacks = new List<IServerChange>();
         private readonly List<IFrameComputer> _computers = new List<IFrameComputer>();
 
-        public DataSourceStatus Status { get; private set; } = DataSourceStatus.Stopped;
+        public DataSourceStatus Status { get; private set; } = DataSourceStatus.Paused;
 
         public void Start() => SetStatus(DataSourceStatus.Running);
 
-        public void Stop() => SetStatus(DataSourceStatus.Stopped);
+        public void Stop() => SetStatus(DataSourceStatus.Paused);
 
         public void SetStatus(DataSourceStatus status)
         {

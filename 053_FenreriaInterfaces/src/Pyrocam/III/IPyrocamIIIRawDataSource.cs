@@ -3,13 +3,7 @@ namespace Fenreria.Interfaces.Pyrocam.III
 {
     public enum PyrocamIIIInterfaces
     {
-        PYROCAM_III_API,
-
-        // The names under which the Pyrocam III's trunk, enumerator and raw data source (111) keep and
-        // find the API.
-        API = PYROCAM_III_API,
-        PyrocamIIIAPI = PYROCAM_III_API,
-        IPyrocamIIITriggerChopper = PYROCAM_III_API,
+        PYROCAM_III_API
     }
 
     //Used when configuring the PyrocamIII, column in settings.pmc for each state
@@ -24,18 +18,7 @@ namespace Fenreria.Interfaces.Pyrocam.III
         BADPIX_CORRECTION,
         GAIN_CORRECTION,
         LENS,
-        GAMMA,
-
-        // The names that the Pyrocam III's raw data source (111) keeps its state under.
-        TriggerMethod = TRIGGER_METHOD,
-        ChopRate = CHOP_RATE,
-        Exposure = EXPOSURE,
-        PulseLockin = PULSE_LOCKIN,
-        Gain = GAIN,
-        BadPixCorrection = BADPIX_CORRECTION,
-        GainCorrection = GAIN_CORRECTION,
-        Lens = LENS,
-        Gamma = GAMMA,
+        GAMMA
     }
 
     //Also used when configuring attached cameras.  When Pyrocam device arrives or departs

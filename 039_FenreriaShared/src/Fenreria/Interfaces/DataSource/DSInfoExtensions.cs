@@ -50,7 +50,7 @@ namespace Fenreria.Interfaces.DataSource
     public static bool IsL11059(this IDSInfo dsInfo)
     {
       // A null dsInfo is handled inside IsQuabevel and gives false.
-      return IsQuabevel(dsInfo, LucamModel.L11059);
+      return IsQuabevel(dsInfo, LucamModel.LW11050);
     }
 
     public static bool IsLt225(this IDSInfo dsInfo)

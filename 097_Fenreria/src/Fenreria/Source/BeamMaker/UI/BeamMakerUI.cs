@@ -96,7 +96,7 @@ namespace Fenreria.Source.BeamMaker.UI
         /// </summary>
         public void UpdateStatus(object sender)
         {
-            var enabled = ((sender as ISourceStartStop).Status == DataSourceStatus.Started ? false : true);
+            var enabled = ((sender as ISourceStartStop).Status == DataSourceStatus.Running ? false : true);
             if (Application.Current != null)
             {
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new ThreadStart(delegate

@@ -120,7 +120,7 @@ namespace Fenreria.Source.BeamMaker.UI
             }
 
             // Only a transition to Started closes the dialog; any other status is ignored.
-            if (sourceStartStop.Status != DataSourceStatus.Started)
+            if (sourceStartStop.Status != DataSourceStatus.Running)
             {
                 return;
             }

@@ -320,7 +320,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 					// Both run off the UI thread so it stays responsive.
 					await Task.Run(() =>
 					{
-						if (_sourceStartStop.Status == DataSourceStatus.Capturing)
+						if (_sourceStartStop.Status == DataSourceStatus.Running)
 							_sourceStartStop.Stop();
 					});
 					var multiTap =
