@@ -117,10 +117,10 @@ namespace Fenreria.ResultEngine
             {
                 // Only a user-set source can be cleared here; Frame and None are left alone
                 // because the incoming frames decide them.
-                if (value == EnergySource.None && _source != EnergySource.None && _source != EnergySource.Frame)
+                if (value == EnergySource.NONE && _source != EnergySource.NONE && _source != EnergySource.POWER_METER)
                 {
                     Type = EnergyMonitorType.Beam;
-                    SetSource(EnergySource.None);
+                    SetSource(EnergySource.NONE);
                     _wasInterpolated = false;
                 }
             }
@@ -201,7 +201,7 @@ namespace Fenreria.ResultEngine
 
             _converters[EnergyUnitQuantifier.Mega] = 1.0e6;
             _converters[EnergyUnitQuantifier.Kilo] = 1.0e3;
-            _converters[EnergyUnitQuantifier.Unity] = 1.0e0;
+            _converters[EnergyUnitQuantifier.None] = 1.0e0;
             _converters[EnergyUnitQuantifier.Milli] = 1.0e-3;
             _converters[EnergyUnitQuantifier.Micro] = 1.0e-6;
             _converters[EnergyUnitQuantifier.Nano] = 1.0e-9;
@@ -282,32 +282,32 @@ namespace Fenreria.ResultEngine
 
             switch (e.Status)
             {
-                case EnergySource.None:
+                case EnergySource.NONE:
                     // A user value entered while the total was zero is retried now; it was already
                     // scaled, so Unity stops it being scaled twice.
                     if (_needTotal)
                     {
-                        SetUserSettings(_userEnteredVal, _setBase, EnergyUnitQuantifier.Unity);
+                        SetUserSettings(_userEnteredVal, _setBase, EnergyUnitQuantifier.None);
                     }
                     switch (_source)
                     {
-                        case EnergySource.Frame:
+                        case EnergySource.POWER_METER:
                             // A source that turned to Frame only because of an earlier user
                             // calibration reverts to that user calibration when frames stop
                             // carrying a reading.
                             if (_wasInterpolated)
                             {
-                                SetSource(EnergySource.User);
+                                SetSource(EnergySource.INTERPOLATED);
                                 Type = _interpolatedType;
                                 Multiplier = _interpolatedMultiplier;
                                 return;
                             }
                             break;
-                        case EnergySource.User:
+                        case EnergySource.INTERPOLATED:
                             // With a user source each reading-less frame is stamped with the user
                             // multiplier and status.
                             _f.Energy.PowerCalibrationMultiplier = _multiplier;
-                            _f.Energy.Status = EnergySource.User;
+                            _f.Energy.Status = EnergySource.INTERPOLATED;
                             return;
                     }
 
@@ -315,12 +315,12 @@ namespace Fenreria.ResultEngine
                     // the source and type while a user calibration is being applied.
                     if (!_ignoreFrames)
                     {
-                        SetSource(EnergySource.None);
+                        SetSource(EnergySource.NONE);
                         Type = EnergyMonitorType.Beam;
                     }
                     break;
-                case EnergySource.Frame:
-                    SetSource(EnergySource.Frame);
+                case EnergySource.POWER_METER:
+                    SetSource(EnergySource.POWER_METER);
                     Reading = _f.Energy.Beam * _converters[e.UnitQuantifier];
 
                     var total = FrameTotal;
@@ -360,7 +360,7 @@ namespace Fenreria.ResultEngine
         public void SetUserSettings(double setting, EnergyUnitBase b, EnergyUnitQuantifier q)
         {
             // User input is ignored while frames supply the reading, so the measured value wins.
-            if (_source == EnergySource.Frame)
+            if (_source == EnergySource.POWER_METER)
             {
                 return;
             }
@@ -387,9 +387,9 @@ namespace Fenreria.ResultEngine
                 _ignoreFrames = true;
                 Type = b == EnergyUnitBase.Power ? EnergyMonitorType.Power : EnergyMonitorType.Energy;
 
-                if (_source != EnergySource.User)
+                if (_source != EnergySource.INTERPOLATED)
                 {
-                    SetSource(EnergySource.User);
+                    SetSource(EnergySource.INTERPOLATED);
                     _ignoreFrames = false;
                     _wasInterpolated = true;
                     _interpolatedType = _type;
@@ -479,7 +479,7 @@ namespace Fenreria.ResultEngine
                 {
                     { "CALIBRATION", Setting},
                     { "MULTIPLIER", 
-                        _source == EnergySource.Frame ? 1.0 : _multiplier},
+                        _source == EnergySource.POWER_METER ? 1.0 : _multiplier},
                     { "STATUS", _source},
                     { "TYPE", _type},
                     { "WAS_INTERPOLATED", _wasInterpolated}

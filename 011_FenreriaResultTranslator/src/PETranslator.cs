@@ -182,19 +182,19 @@ namespace Fenreria.Result.Translator
             var basename = monitorType == EnergyMonitorType.ENERGY ? "J" : "W";
             switch (quantifier)
             {
-                case EnergyUnitQuantifier.MEGA:
+                case EnergyUnitQuantifier.Mega:
                     return "M" + basename;
-                case EnergyUnitQuantifier.KILO:
+                case EnergyUnitQuantifier.Kilo:
                     return "k" + basename;
-                case EnergyUnitQuantifier.MICRO:
+                case EnergyUnitQuantifier.Micro:
                     return "μ" + basename;
-                case EnergyUnitQuantifier.MILLI:
+                case EnergyUnitQuantifier.Milli:
                     return "m" + basename;
-                case EnergyUnitQuantifier.NANO:
+                case EnergyUnitQuantifier.Nano:
                     return "n" + basename;
-                case EnergyUnitQuantifier.PICO:
+                case EnergyUnitQuantifier.Pico:
                     return "p" + basename;
-                case EnergyUnitQuantifier.BASE:
+                case EnergyUnitQuantifier.None:
                     return basename;
                 default:
                     return string.Empty;
@@ -226,17 +226,17 @@ namespace Fenreria.Result.Translator
         {
             switch (quantifier)
             {
-                case EnergyUnitQuantifier.MEGA:
+                case EnergyUnitQuantifier.Mega:
                     return 1000000.0;
-                case EnergyUnitQuantifier.KILO:
+                case EnergyUnitQuantifier.Kilo:
                     return 1000.0;
-                case EnergyUnitQuantifier.MICRO:
+                case EnergyUnitQuantifier.Micro:
                     return 0.000001;
-                case EnergyUnitQuantifier.MILLI:
+                case EnergyUnitQuantifier.Milli:
                     return 0.001;
-                case EnergyUnitQuantifier.NANO:
+                case EnergyUnitQuantifier.Nano:
                     return 0.000000001;
-                case EnergyUnitQuantifier.PICO:
+                case EnergyUnitQuantifier.Pico:
                     return 0.000000000001;
                 default:
                     return 1;

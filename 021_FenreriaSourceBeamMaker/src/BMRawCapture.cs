@@ -152,20 +152,20 @@ namespace Fenreria.Source.BeamMaker
     {
       // Marked Off first, so any failure while reading the power leaves the reading marked as
       // unavailable.
-      frame.Energy.Status = EnergySource.NoPowerMeterReadingAvailable;
+      frame.Energy.Status = EnergySource.NONE;
       try
       {
         if (_beamMaker == null)
           _beamMaker = _bmTrunk.GetInterfaceX(@"BEAMMAKER") as IBeamMaker;
 
-        frame.Energy.Status = EnergySource.PowerMeterReadingAvailable;
+        frame.Energy.Status = EnergySource.POWER_METER;
         frame.Energy.Beam = _beamMaker.BeamPower + NoiseDeviation(ref frame);
         frame.Energy.UnitQuantifier = EnergyUnitQuantifier.None;
-        frame.Energy.UnitBase = EnergyUnitBase.J;
+        frame.Energy.UnitBase = EnergyUnitBase.Energy;
       }
       catch
       {
-        frame.Energy.Status = EnergySource.NoPowerMeterReadingAvailable;
+        frame.Energy.Status = EnergySource.NONE;
       }
     }
 

@@ -80,20 +80,20 @@ namespace Fenreria.Source.BeamMaker
         {
             var frameSetterObjs = new List<BMFrameSetter>
                                       {
-                                          new BMFrameSetter(_dsTrunk, 100, 100, DataEncoding.dencUINT8),
-                                          new BMFrameSetter(_dsTrunk, 250, 250, DataEncoding.dencUINT12),
-                                          new BMFrameSetter(_dsTrunk, 500, 500, DataEncoding.dencUINT12Normed),
-                                          new BMFrameSetter(_dsTrunk, 640, 480, DataEncoding.dencUINT16),
-                                          new BMFrameSetter(_dsTrunk, 1280, 1024, DataEncoding.dencUINT8Norm16),
-                                          new BMFrameSetter(_dsTrunk, 160, 160, DataEncoding.dencUINT8Norm16),
-                                          new BMFrameSetter(_dsTrunk, 320, 320, DataEncoding.dencUINT8Norm16),
-                                          new BMFrameSetter(_dsTrunk, 320, 256, DataEncoding.dencUINT8Norm16),
-                                          new BMFrameSetter(_dsTrunk, 640, 512, DataEncoding.dencUINT8Norm16),
-                                          new BMFrameSetter(_dsTrunk, 2472, 2064, DataEncoding.dencUINT8Norm16),
-                                          new BMFrameSetter(_dsTrunk, 2048, 1536, DataEncoding.dencUINT8Norm16),
-                                          new BMFrameSetter(_dsTrunk, 2752, 2192, DataEncoding.dencUINT8Norm16),
-                                          new BMFrameSetter(_dsTrunk, 4512, 4512, DataEncoding.dencUINT8Norm16),
-                                          new BMFrameSetter(_dsTrunk, 5120, 5120, DataEncoding.dencUINT8Norm16),
+                                          new BMFrameSetter(_dsTrunk, 100, 100, DataEncoding.L8),
+                                          new BMFrameSetter(_dsTrunk, 250, 250, DataEncoding.L16_12),
+                                          new BMFrameSetter(_dsTrunk, 500, 500, DataEncoding.ColorMono12),
+                                          new BMFrameSetter(_dsTrunk, 640, 480, DataEncoding.L16),
+                                          new BMFrameSetter(_dsTrunk, 1280, 1024, DataEncoding.Color15),
+                                          new BMFrameSetter(_dsTrunk, 160, 160, DataEncoding.Color15),
+                                          new BMFrameSetter(_dsTrunk, 320, 320, DataEncoding.Color15),
+                                          new BMFrameSetter(_dsTrunk, 320, 256, DataEncoding.Color15),
+                                          new BMFrameSetter(_dsTrunk, 640, 512, DataEncoding.Color15),
+                                          new BMFrameSetter(_dsTrunk, 2472, 2064, DataEncoding.Color15),
+                                          new BMFrameSetter(_dsTrunk, 2048, 1536, DataEncoding.Color15),
+                                          new BMFrameSetter(_dsTrunk, 2752, 2192, DataEncoding.Color15),
+                                          new BMFrameSetter(_dsTrunk, 4512, 4512, DataEncoding.Color15),
+                                          new BMFrameSetter(_dsTrunk, 5120, 5120, DataEncoding.Color15),
                                       };
 
             // Sorts by width, then height: 640x480 gives 640000480.0, so it precedes 640x512
@@ -334,7 +334,7 @@ namespace Fenreria.Source.BeamMaker
                 {
                     // Placeholders of size 1x1, 2x2, ... give distinct keys until each is
                     // overwritten by its saved state below.
-                    IFrameSetter frameSetterObjParse = new BMFrameSetter(_dsTrunk, i + 1, i + 1, DataEncoding.dencUINT16);
+                    IFrameSetter frameSetterObjParse = new BMFrameSetter(_dsTrunk, i + 1, i + 1, DataEncoding.L16);
                     _frameSetterObjDict.Add(frameSetterObjParse.ToString(), frameSetterObjParse);
                 }
 

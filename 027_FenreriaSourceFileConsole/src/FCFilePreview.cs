@@ -199,8 +199,8 @@ namespace Fenreria.Source.FileConsole
         var persister = (IRestoreSettings)_trunk.GetInterfaceX(PersisterInterfaces.BG_PERSISTER.ToString());
         IPersistentStateDictionary frameNode = new PersistentStateDictionary();
         if (persister.ReadFrame(_currentFrameIndex, frameNode) == PersisterStatus.GOOD
-            && frameNode.TryGetValue(FrameState.RawFrame.ToString(), out IPersistentStateDictionary rawFrame)
-            && rawFrame.TryGetValue(RawFrameState.TimeStamp.ToString(), out string timeStamp))
+            && frameNode.TryGetValue(FrameState.RAWFRAME.ToString(), out IPersistentStateDictionary rawFrame)
+            && rawFrame.TryGetValue(RawFrameState.TIMESTAMP.ToString(), out string timeStamp))
         {
           return DateTime.Parse(timeStamp, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
         }

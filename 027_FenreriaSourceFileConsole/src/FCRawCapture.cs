@@ -236,17 +236,17 @@ namespace Fenreria.Source.FileConsole
 				}
 
                 IPersistentStateDictionary frameState = new PersistentStateDictionary();
-                if (frameNode[FrameState.RawFrame.ToString()] != null)
+                if (frameNode[FrameState.RAWFRAME.ToString()] != null)
                 {
-                    frameState = (PersistentStateDictionary)frameNode[FrameState.RawFrame.ToString()];
+                    frameState = (PersistentStateDictionary)frameNode[FrameState.RAWFRAME.ToString()];
                 }
 
                 // Don't go sending old one's
-                if (frameNode[FrameState.HasData.ToString()] != null)
+                if (frameNode[FrameState.HASDATA.ToString()] != null)
                 {
                     // Records whose flag is false are skipped but still count toward the number
                     // played.
-                    if (!(bool)frameNode[FrameState.HasData.ToString()])
+                    if (!(bool)frameNode[FrameState.HASDATA.ToString()])
                     {
                         MoveToNextRecord();
                         return false;
@@ -254,12 +254,12 @@ namespace Fenreria.Source.FileConsole
                 }
 
                 // Change format if needed (Do this before loading the data)
-                IRawFrameFormat readFrameFormat = new RawFrame((int)frameState[RawFrameState.Width.ToString()],
-                    (int)frameState[RawFrameState.Height.ToString()],
+                IRawFrameFormat readFrameFormat = new RawFrame((int)frameState[RawFrameState.WIDTH.ToString()],
+                    (int)frameState[RawFrameState.HEIGHT.ToString()],
                     DataEncoding.S32, // Everything is forced as a 32-bit pixel format, one int a pixel as the file holds them
-                    (int)frameState[RawFrameState.BinningX.ToString()],
-                    (int)frameState[RawFrameState.BinningY.ToString()],
-                    (BinType)frameState[RawFrameState.BinType.ToString()]);
+                    (int)frameState[RawFrameState.BINNINGX.ToString()],
+                    (int)frameState[RawFrameState.BINNINGY.ToString()],
+                    (BinType)frameState[RawFrameState.BINTYPE.ToString()]);
 
                 var rds = _fcTrunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IRawDataSource;
                 IRawFrameFormat currentFrameFormat = null;

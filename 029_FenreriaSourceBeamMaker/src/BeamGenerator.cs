@@ -26,24 +26,24 @@ namespace Fenreria.Source.BeamMaker
         {
             switch (dataEncoding)
             {
-                case DataEncoding.Intensity12BitLeftJustified:
-                case DataEncoding.Intensity16BitLeftJustified:
-                case DataEncoding.Grayscale8:
+                case DataEncoding.L16_12:
+                case DataEncoding.L16:
+                case DataEncoding.L8:
                 case DataEncoding.TopHatRat1:
                 case DataEncoding.TopHatRat2:
                 case DataEncoding.TopHatRat3:
                     return 0;
 
-                case DataEncoding.Intensity10BitLeftJustified:
+                case DataEncoding.Color15:
                     return 8;
 
-                case DataEncoding.Intensity8BitLeftJustified:
+                case DataEncoding.ColorMono10:
                     return 6;
 
-                case DataEncoding.Intensity6BitLeftJustified:
+                case DataEncoding.ColorMono12:
                     return 4;
 
-                case DataEncoding.Intensity4BitLeftJustified:
+                case DataEncoding.ColorMono14:
                     return 2;
 
                 case DataEncoding.Signed16Bit21:
@@ -180,13 +180,13 @@ namespace Fenreria.Source.BeamMaker
             switch (rawFrame.BitEncoding)
             {
                 case DataEncoding.Signed16Bit31:
-                case DataEncoding.Grayscale8:
-                case DataEncoding.Intensity4BitLeftJustified:
-                case DataEncoding.Intensity6BitLeftJustified:
-                case DataEncoding.Intensity8BitLeftJustified:
-                case DataEncoding.Intensity10BitLeftJustified:
-                case DataEncoding.Intensity12BitLeftJustified:
-                case DataEncoding.Intensity16BitLeftJustified:
+                case DataEncoding.L8:
+                case DataEncoding.ColorMono14:
+                case DataEncoding.ColorMono12:
+                case DataEncoding.ColorMono10:
+                case DataEncoding.Color15:
+                case DataEncoding.L16_12:
+                case DataEncoding.L16:
                 case DataEncoding.TopHatRat1:
                 case DataEncoding.TopHatRat2:
                 case DataEncoding.TopHatRat3:
@@ -271,7 +271,7 @@ namespace Fenreria.Source.BeamMaker
 
             switch (encode)
             {
-                case DataEncoding.Grayscale8:
+                case DataEncoding.L8:
                     // Pixels are written row-major, one element per pixel, so the mapped buffer
                     // must hold at least w × h elements of the written type.
                     byte* pixPreGray = (byte*)MemoryMap.GetMemoryPointer(rawFrame, FileMapAccessType.Map).ToPointer();
@@ -298,13 +298,13 @@ namespace Fenreria.Source.BeamMaker
                     }
                     break;
                                    
-                case DataEncoding.Intensity12BitLeftJustified:           
-                case DataEncoding.Intensity16BitLeftJustified:
+                case DataEncoding.L16_12:           
+                case DataEncoding.L16:
                                     
-                case DataEncoding.Intensity4BitLeftJustified:          
-                case DataEncoding.Intensity6BitLeftJustified:            
-                case DataEncoding.Intensity8BitLeftJustified:              
-                case DataEncoding.Intensity10BitLeftJustified:                
+                case DataEncoding.ColorMono14:          
+                case DataEncoding.ColorMono12:            
+                case DataEncoding.ColorMono10:              
+                case DataEncoding.Color15:                
                     
                 case DataEncoding.TopHatRat1:
                 case DataEncoding.TopHatRat2:

@@ -231,10 +231,10 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
         if (_size != allocatedWidth * allocatedHeight)
         {
             _size = allocatedWidth * allocatedHeight;
-            _rawFrame = new RawFrame(allocatedWidth, allocatedHeight, DataEncoding.Int32, frame.BinningX, frame.BinningY, frame.BinningType);
+            _rawFrame = new RawFrame(allocatedWidth, allocatedHeight, DataEncoding.S32, frame.BinningX, frame.BinningY, frame.BinningType);
         }
         // Int32 is set while writing the pixels; the frame's own encoding is restored afterwards.
-        _rawFrame.BitEncoding = DataEncoding.Int32;
+        _rawFrame.BitEncoding = DataEncoding.S32;
         int* ptr = (int*)MemoryMap.GetMemoryPointer(_rawFrame, FileMapAccessType.Write).ToPointer();
         for (int i = 0; i < allocatedWidth * allocatedHeight; i++)
         {

@@ -1147,7 +1147,7 @@ namespace Fenreria.DataSource
         public void PostProcess(ref IFrame imageFrame)
         {
             Correct(imageFrame);
-            ((imageFrame as IFrameMetadata)!)?.SetMetadata(FrameMetadataKeys.BloomingCorrected, ProcessingStatus.Completed);
+            ((imageFrame as IFrameMetadata)!)?.SetMetadata(FrameMetadataKeys.BloomingCorrected, ProcessingStatus.Done);
         }
     }
 }

@@ -553,7 +553,7 @@ namespace Fenreria.DataSource
         }
       }
       //  return ultimate default if we could not get an object
-      return returnObject ?? new RawFrame(640, 480, DataEncoding.SignedInt16, 1, 1, BinType.None);
+      return returnObject ?? new RawFrame(640, 480, DataEncoding.S16, 1, 1, BinType.None);
     }
     
     private void ReceiveFrame(IReadOnlyList<IFrameComputer> computers, IFrame frame)

@@ -139,7 +139,7 @@ namespace Fenreria.DataSource
             if (_ultracalSubtractOn && ultracalFrame.HasData) 
             {
                 
-                frame.Ultracaled = ProcessingStatus.Ultracal;
+                frame.Ultracaled = ProcessingStatus.Done;
                 // This flag is true when the frame rates differ by more than 2 percent, which is
                 // the opposite of what its name says; when true, the ultracal frame is marked
                 // mismatched.
@@ -148,32 +148,32 @@ namespace Fenreria.DataSource
                 // The checks run in a fixed order and only the first mismatch is recorded; the
                 // status stays Ultracal only when every stamp and geometry check passes.
                 if (_AutoXOn)
-                    frame.Ultracaled = ProcessingStatus.AutoX;
+                    frame.Ultracaled = ProcessingStatus.NotDoneAutoX;
                 else if (rawFrame.BitsPerPixel != ultracalFrame.OriginalBitsPerPixel)
-                    frame.Ultracaled = ProcessingStatus.Bpp;
+                    frame.Ultracaled = ProcessingStatus.NotDoneBitsPerPixel;
                 else if (rawFrame.BitEncoding != ultracalFrame.OriginalEncoding)
-                    frame.Ultracaled = ProcessingStatus.Encoding;
+                    frame.Ultracaled = ProcessingStatus.NotDoneBitEncoding;
                 else if (isFrameRateClose)
-                    frame.Ultracaled = ProcessingStatus.FrameRate;
+                    frame.Ultracaled = ProcessingStatus.NotDoneFrameRate;
                 else if (rawFrame.BlacklevelStamp != ultracalFrame.BlacklevelStamp)
-                    frame.Ultracaled = ProcessingStatus.NBB;
+                    frame.Ultracaled = ProcessingStatus.NotDoneBlackLevel;
                 else if (Math.Abs(rawFrame.ExposureStamp - ultracalFrame.ExposureStamp) > 0.01)
-                    frame.Ultracaled = ProcessingStatus.Exposure;
+                    frame.Ultracaled = ProcessingStatus.NotDoneExposure;
                 else if (Math.Abs(rawFrame.GainStamp - ultracalFrame.GainStamp) > 0.01)
-                    frame.Ultracaled = ProcessingStatus.Gain;
+                    frame.Ultracaled = ProcessingStatus.NotDoneGain;
                 else if (rawFrame.OffsetX != ultracalFrame.OffsetX || rawFrame.OffsetY != ultracalFrame.OffsetY)
-                    frame.Ultracaled = ProcessingStatus.FrameOffset;
+                    frame.Ultracaled = ProcessingStatus.NotDoneLocation;
                 else if (rawFrame.Width != ultracalFrame.Width || rawFrame.Height != ultracalFrame.Height)
-                    frame.Ultracaled = ProcessingStatus.FrameSize;
+                    frame.Ultracaled = ProcessingStatus.NotDoneSize;
                 else if (rawFrame.BinningX != ultracalFrame.BinningX ||
                          rawFrame.BinningY != ultracalFrame.BinningY ||
                          rawFrame.BinningType != ultracalFrame.BinningType)
-                    frame.Ultracaled = ProcessingStatus.Binning;
+                    frame.Ultracaled = ProcessingStatus.NotDoneBinning;
                 else if (rawFrame.Lens != ultracalFrame.OriginalLens)
-                    frame.Ultracaled = ProcessingStatus.Lens;
+                    frame.Ultracaled = ProcessingStatus.NotDoneLens;
 
                 // The ultracal offset is added only when the subtraction will actually be applied.
-                if (frame.Ultracaled == ProcessingStatus.Ultracal)
+                if (frame.Ultracaled == ProcessingStatus.Done)
                     frame.SubtractionOffset += ultracalFrame.SubtractionOffset;
             }
 
@@ -186,20 +186,20 @@ namespace Fenreria.DataSource
             if (_referenceSubtractOn && referenceFrame.HasData)
             {
                 
-                frame.ReferenceSubtracted = ProcessingStatus.Reference;
+                frame.ReferenceSubtracted = ProcessingStatus.Done;
                 
                 if (_AutoXOn)
-                    frame.ReferenceSubtracted = ProcessingStatus.AutoX;
+                    frame.ReferenceSubtracted = ProcessingStatus.NotDoneAutoX;
                 else if (rawFrame.BitsPerPixel != referenceFrame.OriginalBitsPerPixel)
                 {
                     if (rawFrame.Options != RawFrameOptions.Color24)
                     {
-                        frame.ReferenceSubtracted = ProcessingStatus.Bpp;
+                        frame.ReferenceSubtracted = ProcessingStatus.NotDoneBitsPerPixel;
                     }
                     else
                     {
                         if (EncodingToBPP != referenceFrame.OriginalBitsPerPixel)
-                            frame.ReferenceSubtracted = ProcessingStatus.Bpp;
+                            frame.ReferenceSubtracted = ProcessingStatus.NotDoneBitsPerPixel;
                     }
                 }
                 else
@@ -209,7 +209,7 @@ namespace Fenreria.DataSource
                         case CompressionAxis.Vertical:
                             if (rawFrame.Height != referenceFrame.Height)
                             {
-                                frame.ReferenceSubtracted = ProcessingStatus.FrameSize;
+                                frame.ReferenceSubtracted = ProcessingStatus.NotDoneSize;
                                 break;
                             }
                             // Equal widths mean the reference frame was stored uncompressed, so it
@@ -219,14 +219,14 @@ namespace Fenreria.DataSource
                             if (!_skipRefData &&
                                 rawFrame.Width - _removeForCompression.Count != referenceFrame.Width)
                             {
-                                frame.ReferenceSubtracted = ProcessingStatus.FrameSize;
+                                frame.ReferenceSubtracted = ProcessingStatus.NotDoneSize;
                                 break;
                             }
                             break;
                         case CompressionAxis.Horizontal:
                             if (rawFrame.Width != referenceFrame.Width)
                             {
-                                frame.ReferenceSubtracted = ProcessingStatus.FrameSize;
+                                frame.ReferenceSubtracted = ProcessingStatus.NotDoneSize;
                                 break;
                             }
                             // Here the reference is either the full height or already compressed
@@ -235,13 +235,13 @@ namespace Fenreria.DataSource
                             if (!_skipRefData &&
                                 rawFrame.Height - _removeForCompression.Count != referenceFrame.Height)
                             {
-                                frame.ReferenceSubtracted = ProcessingStatus.FrameSize;
+                                frame.ReferenceSubtracted = ProcessingStatus.NotDoneSize;
                                 break;
                             }
                             break;
                         default:
                             if (rawFrame.Width != referenceFrame.Width || rawFrame.Height != referenceFrame.Height)
-                                frame.ReferenceSubtracted = ProcessingStatus.FrameSize;
+                                frame.ReferenceSubtracted = ProcessingStatus.NotDoneSize;
                             break;
                     }
                 }
@@ -252,21 +252,21 @@ namespace Fenreria.DataSource
             // ============
             if (_gainCorrectOn && _gainCorrectionData != null)
             {
-                frame.GainCorrected = ProcessingStatus.GainCorrect;
+                frame.GainCorrected = ProcessingStatus.Done;
                 if ((rawFrame.Width * rawFrame.Height) != _gainCorrectionData.Length)
-                    frame.GainCorrected = ProcessingStatus.FrameSize;
+                    frame.GainCorrected = ProcessingStatus.NotDoneSize;
             }
 
             // ============
             // GAMMA CORRECTION
             // ============
             // Always needed to convert to needed bpp format 
-            frame.GammaCorrected = (rawFrame.Gamma == 1.0) ? ProcessingStatus.None : ProcessingStatus.Gamma;
+            frame.GammaCorrected = (rawFrame.Gamma == 1.0) ? ProcessingStatus.NotOn : ProcessingStatus.Done;
 
             // ===========
             // BadPixel
             // ===========
-            frame.BadPixelCorrected = _badPixelCorrection ? ProcessingStatus.BadPixelCorrect : ProcessingStatus.None;
+            frame.BadPixelCorrected = _badPixelCorrection ? ProcessingStatus.Done : ProcessingStatus.NotOn;
 
             // Summing or averaging takes priority over every other path, because that path applies
             // ultracal, gain, gamma and reference itself.
@@ -276,21 +276,21 @@ namespace Fenreria.DataSource
             // ============
             // Decide on which processing path
             // ============
-            if (frame.GammaCorrected == ProcessingStatus.Gamma)
+            if (frame.GammaCorrected == ProcessingStatus.Done)
                 return (ProcessingAlgorithm.Other);
             
-            if (frame.GainCorrected == ProcessingStatus.GainCorrect)
+            if (frame.GainCorrected == ProcessingStatus.Done)
                 return (ProcessingAlgorithm.Other);
             
             // Ultracal and reference subtraction combine into a single pass only when no gain or
             // gamma step is needed; otherwise the Other path above handles them.
-            if (frame.Ultracaled == ProcessingStatus.Ultracal && frame.ReferenceSubtracted == ProcessingStatus.Reference)
+            if (frame.Ultracaled == ProcessingStatus.Done && frame.ReferenceSubtracted == ProcessingStatus.Done)
                 return ProcessingAlgorithm.UltracalReferenceSubtract;
             
-            if (frame.ReferenceSubtracted == ProcessingStatus.Reference)
+            if (frame.ReferenceSubtracted == ProcessingStatus.Done)
                 return (ProcessingAlgorithm.ReferenceSubtract);
             
-            if (frame.Ultracaled == ProcessingStatus.Ultracal)
+            if (frame.Ultracaled == ProcessingStatus.Done)
                 return (ProcessingAlgorithm.Ultracal);
 
             return processingAlgorithm;
@@ -303,23 +303,23 @@ namespace Fenreria.DataSource
                 switch (_originalEncoding)
                 {
                     case DataEncoding.ColorMono10:
-                    case DataEncoding.Fenreria_ColorMono10:
+                    case DataEncoding.L16_10:
                         return 10;
                     case DataEncoding.ColorMono12:
-                    case DataEncoding.Fenreria_ColorMono12:
+                    case DataEncoding.L16_12:
                         return 12;
                     case DataEncoding.ColorMono14:
-                    case DataEncoding.Fenreria_ColorMono14:
+                    case DataEncoding.L16_14:
                         return 14;
-                    case DataEncoding.ColorRGB_16:
+                    case DataEncoding.L16:
                         return 16;
-                    case DataEncoding.ColorMono16:
+                    case DataEncoding.S16:
                         return 16;
-                    case DataEncoding.ColorMono14_16:
+                    case DataEncoding.S16_14:
                         return 14;
-                    case DataEncoding.ColorMono13_16:
+                    case DataEncoding.S16_13:
                         return 13;
-                    case DataEncoding.Mono32bpp:
+                    case DataEncoding.S32:
                         return 32;
                     default:
                         return 8;
@@ -346,7 +346,7 @@ namespace Fenreria.DataSource
             // value; Mono32bpp keeps every bit and does no shift.
             switch (rawFrame.BitEncoding)
             {
-                case DataEncoding.Mono8:
+                case DataEncoding.L8:
                     _mask = 0x000000ff;
                     _shift = 31 - 8;
                     _pdataincr = 1;
@@ -360,7 +360,7 @@ namespace Fenreria.DataSource
                     _maxValue = 0x7f800000;
                     _gcRound = 4294967296;
                     break;
-                case DataEncoding.ColorRGB_8:
+                case DataEncoding.L16_8:
                     _mask = 0x000000ff;
                     _shift = 31 - 8;
                     _pdataincr = 2;
@@ -368,14 +368,14 @@ namespace Fenreria.DataSource
                     _gcRound = 4294967296;
                     break;
 
-                case DataEncoding.ColorMono10_Gap6:
+                case DataEncoding.ColorMono10:
                     _mask = 0x0000ffc0;
                     _shift = 31 - 16;
                     _pdataincr = 2;
                     _maxValue = 0x7FE00000;
                     _gcRound = 1073741824;
                     break;
-                case DataEncoding.Fenreria_ColorMono10_Gap6:
+                case DataEncoding.L16_10:
                     _mask = 0x000003ff;
                     _shift = 31 - 10;
                     _pdataincr = 2;
@@ -383,14 +383,14 @@ namespace Fenreria.DataSource
                     _gcRound = 1073741824;
                     break;
 
-                case DataEncoding.ColorMono12_Gap4:
+                case DataEncoding.ColorMono12:
                     _mask = 0x0000fff0;
                     _shift = 31 - 16;
                     _pdataincr = 2;
                     _maxValue = 0x7FF80000;
                     _gcRound = 268435456;
                     break;
-                case DataEncoding.Fenreria_ColorMono12_Gap4:
+                case DataEncoding.L16_12:
                     _mask = 0x00000fff;
                     _shift = 31 - 12;
                     _pdataincr = 2;
@@ -398,14 +398,14 @@ namespace Fenreria.DataSource
                     _gcRound = 268435456;
                     break;
 
-                case DataEncoding.ColorMono14_Gap2:
+                case DataEncoding.ColorMono14:
                     _mask = 0x0000fffc;
                     _shift = 31 - 16;
                     _pdataincr = 2;
                     _maxValue = 0x7FFE0000;
                     _gcRound = 67108864;
                     break;
-                case DataEncoding.Fenreria_ColorMono14_Gap2:
+                case DataEncoding.L16_14:
                     _mask = 0x00003fff;
                     _shift = 31 - 14;
                     _pdataincr = 2;
@@ -413,7 +413,7 @@ namespace Fenreria.DataSource
                     _gcRound = 67108864;
                     break;
                 
-                case DataEncoding.ColorRGB_16:
+                case DataEncoding.L16:
                     _mask = 0x0000ffff;
                     _shift = 31 - 16;
                     _pdataincr = 2;
@@ -421,7 +421,7 @@ namespace Fenreria.DataSource
                     _gcRound = 16777216;
                     break;
 
-                case DataEncoding.ColorMono16:
+                case DataEncoding.S16:
                     _mask = 0x0000ffff;
                     _shift = 31 - 15;
                     _shiftgc = _shift - 1;
@@ -430,7 +430,7 @@ namespace Fenreria.DataSource
                     _gcRound = 134217728;
                     break;
                
-                case DataEncoding.ColorMono14_16:
+                case DataEncoding.S16_14:
                     _mask = 0x0000ffff;
                     _shift = 31 - 15;
                     _shiftgc = _shift - 1;
@@ -440,7 +440,7 @@ namespace Fenreria.DataSource
                     _gcRound = 134217728;
                     break;
                 
-                case DataEncoding.ColorMono13_16:
+                case DataEncoding.S16_13:
                     _mask = 0x0000ffff;
                     _shift = 31 - 14;
                     _shiftgc = _shift - 1;
@@ -450,7 +450,7 @@ namespace Fenreria.DataSource
                     _gcRound = 134217728;
                     break;
                 
-                case DataEncoding.Mono32bpp:
+                case DataEncoding.S32:
                     _mask = -1;
                     _shift = 0;
                     _pdataincr = 4;
@@ -812,9 +812,9 @@ namespace Fenreria.DataSource
                 _oldMax = _maxValue;
             }
 
-            bool isUltracaled = (frame.Ultracaled == ProcessingStatus.Ultracal);
-            bool isGainCorrected = (frame.GainCorrected == ProcessingStatus.GainCorrect);
-            bool isReferenceSubtracted = (frame.ReferenceSubtracted == ProcessingStatus.Reference);
+            bool isUltracaled = (frame.Ultracaled == ProcessingStatus.Done);
+            bool isGainCorrected = (frame.GainCorrected == ProcessingStatus.Done);
+            bool isReferenceSubtracted = (frame.ReferenceSubtracted == ProcessingStatus.Done);
 
             byte* mData;
             IntPtr mDataPTR = (IntPtr)Shared.MemoryMap.GetMemoryPointer(rawFrame, FileMapAccessType.FILE_MAP_READ);
@@ -989,10 +989,10 @@ namespace Fenreria.DataSource
             if ((_sumAvgFrameCount % 5) == 0)
                 _callbackImp.CallAll(cb => cb.FiveFramesAveraged(this));
 
-            bool isUltracaled = (frame.Ultracaled == ProcessingStatus.Ultracal);
-            bool isGainCorrected = (frame.GainCorrected == ProcessingStatus.GainCorrect);
-            bool isGammaCorrect = (frame.GammaCorrected == ProcessingStatus.Gamma);
-            bool isReferenceSubtracted = (frame.ReferenceSubtracted == ProcessingStatus.Reference);
+            bool isUltracaled = (frame.Ultracaled == ProcessingStatus.Done);
+            bool isGainCorrected = (frame.GainCorrected == ProcessingStatus.Done);
+            bool isGammaCorrect = (frame.GammaCorrected == ProcessingStatus.Done);
+            bool isReferenceSubtracted = (frame.ReferenceSubtracted == ProcessingStatus.Done);
 
             // The first frame initializes the accumulator; the frames after it are added into it,
             // and the last one finishes the output. Until then the caller gets false and no
@@ -1508,14 +1508,14 @@ namespace Fenreria.DataSource
                     return true;
             }
 
-            frame.Ultracaled = ProcessingStatus.None;
-            frame.AutoX = ProcessingStatus.None;
+            frame.Ultracaled = ProcessingStatus.NotOn;
+            frame.AutoX = ProcessingStatus.NotOn;
             // The subtraction offset is scaled by the frame's normalized shift so it matches the
             // bit-normalized pixel data; Mono32bpp data is not shifted, so its offset is left as
             // is.
-            frame.SubtractionOffset = (frame.BitEncoding != DataEncoding.Mono32bpp) ? rawFrame.SubtractionOffset << frame.NormalizedShift : rawFrame.SubtractionOffset;
-            frame.GainCorrected = ProcessingStatus.None;
-            frame.ReferenceSubtracted = ProcessingStatus.None;
+            frame.SubtractionOffset = (frame.BitEncoding != DataEncoding.S32) ? rawFrame.SubtractionOffset << frame.NormalizedShift : rawFrame.SubtractionOffset;
+            frame.GainCorrected = ProcessingStatus.NotOn;
+            frame.ReferenceSubtracted = ProcessingStatus.NotOn;
             frame.Energy.Status = rawFrame.Energy.Status;
             frame.Energy.PowerCalibrationMultiplier = rawFrame.Energy.PowerCalibrationMultiplier;
             frame.Energy.Beam = rawFrame.Energy.Beam;
@@ -1527,7 +1527,7 @@ namespace Fenreria.DataSource
             // still refer to the real source format.
             _originalEncoding = rawFrame.BitEncoding;
             if (rawFrame.Options == RawFrameOptions.Color24)
-                rawFrame.BitEncoding = DataEncoding.Mono32bpp;
+                rawFrame.BitEncoding = DataEncoding.S32;
 
         
 
@@ -1664,7 +1664,7 @@ namespace Fenreria.DataSource
 
                 // Bad pixels are corrected before convolution, so a defective value is not smeared
                 // into its neighbours.
-                if (frame.BadPixelCorrected != ProcessingStatus.None)
+                if (frame.BadPixelCorrected != ProcessingStatus.NotOn)
                 {
                     DoProcessBadPixels(fr);
                 }
@@ -1702,7 +1702,7 @@ namespace Fenreria.DataSource
 
                 //filter if needed
                 if (FilterNoise &&
-                    (frame.BitEncoding == DataEncoding.Mono32bpp && (doConvolve || 
+                    (frame.BitEncoding == DataEncoding.S32 && (doConvolve || 
                      which == ProcessingAlgorithm.SummingAverage || 
                      which == ProcessingAlgorithm.ReferenceSubtract)) ||
                     PostProcessor != null)
@@ -2198,7 +2198,7 @@ namespace Fenreria.DataSource
         protected TreePattern.Interfaces.ICoreLogicTrunk _rawDataSourceTrunk;
         protected IFrameBuffer _frameBuffer;
         protected Fenreria.Interfaces.RawDataSource.Config.IAutoX _autoXProcessor;
-        protected DataEncoding _originalEncoding = DataEncoding.Mono32bpp;
+        protected DataEncoding _originalEncoding = DataEncoding.S32;
 
         #region loops variable fields
         protected int _width, _height, _mask, _shift, _shiftgc, _pdataincr;

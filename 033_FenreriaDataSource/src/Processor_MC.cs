@@ -138,13 +138,13 @@ namespace Fenreria.DataSource
 
                                 // The correction order is subtract calibration, apply gain, clamp,
                                 // apply gamma; the reference is subtracted only after averaging.
-                                if (frame.Ultracaled == ProcessingStatus.Applied)
+                                if (frame.Ultracaled == ProcessingStatus.Done)
                                 {
                                     long fromUltracal = *negative_current++;
                                     lval = fromUltracal - lval;
                                 }
 
-                                if (frame.GainCorrected == ProcessingStatus.Applied)
+                                if (frame.GainCorrected == ProcessingStatus.Done)
                                 {
                                     // Fixed-point gain: the product is rounded with _gcRound and
                                     // shifted down by _shiftgc.
@@ -158,7 +158,7 @@ namespace Fenreria.DataSource
                                 else if (lval < this._minValue)
                                     lval = (int) this._minValue;
 
-                                if (frame.GammaCorrected == ProcessingStatus.Applied)
+                                if (frame.GammaCorrected == ProcessingStatus.Done)
                                 {
                                     // Gamma uses the magnitude and keeps the sign, since Math.Pow
                                     // of a negative base with a fractional exponent gives NaN.
@@ -228,13 +228,13 @@ namespace Fenreria.DataSource
 
                                         long result = (*val & _mask) << _shift;
 
-                                        if (frame.Ultracaled == ProcessingStatus.Applied)
+                                        if (frame.Ultracaled == ProcessingStatus.Done)
                                         {
                                             long fromUltracal = *negative_current++;
                                             result = fromUltracal - result;
                                         }
 
-                                        if (frame.GainCorrected == ProcessingStatus.Applied)
+                                        if (frame.GainCorrected == ProcessingStatus.Done)
                                         {
                                             long normalized = result * *normalized_current++;
                                             normalized += _gcRound;
@@ -246,7 +246,7 @@ namespace Fenreria.DataSource
                                         else if (result < _minValue)
                                             result = (int) _minValue;
 
-                                        if (frame.GammaCorrected == ProcessingStatus.Applied)
+                                        if (frame.GammaCorrected == ProcessingStatus.Done)
                                         {
                                             if (result >= 0)
                                             {
@@ -270,7 +270,7 @@ namespace Fenreria.DataSource
                                         if (_frameAverageCount > 1)
                                             result /= _frameAverageCount;
 
-                                        if (frame.ReferenceSubtracted == ProcessingStatus.Applied)
+                                        if (frame.ReferenceSubtracted == ProcessingStatus.Done)
                                         {
                                             long subRef = *reference_current++;
                                             result = result - subRef;
@@ -351,13 +351,13 @@ namespace Fenreria.DataSource
 
                         long temp = (*val & _mask) << _shift;
 
-                        if (frame.Ultracaled == ProcessingStatus.Applied)
+                        if (frame.Ultracaled == ProcessingStatus.Done)
                         {
                             long fromUltracal = *negative_current++;
                             temp = fromUltracal - temp;
                         }
 
-                        if (frame.GainCorrected == ProcessingStatus.Applied)
+                        if (frame.GainCorrected == ProcessingStatus.Done)
                         {
                             long result = temp * *normalized_current++;
                             result += _gcRound;
@@ -369,7 +369,7 @@ namespace Fenreria.DataSource
                         else if (temp < _minValue)
                             temp = (int) _minValue;
 
-                        if (frame.GammaCorrected == ProcessingStatus.Applied)
+                        if (frame.GammaCorrected == ProcessingStatus.Done)
                         {
                             if (temp >= 0)
                             {
@@ -381,7 +381,7 @@ namespace Fenreria.DataSource
                             }
                         }
 
-                        if (frame.ReferenceSubtracted == ProcessingStatus.Applied)
+                        if (frame.ReferenceSubtracted == ProcessingStatus.Done)
                         {
                             long sub = *reference_current++;
                             temp = temp - sub;

@@ -945,29 +945,29 @@ namespace Fenreria.DataSource
 
 			switch (rawFrame.BitEncoding)
 			{
-				case DataEncoding.U8:
+				case DataEncoding.L8:
 					stepPointFactor = 1;
 					strideFactor = frameStride; ///don't need to multiple 2 here.
 					stepInt = 2;
 					pbyData1b = pbyData1 + strideFactor; ///restore to correct pointer
 					mask = 0xF0F0F0F0;
 					break;
-				case DataEncoding.U16:
+				case DataEncoding.L16_10:
 					pbyData1b = pbyData1 + strideFactor; ///restore to correct pointer
 					mask = 0x03C003C0;
 					break;
-				case DataEncoding.I16:
+				case DataEncoding.L16_12:
 					mask = 0x0F000F00;
 					break;
-				case DataEncoding.N16:
+				case DataEncoding.L16_14:
 					mask = 0x3C003C00;
 					break;
-				case DataEncoding.UInt16:
+				case DataEncoding.S16:
 					mask = 0x78007800;
 					break;
-				case DataEncoding.U12:
-				case DataEncoding.I12:
-				case DataEncoding.U12L:
+				case DataEncoding.ColorMono12:
+				case DataEncoding.L12:
+				case DataEncoding.L16:
 					mask = 0xF000F000;
 					break;
 				default:
@@ -989,7 +989,7 @@ namespace Fenreria.DataSource
 					int value = *pbyData1;
 					// In UInt16 data, a set top bit in one packed half clears that half before the
 					// test. If both top bits are set, the word counts as zero.
-					if (rawFrame.BitEncoding == DataEncoding.UInt16)
+					if (rawFrame.BitEncoding == DataEncoding.S16)
 					{
 						long test = value & 0x80008000;
 						switch (test)
@@ -1021,14 +1021,14 @@ namespace Fenreria.DataSource
 		protected virtual void CheckPowerMeter(ref IRawFrame frame)
 		{
 			// The status starts as unavailable, so it is correct when no meter is attached.
-			frame.Energy.Status = EnergySource.NoPowerMeterReadingAvailable;
+			frame.Energy.Status = EnergySource.NONE;
 			if (_powerMeter == null)
 				return;
 			try
 			{
 				// The status is set to available before the reads. Any exception from the meter
 				// resets it, which can leave partial values in the frame.
-				frame.Energy.Status = EnergySource.PowerMeterReadingAvailable;
+				frame.Energy.Status = EnergySource.POWER_METER;
                 _powerMeter.GetData();
                 frame.Energy.Beam = _powerMeter.PowerMeterReading(frame.TimeStamp);
                 frame.Energy.UnitQuantifier = _powerMeter.PowerMeterUnitQuantifier;
@@ -1036,7 +1036,7 @@ namespace Fenreria.DataSource
             }
 			catch
 			{
-				frame.Energy.Status = EnergySource.NoPowerMeterReadingAvailable;
+				frame.Energy.Status = EnergySource.NONE;
 			}
 		}
 		#endregion

@@ -52,12 +52,12 @@ public class SmearPostProcessor : IPostProcessor, ISmearCorrection
 
         // multi-frame status
         if(f is IFrameMetadata && ((IFrameMetadata)f).GetMetadata<MultiTapStatus>(FrameMetadataKeys.Multitap) ==
-           MultiTapStatus.Active)
+           MultiTapStatus.Multitap)
         {
             if(f is IFrameMetadata)
             {
                 ((IFrameMetadata)f).SetMetadata(FrameMetadataKeys.SmearCorrected,
-                                                ProcessingStatus.NotProcessed);
+                                                ProcessingStatus.NotDone);
             }
 
             return;
@@ -71,7 +71,7 @@ public class SmearPostProcessor : IPostProcessor, ISmearCorrection
             if(f is IFrameMetadata)
             {
                 ((IFrameMetadata)f).SetMetadata(FrameMetadataKeys.SmearCorrected,
-                                                ProcessingStatus.Processed);
+                                                ProcessingStatus.Done);
             }
 
             // record
@@ -82,14 +82,14 @@ public class SmearPostProcessor : IPostProcessor, ISmearCorrection
             }
         }
         // vertical processing
-        else if(f.Ultracaled == ProcessingStatus.Processed)
+        else if(f.Ultracaled == ProcessingStatus.Done)
         {
             // process
             _lineFit.ProcessFrame(f);
             if(f is IFrameMetadata)
             {
                 ((IFrameMetadata)f).SetMetadata(FrameMetadataKeys.SmearCorrected,
-                                                ProcessingStatus.Processed);
+                                                ProcessingStatus.Done);
             }
 
             // record
@@ -104,7 +104,7 @@ public class SmearPostProcessor : IPostProcessor, ISmearCorrection
             if(f is IFrameMetadata)
             {
                 ((IFrameMetadata)f).SetMetadata(FrameMetadataKeys.SmearCorrected,
-                                                ProcessingStatus.NotProcessed);
+                                                ProcessingStatus.NotDone);
             }
         }
     }

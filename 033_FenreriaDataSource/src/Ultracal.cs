@@ -432,7 +432,7 @@ namespace Fenreria.DataSource
             _processor.FrameAverageCount = 1;
             _processor.UltracalSubtractionOn = true;
 
-            while (((IRawFrame)_generatedFrame).Ultracaled != ProcessingStatus.Ultracaled)
+            while (((IRawFrame)_generatedFrame).Ultracaled != ProcessingStatus.Done)
             {
                 if (_abort)
                 {

@@ -169,7 +169,7 @@ namespace Fenreria.PowerMeter
             {
                 // Units is null before any reading or reset.
                 if (_reading.Units == null)
-                    return EnergyUnitBase.ERROR_UNIT;
+                    return EnergyUnitBase.None;
                 // An empty Units string throws IndexOutOfRangeException here.
                 char evsaLixPowerMeterUnitB = _reading.Units[0];
                 if (_reading.Units.Length == 2)
@@ -177,9 +177,9 @@ namespace Fenreria.PowerMeter
                 switch (evsaLixPowerMeterUnitB)
                 {
                     case 'J':
-                        return EnergyUnitBase.JOULE;
+                        return EnergyUnitBase.Energy;
                     case 'W':
-                        return EnergyUnitBase.WATT;
+                        return EnergyUnitBase.Power;
                 }
                 throw new InvalidOperationException("Unknown Power Base Unit: " + evsaLixPowerMeterUnitB);
             }
@@ -190,23 +190,23 @@ namespace Fenreria.PowerMeter
             {
                 // A unit of one character, such as "W", has no quantifier.
                 if (_reading.Units == null || _reading.Units.Length <= 1)
-                    return EnergyUnitQuantifier.NONE;
+                    return EnergyUnitQuantifier.None;
                 char evsaLixPowerMeterUnitQ = _reading.Units[0];
                 // The case matters: 'M' is mega and 'm' is milli.
                 switch (evsaLixPowerMeterUnitQ)
                 {
                     case 'M':
-                        return EnergyUnitQuantifier.MEGA;
+                        return EnergyUnitQuantifier.Mega;
                     case 'k':
-                        return EnergyUnitQuantifier.KILO;
+                        return EnergyUnitQuantifier.Kilo;
                     case 'm':
-                        return EnergyUnitQuantifier.MILLI;
+                        return EnergyUnitQuantifier.Milli;
                     case 'u':
-                        return EnergyUnitQuantifier.MICRO;
+                        return EnergyUnitQuantifier.Micro;
                     case 'n':
-                        return EnergyUnitQuantifier.NANO;
+                        return EnergyUnitQuantifier.Nano;
                     case 'p':
-                        return EnergyUnitQuantifier.PICO;
+                        return EnergyUnitQuantifier.Pico;
                 }
                 throw new InvalidOperationException("Unknown Power Quantifier Unit: " + _reading.Units[0]);
             }

@@ -44,7 +44,7 @@ namespace Fenreria.Shared
             {
                 // With an unknown source, writes are dropped and Beam stays at the zero set by
                 // Status.
-                if (Status == EnergySource.Unknown )
+                if (Status == EnergySource.NONE )
                 {
                     // if we don't know the meter, don't update value
                     return;
@@ -61,11 +61,11 @@ namespace Fenreria.Shared
             set
             {
                 _status = value;
-                if (_status == EnergySource.Unknown)
+                if (_status == EnergySource.NONE)
                 {
                     _beam = _frame = 0;
-                    _base = EnergyUnitBase.Unknown;
-                    _quantifier = EnergyUnitQuantifier.Unknown;
+                    _base = EnergyUnitBase.None;
+                    _quantifier = EnergyUnitQuantifier.None;
                 }
             }
         }
@@ -109,12 +109,12 @@ namespace Fenreria.Shared
         public IPersistentStateDictionary GetState()
         {
             IPersistentStateDictionary nodes = new PersistentStateDictionary();
-            nodes[EnergyState.Beam.ToString()] = _beam;
-            nodes[EnergyState.UnitBase.ToString()] = _base.ToString();
-            nodes[EnergyState.Quantifier.ToString()] = _quantifier.ToString();
-            nodes[EnergyState.Frame.ToString()] = _frame;
-            nodes[EnergyState.Status.ToString()] = _status.ToString();
-            nodes[EnergyState.PowerCalibrationMultiplier.ToString()] = PowerCalibrationMultiplier;
+            nodes[EnergyState.ENERGYOFBEAM.ToString()] = _beam;
+            nodes[EnergyState.ENERGY_BASE.ToString()] = _base.ToString();
+            nodes[EnergyState.ENERGY_QUANTIFIER.ToString()] = _quantifier.ToString();
+            nodes[EnergyState.ENERGYOFFRAME.ToString()] = _frame;
+            nodes[EnergyState.ENERGYOFBEAMSTATUS.ToString()] = _status.ToString();
+            nodes[EnergyState.POWER_CALIBRATION_MULTIPLIER.ToString()] = PowerCalibrationMultiplier;
             return nodes;
         }
 
@@ -127,45 +127,45 @@ namespace Fenreria.Shared
             try
             {
                 // first, grab the state
-                if (nodes.ContainsKey(EnergyState.Status.ToString()))
+                if (nodes.ContainsKey(EnergyState.ENERGYOFBEAMSTATUS.ToString()))
                 {
-                    Status = (EnergySource)Enum.Parse(typeof(EnergySource), (string)nodes[EnergyState.Status.ToString()], true);
+                    Status = (EnergySource)Enum.Parse(typeof(EnergySource), (string)nodes[EnergyState.ENERGYOFBEAMSTATUS.ToString()], true);
                 }
             }
             catch (ArgumentException)
             {
                 // A status name the enum cannot parse is mapped from its older names; anything
                 // else becomes Unknown.
-                Status = ConvertOldStatus((string)nodes[EnergyState.Status.ToString()]);
+                Status = ConvertOldStatus((string)nodes[EnergyState.ENERGYOFBEAMSTATUS.ToString()]);
             }
 
             // The IdBadge string is used only when neither the base nor the quantifier is stored
             // separately.
-            var badges = nodes.ContainsKey(EnergyState.IdBadge.ToString()) && !nodes.ContainsKey(EnergyState.UnitBase.ToString()) && !nodes.ContainsKey(EnergyState.Quantifier.ToString());
+            var badges = nodes.ContainsKey(EnergyState.ENERGYUNITS.ToString()) && !nodes.ContainsKey(EnergyState.ENERGY_BASE.ToString()) && !nodes.ContainsKey(EnergyState.ENERGY_QUANTIFIER.ToString());
             if (badges)
             {
-                SetUnits((string)nodes[EnergyState.IdBadge.ToString()]);
+                SetUnits((string)nodes[EnergyState.ENERGYUNITS.ToString()]);
             }
             else
             {
-                if (nodes.ContainsKey(EnergyState.UnitBase.ToString()))
+                if (nodes.ContainsKey(EnergyState.ENERGY_BASE.ToString()))
                 {
-                    UnitBase = (EnergyUnitBase)Enum.Parse(typeof(EnergyUnitBase), (string)nodes[EnergyState.UnitBase.ToString()], true);
+                    UnitBase = (EnergyUnitBase)Enum.Parse(typeof(EnergyUnitBase), (string)nodes[EnergyState.ENERGY_BASE.ToString()], true);
                 }
-                if (nodes.ContainsKey(EnergyState.Quantifier.ToString()))
+                if (nodes.ContainsKey(EnergyState.ENERGY_QUANTIFIER.ToString()))
                 {
-                    UnitQuantifier = (EnergyUnitQuantifier)Enum.Parse(typeof(EnergyUnitQuantifier), (string)nodes[EnergyState.Quantifier.ToString()], true);
+                    UnitQuantifier = (EnergyUnitQuantifier)Enum.Parse(typeof(EnergyUnitQuantifier), (string)nodes[EnergyState.ENERGY_QUANTIFIER.ToString()], true);
                 }
             }
 
-            if (nodes.ContainsKey(EnergyState.Beam.ToString()))
+            if (nodes.ContainsKey(EnergyState.ENERGYOFBEAM.ToString()))
             {
-                Beam = (double)nodes[EnergyState.Beam.ToString()];
+                Beam = (double)nodes[EnergyState.ENERGYOFBEAM.ToString()];
             }
 
-            if (nodes.ContainsKey(EnergyState.PowerCalibrationMultiplier.ToString()))
+            if (nodes.ContainsKey(EnergyState.POWER_CALIBRATION_MULTIPLIER.ToString()))
             {
-                PowerCalibrationMultiplier = (double)nodes[EnergyState.PowerCalibrationMultiplier.ToString()];
+                PowerCalibrationMultiplier = (double)nodes[EnergyState.POWER_CALIBRATION_MULTIPLIER.ToString()];
             }
         }
 
@@ -175,12 +175,12 @@ namespace Fenreria.Shared
             {
                 case "USER_ENTERED":
                 case "INTERPOLATED":
-                    return EnergySource.UserEntered;
+                    return EnergySource.INTERPOLATED;
                 case "POWER_METER_READING_CALIBRATED":
                 case "POWER_METER_READING":
-                    return EnergySource.PowerMeter;
+                    return EnergySource.POWER_METER;
                 default:
-                    return EnergySource.Unknown;
+                    return EnergySource.NONE;
             }
         }
 
@@ -197,17 +197,17 @@ namespace Fenreria.Shared
                 switch (legacyString.Length)
                 {
                     case 0:
-                        UnitBase = EnergyUnitBase.Unknown;
-                        UnitQuantifier = EnergyUnitQuantifier.Unknown;
+                        UnitBase = EnergyUnitBase.None;
+                        UnitQuantifier = EnergyUnitQuantifier.None;
                         return;
                     case 1:
                         switch (legacyString[0])
                         {
                             case 'J':
-                                UnitBase = EnergyUnitBase.J;
+                                UnitBase = EnergyUnitBase.Energy;
                                 break;
                             case 'W':
-                                UnitBase = EnergyUnitBase.W;
+                                UnitBase = EnergyUnitBase.Power;
                                 break;
                             default:
                                 throw new InvalidOperationException("Invalid specifier for EnergyUnitsBase: " + legacyString[0]);

@@ -90,7 +90,7 @@ namespace Fenreria.Shared
         {
             get
             {
-                return DataEncoding.int32;
+                return DataEncoding.S32;
             }
             set
             {
@@ -209,7 +209,7 @@ namespace Fenreria.Shared
             // int32 and int16 take one less.
             get
             {
-                if ((_bitEncoding == DataEncoding.int32) || (_bitEncoding == DataEncoding.int16))
+                if ((_bitEncoding == DataEncoding.S32) || (_bitEncoding == DataEncoding.S16))
                 {
                     return BitsPerPixel - OriginalBitsPerPixel;
                 }
@@ -225,10 +225,10 @@ namespace Fenreria.Shared
             get
             {
                 return (
-                    _bitEncoding == DataEncoding.int16) ||
+                    _bitEncoding == DataEncoding.S16) ||
                     (_bitEncoding == DataEncoding.float16) ||
                     (_bitEncoding == DataEncoding.float32) ||
-                    (_bitEncoding == DataEncoding.int32);
+                    (_bitEncoding == DataEncoding.S32);
             }
         }
 
@@ -312,28 +312,28 @@ namespace Fenreria.Shared
             // grayscale float image instead.
             if (FrameDataStorageType != FrameDataType.Bitmap)
             {
-                basenode[FrameState.FrameData.ToString()] = _data;
+                basenode[FrameState.DATA.ToString()] = _data;
             }
             else
             {
-                basenode[FrameState.FrameData.ToString()] = SaveAsTiff();
+                basenode[FrameState.DATA.ToString()] = SaveAsTiff();
             }
 
-            retval[FrameState.FrameDataType.ToString()] = FrameDataStorageType;
-            retval[FrameState.Comment.ToString()] = _comment;
-            retval[FrameState.DataSourceName.ToString()] = _dataSourceName;
-            retval[FrameState.HasData.ToString()] = _hasData;
-            retval[FrameState.Ultracaled.ToString()] = _ultracaled;
-            retval[FrameState.AutoX.ToString()] = _autoX;
-            retval[FrameState.GammaCorrected.ToString()] = _gammaCorrected;
-            retval[FrameState.ReferenceSubtracted.ToString()] = _referenceSubtracted;
-            retval[FrameState.GainCorrected.ToString()] = _gainCorrected;
-            retval[FrameState.BadPixelCorrected.ToString()] = _badPixelCorrected;
-            retval[FrameState.Metadata.ToString()] = _metadata;//copy the metadata dictionary
+            retval[FrameState.DATA_TYPE.ToString()] = FrameDataStorageType;
+            retval[FrameState.COMMENT.ToString()] = _comment;
+            retval[FrameState.DATASOURCENAME.ToString()] = _dataSourceName;
+            retval[FrameState.HASDATA.ToString()] = _hasData;
+            retval[FrameState.ULTRACALED.ToString()] = _ultracaled;
+            retval[FrameState.AUTOX.ToString()] = _autoX;
+            retval[FrameState.GAMMACORRECTED.ToString()] = _gammaCorrected;
+            retval[FrameState.REFERENCESUBTRACTED.ToString()] = _referenceSubtracted;
+            retval[FrameState.GAINCORRECTED.ToString()] = _gainCorrected;
+            retval[FrameState.BADPIXELCORRECTED.ToString()] = _badPixelCorrected;
+            retval[FrameState.METADATA.ToString()] = _metadata;//copy the metadata dictionary
 
             var baseState = base.GetState();
             // The base state is nested under its own key so SetState can restore it first.
-            retval.Add(FrameState.RawFrame.ToString(), baseState);
+            retval.Add(FrameState.RAWFRAME.ToString(), baseState);
 
             return retval;
         }
@@ -344,14 +344,14 @@ namespace Fenreria.Shared
         /// </summary>
         public static int[] ReadDataFromState(IPersistentStateDictionary state, int[] possibleBuffer = null)
         {
-            if (!state.TryGetValue(FrameState.FrameDataType.ToString(), out FrameDataType dataType))
+            if (!state.TryGetValue(FrameState.DATA_TYPE.ToString(), out FrameDataType dataType))
             {
                 dataType = FrameDataType.RawData;
             }
 
             if (dataType == FrameDataType.RawData)
             {
-                if (state.TryGetValue(FrameState.FrameData.ToString(), out int[] data))
+                if (state.TryGetValue(FrameState.DATA.ToString(), out int[] data))
                 {
                     return data;
                 }
@@ -360,7 +360,7 @@ namespace Fenreria.Shared
             {
                 // Bitmap mode reads the first TIFF frame and converts it back to ints, reusing the
                 // given buffer when its length matches.
-                if (state.TryGetValue(FrameState.FrameData.ToString(), out byte[] data))
+                if (state.TryGetValue(FrameState.DATA.ToString(), out byte[] data))
                 {
                     return ReadTiff(data, possibleBuffer);
                 }
@@ -388,7 +388,7 @@ namespace Fenreria.Shared
             // frame unchanged.
             if (nodes is PersistentStateDictionary)
             {
-                var basenode = (IPersistentStateDictionary)nodes[FrameState.RawFrame.ToString()];
+                var basenode = (IPersistentStateDictionary)nodes[FrameState.RAWFRAME.ToString()];
                 base.SetState(basenode);
 
                 // Allocated size follows the restored size so later CopyAttributes calls check
@@ -400,17 +400,17 @@ namespace Fenreria.Shared
 
                 // Each field is optional in the stored state; a missing or mistyped value keeps
                 // the current field, except the comment which falls back to empty.
-                try { _comment = (string)nodes[FrameState.Comment.ToString()]; } catch { _comment = string.Empty; }
-                try { _dataSourceName = (string)nodes[FrameState.DataSourceName.ToString()]; } catch { }
-                try { _hasData = (bool)nodes[FrameState.HasData.ToString()]; } catch { }
-                try { _ultracaled = (ProcessingStatus)nodes[FrameState.Ultracaled.ToString()]; } catch { }
-                try { _autoX = (ProcessingStatus)nodes[FrameState.AutoX.ToString()]; } catch { }
-                try { _gammaCorrected = (ProcessingStatus)nodes[FrameState.GammaCorrected.ToString()]; } catch { }
-                try { _referenceSubtracted = (ProcessingStatus)nodes[FrameState.ReferenceSubtracted.ToString()]; } catch { }
-                try { _gainCorrected = (ProcessingStatus)nodes[FrameState.GainCorrected.ToString()]; } catch { }
-                try { _badPixelCorrected = (ProcessingStatus)nodes[FrameState.BadPixelCorrected.ToString()]; } catch { }
+                try { _comment = (string)nodes[FrameState.COMMENT.ToString()]; } catch { _comment = string.Empty; }
+                try { _dataSourceName = (string)nodes[FrameState.DATASOURCENAME.ToString()]; } catch { }
+                try { _hasData = (bool)nodes[FrameState.HASDATA.ToString()]; } catch { }
+                try { _ultracaled = (ProcessingStatus)nodes[FrameState.ULTRACALED.ToString()]; } catch { }
+                try { _autoX = (ProcessingStatus)nodes[FrameState.AUTOX.ToString()]; } catch { }
+                try { _gammaCorrected = (ProcessingStatus)nodes[FrameState.GAMMACORRECTED.ToString()]; } catch { }
+                try { _referenceSubtracted = (ProcessingStatus)nodes[FrameState.REFERENCESUBTRACTED.ToString()]; } catch { }
+                try { _gainCorrected = (ProcessingStatus)nodes[FrameState.GAINCORRECTED.ToString()]; } catch { }
+                try { _badPixelCorrected = (ProcessingStatus)nodes[FrameState.BADPIXELCORRECTED.ToString()]; } catch { }
 
-                if (!nodes.TryGetValue(FrameState.Metadata.ToString(), out _metadata))
+                if (!nodes.TryGetValue(FrameState.METADATA.ToString(), out _metadata))
                 {
                     _metadata = null;
                 }

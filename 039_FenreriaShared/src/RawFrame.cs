@@ -78,7 +78,7 @@ namespace Fenreria.Shared
         {
             _width = 0;
             _height = 0;
-            _bitEncoding = DataEncoding.Mono8;
+            _bitEncoding = DataEncoding.L8;
         }
 
         public RawFrame(int width, int height, DataEncoding encoding, int binningX, int binningY, BinType binType)
@@ -127,7 +127,7 @@ namespace Fenreria.Shared
                 format.Append("X");
                 format.Append(_binningY.ToString());
             }
-            if (_binType == BinType.Binary)
+            if (_binType == BinType.Binning)
             {
                 format.Append("b:");
             }
@@ -169,17 +169,17 @@ namespace Fenreria.Shared
         {
             switch (encoding)
             {
-	            case DataEncoding.TenBits:
+	            case DataEncoding.L16_10:
                 case DataEncoding.BigEndianTenBits:
                     return 10;
-	            case DataEncoding.TwelveBits:
+	            case DataEncoding.L16_12:
                 case DataEncoding.BigEndianTwelveBits:
-                case DataEncoding.PackedTwelveBits:
+                case DataEncoding.L12:
                     return 12;
-	            case DataEncoding.FourteenBits:
+	            case DataEncoding.L16_14:
                 case DataEncoding.BigEndianFourteenBits:
                     return 14;
-	            case DataEncoding.MonoSixteenBits:
+	            case DataEncoding.L16:
                     return 16;
 	            case DataEncoding.BigEndianSixteenBits:
                     return 16;
@@ -187,7 +187,7 @@ namespace Fenreria.Shared
                     return 14;
 	            case DataEncoding.PackedThirteenBits:
                     return 13;
-	            case DataEncoding.ThirtyTwoBits:
+	            case DataEncoding.S32:
                     return 32;
 	            default:
                     return 8;
@@ -242,10 +242,10 @@ namespace Fenreria.Shared
                 int valsPerInt = 2;
                 switch (_bitEncoding)
                 {
-                    case DataEncoding.Mono8:
+                    case DataEncoding.L8:
                         valsPerInt = 1;
                         break;
-                    case DataEncoding.ThirtyTwoBits:
+                    case DataEncoding.S32:
                         valsPerInt = 4;
                         break;
                     default:
@@ -453,32 +453,32 @@ namespace Fenreria.Shared
         public virtual IPersistentStateDictionary GetState()
         {
             IPersistentStateDictionary state = new PersistentStateDictionary();
-            state[RawFrameState.SequenceID.ToString()] = _sequenceID;
-            state[RawFrameState.Height.ToString()] = _height;
-            state[RawFrameState.Width.ToString()] = _width;
+            state[RawFrameState.SEQUENCEID.ToString()] = _sequenceID;
+            state[RawFrameState.HEIGHT.ToString()] = _height;
+            state[RawFrameState.WIDTH.ToString()] = _width;
             // The round-trip "O" format is used so SetState can parse it back without loss.
-            state[RawFrameState.TimeStamp.ToString()] = _timeStamp.ToString("O");
-            state[RawFrameState.Energies.ToString()] = (Energy as IPersistent).GetState();
+            state[RawFrameState.TIMESTAMP.ToString()] = _timeStamp.ToString("O");
+            state[RawFrameState.ENERGY.ToString()] = (Energy as IPersistent).GetState();
             // The calibration multiplier is written at the top level as well as inside the energy
             // state.
-            state[RawFrameState.CalibrationMultiplier.ToString()] = _calibrationMultiplier;
-            state[RawFrameState.GainStamp.ToString()] = _gainStamp;
-            state[RawFrameState.ExposureStamp.ToString()] = _exposureStamp;
-            state[RawFrameState.BlackLevelStamp.ToString()] = _blacklevelStamp;
-            state[RawFrameState.PixelScaleXum.ToString()] = _pixelScaleXum;
-            state[RawFrameState.PixelScaleYum.ToString()] = _pixelScaleYum;
-            state[RawFrameState.OriginalGamma.ToString()] = _originalGamma;
-            state[RawFrameState.MaxWidth.ToString()] = _maxWidth;
-            state[RawFrameState.MaxHeight.ToString()] = _maxHeight;
-            state[RawFrameState.OffsetX.ToString()] = _offsetX;
-            state[RawFrameState.OffsetY.ToString()] = _offsetY;
-            state[RawFrameState.BinningX.ToString()] = _binningX;
-            state[RawFrameState.BinningY.ToString()] = _binningY;
-            state[RawFrameState.BinType.ToString()] = _binType;
+            state[RawFrameState.POWER_CALIBRATION_MULTIPLIER.ToString()] = _calibrationMultiplier;
+            state[RawFrameState.GAINSTAMP.ToString()] = _gainStamp;
+            state[RawFrameState.EXPOSURESTAMP.ToString()] = _exposureStamp;
+            state[RawFrameState.BLACKLEVELSTAMP.ToString()] = _blacklevelStamp;
+            state[RawFrameState.PIXELSCALEXUM.ToString()] = _pixelScaleXum;
+            state[RawFrameState.PIXELSCALEYUM.ToString()] = _pixelScaleYum;
+            state[RawFrameState.ORIGINALGAMMA.ToString()] = _originalGamma;
+            state[RawFrameState.MAXWIDTH.ToString()] = _maxWidth;
+            state[RawFrameState.MAXHEIGHT.ToString()] = _maxHeight;
+            state[RawFrameState.OFFSETX.ToString()] = _offsetX;
+            state[RawFrameState.OFFSETY.ToString()] = _offsetY;
+            state[RawFrameState.BINNINGX.ToString()] = _binningX;
+            state[RawFrameState.BINNINGY.ToString()] = _binningY;
+            state[RawFrameState.BINTYPE.ToString()] = _binType;
             // The encoding is stored by name, and SetState parses it back ignoring case.
-            state[RawFrameState.BitEncoding.ToString()] = _bitEncoding.ToString();
-            state[RawFrameState.SubtractionOffset.ToString()] = _subtractionOffset;
-            state[FrameState.Metadata.ToString()] = _metadata;
+            state[RawFrameState.BITENCODING.ToString()] = _bitEncoding.ToString();
+            state[RawFrameState.SUBTRACTION_OFFSET.ToString()] = _subtractionOffset;
+            state[FrameState.METADATA.ToString()] = _metadata;
 
             return state;
         }
@@ -489,21 +489,21 @@ namespace Fenreria.Shared
             // leave the current field values in place.
             if (nodes is PersistentStateDictionary node)
             {
-                if (node.ContainsKey(RawFrameState.SequenceID.ToString()))
+                if (node.ContainsKey(RawFrameState.SEQUENCEID.ToString()))
                 {
-                    _sequenceID = (UInt64)node[RawFrameState.SequenceID.ToString()];
+                    _sequenceID = (UInt64)node[RawFrameState.SEQUENCEID.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.Height.ToString()))
+                if (node.ContainsKey(RawFrameState.HEIGHT.ToString()))
                 {
-                    _height = (int)node[RawFrameState.Height.ToString()];
+                    _height = (int)node[RawFrameState.HEIGHT.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.Width.ToString()))
+                if (node.ContainsKey(RawFrameState.WIDTH.ToString()))
                 {
-                    _width = (int)node[RawFrameState.Width.ToString()];
+                    _width = (int)node[RawFrameState.WIDTH.ToString()];
                 }
-                if(node.ContainsKey(RawFrameState.TimeStamp.ToString()))
+                if(node.ContainsKey(RawFrameState.TIMESTAMP.ToString()))
                 {
-                    var tm = node[RawFrameState.TimeStamp.ToString()].ToString();
+                    var tm = node[RawFrameState.TIMESTAMP.ToString()].ToString();
                     // Parsing tries the current culture first, then en-US. If both fail, the time
                     // stamp falls back to the current local time instead of throwing.
                     try
@@ -525,109 +525,109 @@ namespace Fenreria.Shared
                 }
                 // When there is no nested energy state, one is built from the separate top-level
                 // beam keys and handed to the energy object.
-                if (node.ContainsKey(RawFrameState.Energies.ToString()))
+                if (node.ContainsKey(RawFrameState.ENERGY.ToString()))
                 {
-                    (Energy as IPersistent).SetState((IPersistentStateDictionary)node[RawFrameState.Energies.ToString()]);
+                    (Energy as IPersistent).SetState((IPersistentStateDictionary)node[RawFrameState.ENERGY.ToString()]);
                 }
                 else
                 { 
                     IPersistentStateDictionary p = new PersistentStateDictionary();
-                    if (node.ContainsKey(RawFrameState.BeamEnergy.ToString()))
+                    if (node.ContainsKey(RawFrameState.ENERGYOFBEAM.ToString()))
                     {
-                        p[EnergyState.Raw.ToString()] = node[RawFrameState.BeamEnergy.ToString()];
+                        p[EnergyState.ENERGYOFBEAM.ToString()] = node[RawFrameState.ENERGYOFBEAM.ToString()];
                     }
                     if (node.ContainsKey(RawFrameState.BeamOverExposed.ToString()))
                     {
                         p[EnergyState.OverExposed.ToString()] = node[RawFrameState.BeamOverExposed.ToString()];
                     }
-                    if (node.ContainsKey(RawFrameState.CalibrationMultiplier.ToString()))
+                    if (node.ContainsKey(RawFrameState.POWER_CALIBRATION_MULTIPLIER.ToString()))
                     {
-                        p[EnergyState.CalibrationMultiplier.ToString()] = node[RawFrameState.CalibrationMultiplier.ToString()];
+                        p[EnergyState.POWER_CALIBRATION_MULTIPLIER.ToString()] = node[RawFrameState.POWER_CALIBRATION_MULTIPLIER.ToString()];
                     }
                     if (node.ContainsKey(RawFrameState.BeamPercent.ToString()))
                     {
                         p[EnergyState.Percent.ToString()] = node[RawFrameState.BeamPercent.ToString()];
                     }
-                    if (node.ContainsKey(RawFrameState.BeamStatus.ToString()))
+                    if (node.ContainsKey(RawFrameState.ENERGYOFBEAMSTATUS.ToString()))
                     {
-                        p[EnergyState.Status.ToString()] = node[RawFrameState.BeamStatus.ToString()];
+                        p[EnergyState.ENERGYOFBEAMSTATUS.ToString()] = node[RawFrameState.ENERGYOFBEAMSTATUS.ToString()];
                     }
                     (Energy as IPersistent).SetState(p);
                 }
-                if (node.ContainsKey(RawFrameState.CalibrationMultiplier.ToString()))
+                if (node.ContainsKey(RawFrameState.POWER_CALIBRATION_MULTIPLIER.ToString()))
                 {
                     // The direct casts need the stored values to be boxed as exactly the expected
                     // type, for example a double here and an int for the fields below. Any other
                     // type throws.
-                    _calibrationMultiplier = (double)node[RawFrameState.CalibrationMultiplier.ToString()];
+                    _calibrationMultiplier = (double)node[RawFrameState.POWER_CALIBRATION_MULTIPLIER.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.GainStamp.ToString()))
+                if (node.ContainsKey(RawFrameState.GAINSTAMP.ToString()))
                 {
-                    _gainStamp = (double)node[RawFrameState.GainStamp.ToString()];
+                    _gainStamp = (double)node[RawFrameState.GAINSTAMP.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.ExposureStamp.ToString()))
+                if (node.ContainsKey(RawFrameState.EXPOSURESTAMP.ToString()))
                 {
-                    _exposureStamp = (double)node[RawFrameState.ExposureStamp.ToString()];
+                    _exposureStamp = (double)node[RawFrameState.EXPOSURESTAMP.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.BlackLevelStamp.ToString()))
+                if (node.ContainsKey(RawFrameState.BLACKLEVELSTAMP.ToString()))
                 {
-                    _blacklevelStamp = (int)node[RawFrameState.BlackLevelStamp.ToString()];
+                    _blacklevelStamp = (int)node[RawFrameState.BLACKLEVELSTAMP.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.PixelScaleXum.ToString()))
+                if (node.ContainsKey(RawFrameState.PIXELSCALEXUM.ToString()))
                 {
-                    _pixelScaleXum = (double)node[RawFrameState.PixelScaleXum.ToString()];
+                    _pixelScaleXum = (double)node[RawFrameState.PIXELSCALEXUM.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.PixelScaleYum.ToString()))
+                if (node.ContainsKey(RawFrameState.PIXELSCALEYUM.ToString()))
                 {
-                    _pixelScaleYum = (double)node[RawFrameState.PixelScaleYum.ToString()];
+                    _pixelScaleYum = (double)node[RawFrameState.PIXELSCALEYUM.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.OriginalGamma.ToString()))
+                if (node.ContainsKey(RawFrameState.ORIGINALGAMMA.ToString()))
                 {
-                    _originalGamma = (double)node[RawFrameState.OriginalGamma.ToString()];
+                    _originalGamma = (double)node[RawFrameState.ORIGINALGAMMA.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.MaxWidth.ToString()))
+                if (node.ContainsKey(RawFrameState.MAXWIDTH.ToString()))
                 {
-                    _maxWidth = (int)node[RawFrameState.MaxWidth.ToString()];
+                    _maxWidth = (int)node[RawFrameState.MAXWIDTH.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.MaxHeight.ToString()))
+                if (node.ContainsKey(RawFrameState.MAXHEIGHT.ToString()))
                 {
-                    _maxHeight = (int)node[RawFrameState.MaxHeight.ToString()];
+                    _maxHeight = (int)node[RawFrameState.MAXHEIGHT.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.OffsetX.ToString()))
+                if (node.ContainsKey(RawFrameState.OFFSETX.ToString()))
                 {
-                    _offsetX = (int)node[RawFrameState.OffsetX.ToString()];
+                    _offsetX = (int)node[RawFrameState.OFFSETX.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.OffsetY.ToString()))
+                if (node.ContainsKey(RawFrameState.OFFSETY.ToString()))
                 {
-                    _offsetY = (int)node[RawFrameState.OffsetY.ToString()];
+                    _offsetY = (int)node[RawFrameState.OFFSETY.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.BinningX.ToString()))
+                if (node.ContainsKey(RawFrameState.BINNINGX.ToString()))
                 {
-                    _binningX = (int)node[RawFrameState.BinningX.ToString()];
+                    _binningX = (int)node[RawFrameState.BINNINGX.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.BinningY.ToString()))
+                if (node.ContainsKey(RawFrameState.BINNINGY.ToString()))
                 {
-                    _binningY = (int)node[RawFrameState.BinningY.ToString()];
+                    _binningY = (int)node[RawFrameState.BINNINGY.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.BinType.ToString()))
+                if (node.ContainsKey(RawFrameState.BINTYPE.ToString()))
                 {
-                    _binType = (BinType)node[RawFrameState.BinType.ToString()];
+                    _binType = (BinType)node[RawFrameState.BINTYPE.ToString()];
                 }
-                if (node.ContainsKey(RawFrameState.BitEncoding.ToString()))
+                if (node.ContainsKey(RawFrameState.BITENCODING.ToString()))
                 {
-                    string str = (string)node[RawFrameState.BitEncoding.ToString()];
+                    string str = (string)node[RawFrameState.BITENCODING.ToString()];
                     _bitEncoding = (DataEncoding)Enum.Parse(typeof(DataEncoding), str, true);
                 }
-                if (node.ContainsKey(RawFrameState.SubtractionOffset.ToString()))
+                if (node.ContainsKey(RawFrameState.SUBTRACTION_OFFSET.ToString()))
                 {
-                    _subtractionOffset = (int)node[RawFrameState.SubtractionOffset.ToString()];
+                    _subtractionOffset = (int)node[RawFrameState.SUBTRACTION_OFFSET.ToString()];
                 }
                 else if (node.ContainsKey(RawFrameState.BackgroundOffset.ToString()))
                 {
                     _subtractionOffset = (int)node[RawFrameState.BackgroundOffset.ToString()];
                 }
                 // A missing metadata entry leaves an empty dictionary rather than null.
-                if (!node.TryGetValue(FrameState.Metadata.ToString(), out _metadata))
+                if (!node.TryGetValue(FrameState.METADATA.ToString(), out _metadata))
                 {
                     _metadata = new PersistentStateDictionary();
                 }

@@ -11,9 +11,6 @@ namespace Fenreria.Interfaces
         Binning,
         Sample,
 
-        // The name that 039's raw frame uses.
-        Binary = Binning,
-
         // A frame that is not binned (033's capture's default frame).
         None,
     }
@@ -42,17 +39,8 @@ namespace Fenreria.Interfaces
         R16_12, /*Reformat from 12 camera to 12*/
         R16_14, /*Reformat from 12 camera to 14*/
 
-        // The names that 039's raw frame and frame use: the same encodings, and those that have
-        // none above (big-endian, packed 13 bit, 18 bit, floating point).
-        Mono8 = L8,
-        TenBits = L16_10,
-        TwelveBits = L16_12,
-        PackedTwelveBits = L12,
-        FourteenBits = L16_14,
-        MonoSixteenBits = L16,
-        ThirtyTwoBits = S32,
-        int16 = S16,
-        int32 = S32,
+        // Encodings that 039's raw frame and frame name, which none above stands for: big-endian,
+        // packed 13 bit, 18 bit, floating point.
         BigEndianTenBits = R16_14 + 1,
         BigEndianTwelveBits,
         BigEndianFourteenBits,
@@ -62,60 +50,15 @@ namespace Fenreria.Interfaces
         float16,
         float32,
 
-        // The names that 033's processor, AutoX, video trigger and reference use. Each switch there
-        // takes every name once, so each stands for its own encoding: N bits at the bottom of a 16
-        // bit word (Fenreria_ColorMonoN, U16, I16, N16), signed 16 bit ones (ColorMono16,
-        // ColorMonoN_16, UInt16), 32 bit ones (Mono32bpp, Int32), and those that have none above:
-        // N bits at the top of a 16 bit word (ColorMonoN_GapM), 8 bits in the upper byte (Color15),
-        // and one camera's own (SpiricIP).
-        U8 = L8,
-        ColorRGB_8 = L16_8,
-        Fenreria_ColorMono10 = L16_10,
-        Fenreria_ColorMono10_Gap6 = L16_10,
-        U16 = L16_10,
-        Fenreria_ColorMono12 = L16_12,
-        Fenreria_ColorMono12_Gap4 = L16_12,
-        I16 = L16_12,
-        Fenreria_ColorMono14 = L16_14,
-        Fenreria_ColorMono14_Gap2 = L16_14,
-        N16 = L16_14,
-        ColorRGB_16 = L16,
-        U12L = L16,
-        I12 = L12,
-        ColorMono16 = S16,
-        SignedInt16 = S16,
-        UInt16 = S16,
-        ColorMono14_16 = S16_14,
-        ColorMono13_16 = S16_13,
-        Mono32bpp = S32,
-        Int32 = S32,
+        // Encodings that 033's processor tells apart, which none above stands for: N bits at the top
+        // of a 16 bit word (ColorMonoN), 8 bits in the upper byte (Color15), one camera's own (SpiricIP).
         ColorMono10 = float32 + 1,
-        ColorMono10_Gap6 = ColorMono10,
         ColorMono12,
-        ColorMono12_Gap4 = ColorMono12,
-        U12 = ColorMono12,
         ColorMono14,
-        ColorMono14_Gap2 = ColorMono14,
         Color15,
         SpiricIP,
 
-        // The names that the simulated beam source (021) gives its frame formats and its
-        // generator (029) writes by: a byte (U8), 12 and 16 bits at the bottom of a 16 bit word,
-        // 8 bits in the upper byte and 12 bits at the top (the normed formats); the generator's
-        // left shifts of 8, 6, 4 and 2 are those of 8, 10, 12 and 14 bits at the top of a 16 bit
-        // word. Its top hat and signed encodings have none above.
-        dencUINT8 = L8,
-        dencUINT12 = L16_12,
-        dencUINT16 = L16,
-        dencUINT12Normed = ColorMono12,
-        dencUINT8Norm16 = Color15,
-        Grayscale8 = L8,
-        Intensity12BitLeftJustified = L16_12,
-        Intensity16BitLeftJustified = L16,
-        Intensity10BitLeftJustified = Color15,
-        Intensity8BitLeftJustified = ColorMono10,
-        Intensity6BitLeftJustified = ColorMono12,
-        Intensity4BitLeftJustified = ColorMono14,
+        // The simulated beam source's (021) top hat and signed encodings.
         TopHatRat1 = SpiricIP + 1,
         TopHatRat2,
         TopHatRat3,
@@ -123,16 +66,9 @@ namespace Fenreria.Interfaces
         Signed16Bit21,
         Signed16Bit20,
 
-        // The names under which the GigE camera core (108) translates a camera's pixel format: 12
-        // bits at the bottom of a 16 bit word, packed 12 bit, 16 bit, and a 16 bit Bayer mosaic,
-        // which has none above.
-        Mono12 = L16_12,
-        Mono12Packed = L12,
-        Mono16 = L16,
+        // A 16 bit Bayer mosaic, one of the pixel formats that the GigE camera core (108)
+        // translates.
         BayerRG16 = Signed16Bit20 + 1,
-
-        // The Pyrocam III's (111) frames: 14 bits at the bottom of a 16 bit word.
-        UNCALIBRATED_MONO = L16_14,
     }
 
     /// <summary>
@@ -208,43 +144,13 @@ namespace Fenreria.Interfaces
 
         BLOOMING_CORRECTED,
         CAMERA_TEMPERATURE,
-
-        // The names that 039's frame and its metadata keys use.
-        FrameData = DATA,
-        // The names that the second program's frame import (018) uses.
-        DataArray = DATA,
-        DataType = DATA_TYPE,
-        Comment = COMMENT,
-        DataSourceName = DATASOURCENAME,
-        DataSourceSerialNumber = DATASOURCESERIALNUMBER,
-        HasData = HASDATA,
-        Ultracaled = ULTRACALED,
-        GammaCorrected = GAMMACORRECTED,
-        ReferenceSubtracted = REFERENCESUBTRACTED,
-        GainCorrected = GAINCORRECTED,
-        AutoX = AUTOX,
-        BadPixelCorrected = BADPIXELCORRECTED,
-        RawFrame = RAWFRAME,
-        Metadata = METADATA,
-        FrameDataType = DATA_TYPE,
-        Multitap = MULTITAP,
-        SmearCorrected = SMEAR_CORRECTED,
-        SmearCorrectedDirection = SMEAR_CORRECTION_DIRECTION,
-        Saturated = SATURATED,
-        BloomingCorrected = BLOOMING_CORRECTED,
-        CameraTemperature = CAMERA_TEMPERATURE,
     };
 
     public enum M2FrameState
     {
         CURRENT_Z_LOCATION,
         ULTRACAL_STDDEV,
-        MANUAL_APERTURE,
-
-        // The names that 039's metadata keys use.
-        ZLocation = CURRENT_Z_LOCATION,
-        UltracalStandardDeviation = ULTRACAL_STDDEV,
-        ManualAperture = MANUAL_APERTURE,
+        MANUAL_APERTURE
     }
 
     /// <summary>
@@ -270,35 +176,6 @@ namespace Fenreria.Interfaces
         NotDoneLens,
         NotDonePyrocam,
 
-        // The name that 039's metadata keys use for a step that was not asked for.
-        Nothing = NotOn,
-
-        // The names that 033's processor, smear and blooming correction use: a step that was not
-        // asked for, one that was applied, and the reason a stored frame (ultracal, reference) did
-        // not match the frame and was not applied.
-        None = NotOn,
-        Applied = Done,
-        Completed = Done,
-        Processed = Done,
-        Ultracaled = Done,
-        Ultracal = Done,
-        Reference = Done,
-        GainCorrect = Done,
-        Gamma = Done,
-        BadPixelCorrect = Done,
-        NotProcessed = NotDone,
-        AutoX = NotDoneAutoX,
-        FrameSize = NotDoneSize,
-        FrameOffset = NotDoneLocation,
-        Gain = NotDoneGain,
-        Exposure = NotDoneExposure,
-        NBB = NotDoneBlackLevel,
-        Bpp = NotDoneBitsPerPixel,
-        Binning = NotDoneBinning,
-        Encoding = NotDoneBitEncoding,
-        FrameRate = NotDoneFrameRate,
-        Lens = NotDoneLens,
-
         // What 033's exposure and gain calculator and its AutoX report of a step: the peak is in
         // range, exposure or gain was set, one of them changed, no calculator is there, the black
         // level is being moved.
@@ -308,13 +185,6 @@ namespace Fenreria.Interfaces
         GainChanged,
         NotFullInRange,
         LowLightConditions,
-        // The names that the second program's calibration status (018) uses: not run yet, and under way.
-        Unknown = NotOn,
-        Busy = NotDone,
-        // The names that the Pyrocam III (111) gives a frame that its camera is still correcting, and
-        // one that it has corrected.
-        Underway = NotDone,
-        Complete = Done,
     }
 
     public enum RawFrameOptions
@@ -362,31 +232,8 @@ namespace Fenreria.Interfaces
         SUBTRACTION_OFFSET,
         ULTRACAL_OFFSET,
 
-        // The names that 039's raw frame uses; the beam keys, the percent, the over-exposure and
-        // the background offset are those of older files, which it reads into its energy.
-        SequenceID = SEQUENCEID,
-        Height = HEIGHT,
-        Width = WIDTH,
-        TimeStamp = TIMESTAMP,
-        Energies = ENERGY,
-        BeamEnergy = ENERGYOFBEAM,
-        BeamStatus = ENERGYOFBEAMSTATUS,
-        CalibrationMultiplier = POWER_CALIBRATION_MULTIPLIER,
-        GainStamp = GAINSTAMP,
-        ExposureStamp = EXPOSURESTAMP,
-        BlackLevelStamp = BLACKLEVELSTAMP,
-        PixelScaleXum = PIXELSCALEXUM,
-        PixelScaleYum = PIXELSCALEYUM,
-        OriginalGamma = ORIGINALGAMMA,
-        MaxWidth = MAXWIDTH,
-        MaxHeight = MAXHEIGHT,
-        OffsetX = OFFSETX,
-        OffsetY = OFFSETY,
-        BinningX = BINNINGX,
-        BinningY = BINNINGY,
-        BinType = BINTYPE,
-        BitEncoding = BITENCODING,
-        SubtractionOffset = SUBTRACTION_OFFSET,
+        // The keys of older files that 039's raw frame reads into its energy (the percent and the
+        // over-exposure) and its background offset.
         BeamPercent = ULTRACAL_OFFSET + 1,
         BeamOverExposed,
         BackgroundOffset,

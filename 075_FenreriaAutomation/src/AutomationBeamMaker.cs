@@ -77,7 +77,7 @@ namespace Fenreria.Automation
             var noise = _ssc.RawDataSourceTrunk.GetInterfaceX("NOISE") as INoise;
             // A 320 by 320 single-channel 16-bit unbinned frame is registered as a custom format,
             // then selected by its name.
-            IRawFrame frameFormat = new RawFrame(320, 320, DataEncoding.UInt16, 1, 1, BinType.Bin1x1);
+            IRawFrame frameFormat = new RawFrame(320, 320, DataEncoding.S16, 1, 1, BinType.Bin1x1);
 
             switch (cameraName)
             {
@@ -97,7 +97,7 @@ namespace Fenreria.Automation
                     break;
                 case AutomationBeamMakerCameras.NOISY_PYROCAM_IV:
                     {
-                        frameFormat = new RawFrame(320, 320, DataEncoding.UInt16, 1, 1, BinType.Bin1x1);
+                        frameFormat = new RawFrame(320, 320, DataEncoding.S16, 1, 1, BinType.Bin1x1);
                         frameFormat.PixelScaleXum = 80.0;
                         frameFormat.PixelScaleYum = 80.0;
                         raw.AddCustomFrameFormat(frameFormat);

@@ -261,17 +261,17 @@ namespace Fenreria.Automation
 				if (!FrameIsValid) return AutomationPwrEngyUnitQuantifier.NONE;
 				switch (_frame.Energy.UnitQuantifier)
 				{
-					case EvsaLix.Results.Translation.EnergyUnitQuantifier.MEGA:
+					case EvsaLix.Results.Translation.EnergyUnitQuantifier.Mega:
 						return AutomationPwrEngyUnitQuantifier.MEGA;
-					case EvsaLix.Results.Translation.EnergyUnitQuantifier.KILO:
+					case EvsaLix.Results.Translation.EnergyUnitQuantifier.Kilo:
 						return AutomationPwrEngyUnitQuantifier.KILO;
-					case EvsaLix.Results.Translation.EnergyUnitQuantifier.MICRO:
+					case EvsaLix.Results.Translation.EnergyUnitQuantifier.Micro:
 						return AutomationPwrEngyUnitQuantifier.MICRO;
-					case EvsaLix.Results.Translation.EnergyUnitQuantifier.MILLI:
+					case EvsaLix.Results.Translation.EnergyUnitQuantifier.Milli:
 						return AutomationPwrEngyUnitQuantifier.MILLI;
-					case EvsaLix.Results.Translation.EnergyUnitQuantifier.NANO:
+					case EvsaLix.Results.Translation.EnergyUnitQuantifier.Nano:
 						return AutomationPwrEngyUnitQuantifier.NANO;
-					case EvsaLix.Results.Translation.EnergyUnitQuantifier.PICO:
+					case EvsaLix.Results.Translation.EnergyUnitQuantifier.Pico:
 						return AutomationPwrEngyUnitQuantifier.PICO;
 				}
 				return AutomationPwrEngyUnitQuantifier.NONE;

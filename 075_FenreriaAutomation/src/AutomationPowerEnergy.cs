@@ -29,13 +29,13 @@ namespace Fenreria.Automation
             _bases[AutomationPwrEngyUnitBase.JOULES] = EnergyUnitBase.JOULES;
             _bases[AutomationPwrEngyUnitBase.WATTS] = EnergyUnitBase.WATTS;
 
-            _quants[AutomationPwrEngyUnitQuantifier.NONE] = EnergyUnitQuantifier.NONE;
-            _quants[AutomationPwrEngyUnitQuantifier.MEGA] = EnergyUnitQuantifier.MEGA;
-            _quants[AutomationPwrEngyUnitQuantifier.KILO] = EnergyUnitQuantifier.KILO;
-            _quants[AutomationPwrEngyUnitQuantifier.MICRO] = EnergyUnitQuantifier.MICRO;
-            _quants[AutomationPwrEngyUnitQuantifier.MILLI] = EnergyUnitQuantifier.MILLI;
-            _quants[AutomationPwrEngyUnitQuantifier.NANO] = EnergyUnitQuantifier.NANO;
-            _quants[AutomationPwrEngyUnitQuantifier.PICO] = EnergyUnitQuantifier.PICO;
+            _quants[AutomationPwrEngyUnitQuantifier.NONE] = EnergyUnitQuantifier.None;
+            _quants[AutomationPwrEngyUnitQuantifier.MEGA] = EnergyUnitQuantifier.Mega;
+            _quants[AutomationPwrEngyUnitQuantifier.KILO] = EnergyUnitQuantifier.Kilo;
+            _quants[AutomationPwrEngyUnitQuantifier.MICRO] = EnergyUnitQuantifier.Micro;
+            _quants[AutomationPwrEngyUnitQuantifier.MILLI] = EnergyUnitQuantifier.Milli;
+            _quants[AutomationPwrEngyUnitQuantifier.NANO] = EnergyUnitQuantifier.Nano;
+            _quants[AutomationPwrEngyUnitQuantifier.PICO] = EnergyUnitQuantifier.Pico;
         }
 
         public void RemoveCalibration()

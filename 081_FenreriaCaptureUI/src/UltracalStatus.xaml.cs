@@ -48,7 +48,7 @@ namespace Fenreria.Capture.UI
             // AutoX takes precedence: the baseline calibration state is shown only while automatic
             // exposure reports Unknown. Any other AutoX value, failures included, replaces the
             // calibration icon.
-            if (frame.AutoX == ProcessingStatus.Unknown)
+            if (frame.AutoX == ProcessingStatus.NotOn)
             {
                 DoUltracalIndicator(frame.Ultracaled);
             }
@@ -113,7 +113,7 @@ namespace Fenreria.Capture.UI
                 SetValue(AttachedProperties.WhatsThisBookmark, "StatusUltracal");
                 // Unknown means calibration is not enabled, which is distinct from a failed
                 // calibration.
-                if (status == ProcessingStatus.Unknown)
+                if (status == ProcessingStatus.NotOn)
                 {
                     UltracalStatusImage.Source = _ultracalOffImage.Value;
                     UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotOn;

@@ -106,7 +106,7 @@ namespace Fenreria.Source.PGR2.API
                 var settings = Call(() => _camera.GetFormat7Configuration());
                 var info = Call(() => _camera.GetFormat7Info(settings.mode, out _));
                 var binning = Binning(settings.mode);
-                var encoding = settings.pixelFormat == PixelFormat.PixelFormatMono8 ? DataEncoding.Mono8 : DataEncoding.TwelveBits;
+                var encoding = settings.pixelFormat == PixelFormat.PixelFormatMono8 ? DataEncoding.L8 : DataEncoding.L16_12;
                 return new PGRFrameFormat((int)settings.width, (int)settings.height, (int)info.maxWidth, (int)info.maxHeight,
                     (int)settings.offsetX, (int)settings.offsetY, encoding, binning, binning, BinType.Binning);
             }

@@ -79,7 +79,7 @@ namespace Fenreria.Source.Pyrocam.III
             if (_pyrocamIIIAPI == null)
                 throw new ArgumentNullException("Pyrocam III API");
 
-            _rawFrameFormat = new RawFrame(124, 124, DataEncoding.UNCALIBRATED_MONO, 1, 1, BinType.None, 1024);
+            _rawFrameFormat = new RawFrame(124, 124, DataEncoding.L16_14, 1, 1, BinType.None, 1024);
             _isOnline = false;
             trunk.AddInterfaceX(RawDataSourceInterfaces.ICameraSupportsPowerMeter.ToString(), this);
         }
@@ -111,7 +111,7 @@ namespace Fenreria.Source.Pyrocam.III
                     _videoTriggerLevel = _consoleStruct.VideoTrigger ? _consoleStruct.VideoTriggerThreshold + 1 : 0;
                     _gain = _pyrocamIIIAPI.Gain;
 
-                    _rawFrameFormat = new RawFrame(124, 124, DataEncoding.UNCALIBRATED_MONO, 1, 1, BinType.None, 1024);
+                    _rawFrameFormat = new RawFrame(124, 124, DataEncoding.L16_14, 1, 1, BinType.None, 1024);
                     // Both correction settings are turned on exactly when the device reports a
                     // valid calibration frame of that kind, in non-chopper mode.
                     SetBadPixCorrection((_consoleStruct.Status & PyrocamConsoleStructStatusFlags.BAD_PIX_VALID) != 0);
@@ -498,7 +498,7 @@ namespace Fenreria.Source.Pyrocam.III
                 }
 
                 _triggerMethod = value;
-                _rawFrameFormat = new RawFrame(124, 124, DataEncoding.UNCALIBRATED_MONO, 1, 1, BinType.None, 1024);
+                _rawFrameFormat = new RawFrame(124, 124, DataEncoding.L16_14, 1, 1, BinType.None, 1024);
                 // Calibration frames are broken out by trigger mode.  Just sending the frame format changed event will cause the save/calibrate menu items
                 // to regenerate themselves.
                 _rawDataSourceCallbacks.CallAll(delegate(IRawDataSourceChange cb) { cb.FrameFormatChanged(this); });
@@ -844,7 +844,7 @@ namespace Fenreria.Source.Pyrocam.III
             {
                 // While bad-pixel correction is on, the frame is marked as still in progress. With
                 // only gain correction on, it is marked complete.
-                rawFrame.Ultracaled = ((_consoleStruct.Status & PyrocamConsoleStructStatusFlags.BAD_PIX_CORRECT) != 0 ? ProcessingStatus.Underway : ProcessingStatus.Complete);
+                rawFrame.Ultracaled = ((_consoleStruct.Status & PyrocamConsoleStructStatusFlags.BAD_PIX_CORRECT) != 0 ? ProcessingStatus.NotDone : ProcessingStatus.Done);
 
                 // The offset is the calibration average count shifted left by 17, i.e. multiplied
                 // by 131072. Example: an average of 4 gives 524288.

@@ -214,10 +214,10 @@ namespace Fenreria.ResultEngine
                         // The calibration counts as calibrated only when both values were read and
                         // both are nonzero. A missing key leaves its value at 0, which gives
                         // Unknown.
-                        EnergySource source = (lastNumber == 0 || oldMultiplier == 0) ? EnergySource.Unknown : EnergySource.Calibrated;
+                        EnergySource source = (lastNumber == 0 || oldMultiplier == 0) ? EnergySource.NONE : EnergySource.INTERPOLATED;
                         peStates.Add(EnergyMonitorStateNames.CALIBRATION_METHOD.ToString(), source);
                         peStates.Add(EnergyMonitorStateNames.MONITOR_TYPE.ToString(), _energyMonitorType);
-                        peStates.Add(EnergyMonitorStateNames.IS_CALIBRATED.ToString(), (source == EnergySource.Calibrated));
+                        peStates.Add(EnergyMonitorStateNames.IS_CALIBRATED.ToString(), (source == EnergySource.INTERPOLATED));
                     }
                     catch
                     {

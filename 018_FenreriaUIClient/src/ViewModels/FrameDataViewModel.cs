@@ -81,8 +81,8 @@ public class FrameDataViewModel : ViewModelBase
                 // The file bytes replace the data array in the frame's state and the data type is
                 // marked Tiff, so the stored bytes are read as TIFF rather than raw data.
                 var data = frame.GetState();
-                data[FrameState.DataArray.ToString()] = System.IO.File.ReadAllBytes(filePath);
-                data[FrameState.DataType.ToString()] = FrameDataType.Tiff;
+                data[FrameState.DATA.ToString()] = System.IO.File.ReadAllBytes(filePath);
+                data[FrameState.DATA_TYPE.ToString()] = FrameDataType.Tiff;
                 frame.SetState(data);
                 // Dispatching after SetState pushes the replaced frame out to listeners.
                 frameCaptureController.DispatchFrame(frameCaptureController.CurrentFrameNumber);

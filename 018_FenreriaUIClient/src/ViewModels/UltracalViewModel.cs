@@ -64,8 +64,8 @@ namespace Fenreria.UI.Client.ViewModels
 		// throws NullReferenceException.
 		switch ((e as UltracalEventArgs).UltracalStatus)
 		{
-		case Fenreria.Interfaces.ProcessingStatus.Unknown:
-		case Fenreria.Interfaces.ProcessingStatus.Busy:
+		case Fenreria.Interfaces.ProcessingStatus.NotOn:
+		case Fenreria.Interfaces.ProcessingStatus.NotDone:
 			this.UltracalStatus = UltracalStatusBarStatus.None;
 			return;
 		case Fenreria.Interfaces.ProcessingStatus.Done:

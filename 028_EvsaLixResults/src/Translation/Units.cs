@@ -61,8 +61,7 @@ namespace EvsaLix.Results.Translation
     }
 
     /// <summary>
-    /// SI prefix of power and energy values; saved with the setup. Unity, BASE and the upper case
-    /// names are the same prefixes under the names of the older result engine and translators.
+    /// SI prefix of power and energy values; saved with the setup. None is no prefix.
     /// </summary>
     public enum EnergyUnitQuantifier
     {
@@ -73,19 +72,6 @@ namespace EvsaLix.Results.Translation
         Micro,
         Nano,
         Pico,
-
-        Unity = None,
-        BASE = None,
-        MEGA = Mega,
-        KILO = Kilo,
-        MILLI = Milli,
-        MICRO = Micro,
-        NANO = Nano,
-        PICO = Pico,
-        // 039's energy with no meter: no prefix.
-        Unknown = None,
-        // The power meters' name (036): a unit of one letter has no prefix.
-        NONE = None,
     }
 
     /// <summary>
@@ -96,15 +82,6 @@ namespace EvsaLix.Results.Translation
         None,
         Energy,
         Power,
-
-        // The names that 039's energy uses: no meter, joules, watts.
-        Unknown = None,
-        J = Energy,
-        W = Power,
-        // The names that the power meters (036) use: no reading yet, joules, watts.
-        ERROR_UNIT = None,
-        JOULE = Energy,
-        WATT = Power,
     }
 
     /// <summary>

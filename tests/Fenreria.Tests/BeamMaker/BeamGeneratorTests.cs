@@ -116,7 +116,7 @@ namespace Fenreria.Tests.BeamMaker
         {
             var formats = Source.GetSupportedFrameFormats();
 
-            Assert.False(Source.AddCustomFrameFormat(new RawFrame(2, 100, DataEncoding.dencUINT12, 1, 1, BinType.Binning)));
+            Assert.False(Source.AddCustomFrameFormat(new RawFrame(2, 100, DataEncoding.L16_12, 1, 1, BinType.Binning)));
             Assert.Throws<ArgumentException>(() => Source.AddCustomFrameFormat("640x480"));
 
             Assert.Equal(formats, Source.GetSupportedFrameFormats());

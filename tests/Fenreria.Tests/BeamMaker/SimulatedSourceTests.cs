@@ -73,7 +73,7 @@ namespace Fenreria.Tests.BeamMaker
                 Assert.True(frames.TryTake(out var frame, TimeSpan.FromSeconds(30)), "no frame came:\n" + _service.Output);
                 Assert.True(frame.SequenceID > previous);
                 previous = frame.SequenceID;
-                Assert.Equal((250, 250, DataEncoding.dencUINT12), (frame.Width, frame.Height, frame.BitEncoding));
+                Assert.Equal((250, 250, DataEncoding.L16_12), (frame.Width, frame.Height, frame.BitEncoding));
                 var pixels = new ushort[250 * 250];
                 Buffer.BlockCopy(frame.Data, 0, pixels, 0, pixels.Length * sizeof(ushort));
                 var brightest = Array.IndexOf(pixels, pixels.Max());

@@ -60,7 +60,7 @@ namespace Fenreria.Tests.Cameras
             capture.Stop();
 
             Assert.True(read);
-            Assert.Equal((200, 100, DataEncoding.Mono8), (frame.Width, frame.Height, frame.BitEncoding));
+            Assert.Equal((200, 100, DataEncoding.L8), (frame.Width, frame.Height, frame.BitEncoding));
             // The camera's ramp: each pixel its column plus the frame's number.
             var bytes = CameraFrames.Bytes(frame);
             Assert.Equal(Enumerable.Range(0, 200).Select(i => (byte)i), bytes.Take(200));
@@ -77,7 +77,7 @@ namespace Fenreria.Tests.Cameras
             Assert.True(source.SetFrameFormatByName("320 x 240"));
 
             var format = source.CurrentFrameFormat;
-            Assert.Equal((320, 240, 2, DataEncoding.TwelveBits), (format.Width, format.Height, format.BinningX, format.BitEncoding));
+            Assert.Equal((320, 240, 2, DataEncoding.L16_12), (format.Width, format.Height, format.BinningX, format.BitEncoding));
             Assert.Equal("320 x 240 2x2", source.CurrentFrameFormatName);
             Assert.False(source.SetFrameFormatByName("1024 x 768"));
         }

@@ -79,7 +79,7 @@ namespace Fenreria.Tests.Cameras
 
             source.SetBadPixCorrection(true);
             var corrected = ReadFrame(capture, source.CurrentFrameFormat);
-            Assert.Equal(ProcessingStatus.Underway, corrected.Ultracaled);
+            Assert.Equal(ProcessingStatus.NotDone, corrected.Ultracaled);
             Assert.Equal(16 << 17, corrected.SubtractionOffset);
 
             // Chopper frames have a calibration of their own, which this camera has not made.

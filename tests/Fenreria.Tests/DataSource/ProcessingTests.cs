@@ -48,7 +48,7 @@ namespace Fenreria.Tests.DataSource
         /// <summary> A 5x3 frame of 12 bit pixels in 16 bit words, row by row, as a source sends it. </summary>
         private static RawFrame Raw(params int[] pixels)
         {
-            var raw = new RawFrame(5, 3, DataEncoding.TwelveBits, 1, 1, BinType.None) { Lens = true };
+            var raw = new RawFrame(5, 3, DataEncoding.L16_12, 1, 1, BinType.None) { Lens = true };
             for (int i = 0; i < pixels.Length; i++)
                 raw.Data[i / 2] |= pixels[i] << (16 * (i % 2));
             return raw;

@@ -63,7 +63,7 @@ namespace Fenreria.Tests.Pleora
                 p.GetIntegerParameter("Height").Value = 16;
                 p.GetEnumParameter("PixelFormat").Value = (int)PleoraPixelFormat.Mono8;
             });
-            var frames = Enumerable.Range(0, 6).Select(_ => (IRawFrame)new RawFrame(128, 32, DataEncoding.Mono8, 1, 1, BinType.Binning)).ToArray();
+            var frames = Enumerable.Range(0, 6).Select(_ => (IRawFrame)new RawFrame(128, 32, DataEncoding.L8, 1, 1, BinType.Binning)).ToArray();
             // As the data server's provider (014) captures: shared buffers, start, each buffer unlocked, read.
             IRawCapture capture = source;
             capture.SetSharedBuffers(frames);

@@ -875,10 +875,6 @@ namespace Fenreria.Interfaces.RawDataSource.Config
 		None = 0,
 		Single = 1,
 		Multitap = 2,
-		// The name that 039's frame metadata keys use.
-		Nothing = None,
-		// The name that 033's smear correction uses for a multi-tap frame.
-		Active = Multitap,
 	}
 
 	public enum TriggerPolarity : int

@@ -1121,10 +1121,10 @@ namespace Fenreria.Source.Pleora
         {
             switch (val)
             {
-                case 0x1080001: return DataEncoding.Mono8;
-                case 0x1100003: return DataEncoding.Mono12;
-                case 0x1100005: return DataEncoding.Mono12Packed;
-                case 0x1100025: return DataEncoding.Mono16;
+                case 0x1080001: return DataEncoding.L8;
+                case 0x1100003: return DataEncoding.L16_12;
+                case 0x1100005: return DataEncoding.L12;
+                case 0x1100025: return DataEncoding.L16;
                 case 0x1100007: return DataEncoding.BayerRG16;
                 default:
                     throw new InvalidOperationException("Unrecognized pixel format");

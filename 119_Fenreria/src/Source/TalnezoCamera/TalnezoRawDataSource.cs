@@ -88,7 +88,7 @@ namespace Fenreria.Source.TalnezoCamera
                     dataEncoding = DataEncoding.Raw14INSB;
                     break;
                 case 16:
-                    dataEncoding = DataEncoding.Mono16;
+                    dataEncoding = DataEncoding.L16;
                     break;
                 default:
                     // Only 12, 14 and 16 bits per pixel are mapped; any other depth throws, which
