@@ -2,28 +2,18 @@ namespace BG.Interfaces
 {
     /// <summary>
     /// Keys of the programmable settings that the BG result engine keeps beside those of
-    /// ProgrammableCalculationNames. The parts name each group in more than one way; every name of a
-    /// group is the same value, so each one gives the same key string, parses to the same member,
-    /// and reaches the same change callback of BGProgrammableSettingsManager.
+    /// ProgrammableCalculationNames: one name a group, the key string that the result libraries,
+    /// windows and automation store a group's settings under and BGProgrammableSettingsManager routes.
     /// </summary>
     public enum BGProgrammableCalculationNames
     {
         DIVERGENCE,
-        Divergence = DIVERGENCE,
-        DivergenceSettings = DIVERGENCE,
 
         /// <summary>
         /// The top hat calculations clip at a threshold of power/energy.
         /// </summary>
         THRESHOLDPERCENTENERGY,
-        ThresholdPercentEnergy = THRESHOLDPERCENTENERGY,
-        ThresholdPowerEnergy = THRESHOLDPERCENTENERGY,
-        TOPHAT_ENERGY = THRESHOLDPERCENTENERGY,
-        TopHatClipCalc = THRESHOLDPERCENTENERGY,
-        TopHatSettings = THRESHOLDPERCENTENERGY,
 
         HISTOGRAM,
-        Histogram = HISTOGRAM,
-        HistogramCalc = HISTOGRAM
     }
 }

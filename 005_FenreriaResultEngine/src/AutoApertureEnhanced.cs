@@ -72,7 +72,7 @@ namespace Fenreria.ResultEngine
 				{
 					// Enhanced mode applies only to the master frame partition and only while the
 					// manual aperture is off.
-					return _activePartitionId == "." + nameof(MasterFrameName.FULL_FRAME);
+					return _activePartitionId == "." + MasterFrameName.FULL_FRAME;
 				}
 				return false;
 			}

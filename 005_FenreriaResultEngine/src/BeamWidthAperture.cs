@@ -220,7 +220,7 @@ namespace Fenreria.ResultEngine
 			const string dot = ".";
 			// With no active partition the master frame name is used, giving a suffix such as
 			// ".Master".
-			string partID = _partitionManager.ActiveID ?? nameof(MasterFrameName.FULL_FRAME);
+			string partID = _partitionManager.ActiveID ?? MasterFrameName.FULL_FRAME.ToString();
 			return dot + partID;
 		}
 

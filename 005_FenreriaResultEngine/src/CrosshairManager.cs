@@ -83,9 +83,9 @@ namespace Fenreria.ResultEngine
             var pm = sender as IPartitionManager;
             if (pm == null) throw new InvalidOperationException("CrosshairManager expected partition change event from IPartitionManager");
             // find any partitions we don't know about
-            var deadCrosshairs = _crosshairs.Keys.Where(id => id != nameof(MasterFrameName.FULL_FRAME) 
+            var deadCrosshairs = _crosshairs.Keys.Where(id => id != MasterFrameName.FULL_FRAME.ToString() 
                 && !pm.PartitionIDs.Contains(id)).ToList();
-            var newCrosshairs = pm.PartitionIDs.Where(id => id != nameof(MasterFrameName.FULL_FRAME) 
+            var newCrosshairs = pm.PartitionIDs.Where(id => id != MasterFrameName.FULL_FRAME.ToString() 
                 && !_crosshairs.Keys.Contains(id)).ToList();
 
             foreach(var key in deadCrosshairs)
@@ -160,7 +160,7 @@ namespace Fenreria.ResultEngine
 		/// <returns></returns>
 		public ICrosshair GetCrosshair(string name = null)
         {
-            name = name ?? nameof(MasterFrameName.FULL_FRAME);
+            name = name ?? MasterFrameName.FULL_FRAME.ToString();
             // An unknown name gives null instead of throwing.
             if (!_crosshairs.ContainsKey(name)) return null;
             return _crosshairs[name];

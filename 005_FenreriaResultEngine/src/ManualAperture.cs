@@ -536,11 +536,11 @@ namespace Fenreria.ResultEngine
 				{
 				case ApertureShape.Rectangle:
 				case ApertureShape.Square:
-					_currentLimitingFormat = new LimitingFormat(Width, Height, new Point(CenterX, CenterY), LimitingType.Inclusive, LimitingShape.Rect, _rotation);
+					_currentLimitingFormat = new LimitingFormat(Width, Height, new Point(CenterX, CenterY), LimitingType.Inclusive, LimitingShape.RECTANGLE, _rotation);
 					break;
 				case ApertureShape.Circle:
 				case ApertureShape.Ellipse:
-					_currentLimitingFormat = new LimitingFormat(Width, Height, new Point(CenterX, CenterY), LimitingType.Inclusive, LimitingShape.Ellipse, _rotation);
+					_currentLimitingFormat = new LimitingFormat(Width, Height, new Point(CenterX, CenterY), LimitingType.Inclusive, LimitingShape.ELLIPSE, _rotation);
 					break;
 				}
 			}

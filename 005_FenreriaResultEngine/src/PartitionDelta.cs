@@ -293,7 +293,7 @@ namespace Fenreria.ResultEngine {
             {
                 // The full-frame master partition takes part in no comparison, so no dependent
                 // result is acquired for it.
-                if (partitionId != nameof(MasterFrameName.FULL_FRAME))
+                if (partitionId != MasterFrameName.FULL_FRAME.ToString())
                 {
                     var key = GetDependentResultKey(partitionId);
                     if (oldDependentResults.Contains(key))
@@ -330,7 +330,7 @@ namespace Fenreria.ResultEngine {
                     var p1 = partitionIds[i];
                     var p2 = partitionIds[j];
 
-                    if (p1 == nameof(MasterFrameName.FULL_FRAME) || p2 == nameof(MasterFrameName.FULL_FRAME))
+                    if (p1 == MasterFrameName.FULL_FRAME.ToString() || p2 == MasterFrameName.FULL_FRAME.ToString())
                         continue;
 
                     var deltaKey = GetDeltaKey(p1, p2);

@@ -213,7 +213,7 @@ namespace Fenreria.ResultEngine
             {
                 p = new Partition(this, isFullFrame);
                 // The full frame always gets the master id; others get the lowest free "Pn".
-                string id = isFullFrame ? nameof(MasterFrameName.FULL_FRAME) : FindNextId;
+                string id = isFullFrame ? MasterFrameName.FULL_FRAME.ToString() : FindNextId;
                 // Without a name, the id doubles as the name.
                 var pName = isFullFrame ? @"Full Frame" : name ?? id;
                 _partitionToName[p] = pName;

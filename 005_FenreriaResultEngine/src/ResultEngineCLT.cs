@@ -213,7 +213,7 @@ namespace Fenreria.ResultEngine
                 {
                     ICursor cursor;
                     // Don't kill the graphical engine if they aren't using the cursors
-                    if (_cursors.TryGetValue(nameof(MasterFrameName.FULL_FRAME), out cursor))
+                    if (_cursors.TryGetValue(MasterFrameName.FULL_FRAME.ToString(), out cursor))
                     {
                         (cursor as IPersistent)?.SetState(
                             nodes[ResultPersistentState.CURSOR.ToString()] as IPersistentStateDictionary);
@@ -238,7 +238,7 @@ namespace Fenreria.ResultEngine
                     IMasterStatistic masterStatistic;
                     // Not all the graphical engine needs these.  Simulator and Settings Tool don't
                     // don't blow up if they aren't using this.
-                    if (_masterStatistics.TryGetValue(nameof(MasterFrameName.FULL_FRAME), out masterStatistic))
+                    if (_masterStatistics.TryGetValue(MasterFrameName.FULL_FRAME.ToString(), out masterStatistic))
                     {
                         (masterStatistic as IPersistent)?.SetState(
                             nodes[ResultPersistentState.MASTER_STATISTIC.ToString()] as IPersistentStateDictionary);
@@ -274,7 +274,7 @@ namespace Fenreria.ResultEngine
                     IManualAperture manualAperture;
                     // Not all the graphical engine needs these.  Simulator and Settings Tool don't
                     // don't blow up if they aren't using this.
-                    if (_manualApertures.TryGetValue(nameof(MasterFrameName.FULL_FRAME), out manualAperture))
+                    if (_manualApertures.TryGetValue(MasterFrameName.FULL_FRAME.ToString(), out manualAperture))
                     {
                         (manualAperture as IPersistent)?.SetState(
                             nodes[ResultPersistentState.MANUAL_APERTURE.ToString()] as IPersistentStateDictionary);
@@ -458,13 +458,13 @@ namespace Fenreria.ResultEngine
                 ResultPersistentState.CROSSHAIR_MANAGER.ToString(),
                 (CrosshairManager as IPersistent).GetState());
 
-            if (_cursors.TryGetValue(nameof(MasterFrameName.FULL_FRAME), out ICursor cursor))
+            if (_cursors.TryGetValue(MasterFrameName.FULL_FRAME.ToString(), out ICursor cursor))
             {
                 result.Add(ResultPersistentState.CURSOR.ToString(), (cursor as IPersistent)?.GetState());
             }
 
             if (_masterStatistics.TryGetValue(
-                    nameof(MasterFrameName.FULL_FRAME),
+                    MasterFrameName.FULL_FRAME.ToString(),
                     out IMasterStatistic masterStatistic))
             {
                 result.Add(
@@ -472,7 +472,7 @@ namespace Fenreria.ResultEngine
                     (masterStatistic as IPersistent)?.GetState());
             }
 
-            if (_manualApertures.TryGetValue(nameof(MasterFrameName.FULL_FRAME), out IManualAperture manualAperture))
+            if (_manualApertures.TryGetValue(MasterFrameName.FULL_FRAME.ToString(), out IManualAperture manualAperture))
             {
                 result.Add(
                     ResultPersistentState.MANUAL_APERTURE.ToString(),
@@ -576,7 +576,7 @@ namespace Fenreria.ResultEngine
             // With no second segment the master frame is used, e.g. "Cursor" means partition
             // MasterFrameName_0. Extra segments are folded back into key, e.g.
             // "PartitionDelta.a.b" gives key "a.b" while requestedPartition stays "a".
-            var key = parts.Length > 1 ? parts[1] : nameof(MasterFrameName.FULL_FRAME);
+            var key = parts.Length > 1 ? parts[1] : MasterFrameName.FULL_FRAME.ToString();
 
             var requestedPartition = key;
             for (var i = 2; i < parts.Length; i++)
@@ -600,7 +600,7 @@ namespace Fenreria.ResultEngine
                             return null;
                         }
 
-                        requestedPartition = parts.Length > 2 ? parts[2] : nameof(MasterFrameName.FULL_FRAME);
+                        requestedPartition = parts.Length > 2 ? parts[2] : MasterFrameName.FULL_FRAME.ToString();
 
                         ResultTrace.Source.Verbose(
                             () => $"Result with name {resultName} for partition with name or id {requestedPartition} requested.");
@@ -974,7 +974,7 @@ namespace Fenreria.ResultEngine
         {
             // An empty or null partition maps to the master frame, e.g. ("Width", "") gives
             // "Width.MasterFrameName_0".
-            return $"{calculationName}.{(string.IsNullOrEmpty(partition) ? nameof(MasterFrameName.FULL_FRAME) : partition)}";
+            return $"{calculationName}.{(string.IsNullOrEmpty(partition) ? MasterFrameName.FULL_FRAME.ToString() : partition)}";
         }
 
         protected string GetPartitionId(IPartition partition)

@@ -170,14 +170,14 @@ namespace Fenreria.Result.Translator
                 // Every width unit except Pixels, Inch and Mil maps to cm². Placing default before
                 // the later cases does not affect matching.
                 default:
-                    _areaTranslatorUnits = LengthUnits.CM;
+                    _areaTranslatorUnits = LengthUnits.Centimeters;
                     _unitsStr = SharedResources.CentimeterAbbreviation;
                     break;
 
                 // Imperial widths use square inches.
-                case LengthUnits.Inch:
-                case LengthUnits.Mil:
-                    _areaTranslatorUnits = LengthUnits.Inch;
+                case LengthUnits.Inches:
+                case LengthUnits.Mils:
+                    _areaTranslatorUnits = LengthUnits.Inches;
                     _unitsStr = SharedResources.InchAbbreviation;
                     break;
             }

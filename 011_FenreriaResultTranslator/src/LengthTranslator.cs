@@ -122,7 +122,7 @@ namespace Fenreria.Result.Translator
 
         public LengthUnits DefaultUnits
         {
-            get { return LengthUnits.MM; }
+            get { return LengthUnits.Millimeters; }
         }
 
         protected string _format = "0.000e+00";

@@ -94,7 +94,7 @@ namespace Fenreria.Result.Translator
     /// <returns></returns>
     public static LengthUnits GetLengthUnitsFromString(string value)
     {
-      if (value == Resources.InchAbbreviation) return LengthUnits.Inch;
+      if (value == Resources.InchAbbreviation) return LengthUnits.Inches;
       if (value == Resources.pixels) return LengthUnits.Pixel;
       if (value == Resources.CentimeterAbbreviation) return LengthUnits.Centimeter;
       if (value == Resources.MeterAbbriviation) return LengthUnits.Meter;
@@ -121,7 +121,7 @@ namespace Fenreria.Result.Translator
       Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
       switch (lengthUnits)
       {
-        case LengthUnits.Inch:
+        case LengthUnits.Inches:
           return Resources.InchAbbreviation;
         case LengthUnits.Pixel:
           return Resources.pixels;
@@ -174,7 +174,7 @@ namespace Fenreria.Result.Translator
           return .0001;
         case LengthUnits.Meter:
           return .000001;
-        case LengthUnits.Inch:
+        case LengthUnits.Inches:
           // One micron is .0393700787 mils, and an inch is 1000 mils, so this is .0000393700787
           // inches per micron. A 25400 micron length times this gives about 1 inch.
           return .0393700787 / 1000;
@@ -216,7 +216,7 @@ namespace Fenreria.Result.Translator
           return .1;
         case LengthUnits.Meter:
           return .001;
-        case LengthUnits.Inch:
+        case LengthUnits.Inches:
           return .0393700787;
         case LengthUnits.Mils:
           // This is the millimeter-to-inch factor times 1000 mils per inch. For example, 1 mm

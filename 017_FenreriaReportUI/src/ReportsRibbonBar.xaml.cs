@@ -325,7 +325,7 @@ namespace Fenreria.Report.UI
         throw new InvalidOperationException("ReportsRibbonBar was unable to get BeamGage out of the ReportsCoreLogicTrunk");
 
       // Get the result engine trunk.
-      _resultEngineTrunk = coreLogic.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportInterfaceX;
+      _resultEngineTrunk = coreLogic.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
 
       // Make sure we got the result engine trunk.
       if (_resultEngineTrunk == null)
@@ -347,7 +347,7 @@ namespace Fenreria.Report.UI
       if (_partitionsExist)
       {
         // Get the partition manager interface.
-        _partitionManager = _resultEngineTrunk.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
+        _partitionManager = _resultEngineTrunk.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
         if (_partitionManager == null)
           throw new InvalidOperationException("ReportsRibbonBar was unable to get the PartitionManager from the ResultEngine");
         
@@ -362,7 +362,7 @@ namespace Fenreria.Report.UI
         _partitionManager.EventRefresh(partitionsRouter);
 
         // Get the translator trunk and length conversion.
-        _transTrunk = coreLogic.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as IResultTranslator;
+        _transTrunk = coreLogic.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as IResultTranslator;
         if (_transTrunk == null)
           throw new InvalidOperationException("ReportsRibbonBar was unable to find the translator trunk");
         _lengthTranslator = _transTrunk.GetInterfaceX(ResultTranslatorInterfaces.LengthUnitTranslator.ToString()) as ITranslateResults;

@@ -109,8 +109,5 @@ namespace EvsaLix.Results
         ImageType,
         DateTimeType,
         ObjectResultType,
-
-        // The name that the second program's result listeners (018) use for results with an object value.
-        OValues = ObjectResultType,
     }
 }

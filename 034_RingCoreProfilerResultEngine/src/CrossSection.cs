@@ -383,7 +383,7 @@ namespace RingCoreProfiler.ResultEngine
         {
             // The 1,1 size with LimitingType.Center limits the collection to one line through the
             // pixel center at the current rotation.
-            _format = new LimitingFormat(1, 1, this.Center, LimitingType.Center, LimitingShape.Rectangle, this.Rotation);
+            _format = new LimitingFormat(1, 1, this.Center, LimitingType.Center, LimitingShape.RECTANGLE, this.Rotation);
         }
 
         /// <summary>

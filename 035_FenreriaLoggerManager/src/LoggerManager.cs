@@ -28,7 +28,7 @@ namespace Fenreria.Logger.Manager
             // Needs acccess to SourceData
             _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), dataSourceTrunk);
             // Needs access to the translated source data
-            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.ResultEngine.ResultEngineInterfaces.TRD.ToString(), translatedResultsTrunk);
+            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.ResultEngine.ResultEngineInterfaces.RESULT_TRANSLATOR.ToString(), translatedResultsTrunk);
 
             // This exposes the logic trunk under the LM key before the GUI is loaded.
             _supportInterfaceDict.Add(Interfaces.Logger.LoggerInterfaces.LM.ToString(), _loggerCoreLogicTrunk);

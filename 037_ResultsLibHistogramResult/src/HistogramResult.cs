@@ -25,7 +25,7 @@ namespace ResultsLib.HistogramResult
     {
       _settingsChangeRouter = new BGProgrammableCalculationChangeRouter();
       _histogram = new Histogram();
-      Name = BGProgrammableCalculationNames.Histogram.ToString();
+      Name = BGProgrammableCalculationNames.HISTOGRAM.ToString();
 
       _hist = AddResult( "Histogram", ResultType.Histogram );
       // The result is produced but hidden.
@@ -57,7 +57,7 @@ namespace ResultsLib.HistogramResult
         throw new System.InvalidOperationException( "Expecting a ProgrammableSettingsManager here" );
       }
 
-      SetProgrammableSettings( manager.GetSettings( BGProgrammableCalculationNames.Histogram.ToString() ) );
+      SetProgrammableSettings( manager.GetSettings( BGProgrammableCalculationNames.HISTOGRAM.ToString() ) );
 
       // Marks the result stale so it is recalculated with the new bin count.
       _upToDate = false;
@@ -112,7 +112,7 @@ namespace ResultsLib.HistogramResult
       if ( !nodes.ContainsKey( HistorgramSettings.BINNING.ToString() ) == true )
       {
         _settingsChangeRouter.HistogramBinningChange -= HistogramBinningChanged;
-        _settingsManager.AddSettings( BGProgrammableCalculationNames.Histogram.ToString(), GetProgrammableSettings() );
+        _settingsManager.AddSettings( BGProgrammableCalculationNames.HISTOGRAM.ToString(), GetProgrammableSettings() );
         _settingsChangeRouter.HistogramBinningChange += HistogramBinningChanged;
         return;
       }
@@ -131,7 +131,7 @@ namespace ResultsLib.HistogramResult
       {
         // Unlike the missing-key path, the handler stays attached here, so this republish may
         // raise another binning change that reads back the value just stored.
-        _settingsManager.AddSettings( BGProgrammableCalculationNames.Histogram.ToString(), GetProgrammableSettings() );
+        _settingsManager.AddSettings( BGProgrammableCalculationNames.HISTOGRAM.ToString(), GetProgrammableSettings() );
       }
     }
 

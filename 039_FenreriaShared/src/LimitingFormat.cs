@@ -16,7 +16,7 @@ namespace Fenreria.Shared
 		/// A rectangle that is not rotated, as a partition gives it.
 		/// </summary>
 		public LimitingFormat(double major, double minor, Point center)
-			: this(major, minor, center, LimitingType.ShowAll, LimitingShape.Rectangle, 0)
+			: this(major, minor, center, LimitingType.ShowAll, LimitingShape.RECTANGLE, 0)
 		{
 		}
 

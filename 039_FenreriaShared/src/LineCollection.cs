@@ -32,7 +32,7 @@ namespace Fenreria.Shared
 			if (format == null)
 			{
 				double width = f.Width, height = f.Height;
-				format = new LimitingFormat(width, height, new Point(width / 2, height / 2), LimitingType.ShowAll, LimitingShape.Rectangle, 0);
+				format = new LimitingFormat(width, height, new Point(width / 2, height / 2), LimitingType.ShowAll, LimitingShape.RECTANGLE, 0);
 			}
 
 			Construct(f, format);
@@ -67,7 +67,7 @@ namespace Fenreria.Shared
 			// We need to create the lines based on the shape.
 			switch (limitingFormat.Shape)
 			{
-				case LimitingShape.Rectangle:
+				case LimitingShape.RECTANGLE:
 			        if (limitingFormat.OnAxis)
 			        {
 			            // A negative offset pushes the rectangle off the top or left edge, so the
@@ -252,7 +252,7 @@ namespace Fenreria.Shared
 					break;
 				// Circle here means a crosshair: one full-frame horizontal scan line and one
 				// vertical scan line through the centre. They are not pixel runs.
-				case LimitingShape.Circle:
+				case LimitingShape.CURSOR:
 					var center = limitingFormat.Center;
 					if (limitingFormat.Rotation != 0)
 					{
@@ -269,7 +269,7 @@ namespace Fenreria.Shared
 						_verticalLines.Add(new ScanLine(new Point(center.X, 0), _frameHeight, _frameWidth, Orientation.Vertical, true));
 					}
 					break;
-				case LimitingShape.Ellipse:
+				case LimitingShape.ELLIPSE:
 					var majAxis = limitingFormat.Major;
 					var minAxis = limitingFormat.Minor;
 					var rotation = limitingFormat.Rotation;

@@ -33,7 +33,7 @@ namespace Fenreria.Logger
 			if (loggingTrunk == null)
 				throw new ArgumentNullException("Logging CLT");
 
-			ISupportGetInterfaceX rTrunk = loggingTrunk.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportGetInterfaceX;
+			ISupportGetInterfaceX rTrunk = loggingTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
 			if (rTrunk == null)
 				throw new InvalidOperationException("CursorPersistor is unable to locate the translator trunk");
 			_translator = rTrunk.GetInterfaceX(ResultTranslatorInterfaces.PowerEnergyTranslator.ToString()) as ITranslateResults;

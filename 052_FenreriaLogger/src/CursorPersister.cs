@@ -34,26 +34,26 @@ namespace Fenreria.Logger
                 throw new ArgumentNullException("Logging CLT");
             }
 
-            ISupportGetInterfaceX resultTrunk = loggingTrunk.GetInterfaceX(RelI.ResultEngineTrunk.ToString()) as ISupportGetInterfaceX;
+            ISupportGetInterfaceX resultTrunk = loggingTrunk.GetInterfaceX(RelI.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
             if (resultTrunk == null)
             {
                 throw new InvalidOperationException("CursorPersistor is unable to locate the translator trunk");
             }
 
-            this._translator = resultTrunk.GetInterfaceX(TransI.Translator.ToString()) as ITranslateResults;
+            this._translator = resultTrunk.GetInterfaceX(TransI.PE_TRANSLATOR.ToString()) as ITranslateResults;
             if (this._translator == null)
             {
                 throw new InvalidOperationException("CursorPersistor is unable to locate a power/energy translator");
             }
 
-            ISupportGetInterfaceX resultEngineTrunk = resultTrunk.GetInterfaceX(TransI.ResultEngine.ToString()) as ISupportGetInterfaceX;
+            ISupportGetInterfaceX resultEngineTrunk = resultTrunk.GetInterfaceX(TransI.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
             if (resultEngineTrunk == null)
             {
                 throw new InvalidOperationException("CursorPersistor is unable to locate the Result Engine");
             }
 
             // The lookup key is the result collection name followed by ".CursorData1D".
-            this._cursorData = resultEngineTrunk.GetInterfaceX(RelI.IResultCollection.ToString() + "." + "CursorData1D") as IResult;
+            this._cursorData = resultEngineTrunk.GetInterfaceX(RelI.RESULT.ToString() + "." + "CursorData1D") as IResult;
             if (this._cursorData == null)
             {
                 throw new InvalidOperationException("CursorPersister was unable to find the CursorData");

@@ -131,9 +131,9 @@ namespace Fenreria.Logger
             _frameComputerManager = dsTrunk.GetInterface<IManageFrameComputers>(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString());
             _sourceStartStop = dsTrunk.GetInterface<ISourceStartStop>(DataSourceInterfaces.START_STOP_SOURCE.ToString());
             _sourceSelectConnect = dsTrunk.GetInterface<ISourceSelectConnect>(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString());
-            var resultEngine = application.GetInterfaceX(ResultEngineInterfaces.IRESULTENGINE.ToString()) as ISupportGetInterfaceX
+            var resultEngine = application.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX
                 ?? throw new InvalidOperationException("Logger is unable to get the result engine");
-            _partitionManager = resultEngine.GetInterface<IPartitionManager>(ResultEngineInterfaces.PartitionManager.ToString());
+            _partitionManager = resultEngine.GetInterface<IPartitionManager>(ResultEngineInterfaces.PARTITION_MANAGER.ToString());
             _sourceStartStopMonitor = resultEngine.GetInterface<ISourceStartStopMonitor>(ResultEngineInterfaces.SOURCE_START_STOP_MONITOR.ToString());
             if (_frameComputerManager == null || _sourceStartStop == null || _partitionManager == null || _sourceStartStopMonitor == null)
             {

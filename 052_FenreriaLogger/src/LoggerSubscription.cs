@@ -85,7 +85,7 @@ namespace Fenreria.Logger
             _dsTrunk = application.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as
                 ISupportGetInterfaceX;
 
-            _resultEngine = application.GetInterfaceX(ResultEngineInterfaces.IRESULTENGINE.ToString()) as ISupportGetInterfaceX;
+            _resultEngine = application.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
 
             if (_resultEngine == null)
                 throw new InvalidOperationException("Logger subscription is unable to get the result engine");
@@ -318,7 +318,7 @@ namespace Fenreria.Logger
                     // The pass/fail source is fetched only when filtering is needed. LogIfEnabled
                     // relies on it being non-null whenever the mode is not BOTH.
                     _masterPassFail =
-                        _resultEngine.GetInterfaceX(ResultEngineInterfaces.IMASTERPASSFAIL.ToString()) as
+                        _resultEngine.GetInterfaceX(ResultEngineInterfaces.MASTER_PASSFAIL.ToString()) as
                         IMasterPassFail;
                     if (_masterPassFail == null)
                     {

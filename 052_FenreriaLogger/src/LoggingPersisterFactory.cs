@@ -33,7 +33,7 @@ namespace Fenreria.Logger
             // the master frame name when no partition is given, so each type and partition pair
             // gets one persister reused on later calls.
             String dictionaryKey = t.ToString() + ".";
-            dictionaryKey += partition == null ? MasterFrameName.Name.ToString() : partition;
+            dictionaryKey += partition == null ? MasterFrameName.FULL_FRAME.ToString() : partition;
 
             // A persister is built only on first request; later calls return the cached instance,
             // even if the trunk's interfaces have changed since.

@@ -22,17 +22,17 @@ namespace Fenreria.Logger
 
         public PartitionLogger(ISupportGetInterfaceX trunk)
         {
-            var translator = trunk.GetInterfaceX(ResultEngineInterfaces.Translator.ToString()) as ISupportGetInterfaceX;
+            var translator = trunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportGetInterfaceX;
             if (translator == null)
             {
                 throw new InvalidOperationException("PartitionLogger is unable to get the translator trunk");
             }
-            var resultEngine = translator.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportGetInterfaceX;
+            var resultEngine = translator.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
             if (resultEngine == null)
             {
                 throw new InvalidOperationException("PartitionLogger is unable to get the result engine");
             }
-            var partitionMgr = resultEngine.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as ISupportServerChange;
+            var partitionMgr = resultEngine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as ISupportServerChange;
             if (partitionMgr == null)
             {
                 throw new InvalidOperationException("PartitionLogger is unable to find the Partition Manager");

@@ -44,7 +44,7 @@ namespace Fenreria.Logger
 				throw new InvalidOperationException("ResultsPersister constructor expects the logging trunk");
 			}
 
-			_translator = loggingTrunk.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as IResultTranslator;
+			_translator = loggingTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as IResultTranslator;
 			if (_translator == null)
 			{
 				throw new InvalidOperationException("ResultsPersister constructor unable to get the results translator");
@@ -59,7 +59,7 @@ namespace Fenreria.Logger
 
 			_listRouter.TranslatedResultsListChange += ResultsListChanged;
 
-			_enumerator = _translator.GetInterfaceX(ResultTranslatorInterfaces.RawResultNames.ToString()) as IEnumerateResultNames;
+			_enumerator = _translator.GetInterfaceX(ResultTranslatorInterfaces.ENUMERATOR.ToString()) as IEnumerateResultNames;
 			if (_enumerator == null)
 			{
 				throw new InvalidOperationException("ResultsPersister constructor unable to get the results enumerator");
@@ -76,14 +76,14 @@ namespace Fenreria.Logger
 
 			_nameChangeRouter.DisplayNamesChange += DisplayNamesChanged;
 
-			ISupportGetInterfaceX trunk = _translator.GetInterfaceX(ResultTranslatorInterfaces.RootLink.ToString()) as ISupportGetInterfaceX;
+			ISupportGetInterfaceX trunk = _translator.GetInterfaceX(ResultTranslatorInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
 
 			if (trunk == null)
 			{
 				throw new InvalidOperationException("ResultsPersister failed find a the ResultEngine");
 			}
 
-			_timeStamp  = trunk.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString() + ".frameInfoTimestamp") as IResult;
+			_timeStamp  = trunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString() + ".frameInfoTimestamp") as IResult;
 			if (_timeStamp == null)
 			{
 				throw new InvalidOperationException("ResultPerssiter failed to get the timestamp result");
@@ -226,7 +226,7 @@ namespace Fenreria.Logger
                     {
                         // A lookup that fails yields null, and the cast on the next line then
                         // leaves watchingDad null, which throws when AddCallback is called on it.
-                        ITranslatedResult frankenRK = _translator.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString() + "." + name) as ITranslatedResult;
+                        ITranslatedResult frankenRK = _translator.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString() + "." + name) as ITranslatedResult;
                         ISupportServerChange watchingDad = frankenRK as ISupportServerChange;
                         watchingDad.AddCallback(_dummyRouter);
                         results.Add(frankenRK);
@@ -537,7 +537,7 @@ namespace Fenreria.Logger
                 {
                     // The timestamp is already shown as the date and time columns, so it is
                     // skipped here and in PushResultsIntoOutput to keep columns aligned.
-                    if (result.ResultName.StartsWith(ResultEngineInterfaces.ResultEngine.ToString() + ".frameInfoTimestamp") == true)
+                    if (result.ResultName.StartsWith(ResultEngineInterfaces.RESULT_ENGINE.ToString() + ".frameInfoTimestamp") == true)
                     {
                         continue;
                     }
@@ -568,12 +568,12 @@ namespace Fenreria.Logger
                     continue;
                 }
 
-                if (result.ResultName.StartsWith(ResultEngineInterfaces.ResultEngine.ToString() + ".frameInfoTimestamp"))
+                if (result.ResultName.StartsWith(ResultEngineInterfaces.RESULT_ENGINE.ToString() + ".frameInfoTimestamp"))
                 {
                     continue;
                 }
 
-                if (result.ResultName.StartsWith(ResultEngineInterfaces.ResultEngine.ToString() + ".frameInfoComment") == true)
+                if (result.ResultName.StartsWith(ResultEngineInterfaces.RESULT_ENGINE.ToString() + ".frameInfoComment") == true)
                 {
                     // The comment result is written from its object value as text, not through
                     // numeric formatting.
@@ -596,7 +596,7 @@ namespace Fenreria.Logger
 		readonly ResultEnumeratorChangeRouter _nameChangeRouter = new ResultEnumeratorChangeRouter();
 		readonly TranslatedResultListRouter _listRouter = new TranslatedResultListRouter();
 		protected IResult _timeStamp;
-		private string _partitionID = MasterFrameName.Results.ToString();
+		private string _partitionID = MasterFrameName.FULL_FRAME.ToString();
 
 		protected TranslatedResultChangeRouter _dummyRouter = new TranslatedResultChangeRouter();
 

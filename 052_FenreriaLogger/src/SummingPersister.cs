@@ -35,13 +35,13 @@ namespace Fenreria.Logger
 				throw new ArgumentNullException("Logging CLT");
 			}
 
-            ISupportGetInterfaceX baseTrunk = loggingTrunk.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as ISupportGetInterfaceX;
+            ISupportGetInterfaceX baseTrunk = loggingTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportGetInterfaceX;
             if (baseTrunk == null)
             {
                 throw new InvalidOperationException("SummingPersistor is unable to locate the translator trunk");
             }
 
-			_translator = baseTrunk.GetInterfaceX(ResultTranslatorInterfaces.CameraPowerEnergy.ToString()) as ITranslateResults;
+			_translator = baseTrunk.GetInterfaceX(ResultTranslatorInterfaces.PE_TRANSLATOR.ToString()) as ITranslateResults;
 
 			if (_translator == null)
 			{

@@ -42,7 +42,7 @@ namespace ResultsLib.Divergence
 
         public Divergence()
         {
-            Name = BGProgrammableCalculationNames.Divergence.ToString();
+            Name = BGProgrammableCalculationNames.DIVERGENCE.ToString();
             DefaultGroup = "divergence";
 
             _divX = this.AddResult("divergenceAngle_XM_", ResultType.Angle);
@@ -97,7 +97,7 @@ namespace ResultsLib.Divergence
 
             // Reads the Divergence entry from the sending manager; any missing key triggers
             // write-back in SetProgrammableSettings.
-            SetProgrammableSettings(divergenceSettingsManager.GetSettings(BGProgrammableCalculationNames.Divergence.ToString()));
+            SetProgrammableSettings(divergenceSettingsManager.GetSettings(BGProgrammableCalculationNames.DIVERGENCE.ToString()));
         }
 
         private void _settingsChangeRouter_OpticalScaleSettingsChange(object sender)
@@ -267,7 +267,7 @@ namespace ResultsLib.Divergence
                 // Detached during AddSettings so the resulting change notification does not
                 // re-enter this method.
                 _settingsChangeRouter.DivergenceSettingsChange -= DivergenceSettingsChanged;
-                _settingsManager.AddSettings(BGProgrammableCalculationNames.Divergence.ToString(), GetProgrammableSettings());
+                _settingsManager.AddSettings(BGProgrammableCalculationNames.DIVERGENCE.ToString(), GetProgrammableSettings());
                 _settingsChangeRouter.DivergenceSettingsChange += DivergenceSettingsChanged;
             }
         }

@@ -20,13 +20,13 @@ namespace Fenreria.Automation
 			// The trunk must expose ISupportGetInterfaceX; if it does not, the "as" cast yields
 			// null and this line throws a null reference exception rather than the corruption
 			// exception below.
-			_resultEngine = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportGetInterfaceX;
+			_resultEngine = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
 			if (_resultEngine == null)
-				throw new AutomationCoreCorruptionException(ResultEngineInterfaces.ResultEngine.ToString());
+				throw new AutomationCoreCorruptionException(ResultEngineInterfaces.RESULT_ENGINE.ToString());
 
-			_translatorTrunk = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as ISupportGetInterfaceX;
+			_translatorTrunk = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportGetInterfaceX;
 			if (_translatorTrunk == null)
-				throw new AutomationCoreCorruptionException(ResultEngineInterfaces.ResultTranslator.ToString());
+				throw new AutomationCoreCorruptionException(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString());
 		}
 
 		/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="GetValue"]'/>
@@ -145,7 +145,7 @@ namespace Fenreria.Automation
 			// overwritten with the new value below.
 			if (name == AProgrammableSettingsNames.KnifeEdgeMultiplier || name == AProgrammableSettingsNames.KnifeEdgeLowClip)
 			{
-				settings[KnifeEdgeSettings.Multiplier.ToString()] = GetValue(AProgrammableSettingsNames.KnifeEdgeMultiplier);
+				settings[KnifeEdgeSettings.MULTIPLIER.ToString()] = GetValue(AProgrammableSettingsNames.KnifeEdgeMultiplier);
 				settings[KnifeEdgeSettings.LowClip.ToString()] = GetValue(AProgrammableSettingsNames.KnifeEdgeLowClip);
 			}
 
@@ -172,7 +172,7 @@ namespace Fenreria.Automation
 			{
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="ThresholdPEValue"]'/>
 				case AProgrammableSettingsNames.ThresholdPEValue:
-					settingsName = BGProgrammableCalculationNames.TopHatSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString();
 					valueName = ThresholdPowerEnergySettings.PowerEnergyValue.ToString();
 					_usePercentage = false;
 					_topHatThresholdSetting = true;
@@ -181,7 +181,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="ThresholdPEPercent"]'/>
 				case AProgrammableSettingsNames.ThresholdPEPercent:
-					settingsName = BGProgrammableCalculationNames.TopHatSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString();
 					valueName = ThresholdPowerEnergySettings.PowerEnergyPercent.ToString();
 					_usePercentage = true;
 					_topHatThresholdSetting = true;
@@ -190,7 +190,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="DetectorDistance"]'/>
 				case AProgrammableSettingsNames.DetectorDistance:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.DetectorDistance.ToString();
 					_divergenceSetting = true;
 					_divergenceMethod = DivergenceMethod.Delta;
@@ -199,7 +199,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FirstPointD"]'/>
 				case AProgrammableSettingsNames.FirstPointD:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.FirstPointD.ToString();
 					_divergenceMethod = DivergenceMethod.TwoPoint;
 					_divergenceSetting = true;
@@ -208,7 +208,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FirstPointX"]'/>
 				case AProgrammableSettingsNames.FirstPointX:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.FirstPointX.ToString();
 					_divergenceMethod = DivergenceMethod.TwoPoint;
 					_divergenceSetting = true;
@@ -217,7 +217,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FirstPointY"]'/>
 				case AProgrammableSettingsNames.FirstPointY:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.FirstPointY.ToString();
 					_divergenceMethod = DivergenceMethod.TwoPoint;
 					_divergenceSetting = true;
@@ -226,7 +226,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FocalLength"]'/>
 				case AProgrammableSettingsNames.FocalLength:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.FocalLength.ToString();
 					_divergenceSetting = true;
 					_divergenceMethod = DivergenceMethod.Focal;
@@ -235,7 +235,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="SeparationDistance"]'/>
 				case AProgrammableSettingsNames.SeparationDistance:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.SeperationDistance.ToString();
 					_divergenceSetting = true;
 					_divergenceMethod = DivergenceMethod.TwoPoint;
@@ -274,7 +274,7 @@ namespace Fenreria.Automation
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="KnifeEdgeMultiplier"]'/>
 				case AProgrammableSettingsNames.KnifeEdgeMultiplier:
 					settingsName = ProgrammableCalculationNames.KnifeEdge.ToString();
-					valueName = KnifeEdgeSettings.Multiplier.ToString();
+					valueName = KnifeEdgeSettings.MULTIPLIER.ToString();
 					return;
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="DivergenceUnitMRad"]'/>

@@ -77,7 +77,7 @@ namespace Fenreria.BeamDisplay.UI
                         as IBeamDisplay2D;
 
                 var tmp = beamDisplayTrunk
-                    .GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString())
+                    .GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString())
                         as ISupportInterfaceX;
 
                 if (tmp == null)
@@ -121,7 +121,7 @@ namespace Fenreria.BeamDisplay.UI
                 }
 
                 var tmp2 = beamDisplayTrunk
-                    .GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportGetInterfaceX;
+                    .GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
 
                 if (tmp2 == null)
                 {

@@ -19,15 +19,15 @@ namespace Fenreria.Automation
             if (_resultEngine == null)
                 throw new AutomationCoreCorruptionException(ResultEngineInterfaces.Subtrunk.ToString());
 
-            _partitionManager = _resultEngine.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
+            _partitionManager = _resultEngine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
             if (_partitionManager == null)
-                throw new AutomationCoreCorruptionException(ResultEngineInterfaces.PartitionManager.ToString());
+                throw new AutomationCoreCorruptionException(ResultEngineInterfaces.PARTITION_MANAGER.ToString());
 
         }
         public void Create(string name = null)
         {
             // Without an enabled manual aperture this overload silently does nothing.
-            var manualApertureComponent = (_resultEngine.GetInterfaceX(ResultEngineInterfaces.ManualAperture.ToString())) as IManualAperture;
+            var manualApertureComponent = (_resultEngine.GetInterfaceX(ResultEngineInterfaces.MANUAL_APERTURE.ToString())) as IManualAperture;
             if ((manualApertureComponent == null) || (manualApertureComponent.IsEnabled == false))
                 return;
 

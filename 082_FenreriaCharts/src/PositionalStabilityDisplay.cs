@@ -66,7 +66,7 @@ namespace Fenreria.Charts
    bd2DTreePatternServerChanger.EventRefresh(_bd2DRouter);
    SetFarBeamColors45();
 
-   _resultTranslator = chartsTrunk.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as ISupportInterfaceX;
+   _resultTranslator = chartsTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportInterfaceX;
    if (_resultTranslator == null)
    {
     throw new InvalidOperationException("PositionalStabilityDisplay was unable to get the ResultTranslator from the ChartsTrunk");

@@ -141,7 +141,7 @@ namespace Fenreria.Charts.UI
             }
 
             IPersistentStateDictionary histogramSettings =
-                settings.GetSettings(BGProgrammableCalculationNames.HistogramCalc.ToString());
+                settings.GetSettings(BGProgrammableCalculationNames.HISTOGRAM.ToString());
             // No settings or an empty dictionary leaves the control unchanged.
             if (histogramSettings == null || histogramSettings.Keys.Count == 0)
             {
@@ -258,7 +258,7 @@ namespace Fenreria.Charts.UI
                     IPersistentStateDictionary histogramSettings = new PersistentStateDictionary();
                     histogramSettings[HistorgramSettings.Binning.ToString()] = workingBucketSize;
                     this._settingsManager.AddSettings(
-                        BGProgrammableCalculationNames.HistogramCalc.ToString(), histogramSettings); 
+                        BGProgrammableCalculationNames.HISTOGRAM.ToString(), histogramSettings); 
                 })).Start();
         }
 

@@ -62,11 +62,11 @@ namespace Fenreria.Charts.UI
             if (resultManager == null)
             { throw new InvalidOperationException("BeamDisplay2DDockWindow was unable to the the resultManager from the trunk"); }
 
-            this._resultEngine = chartsTrunk.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportInterfaceX;
+            this._resultEngine = chartsTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
             if (_resultEngine == null)
             { throw new InvalidOperationException("StripChartWindow failed to get RESULT_TRANSLATOR from BeamGageTrunk"); }
 
-            this._translatorCLT = chartsTrunk.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as IResultTranslator;
+            this._translatorCLT = chartsTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as IResultTranslator;
             if (_translatorCLT == null)
             { throw new InvalidOperationException("StripChartWindow failed to get RESULT_TRANSLATOR from BeamGageTrunk"); }
 

@@ -125,16 +125,16 @@ namespace Fenreria.Logger.UI
 			else
 			{
 				/* grab the partition manager */
-				var trans = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.Translator.ToString()) as ISupportGetInterfaceX;
+				var trans = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportGetInterfaceX;
 				if (trans == null)
 					throw new InvalidOperationException("LoggerRibbonBar is unable to get the translator trunk");
 
-				var re = trans.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportGetInterfaceX;
+				var re = trans.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
 
 				if (re == null)
 					throw new InvalidOperationException("LoggerRibbonBar is unable to get the result engine");
 
-				_partitionManager = re.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
+				_partitionManager = re.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
 				if (_partitionManager == null)
 					throw new InvalidOperationException("LoggerRibbonBar is unable to find the Partition Manager");
 

@@ -85,7 +85,7 @@ namespace Fenreria.Result.UI
 			_resultTranslator = resultTranslator ?? throw new InvalidOperationException("resultTranslator cannot be null");
 			_container = container;
 
-			_partitionManager = resultEngine.GetInterfaceX(nameof(ResultEngineInterfaces.PartitionManager)) as IPartitionManager;
+			_partitionManager = resultEngine.GetInterfaceX(nameof(ResultEngineInterfaces.PARTITION_MANAGER)) as IPartitionManager;
 			if (_partitionManager == null) { throw new InvalidOperationException("FloatingResult is unable to find the PartitionManager"); }
 			ResultName = resultName;
 			// The PartitionName setter uses _partitionManager and ResultName, so both must be

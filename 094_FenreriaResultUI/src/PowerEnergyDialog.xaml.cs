@@ -129,7 +129,7 @@ namespace Fenreria.Result.UI
             // fire the change handlers and mark settings as changed.
             _initializing = true;
 
-            var settings = _manager.GetSettings(BGProgrammableCalculationNames.ThresholdPowerEnergy.ToString());
+            var settings = _manager.GetSettings(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString());
             _usePercent.IsChecked = (Boolean)settings[ThresholdPowerEnergySettings.UsePercent.ToString()];
             _useEnergy.IsChecked = !_usePercent.IsChecked;
             // Stored as a fraction, shown as a percent: 0.25 is shown as 25.
@@ -295,7 +295,7 @@ namespace Fenreria.Result.UI
             foreach (var calc in this._changedResults)
             {
                 IPersistentStateDictionary settings = new PersistentStateDictionary();
-                if (calc == BGProgrammableCalculationNames.ThresholdPowerEnergy.ToString())
+                if (calc == BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString())
                 {
                     settings[ThresholdPowerEnergySettings.UsePercent.ToString()] = this._usePercent.IsChecked.Value;
                     // Percent is turned back into a fraction, so 25 is saved as 0.25.
@@ -352,7 +352,7 @@ namespace Fenreria.Result.UI
             // Editing either threshold value also selects its radio button, so the saved
             // UsePercent flag follows the last field touched.
             this._usePercent.IsChecked = true;
-            this.AddChangeSetting(BGProgrammableCalculationNames.ThresholdPowerEnergy.ToString());
+            this.AddChangeSetting(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString());
         }
 
         private void ClipEnergyValueChanged(object sender, RoutedEventArgs e)
@@ -363,7 +363,7 @@ namespace Fenreria.Result.UI
             }
 
             this._useEnergy.IsChecked = true;
-            this.AddChangeSetting(BGProgrammableCalculationNames.ThresholdPowerEnergy.ToString());
+            this.AddChangeSetting(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString());
         }
 
         private void ExpectedOutputValueChange(object sender, RoutedPropertyChangedEventArgs<Decimal> e)

@@ -81,7 +81,7 @@ namespace Fenreria.Result.UI
 				}
 				privLevelBranch.EventRefresh(_privChangeRouter);
 			}
-			_partitionManager = resultEngine.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as ResultsInterfaces.IPartitionManager;
+			_partitionManager = resultEngine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as ResultsInterfaces.IPartitionManager;
 			if(_partitionManager == null)
 			{
 				throw new System.InvalidOperationException("ResultsWindowManager is unable to find the PartitionManager");

@@ -106,7 +106,7 @@ namespace Fenreria.Result.UI
         {
             // For result XAndYWidthDiameters, statistic Mean and partition P1 this gives
             // "Translator.XAndYWidthDiameters.Mean.P1". GoOnline appends ".Displayed".
-            return ResultTranslatorInterfaces.Translator.ToString()
+            return ResultTranslatorInterfaces.PE_TRANSLATOR.ToString()
                    + "." + _resultName
                    + "." + _statisticName
                    + "." + this.PartitionID;

@@ -362,10 +362,10 @@ namespace Fenreria.BeamGage
             resultManagerCLT.AddInterfaceX("IAppLoggerFactory", WrapperLoggerFactory);
             ICoreLogicTrunk resultTranslatorCLT = new ResultTranslatorCLT(resultManagerCLT);
             _dataSourceCoreLogicTrunk.AddInterfaceX(ResultEngineInterfaces.ResultTranslatorTrunk.ToString(), resultTranslatorCLT);
-            _dataSourceCoreLogicTrunk.AddInterfaceX(ResultEngineInterfaces.ResultEngineTrunk.ToString(), resultManagerCLT);
+            _dataSourceCoreLogicTrunk.AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), resultManagerCLT);
 
             AddInterfaceX(ResultEngineInterfaces.ResultTranslatorTrunk.ToString(), resultTranslatorCLT);
-            AddInterfaceX(ResultEngineInterfaces.ResultEngineTrunk.ToString(), resultManagerCLT);
+            AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), resultManagerCLT);
 
             // The result manager must exist before the beam display trunk is given it, and before
             // charts and logger which depend on results.
@@ -1025,7 +1025,7 @@ namespace Fenreria.BeamGage
                     var compDict = nodes["Fenreria.Computations.dll"] as IPersistentStateDictionary;
                     if (compDict.ContainsKey("COMPUTATION_TRUNK"))
                     {
-                        var computationCLT = GetInterfaceX(ResultEngineInterfaces.ResultEngineTrunk.ToString())
+                        var computationCLT = GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString())
                             as ISupportGetInterfaceX;
                         var converterCLT = GetInterfaceX(ResultEngineInterfaces.ResultTranslatorTrunk.ToString())
                             as ICoreLogicTrunk;

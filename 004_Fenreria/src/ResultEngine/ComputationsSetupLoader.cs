@@ -51,7 +51,7 @@ namespace Fenreria.ResultEngine
             // MANUAL_APERTURE, AUTO_APERTURE and BEAM_WIDTH_APERTURE are read without a
             // ContainsKey check, so all three nodes must be present. A bad SHAPE or ENABLED string
             // also makes Enum.Parse or bool.Parse throw out of SetState.
-            IManualAperture manualAperture = _engine.GetInterfaceX(ResultEngineInterfaces.ManualAperture.ToString()) as IManualAperture;
+            IManualAperture manualAperture = _engine.GetInterfaceX(ResultEngineInterfaces.MANUAL_APERTURE.ToString()) as IManualAperture;
             var manualApNode = nodes["MANUAL_APERTURE"] as IPersistentStateDictionary;
 
             if (manualApNode.ContainsKey("SHAPE"))
@@ -124,7 +124,7 @@ namespace Fenreria.ResultEngine
                 manualAperture.Rotation = (double.Parse(manualApNode["ROTATION"].ToString()));
             }
 
-            IAperture offAutoAper = (_engine.GetInterfaceX(ResultEngineInterfaces.AutoAperture.ToString()) as IManageAutoApertures).CurrentAutoAperture;
+            IAperture offAutoAper = (_engine.GetInterfaceX(ResultEngineInterfaces.AUTO_APERTURE.ToString()) as IManageAutoApertures).CurrentAutoAperture;
             var autoApNode = nodes["AUTO_APERTURE"] as IPersistentStateDictionary;
             if (autoApNode.ContainsKey("ENABLED"))
                 offAutoAper.IsEnabled = bool.Parse(autoApNode["ENABLED"] as string);
@@ -770,20 +770,20 @@ namespace Fenreria.ResultEngine
             switch (spatialUnits)
             {
                 case "cm":
-                    return LengthUnits.centimeters;
+                    return LengthUnits.Centimeters;
                 case "inch":
-                    return LengthUnits.inches;
+                    return LengthUnits.Inches;
                 case "m":
-                    return LengthUnits.meters;
+                    return LengthUnits.Meters;
                 case "mils":
-                    return LengthUnits.mils;
+                    return LengthUnits.Mils;
                 case "mm":
-                    return LengthUnits.millimeters;
+                    return LengthUnits.Millimeters;
                 case "Pixels":
-                    return LengthUnits.pixels;
+                    return LengthUnits.Pixels;
                 // Every unlisted or null string, including one stored in microns, maps to microns.
                 default:
-                    return LengthUnits.microns;
+                    return LengthUnits.Microns;
             }
         }
 
@@ -1014,7 +1014,7 @@ namespace Fenreria.ResultEngine
 
                     }
                 }
-                stateInfo.Add(BGProgrammableCalculationNames.TOPHAT_ENERGY.ToString(), stateHolder);
+                stateInfo.Add(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString(), stateHolder);
             }
             #endregion
 

@@ -44,7 +44,7 @@ namespace Fenreria.Result.Translator.Translators
         /// Until the first state event arrives, _units is null and millimetres are reported.
         /// </summary>
         public LengthUnits DistanceUnits => this._units ?? this.DefaultUnits;
-        public LengthUnits DefaultUnits => LengthUnits.MM;
+        public LengthUnits DefaultUnits => LengthUnits.Millimeters;
 
         public virtual double Translate(double value, LengthUnits distanceUnits)
         {

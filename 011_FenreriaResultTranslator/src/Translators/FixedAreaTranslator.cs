@@ -34,7 +34,7 @@ namespace Fenreria.Result.Translator.Translators
 			double? opticalScaleMultiplier = null)
 		{
             // Pixel areas are counts and are not scaled.
-            if (lengthUnits == LengthUnits.pixels)
+            if (lengthUnits == LengthUnits.Pixels)
                 return value;
 
 			// Getting the linear scale from one unit and squaring it gives the area factor, e.g. a
@@ -55,7 +55,7 @@ namespace Fenreria.Result.Translator.Translators
 
         public override double TranslateToBase(double value, LengthUnits lengthUnits, double? pixelPitch = null, double? opticalScaleMultiplier = null)
         {
-            if (lengthUnits == LengthUnits.pixels)
+            if (lengthUnits == LengthUnits.Pixels)
                 return value;
 			var scale = base.Translate(1.0, lengthUnits, pixelPitch, opticalScaleMultiplier);
 			return value / (scale * scale);
@@ -79,12 +79,12 @@ namespace Fenreria.Result.Translator.Translators
             // spelling), and mm2 for everything else.
             switch (translatorState.BeamWidthUnits)
             {
-                case LengthUnits.pixels:
-                    newValue = LengthUnits.pixels;
+                case LengthUnits.Pixels:
+                    newValue = LengthUnits.Pixels;
                     break;
 
                 case LengthUnits.um2:
-                case LengthUnits.micron2:
+                case LengthUnits.Microns:
                     newValue = LengthUnits.um2;
                     break;
 

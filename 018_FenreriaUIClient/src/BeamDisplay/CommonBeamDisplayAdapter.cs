@@ -106,10 +106,10 @@ namespace Fenreria.UI.Client.BeamDisplay
 
             // Translators are fetched once here. Later unit changes reach this adapter only
             // through the length router.
-            Translator = resultsProvider.GetTranslator<IPETranslator>(ResultTranslatorInterfaces.Intensity.ToString());
-            _xTranslator = resultsProvider.GetTranslator<IXCoordTranslator>(ResultTranslatorInterfaces.CoordX.ToString());
-            _yTranslator = resultsProvider.GetTranslator<IYCoordTranslator>(ResultTranslatorInterfaces.CoordY.ToString());
-            _degreeTranslator = resultsProvider.GetTranslator<ITranslateResults>(ResultTranslatorInterfaces.Degree.ToString());
+            Translator = resultsProvider.GetTranslator<IPETranslator>(ResultTranslatorInterfaces.INTENSITY_TRANSLATOR.ToString());
+            _xTranslator = resultsProvider.GetTranslator<IXCoordTranslator>(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString());
+            _yTranslator = resultsProvider.GetTranslator<IYCoordTranslator>(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString());
+            _degreeTranslator = resultsProvider.GetTranslator<ITranslateResults>(ResultTranslatorInterfaces.DEGREE_TRANSLATOR.ToString());
 
             _lengthTranslatorRouter = new TranslatedResultStateChangeRouter();
             // A change in length units moves the cursor's user-unit position, so the cursor is

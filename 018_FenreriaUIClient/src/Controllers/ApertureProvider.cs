@@ -29,7 +29,7 @@ namespace Fenreria.UI.Client.Controllers
 
       // The key joins the interface name and the partition id with a dot, so each partition has
       // its own aperture.
-      return _resultEngine.GetInterface<IAutoAperture>(ResultEngineInterfaces.AutoAperture.ToString() + "." + partition.Id);
+      return _resultEngine.GetInterface<IAutoAperture>(ResultEngineInterfaces.AUTO_APERTURE.ToString() + "." + partition.Id);
     }
 
     public IManualAperture GetManualAperture(string partitionName = null)
@@ -40,7 +40,7 @@ namespace Fenreria.UI.Client.Controllers
         return null;
 
       // The manual key uses the same name-dot-id form as the automatic one.
-      return _resultEngine.GetInterface<IAutoAperture>(ResultEngineInterfaces.ManualAperture + "." + partition.Id);
+      return _resultEngine.GetInterface<IAutoAperture>(ResultEngineInterfaces.MANUAL_APERTURE + "." + partition.Id);
     }
   }
 }

@@ -30,8 +30,8 @@ namespace Fenreria.UI.Client.Controllers
       var innerChange = router.ObserveBeamWidthBasisSettingChange().Select(
           _ =>
           {
-            var getterSetter = programmableSettingsManager.GetSettings(ProgrammableCalculationNames.BeamWidthTypes.ToString());
-            var currentBasis = getterSetter.GetValue<BeamWidthBasisType>(BeamWidthBasisSettings.CurrentBasisType.ToString());
+            var getterSetter = programmableSettingsManager.GetSettings(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString());
+            var currentBasis = getterSetter.GetValue<BeamWidthBasisType>(BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString());
             return currentBasis;
           }).Publish().RefCount();
 
@@ -61,8 +61,8 @@ namespace Fenreria.UI.Client.Controllers
 
       // Only the current basis entry is written; IsEnabled changes later, when the change notice
       // comes back.
-      var settings = new PersistentStateDictionary { { BeamWidthBasisSettings.CurrentBasisType.ToString(), BasisType } };
-      _programmableSettingsManager.AddSettings(ProgrammableCalculationNames.BeamWidthTypes.ToString(), settings);
+      var settings = new PersistentStateDictionary { { BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString(), BasisType } };
+      _programmableSettingsManager.AddSettings(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString(), settings);
     }
   }
 }

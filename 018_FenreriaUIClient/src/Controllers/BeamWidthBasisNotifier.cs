@@ -74,8 +74,8 @@ namespace Fenreria.UI.Client.Controllers
 
     private void UpdateBasis()
     {
-      var getterSetter = _programmableSettingsManager.GetSettings(ProgrammableCalculationNames.BeamWidthTypes.ToString());
-      var currentBasis = getterSetter.GetValue<BeamWidthBasisType>(BeamWidthBasisSettings.CurrentBasisType.ToString());
+      var getterSetter = _programmableSettingsManager.GetSettings(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString());
+      var currentBasis = getterSetter.GetValue<BeamWidthBasisType>(BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString());
 
       // Reading the same basis again does not mark a change.
       if (CurrentBasis == currentBasis)

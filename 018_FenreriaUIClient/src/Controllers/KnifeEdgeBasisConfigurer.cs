@@ -31,15 +31,15 @@ namespace Fenreria.UI.Client.Controllers
                 (_ => 
                 {
                     var knifeEdgeSettings = _programmableSettingsManager
-                        .GetSettings(ProgrammableCalculationNames.KINFE_EDGE.ToString());
+                        .GetSettings(ProgrammableCalculationNames.KNIFE_EDGE.ToString());
 
                     // The low clip is stored as a fraction and converted to a percentage here,
                     // e.g. 0.1 becomes 10; Configure writes LowClipThreshold back unconverted.
                     var lowClipThreshold = knifeEdgeSettings
-                        .GetValue<double>(KnifeEdgeSettings.LowClipThreshold.ToString()) * 100;
+                        .GetValue<double>(KnifeEdgeSettings.CLIP_LEVEL.ToString()) * 100;
 
                     var multiplier = knifeEdgeSettings
-                        .GetValue<double>(KnifeEdgeSettings.Multiplier.ToString());
+                        .GetValue<double>(KnifeEdgeSettings.MULTIPLIER.ToString());
 
                     return new KnifeEdgeConfiguration(lowClipThreshold, multiplier);
 
@@ -72,11 +72,11 @@ namespace Fenreria.UI.Client.Controllers
         {
             var knifeEdgeSettings = new PersistentStateDictionary()
             {
-                [KnifeEdgeSettings.LowClipThreshold.ToString()] = configuration.LowClipThreshold,
-                [KnifeEdgeSettings.Multiplier.ToString()] = configuration.Multiplier
+                [KnifeEdgeSettings.CLIP_LEVEL.ToString()] = configuration.LowClipThreshold,
+                [KnifeEdgeSettings.MULTIPLIER.ToString()] = configuration.Multiplier
             };
 
-            _programmableSettingsManager.AddSettings(ProgrammableCalculationNames.KINFE_EDGE.ToString(), knifeEdgeSettings);
+            _programmableSettingsManager.AddSettings(ProgrammableCalculationNames.KNIFE_EDGE.ToString(), knifeEdgeSettings);
         }
     }
 }

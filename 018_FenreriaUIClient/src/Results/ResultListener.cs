@@ -55,7 +55,7 @@ namespace Fenreria.UI.Client.Results
 		string text;
 		// Results of type OValues display their object value. Every other type displays the
 		// numeric Value, and a null Value gives an empty string.
-		if (this.Result.ResultType == ResultType.OValues)
+		if (this.Result.ResultType == ResultType.ObjectResultType)
 		{
 			object oValue = this.OValue;
 			text = ((oValue != null) ? oValue.ToString() : null) ?? string.Empty;

@@ -170,7 +170,7 @@ namespace ResultsLib.TopHat
                 {
                 throw new System.InvalidOperationException("Expecting a ProgrammableSettingsManager here");
                 }
-            SetProgrammableSettings(manager.GetSettings(BGProgrammableCalculationNames.ThresholdPercentEnergy.ToString()));
+            SetProgrammableSettings(manager.GetSettings(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString()));
             }
 
         //___________________________________
@@ -215,7 +215,7 @@ namespace ResultsLib.TopHat
                 {
                 //Now add the current settings to the manager
                 _settingsChangeRouter.ThresholdPercentEnergySettingsChange -= ThresholdPercentEnergySettingsChange;
-                (_settingsManager as IManageProgrammableSettings).AddSettings(BGProgrammableCalculationNames.ThresholdPercentEnergy.ToString(), GetProgrammableSettings());               
+                (_settingsManager as IManageProgrammableSettings).AddSettings(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString(), GetProgrammableSettings());               
                 _settingsChangeRouter.ThresholdPercentEnergySettingsChange += ThresholdPercentEnergySettingsChange;
                 }
             }

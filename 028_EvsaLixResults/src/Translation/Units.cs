@@ -1,8 +1,7 @@
 namespace EvsaLix.Results.Translation
 {
     /// <summary>
-    /// Units of lengths. The values are saved with the setup: add new units at the end. The short
-    /// names are the same units under the names of the older translators.
+    /// Units of lengths. The values are saved with the setup: add new units at the end.
     /// </summary>
     public enum LengthUnits
     {
@@ -15,23 +14,10 @@ namespace EvsaLix.Results.Translation
         Mils,
         Nanometer,
 
-        MM = Millimeters,
-        CM = Centimeters,
-        Inch = Inches,
-        Mil = Mils,
-        // The names that the older setups' loader and the translators' unit conversions use.
-        pixels = Pixels,
-        microns = Microns,
-        millimeters = Millimeters,
-        centimeters = Centimeters,
-        meters = Meters,
-        inches = Inches,
-        mils = Mils,
         // The area units of the fixed area translator (011): square millimetres and microns; a beam
         // width in microns gives its areas in square microns.
         mm2 = 100,
         um2,
-        micron2 = Microns,
     }
 
     /// <summary>

@@ -168,7 +168,7 @@ namespace ResultsLib.TopHat
         public TopHatClip()
             : base()
         {
-            Name = BGProgrammableCalculationNames.TopHatClipCalc.ToString();
+            Name = BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString();
             _topHatClip = AddResult("TopHatClip", ResultType.Scalar);
             _topHatClip.Hide();
         }
@@ -269,7 +269,7 @@ namespace ResultsLib.TopHat
             {
                 throw new InvalidOperationException("Expecting a ProgrammableSettingsManager here");
             }
-            SetProgrammableSettings(mgr.GetSettings(BGProgrammableCalculationNames.TopHatClipCalc.ToString()));
+            SetProgrammableSettings(mgr.GetSettings(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString()));
         }
         
         /// <summary>
@@ -308,7 +308,7 @@ namespace ResultsLib.TopHat
                 // Unsubscribes while writing back so AddSettings cannot re-enter this handler.
                 _settingsChangeRouter.ThresholdPercentEnergySettingsChange -= ThresholdPercentEnergySettingsChange;
 
-                (_settingsManager as IManageProgrammableSettings).AddSettings(BGProgrammableCalculationNames.TopHatClipCalc.ToString(), GetProgrammableSettings());
+                (_settingsManager as IManageProgrammableSettings).AddSettings(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString(), GetProgrammableSettings());
 
                 _settingsChangeRouter.ThresholdPercentEnergySettingsChange += ThresholdPercentEnergySettingsChange;
             }

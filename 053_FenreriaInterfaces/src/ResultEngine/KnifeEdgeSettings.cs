@@ -11,10 +11,6 @@ namespace Fenreria.Interfaces.ResultEngine
         /// </summary>
         CLIP_LEVEL,
         MULTIPLIER,
-        USE_PRIMARY_SECONDARY_AXES,
-
-        // The names that the second program's client (018) uses.
-        LowClipThreshold = CLIP_LEVEL,
-        Multiplier = MULTIPLIER
+        USE_PRIMARY_SECONDARY_AXES
     }
 }

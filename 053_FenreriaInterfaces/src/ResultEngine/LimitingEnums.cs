@@ -8,14 +8,7 @@ namespace Fenreria.Interfaces.ResultEngine
     {
         RECTANGLE,
         ELLIPSE,
-        CURSOR,
-
-        // The names that the result engine's formats and line collections use (a cursor's lines
-        // are drawn for a circle).
-        Rectangle = RECTANGLE,
-        Rect = RECTANGLE,
-        Ellipse = ELLIPSE,
-        Circle = CURSOR,
+        CURSOR
     }
 
     public enum LimitingType

@@ -10,9 +10,5 @@ namespace Fenreria.Interfaces.ResultEngine
         /// Key for the full frame setting.
         /// </summary>
         FULL_FRAME,
-
-        // The names that the logger (052) uses.
-        Name = FULL_FRAME,
-        Results = FULL_FRAME,
     }
 }

@@ -37,9 +37,5 @@ namespace Fenreria.Interfaces.ResultEngine
         USER1,
         USER3,
         REFERENCESPOT,
-
-        // The names that the second program's client (018) uses.
-        BeamWidthTypes = BEAM_WIDTH_BASIS,
-        KINFE_EDGE = KNIFE_EDGE
     }
 }

@@ -41,20 +41,6 @@ namespace Fenreria.Interfaces.ResultEngine
         PARTITION_DELTA_RESULT,
         SOURCE_START_STOP_MONITOR,
         CALCULATION_LOCKER,
-        LEGACY_ORIENTATION,
-
-        // The names that the second program's client (018) uses for the apertures of a partition.
-        AutoAperture = AUTO_APERTURE,
-        ManualAperture = MANUAL_APERTURE,
-        // The names that the logger (052) and its manager (035) use.
-        ResultEngine = RESULT_ENGINE,
-        IRESULTENGINE = RESULT_ENGINE,
-        ResultEngineTrunk = RESULT_ENGINE,
-        ResultTranslator = RESULT_TRANSLATOR,
-        Translator = RESULT_TRANSLATOR,
-        TRD = RESULT_TRANSLATOR,
-        PartitionManager = PARTITION_MANAGER,
-        IMASTERPASSFAIL = MASTER_PASSFAIL,
-        IResultCollection = RESULT,
+        LEGACY_ORIENTATION
     }
 }

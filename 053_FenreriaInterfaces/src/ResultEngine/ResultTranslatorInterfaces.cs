@@ -52,17 +52,5 @@ namespace Fenreria.Interfaces.ResultEngine
         BoolASNUMBER, IntASINT, DoubleAsInt, RectAsInt, MatrixAsNumber, StringAsString, ColorAsColor,
         IPointAsString, FPointAsString, BoolMatrixAsBool, TimeSpanAsString, DoubleArrayAsNumber,
         IntArrayAsNumber, StringArrayAsString, PointArrayAsNumber, ImageAsNumber,
-
-        // The names that the second program's client (018) uses.
-        Intensity = INTENSITY_TRANSLATOR,
-        CoordX = XCOORD_TRANSLATOR,
-        CoordY = YCOORD_TRANSLATOR,
-        Degree = DEGREE_TRANSLATOR,
-        // The names that the logger's persisters (052) use.
-        CameraPowerEnergy = PE_TRANSLATOR,
-        Translator = PE_TRANSLATOR,
-        RawResultNames = ENUMERATOR,
-        ResultEngine = RESULT_ENGINE,
-        RootLink = RESULT_ENGINE,
     }
 }

@@ -133,7 +133,7 @@ namespace ResultsLib.Gaussian
                 // ends with an AggregateException.
                 try
                 { // We want to be able to detect an exception here rather than crashing
-                    LimitingFormat limits = new LimitingFormat(randomWidthX, randomWidthY, center, LimitingType.OneOverE2Width, LimitingShape.Rectangle, 0);
+                    LimitingFormat limits = new LimitingFormat(randomWidthX, randomWidthY, center, LimitingType.OneOverE2Width, LimitingShape.RECTANGLE, 0);
 
                     LineCollection newLines = new LineCollection(_currentFrame, limits) + (LineCollection)_lines;
 

@@ -44,23 +44,6 @@ namespace Fenreria.Tests.Contracts
             Assert.True(Supports(typeof(ContractRuleTests), ApplicationTypes.BG_STANDARD));
         }
 
-        [Theory]
-        [InlineData("DIVERGENCE", "Divergence", "DivergenceSettings")]
-        [InlineData("THRESHOLDPERCENTENERGY", "ThresholdPercentEnergy", "ThresholdPowerEnergy", "TOPHAT_ENERGY", "TopHatClipCalc", "TopHatSettings")]
-        [InlineData("HISTOGRAM", "Histogram", "HistogramCalc")]
-        public void BGCalculationNames_EveryNameOfAGroupGivesTheKeyThatTheSettingsManagerRoutes(string group, params string[] names)
-        {
-            // The result libraries, windows and automation store a group's settings under any of its names;
-            // BGProgrammableSettingsManager (055) parses the key and calls back by group.
-            var member = (BGProgrammableCalculationNames)Enum.Parse(typeof(BGProgrammableCalculationNames), group);
-            foreach (var name in names)
-            {
-                Assert.True(Enum.TryParse(name, out BGProgrammableCalculationNames parsed));
-                Assert.Equal(member, parsed);
-                Assert.Equal(member.ToString(), parsed.ToString());
-            }
-        }
-
         [Fact]
         public void PrivilegeHelper_AuthorizesWhereNothingIsSet_AndRefusesASettingThatIsNotABool()
         {

@@ -1048,8 +1048,6 @@ namespace Fenreria.Interfaces.ResultEngine
 	public enum BeamWidthBasisSettings : int
 	{
 		BEAM_WIDTH_TYPE = 0,
-		// The name that the second program's client (018) uses.
-		CurrentBasisType = BEAM_WIDTH_TYPE,
 	}
 
 	public enum CalculationStateNames : int
