@@ -49,7 +49,7 @@ namespace BG.Setup
             _loadingDefault = false;
 
             _persister.Set(fileName);
-            _status = FileManagerStatus.Reading;
+            _status = FileManagerStatus.LOADING;
             _callbackImp.CallAll(cb => cb.SetupManagerWorking(this));
             _loadingDefault = prevStartupState;
 
@@ -71,7 +71,7 @@ namespace BG.Setup
                 {
                     _failedFileName = fileName;
                     _recentFiles.Remove(_failedFileName);
-                    _status = FileManagerStatus.EntryPointNotFound;
+                    _status = FileManagerStatus.INCOMPATIBLE_APPTYPE;
                     _callbackImp.CallAll(cb => cb.SetupManagerLoadError(this));
                     // An incompatible file falls back to defaults only when the caller asked for
                     // it. The settings are emptied so nothing from the refused file is applied.
@@ -86,7 +86,7 @@ namespace BG.Setup
                 _failedFileName = _currentWorkingFile;
                 // Skips the second error callback when the version check above has already raised
                 // one.
-                if (fileName != string.Empty && _status != FileManagerStatus.EntryPointNotFound)
+                if (fileName != string.Empty && _status != FileManagerStatus.INCOMPATIBLE_APPTYPE)
                 {
                     _callbackImp.CallAll(cb => cb.SetupManagerLoadError(this));
                 }
@@ -140,7 +140,7 @@ namespace BG.Setup
                     }
                     _persister.Set(fileName);
                     status = _persister.ReadSetup(settings);
-                    _status = FileManagerStatus.Success;
+                    _status = FileManagerStatus.SUCCESS;
                 }
             }
 
@@ -149,7 +149,7 @@ namespace BG.Setup
                 _mainApplication.SetState(settings);
                 _mainApplication.UpdateState(settings);
                 (_mainApplication as Fenreria.Interfaces.Applications.IMVCManager).SetupType = SetupType.UserSaved;
-                _status = FileManagerStatus.Success;
+                _status = FileManagerStatus.SUCCESS;
             }
 
             // The default setup also resets this component's persisted state to empty.

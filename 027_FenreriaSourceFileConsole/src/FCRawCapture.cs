@@ -224,12 +224,12 @@ namespace Fenreria.Source.FileConsole
 				// Get it from the FIO
 				IPersistentStateDictionary frameNode = new PersistentStateDictionary();
 				PersisterStatus stat = _persister.ReadFrame(_readRecNum, frameNode);
-				if (stat == PersisterStatus.FileNotFound && !string.IsNullOrEmpty(_playbackFile.PlaybackFileName))
+				if (stat == PersisterStatus.DOESNT_EXIST && !string.IsNullOrEmpty(_playbackFile.PlaybackFileName))
 				{
 					_playbackFile.FileNotFoundAbortRun();
 					return false;
 				}
-				if (stat != PersisterStatus.Ok)
+				if (stat != PersisterStatus.GOOD)
 				{
 					_playbackFile.ErrorAbortRun(PersistenceException.GetException(stat));
 					return false;

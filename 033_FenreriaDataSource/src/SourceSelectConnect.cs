@@ -566,7 +566,7 @@ namespace Fenreria.DataSource
 				_logger?.Error(ex, "Failed to connect to {DataSource}", info);
 				// ReasonForFailure is set only on an exception. A plain false from RequestProvider
 				// leaves the previous value in place.
-				ReasonForFailure = FileManagerStatus.FILE_OPEN_FAILED;
+				ReasonForFailure = FileManagerStatus.DS_ERROR;
 				if (ex is FileNotFoundException) { throw; }
 			}
 
@@ -580,7 +580,7 @@ namespace Fenreria.DataSource
 				_callbacks.CallAll(cb => cb.DataSourceChangeFailed(this));
 				// A USB3-in-USB2 reason left by an earlier failure selects the more specific error
 				// message.
-				if (ReasonForFailure == FileManagerStatus.USB3_IN_USB2)
+				if (ReasonForFailure == FileManagerStatus.USB_SPEED)
 					throw new ProviderUnavailableException(Resources.USB3InUSB2PortError);
 				throw new ProviderUnavailableException(Resources.DataSourceLoadFailureMessage);
 			}

@@ -34,7 +34,7 @@ namespace Fenreria.Logger
 			_frameBuffer = dsTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as IFrameBuffer;
 			if (_frameBuffer == null)
 				throw new InvalidOperationException("Unable to find FrameBuffer in trunk for AsciiPerisister");
-			_exporting = beamGage.GetInterfaceX(ExportingInterfaces.Exporting.ToString()) as IExporting;
+			_exporting = beamGage.GetInterfaceX(ExportingInterfaces.EXPORTING.ToString()) as IExporting;
 			if (_exporting == null)
 				throw new InvalidOperationException("Unable to get Exporting from trunk for AsciiLogging");
 			_erouter = new ExportRouter();

@@ -58,7 +58,7 @@ namespace Fenreria.Logger
                 throw new InvalidOperationException("Unable to find FrameBuffer in trunk for AsciiPerisister");
             }
 
-            _exporting = beamGage.GetInterfaceX(ExpI.Exporting.ToString()) as IExporting;
+            _exporting = beamGage.GetInterfaceX(ExpI.EXPORTING.ToString()) as IExporting;
             if (_exporting == null)
             {
                 throw new InvalidOperationException("Unable to get Exporting from trunk for AsciiLogging");
@@ -91,7 +91,7 @@ namespace Fenreria.Logger
 
             if (ei.Logging)
             {
-                _status = PersisterStatus.ReadOnly;
+                _status = PersisterStatus.READ_ONLY;
             }
 
 
@@ -113,7 +113,7 @@ namespace Fenreria.Logger
             {
                 if (ei.Status == ExportingStatus.NoError)
                 {
-                    _status = PersisterStatus.NoFile;
+                    _status = PersisterStatus.DOESNT_EXIST;
                 }
             }
 
@@ -128,7 +128,7 @@ namespace Fenreria.Logger
             // Logging goes on before the save so the router handlers react. _status restarts at OK
             // each frame, so any value a handler sets during SaveAscii is what gets returned.
             _exporting.Logging = true; // initially, say that we are logging
-            _status = PersisterStatus.OK;
+            _status = PersisterStatus.GOOD;
 
             LogFileAccessMode tempFileMode;
             // The file name is assigned with the exporter's access mode briefly switched to this
@@ -172,7 +172,7 @@ namespace Fenreria.Logger
         public override PersisterStatus SetFileName(string fileName)
         {
             this._fileName = fileName;
-            this._status = PersisterStatus.OK;
+            this._status = PersisterStatus.GOOD;
             return _status;
         }
 
@@ -199,7 +199,7 @@ namespace Fenreria.Logger
             // This reads the exporter's status after the name has been assigned.
             _status = this.TraslateStatus(); //see if we good
 
-            if (_status == PersisterStatus.ExportFailed)
+            if (_status == PersisterStatus.INVALID_FILE_NAME)
             {
                 return _status;
             }
@@ -213,17 +213,17 @@ namespace Fenreria.Logger
             switch (logFileAccessMode)
             {
                 case LogFileAccessMode.RecordFile:
-                    if (_status == PersisterStatus.ReadOnly)
+                    if (_status == PersisterStatus.READ_ONLY)
                     {
                         break; // just leave this function
                     }
                     else
                     {
-                        return PersisterStatus.OK; //overwrite (append) anything 
+                        return PersisterStatus.GOOD; //overwrite (append) anything 
                     }
 
                 case LogFileAccessMode.SaveEach:
-                    return PersisterStatus.OK; //doesn't matter 
+                    return PersisterStatus.GOOD; //doesn't matter 
             }
 
 
@@ -264,14 +264,14 @@ namespace Fenreria.Logger
         {
             switch (_exporting.Status)
             {
-                case ExportingStatus.NoError: return PersisterStatus.Logging;
-                case ExportingStatus.FileInexDir: return PersisterStatus.ExportFailed;
-                case ExportingStatus.FileNotExtes: return PersisterStatus.FileExists;
-                case ExportingStatus.FileExistReadOnly: return PersisterStatus.FilePermissions;
+                case ExportingStatus.NoError: return PersisterStatus.GOOD;
+                case ExportingStatus.FileInexDir: return PersisterStatus.INVALID_FILE_NAME;
+                case ExportingStatus.FileNotExtes: return PersisterStatus.FILE_EXISTS;
+                case ExportingStatus.FileExistReadOnly: return PersisterStatus.READ_ONLY;
                 case ExportingStatus.Logging:
-                case ExportingStatus.RecordPointsNeeded: return PersisterStatus.FilePermissions;
-                case ExportingStatus.Done: return PersisterStatus.ReadOnly;
-                default: return PersisterStatus.OK;
+                case ExportingStatus.RecordPointsNeeded: return PersisterStatus.READ_ONLY;
+                case ExportingStatus.Done: return PersisterStatus.READ_ONLY;
+                default: return PersisterStatus.GOOD;
             }
         }
         #endregion

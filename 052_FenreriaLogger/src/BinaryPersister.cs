@@ -22,7 +22,7 @@ namespace Fenreria.Logger
         /// </summary>
         private IPersistSettings _hardPersister; // the current Hdf5 Persister
         private string _fileName;
-        private PersisterStatus _status = PersisterStatus.ExportFailed;
+        private PersisterStatus _status = PersisterStatus.INVALID_FILE_NAME;
         private int _frameCount = 1;
         private int _lastFrameCount = 1;
 
@@ -65,21 +65,21 @@ namespace Fenreria.Logger
             // empty names.
             if (System.IO.File.Exists(fileName))
             {
-                _status = PersisterStatus.FileExists;
+                _status = PersisterStatus.FILE_EXISTS;
                 FileInfo fi2 = new FileInfo(fileName);
                 if (fi2.IsReadOnly)
                 {
-                    _status = PersisterStatus.ReadOnly;
+                    _status = PersisterStatus.READ_ONLY;
                 }
             }
             else
             {
-                _status = PersisterStatus.OK;
+                _status = PersisterStatus.GOOD;
             }
 
             if (fileName == null || fileName == String.Empty)
             {
-                _status = PersisterStatus.ExportFailed;
+                _status = PersisterStatus.INVALID_FILE_NAME;
             }
 
             return _status;
@@ -94,7 +94,7 @@ namespace Fenreria.Logger
         {
             // Any status other than OK is returned without writing. After one failed store write,
             // every later frame is refused until the status becomes OK again.
-            if (this._status != PersisterStatus.OK)
+            if (this._status != PersisterStatus.GOOD)
             {
                 return this._status;
             }
@@ -133,13 +133,13 @@ namespace Fenreria.Logger
             // SetFileName.
             if (System.IO.File.Exists(this._fileName))
             {
-                if (_status != PersisterStatus.ReadOnly)
+                if (_status != PersisterStatus.READ_ONLY)
                 {
-                    _status = logFileAccessMode != LogFileAccessMode.AlwaysCreateNew ? PersisterStatus.OK : PersisterStatus.FileExists; // overwrite
+                    _status = logFileAccessMode != LogFileAccessMode.AlwaysCreateNew ? PersisterStatus.GOOD : PersisterStatus.FILE_EXISTS; // overwrite
                 }
             }
 
-            if (_status != PersisterStatus.OK)
+            if (_status != PersisterStatus.GOOD)
             {
                 return _status;
             }

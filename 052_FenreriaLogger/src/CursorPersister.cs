@@ -67,7 +67,7 @@ namespace Fenreria.Logger
         /// <returns>file exists, and has no read only flag</returns>
         public override PersisterStatus WriteFrame(object notUsed)
         {
-            if (this._status != PersisterStatus.OK) //if we don't have the file write access just leave
+            if (this._status != PersisterStatus.GOOD) //if we don't have the file write access just leave
             {
                 return this._status;
             }
@@ -91,7 +91,7 @@ namespace Fenreria.Logger
             }
             catch (Exception)
             {
-                this._status = PersisterStatus.NoFile;
+                this._status = PersisterStatus.DOESNT_EXIST;
                 return this._status;
             }
 

@@ -33,7 +33,7 @@ namespace Fenreria.Logger
 			_frameBuffer = (IFrameBuffer)dsTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
 			if (_frameBuffer == null)
 				throw new InvalidOperationException("Unable to find Frame Buffer in dsTrunk for Image2DPersister");
-			_exporting = (IExporting)beamGage.GetInterfaceX(ExportingInterfaces.Exporting.ToString());
+			_exporting = (IExporting)beamGage.GetInterfaceX(ExportingInterfaces.EXPORTING.ToString());
 			if (_exporting == null)
 				throw new InvalidOperationException("Unable to get Exporting from trunk for Image2DLogging");
 			_erouter = new ExportRouter();

@@ -55,7 +55,7 @@ namespace Fenreria.Logger
                 throw new InvalidOperationException("Unable to find Frame Buffer in dsTrunk for Image2DPersister");
             }
 
-            _exporting = (IExporting)beamGage.GetInterfaceX(ExpI.Exporting.ToString());
+            _exporting = (IExporting)beamGage.GetInterfaceX(ExpI.EXPORTING.ToString());
             if (_exporting == null)
             {
                 throw new InvalidOperationException("Unable to get Exporting from trunk for Image2DLogging");
@@ -86,7 +86,7 @@ namespace Fenreria.Logger
 
             if (ei.Logging)
             {
-                _status = PersisterStatus.ReadOnly;
+                _status = PersisterStatus.READ_ONLY;
             }
         }
 
@@ -107,10 +107,10 @@ namespace Fenreria.Logger
                 switch (ei.Status)
                 {
                     case ExportingStatus.NoError: //for some reason not logging
-                        _status = PersisterStatus.NoFile;
+                        _status = PersisterStatus.DOESNT_EXIST;
                         break;
                     case ExportingStatus.RecordPointsNeeded: //Hdr5 catches this
-                        this._status = PersisterStatus.OK;
+                        this._status = PersisterStatus.GOOD;
                         // When this runs during a WriteFrame save, the increment that follows
                         // cancels the step back, so the next frame reuses the same number.
                         if (this._frameCount > 1)
@@ -119,7 +119,7 @@ namespace Fenreria.Logger
                         }
                         break;
                     default:
-                        this._status = PersisterStatus.Logging;
+                        this._status = PersisterStatus.GOOD;
                         break;
                 }
             }
@@ -135,7 +135,7 @@ namespace Fenreria.Logger
             // Logging goes on before the saves so the router handlers react. _status restarts at
             // OK, and any handler value set during a save is returned.
             this._exporting.Logging = true; // initially, say that we are logging 
-            this._status = PersisterStatus.OK;
+            this._status = PersisterStatus.GOOD;
 
             LogFileAccessMode tempFileMode;
             // The file name is assigned with the exporter's access mode briefly switched to this
@@ -205,7 +205,7 @@ namespace Fenreria.Logger
         public override PersisterStatus SetFileName(string fileName)
         {
             this._fileName = fileName;
-            this._status = PersisterStatus.OK;
+            this._status = PersisterStatus.GOOD;
             return _status;
         }
 
@@ -233,7 +233,7 @@ namespace Fenreria.Logger
             // This reads the exporter's status after the name has been assigned.
             _status = this.TranslateStatus(); //see if we good
 
-            if (_status == PersisterStatus.ExportFailed)
+            if (_status == PersisterStatus.INVALID_FILE_NAME)
             {
                 return _status;
             }
@@ -246,17 +246,17 @@ namespace Fenreria.Logger
             switch (this._fileAccessMode)
             {
                 case LogFileAccessMode.RecordFile:
-                    if (_status == PersisterStatus.ReadOnly)
+                    if (_status == PersisterStatus.READ_ONLY)
                     {
                         break; // just leave this function
                     }
                     else
                     {
-                        return PersisterStatus.OK; //overwrite (append) anything 
+                        return PersisterStatus.GOOD; //overwrite (append) anything 
                     }
 
                 case LogFileAccessMode.SaveEach:
-                    return PersisterStatus.OK; //doesn't matter 
+                    return PersisterStatus.GOOD; //doesn't matter 
             }
 
             return _status;
@@ -352,14 +352,14 @@ namespace Fenreria.Logger
         {
             switch (this._exporting.Status)
             {
-                case ExportingStatus.NoError: return PersisterStatus.Logging;
-                case ExportingStatus.FileInexDir: return PersisterStatus.ExportFailed;
-                case ExportingStatus.FileNotExtes: return PersisterStatus.FileExists;
-                case ExportingStatus.FileExistReadOnly: return PersisterStatus.FilePermissions;
+                case ExportingStatus.NoError: return PersisterStatus.GOOD;
+                case ExportingStatus.FileInexDir: return PersisterStatus.INVALID_FILE_NAME;
+                case ExportingStatus.FileNotExtes: return PersisterStatus.FILE_EXISTS;
+                case ExportingStatus.FileExistReadOnly: return PersisterStatus.READ_ONLY;
                 case ExportingStatus.Logging:
-                case ExportingStatus.RecordPointsNeeded: return PersisterStatus.FilePermissions;
-                case ExportingStatus.Done: return PersisterStatus.ReadOnly;
-                default: return PersisterStatus.OK;
+                case ExportingStatus.RecordPointsNeeded: return PersisterStatus.READ_ONLY;
+                case ExportingStatus.Done: return PersisterStatus.READ_ONLY;
+                default: return PersisterStatus.GOOD;
             }
         }
 

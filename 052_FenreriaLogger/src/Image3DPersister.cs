@@ -46,7 +46,7 @@ namespace Fenreria.Logger
       }
 
       //. Exporting
-      _exporting = (IExporting)beamGage.GetInterfaceX(ExportingInterfaces.ExportingTrunk.ToString());
+      _exporting = (IExporting)beamGage.GetInterfaceX(ExportingInterfaces.EXPORTING.ToString());
 
       if (_exporting == null)
       {
@@ -77,7 +77,7 @@ namespace Fenreria.Logger
 
       if (i.Logging)
       {
-        _status = PersisterStatus.WriteProtected;
+        _status = PersisterStatus.READ_ONLY;
       }
     }
 
@@ -100,12 +100,12 @@ namespace Fenreria.Logger
       {
         case ExportingStatus.NoFile:
           {
-            _status = PersisterStatus.FileNotFound;
+            _status = PersisterStatus.DOESNT_EXIST;
             break;
           }
         case ExportingStatus.Done:
           {
-            _status = PersisterStatus.Ok;
+            _status = PersisterStatus.GOOD;
 
             // The count is never taken below 1 here. With the increment after the saves, a Done
             // reported in between leaves the count unchanged, for example 5 to 4 and back to 5.
@@ -118,14 +118,14 @@ namespace Fenreria.Logger
           }
         case ExportingStatus.DiskFull:
           {
-            _status = PersisterStatus.DiskFull;
+            _status = PersisterStatus.FAILURE;
             // A full disk restarts the frame numbering.
             ResetCount();
             break;
           }
         default:
           {
-            _status = PersisterStatus.Common;
+            _status = PersisterStatus.FAILURE;
             break;
           }
       }      
@@ -136,7 +136,7 @@ namespace Fenreria.Logger
       // The error handlers change _status only while Logging is true, so export errors raised
       // outside a frame write are ignored.
       _exporting.Logging = true;
-      _status = PersisterStatus.Ok;
+      _status = PersisterStatus.GOOD;
       LogFileAccessMode old;
       int imageNum;
 
@@ -204,7 +204,7 @@ namespace Fenreria.Logger
     public override PersisterStatus SetFileName(string fileName)
     {
       _fileName = fileName;
-      _status = PersisterStatus.Ok;
+      _status = PersisterStatus.GOOD;
       return _status;
     }
 
@@ -243,9 +243,9 @@ namespace Fenreria.Logger
       {
         case LogFileAccessMode.Create:
           {
-            if (_status != PersisterStatus.WriteProtected)
+            if (_status != PersisterStatus.READ_ONLY)
             {
-              return PersisterStatus.Ok;
+              return PersisterStatus.GOOD;
             }
             else
             {
@@ -254,7 +254,7 @@ namespace Fenreria.Logger
           }
         case LogFileAccessMode.Overwrite:
           {
-            return PersisterStatus.Ok;
+            return PersisterStatus.GOOD;
           }
         default:
           {
@@ -308,22 +308,22 @@ namespace Fenreria.Logger
       {
         case ExportingStatus.NoFile:
           {
-            return PersisterStatus.Common;
+            return PersisterStatus.FAILURE;
           }
         case ExportingStatus.AlreadyExists:
           {
-            return PersisterStatus.FileExists;
+            return PersisterStatus.FILE_EXISTS;
           }
         case ExportingStatus.ReadOnlyFile:
           {
-            return PersisterStatus.WriteProtected;
+            return PersisterStatus.READ_ONLY;
           }
         case ExportingStatus.Opened:
         // An export that is open, running or just finished counts as Busy.
         case ExportingStatus.Running:
         case ExportingStatus.Done:
           {
-            return PersisterStatus.Busy;
+            return PersisterStatus.FILE_OPEN;
           }
         case ExportingStatus.NotLicensed:
           {
@@ -331,7 +331,7 @@ namespace Fenreria.Logger
           }
         default:
           {
-            return PersisterStatus.Ok;
+            return PersisterStatus.GOOD;
           }
       }
     }

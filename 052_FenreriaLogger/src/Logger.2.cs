@@ -313,7 +313,7 @@ namespace Fenreria.Logger
                 }
                 if (_binaryPersister == null)
                 {
-                    SetPersister(LogType.Binary);
+                    SetPersister(LogType.BINARY);
                 }
                 // The name is only applied while the source has not run since logging was enabled,
                 // so the file cannot be switched mid-run.
@@ -361,7 +361,7 @@ namespace Fenreria.Logger
                 }
                 if (_nonBinaryPersister == null)
                 {
-                    SetPersister(LogType.NonBinary);
+                    SetPersister(LogType.NONBINARY);
                 }
                 if (Status == LogStatus.Ok && !_dsRan)
                 {
@@ -557,7 +557,7 @@ namespace Fenreria.Logger
                 }
                 if (_summingPersister == null)
                 {
-                    SetPersister(LogType.Summing);
+                    SetPersister(LogType.SUMMING);
                 }
                 if (Status == LogStatus.Ok && !_dsRan)
                 {
@@ -808,13 +808,13 @@ namespace Fenreria.Logger
                 {
                     switch (val)
                     {
-                        case LogType.Binary:
+                        case LogType.BINARY:
                             if (_loggingBinary)
                             {
                                 return;
                             }
                             break;
-                        case LogType.NonBinary:
+                        case LogType.NONBINARY:
                             if (_loggingNonBinary)
                             {
                                 return;
@@ -832,7 +832,7 @@ namespace Fenreria.Logger
                                 return;
                             }
                             break;
-                        case LogType.Summing:
+                        case LogType.SUMMING:
                             if (_loggingSums)
                             {
                                 return;
@@ -878,10 +878,10 @@ namespace Fenreria.Logger
         {
             switch (logType)
             {
-                case LogType.Binary:
+                case LogType.BINARY:
                     return string.IsNullOrEmpty(_binaryFileName);
 
-                case LogType.NonBinary:
+                case LogType.NONBINARY:
                     return string.IsNullOrEmpty(_nonBinaryFileName);
 
                 case LogType.ResultsLogPath:
@@ -890,7 +890,7 @@ namespace Fenreria.Logger
                 case LogType.CursorLogPath:
                     return string.IsNullOrEmpty(_cursorFileName);
 
-                case LogType.Summing:
+                case LogType.SUMMING:
                     return string.IsNullOrEmpty(_sumsFileName);
 
                 case LogType.Image2DLogPath:
@@ -953,13 +953,13 @@ namespace Fenreria.Logger
                 _binaryPersister?.ResetCount();
                 if (_loggingBinary)
                 {
-                    Type = LogType.Binary;
+                    Type = LogType.BINARY;
                     // Only the binary file receives the application state as its header.
                     InitFile(_binaryPersister, _beamGage.GetState(), BinaryFileName + DATA_FILE_EXTENSION);
                 }
                 if (_loggingSums)
                 {
-                    Type = LogType.Summing;
+                    Type = LogType.SUMMING;
                     InitFile(_summingPersister, null, SummingFileName + SUM_FILE_EXTENSION);
                 }
                 if (_loggingResults)
@@ -1016,7 +1016,7 @@ namespace Fenreria.Logger
                 _nonBinaryPersister?.ResetCount();
                 if (_loggingNonBinary)
                 {
-                    Type = LogType.NonBinary;
+                    Type = LogType.NONBINARY;
                     InitFile(_nonBinaryPersister, null, _nonBinaryFileName);
                 }
 
@@ -1042,35 +1042,35 @@ namespace Fenreria.Logger
                     Status = LogStatus.Error;
                     // Every error case falls through to Ok so that the file name is recorded in
                     // one place.
-                    goto case PersisterStatus.Ok;
+                    goto case PersisterStatus.GOOD;
 
                 case PersisterStatus.FileMissing:
                     Status = LogStatus.FileDoesNotExist;
-                    goto case PersisterStatus.Ok;
+                    goto case PersisterStatus.GOOD;
 
                 case PersisterStatus.FileExistsError:
                     // An existing file is not an error when overwrite is allowed.
                     if (_overwrite)
                     {
-                        goto case PersisterStatus.Ok;
+                        goto case PersisterStatus.GOOD;
                     }
                     Status = LogStatus.FileAlreadyExists;
-                    goto case PersisterStatus.Ok;
+                    goto case PersisterStatus.GOOD;
 
                 case PersisterStatus.NotInitialized:
                     Status = LogStatus.InvalidName;
-                    goto case PersisterStatus.Ok;
+                    goto case PersisterStatus.GOOD;
 
                 case PersisterStatus.ObjectNotSupported:
                     Status = LogStatus.NotSupported;
-                    goto case PersisterStatus.Ok;
+                    goto case PersisterStatus.GOOD;
 
-                case PersisterStatus.ReadOnly:
+                case PersisterStatus.READ_ONLY:
                     Status = LogStatus.ReadOnly;
-                    goto case PersisterStatus.Ok;
+                    goto case PersisterStatus.GOOD;
 
                 // The Ok case does not reset Status, so a status set by an earlier step is kept.
-                case PersisterStatus.Ok:
+                case PersisterStatus.GOOD:
                     if (Status != LogStatus.Ok)
                     {
                         ErrorFileName = fileName;
@@ -1088,10 +1088,10 @@ namespace Fenreria.Logger
 
             switch (t)
             {
-                case LogType.Binary:
+                case LogType.BINARY:
                     _binaryPersister = _loggingPersisterFactory.GetPersister(t, null);
                     break;
-                case LogType.NonBinary:
+                case LogType.NONBINARY:
                     _nonBinaryPersister = _loggingPersisterFactory.GetPersister(t, null);
                     break;
                 case LogType.ResultsLogPath:
@@ -1108,7 +1108,7 @@ namespace Fenreria.Logger
                 case LogType.CursorLogPath:
                     _cursorPersister = _loggingPersisterFactory.GetPersister(t, null);
                     break;
-                case LogType.Summing:
+                case LogType.SUMMING:
                     _summingPersister = _loggingPersisterFactory.GetPersister(t, null);
                     break;
                 case LogType.Image2DLogPath:

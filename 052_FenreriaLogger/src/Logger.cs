@@ -145,9 +145,9 @@ namespace Fenreria.Logger
             _settingsHelper?.ReadStringList("Recent_LogFileList", recentFiles);
             _recentLogFiles = ImmutableList.CreateRange(recentFiles);
 
-            _loggingPersisterFactory = trunk.GetInterface<ILoggingPersisterFactory>(LoggerInterfaces.ILOGGERPERSISTERFACTORY.ToString());
-            _lSubscription = trunk.GetInterface<ILoggerSubscription>(LoggerInterfaces.ILOGGERSUBSCRIPTION.ToString());
-            _partitionLogger = trunk.GetInterface<IPartitionLogger>(LoggerInterfaces.IPARTITIONLOGGER.ToString());
+            _loggingPersisterFactory = trunk.GetInterface<ILoggingPersisterFactory>(LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString());
+            _lSubscription = trunk.GetInterface<ILoggerSubscription>(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString());
+            _partitionLogger = trunk.GetInterface<IPartitionLogger>(LoggerInterfaces.PARTITION_LOGGER.ToString());
 
             _sourceStartStopRouter = new SourceStartStopMonitorChangeRouter();
             _sourceStartStopRouter.StatusChange += SourceStatusChanged;
@@ -370,43 +370,43 @@ namespace Fenreria.Logger
                 }
                 switch (logType)
                 {
-                    case LogType.Binary:
+                    case LogType.BINARY:
                         if (_loggingBinary)
                         {
                             return;
                         }
                         break;
-                    case LogType.NonBinary:
+                    case LogType.NONBINARY:
                         if (_loggingNonBinary)
                         {
                             return;
                         }
                         break;
-                    case LogType.Results:
+                    case LogType.RESULTS:
                         if (_loggingResults)
                         {
                             return;
                         }
                         break;
-                    case LogType.Cursor:
+                    case LogType.CURSOR:
                         if (_loggingCursor)
                         {
                             return;
                         }
                         break;
-                    case LogType.Summing:
+                    case LogType.SUMMING:
                         if (_loggingSums)
                         {
                             return;
                         }
                         break;
-                    case LogType.Image2D:
+                    case LogType.IMAGE2D:
                         if (_loggingImage2D)
                         {
                             return;
                         }
                         break;
-                    case LogType.Image3D:
+                    case LogType.IMAGE3D:
                         if (_loggingImage3D)
                         {
                             return;
@@ -441,19 +441,19 @@ namespace Fenreria.Logger
         {
             switch (logType)
             {
-                case LogType.Binary:
+                case LogType.BINARY:
                     return string.IsNullOrEmpty(_binaryFileName);
-                case LogType.NonBinary:
+                case LogType.NONBINARY:
                     return string.IsNullOrEmpty(_nonBinaryFileName);
-                case LogType.Results:
+                case LogType.RESULTS:
                     return string.IsNullOrEmpty(_resultsFileName);
-                case LogType.Cursor:
+                case LogType.CURSOR:
                     return string.IsNullOrEmpty(_cursorFileName);
-                case LogType.Summing:
+                case LogType.SUMMING:
                     return string.IsNullOrEmpty(_sumsFileName);
-                case LogType.Image2D:
+                case LogType.IMAGE2D:
                     return string.IsNullOrEmpty(_image2DFileName);
-                case LogType.Image3D:
+                case LogType.IMAGE3D:
                     return string.IsNullOrEmpty(_image3DFileName);
             }
             return false;
@@ -534,7 +534,7 @@ namespace Fenreria.Logger
             SetPersisterFileCount(_binaryPersister);
             if (_loggingBinary)
             {
-                Type = LogType.Binary;
+                Type = LogType.BINARY;
                 InitFile(_binaryPersister,
                          (IDictionary<string, object>)_beamGage.GetState(),
                          BinaryFileName + DATA_FILE_EXTENSION);
@@ -543,7 +543,7 @@ namespace Fenreria.Logger
             }
             if (_loggingSums)
             {
-                Type = LogType.Summing;
+                Type = LogType.SUMMING;
                 InitFile(_summingPersister,
                          null,
                          SummingFileName + SUM_FILE_EXTENSION);
@@ -551,7 +551,7 @@ namespace Fenreria.Logger
             }
             if (_loggingResults)
             {
-                Type = LogType.Results;
+                Type = LogType.RESULTS;
                 if (_resultsPersisters != null)
                 {
                     foreach (var key in _resultsPersisters.Keys)
@@ -576,7 +576,7 @@ namespace Fenreria.Logger
             }
             if (_loggingCursor)
             {
-                Type = LogType.Cursor;
+                Type = LogType.CURSOR;
                 InitFile(_cursorPersister,
                          null,
                          _cursorFileName + CURSOR_FILE_EXTENSION);
@@ -585,7 +585,7 @@ namespace Fenreria.Logger
             SetPersisterFileCount(_image2DPersister);
             if (_loggingImage2D)
             {
-                Type = LogType.Image2D;
+                Type = LogType.IMAGE2D;
                 InitFile(_image2DPersister,
                          null,
                          _image2DFileName);
@@ -594,7 +594,7 @@ namespace Fenreria.Logger
             SetPersisterFileCount(_image3DPersister);
             if (_loggingImage3D)
             {
-                Type = LogType.Image3D;
+                Type = LogType.IMAGE3D;
                 InitFile(_image3DPersister,
                          null,
                          _image3DFileName);
@@ -603,7 +603,7 @@ namespace Fenreria.Logger
             SetPersisterFileCount(_nonBinaryPersister);
             if (_loggingNonBinary)
             {
-                Type = LogType.NonBinary;
+                Type = LogType.NONBINARY;
                 InitFile(_nonBinaryPersister,
                          null,
                          _nonBinaryFileName);
@@ -622,7 +622,7 @@ namespace Fenreria.Logger
 
         /// <summary>
         /// Maps a persister result onto Status and records the failing file in ErrorFileName.
-        /// PersisterStatus.Ok leaves Status unchanged, so an earlier error is not cleared here. An
+        /// PersisterStatus.GOOD leaves Status unchanged, so an earlier error is not cleared here. An
         /// unknown value throws.
         /// </summary>
         private void SetStatus(PersisterStatus persisterStatus, string fileName)
@@ -630,16 +630,16 @@ namespace Fenreria.Logger
             ErrorFileName = string.Empty;
             switch (persisterStatus)
             {
-                case PersisterStatus.CanNotCreateFile:
-                case PersisterStatus.CanNotLoadDicFile:
-                case PersisterStatus.CanWriteDicFile:
-                case PersisterStatus.CanNotWriteData:
-                case PersisterStatus.NewDicFile:
-                case PersisterStatus.NotValidStream:
-                case PersisterStatus.UnableToCreateDic:
+                case PersisterStatus.DOESNT_EXIST:
+                case PersisterStatus.CORRUPT_FILE:
+                case PersisterStatus.BAD_DICTIONARY:
+                case PersisterStatus.FAILURE:
+                case PersisterStatus.ATTRIBUTE_ERROR:
+                case PersisterStatus.NOT_VALID_ISO_STORE:
+                case PersisterStatus.READ_ONLY:
                     Status = LogStatus.CanNotCreateFile;
                     break;
-                case PersisterStatus.FileIsOpen:
+                case PersisterStatus.FILE_OPEN:
                     Status = LogStatus.FileOpen;
                     break;
                 case PersisterStatus.FileWasOpen:
@@ -651,16 +651,16 @@ namespace Fenreria.Logger
                     }
                     Status = LogStatus.FileClosed;
                     break;
-                case PersisterStatus.InvalidParameter:
+                case PersisterStatus.INVALID_FILE_NAME:
                     Status = LogStatus.NoFileName;
                     break;
-                case PersisterStatus.MatchingFileNameFound:
+                case PersisterStatus.FILE_EXISTS:
                     Status = LogStatus.MatchingFileNameFound;
                     break;
                 case PersisterStatus.NonMatchingData:
                     Status = LogStatus.NonMatchingData;
                     break;
-                case PersisterStatus.Ok:
+                case PersisterStatus.GOOD:
                     break;
                 default:
                     throw new InvalidOperationException("Un-handled PersisterStatus: " + persisterStatus);
@@ -679,13 +679,13 @@ namespace Fenreria.Logger
         {
             switch (t)
             {
-                case LogType.Binary:
+                case LogType.BINARY:
                     _binaryPersister = _loggingPersisterFactory.GetPersister(t);
                     break;
-                case LogType.NonBinary:
+                case LogType.NONBINARY:
                     _nonBinaryPersister = _loggingPersisterFactory.GetPersister(t);
                     break;
-                case LogType.Results:
+                case LogType.RESULTS:
                     _resultsPersisters = new Dictionary<string, ILoggingPersister>();
                     foreach (var p in _loggingIDs)
                     {
@@ -694,16 +694,16 @@ namespace Fenreria.Logger
                     }
 
                     break;
-                case LogType.Cursor:
+                case LogType.CURSOR:
                     _cursorPersister = _loggingPersisterFactory.GetPersister(t);
                     break;
-                case LogType.Summing:
+                case LogType.SUMMING:
                     _summingPersister = _loggingPersisterFactory.GetPersister(t);
                     break;
-                case LogType.Image2D:
+                case LogType.IMAGE2D:
                     _image2DPersister = _loggingPersisterFactory.GetPersister(t);
                     break;
-                case LogType.Image3D:
+                case LogType.IMAGE3D:
                     _image3DPersister = _loggingPersisterFactory.GetPersister(t);
                     break;
             }
@@ -772,7 +772,7 @@ namespace Fenreria.Logger
                 }
                 if (_binaryPersister == null)
                 {
-                    SetPersister(LogType.Binary);
+                    SetPersister(LogType.BINARY);
                 }
                 if (Status == LogStatus.OK && !_dsRan)
                 {
@@ -815,7 +815,7 @@ namespace Fenreria.Logger
                 }
                 if (_nonBinaryPersister == null)
                 {
-                    SetPersister(LogType.NonBinary);
+                    SetPersister(LogType.NONBINARY);
                 }
                 if (Status == LogStatus.OK && !_dsRan)
                 {
@@ -873,7 +873,7 @@ namespace Fenreria.Logger
                 }
                 if (_resultsPersisters == null)
                 {
-                    SetPersister(LogType.Results);
+                    SetPersister(LogType.RESULTS);
                 }
                 // Unlike the other name setters, an unchanged value is not ignored, so
                 // PartitionLoggingChange can rebuild the per-partition files. Listeners are told
@@ -966,7 +966,7 @@ namespace Fenreria.Logger
                 }
                 if (_cursorPersister == null)
                 {
-                    SetPersister(LogType.Cursor);
+                    SetPersister(LogType.CURSOR);
                 }
                 if (Status == LogStatus.OK && !_dsRan)
                 {
@@ -1014,7 +1014,7 @@ namespace Fenreria.Logger
                 }
                 if (_summingPersister == null)
                 {
-                    SetPersister(LogType.Summing);
+                    SetPersister(LogType.SUMMING);
                 }
                 if (Status == LogStatus.OK && !_dsRan)
                 {
@@ -1054,7 +1054,7 @@ namespace Fenreria.Logger
                 }
                 if (_image2DPersister == null)
                 {
-                    SetPersister(LogType.Image2D);
+                    SetPersister(LogType.IMAGE2D);
                 }
                 if (Status == LogStatus.OK && !_dsRan)
                 {
@@ -1094,7 +1094,7 @@ namespace Fenreria.Logger
                 }
                 if (_image3DPersister == null)
                 {
-                    SetPersister(LogType.Image3D);
+                    SetPersister(LogType.IMAGE3D);
                 }
                 if (Status == LogStatus.OK && !_dsRan)
                 {

@@ -28,15 +28,15 @@ namespace Fenreria.Logger
 
         public override object GetInterfaceX(string interfaceX)
         {
-            if (interfaceX == LoggerInterfaces.ILOGGERPERSISTERFACTORY.ToString() ||
-                interfaceX == LoggerInterfaces.ILOGGERSUBSCRIPTION.ToString() ||
-                interfaceX == LoggerInterfaces.ILOGGER.ToString() ||
-                interfaceX == LoggerInterfaces.IPARTITIONLOGGER.ToString())
+            if (interfaceX == LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString() ||
+                interfaceX == LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString() ||
+                interfaceX == LoggerInterfaces.LOGGER.ToString() ||
+                interfaceX == LoggerInterfaces.PARTITION_LOGGER.ToString())
             {
                 // CreateLogger registers all four logger interfaces together, so the persister
                 // factory key stands for all of them. This check keeps repeated lookups from
                 // replacing instances that already exist.
-                if (!_interfaceDict.ContainsKey(LoggerInterfaces.ILOGGERPERSISTERFACTORY.ToString()))
+                if (!_interfaceDict.ContainsKey(LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString()))
                     CreateLogger();
             }
 
@@ -59,10 +59,10 @@ namespace Fenreria.Logger
             // one bool per privilege key, so GetEnabled has something to read.
             SetPrivilege(new PrivilegeDictionary());
 
-            AddInterfaceX(LoggerInterfaces.ILOGGERPERSISTERFACTORY.ToString(), new LoggingPersisterFactory(this));
-            AddInterfaceX(LoggerInterfaces.ILOGGERSUBSCRIPTION.ToString(), new LoggerSubscription(this));
-            AddInterfaceX(LoggerInterfaces.IPARTITIONLOGGER.ToString(), new PartitionLogger(this));
-            AddInterfaceX(LoggerInterfaces.ILOGGER.ToString(), new Logger(this));
+            AddInterfaceX(LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString(), new LoggingPersisterFactory(this));
+            AddInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString(), new LoggerSubscription(this));
+            AddInterfaceX(LoggerInterfaces.PARTITION_LOGGER.ToString(), new PartitionLogger(this));
+            AddInterfaceX(LoggerInterfaces.LOGGER.ToString(), new Logger(this));
         }
 
         private void CreatePrivilegeHelper()

@@ -25,7 +25,7 @@ namespace Fenreria.Logger
     {
         #region Membership Data
 
-        private LogSubscriptionModes _currMode = LogSubscriptionModes.LOG_CONTINUOUS;
+        private LogSubscriptionModes _currMode = LogSubscriptionModes.CONTINUOUS;
         private LogPassFailModes _currPassFailMode = LogPassFailModes.LOG_PASSFAIL_BOTH;
 
         private readonly ServerChangeCollection<ILoggerSubscriptionChange> _callbackImp =
@@ -119,13 +119,13 @@ namespace Fenreria.Logger
         /// </summary>
         private void _loggerRouter_LoggingErred(object sender)
         {
-            if (_running && _currMode == LogSubscriptionModes.LOG_TIMED && _timer.Enabled)
+            if (_running && _currMode == LogSubscriptionModes.TIMED && _timer.Enabled)
             {
                 _timer.Stop();
                 Reset();
             }
 
-            if (_running && _currMode == LogSubscriptionModes.LOG_NUM_FRAMES)
+            if (_running && _currMode == LogSubscriptionModes.NUM_FRAMES)
                 Reset();
         }
 
@@ -137,7 +137,7 @@ namespace Fenreria.Logger
 
             // Timing starts only while the source runs and the timer is idle. A timer that is
             // already running is never restarted.
-            if (!_running || _currMode != LogSubscriptionModes.LOG_TIMED || _timer.Enabled)
+            if (!_running || _currMode != LogSubscriptionModes.TIMED || _timer.Enabled)
                 return;
 
             if (logger.BinaryLoggingOn
@@ -206,12 +206,12 @@ namespace Fenreria.Logger
         {
             switch (_currMode)
             {
-                case LogSubscriptionModes.LOG_NUM_FRAMES:
+                case LogSubscriptionModes.NUM_FRAMES:
                     uint numFrames = _numFrames;
                     _numFrames = 0;
                     NumFrames = numFrames;
                     break;
-                case LogSubscriptionModes.LOG_TIMED:
+                case LogSubscriptionModes.TIMED:
                     uint time = _timeToLog;
                     _timeToLog = 0;
                     Time = time;
@@ -249,9 +249,9 @@ namespace Fenreria.Logger
             get
             {
                 var result = new Dictionary<LogSubscriptionModes, string>();
-                result[LogSubscriptionModes.LOG_CONTINUOUS] = Resources.logSubscriptionModesContinuous;
-                result[LogSubscriptionModes.LOG_NUM_FRAMES] = Resources.logSubscriptionModesNumFrames;
-                result[LogSubscriptionModes.LOG_TIMED] = Resources.logSubscriptionModesTimed;
+                result[LogSubscriptionModes.CONTINUOUS] = Resources.logSubscriptionModesContinuous;
+                result[LogSubscriptionModes.NUM_FRAMES] = Resources.logSubscriptionModesNumFrames;
+                result[LogSubscriptionModes.TIMED] = Resources.logSubscriptionModesTimed;
 
                 return result;
             }
@@ -273,12 +273,12 @@ namespace Fenreria.Logger
                 _currMode = value;
                 switch (_currMode)
                 {
-                    case LogSubscriptionModes.LOG_NUM_FRAMES:
+                    case LogSubscriptionModes.NUM_FRAMES:
                         // Switching mode reloads the remainder from that mode's own setting.
                         // Continuous mode leaves it untouched.
                         _remaining = _numFrames;
                         break;
-                    case LogSubscriptionModes.LOG_TIMED:
+                    case LogSubscriptionModes.TIMED:
                         _remaining = _timeToLog;
                         break;
                 }
@@ -417,12 +417,12 @@ namespace Fenreria.Logger
             var done = false;
             switch (_currMode)
             {
-                case LogSubscriptionModes.LOG_CONTINUOUS:
+                case LogSubscriptionModes.CONTINUOUS:
                     doLog = true;
                     break;
                 // Example: with NumFrames 3 the remainder goes 3→2→1→0, and the third logged frame
                 // ends the run.
-                case LogSubscriptionModes.LOG_NUM_FRAMES:
+                case LogSubscriptionModes.NUM_FRAMES:
                     if (_remaining > 0)
                         doLog = true;
 
@@ -431,7 +431,7 @@ namespace Fenreria.Logger
 
                     _callbackImp.CallAll(cb => cb.LogSubscriptionUpdated(this));
                     break;
-                case LogSubscriptionModes.LOG_TIMED:
+                case LogSubscriptionModes.TIMED:
                     // Timed mode only gates frames here. Elapsed time is tracked by the timer, not
                     // per frame.
                     doLog = _remaining != 0;

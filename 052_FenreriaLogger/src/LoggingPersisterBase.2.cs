@@ -35,11 +35,11 @@ namespace Fenreria.Logger
         {
             // A null or empty name overrides the file-exists check; in that case the stored file
             // name is kept unchanged.
-            _status = PersisterStatus.Ok;
-            if (File.Exists(fileName)) _status = PersisterStatus.FileExists;
+            _status = PersisterStatus.GOOD;
+            if (File.Exists(fileName)) _status = PersisterStatus.FILE_EXISTS;
             if (string.IsNullOrEmpty(fileName)) _status = PersisterStatus.FileNameNotSet;
 
-            if ((_status == PersisterStatus.Ok) || (_status == PersisterStatus.FileExists))
+            if ((_status == PersisterStatus.GOOD) || (_status == PersisterStatus.FILE_EXISTS))
                 _fileName = fileName;
             return _status;
         }
@@ -50,13 +50,13 @@ namespace Fenreria.Logger
         /// </summary>
         public virtual PersisterStatus InitializeFile(IDictionary<string, object> header, bool overwrite)
         {
-            _status = PersisterStatus.Ok;
+            _status = PersisterStatus.GOOD;
             if (File.Exists(_fileName))
             {
-                if (overwrite) _status = PersisterStatus.Ok;
-                else _status = PersisterStatus.FileExists;
+                if (overwrite) _status = PersisterStatus.GOOD;
+                else _status = PersisterStatus.FILE_EXISTS;
             }
-            if (_status != PersisterStatus.Ok) return _status;
+            if (_status != PersisterStatus.GOOD) return _status;
 
             // Locks as something with the HDF5 file prevents this from running correctly
             lock (this)

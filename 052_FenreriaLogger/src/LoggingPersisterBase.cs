@@ -13,7 +13,7 @@ namespace Fenreria.Logger
     public class LoggingPersisterBase : ILoggingPersister
     {
         //Initial status must be status that would result if no file name had been given.
-        protected PersisterStatus _status = PersisterStatus.NoFileName;
+        protected PersisterStatus _status = PersisterStatus.INVALID_FILE_NAME;
 
         protected string _fileName = string.Empty;
 
@@ -39,14 +39,14 @@ namespace Fenreria.Logger
         /// </summary>
         public virtual PersisterStatus SetFileName(string fileName)
         {
-            _status = PersisterStatus.NoErr;
+            _status = PersisterStatus.GOOD;
             if (File.Exists(fileName))
-                _status = PersisterStatus.FileExistsAndAppendModeOff;
+                _status = PersisterStatus.FILE_EXISTS;
 
             if (string.IsNullOrEmpty(fileName))
-                _status = PersisterStatus.NoFileName;
+                _status = PersisterStatus.INVALID_FILE_NAME;
 
-            if (_status == PersisterStatus.NoErr || _status == PersisterStatus.FileExistsAndAppendModeOff)
+            if (_status == PersisterStatus.GOOD || _status == PersisterStatus.FILE_EXISTS)
                 _fileName = fileName;
 
             return _status;
@@ -54,17 +54,17 @@ namespace Fenreria.Logger
 
         public virtual PersisterStatus InitializeFile(IDictionary<string, object> header, LogFileAccessMode logFileAccessMode)
         {
-            _status = PersisterStatus.NoErr;
+            _status = PersisterStatus.GOOD;
             // Check to make sure we can create the file before proceeding
             if (File.Exists(_fileName))
             {
                 // Any mode other than ACCESS_ERROR accepts an existing file.
                 _status = (logFileAccessMode != LogFileAccessMode.ACCESS_ERROR)
-                              ? PersisterStatus.NoErr
-                              : PersisterStatus.FileExistsAndAppendModeOff;
+                              ? PersisterStatus.GOOD
+                              : PersisterStatus.FILE_EXISTS;
             }
 
-            if (_status != PersisterStatus.NoErr)
+            if (_status != PersisterStatus.GOOD)
                 return _status;
 
             lock (this)
@@ -83,11 +83,11 @@ namespace Fenreria.Logger
                 }
                 catch (Exception ex)
                 {
-                    _status = PersisterStatus.CouldNotOpenFileForWriting;
+                    _status = PersisterStatus.FAILURE;
                     // An ArgumentException from FileStream means an empty or invalid path, which
                     // is reported as a missing name.
                     if (ex is ArgumentException)
-                        _status = PersisterStatus.NoFileName;
+                        _status = PersisterStatus.INVALID_FILE_NAME;
                 }
             }
             return _status;

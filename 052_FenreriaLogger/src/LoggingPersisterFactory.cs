@@ -41,12 +41,12 @@ namespace Fenreria.Logger
             {
                 switch (t)
                 {
-                    case LogType.HDF5:
+                    case LogType.BINARY:
                         IPersistSettings hdf5Persister = CreateHDF5Persister();
                         //	 hdf5Persister is null if it could not create an HDF5 Persister
                         _persisters[dictionaryKey] = new BinaryPersister(hdf5Persister);
                         break;
-                    case LogType.Image:
+                    case LogType.NONBINARY:
                         appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ICoreLogicTrunk;
                         if (appTrunk == null)
                         {
@@ -54,7 +54,7 @@ namespace Fenreria.Logger
                         }
                         _persisters[dictionaryKey] = new AsciiPersister(appTrunk);
                         break;
-                    case LogType.Results:
+                    case LogType.RESULTS:
                         // The application trunk must be present or this throws, although the
                         // results persister below is built from the factory's own trunk.
                         appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ICoreLogicTrunk;
@@ -64,13 +64,13 @@ namespace Fenreria.Logger
                         }
                         _persisters[dictionaryKey] = new ResultsPersister(_trunk);
                         break;
-                    case LogType.Cursor:
+                    case LogType.CURSOR:
                         _persisters[dictionaryKey] = new CursorPersister(_trunk);
                         break;
-                    case LogType.Summing:
+                    case LogType.SUMMING:
                         _persisters[dictionaryKey] = new SummingPersister(_trunk);
                         break;
-                    case LogType.Image2D:
+                    case LogType.IMAGE2D:
                         appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ICoreLogicTrunk;
                         if (appTrunk == null)
                         {
@@ -78,7 +78,7 @@ namespace Fenreria.Logger
                         }
                         _persisters[dictionaryKey] = new Image2DPersister(appTrunk);
                         break;
-                    case LogType.Image3D:
+                    case LogType.IMAGE3D:
                         appTrunk = _trunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ICoreLogicTrunk;
                         if (appTrunk == null)
                         {
@@ -117,7 +117,7 @@ namespace Fenreria.Logger
             {
                 // The logger and serializer come from the trunk when available, otherwise fall
                 // back to an empty logger and a locally built serializer.
-                var appLogger = _trunk?.GetInterface<EvsaLix.Diagnostics.IAppLogger>(LoggerInterfaces.Logger.ToString());
+                var appLogger = _trunk?.GetInterface<EvsaLix.Diagnostics.IAppLogger>(LoggerInterfaces.APP_LOGGER.ToString());
                 if (appLogger == null)
                 {
                     appLogger = EvsaLix.Diagnostics.EmptyAppLogger.Default;

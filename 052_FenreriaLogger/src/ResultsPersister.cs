@@ -184,7 +184,7 @@ namespace Fenreria.Logger
 		/// <returns></returns>
 		public override PersisterStatus WriteFrame(object notUsed)
 		{
-			if (_status != PersisterStatus.Ok)
+			if (_status != PersisterStatus.GOOD)
 			{
 				return _status;
 			}
@@ -245,7 +245,7 @@ namespace Fenreria.Logger
 			}
 			catch
 			{
-				_status = PersisterStatus.UnableToOpenFile;
+				_status = PersisterStatus.FAILURE;
 				return _status;
 			}
 
@@ -355,7 +355,7 @@ namespace Fenreria.Logger
         /// </returns>
         public override PersisterStatus CloseFile()
 		{
-			if (_status != PersisterStatus.Ok)
+			if (_status != PersisterStatus.GOOD)
 			{
 				return _status;
 			}
@@ -442,7 +442,7 @@ namespace Fenreria.Logger
             }
             catch
             {
-                return PersisterStatus.UnableToOpenFile;
+                return PersisterStatus.FAILURE;
             }
 
             writer.WriteLine(StatsHeader(needStdDev, needMean, needMax, needMin, needCount));

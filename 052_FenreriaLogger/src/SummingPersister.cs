@@ -101,7 +101,7 @@ namespace Fenreria.Logger
 			}
 			catch
 			{
-				_status = PersisterStatus.UnableToOpenFile;
+				_status = PersisterStatus.FAILURE;
 				return _status;
 			}
 

@@ -127,10 +127,10 @@ namespace Fenreria.Automation
                 if (_logger != null)
                     return _logger;
 
-                _logger = (ILogger)_logTrunk.GetInterfaceX(LoggerInterfaces.Logger.ToString());
+                _logger = (ILogger)_logTrunk.GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString());
 
                 if (_logger == null)
-                    throw new AutomationCoreCorruptionException(LoggerInterfaces.Logger.ToString());
+                    throw new AutomationCoreCorruptionException(LoggerInterfaces.APP_LOGGER.ToString());
 
                 return _logger;
             }

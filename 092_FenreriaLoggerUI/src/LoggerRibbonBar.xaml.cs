@@ -46,7 +46,7 @@ namespace Fenreria.Logger.UI
 			InitializeComponent();
 
 			/* Logger interface */
-			_logger = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.Logger.ToString()) as Fenreria.Interfaces.Logger.ILogger;
+			_logger = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString()) as Fenreria.Interfaces.Logger.ILogger;
 			if (_logger == null)
 			{
 				throw new InvalidOperationException("Logging Data panel not able to get the logger");

@@ -49,7 +49,7 @@ namespace Fenreria.Logger.UI
 
       this.InitializeComponent();
 
-      _logger = (ILogger)trunk.GetInterfaceX(LoggerInterfaces.Logger.ToString());
+      _logger = (ILogger)trunk.GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString());
       if (_logger == null)
         throw new InvalidOperationException("Logging 3D image panel not able to get the logger");
 

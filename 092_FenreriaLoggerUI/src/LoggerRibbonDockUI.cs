@@ -27,7 +27,7 @@ namespace Fenreria.Logger.UI
       // leaves the registration in place.
       trunk.AddInterfaceX(LoggerUIInterfaces.LoggerDockUI.ToString(), this);
 
-      var coreLogic = trunk.GetInterfaceX(LoggerInterfaces.Logger.ToString()) as Interfaces.Logger.ILogger;
+      var coreLogic = trunk.GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString()) as Interfaces.Logger.ILogger;
       if (coreLogic == null)
         throw new CoreLogicException("Expected CoreLogicTrunk that contains ILogger");
     }

@@ -131,7 +131,7 @@ namespace Fenreria.BeamGage
                 return WrapperLoggerFactory;
             }
 
-            if (interfaceX == LoggerInterfaces.Logger.ToString() || interfaceX == "IAppLogger")
+            if (interfaceX == LoggerInterfaces.APP_LOGGER.ToString() || interfaceX == "IAppLogger")
             {
                 // Each request builds a new logger from the wrapper factory, falling back to an
                 // empty logger when no factory is available.
@@ -384,7 +384,7 @@ namespace Fenreria.BeamGage
             //BeamProfileManagerUI inits on construction
             _beamProfileManager = new BeamProfileManager(this);
 
-            AddInterfaceX(ExportingInterfaces.Exporting.ToString(), new Exporting(beamDisplayCLT));
+            AddInterfaceX(ExportingInterfaces.EXPORTING.ToString(), new Exporting(beamDisplayCLT));
 
             _chartsManager = new ChartsManager(this);
             AddInterfaceX(ChartsInterfaces.ChartsManager.ToString(), _chartsManager);

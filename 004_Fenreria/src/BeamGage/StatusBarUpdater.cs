@@ -162,13 +162,13 @@ namespace Fenreria.BeamGage
             string file = manager.CurrentWorkingFile;
             switch (manager.Status)
             {
-                case FileManagerStatus.Loading:
+                case FileManagerStatus.LOADING:
                     statusText = Fenreria.BeamGage.Properties.Resources.statusBarLoadingText + " " +type + " " + Fenreria.BeamGage.Properties.Resources.statusBarFileText + " " + file;
                     // Only loading sets the flag; saving still lets Ultracal status and progress
                     // updates through.
                     _setupLoading = true;
                     break;
-                case FileManagerStatus.Saving:
+                case FileManagerStatus.SAVING:
                     statusText = Fenreria.BeamGage.Properties.Resources.statusBarSavingText + " " + type + " " + Fenreria.BeamGage.Properties.Resources.statusBarFileText + " " + file;
                     break;
             }

@@ -24,25 +24,25 @@ namespace Fenreria.UI.Client.Controllers
                 // Types without a case here are ignored silently.
                 switch (type)
                 {
-                    case BINARY_IMAGE:
+                    case BINARY:
                         EnableBinaryLogging = true;
                         break;
-                    case ASCII_IMAGE:
+                    case NONBINARY:
                         EnableAsciiLogging = true;
                         break;
-                    case RESULTS_ONLY:
+                    case RESULTS:
                         EnableResultsLogging = true;
                         break;
-                    case CURSOR_ONLY:
+                    case CURSOR:
                         EnableCursorLogging = true;
                         break;
-                    case SUMMING_ONLY:
+                    case SUMMING:
                         EnableSummingLogging = true;
                         break;
-                    case IMAGE_2D:
+                    case IMAGE2D:
                         Enable2DImageLogging = true;
                         break;
-                    case IMAGE_3D:
+                    case IMAGE3D:
                         Enable3DImageLogging = true;
                         break;
                 }

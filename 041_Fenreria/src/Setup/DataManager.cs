@@ -48,7 +48,7 @@ namespace Fenreria.Setup
             _settingsHelper.ReadStringList("Recent_DataFileList", _recentFiles);
 
             // Until a file name is set, the manager reports that no file has been found.
-            _status = FileManagerStatus.DFANotFound;   
+            _status = FileManagerStatus.DOESNT_EXIST;   
         }
 
         public override void Save(string fileName)
@@ -62,7 +62,7 @@ namespace Fenreria.Setup
                 // A read-only target is reported as an invalid name before any saving starts.
                 if (File.Exists(fileName) && new FileInfo(fileName).IsReadOnly)
                 {
-                    _status = FileManagerStatus.DFAInvalidName;
+                    _status = FileManagerStatus.READ_ONLY;
                     _failedFileName = fileName;
 
                     _callbackImp.CallAll(cb => cb.DataManagerSaveError(this));
@@ -84,7 +84,7 @@ namespace Fenreria.Setup
                 while(_recentFiles.Count > 0 && !(new FileInfo(_recentFiles[0])).Exists)
                 {
                     _failedFileName = _recentFiles[0];
-                    _status = FileManagerStatus.DFANotFound;
+                    _status = FileManagerStatus.DOESNT_EXIST;
                     _callbackImp.CallAll(cb => cb.DataManagerLoadError(this));
                     _recentFiles.RemoveAt(0);
                     _settingsHelper.WriteStringList("Recent_DataFileList", _recentFiles);
@@ -105,7 +105,7 @@ namespace Fenreria.Setup
             // Check against current available version
             if (PersistedApplicationVersion(settings) > new Version(_appInfo.GetFullVersion()))
             {
-                _status = FileManagerStatus.WrongVersion;
+                _status = FileManagerStatus.FUTURE_VERSION;
                 _failedFileName = PersistedApplicationVersion(settings).ToString();
                 _callbackImp.CallAll(cb => cb.DataManagerLoadError(this));
             }
@@ -118,7 +118,7 @@ namespace Fenreria.Setup
                 _status = FileManagerStatus.DFANoFrames;
                 if(!File.Exists(_currentWorkingFile))
                 {
-                    _status = FileManagerStatus.DFANotFound;
+                    _status = FileManagerStatus.DOESNT_EXIST;
                     _failedFileName = _currentWorkingFile;
                     _recentFiles.Remove(_currentWorkingFile);
                     _settingsHelper.WriteStringList("Recent_DataFileList", _recentFiles);
@@ -134,7 +134,7 @@ namespace Fenreria.Setup
                 _sourceStartStop.Stop();
             }
 
-            _status = FileManagerStatus.Loading;
+            _status = FileManagerStatus.LOADING;
             _callbackImp.CallAll(cb => cb.DataManagerWorking(this));
 
             // Normal Mode.. Don't exit-  Load and Store the persisted information in local varables. 
@@ -155,18 +155,18 @@ namespace Fenreria.Setup
 
                 if (!appTypesAreCompatible || !persistenceVersionIsCompatible)
                 {
-                    _status = FileManagerStatus.PersistedAppTypeWrong;
+                    _status = FileManagerStatus.INCOMPATIBLE_APPTYPE;
                     _callbackImp.CallAll(cb => cb.DataManagerLoadError(this));
                 }
 
                 // The default setup is used in two cases: the file holds no settings, or its
                 // application type or persistence version does not match. The status is reset to
                 // Ok first, so the earlier mismatch does not block loading the defaults.
-                if (settings.Keys.Count == 0 || _status == FileManagerStatus.PersistedAppTypeWrong)
+                if (settings.Keys.Count == 0 || _status == FileManagerStatus.INCOMPATIBLE_APPTYPE)
                 {
                     // File with no settings are probably old installable settings files.
                     // Import file WITHOUT the DataFiles section, load a default setup file.
-                    _status = FileManagerStatus.Ok;
+                    _status = FileManagerStatus.SUCCESS;
 
                     var assemblyPath = ".";
                     try
@@ -216,7 +216,7 @@ namespace Fenreria.Setup
                         _persister.Set(_currentWorkingFile);
                     }
                 }
-                if(_status != FileManagerStatus.Ok)
+                if(_status != FileManagerStatus.SUCCESS)
                 {
                     _callbackImp.CallAll(cb => cb.DataManagerLoadError(this));
                     _callbackImp.CallAll(cb => cb.DataManagerWorking(this));
@@ -269,7 +269,7 @@ namespace Fenreria.Setup
                     if (newMemLocation == 0) newMemLocation = bufferSize;
                     if (currentProtectList.Contains(newMemLocation))
                     {
-                        _status = FileManagerStatus.FrameBufferWriteProtected;
+                        _status = FileManagerStatus.WRITE_PROTECTED;
                         _callbackImp.CallAll(cb => cb.DataManagerWorking(this));
                         return; 
                     }
@@ -284,9 +284,9 @@ namespace Fenreria.Setup
             for (ulong i = 1; i <= numFramesLoaded; ++i)
             {
                 var frame = (IFrameExtended)_frameBuffer.GetFrame(startingSlot);
-                if (RetrieveFrame(loadKey++, frame) != FileManagerStatus.Ok)
+                if (RetrieveFrame(loadKey++, frame) != FileManagerStatus.SUCCESS)
                 {
-                    _status = FileManagerStatus.ReadError;
+                    _status = FileManagerStatus.FILETYPE_ERROR;
                     break;
                 }
 
@@ -318,9 +318,9 @@ namespace Fenreria.Setup
             
             // Only the frame at the current buffer position is sent through the frame computers.
             // The other loaded frames stay in the buffer as they are.
-            if (_status != FileManagerStatus.ReadError)
+            if (_status != FileManagerStatus.FILETYPE_ERROR)
             {
-                _status = FileManagerStatus.Ok;
+                _status = FileManagerStatus.SUCCESS;
 
                 var fc = (IManageFrameComputers)_dsTrunk.GetInterfaceX("FRAME_COMPUTER_MANAGER");
 
@@ -506,7 +506,7 @@ namespace Fenreria.Setup
             {
                 // Save to current working file
                 _currentWorkingFile = fileName;
-                _status = FileManagerStatus.Saving;
+                _status = FileManagerStatus.SAVING;
                 _callbackImp.CallAll(cb => cb.DataManagerWorking(this));
 
                 _persister.Set(_currentWorkingFile);
@@ -519,7 +519,7 @@ namespace Fenreria.Setup
                 {
                     if (_currentWorkingFile != string.Empty && new FileInfo(_currentWorkingFile).Exists)
                     {
-                        _status = FileManagerStatus.DFARecentFile;
+                        _status = FileManagerStatus.APPEND_OVERWRITE;
                         _failedFileName = _currentWorkingFile;
                         _callbackImp.CallAll(cb => cb.DataManagerSaveError(this));
                         _callbackImp.CallAll(cb => cb.DataManagerWorking(this));
@@ -531,7 +531,7 @@ namespace Fenreria.Setup
                 {
                     IPersistentStateDictionary mvmApplicationState = ((IPersistent)_mainApp).GetState();
                     TranslateStatus(_persister.WriteSetup(mvmApplicationState));
-                    if (_status != FileManagerStatus.Ok)
+                    if (_status != FileManagerStatus.SUCCESS)
                     {
                         base.Save(_currentWorkingFile);
                         _failedFileName = _currentWorkingFile;
@@ -629,12 +629,12 @@ namespace Fenreria.Setup
             {
                 _currentWorkingFile = value;
                 _persister.Set(_currentWorkingFile);
-                _status = FileManagerStatus.Ok;
+                _status = FileManagerStatus.SUCCESS;
                 // Setting the file name always points the persister at it, even when the file does
                 // not exist. In that case the status is left at DFANotFound.
                 if (_currentWorkingFile == string.Empty || !new FileInfo(_currentWorkingFile).Exists)
                 {
-                    _status = FileManagerStatus.DFANotFound; // The File does NOT exist - who knows how we got here.
+                    _status = FileManagerStatus.DOESNT_EXIST; // The File does NOT exist - who knows how we got here.
                 }
             }
         }
@@ -645,10 +645,10 @@ namespace Fenreria.Setup
         {
             _numFrames = 0;
             // In error states the frame count reads as 0, so RetrieveFrame rejects every key.
-            if(_status == FileManagerStatus.Ok ||
-                _status == FileManagerStatus.Loading ||
-                _status == FileManagerStatus.Saving ||
-                _status == FileManagerStatus.PersistedAppTypeWrong)
+            if(_status == FileManagerStatus.SUCCESS ||
+                _status == FileManagerStatus.LOADING ||
+                _status == FileManagerStatus.SAVING ||
+                _status == FileManagerStatus.INCOMPATIBLE_APPTYPE)
             {
                 _numFrames = _persister.NumFramesPersisted;
             }
@@ -726,7 +726,7 @@ namespace Fenreria.Setup
             IPersistentStateDictionary settings = new PersistentStateDictionary();
             PersisterStatus ps = _persister.ReadFrame(frameNum, settings);
             frame.SetState(settings);
-            return FileManagerStatus.Ok;
+            return FileManagerStatus.SUCCESS;
         }
 
         private int CurrentFrameBufferSize

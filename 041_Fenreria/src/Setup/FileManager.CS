@@ -83,7 +83,7 @@ namespace Fenreria.Setup
             _recentFiles.Remove(fileName);          // remove it if it exists anywhere in this list
             _failedFileName = String.Empty;
 
-            if (!(_status == FileManagerStatus.Loaded || _status == FileManagerStatus.SaveError) || fileName == String.Empty)
+            if (!(_status == FileManagerStatus.SUCCESS || _status == FileManagerStatus.PERSISTENCE_ERROR) || fileName == String.Empty)
                 return;
 
             if (_recentFiles.Count() >= RECENT_FILELIST_SIZE)
@@ -98,17 +98,17 @@ namespace Fenreria.Setup
                 case PersisterStatus.GOOD:            // The beamgage settings file is encompassed in this result
                     if (_status != FileManagerStatus.StatesAreDifferent)
                     {
-                        _status = FileManagerStatus.Loaded;
+                        _status = FileManagerStatus.SUCCESS;
                     }
                     break;
                 case PersisterStatus.LEGACY_ERROR:
-                    _status = FileManagerStatus.LoadedLegacy;
+                    _status = FileManagerStatus.LEGACY_ERROR;
                     break;
                 case PersisterStatus.FAILURE:
-                    _status = FileManagerStatus.SaveError;
+                    _status = FileManagerStatus.PERSISTENCE_ERROR;
                     break;
                 case PersisterStatus.CORRUPT_FILE:
-                    _status = FileManagerStatus.LoadError;
+                    _status = FileManagerStatus.FILETYPE_ERROR;
                     break;
                 default:
                     _status = FileManagerStatus.UnspecifiedFailure;

@@ -99,7 +99,7 @@ namespace Fenreria.Setup
 
             // The status must be Loaded before the list is read, because InsertFile only adds
             // entries while the status is Loaded or SaveError.
-            _status = FileManagerStatus.Loaded;
+            _status = FileManagerStatus.SUCCESS;
             _settingsHelper.ReadStringList("recent_setup", _recentFiles);
             // Blank entries are dropped and the rest normalised to full paths, so Remove in
             // InsertFile matches duplicates reliably.
@@ -278,7 +278,7 @@ namespace Fenreria.Setup
             _dsChangeFailed = true;
             // Starts as LoadFailure and takes the sender's own reason when it gives one. Callbacks
             // are told only when the final status is not Loaded.
-            _status = FileManagerStatus.LoadFailure;
+            _status = FileManagerStatus.DS_ERROR;
 
             // see if there is an error because the DS could not be connected
             if (sender is ISourceSelectConnectFailed ssf)
@@ -286,7 +286,7 @@ namespace Fenreria.Setup
                 _status = ssf.ReasonForFailure;
             }
 
-            if (_status != FileManagerStatus.Loaded)
+            if (_status != FileManagerStatus.SUCCESS)
             {
                 _callbackImp.CallAll(cb => cb.SetupManagerLoadError(this));
             }
@@ -299,7 +299,7 @@ namespace Fenreria.Setup
 
         protected void Save(String fileName, Boolean doingData)
         {
-            _status = FileManagerStatus.Loaded;
+            _status = FileManagerStatus.SUCCESS;
 
             if (String.IsNullOrEmpty(fileName))
             {
@@ -313,7 +313,7 @@ namespace Fenreria.Setup
             _loadingDefault = false;
 
             _currentWorkingFile = fileName;
-            _status = FileManagerStatus.Saving;
+            _status = FileManagerStatus.SAVING;
             _callbackImp.CallAll(cb => cb.SetupManagerWorking(this));           // let App clean up / shut down gracefully
             _loadingDefault = saveDefault;
 

@@ -5,11 +5,7 @@ namespace Fenreria.Interfaces.Exporting
     /// </summary>
     public enum ExportingInterfaces
     {
-        EXPORTING,
-
-        // The names that the logger's persisters (052) use.
-        Exporting = EXPORTING,
-        ExportingTrunk = EXPORTING,
+        EXPORTING
     }
 
     /// <summary>

@@ -12,23 +12,13 @@ namespace Fenreria.Interfaces.Logger
         PARTITION_LOGGER,
         APP_LOGGER,
         APP_LOGGER_FACTORY,
-
-        // The names that the logger (052) and its manager (035) use; Logger is the program's application logger.
-        ILOGGER = LOGGER,
-        ILOGGERPERSISTERFACTORY = LOGGING_PERSISTER_FACTORY,
-        ILOGGERSUBSCRIPTION = LOGGER_SUBSCRIPTION,
-        IPARTITIONLOGGER = PARTITION_LOGGER,
-        Logger = APP_LOGGER,
-        LM = LOG_TRUNK,
-        // The name under which the data server and its trunks (014, 033) hand on the logger factory.
-        IAppLoggerFactory = APP_LOGGER_FACTORY
+        // The name under which the data server (014) hands its sources' trunks (033, 102) the logger
+        // factory: its own key, beside APP_LOGGER_FACTORY, as the trunks take it by name.
+        IAppLoggerFactory
     };
     public enum LoggerUIInterfaces
     {
-        CONTROLS_RIBBON_LOGGING,//Ribboned UI version of logging controls.
-
-        // The name that the logger manager (035) loads its user interface under.
-        LMUI = CONTROLS_RIBBON_LOGGING,
+        CONTROLS_RIBBON_LOGGING//Ribboned UI version of logging controls.
     };
     public enum LoggerPrivileges
     {
@@ -61,20 +51,7 @@ namespace Fenreria.Interfaces.Logger
     /// <summary>
     /// NONE is zero, so a default LogType means no log type is selected.
     /// </summary>
-    public enum LogType { NONE = 0, BINARY, NONBINARY, RESULTS, CURSOR, SUMMING, IMAGE2D, IMAGE3D,
-
-        // The names that the second program's log configuration (018) uses.
-        BINARY_IMAGE = BINARY,
-        ASCII_IMAGE = NONBINARY,
-        RESULTS_ONLY = RESULTS,
-        CURSOR_ONLY = CURSOR,
-        SUMMING_ONLY = SUMMING,
-        IMAGE_2D = IMAGE2D,
-        IMAGE_3D = IMAGE3D,
-
-        // The names that the logger (052) uses: the binary log is the HDF5 data file, the non-binary one the ASCII image.
-        Binary = BINARY, HDF5 = BINARY, NonBinary = NONBINARY, Image = NONBINARY, Results = RESULTS,
-        Cursor = CURSOR, Summing = SUMMING, Image2D = IMAGE2D, Image3D = IMAGE3D }
+    public enum LogType { NONE = 0, BINARY, NONBINARY, RESULTS, CURSOR, SUMMING, IMAGE2D, IMAGE3D }
 
     public enum LogFileAccessMode
     {
@@ -104,12 +81,7 @@ namespace Fenreria.Interfaces.Logger
         /// <summary>
         /// CONTINUOUS is zero, so an unset mode logs continuously.
         /// </summary>
-        CONTINUOUS, NUM_FRAMES, TIMED,
-
-        // The names that the logging subscription (052) uses.
-        LOG_CONTINUOUS = CONTINUOUS,
-        LOG_NUM_FRAMES = NUM_FRAMES,
-        LOG_TIMED = TIMED,
+        CONTINUOUS, NUM_FRAMES, TIMED
     }
 
     public enum LogPassFailModes

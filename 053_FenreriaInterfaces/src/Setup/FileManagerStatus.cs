@@ -25,34 +25,11 @@ namespace Fenreria.Interfaces.Setup
         APPEND_OVERWRITE,
         LEGACY_ERROR,
 
-        // The names that the setup and data managers (041, 003) use. A good read or write leaves
-        // Loaded, which the recent file list and the data manager's checks test as Ok and Success.
-        Loaded = SUCCESS,
-        Ok = SUCCESS,
-        Success = SUCCESS,
-        Loading = LOADING,
-        Reading = LOADING,
-        Saving = SAVING,
-        SaveError = PERSISTENCE_ERROR,
-        LoadError = FILETYPE_ERROR,
-        ReadError = FILETYPE_ERROR,
-        LoadedLegacy = LEGACY_ERROR,
-        LoadFailure = DS_ERROR,
-        EntryPointNotFound = INCOMPATIBLE_APPTYPE,
-        PersistedAppTypeWrong = INCOMPATIBLE_APPTYPE,
-        WrongVersion = FUTURE_VERSION,
-        DFANotFound = DOESNT_EXIST,
-        DFAInvalidName = READ_ONLY,
-        DFARecentFile = APPEND_OVERWRITE,
-        FrameBufferWriteProtected = WRITE_PROTECTED,
+        // What the setup and data managers (041) report and none above does: a failure of no
+        // other kind, states that differ, a data file without frames, a frame number out of range.
         UnspecifiedFailure = LEGACY_ERROR + 1,
         StatesAreDifferent,
         DFANoFrames,
         ParamInvalid,
-
-        // The names that 033's source selection gives a failed connection and a USB3 camera on a
-        // USB2 port.
-        FILE_OPEN_FAILED = DS_ERROR,
-        USB3_IN_USB2 = USB_SPEED,
     }
 }

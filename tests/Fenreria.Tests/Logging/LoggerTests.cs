@@ -42,7 +42,7 @@ namespace Fenreria.Tests.Logging
             Directory.CreateDirectory(_folder);
             _appLog = SerilogFactory.BuildLogger(_logName, Path.Combine(_folder, "{LogName}-Log.txt"));
             _program = new TestProgram(_appLog);
-            _trunk = (ICoreLogicTrunk)new LoggerManager(_program, _program.Translator).GetInterfaceX(LoggerInterfaces.LM.ToString());
+            _trunk = (ICoreLogicTrunk)new LoggerManager(_program, _program.Translator).GetInterfaceX(LoggerInterfaces.LOG_TRUNK.ToString());
         }
 
         public void Dispose()
@@ -60,7 +60,7 @@ namespace Fenreria.Tests.Logging
         /// </summary>
         private ILogger ProgramLogger()
         {
-            var logger = (ILogger)_trunk.GetInterfaceX(LoggerInterfaces.ILOGGER.ToString());
+            var logger = (ILogger)_trunk.GetInterfaceX(LoggerInterfaces.LOGGER.ToString());
             var router = new LoggerRouter();
             router.LoggingErred += sender => { _errors++; ((ILogger)sender).AllowReceive(); };
             ((ISupportServerChange)logger).AddCallback(router);
@@ -182,7 +182,7 @@ namespace Fenreria.Tests.Logging
         public void PartitionLogger_LogsOnlyPartitionsTheResultEngineHas_AndDropsThoseItRemoves()
         {
             _program.Partitions.SetPartitions("P1", "P2");
-            var partitions = (IPartitionLogger)_trunk.GetInterfaceX(LoggerInterfaces.IPARTITIONLOGGER.ToString());
+            var partitions = (IPartitionLogger)_trunk.GetInterfaceX(LoggerInterfaces.PARTITION_LOGGER.ToString());
             var changes = 0;
             var router = new PartitionLoggingChangeRouter();
             router.PartitionLoggingChange += _ => changes++;

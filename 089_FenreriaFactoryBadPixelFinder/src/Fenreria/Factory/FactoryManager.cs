@@ -34,10 +34,10 @@ namespace Fenreria.Factory
         public override void LoadGUIElements()
         {
             string dllPath = SourcePath + @"/Fenreria.Factory.UI.dll";
-            var abstractGUI = LoadAbstractGUI(dllPath, FactoryUIInterfaces.FACTORY_V1.ToString(), _beamGage);
+            var abstractGUI = LoadAbstractGUI(dllPath, FactoryUIInterfaces.CONTROLS_RIBBON_FACTORY.ToString(), _beamGage);
             // Dictionary.Add throws if this runs twice, so LoadGUIElements is expected to be
             // called once per manager.
-            _supportInterfaceDict.Add(FactoryUIInterfaces.FACTORY_V1.ToString(), abstractGUI);
+            _supportInterfaceDict.Add(FactoryUIInterfaces.CONTROLS_RIBBON_FACTORY.ToString(), abstractGUI);
         }
     }
 }
