@@ -1,10 +1,13 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using BG.Interfaces;
 using EvsaLix.Application;
+using EvsaLix.Results;
 using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.BeamDisplay;
+using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.Privilege;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Privileges;
@@ -42,6 +45,26 @@ namespace Fenreria.Tests.Contracts
             Assert.True(Supports(typeof(NotInStandardCalculation), ApplicationTypes.BEAM_MIC));
             Assert.False(Supports(typeof(NoEditionCalculation), ApplicationTypes.BG_PROFESSIONAL));
             Assert.True(Supports(typeof(ContractRuleTests), ApplicationTypes.BG_STANDARD));
+        }
+
+        [Fact]
+        public void KeyEnums_GiveEachValueOneName()
+        {
+            // Trunk keys and state, setting and privilege names are the members' ToString, matched with
+            // keys that other parts write. Where two names share a value, ToString gives either of them
+            // and a lookup under the other misses (033's capture rate found no start/stop).
+            var shared = new[] { typeof(DataSourceInterfaces), typeof(ResultType), typeof(BGProgrammableCalculationNames) }
+                .SelectMany(t => LoadableTypes(t.Assembly))
+                .Where(t => t.IsEnum && (Regex.IsMatch(t.Name, "(Interfaces|State|Names|Settings|Privileges)$") || t == typeof(MasterFrameName)))
+                .Where(t => Enum.GetNames(t).Length != Enum.GetValues(t).Cast<object>().Distinct().Count())
+                .Select(t => t.FullName);
+            Assert.Empty(shared);
+        }
+
+        private static Type[] LoadableTypes(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
         }
 
         [Fact]
