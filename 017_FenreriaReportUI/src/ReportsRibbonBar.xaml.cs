@@ -272,7 +272,7 @@ namespace Fenreria.Report.UI
       // Get the ReportCoreLogicTrunk.
       _applicationInfo =
         reportCoreLogicTrunk.GetInterface<EvsaLix.Application.IApplicationInfo>(
-          ApplicationInterfaces.ApplicationInfo.ToString());
+          ApplicationInterfaces.APPLICATION_INFO.ToString());
 
       // Get the report settings.
       _reportSettings = reportCoreLogicTrunk.GetInterfaceX(ReportInterfaces.ReportSettings.ToString()) as IReportSettings;
@@ -325,7 +325,7 @@ namespace Fenreria.Report.UI
         throw new InvalidOperationException("ReportsRibbonBar was unable to get BeamGage out of the ReportsCoreLogicTrunk");
 
       // Get the result engine trunk.
-      _resultEngineTrunk = coreLogic.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportInterfaceX;
+      _resultEngineTrunk = coreLogic.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
 
       // Make sure we got the result engine trunk.
       if (_resultEngineTrunk == null)
@@ -347,7 +347,7 @@ namespace Fenreria.Report.UI
       if (_partitionsExist)
       {
         // Get the partition manager interface.
-        _partitionManager = _resultEngineTrunk.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
+        _partitionManager = _resultEngineTrunk.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
         if (_partitionManager == null)
           throw new InvalidOperationException("ReportsRibbonBar was unable to get the PartitionManager from the ResultEngine");
         
@@ -362,7 +362,7 @@ namespace Fenreria.Report.UI
         _partitionManager.EventRefresh(partitionsRouter);
 
         // Get the translator trunk and length conversion.
-        _transTrunk = coreLogic.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as IResultTranslator;
+        _transTrunk = coreLogic.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as IResultTranslator;
         if (_transTrunk == null)
           throw new InvalidOperationException("ReportsRibbonBar was unable to find the translator trunk");
         _lengthTranslator = _transTrunk.GetInterfaceX(ResultTranslatorInterfaces.LengthUnitTranslator.ToString()) as ITranslateResults;
@@ -390,7 +390,7 @@ namespace Fenreria.Report.UI
         throw new InvalidOperationException("ReportsRibbonBar was unable to get the FrameComputerManager from the DataSourceTrunk");
 
       // Get the frame buffer manager.
-      _frameBuffer = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString()) as IFrameBuffer;
+      _frameBuffer = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as IFrameBuffer;
       if (_frameBuffer == null)
         throw new InvalidOperationException("ReportsRibbonBar was unable to get the FrameBuffer from the DataSourceTrunk");
 
@@ -2611,7 +2611,7 @@ namespace Fenreria.Report.UI
 
       // Saving and printing are disabled while the source runs. Frame serve events are also
       // ignored during that time.
-      _dsRunning = source.Status == DataSourceStatus.Started;
+      _dsRunning = source.Status == DataSourceStatus.Running;
 
       // Invoke a task.
       UserInterfaceTask.OnMain.Invoke(async () =>

@@ -62,7 +62,7 @@ namespace Fenreria.Source.QuabevelCamera
 
 				// Fields 0 to 3 are kept, and the bin type is fast at 1x1 and sum for any larger
 				// factor.
-				_rds.SetFrameFormatByName(String.Format("{0},{1},{2},{3},{4},{5}", currentFormat[0], currentFormat[1], currentFormat[2], currentFormat[3], value_str, value_str == "1" ? BinType.BIN_TYPE_FAST : BinType.BIN_TYPE_SUM));
+				_rds.SetFrameFormatByName(String.Format("{0},{1},{2},{3},{4},{5}", currentFormat[0], currentFormat[1], currentFormat[2], currentFormat[3], value_str, value_str == "1" ? BinType.Sample : BinType.Binning));
 			}
 		}
 

@@ -71,9 +71,9 @@ namespace Fenreria.Source.QuabevelCamera
 				// 12-bit-format depth is different cannot give an encoding.
 				switch (BitsPerPixel)
 				{
-					case (8): return DataEncoding.ENCODING_UINT;
-					case (12): return DataEncoding.ENCODING_UINT_LG12;
-					case (14): return DataEncoding.ENCODING_UINT_LG14;
+					case (8): return DataEncoding.L8;
+					case (12): return DataEncoding.L16_12;
+					case (14): return DataEncoding.L16_14;
 					default: throw new InvalidOperationException("Camera is reporting a bpp value that we have yet to know about");
 				}
 			}
@@ -85,7 +85,7 @@ namespace Fenreria.Source.QuabevelCamera
 			{
 				// Index 0 is always 8 and index 1 is the true depth found in FindBpps, so any
 				// encoding other than plain uint reports the higher depth.
-				if (_rds.CurrentFrameFormat.BitEncoding != DataEncoding.ENCODING_UINT)
+				if (_rds.CurrentFrameFormat.BitEncoding != DataEncoding.L8)
 					return _supportedBpp[1];
 
 				return _supportedBpp[0];

@@ -23,7 +23,7 @@ namespace Fenreria.Source.QuabevelCamera
     public class QuabevelEGB : SingletonRefObject, IEGB
     {
         private readonly IQuabevelAPI _lucamAPI;
-        private LucamModel _model = LucamModel.Unknown;
+        private LucamModel _model = LucamModel.UNKNOWN;
         /// <summary>
         /// Ranges are split into SCALING_FACTOR - 1 steps to get an increment, e.g. a range of 0 to
         /// 1023 ms gives an increment of 1.0.

@@ -20,7 +20,7 @@ namespace Fenreria.Source.QuabevelCamera
         private readonly ICoreLogicTrunk _trunk;
 
         public QuabevelFrameSetter(ICoreLogicTrunk trunk)
-            : base(0, 0, DataEncoding.LUCAM_PF_8, 1, 1, BinType.BIN_TYPE_FAST)
+            : base(0, 0, DataEncoding.L8, 1, 1, BinType.Sample)
         {
             _trunk = trunk ?? throw new ArgumentNullException(nameof(trunk));
 
@@ -56,7 +56,7 @@ namespace Fenreria.Source.QuabevelCamera
             yOffset = (uint)(_offsetY * _binningY),
             width = (uint)(_width * _binningX),
             height = (uint)(_height * _binningY),
-            pixelFormat = _bitEncoding == DataEncoding.LUCAM_PF_8 ? LucamPixelFormat.LUCAM_PF_8 : LucamPixelFormat.LUCAM_PF_16,
+            pixelFormat = _bitEncoding == DataEncoding.L8 ? LucamPixelFormat.LUCAM_PF_8 : LucamPixelFormat.LUCAM_PF_16,
             binningX = (ushort)_binningX,
             binningY = (ushort)_binningY,
             flagsX = SumFlag,
@@ -66,7 +66,7 @@ namespace Fenreria.Source.QuabevelCamera
         /// <summary>
         /// The format's flag that the camera sums the binned pixels rather than skips them.
         /// </summary>
-        private ushort SumFlag => (ushort)(_binType == BinType.BIN_TYPE_SUM && _binningX > 1 ? 1 : 0);
+        private ushort SumFlag => (ushort)(_binType == BinType.Binning && _binningX > 1 ? 1 : 0);
 
         public IRawFrameFormat CurrentFrameFormat => this;
 
@@ -142,12 +142,12 @@ namespace Fenreria.Source.QuabevelCamera
 
             _binningX = Math.Max((int)format.binningX, 1);
             _binningY = Math.Max((int)format.binningY, 1);
-            _binType = (format.flagsX & 1) != 0 ? BinType.BIN_TYPE_SUM : BinType.BIN_TYPE_FAST;
+            _binType = (format.flagsX & 1) != 0 ? BinType.Binning : BinType.Sample;
             _width = (int)format.width / _binningX;
             _height = (int)format.height / _binningY;
             _offsetX = (int)format.xOffset / _binningX;
             _offsetY = (int)format.yOffset / _binningY;
-            _bitEncoding = format.pixelFormat == LucamPixelFormat.LUCAM_PF_8 ? DataEncoding.LUCAM_PF_8 : DataEncoding.LUCAM_PF_16;
+            _bitEncoding = format.pixelFormat == LucamPixelFormat.LUCAM_PF_8 ? DataEncoding.L8 : DataEncoding.L16_12;
             MaxRoiWidth = (int)api.LucamGetProperty(LucamCameraProperties.LUCAM_PROP_MAX_WIDTH);
             MaxRoiHeight = (int)api.LucamGetProperty(LucamCameraProperties.LUCAM_PROP_MAX_HEIGHT);
         }

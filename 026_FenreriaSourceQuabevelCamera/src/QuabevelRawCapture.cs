@@ -174,7 +174,7 @@ namespace Fenreria.Source.QuabevelCamera
 				if (_multiTap.MultiTapSupported)
 				{
 					frameMetadata.SetMetadata(FrameMetadataKeys.Multitap,
-						_multiTap.MultiTap ? MultiTapStatus.MultiTapOn : MultiTapStatus.MultiTapOff);
+						_multiTap.MultiTap ? MultiTapStatus.Multitap : MultiTapStatus.Single);
 				}
 
 				frameMetadata.SetMetadata(FrameMetadataKeys.CameraTemperature, _temperature.CameraTemperature);

@@ -77,7 +77,7 @@ namespace Fenreria.Source.QuabevelCamera
                 LucamModel lucamModel = _lucamAPI.GetLucamModel();
                 // An unknown model skips the device without closing it and without caching it, so
                 // it is retried next time.
-                if (lucamModel == LucamModel.Unknown)
+                if (lucamModel == LucamModel.UNKNOWN)
                     continue;
 
                 _logger?.Debug($"Found lucam device with model {lucamModel} and serial {serialNumber}");

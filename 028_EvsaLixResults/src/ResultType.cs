@@ -115,8 +115,5 @@ namespace EvsaLix.Results
         /// read no value of it).
         /// </summary>
         PartitionInfo,
-
-        // The name that the second program's result listeners (018) use for results with an object value.
-        OValues = ObjectResultType,
     }
 }

@@ -181,11 +181,11 @@ namespace Fenreria.Source.Vimba
                 switch (_vimbaAPI.GetVimbaEnum(VimbaFeature.PixelFormat))
                 {
                     case "Mono10":
-                        return DataEncoding.TenBits;
+                        return DataEncoding.L16_10;
                     case "Mono12":
-                        return DataEncoding.TwelveBits;
+                        return DataEncoding.L16_12;
                     default:
-                        return DataEncoding.Mono8;
+                        return DataEncoding.L8;
                 }
             }
         }

@@ -153,10 +153,10 @@ namespace Fenreria.Source.Vimba
             switch (pixelFormat)
             {
                 case "Mono10":
-                    encoding = DataEncoding.TenBits;
+                    encoding = DataEncoding.L16_10;
                     break;
                 case "Mono12" :
-                    encoding = DataEncoding.TwelveBits;
+                    encoding = DataEncoding.L16_12;
                     break;
                 default:
                     encoding = default(DataEncoding);

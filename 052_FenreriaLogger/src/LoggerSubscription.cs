@@ -25,7 +25,7 @@ namespace Fenreria.Logger
     {
         #region Membership Data
 
-        private LogSubscriptionModes _currMode = LogSubscriptionModes.LOG_CONTINUOUS;
+        private LogSubscriptionModes _currMode = LogSubscriptionModes.CONTINUOUS;
         private LogPassFailModes _currPassFailMode = LogPassFailModes.LOG_PASSFAIL_BOTH;
 
         private readonly ServerChangeCollection<ILoggerSubscriptionChange> _callbackImp =
@@ -79,13 +79,13 @@ namespace Fenreria.Logger
         public LoggerSubscription(ICoreLogicTrunk trunk)
         {
             var application =
-                ((ISupportGetInterfaceX)trunk).GetInterfaceX(ApplicationInterfaces.IAPPLICATION.ToString()) as
+                ((ISupportGetInterfaceX)trunk).GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as
                 ISupportGetInterfaceX;
 
-            _dsTrunk = application.GetInterfaceX(DataSourceInterfaces.IDATASOURCE.ToString()) as
+            _dsTrunk = application.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as
                 ISupportGetInterfaceX;
 
-            _resultEngine = application.GetInterfaceX(ResultEngineInterfaces.IRESULTENGINE.ToString()) as ISupportGetInterfaceX;
+            _resultEngine = application.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
 
             if (_resultEngine == null)
                 throw new InvalidOperationException("Logger subscription is unable to get the result engine");
@@ -119,13 +119,13 @@ namespace Fenreria.Logger
         /// </summary>
         private void _loggerRouter_LoggingErred(object sender)
         {
-            if (_running && _currMode == LogSubscriptionModes.LOG_TIMED && _timer.Enabled)
+            if (_running && _currMode == LogSubscriptionModes.TIMED && _timer.Enabled)
             {
                 _timer.Stop();
                 Reset();
             }
 
-            if (_running && _currMode == LogSubscriptionModes.LOG_NUM_FRAMES)
+            if (_running && _currMode == LogSubscriptionModes.NUM_FRAMES)
                 Reset();
         }
 
@@ -137,7 +137,7 @@ namespace Fenreria.Logger
 
             // Timing starts only while the source runs and the timer is idle. A timer that is
             // already running is never restarted.
-            if (!_running || _currMode != LogSubscriptionModes.LOG_TIMED || _timer.Enabled)
+            if (!_running || _currMode != LogSubscriptionModes.TIMED || _timer.Enabled)
                 return;
 
             if (logger.BinaryLoggingOn
@@ -174,16 +174,16 @@ namespace Fenreria.Logger
                 throw new InvalidOperationException("Expecting a ISourceStartStop here");
 
             // Any status other than DS_START counts as not running.
-            _running = start.Status == DataSourceStatus.DS_START;
+            _running = start.Status == DataSourceStatus.Running;
 
             if (!_running)
             {
                 _timer.Stop();
                 // A stop restores the full count or time. A pause keeps the seconds left, so a 10
                 // s run paused with 4 s left resumes as a 4 s run.
-                if (start.Status == DataSourceStatus.DS_STOP)
+                if (start.Status == DataSourceStatus.Paused)
                     Reset();
-                if (start.Status == DataSourceStatus.DS_PAUSE)
+                if (start.Status == DataSourceStatus.Paused)
                     _timeToLog = _remaining;
 
                 _stopping = false;
@@ -206,12 +206,12 @@ namespace Fenreria.Logger
         {
             switch (_currMode)
             {
-                case LogSubscriptionModes.LOG_NUM_FRAMES:
+                case LogSubscriptionModes.NUM_FRAMES:
                     uint numFrames = _numFrames;
                     _numFrames = 0;
                     NumFrames = numFrames;
                     break;
-                case LogSubscriptionModes.LOG_TIMED:
+                case LogSubscriptionModes.TIMED:
                     uint time = _timeToLog;
                     _timeToLog = 0;
                     Time = time;
@@ -249,9 +249,9 @@ namespace Fenreria.Logger
             get
             {
                 var result = new Dictionary<LogSubscriptionModes, string>();
-                result[LogSubscriptionModes.LOG_CONTINUOUS] = Resources.logSubscriptionModesContinuous;
-                result[LogSubscriptionModes.LOG_NUM_FRAMES] = Resources.logSubscriptionModesNumFrames;
-                result[LogSubscriptionModes.LOG_TIMED] = Resources.logSubscriptionModesTimed;
+                result[LogSubscriptionModes.CONTINUOUS] = Resources.logSubscriptionModesContinuous;
+                result[LogSubscriptionModes.NUM_FRAMES] = Resources.logSubscriptionModesNumFrames;
+                result[LogSubscriptionModes.TIMED] = Resources.logSubscriptionModesTimed;
 
                 return result;
             }
@@ -273,12 +273,12 @@ namespace Fenreria.Logger
                 _currMode = value;
                 switch (_currMode)
                 {
-                    case LogSubscriptionModes.LOG_NUM_FRAMES:
+                    case LogSubscriptionModes.NUM_FRAMES:
                         // Switching mode reloads the remainder from that mode's own setting.
                         // Continuous mode leaves it untouched.
                         _remaining = _numFrames;
                         break;
-                    case LogSubscriptionModes.LOG_TIMED:
+                    case LogSubscriptionModes.TIMED:
                         _remaining = _timeToLog;
                         break;
                 }
@@ -318,7 +318,7 @@ namespace Fenreria.Logger
                     // The pass/fail source is fetched only when filtering is needed. LogIfEnabled
                     // relies on it being non-null whenever the mode is not BOTH.
                     _masterPassFail =
-                        _resultEngine.GetInterfaceX(ResultEngineInterfaces.IMASTERPASSFAIL.ToString()) as
+                        _resultEngine.GetInterfaceX(ResultEngineInterfaces.MASTER_PASSFAIL.ToString()) as
                         IMasterPassFail;
                     if (_masterPassFail == null)
                     {
@@ -417,12 +417,12 @@ namespace Fenreria.Logger
             var done = false;
             switch (_currMode)
             {
-                case LogSubscriptionModes.LOG_CONTINUOUS:
+                case LogSubscriptionModes.CONTINUOUS:
                     doLog = true;
                     break;
                 // Example: with NumFrames 3 the remainder goes 3→2→1→0, and the third logged frame
                 // ends the run.
-                case LogSubscriptionModes.LOG_NUM_FRAMES:
+                case LogSubscriptionModes.NUM_FRAMES:
                     if (_remaining > 0)
                         doLog = true;
 
@@ -431,7 +431,7 @@ namespace Fenreria.Logger
 
                     _callbackImp.CallAll(cb => cb.LogSubscriptionUpdated(this));
                     break;
-                case LogSubscriptionModes.LOG_TIMED:
+                case LogSubscriptionModes.TIMED:
                     // Timed mode only gates frames here. Elapsed time is tracked by the timer, not
                     // per frame.
                     doLog = _remaining != 0;

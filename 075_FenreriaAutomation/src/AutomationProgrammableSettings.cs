@@ -171,7 +171,7 @@ namespace Fenreria.Automation
 			{
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="ThresholdPEValue"]'/>
 				case AProgrammableSettingsNames.ThresholdPEValue:
-					settingsName = BGProgrammableCalculationNames.TopHatSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString();
 					valueName = ThresholdPowerEnergySettings.ENERGY_CLIP.ToString();
 					_usePercentage = false;
 					_topHatThresholdSetting = true;
@@ -180,7 +180,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="ThresholdPEPercent"]'/>
 				case AProgrammableSettingsNames.ThresholdPEPercent:
-					settingsName = BGProgrammableCalculationNames.TopHatSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString();
 					valueName = ThresholdPowerEnergySettings.PERCENT_CLIP.ToString();
 					_usePercentage = true;
 					_topHatThresholdSetting = true;
@@ -189,7 +189,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="DetectorDistance"]'/>
 				case AProgrammableSettingsNames.DetectorDistance:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.DETECTOR_DISTANCE.ToString();
 					_divergenceSetting = true;
 					_divergenceMethod = DivergenceMethod.FarFieldWideAngle;
@@ -198,7 +198,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FirstPointD"]'/>
 				case AProgrammableSettingsNames.FirstPointD:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.FIRST_POINT_D.ToString();
 					_divergenceMethod = DivergenceMethod.FarField2Point;
 					_divergenceSetting = true;
@@ -207,7 +207,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FirstPointX"]'/>
 				case AProgrammableSettingsNames.FirstPointX:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.FIRST_POINT_X.ToString();
 					_divergenceMethod = DivergenceMethod.FarField2Point;
 					_divergenceSetting = true;
@@ -216,7 +216,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FirstPointY"]'/>
 				case AProgrammableSettingsNames.FirstPointY:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.FIRST_POINT_Y.ToString();
 					_divergenceMethod = DivergenceMethod.FarField2Point;
 					_divergenceSetting = true;
@@ -225,7 +225,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="FocalLength"]'/>
 				case AProgrammableSettingsNames.FocalLength:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.FOCAL_LENGTH.ToString();
 					_divergenceSetting = true;
 					_divergenceMethod = DivergenceMethod.FocalLength;
@@ -234,7 +234,7 @@ namespace Fenreria.Automation
 
 				/// <include file='ReferenceDocs/AutomationProgrammableSettings.xml' path='/Documentation/Main[@name="SeparationDistance"]'/>
 				case AProgrammableSettingsNames.SeparationDistance:
-					settingsName = BGProgrammableCalculationNames.DivergenceSettings.ToString();
+					settingsName = BGProgrammableCalculationNames.DIVERGENCE.ToString();
 					valueName = DivergenceSettings.SEPARATION_DISTANCE.ToString();
 					_divergenceSetting = true;
 					_divergenceMethod = DivergenceMethod.FarField2Point;

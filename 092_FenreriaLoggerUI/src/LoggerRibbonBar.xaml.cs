@@ -46,7 +46,7 @@ namespace Fenreria.Logger.UI
 			InitializeComponent();
 
 			/* Logger interface */
-			_logger = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.Logger.ToString()) as Fenreria.Interfaces.Logger.ILogger;
+			_logger = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString()) as Fenreria.Interfaces.Logger.ILogger;
 			if (_logger == null)
 			{
 				throw new InvalidOperationException("Logging Data panel not able to get the logger");
@@ -111,7 +111,7 @@ namespace Fenreria.Logger.UI
 			}
 
 			/* get the app interface */
-			IApplicationInfo appInfo = (trunk as ISupportGetInterfaceX).GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString());
+			IApplicationInfo appInfo = (trunk as ISupportGetInterfaceX).GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
 			// In the scripting application only Results stays visible, and _partitionManager is
 			// not set.
 			if (appInfo.ApplicationType == ApplicationTypes.Scripting)
@@ -125,16 +125,16 @@ namespace Fenreria.Logger.UI
 			else
 			{
 				/* grab the partition manager */
-				var trans = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.Translator.ToString()) as ISupportGetInterfaceX;
+				var trans = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportGetInterfaceX;
 				if (trans == null)
 					throw new InvalidOperationException("LoggerRibbonBar is unable to get the translator trunk");
 
-				var re = trans.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportGetInterfaceX;
+				var re = trans.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
 
 				if (re == null)
 					throw new InvalidOperationException("LoggerRibbonBar is unable to get the result engine");
 
-				_partitionManager = re.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
+				_partitionManager = re.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
 				if (_partitionManager == null)
 					throw new InvalidOperationException("LoggerRibbonBar is unable to find the Partition Manager");
 

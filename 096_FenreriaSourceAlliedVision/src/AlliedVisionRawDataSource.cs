@@ -118,7 +118,7 @@ namespace Fenreria.Source.AlliedVision
 
             // Correction applies only to unsigned-integer data on the affected firmware.
             _applyTemperatureCorrection =
-                (beamstarPixelFormat == DataEncoding.Mono16 && _firmwareVersionNeedsTempAdj);
+                (beamstarPixelFormat == DataEncoding.L16 && _firmwareVersionNeedsTempAdj);
 
             _currentFormat = new RawFrame(width, height, beamstarPixelFormat, 1, 1);
             // Pixel pitch is 30 µm on the 1201 model and 15 µm otherwise; the same value is also

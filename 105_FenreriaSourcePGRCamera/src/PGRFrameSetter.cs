@@ -61,7 +61,7 @@ namespace Fenreria.Source.PGRCamera
             Guid guid = System.Guid.NewGuid();
             UniqueKey = guid.ToString();
             _pgrCoreLogicTrunk = trunk;
-            _pgrCamAPI = _pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGRAPI.ToString()) as IPGRAPI;
+            _pgrCamAPI = _pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGRAPI;
             _rawVideoFormat = rawVideoformat;
             _rawVideoMode = rawVideomode;
 
@@ -122,7 +122,7 @@ namespace Fenreria.Source.PGRCamera
             // Modes of 8 bits or fewer always use one byte per pixel. Deeper modes take the
             // encoding the caller supplies.
             BitEncoding = PGRDef.V_MODE_INQ[rawVideoformat][_rawVideoMode][4] <= 8 ?
-                DataEncoding.Mono8 : masterEncoding;
+                DataEncoding.L8 : masterEncoding;
         }
 
         IntPtr FlyCaptureContext
@@ -288,16 +288,16 @@ namespace Fenreria.Source.PGRCamera
                 // frame byte size is worked out again from them.
                 switch (_bitEncoding)
                 {
-                    case DataEncoding.Mono8:
+                    case DataEncoding.L8:
                         _bitsPerPixel = 8; _pixelByteSize = 1;
                         break;
-                    case DataEncoding.TenBits:
+                    case DataEncoding.L16_10:
                         _bitsPerPixel = 10; _pixelByteSize = 2;
                         break;
-                    case DataEncoding.TwelveBits:
+                    case DataEncoding.L16_12:
                         _bitsPerPixel = 12; _pixelByteSize = 2;
                         break;
-                    case DataEncoding.FourteenBits:
+                    case DataEncoding.L16_14:
                         _bitsPerPixel = 14; _pixelByteSize = 2;
                         break;
                 }

@@ -619,25 +619,25 @@ namespace Fenreria.Source.PGRCamera
         private void InitializeFrameFormats(uint serialNumber)
         {
             this._frameFormatList = new List<string>();
-            var masterEncoding = DataEncoding.Mono8;
+            var masterEncoding = DataEncoding.L8;
             switch (_cameraList[serialNumber]._cameraModel)
             {
                 case 8:
-                    masterEncoding = DataEncoding.Mono8;
+                    masterEncoding = DataEncoding.L8;
                     break;
                 case 29360141:
-                    masterEncoding = DataEncoding.TenBits;
+                    masterEncoding = DataEncoding.L16_10;
                     break;
                 case 5242893:
                 case 8388621:
-                    masterEncoding = DataEncoding.TwelveBits;
+                    masterEncoding = DataEncoding.L16_12;
                     break;
                 case 5242883:
                 case 8388611:
-                    masterEncoding = DataEncoding.TenBits;
+                    masterEncoding = DataEncoding.L16_10;
                     break;
                 default:
-                    masterEncoding = DataEncoding.Mono8;
+                    masterEncoding = DataEncoding.L8;
                     break;
             }
             this._pgrFrameFormatObjectDictionary.Clear();

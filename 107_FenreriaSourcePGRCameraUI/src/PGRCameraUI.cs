@@ -55,7 +55,7 @@ namespace Fenreria.Source.PGRCamera.UI
 
         public void UpdateStatus(object sender)
         {
-            var enabled = (sender as ISourceStartStop).Status != DataSourceStatus.Started;
+            var enabled = (sender as ISourceStartStop).Status != DataSourceStatus.Running;
 
             Application.Current?.Dispatcher.BeginInvoke(DispatcherPriority.Render,
                 new ThreadStart(() => _panels.ForEach(ui => ui.IsEnabled = enabled)));

@@ -132,7 +132,7 @@ namespace Fenreria.Source.Pyrocam.IV
 			_currentFormat = new RawFrame(
 				(int)this.UseIntegerParameter("Width", p => p.Value),
 				(int)this.UseIntegerParameter("Height", p => p.Value),
-				_testMode.TestMode == TestModes.NORMAL ? DataEncoding.ColorMono14_16 : DataEncoding.ColorMono16,
+				_testMode.TestMode == TestModes.NORMAL ? DataEncoding.S16_14 : DataEncoding.S16,
 				1, 1, BinType.None);
 
 			var cameraInfo = (IPyrocamIVInfo)_dsTrunk.GetInterfaceX(PIVDataSourceInterfaces.CAMERA_INFO.ToString());

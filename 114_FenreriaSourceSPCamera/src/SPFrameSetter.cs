@@ -48,7 +48,7 @@ namespace Fenreria.Source.SPCamera
         /// Constructor for default constructor
         /// </summary>
         public SPFrameSetter(ICoreLogicTrunk trunk)
-            : base(640, 480, Interfaces.DataEncoding.INT08, 1, 1, Interfaces.BinType.BIN_1x1)
+            : base(640, 480, Interfaces.DataEncoding.L8, 1, 1, Interfaces.BinType.None)
         {
             _spTrunk = trunk;
             CommonConstructor();

@@ -172,10 +172,10 @@ namespace Fenreria.Source.SPCamera
             switch (bits)
             {
                 case 8:
-                    encoding = DataEncoding.UnsignedIntegerMsbAligned8Bits;
+                    encoding = DataEncoding.L8;
                     break;
                 case 12:
-                    encoding = DataEncoding.UnsignedIntegerMsbAligned12Bits;
+                    encoding = DataEncoding.L16_12;
                     break;
                 default:
                     throw new ArgumentException("Unable to convert the provided SPCaptureVideoMode");

@@ -72,7 +72,7 @@ namespace Fenreria.Source.Swir.UI
             {
                 // The delay can only be edited while acquisition is stopped; any other status
                 // disables the spin edit.
-                spinTriggerInDelay.IsEnabled = (sss.Status == DataSourceStatus.Stopped);
+                spinTriggerInDelay.IsEnabled = (sss.Status == DataSourceStatus.Paused);
             }));
         }
 

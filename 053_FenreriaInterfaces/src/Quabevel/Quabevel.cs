@@ -81,15 +81,6 @@ public enum LucamModel
     /// </summary>
     UNKNOWN = 9,
 
-    // The names that 039's data source list and extensions give these models.
-    L11059 = LW11050,
-    LU405 = SP402S,
-
-    // The names that the Quabevel API (046) gives a camera that it does not know, and that 026
-    // skips.
-    NONE = UNKNOWN,
-    Unknown = UNKNOWN,
-
     // The models that the Quabevel API (046) tells apart by the camera's id, and those that 026
     // and its user interface (101) tell apart; the data source takes its name from these.
     OEM_P1,
@@ -217,12 +208,6 @@ public enum QuabevelPrivileges
     TRIGGER_RIBBONBAR_PRIVILEGE,
     CAPTURE_PRIVILEGE,
     INFO_PRIVILEGE,
-
-    // The names under which the Quabevel user interface's panels (101) keep whether they are shown.
-    CaptureUI = CAPTURE_PRIVILEGE,
-    QuabevelEGBUI = EGB_PRIVILEGE,
-    QuabevelInfoUI = INFO_PRIVILEGE,
-    Ribbon = TRIGGER_RIBBONBAR_PRIVILEGE,
 }
 
 public enum QuabevelAccessState

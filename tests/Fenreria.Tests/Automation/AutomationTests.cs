@@ -170,7 +170,7 @@ namespace Fenreria.Tests.Automation
                 Assert.True(_source.Connect("100001"));
                 _trunk.AddInterfaceX("LICENSING", _source);
                 // As the data server hands a source's trunk the program's description.
-                _trunk.AddInterfaceX(ApplicationInterfaces.ApplicationInfo.ToString(), program);
+                _trunk.AddInterfaceX(ApplicationInterfaces.APPLICATION_INFO.ToString(), program);
             }
 
             public ICoreLogicTrunk RawDataSourceTrunk => _trunk;

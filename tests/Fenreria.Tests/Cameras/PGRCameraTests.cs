@@ -81,7 +81,7 @@ namespace Fenreria.Tests.Cameras
 
             // Eight bit pixels (the Y8 mode) halve the packets.
             ((IBitsPerPixel)_trunk.GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString())).BitsPerPixel = 8;
-            Assert.Equal(DataEncoding.Mono8, source.CurrentFrameFormat.BitEncoding);
+            Assert.Equal(DataEncoding.L8, source.CurrentFrameFormat.BitEncoding);
             Assert.Equal(new[] { 1.875, 3.75, 7.5, 15, 30, 60 }, frameRate.GetSupportedFrameRates());
         }
 

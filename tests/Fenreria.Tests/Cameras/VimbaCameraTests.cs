@@ -43,7 +43,7 @@ namespace Fenreria.Tests.Cameras
 
             var source = Connect();
             // The SP504S starts binned 2 by 2 with 10 bit pixels.
-            Assert.Equal((2560, 2560, 2, DataEncoding.TenBits), (source.CurrentFrameFormat.Width, source.CurrentFrameFormat.Height, source.CurrentFrameFormat.BinningX, source.CurrentFrameFormat.BitEncoding));
+            Assert.Equal((2560, 2560, 2, DataEncoding.L16_10), (source.CurrentFrameFormat.Width, source.CurrentFrameFormat.Height, source.CurrentFrameFormat.BinningX, source.CurrentFrameFormat.BitEncoding));
             Assert.True(source.SetROIFormat(new ROIFormat(200, 100, 40, 20, 1)));
             var frames = Enumerable.Range(0, 3).Select(_ => CameraFrames.Allocate(source.CurrentFrameFormat)).ToArray();
             // As the data server's provider (014) captures: shared buffers, start, read.

@@ -493,8 +493,6 @@ namespace Fenreria.Interfaces.RawDataSource
 		IP_CONFIGURATOR = 10,
 		IP_INVALID = 11,
 		LICENSING = 12,
-		// The name that the second program's licensing controller (018) uses.
-		LICENSE = LICENSING,
 		MULTITAP = 13,
 		RAW_CAPTURE = 14,
 		RAW_DATA_SOURCE = 15,
@@ -899,13 +897,6 @@ namespace Fenreria.Interfaces.RawDataSource.Config
 		None = 0,
 		Single = 1,
 		Multitap = 2,
-		// The name that 039's frame metadata keys use.
-		Nothing = None,
-		// The name that 033's smear correction uses for a multi-tap frame.
-		Active = Multitap,
-		// The names that the Quabevel capture (026) stamps on a frame.
-		MultiTapOn = Multitap,
-		MultiTapOff = Single,
 	}
 
 	public enum TriggerPolarity : int
@@ -1010,10 +1001,8 @@ namespace Fenreria.Interfaces.Report
 		REPORT_SETTINGS = 4,
 		REPORT_CREATOR = 5,
 
-		// The names that the report manager (013) keeps its trunk and its user interface under.
+		// The name that the report manager (013) keeps its user interface under.
 		REPORT_UI = 6,
-		ReportCoreLogicTrunk = REPORT_TRUNK,
-		ReportAbstractGui = REPORT_UI,
 	}
 
 	/// <summary>
@@ -1046,9 +1035,6 @@ namespace Fenreria.Interfaces.Report
 	public enum ReportStateNames : int
 	{
 		REPORT_TRUNK = 0,
-
-		// The name that the report manager (013) saves its trunk's state under.
-		ReportCoreLogicTrunk = REPORT_TRUNK,
 	}
 }
 
@@ -1089,8 +1075,6 @@ namespace Fenreria.Interfaces.ResultEngine
 	public enum BeamWidthBasisSettings : int
 	{
 		BEAM_WIDTH_TYPE = 0,
-		// The name that the second program's client (018) uses.
-		CurrentBasisType = BEAM_WIDTH_TYPE,
 	}
 
 	public enum CalculationStateNames : int

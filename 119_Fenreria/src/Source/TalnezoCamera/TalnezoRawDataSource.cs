@@ -82,13 +82,13 @@ namespace Fenreria.Source.TalnezoCamera
             switch (bpp)
             {
                 case 12:
-                    dataEncoding = DataEncoding.Raw12INSB;
+                    dataEncoding = DataEncoding.L16_12;
                     break;
                 case 14:
-                    dataEncoding = DataEncoding.Raw14INSB;
+                    dataEncoding = DataEncoding.L16_14;
                     break;
                 case 16:
-                    dataEncoding = DataEncoding.MonoSixteenBits;
+                    dataEncoding = DataEncoding.L16;
                     break;
                 default:
                     // Only 12, 14 and 16 bits per pixel are mapped; any other depth throws, which

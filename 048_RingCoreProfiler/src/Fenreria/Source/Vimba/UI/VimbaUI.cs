@@ -58,7 +58,7 @@ namespace Fenreria.Source.Vimba.UI
 
         public void UpdateStatus(object sender)
         {
-            var enabled = (sender as ISourceStartStop).Status != DataSourceStatus.Started;
+            var enabled = (sender as ISourceStartStop).Status != DataSourceStatus.Running;
 
             Application.Current?.Dispatcher.BeginInvoke(DispatcherPriority.Render,
                 new ThreadStart(() => _panels.ForEach(ui => ui.IsEnabled = enabled)));

@@ -128,7 +128,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
 		public string VisibilityPersistenceString
 		{
-			get { return QuabevelPrivileges.CaptureUI.ToString(); }
+			get { return QuabevelPrivileges.CAPTURE_PRIVILEGE.ToString(); }
 		}
 
 		#endregion
@@ -355,7 +355,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 					// Both run off the UI thread so it stays responsive.
 					await Task.Run(() =>
 					{
-						if (_sourceStartStop.Status == DataSourceStatus.Capturing)
+						if (_sourceStartStop.Status == DataSourceStatus.Running)
 							_sourceStartStop.Stop();
 					});
 					var multiTap =

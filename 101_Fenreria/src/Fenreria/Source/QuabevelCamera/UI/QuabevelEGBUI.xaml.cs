@@ -452,7 +452,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
         public string VisibilityPersistenceString
         {
-            get { return QuabevelPrivileges.QuabevelEGBUI.ToString(); }
+            get { return QuabevelPrivileges.EGB_PRIVILEGE.ToString(); }
         }
 
         public void InitializeDone()

@@ -153,7 +153,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
         public string VisibilityPersistenceString
         {
-            get { return QuabevelPrivileges.QuabevelInfoUI.ToString(); }
+            get { return QuabevelPrivileges.INFO_PRIVILEGE.ToString(); }
         }
 
         #region IInitialized Members

@@ -180,7 +180,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
 		public string VisibilityPersistenceString
 		{
-			get { return QuabevelPrivileges.Ribbon.ToString(); }
+			get { return QuabevelPrivileges.TRIGGER_RIBBONBAR_PRIVILEGE.ToString(); }
 		}
 
 		void QuabevelTriggerUI_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
