@@ -158,6 +158,9 @@ namespace Fenreria.Interfaces
         UnableToSave,
 
         ElevatedPrivilegesNeeded,
+
+        // The error display (095) shows this one as the plain text "Some Test String".
+        SomeTestString,
     }
 
     public enum FrameDataType

@@ -29,6 +29,10 @@ namespace Fenreria.Interfaces.ResultEngine
         CenterStationary = 4,
         Track,
         TrackOnZooming,
-        CrosshairLocked
+        CrosshairLocked,
+
+        // A crosshair that follows the frame's lowest point, which the gain correction dialog (095)
+        // watches for.
+        MinimumPoint
     }
 }
