@@ -211,7 +211,7 @@ namespace Fenreria.Shared.UI
                 // The only entry here that returns literal text instead of a localized resource.
                 case ErrorMessage.SomeTestString: return "Some Test String";
                 case ErrorMessage.CannotCreate:	return Resources.CannotCreate;
-                case ErrorMessage.StartStopReSelectDS: return Resources.SourceStartStopReSelectDS;
+                case ErrorMessage.SourceStartStopReSelectDS: return Resources.SourceStartStopReSelectDS;
                 case ErrorMessage.UnableToLoad:	return Resources.UnableToLoad;
                 case ErrorMessage.UnableToPrint: return Resources.UnableToPrint;
                 case ErrorMessage.UnableToSave:	return Resources.UnableToSave;

@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.Pyrocam.IV;
 using Fenreria.Interfaces.ResultEngine;
-using Fenreria.Interfaces.Window;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.Interfaces.RawDataSource;
 using EvsaLix.Results;
@@ -469,7 +468,7 @@ namespace Fenreria.Shared.UI
 				dialog.Filter = "(" + "*.csv" + ")|" + "*.csv" + "|" + "All Files (*.*)" + "|*.*";
 			else
 			{
-				if (trig.TriggerMode == PyrocamTriggerModes.Edge)
+				if (trig.TriggerMode == PyrocamTriggerModes.PULSED)
 					dialog.Filter = "(" + "*.py4gcp" + ")|" + "*.py4gcp" + "|" + "All Files (*.*)" + "|*.*";
 				else
 					dialog.Filter = "(" + "*.py4gcc" + ")|" + "*.py4gcc" + "|" + "All Files (*.*)" + "|*.*";
@@ -544,7 +543,7 @@ namespace Fenreria.Shared.UI
 			}
 			else
 			{
-				if (trig.TriggerMode == PyrocamTriggerModes.Edge)
+				if (trig.TriggerMode == PyrocamTriggerModes.PULSED)
 				{
 					dialog.Filter = "(" + "*.py4gcp" + ")|" + "*.py4gcp" + "|" + "All Files (*.*)" + "|*.*";
 				}
