@@ -52,7 +52,7 @@ namespace Fenreria.Logger
                 throw new InvalidOperationException("Unable to find DataSourceTrunk in trunk for AsciiPersister");
             }
 
-            _frameBuffer = clt.GetInterfaceX(DataSrcI.FrameBuffer.ToString()) as FrameI;
+            _frameBuffer = clt.GetInterfaceX(DataSrcI.FRAMEBUFFER.ToString()) as FrameI;
             if (_frameBuffer == null)
             {
                 throw new InvalidOperationException("Unable to find FrameBuffer in trunk for AsciiPerisister");

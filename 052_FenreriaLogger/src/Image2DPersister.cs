@@ -49,7 +49,7 @@ namespace Fenreria.Logger
                 throw new InvalidOperationException("Unable to find DataSourceTrunk in trunk for Image2DPersister");
             }
             // The direct cast throws for a wrong type rather than giving null.
-            _frameBuffer = (IFrameBuffer)cltB.GetInterfaceX(DataSrcI.FrameBuffer.ToString());
+            _frameBuffer = (IFrameBuffer)cltB.GetInterfaceX(DataSrcI.FRAMEBUFFER.ToString());
             if (_frameBuffer == null)
             {
                 throw new InvalidOperationException("Unable to find Frame Buffer in dsTrunk for Image2DPersister");

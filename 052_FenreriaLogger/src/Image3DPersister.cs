@@ -38,7 +38,7 @@ namespace Fenreria.Logger
       }
 
       //FrameBuffer
-      _frameBuffer = (IFrameBuffer)dsTrunk.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString());
+      _frameBuffer = (IFrameBuffer)dsTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
 
       if (_frameBuffer == null)
       {

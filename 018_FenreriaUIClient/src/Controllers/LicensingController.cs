@@ -50,7 +50,7 @@ namespace Fenreria.UI.Client.Controllers
                 return null;
             }
 
-            if (!_dataSourceController.RawDataSourceTrunk.TryGetInterface(LICENSE.ToString(), out IRawDataSourceLicense license))
+            if (!_dataSourceController.RawDataSourceTrunk.TryGetInterface(LICENSING.ToString(), out IRawDataSourceLicense license))
             {
                 return true;
             }
@@ -94,7 +94,7 @@ namespace Fenreria.UI.Client.Controllers
                 throw new InvalidOperationException("No raw data source trunk is available.");
             }
 
-            IRawDataSourceLicenseKey licensing = _dataSourceController.RawDataSourceTrunk.GetInterface<IRawDataSourceLicenseKey>(LICENSE.ToString()) ?? throw new InvalidOperationException("The raw data source trunk did not provide a license interface.");
+            IRawDataSourceLicenseKey licensing = _dataSourceController.RawDataSourceTrunk.GetInterface<IRawDataSourceLicenseKey>(LICENSING.ToString()) ?? throw new InvalidOperationException("The raw data source trunk did not provide a license interface.");
             return licensing;
         }
 

@@ -47,7 +47,6 @@ namespace Fenreria.Interfaces.DataSource
         IDATASOURCE = DATA_SOURCE_TRUNK,
         FrameDataSource = DATA_SOURCE_TRUNK,
         SD = DATA_SOURCE_TRUNK,
-        FrameBuffer = FRAMEBUFFER,
     }
 
     /// <summary>

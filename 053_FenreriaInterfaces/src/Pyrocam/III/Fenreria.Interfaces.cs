@@ -484,8 +484,6 @@ namespace Fenreria.Interfaces.RawDataSource
 		IP_CONFIGURATOR = 10,
 		IP_INVALID = 11,
 		LICENSING = 12,
-		// The name that the second program's licensing controller (018) uses.
-		LICENSE = LICENSING,
 		MULTITAP = 13,
 		RAW_CAPTURE = 14,
 		RAW_DATA_SOURCE = 15,
