@@ -161,6 +161,11 @@ namespace Fenreria.Interfaces
 
         // The error display (095) shows this one as the plain text "Some Test String".
         SomeTestString,
+
+        // The data source's screens (087): a source that failed while running, and an ultracal
+        // that the camera's limits refused.
+        TechnicalDifficulty,
+        Ultracal,
     }
 
     public enum FrameDataType

@@ -14,7 +14,9 @@ namespace Fenreria.Interfaces.DataSourceManager
         // The names that the second program's client (018, 022) uses.
         Started = Running, Capturing = Running, NotCapturing = Paused,
         // The names that the logger (052) uses.
-        Connected = Running, DS_START = Running, DS_PAUSE = Paused, DS_STOP = Stopped, Disconnected = Unavailable }
+        Connected = Running, DS_START = Running, DS_PAUSE = Paused, DS_STOP = Stopped, Disconnected = Unavailable,
+        // A report being printed, during which the ultracal buttons (087) are disabled.
+        Printing }
 
     /// <summary>
     /// Starts and stops the source. Exception holds the error raised by the source.

@@ -502,6 +502,9 @@ namespace Fenreria.Interfaces.RawDataSource
 		RawCapture = 26,
 		RemoteServices = 27,
 		IFrameFormatChangeCallback = 28,
+		// A source that multiplexes others, whose licence the main program's data source manager
+		// (060) does not check.
+		RawDataSourceMultiplexer = 29,
 	}
 
 	public enum RawDataSourceState : int
