@@ -13,7 +13,7 @@ namespace Fenreria.DataSource
     /// Client-side view of tuning state: mirrors the server's in-process flag, write-protects the
     /// frame buffer while tuning runs, and forwards changes to local callbacks.
     /// </summary>
-    public class SetupEGBClient : ISetupEGBNotification
+    public class SetupEGBClient : ISetupEGBNotification, ISupportServerChange
     {
         private string _uniqueKey;
         private SetupEGBRouter _sRouter;
