@@ -41,7 +41,7 @@ namespace Fenreria.DataSource.UI
             SourceStartStopChangeRouter sourceCallback = new SourceStartStopChangeRouter();
             sourceCallback.SourceStatusChange += UpdateStatus;
 
-            ISourceStartStop startStop = trunk.GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as ISourceStartStop;
+            ISourceStartStop startStop = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             // The cast result is not checked, so a trunk without this interface fails here with a
             // null reference.
             if (!startStop.AddCallback(sourceCallback))
@@ -51,10 +51,10 @@ namespace Fenreria.DataSource.UI
             startStop.EventRefresh(sourceCallback);
 
 
-            _setupEGB = trunk.GetInterfaceX(DataSourceInterfaces.SetupEGB.ToString()) as ISetupEGB;
+            _setupEGB = trunk.GetInterfaceX(DataSourceInterfaces.SETUP_EGB.ToString()) as ISetupEGB;
             SetupEGBRouter setupEgbRouter = new SetupEGBRouter();
             setupEgbRouter.SetupEGBStatusChanged += SetupEgbStatusChanged;
-            _setupEGBNotifier = trunk.GetInterfaceX(DataSourceInterfaces.SetupEGBNotifier.ToString()) as ISetupEGBNotification;
+            _setupEGBNotifier = trunk.GetInterfaceX(DataSourceInterfaces.SETUP_EGB_CLIENT.ToString()) as ISetupEGBNotification;
             // Registration goes through ISupportServerChange rather than the notification
             // interface itself.
             if (!(_setupEGBNotifier as ISupportServerChange).AddCallback(setupEgbRouter))
@@ -62,12 +62,12 @@ namespace Fenreria.DataSource.UI
                 throw new Exception("SetupEGBUI unable to register for needed events");
             }
 
-            _autoX = trunk.GetInterfaceX(DataSourceInterfaces.AutoX.ToString()) as IAutoX;
+            _autoX = trunk.GetInterfaceX(DataSourceInterfaces.AUTOX.ToString()) as IAutoX;
             AutoXRouter autoXRouter = new AutoXRouter();
             autoXRouter.AutoXChanged += autoXRouter_AutoXChanged;
             autoXRouter.AutoXEnableChanged += autoXRouter_AutoXEnableChanged;
 
-            IAutoXNotification autoXNotifier = trunk.GetInterfaceX(DataSourceInterfaces.AutoXNotifier.ToString()) as IAutoXNotification;
+            IAutoXNotification autoXNotifier = trunk.GetInterfaceX(DataSourceInterfaces.AUTOX_CLIENT.ToString()) as IAutoXNotification;
             if (!autoXNotifier.AddCallback(autoXRouter))
             {
                 throw new Exception("AutoXUI unable to register for needed events");
@@ -76,12 +76,12 @@ namespace Fenreria.DataSource.UI
             // any change happens.
             autoXNotifier.EventRefresh(autoXRouter);
 
-            IPrivilege privilegeInterface = trunk.GetInterfaceX(PrivilegeInterfaces.Privilege.ToString()) as IPrivilege;
+            IPrivilege privilegeInterface = trunk.GetInterfaceX(PrivilegeInterfaces.IPRIVILEGE.ToString()) as IPrivilege;
             // With no privilege interface both buttons keep their XAML visibility.
             if (privilegeInterface == null) return;
-            bool enabled = privilegeInterface.GetEnabled(DataSourcePrivileges.SetupEGBOnOff.ToString());
+            bool enabled = privilegeInterface.GetEnabled(DataSourcePrivileges.AUTOSETUP_PRIVILEGE.ToString());
             SetupEGB.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
-            enabled = privilegeInterface.GetEnabled(DataSourcePrivileges.AUTOXOnOff.ToString());
+            enabled = privilegeInterface.GetEnabled(DataSourcePrivileges.AUTOX_PRIVILEGE.ToString());
             AutoX.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -139,9 +139,9 @@ namespace Fenreria.DataSource.UI
         {
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new ThreadStart(() =>
             {
-                // The whole bar is disabled while the source is Active and enabled in any other
+                // The whole bar is disabled while the source is Running and enabled in any other
                 // status.
-                this.IsEnabled = ((sender as ISourceStartStop).Status != DataSourceStatus.Active);
+                this.IsEnabled = ((sender as ISourceStartStop).Status != DataSourceStatus.Running);
                 _statusInited.Set();
             }));
         }
@@ -150,7 +150,7 @@ namespace Fenreria.DataSource.UI
         {
             get
             {
-                return DataSourcePrivileges.AutoXSetupEGB.ToString();
+                return DataSourcePrivileges.AUTOEXPOSURE_RIBBONBAR_PRIVILEGE.ToString();
             }
         }
 

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using DevComponents.WpfRibbon;
+using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.TreePattern.Interfaces;
@@ -19,13 +20,13 @@ namespace Fenreria.DataSource.UI
 
             _dsTrunk = trunk;
             // The raw data source trunk is looked up once here and reused by every licence action.
-            _rdsTrunk = (ICoreLogicTrunk)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(RawDataSourceInterfaces.DataSource.ToString());
+            _rdsTrunk = (ICoreLogicTrunk)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
         }
 
         private void setLicenseKey_Click(object sender, RoutedEventArgs e)
         {
-            IRawDataSource rds = (IRawDataSource)((ISupportGetInterfaceX)_rdsTrunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
-            IRawDataSourceLicenseKey rdslk = ((ISupportGetInterfaceX)_rdsTrunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSourceLicenseKey.ToString()) as IRawDataSourceLicenseKey;
+            IRawDataSource rds = (IRawDataSource)((ISupportGetInterfaceX)_rdsTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
+            IRawDataSourceLicenseKey rdslk = ((ISupportGetInterfaceX)_rdsTrunk).GetInterfaceX(RawDataSourceInterfaces.LICENSING.ToString()) as IRawDataSourceLicenseKey;
 
             string key = licenseKeyText.Text;
 
@@ -57,13 +58,13 @@ namespace Fenreria.DataSource.UI
 
             new Thread(() =>
             {
-                IRawDataSource rds = (IRawDataSource)((ISupportGetInterfaceX)_rdsTrunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
+                IRawDataSource rds = (IRawDataSource)((ISupportGetInterfaceX)_rdsTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
                 // Kept so the same source can be selected again after the restart.
                 IDSInfo dsInfo = rds.DataSourceInfo;
 
-                ISourceSelectConnect sourceSelectConnect = (ISourceSelectConnect)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(DataSourceInterfaces.SourceSelectConnect.ToString());
-                Fenreria.Interfaces.DataServer.IConsumer dataServer = (Fenreria.Interfaces.DataServer.IConsumer)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(DataSourceInterfaces.DataServerConn.ToString());
+                ISourceSelectConnect sourceSelectConnect = (ISourceSelectConnect)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString());
+                Fenreria.Interfaces.DataServer.IConsumer dataServer = (Fenreria.Interfaces.DataServer.IConsumer)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString());
 
                 // Counts the running DataServer processes before deselecting.
                 int n = System.Diagnostics.Process.GetProcessesByName("Fenreria.DataServer").Length;

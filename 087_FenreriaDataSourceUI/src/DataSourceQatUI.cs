@@ -4,6 +4,7 @@ using System.Windows;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Shared.UI;
 using Fenreria.TreePattern.Interfaces;
@@ -17,8 +18,8 @@ namespace Fenreria.DataSource.UI
             : base(trunk)
         {
 
-            ISourceSelectConnect selectCon = ((ISupportGetInterfaceX) trunk).GetInterfaceX(DataSourceInterfaces.SourceSelectConnect.ToString()) as ISourceSelectConnect;
-            ISourceStartStop sourceStartStop = ((ISupportGetInterfaceX) trunk).GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as ISourceStartStop;
+            ISourceSelectConnect selectCon = ((ISupportGetInterfaceX) trunk).GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as ISourceSelectConnect;
+            ISourceStartStop sourceStartStop = ((ISupportGetInterfaceX) trunk).GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             // Both interfaces are required; construction fails early without them.
             if (selectCon == null || sourceStartStop == null)
             {
@@ -45,23 +46,23 @@ namespace Fenreria.DataSource.UI
                     if (button is SourceUltracalQatButton) ((SourceUltracalQatButton) button).Cleanup();
                 }
             _buttons = new List<UIElement>();
-            ICoreLogicTrunk ultracalTrunk = ((ISupportGetInterfaceX)CoreLogicTrunk).GetInterfaceX(RawDataSourceInterfaces.DataSource.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk ultracalTrunk = ((ISupportGetInterfaceX)CoreLogicTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
             if (ultracalTrunk != null)
             {
                 try
                 {
                     // Defaults to licensed when no licence interface is present.
                     bool licensedForAPL = true;
-                    IRawDataSourceLicense license = ((ISupportGetInterfaceX)ultracalTrunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSourceLicenseKey.ToString()) as IRawDataSourceLicense;
+                    IRawDataSourceLicense license = ((ISupportGetInterfaceX)ultracalTrunk).GetInterfaceX(RawDataSourceInterfaces.LICENSING.ToString()) as IRawDataSourceLicense;
                     if (license != null)
-                        licensedForAPL = license.IsLicensed(((ISupportGetInterfaceX)CoreLogicTrunk).GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString()).ApplicationType);
+                        licensedForAPL = license.IsLicensed(((ISupportGetInterfaceX)CoreLogicTrunk).GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString()).ApplicationType);
 
                     // Unlicensed application types get no start/stop button and no Ultracal
                     // button.
                     if (licensedForAPL)
                         _buttons.Add(new SourceStartStopQatButton(CoreLogicTrunk));
 
-                    IRawDataSource rds = ((ISupportGetInterfaceX)ultracalTrunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IRawDataSource;
+                    IRawDataSource rds = ((ISupportGetInterfaceX)ultracalTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
                     if (rds != null)
                     {
                         // The Ultracal button needs both a licence and source support for

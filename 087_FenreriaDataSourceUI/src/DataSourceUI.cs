@@ -5,6 +5,7 @@ using System.Windows;
 using Fenreria.DataSource.UI.Properties;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.Privilege;
 using Fenreria.Shared;
 using Fenreria.Shared.UI;
@@ -26,8 +27,8 @@ namespace Fenreria.DataSource.UI
             Thread.CurrentThread.CurrentCulture = cultureInfo;
             Thread.CurrentThread.CurrentUICulture = cultureInfo;
 
-            ISourceSelectConnect selectCon = ((ISupportGetInterfaceX) trunk).GetInterfaceX(DataSourceInterfaces.SourceSelectConnect.ToString())as ISourceSelectConnect;
-            ISourceStartStop sourceStartStop = ((ISupportGetInterfaceX)trunk).GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as ISourceStartStop;
+            ISourceSelectConnect selectCon = ((ISupportGetInterfaceX) trunk).GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString())as ISourceSelectConnect;
+            ISourceStartStop sourceStartStop = ((ISupportGetInterfaceX)trunk).GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             // Both interfaces are required; construction fails early without them.
             if (selectCon == null || sourceStartStop == null)
             {
@@ -39,7 +40,7 @@ namespace Fenreria.DataSource.UI
 
         public override string VisibilityPersistenceString
         {
-            get { return RibbonDockUIPrivilege.DataSourceUI.ToString(); }
+            get { return RibbonDockUIPrivilege.DATASOURCE_PRIVILEGE.ToString(); }
         }
 
         public override Object UICollection
@@ -60,22 +61,22 @@ namespace Fenreria.DataSource.UI
                 }
 
                 var sourceSelectRibbonBar = new SourceSelectRibbonBar(CoreLogicTrunk);
-                IPrivilege privilegeInterface = ((ISupportGetInterfaceX) CoreLogicTrunk).GetInterfaceX(PrivilegeInterfaces.Privilege.ToString()) as IPrivilege;
+                IPrivilege privilegeInterface = ((ISupportGetInterfaceX) CoreLogicTrunk).GetInterfaceX(PrivilegeInterfaces.IPRIVILEGE.ToString()) as IPrivilege;
                 // With no privilege interface all three source buttons keep their default
                 // visibility.
                 if (privilegeInterface != null)
                 {
-                    bool enabled = privilegeInterface.GetEnabled(DataSourcePrivileges.DataSourceLocal.ToString());
+                    bool enabled = privilegeInterface.GetEnabled(DataSourcePrivileges.LOCAL_PRIVILEGE.ToString());
                     sourceSelectRibbonBar.btnLocal.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
-                    enabled = privilegeInterface.GetEnabled(DataSourcePrivileges.DataSourceDataFile.ToString());
+                    enabled = privilegeInterface.GetEnabled(DataSourcePrivileges.FILECONSOLE_PRIVILEGE.ToString());
                     sourceSelectRibbonBar.btnDataFile.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
-                    enabled = privilegeInterface.GetEnabled(DataSourcePrivileges.DataSourceBM.ToString());
+                    enabled = privilegeInterface.GetEnabled(DataSourcePrivileges.BEAMMAKER_PRIVILEGE.ToString());
                     sourceSelectRibbonBar.btnBM.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
                 }
                 _uiElements.Add(sourceSelectRibbonBar);
                 // The video trigger bar is added only when a raw data source trunk is present at
                 // the first build.
-                if ((((ISupportGetInterfaceX) CoreLogicTrunk).GetInterfaceX(DataSourceInterfaces.SourceSelectConnect.ToString()) as ISourceSelectConnect).RawDataSourceTrunk != null)
+                if ((((ISupportGetInterfaceX) CoreLogicTrunk).GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as ISourceSelectConnect).RawDataSourceTrunk != null)
                 {
                     _uiElements.Add(new VideoTriggerUI(CoreLogicTrunk));
                 }

@@ -31,16 +31,16 @@ namespace Fenreria.DataSource.UI
 
             // Walks trunk, RawX, power meter, selection connect, then the selected meter's own
             // trunk; any step giving null leaves _powerMeter null and the list empty.
-            ICoreLogicTrunk rawXTrunk = ((ISupportGetInterfaceX)dataSourceTrunk).GetInterfaceX(RawDataSourceInterfaces.RawX.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk rawXTrunk = ((ISupportGetInterfaceX)dataSourceTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
 
             if (rawXTrunk != null)
             {
-                ISupportGetInterfaceX GetInterfaceXRawXTrunk = ((ISupportGetInterfaceX)rawXTrunk).GetInterfaceX(PowerMeterInterfaces.PowerMeter.ToString()) as ISupportGetInterfaceX;
+                ISupportGetInterfaceX GetInterfaceXRawXTrunk = ((ISupportGetInterfaceX)rawXTrunk).GetInterfaceX(PowerMeterInterfaces.POWERMETER_SETTINGS.ToString()) as ISupportGetInterfaceX;
 
                 if (GetInterfaceXRawXTrunk != null)
                 {
                     // get the selected power meters pigeon hole
-                    IPowerMeterSelectConnect powerMeterConnect = GetInterfaceXRawXTrunk.GetInterfaceX(PowerMeterInterfaces.PowerMeterSelectConnect.ToString()) as IPowerMeterSelectConnect;
+                    IPowerMeterSelectConnect powerMeterConnect = GetInterfaceXRawXTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()) as IPowerMeterSelectConnect;
 
                     if (powerMeterConnect != null)
                     {
@@ -53,7 +53,7 @@ namespace Fenreria.DataSource.UI
 
                             if (powermeterTrunk != null)
                             {
-                                _powerMeter = (((ISupportGetInterfaceX)powermeterTrunk)?.GetInterfaceX(PowerMeterInterfaces.PowerMeterConfig.ToString())) as IPowerMeterConfig;
+                                _powerMeter = (((ISupportGetInterfaceX)powermeterTrunk)?.GetInterfaceX(PowerMeterInterfaces.POWERMETER_CONFIG.ToString())) as IPowerMeterConfig;
                             }
                         }
                     }

@@ -47,7 +47,7 @@ namespace Fenreria.DataSource.UI
 			_dsTrunk = dataSourceTrunk ??
 									 throw new ArgumentException(
 										 "A valid data source trunk is required to create a SourceSelectVC object");
-			_sourceSelect = _dsTrunk.GetInterfaceX(DataSourceInterfaces.SourceSelect.ToString()) as ISourceSelectConnect;
+			_sourceSelect = _dsTrunk.GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as ISourceSelectConnect;
 			_router.DSChanged += DataSourceChanged;
 			_router.DSChangeFailed += DataSourceChanged;
 			// The callback is registered before InitializeComponent, so a change can arrive while
@@ -57,7 +57,7 @@ namespace Fenreria.DataSource.UI
 
 			_sourceSelect?.EventRefresh(_router);
 			var uRouter = new UltracalRouter();
-			var uNotifier = _dsTrunk.GetInterfaceX(DataSourceInterfaces.UltracalNotification.ToString()) as IUltracalNotification;
+			var uNotifier = _dsTrunk.GetInterfaceX(DataSourceInterfaces.ULTRACAL_CLIENT.ToString()) as IUltracalNotification;
 			uRouter.StatusChanged += uRouter_StatusChanged;
 			// A missing calibration notifier is treated the same as a refused registration, and
 			// construction fails.
@@ -66,7 +66,7 @@ namespace Fenreria.DataSource.UI
 				throw new InvalidOperationException("Source Select unable to register for ultracal events events");
 			}
 
-			_finder = (IDataSourceFinder)_dsTrunk.GetInterfaceX(DataSourceInterfaces.Finder.ToString());
+			_finder = (IDataSourceFinder)_dsTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_FINDER.ToString());
 			UpdateHeader();
 		}
 
@@ -87,7 +87,7 @@ namespace Fenreria.DataSource.UI
 			_sourceChangedEvent.WaitOne(10000);
 		}
 
-		public string VisibilityPersistenceString => DataSourcePrivileges.SOURCE_SELECT.ToString();
+		public string VisibilityPersistenceString => DataSourcePrivileges.SOURCESELECTCONNECT_RIBBONBAR_PRIVILEGE.ToString();
 
 		private async void BM_Click(object sender, RoutedEventArgs e)
 		{
@@ -117,7 +117,7 @@ namespace Fenreria.DataSource.UI
 
 			try
 			{
-				var raw = (IRawDataSource)_sourceSelect.RawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.CommandDataSource.ToString());
+				var raw = (IRawDataSource)_sourceSelect.RawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
 				btnBM.IsChecked = _sourceSelect.DataSourceInfo.IsBeamMaker();
 				btnDataFile.IsChecked = _sourceSelect.DataSourceInfo.IsFileConsole();
@@ -132,7 +132,7 @@ namespace Fenreria.DataSource.UI
 			}
 			catch (Exception ex)
 			{
-				ErrorDisplay.DisplayBoxWindowOwner(Application.Current.MainWindow, DisplayBoxWindowOwnerMessage.Custom, ex.Message,
+				ErrorDisplay.DisplayBoxWindowOwner(Application.Current.MainWindow, DisplayBoxWindowOwnerMessage.None, ex.Message,
 					Properties.Resources.dataSourceUnavailable, MessageBoxButton.OK, MessageBoxImage.Error);
 
 				UpdateHeader();
@@ -144,7 +144,7 @@ namespace Fenreria.DataSource.UI
 			ButtonDropDown button = new ButtonDropDown
 			{
 				Role = _customhideMenu,
-				Header = dataSourceInfo.DisplayName(),
+				Header = dataSourceInfo.DisplayName(false),
 				Tag = dataSourceInfo,
 				Image = new Image() { Source = ccd_16.Source }
 			};
@@ -211,7 +211,7 @@ namespace Fenreria.DataSource.UI
 			}
 			catch (Exception ex)
 			{
-				ErrorDisplay.DisplayBoxWindowOwner(Application.Current.MainWindow, DisplayBoxWindowOwnerMessage.Valid, ex.Message,
+				ErrorDisplay.DisplayBoxWindowOwner(Application.Current.MainWindow, DisplayBoxWindowOwnerMessage.None, ex.Message,
 					Properties.Resources.consoleServiceUnavailable, MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 
@@ -328,7 +328,7 @@ namespace Fenreria.DataSource.UI
 
 			if (error != null)
 			{
-				ErrorDisplay.DisplayBoxWindowOwner(Application.Current.MainWindow, DisplayBoxWindowOwnerMessage.Custom, error.Message,
+				ErrorDisplay.DisplayBoxWindowOwner(Application.Current.MainWindow, DisplayBoxWindowOwnerMessage.None, error.Message,
 					Properties.Resources.dataSourceUnavailable, MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
@@ -365,7 +365,7 @@ namespace Fenreria.DataSource.UI
 			}
 			catch (Exception ex)
 			{
-				ErrorDisplay.DisplayBoxWindowOwner(Application.Current.MainWindow, DisplayBoxWindowOwnerMessage.Custom, ex.Message,
+				ErrorDisplay.DisplayBoxWindowOwner(Application.Current.MainWindow, DisplayBoxWindowOwnerMessage.None, ex.Message,
 						Properties.Resources.dataSourceUnavailable, MessageBoxButton.OK, MessageBoxImage.Error);
 
 				UpdateHeader();
@@ -378,7 +378,7 @@ namespace Fenreria.DataSource.UI
 			{
 				// the data source may have gone away because bm went away.
 				var ds = _sourceSelect.DataSourceInfo;
-				Header = ds != null ? $"{Properties.Resources.source}: {ds.DisplayName()}" : Properties.Resources.sourceUnavailable;
+				Header = ds != null ? $"{Properties.Resources.source}: {ds.DisplayName(false)}" : Properties.Resources.sourceUnavailable;
 			}
 			catch
 			{

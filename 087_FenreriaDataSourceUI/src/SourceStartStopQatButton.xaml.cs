@@ -23,7 +23,7 @@ namespace Fenreria.DataSource.UI
 		{
 			// Assigned here but never read in this class.
 			_uniqueKey = Guid.NewGuid().ToString();
-			var sourceStartStop = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.StartStop.ToString()) as ISourceStartStop;
+			var sourceStartStop = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
 			InitializeComponent();
 
 			_sourceStartStop = sourceStartStop;
@@ -53,8 +53,8 @@ namespace Fenreria.DataSource.UI
 				ToolTip = FindResource("playTip");
 			}
 
-			// Invalid means no source is available, and the button is disabled in that state.
-			IsEnabled = _status != DataSourceStatus.Invalid;
+			// Unavailable means no source is available, and the button is disabled in that state.
+			IsEnabled = _status != DataSourceStatus.Unavailable;
 		}
 
 		public void UpdateStatus(object sender)
@@ -75,7 +75,7 @@ namespace Fenreria.DataSource.UI
 			// thread was on a thread not on the main.
 			var startStopThread = new System.Threading.Thread(new System.Threading.ThreadStart(() =>
 				{
-					// Any status other than Stopped, including Invalid, leads to Stop.
+					// Any status other than Stopped, including Unavailable, leads to Stop.
 					if (_status == DataSourceStatus.Stopped)
 					{
 						_sourceStartStop.Start();
@@ -92,7 +92,7 @@ namespace Fenreria.DataSource.UI
 		public void UpdatePrintingStatus(object reportSaver)
 		{
 		}
-		public string VisibilityPersistenceString => DataSourcePrivileges.START_STOP.ToString();
+		public string VisibilityPersistenceString => DataSourcePrivileges.STARTSTOP_PRIVILEGE.ToString();
 
 		private delegate void UpdateStartStop();
 	}

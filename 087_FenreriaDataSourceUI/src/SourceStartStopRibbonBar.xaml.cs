@@ -26,8 +26,8 @@ namespace Fenreria.DataSource.UI
 
 		public SourceStartStopRibbonBar(ICoreLogicTrunk dataSourceTrunk)
 		{
-			IConsumer clientConnection = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.Connection.ToString()) as IConsumer;
-			var sourceStartStop = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.StartStop.ToString()) as ISourceStartStop;
+			IConsumer clientConnection = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
+			var sourceStartStop = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
 
 			InitializeComponent();
 
@@ -56,7 +56,7 @@ namespace Fenreria.DataSource.UI
 													  // displayed, in case a wait cursor is set, and
 													  // restores the previous cursor afterwards.
 													  Application.Current.MainWindow.Cursor = Cursors.Arrow;
-													  ErrorDisplay.DisplayError(ErrorCriticality.Warning,
+													  ErrorDisplay.DisplayError(ErrorCriticality.UserInteractionRequired,
 															(sender as ISourceStartStop).Exception,
 															ErrorMessage.TechnicalDifficulty);
 
@@ -77,7 +77,7 @@ namespace Fenreria.DataSource.UI
 				StartStopButton.ToolTip = FindResource("playTip");
 			}
 
-			IsEnabled = _status != DataSourceStatus.Invalid;
+			IsEnabled = _status != DataSourceStatus.Unavailable;
 		}
 
 		private void StartStop_Click(object sender, RoutedEventArgs e)
@@ -90,7 +90,7 @@ namespace Fenreria.DataSource.UI
 			// thread was on a thread not on the main.
 			var startStopThread = new System.Threading.Thread(new System.Threading.ThreadStart(() =>
 			{
-				// Any status other than Stopped, including Invalid, leads to Stop.
+				// Any status other than Stopped, including Unavailable, leads to Stop.
 				if (_status == DataSourceStatus.Stopped)
 				{
 					_sourceStartStop.Start();
@@ -128,7 +128,7 @@ namespace Fenreria.DataSource.UI
             }
         }
 
-		public string VisibilityPersistenceString => DataSourcePrivileges.START_STOP.ToString();
+		public string VisibilityPersistenceString => DataSourcePrivileges.STARTSTOP_PRIVILEGE.ToString();
 
 		public void InitializeDone()
 		{

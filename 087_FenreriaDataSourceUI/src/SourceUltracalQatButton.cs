@@ -40,13 +40,13 @@ namespace Fenreria.DataSource.UI
 
             // GetInterfaceX results are cast with "as", so a missing interface leaves null and
             // fails later on first use rather than here.
-            _ultracal = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.Ultracal.ToString()) as IUltracal;
+            _ultracal = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.ULTRACAL.ToString()) as IUltracal;
 
             // Load button parametrs
             // Status
-            var appInfo = dataSourceTrunk.GetInterface<EvsaLix.Application.IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.ApplicationInfo.ToString());
+            var appInfo = dataSourceTrunk.GetInterface<EvsaLix.Application.IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString());
 
-            var _ss = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as ISourceStartStop;
+            var _ss = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             SourceStartStopChangeRouter ssRouter = new SourceStartStopChangeRouter();
             // The handler is attached before AddCallback and EventRefresh so that the refresh,
             // which requests the current status, reaches UpdateStatus.
@@ -60,7 +60,7 @@ namespace Fenreria.DataSource.UI
             // Handler attached before registration and refresh for the same reason, so the initial
             // state reaches StatusChanged and sets _statusInited.
             _uRouter.StatusChanged += StatusChanged;
-            _ultracalNotifier = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.UltracalNotification.ToString()) as IUltracalNotification;
+            _ultracalNotifier = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.ULTRACAL_CLIENT.ToString()) as IUltracalNotification;
             if (!_ultracalNotifier.AddCallback(_uRouter))
                 throw new InvalidOperationException("UltracalUI unable to register for needed events");
             _ultracalNotifier.EventRefresh(_uRouter);
@@ -135,7 +135,7 @@ namespace Fenreria.DataSource.UI
         /// </summary>
         public string VisibilityPersistenceString
         {
-            get { return DataSourcePrivileges.UltracalVisibility.ToString(); }
+            get { return DataSourcePrivileges.ULTRACAL_PRIVILEGE.ToString(); }
         }
 
         /// <summary>

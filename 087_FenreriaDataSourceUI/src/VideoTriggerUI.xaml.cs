@@ -1,6 +1,5 @@
 using DevComponents.WpfRibbon;
 using Fenreria.Interfaces;
-using Fenreria.Interfaces.ConsoleServices;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
@@ -34,9 +33,9 @@ namespace Fenreria.DataSource.UI
         {
             InitializeComponent();
             _dataSourceCoreLogicTrunk = trunk;
-            _consumer = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.ConsumerInterface.ToString()) as IConsumer;
+            _consumer = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             
-            var pTrigger = (ISupportServerChange)_dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.VideoTriggerInterface.ToString());
+            var pTrigger = (ISupportServerChange)_dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.VIDEO_TRIGGER.ToString());
 
             if (pTrigger == null)
             {
@@ -53,7 +52,7 @@ namespace Fenreria.DataSource.UI
             var sourceChangeRouter = new SourceStartStopChangeRouter();
             sourceChangeRouter.SourceStatusChange += UpdateStatus;
 
-            var e =  _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.SourceStartStopInterface.ToString()) as ISourceStartStop;
+            var e =  _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
 
             if (!e.AddCallback(sourceChangeRouter))
             {
@@ -79,7 +78,7 @@ namespace Fenreria.DataSource.UI
                 // items.
                 try
                 {
-                    var trigger = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.VideoTriggerInterface.ToString()) as IVideoTrigger;
+                    var trigger = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.VIDEO_TRIGGER.ToString()) as IVideoTrigger;
                     categories = trigger.GetSupportedVideoTriggerLevels();
                 }
                 catch (Exception ex)
@@ -108,7 +107,7 @@ namespace Fenreria.DataSource.UI
             {
                 var status = (sender as ISourceStartStop).Status;
                 {
-                    IsEnabled = status != DataSourceStatus.NotRunning;
+                    IsEnabled = status != DataSourceStatus.Paused;
                 }
             }));
         }
@@ -132,7 +131,7 @@ namespace Fenreria.DataSource.UI
             
             try
             {
-                var pTrigger = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.VideoTriggerInterface.ToString()) as IVideoTrigger;
+                var pTrigger = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.VIDEO_TRIGGER.ToString()) as IVideoTrigger;
                 pTrigger.VideoTriggerLevel = (sender as ButtonDropDown).Header.ToString();
             }
             catch (Exception exp)
@@ -182,7 +181,7 @@ namespace Fenreria.DataSource.UI
 
         #region IVisibilityPersistence Members
 
-        public string VisibilityPersistenceString { get { return DataSourcePrivileges.OtherControlsPriviledged.ToString(); } }
+        public string VisibilityPersistenceString { get { return DataSourcePrivileges.VIDEOTRIGGER_PRIVILEGES.ToString(); } }
 
         #endregion
 

@@ -53,7 +53,7 @@ namespace Fenreria.DataSource.UI
             InitializeComponent();
 
             _trunk = trunk;
-            _ultracal = _trunk.GetInterfaceX(DataSourceInterfaces.Ultracal.ToString()) as IUltracal;
+            _ultracal = _trunk.GetInterfaceX(DataSourceInterfaces.ULTRACAL.ToString()) as IUltracal;
 
             // This dialog handler is never kept in a field, so the callback registration is the
             // only thing that holds a reference to it.
@@ -66,7 +66,7 @@ namespace Fenreria.DataSource.UI
             UltracalSingleInstanceRouter router = new UltracalSingleInstanceRouter();
             router.UltracalFailure += UltracalFailure;
             router.StatusChanged += StatusChanged;
-            _ultracalNotifier = trunk.GetInterfaceX(DataSourceInterfaces.UltracalNotification.ToString()) as IUltracalNotification;
+            _ultracalNotifier = trunk.GetInterfaceX(DataSourceInterfaces.ULTRACAL_CLIENT.ToString()) as IUltracalNotification;
 
             // Unlike the other routers, EventRefresh is called here before AddCallback, so events
             // raised between the two calls are not delivered to this router.
@@ -80,7 +80,7 @@ namespace Fenreria.DataSource.UI
             routeFB.UltracalAvailable += FBRouter_UltracalAvailable;//ultracal enabled
             if (!_trunk.AddCallback(routeFB))
                 throw new InvalidOperationException("No data source objects registered the callback for a FBRouter");
-            (_trunk.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString()) as ISupportServerChange).EventRefresh(routeFB);
+            (_trunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as ISupportServerChange).EventRefresh(routeFB);
 
             var routePR = new ProcessorRouter();
             routePR.UltracalChange += UltracalChange;
@@ -91,7 +91,7 @@ namespace Fenreria.DataSource.UI
             _trunk.EventRefresh(routePR);
 
             // Status
-            ISourceStartStop _ss = _trunk.GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as ISourceStartStop;
+            ISourceStartStop _ss = _trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             if (_ss == null)
                 throw new InvalidOperationException("UltracalUI unable access ISourceStartStop");
 
@@ -106,7 +106,7 @@ namespace Fenreria.DataSource.UI
             // DO UI init
             RibbonBar.Header = "  " + Properties.Resources.ultracalBtnHeaderBeamGage;
 
-            _applicationInfo = trunk.GetInterface<EvsaLix.Application.IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.ApplicationInfo.ToString());
+            _applicationInfo = trunk.GetInterface<EvsaLix.Application.IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString());
 
             CalibrationToolTip.Header = _tipHeader;
             CalibrationToolTipText.Text = _tipText;
@@ -200,7 +200,7 @@ namespace Fenreria.DataSource.UI
             Dispatcher.BeginInvoke(DispatcherPriority.Render, (ThreadStart)delegate
             {
                 Exception ex = new UltracalException(FormattedString(Properties.Resources.ultracalExceptionCameraLimits));
-                ErrorDisplay.DisplayError(ErrorCriticality.Low, ex, ErrorMessage.Ultracal);
+                ErrorDisplay.DisplayError(ErrorCriticality.Information, ex, ErrorMessage.Ultracal);
             });
         }
 
@@ -246,7 +246,7 @@ namespace Fenreria.DataSource.UI
         /// </summary>
         public string VisibilityPersistenceString
         {
-            get { return DataSourcePrivileges.UltracalVisibility.ToString(); }
+            get { return DataSourcePrivileges.ULTRACAL_PRIVILEGE.ToString(); }
         }
 
 
@@ -259,7 +259,7 @@ namespace Fenreria.DataSource.UI
 
         private IProcessor Processor
         {
-            get { return _trunk.GetInterfaceX(DataSourceInterfaces.Processor.ToString()) as IProcessor; }
+            get { return _trunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor; }
         }
 
         /// <summary>
