@@ -49,5 +49,27 @@ namespace EvsaLix.Extensions
             Dispatcher.PushFrame(frame);
             return task.GetAwaiter().GetResult();
         }
+
+        /// <summary>
+        /// Runs the asynchronous work on the user interface thread and waits until it is done.
+        /// </summary>
+        public void Invoke(Func<Task> work) => Invoke(async () => { await work(); return true; });
+
+        /// <summary>
+        /// Runs the work on the user interface thread and waits until it is done.
+        /// </summary>
+        public void Invoke(Action work) => Invoke(work, DispatcherPriority.Send);
+
+        /// <summary>
+        /// Runs the work on the user interface thread, at the priority given, and waits until it is done.
+        /// </summary>
+        public void Invoke(Action work, DispatcherPriority priority)
+        {
+            var dispatcher = ApplicationDispatcher;
+            if (dispatcher == null)
+                work();
+            else
+                dispatcher.Invoke(work, priority);
+        }
     }
 }
