@@ -13,7 +13,7 @@ using Fenreria.TreePattern.Interfaces;
 /// Keeps smear correction in step with the selected data source and calibration; On and Direction
 /// writes are ignored while the source is unsupported.
 /// </summary>
-public sealed class SmearCorrectionCoordinator : IDisposable, ISmearCorrectionCoordinator
+public sealed class SmearCorrectionCoordinator : IDisposable, ISmearCorrectionCoordinator, ISmearCorrection
 {
     private readonly DataSourceChangeRouter _dsChangeRouter;
 
