@@ -34,7 +34,7 @@ namespace Fenreria.Capture.UI
             _trunk = dataSourceTrunk;
 
             // Local members
-            _psCoordinator = dataSourceTrunk.GetInterface<IPointSpreadCoordinator>(DataSourceInterfaces.PointSpreadInterface.ToString());
+            _psCoordinator = dataSourceTrunk.GetInterface<IPointSpreadCoordinator>(DataSourceInterfaces.POINT_SPREAD_COORDINATOR.ToString());
 
             // Resources are looked up on first use rather than in the constructor; if "Done" or
             // "Off" is absent or is not an Image, the source is null and the image shows nothing.
@@ -42,7 +42,7 @@ namespace Fenreria.Capture.UI
             _offImage = new Lazy<ImageSource>(() => (TryFindResource("Off") as Image)?.Source);
 
             // Local Events
-            _ssc = dataSourceTrunk.GetInterface<ISourceSelectConnect>(DataSourceInterfaces.SourceSelectInterface.ToString());
+            _ssc = dataSourceTrunk.GetInterface<ISourceSelectConnect>(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString());
             // The data source change subscription depends on this interface, so construction stops
             // rather than leaving a panel that never reacts to source switches.
             if (_ssc == null)
@@ -63,7 +63,7 @@ namespace Fenreria.Capture.UI
         #endregion factory
 
         #region IFrameComputer Members
-        public FrameComputingPriority ComputingPriority { get; } = FrameComputingPriority.Late;
+        public FrameComputingPriority ComputingPriority { get; } = FrameComputingPriority.DISPLAY;
 
         /// <summary>
         /// Called once per frame; frames without metadata are ignored and the last shown state
@@ -112,7 +112,7 @@ namespace Fenreria.Capture.UI
         /// </summary>
         private void RegisterAsFrameComputer()
         {
-            if (!(_trunk.GetInterface(DataSourceInterfaces.ManageFrameComputers.ToString()) is IManageFrameComputers manageIFC))
+            if (!(_trunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) is IManageFrameComputers manageIFC))
             {
                 return;
             }

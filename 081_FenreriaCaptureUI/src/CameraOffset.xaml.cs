@@ -60,15 +60,15 @@ namespace Fenreria.Capture.UI
             InitializeOpticalScaling();
 
             // only allow Camera Offset correction if licensed
-            if (dataSourceTrunk.GetInterface(PrivilegeInterfaces.Privilege.ToString()) is IPrivilege privilege)
+            if (dataSourceTrunk.GetInterfaceX(PrivilegeInterfaces.IPRIVILEGE.ToString()) is IPrivilege privilege)
             {
                 // Without a privilege interface the panel keeps its default visibility.
-                Visibility = privilege.GetEnabled(CapturePrivileges.CameraOffsetCorrection.ToString()) ? Visibility.Visible : Visibility.Collapsed;
+                Visibility = privilege.GetEnabled(CapturePrivileges.CAMERAOFFSET_RIBBONBAR_PRIVILEGE.ToString()) ? Visibility.Visible : Visibility.Collapsed;
             }
 
             // get link to processing system
             _dataSourceTrunk = dataSourceTrunk;
-            _processor = (IProcessor)_dataSourceTrunk.GetInterface(DataSourceInterfaces.ProcessInterface.ToString());
+            _processor = (IProcessor)_dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString());
 
             if(_processor == null)
                 throw new InvalidOperationException("CameraOffest UI element was unable to get the core processor");
@@ -106,11 +106,11 @@ namespace Fenreria.Capture.UI
 
 
             // optical scaling
-            var translatorTrunk = _dataSourceTrunk.GetInterface(ResultEngineInterfaces.ResultTranslatorInterface.ToString()) as ICoreLogicTrunk;
+            var translatorTrunk = _dataSourceTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ICoreLogicTrunk;
             if(translatorTrunk == null)
                 throw new InvalidOperationException("CameraOffset UI is unable to find the result translator CLT");
 
-            _opticalScale = translatorTrunk.GetInterface(ResultTranslatorInterfaces.OpticalScale.ToString()) as IOpticalScale;
+            _opticalScale = translatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.OPTICAL_SCALE.ToString()) as IOpticalScale;
             if(_opticalScale == null)
                 throw new InvalidOperationException("CameraOffset UI is unable to find the optical scale");
 
@@ -217,11 +217,11 @@ namespace Fenreria.Capture.UI
             {
                 switch (axis)
                 {
-                    case CompressionAxis.axisX:
+                    case CompressionAxis.X:
                         Axis.Source = (FindResource("XAxis") as Image).Source;
                         UpdateAxisHeader(Properties.Resources.CompressAxisX);
                         break;
-                    case CompressionAxis.axisY:
+                    case CompressionAxis.Y:
                         Axis.Source = (FindResource("YAxis") as Image).Source;
                         UpdateAxisHeader(Properties.Resources.CompressAxisY);
                         break;
@@ -231,7 +231,7 @@ namespace Fenreria.Capture.UI
                         break;
                 }
                 // when No axis of compression selected don't show the angle slider
-                AngleStack.Visibility = axis == CompressionAxis.axisNone ? Visibility.Hidden : Visibility.Visible;
+                AngleStack.Visibility = axis == CompressionAxis.NONE ? Visibility.Hidden : Visibility.Visible;
                 RatioStack.Visibility = AngleStack.Visibility;
             }));
          }
@@ -291,7 +291,7 @@ namespace Fenreria.Capture.UI
         #endregion events
 
         #region IVisibilityPersistence Members
-        public string VisibilityPersistenceString => CapturePrivileges.CameraOffsetCorrection.ToString();
+        public string VisibilityPersistenceString => CapturePrivileges.CAMERAOFFSET_RIBBONBAR_PRIVILEGE.ToString();
         public void InitializeDone()
         {
             //Camera Offset Visibility settings are handled at startup.
@@ -306,17 +306,17 @@ namespace Fenreria.Capture.UI
             // The axis is found by comparing the menu header with localized strings, so headers
             // must match Properties.Resources exactly.
             var axisHdr = (sender as DevComponents.WpfRibbon.ButtonDropDown).Header.ToString();
-            var axis = CompressionAxis.axisNone;
+            var axis = CompressionAxis.NONE;
             if (axisHdr == Properties.Resources.CompressAxisX)
-                axis = CompressionAxis.axisX;
+                axis = CompressionAxis.X;
             if (axisHdr == Properties.Resources.CompressAxisY)
-                axis = CompressionAxis.axisY;
+                axis = CompressionAxis.Y;
             
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new ThreadStart(() =>
             {
                 // Choosing none only zeroes the angle; the processor's compression axis is left as
                 // it was.
-                if (axis == CompressionAxis.axisNone) // need to target offset to 0 otherwise we get a black processed window
+                if (axis == CompressionAxis.NONE) // need to target offset to 0 otherwise we get a black processed window
                     _processor.OffsetAngle = 0;
                 else
                 {

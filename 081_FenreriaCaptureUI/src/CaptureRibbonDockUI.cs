@@ -18,7 +18,7 @@ namespace Fenreria.Capture.UI
             Properties.Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
             // The trunk must be a capture source even though the capture interface itself is not
             // kept.
-            if (!(trunk.GetInterface(DataSourceInterfaces.CaptureInterface.ToString()) is ICapture capture))
+            if (!(trunk.GetInterfaceX(DataSourceInterfaces.CAPTURE.ToString()) is ICapture capture))
             {
                 throw new CoreLogicException("Expected CoreLogicTrunk that implements ICapture");
             }
@@ -26,7 +26,7 @@ namespace Fenreria.Capture.UI
            _panels = new List<UIElement>();
         }
 
-        public override string VisibilityPersistenceString => RibbonDockUIPrivilege.CaptureView.ToString();
+        public override string VisibilityPersistenceString => RibbonDockUIPrivilege.CAPTURE_PRIVILEGE.ToString();
 
         public override object UICollection => InitializePanels();
 

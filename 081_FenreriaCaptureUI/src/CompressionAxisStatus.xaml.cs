@@ -29,7 +29,7 @@ namespace Fenreria.Capture.UI
 
             // A trunk that does not support ISupportGetInterfaceX makes this line throw a
             // NullReferenceException before the null check below.
-            var proc =  (ISupportServerChange)(dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.ManageProcessing.ToString());
+            var proc =  (ISupportServerChange)(dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString());
             if (proc == null) { throw new InvalidOperationException("Unable to get the processor for axis change events"); }
 #pragma warning disable 618
             var evtRouter = new ProcessorRouter();
@@ -58,16 +58,16 @@ namespace Fenreria.Capture.UI
 
             var axis = processor.CompressAxis;
 
-            UserInterfaceTask.OnMain(() =>
+            UserInterfaceTask.OnMain.Invoke(() =>
             {
                 switch (axis)
                 {
-                    case CompressionAxis.CA_X:
+                    case CompressionAxis.X:
                         AxisImage.Source = _xAxisImage.Value;
                         CompressionAxisTip.Content = Properties.Resources.xAxisCompressed;
                         AxisImage.Visibility = Visibility.Visible;
                         break;
-                    case CompressionAxis.CA_Y:
+                    case CompressionAxis.Y:
                         AxisImage.Source = _yAxisImage.Value;
                         CompressionAxisTip.Content = Properties.Resources.yAxisCompressed;
                         AxisImage.Visibility = Visibility.Visible;

@@ -56,7 +56,7 @@ namespace Fenreria.Capture.UI
             var eventRouter = new SourceStartStopChangeRouter();
             eventRouter.SourceStatusChange += UpdateStatus;
             var source =
-                (dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as
+                (dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as
                 ISourceStartStop;
             if (!(source as ISupportServerChange).AddCallback(eventRouter))
             {
@@ -147,7 +147,7 @@ namespace Fenreria.Capture.UI
             var thread = new Thread(() =>
                 {
                     //This is for show of a long file load when a controller is not attached.
-                    var source = _coreObjs.GetInterfaceX(DataSourceInterfaces.DateServer.ToString()) as IConsumer;
+                    var source = _coreObjs.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
                     if (source.Provider == null)
                     {
                         return;
@@ -282,11 +282,11 @@ namespace Fenreria.Capture.UI
             UpdateSize(FB.NumFrames);
         }
 
-        private IFrameBuffer FB => _coreObjs.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString()) as IFrameBuffer;
+        private IFrameBuffer FB => _coreObjs.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as IFrameBuffer;
 
-        private ICapture Capture => _coreObjs.GetInterfaceX(DataSourceInterfaces.Capture.ToString()) as ICapture;
+        private ICapture Capture => _coreObjs.GetInterfaceX(DataSourceInterfaces.CAPTURE.ToString()) as ICapture;
 
-        public string VisibilityPersistenceString => CapturePrivileges.CCapture.ToString();
+        public string VisibilityPersistenceString => CapturePrivileges.FRAMEBUFFERSIZE_PRIVILEGE.ToString();
 
         /// <summary>
         /// Each wait gives up after 10 seconds, so a missing event delays start-up but does not

@@ -32,7 +32,7 @@ namespace Fenreria.Capture.UI
             var statusRouter = new SourceStartStopChangeRouter();
             statusRouter.SourceStatusChange += UpdateStatus;
             var source =
-                (dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as
+                (dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as
                 ISourceStartStop;
 
             if (!(source as ISupportServerChange).AddCallback(statusRouter))
@@ -41,7 +41,7 @@ namespace Fenreria.Capture.UI
             }
             (source as ISupportServerChange).EventRefresh(statusRouter);
 
-            (_coreObs.GetInterfaceX(DataSourceInterfaces.ManageFrameComputers.ToString()) as IManageFrameComputers).AddFrameComputer(this);
+            (_coreObs.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers).AddFrameComputer(this);
             // Sender is null here, so this only loads the "comment new frames" state; the enables
             // wait for the EventRefresh call.
             UpdateStatus(null);
@@ -73,7 +73,7 @@ namespace Fenreria.Capture.UI
 
         private void Click_btnSetFrameComment(object sender, RoutedEventArgs args)
         {
-            var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString());
+            var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
             fb.CommentFrame(commentText.Text);
         }
 
@@ -90,7 +90,7 @@ namespace Fenreria.Capture.UI
                                                                    var buffer =
                                                                        (IFrameBuffer)
                                                                        _coreObs.GetInterfaceX(
-                                                                           DataSourceInterfaces.FrameBuffer.ToString());
+                                                                           DataSourceInterfaces.FRAMEBUFFER.ToString());
                                                                    commentNewFrames.IsChecked = buffer.CommentOn;
                                                                    _statusInited.Set();
                                                                })
@@ -128,7 +128,7 @@ namespace Fenreria.Capture.UI
 
         public string UniqueKey => _uniqueKey;
 
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.High;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.FRAME;
 
         /// <summary>
         /// A null frame comment is shown as an empty text box.
@@ -149,7 +149,7 @@ namespace Fenreria.Capture.UI
 
         delegate void UpdateEnableFrameComment();
 
-        public string VisibilityPersistenceString => CapturePrivileges.CFrameOptions.ToString();
+        public string VisibilityPersistenceString => CapturePrivileges.FRAMECOMMENT_PRIVILEGE.ToString();
 
         private void commentAllFrames_Click(object sender, RoutedEventArgs e)
         {
@@ -176,7 +176,7 @@ namespace Fenreria.Capture.UI
         private void commentAllFramesPlus_Click(object sender, RoutedEventArgs e)
         {
             commentAllFrames_Click(sender, e);
-            var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString());
+            var fb = (IFrameBuffer)_coreObs.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
             // Turns on commenting of new frames only when it is off, because
             // commentNewFrames_Click toggles it.
             if (!fb.CommentOn)
@@ -185,6 +185,6 @@ namespace Fenreria.Capture.UI
             }
         }
 
-        private IFrameBuffer FB => (IFrameBuffer) _coreObs.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString());
+        private IFrameBuffer FB => (IFrameBuffer) _coreObs.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
     }
 }

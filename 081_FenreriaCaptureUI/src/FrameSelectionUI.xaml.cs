@@ -8,7 +8,6 @@ using System.Windows.Markup;
 using System.Windows.Threading;
 
 using EvsaLix.Application;
-using EvsaLix.Extensions.Windows;
 
 using DevComponents.WpfRibbon;
 
@@ -57,7 +56,7 @@ namespace Fenreria.Capture.UI
 
 			SourceStartStopChangeRouter ssr = new SourceStartStopChangeRouter();
 			ssr.SourceStatusChange += UpdateStatus;
-			var ss = ( (ISupportGetInterfaceX)_dataSourceTrunk ).GetInterfaceX( DataSourceInterfaces.ISourceStartStop.ToString() ) as ISourceStartStop;
+			var ss = ( (ISupportGetInterfaceX)_dataSourceTrunk ).GetInterfaceX( DataSourceInterfaces.START_STOP_SOURCE.ToString() ) as ISourceStartStop;
 			if( !( (ISupportServerChange)ss ).AddCallback( ssr ) )
 			{
 				throw new InvalidOperationException( "FrameSelectionUI unable to register for SourceStatus changes" );
@@ -80,7 +79,7 @@ namespace Fenreria.Capture.UI
 				throw new Exception( "FrameSelectionUI unable to register for needed events" );
 			}
 
-			( (ISupportServerChange)( ( (ISupportGetInterfaceX)_dataSourceTrunk ).GetInterfaceX( DataSourceInterfaces.IFrameBuffer.ToString() ) as ISupportServerChange ) ).EventRefresh( router );
+			( (ISupportServerChange)( ( (ISupportGetInterfaceX)_dataSourceTrunk ).GetInterfaceX( DataSourceInterfaces.FRAMEBUFFER.ToString() ) as ISupportServerChange ) ).EventRefresh( router );
 			// From here on, spin edit changes not wrapped by SetCurrentFrameNumber are treated as
 			// user input.
 			_currentFrameValueChangefiredByServer = false;
@@ -131,7 +130,7 @@ namespace Fenreria.Capture.UI
 			    control.Click += Control_FrameNameChanged;
 			UpdateFrameNameTag( control.Tag.ToString() );
 
-			IApplicationInfo appInfo = _dataSourceTrunk.GetInterface<IApplicationInfo>( Interfaces.Applications.ApplicationInterfaces.IApplicationInfo.ToString() );
+			IApplicationInfo appInfo = _dataSourceTrunk.GetInterface<IApplicationInfo>( Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString() );
 
 			// populate menu with available special frame types
 			foreach( string entry in dropDownEntries )
@@ -343,7 +342,7 @@ namespace Fenreria.Capture.UI
 		{
 			get
 			{
-				return (IFrameBuffer)_dataSourceTrunk.GetInterfaceX( DataSourceInterfaces.IFrameBuffer.ToString() );
+				return (IFrameBuffer)_dataSourceTrunk.GetInterfaceX( DataSourceInterfaces.FRAMEBUFFER.ToString() );
 			}
 		}
 
@@ -351,7 +350,7 @@ namespace Fenreria.Capture.UI
 		{
 			get
 			{
-				return ( IManageFrameComputers )_dataSourceTrunk.GetInterfaceX( DataSourceInterfaces.IManageFrameComputers.ToString() );
+				return ( IManageFrameComputers )_dataSourceTrunk.GetInterfaceX( DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString() );
 			}
 		}
 

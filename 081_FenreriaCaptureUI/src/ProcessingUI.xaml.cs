@@ -32,14 +32,14 @@ namespace Fenreria.Capture.UI
 
             // The privilege interface may be absent; then all three groups keep their XAML
             // visibility.
-            var prvIf = (dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(PrivilegeInterfaces.IPrivilege.ToString()) as IPrivilege;
+            var prvIf = (dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(PrivilegeInterfaces.IPRIVILEGE.ToString()) as IPrivilege;
             if (prvIf != null)
             {
-                bool enabled = prvIf.GetEnabled(SummingAveragePrivileges.SummingStack.ToString());
+                bool enabled = prvIf.GetEnabled(SummingAveragePrivileges.SUMMING_PRIVILEGE.ToString());
                 SummingStack.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
-                enabled = prvIf.GetEnabled(SummingAveragePrivileges.AveragingStack.ToString());
+                enabled = prvIf.GetEnabled(SummingAveragePrivileges.AVERAGE_PRIVILEGE.ToString());
                 AverageStack.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
-                enabled = prvIf.GetEnabled(SummingAveragePrivileges.ConvolutionSelection.ToString());
+                enabled = prvIf.GetEnabled(SummingAveragePrivileges.CONVOLUTION_PRIVILEGE.ToString());
                 ConvolutionSelection.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
             }
 
@@ -62,7 +62,7 @@ namespace Fenreria.Capture.UI
                 throw new System.InvalidOperationException("No data source objects register the callback for a processorRouter");
             }
 
-            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.IProcessor.ToString()) as ISupportServerChange).EventRefresh(processorRouter);
+            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as ISupportServerChange).EventRefresh(processorRouter);
         }
 
         public void SummingChanged(object sender)
@@ -119,7 +119,7 @@ namespace Fenreria.Capture.UI
             SummingSpinEdit.Value = Math.Max(SummingSpinEdit.Value, 1);
             SummingSpinEdit.Value = Math.Min(SummingSpinEdit.Value, ushort.MaxValue);
 
-            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.IProcessor.ToString()) as IProcessor).FrameSummingCount = (ushort)SummingSpinEdit.Value;
+            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor).FrameSummingCount = (ushort)SummingSpinEdit.Value;
         }
 
         void AveragingChanged(object sender, RoutedEventArgs e)
@@ -127,7 +127,7 @@ namespace Fenreria.Capture.UI
             AveragingSpinEdit.Value = Math.Max(AveragingSpinEdit.Value, 1);
             AveragingSpinEdit.Value = Math.Min(AveragingSpinEdit.Value, ushort.MaxValue);
 
-            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.IProcessor.ToString()) as IProcessor).FrameAverageCount = (ushort)AveragingSpinEdit.Value;
+            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor).FrameAverageCount = (ushort)AveragingSpinEdit.Value;
         }
 
         private delegate void UpdateConvolution(ConvolutionAlgorithm alg);
@@ -200,7 +200,7 @@ namespace Fenreria.Capture.UI
         {
             get
             {
-                return (_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.IProcessor.ToString()) as IProcessor;
+                return (_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor;
             }
         }
 
@@ -208,7 +208,7 @@ namespace Fenreria.Capture.UI
         {
             get
             {
-                return CapturePrivileges.ProcessingUI.ToString();
+                return CapturePrivileges.SUMMINGAVERAGE_RIBBONBAR_PRIVILEGE.ToString();
             }
         }
 

@@ -41,7 +41,7 @@ namespace Fenreria.Capture.UI
         /// <summary>
         /// Locked priority; ComputeFrame does no work here, so the control only observes frames.
         /// </summary>
-        public FrameComputingPriority ComputingPriority { get { return FrameComputingPriority.Locked; } }
+        public FrameComputingPriority ComputingPriority { get { return FrameComputingPriority.DISPLAY; } }
 
         /// <summary>
         /// Shows one of three icons: off when not subtracted, done when subtracted, otherwise not
@@ -54,13 +54,13 @@ namespace Fenreria.Capture.UI
             UserInterfaceTask.OnMain.Invoke(() =>
             {
                 var referenceStatus = frame.ReferenceSubtracted;
-                if (referenceStatus == ProcessingStatus.NotSubtracted)
+                if (referenceStatus == ProcessingStatus.NotOn)
                 {
                     ReferenceStatusImage.Source = _offImage.Value;
                     ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentNotOn;
                     return;
                 }
-                if (referenceStatus == ProcessingStatus.Subtracted)
+                if (referenceStatus == ProcessingStatus.Done)
                 {
                     ReferenceStatusImage.Source = _doneImage.Value;
                     ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentDone;
@@ -71,31 +71,31 @@ namespace Fenreria.Capture.UI
                 ReferenceStatusImage.Source = _notDoneImage.Value;
                 switch (referenceStatus)
                 {
-                    case ProcessingStatus.ReferenceAutoX:
+                    case ProcessingStatus.NotDoneAutoX:
                         ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentNotDoneAutoX;
                         break;
-                    case ProcessingStatus.PixelBinning:
+                    case ProcessingStatus.NotDoneBinning:
                         ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentNotDoneBinning;
                         break;
-                    case ProcessingStatus.BitEncoding:
+                    case ProcessingStatus.NotDoneBitEncoding:
                         ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentNotDoneBitEncoding;
                         break;
-                    case ProcessingStatus.BitsPerPixel:
+                    case ProcessingStatus.NotDoneBitsPerPixel:
                         ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentNotDoneBitsPerPixel;
                         break;
-                    case ProcessingStatus.BlackLevel:
+                    case ProcessingStatus.NotDoneBlackLevel:
                         ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentNotDoneBlackLevel;
                         break;
-                    case ProcessingStatus.CameraExposure:
+                    case ProcessingStatus.NotDoneExposure:
                         ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentNotDoneExposure;
                         break;
-                    case ProcessingStatus.CameraGain:
+                    case ProcessingStatus.NotDoneGain:
                         ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentNotDoneGain;
                         break;
-                    case ProcessingStatus.ReferenceLocationChange:
+                    case ProcessingStatus.NotDoneLocation:
                         ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentNotDoneLocation;
                         break;
-                    case ProcessingStatus.ReferenceSizeChange:
+                    case ProcessingStatus.NotDoneSize:
                         ReferenceStatusTip.Content = Properties.Resources.referenceStatusTipContentNotDoneSize;
                         break;
                 }
@@ -112,7 +112,7 @@ namespace Fenreria.Capture.UI
         /// </summary>
         private void RegisterAsFrameComputer()
         {
-            ((_trunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.IManageFrameComputers.ToString()) as IManageFrameComputers)?.AddFrameComputer(this);
+            ((_trunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers)?.AddFrameComputer(this);
         }
     }
 }

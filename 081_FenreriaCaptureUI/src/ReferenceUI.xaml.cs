@@ -50,7 +50,7 @@ namespace Fenreria.Capture.UI
                 throw new System.InvalidOperationException("No data source objects registered the callback for a FBRouter");
             }
             
-            (_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.IFrameBufferAvail.ToString()).DynamicInvoke<ISupportServerChange>((x) => { x.EventRefresh(fbRouter); });
+            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as ISupportServerChange)?.EventRefresh(fbRouter);
             (Processor as ISupportServerChange).EventRefresh(processorRouter);
 
             // Added after the other routers. A false return throws, because without it the
@@ -166,7 +166,7 @@ namespace Fenreria.Capture.UI
         {
             get
             {
-                return (_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.IProcessor.ToString()) as IProcessor;
+                return (_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor;
             }
         }
 
@@ -174,7 +174,7 @@ namespace Fenreria.Capture.UI
         {
             get
             {
-                return (_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.IReferenceSubtract.ToString()) as IReferenceSubtract;
+                return (_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.REFERENCE_SUBTRACT.ToString()) as IReferenceSubtract;
             }
         }
 
@@ -204,7 +204,7 @@ namespace Fenreria.Capture.UI
         {
             get
             {
-                return CapturePrivileges.ReferenceUI.ToString();
+                return CapturePrivileges.REFERENCE_PRIVILEGE.ToString();
             }
         }
 

@@ -10,12 +10,10 @@ using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.DataSource;
-using Fenreria.Interfaces.Logo;
 using Fenreria.Shared;
 using Fenreria.Capture.UI.Properties;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.Interfaces.Events;
-using Fenreria.Shared.UI.Rules;
 using Fenreria.Controls;
 using Fenreria.Shared.UI;
 
@@ -75,7 +73,7 @@ namespace Fenreria.Capture.UI
             startStopChange.SourceStatusChange += UpdateStatus;
             // Start/stop events come from the start/stop interface rather than from the trunk
             // itself. Failing to register is fatal for the panel.
-            var ssc = _coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.ICapDataSourceStartStop)) as ISourceStartStop;
+            var ssc = _coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.START_STOP_SOURCE)) as ISourceStartStop;
             if (!(ssc as ISupportServerChange).AddCallback(startStopChange))
             {
                 throw new InvalidOperationException("SubscriptionRateUI unable to register for source start/stop events");
@@ -88,7 +86,7 @@ namespace Fenreria.Capture.UI
                 throw new Exception("Nobody in the DataSource CoreLogicTrunk is handling the SubscriptionRate change events");
             }
             ISupportServerChange ssc2 =
-                (_coreObs.GetInterfaceX(Enum.GetName(typeof(Fenreria.Interfaces.DataSource.DataSourceInterfaces), DataSourceInterfaces.ICapDataSourceSubscriptionRate))
+                (_coreObs.GetInterfaceX(Enum.GetName(typeof(Fenreria.Interfaces.DataSource.DataSourceInterfaces), DataSourceInterfaces.SUBSCRIPTION_RATE))
                 as ISupportServerChange);
             // Only the refresh is optional here. If the interface is absent, the rate controls get
             // no initial values and _rateInited stays unset until the first change event.
@@ -102,7 +100,7 @@ namespace Fenreria.Capture.UI
                 throw new Exception("Nobody in the DataSource CoreLogicTrunk is handling the Priority change events");
             }
             ISupportServerChange ssc3 =
-                (_coreObs.GetInterfaceX(Enum.GetName(typeof(Fenreria.Interfaces.DataSource.DataSourceInterfaces), DataSourceInterfaces.ICapDataSourceCamera))
+                (_coreObs.GetInterfaceX(Enum.GetName(typeof(Fenreria.Interfaces.DataSource.DataSourceInterfaces), DataSourceInterfaces.CAPTURE))
                 as ISupportServerChange);
             // Without the camera interface there is no initial priority or stop count, so the
             // matching wait handles wait until the first change.
@@ -257,7 +255,7 @@ namespace Fenreria.Capture.UI
 
         private void Control_PriorityTypeChanged(object sender, RoutedEventArgs args)
         {
-            var patrakken = _coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.ICapFrameComputer)) as IManageFrameComputers;
+            var patrakken = _coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.FRAME_COMPUTER_MANAGER)) as IManageFrameComputers;
             if (patrakken != null)
             {
                 // The choice is identified by comparing the header text with the localized
@@ -319,7 +317,7 @@ namespace Fenreria.Capture.UI
         {
             // Server-driven updates are not echoed back. See SetValues.
             if (_coreObs == null || _serverSetRate) return;
-            var obs = _coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.ICapDataSourceSubscriptionRate))
+            var obs = _coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.SUBSCRIPTION_RATE))
                     as ISubscriptionRate;
             if (obs != null)
             {
@@ -530,14 +528,14 @@ namespace Fenreria.Capture.UI
         {
             // Key under which this bar's visibility is persisted, tied to the rate-control view
             // privilege.
-            get { return Enum.GetName(typeof(CapturePrivileges), CapturePrivileges.ViewRateControl); }
+            get { return Enum.GetName(typeof(CapturePrivileges), CapturePrivileges.SOURCERATE_PRIVILEGE); }
         }
 
         private void StopNumChanged(object sender, RoutedEventArgs e)
         {
             // Writes the stop count straight to the camera interface on every change of the spin
             // control.
-            ICapture patrakken = (ICapture)_coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.ICapDataSourceCamera));
+            ICapture patrakken = (ICapture)_coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.CAPTURE));
             patrakken.NumFramesToProcess = (int)StopNum.Value;
         }
 

@@ -70,12 +70,12 @@ namespace Fenreria.Capture.UI
         {
             // Frames may arrive off the UI thread, so every change to the image, tooltip and
             // bookmark is marshalled to the main thread.
-            UserInterfaceTask.OnMain(() =>
+            UserInterfaceTask.OnMain.Invoke(() =>
             {
                 // The help bookmark follows whichever indicator was drawn last, so it switches
                 // between AutoX and Ultracal frame by frame.
                 SetValue(AttachedProperties.WhatsThisBookmark, "StatusAutoX");
-                if (status == ProcessingStatus.Success)
+                if (status == ProcessingStatus.Done)
                 {
                     UltracalStatusImage.Source = _autoXGoodImage.Value;
                     UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipContentAutoXSuccess;
@@ -87,13 +87,13 @@ namespace Fenreria.Capture.UI
                     UltracalStatusImage.Source = _autoXAdjustingImage.Value;
                     switch (status)
                     {
-                        case ProcessingStatus.FailedToConverge:
+                        case ProcessingStatus.NotDone:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDone;
                             break;
-                        case ProcessingStatus.FailSize:
+                        case ProcessingStatus.NotDoneSize:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneSize;
                             break;
-                        case ProcessingStatus.FailLocation:
+                        case ProcessingStatus.NotDoneLocation:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneLocation;
                             break;
                         // Any status without its own case, such as an in-progress value, reads as
@@ -108,7 +108,7 @@ namespace Fenreria.Capture.UI
 
         private void DoUltracalIndicator(ProcessingStatus status)
         {
-            UserInterfaceTask.OnMain(() => 
+            UserInterfaceTask.OnMain.Invoke(() => 
             {
                 SetValue(AttachedProperties.WhatsThisBookmark, "StatusUltracal");
                 // Unknown means calibration is not enabled, which is distinct from a failed
@@ -118,7 +118,7 @@ namespace Fenreria.Capture.UI
                     UltracalStatusImage.Source = _ultracalOffImage.Value;
                     UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotOn;
                 }
-                else if (status == ProcessingStatus.Success)
+                else if (status == ProcessingStatus.Done)
                 {
                     UltracalStatusImage.Source = _ultracalDoneImage.Value;
                     UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipDone;
@@ -130,37 +130,37 @@ namespace Fenreria.Capture.UI
                     // previous tooltip text beside the not-done icon.
                     switch (status)
                     {
-                        case ProcessingStatus.FailAutoX:
+                        case ProcessingStatus.NotDoneAutoX:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneAutoXFail;
                             break;
-                        case ProcessingStatus.FailBinning:
+                        case ProcessingStatus.NotDoneBinning:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneBinningFail;
                             break;
-                        case ProcessingStatus.FailBitEncoding:
+                        case ProcessingStatus.NotDoneBitEncoding:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneBitEncodingFail;
                             break;
-                        case ProcessingStatus.FailBitsPerPixel:
+                        case ProcessingStatus.NotDoneBitsPerPixel:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneBitsPerPixelFail;
                             break;
-                        case ProcessingStatus.FailFrameRate:
+                        case ProcessingStatus.NotDoneFrameRate:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneFrameRateFail;
                             break;
-                        case ProcessingStatus.FailBlackLevel:
+                        case ProcessingStatus.NotDoneBlackLevel:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneBlackLevelFail;
                             break;
-                        case ProcessingStatus.FailExposureTime:
+                        case ProcessingStatus.NotDoneExposure:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneExposureFail;
                             break;
-                        case ProcessingStatus.FailGains:
+                        case ProcessingStatus.NotDoneGain:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneGainFail;
                             break;
-                        case ProcessingStatus.FailLocation:
+                        case ProcessingStatus.NotDoneLocation:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneLocationFail;
                             break;
-                        case ProcessingStatus.FailSize:
+                        case ProcessingStatus.NotDoneSize:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneSizeFail;
                             break;
-                        case ProcessingStatus.LensFail:
+                        case ProcessingStatus.NotDoneLens:
                             UltracalStatusTip.Content = FenreriaCaptureUI.ultracalStatusTipNotDoneLenseFail;
                             break;
                     }
@@ -172,7 +172,7 @@ namespace Fenreria.Capture.UI
         {
             // Registration happens only if the AppData interface implements IManageFrameComputers;
             // otherwise the control never receives frames and keeps its initial, empty image.
-            if (_trunk.GetInterfaceX(DataSourceInterfaces.AppData.ToString()) is IManageFrameComputers frameComputer)
+            if (_trunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) is IManageFrameComputers frameComputer)
             {
                 frameComputer.AddFrameComputer(this);
             }
