@@ -106,7 +106,7 @@ namespace Fenreria.Capture.UI
 
 
             // optical scaling
-            var translatorTrunk = _dataSourceTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ICoreLogicTrunk;
+            var translatorTrunk = _dataSourceTrunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ICoreLogicTrunk;
             if(translatorTrunk == null)
                 throw new InvalidOperationException("CameraOffset UI is unable to find the result translator CLT");
 
