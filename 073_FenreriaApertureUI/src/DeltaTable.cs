@@ -57,7 +57,7 @@ namespace Fenreria.Aperture.UI
 
          // The partition manager is required to map names to IDs, so building the panel without it
          // fails immediately.
-         _partitionManager = resultEngine.GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.PartitionMgr.ToString()) as Fenreria.Interfaces.ResultEngine.IPartitionManager;
+         _partitionManager = resultEngine.GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as Fenreria.Interfaces.ResultEngine.IPartitionManager;
          if(_partitionManager == null)
          {
             throw new System.InvalidOperationException("DeltaTable window unable to retrieve PartitionManager");
@@ -78,7 +78,7 @@ namespace Fenreria.Aperture.UI
       #region IVisibilityPersistence Members
       public string VisibilityPersistenceString
       {
-         get { return Fenreria.Interfaces.ResultEngine.AperturePrivileges.DeltaTables.ToString(); }
+         get { return Fenreria.Interfaces.ResultEngine.AperturePrivileges.DELTA_PRIVILEGE.ToString(); }
       }
       #endregion
 
@@ -317,7 +317,7 @@ namespace Fenreria.Aperture.UI
             {
                // The delta is looked up again because callbacks must be removed from the same
                // object they were added to.
-               _partitionDelta = _resultEngine.GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.PartitionDelta.ToString() + "." + _resultName) as Fenreria.Interfaces.ResultEngine.IPartitionDelta;
+               _partitionDelta = _resultEngine.GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.PARTITION_DELTA.ToString() + "." + _resultName) as Fenreria.Interfaces.ResultEngine.IPartitionDelta;
 
                _partitionManager.RemoveCallback(_partitionsChangeRouter);
                _partitionDelta?.RemoveCallback(_partitionDeltaChangeRouter);
@@ -356,7 +356,7 @@ namespace Fenreria.Aperture.UI
             await Task.Run(() =>
             {
                _partitionDelta =
-                  _resultEngine.GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.PartitionDelta.ToString() + "." + _resultName) as Fenreria.Interfaces.ResultEngine.IPartitionDelta;
+                  _resultEngine.GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.PARTITION_DELTA.ToString() + "." + _resultName) as Fenreria.Interfaces.ResultEngine.IPartitionDelta;
 
                // With no delta for this result, the panel stays marked online but has no
                // callbacks, so the table is never built.
@@ -371,11 +371,11 @@ namespace Fenreria.Aperture.UI
                // without waiting for the next change.
                _partitionDelta.EventRefresh(_partitionDeltaChangeRouter);
 
-               // Only RGB beam results use the image translator, so only they add units to the
+               // Only image results use the intensity translator, so only they add units to the
                // header.
-               if(_partitionDelta.ResultType == EvsaLix.Results.ResultType.RgbBeam)
+               if(_partitionDelta.ResultType == EvsaLix.Results.ResultType.Image)
                {
-                  _translator = _resultTranslatorCLT.GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultTranslatorInterfaces.ImageTranslator.ToString()) as Fenreria.Interfaces.ResultEngine.ITranslateResults;
+                  _translator = _resultTranslatorCLT.GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultTranslatorInterfaces.INTENSITY_TRANSLATOR.ToString()) as Fenreria.Interfaces.ResultEngine.ITranslateResults;
                   _translator?.AddCallback(_translatorRouter);
                   _translator?.EventRefresh(_translatorRouter);
                }

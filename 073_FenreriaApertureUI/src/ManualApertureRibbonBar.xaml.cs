@@ -54,7 +54,7 @@ namespace Fenreria.Aperture.UI
             _apertureChangeRouter.IsEnabledChange += IsEnabledChange;
             (_aperture as ISupportServerChange).AddCallback(_apertureChangeRouter);
 
-            _translatorState = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.TRANSLATOR_STATE.ToString()) as ITranslatorState;
+            _translatorState = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ITranslatorState;
             if (_translatorState == null) { throw new InvalidOperationException("ManualApertureRibbonBar was unable to get the TranslatorState from the ResultTranslatorCLT"); }
 
             _translatorStateRouter = new TranslatorStateRouter();
@@ -314,7 +314,7 @@ namespace Fenreria.Aperture.UI
             get
             {
                 // The bar's visibility is stored under the manual aperture privilege name.
-                return AperturePrivileges.MANUAL_APERTURE.ToString();
+                return AperturePrivileges.MANUALAPERTURE_PRIVILEGE.ToString();
             }
         }
 

@@ -41,7 +41,7 @@ namespace Fenreria.Aperture.UI
             _resultEngine = resultEngine;
             // The dialog cannot work without the partition manager, so construction fails if it is
             // missing.
-            _partitionManager = _resultEngine.GetInterfaceX(ResultEngineInterfaces.PartitionManager3.ToString()) as IPartitionManager;
+            _partitionManager = _resultEngine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
             if (_partitionManager == null)
                 throw new InvalidOperationException("PartitionCrosshairs is unable to get the partitionManager");
             _xTranslator = xTranslator;
@@ -69,9 +69,9 @@ namespace Fenreria.Aperture.UI
             foreach (var pID in _partitionManager.PartitionIDs)
             {
                 // The analysis frame gets no row, and Cancel skips it too.
-                if (pID != MasterFrameName.AnalysisFrame.ToString())
+                if (pID != nameof(MasterFrameName.FULL_FRAME))
                 {
-                    var crosshair = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Crosshair2.ToString() + "." + pID) as ICrosshair;
+                    var crosshair = _resultEngine.GetInterfaceX(ResultEngineInterfaces.CROSSHAIR.ToString() + "." + pID) as ICrosshair;
                     var x = (decimal)_xTranslator.Translate(crosshair.Center.X);
                     var y = (decimal)_yTranslator.Translate(crosshair.Center.Y);
                     var partition = _partitionManager.GetPartition(pID);
@@ -86,7 +86,7 @@ namespace Fenreria.Aperture.UI
                     var cbTrackingEnabled = new CheckBox();
                     cbTrackingEnabled.Content = _partitionManager.NameOf(_partitionManager.GetPartition(pID));
                     cbTrackingEnabled.Margin = new Thickness(5, 5, 0, 0);
-                    cbTrackingEnabled.IsChecked = (crosshair.Tracking == CrosshairTracking.CenterOfMass);
+                    cbTrackingEnabled.IsChecked = (crosshair.Tracking == CrosshairTracking.CENTROID);
                     // The Tag carries the partition ID, which every handler uses to find its
                     // crosshair and spinners.
                     cbTrackingEnabled.Tag = pID;
@@ -177,7 +177,7 @@ namespace Fenreria.Aperture.UI
             _xValues[pID].IsEnabled = newEnabled;
             _yValues[pID].IsEnabled = newEnabled;
             var crosshair = _resultEngine.GetInterfaceX(
-                ResultEngineInterfaces.Crosshair2.ToString() + "." + pID) as ICrosshair;
+                ResultEngineInterfaces.CROSSHAIR.ToString() + "." + pID) as ICrosshair;
             // Each ID is listed once no matter how many edits are made. Only the first-load
             // snapshot is used when restoring.
             if (!_changedIDs.Contains(pID))
@@ -186,7 +186,7 @@ namespace Fenreria.Aperture.UI
             // have no ordering guarantee among themselves.
             ThreadStart tStart = () =>
             {
-                crosshair.Tracking = newEnabled ? CrosshairTracking.CenterOfMass : CrosshairTracking.Off;
+                crosshair.Tracking = newEnabled ? CrosshairTracking.CENTROID : CrosshairTracking.DISABLED;
             };
             var t = new Thread(tStart);
             t.Start();
@@ -197,7 +197,7 @@ namespace Fenreria.Aperture.UI
             var spinX = sender as SpinEdit;
             var pID = (string)spinX.Tag;
             var crosshair = _resultEngine.GetInterfaceX(
-                ResultEngineInterfaces.Crosshair2.ToString() + "." + pID) as ICrosshair;
+                ResultEngineInterfaces.CROSSHAIR.ToString() + "." + pID) as ICrosshair;
             // Point is a struct, so pt is a copy. Only the assignment to Center inside the thread
             // changes the crosshair.
             var pt = crosshair.Center;
@@ -217,7 +217,7 @@ namespace Fenreria.Aperture.UI
             var spinX = sender as SpinEdit;
             var pID = (string)spinX.Tag;
             var crosshair = _resultEngine.GetInterfaceX(
-                ResultEngineInterfaces.Crosshair2.ToString() + "." + pID) as ICrosshair;
+                ResultEngineInterfaces.CROSSHAIR.ToString() + "." + pID) as ICrosshair;
             var pt = crosshair.Center;
             pt.Y = _yTranslator.TranslateToBase((double)spinX.Value);
             if (!_changedIDs.Contains(pID))
@@ -234,15 +234,15 @@ namespace Fenreria.Aperture.UI
         {
             foreach (var id in _changedIDs)
             {
-                if (id != MasterFrameName.AnalysisFrame.ToString())
+                if (id != nameof(MasterFrameName.FULL_FRAME))
                 {
                     // The originals are kept in display units, so they are converted back to base
                     // units before being applied.
                     var newX = _xTranslator.TranslateToBase((double)_origXValues[id]);
                     var newY = _yTranslator.TranslateToBase((double)_origYValues[id]);
-                    var newTracking = _origEnableds[id] ? CrosshairTracking.CenterOfMass : CrosshairTracking.Off;
+                    var newTracking = _origEnableds[id] ? CrosshairTracking.CENTROID : CrosshairTracking.DISABLED;
                     var crosshair = _resultEngine.GetInterfaceX(
-                    ResultEngineInterfaces.Crosshair2.ToString() + "." + id) as ICrosshair;
+                    ResultEngineInterfaces.CROSSHAIR.ToString() + "." + id) as ICrosshair;
                     ThreadStart tStart = () =>
                     {
                         // Center and Tracking are restored in that order within one thread for

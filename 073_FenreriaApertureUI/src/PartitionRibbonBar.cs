@@ -53,13 +53,13 @@ namespace Fenreria.Aperture.UI
                 throw new InvalidOperationException("PartionRibbonBar need the result engine");
             }
 
-            _manualAperture = _resultEngine.GetInterfaceX(ResultEngineInterfaces.IManualAperture.ToString()) as IManualAperture;
+            _manualAperture = _resultEngine.GetInterfaceX(ResultEngineInterfaces.MANUAL_APERTURE.ToString()) as IManualAperture;
             if (_manualAperture == null)
             {
                 throw new InvalidOperationException("Partition Ribbon Bar is unable to get the manual aperture");
             }
 
-            _partitionManager = _resultEngine.GetInterfaceX(ResultEngineInterfaces.IPartitionManager.ToString()) as IPartitionManager;
+            _partitionManager = _resultEngine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
             if (_partitionManager == null)
             {
                 throw new InvalidOperationException("Partition Ribbon Bar is unable to get the partition manager");
@@ -95,17 +95,17 @@ namespace Fenreria.Aperture.UI
             _partitionSelector.InlineExpand = true;
             _partitionSelector.PopupType = eDropDownType.Standard;
 
-			_xTranslator = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.IXPixelTranslator.ToString()) as ITranslateResults;
+			_xTranslator = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString()) as ITranslateResults;
 			if(_xTranslator == null)
 			{
 				throw new InvalidOperationException("Partition Ribbon Bar is unable to find the X-Coord translator");
 			}
-			_yTranslator = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.IYPixelTranslator.ToString()) as ITranslateResults;
+			_yTranslator = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString()) as ITranslateResults;
 			if (_yTranslator == null)
 			{
 				throw new InvalidOperationException("Partition Ribbon Bar is unable to find the Y-Coord translator");
 			}
-			_lengthTranslator = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.IPixelLinearTranslator.ToString()) as ITranslateResults;
+			_lengthTranslator = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.LENGTH_TRANSLATOR.ToString()) as ITranslateResults;
 			if (_lengthTranslator == null)
 			{
 				throw new InvalidOperationException("Partition Ribbon Bar is unable to find the Length translator");
@@ -116,7 +116,7 @@ namespace Fenreria.Aperture.UI
 			_partitionManager.EventRefresh(_partitionsRouter);
 
             // Get Translator State
-            ISupportServerChange translatorState = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.TranslatorState.ToString()) as ISupportServerChange;
+            ISupportServerChange translatorState = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ISupportServerChange;
             if(translatorState == null)
             {
                 throw new InvalidOperationException("Partition Ribbon Bar was unable to get the TranslatorState from the ResultTranslatorCLT");
@@ -132,7 +132,7 @@ namespace Fenreria.Aperture.UI
 
             // Get Origin
             OriginChangeRouter originRouter = new OriginChangeRouter();
-            ISupportServerChange origin = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.IOrigin.ToString()) as ISupportServerChange;
+            ISupportServerChange origin = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.ORIGIN.ToString()) as ISupportServerChange;
             if (origin == null)
             {
                 throw new InvalidOperationException("Partition Ribbon Bar was unable to get the Origin from the ResultTranslator");
@@ -363,7 +363,7 @@ namespace Fenreria.Aperture.UI
             get
             {
                 // This is the key under which this bar's visibility is persisted.
-                return AperturePrivileges.UniversalPartition.ToString();
+                return AperturePrivileges.PARTITION_PRIVILEGE.ToString();
             }
         }
         #endregion
