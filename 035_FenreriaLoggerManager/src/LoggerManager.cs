@@ -44,10 +44,10 @@ namespace Fenreria.Logger.Manager
         public override void LoadGUIElements()
         {
             string fileName = SourcePath + "/" + "Fenreria.Logger.UI.dll";
-            Interfaces.IAbstractGUI logGUI = base.LoadAbstractGUI(fileName, Interfaces.Logger.LoggerUIInterfaces.LMUI.ToString(), _loggerCoreLogicTrunk);
+            Interfaces.IAbstractGUI logGUI = base.LoadAbstractGUI(fileName, Interfaces.Logger.LoggerUIInterfaces.CONTROLS_RIBBON_LOGGING.ToString(), _loggerCoreLogicTrunk);
             // Calling this twice adds the same key again, and Dictionary.Add throws on a duplicate
             // key.
-            _supportInterfaceDict.Add(Interfaces.Logger.LoggerUIInterfaces.LMUI.ToString(), logGUI);
+            _supportInterfaceDict.Add(Interfaces.Logger.LoggerUIInterfaces.CONTROLS_RIBBON_LOGGING.ToString(), logGUI);
         }
         
         public override object GetInterfaceX(string interfaceX)

@@ -26,9 +26,6 @@ namespace Fenreria.Interfaces.Logger
     public enum LoggerUIInterfaces
     {
         CONTROLS_RIBBON_LOGGING,//Ribboned UI version of logging controls.
-
-        // The name that the logger manager (035) loads its user interface under.
-        LMUI = CONTROLS_RIBBON_LOGGING,
     };
     public enum LoggerPrivileges
     {
@@ -57,6 +54,8 @@ namespace Fenreria.Interfaces.Logger
         CanNotCreateFile = NO_VALID_IMAGE + 1,
         FileClosed,
         NonMatchingData,
+        // No log kind was chosen, which the logger's file set bar (092) warns of.
+        NoSelection,
     }
     /// <summary>
     /// NONE is zero, so a default LogType means no log type is selected.
