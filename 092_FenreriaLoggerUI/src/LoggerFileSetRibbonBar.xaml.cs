@@ -15,15 +15,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using EvsaLix.Application;
 using EvsaLix.Extensions;
-using EvsaLix.Extensions.Windows;
-using EvsaLix.Interfaces.Data;
 using DevComponents.WpfRibbon;
 using Microsoft.Win32;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.Events;
 using Fenreria.Logger.UI.Properties;
-using EvsaLix.Interfaces.Data.DataFile;
 
 namespace Fenreria.Logger.UI
 {
@@ -57,7 +54,7 @@ namespace Fenreria.Logger.UI
             Thread.CurrentThread.CurrentUICulture = culture;
             InitializeComponent();
             _applicationInfo = trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString());
-            _logger = (ILogger?)trunk.GetInterfaceX(LoggerInterfaces.CoreLogger.ToString());
+            _logger = (ILogger?)trunk.GetInterfaceX(LoggerInterfaces.LOGGER.ToString());
             if (_logger == null)
                 throw new InvalidOperationException("Logging panel not able to get the logger");
 
@@ -78,8 +75,17 @@ namespace Fenreria.Logger.UI
             SetFileList(_logger);
         }
 
-        [DllImport("shlwapi.dll", CharSet = CharSet.Auto)]
-        private static extern bool PathCompactPathEx([Out] StringBuilder pszOut, string szPath, int cchMax, int dwFlags);
+        // Shell's PathCompactPathEx (shlwapi), which Mono does not have: the path as is if it fits in
+        // cchMax - 1 characters, else its start, "...", and its last part (or the start of that).
+        private static bool PathCompactPathEx(StringBuilder pszOut, string szPath, int cchMax, int dwFlags)
+        {
+            var max = cchMax - 1;
+            var tail = szPath.Substring(Math.Max(szPath.LastIndexOfAny(new[] { '\\', '/' }), 0));
+            pszOut.Clear().Append(szPath.Length <= max ? szPath
+                : tail.Length + 3 <= max ? szPath.Substring(0, max - 3 - tail.Length) + "..." + tail
+                : tail.Substring(0, Math.Max(max - 3, 0)) + "...");
+            return true;
+        }
 
         private void lRouter_LoggingNameChange(object sender)
         {
@@ -157,31 +163,31 @@ namespace Fenreria.Logger.UI
             if (logger == null)
                 throw new InvalidOperationException("Expected an ILogger here");
 
-            var logResult = DisplayBoxResultMessage.ln_In_Process_Cant_Start;
+            var logResult = DisplayBoxResultMessage.LogDefault;
             var warning = logger.Status;
             var custom = false;
             switch(warning)
             {
-                case LogStatus.Paused:
+                case LogStatus.FILE_EXISTS:
                     custom = true;
                     break;
-                case LogStatus.File_Error:
-                    logResult = DisplayBoxResultMessage.file_Error;
+                case LogStatus.CanNotCreateFile:
+                    logResult = DisplayBoxResultMessage.LogReadOnly;
                     break;
-                case LogStatus.No_File_Name:
-                    logResult = DisplayBoxResultMessage.specifyLogName;
+                case LogStatus.NO_FILE_NAME:
+                    logResult = DisplayBoxResultMessage.LogNoFileName;
                     break;
-                case LogStatus.No_Directory:
-                    logResult = DisplayBoxResultMessage.specifyDirectory;
+                case LogStatus.INVALID_FILENAME:
+                    logResult = DisplayBoxResultMessage.LogInvalidFileName;
                     break;
-                case LogStatus.File_Exists:
-                    logResult = DisplayBoxResultMessage.logFileError;
+                case LogStatus.FILE_IN_USE:
+                    logResult = DisplayBoxResultMessage.LogFileInUse;
                     break;
-                case LogStatus.No_Selection:
-                    logResult = DisplayBoxResultMessage.noFilesSelected;
+                case LogStatus.NoSelection:
+                    logResult = DisplayBoxResultMessage.LogDefault;
                     break;
                 default:
-                    logResult = DisplayBoxResultMessage.ln_In_Process_Cant_Start;
+                    logResult = DisplayBoxResultMessage.LogDefault;
                     break;
             }
             MessageBoxResult userResponse = MessageBoxResult.None;
@@ -204,7 +210,7 @@ namespace Fenreria.Logger.UI
             // Waits for the UI-thread code so that userResponse has been written before it is
             // read.
             gotAnswer.WaitOne();
-            if (warning == LogStatus.Paused)
+            if (warning == LogStatus.FILE_EXISTS)
                 return;
             // IssueStop is set on its own thread, with true only when the user answered Yes.
             var thread = new Thread(() => { _logger.IssueStop = (userResponse == MessageBoxResult.Yes); });
@@ -239,7 +245,7 @@ namespace Fenreria.Logger.UI
             Dispatcher.BeginInvoke(new ThreadStart(delegate
             {
                 _fileAccessMode = logger.ExistingLogFileAccessMode;
-                WarningOnFileExisted.IsChecked = (_fileAccessMode == LogFileAccessMode.Warning);
+                WarningOnFileExisted.IsChecked = (_fileAccessMode == LogFileAccessMode.NONE);
                 if ((bool)WarningOnFileExisted.IsChecked)
                 {
                     FileExistedNotificationTip.Header = Properties.Resources.FileExistedWarningTipHeaderEnabled;
@@ -264,16 +270,16 @@ namespace Fenreria.Logger.UI
             if ((bool)WarningOnFileExisted.IsChecked)
             {
                 WarningOnFileExisted.IsChecked = false;
-                _logger.ExistingLogFileAccessMode = LogFileAccessMode.Overwrite_Allowed;
+                _logger.ExistingLogFileAccessMode = LogFileAccessMode.OVERWRITE;
             }
             else
             {
-                _logger.ExistingLogFileAccessMode = LogFileAccessMode.Warning;
+                _logger.ExistingLogFileAccessMode = LogFileAccessMode.NONE;
                 WarningOnFileExisted.IsChecked = true;
             }
         }
 
-        public string VisibilityPersistenceString => LoggerPrivileges.SaveLogButton.ToString();
+        public string VisibilityPersistenceString => LoggerPrivileges.LOGGER_FILESET_RIBBONBAR_PRIVILEGE.ToString();
 
         private async void fileNameComboBox_LostFocus(object? sender, RoutedEventArgs? e)
         {
@@ -302,19 +308,14 @@ namespace Fenreria.Logger.UI
 
             await Task.Run(() =>
             {
-                // Starts the name one character before the last colon, so a drive letter such as
-                // "C:\data\run1" is kept whole and anything before it is dropped; with no colon
-                // the full string is used.
-                var start = file.LastIndexOf(":", StringComparison.Ordinal) - 1;
-                if (start < 0)
-                    start = 0;
-                _logger.BinaryFileName = file.Substring(start, file.Length - start);
-                _logger.SummingFileName = file.Substring(start, file.Length - start);
-                _logger.ResultsFileName = file.Substring(start, file.Length - start);
-                _logger.CursorFileName = file.Substring(start, file.Length - start);
-                _logger.Image2DFileName = file.Substring(start, file.Length - start);
-                _logger.Image3DFileName = file.Substring(start, file.Length - start);
-                _logger.NonBinaryFileName = file.Substring(start, file.Length - start);
+                var name = LogFileNames.FromDrive(file);
+                _logger.BinaryFileName = name;
+                _logger.SummingFileName = name;
+                _logger.ResultsFileName = name;
+                _logger.CursorFileName = name;
+                _logger.Image2DFileName = name;
+                _logger.Image3DFileName = name;
+                _logger.NonBinaryFileName = name;
             });
         }
 
@@ -392,19 +393,7 @@ namespace Fenreria.Logger.UI
             if (dlg.FileName == string.Empty)
                 return;
 
-            // Strips up to two extensions found after the last backslash, so "run1.dat.gz" becomes
-            // "run1"; a dot within a folder name is left alone. The logger gets the name without
-            // any extension.
-            var fullName = dlg.FileName;
-            var backslash = fullName.LastIndexOf(@"\", StringComparison.Ordinal);
-            var dotS = fullName.LastIndexOf(".", StringComparison.Ordinal);
-            if (dotS > backslash)
-            {
-                fullName = fullName.Substring(0, dotS);
-                dotS = fullName.LastIndexOf(".", StringComparison.Ordinal);
-                if (dotS > backslash)
-                    fullName = fullName.Substring(0, dotS);
-            }
+            var fullName = LogFileNames.WithoutExtensions(dlg.FileName);
 
             fileNameComboBox.Text = Path.GetFileName(fullName);
 

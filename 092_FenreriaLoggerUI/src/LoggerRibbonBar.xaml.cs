@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Windows;
 using EvsaLix.Application;
-using EvsaLix.WPF.Core;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.Events;
@@ -13,7 +12,6 @@ using Fenreria.Logger.UI.Properties;
 using Fenreria.Shared;
 using DevComponents.WpfRibbon;
 using Fenreria.Shared.Routers;
-using Fenreria.Shared.Routers.Logger;
 using Fenreria.Shared.Routers.Result_Engine;
 using Fenreria.Shared.UI;
 using Fenreria.TreePattern.Interfaces;
@@ -46,7 +44,7 @@ namespace Fenreria.Logger.UI
 			InitializeComponent();
 
 			/* Logger interface */
-			_logger = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.Logger.ToString()) as Fenreria.Interfaces.Logger.ILogger;
+			_logger = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.LOGGER.ToString()) as Fenreria.Interfaces.Logger.ILogger;
 			if (_logger == null)
 			{
 				throw new InvalidOperationException("Logging Data panel not able to get the logger");
@@ -54,7 +52,7 @@ namespace Fenreria.Logger.UI
 
 			/* partition logger interface */
 			_partitionLogger =
-				(trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.PartitionLogger.ToString()) as
+				(trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.PARTITION_LOGGER.ToString()) as
 				IPartitionLogger;
 
 			if (_partitionLogger == null)
@@ -80,12 +78,12 @@ namespace Fenreria.Logger.UI
 
 
 			/* persister factory interface */
-			var factory = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.Persister.ToString()) as ILoggingPersisterFactory;
+			var factory = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString()) as ILoggingPersisterFactory;
 			if (factory == null)
 			{
 				throw new InvalidOperationException("Logging Data panel not able to get logging persister factory");
 			}
-			_asciiPersister = factory.GetPersister(LogType.Ascii, null) as IAsciiPersister;
+			_asciiPersister = factory.GetPersister(LogType.NONBINARY, null) as IAsciiPersister;
 
 			var lRouter = new LoggerRouter();
 			lRouter.LoggingChange += lRouter_LoggingChange;
@@ -104,7 +102,7 @@ namespace Fenreria.Logger.UI
 
 
 			/* subscription interface */
-			_lSubscription = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.Subscription.ToString()) as ILoggerSubscription;
+			_lSubscription = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString()) as ILoggerSubscription;
 			if (_lSubscription == null)
 			{
 				throw new InvalidOperationException("Logging Controls panel not able to get the loggerSupscription");
@@ -179,7 +177,7 @@ namespace Fenreria.Logger.UI
 						                                       // partitions logging checks it, but 2 of 3 leaves it
 						                                       // clear. Any other item is checked when its name is
 						                                       // in the logging list.
-						                                       pLogButton.IsChecked = name == Resources.selectAll ? 
+						                                       pLogButton.IsChecked = name == Properties.Resources.selectAll ? 
 																loggingNames.Count == _partitionManager.NumPartitions : 
 																loggingNames.Contains(name);
 							                                    
@@ -225,7 +223,7 @@ namespace Fenreria.Logger.UI
 					logResults.PopupType = eDropDownType.MenuItem;
 
 					var all = new ButtonDropDown();
-					all.Header = Resources.selectAll;
+					all.Header = Properties.Resources.selectAll;
 					all.IsCheckable = true;
 					all.StaysOpenOnClick = true;
 					all.Role = eButtonRole.SubItem;
@@ -336,68 +334,68 @@ namespace Fenreria.Logger.UI
 
 				if (logBinary.IsChecked == true)
 				{
-					logBinaryTip.Header = Resources.binLogOn;
-					logBinaryTip.Content = Resources.click_disable;
+					logBinaryTip.Header = Properties.Resources.binLogOn;
+					logBinaryTip.Content = Properties.Resources.click_disable;
 				}
 				else
 				{
-					logBinaryTip.Header = Resources.binLogOff;
-					logBinaryTip.Content = Resources.click_enable;
+					logBinaryTip.Header = Properties.Resources.binLogOff;
+					logBinaryTip.Content = Properties.Resources.click_enable;
 				}
 
 				logResults.IsChecked = logger.ResultsLoggingOn;
 
 				if (logResults.IsChecked == true)
 				{
-					logResultsTip.Header = Resources.resultsLogOn;
-					logResultsTip.Content = Resources.click_disable;
+					logResultsTip.Header = Properties.Resources.resultsLogOn;
+					logResultsTip.Content = Properties.Resources.click_disable;
 				}
 				else
 				{
-					logResultsTip.Header = Resources.resultsLogOff;
-					logResultsTip.Content = Resources.click_enable;
+					logResultsTip.Header = Properties.Resources.resultsLogOff;
+					logResultsTip.Content = Properties.Resources.click_enable;
 				}
 
 				logSums.IsChecked = logger.SummingLoggingOn;
 
 				if (logSums.IsChecked == true)
 				{
-					logSumsTip.Header = Resources.sumLogOn;
-					logSumsTip.Content = Resources.click_disable;
+					logSumsTip.Header = Properties.Resources.sumLogOn;
+					logSumsTip.Content = Properties.Resources.click_disable;
 				}
 				else
 				{
-					logSumsTip.Header = Resources.sumLogOff;
-					logSumsTip.Content = Resources.click_enable;
+					logSumsTip.Header = Properties.Resources.sumLogOff;
+					logSumsTip.Content = Properties.Resources.click_enable;
 				}
 
 				logCursor.IsChecked = logger.CursorLoggingOn;
 
 				if (logCursor.IsChecked == true)
 				{
-					logCursorTip.Header = Resources.cursorLogOn;
-					logCursorTip.Content = Resources.click_disable;
+					logCursorTip.Header = Properties.Resources.cursorLogOn;
+					logCursorTip.Content = Properties.Resources.click_disable;
 				}
 				else
 				{
-					logCursorTip.Header = Resources.cursorLogOff;
-					logCursorTip.Content = Resources.click_enable;
+					logCursorTip.Header = Properties.Resources.cursorLogOff;
+					logCursorTip.Content = Properties.Resources.click_enable;
 				}
 
 				logAscii.IsChecked = logger.NonBinaryLoggingOn;
 
 				if (logAscii.IsChecked == true)
 				{
-					logAsciiTip.Header = Resources.asciiLogOn;
-					logAsciiTip.Content = Resources.click_disable;
+					logAsciiTip.Header = Properties.Resources.asciiLogOn;
+					logAsciiTip.Content = Properties.Resources.click_disable;
 				}
 				else
 				{
 					// On this branch IsChecked is false or null, so the ASCII flag on the
 					// persister is cleared along with the button.
 					_asciiPersister.Ascii = logAscii.IsChecked;
-					logAsciiTip.Header = Resources.asciiLogOff;
-					logAsciiTip.Content = Resources.click_enable;
+					logAsciiTip.Header = Properties.Resources.asciiLogOff;
+					logAsciiTip.Content = Properties.Resources.click_enable;
 				}
 
 				// Signals InitializeDone after the first full update. Later updates set the event
@@ -410,7 +408,7 @@ namespace Fenreria.Logger.UI
 
 
 		//Implementation for IVisibilityPersistance
-		public string VisibilityPersistenceString => LoggerPrivileges.LoggerPanel.ToString();
+		public string VisibilityPersistenceString => LoggerPrivileges.LOGGER_RIBBONBAR_PRIVILEGE.ToString();
 
 
 		#region RIBBON.XAML EVENTS

@@ -49,14 +49,14 @@ namespace Fenreria.Logger.UI
 
       this.InitializeComponent();
 
-      _logger = (ILogger)trunk.GetInterfaceX(LoggerInterfaces.Logger.ToString());
+      _logger = (ILogger)trunk.GetInterfaceX(LoggerInterfaces.LOGGER.ToString());
       if (_logger == null)
         throw new InvalidOperationException("Logging 2D image panel not able to get the logger");
 
-      var factory = (ILoggingPersisterFactory)trunk.GetInterfaceX(LoggerInterfaces.ILoggingPersisterFactory.ToString());
+      var factory = (ILoggingPersisterFactory)trunk.GetInterfaceX(LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString());
       if (factory == null)
         throw new InvalidOperationException("Logging 2D image panel not able to get the logging persister factory");
-      _imagePersister = (IImagePersister)factory.GetPersister(LogType.ImageShot2D);
+      _imagePersister = (IImagePersister)factory.GetPersister(LogType.IMAGE2D);
 
       var lRouter = new LoggerRouter();
       // The handler is attached before AddCallback and EventRefresh, so the refresh below can
@@ -133,7 +133,7 @@ namespace Fenreria.Logger.UI
 
     public String VisibilityPersistenceString
     {
-      get { return LoggerPrivileges.ImageLog2DRibbonBar.ToString(); }
+      get { return LoggerPrivileges.LOGGER_2DIMAGE_RIBBONBAR_PRIVILEGE.ToString(); }
     }
 
     #endregion IVisibilityPersistence Members

@@ -25,9 +25,9 @@ namespace Fenreria.Logger.UI
 
       // Registers this dock UI in the trunk before the logger check. A failing check therefore
       // leaves the registration in place.
-      trunk.AddInterfaceX(LoggerUIInterfaces.LoggerDockUI.ToString(), this);
+      trunk.AddInterfaceX(LoggerUIInterfaces.CONTROLS_RIBBON_LOGGING.ToString(), this);
 
-      var coreLogic = trunk.GetInterfaceX(LoggerInterfaces.Logger.ToString()) as Interfaces.Logger.ILogger;
+      var coreLogic = trunk.GetInterfaceX(LoggerInterfaces.LOGGER.ToString()) as Interfaces.Logger.ILogger;
       if (coreLogic == null)
         throw new CoreLogicException("Expected CoreLogicTrunk that contains ILogger");
     }
@@ -42,7 +42,7 @@ namespace Fenreria.Logger.UI
 
     public override String VisibilityPersistenceString
     {
-      get { return RibbonDockUIPrivilege.LogginRibbonTab.ToString(); }
+      get { return RibbonDockUIPrivilege.LOGGING_PRIVILEGE.ToString(); }
     }
 
     public override String RibbonTabName

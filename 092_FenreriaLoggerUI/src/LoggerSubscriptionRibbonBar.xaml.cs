@@ -42,7 +42,7 @@ namespace Fenreria.Logger.UI
             Thread.CurrentThread.CurrentCulture = ci;
             Thread.CurrentThread.CurrentUICulture = ci;
             InitializeComponent();
-            _lSubscription = trunk.GetInterfaceX(LoggerInterfaces.ILoggerSubscription.ToString()) as ILoggerSubscription;
+            _lSubscription = trunk.GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString()) as ILoggerSubscription;
             if (_lSubscription == null)
             {
 
@@ -182,7 +182,7 @@ namespace Fenreria.Logger.UI
                     if (ch)
                     {
                         LogModeSelection.Header = b.Header;
-                        if (tag == LogSubscriptionModes.RUNTHIS)
+                        if (tag == LogSubscriptionModes.CONTINUOUS)
                         {
                             letDSRun.Visibility = Visibility.Collapsed;
                         }
@@ -190,7 +190,7 @@ namespace Fenreria.Logger.UI
                         {
                             letDSRun.Visibility = Visibility.Visible;
                         }
-                        if (tag == LogSubscriptionModes.STOPONCOUNT)
+                        if (tag == LogSubscriptionModes.NUM_FRAMES)
                         {
                             FrameCountStack.Visibility = Visibility.Visible;
                         }
@@ -199,7 +199,7 @@ namespace Fenreria.Logger.UI
                             FrameCountStack.Visibility = Visibility.Collapsed;
                         }
 
-                        if (tag == LogSubscriptionModes.STOPONTIME)
+                        if (tag == LogSubscriptionModes.TIMED)
                         {
                             TimeStack.Visibility = Visibility.Visible;
                         }
@@ -278,7 +278,7 @@ namespace Fenreria.Logger.UI
 
         public string VisibilityPersistenceString
         {
-            get { return LoggerPrivileges.ILoggerSubscriptionBarVisible.ToString(); }
+            get { return LoggerPrivileges.LOGGER_SUBSCRIPTION_RIBBONBAR_PRIVILEGE.ToString(); }
         }
 
         /// <summary>
