@@ -53,7 +53,7 @@ namespace Fenreria.Logger.UI
             Thread.CurrentThread.CurrentCulture = culture;
             Thread.CurrentThread.CurrentUICulture = culture;
             InitializeComponent();
-            _applicationInfo = trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString());
+            _applicationInfo = trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
             _logger = (ILogger?)trunk.GetInterfaceX(LoggerInterfaces.LOGGER.ToString());
             if (_logger == null)
                 throw new InvalidOperationException("Logging panel not able to get the logger");

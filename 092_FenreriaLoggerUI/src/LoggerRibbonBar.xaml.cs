@@ -109,7 +109,7 @@ namespace Fenreria.Logger.UI
 			}
 
 			/* get the app interface */
-			IApplicationInfo appInfo = (trunk as ISupportGetInterfaceX).GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString());
+			IApplicationInfo appInfo = (trunk as ISupportGetInterfaceX).GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
 			// In the scripting application only Results stays visible, and _partitionManager is
 			// not set.
 			if (appInfo.ApplicationType == ApplicationTypes.Scripting)
