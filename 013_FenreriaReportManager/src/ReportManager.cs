@@ -15,16 +15,16 @@ namespace Fenreria.Report.Manager
             _reportTrunk = new ReportCoreLogicTrunk(beamGageTrunk);
             // The host's trunk is registered inside the report trunk so the report logic can reach
             // the main application's logic.
-            _reportTrunk.AddInterfaceX(BeamGageInterfaces.BeamGageCoreLogicTrunk.ToString(), beamGageTrunk);
-            _supportInterfaceDict.Add(ReportInterfaces.ReportCoreLogicTrunk.ToString(), _reportTrunk);
+            _reportTrunk.AddInterfaceX(BeamGageInterfaces.BEAMGAGE_TRUNK.ToString(), beamGageTrunk);
+            _supportInterfaceDict.Add(ReportInterfaces.REPORT_TRUNK.ToString(), _reportTrunk);
         }
 
         public override void LoadGUIElements()
         {
             // The report UI assembly is expected next to SourcePath under this fixed file name.
             var dllPath = SourcePath + "/Fenreria.Report.UI.dll";
-            var reportGui = LoadAbstractGUI(dllPath, ReportInterfaces.ReportAbstractGui.ToString(), _reportTrunk);
-            _supportInterfaceDict.Add(ReportInterfaces.ReportAbstractGui.ToString(), reportGui);
+            var reportGui = LoadAbstractGUI(dllPath, ReportInterfaces.REPORT_UI.ToString(), _reportTrunk);
+            _supportInterfaceDict.Add(ReportInterfaces.REPORT_UI.ToString(), reportGui);
         }
 
         public override object GetInterfaceX(string interfaceX)
@@ -43,10 +43,10 @@ namespace Fenreria.Report.Manager
         public IPersistentStateDictionary GetState()
         {
             IPersistentStateDictionary persistence = new PersistentStateDictionary();
-            IPersistent persist = _supportInterfaceDict[ReportInterfaces.ReportCoreLogicTrunk.ToString()] as IPersistent;
+            IPersistent persist = _supportInterfaceDict[ReportInterfaces.REPORT_TRUNK.ToString()] as IPersistent;
             // Report settings are nested under one key, so SetState reads them back from that same
             // key.
-            persistence.Add(ReportStateNames.ReportCoreLogicTrunk.ToString(), persist.GetState());
+            persistence.Add(ReportStateNames.REPORT_TRUNK.ToString(), persist.GetState());
             return persistence;
         }
 
@@ -54,12 +54,12 @@ namespace Fenreria.Report.Manager
         {
             // If the saved state has no report entry, the current report settings are left
             // unchanged.
-            if (nodes.ContainsKey(ReportStateNames.ReportCoreLogicTrunk.ToString()))
+            if (nodes.ContainsKey(ReportStateNames.REPORT_TRUNK.ToString()))
             {
-                IPersistent persist = _supportInterfaceDict[ReportInterfaces.ReportCoreLogicTrunk.ToString()] as IPersistent;
+                IPersistent persist = _supportInterfaceDict[ReportInterfaces.REPORT_TRUNK.ToString()] as IPersistent;
                 if (persist != null)
                 {
-                    persist.SetState(nodes[ReportStateNames.ReportCoreLogicTrunk.ToString()] as IPersistentStateDictionary);
+                    persist.SetState(nodes[ReportStateNames.REPORT_TRUNK.ToString()] as IPersistentStateDictionary);
                 }
             }
         }

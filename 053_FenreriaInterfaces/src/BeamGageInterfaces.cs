@@ -8,8 +8,5 @@ namespace Fenreria.Interfaces
         BG_LAYOUT,
         BEAMGAGE_TRUNK,
         RESULT_WINDOW_MANAGER,
-
-        // The name that the report manager (013) hands the main program's trunk on under.
-        BeamGageCoreLogicTrunk = BEAMGAGE_TRUNK,
     }
 }

@@ -32,7 +32,7 @@ namespace Fenreria.Tests.Report
             var program = new CoreLogicTrunk();
             program.AddInterfaceX(ApplicationInterfaces.APPLICATION_INFO.ToString(), new BeamGageProfessionalApplicationInfo());
             var manager = new ReportManager(program);
-            var trunk = (ICoreLogicTrunk)manager.GetInterfaceX(ReportInterfaces.ReportCoreLogicTrunk.ToString());
+            var trunk = (ICoreLogicTrunk)manager.GetInterfaceX(ReportInterfaces.REPORT_TRUNK.ToString());
             return (manager, (IReportSettings)trunk.GetInterfaceX(ReportInterfaces.REPORT_SETTINGS.ToString()));
         }
 

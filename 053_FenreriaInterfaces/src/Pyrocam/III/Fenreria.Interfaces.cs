@@ -973,10 +973,8 @@ namespace Fenreria.Interfaces.Report
 		REPORT_SETTINGS = 4,
 		REPORT_CREATOR = 5,
 
-		// The names that the report manager (013) keeps its trunk and its user interface under.
+		// The name that the report manager (013) keeps its user interface under.
 		REPORT_UI = 6,
-		ReportCoreLogicTrunk = REPORT_TRUNK,
-		ReportAbstractGui = REPORT_UI,
 	}
 
 	/// <summary>
@@ -1009,9 +1007,6 @@ namespace Fenreria.Interfaces.Report
 	public enum ReportStateNames : int
 	{
 		REPORT_TRUNK = 0,
-
-		// The name that the report manager (013) saves its trunk's state under.
-		ReportCoreLogicTrunk = REPORT_TRUNK,
 	}
 }
 
