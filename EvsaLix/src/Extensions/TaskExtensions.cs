@@ -28,6 +28,27 @@ namespace EvsaLix.Extensions
             return new Release(semaphore);
         }
 
+        /// <summary>
+        /// Waits for the semaphore on this thread; disposing the result releases it, once.
+        /// </summary>
+        public static IDisposable WaitAsDisposable(this SemaphoreSlim semaphore)
+        {
+            semaphore.Wait();
+            return new Release(semaphore);
+        }
+
+        /// <summary>
+        /// Waits for the handle without holding a thread: true once it is set, false when the
+        /// time runs out first.
+        /// </summary>
+        public static Task<bool> WaitOneAsync(this WaitHandle handle, TimeSpan timeout)
+        {
+            var done = new TaskCompletionSource<bool>();
+            var registration = ThreadPool.RegisterWaitForSingleObject(handle, (_, timedOut) => done.TrySetResult(!timedOut), null, timeout, true);
+            done.Task.ContinueWith(_ => registration.Unregister(null), TaskScheduler.Default);
+            return done.Task;
+        }
+
         private sealed class Release : IDisposable
         {
             private SemaphoreSlim _semaphore;

@@ -49,5 +49,50 @@ namespace EvsaLix.Extensions
             Dispatcher.PushFrame(frame);
             return task.GetAwaiter().GetResult();
         }
+
+        /// <summary>
+        /// Runs the asynchronous work on the user interface thread and waits for its end, as the
+        /// work with a result does; the task handed back has ended.
+        /// </summary>
+        public Task Invoke(Func<Task> work)
+        {
+            Invoke(async () =>
+            {
+                await work();
+                return true;
+            });
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Runs the work on the user interface thread and waits for it.
+        /// </summary>
+        public void Invoke(Action work)
+        {
+            var dispatcher = ApplicationDispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess())
+                work();
+            else
+                dispatcher.Invoke(work);
+        }
+
+        /// <summary>
+        /// Queues the work on the user interface thread without waiting for it; where there is no
+        /// application, it runs at once. The task ends with the work.
+        /// </summary>
+        public Task InvokeAsync(Action work)
+        {
+            var dispatcher = ApplicationDispatcher;
+            if (dispatcher != null)
+                return dispatcher.InvokeAsync(work).Task;
+            work();
+            return Task.CompletedTask;
+        }
+
+        public Task InvokeAsync(Func<Task> work)
+        {
+            var dispatcher = ApplicationDispatcher;
+            return dispatcher != null ? dispatcher.InvokeAsync(work).Task.Unwrap() : work();
+        }
     }
 }
