@@ -53,16 +53,16 @@ namespace Fenreria.BeamDisplay
         {
             var x = Guid.NewGuid();
             UniqueKey = x.ToString();
-            var frameComputerManager = (beamDisplayTrunk as ISupportGetInterfaceX)?.GetInterfaceX(DataSourceInterfaces.DataSourceInterfaces.ToString()) as ICoreLogicTrunk;
-            _frameComputerManager = (frameComputerManager as ISupportGetInterfaceX)?.GetInterfaceX(DataSourceInterfaces.IManageFrameComputers.ToString()) as IManageFrameComputers;
+            var frameComputerManager = (beamDisplayTrunk as ISupportGetInterfaceX)?.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            _frameComputerManager = (frameComputerManager as ISupportGetInterfaceX)?.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
             _frameComputerManager?.AddFrameComputer(this);
             SetFarBeamColors45();
             _panZoom2D = new PanZoom2D(beamDisplayTrunk);
-            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.PanZoomDisplay.ToString(), _panZoom2D);
-            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.IBeamDisplay2DChange.ToString(), _panZoom2D);
+            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.PAN2D.ToString(), _panZoom2D);
+            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.ZOOM2D.ToString(), _panZoom2D);
         }
 
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.DataImageCreation;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.Display;
 
         /// <summary>
         /// Only swaps the frame and marks the image and the export as stale. The image itself is
@@ -287,12 +287,12 @@ namespace Fenreria.BeamDisplay
         {
             var state = new PersistentStateDictionary
             {
-                { BeamDisplay2DSate.ColorTable.ToString(), _palette },
-                { BeamDisplay2DSate.MaxPaletteScale.ToString(), _maxPaletteScale },
-                { BeamDisplay2DSate.MinPaletteScale.ToString(), _minPaletteScale },
-                { BeamDisplay2DSate.PanZoom2DState.ToString(), _panZoom2D.GetState() },
-                { BeamDisplay2DSate.ShowDisplayProfile.ToString(), _showDisplayProfiles },
-                { BeamDisplay2DSate.ShowReferenceProfile.ToString(), _showReferenceProfiles }
+                { BeamDisplay2DSate.PALETTE.ToString(), _palette },
+                { BeamDisplay2DSate.MAX_PALETTE_SCALE.ToString(), _maxPaletteScale },
+                { BeamDisplay2DSate.MIN_PALETTE_SCALE.ToString(), _minPaletteScale },
+                { BeamDisplay2DSate.PAN_ZOOM.ToString(), _panZoom2D.GetState() },
+                { BeamDisplay2DSate.SHOW_DISPLAY_PROFILES.ToString(), _showDisplayProfiles },
+                { BeamDisplay2DSate.SHOW_REFERENCE_PROFILES.ToString(), _showReferenceProfiles }
             };
             return state;
         }
@@ -303,19 +303,19 @@ namespace Fenreria.BeamDisplay
         /// </summary>
         public void SetState(IPersistentStateDictionary nodes)
         {
-            if (nodes[BeamDisplay2DSate.ColorTable.ToString()] is Color[])
+            if (nodes[BeamDisplay2DSate.PALETTE.ToString()] is Color[])
             {
-                _palette = nodes[BeamDisplay2DSate.ColorTable.ToString()] as Color[];
+                _palette = nodes[BeamDisplay2DSate.PALETTE.ToString()] as Color[];
             }
 
-            if (nodes[BeamDisplay2DSate.MaxPaletteScale.ToString()] is double)
+            if (nodes[BeamDisplay2DSate.MAX_PALETTE_SCALE.ToString()] is double)
             {
-                _maxPaletteScale = (double)nodes[BeamDisplay2DSate.MaxPaletteScale.ToString()];
+                _maxPaletteScale = (double)nodes[BeamDisplay2DSate.MAX_PALETTE_SCALE.ToString()];
             }
 
-            if (nodes[BeamDisplay2DSate.MinPaletteScale.ToString()] is double)
+            if (nodes[BeamDisplay2DSate.MIN_PALETTE_SCALE.ToString()] is double)
             {
-                _minPaletteScale = (double)nodes[BeamDisplay2DSate.MinPaletteScale.ToString()];
+                _minPaletteScale = (double)nodes[BeamDisplay2DSate.MIN_PALETTE_SCALE.ToString()];
             }
 
             // The image is rebuilt immediately so the restored palette and scale take effect.
@@ -324,7 +324,7 @@ namespace Fenreria.BeamDisplay
 
             try
             {
-                ShowDisplayProfiles = (bool)nodes[BeamDisplay2DSate.ShowDisplayProfile.ToString()];
+                ShowDisplayProfiles = (bool)nodes[BeamDisplay2DSate.SHOW_DISPLAY_PROFILES.ToString()];
             }
             catch
             {
@@ -333,14 +333,14 @@ namespace Fenreria.BeamDisplay
 
             try
             {
-                ShowReferenceProfiles = (bool)nodes[BeamDisplay2DSate.ShowReferenceProfile.ToString()];
+                ShowReferenceProfiles = (bool)nodes[BeamDisplay2DSate.SHOW_REFERENCE_PROFILES.ToString()];
             }
             catch
             {
                 // ignored
             }
 
-            if (nodes[BeamDisplay2DSate.PanZoom2DState.ToString()] is IPersistentStateDictionary panZoom2DState)
+            if (nodes[BeamDisplay2DSate.PAN_ZOOM.ToString()] is IPersistentStateDictionary panZoom2DState)
             {
                 _panZoom2D.SetState(panZoom2DState);
             }

@@ -52,8 +52,8 @@ namespace Fenreria.BeamDisplay
             var key = Guid.NewGuid();
             UniqueKey = key.ToString();
 
-            var frameComputeTrunk = beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.FrameComputers.ToString()) as ICoreLogicTrunk;
-            _frameComputerManager = frameComputeTrunk?.GetInterfaceX(DataSourceInterfaces.ManageFrameComputers.ToString()) as IManageFrameComputers;
+            var frameComputeTrunk = beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            _frameComputerManager = frameComputeTrunk?.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
             // Registration here is undone in Dispose.
             _frameComputerManager?.AddFrameComputer(this);
 
@@ -61,11 +61,11 @@ namespace Fenreria.BeamDisplay
 
             _panZoomRotate3D = new PanZoomRotate3D(beamDisplayTrunk);
             // One PanZoomRotate3D instance serves all four interface keys.
-            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.Pan3D.ToString(), _panZoomRotate3D);
-            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.Zoom3D.ToString(), _panZoomRotate3D);
-            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.Rotate3D.ToString(), _panZoomRotate3D);
-            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.Reset3D.ToString(), _panZoomRotate3D);
-            _beamDisplay2DModel = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BeamDisplay2D.ToString()) as IBeamDisplay2D;
+            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.PAN3D.ToString(), _panZoomRotate3D);
+            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.ZOOM3D.ToString(), _panZoomRotate3D);
+            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.ROTATE3D.ToString(), _panZoomRotate3D);
+            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.TILT3D.ToString(), _panZoomRotate3D);
+            _beamDisplay2DModel = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IBeamDisplay2D;
         }
 
         #endregion
@@ -76,7 +76,7 @@ namespace Fenreria.BeamDisplay
         /// <summary>
         /// Late priority lets other frame computers run before this one.
         /// </summary>
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.Late;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.Display;
         #endregion
 
         #region ReceiveFrames
@@ -308,10 +308,10 @@ namespace Fenreria.BeamDisplay
         {
             IPersistentStateDictionary snapshot = new PersistentStateDictionary();
 
-            snapshot.Add(BeamDisplay3DState.Resolution.ToString(), _resolution);
-            snapshot.Add(BeamDisplay3DState.PanZoomRotate3D.ToString(), _panZoomRotate3D.GetState());
-            snapshot.Add(BeamDisplay3DState.Show2DElements.ToString(), _show2DElements);
-            snapshot.Add(BeamDisplay3DState.Backplane.ToString(), _show3DBackplanes);
+            snapshot.Add(BeamDisplay3DState.RESOLUTION.ToString(), _resolution);
+            snapshot.Add(BeamDisplay3DState.PAN_ZOOM_ROTATE.ToString(), _panZoomRotate3D.GetState());
+            snapshot.Add(BeamDisplay3DState.SHOW_2D_ELEMENTS.ToString(), _show2DElements);
+            snapshot.Add(BeamDisplay3DState.SHOW_3D_BACKPLANE.ToString(), _show3DBackplanes);
 
             return snapshot;
         }
@@ -324,16 +324,16 @@ namespace Fenreria.BeamDisplay
         public void SetState(IPersistentStateDictionary nodes)
         {
             // Entries that are missing or of the wrong type leave the current value unchanged.
-            if (nodes[BeamDisplay3DState.Resolution.ToString()] is int)
-                Resolution = (int)nodes[BeamDisplay3DState.Resolution.ToString()];
+            if (nodes[BeamDisplay3DState.RESOLUTION.ToString()] is int)
+                Resolution = (int)nodes[BeamDisplay3DState.RESOLUTION.ToString()];
 
-            var panZoomState = nodes[BeamDisplay3DState.PanZoomRotate3D.ToString()] as IPersistentStateDictionary;
+            var panZoomState = nodes[BeamDisplay3DState.PAN_ZOOM_ROTATE.ToString()] as IPersistentStateDictionary;
             if (panZoomState != null)
                 _panZoomRotate3D.SetState(panZoomState);
 
             // A missing or non-bool entry throws and is ignored, keeping the current setting.
-            try { Show2DElements = (bool)nodes[BeamDisplay3DState.Show2DElements.ToString()]; } catch { }
-            try { ShowBackplanes = (bool)nodes[BeamDisplay3DState.Backplane.ToString()]; } catch { }
+            try { Show2DElements = (bool)nodes[BeamDisplay3DState.SHOW_2D_ELEMENTS.ToString()]; } catch { }
+            try { ShowBackplanes = (bool)nodes[BeamDisplay3DState.SHOW_3D_BACKPLANE.ToString()]; } catch { }
         }
 
         #endregion

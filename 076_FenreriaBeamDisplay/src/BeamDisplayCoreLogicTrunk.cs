@@ -43,19 +43,19 @@ namespace Fenreria.BeamDisplay
             if (interfaceObj != null) return interfaceObj;
             
             //Setup for BeamDisplay2DModel and BeamDisplay3DModel:
-            BeamDisplay2DModel beamDisplayModel2D = base.GetInterfaceX(BeamDisplayInterfaces.BeamDisplayModel2D.ToString()) as BeamDisplay2DModel;
-            BeamDisplay3DModel beamDisplayModel3D = base.GetInterfaceX(BeamDisplayInterfaces.BeamDisplayModel3D.ToString()) as BeamDisplay3DModel;
-            ICoreLogicTrunk dataSource = base.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DataSourceImageSource.ToString()) as ICoreLogicTrunk;
+            BeamDisplay2DModel beamDisplayModel2D = base.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as BeamDisplay2DModel;
+            BeamDisplay3DModel beamDisplayModel3D = base.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_3D.ToString()) as BeamDisplay3DModel;
+            ICoreLogicTrunk dataSource = base.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
             // The display models are only created once an image data source is registered on this
             // trunk.
             if (dataSource != null )
             {
-                if (interfaceX == BeamDisplayInterfaces.BeamDisplayModel2D.ToString() && beamDisplayModel2D == null)
+                if (interfaceX == BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString() && beamDisplayModel2D == null)
                 {
                     beamDisplayModel2D = new BeamDisplay2DModel(this);
                     base.AddInterfaceX(interfaceX, beamDisplayModel2D);
                 }
-                if (interfaceX == BeamDisplayInterfaces.BeamDisplayModel3D.ToString() && beamDisplayModel3D == null)
+                if (interfaceX == BeamDisplayInterfaces.BEAM_DISPLAY_3D.ToString() && beamDisplayModel3D == null)
                 {
                     beamDisplayModel3D = new BeamDisplay3DModel(this);
                     base.AddInterfaceX(interfaceX, beamDisplayModel3D);
@@ -64,13 +64,13 @@ namespace Fenreria.BeamDisplay
             }
 
             //Setup for Privillege Helper:
-            if (interfaceX == PrivilegeHelperInterfaces.PrivilegeHelper.ToString())
+            if (interfaceX == PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString())
             {
                 CreatePrivilegeHelper();
             }
 
             // This trunk itself answers the privileges interface through IPrivilege.
-            if (interfaceX == PrivilegeInterfaces.Privileges.ToString()) { return this; }
+            if (interfaceX == PrivilegeInterfaces.IPRIVILEGE.ToString()) { return this; }
 
             // Names that are still unknown here are looked up on the main trunk, so this returns
             // null only if neither trunk has them.
@@ -80,7 +80,7 @@ namespace Fenreria.BeamDisplay
         void CreatePrivilegeHelper()
         {
             // The key check keeps a second request from registering the helper again.
-            if (!_interfaceDict.ContainsKey(PrivilegeHelperInterfaces.PrivilegeHelper.ToString())) AddInterfaceX(PrivilegeHelperInterfaces.PrivilegeHelper.ToString(), PrivilegeHelper.GetPrivilegeHelper());
+            if (!_interfaceDict.ContainsKey(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString())) AddInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString(), PrivilegeHelper.GetPrivilegeHelper());
         }
 
         IPrivilegeDictionary _userPrivilege;
@@ -177,7 +177,7 @@ namespace Fenreria.BeamDisplay
                 
             }
             //set in instances:
-            IPrivilegeHelper privilegeHelper = GetInterfaceX(PrivilegeHelperInterfaces.PrivilegeHelper.ToString()) as IPrivilegeHelper;
+            IPrivilegeHelper privilegeHelper = GetInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
             foreach (string key in _appPrivilege.Keys)
             {
                 // Without a privilege helper every panel stays enabled.
@@ -207,6 +207,11 @@ namespace Fenreria.BeamDisplay
             {
             }
             return true;
+        }
+
+        public bool GetEnabled(ApplicationTypes applicationType, string panel)
+        {
+            return GetEnabled(panel);
         }
         #endregion
     }

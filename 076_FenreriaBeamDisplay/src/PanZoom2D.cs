@@ -4,6 +4,7 @@ using Fenreria.Interfaces.BeamDisplay;
 using System.Windows;
 using System.Windows.Threading;
 using Fenreria.Interfaces.DataSource;
+using Fenreria.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
 using EvsaLix.Configuration;
@@ -29,8 +30,8 @@ namespace Fenreria.BeamDisplay
 			_beamDisplayTrunk = beamDisplayTrunk;
 			// The trunk must be an ISupportGetInterfaceX whose image data source offers frame
 			// computer management; otherwise this constructor throws.
-			ICoreLogicTrunk dataSource = (_beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DataSourceImageSource.ToString()) as ICoreLogicTrunk;
-			((dataSource as ISupportGetInterfaceX).GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DataSourceManageFrameComputers.ToString()) as IManageFrameComputers).AddFrameComputer(this);
+			ICoreLogicTrunk dataSource = (_beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+			((dataSource as ISupportGetInterfaceX).GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers).AddFrameComputer(this);
 		}
 
 
@@ -212,8 +213,8 @@ namespace Fenreria.BeamDisplay
 		/// </summary>
 		public void EventRefresh(IServerChange callback)
 		{
-            if (callback is IPan2DChange) ((callback as IPan2DChange).TranslationChanged(this));
-            if (callback is IZoomChange) ((callback as IZoomChange).ScaleChanged(this));
+            if (callback is IPan2DChange) (callback as IPan2DChange).TranslationChanged(this);
+            if (callback is IZoomChange) (callback as IZoomChange).ScaleChanged(this);
         }
 
         #endregion
@@ -223,7 +224,7 @@ namespace Fenreria.BeamDisplay
 
 		public FrameComputingPriority ComputingPriority
 		{
-			get { return FrameComputingPriority.UiDisplay; }
+			get { return FrameComputingPriority.Display; }
 		}
 
 		public void ReceiveFrame(Fenreria.Interfaces.IFrame frame)
@@ -288,8 +289,8 @@ namespace Fenreria.BeamDisplay
 		public IPersistentStateDictionary GetState()
 		{
 			IPersistentStateDictionary pDictionary = new PersistentStateDictionary();
-			pDictionary.Add(PanZoom2DState.PanState.ToString(), _translation);
-			pDictionary.Add(PanZoom2DState.ZoomState.ToString(), _scale);
+			pDictionary.Add(PanZoom2DState.TRANSLATION.ToString(), _translation);
+			pDictionary.Add(PanZoom2DState.SCALE.ToString(), _scale);
 			return pDictionary;
 		}
 
@@ -299,14 +300,14 @@ namespace Fenreria.BeamDisplay
 			{
 				// Each value is restored on its own, so a missing or wrongly typed entry skips
 				// only that value. Both values still go through the clamping setters.
-				Translation = (Point)nodes[PanZoom2DState.PanState.ToString()];
+				Translation = (Point)nodes[PanZoom2DState.TRANSLATION.ToString()];
 			}
 			catch { }
 			try
 			{
 				// Scale is restored after translation; if the stored scale is 1, SetScale moves
 				// the restored translation back to the origin.
-				Scale = (double)nodes[PanZoom2DState.ZoomState.ToString()];
+				Scale = (double)nodes[PanZoom2DState.SCALE.ToString()];
 			}
 			catch { }
 		}

@@ -52,8 +52,8 @@ namespace Fenreria.BeamDisplay
             _beamDisplayTrunk = beamDisplayTrunk;
             // Registers this instance with the data source so that it receives frames through
             // IReceiveFrames.
-            ICoreLogicTrunk dataSourceTrunk = _beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.DataSourceSupervisor.ToString()) as ICoreLogicTrunk;
-            (dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.ManageFrameComputers.ToString()) as IManageFrameComputers).AddFrameComputer(this);
+            ICoreLogicTrunk dataSourceTrunk = _beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            (dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers).AddFrameComputer(this);
 
             // The private setters store the value without clamping and then notify. No callbacks
             // can be registered yet, so nothing fires here. Because no clamping happens, the Z
@@ -63,7 +63,7 @@ namespace Fenreria.BeamDisplay
             SetScale(_scale);
             SetRotation(_rotationAngle);
 
-            _beamDisplay2D = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BeamDisplay2D.ToString()) as IBeamDisplay2D;
+            _beamDisplay2D = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IBeamDisplay2D;
         }
 
         private void SetTranslation(Point3D value)
@@ -212,7 +212,7 @@ namespace Fenreria.BeamDisplay
         public FrameComputingPriority ComputingPriority
         {
             // The frame data is used independently of other computers' results.
-            get { return FrameComputingPriority.IndependentComputing; }
+            get { return FrameComputingPriority.Regular; }
         }
 
         public void ReceiveFrame(Fenreria.Interfaces.IFrame frame)
@@ -239,10 +239,10 @@ namespace Fenreria.BeamDisplay
         public IPersistentStateDictionary GetState()
         {
             var currentState = new PersistentStateDictionary();
-            currentState.Add(PanZoom3DState.Translation.ToString(), _translation);
-            currentState.Add(PanZoom3DState.Scale.ToString(), _scale);
-            currentState.Add(PanZoom3DState.Tilt.ToString(), _tilt);
-            currentState.Add(PanZoom3DState.Rotation.ToString(), _rotationAngle);
+            currentState.Add(PanZoom3DState.TRANSLATION3D.ToString(), _translation);
+            currentState.Add(PanZoom3DState.SCALE3D.ToString(), _scale);
+            currentState.Add(PanZoom3DState.TILT3D.ToString(), _tilt);
+            currentState.Add(PanZoom3DState.ROTATE3D.ToString(), _rotationAngle);
             return currentState;
         }
 
@@ -251,10 +251,10 @@ namespace Fenreria.BeamDisplay
             // Each entry is restored on its own. A missing or wrongly typed entry leaves that
             // value as it was and does not stop the others. Going through the public setters means
             // restored values are clamped and raise notifications only when they differ.
-            try { Translation = (Point3D)nodes[PanZoom3DState.Translation.ToString()]; } catch { }
-            try { Scale = (double)nodes[PanZoom3DState.Scale.ToString()]; } catch { }
-            try { Tilt = (Vector3D)nodes[PanZoom3DState.Tilt.ToString()]; } catch { }
-            try { RotationAngle = (double)nodes[PanZoom3DState.Rotation.ToString()]; } catch { }
+            try { Translation = (Point3D)nodes[PanZoom3DState.TRANSLATION3D.ToString()]; } catch { }
+            try { Scale = (double)nodes[PanZoom3DState.SCALE3D.ToString()]; } catch { }
+            try { Tilt = (Vector3D)nodes[PanZoom3DState.TILT3D.ToString()]; } catch { }
+            try { RotationAngle = (double)nodes[PanZoom3DState.ROTATE3D.ToString()]; } catch { }
         }
 
 
