@@ -5,11 +5,9 @@ using EvsaLix.Configuration;
 using EvsaLix.Results.Translation;
 using Fenreria.Interfaces.BeamProfile;
 using Fenreria.Shared;
-using Fenreria.Shared.Compile;
 using Fenreria.Shared.ResultEngine;
 using Fenreria.Shared.Routers.Result_Engine;
 using Fenreria.Interfaces.Events;
-using Fenreria.Interfaces.Common;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.TreePattern.Interfaces;
 
@@ -66,10 +64,10 @@ namespace Fenreria.BeamProfile
         private ISupportGetInterfaceX _resultEngine;
         private string _uniqueKey = Guid.NewGuid().ToString();
         private readonly ServerChangeCollection<IBeamProfileChange> _callbacks = new ServerChangeCollection<IBeamProfileChange>();
-        private string _beamWidthResultName = ResultEngineInterfaces.Results + ".";
-        private string _cursor1DResultName = ResultEngineInterfaces.Results + ".CursorData1D";
-        private string _gauss1DResultName = ResultEngineInterfaces.Results + ".";
-        private string _tophatClipResultName = ResultEngineInterfaces.Results + ".";
+        private string _beamWidthResultName = ResultEngineInterfaces.RESULT + ".";
+        private string _cursor1DResultName = ResultEngineInterfaces.RESULT + ".CursorData1D";
+        private string _gauss1DResultName = ResultEngineInterfaces.RESULT + ".";
+        private string _tophatClipResultName = ResultEngineInterfaces.RESULT + ".";
         private ResultChangeRouter _dummyRouter = new ResultChangeRouter();
         private object _enabledLock = new object();
 
@@ -110,7 +108,7 @@ namespace Fenreria.BeamProfile
                     return;
                 }
 
-                _axisIndicator = _resultEngine.GetInterfaceX(ResultEngineInterfaces.AxisIndicator.ToString()) as ISupportServerChange;
+                _axisIndicator = _resultEngine.GetInterfaceX(ResultEngineInterfaces.OFF_AXIS_INDICATOR.ToString()) as ISupportServerChange;
                 if (_axisIndicator == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the AxisIndicator from the ResultEngine");
@@ -128,7 +126,7 @@ namespace Fenreria.BeamProfile
                     throw new InvalidOperationException("BeamProfile was unable to get the ResultTranslator from the trunk");
                 }
 
-                _fluenceTranslator = _resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.FluenceTranslator.ToString()) as IPETranslator;
+                _fluenceTranslator = _resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.FLUENCE_TRANSLATOR.ToString()) as IPETranslator;
                 if (_fluenceTranslator == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the Fluence translator from the ResultTranslator");
@@ -140,7 +138,7 @@ namespace Fenreria.BeamProfile
                 _fluenceTranslatorStateChangeRouter.StateChange += _fluenceTranslatorStateChangeRouter_StateChange;
                 (_fluenceTranslator as ISupportServerChange).AddCallback(_fluenceTranslatorStateChangeRouter);
 
-                _lengthTranslator = _resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.LengthTranslator.ToString()) as ITranslateResults;
+                _lengthTranslator = _resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.LENGTH_TRANSLATOR.ToString()) as ITranslateResults;
                 if (_lengthTranslator == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the Length translator from the ResultTranslator");
@@ -149,20 +147,20 @@ namespace Fenreria.BeamProfile
                 _lengthTranslatorStateChangeRouter.StateChange += _lengthTranslatorStateChangeRouter_StateChange;
                 _lengthTranslator.AddCallback(_lengthTranslatorStateChangeRouter);
 
-                _xCoordTranslator = _resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.XCoordinateTranslator.ToString()) as ITranslateResults;
+                _xCoordTranslator = _resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString()) as ITranslateResults;
                 if (_xCoordTranslator == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the X Coordinate translator from the ResultTranslator");
                 }
 
-                _yCoordTranslator = _resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.YCoordinateTranslator.ToString()) as ITranslateResults;
+                _yCoordTranslator = _resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString()) as ITranslateResults;
                 if (_yCoordTranslator == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the Y Coordinate translator from the ResultTranslator");
                 }
 
 
-                _cursor = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Cursor.ToString()) as ISupportServerChange;
+                _cursor = _resultEngine.GetInterfaceX(ResultEngineInterfaces.CURSOR.ToString()) as ISupportServerChange;
                 if (_cursor == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the Cursor from the ResultEngine");
@@ -195,7 +193,7 @@ namespace Fenreria.BeamProfile
                 // remove that same instance.
                 _beamWidthResult.AddCallback(_dummyRouter);
 
-                _beamCentroid1DXResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Results + ".centroid1DX") as IResult;
+                _beamCentroid1DXResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT + ".centroid1DX") as IResult;
                 if (_beamCentroid1DXResult == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the translated result Centroid 1D X");
@@ -203,35 +201,35 @@ namespace Fenreria.BeamProfile
                 _beamCentroid1DXResult.AddCallback(_dummyRouter);
 
 
-                _beamCentroid1DYResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Results + ".centroid1DY") as IResult;
+                _beamCentroid1DYResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT + ".centroid1DY") as IResult;
                 if (_beamCentroid1DYResult == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the result Centroid 1D Y");
                 }
                 _beamCentroid1DYResult.AddCallback(_dummyRouter);
 
-                _peak1DXResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Results + ".Peak1DX") as IResult;
+                _peak1DXResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT + ".Peak1DX") as IResult;
                 if (_peak1DXResult == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the result Peak 1D X");
                 }
                 _peak1DXResult.AddCallback(_dummyRouter);
 
-                _peak1DYResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Results + ".Peak1DY") as IResult;
+                _peak1DYResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT + ".Peak1DY") as IResult;
                 if (_peak1DYResult == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the result Peak 1D Y");
                 }
                 _peak1DYResult.AddCallback(_dummyRouter);
 
-                _min1DXResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Results + ".Min1DX") as IResult;
+                _min1DXResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT + ".Min1DX") as IResult;
                 if (_min1DXResult == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the result Min 1D " + (_isProfileXM ? "X" : "Y"));
                 }
                 _min1DXResult.AddCallback(_dummyRouter);
 
-                _min1DYResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Results + ".Min1DY") as IResult;
+                _min1DYResult = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT + ".Min1DY") as IResult;
                 if (_min1DYResult == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the result Min 1D Y");
@@ -882,12 +880,12 @@ namespace Fenreria.BeamProfile
         {
             return new PersistentStateDictionary
             {
-                { BeamProfileStateNames.ShowGaussFit.ToString(), _showGaussFit },
-                { BeamProfileStateNames.ShowBeam.ToString(), _showBeamWidth },
-                { BeamProfileStateNames.ShowTopHat.ToString(), _showTophat },
-                { BeamProfileStateNames.ShowCaliper.ToString(), _showCaliper },
-                { BeamProfileStateNames.Pan.ToString(), _pan },
-                { BeamProfileStateNames.Zoom.ToString(), _zoom }
+                { BeamProfileStateNames.SHOW_GAUSS_FIT.ToString(), _showGaussFit },
+                { BeamProfileStateNames.SHOW_BEAM_WIDTH.ToString(), _showBeamWidth },
+                { BeamProfileStateNames.SHOW_TOPHAT.ToString(), _showTophat },
+                { BeamProfileStateNames.SHOW_CALIPER.ToString(), _showCaliper },
+                { BeamProfileStateNames.PAN_V2.ToString(), _pan },
+                { BeamProfileStateNames.ZOOM_V2.ToString(), _zoom }
             };
         }
 
@@ -911,19 +909,19 @@ namespace Fenreria.BeamProfile
                 }
                 catch { };
             }
-            if (nodes.ContainsKey(BeamProfileStateNames.ShowGaussFit.ToString()))
+            if (nodes.ContainsKey(BeamProfileStateNames.SHOW_GAUSS_FIT.ToString()))
             {
                 try
                 {
-                    ShowGaussFit = (bool)nodes[BeamProfileStateNames.ShowGaussFit.ToString()];
+                    ShowGaussFit = (bool)nodes[BeamProfileStateNames.SHOW_GAUSS_FIT.ToString()];
                 }
                 catch { };
             }
-            if (nodes.ContainsKey(BeamProfileStateNames.ShowBeam.ToString()))
+            if (nodes.ContainsKey(BeamProfileStateNames.SHOW_BEAM_WIDTH.ToString()))
             {
                 try
                 {
-                    ShowBeamWidth = (bool)nodes[BeamProfileStateNames.ShowBeam.ToString()];
+                    ShowBeamWidth = (bool)nodes[BeamProfileStateNames.SHOW_BEAM_WIDTH.ToString()];
                 }
                 catch { };
             }
@@ -938,11 +936,11 @@ namespace Fenreria.BeamProfile
                 }
                 catch { };
             }
-            if (nodes.ContainsKey(BeamProfileStateNames.ShowTopHat.ToString()))
+            if (nodes.ContainsKey(BeamProfileStateNames.SHOW_TOPHAT.ToString()))
             {
                 try
                 {
-                    ShowTophat = (bool)nodes[BeamProfileStateNames.ShowTopHat.ToString()];
+                    ShowTophat = (bool)nodes[BeamProfileStateNames.SHOW_TOPHAT.ToString()];
                 }
                 catch { };
             }
@@ -955,32 +953,32 @@ namespace Fenreria.BeamProfile
                 catch { };
             }
 
-            if (nodes.ContainsKey(BeamProfileStateNames.ShowCaliper.ToString()))
+            if (nodes.ContainsKey(BeamProfileStateNames.SHOW_CALIPER.ToString()))
             {
                 try
                 {
-                    ShowCaliper = (bool)nodes[BeamProfileStateNames.ShowCaliper.ToString()];
+                    ShowCaliper = (bool)nodes[BeamProfileStateNames.SHOW_CALIPER.ToString()];
                 }
                 catch { };
             }
 
-            if (nodes.ContainsKey(BeamProfileStateNames.Zoom.ToString()))
+            if (nodes.ContainsKey(BeamProfileStateNames.ZOOM_V2.ToString()))
             {
                 try
                 {
                     // Zoom is assigned to the field directly, bypassing the 0 to 20 clamp and the
                     // VisibleRangeChanged event. Pan goes through its property and is clamped and
                     // announced.
-                    _zoom = (double)nodes[BeamProfileStateNames.Zoom.ToString()];
+                    _zoom = (double)nodes[BeamProfileStateNames.ZOOM_V2.ToString()];
                 }
                 catch { }
             }
 
-            if (nodes.ContainsKey(BeamProfileStateNames.Pan.ToString()))
+            if (nodes.ContainsKey(BeamProfileStateNames.PAN_V2.ToString()))
             {
                 try
                 {
-                    Pan = (double)nodes[BeamProfileStateNames.Pan.ToString()];
+                    Pan = (double)nodes[BeamProfileStateNames.PAN_V2.ToString()];
                 }
                 catch { }
             }

@@ -21,7 +21,7 @@ namespace Fenreria.BeamProfile
         public BeamProfileCoreLogicTrunk(ICoreLogicTrunk mainTrunk)
         {
             _mainTrunk = mainTrunk;
-            mainTrunk.AddInterfaceX(BeamProfileInterfaces.BEAM_PROFILE.ToString(), this);
+            mainTrunk.AddInterfaceX(BeamProfileInterfaces.BEAM_PROFILE_TRUNK.ToString(), this);
             // Running SetPrivilege with an empty dictionary publishes an enabled flag for every
             // panel name at construction, before any user rights arrive.
             SetPrivilege(new PrivilegeDictionary());
@@ -160,18 +160,18 @@ namespace Fenreria.BeamProfile
                 int idx = 1;
                 var tmpPrivilege1 = new PrivilegeDictionary();
                 tmpPrivilege1["BEAM_MIC"] = false;
-                _appPrivilege[$"{BeamProfilePrivileges.IPRIVILEGEBEAMPROFILEINTERFACELINEVISIBLE}{idx}"] = tmpPrivilege1;
+                _appPrivilege[$"{BeamProfilePrivileges.BEAM_PROFILE_GRAPH_PRIVILEGE}{idx}"] = tmpPrivilege1;
                 var tmpPrivilege2 = new PrivilegeDictionary();
                 tmpPrivilege2["BEAM_MIC"] = false;
-                _appPrivilege[$"{BeamProfilePrivileges.IPRIVILEGEBEAMPROFILEINTERFACEDIAMETERVISIBLE}{idx}"] = tmpPrivilege2;
+                _appPrivilege[$"{BeamProfilePrivileges.BEAM_PROFILE_RESULTS_PRIVILEGE}{idx}"] = tmpPrivilege2;
 
                 idx = 2;
                 var tmpPrivilege3 = new PrivilegeDictionary();
                 tmpPrivilege3["BEAM_MIC"] = false;
-                _appPrivilege[$"{BeamProfilePrivileges.IPRIVILEGEBEAMPROFILEINTERFACELINEVISIBLE}{idx}"] = tmpPrivilege3;
+                _appPrivilege[$"{BeamProfilePrivileges.BEAM_PROFILE_GRAPH_PRIVILEGE}{idx}"] = tmpPrivilege3;
                 var tmpPrivilege4 = new PrivilegeDictionary();
                 tmpPrivilege4["BEAM_MIC"] = false;
-                _appPrivilege[$"{BeamProfilePrivileges.IPRIVILEGEBEAMPROFILEINTERFACEDIAMETERVISIBLE}{idx}"] = tmpPrivilege4;
+                _appPrivilege[$"{BeamProfilePrivileges.BEAM_PROFILE_RESULTS_PRIVILEGE}{idx}"] = tmpPrivilege4;
             }
         }
 
@@ -218,7 +218,7 @@ namespace Fenreria.BeamProfile
 
             // Requesting the helper through GetInterfaceX creates and caches it on first use.
             var privilegeHelper = GetInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
-            foreach(var panelName in _appPrivilege.Keys)
+            foreach(string panelName in _appPrivilege.Keys)
             {
                 var enabled = true;
                 if (privilegeHelper != null)
