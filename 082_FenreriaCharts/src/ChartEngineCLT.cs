@@ -56,20 +56,20 @@ namespace Fenreria.Charts
         public object GetInterfaceX(string interfaceX)
         {
 
-            if (interfaceX == ChartsInterfaces.POSITIONAL_STABILITY_INTERFACE.ToString())
+            if (interfaceX == ChartsInterfaces.POSITIONAL_STABILITY.ToString())
             {
                 // Make the object longer to exist, if it doesn't exist already
-                if (!_dictionary.ContainsKey(ChartsInterfaces.POSITIONAL_STABILITY_INTERFACE.ToString()))
+                if (!_dictionary.ContainsKey(ChartsInterfaces.POSITIONAL_STABILITY.ToString()))
                 {
-                    _dictionary.Add(ChartsInterfaces.POSITIONAL_STABILITY_INTERFACE.ToString(), new PositionalStability(this));
+                    _dictionary.Add(ChartsInterfaces.POSITIONAL_STABILITY.ToString(), new PositionalStability(this));
                 }
             }
-            if (interfaceX == ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY_INTERFACE.ToString())
+            if (interfaceX == ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY.ToString())
             {
                 // Make the object longer to exist, if it doesn't exist already
-                if (!_dictionary.ContainsKey(ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY_INTERFACE.ToString()))
+                if (!_dictionary.ContainsKey(ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY.ToString()))
                 {
-                    _dictionary.Add(ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY_INTERFACE.ToString(), new PositionalStabilityDisplay(this));
+                    _dictionary.Add(ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY.ToString(), new PositionalStabilityDisplay(this));
                 }
             }
             if (interfaceX == ChartsInterfaces.CHARTS_MASTER.ToString())
@@ -82,12 +82,12 @@ namespace Fenreria.Charts
                     _dictionary.Add(ChartsInterfaces.CHARTS_MASTER.ToString(), _chartsMaster);
                 }
             }
-            if (interfaceX == ChartsInterfaces.HISTOGRAM_VIEWMODEL.ToString())
+            if (interfaceX == ChartsInterfaces.HISTOGRAM_VIEW_MODEL.ToString())
             {
                 if (_histogramViewModel == null)
                 {
                     _histogramViewModel = new HistogramViewModel();
-                    _dictionary.Add(ChartsInterfaces.HISTOGRAM_VIEWMODEL.ToString(), _histogramViewModel);
+                    _dictionary.Add(ChartsInterfaces.HISTOGRAM_VIEW_MODEL.ToString(), _histogramViewModel);
                 }
             }
             if (interfaceX == PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString())
@@ -96,7 +96,7 @@ namespace Fenreria.Charts
                 // a second request for it would try to add the same name again and throw.
                 AddInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString(), PrivilegeHelper.GetPrivilegeHelper());
             }
-            if (interfaceX == PrivilegeInterfaces.PRIVILEGE_INTERFACE.ToString())
+            if (interfaceX == PrivilegeInterfaces.IPRIVILEGE.ToString())
             {
                 // Returned before the dictionary and main-trunk lookups, so this name always
                 // resolves to this node.
@@ -151,7 +151,7 @@ namespace Fenreria.Charts
             {
                 if (_histogramViewModel == null)
                 {
-                    GetInterfaceX(ChartsInterfaces.HISTOGRAM_VIEWMODEL.ToString());
+                    GetInterfaceX(ChartsInterfaces.HISTOGRAM_VIEW_MODEL.ToString());
                 }
                 try
                 {
@@ -218,7 +218,7 @@ namespace Fenreria.Charts
                     licenseDictionary["BG_STANDARD"] = true;
                     licenseDictionary["BG_PROFESSIONAL"] = true;
 
-                    _appPrivilege[RibbonDockUIPrivilege.STRIPCHART_PRIVILEGE_CONTROL.ToString()] = licenseDictionary;
+                    _appPrivilege[ChartsPrivileges.STRIPCHART_PRIVILEGE_CONTROL.ToString()] = licenseDictionary;
                 }
 
                 //HISTOGRAM_PRIVILEGE_CONTROL
@@ -350,6 +350,11 @@ namespace Fenreria.Charts
             }
 
             return true;
+        }
+
+        public bool GetEnabled(ApplicationTypes applicationType, string panel)
+        {
+            return GetEnabled(panel);
         }
 
         public IChart CreateChart(string uniqueName, string displayName)

@@ -4,13 +4,13 @@ using Fenreria.Interfaces.Charts;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.Events;
+using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Shared;
 using Fenreria.Shared.Routers;
 using Fenreria.TreePattern.Interfaces;
 using static Fenreria.Interfaces.Charts.ChartsInterfaces;
 using static Fenreria.Interfaces.Charts.ChartsMasterStateNames;
 using static Fenreria.Interfaces.DataSource.DataSourceInterfaces;
-using static Fenreria.Interfaces.DataSourceManager.DataSourceManagerInterfaces;
 using static Fenreria.Interfaces.DataSourceManager.DataSourceStatus;
 using static Fenreria.TreePattern.Interfaces.CoreLogicTrunkExtensions;
 
@@ -28,7 +28,7 @@ namespace Fenreria.Charts
         private bool _enableSampleSize;
         private bool _resetChartsOnStart;
         private int _sampleSize;
-        private DataSourceStatus _dsStatus = IDLE;
+        private DataSourceStatus _dsStatus = Paused;
 
         private ISupportServerChange _rds;
         private RawDataSourceRouter _rdsRouter;
@@ -95,7 +95,7 @@ namespace Fenreria.Charts
 
             // Resets happen only on the transition report with RUNNING status, and only when
             // reset-on-start is enabled.
-            if (_dsStatus == RUNNING && _resetChartsOnStart)
+            if (_dsStatus == Running && _resetChartsOnStart)
             {
                 ResetAllCharts();
             }
@@ -129,7 +129,7 @@ namespace Fenreria.Charts
                 throw new InvalidOperationException($"{nameof(ChartsMaster)} was unable to get the RawDataSourceTrunk from the SourceSelectConnect");
             }
 
-            _rds = rdsTrunk.GetInterfaceX(RAW_DATA_SOURCE.ToString()) as ISupportServerChange;
+            _rds = rdsTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ISupportServerChange;
 
             if (_rds == null)
             {

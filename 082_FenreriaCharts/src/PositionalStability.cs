@@ -1,9 +1,11 @@
 namespace Fenreria.Charts
 {
     using EvsaLix.Configuration;
+    using EvsaLix.Extensions;
     using EvsaLix.Results;
     using EvsaLix.Results.Translation;
     using Fenreria.Interfaces;
+    using Fenreria.Interfaces.DataSource;
     using Fenreria.Interfaces.DataSourceManager;
     using Fenreria.Interfaces.Events;
     using Fenreria.Interfaces.PositionalStability;
@@ -93,32 +95,32 @@ namespace Fenreria.Charts
                 throw new ArgumentException("PositionalStability is expecting and ISupportGetInterfaceX here recieved a null");
             }
 
-            this._resultEngine = chartsEngine.GetInterfaceX(ChartsEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
+            this._resultEngine = chartsEngine.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
             if (this._resultEngine == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the ResultEngine from the ChartsEngineCLT");
             }
 
-            this._resultTranslator = chartsEngine.GetInterfaceX(ChartsEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportInterfaceX;
+            this._resultTranslator = chartsEngine.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportInterfaceX;
             if (this._resultTranslator == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the ResultTranslator from the ChartsEngineCLT");
             }
 
             //get DS Trunk and Start Stop
-            ISupportGetInterfaceX _dataSourceTrunk = chartsEngine.GetInterfaceX(ChartsEngineInterfaces.DATA_SOURCE_TRUNK.ToString()) as ISupportGetInterfaceX;
+            ISupportGetInterfaceX _dataSourceTrunk = chartsEngine.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ISupportGetInterfaceX;
             if (_dataSourceTrunk == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the DataSourceTrunk from the ChartsEngineCLT");
             }
 
-            this._sss = _dataSourceTrunk.GetInterfaceX(DataSourcesManagerInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
+            this._sss = _dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             if (this._sss == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the ISourceStartStop from the ds trunk");
             }
 
-            ISupportServerChange _chartsMaster = chartsEngine.GetInterfaceX(ChartsEngineInterfaces.CHARTS_MASTER.ToString()) as ISupportServerChange;
+            ISupportServerChange _chartsMaster = chartsEngine.GetInterfaceX(Fenreria.Interfaces.Charts.ChartsInterfaces.CHARTS_MASTER.ToString()) as ISupportServerChange;
             if (_chartsMaster == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the ChartsMaster from the ChartsEngineCLT");
@@ -411,7 +413,7 @@ namespace Fenreria.Charts
             public loadTranslator(double x0, double y0, double micronsPerPixel, string srcUnits)
             {
                 this._srcUnits = UnitHelper.GetLengthUnitFromString(srcUnits);
-                _srcToPixelMultiplier = this._srcUnits == LengthUnits.px ? 1.0 : UnitHelper.GetLengthUnitToMicronMultiplier(this._srcUnits) * (1 / micronsPerPixel);
+                _srcToPixelMultiplier = this._srcUnits == LengthUnits.Pixels ? 1.0 : UnitHelper.GetLengthUnitToMicronMultiplier(this._srcUnits) * (1 / micronsPerPixel);
                 this._x0 = x0;
                 this._y0 = y0;
             }
@@ -479,7 +481,7 @@ namespace Fenreria.Charts
             string format = _xCoordTranslator.DefaultFormat;
             // Pixel units ignore the optical scale. Any other unit multiplies the frame's pixel
             // scale by it. Example: 5 µm pixels with scale 2 write 10.
-            double scale = (UnitHelper.GetLengthUnitFromString(this._units) == LengthUnits.px) ? 1 : _opticalScale.ScaleValue;
+            double scale = (UnitHelper.GetLengthUnitFromString(this._units) == LengthUnits.Pixels) ? 1 : _opticalScale.ScaleValue;
             file.WriteLine(Properties.Resources.scale);
             // These value lines are skipped when the frame has no data. LoadMap then reads the
             // next header as a value and fails.
@@ -748,8 +750,8 @@ namespace Fenreria.Charts
             //bsCentroidX and bsCentroidXRouter
             this._bsCentroidXRouter = new TranslatedResultChangeRouter();
             this._bsCentroidX = (this._resultTranslator.GetInterfaceX(
-                                                                     ResultEngineInterfaces.TranslatedResult.ToString() + "." +
-                                                                     ResultNames.PositionalStabilityCentroidX.ToString() + "." + MasterFrameName.MASTER_FRAME.ToString()) as ITranslatedResult);
+                                                                     ResultTranslatorInterfaces.RESULT.ToString() + "." +
+                                                                     ResultNames.PositionalStabilityCentroidX.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsCentroidX == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityCentroidX result from the ResultEngineCLT");
@@ -769,8 +771,8 @@ namespace Fenreria.Charts
             //bsCentroidY and bsCentroidYRouter
             this._bsCentroidYRouter = new TranslatedResultChangeRouter();
             this._bsCentroidY = (this._resultTranslator.GetInterfaceX(
-                                                                     ResultEngineInterfaces.TranslatedResult.ToString() + "." +
-                                                                     ResultNames.PositionalStabilityCentroidY.ToString() + "." + MasterFrameName.MASTER_FRAME.ToString()) as ITranslatedResult);
+                                                                     ResultTranslatorInterfaces.RESULT.ToString() + "." +
+                                                                     ResultNames.PositionalStabilityCentroidY.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsCentroidY == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityCentroidY result from the ResultEngineCLT");
@@ -786,8 +788,8 @@ namespace Fenreria.Charts
             //bsCentroidMeanX and bsCentroidMeanXRouter
             this._bsCentroidMeanXRouter = new TranslatedResultChangeRouter();
             this._bsCentroidMeanX = (this._resultTranslator.GetInterfaceX(
-                                                                         ResultEngineInterfaces.TranslatedResult.ToString() + "." +
-                                                                         ResultNames.PositionalStabilityCentroidMeanX.ToString() + "." + MasterFrameName.MASTER_FRAME.ToString()) as ITranslatedResult);
+                                                                         ResultTranslatorInterfaces.RESULT.ToString() + "." +
+                                                                         ResultNames.PositionalStabilityCentroidMeanX.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsCentroidMeanX == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityCentroidMeanX result from the ResultEngineCLT");
@@ -803,8 +805,8 @@ namespace Fenreria.Charts
             //bsCentroidMeanY and bsCentroidMeanYRouter
             this._bsCentroidMeanYRouter = new TranslatedResultChangeRouter();
             this._bsCentroidMeanY = (this._resultTranslator.GetInterfaceX(
-                                                                         ResultEngineInterfaces.TranslatedResult.ToString() + "." +
-                                                                         ResultNames.PositionalStabilityCentroidMeanY.ToString() + "." + MasterFrameName.MASTER_FRAME.ToString()) as ITranslatedResult);
+                                                                         ResultTranslatorInterfaces.RESULT.ToString() + "." +
+                                                                         ResultNames.PositionalStabilityCentroidMeanY.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsCentroidMeanY == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityCentroidMeanY result from the ResultEngineCLT");
@@ -820,8 +822,8 @@ namespace Fenreria.Charts
             //bsD4Sigma and bsD4SigmaRouter
             this._bsD4SigmaRouter = new TranslatedResultChangeRouter();
             this._bsD4Sigma = (this._resultTranslator.GetInterfaceX(
-                                                                   ResultEngineInterfaces.TranslatedResult.ToString() + "." +
-                                                                   ResultNames.PositionalStabilityD4Sigma.ToString() + "." + MasterFrameName.MASTER_FRAME.ToString()) as ITranslatedResult);
+                                                                   ResultTranslatorInterfaces.RESULT.ToString() + "." +
+                                                                   ResultNames.PositionalStabilityD4Sigma.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsD4Sigma == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityD4Sigma result from the ResultEngineCLT");
@@ -837,8 +839,8 @@ namespace Fenreria.Charts
             //bsD4SigmaX and bsD4SigmaXRouter
             this._bsD4SigmaXRouter = new TranslatedResultChangeRouter();
             this._bsD4SigmaX = (this._resultTranslator.GetInterfaceX(
-                                                                    ResultEngineInterfaces.TranslatedResult.ToString() + "." +
-                                                                    ResultNames.PositionalStabilityD4SigmaX.ToString() + "." + MasterFrameName.MASTER_FRAME.ToString()) as ITranslatedResult);
+                                                                    ResultTranslatorInterfaces.RESULT.ToString() + "." +
+                                                                    ResultNames.PositionalStabilityD4SigmaX.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsD4SigmaX == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityD4SigmaX result from the ResultEngineCLT");
@@ -854,8 +856,8 @@ namespace Fenreria.Charts
             //bsD4SigmaY and bsD4SigmaYRouter
             this._bsD4SigmaYRouter = new TranslatedResultChangeRouter();
             this._bsD4SigmaY = (this._resultTranslator.GetInterfaceX(
-                                                                    ResultEngineInterfaces.TranslatedResult.ToString() + "." +
-                                                                    ResultNames.PositionalStabilityD4SigmaY.ToString() + "." + MasterFrameName.MASTER_FRAME.ToString()) as ITranslatedResult);
+                                                                    ResultTranslatorInterfaces.RESULT.ToString() + "." +
+                                                                    ResultNames.PositionalStabilityD4SigmaY.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsD4SigmaY == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityD4SigmaY result from the ResultEngineCLT");
@@ -871,8 +873,8 @@ namespace Fenreria.Charts
             //bsOrientation and bsOrientationRouter
             this._bsOrientationRouter = new TranslatedResultChangeRouter();
             this._bsOrientation = (this._resultTranslator.GetInterfaceX(
-                                                                       ResultEngineInterfaces.TranslatedResult.ToString() + "." +
-                                                                       ResultNames.PositionalStabilityOrientation.ToString() + "." + MasterFrameName.MASTER_FRAME.ToString()) as ITranslatedResult);
+                                                                       ResultTranslatorInterfaces.RESULT.ToString() + "." +
+                                                                       ResultNames.PositionalStabilityOrientation.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsOrientation == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityOrientation result from the ResultEngineCLT");
@@ -888,8 +890,8 @@ namespace Fenreria.Charts
             //bsSampleCount and bsSampleCountRouter
             this._bsSampleCountRouter = new TranslatedResultChangeRouter();
             this._bsSampleCount = (this._resultTranslator.GetInterfaceX(
-                                                                       ResultEngineInterfaces.TranslatedResult.ToString() + "." +
-                                                                       ResultNames.PositionalStabilitySampleCount.ToString() + "." + MasterFrameName.MASTER_FRAME.ToString()) as ITranslatedResult);
+                                                                       ResultTranslatorInterfaces.RESULT.ToString() + "." +
+                                                                       ResultNames.PositionalStabilitySampleCount.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsSampleCount == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilitySampleCount result from the ResultEngineCLT");
@@ -905,8 +907,8 @@ namespace Fenreria.Charts
 
             //XCoordTranslator
             this._xCoordTranslator = this._resultTranslator.GetInterfaceX(
-                                                                         ResultTranslatorInterfaces.XCoordTranslator.ToString() + "." +
-                                                                         MasterFrameName.MASTER_FRAME.ToString()) as IXCoordTranslator;
+                                                                         ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString() + "." +
+                                                                         nameof(MasterFrameName.FULL_FRAME)) as IXCoordTranslator;
             if (this._xCoordTranslator == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the XCoordTranslator from the ResultTranslator");
@@ -914,8 +916,8 @@ namespace Fenreria.Charts
 
             //YCoordTranslator
             this._yCoordTranslator = this._resultTranslator.GetInterfaceX(
-                                                                         ResultTranslatorInterfaces.YCoordTranslator.ToString() + "." +
-                                                                         MasterFrameName.MASTER_FRAME.ToString()) as IYCoordTranslator;
+                                                                         ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString() + "." +
+                                                                         nameof(MasterFrameName.FULL_FRAME)) as IYCoordTranslator;
             if (this._yCoordTranslator == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the YCoordTranslator from the ResultTranslator");
@@ -950,7 +952,7 @@ namespace Fenreria.Charts
                 throw new InvalidOperationException("PositionalStability was unable to get the TranslatorState from the ResultTranslator");
             }
 
-            this._pixelPitch = this._resultEngine.GetInterfaceX(ResultEngineInterfaces.TranslatedResult.ToString() + ".frameInfoPixelScale") as IResult;
+            this._pixelPitch = this._resultEngine.GetInterfaceX(ResultTranslatorInterfaces.RESULT.ToString() + ".frameInfoPixelScale") as IResult;
             if (this._pixelPitch == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PixelPitch from the engine");

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using EvsaLix.Extensions;
-using EvsaLix.Extensions.Windows;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.BeamDisplay;
 using Fenreria.Interfaces.Charts;
@@ -51,7 +50,7 @@ namespace Fenreria.Charts
   {
    _beamDisplaycallbacks = new ServerChangeCollection<IBeamDisplay2DChange>();
    _bd2DRouter = new BeamDisplay2DChangeRouter();
-   var bd2DTreePatternServerChanger = chartsTrunk.GetInterfaceX(BeamDisplayInterfaces.BeamDisplay2DModel.ToString()) as ISupportServerChange;
+   var bd2DTreePatternServerChanger = chartsTrunk.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as ISupportServerChange;
    if (bd2DTreePatternServerChanger == null)
    {
     throw new InvalidOperationException("PositionalStabilityDisplay was unable to get BeamDisplay2DModel from the ChartsTrunk");
@@ -72,7 +71,7 @@ namespace Fenreria.Charts
     throw new InvalidOperationException("PositionalStabilityDisplay was unable to get the ResultTranslator from the ChartsTrunk");
    }
 
-   var posStabilityChanger = chartsTrunk.GetInterfaceX(ChartsInterfaces.PositionalStability.ToString()) as ISupportServerChange;
+   var posStabilityChanger = chartsTrunk.GetInterfaceX(ChartsInterfaces.POSITIONAL_STABILITY.ToString()) as ISupportServerChange;
    if (posStabilityChanger == null)
    {
     throw new InvalidOperationException("PositionalStabilityDisplay was unable to get PositionalStability from the ChartsTrunk");
@@ -339,7 +338,7 @@ namespace Fenreria.Charts
     // subscribes it a second time.
     _bd2DRouter.PaletteChange += PaletteChanged;
     _bsFrameRouter = new TranslatedResultChangeRouter();
-    _bsFrame = _resultTranslator.GetInterfaceX(ResultEngineInterfaces.Result + ".PositionalStabilityFrame." + MasterFrameName.Filtered) as ITranslatedResult;
+    _bsFrame = _resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.RESULT + ".PositionalStabilityFrame." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult;
     if (_bsFrame == null)
     {
      throw new InvalidOperationException("PositionalStabilityDisplay was unable to get the PositionalStabilityFrame result from the ResultTranslator");
@@ -351,7 +350,7 @@ namespace Fenreria.Charts
     _bsFrameRouter.OResultChange += FrameOResultChanged;
 
     _bsPeakPixelCountRouter = new TranslatedResultChangeRouter();
-    _bsPeakPixelCount = _resultTranslator.GetInterfaceX(ResultEngineInterfaces.Result + ".PositionalStabilityPeakPixelCount." + MasterFrameName.Filtered) as ITranslatedResult;
+    _bsPeakPixelCount = _resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.RESULT + ".PositionalStabilityPeakPixelCount." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult;
     if (_bsPeakPixelCount == null)
     {
      throw new InvalidOperationException("PositionalStabilityDisplay was unable to get the PositionalStabilityPeakPixelCount result from the ResultTranslator");
