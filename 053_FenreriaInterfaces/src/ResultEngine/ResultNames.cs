@@ -850,19 +850,5 @@ namespace Fenreria.Interfaces.ResultEngine
         /// </summary>
         public const String DISPLAYED = "Displayed";
         #endregion
-
-        #region Positional stability results
-        // The results of the positional stability library (007) that the charts' positional
-        // stability (082) follows, under the names it uses.
-        public const String PositionalStabilityCentroidX = "PositionalStabilityCentroidX";
-        public const String PositionalStabilityCentroidY = "PositionalStabilityCentroidY";
-        public const String PositionalStabilityCentroidMeanX = "PositionalStabilityCentroidMeanX";
-        public const String PositionalStabilityCentroidMeanY = "PositionalStabilityCentroidMeanY";
-        public const String PositionalStabilityD4Sigma = "PositionalStabilityD4Sigma";
-        public const String PositionalStabilityD4SigmaX = "PositionalStabilityD4SigmaX";
-        public const String PositionalStabilityD4SigmaY = "PositionalStabilityD4SigmaY";
-        public const String PositionalStabilityOrientation = "PositionalStabilityOrientation";
-        public const String PositionalStabilitySampleCount = "PositionalStabilitySampleCount";
-        #endregion
     }
 }
