@@ -751,7 +751,7 @@ namespace Fenreria.Charts
             this._bsCentroidXRouter = new TranslatedResultChangeRouter();
             this._bsCentroidX = (this._resultTranslator.GetInterfaceX(
                                                                      ResultTranslatorInterfaces.RESULT.ToString() + "." +
-                                                                     ResultNames.PositionalStabilityCentroidX.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
+                                                                     PositionalStabilityResultNames.POSITIONAL_STABILITY_CENTROID_X.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsCentroidX == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityCentroidX result from the ResultEngineCLT");
@@ -772,7 +772,7 @@ namespace Fenreria.Charts
             this._bsCentroidYRouter = new TranslatedResultChangeRouter();
             this._bsCentroidY = (this._resultTranslator.GetInterfaceX(
                                                                      ResultTranslatorInterfaces.RESULT.ToString() + "." +
-                                                                     ResultNames.PositionalStabilityCentroidY.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
+                                                                     PositionalStabilityResultNames.POSITIONAL_STABILITY_CENTROID_Y.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsCentroidY == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityCentroidY result from the ResultEngineCLT");
@@ -789,7 +789,7 @@ namespace Fenreria.Charts
             this._bsCentroidMeanXRouter = new TranslatedResultChangeRouter();
             this._bsCentroidMeanX = (this._resultTranslator.GetInterfaceX(
                                                                          ResultTranslatorInterfaces.RESULT.ToString() + "." +
-                                                                         ResultNames.PositionalStabilityCentroidMeanX.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
+                                                                         PositionalStabilityResultNames.POSITIONAL_STABILITY_CENTROID_MEAN_X.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsCentroidMeanX == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityCentroidMeanX result from the ResultEngineCLT");
@@ -806,7 +806,7 @@ namespace Fenreria.Charts
             this._bsCentroidMeanYRouter = new TranslatedResultChangeRouter();
             this._bsCentroidMeanY = (this._resultTranslator.GetInterfaceX(
                                                                          ResultTranslatorInterfaces.RESULT.ToString() + "." +
-                                                                         ResultNames.PositionalStabilityCentroidMeanY.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
+                                                                         PositionalStabilityResultNames.POSITIONAL_STABILITY_CENTROID_MEAN_Y.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsCentroidMeanY == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityCentroidMeanY result from the ResultEngineCLT");
@@ -823,7 +823,7 @@ namespace Fenreria.Charts
             this._bsD4SigmaRouter = new TranslatedResultChangeRouter();
             this._bsD4Sigma = (this._resultTranslator.GetInterfaceX(
                                                                    ResultTranslatorInterfaces.RESULT.ToString() + "." +
-                                                                   ResultNames.PositionalStabilityD4Sigma.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
+                                                                   PositionalStabilityResultNames.POSITIONAL_STABILITY_D4_SIGMA.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsD4Sigma == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityD4Sigma result from the ResultEngineCLT");
@@ -840,7 +840,7 @@ namespace Fenreria.Charts
             this._bsD4SigmaXRouter = new TranslatedResultChangeRouter();
             this._bsD4SigmaX = (this._resultTranslator.GetInterfaceX(
                                                                     ResultTranslatorInterfaces.RESULT.ToString() + "." +
-                                                                    ResultNames.PositionalStabilityD4SigmaX.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
+                                                                    PositionalStabilityResultNames.POSITIONAL_STABILITY_D4_SIGMA_X.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsD4SigmaX == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityD4SigmaX result from the ResultEngineCLT");
@@ -857,7 +857,7 @@ namespace Fenreria.Charts
             this._bsD4SigmaYRouter = new TranslatedResultChangeRouter();
             this._bsD4SigmaY = (this._resultTranslator.GetInterfaceX(
                                                                     ResultTranslatorInterfaces.RESULT.ToString() + "." +
-                                                                    ResultNames.PositionalStabilityD4SigmaY.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
+                                                                    PositionalStabilityResultNames.POSITIONAL_STABILITY_D4_SIGMA_Y.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsD4SigmaY == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityD4SigmaY result from the ResultEngineCLT");
@@ -874,7 +874,7 @@ namespace Fenreria.Charts
             this._bsOrientationRouter = new TranslatedResultChangeRouter();
             this._bsOrientation = (this._resultTranslator.GetInterfaceX(
                                                                        ResultTranslatorInterfaces.RESULT.ToString() + "." +
-                                                                       ResultNames.PositionalStabilityOrientation.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
+                                                                       PositionalStabilityResultNames.POSITIONAL_STABILITY_ORIENTATION.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsOrientation == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilityOrientation result from the ResultEngineCLT");
@@ -891,7 +891,7 @@ namespace Fenreria.Charts
             this._bsSampleCountRouter = new TranslatedResultChangeRouter();
             this._bsSampleCount = (this._resultTranslator.GetInterfaceX(
                                                                        ResultTranslatorInterfaces.RESULT.ToString() + "." +
-                                                                       ResultNames.PositionalStabilitySampleCount.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
+                                                                       PositionalStabilityResultNames.POSITIONAL_STABILITY_SAMPLE_COUNT.ToString() + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslatedResult);
             if (this._bsSampleCount == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the PositionalStabilitySampleCount result from the ResultEngineCLT");
