@@ -165,8 +165,8 @@ namespace Fenreria.BeamDisplay
                 // Scale percentages are converted to raw values. The minimum is scaled against
                 // int.MaxValue, while the maximum is scaled against 2139095040 and has the frame's
                 // subtraction offset removed, exactly as in HandleCreateImage.
-                var minScalePlusOffset = (_minPaletteScale / 100.0) * 2147483647.0;
-                var maxScalePlusOffset = (_maxPaletteScale / 100.0) * 2139095040.0 - so;
+                var minScalePlusOffset = PaletteScale.Minimum(_minPaletteScale);
+                var maxScalePlusOffset = PaletteScale.Maximum(_maxPaletteScale, so);
                 var stepValue = (maxScalePlusOffset - minScalePlusOffset) / (numLevels - 2);
 
 
@@ -488,9 +488,8 @@ namespace Fenreria.BeamDisplay
         }
 
         /// <summary>
-        /// Maps raw frame values to 32-bit pixels. Entry 0 is used for values below minval, the
-        /// last entry for values at or above maxval, and the remaining palette.Length - 2 entries
-        /// split the range evenly. With 140 entries, each band is (maxval - minval) / 138 wide.
+        /// Maps raw frame values to 32-bit pixels through the palette's entries as PaletteScale
+        /// picks them.
         /// </summary>
         private static unsafe BitmapSource ConstructDisplayBitmap32(int* src,
             int* dest,
@@ -504,32 +503,9 @@ namespace Fenreria.BeamDisplay
             var pSrc = src;
             var pDest = dest;
             var endsrc = height * width;
-            var minColor = palette[0];
-            var maxColor = palette[numPaletteLevels - 1];
-            // The palette needs at least three entries. With two entries this divides by zero, and
-            // with one entry the band index is computed from a negative divisor.
-            var dv = (maxval - minval) / (numPaletteLevels - 2);
             while (pSrc - src < endsrc)
             {
-                var value = *(pSrc++);
-
-                Color color;
-
-                if (value < minval)
-                {
-                    color = minColor;
-                }
-                else if (value >= maxval)
-                {
-                    color = maxColor;
-                }
-                else
-                {
-                    // For minval <= value < maxval, (value - minval) / dv lies in [0, levels - 2),
-                    // so adding 1 keeps the index within the middle entries. It never selects the
-                    // first or the last entry.
-                    color = palette[(int)((value - minval) / dv) + 1];
-                }
+                var color = palette[PaletteScale.Index(*(pSrc++), numPaletteLevels, minval, maxval)];
 
                 *(pDest++) = (color.R << 16) + (color.G << 8) + color.B;
             }
@@ -605,8 +581,8 @@ namespace Fenreria.BeamDisplay
                     pixels = new int[width * height];
                 }
 
-                var minscalePlusOffset = (minPaletteScale / 100.0) * 2147483647.0;
-                var maxscalePlusOffset = (maxPaletteScale / 100.0) * 2139095040.0 - frame.SubtractionOffset;
+                var minscalePlusOffset = PaletteScale.Minimum(minPaletteScale);
+                var maxscalePlusOffset = PaletteScale.Maximum(maxPaletteScale, frame.SubtractionOffset);
 
                 var rawArray = frame.Data;
 

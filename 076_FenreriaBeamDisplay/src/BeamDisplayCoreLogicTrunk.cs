@@ -42,7 +42,29 @@ namespace Fenreria.BeamDisplay
             interfaceObj = base.GetInterfaceX(interfaceX);
             if (interfaceObj != null) return interfaceObj;
             
-            //Setup for BeamDisplay2DModel and BeamDisplay3DModel:
+            //Setup for BeamDisplay2DModel and BeamDisplay3DModel, in a method of their own, so
+            //that the trunk works where their WPF types are not (Mono):
+            if (interfaceX == BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString() || interfaceX == BeamDisplayInterfaces.BEAM_DISPLAY_3D.ToString())
+            {
+                CreateDisplayModel(interfaceX);
+            }
+
+            //Setup for Privillege Helper:
+            if (interfaceX == PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString())
+            {
+                CreatePrivilegeHelper();
+            }
+
+            // This trunk itself answers the privileges interface through IPrivilege.
+            if (interfaceX == PrivilegeInterfaces.IPRIVILEGE.ToString()) { return this; }
+
+            // Names that are still unknown here are looked up on the main trunk, so this returns
+            // null only if neither trunk has them.
+            return base.GetInterfaceX(interfaceX) ?? _mainTrunk.GetInterfaceX(interfaceX);
+        }
+
+        void CreateDisplayModel(string interfaceX)
+        {
             BeamDisplay2DModel beamDisplayModel2D = base.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as BeamDisplay2DModel;
             BeamDisplay3DModel beamDisplayModel3D = base.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_3D.ToString()) as BeamDisplay3DModel;
             ICoreLogicTrunk dataSource = base.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
@@ -62,19 +84,6 @@ namespace Fenreria.BeamDisplay
                 }
 
             }
-
-            //Setup for Privillege Helper:
-            if (interfaceX == PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString())
-            {
-                CreatePrivilegeHelper();
-            }
-
-            // This trunk itself answers the privileges interface through IPrivilege.
-            if (interfaceX == PrivilegeInterfaces.IPRIVILEGE.ToString()) { return this; }
-
-            // Names that are still unknown here are looked up on the main trunk, so this returns
-            // null only if neither trunk has them.
-            return base.GetInterfaceX(interfaceX) ?? _mainTrunk.GetInterfaceX(interfaceX);
         }
 
         void CreatePrivilegeHelper()
