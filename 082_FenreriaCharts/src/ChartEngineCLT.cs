@@ -69,7 +69,7 @@ namespace Fenreria.Charts
                 // Make the object longer to exist, if it doesn't exist already
                 if (!_dictionary.ContainsKey(ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY.ToString()))
                 {
-                    _dictionary.Add(ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY.ToString(), new PositionalStabilityDisplay(this));
+                    AddPositionalStabilityDisplay();
                 }
             }
             if (interfaceX == ChartsInterfaces.CHARTS_MASTER.ToString())
@@ -111,6 +111,15 @@ namespace Fenreria.Charts
             // Names not handled here are delegated, so anything unknown to the main trunk is
             // resolved there.
             return _mainTrunk.GetInterfaceX(interfaceX);
+        }
+
+        /// <summary>
+        /// The display is made in a method of its own, so that the trunk works where its WPF types
+        /// are not (Mono).
+        /// </summary>
+        private void AddPositionalStabilityDisplay()
+        {
+            _dictionary.Add(ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY.ToString(), new PositionalStabilityDisplay(this));
         }
 
         public bool AddCallback(IServerChange callback)
