@@ -2,7 +2,6 @@ using System;
 
 using Fenreria.Interfaces.DataSource;
 using EvsaLix.Configuration;
-using EvsaLix.Interfaces;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Interfaces.BeamDisplay;
 using Fenreria.Shared;
@@ -41,17 +40,17 @@ namespace Fenreria.BeamDisplay.Manager
                 throw new ArgumentNullException("BeamGage");
 
             // Dependencies - The DataSourceTrunk and ResultEngine, etc. are supplied from above 
-            var dataSourceTrunk = beamGage.GetInterfaceX(DataSourceInterfaces.DATASOURCETRUNK.ToString()) as ICoreLogicTrunk;
+            var dataSourceTrunk = beamGage.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
             // Each required dependency is checked at once. This way a missing one stops
             // construction here instead of failing later inside the core.
             if (null == dataSourceTrunk)
                 throw new InvalidOperationException("BeamDisplayManager was unable to find the DataSourceTrunk in the BeamGage trunk");
 
-            _resultEngine = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULTENGINETRUNK.ToString()) as ISupportInterfaceX;
+            _resultEngine = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
             if (null == _resultEngine)
                 throw new InvalidOperationException("BeamDisplayManager was unable to find the ResultEngine in the BeamGage trunk");
 
-            var resultTranslatorTrunk = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULTTRANSLATORTRUNK.ToString()) as ICoreLogicTrunk;
+            var resultTranslatorTrunk = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ICoreLogicTrunk;
             if (null == resultTranslatorTrunk)
                 throw new InvalidOperationException("BeamDisplayManager was unable to find the ResultTranslatorTrunk in the BeamGage trunk");
 
@@ -59,14 +58,14 @@ namespace Fenreria.BeamDisplay.Manager
             // it. Those must be in place before any UI is loaded against the core.
             _beamDisplayCore = new BeamDisplayCoreLogicTrunk(beamGage);
 
-            _beamDisplayCore.AddInterfaceX(DataSourceInterfaces.DATASOURCETRUNK.ToString(), dataSourceTrunk);
+            _beamDisplayCore.AddInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), dataSourceTrunk);
 
-            _beamDisplayCore.AddInterfaceX(ResultEngineInterfaces.RESULTENGINETRUNK.ToString(), _resultEngine); 
-            _beamDisplayCore.AddInterfaceX(ResultEngineInterfaces.RESULTTRANSLATORTRUNK.ToString(), resultTranslatorTrunk); 
+            _beamDisplayCore.AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), _resultEngine); 
+            _beamDisplayCore.AddInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString(), resultTranslatorTrunk); 
 
             // The core trunk is exposed from construction, before LoadGUIElements runs. The UI
             // trunk only becomes available after LoadGUIElements.
-            this._supportInterfaceDict.Add(BeamDisplayInterfaces.BEAMDISPLAYTRUNK.ToString(), _beamDisplayCore );
+            this._supportInterfaceDict.Add(BeamDisplayInterfaces.BEAM_DISPLAY_TRUNK.ToString(), _beamDisplayCore );
         }
         #endregion //Construction and Destruction
 
@@ -80,13 +79,13 @@ namespace Fenreria.BeamDisplay.Manager
             // The UI module is loaded from the manager's source folder. Both the UI trunk and the
             // status bar items come from this one file.
             var dllPath = SourcePath + "/Fenreria.BeamDisplay.UI.dll";
-            var beamDisplayUI = LoadAbstractGUI(dllPath, BeamDisplayUIInterfaces.BEAM_DISPLAY_UI_TRUNK.ToString(), _beamDisplayCore);
+            var beamDisplayUI = LoadAbstractGUI(dllPath, BeamDisplayUIInterfaces.RIBBON_DOCK_UI.ToString(), _beamDisplayCore);
 
             // Register the AbstractGUI with our supported interfaces
-            this._supportInterfaceDict.Add(BeamDisplayUIInterfaces.BEAM_DISPLAY_UI_TRUNK.ToString(), beamDisplayUI);
+            this._supportInterfaceDict.Add(BeamDisplayUIInterfaces.RIBBON_DOCK_UI.ToString(), beamDisplayUI);
 
             // Add it to our ICoreLogicTrunk so other users can find it
-            _beamDisplayCore.AddInterfaceX(BeamDisplayUIInterfaces.BEAM_DISPLAY_UI_TRUNK.ToString(), beamDisplayUI);
+            _beamDisplayCore.AddInterfaceX(BeamDisplayUIInterfaces.RIBBON_DOCK_UI.ToString(), beamDisplayUI);
 
 
             // Try to load the StatusBar items
@@ -121,20 +120,20 @@ namespace Fenreria.BeamDisplay.Manager
         {
             IPersistentStateDictionary state = new PersistentStateDictionary();
 
-            // The 1D core's state is stored under the BEAM_DISPLAY_2D key, and SetState reads that
-            // same key back into the 1D core. Both methods must keep this pairing, or saved
-            // settings will land in the wrong core.
-            IPersistent persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_1D_CORE.ToString()) as IPersistent;
+            // The 2D model's state is stored under the BEAM_DISPLAY_2D key, and SetState reads that
+            // same key back into the 2D model. Both methods must keep this pairing, or saved
+            // settings will land in the wrong model.
+            IPersistent persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IPersistent;
             if (null != persistant)
                 state.Add(BeamDisplayManagerState.BEAM_DISPLAY_2D.ToString(), persistant.GetState());
 
-            // The 2D core is paired with the BEAM_DISPLAY_3D key, and SetState uses the same
+            // The 3D model is paired with the BEAM_DISPLAY_3D key, and SetState uses the same
             // pairing.
-            persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D_CORE.ToString()) as IPersistent;
+            persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_3D.ToString()) as IPersistent;
             if (null != persistant)
                 state.Add(BeamDisplayManagerState.BEAM_DISPLAY_3D.ToString(), persistant.GetState());
 
-            persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayUIInterfaces.COLOR_DISPLAY_UI.ToString()) as IPersistent;
+            persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayUIInterfaces.COLOR_DISPLAY.ToString()) as IPersistent;
             if (null != persistant)
                 state.Add(BeamDisplayManagerState.COLOR_DISPLAY.ToString(), persistant.GetState());
 
@@ -154,7 +153,7 @@ namespace Fenreria.BeamDisplay.Manager
             state = nodes[BeamDisplayManagerState.BEAM_DISPLAY_1D.ToString()] as IPersistentStateDictionary;
             if (null != state)
             {
-                IPersistent persistant = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULTENGINE_1D.ToString()) as IPersistent;
+                IPersistent persistant = _resultEngine.GetInterfaceX(ResultEngineInterfaces.CURSOR.ToString()) as IPersistent;
                 if (null != persistant)
                 {
                     persistant.SetState(state);
@@ -173,22 +172,22 @@ namespace Fenreria.BeamDisplay.Manager
                 }
             }
 
-            // This key is read back into the 1D core, matching how GetState wrote it.
+            // This key is read back into the 2D model, matching how GetState wrote it.
             state = nodes[BeamDisplayManagerState.BEAM_DISPLAY_2D.ToString()] as IPersistentStateDictionary;
             if (null != state)
             {
-                IPersistent persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_1D_CORE.ToString()) as IPersistent;
+                IPersistent persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IPersistent;
                 if (null != persistant)
                 {
                     persistant.SetState(state);
                 }
             }
 
-            // This key is read back into the 2D core, matching how GetState wrote it.
+            // This key is read back into the 3D model, matching how GetState wrote it.
             state = nodes[BeamDisplayManagerState.BEAM_DISPLAY_3D.ToString()] as IPersistentStateDictionary;
             if (null != state)
             {
-                IPersistent persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D_CORE.ToString()) as IPersistent;
+                IPersistent persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_3D.ToString()) as IPersistent;
                 if (null != persistant)
                 {
                     persistant.SetState(state);
@@ -198,7 +197,7 @@ namespace Fenreria.BeamDisplay.Manager
             state = nodes[BeamDisplayManagerState.COLOR_DISPLAY.ToString()] as IPersistentStateDictionary;
             if (null != state)
             {
-                IPersistent persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayUIInterfaces.COLOR_DISPLAY_UI.ToString()) as IPersistent;
+                IPersistent persistant = _beamDisplayCore.GetInterfaceX(BeamDisplayUIInterfaces.COLOR_DISPLAY.ToString()) as IPersistent;
                 if (null != persistant)
                 {
                     persistant.SetState(state);

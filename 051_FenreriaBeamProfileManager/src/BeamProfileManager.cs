@@ -16,24 +16,24 @@ namespace Fenreria.BeamProfile.Manager{
 
          // The module cannot run without the display trunk, so construction fails early instead of
          // leaving a manager without it.
-         ICoreLogicTrunk beamDisplayTrunk = beamGage.GetInterfaceX(BeamDisplayInterfaces.IBeamDisplayCoreLogicTrunk.ToString()) as ICoreLogicTrunk;
+         ICoreLogicTrunk beamDisplayTrunk = beamGage.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_TRUNK.ToString()) as ICoreLogicTrunk;
          if(beamDisplayTrunk == null)
             throw new InvalidOperationException("BeamProfileManager was unable to get the BeamDisplayTrunk from BeamGage");
 
          _beamProfileTrunk = new BeamProfileCoreLogicTrunk(beamGage);	   // Create core logic trunk and hand over the application's trunk so that our core logic can use it.
          // The display trunk is registered on our own trunk so the core logic can reach it under
          // the same key the host uses.
-         _beamProfileTrunk.AddInterfaceX(BeamDisplayInterfaces.IBeamDisplayCoreLogicTrunk.ToString(), beamDisplayTrunk);
-         _supportInterfaceDict.Add(BeamProfileInterfaces.IBeamProfileCoreLogicTrunk.ToString(), _beamProfileTrunk);
+         _beamProfileTrunk.AddInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_TRUNK.ToString(), beamDisplayTrunk);
+         _supportInterfaceDict.Add(BeamProfileInterfaces.BEAM_PROFILE_TRUNK.ToString(), _beamProfileTrunk);
       }
        
       public override void LoadGUIElements(){
          string pathToUIDll = SourcePath + "/Fenreria.BeamProfile.UI.dll";
-         IAbstractGUI abstractGUI = LoadAbstractGUI(pathToUIDll, BeamProfileInterfaces.IBeamProfileGUI.ToString(), _beamProfileTrunk);
-         _supportInterfaceDict.Add(BeamProfileInterfaces.IBeamProfileGUI.ToString(), abstractGUI);
+         IAbstractGUI abstractGUI = LoadAbstractGUI(pathToUIDll, BeamProfileInterfaces.BEAM_PROFILE_UI.ToString(), _beamProfileTrunk);
+         _supportInterfaceDict.Add(BeamProfileInterfaces.BEAM_PROFILE_UI.ToString(), abstractGUI);
          // The loaded user interface is registered both for outside callers and on the trunk, so
          // the core logic can reach it too.
-         _beamProfileTrunk.AddInterfaceX(BeamProfileInterfaces.IBeamProfileGUI.ToString(), abstractGUI);
+         _beamProfileTrunk.AddInterfaceX(BeamProfileInterfaces.BEAM_PROFILE_UI.ToString(), abstractGUI);
       }
 
       public override object GetInterfaceX(String interfaceX){
@@ -50,21 +50,21 @@ namespace Fenreria.BeamProfile.Manager{
       public IPersistentStateDictionary GetState(){
          IPersistentStateDictionary state = new PersistentStateDictionary();
          // This assumes the trunk stored in the constructor takes part in persistence.
-         IPersistent beamProfileState = _supportInterfaceDict[BeamProfileInterfaces.IBeamProfileCoreLogicTrunk.ToString()] as IPersistent;
-         state.Add(BeamProfileInterfaces.IBeamProfileCoreLogicTrunk.ToString(), beamProfileState.GetState());
+         IPersistent beamProfileState = _supportInterfaceDict[BeamProfileInterfaces.BEAM_PROFILE_TRUNK.ToString()] as IPersistent;
+         state.Add(BeamProfileInterfaces.BEAM_PROFILE_TRUNK.ToString(), beamProfileState.GetState());
          return state;
       }
 
       public void SetState(IPersistentStateDictionary nodes){
-         IPersistent beamProfileTrunk = _supportInterfaceDict[BeamProfileInterfaces.IBeamProfileCoreLogicTrunk.ToString()] as IPersistent;
+         IPersistent beamProfileTrunk = _supportInterfaceDict[BeamProfileInterfaces.BEAM_PROFILE_TRUNK.ToString()] as IPersistent;
          if(beamProfileTrunk == null)
             return;
 
-         if(nodes.ContainsKey(BeamProfileInterfaces.IBeamProfileCoreLogicTrunk.ToString())){
+         if(nodes.ContainsKey(BeamProfileInterfaces.BEAM_PROFILE_TRUNK.ToString())){
             // A failure while restoring one stored state is swallowed, so bad saved settings never
             // stop the rest of the restore.
             try{
-               beamProfileTrunk.SetState(nodes[BeamProfileInterfaces.IBeamProfileCoreLogicTrunk.ToString()] as IPersistentStateDictionary);
+               beamProfileTrunk.SetState(nodes[BeamProfileInterfaces.BEAM_PROFILE_TRUNK.ToString()] as IPersistentStateDictionary);
             }
             catch{
             }

@@ -43,28 +43,28 @@ namespace Fenreria.Charts.Manager
         {
             _chartEngine = new ChartEngineCLT(beamGage);
 
-            ICoreLogicTrunk dsTrunk = beamGage.GetInterfaceX(DataSourceInterfaces.DATASOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk dsTrunk = beamGage.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
 
             if (dsTrunk == null)
                 throw new InvalidOperationException("ChartsManager was unable to get the DSTrunk from BeamGage");
 
-            _chartEngine.AddInterfaceX(DataSourceInterfaces.DATASOURCE_TRUNK.ToString(), dsTrunk);
+            _chartEngine.AddInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), dsTrunk);
 
-            ISupportInterfaceX resultEngine = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULTENGINE.ToString()) as ISupportInterfaceX;
+            ISupportInterfaceX resultEngine = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
 
             if (resultEngine == null)
                 throw new InvalidOperationException("ChartsManager was unable to get the ResultEngine from BeamGage");
 
-            _chartEngine.AddInterfaceX(ResultEngineInterfaces.RESULTENGINE.ToString(), resultEngine);
+            _chartEngine.AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), resultEngine);
 
-            ISupportInterfaceX resultTranslator = beamGage.GetInterfaceX(ResultEngineInterfaces.TRANSLATOR.ToString()) as ISupportInterfaceX;
+            ISupportInterfaceX resultTranslator = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportInterfaceX;
 
             if (resultTranslator == null)
                 throw new InvalidOperationException("ChartsManager was unable to get the ResultTranslator from BeamGage");
 
-            _chartEngine.AddInterfaceX(ResultEngineInterfaces.TRANSLATOR.ToString(), resultTranslator);
+            _chartEngine.AddInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString(), resultTranslator);
 
-            ICoreLogicTrunk beamDisplayTrunk = beamGage.GetInterfaceX(BeamDisplayInterfaces.BEAMDISPLAY_TRUNK.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk beamDisplayTrunk = beamGage.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_TRUNK.ToString()) as ICoreLogicTrunk;
 
             if (beamDisplayTrunk == null)
                 throw new InvalidOperationException("ChartsManager was unable to get the BeamDisplayTrunk from BeamGage");
@@ -75,15 +75,15 @@ namespace Fenreria.Charts.Manager
                 throw new InvalidOperationException("ChartsManager was unable to get the ResultManager from BeamGage");
 
             _chartEngine.AddInterfaceX(ResultManagerInterfaces.RESULT_MANAGER.ToString(), resultManager);
-            _resultEnumerator = resultTranslator.GetInterface<IEnumerateResultNames>(ResultTranslatorInterfaces.COMBINED_RESULTS.ToString());
+            _resultEnumerator = resultTranslator.GetInterface<IEnumerateResultNames>(ResultTranslatorInterfaces.ENUMERATOR.ToString());
 
-            ISupportServerChange beamDisplayModel = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BEAMDISPLAY_2DMODEL.ToString()) as ISupportServerChange;
+            ISupportServerChange beamDisplayModel = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as ISupportServerChange;
 
             if (beamDisplayModel == null)
                 throw new InvalidOperationException("ChartsManager was unable to get the BeamDisplay2DModel from the BeamDisplayTrunk");
 
-            _chartEngine.AddInterfaceX(BeamDisplayInterfaces.BEAMDISPLAY_2DMODEL.ToString(), beamDisplayModel);
-            _chartEngine.AddInterfaceX(ChartsInterfaces.CHARTS_MANAGER.ToString(), this);
+            _chartEngine.AddInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString(), beamDisplayModel);
+            _chartEngine.AddInterfaceX(ChartsInterfaces.CHART_MANAGER.ToString(), this);
 
             // Registering the engine lets GetInterfaceX return it by name.
             _supportInterfaceDict[ChartsInterfaces.CHART_ENGINE.ToString()] = _chartEngine;
@@ -143,11 +143,11 @@ namespace Fenreria.Charts.Manager
             string uiDLLPath = $"{SourcePath}/Fenreria.Charts.UI.dll";
 
             // create Abstract GUI
-            IAbstractGUI chartsUI = LoadAbstractGUI(uiDLLPath, ChartsUIInterfaces.ABSTRACT_CHARTS_UI.ToString(), _chartEngine);
+            IAbstractGUI chartsUI = LoadAbstractGUI(uiDLLPath, ChartsUIInterfaces.RIBBON_DOCK_UI.ToString(), _chartEngine);
 
-            _supportInterfaceDict.Add(ChartsUIInterfaces.ABSTRACT_CHARTS_UI.ToString(), chartsUI);
+            _supportInterfaceDict.Add(ChartsUIInterfaces.RIBBON_DOCK_UI.ToString(), chartsUI);
 
-            _chartEngineUI = _chartEngine.GetInterfaceX(ChartsUIInterfaces.CREATE_STRIPCHARTS_WINDOWS.ToString()) as ICreateStripChartsWindows;
+            _chartEngineUI = _chartEngine.GetInterfaceX(ChartsUIInterfaces.CHART_UI_CREATOR.ToString()) as ICreateStripChartsWindows;
         }
 
         /// <summary>
@@ -166,9 +166,9 @@ namespace Fenreria.Charts.Manager
 
             string[] interfaces = interfaceX.Split('.');
 
-            // A "CHARTS.<name>" request returns the chart for that name, upper-cased with the rest
+            // A "STRIP_CHART.<name>" request returns the chart for that name, upper-cased with the rest
             // of the key; the indexer throws KeyNotFoundException if no chart has that name.
-            if(interfaces[0] == ChartsInterfaces.CHARTS.ToString() && interfaces.Length > 1)
+            if(interfaces[0] == ChartsInterfaces.STRIP_CHART.ToString() && interfaces.Length > 1)
             {
                 return _charts[interfaces[1]];
             }
@@ -236,7 +236,7 @@ namespace Fenreria.Charts.Manager
                                 if(chartNode!=null)
                                 {
                                     // restore the chart charts
-                                    if (chartNode.TryGetValue(ChartStateNames.SERIESTATES.ToString(), out IPersistentStateDictionary seriesNode))
+                                    if (chartNode.TryGetValue(ChartStateNames.SERIES_LIST.ToString(), out IPersistentStateDictionary seriesNode))
                                     {
                                         if (seriesNode.Keys.Count > 0)
                                         {
@@ -246,7 +246,7 @@ namespace Fenreria.Charts.Manager
 
                                                 if (series != null)
                                                 {
-                                                    if (series.TryGetValue(ChartSeriesStateNames.RESULTNAME.ToString(), out string resultName))
+                                                    if (series.TryGetValue(ChartSeriesStateNames.RESULT_INTERFACE.ToString(), out string resultName))
                                                     {
                                                         string[] contextNames = resultName.Split('.');
 
@@ -285,7 +285,7 @@ namespace Fenreria.Charts.Manager
             // The chart list is snapshotted before hopping to the UI thread, so windows are built
             // only for charts restored above; each window is awaited in turn so they open one
             // after another in the same group.
-            EvsaLix.Extensions.UserInterfaceTask.OnMain(async () =>
+            EvsaLix.Extensions.UserInterfaceTask.OnMain.Invoke(async () =>
             {
                 foreach (var chart in charts)
                     await CreateStripChartWindow(chart);
