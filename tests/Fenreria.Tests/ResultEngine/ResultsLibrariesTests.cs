@@ -231,7 +231,7 @@ namespace Fenreria.Tests.ResultEngine
         /// <summary>
         /// The data source's start and stop, running.
         /// </summary>
-        private sealed class RunningSource : ISourceStartStop
+        internal sealed class RunningSource : ISourceStartStop
         {
             public DataSourceStatus Status => DataSourceStatus.Running;
             public Exception Exception => null;
