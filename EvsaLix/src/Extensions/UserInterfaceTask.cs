@@ -51,29 +51,25 @@ namespace EvsaLix.Extensions
         }
 
         /// <summary>
-        /// Runs the asynchronous work on the user interface thread and waits for its end, as the
-        /// work with a result does; the task handed back has ended.
+        /// Runs the asynchronous work on the user interface thread and waits until it is done.
         /// </summary>
-        public Task Invoke(Func<Task> work)
-        {
-            Invoke(async () =>
-            {
-                await work();
-                return true;
-            });
-            return Task.CompletedTask;
-        }
+        public void Invoke(Func<Task> work) => Invoke(async () => { await work(); return true; });
 
         /// <summary>
-        /// Runs the work on the user interface thread and waits for it.
+        /// Runs the work on the user interface thread and waits until it is done.
         /// </summary>
-        public void Invoke(Action work)
+        public void Invoke(Action work) => Invoke(work, DispatcherPriority.Send);
+
+        /// <summary>
+        /// Runs the work on the user interface thread, at the priority given, and waits until it is done.
+        /// </summary>
+        public void Invoke(Action work, DispatcherPriority priority)
         {
             var dispatcher = ApplicationDispatcher;
-            if (dispatcher == null || dispatcher.CheckAccess())
+            if (dispatcher == null)
                 work();
             else
-                dispatcher.Invoke(work);
+                dispatcher.Invoke(work, priority);
         }
 
         /// <summary>

@@ -484,8 +484,6 @@ namespace Fenreria.Interfaces.RawDataSource
 		IP_CONFIGURATOR = 10,
 		IP_INVALID = 11,
 		LICENSING = 12,
-		// The name that the second program's licensing controller (018) uses.
-		LICENSE = LICENSING,
 		MULTITAP = 13,
 		RAW_CAPTURE = 14,
 		RAW_DATA_SOURCE = 15,
@@ -507,6 +505,9 @@ namespace Fenreria.Interfaces.RawDataSource
 		// The names under which the Pyrocam III's raw data source (111) adds itself to its trunk.
 		ICameraSupportsTriggerMethod = 29,
 		ICameraSupportsPowerMeter = 30,
+		// A source that multiplexes others, whose licence the main program's data source manager
+		// (060) does not check.
+		RawDataSourceMultiplexer = 31,
 	}
 
 	public enum RawDataSourceState : int
