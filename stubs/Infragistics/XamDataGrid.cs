@@ -1,6 +1,7 @@
 // Stand-in for the Infragistics XamDataGrid (not served): a grid that shows the items of its data
 // source as rows, one field per public property of the item's type, and the items of an item's
-// collection properties as its child rows, shown when the row is expanded. Field layouts are made
+// collection properties as its child rows, shown when the row is expanded (properties marked
+// [Browsable(false)] are neither). Field layouts are made
 // per item type; widths, visibility and positions of fields are held and drawn. The stand-in has no
 // column moving by the mouse, so FieldPositionChanged is never raised. Used by 094's results window.
 using System;
@@ -133,7 +134,7 @@ namespace Infragistics.Windows.DataPresenter
         {
             ItemType = itemType;
             var properties = itemType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .Where(p => p.CanRead && p.GetIndexParameters().Length == 0 && !XamDataGrid.IsChildList(p.PropertyType));
+                .Where(p => XamDataGrid.IsShown(p) && !XamDataGrid.IsChildList(p.PropertyType));
             Fields = properties.Select((p, i) => new Field(grid, p.Name, i)).ToList();
         }
 
@@ -258,6 +259,9 @@ namespace Infragistics.Windows.DataPresenter
             }
         }
 
+        internal static bool IsShown(PropertyInfo property) =>
+            property.CanRead && property.GetIndexParameters().Length == 0 && property.GetCustomAttribute<System.ComponentModel.BrowsableAttribute>()?.Browsable != false;
+
         internal static bool IsChildList(Type type) => type != typeof(string) && typeof(IEnumerable).IsAssignableFrom(type);
 
         internal void OnExpansionChanged(Record record)
@@ -313,7 +317,7 @@ namespace Infragistics.Windows.DataPresenter
 
                 var record = new DataRecord(this, layout, item);
                 foreach (var property in item.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                    .Where(p => p.CanRead && p.GetIndexParameters().Length == 0 && IsChildList(p.PropertyType)))
+                    .Where(p => IsShown(p) && IsChildList(p.PropertyType)))
                 {
                     record.ViewableChildRecords.AddRange(MakeRecords(property.GetValue(item) as IEnumerable, expanded));
                 }
