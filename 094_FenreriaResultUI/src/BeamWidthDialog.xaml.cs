@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using EvsaLix.Application;
 using EvsaLix.Configuration;
-using EvsaLix.Extensions.Settings;
 using EvsaLix.Results;
 using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.ResultEngine;
@@ -23,7 +22,7 @@ namespace Fenreria.Result.UI
         public BeamWidthDialog(ISupportGetInterfaceX resultEngine)
         {
             _manager =
-                resultEngine.GetInterfaceX(ResultEngineInterfaces.ProgrammableSettingsResults.ToString()) as
+                resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString()) as
                     IManageProgrammableSettings;
             if (_manager == null)
             {
@@ -33,10 +32,10 @@ namespace Fenreria.Result.UI
             InitializeComponent();
 
             //Set defaults based on current values
-            IPersistentStateDictionary beamWidthBasisCalcSettings = _manager.GetSettings(ProgrammableCalculationNames.BeamWidthBasisSettings.ToString());
+            IPersistentStateDictionary beamWidthBasisCalcSettings = _manager.GetSettings(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString());
             // The stored value is unboxed straight to the enum, so it must hold a
             // BeamWidthBasisType. A missing key or a value of another type throws here.
-            BeamWidthBasisType type = (BeamWidthBasisType)beamWidthBasisCalcSettings[BeamWidthBasisSettings.Selected.ToString()];
+            BeamWidthBasisType type = (BeamWidthBasisType)beamWidthBasisCalcSettings[BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString()];
             // A type with no case here leaves every radio button unchecked. OnOK then saves
             // D4Sigma.
             switch (type)
@@ -44,13 +43,13 @@ namespace Fenreria.Result.UI
                 case BeamWidthBasisType.D4Sigma:
                     _d4sRadioButton.IsChecked = true;
                     break;
-                case BeamWidthBasisType.EffectiveSquareSigma:
+                case BeamWidthBasisType.EPSS954:
                     _ePSSRadioButton.IsChecked = true;
                     break;
                 case BeamWidthBasisType.KnifeEdge1090:
                     _ke1090RadioButton.IsChecked = true;
                     break;
-                case BeamWidthBasisType.KnifeEdgeISO11146:
+                case BeamWidthBasisType.KnifeEdge1684:
                     _keIsoRadioButton.IsChecked = true;
                     break;
                 case BeamWidthBasisType.KnifeEdgeProg:
@@ -59,53 +58,53 @@ namespace Fenreria.Result.UI
                 case BeamWidthBasisType.MovingSlit:
                     _msRadioButton.IsChecked = true;
                     break;
-                case BeamWidthBasisType.PercentOfEnergy:
+                case BeamWidthBasisType.PercentEnergy:
                     _peRadioButton.IsChecked = true;
                     break;
-                case BeamWidthBasisType.PercentOfPeak:
+                case BeamWidthBasisType.PercentPeak:
                     _peakRadioButton.IsChecked = true;
                     break;
             }
             
-            IPersistentStateDictionary knifeEdgeCalcSettings = _manager.GetSettings(ProgrammableCalculationNames.KnifeEdge.ToString());
-            _keClipLow.Value = (decimal)((double)knifeEdgeCalcSettings[KnifeEdgeSettings.KnifeEdgeClipLowValue.ToString()] * 100);
+            IPersistentStateDictionary knifeEdgeCalcSettings = _manager.GetSettings(ProgrammableCalculationNames.KNIFE_EDGE.ToString());
+            _keClipLow.Value = (decimal)((double)knifeEdgeCalcSettings[KnifeEdgeSettings.CLIP_LEVEL.ToString()] * 100);
             // The high clip level is not read from the settings. It is always shown as the mirror
             // of the low level, e.g. low 10 gives high 90.
             _keClipHigh.Value = 100 - _keClipLow.Value;
             // The multiplier is a plain factor, so unlike the percent fields it is not scaled by
             // 100.
-            _multiplier.Value = (decimal)((double)knifeEdgeCalcSettings[KnifeEdgeSettings.KnifeEdgeD4sMultiplier.ToString()]);
+            _multiplier.Value = (decimal)((double)knifeEdgeCalcSettings[KnifeEdgeSettings.MULTIPLIER.ToString()]);
 
-            IPersistentStateDictionary peakCalcSettings = _manager.GetSettings(ProgrammableCalculationNames.PercentPeak.ToString());
-            _peakPercent.Value = (decimal)((double)peakCalcSettings[PercentPeakSettings.PercentPeakValue.ToString()] * 100);
+            IPersistentStateDictionary peakCalcSettings = _manager.GetSettings(ProgrammableCalculationNames.PERCENT_PEAK_CLIP.ToString());
+            _peakPercent.Value = (decimal)((double)peakCalcSettings[PercentPeakSettings.PERCENT_PEAK.ToString()] * 100);
 
-            IPersistentStateDictionary msCalcSettings = _manager.GetSettings(ProgrammableCalculationNames.MovingSlit.ToString());
+            IPersistentStateDictionary msCalcSettings = _manager.GetSettings(ProgrammableCalculationNames.MOVING_SLIT.ToString());
             // These groups may lack their key, and some may be null. In that case the control
             // keeps its XAML default, and OnOK then saves that default.
-            if (msCalcSettings.ContainsKey(MovingSlitSettings.PercentPeakValue.ToString()))
+            if (msCalcSettings.ContainsKey(MovingSlitSettings.CLIP_LEVEL.ToString()))
             {
-                _msPeakPercent.Value = (decimal)((double)msCalcSettings[MovingSlitSettings.PercentPeakValue.ToString()] * 100);
+                _msPeakPercent.Value = (decimal)((double)msCalcSettings[MovingSlitSettings.CLIP_LEVEL.ToString()] * 100);
             }
 
             IPersistentStateDictionary energyCalcSettings =
-                _manager.GetSettings(ProgrammableCalculationNames.PercentEnergyClip.ToString());
+                _manager.GetSettings(ProgrammableCalculationNames.PERCENT_TOTAL_CLIP.ToString());
             if (energyCalcSettings != null)
             {
-                if (energyCalcSettings.ContainsKey(PercentTotalClipSettings.PercentTotalClipPercentValue.ToString()))
+                if (energyCalcSettings.ContainsKey(PercentTotalClipSettings.PERCENT_TOTAL.ToString()))
                 {
                     _energyPercent.Value =
-                        (decimal)((double)energyCalcSettings[PercentTotalClipSettings.PercentTotalClipPercentValue.ToString()] * 100);
+                        (decimal)((double)energyCalcSettings[PercentTotalClipSettings.PERCENT_TOTAL.ToString()] * 100);
                 }
             }
 
             IPersistentStateDictionary epssCalcSettings =
-                _manager.GetSettings(ProgrammableCalculationNames.SmallestApertureSettings.ToString());
+                _manager.GetSettings(ProgrammableCalculationNames.SMALLEST_APERTURE.ToString());
             if (epssCalcSettings != null)
             {
-                if (epssCalcSettings.ContainsKey(SmallestApertureSettings.PercentagePowerDetermination.ToString()))
+                if (epssCalcSettings.ContainsKey(SmallestApertureSettings.CLIP_LEVEL.ToString()))
                 {
                     _aperturePercent.Value =
-                        (decimal) (double) epssCalcSettings[SmallestApertureSettings.PercentagePowerDetermination.ToString()]*
+                        (decimal) (double) epssCalcSettings[SmallestApertureSettings.CLIP_LEVEL.ToString()]*
                         100;
                 }
             }
@@ -157,27 +156,27 @@ namespace Fenreria.Result.UI
                 // Only the low clip level and the multiplier are stored. The high field is read in
                 // OnOK but never saved, so edits to it are lost. The constructor rebuilds it from
                 // the low level.
-                knifeEdgeCalcSettings[KnifeEdgeSettings.KnifeEdgeClipLowValue.ToString()] = keClipLow;
-                knifeEdgeCalcSettings[KnifeEdgeSettings.KnifeEdgeD4sMultiplier.ToString()] = keMultiplier;
-                _manager.AddSettings(ProgrammableCalculationNames.KnifeEdge.ToString(), knifeEdgeCalcSettings);
+                knifeEdgeCalcSettings[KnifeEdgeSettings.CLIP_LEVEL.ToString()] = keClipLow;
+                knifeEdgeCalcSettings[KnifeEdgeSettings.MULTIPLIER.ToString()] = keMultiplier;
+                _manager.AddSettings(ProgrammableCalculationNames.KNIFE_EDGE.ToString(), knifeEdgeCalcSettings);
 
                 IPersistentStateDictionary percentOfEnergyCalcSettings = new PersistentStateDictionary();
-                percentOfEnergyCalcSettings[PercentTotalClipSettings.PercentTotalClipPercentValue.ToString()] =
+                percentOfEnergyCalcSettings[PercentTotalClipSettings.PERCENT_TOTAL.ToString()] =
                     percentOfEnergy;
-                _manager.AddSettings(ProgrammableCalculationNames.PercentEnergyClip.ToString(),
+                _manager.AddSettings(ProgrammableCalculationNames.PERCENT_TOTAL_CLIP.ToString(),
                     percentOfEnergyCalcSettings);
 
                 IPersistentStateDictionary percentOfPeakCalcSettings = new PersistentStateDictionary();
-                percentOfPeakCalcSettings[PercentPeakSettings.PercentPeakValue.ToString()] = percentOfPeak;
-                _manager.AddSettings(ProgrammableCalculationNames.PercentPeak.ToString(), percentOfPeakCalcSettings);
+                percentOfPeakCalcSettings[PercentPeakSettings.PERCENT_PEAK.ToString()] = percentOfPeak;
+                _manager.AddSettings(ProgrammableCalculationNames.PERCENT_PEAK_CLIP.ToString(), percentOfPeakCalcSettings);
 
                 IPersistentStateDictionary movingSlitCalcSettings = new PersistentStateDictionary();
-                movingSlitCalcSettings[MovingSlitSettings.PercentPeakValue.ToString()] = msPeakPercent;
-                _manager.AddSettings(ProgrammableCalculationNames.MovingSlit.ToString(), movingSlitCalcSettings);
+                movingSlitCalcSettings[MovingSlitSettings.CLIP_LEVEL.ToString()] = msPeakPercent;
+                _manager.AddSettings(ProgrammableCalculationNames.MOVING_SLIT.ToString(), movingSlitCalcSettings);
 
                 IPersistentStateDictionary smallestApertureCalcSettings = new PersistentStateDictionary();
-                smallestApertureCalcSettings[SmallestApertureSettings.PercentagePowerDetermination.ToString()] = apPercent;
-                _manager.AddSettings(ProgrammableCalculationNames.SmallestApertureSettings.ToString(),
+                smallestApertureCalcSettings[SmallestApertureSettings.CLIP_LEVEL.ToString()] = apPercent;
+                _manager.AddSettings(ProgrammableCalculationNames.SMALLEST_APERTURE.ToString(),
                     smallestApertureCalcSettings);
 
                 // D4Sigma is the fallback when no radio button is checked. The checks run in this
@@ -186,9 +185,9 @@ namespace Fenreria.Result.UI
                 if (isD4S)
                     type = BeamWidthBasisType.D4Sigma;
                 else if(isKEISO)
-                    type = BeamWidthBasisType.KnifeEdgeISO11146;
+                    type = BeamWidthBasisType.KnifeEdge1684;
                 else if(isEPSS)
-                    type = BeamWidthBasisType.EffectiveSquareSigma;
+                    type = BeamWidthBasisType.EPSS954;
                 else if(isMS)
                     type = BeamWidthBasisType.MovingSlit;
                 else if (isKE9010)
@@ -196,15 +195,15 @@ namespace Fenreria.Result.UI
                 else if(isKEProg)
                     type = BeamWidthBasisType.KnifeEdgeProg;
                 else if(isPE)
-                    type = BeamWidthBasisType.PercentOfEnergy;
+                    type = BeamWidthBasisType.PercentEnergy;
                 else if (isPP)
-                    type = BeamWidthBasisType.PercentOfPeak;     
+                    type = BeamWidthBasisType.PercentPeak;     
 
                 // The basis selection is written last, after all the per-method parameters it
                 // refers to.
                 IPersistentStateDictionary beamWidthBasisCalcSettings = new PersistentStateDictionary();
-                beamWidthBasisCalcSettings[BeamWidthBasisSettings.Selected.ToString()] = type;
-                _manager.AddSettings(ProgrammableCalculationNames.BeamWidthBasisSettings.ToString(), beamWidthBasisCalcSettings);
+                beamWidthBasisCalcSettings[BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString()] = type;
+                _manager.AddSettings(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString(), beamWidthBasisCalcSettings);
             });
             // The dialog closes without waiting for the save, so the settings may still be
             // updating after the window is gone. A failure here is raised on this thread, not on

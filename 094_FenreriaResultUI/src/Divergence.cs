@@ -43,7 +43,7 @@ namespace Fenreria.Result.UI
 
 			// The divergence settings manager is required. Without it the panel cannot read or
 			// write its settings, so construction fails.
-			ISupportServerChange cltBase = (ISupportServerChange)_engine.GetInterfaceX(ResultEngineInterfaces.BEAM_DIVERGENCE_SETTINGS.ToString());
+			ISupportServerChange cltBase = (ISupportServerChange)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
 			if (cltBase == null)
 				throw new InvalidOperationException("BeamWidthUI is unable to get the result settings manager");
 			_manager = (IManageProgrammableSettings)cltBase;
@@ -64,7 +64,7 @@ namespace Fenreria.Result.UI
 
 			axisRouter.AxisChange += new Fenreria.Interfaces.Events.Void_Bool(axisRouter_AxisChange);
 
-			_translatorState = (ITranslatorState)((ISupportGetInterfaceX)resultTranslator).GetInterfaceX(ResultTranslatorInterfaces.TRANSLATION_STATE.ToString());
+			_translatorState = (ITranslatorState)((ISupportGetInterfaceX)resultTranslator).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
 			if (_translatorState == null)
 				throw new InvalidOperationException("DivergenceUI was unable to get the TranslatorState from the ResultTranslatorCLT");
 			// The router is created and wired before it is registered, so no units notification is
@@ -74,7 +74,7 @@ namespace Fenreria.Result.UI
 			if(!((ISupportServerChange)_translatorState).AddCallback(_translatorStateRouter))
 				throw new InvalidOperationException("DivergenceUI was unable to register for TranslatorState changes");
 
-			_lengthTranslator = ((ISupportGetInterfaceX)resultTranslator).GetInterfaceX(ResultTranslatorInterfaces.TRANSLATE_BEAM_WIDTH.ToString()) as ITranslateResults;
+			_lengthTranslator = ((ISupportGetInterfaceX)resultTranslator).GetInterfaceX(ResultTranslatorInterfaces.LENGTH_TRANSLATOR.ToString()) as ITranslateResults;
 			TranslatedResultStateChangeRouter tranLengthRouter = new TranslatedResultStateChangeRouter();
 			tranLengthRouter.StateChange += new Fenreria.Interfaces.Events.Void_Object(translatedResultStateChangeRouter_StateChange);
 			((ISupportServerChange)_lengthTranslator).AddCallback(tranLengthRouter);
@@ -97,36 +97,36 @@ namespace Fenreria.Result.UI
 			if (currSettings == null || currSettings.Keys.Count == 0)
 				return;
 
-			if (currSettings.ContainsKey(DivergenceSettings.METHOD.ToString()))
-				_currDivergenceMethod = (DivergenceMethod)currSettings[DivergenceSettings.METHOD.ToString()];
+			if (currSettings.ContainsKey(DivergenceSettings.DIVERGENCE_METHOD.ToString()))
+				_currDivergenceMethod = (DivergenceMethod)currSettings[DivergenceSettings.DIVERGENCE_METHOD.ToString()];
 
 			// Taken after the METHOD lookup. When the key is absent, the method last chosen in the
 			// panel stays in effect.
 			DivergenceMethod tempDivergenceMethod = _currDivergenceMethod;
 
 			double detectorDistance = 0;
-			if (currSettings.ContainsKey(DivergenceSettings.DIVERGENCEDETECTORDISTANCE.ToString()))
-				detectorDistance = (double)currSettings[DivergenceSettings.DIVERGENCEDETECTORDISTANCE.ToString()];
+			if (currSettings.ContainsKey(DivergenceSettings.DETECTOR_DISTANCE.ToString()))
+				detectorDistance = (double)currSettings[DivergenceSettings.DETECTOR_DISTANCE.ToString()];
 
 			double focalLength = 0;
-			if (currSettings.ContainsKey(DivergenceSettings.FOCALLENGTH.ToString()))
-				focalLength = (double)currSettings[DivergenceSettings.FOCALLENGTH.ToString()];
+			if (currSettings.ContainsKey(DivergenceSettings.FOCAL_LENGTH.ToString()))
+				focalLength = (double)currSettings[DivergenceSettings.FOCAL_LENGTH.ToString()];
 
 			double separationDistance = 0;
-			if (currSettings.ContainsKey(DivergenceSettings.TWO_POINT_SEPARATION.ToString()))
-				separationDistance = (double)currSettings[DivergenceSettings.TWO_POINT_SEPARATION.ToString()];
+			if (currSettings.ContainsKey(DivergenceSettings.SEPARATION_DISTANCE.ToString()))
+				separationDistance = (double)currSettings[DivergenceSettings.SEPARATION_DISTANCE.ToString()];
 
 			double twoPointX = 0;
-			if (currSettings.ContainsKey(DivergenceSettings.TWO_POINT_X.ToString()))
-				twoPointX = (double)currSettings[DivergenceSettings.TWO_POINT_X.ToString()];
+			if (currSettings.ContainsKey(DivergenceSettings.FIRST_POINT_X.ToString()))
+				twoPointX = (double)currSettings[DivergenceSettings.FIRST_POINT_X.ToString()];
 
 			double twoPointY = 0;
-			if (currSettings.ContainsKey(DivergenceSettings.TWO_POINT_Y.ToString()))
-				twoPointY = (double)currSettings[DivergenceSettings.TWO_POINT_Y.ToString()];
+			if (currSettings.ContainsKey(DivergenceSettings.FIRST_POINT_Y.ToString()))
+				twoPointY = (double)currSettings[DivergenceSettings.FIRST_POINT_Y.ToString()];
 
 			double twoPointD = 0;
-			if (currSettings.ContainsKey(DivergenceSettings.TWO_POINT_DIAMETER.ToString()))
-				twoPointD = (double)currSettings[DivergenceSettings.TWO_POINT_DIAMETER.ToString()];
+			if (currSettings.ContainsKey(DivergenceSettings.FIRST_POINT_D.ToString()))
+				twoPointD = (double)currSettings[DivergenceSettings.FIRST_POINT_D.ToString()];
 
 			// Core callbacks can arrive off the UI thread. Invoke with Send priority runs this
 			// block synchronously on the dispatcher, so the flag set inside brackets every control
@@ -137,7 +137,7 @@ namespace Fenreria.Result.UI
 					// The core stores lengths in microns. Focal length, distance and separation
 					// are always shown in inches, so with 25,400 microns per inch a stored 254000
 					// shows as 10.
-					decimal convertToCurrUnits = (decimal)EvsaLix.Results.UnitHelper.GetMicronToLengthUnitMultiplier(EvsaLix.Results.Translation.LengthUnits.INCHES);
+					decimal convertToCurrUnits = (decimal)EvsaLix.Results.UnitHelper.GetMicronToLengthUnitMultiplier(EvsaLix.Results.Translation.LengthUnits.Inches);
 					_focalLengthValue.Value = (decimal)focalLength * convertToCurrUnits;
 					_distanceValue.Value = (decimal)detectorDistance * convertToCurrUnits;
 					_twoPointValue.Value = (decimal)separationDistance * convertToCurrUnits;
@@ -153,13 +153,13 @@ namespace Fenreria.Result.UI
 					Visibility twoPointVisibility = Visibility.Collapsed;
 					switch (tempDivergenceMethod)
 					{
-						case DivergenceMethod.TWO_POINT:
+						case DivergenceMethod.FarField2Point:
 							twoPointVisibility = Visibility.Visible;
 							break;
-						case DivergenceMethod.DISTANCE:
+						case DivergenceMethod.FarFieldWideAngle:
 							distanceVisibility = Visibility.Visible;
 							break;
-						case DivergenceMethod.FOCAL_LENGTH:
+						case DivergenceMethod.FocalLength:
 							focalLengthVisibility = Visibility.Visible;
 							break;
 					}
@@ -270,7 +270,7 @@ namespace Fenreria.Result.UI
 		private void ApplySettingsToCore()
 		{
 			//Grab the values from the controls
-			double convertUnitsMultiplier = EvsaLix.Results.UnitHelper.GetLengthUnitToMicronMultiplier(EvsaLix.Results.Translation.LengthUnits.INCHES);
+			double convertUnitsMultiplier = EvsaLix.Results.UnitHelper.GetLengthUnitToMicronMultiplier(EvsaLix.Results.Translation.LengthUnits.Inches);
 			DivergenceMethod divergenceMethod = _currDivergenceMethod;
 			double focalLength = (double)(double)_focalLengthValue.Value * convertUnitsMultiplier;
 			double detectorDistance = (double)(double)_distanceValue.Value * convertUnitsMultiplier;
@@ -285,13 +285,13 @@ namespace Fenreria.Result.UI
 			new System.Threading.Thread(new System.Threading.ThreadStart(() =>
 				{
 					IPersistentStateDictionary currSettings = new PersistentStateDictionary();
-					currSettings[DivergenceSettings.METHOD.ToString()] = divergenceMethod;
-					currSettings[DivergenceSettings.FOCALLENGTH.ToString()] = focalLength;
-					currSettings[DivergenceSettings.DIVERGENCEDETECTORDISTANCE.ToString()] = detectorDistance;
-					currSettings[DivergenceSettings.TWO_POINT_SEPARATION.ToString()] = separationDistance;
-					currSettings[DivergenceSettings.TWO_POINT_X.ToString()] = twoPointX;
-					currSettings[DivergenceSettings.TWO_POINT_Y.ToString()] = twoPointY;
-					currSettings[DivergenceSettings.TWO_POINT_DIAMETER.ToString()] = twoPointD;
+					currSettings[DivergenceSettings.DIVERGENCE_METHOD.ToString()] = divergenceMethod;
+					currSettings[DivergenceSettings.FOCAL_LENGTH.ToString()] = focalLength;
+					currSettings[DivergenceSettings.DETECTOR_DISTANCE.ToString()] = detectorDistance;
+					currSettings[DivergenceSettings.SEPARATION_DISTANCE.ToString()] = separationDistance;
+					currSettings[DivergenceSettings.FIRST_POINT_X.ToString()] = twoPointX;
+					currSettings[DivergenceSettings.FIRST_POINT_Y.ToString()] = twoPointY;
+					currSettings[DivergenceSettings.FIRST_POINT_D.ToString()] = twoPointD;
 					_manager.AddSettings(BGProgrammableCalculationNames.DIVERGENCE.ToString(), currSettings);
 
 				}
@@ -358,9 +358,9 @@ namespace Fenreria.Result.UI
 					// interleaved with another reader.
 					lock (_engine)
 					{
-						IResult beamWidthXResult = (IResult)_engine.GetInterfaceX(ResultEngineInterfaces.BEAM_WIDTH_RESULT.ToString() + ".BeamWidthX");
-						IResult beamWidthYResult = (IResult)_engine.GetInterfaceX(ResultEngineInterfaces.BEAM_WIDTH_RESULT.ToString() + ".BeamWidthY");
-						IResult maxDiameterResult = (IResult)_engine.GetInterfaceX(ResultEngineInterfaces.BEAM_WIDTH_RESULT.ToString() + ".BeamWidth");
+						IResult beamWidthXResult = (IResult)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".BeamWidthX");
+						IResult beamWidthYResult = (IResult)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".BeamWidthY");
+						IResult maxDiameterResult = (IResult)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".BeamWidth");
 
 						if (beamWidthXResult != null)
 						{
@@ -450,7 +450,7 @@ namespace Fenreria.Result.UI
 		/// </summary>
 		public string VisibilityPersistenceString
 		{
-			get { return ResultPrivileges.DIVERGENCE_PRIVILEGE.ToString(); }
+			get { return Fenreria.Interfaces.Computations.ResultGroupPrivileges.DIVERGENCE_PRIVILEGE.ToString(); }
 		}
 
 		#endregion

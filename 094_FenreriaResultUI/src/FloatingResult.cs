@@ -180,7 +180,7 @@ namespace Fenreria.Result.UI
 
 			// The key is "TranslatedResult.<ResultName>.<statistic>.<partition ID>", for example
 			// "TranslatedResult.Width.Mean.<id>".
-			ITranslatedResult newStatResult = (ITranslatedResult)_resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.TranslatedResult.ToString() + "." + ResultName + "." + statisticName + "." + GetPartitionID());
+			ITranslatedResult newStatResult = (ITranslatedResult)_resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.STATISTIC.ToString() + "." + ResultName + "." + statisticName + "." + GetPartitionID());
 
 			TranslatedResultChangeRouter newStatRouter = new TranslatedResultChangeRouter();
 
@@ -653,7 +653,7 @@ namespace Fenreria.Result.UI
 			}
 
 			_stackPanel = new StackPanel();
-			_stackPanel.Orientation = Orientation.Horizontal;
+			_stackPanel.Orientation = System.Windows.Controls.Orientation.Horizontal;
 			_stackPanel.MouseEnter += MouseEnter;
 			_stackPanel.MouseLeave += MouseLeave;
 
@@ -690,7 +690,7 @@ namespace Fenreria.Result.UI
 			// await resumes on the caller's context, where the bindings are made.
 			_translatedResult = await Task.Run(() =>
 			{
-				ITranslatedResult frameInfo = (ITranslatedResult)_resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.FrameInfoTranslatedResult.ToString() + "." + ResultName + "." + GetPartitionID());
+				ITranslatedResult frameInfo = (ITranslatedResult)_resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.RESULT.ToString() + "." + ResultName + "." + GetPartitionID());
 
 				// The result's own format is used only when the display options carry none, so a
 				// format already set is kept.
@@ -744,7 +744,7 @@ namespace Fenreria.Result.UI
 				return _partitionManager.IDOf(_partition);
 			}
 			// With no resolved partition, keys use the master frame interface name.
-			return MasterFrameName.MasterFrameInterface.ToString();
+			return nameof(MasterFrameName.FULL_FRAME);
 		}
 
 		//IPersistent Implementation

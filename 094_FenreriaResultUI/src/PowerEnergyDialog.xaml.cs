@@ -13,14 +13,11 @@ using Fenreria.TreePattern.Interfaces;
 using BG.ResultEngine;
 using Fenreria.Result.UI.Properties;
 using BG.Interfaces;
-using Fenreria.Interfaces.ResultEngine.ResultItemTypes;
 using Fenreria.Controls;
 
 
 using EvsaLix.Configuration;
-using EvsaLix.Extensions.Windows;
 using EvsaLix.Results;
-using EvsaLix.Results.Entities.Calculations;
 using EvsaLix.Results.Translation;
 
 namespace Fenreria.Result.UI
@@ -55,13 +52,13 @@ namespace Fenreria.Result.UI
 		{
             // Divisors that turn the stored expected input into the selected unit; each quantifier
             // must have an entry or InitializeExpected throws.
-            _converters[EnergyUnitQuantifier.Milli] = 1e6;
+            _converters[EnergyUnitQuantifier.Mega] = 1e6;
             _converters[EnergyUnitQuantifier.Kilo] = 1e3;
-            _converters[EnergyUnitQuantifier.Base] = 1.0;
-            _converters[EnergyUnitQuantifier.UNIT1000] = 1e-3;
+            _converters[EnergyUnitQuantifier.None] = 1.0;
+            _converters[EnergyUnitQuantifier.Milli] = 1e-3;
             _converters[EnergyUnitQuantifier.Micro] = 1e-6;
-            _converters[EnergyUnitQuantifier.UNIT1000_2] = 1e-9;
-            _converters[EnergyUnitQuantifier.UNIT1000_3] = 1e-12;
+            _converters[EnergyUnitQuantifier.Nano] = 1e-9;
+            _converters[EnergyUnitQuantifier.Pico] = 1e-12;
 
 			this.InitializeComponent();
 
@@ -96,7 +93,7 @@ namespace Fenreria.Result.UI
             // so it runs back on the dialog's thread.
             await Task.Run(() =>
             {
-                _peTranslator = (resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.PETranslator.ToString())) as IPETranslator;
+                _peTranslator = (resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.PE_TRANSLATOR.ToString())) as IPETranslator;
                 if (_peTranslator == null)
                 {
                     throw new InvalidOperationException("PowerEnergyDialog is unable to find the power energy translator");
@@ -104,20 +101,20 @@ namespace Fenreria.Result.UI
                 _peTranslator.ApplyEnergyMultiplier = true;
 
 
-                _isPowerEnergy = (b != EnergyUnitBase.none);
+                _isPowerEnergy = (b != EnergyUnitBase.None);
                 if (_isPowerEnergy)
                 {
                     // _shift is only read when a power/energy unit is in use; in counts mode it
                     // stays 0 and the threshold is not scaled.
-                    _shift = (Int32)(resultEngine.GetInterfaceX(ResultEngineInterfaces.Pulse + ".Shift") as IResult).Value.Value;
+                    _shift = (Int32)(resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT + ".Shift") as IResult).Value.Value;
                 }
-                _manager = resultEngine.GetInterfaceX(ResultEngineInterfaces.ResultSettingsManager.ToString()) as IManageProgrammableSettings;
+                _manager = resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString()) as IManageProgrammableSettings;
                 if (_manager == null)
                 {
                     throw new InvalidOperationException("PowerEnergyDialog is unable to get the result settings manager from the result engine");
                 }
 
-                _energyMonitor = resultEngine.GetInterfaceX(ResultEngineInterfaces.EnergyMonitor.ToString()) as IEnergyMonitor;
+                _energyMonitor = resultEngine.GetInterfaceX(ResultEngineInterfaces.ENERGY_MONITOR.ToString()) as IEnergyMonitor;
                 if (_energyMonitor == null)
                 {
                     throw new InvalidOperationException("PowerEnergyDialog was unable to find the energy monitor");
@@ -130,11 +127,11 @@ namespace Fenreria.Result.UI
             _initializing = true;
 
             var settings = _manager.GetSettings(BGProgrammableCalculationNames.ThresholdPowerEnergy.ToString());
-            _usePercent.IsChecked = (Boolean)settings[ThresholdPowerEnergySettings.UsePercent.ToString()];
+            _usePercent.IsChecked = (Boolean)settings[ThresholdPowerEnergySettings.USE_PERCENT.ToString()];
             _useEnergy.IsChecked = !_usePercent.IsChecked;
             // Stored as a fraction, shown as a percent: 0.25 is shown as 25.
-            _clipPercent.Value = (Decimal)((Double)settings[ThresholdPowerEnergySettings.PercentAmount.ToString()] * 100.0);
-            var thresholdValue = (Double)settings[ThresholdPowerEnergySettings.EnergyAmount.ToString()];
+            _clipPercent.Value = (Decimal)((Double)settings[ThresholdPowerEnergySettings.PERCENT_CLIP.ToString()] * 100.0);
+            var thresholdValue = (Double)settings[ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()];
             // In power/energy mode the stored threshold is a raw count scaled down by _shift bits,
             // so it is truncated to Int32, shifted back up and translated into display units.
             // Example: stored 100 with _shift 4 becomes 1600 counts before translation. In counts
@@ -148,16 +145,16 @@ namespace Fenreria.Result.UI
 
             // Records the meter type written with the efficiency settings on OK; Watts maps to
             // EnergyMeter and every other base to PowerMeter.
-            this._energyMonitorType = b == EnergyUnitBase.Watts ? EnergyMonitorType.EnergyMeter : EnergyMonitorType.PowerMeter;
-            settings = this._manager.GetSettings(ProgrammableCalculationNames.Pulse.ToString());
-            this._pulseRate.Value = (Decimal)(Double)settings[PulseSettings.Frequency.ToString()];
+            this._energyMonitorType = b == EnergyUnitBase.Power ? EnergyMonitorType.Joules : EnergyMonitorType.Watts;
+            settings = this._manager.GetSettings(ProgrammableCalculationNames.PulseRate.ToString());
+            this._pulseRate.Value = (Decimal)(Double)settings[PulseSettings.RATE.ToString()];
             // The pulse rate and pulse width warnings are shown for every meter type except
             // PowerMeter.
-            this._pulseRateErrorImage.Visibility = this._energyMonitor.EMType == EnergyMonitorType.PowerMeter ? Visibility.Collapsed : Visibility.Visible;
+            this._pulseRateErrorImage.Visibility = this._energyMonitor.EMType == EnergyMonitorType.Watts ? Visibility.Collapsed : Visibility.Visible;
             SetBorder(this._pulseRateErrorImage.Visibility, this._avgPulsePwrBorder);
 
-            settings = this._manager.GetSettings(ProgrammableCalculationNames.PulsePower.ToString());
-            this._pulseWidth.Value = (Decimal)(Double)settings[PulseSettings.PulseWidth.ToString()];
+            settings = this._manager.GetSettings(ProgrammableCalculationNames.PulseWidth.ToString());
+            this._pulseWidth.Value = (Decimal)(Double)settings[PulseSettings.WIDTH.ToString()];
             this._pulseWidthErrorImage.Visibility = this._pulseRateErrorImage.Visibility;
             SetBorder(this._pulseWidthErrorImage.Visibility, this._pulsePowerBorder);
 
@@ -184,15 +181,15 @@ namespace Fenreria.Result.UI
 
         private EnergyMonitorType InitializeExpected(EnergyUnitBase b, EnergyUnitQuantifier q)
         {
-            var settings = this._manager.GetSettings(ProgrammableCalculationNames.Efficiency.ToString());
-            Double inputEnergy = (Double)settings[EfficiencySettings.IbtsEnergy.ToString()];
+            var settings = this._manager.GetSettings(ProgrammableCalculationNames.EFFICIENCY.ToString());
+            Double inputEnergy = (Double)settings[EfficiencySettings.EXPECTED_OUTPUT.ToString()];
 
             // Throws KeyNotFoundException for a quantifier missing from _converters.
             _converter = _converters[q];
 
             _inputEnergy.Value = (Decimal)(inputEnergy / _converter);
             _inputEnergyUnits.Text = Units(b, q);
-            if (b == EnergyUnitBase.none)
+            if (b == EnergyUnitBase.None)
             {
                 this._topHatEnergyUnitType.Text = Units(b, q);
             }
@@ -203,7 +200,7 @@ namespace Fenreria.Result.UI
                 this._topHatEnergyUnitType.Text = Units(b, q) + "/" + _lengthUnits.ToString() + "²";
             }
 
-            return (EnergyMonitorType)settings[EfficiencySettings.IbtsMeasurement.ToString()];
+            return (EnergyMonitorType)settings[EfficiencySettings.POWER_ENERGY.ToString()];
         }
 
         private Visibility CheckSettings(EnergyMonitorType EorM, EnergyMonitorType current)
@@ -211,27 +208,27 @@ namespace Fenreria.Result.UI
             Boolean b = false;
             switch (EorM)
             {
-                case EnergyMonitorType.Uncalibrated:
+                case EnergyMonitorType.None:
                     this._effErrToolTip.Header = Fenreria.Result.UI.Properties.Resources.EffErrorNotCalibratedHeader;
                     this._effErrToolTip.Content = Fenreria.Result.UI.Properties.Resources.EffErrNotCalibrated;
                     // Returns before the units header is set, so the not-calibrated header and
                     // text stay in the tooltip.
                     return Visibility.Visible;
-                case EnergyMonitorType.PowerMeter:
+                case EnergyMonitorType.Watts:
                     this._effErrToolTip.Content = Fenreria.Result.UI.Properties.Resources.EffErrUnitsEgrPwr;
                     // Any calibrated meter type marks Efficiency as changed, so OK always writes
                     // the expected input and _energyMonitorType even when the user edited nothing
                     // in that box.
-                    this.AddChangeSetting(ProgrammableCalculationNames.Efficiency.ToString());
+                    this.AddChangeSetting(ProgrammableCalculationNames.EFFICIENCY.ToString());
                     break;
-                case EnergyMonitorType.EnergyMeter:
+                case EnergyMonitorType.Joules:
                     this._effErrToolTip.Content = Fenreria.Result.UI.Properties.Resources.EffErrUnitsPwrEgr;
-                    this.AddChangeSetting(ProgrammableCalculationNames.Efficiency.ToString());
+                    this.AddChangeSetting(ProgrammableCalculationNames.EFFICIENCY.ToString());
                     break;
             }
             // The mismatch is judged only when the stored measurement type is calibrated; an
             // uncalibrated stored type never shows the unit error.
-            if (current != EnergyMonitorType.Uncalibrated)
+            if (current != EnergyMonitorType.None)
             {
                 b = !(current == EorM);
             }
@@ -252,7 +249,7 @@ namespace Fenreria.Result.UI
 
             switch (q)
             {
-                case EnergyUnitQuantifier.Milli:
+                case EnergyUnitQuantifier.Mega:
                     s += "M";
                     break;
                 case EnergyUnitQuantifier.Kilo:
@@ -261,23 +258,23 @@ namespace Fenreria.Result.UI
                 case EnergyUnitQuantifier.Micro:
                     s += "u";
                     break;
-                case EnergyUnitQuantifier.UNIT1000:
+                case EnergyUnitQuantifier.Milli:
                     s += "m";
                     break;
-                case EnergyUnitQuantifier.UNIT1000_2:
+                case EnergyUnitQuantifier.Nano:
                     s += "n";
                     break;
-                case EnergyUnitQuantifier.UNIT1000_3:
+                case EnergyUnitQuantifier.Pico:
                     s += "p";
                     break;
             }
 
             switch (b)
             {
-                case EnergyUnitBase.none:
+                case EnergyUnitBase.None:
                     // Counts mode ignores the quantifier prefix built above.
                     return "cnts";
-                case EnergyUnitBase.Watts:
+                case EnergyUnitBase.Power:
                     s += "W";
                     break;
                 default:
@@ -297,33 +294,33 @@ namespace Fenreria.Result.UI
                 IPersistentStateDictionary settings = new PersistentStateDictionary();
                 if (calc == BGProgrammableCalculationNames.ThresholdPowerEnergy.ToString())
                 {
-                    settings[ThresholdPowerEnergySettings.UsePercent.ToString()] = this._usePercent.IsChecked.Value;
+                    settings[ThresholdPowerEnergySettings.USE_PERCENT.ToString()] = this._usePercent.IsChecked.Value;
                     // Percent is turned back into a fraction, so 25 is saved as 0.25.
-                    settings[ThresholdPowerEnergySettings.PercentAmount.ToString()] = (Double)this._clipPercent.Value / 100.0;
+                    settings[ThresholdPowerEnergySettings.PERCENT_CLIP.ToString()] = (Double)this._clipPercent.Value / 100.0;
                     // This reverses the load path: the displayed value is translated back to base
                     // counts, truncated to Int32, then shifted right by _shift. Low bits below
                     // 2^_shift are dropped, so a value can round down on save, e.g. 1615 counts
                     // with _shift 4 stores 100.
                     var energy = (Int32)_peTranslator.TranslateToBase((Double)this._clipEnergy.Value);
-                    settings[ThresholdPowerEnergySettings.EnergyAmount.ToString()] = (Double)(this._isPowerEnergy ? 
+                    settings[ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()] = (Double)(this._isPowerEnergy ? 
                         (Decimal)(energy >> this._shift) : 
                         this._clipEnergy.Value);
                 }
-                else if (calc == ProgrammableCalculationNames.Efficiency.ToString())
+                else if (calc == ProgrammableCalculationNames.EFFICIENCY.ToString())
                 {
                     // The spin edit shows the stored energy divided by _converter, so multiplying
                     // here restores the stored scale. Example: Kilo uses 1e3, so a shown 2.5 is
                     // saved as 2500.
-                    settings[EfficiencySettings.IbtsEnergy.ToString()] = (Double)this._inputEnergy.Value * _converter;
-                    settings[EfficiencySettings.IbtsMeasurement.ToString()] = this._energyMonitorType;
+                    settings[EfficiencySettings.EXPECTED_OUTPUT.ToString()] = (Double)this._inputEnergy.Value * _converter;
+                    settings[EfficiencySettings.POWER_ENERGY.ToString()] = this._energyMonitorType;
                 }
-                else if (calc == ProgrammableCalculationNames.Pulse.ToString())
+                else if (calc == ProgrammableCalculationNames.PulseRate.ToString())
                 {
-                    settings[PulseSettings.Frequency.ToString()] = (Double)this._pulseRate.Value;
+                    settings[PulseSettings.RATE.ToString()] = (Double)this._pulseRate.Value;
                 }
-                else if (calc == ProgrammableCalculationNames.PulsePower.ToString())
+                else if (calc == ProgrammableCalculationNames.PulseWidth.ToString())
                 {
-                    settings[PulseSettings.PulseWidth.ToString()] = (Double)this._pulseWidth.Value;
+                    settings[PulseSettings.WIDTH.ToString()] = (Double)this._pulseWidth.Value;
                 }
 
                 // Each changed calculation is saved on its own thread and the dialog closes
@@ -373,7 +370,7 @@ namespace Fenreria.Result.UI
                 return;
             }
 
-            this.AddChangeSetting(ProgrammableCalculationNames.Efficiency.ToString());
+            this.AddChangeSetting(ProgrammableCalculationNames.EFFICIENCY.ToString());
         }
 
         private void PulseRateChanged(object sender, RoutedPropertyChangedEventArgs<Decimal> e)
@@ -383,7 +380,7 @@ namespace Fenreria.Result.UI
                 return;
             }
 
-            this.AddChangeSetting(ProgrammableCalculationNames.Pulse.ToString());
+            this.AddChangeSetting(ProgrammableCalculationNames.PulseRate.ToString());
         }
 
         private void PulseWidthChanged(object sender, RoutedPropertyChangedEventArgs<Decimal> e)
@@ -393,7 +390,7 @@ namespace Fenreria.Result.UI
                 return;
             }
 
-            this.AddChangeSetting(ProgrammableCalculationNames.PulsePower.ToString());
+            this.AddChangeSetting(ProgrammableCalculationNames.PulseWidth.ToString());
         }
 
         private void AddChangeSetting(String calculationName)

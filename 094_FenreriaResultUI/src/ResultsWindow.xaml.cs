@@ -74,7 +74,7 @@ namespace Fenreria.Result.UI
 
       // Construction fails at once if the BeamGage interface is missing or if either callback
       // cannot be registered.
-      ISupportServerChange bgServer = beamGageTrunk.GetInterfaceX(ApplicationInterfaces.BeamGage.ToString()) as ISupportServerChange;
+      ISupportServerChange bgServer = beamGageTrunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ISupportServerChange;
       if (bgServer == null)
       {
         throw new InvalidOperationException("ResultsWindow is unable to find the BeamGage object");
@@ -89,10 +89,10 @@ namespace Fenreria.Result.UI
       // protection state is applied before the window is used.
       bgServer.EventRefresh(this._privChangeRouter);
 
-      this._chartManager = beamGageTrunk.GetInterfaceX(ChartsInterfaces.Charts.ToString()) as IManageCharts;
+      this._chartManager = beamGageTrunk.GetInterfaceX(ChartsInterfaces.CHART_MANAGER.ToString()) as IManageCharts;
 
       this._resultWindowManager = new ResultsWindowManager(resultEngine, translator, beamGageTrunk);
-      beamGageTrunk.AddInterfaceX(BeamGageInterfaces.ResultsUI.ToString(), this._resultWindowManager);
+      beamGageTrunk.AddInterfaceX(BeamGageInterfaces.RESULT_WINDOW_MANAGER.ToString(), this._resultWindowManager);
 
       this._resultManagerChangeRouter = new ResultWindowManagerChangeRouter();
       this._resultManagerChangeRouter.PartitionListChanged += this._resultManagerChangeRouter_PartitionListChanged;
@@ -124,7 +124,7 @@ namespace Fenreria.Result.UI
       this._windowDisplayOptions = new ResultDisplayOptions();
       (this._windowDisplayOptions as ISupportServerChange).AddCallback(this._windowDisplayOptionsRouter);
 
-      IApplicationInfo appInfo = beamGageTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.Application.ToString());
+      IApplicationInfo appInfo = beamGageTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
       this._appType = appInfo.ApplicationType;
 
       // Hidden rather than collapsed, so the partition controls keep their space in the toolbar.
@@ -147,7 +147,7 @@ namespace Fenreria.Result.UI
     /// </summary>
     private void VisibilityPropertyChanged(object sender, EventArgs e)
     {
-      _ = UserInterfaceTask.OnMain.Invoke(
+      UserInterfaceTask.OnMain.Invoke(
         async () =>
         {
           await TurnOnOffResults();
@@ -159,7 +159,7 @@ namespace Fenreria.Result.UI
     /// </summary>
     private void DockWindow_WindowLoaded(object sender, RoutedEventArgs e)
     {
-      _ = UserInterfaceTask.OnMain.Invoke(
+      UserInterfaceTask.OnMain.Invoke(
         async () =>
         {
           await TurnOnOffResults();
@@ -437,7 +437,7 @@ namespace Fenreria.Result.UI
     private MenuItem CreateChartMenuItem()
     {
       MenuItem menu = new();
-      menu.Header = Resources.Chart;
+      menu.Header = Properties.Resources.Chart;
       // The result is captured in Tag at build time, so the click acts on the row the menu was
       // opened for, even if the current result changes later.
       menu.Tag = this._currentResult;
@@ -466,10 +466,10 @@ namespace Fenreria.Result.UI
     private object CreateStatisticsMenu()
     {
       MenuItem statMenu = new();
-      statMenu.Header = Resources.StatisticsStr;
+      statMenu.Header = Properties.Resources.StatisticsStr;
 
       this._selectAllMenuItem = new MenuItem();
-      this._selectAllMenuItem.Header = Resources.SelectAllStatsStr;
+      this._selectAllMenuItem.Header = Properties.Resources.SelectAllStatsStr;
       this._selectAllMenuItem.IsCheckable = true;
       this._selectAllMenuItem.StaysOpenOnClick = true;
       this.updateSelectAllMenuItem(this._currentResult);
@@ -488,7 +488,7 @@ namespace Fenreria.Result.UI
     private object CreatePassFailMenu()
     {
       MenuItem passFailMenu = new();
-      passFailMenu.Header = Resources.passFailHeader;
+      passFailMenu.Header = Properties.Resources.passFailHeader;
       passFailMenu.StaysOpenOnClick = true;
       passFailMenu.IsCheckable = false;
       passFailMenu.SubmenuOpened += this.passFailMenu_SubmenuOpened;
@@ -578,10 +578,10 @@ namespace Fenreria.Result.UI
 
       // Create max parts.
       CheckBox maxEnable = new();
-      maxEnable.Content = Resources.Max;
+      maxEnable.Content = Properties.Resources.Max;
       Grid.SetColumn(maxEnable, 1);
       Grid.SetRow(maxEnable, rowIndex);
-      maxEnable.ToolTip = this.CreateToolTip(Resources.Max);
+      maxEnable.ToolTip = this.CreateToolTip(Properties.Resources.Max);
       Binding maxEnableBinding = new("MaxEnabled");
       maxEnableBinding.Mode = BindingMode.TwoWay;
       maxEnableBinding.Source = passFailUI;
@@ -603,7 +603,7 @@ namespace Fenreria.Result.UI
       maxEdit.Margin = new Thickness(4, 0, 8, 0);
       Grid.SetColumn(maxEdit, 2);
       Grid.SetRow(maxEdit, rowIndex);
-      maxEdit.ToolTip = this.CreateToolTip(Resources.Max);
+      maxEdit.ToolTip = this.CreateToolTip(Properties.Resources.Max);
       Binding maxEditBinding = new("Max");
       maxEditBinding.Mode = BindingMode.TwoWay;
       maxEditBinding.Source = passFailUI;
@@ -617,10 +617,10 @@ namespace Fenreria.Result.UI
 
       // Create Min parts.
       CheckBox minEnable = new();
-      minEnable.Content = Resources.Min;
+      minEnable.Content = Properties.Resources.Min;
       Grid.SetColumn(minEnable, 3);
       Grid.SetRow(minEnable, rowIndex);
-      minEnable.ToolTip = this.CreateToolTip(Resources.Min);
+      minEnable.ToolTip = this.CreateToolTip(Properties.Resources.Min);
       maxEnableBinding = new("MinEnabled");
       maxEnableBinding.Mode = BindingMode.TwoWay;
       maxEnableBinding.Source = passFailUI;
@@ -641,7 +641,7 @@ namespace Fenreria.Result.UI
       minEdit.Margin = new Thickness(4, 0, 8, 0);
       Grid.SetColumn(minEdit, 4);
       Grid.SetRow(minEdit, rowIndex);
-      minEdit.ToolTip = this.CreateToolTip(Resources.Min);
+      minEdit.ToolTip = this.CreateToolTip(Properties.Resources.Min);
       maxEditBinding = new("Min");
       maxEditBinding.Mode = BindingMode.TwoWay;
       maxEditBinding.Source = passFailUI;
@@ -728,7 +728,7 @@ namespace Fenreria.Result.UI
     private MenuItem createStatisticMenuItem(ResultUI parentResult, string statisticName)
     {
       MenuItem statMenu = new();
-      statMenu.Header = Resources.ResourceManager.GetString(statisticName); ;
+      statMenu.Header = Properties.Resources.ResourceManager.GetString(statisticName); ;
       statMenu.Tag = parentResult;
       statMenu.IsCheckable = true;
       statMenu.StaysOpenOnClick = true;
@@ -982,18 +982,18 @@ namespace Fenreria.Result.UI
       // entry does not stop the rest from being restored.
       if (nodes != null && nodes.Keys.Count > 0)
       {
-        if (nodes.ContainsKey(ResultsWindowStateNames.ManagerState.ToString()))
+        if (nodes.ContainsKey(ResultsWindowStateNames.RESULT_WINDOW_MANAGER.ToString()))
         {
           try
           {
-            this._resultWindowManager.SetState((IPersistentStateDictionary)nodes[ResultsWindowStateNames.ManagerState.ToString()]);
+            this._resultWindowManager.SetState((IPersistentStateDictionary)nodes[ResultsWindowStateNames.RESULT_WINDOW_MANAGER.ToString()]);
           }
           catch
           {
           }
         }
 
-        IPersistentStateDictionary displayOptionsState = (IPersistentStateDictionary)nodes[ResultsWindowStateNames.DisplayOptions.ToString()];
+        IPersistentStateDictionary displayOptionsState = (IPersistentStateDictionary)nodes[ResultsWindowStateNames.DISPLAY_OPTIONS.ToString()];
         if (displayOptionsState != null)
         {
           try
@@ -1005,13 +1005,13 @@ namespace Fenreria.Result.UI
           }
         }
 
-        if (nodes.ContainsKey(ResultsWindowStateNames.WindowWidth.ToString()))
+        if (nodes.ContainsKey(ResultsWindowStateNames.WIDTH.ToString()))
         {
           try
           {
             this.Dispatcher.Invoke(DispatcherPriority.Send, (ThreadStart)(() =>
             {
-              this.Width = (double)nodes[ResultsWindowStateNames.WindowWidth.ToString()];
+              this.Width = (double)nodes[ResultsWindowStateNames.WIDTH.ToString()];
             }));
           }
           catch
@@ -1019,13 +1019,13 @@ namespace Fenreria.Result.UI
           }
         }
 
-        if (nodes.ContainsKey(ResultsWindowStateNames.WindowHeight.ToString()))
+        if (nodes.ContainsKey(ResultsWindowStateNames.HEIGHT.ToString()))
         {
           try
           {
             this.Dispatcher.Invoke(DispatcherPriority.Send, (ThreadStart)(() =>
             {
-              this.Height = (double)nodes[ResultsWindowStateNames.WindowHeight.ToString()];
+              this.Height = (double)nodes[ResultsWindowStateNames.HEIGHT.ToString()];
             }));
           }
           catch
@@ -1035,9 +1035,9 @@ namespace Fenreria.Result.UI
 
         // Handle cellwidths for columns.
         IPersistentStateDictionary cellWidthDictionary = null;
-        if (nodes.ContainsKey(ResultsWindowStateNames.CellWidths.ToString()))
+        if (nodes.ContainsKey(ResultsWindowStateNames.CELL_WIDTHS.ToString()))
         {
-          cellWidthDictionary = (IPersistentStateDictionary)nodes[ResultsWindowStateNames.CellWidths.ToString()];
+          cellWidthDictionary = (IPersistentStateDictionary)nodes[ResultsWindowStateNames.CELL_WIDTHS.ToString()];
         }
 
         //BG-9392 Fix for restoring Column Width size
@@ -1135,13 +1135,13 @@ namespace Fenreria.Result.UI
       // Width, height and column widths are read on the application dispatcher because they are UI
       // properties. The manager and display-option state are taken on the calling thread.
       IPersistentStateDictionary nodes = new PersistentStateDictionary();
-      nodes.Add(ResultsWindowStateNames.ManagerState.ToString(), this._resultWindowManager.GetState());
-      nodes.Add(ResultsWindowStateNames.DisplayOptions.ToString(), (this._windowDisplayOptions as IPersistent).GetState());
+      nodes.Add(ResultsWindowStateNames.RESULT_WINDOW_MANAGER.ToString(), this._resultWindowManager.GetState());
+      nodes.Add(ResultsWindowStateNames.DISPLAY_OPTIONS.ToString(), (this._windowDisplayOptions as IPersistent).GetState());
 
       System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Send, (ThreadStart)(() =>
       {
-        nodes.Add(ResultsWindowStateNames.WindowWidth.ToString(), this.ActualWidth);
-        nodes.Add(ResultsWindowStateNames.WindowHeight.ToString(), this.ActualHeight);
+        nodes.Add(ResultsWindowStateNames.WIDTH.ToString(), this.ActualWidth);
+        nodes.Add(ResultsWindowStateNames.HEIGHT.ToString(), this.ActualHeight);
 
         IPersistentStateDictionary cellWidthDictionary = new PersistentStateDictionary();
         foreach (FieldLayout layout in this.xamDataGrid.FieldLayouts)
@@ -1154,7 +1154,7 @@ namespace Fenreria.Result.UI
           }
         }
 
-        nodes.Add(ResultsWindowStateNames.CellWidths.ToString(), cellWidthDictionary);
+        nodes.Add(ResultsWindowStateNames.CELL_WIDTHS.ToString(), cellWidthDictionary);
       }));
 
       return nodes;

@@ -69,7 +69,7 @@ namespace Fenreria.Result.UI
 						}
 					}
 				};
-				ISupportServerChange privLevelBranch = bgTrunk.GetInterfaceX(ApplicationInterfaces.BeamGage.ToString()) as ISupportServerChange;
+				ISupportServerChange privLevelBranch = bgTrunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ISupportServerChange;
 
 				if (privLevelBranch == null)
 				{
@@ -184,7 +184,7 @@ namespace Fenreria.Result.UI
 		private void createGroups()
 		{
 			IEnumerateResultNames resultNames = (IEnumerateResultNames)((ISupportGetInterfaceX)_translator).
-				GetInterfaceX(ResultTranslatorInterfaces.ResultList1.ToString());
+				GetInterfaceX(ResultTranslatorInterfaces.ENUMERATOR.ToString());
 			// adds tree, but tree might be null or empty
 			IList<string> groupNames = resultNames.EnumerateGroups;
 
@@ -266,7 +266,7 @@ namespace Fenreria.Result.UI
 			try
 			{
 				EvsaLix.Configuration.IPersistentStateDictionary resultUis = (EvsaLix.Configuration.IPersistentStateDictionary)
-					nodes[ResultsWindowManagerStateNames.ResultUis.ToString()];
+					nodes[ResultsWindowManagerStateNames.RESULTS.ToString()];
 				// Results are restored before groups. The first missing key or failed cast stops
 				// the restore, and everything after it keeps its current state.
 				foreach (var result in _allResultsDict.Values)
@@ -279,7 +279,7 @@ namespace Fenreria.Result.UI
 
 				}
 
-				EvsaLix.Configuration.IPersistentStateDictionary resultGroupUis = (EvsaLix.Configuration.IPersistentStateDictionary)nodes[ResultsWindowManagerStateNames.ResultGroupUis.ToString()];
+				EvsaLix.Configuration.IPersistentStateDictionary resultGroupUis = (EvsaLix.Configuration.IPersistentStateDictionary)nodes[ResultsWindowManagerStateNames.RESULTGROUPS.ToString()];
 				foreach (var group in _groups)
 				{
 					var name = GetFixedName(group.GroupName);
@@ -308,7 +308,7 @@ namespace Fenreria.Result.UI
 					resultUis.Add(GetFixedName(result.ResultName), state);
 				}
 			}
-			dict.Add(ResultsWindowManagerStateNames.ResultUis.ToString(), resultUis);
+			dict.Add(ResultsWindowManagerStateNames.RESULTS.ToString(), resultUis);
 
 			EvsaLix.Configuration.IPersistentStateDictionary resultGroupUis = new EvsaLix.Configuration.PersistentStateDictionary();
 			foreach (var group in _groups)
@@ -319,7 +319,7 @@ namespace Fenreria.Result.UI
 					resultGroupUis.Add(GetFixedName(group.GroupName), state);
 				}
 			}
-			dict.Add(ResultsWindowManagerStateNames.ResultGroupUis.ToString(), resultGroupUis);
+			dict.Add(ResultsWindowManagerStateNames.RESULTGROUPS.ToString(), resultGroupUis);
 			return dict;
 		}
 

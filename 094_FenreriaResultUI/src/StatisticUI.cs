@@ -105,8 +105,8 @@ namespace Fenreria.Result.UI
         protected String getInterfaceName()
         {
             // For result XAndYWidthDiameters, statistic Mean and partition P1 this gives
-            // "Translator.XAndYWidthDiameters.Mean.P1". GoOnline appends ".Displayed".
-            return ResultTranslatorInterfaces.Translator.ToString()
+            // "STATISTIC.XAndYWidthDiameters.Mean.P1". GoOnline appends ".Displayed".
+            return ResultTranslatorInterfaces.STATISTIC.ToString()
                    + "." + _resultName
                    + "." + _statisticName
                    + "." + this.PartitionID;

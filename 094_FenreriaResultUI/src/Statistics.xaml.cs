@@ -28,7 +28,7 @@ namespace Fenreria.Result.UI
         /// </summary>
         public string VisibilityPersistenceString
         {
-            get { return ComputationPrivileges.Control_Statistics.ToString(); }
+            get { return ComputationPrivileges.STATISTICS_PRIVILEGE.ToString(); }
         }
 
         string _uniqueKey = Guid.NewGuid().ToString();
@@ -51,7 +51,7 @@ namespace Fenreria.Result.UI
 
             // The engine hands back an untyped interface. Without a master statistic none of this
             // panel works, so construction fails rather than continuing with null.
-            _masterStatistic = (IMasterStatistic)resultEngine.GetInterfaceX(ResultEngineInterfaces.MasterStatistic.ToString());
+            _masterStatistic = (IMasterStatistic)resultEngine.GetInterfaceX(ResultEngineInterfaces.MASTER_STATISTIC.ToString());
             if (_masterStatistic == null)
             {
                 throw new InvalidOperationException("Unable to get masterStatistic");
@@ -182,17 +182,17 @@ namespace Fenreria.Result.UI
             _timeBox.Visibility = Visibility.Collapsed;
             switch (_masterStatistic.Mode)
             {
-                case StatisticMode.Off:
+                case StatisticMode.Continuous:
                     break;
-                case StatisticMode.FixedFrameCount:
+                case StatisticMode.Frames:
                     _numberOfFramesBox.Visibility = Visibility.Visible;
                     (_numberOfFramesBox.ToolTip as SuperToolTip).Content = Properties.Resources.FrameCountFixedTooltip;
                     break;
-                case StatisticMode.MovingFrameWindow:
+                case StatisticMode.RunningWindow:
                     _numberOfFramesBox.Visibility = Visibility.Visible;
                     (_numberOfFramesBox.ToolTip as SuperToolTip).Content = Properties.Resources.FrameCountMovingWindowTooltip;
                     break;
-                case StatisticMode.TimeLimited:
+                case StatisticMode.Time:
                     _timeBox.Visibility = Visibility.Visible;
                     break;
             }
