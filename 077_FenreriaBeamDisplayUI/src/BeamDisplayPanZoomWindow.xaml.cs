@@ -12,8 +12,6 @@ using Fenreria.Interfaces;
 using Fenreria.Interfaces.BeamDisplay;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.ResultEngine;
-using Fenreria.Interfaces.Services;
-using Fenreria.Interfaces.VisualExecutive;
 using Fenreria.Shared;
 using Fenreria.Shared.Routers;
 using Fenreria.Shared.UI;
@@ -29,7 +27,7 @@ namespace Fenreria.BeamDisplay.UI
     {
         public string VisibilityPersistenceString
         {
-            get { return BeamDisplayPrivileges.PanZoomWindow.ToString(); }
+            get { return BeamDisplayPrivileges.PANZOOM2D_RIBBONBAR_PRIVILEGE.ToString(); }
         }
 
         private void _panZoomWindow_Selected(object sender, RoutedEventArgs e)
@@ -65,15 +63,15 @@ namespace Fenreria.BeamDisplay.UI
             InitializeComponent();
             // Provides the image, pan and zoom models shared with the main 2D dock window, so this
             // window reflects and drives that view.
-            _beamDisplay2DModel = (beamDisplayTrunk).GetInterfaceX(BeamDisplayInterfaces.BeamDisplay2D.ToString()) as IBeamDisplay2D;
+            _beamDisplay2DModel = (beamDisplayTrunk).GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IBeamDisplay2D;
 
-            ICoreLogicTrunk coreLogicTrunk = (beamDisplayTrunk).GetInterfaceX(DataSourceInterfaces.CoreLogicTrunk.ToString()) as ICoreLogicTrunk;
-            _manageFrameComputers = (((coreLogicTrunk != null) ? coreLogicTrunk.GetInterfaceX(DataSourceInterfaces.ManageFrameComputers.ToString()) : null) as IManageFrameComputers);
+            ICoreLogicTrunk coreLogicTrunk = (beamDisplayTrunk).GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            _manageFrameComputers = (((coreLogicTrunk != null) ? coreLogicTrunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) : null) as IManageFrameComputers);
             
             _beamDisplay2DDockWindow = w;
 
-            _pan2D = (beamDisplayTrunk).GetInterfaceX(BeamDisplayInterfaces.Pan2D.ToString()) as IPan2D;
-            _zoom = (beamDisplayTrunk).GetInterfaceX(BeamDisplayInterfaces.Zoom.ToString()) as IZoom;
+            _pan2D = (beamDisplayTrunk).GetInterfaceX(BeamDisplayInterfaces.PAN2D.ToString()) as IPan2D;
+            _zoom = (beamDisplayTrunk).GetInterfaceX(BeamDisplayInterfaces.ZOOM2D.ToString()) as IZoom;
 
             // The marker depends on the main view's size, so resizing that grid must redraw it.
             _beamDisplay2DDockWindow._grid.SizeChanged += _grid_SizeChanged;
@@ -90,13 +88,13 @@ namespace Fenreria.BeamDisplay.UI
             AutoHideOpenChanged += FocusChanged;
             DockParentChanged += ParentChanged;
 
-            ICoreLogicTrunk resultTranslatorTrunk = (beamDisplayTrunk).GetInterfaceX(ResultEngineInterfaces.ResultTranslatorCLT.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk resultTranslatorTrunk = (beamDisplayTrunk).GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ICoreLogicTrunk;
             if (resultTranslatorTrunk == null)
             {
                 throw new InvalidOperationException("BeamDisplayPanZoomWindow was unable to get the ResultTranslatorCLT from the BeamDisplayTrunk");
             }
 
-            _origin = resultTranslatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.Origin.ToString()) as IOrigin;
+            _origin = resultTranslatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.ORIGIN.ToString()) as IOrigin;
             if (_origin == null)
             {
                 throw new InvalidOperationException("BeamDisplayPanZoomWindow was unable to get the Origin object from the ResultTranslatorCLT");
@@ -409,7 +407,7 @@ namespace Fenreria.BeamDisplay.UI
 
         public FrameComputingPriority ComputingPriority
         {
-            get { return FrameComputingPriority.NormalPriority; }
+            get { return FrameComputingPriority.Display; }
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using Fenreria.BeamDisplay.UI.Properties;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.BeamDisplay;
 using Fenreria.Interfaces.DataSource;
-using Fenreria.Interfaces.VisualExecutive;
 using Fenreria.Shared;
 using Fenreria.Shared.UI;
 using Fenreria.TreePattern.Interfaces;
@@ -84,14 +83,14 @@ namespace Fenreria.BeamDisplay.UI
                     // Registered on the trunk so other components can find this 2D window. The pan
                     // and zoom window below takes the same instance directly, so the 2D window
                     // must be created first.
-                    CoreLogicTrunk.AddInterfaceX(BeamDisplayUIInterfaces.BeamDisplay2DDockWindow.ToString(), bd2d);
+                    CoreLogicTrunk.AddInterfaceX(BeamDisplayUIInterfaces.BEAM_DISPLAY_2D_DOCK_WINDOW.ToString(), bd2d);
 
 					_dockWindows = new List<UIElement>();
 					_dockWindows.Add(bd2d);
 
 					var bd3d = new BeamDisplay3DDockWindow(CoreLogicTrunk);
 					_dockWindows.Add(bd3d);
-                    CoreLogicTrunk.AddInterfaceX(BeamDisplayUIInterfaces.BeamDisplay3DDockWindow.ToString(), bd3d);
+                    CoreLogicTrunk.AddInterfaceX(BeamDisplayUIInterfaces.BEAM_DISPLAY_3D_DOCK_WINDOW.ToString(), bd3d);
 
 					_dockWindows.Add(new BeamDisplayPanZoomWindow(bd2d, CoreLogicTrunk));
 
@@ -102,7 +101,7 @@ namespace Fenreria.BeamDisplay.UI
 
 	    public override string VisibilityPersistenceString
 	    {
-            get { return RibbonDockUIPrivilege.RIBBON_UI_DOCK_WINDOWS.ToString(); }
+            get { return RibbonDockUIPrivilege.BEAMDISPLAY_PRIVILEGE.ToString(); }
 	    }
 
         public override Visibility Visibility { get; set; }
@@ -114,10 +113,10 @@ namespace Fenreria.BeamDisplay.UI
 
 			try
 			{
-				coreLogicTrunk = (trunk).GetInterfaceX(DataSourceInterfaces.CoreLogicTrunk.ToString()) as ICoreLogicTrunk;
+				coreLogicTrunk = (trunk).GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
 				// Any exception here, including a null data source trunk, is swallowed and
 				// reported through the null checks below as CoreLogicException.
-				manageFrameComputers = (coreLogicTrunk).GetInterfaceX(DataSourceInterfaces.ManageFrameComputers.ToString()) as IManageFrameComputers;
+				manageFrameComputers = (coreLogicTrunk).GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
 			}
 			catch
 			{

@@ -71,7 +71,7 @@ namespace Fenreria.BeamDisplay.UI
 
             _paletteScaleDialog = new PaletteScaleDialog(beamDisplayTrunk);
 
-            _beamDisplay2D = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.IBeamDisplay2D.ToString()) as IBeamDisplay2D;
+            _beamDisplay2D = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IBeamDisplay2D;
             // Subscribe before AddCallback and EventRefresh so the refresh at the end of the
             // constructor is handled here.
             _beamDisplayChangeRouter.PaletteChange += _beamDisplayChangeRouter_PaletteChange;
@@ -89,7 +89,7 @@ namespace Fenreria.BeamDisplay.UI
             // A shared router from the trunk is reused when one exists. DisplayChange is
             // subscribed only for a router created here, so a shared one refreshes the header only
             // through the direct call at the end.
-            _colorDisplayChangeRouter = beamDisplayTrunk.GetInterfaceX(BeamDisplayUIInterfaces.IColorDisplay.ToString()) as ColorDisplayChangeRouter;
+            _colorDisplayChangeRouter = beamDisplayTrunk.GetInterfaceX(BeamDisplayUIInterfaces.COLOR_DISPLAY.ToString()) as ColorDisplayChangeRouter;
             if (_colorDisplayChangeRouter == null)
             {
                 _colorDisplayChangeRouter = new ColorDisplayChangeRouter(beamDisplayTrunk);
@@ -97,11 +97,11 @@ namespace Fenreria.BeamDisplay.UI
             }
 
             // Without a privilege interface all three buttons keep their default visibility.
-            if (beamDisplayTrunk.GetInterfaceX(PrivilegeInterfaces.IPrivilege.ToString()) is IPrivilege privilege)
+            if (beamDisplayTrunk.GetInterfaceX(PrivilegeInterfaces.IPRIVILEGE.ToString()) is IPrivilege privilege)
             {
-                _colorButton.Visibility = privilege.GetEnabled(BeamDisplayColorBarPrivileges.Palette.ToString()) ? Visibility.Visible : Visibility.Collapsed;
-                _paletteScaleButton.Visibility = privilege.GetEnabled(BeamDisplayColorBarPrivileges.ScaleMaxMin.ToString()) ? Visibility.Visible : Visibility.Collapsed;
-                _colorBarButton.Visibility = privilege.GetEnabled(BeamDisplayColorBarPrivileges.BarType.ToString()) ? Visibility.Visible : Visibility.Collapsed;
+                _colorButton.Visibility = privilege.GetEnabled(BeamDisplayColorBarPrivileges.COLORPALETTE_PRIVILEGE.ToString()) ? Visibility.Visible : Visibility.Collapsed;
+                _paletteScaleButton.Visibility = privilege.GetEnabled(BeamDisplayColorBarPrivileges.ZSCALE_PRIVILEGE.ToString()) ? Visibility.Visible : Visibility.Collapsed;
+                _colorBarButton.Visibility = privilege.GetEnabled(BeamDisplayColorBarPrivileges.COLORBAR_PRIVILEGE.ToString()) ? Visibility.Visible : Visibility.Collapsed;
 
             }
             // Asks the display to raise its current state, so the scale header, the selected
@@ -132,7 +132,7 @@ namespace Fenreria.BeamDisplay.UI
 
         #region IVisibilityPersistence
 
-        public string VisibilityPersistenceString => BeamDisplayPrivileges.DisplayImageToolbar.ToString();
+        public string VisibilityPersistenceString => BeamDisplayPrivileges.COLORBAR_RIBBONBAR_PRIVILEGE.ToString();
         #endregion
 
         private void InitializePalettes()

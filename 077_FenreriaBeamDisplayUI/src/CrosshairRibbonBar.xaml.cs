@@ -51,12 +51,12 @@ namespace Fenreria.BeamDisplay.UI {
             ISupportGetInterfaceX beamDisplayGIX = (ISupportGetInterfaceX)beamDisplayTrunk;
             // The crosshair is fetched from the ResultEngine. The translator lookup that follows
             // has no null check, so a missing translator fails at the cast on the next call.
-            ISupportGetInterfaceX resultEngineGIX = (beamDisplayGIX.GetInterfaceX(ResultEngineInterfaces.IResultEngine.ToString()) as ISupportGetInterfaceX)
+            ISupportGetInterfaceX resultEngineGIX = (beamDisplayGIX.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX)
                                                     ?? throw new InvalidOperationException("CursorRibbonBar was unable to get the ResultEngine from the BeamDisplayTrunk");
-            IResultTranslator resultTrns = beamDisplayGIX.GetInterfaceX(ResultEngineInterfaces.IResultVailidator.ToString()) as IResultTranslator;
+            IResultTranslator resultTrns = beamDisplayGIX.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as IResultTranslator;
 
             //Get the Translatorstate            
-            _translatorState = (ITranslatorState)((ISupportGetInterfaceX)resultTrns).GetInterfaceX(ResultTranslatorInterfaces.ITranslatorState.ToString());
+            _translatorState = (ITranslatorState)((ISupportGetInterfaceX)resultTrns).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
             if (_translatorState == null)
             {
                 throw new InvalidOperationException("CrosshairRibbonBar was unable to get the TranslatorState from the ResultTranslatorCLT");
@@ -74,7 +74,7 @@ namespace Fenreria.BeamDisplay.UI {
             }
 
             _translatorRouter = new TranslatedResultStateChangeRouter();
-            _xCoordTranslator = resultTrns.GetInterfaceX(ResultTranslatorInterfaces.XCoordTranslator.ToString()) as ITranslateResults;
+            _xCoordTranslator = resultTrns.GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString()) as ITranslateResults;
             if (_xCoordTranslator == null)
             {
                 throw new InvalidOperationException(
@@ -86,7 +86,7 @@ namespace Fenreria.BeamDisplay.UI {
                     "CrosshairRibbonBar was unable to register for XCoordTranslator change events");
             }
 
-            _yCoordTranslator = resultTrns.GetInterfaceX(ResultTranslatorInterfaces.YCoordTranslator.ToString()) as ITranslateResults;
+            _yCoordTranslator = resultTrns.GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString()) as ITranslateResults;
             if (_yCoordTranslator == null)
             {
                 throw new InvalidOperationException(
@@ -103,7 +103,7 @@ namespace Fenreria.BeamDisplay.UI {
                 new Fenreria.Interfaces.Events.Void_Object(TranslatorStateChanged);
 
 
-            _crosshair = resultEngineGIX.GetInterfaceX(ResultEngineInterfaces.IResultCrosshair.ToString()) as ICrosshair;
+            _crosshair = resultEngineGIX.GetInterfaceX(ResultEngineInterfaces.CROSSHAIR.ToString()) as ICrosshair;
             if (_crosshair == null)
             {
                 throw new InvalidOperationException("CursorRibbonBar was unable to get the Crosshair object from the ResultEngine");
@@ -184,7 +184,7 @@ namespace Fenreria.BeamDisplay.UI {
                 case CrosshairTracking.Manual:
                     cursorTrackingText = Properties.Resources.cursorTrackingManual;
                     break;
-                case CrosshairTracking.Centriod:
+                case CrosshairTracking.CENTROID:
                     cursorTrackingText = Properties.Resources.cursorTrackingCentroid;
                     break;
                 default:
@@ -222,7 +222,7 @@ namespace Fenreria.BeamDisplay.UI {
             if (dropDown.Header.ToString() == Properties.Resources.cursorTrackingManual)
                 newTracking = CrosshairTracking.Manual;
             else if (dropDown.Header.ToString() == Properties.Resources.cursorTrackingCentroid)
-                newTracking = CrosshairTracking.Centriod;
+                newTracking = CrosshairTracking.CENTROID;
             else if (dropDown.Header.ToString() == Properties.Resources.cursorTrackingPeak)
                 newTracking = CrosshairTracking.Peak;
 
@@ -243,7 +243,7 @@ namespace Fenreria.BeamDisplay.UI {
                 // Only the item whose header matches the current mode is checked; all the others
                 // are cleared.
                 dd.IsChecked = tracking == CrosshairTracking.Manual && str == Properties.Resources.cursorTrackingManual ||
-                               tracking == CrosshairTracking.Centriod && str == Properties.Resources.cursorTrackingCentroid ||
+                               tracking == CrosshairTracking.CENTROID && str == Properties.Resources.cursorTrackingCentroid ||
                                tracking == CrosshairTracking.Peak && str == Properties.Resources.cursorTrackingPeak ||
                                tracking == CrosshairTracking.None && str == Properties.Resources.cursorTrackingDisabled;
             }
@@ -269,7 +269,7 @@ namespace Fenreria.BeamDisplay.UI {
 new System.Threading.Thread(() =>
                                             {
                                                 //Set to manual if not already
-                                                if (_crosshair.Tracking == CrosshairTracking.Centriod ||
+                                                if (_crosshair.Tracking == CrosshairTracking.CENTROID ||
                                                     _crosshair.Tracking == CrosshairTracking.Peak)
                                                     _crosshair.Tracking = CrosshairTracking.Manual;
                                                 //Set the Point
@@ -311,7 +311,7 @@ new System.Threading.Thread(() =>
         /// shares it.
         /// </summary>
         public string VisibilityPersistenceString =>
-            BeamDisplayPrivileges.BD_CrosshairTool.ToString();
+            BeamDisplayPrivileges.CROSSHAIR_RIBBONBAR_PRIVILEGE.ToString();
 
         #endregion
     } //END Class

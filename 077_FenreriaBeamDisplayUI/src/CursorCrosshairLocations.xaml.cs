@@ -1,7 +1,6 @@
 namespace Fenreria.BeamDisplay.UI
 {
     using EvsaLix.Extensions;
-    using EvsaLix.Interfaces.Cameras;
     using EvsaLix.Results;
     using EvsaLix.Results.Translation;
     using Fenreria.Interfaces.BeamDisplay;
@@ -73,7 +72,7 @@ namespace Fenreria.BeamDisplay.UI
             var worker = new Thread(() =>
             {
                 _beamDisplay2DModel = beamDisplayTrunk
-                    .GetInterfaceX(BeamDisplayInterfaces.BeamDisplay2D.ToString()) 
+                    .GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) 
                         as IBeamDisplay2D;
 
                 var tmp = beamDisplayTrunk
@@ -86,7 +85,7 @@ namespace Fenreria.BeamDisplay.UI
                         "CursorCrosshairLocations was unable to get the ResultTranslator from the BeamDisplayTrunk");
                 }
 
-                _zConverter = tmp.GetInterfaceX(ResultTranslatorInterfaces.FluenceTranslator.ToString())
+                _zConverter = tmp.GetInterfaceX(ResultTranslatorInterfaces.FLUENCE_TRANSLATOR.ToString())
                                       as IPETranslator;
 
                 if (_zConverter == null)
@@ -99,7 +98,7 @@ namespace Fenreria.BeamDisplay.UI
                 // the cursor and crosshair is in user units.
                 _zConverter.ApplyEnergyMultiplier = true;
 
-                _xCoordConverter = tmp.GetInterfaceX(ResultTranslatorInterfaces.XCoordTranslator.ToString())
+                _xCoordConverter = tmp.GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString())
                                       as ITranslateResults;
                 
                 if (_xCoordConverter == null)
@@ -112,7 +111,7 @@ namespace Fenreria.BeamDisplay.UI
                 _coordFormat = _xCoordConverter.DefaultFormat;
 
 
-                _yCoordConverter = tmp.GetInterfaceX(ResultTranslatorInterfaces.YCoordTranslator.ToString())
+                _yCoordConverter = tmp.GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString())
                                       as ITranslateResults;
                 if (_yCoordConverter == null)
                 {
@@ -134,7 +133,7 @@ namespace Fenreria.BeamDisplay.UI
                 // reach this control at once.
                 var crosshairChanged = new CrosshairChangeRouter();
 
-                _crosshair = tmp2.GetInterfaceX(ResultEngineInterfaces.Crosshair.ToString()) as ICrosshair;
+                _crosshair = tmp2.GetInterfaceX(ResultEngineInterfaces.CROSSHAIR.ToString()) as ICrosshair;
 
                 if (!_crosshair.AddCallback(crosshairChanged))
                 {
@@ -152,7 +151,7 @@ namespace Fenreria.BeamDisplay.UI
                 // router, attach handlers, then ask for a refresh.
                 var cursorChanged = new CursorChangeRouter();
 
-                _cursor = tmp2.GetInterfaceX(ResultEngineInterfaces.Cursor.ToString()) as ICursor;
+                _cursor = tmp2.GetInterfaceX(ResultEngineInterfaces.CURSOR.ToString()) as ICursor;
 
                 if (!_cursor.AddCallback(cursorChanged))
                 {
@@ -165,8 +164,8 @@ namespace Fenreria.BeamDisplay.UI
 
                 _cursor.EventRefresh(cursorChanged);
 
-                var tmp3 = beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.CoreLogicTrunk.ToString()) as ICoreLogicTrunk;
-                var frameComputingManager = tmp3.GetInterfaceX(DataSourceInterfaces.FrameComputingManager.ToString()) as IManageFrameComputers;
+                var tmp3 = beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+                var frameComputingManager = tmp3.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
                 // Registering as a frame computer comes last, so ReceiveFrame and ComputeFrame can
                 // only be called once every converter and source above has been obtained.
                 frameComputingManager.AddFrameComputer(this);
@@ -264,7 +263,7 @@ namespace Fenreria.BeamDisplay.UI
                                                         // it after 3 s.
                                                         if (System.Windows.Input.Mouse.DirectlyOver is System.Windows.Controls.Image
                                                             &&
-                                                            this._crosshairTracking == CrosshairTracking.UserMoveable)
+                                                            this._crosshairTracking == CrosshairTracking.MANUAL)
                                                         {
                                                             (_crossHairLocation.ToolTip as DevComponents.WpfRibbon.SuperToolTip).IsOpen = false;
 

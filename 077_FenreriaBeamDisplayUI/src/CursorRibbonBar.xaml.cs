@@ -31,7 +31,7 @@ namespace Fenreria.BeamDisplay.UI
         private ITranslateResults _xCoordTranslator;
         private ITranslateResults _yCoordTranslator;
         private TranslatedResultStateChangeRouter _translatorRouter;
-        public string VisibilityPersistenceString => BeamDisplayPrivileges.CursorProperties.ToString();
+        public string VisibilityPersistenceString => BeamDisplayPrivileges.CURSOR_RIBBONBAR_PRIVILEGE.ToString();
 
         public string UniqueKey => _uniqueKey;
         private string _uniqueKey = Guid.NewGuid().ToString();
@@ -63,7 +63,7 @@ namespace Fenreria.BeamDisplay.UI
             }
 
             IResultTranslator translator = ((ISupportGetInterfaceX)beamDisplayTrunk).GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as IResultTranslator;
-            _translatorState = (ITranslatorState)((ISupportGetInterfaceX)translator).GetInterfaceX(ResultTranslatorInterfaces.State.ToString());
+            _translatorState = (ITranslatorState)((ISupportGetInterfaceX)translator).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
 
             if (_translatorState == null)
             {
@@ -80,7 +80,7 @@ namespace Fenreria.BeamDisplay.UI
             }
 
             _translatorRouter = new TranslatedResultStateChangeRouter();
-            _xCoordTranslator = ((ISupportGetInterfaceX) translator).GetInterfaceX(ResultTranslatorInterfaces.XTranslator.ToString()) as ITranslateResults;
+            _xCoordTranslator = ((ISupportGetInterfaceX) translator).GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString()) as ITranslateResults;
             if (_xCoordTranslator == null)
             {
                 throw new InvalidOperationException("CursorRibbonBar was unable to get the XCoord Translator from the ResultTranslator");
@@ -90,7 +90,7 @@ namespace Fenreria.BeamDisplay.UI
                 throw new InvalidOperationException("CursorRibbonBar was unable to register for XCoordTranslator change events");
             }
 
-            _yCoordTranslator = ((ISupportGetInterfaceX) translator).GetInterfaceX(ResultTranslatorInterfaces.YTranslator.ToString()) as ITranslateResults;
+            _yCoordTranslator = ((ISupportGetInterfaceX) translator).GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString()) as ITranslateResults;
             if (_yCoordTranslator == null)
             {
                 throw new InvalidOperationException("CursorRibbonBar was unable to get the YCoord Translator from the ResultTranslator");
@@ -104,7 +104,7 @@ namespace Fenreria.BeamDisplay.UI
             _translatorRouter.StateChange += new Fenreria.Interfaces.Events.Void_Object(TranslatorStateChanged);
 
             //Step Two: Get the cursor from the ResultEngine
-            _cursor = supportGetInterfaceXCursor.GetInterfaceX(ResultEngineInterfaces.Cursor.ToString()) as ICursor;
+            _cursor = supportGetInterfaceXCursor.GetInterfaceX(ResultEngineInterfaces.CURSOR.ToString()) as ICursor;
             if (_cursor == null)
             {
                 throw new InvalidOperationException("CursorRibbonBar was unable to get the Crosshair object from the ResultEngine");
@@ -126,18 +126,18 @@ namespace Fenreria.BeamDisplay.UI
 
 
             //Step Five: Set the visibility of the controls according to the privileges
-            var privilegeObj = ((ISupportGetInterfaceX)beamDisplayTrunk).GetInterfaceX(PrivilegeInterfaces.Privilege.ToString()) as IPrivilege;
+            var privilegeObj = ((ISupportGetInterfaceX)beamDisplayTrunk).GetInterfaceX(PrivilegeInterfaces.IPRIVILEGE.ToString()) as IPrivilege;
             // Without a privilege object, all controls keep their default visibility.
             if (privilegeObj != null)
             {
-                _cursorTrackingButton.Visibility = privilegeObj.GetEnabled(BeamDisplayCursorPrivileges.CursorTracking.ToString()) ? Visibility.Visible : Visibility.Collapsed;
+                _cursorTrackingButton.Visibility = privilegeObj.GetEnabled(BeamDisplayCursorPrivileges.CURSORTRACKING_PRIVILEGE.ToString()) ? Visibility.Visible : Visibility.Collapsed;
 
-                var privilegeValue = privilegeObj.GetEnabled(BeamDisplayCursorPrivileges.XPositionEdit.ToString()) ? Visibility.Visible : Visibility.Collapsed;
+                var privilegeValue = privilegeObj.GetEnabled(BeamDisplayCursorPrivileges.CURSORX_PRIVILEGE.ToString()) ? Visibility.Visible : Visibility.Collapsed;
                 _cursorXPos.Visibility = privilegeValue;
                 Label_1.Visibility = privilegeValue;
                 Label_Units_1.Visibility = privilegeValue;
 
-                privilegeValue = privilegeObj.GetEnabled(BeamDisplayCursorPrivileges.YPositionEdit.ToString()) ? Visibility.Visible : Visibility.Collapsed;
+                privilegeValue = privilegeObj.GetEnabled(BeamDisplayCursorPrivileges.CURSORY_PRIVILEGE.ToString()) ? Visibility.Visible : Visibility.Collapsed;
                 _cursorYPos.Visibility = privilegeValue;
                 Label_2.Visibility = privilegeValue;
                 Label_Units_2.Visibility = privilegeValue;

@@ -56,7 +56,7 @@ namespace Fenreria.BeamDisplay.UI
             // The display interface is looked up by the enum name's string. If the trunk has no
             // such entry, the field stays null and the server-change calls below are skipped by
             // the null-conditional.
-            _beamDisplay2D = (beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamDisplayInterfaces.BeamDisplay2D.ToString()) as IBeamDisplay2D;
+            _beamDisplay2D = (beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IBeamDisplay2D;
             _upTimer.Enabled = false;
             _upTimer.Elapsed += UpTimer_Elapsed;
             _downTimer.Enabled = false;
@@ -75,7 +75,7 @@ namespace Fenreria.BeamDisplay.UI
                 throw new InvalidOperationException("PaletteScaleDialog was unable to get the ResultTranslator from the BeamDisplayTrunk");
             // Both lookups throw rather than leave the translator null, because every label update
             // dereferences it.
-            _zTranslator = (resultTranslatorSupport as ISupportGetInterfaceX).GetInterfaceX(ResultTranslatorInterfaces.FluencyTranslator.ToString()) as IPETranslator;
+            _zTranslator = (resultTranslatorSupport as ISupportGetInterfaceX).GetInterfaceX(ResultTranslatorInterfaces.FLUENCE_TRANSLATOR.ToString()) as IPETranslator;
             if (_zTranslator == null) throw new InvalidOperationException("PaletteScaleDialog was unable to get the Fluence Translator from the ResultTranslator");
             _zTranslator.ApplyEnergyMultiplier = true;
         }
@@ -84,7 +84,7 @@ namespace Fenreria.BeamDisplay.UI
         {
             // Server callbacks may come from any thread, so the palette is rebuilt on the UI
             // thread.
-            UserInterfaceTask.OnMain(SetPalette);
+            UserInterfaceTask.OnMain.Invoke(SetPalette);
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace Fenreria.BeamDisplay.UI
 
         private void UpdateZScale()
         {
-            UserInterfaceTask.OnMain(() =>
+            UserInterfaceTask.OnMain.Invoke(() =>
             {
                 // The zoom factor is 100 divided by the selected percentage span. For example, max
                 // 80 and min 30 give 100 / 50, shown as "2x".

@@ -1,6 +1,5 @@
 using Fenreria.Shared;
 using Fenreria.Interfaces.BeamDisplay;
-using EvsaLix.Extensions.Windows;
 using EvsaLix.Results;
 using DevComponents.WpfRibbon;
 using System;
@@ -47,11 +46,11 @@ namespace Fenreria.BeamDisplay.UI
 
             // "as" yields null when the trunk returns nothing or the wrong type, and the later
             // calls on these fields then throw.
-            _pan = _beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.Pan3D.ToString()) as IPan3D;
-            _zoom = _beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.Zoom.ToString()) as IZoom;
-            _rotate = _beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.Rotate3D.ToString()) as IRotate3D;
-            _tilt = _beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.Tilt3D.ToString()) as ITilt3D;
-            _beamDisplay3D = _beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BeamDisplay3D.ToString()) as IBeamDisplay3D;
+            _pan = _beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.PAN3D.ToString()) as IPan3D;
+            _zoom = _beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.ZOOM3D.ToString()) as IZoom;
+            _rotate = _beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.ROTATE3D.ToString()) as IRotate3D;
+            _tilt = _beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.TILT3D.ToString()) as ITilt3D;
+            _beamDisplay3D = _beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_3D.ToString()) as IBeamDisplay3D;
 
             // EventRefresh pushes the current state through the router. The ScaleChange handler
             // has to be attached before that call, or the sliders miss their initial range and
@@ -86,7 +85,7 @@ namespace Fenreria.BeamDisplay.UI
 
         public string VisibilityPersistenceString
         {
-            get { return BeamDisplayPrivileges.Roll.ToString(); }
+            get { return BeamDisplayPrivileges.PANZOOMROTATETILE3D_RIBBONBAR_PRIVILEGE.ToString(); }
         }
 
         /// <summary>

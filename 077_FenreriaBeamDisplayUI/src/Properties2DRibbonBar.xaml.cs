@@ -13,7 +13,6 @@ using Fenreria.Interfaces.BeamDisplay;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Interfaces.RawDataSource;
-using Fenreria.Interfaces.DataSource.IntelligentSource;
 using Fenreria.Shared;
 using Fenreria.Shared.UI;
 using Fenreria.Shared.Routers;
@@ -430,7 +429,7 @@ namespace Fenreria.BeamDisplay.UI
         {
             // This handler runs the whole update, guard included, on the main thread. The cursor
             // handlers instead raise the guard before dispatching.
-            UserInterfaceTask.OnMain(new Action(() =>
+            UserInterfaceTask.OnMain.Invoke(new Action(() =>
             {
                 _firedFromServer = true;
                 _showBackPlaneCheckBox.IsChecked = _beamDisplay3D.ShowBackplanes;
@@ -452,7 +451,7 @@ namespace Fenreria.BeamDisplay.UI
 
         private void _beamDisplay3DRouter_Show2DElementsChange(object sender)
         {
-            UserInterfaceTask.OnMain(new Action(() =>
+            UserInterfaceTask.OnMain.Invoke(new Action(() =>
             {
                 _firedFromServer = true;
                 _show2DElementsCheckBox.IsChecked = _beamDisplay3D.Show2DElements;
@@ -506,14 +505,14 @@ namespace Fenreria.BeamDisplay.UI
                 // Any unlisted origin type shows the bottom-left label.
                 switch (origin.OriginType)
                 {
-                    case OriginTypes.BottomLeft:
+                    case OriginTypes.BOTTOM_LEFT:
                     default:
                         _originModeButton.Header = Properties.Resources.originModeBottomLeft;
                     break;
-                    case OriginTypes.Center:
+                    case OriginTypes.CENTER:
                         _originModeButton.Header = Properties.Resources.originModeCenter;
                     break;
-                    case OriginTypes.Custom:
+                    case OriginTypes.CURRENT_CROSSHAIR:
                         _originModeButton.Header = Properties.Resources.originModeCustom;
                     break;
                 }
@@ -527,15 +526,15 @@ namespace Fenreria.BeamDisplay.UI
             // OriginChange, leaves the origin unchanged.
             if(_originModeButton.Header.ToString() == Properties.Resources.originModeBottomLeft)
             {
-                _origin.OriginType =  OriginTypes.BottomLeft ;
+                _origin.OriginType =  OriginTypes.BOTTOM_LEFT ;
             }
             else if (_originModeButton.Header.ToString() == Properties.Resources.originModeCurrent)
             {
-                _origin.OriginType = OriginTypes.Custom;
+                _origin.OriginType = OriginTypes.CURRENT_CROSSHAIR;
             }
             else if (_originModeButton.Header.ToString() == Properties.Resources.originModeCenter)
             {
-                _origin.OriginType = OriginTypes.Center;
+                _origin.OriginType = OriginTypes.CENTER;
             }
         }
         #endregion
@@ -563,7 +562,7 @@ namespace Fenreria.BeamDisplay.UI
             // The guard is raised before OnMain, so the ValueChanged raised by assigning
             // _resolution.Value does not send the value back.
             _firedFromServer = true;
-            UserInterfaceTask.OnMain(new Action(() =>
+            UserInterfaceTask.OnMain.Invoke(new Action(() =>
             {
                 _resolution.Value = _beamDisplay3D.Resolution;
                 _firedFromServer = false;
@@ -576,7 +575,7 @@ namespace Fenreria.BeamDisplay.UI
         public string VisibilityPersistenceString
         {
             // The persistence key comes from the Ribbon2D privilege, so every instance shares it.
-            get { return BeamDisplayPrivileges.Ribbon2D.ToString(); }
+            get { return BeamDisplayPrivileges.PROPERTIES_RIBBONBAR_PRIVILEGE.ToString(); }
         }
 
         #endregion

@@ -15,8 +15,8 @@ namespace Fenreria.BeamDisplay
         {
             // Restoring runs before registering, so a saved choice is applied asynchronously
             // through DisplaySetting; with no saved state the default COLOR_BAR stays.
-            SetState(beamDisplayTrunk.GetInterfaceX(BeamDisplayUIInterfaces.COLOR_DISPLAY_STATE.ToString()) as IPersistentStateDictionary);
-            beamDisplayTrunk.AddInterfaceX(BeamDisplayUIInterfaces.COLOR_DISPLAY_STATE.ToString(), this);
+            SetState(beamDisplayTrunk.GetInterfaceX(BeamDisplayUIInterfaces.COLOR_DISPLAY.ToString()) as IPersistentStateDictionary);
+            beamDisplayTrunk.AddInterfaceX(BeamDisplayUIInterfaces.COLOR_DISPLAY.ToString(), this);
         }
 
         public ColorDisplayOptions DisplaySetting
