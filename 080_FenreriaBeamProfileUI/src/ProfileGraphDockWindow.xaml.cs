@@ -12,6 +12,7 @@ using Fenreria.Interfaces.Applications;
 using DevComponents.WpfRibbon;
 using Fenreria.Interfaces;
 using EvsaLix.Extensions;
+using Fenreria.Shared;
 using Fenreria.Shared.Routers;
 using Fenreria.Shared.UI;
 using Arction.Wpf.Charting;
@@ -29,7 +30,6 @@ using Fenreria.Result.UI;
 using Point = System.Windows.Point;
 using System.Windows.Threading;
 using System.ComponentModel;
-using Fenreria.Interfaces.Log;
 
 namespace Fenreria.BeamProfile.UI
 {
@@ -80,7 +80,7 @@ namespace Fenreria.BeamProfile.UI
             _beamProfileName = beamProfileName;
             // Only the profile named BeamProfile1 counts as the first profile. This choice drives
             // the window name, the header resources and the persistence key.
-            _isProfileXM = beamProfileName == BeamProfileInterfaces.BeamProfile1.ToString();
+            _isProfileXM = beamProfileName == BeamProfileInterfaces.BEAM_PROFILE_X.ToString();
             // The text blocks come from XAML, so InitializeComponent must run before BindText, and
             // before the LeftCursorText getter reads _rightTextBlock.
             InitializeComponent();
@@ -93,7 +93,7 @@ namespace Fenreria.BeamProfile.UI
 
             // Each missing interface aborts construction with an exception, so a window is never
             // built half-wired.
-            _beamDisplayTrunk = trunk.GetInterfaceX(BeamDisplayInterfaces.BeamDisplay.ToString()) as ICoreLogicTrunk;
+            _beamDisplayTrunk = trunk.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_TRUNK.ToString()) as ICoreLogicTrunk;
             if (_beamDisplayTrunk == null)
             {
                 throw new InvalidOperationException("ProfileGraphDockWindow was unable to get the BeamDisplayTrunk from the trunk");
@@ -103,7 +103,7 @@ namespace Fenreria.BeamProfile.UI
             {
                 throw new InvalidOperationException("ProfileGraphDockWindow was unable to get the Result Translator from the BeamDisplay trunk");
             }
-            var resultManager = _beamDisplayTrunk.GetInterfaceX(ResultManagerInterfaces.ResultManager.ToString()) as Interfaces.ResultEngine.IResultManager;
+            var resultManager = _beamDisplayTrunk.GetInterfaceX(ResultManagerInterfaces.RESULT_MANAGER.ToString()) as Interfaces.ResultEngine.IResultManager;
             if (resultManager == null)
             {
                 throw new InvalidOperationException("BeamDisplay2DDockWindow was unable to the the resultManager from the trunk");
@@ -467,7 +467,7 @@ namespace Fenreria.BeamProfile.UI
             }
             catch (Exception exception)
             {
-                ErrorDisplay.DisplayError(Interfaces.ErrorCriticality.NonCritical, exception, Interfaces.ErrorMessage.ExportFailed);
+                ErrorDisplay.DisplayError(Interfaces.ErrorCriticality.Information, exception, Interfaces.ErrorMessage.UnableToSave);
             }
         }
 
@@ -926,7 +926,7 @@ namespace Fenreria.BeamProfile.UI
             {
                 // The key ends in 1 or 2, so each profile window keeps its own visibility setting.
                 int number = _isProfileXM ? 1 : 2;
-                return BeamProfilePrivileges.BeamProfile.ToString() + number.ToString(); 
+                return BeamProfilePrivileges.BEAM_PROFILE_GRAPH_PRIVILEGE.ToString() + number.ToString(); 
             } 
         }
 
