@@ -28,17 +28,17 @@ namespace Fenreria.Charts.UI
             // Set the resource culture before any localized string, such as the tab name, is read.
             Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
 
-            trunk.AddInterfaceX(ChartsUIInterfaces.ChartsRibbonDockUI.ToString(), this);
+            trunk.AddInterfaceX(ChartsUIInterfaces.RIBBON_DOCK_UI.ToString(), this);
 
             // The chart engine is looked up once here; if the charts logic or engine is not
             // registered, the casts yield null and later use of the engine fails.
             var chartsLogic = (trunk as ISupportGetInterfaceX).GetInterfaceX(
-                ChartsInterfaces.ChartsLogicTrunk.ToString()) as ISupportGetInterfaceX;
-            _chartEngine = chartsLogic.GetInterfaceX(ChartsInterfaces.ChartsEngineTrunk.ToString()) as ICoreLogicTrunk;
+                ChartsInterfaces.CHART_MANAGER.ToString()) as ISupportGetInterfaceX;
+            _chartEngine = chartsLogic.GetInterfaceX(ChartsInterfaces.CHART_ENGINE.ToString()) as ICoreLogicTrunk;
 
             // Registered on the chart engine, not on this trunk, so the engine can find the
             // creator.
-            _chartEngine.AddInterfaceX(ChartsUIInterfaces.StripChartAndHistogramWindowCreator.ToString(), 
+            _chartEngine.AddInterfaceX(ChartsUIInterfaces.CHART_UI_CREATOR.ToString(), 
                 new StripChartWindowCreator(trunk));
         }
 
@@ -73,7 +73,7 @@ namespace Fenreria.Charts.UI
 
         public override string VisibilityPersistenceString
         {
-            get { return RibbonDockUIPrivilege.Charts.ToString(); }
+            get { return RibbonDockUIPrivilege.CHARTS_PRIVILEGE.ToString(); }
         }
 
         public override string RibbonTabName
@@ -101,7 +101,7 @@ namespace Fenreria.Charts.UI
                     _ribbonBars.Add(new PositionalStabilityControls(_chartEngine));
                     _ribbonBars.Add(new StripChartSettingsDockRibbon(_chartEngine));
                     _ribbonBars.Add(new HistogramControls((CoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(
-                        ResultEngineInterfaces.ResultFrameAnayzer.ToString()) as ISupportGetInterfaceX, _chartEngine));
+                        ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX, _chartEngine));
                 }
                 return _ribbonBars;
             }

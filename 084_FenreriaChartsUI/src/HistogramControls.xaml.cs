@@ -4,7 +4,6 @@ namespace Fenreria.Charts.UI
     using System.Diagnostics;
     using System.Threading;
     using EvsaLix.Configuration;
-    using EvsaLix.Interfaces;
     using BG.Interfaces;
     using BG.ResultEngine;
     using Fenreria.Interfaces;
@@ -51,7 +50,7 @@ namespace Fenreria.Charts.UI
             this._updateFromCore = false;
 
             this._settingsManager =
-                engine.GetInterfaceX(ResultEngineInterfaces.ResultFrameAnayzerCalcConfigurable.ToString()) 
+                engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString()) 
                        as IManageProgrammableSettings;
             if (this._settingsManager == null)
             {
@@ -69,7 +68,7 @@ namespace Fenreria.Charts.UI
             this._settingsManager.EventRefresh(this._histogramBinningChangeRouter);
 
             this._histogramViewModel =
-                chartsEngine.GetInterfaceX(ChartsInterfaces.HistogramViewModel.ToString()) as IHistogramViewModel;
+                chartsEngine.GetInterfaceX(ChartsInterfaces.HISTOGRAM_VIEW_MODEL.ToString()) as IHistogramViewModel;
             if (this._histogramViewModel == null)
             {
                 throw new InvalidOperationException("HistogramControls is unable to locate _histogramViewModel");
@@ -150,8 +149,8 @@ namespace Fenreria.Charts.UI
 
             // Falls back to the current control value when the Binning key is absent, so the
             // comparison below makes no change.
-            decimal workingBinning = histogramSettings.ContainsKey(HistorgramSettings.Binning.ToString())
-                                       ? (int)histogramSettings[HistorgramSettings.Binning.ToString()]
+            decimal workingBinning = histogramSettings.ContainsKey(HistorgramSettings.BINNING.ToString())
+                                       ? (int)histogramSettings[HistorgramSettings.BINNING.ToString()]
                                        : this._bucketSize.Value;
 
             this._updateFromCore = true;
@@ -205,7 +204,7 @@ namespace Fenreria.Charts.UI
         /// </value>
         public string VisibilityPersistenceString
         {
-            get { return ChartsPrivileges.Histogram.ToString(); }
+            get { return ChartsPrivileges.HISTOGRAM_PRIVILEGE_CONTROL.ToString(); }
         }
 
         #endregion
@@ -256,7 +255,7 @@ namespace Fenreria.Charts.UI
                 {
                     // Only the Binning key is sent for the histogram calculation.
                     IPersistentStateDictionary histogramSettings = new PersistentStateDictionary();
-                    histogramSettings[HistorgramSettings.Binning.ToString()] = workingBucketSize;
+                    histogramSettings[HistorgramSettings.BINNING.ToString()] = workingBucketSize;
                     this._settingsManager.AddSettings(
                         BGProgrammableCalculationNames.HistogramCalc.ToString(), histogramSettings); 
                 })).Start();

@@ -13,10 +13,7 @@ using Fenreria.Interfaces.Charts;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.Events;
 using Fenreria.Interfaces.ResultEngine;
-using Fenreria.Interfaces.Sources;
-using Fenreria.Interfaces.Sources.Window;
 using Fenreria.Shared;
-using Fenreria.Shared.Enummeration.Charts.Histogram;
 using Fenreria.Shared.ResultEngine;
 using Fenreria.Shared.Routers.Charts;
 using Fenreria.Shared.Routers.Result_Engine;
@@ -58,7 +55,7 @@ namespace Fenreria.Charts.UI
 
             this._defaultDirectory = chartsTrunk.GetInterface<EvsaLix.Application.IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString()).DataFileInfo.DefaultDirectory;
 
-            IResultManager resultManager = chartsTrunk.GetInterfaceX(ResultManagerInterfaces.ResultManager.ToString()) as IResultManager;
+            IResultManager resultManager = chartsTrunk.GetInterfaceX(ResultManagerInterfaces.RESULT_MANAGER.ToString()) as IResultManager;
             if (resultManager == null)
             { throw new InvalidOperationException("BeamDisplay2DDockWindow was unable to the the resultManager from the trunk"); }
 
@@ -73,7 +70,7 @@ namespace Fenreria.Charts.UI
             _resultChangeRouter.OResultChange += new Void_Object(_resultChangeRouter_OResultChange);
 
             // Find the chart view settings...
-            this._histogramViewModel = chartsEngine.GetInterfaceX(ChartsInterfaces.HistogramViewModel.ToString()) as IHistogramViewModel;
+            this._histogramViewModel = chartsEngine.GetInterfaceX(ChartsInterfaces.HISTOGRAM_VIEW_MODEL.ToString()) as IHistogramViewModel;
             if (_histogramViewModel == null)
             { throw new InvalidOperationException("HistogramControls is unable to locate _histogramViewModel"); }
             _histogramViewModelChangeRouter.AutoScaleChange += new Void_Object(_histogramViewModelChangeRouter_AutoScaleChange);
@@ -85,14 +82,14 @@ namespace Fenreria.Charts.UI
 
 
             // get the shift result
-            this._shift = _resultEngine.GetInterfaceX(ResultEngineInterfaces.PostProcessingDataManager.ToString() + "." + PostProcessingNodeInterfaces.Shift.ToString()) as IResult;
+            this._shift = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + "." + ResultNames.SHIFT) as IResult;
             _shiftRouter = new ResultChangeRouter();
             _shiftRouter.ResultChange += _shiftRouter_ResultChange;
             _shift.AddCallback(_shiftRouter);
 
 
             // Get the translator
-            _translator = _translatorCLT.GetInterfaceX(ResultTranslatorInterfaces.EnergyTranslator.ToString()) as IPETranslator;
+            _translator = _translatorCLT.GetInterfaceX(ResultTranslatorInterfaces.PE_TRANSLATOR.ToString()) as IPETranslator;
             if (_translator is ISupportServerChange)
             {
                 _translator.ApplyEnergyMultiplier = true;
@@ -198,7 +195,7 @@ namespace Fenreria.Charts.UI
             axisY.SetRange(0, 100);
 
             // Add the histogram line collection
-            LineCollection histogramLineCollection = new LineCollection(view, view.XAxes[0], view.YAxes[0]);
+            Arction.Wpf.Charting.SeriesXY.LineCollection histogramLineCollection = new Arction.Wpf.Charting.SeriesXY.LineCollection(view, view.XAxes[0], view.YAxes[0]);
             histogramLineCollection.LineStyle.Color = Color.FromArgb(150, 0, 0, 255);
             histogramLineCollection.AllowUserInteraction = false;
             view.LineCollections.Add(histogramLineCollection);
@@ -284,7 +281,7 @@ namespace Fenreria.Charts.UI
 
                     if (_histEnabled)
                     {
-                        this._histResult = this._resultEngine.GetInterfaceX(ResultEngineInterfaces.PostProcessingDataManager.ToString() + "." + PostProcessingNodeInterfaces.Histogram.ToString()) as IResult;
+                        this._histResult = this._resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + "." + HistorgramResultNames.HISTOGRAM) as IResult;
                         if (_histResult == null)
                         { throw new InvalidOperationException("Histogram dock window is unable to get the HistogramResult"); }
                         // Check if we are able to Regist our Result Router
@@ -499,7 +496,7 @@ namespace Fenreria.Charts.UI
         /// <param name="beforeSeriesRenderingEventArgs">some before series rendering event arguments</param>
         private void lineCollection_BeforeSeriesRendering(object sender, BeforeSeriesRenderingEventArgs beforeSeriesRenderingEventArgs)
         {
-            LineCollection lineCollection = sender as LineCollection;
+            Arction.Wpf.Charting.SeriesXY.LineCollection lineCollection = sender as Arction.Wpf.Charting.SeriesXY.LineCollection;
             if (lineCollection == null)
             { return; }
             if (this._binWidth == 0)
@@ -592,7 +589,7 @@ namespace Fenreria.Charts.UI
             {
                 ViewXY view = _chart.ViewXY;
 
-                LineCollection lineCollection = view.LineCollections[0];
+                Arction.Wpf.Charting.SeriesXY.LineCollection lineCollection = view.LineCollections[0];
 
                 _chart.BeginUpdate();
 
@@ -944,7 +941,7 @@ namespace Fenreria.Charts.UI
             }
             catch (Exception ex)
             {
-                ErrorDisplay.DisplayError(ErrorCriticality.Error, ex, ErrorMessage.CouldNotWriteFile);
+                ErrorDisplay.DisplayError(ErrorCriticality.UserInteractionRequired, ex, ErrorMessage.UnableToSave);
             }
         }
 
@@ -970,7 +967,7 @@ namespace Fenreria.Charts.UI
 
         public string VisibilityPersistenceString
         {
-            get { return ChartsPrivileges.SHOW_HISTOGRAM_DOCK_WINDOW.ToString(); }
+            get { return ChartsPrivileges.HISTOGRAM_PRIVILEGE_DOCK.ToString(); }
         }
 
         private Fenreria.Shared.ResultEngine.ResultChangeRouter _resultChangeRouter = new ResultChangeRouter();

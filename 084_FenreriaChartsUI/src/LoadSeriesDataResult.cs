@@ -1,4 +1,3 @@
-using Fenreria.Result.UI.Series;
 
 namespace Fenreria.Charts.UI
 {

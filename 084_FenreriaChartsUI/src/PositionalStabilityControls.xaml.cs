@@ -36,7 +36,7 @@ namespace Fenreria.Charts.UI
 
 			InitializeComponent();
 
-			_positionalStability = ((ISupportGetInterfaceX)chartsTrunk).GetInterfaceX(ChartsInterfaces.Positional_Stability.ToString()) as IPositionalStability;
+			_positionalStability = ((ISupportGetInterfaceX)chartsTrunk).GetInterfaceX(ChartsInterfaces.POSITIONAL_STABILITY.ToString()) as IPositionalStability;
 			if (_positionalStability == null)
 			{
 				throw new InvalidOperationException(
@@ -55,7 +55,7 @@ namespace Fenreria.Charts.UI
 			_positionalStability.EventRefresh(prouter);
 
 			_positionalStabilityDisplay =
-			((ISupportGetInterfaceX)chartsTrunk).GetInterfaceX(ChartsInterfaces.Positional_Stability_Display.ToString()) as IBeamDisplay;
+			((ISupportGetInterfaceX)chartsTrunk).GetInterfaceX(ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY.ToString()) as IBeamDisplay;
 			if (_positionalStabilityDisplay == null)
 			{
 				throw new InvalidOperationException(
@@ -233,6 +233,6 @@ namespace Fenreria.Charts.UI
 			_positionalStability.AutoPanZoom = !_positionalStability.AutoPanZoom;
 		}
 
-		public string VisibilityPersistenceString => ChartsPrivileges.Positional_Stability.ToString();
+		public string VisibilityPersistenceString => ChartsPrivileges.POSITIONAL_STABILITY_PRIVILEGE_CONTROL.ToString();
 	}
 }

@@ -25,6 +25,7 @@ using Fenreria.Interfaces;
 using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.BeamDisplay;
 using Fenreria.Interfaces.Charts;
+using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.Events;
 using Fenreria.Interfaces.PositionalStability;
@@ -127,7 +128,7 @@ namespace Fenreria.Charts.UI
       }
     }
 
-    public string VisibilityPersistenceString => ChartsPrivileges.GlbPositionalStability.ToString();
+    public string VisibilityPersistenceString => ChartsPrivileges.POSITIONAL_STABILITY_PRIVILEGE_DOCK.ToString();
 
     #endregion
 
@@ -240,13 +241,13 @@ namespace Fenreria.Charts.UI
         throw new InvalidOperationException("PositionalStabilityDockWindow was unable to get the ResultTranslator from the ChartsTrunk");
       }
 
-      _xCoordTranslator = resultTranslators.GetInterfaceX(ResultTranslatorInterfaces.X_COORDINATE_TRANSLATOR + "." + MasterFrameName.MasterFrame) as ITranslateResults;
+      _xCoordTranslator = resultTranslators.GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslateResults;
       if (_xCoordTranslator == null)
       {
         throw new InvalidOperationException("PositionalStabilityDockWindow was unable to get the XCoordTranslator from the ResultTranslator");
       }
 
-      _yCoordTranslator = resultTranslators.GetInterfaceX(ResultTranslatorInterfaces.Y_COORDINATE_TRANSLATOR + "." + MasterFrameName.MasterFrame) as ITranslateResults;
+      _yCoordTranslator = resultTranslators.GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR + "." + nameof(MasterFrameName.FULL_FRAME)) as ITranslateResults;
       if (_yCoordTranslator == null)
       {
         throw new InvalidOperationException("PositionalStabilityDockWindow was unable to get the YCoordTranslator from the ResultTranslator");
@@ -264,7 +265,7 @@ namespace Fenreria.Charts.UI
         throw new InvalidOperationException("PositionalStabilityDockWindow was unable to get the ResultManager from the ChartsTrunk");
       }
 
-      var resultWidgetManager = _chartsTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_WIDGET_MANAGER.ToString()) as ISupportInterfaceX;
+      var resultWidgetManager = _chartsTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
       if (resultWidgetManager == null)
       {
         throw new InvalidOperationException("PositionalStabilityDockWindow was unable to get the ResultEngine from the ChartsTrunk");
@@ -449,7 +450,7 @@ namespace Fenreria.Charts.UI
                                              }
 
                                              //get units
-                                             _units = " " + (string)results[PersistedTranslationSettings.TranslatorStateNames.TranslatorUnits.ToString()];
+                                             _units = " " + (string)results[PersistedTranslationSettings.TranslatorStateNames.BEAM_WIDTH_UNITS.ToString()];
 
                                              string lengthFormat = "0.000000e+00";
                                              double lastX = 0;
@@ -1188,7 +1189,7 @@ namespace Fenreria.Charts.UI
       {
         InitialDirectory = _defaultDirectory,
         DefaultExt = ".csv",
-        Filter = Resources.logFiles + " (.csv)|*.csv|" + Resources.allFiles + " (*.*)|*.*"
+        Filter = Properties.Resources.logFiles + " (.csv)|*.csv|" + Properties.Resources.allFiles + " (*.*)|*.*"
       };
       bool? result = dialog.ShowDialog();
       if (result == false || dialog.FileName == string.Empty)
@@ -1205,7 +1206,7 @@ namespace Fenreria.Charts.UI
             }
             catch (Exception ex)
             {
-              ErrorDisplay.DisplayError(ErrorCriticality.Error, ex, ErrorMessage.MapSaveError);
+              ErrorDisplay.DisplayError(ErrorCriticality.UserInteractionRequired, ex, ErrorMessage.UnableToSave);
             }
 
             // This runs on a worker thread, even after a failed save.
@@ -1221,7 +1222,7 @@ namespace Fenreria.Charts.UI
         InitialDirectory = _defaultDirectory,
         DefaultExt = ".csv",
         FileName = "*.csv",
-        Filter = Resources.logFiles + " (.csv)|*.csv|" + Resources.allFiles + " (*.*)|*.*"
+        Filter = Properties.Resources.logFiles + " (.csv)|*.csv|" + Properties.Resources.allFiles + " (*.*)|*.*"
       };
       // Process open file dialog box
       bool? result = openDialog.ShowDialog();
@@ -1234,7 +1235,7 @@ namespace Fenreria.Charts.UI
         }
         catch (Exception ex)
         {
-          ErrorDisplay.DisplayError(ErrorCriticality.Error, ex, ErrorMessage.MapLoadError);
+          ErrorDisplay.DisplayError(ErrorCriticality.UserInteractionRequired, ex, ErrorMessage.UnableToLoad);
         }
       }
       // Updated even when the dialog was cancelled. The "*.csv" default name has no backslash, so

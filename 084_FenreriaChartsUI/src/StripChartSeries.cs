@@ -16,8 +16,6 @@ using Fenreria.Shared.Routers;
 using Fenreria.Shared.Routers.Charts;
 using Fenreria.Shared.Routers.Result_Engine;
 using Fenreria.TreePattern.Interfaces;
-using Fenreria.Shared.ConfigurationWindows;
-using Fenreria.Shared.Configurations;
 using Fenreria.Charts.UI.Properties;
 
 namespace Fenreria.Charts.UI
@@ -142,7 +140,7 @@ namespace Fenreria.Charts.UI
 
 			await Task.Run(() =>
 			{
-				_partitionManager = resultEngine.GetInterfaceX(ResultEngineInterfaces.ResultEnginePartitionManager.ToString()) as
+				_partitionManager = resultEngine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as
 					IPartitionManager;
 				if (_partitionManager == null)
 					throw new InvalidOperationException("FloatingResult is unable to find the PartitionManager");
@@ -157,7 +155,7 @@ namespace Fenreria.Charts.UI
 					throw new InvalidOperationException("Failed to add partitionChangeRouter as Callback to partitionManager");
 				_partitionManager.EventRefresh(_partitionChangeRouter);
 
-				ResultInterfaceName = ResultEngineInterfaces.ResultEngineResult + "." + resultName + "." + GetPartitionID();
+				ResultInterfaceName = ResultTranslatorInterfaces.RESULT + "." + resultName + "." + GetPartitionID();
 				_translatedResult = translator.GetInterfaceX(ResultInterfaceName) as ITranslatedResult;
 				if (_translatedResult == null)
 					throw new InvalidOperationException("StripChartWindow failed to get translated result for " +
@@ -197,7 +195,7 @@ namespace Fenreria.Charts.UI
 				_translatedResultRouter_PassFailMaxChange(_translatedResult.PassFailMax);
 
 				_sourceStartStopMonitor =
-					resultEngine.GetInterfaceX(ResultEngineInterfaces.ResultEngineSourceStartStopMonitor.ToString()) as ISupportServerChange;
+					resultEngine.GetInterfaceX(ResultEngineInterfaces.SOURCE_START_STOP_MONITOR.ToString()) as ISupportServerChange;
 				if (_sourceStartStopMonitor == null)
 					throw new InvalidOperationException("Statistic unable to get SourceStartStopMonitor from result engine");
 				_sssMonitorChangeRouter = new SourceStartStopMonitorChangeRouter();
@@ -483,7 +481,7 @@ namespace Fenreria.Charts.UI
 			if (timestamp < _lastTimestamp)
 				_window.Reset(true);
 
-			UserInterfaceTask.OnMain(() =>
+			UserInterfaceTask.OnMain.Invoke(() =>
 			{
 				_chart.BeginUpdate();
 
@@ -530,7 +528,7 @@ namespace Fenreria.Charts.UI
 		private string GetPartitionID()
 		{
 			if (_partition == null)
-				return MasterFrameName.MasterFrame.ToString();
+				return nameof(MasterFrameName.FULL_FRAME);
 			return _partitionManager.IDOf(_partition);
 		}
 

@@ -1,14 +1,12 @@
 using Fenreria.Controls;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.Charts;
-using Fenreria.Shared.ConfigurationWindows;
 using Fenreria.Shared.Routers;
 using Fenreria.TreePattern.Interfaces;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
 using DevComponents.WpfRibbon;
-using Fenreria.Shared.Configurations;
 
 namespace Fenreria.Charts.UI
 {
@@ -44,7 +42,7 @@ namespace Fenreria.Charts.UI
 			// The ribbon cannot work without the ChartsMaster, so construction fails fast rather
 			// than leaving click handlers with a null reference.
 			_chartsMaster =
-				chartsEngine.GetInterfaceX(ChartsInterfaces.ChartsMaster.ToString()) as IChartsMaster;
+				chartsEngine.GetInterfaceX(ChartsInterfaces.CHARTS_MASTER.ToString()) as IChartsMaster;
 			if (_chartsMaster == null)
 				throw new System.InvalidOperationException(
 @"StripChartSettingsDockRibbon was unable to get the ChartsMaster from the ChartsEngine");
@@ -179,7 +177,7 @@ namespace Fenreria.Charts.UI
 		/// <summary>
 		/// Visibility of this ribbon is tied to the reset-controller privilege.
 		/// </summary>
-		public string VisibilityPersistenceString => ChartsPrivileges.ResetController.ToString();
+		public string VisibilityPersistenceString => ChartsPrivileges.STRIPCHART_PRIVILEGE_CONTROL.ToString();
 
 		#endregion
 	}

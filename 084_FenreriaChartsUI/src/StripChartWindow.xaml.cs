@@ -172,7 +172,7 @@ namespace Fenreria.Charts.UI
                 // This runs only after CreateChart, so any router handler it triggers already
                 // finds _chart in place.
                 _chartsMaster.EventRefresh(_chartMasterRouter);
-                _timestamp = _translator.GetInterfaceX(ResultEngineInterfaces.TRANSLATED_RESULT.ToString() + ".frameInfoTimestamp") as ITranslatedResult;
+                _timestamp = _translator.GetInterfaceX(ResultTranslatorInterfaces.RESULT.ToString() + ".frameInfoTimestamp") as ITranslatedResult;
                 _timestamp?.AddCallback(_dummyTimestampRouter);
             });
         }
@@ -186,7 +186,7 @@ namespace Fenreria.Charts.UI
         {
             // The bool argument is ignored and the current setting is read back from the charts
             // master. Moving mode is used when sample size is on, cumulative mode otherwise.
-            _masterStat.Mode = _chartsMaster.EnableSampleSize ? StatisticMode.STAT_MODE_MOVING : StatisticMode.STAT_MODE_CUMULATIVE;
+            _masterStat.Mode = _chartsMaster.EnableSampleSize ? StatisticMode.RunningWindow : StatisticMode.Continuous;
             UpdateCapacity();
         }
 
@@ -301,7 +301,7 @@ namespace Fenreria.Charts.UI
             }
             catch (Exception ex)
             {
-                ErrorDisplay.DisplayError(ErrorCriticality.DISPLAY_ONLY, ex, ErrorMessage.MESSAGE_FAILED_TO_SAVE);
+                ErrorDisplay.DisplayError(ErrorCriticality.Information, ex, ErrorMessage.UnableToSave);
             }
         }
 
@@ -332,17 +332,17 @@ namespace Fenreria.Charts.UI
                     switch (seriesResult)
                     {
                         case LoadSeriesDataResult.InvalidNameOrUnits:
-                            ErrorDisplay.DisplayError(ErrorCriticality.DISPLAY_ONLY, new Exception("File contained data for a different result/units."), ErrorMessage.MESSAGE_INVALID_DATA);
+                            ErrorDisplay.DisplayError(ErrorCriticality.Information, new Exception("File contained data for a different result/units."), ErrorMessage.BadDataFile);
                             break;
 
                         case LoadSeriesDataResult.NoData:
-                            ErrorDisplay.DisplayError(ErrorCriticality.DISPLAY_ONLY, new Exception("File contained no valid data."), ErrorMessage.MESSAGE_INVALID_DATA);
+                            ErrorDisplay.DisplayError(ErrorCriticality.Information, new Exception("File contained no valid data."), ErrorMessage.BadDataFile);
                             break;
                     }
                 }
                 catch (Exception ex)
                 {
-                    ErrorDisplay.DisplayError(ErrorCriticality.DISPLAY_ONLY, ex, ErrorMessage.MESSAGE_INVALID_DATA);
+                    ErrorDisplay.DisplayError(ErrorCriticality.Information, ex, ErrorMessage.BadDataFile);
                 }
             }
         }
@@ -665,9 +665,9 @@ namespace Fenreria.Charts.UI
         {
             // Strips the prefix together with its one-character separator. For example,
             // "TRANSLATED_RESULT.Width.Part1" becomes "Width.Part1".
-            if (resultInterfaceName.StartsWith(ResultEngineInterfaces.TRANSLATED_RESULT.ToString()))
+            if (resultInterfaceName.StartsWith(ResultTranslatorInterfaces.RESULT.ToString()))
             {
-                resultInterfaceName = resultInterfaceName.Remove(0, ResultEngineInterfaces.TRANSLATED_RESULT.ToString().Length + 1);
+                resultInterfaceName = resultInterfaceName.Remove(0, ResultTranslatorInterfaces.RESULT.ToString().Length + 1);
             }
 
             // The duplicate check runs on the stripped name, and a duplicate is ignored without
@@ -681,7 +681,7 @@ namespace Fenreria.Charts.UI
             // no partition MASTER_FRAME is used, and any later segments are ignored.
             string[] split = resultInterfaceName.Split('.');
             string resultOnlyName = split[0];
-            string partitionName = MasterFrameName.MASTER_FRAME.ToString();
+            string partitionName = nameof(MasterFrameName.FULL_FRAME);
             if (split.Length > 1)
             {
                 partitionName = split[1];
