@@ -71,5 +71,24 @@ namespace EvsaLix.Extensions
             else
                 dispatcher.Invoke(work, priority);
         }
+
+        /// <summary>
+        /// Queues the work on the user interface thread without waiting for it; where there is no
+        /// application, it runs at once. The task ends with the work.
+        /// </summary>
+        public Task InvokeAsync(Action work)
+        {
+            var dispatcher = ApplicationDispatcher;
+            if (dispatcher != null)
+                return dispatcher.InvokeAsync(work).Task;
+            work();
+            return Task.CompletedTask;
+        }
+
+        public Task InvokeAsync(Func<Task> work)
+        {
+            var dispatcher = ApplicationDispatcher;
+            return dispatcher != null ? dispatcher.InvokeAsync(work).Task.Unwrap() : work();
+        }
     }
 }

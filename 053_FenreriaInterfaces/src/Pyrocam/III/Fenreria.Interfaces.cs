@@ -502,9 +502,12 @@ namespace Fenreria.Interfaces.RawDataSource
 		RawCapture = 26,
 		RemoteServices = 27,
 		IFrameFormatChangeCallback = 28,
+		// The names under which the Pyrocam III's raw data source (111) adds itself to its trunk.
+		ICameraSupportsTriggerMethod = 29,
+		ICameraSupportsPowerMeter = 30,
 		// A source that multiplexes others, whose licence the main program's data source manager
 		// (060) does not check.
-		RawDataSourceMultiplexer = 29,
+		RawDataSourceMultiplexer = 31,
 	}
 
 	public enum RawDataSourceState : int
