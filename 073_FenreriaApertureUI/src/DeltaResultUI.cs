@@ -5,7 +5,7 @@ using System.Windows.Media;
 using EvsaLix.Extensions;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Shared.ResultEngine;
-using Fenreria.Shared.UI;
+using Fenreria.Result.UI;
 using Fenreria.TreePattern.Interfaces;
 
 namespace Fenreria.Aperture.UI

@@ -4,7 +4,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using Fenreria.Controls;
 using Fenreria.Interfaces.ResultEngine;
-using Fenreria.Shared.UI;
+using Fenreria.Result.UI;
 
 namespace Fenreria.Aperture.UI
 {
