@@ -20,7 +20,7 @@ namespace Fenreria.Report.UI
 			// Sets the resource culture before registration, so later Resources lookups such as
 			// the tab title use the application's culture.
 			SetCulture();
-			trunk.AddInterfaceX(ReportInterfaces.Report.ToString(), this);
+			trunk.AddInterfaceX(ReportInterfaces.REPORT_UI.ToString(), this);
 
 		}
 
@@ -46,7 +46,7 @@ namespace Fenreria.Report.UI
             }
 		}
 
-		public override string VisibilityPersistenceString => RibbonDockUIPrivilege.Reports.ToString();
+		public override string VisibilityPersistenceString => RibbonDockUIPrivilege.PRINT_PRIVILEGE.ToString();
 
 		private void SetCulture()
 		{

@@ -39,7 +39,6 @@ using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Report.UI.Properties;
 using Fenreria.Result.UI;
 using Fenreria.Shared;
-using Fenreria.Shared.ExtensionMethods;
 using Fenreria.Shared.Routers;
 using Fenreria.Shared.Routers.Result_Engine;
 using Fenreria.Shared.Routers.ResultEngine;
@@ -272,10 +271,10 @@ namespace Fenreria.Report.UI
       // Get the ReportCoreLogicTrunk.
       _applicationInfo =
         reportCoreLogicTrunk.GetInterface<EvsaLix.Application.IApplicationInfo>(
-          ApplicationInterfaces.ApplicationInfo.ToString());
+          ApplicationInterfaces.APPLICATION_INFO.ToString());
 
       // Get the report settings.
-      _reportSettings = reportCoreLogicTrunk.GetInterfaceX(ReportInterfaces.ReportSettings.ToString()) as IReportSettings;
+      _reportSettings = reportCoreLogicTrunk.GetInterfaceX(ReportInterfaces.REPORT_SETTINGS.ToString()) as IReportSettings;
 
       // Make sure we got the report settings.
       if (_reportSettings == null) throw new InvalidOperationException("ReportsRibbonBar was unable to get the ReportSettings from the trunk");
@@ -318,14 +317,14 @@ namespace Fenreria.Report.UI
       _reportSettings.EventRefresh(_router);
 
       // Get the core-logic trunk i.e. BeamGage
-      var coreLogic = reportCoreLogicTrunk.GetInterfaceX(BeamGageInterfaces.BeamGage.ToString()) as ICoreLogicTrunk;
+      var coreLogic = reportCoreLogicTrunk.GetInterfaceX(BeamGageInterfaces.BEAMGAGE_TRUNK.ToString()) as ICoreLogicTrunk;
 
       // Make sure we got the trunk.
       if (coreLogic == null)
         throw new InvalidOperationException("ReportsRibbonBar was unable to get BeamGage out of the ReportsCoreLogicTrunk");
 
       // Get the result engine trunk.
-      _resultEngineTrunk = coreLogic.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportInterfaceX;
+      _resultEngineTrunk = coreLogic.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportInterfaceX;
 
       // Make sure we got the result engine trunk.
       if (_resultEngineTrunk == null)
@@ -335,7 +334,7 @@ namespace Fenreria.Report.UI
       _processRouter = new ResultProcessingChangeRouter();
       
       // Get the process monitor
-      var processMonitor = _resultEngineTrunk.GetInterfaceX(ResultEngineInterfaces.ProcessMonitor.ToString()) as IMonitorProcesses;
+      var processMonitor = _resultEngineTrunk.GetInterfaceX(ResultEngineInterfaces.PROCESSOR_MONITOR.ToString()) as IMonitorProcesses;
       if (processMonitor == null)
         throw new InvalidOperationException("ReportsRibbonBar was unable to get the ProcessMonitor from the ResultEngine");
 
@@ -362,10 +361,10 @@ namespace Fenreria.Report.UI
         _partitionManager.EventRefresh(partitionsRouter);
 
         // Get the translator trunk and length conversion.
-        _transTrunk = coreLogic.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as IResultTranslator;
+        _transTrunk = coreLogic.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as IResultTranslator;
         if (_transTrunk == null)
           throw new InvalidOperationException("ReportsRibbonBar was unable to find the translator trunk");
-        _lengthTranslator = _transTrunk.GetInterfaceX(ResultTranslatorInterfaces.LengthUnitTranslator.ToString()) as ITranslateResults;
+        _lengthTranslator = _transTrunk.GetInterfaceX(ResultTranslatorInterfaces.LENGTH_TRANSLATOR.ToString()) as ITranslateResults;
         if (_lengthTranslator == null)
           throw new InvalidOperationException("ReportsRibbonBar was unable to find the length translator");
       }
@@ -375,22 +374,22 @@ namespace Fenreria.Report.UI
         throw new InvalidOperationException("ReportsRibbonBar was uable to register for ProcessMonitor change events");
 
       // Get the charts manager.
-      _chartsManager = coreLogic.GetInterfaceX(ChartsInterfaces.Charts.ToString()) as IManageCharts;
+      _chartsManager = coreLogic.GetInterfaceX(ChartsInterfaces.CHART_MANAGER.ToString()) as IManageCharts;
       if (_chartsManager == null)
         throw new InvalidOperationException("ReportsRibbonBar was unable to get the Charts Manager from BeamGage");
 
       // Get the DataSource trunk.
-      var dataSourceTrunk = coreLogic.GetInterfaceX(DataSourceInterfaces.DataSourceManager.ToString()) as ICoreLogicTrunk;
+      var dataSourceTrunk = coreLogic.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
       if (dataSourceTrunk == null)
         throw new InvalidOperationException("ReportsRibbonBar was unable to get the DataSourceTrunk from BeamGage");
 
       // Get the frame computer manager.
-      _mfc = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FrameComputerManager.ToString()) as IManageFrameComputers;
+      _mfc = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
       if (_mfc == null)
         throw new InvalidOperationException("ReportsRibbonBar was unable to get the FrameComputerManager from the DataSourceTrunk");
 
       // Get the frame buffer manager.
-      _frameBuffer = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FrameBuffer.ToString()) as IFrameBuffer;
+      _frameBuffer = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as IFrameBuffer;
       if (_frameBuffer == null)
         throw new InvalidOperationException("ReportsRibbonBar was unable to get the FrameBuffer from the DataSourceTrunk");
 
@@ -416,7 +415,7 @@ namespace Fenreria.Report.UI
       _numFramesEdit.Precision = 0;
 
       // get BeamGage
-      _beamGage = reportCoreLogicTrunk.GetInterfaceX(BeamGageInterfaces.BeamGage.ToString()) as IBeamGage;
+      _beamGage = reportCoreLogicTrunk.GetInterfaceX(BeamGageInterfaces.BEAMGAGE_TRUNK.ToString()) as IBeamGage;
       
       // Make sure we got beam gage.
       if (_beamGage == null)
@@ -517,7 +516,7 @@ namespace Fenreria.Report.UI
         catch (Exception ex)
         {
           // Display the error.
-          ErrorDisplay.DisplayError(ErrorCriticality.Error, new Exception("Unable to create Print Preview\nError: " + ex.Message), ErrorMessage.MessageBar);
+          ErrorDisplay.DisplayError(ErrorCriticality.Critical, new Exception("Unable to create Print Preview\nError: " + ex.Message), ErrorMessage.None);
         }
       }
     }
@@ -964,7 +963,7 @@ namespace Fenreria.Report.UI
         }
         catch (Exception ex)
         {
-          ErrorDisplay.DisplayError(ErrorCriticality.Error, ex, ErrorMessage.MessageBox);
+          ErrorDisplay.DisplayError(ErrorCriticality.Critical, ex, ErrorMessage.None);
           return;
         }
 
@@ -1064,7 +1063,7 @@ namespace Fenreria.Report.UI
       // rwmTemp starts as the same reference as rwm. Reference equality (rwmTemp == rwm) later
       // means "no partition copy made yet". A copy is built only when a non-active partition is
       // checked.
-      var rwm = _beamGage.GetInterfaceX(BeamGageInterfaces.ResultsManager.ToString()) as ResultsWindowManager;
+      var rwm = _beamGage.GetInterfaceX(BeamGageInterfaces.RESULT_WINDOW_MANAGER.ToString()) as ResultsWindowManager;
       var rwmTemp = rwm;
 
       // Create the setup page if it is requested.
@@ -1434,12 +1433,12 @@ namespace Fenreria.Report.UI
           {
             // Build the result path for this result.
             var rString = _partitionManager.IDOf(_partitionManager.GetPartition(row)) + "-" + _partitionManager.IDOf(_partitionManager.GetPartition(column));
-            // The result is looked up by path as PartitionDelta.<resultName>.<rowID>-<columnID>,
+            // The result is looked up by path as PARTITION_DELTA_RESULT.<resultName>.<rowID>-<columnID>,
             // using the partition IDs from IDOf. For example, centroidX between partitions with
-            // IDs 2 and 3 is "PartitionDelta.centroidX.2-3". Order matters: the row partition
+            // IDs 2 and 3 is "PARTITION_DELTA_RESULT.centroidX.2-3". Order matters: the row partition
             // comes first.
             var result =
-                  _resultEngineTrunk.GetInterfaceX(ResultEngineInterfaces.PartitionDelta.ToString() +
+                  _resultEngineTrunk.GetInterfaceX(ResultEngineInterfaces.PARTITION_DELTA_RESULT.ToString() +
                                                    "." + resultName + "." + rString) as IResult;
             
             // Set the delta result we are using.
@@ -1452,14 +1451,14 @@ namespace Fenreria.Report.UI
             Color color;
             // A missing result counts as NotRun and is drawn black. Green and red appear only when
             // the result reports Passed or Failed.
-            switch (result?.Passed ?? PassFail.NotRun)
+            switch (result?.Passed ?? PassFail.NOT_ENABLED)
             {
-              case PassFail.Passed:
+              case PassFail.PASSED:
                 {
                   color = Colors.Green;
                   break;
                 }
-              case PassFail.Failed:
+              case PassFail.FAILED:
                 {
                   color = Colors.Red;
                   break;
