@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Fenreria.Interfaces.Logger;
+using Fenreria.Interfaces.Report;
 using Fenreria.TreePattern.Interfaces;
 using Xunit;
 
@@ -24,6 +25,7 @@ namespace Fenreria.Tests.UI
             new object[] { "Fenreria.Aperture.UI.dll", "APERTURE_UI" }, // 009's result manager
             new object[] { "Fenreria.Aperture.UI.dll", "COMPUTATIONS_QAT" },
             new object[] { "Fenreria.Logger.UI.dll", LoggerUIInterfaces.CONTROLS_RIBBON_LOGGING.ToString() }, // 035's logger manager
+            new object[] { "Fenreria.Report.UI.dll", ReportInterfaces.REPORT_UI.ToString() }, // 013's report manager
         };
 
         [Theory]
