@@ -105,10 +105,13 @@ namespace Fenreria.Interfaces
 
         ElevatedPrivilegesNeeded,
 
-        // The names that the shared user interface's error display (095) uses: the same message,
-        // and its test message.
-        StartStopReSelectDS = SourceStartStopReSelectDS,
-        SomeTestString = ElevatedPrivilegesNeeded + 1,
+        // The error display (095) shows this one as the plain text "Some Test String".
+        SomeTestString,
+
+        // The data source's screens (087): a source that failed while running, and an ultracal
+        // that the camera's limits refused.
+        TechnicalDifficulty,
+        Ultracal,
     }
 
     public enum FrameDataType

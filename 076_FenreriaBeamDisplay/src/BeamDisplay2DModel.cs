@@ -53,16 +53,16 @@ namespace Fenreria.BeamDisplay
         {
             var x = Guid.NewGuid();
             UniqueKey = x.ToString();
-            var frameComputerManager = (beamDisplayTrunk as ISupportGetInterfaceX)?.GetInterfaceX(DataSourceInterfaces.DataSourceInterfaces.ToString()) as ICoreLogicTrunk;
-            _frameComputerManager = (frameComputerManager as ISupportGetInterfaceX)?.GetInterfaceX(DataSourceInterfaces.IManageFrameComputers.ToString()) as IManageFrameComputers;
+            var frameComputerManager = (beamDisplayTrunk as ISupportGetInterfaceX)?.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            _frameComputerManager = (frameComputerManager as ISupportGetInterfaceX)?.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
             _frameComputerManager?.AddFrameComputer(this);
             SetFarBeamColors45();
             _panZoom2D = new PanZoom2D(beamDisplayTrunk);
-            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.PanZoomDisplay.ToString(), _panZoom2D);
-            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.IBeamDisplay2DChange.ToString(), _panZoom2D);
+            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.PAN2D.ToString(), _panZoom2D);
+            beamDisplayTrunk.AddInterfaceX(BeamDisplayInterfaces.ZOOM2D.ToString(), _panZoom2D);
         }
 
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.DataImageCreation;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.DISPLAY;
 
         /// <summary>
         /// Only swaps the frame and marks the image and the export as stale. The image itself is
@@ -165,8 +165,8 @@ namespace Fenreria.BeamDisplay
                 // Scale percentages are converted to raw values. The minimum is scaled against
                 // int.MaxValue, while the maximum is scaled against 2139095040 and has the frame's
                 // subtraction offset removed, exactly as in HandleCreateImage.
-                var minScalePlusOffset = (_minPaletteScale / 100.0) * 2147483647.0;
-                var maxScalePlusOffset = (_maxPaletteScale / 100.0) * 2139095040.0 - so;
+                var minScalePlusOffset = PaletteScale.Minimum(_minPaletteScale);
+                var maxScalePlusOffset = PaletteScale.Maximum(_maxPaletteScale, so);
                 var stepValue = (maxScalePlusOffset - minScalePlusOffset) / (numLevels - 2);
 
 
@@ -287,12 +287,12 @@ namespace Fenreria.BeamDisplay
         {
             var state = new PersistentStateDictionary
             {
-                { BeamDisplay2DSate.ColorTable.ToString(), _palette },
-                { BeamDisplay2DSate.MaxPaletteScale.ToString(), _maxPaletteScale },
-                { BeamDisplay2DSate.MinPaletteScale.ToString(), _minPaletteScale },
-                { BeamDisplay2DSate.PanZoom2DState.ToString(), _panZoom2D.GetState() },
-                { BeamDisplay2DSate.ShowDisplayProfile.ToString(), _showDisplayProfiles },
-                { BeamDisplay2DSate.ShowReferenceProfile.ToString(), _showReferenceProfiles }
+                { BeamDisplay2DSate.PALETTE.ToString(), _palette },
+                { BeamDisplay2DSate.MAX_PALETTE_SCALE.ToString(), _maxPaletteScale },
+                { BeamDisplay2DSate.MIN_PALETTE_SCALE.ToString(), _minPaletteScale },
+                { BeamDisplay2DSate.PAN_ZOOM.ToString(), _panZoom2D.GetState() },
+                { BeamDisplay2DSate.SHOW_DISPLAY_PROFILES.ToString(), _showDisplayProfiles },
+                { BeamDisplay2DSate.SHOW_REFERENCE_PROFILES.ToString(), _showReferenceProfiles }
             };
             return state;
         }
@@ -303,19 +303,19 @@ namespace Fenreria.BeamDisplay
         /// </summary>
         public void SetState(IPersistentStateDictionary nodes)
         {
-            if (nodes[BeamDisplay2DSate.ColorTable.ToString()] is Color[])
+            if (nodes[BeamDisplay2DSate.PALETTE.ToString()] is Color[])
             {
-                _palette = nodes[BeamDisplay2DSate.ColorTable.ToString()] as Color[];
+                _palette = nodes[BeamDisplay2DSate.PALETTE.ToString()] as Color[];
             }
 
-            if (nodes[BeamDisplay2DSate.MaxPaletteScale.ToString()] is double)
+            if (nodes[BeamDisplay2DSate.MAX_PALETTE_SCALE.ToString()] is double)
             {
-                _maxPaletteScale = (double)nodes[BeamDisplay2DSate.MaxPaletteScale.ToString()];
+                _maxPaletteScale = (double)nodes[BeamDisplay2DSate.MAX_PALETTE_SCALE.ToString()];
             }
 
-            if (nodes[BeamDisplay2DSate.MinPaletteScale.ToString()] is double)
+            if (nodes[BeamDisplay2DSate.MIN_PALETTE_SCALE.ToString()] is double)
             {
-                _minPaletteScale = (double)nodes[BeamDisplay2DSate.MinPaletteScale.ToString()];
+                _minPaletteScale = (double)nodes[BeamDisplay2DSate.MIN_PALETTE_SCALE.ToString()];
             }
 
             // The image is rebuilt immediately so the restored palette and scale take effect.
@@ -324,7 +324,7 @@ namespace Fenreria.BeamDisplay
 
             try
             {
-                ShowDisplayProfiles = (bool)nodes[BeamDisplay2DSate.ShowDisplayProfile.ToString()];
+                ShowDisplayProfiles = (bool)nodes[BeamDisplay2DSate.SHOW_DISPLAY_PROFILES.ToString()];
             }
             catch
             {
@@ -333,14 +333,14 @@ namespace Fenreria.BeamDisplay
 
             try
             {
-                ShowReferenceProfiles = (bool)nodes[BeamDisplay2DSate.ShowReferenceProfile.ToString()];
+                ShowReferenceProfiles = (bool)nodes[BeamDisplay2DSate.SHOW_REFERENCE_PROFILES.ToString()];
             }
             catch
             {
                 // ignored
             }
 
-            if (nodes[BeamDisplay2DSate.PanZoom2DState.ToString()] is IPersistentStateDictionary panZoom2DState)
+            if (nodes[BeamDisplay2DSate.PAN_ZOOM.ToString()] is IPersistentStateDictionary panZoom2DState)
             {
                 _panZoom2D.SetState(panZoom2DState);
             }
@@ -488,9 +488,8 @@ namespace Fenreria.BeamDisplay
         }
 
         /// <summary>
-        /// Maps raw frame values to 32-bit pixels. Entry 0 is used for values below minval, the
-        /// last entry for values at or above maxval, and the remaining palette.Length - 2 entries
-        /// split the range evenly. With 140 entries, each band is (maxval - minval) / 138 wide.
+        /// Maps raw frame values to 32-bit pixels through the palette's entries as PaletteScale
+        /// picks them.
         /// </summary>
         private static unsafe BitmapSource ConstructDisplayBitmap32(int* src,
             int* dest,
@@ -504,32 +503,9 @@ namespace Fenreria.BeamDisplay
             var pSrc = src;
             var pDest = dest;
             var endsrc = height * width;
-            var minColor = palette[0];
-            var maxColor = palette[numPaletteLevels - 1];
-            // The palette needs at least three entries. With two entries this divides by zero, and
-            // with one entry the band index is computed from a negative divisor.
-            var dv = (maxval - minval) / (numPaletteLevels - 2);
             while (pSrc - src < endsrc)
             {
-                var value = *(pSrc++);
-
-                Color color;
-
-                if (value < minval)
-                {
-                    color = minColor;
-                }
-                else if (value >= maxval)
-                {
-                    color = maxColor;
-                }
-                else
-                {
-                    // For minval <= value < maxval, (value - minval) / dv lies in [0, levels - 2),
-                    // so adding 1 keeps the index within the middle entries. It never selects the
-                    // first or the last entry.
-                    color = palette[(int)((value - minval) / dv) + 1];
-                }
+                var color = palette[PaletteScale.Index(*(pSrc++), numPaletteLevels, minval, maxval)];
 
                 *(pDest++) = (color.R << 16) + (color.G << 8) + color.B;
             }
@@ -605,8 +581,8 @@ namespace Fenreria.BeamDisplay
                     pixels = new int[width * height];
                 }
 
-                var minscalePlusOffset = (minPaletteScale / 100.0) * 2147483647.0;
-                var maxscalePlusOffset = (maxPaletteScale / 100.0) * 2139095040.0 - frame.SubtractionOffset;
+                var minscalePlusOffset = PaletteScale.Minimum(minPaletteScale);
+                var maxscalePlusOffset = PaletteScale.Maximum(maxPaletteScale, frame.SubtractionOffset);
 
                 var rawArray = frame.Data;
 

@@ -32,7 +32,7 @@ namespace Fenreria.Capture.UI
             var statusRouter = new SourceStartStopChangeRouter();
             statusRouter.SourceStatusChange += UpdateStatus;
             var source =
-                (dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as
+                (dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as
                 ISourceStartStop;
 
             if (!(source as ISupportServerChange).AddCallback(statusRouter))
@@ -41,7 +41,7 @@ namespace Fenreria.Capture.UI
             }
             (source as ISupportServerChange).EventRefresh(statusRouter);
 
-            (_coreObs.GetInterfaceX(DataSourceInterfaces.ManageFrameComputers.ToString()) as IManageFrameComputers).AddFrameComputer(this);
+            (_coreObs.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers).AddFrameComputer(this);
             // Sender is null here, so this only loads the "comment new frames" state; the enables
             // wait for the EventRefresh call.
             UpdateStatus(null);
@@ -128,7 +128,7 @@ namespace Fenreria.Capture.UI
 
         public string UniqueKey => _uniqueKey;
 
-        public FrameComputingPriority ComputingPriority => FrameComputingPriority.High;
+        public FrameComputingPriority ComputingPriority => FrameComputingPriority.FRAME;
 
         /// <summary>
         /// A null frame comment is shown as an empty text box.
@@ -149,7 +149,7 @@ namespace Fenreria.Capture.UI
 
         delegate void UpdateEnableFrameComment();
 
-        public string VisibilityPersistenceString => CapturePrivileges.CFrameOptions.ToString();
+        public string VisibilityPersistenceString => CapturePrivileges.FRAMECOMMENT_PRIVILEGE.ToString();
 
         private void commentAllFrames_Click(object sender, RoutedEventArgs e)
         {

@@ -468,7 +468,7 @@ namespace Fenreria.Shared.UI
 				dialog.Filter = "(" + "*.csv" + ")|" + "*.csv" + "|" + "All Files (*.*)" + "|*.*";
 			else
 			{
-				if (trig.TriggerMode == PyrocamTriggerModes.Edge)
+				if (trig.TriggerMode == PyrocamTriggerModes.PULSED)
 					dialog.Filter = "(" + "*.py4gcp" + ")|" + "*.py4gcp" + "|" + "All Files (*.*)" + "|*.*";
 				else
 					dialog.Filter = "(" + "*.py4gcc" + ")|" + "*.py4gcc" + "|" + "All Files (*.*)" + "|*.*";
@@ -543,7 +543,7 @@ namespace Fenreria.Shared.UI
 			}
 			else
 			{
-				if (trig.TriggerMode == PyrocamTriggerModes.Edge)
+				if (trig.TriggerMode == PyrocamTriggerModes.PULSED)
 				{
 					dialog.Filter = "(" + "*.py4gcp" + ")|" + "*.py4gcp" + "|" + "All Files (*.*)" + "|*.*";
 				}

@@ -9,7 +9,9 @@ namespace Fenreria.Interfaces.DataSourceManager
     /// </summary>
     public enum DataSourceStatus { Paused, Running, Unavailable,
         // The status during which the Quabevel user interface (101) disables its panels.
-        Recording }
+        Recording,
+        // A report being printed, during which the ultracal buttons (087) are disabled.
+        Printing }
 
     /// <summary>
     /// Starts and stops the source. Exception holds the error raised by the source.

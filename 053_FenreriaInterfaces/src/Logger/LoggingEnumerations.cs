@@ -47,6 +47,8 @@ namespace Fenreria.Interfaces.Logger
         CanNotCreateFile = NO_VALID_IMAGE + 1,
         FileClosed,
         NonMatchingData,
+        // No log kind was chosen, which the logger's file set bar (092) warns of.
+        NoSelection,
     }
     /// <summary>
     /// NONE is zero, so a default LogType means no log type is selected.

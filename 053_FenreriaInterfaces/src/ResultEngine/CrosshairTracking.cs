@@ -31,8 +31,8 @@ namespace Fenreria.Interfaces.ResultEngine
         TrackOnZooming,
         CrosshairLocked,
 
-        // The shared user interface's gain correction (095): the crosshair follows the frame's
-        // lowest point.
+        // A crosshair that follows the frame's lowest point, which the gain correction dialog (095)
+        // watches for.
         MinimumPoint
     }
 }

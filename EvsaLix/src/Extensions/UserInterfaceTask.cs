@@ -35,19 +35,6 @@ namespace EvsaLix.Extensions
         /// on that thread, it keeps the thread's messages going while it waits, so the work's own
         /// continuations there can run.
         /// </summary>
-        /// <summary>
-        /// Runs the action on the user interface thread and waits for it (the Talnezo correction
-        /// panel, 120, sets its controls so).
-        /// </summary>
-        public void Invoke(Action action)
-        {
-            var dispatcher = ApplicationDispatcher;
-            if (dispatcher == null || dispatcher.CheckAccess())
-                action();
-            else
-                dispatcher.Invoke(action);
-        }
-
         public T Invoke<T>(Func<Task<T>> work)
         {
             var dispatcher = ApplicationDispatcher;
@@ -61,6 +48,48 @@ namespace EvsaLix.Extensions
             task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
             Dispatcher.PushFrame(frame);
             return task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// Runs the asynchronous work on the user interface thread and waits until it is done.
+        /// </summary>
+        public void Invoke(Func<Task> work) => Invoke(async () => { await work(); return true; });
+
+        /// <summary>
+        /// Runs the work on the user interface thread and waits until it is done (the Talnezo
+        /// correction panel, 120, sets its controls so).
+        /// </summary>
+        public void Invoke(Action work) => Invoke(work, DispatcherPriority.Send);
+
+        /// <summary>
+        /// Runs the work on the user interface thread, at the priority given, and waits until it is done.
+        /// </summary>
+        public void Invoke(Action work, DispatcherPriority priority)
+        {
+            var dispatcher = ApplicationDispatcher;
+            if (dispatcher == null)
+                work();
+            else
+                dispatcher.Invoke(work, priority);
+        }
+
+        /// <summary>
+        /// Queues the work on the user interface thread without waiting for it; where there is no
+        /// application, it runs at once. The task ends with the work.
+        /// </summary>
+        public Task InvokeAsync(Action work)
+        {
+            var dispatcher = ApplicationDispatcher;
+            if (dispatcher != null)
+                return dispatcher.InvokeAsync(work).Task;
+            work();
+            return Task.CompletedTask;
+        }
+
+        public Task InvokeAsync(Func<Task> work)
+        {
+            var dispatcher = ApplicationDispatcher;
+            return dispatcher != null ? dispatcher.InvokeAsync(work).Task.Unwrap() : work();
         }
     }
 }

@@ -527,6 +527,9 @@ namespace Fenreria.Interfaces.RawDataSource
 		BITS_PER_PIXEL = 104,
 		RAW_DATA_SOURCE_LICENSE_INFO = 105,
 		RAW_DATA_CRITICAL_SECTION = 106,
+		// A source that multiplexes others, whose licence the main program's data source manager
+		// (060) does not check.
+		RawDataSourceMultiplexer = 32,
 	}
 
 	public enum RawDataSourceState : int
