@@ -40,17 +40,17 @@ namespace Fenreria.BeamDisplay.Manager
                 throw new ArgumentNullException("BeamGage");
 
             // Dependencies - The DataSourceTrunk and ResultEngine, etc. are supplied from above 
-            var dataSourceTrunk = beamGage.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            var dataSourceTrunk = beamGage.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
             // Each required dependency is checked at once. This way a missing one stops
             // construction here instead of failing later inside the core.
             if (null == dataSourceTrunk)
                 throw new InvalidOperationException("BeamDisplayManager was unable to find the DataSourceTrunk in the BeamGage trunk");
 
-            _resultEngine = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
+            _resultEngine = beamGage.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportInterfaceX;
             if (null == _resultEngine)
                 throw new InvalidOperationException("BeamDisplayManager was unable to find the ResultEngine in the BeamGage trunk");
 
-            var resultTranslatorTrunk = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ICoreLogicTrunk;
+            var resultTranslatorTrunk = beamGage.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ICoreLogicTrunk;
             if (null == resultTranslatorTrunk)
                 throw new InvalidOperationException("BeamDisplayManager was unable to find the ResultTranslatorTrunk in the BeamGage trunk");
 
@@ -58,10 +58,10 @@ namespace Fenreria.BeamDisplay.Manager
             // it. Those must be in place before any UI is loaded against the core.
             _beamDisplayCore = new BeamDisplayCoreLogicTrunk(beamGage);
 
-            _beamDisplayCore.AddInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), dataSourceTrunk);
+            _beamDisplayCore.AddInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK), dataSourceTrunk);
 
-            _beamDisplayCore.AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), _resultEngine); 
-            _beamDisplayCore.AddInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString(), resultTranslatorTrunk); 
+            _beamDisplayCore.AddInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE), _resultEngine); 
+            _beamDisplayCore.AddInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR), resultTranslatorTrunk); 
 
             // The core trunk is exposed from construction, before LoadGUIElements runs. The UI
             // trunk only becomes available after LoadGUIElements.

@@ -53,7 +53,7 @@ namespace Fenreria.BeamDisplay
         {
             var x = Guid.NewGuid();
             UniqueKey = x.ToString();
-            var frameComputerManager = (beamDisplayTrunk as ISupportGetInterfaceX)?.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            var frameComputerManager = (beamDisplayTrunk as ISupportGetInterfaceX)?.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
             _frameComputerManager = (frameComputerManager as ISupportGetInterfaceX)?.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
             _frameComputerManager?.AddFrameComputer(this);
             SetFarBeamColors45();

@@ -52,7 +52,7 @@ namespace Fenreria.BeamDisplay
             var key = Guid.NewGuid();
             UniqueKey = key.ToString();
 
-            var frameComputeTrunk = beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            var frameComputeTrunk = beamDisplayTrunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
             _frameComputerManager = frameComputeTrunk?.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
             // Registration here is undone in Dispose.
             _frameComputerManager?.AddFrameComputer(this);

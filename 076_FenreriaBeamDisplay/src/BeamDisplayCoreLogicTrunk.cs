@@ -67,7 +67,7 @@ namespace Fenreria.BeamDisplay
         {
             BeamDisplay2DModel beamDisplayModel2D = base.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as BeamDisplay2DModel;
             BeamDisplay3DModel beamDisplayModel3D = base.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_3D.ToString()) as BeamDisplay3DModel;
-            ICoreLogicTrunk dataSource = base.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk dataSource = base.GetInterfaceX(nameof(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
             // The display models are only created once an image data source is registered on this
             // trunk.
             if (dataSource != null )

@@ -52,7 +52,7 @@ namespace Fenreria.BeamDisplay
             _beamDisplayTrunk = beamDisplayTrunk;
             // Registers this instance with the data source so that it receives frames through
             // IReceiveFrames.
-            ICoreLogicTrunk dataSourceTrunk = _beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk dataSourceTrunk = _beamDisplayTrunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
             (dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers).AddFrameComputer(this);
 
             // The private setters store the value without clamping and then notify. No callbacks

@@ -65,7 +65,7 @@ namespace Fenreria.BeamDisplay.UI
             // window reflects and drives that view.
             _beamDisplay2DModel = (beamDisplayTrunk).GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IBeamDisplay2D;
 
-            ICoreLogicTrunk coreLogicTrunk = (beamDisplayTrunk).GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk coreLogicTrunk = (beamDisplayTrunk).GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
             _manageFrameComputers = (((coreLogicTrunk != null) ? coreLogicTrunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) : null) as IManageFrameComputers);
             
             _beamDisplay2DDockWindow = w;
@@ -88,7 +88,7 @@ namespace Fenreria.BeamDisplay.UI
             AutoHideOpenChanged += FocusChanged;
             DockParentChanged += ParentChanged;
 
-            ICoreLogicTrunk resultTranslatorTrunk = (beamDisplayTrunk).GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk resultTranslatorTrunk = (beamDisplayTrunk).GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ICoreLogicTrunk;
             if (resultTranslatorTrunk == null)
             {
                 throw new InvalidOperationException("BeamDisplayPanZoomWindow was unable to get the ResultTranslatorCLT from the BeamDisplayTrunk");

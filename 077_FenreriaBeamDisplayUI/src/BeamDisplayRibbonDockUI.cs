@@ -113,7 +113,7 @@ namespace Fenreria.BeamDisplay.UI
 
 			try
 			{
-				coreLogicTrunk = (trunk).GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+				coreLogicTrunk = (trunk).GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
 				// Any exception here, including a null data source trunk, is swallowed and
 				// reported through the null checks below as CoreLogicException.
 				manageFrameComputers = (coreLogicTrunk).GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;

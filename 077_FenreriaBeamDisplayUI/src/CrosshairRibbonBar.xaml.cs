@@ -51,9 +51,9 @@ namespace Fenreria.BeamDisplay.UI {
             ISupportGetInterfaceX beamDisplayGIX = (ISupportGetInterfaceX)beamDisplayTrunk;
             // The crosshair is fetched from the ResultEngine. The translator lookup that follows
             // has no null check, so a missing translator fails at the cast on the next call.
-            ISupportGetInterfaceX resultEngineGIX = (beamDisplayGIX.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX)
+            ISupportGetInterfaceX resultEngineGIX = (beamDisplayGIX.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX)
                                                     ?? throw new InvalidOperationException("CursorRibbonBar was unable to get the ResultEngine from the BeamDisplayTrunk");
-            IResultTranslator resultTrns = beamDisplayGIX.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as IResultTranslator;
+            IResultTranslator resultTrns = beamDisplayGIX.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as IResultTranslator;
 
             //Get the Translatorstate            
             _translatorState = (ITranslatorState)((ISupportGetInterfaceX)resultTrns).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());

@@ -76,7 +76,7 @@ namespace Fenreria.BeamDisplay.UI
                         as IBeamDisplay2D;
 
                 var tmp = beamDisplayTrunk
-                    .GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString())
+                    .GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR))
                         as ISupportInterfaceX;
 
                 if (tmp == null)
@@ -120,7 +120,7 @@ namespace Fenreria.BeamDisplay.UI
                 }
 
                 var tmp2 = beamDisplayTrunk
-                    .GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportGetInterfaceX;
+                    .GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX;
 
                 if (tmp2 == null)
                 {
@@ -164,7 +164,7 @@ namespace Fenreria.BeamDisplay.UI
 
                 _cursor.EventRefresh(cursorChanged);
 
-                var tmp3 = beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+                var tmp3 = beamDisplayTrunk.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
                 var frameComputingManager = tmp3.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
                 // Registering as a frame computer comes last, so ReceiveFrame and ComputeFrame can
                 // only be called once every converter and source above has been obtained.

@@ -56,13 +56,13 @@ namespace Fenreria.BeamDisplay.UI
             InitializeComponent();
 
             //Step One: Get an ISupportGetInterfaceX for the ResultEngine
-            var supportGetInterfaceXCursor = ((ISupportGetInterfaceX)beamDisplayTrunk).GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportGetInterfaceX;
+            var supportGetInterfaceXCursor = ((ISupportGetInterfaceX)beamDisplayTrunk).GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX;
             if (supportGetInterfaceXCursor == null)
             {
                 throw new InvalidOperationException("CursorRibbonBar was unable to get the ResultEngine from the BeamDisplayTrunk");
             }
 
-            IResultTranslator translator = ((ISupportGetInterfaceX)beamDisplayTrunk).GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as IResultTranslator;
+            IResultTranslator translator = ((ISupportGetInterfaceX)beamDisplayTrunk).GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as IResultTranslator;
             _translatorState = (ITranslatorState)((ISupportGetInterfaceX)translator).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
 
             if (_translatorState == null)

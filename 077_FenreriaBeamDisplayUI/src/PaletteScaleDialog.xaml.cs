@@ -70,7 +70,7 @@ namespace Fenreria.BeamDisplay.UI
             _beamDisplay2DChangeRouter.PaletteChange += _beamDisplay2DChangeRouter_PaletteChange;
             ((ISupportServerChange)_beamDisplay2D)?.EventRefresh(_beamDisplay2DChangeRouter);
 
-            ISupportInterfaceX resultTranslatorSupport = (beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.ResultTranslator.ToString()) as ISupportInterfaceX;
+            ISupportInterfaceX resultTranslatorSupport = (beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(nameof(Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.RESULT_TRANSLATOR)) as ISupportInterfaceX;
             if (resultTranslatorSupport == null)
                 throw new InvalidOperationException("PaletteScaleDialog was unable to get the ResultTranslator from the BeamDisplayTrunk");
             // Both lookups throw rather than leave the translator null, because every label update

@@ -84,7 +84,7 @@ namespace Fenreria.BeamProfile
                 throw new ArgumentException("Expecting and ISupportGetInterfaceX here, particularly the Result Engine");
             }
             _trunk = trunk;
-            _resultEngine = _trunk.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportGetInterfaceX;
+            _resultEngine = _trunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX;
             if (_resultEngine == null)
             {
                 throw new InvalidOperationException("BeamProfile was unable to get the ResultEngine from the trunk");
@@ -120,7 +120,7 @@ namespace Fenreria.BeamProfile
                 }
                 _axisRouter.AxisChange += AxisChanged;
 
-                _resultTranslator = _trunk.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as ISupportGetInterfaceX;
+                _resultTranslator = _trunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ISupportGetInterfaceX;
                 if (_resultTranslator == null)
                 {
                     throw new InvalidOperationException("BeamProfile was unable to get the ResultTranslator from the trunk");
@@ -895,7 +895,7 @@ namespace Fenreria.BeamProfile
             if (_resultTranslator == null)
             {
                 _resultTranslator =
-                    _trunk.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as ISupportGetInterfaceX;
+                    _trunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ISupportGetInterfaceX;
             }
 
             //Handle the x/y legacy configurations here

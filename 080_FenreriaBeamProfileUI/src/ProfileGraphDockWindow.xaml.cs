@@ -98,7 +98,7 @@ namespace Fenreria.BeamProfile.UI
             {
                 throw new InvalidOperationException("ProfileGraphDockWindow was unable to get the BeamDisplayTrunk from the trunk");
             }
-            var resultTranslator = _beamDisplayTrunk.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as ISupportInterfaceX;
+            var resultTranslator = _beamDisplayTrunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ISupportInterfaceX;
             if (resultTranslator == null)
             {
                 throw new InvalidOperationException("ProfileGraphDockWindow was unable to get the Result Translator from the BeamDisplay trunk");
@@ -108,7 +108,7 @@ namespace Fenreria.BeamProfile.UI
             {
                 throw new InvalidOperationException("BeamDisplay2DDockWindow was unable to the the resultManager from the trunk");
             }
-            var resultEngine = _beamDisplayTrunk.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportInterfaceX;
+            var resultEngine = _beamDisplayTrunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportInterfaceX;
             if (resultEngine == null)
             {
                 throw new InvalidOperationException("BeamDisplay2DDockWindow was unable to get the ResultEngine from the trunk");

@@ -44,7 +44,7 @@ namespace Fenreria.Charts
        #region ILogicTrunk:
         public void AddInterfaceX(string interfaceX, object o)
         {
-            if (interfaceX == DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString())
+            if (interfaceX == nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK))
             {
                 _dsTrunk = o as ICoreLogicTrunk;
             }
@@ -326,7 +326,7 @@ namespace Fenreria.Charts
                 {
                     // Needs the application info from the main trunk; a null there throws here.
                     enabled = privilegeHelper.IsAuthorized(
-                    _mainTrunk.GetInterface<IApplicationInfo>(APPLICATION_INFO.ToString()).ApplicationType,
+                    _mainTrunk.GetInterface<IApplicationInfo>(nameof(APPLICATION_INFO)).ApplicationType,
                     _appPrivilege[key] as IPrivilegeDictionary,
                     _userPrivilege[key] as IPrivilegeDictionary);
                        

@@ -95,20 +95,20 @@ namespace Fenreria.Charts
                 throw new ArgumentException("PositionalStability is expecting and ISupportGetInterfaceX here recieved a null");
             }
 
-            this._resultEngine = chartsEngine.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
+            this._resultEngine = chartsEngine.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportInterfaceX;
             if (this._resultEngine == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the ResultEngine from the ChartsEngineCLT");
             }
 
-            this._resultTranslator = chartsEngine.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportInterfaceX;
+            this._resultTranslator = chartsEngine.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ISupportInterfaceX;
             if (this._resultTranslator == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the ResultTranslator from the ChartsEngineCLT");
             }
 
             //get DS Trunk and Start Stop
-            ISupportGetInterfaceX _dataSourceTrunk = chartsEngine.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ISupportGetInterfaceX;
+            ISupportGetInterfaceX _dataSourceTrunk = chartsEngine.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ISupportGetInterfaceX;
             if (_dataSourceTrunk == null)
             {
                 throw new InvalidOperationException("PositionalStability was unable to get the DataSourceTrunk from the ChartsEngineCLT");

@@ -65,7 +65,7 @@ namespace Fenreria.Charts
    bd2DTreePatternServerChanger.EventRefresh(_bd2DRouter);
    SetFarBeamColors45();
 
-   _resultTranslator = chartsTrunk.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as ISupportInterfaceX;
+   _resultTranslator = chartsTrunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ISupportInterfaceX;
    if (_resultTranslator == null)
    {
     throw new InvalidOperationException("PositionalStabilityDisplay was unable to get the ResultTranslator from the ChartsTrunk");

@@ -43,26 +43,26 @@ namespace Fenreria.Charts.Manager
         {
             _chartEngine = new ChartEngineCLT(beamGage);
 
-            ICoreLogicTrunk dsTrunk = beamGage.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk dsTrunk = beamGage.GetInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
 
             if (dsTrunk == null)
                 throw new InvalidOperationException("ChartsManager was unable to get the DSTrunk from BeamGage");
 
-            _chartEngine.AddInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), dsTrunk);
+            _chartEngine.AddInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK), dsTrunk);
 
-            ISupportInterfaceX resultEngine = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
+            ISupportInterfaceX resultEngine = beamGage.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportInterfaceX;
 
             if (resultEngine == null)
                 throw new InvalidOperationException("ChartsManager was unable to get the ResultEngine from BeamGage");
 
-            _chartEngine.AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), resultEngine);
+            _chartEngine.AddInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE), resultEngine);
 
-            ISupportInterfaceX resultTranslator = beamGage.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportInterfaceX;
+            ISupportInterfaceX resultTranslator = beamGage.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ISupportInterfaceX;
 
             if (resultTranslator == null)
                 throw new InvalidOperationException("ChartsManager was unable to get the ResultTranslator from BeamGage");
 
-            _chartEngine.AddInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString(), resultTranslator);
+            _chartEngine.AddInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR), resultTranslator);
 
             ICoreLogicTrunk beamDisplayTrunk = beamGage.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_TRUNK.ToString()) as ICoreLogicTrunk;
 

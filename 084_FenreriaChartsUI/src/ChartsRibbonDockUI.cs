@@ -101,7 +101,7 @@ namespace Fenreria.Charts.UI
                     _ribbonBars.Add(new PositionalStabilityControls(_chartEngine));
                     _ribbonBars.Add(new StripChartSettingsDockRibbon(_chartEngine));
                     _ribbonBars.Add(new HistogramControls((CoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(
-                        ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX, _chartEngine));
+                        nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX, _chartEngine));
                 }
                 return _ribbonBars;
             }

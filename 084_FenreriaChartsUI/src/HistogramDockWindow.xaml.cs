@@ -53,17 +53,17 @@ namespace Fenreria.Charts.UI
 
             CreateChart();
 
-            this._defaultDirectory = chartsTrunk.GetInterface<EvsaLix.Application.IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString()).DataFileInfo.DefaultDirectory;
+            this._defaultDirectory = chartsTrunk.GetInterface<EvsaLix.Application.IApplicationInfo>(nameof(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO)).DataFileInfo.DefaultDirectory;
 
             IResultManager resultManager = chartsTrunk.GetInterfaceX(ResultManagerInterfaces.RESULT_MANAGER.ToString()) as IResultManager;
             if (resultManager == null)
             { throw new InvalidOperationException("BeamDisplay2DDockWindow was unable to the the resultManager from the trunk"); }
 
-            this._resultEngine = chartsTrunk.GetInterfaceX(ResultEngineInterfaces.ResultEngine.ToString()) as ISupportInterfaceX;
+            this._resultEngine = chartsTrunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportInterfaceX;
             if (_resultEngine == null)
             { throw new InvalidOperationException("StripChartWindow failed to get RESULT_TRANSLATOR from BeamGageTrunk"); }
 
-            this._translatorCLT = chartsTrunk.GetInterfaceX(ResultEngineInterfaces.ResultTranslator.ToString()) as IResultTranslator;
+            this._translatorCLT = chartsTrunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as IResultTranslator;
             if (_translatorCLT == null)
             { throw new InvalidOperationException("StripChartWindow failed to get RESULT_TRANSLATOR from BeamGageTrunk"); }
 

@@ -235,7 +235,7 @@ namespace Fenreria.Charts.UI
 
       // get the translators
 
-      ISupportInterfaceX resultTranslators = _chartsTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportInterfaceX;
+      ISupportInterfaceX resultTranslators = _chartsTrunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as ISupportInterfaceX;
       if (resultTranslators == null)
       {
         throw new InvalidOperationException("PositionalStabilityDockWindow was unable to get the ResultTranslator from the ChartsTrunk");
@@ -265,7 +265,7 @@ namespace Fenreria.Charts.UI
         throw new InvalidOperationException("PositionalStabilityDockWindow was unable to get the ResultManager from the ChartsTrunk");
       }
 
-      var resultWidgetManager = _chartsTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
+      var resultWidgetManager = _chartsTrunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportInterfaceX;
       if (resultWidgetManager == null)
       {
         throw new InvalidOperationException("PositionalStabilityDockWindow was unable to get the ResultEngine from the ChartsTrunk");
@@ -280,7 +280,7 @@ namespace Fenreria.Charts.UI
       RenderOptions.SetBitmapScalingMode(_beamDisplay2DImage, BitmapScalingMode.NearestNeighbor);
       RenderOptions.SetEdgeMode(_beamDisplay2DImage, EdgeMode.Aliased);
 
-      _defaultDirectory = chartsTrunk.GetInterface<global::EvsaLix.Application.IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString()).DataFileInfo.DefaultDirectory;
+      _defaultDirectory = chartsTrunk.GetInterface<global::EvsaLix.Application.IApplicationInfo>(nameof(ApplicationInterfaces.APPLICATION_INFO)).DataFileInfo.DefaultDirectory;
 
       AutoHideOpenChanged += DockWindow_AutoHideOpenChanged;
       Loaded += DockWindow_WindowLoaded;

@@ -110,7 +110,7 @@ namespace Fenreria.Charts.UI
 
             await Task.Run(() =>
             {
-                IApplicationInfo applicationInfo = chartsEngineCLT.GetInterface<IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString());
+                IApplicationInfo applicationInfo = chartsEngineCLT.GetInterface<IApplicationInfo>(nameof(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO));
                 _defaultDirectory = applicationInfo.DataFileInfo.DefaultDirectory;
 
                 resultManager = chartsEngineCLT.GetInterfaceX(ResultManagerInterfaces.RESULT_MANAGER.ToString()) as IResultManager;
@@ -119,13 +119,13 @@ namespace Fenreria.Charts.UI
                     throw new InvalidOperationException("BeamDisplay2DDockWindow was unable to the the resultManager from the trunk");
                 }
 
-                _resultEngine = chartsEngineCLT.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
+                _resultEngine = chartsEngineCLT.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportInterfaceX;
                 if (_resultEngine == null)
                 {
                     throw new InvalidOperationException("StripChartWindow failed to get RESULT_TRANSLATOR from BeamGageTrunk");
                 }
 
-                _translator = chartsEngineCLT.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as IResultTranslator;
+                _translator = chartsEngineCLT.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as IResultTranslator;
                 if (_translator == null)
                 {
                     throw new InvalidOperationException("StripChartWindow failed to get RESULT_TRANSLATOR from BeamGageTrunk");

@@ -24,8 +24,8 @@ namespace Fenreria.Result.UI
 
         public ResultsRibbonDockUI(ICoreLogicTrunk trunk) : base(trunk)
         {
-            _resultEngine = (ISupportGetInterfaceX)trunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString());
-            _translator = (IResultTranslator)trunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString());
+            _resultEngine = (ISupportGetInterfaceX)trunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE));
+            _translator = (IResultTranslator)trunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR));
             _mainTrunk = (ISupportInterfaceX)trunk.GetInterfaceX(BeamGageInterfaces.BEAMGAGE_TRUNK.ToString());
         }
 

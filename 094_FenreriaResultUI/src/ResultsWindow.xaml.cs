@@ -74,7 +74,7 @@ namespace Fenreria.Result.UI
 
       // Construction fails at once if the BeamGage interface is missing or if either callback
       // cannot be registered.
-      ISupportServerChange bgServer = beamGageTrunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ISupportServerChange;
+      ISupportServerChange bgServer = beamGageTrunk.GetInterfaceX(nameof(ApplicationInterfaces.MAIN_APPLICATION)) as ISupportServerChange;
       if (bgServer == null)
       {
         throw new InvalidOperationException("ResultsWindow is unable to find the BeamGage object");
@@ -124,7 +124,7 @@ namespace Fenreria.Result.UI
       this._windowDisplayOptions = new ResultDisplayOptions();
       (this._windowDisplayOptions as ISupportServerChange).AddCallback(this._windowDisplayOptionsRouter);
 
-      IApplicationInfo appInfo = beamGageTrunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
+      IApplicationInfo appInfo = beamGageTrunk.GetInterface<IApplicationInfo>(nameof(ApplicationInterfaces.APPLICATION_INFO));
       this._appType = appInfo.ApplicationType;
 
       // Hidden rather than collapsed, so the partition controls keep their space in the toolbar.

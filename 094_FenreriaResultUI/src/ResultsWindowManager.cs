@@ -69,7 +69,7 @@ namespace Fenreria.Result.UI
 						}
 					}
 				};
-				ISupportServerChange privLevelBranch = bgTrunk.GetInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString()) as ISupportServerChange;
+				ISupportServerChange privLevelBranch = bgTrunk.GetInterfaceX(nameof(ApplicationInterfaces.MAIN_APPLICATION)) as ISupportServerChange;
 
 				if (privLevelBranch == null)
 				{

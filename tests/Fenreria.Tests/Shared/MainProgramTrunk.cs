@@ -35,9 +35,9 @@ namespace Fenreria.Tests.Shared
             Engine = new BGResultEngineCLT(DataSourceTrunk, new ResultFactory(program));
             Translator = new ResultTranslatorCLT(Engine);
 
-            AddInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), DataSourceTrunk);
-            AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), Engine);
-            AddInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString(), Translator);
+            AddInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK), DataSourceTrunk);
+            AddInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE), Engine);
+            AddInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR), Translator);
             AddInterfaceX("APPLICATION_INFO", program);
             AddInterfaceX("ApplicationInfo", program);
         }
