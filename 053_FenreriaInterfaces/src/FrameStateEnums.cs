@@ -165,6 +165,14 @@ namespace Fenreria.Interfaces
 
         // The Pyrocam III's (111) frames: 14 bits at the bottom of a 16 bit word.
         UNCALIBRATED_MONO = L16_14,
+
+        // The colour, double and unsigned 32 bit encodings that the simulated beam source's frame format
+        // dialog (097) names, which have none above.
+        RGB10 = BayerRG16 + 1,
+        RGB12,
+        RGB14,
+        DOUBLE,
+        U32,
     }
 
     /// <summary>

@@ -15,6 +15,8 @@ namespace Fenreria.Interfaces.BeamMaker
         // ReSharper disable once InconsistentNaming
         HERMITEVC,
         DONUTVC,
-        BEAMSELECTION
+        BEAMSELECTION,
+        // The beam's phase panel of the simulated beam source's user interface (097).
+        BEAMADVANCED
     }
 }

@@ -10,5 +10,7 @@ namespace Fenreria.Interfaces.BeamMaker
         Laguerre = 2,
         Donut = 3,
         Caustic = 4,
+        // The beam array, whose beam size panel (097) edits its X width alone.
+        Array = 5,
     }
 }
