@@ -4,8 +4,6 @@ using System;
 using Fenreria.TreePattern;
 
 using Fenreria.Interfaces;
-using Fenreria.Interfaces.Config;
-using Fenreria.Interfaces.Data;
 using Fenreria.Interfaces.Events;
 using Fenreria.Interfaces.BeamMaker;
 using Fenreria.TreePattern.Interfaces;
@@ -43,6 +41,10 @@ namespace Fenreria.Source.BeamMaker.UI
 		public event Void_Object BeamIntensityScaleChange;
 		public event Void_Object PixelScaleXChange;
 		public event Void_Object PixelScaleYChange;
+		public event Void_Object BeamSelectedChange;
+		public event Void_Object BeamPhaseChange;
+		public event Void_Object BeamPowerChange;
+		public event Void_Object BeamLocationChange;
 
 		public void BeamTypeChanged( object sender ) 
 		{
@@ -108,6 +110,30 @@ namespace Fenreria.Source.BeamMaker.UI
 		{
 			if (PixelScaleYChange != null)
 				PixelScaleYChange( sender );
+		}
+
+		public void BeamSelectedChanged( object sender )
+		{
+			if (BeamSelectedChange != null)
+				BeamSelectedChange( sender );
+		}
+
+		public void BeamPhaseChanged( object sender )
+		{
+			if (BeamPhaseChange != null)
+				BeamPhaseChange( sender );
+		}
+
+		public void BeamPowerChanged( object sender )
+		{
+			if (BeamPowerChange != null)
+				BeamPowerChange( sender );
+		}
+
+		public void BeamMakerLocationChanged( object sender )
+		{
+			if (BeamLocationChange != null)
+				BeamLocationChange( sender );
 		}
 
 		#region IRouterChange Members

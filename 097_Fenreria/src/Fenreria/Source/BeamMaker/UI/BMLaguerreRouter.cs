@@ -1,7 +1,6 @@
 using System;
 using Fenreria.Interfaces.BeamMaker;
 using Fenreria.Interfaces.Events;
-using Fenreria.Interfaces.GaussLaguerre;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
 

@@ -26,7 +26,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
         #region IVisibilityPersistence Members
 
-        public string VisibilityPersistenceString { get { return BeamMakerVisibility.BeamAdvanced.ToString(); } }
+        public string VisibilityPersistenceString { get { return BeamMakerVisibility.BEAMADVANCED.ToString(); } }
 
         #endregion
         public BeamAdvancedVC(ICoreLogicTrunk trunk)
@@ -41,7 +41,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
             Visibility = Visibility.Visible;
 
-            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as Interfaces.DataServer.IConsumer;
+            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as Interfaces.DataServer.IConsumer;
 
             //IBeamMaker events.
             var accessRouter = new BMBeamMakerRouter("BeamAdvancedVC");
@@ -99,7 +99,7 @@ namespace Fenreria.Source.BeamMaker.UI
             try
             {
 
-                var bm = (IBeamMaker)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.IBeamMaker.ToString());
+                var bm = (IBeamMaker)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString());
                 bm.Phase = phaseVal;
             }
             catch (Exception ex)

@@ -29,7 +29,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
         #region IVisibilityPersistence Members
 
-        public string VisibilityPersistenceString { get { return BeamMakerVisibility.BeamArray.ToString(); } }
+        public string VisibilityPersistenceString { get { return BeamMakerVisibility.BEAMSELECTION.ToString(); } }
 
         #endregion
 
@@ -44,7 +44,7 @@ namespace Fenreria.Source.BeamMaker.UI
             _bmTrunk = trunk;
 
             Visibility = Visibility.Visible;
-            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as Interfaces.DataServer.IConsumer;
+            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as Interfaces.DataServer.IConsumer;
 
             //IBeamMaker events.
             var accessRouter = new BMBeamMakerRouter("BeamArrayVC");
@@ -164,7 +164,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
             try
             {
-                var bm = (IBeamMaker)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.IBeamMaker.ToString());
+                var bm = (IBeamMaker)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString());
                 var selectedItem = (sender as System.Windows.Controls.ComboBox).SelectedIndex;
                 // SelectedIndex is -1 when the list is cleared or nothing is chosen; that is not
                 // sent to the server.

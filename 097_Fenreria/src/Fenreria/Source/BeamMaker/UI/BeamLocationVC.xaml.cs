@@ -10,7 +10,7 @@ using Fenreria.Interfaces.DataServer;
 using Fenreria.Shared;
 
 using DataSourceInterfaces = Fenreria.Interfaces.DataSource.DataSourceInterfaces;
-using SafeValue = Fenreria.Shared.SafeValue;
+using Fenreria.TreePattern.Interfaces;
 
 namespace Fenreria.Source.BeamMaker.UI
 {
@@ -34,7 +34,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
             _bmTrunk = trunk;
 
-            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
 
 
@@ -71,7 +71,7 @@ namespace Fenreria.Source.BeamMaker.UI
             {
                 try
                 {
-                    var bmAccess = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.IBeamMakerAccess.ToString());
+                    var bmAccess = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKERACCESS.ToString());
                     if (visible)
                     {
                         bmAccess.BeamLocationOn = true;

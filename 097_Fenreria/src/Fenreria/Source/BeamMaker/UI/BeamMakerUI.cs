@@ -6,7 +6,6 @@ using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.Events;
-using Fenreria.Interfaces.GUI;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Shared;
 using System.Globalization;
@@ -32,7 +31,7 @@ namespace Fenreria.Source.BeamMaker.UI
         {
             _panels = new List<UIElement>();
 
-            var sss = trunk.GetInterfaceX(DataSourceInterfaces.ISourceStartStop.ToString()) as ISourceStartStop;
+            var sss = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             // check if a router already exists
             if (__router != null)
             {
@@ -48,10 +47,10 @@ namespace Fenreria.Source.BeamMaker.UI
             (sss as ISupportServerChange).EventRefresh(__router);  // refresh the data
 
             //get the RawDataSource.
-            _bmTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as ICoreLogicTrunk;
+            _bmTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
             // The panels look up IConsumer on the raw-data trunk to report errors, so it is copied
             // there from the outer trunk before any panel is made.
-            _bmTrunk.AddInterfaceX(DataSourceInterfaces.IConsumer.ToString(), trunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()));
+            _bmTrunk.AddInterfaceX(DataSourceInterfaces.CONSUMER.ToString(), trunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()));
 
             // Sets the culture for the calling thread only, which affects number and text
             // formatting on that thread.

@@ -61,7 +61,7 @@ namespace Fenreria.Source.BeamMaker.UI
              // Store the core logic trunk object (contains interface and callback pattern information)
             _bmTrunk = trunk;
              // Store a reference to the IConsumer interface contained in the trunk.
-            _consumer = _bmTrunk.GetInterfaceX( DataSourceInterfaces.Consumer.ToString() ) as IConsumer; 
+            _consumer = _bmTrunk.GetInterfaceX( DataSourceInterfaces.CONSUMER.ToString() ) as IConsumer; 
 
             // By default we configure the beam size to be turned off.
             Visibility = Visibility.Collapsed;
@@ -70,7 +70,7 @@ namespace Fenreria.Source.BeamMaker.UI
             // itself send BeamSizeOn = false to the core.
             IsVisibleChanged += new DependencyPropertyChangedEventHandler( BeamSizeVC_IsVisibleChanged );
 
-            IBeamMaker iBeamMaker = (IBeamMaker) _bmTrunk.GetInterfaceX( BeamMakerInterfaces.BeamMaker.ToString() );
+            IBeamMaker iBeamMaker = (IBeamMaker) _bmTrunk.GetInterfaceX( BeamMakerInterfaces.BEAMMAKER.ToString() );
 
             double minIntensityScale;
             double maxIntensityScale;
@@ -239,7 +239,7 @@ namespace Fenreria.Source.BeamMaker.UI
             //Possibly Called by server queued event therefore use try/catchs 
             try
             {
-                IBeamMaker iBeamMaker = (IBeamMaker)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BeamMaker.ToString());
+                IBeamMaker iBeamMaker = (IBeamMaker)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString());
 
                 iBeamMaker.GetBeamWidthXRange(out minBeamSizeX, out maxBeamSizeX, out defBeamSizeX);
                 beamSizeX = iBeamMaker.BeamWidthX;
@@ -279,7 +279,7 @@ namespace Fenreria.Source.BeamMaker.UI
             //Possibly Called by server queued event therefore use try/catchs 
             try
             {
-                IBeamMaker iBeamMaker = (IBeamMaker)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BeamMaker.ToString());
+                IBeamMaker iBeamMaker = (IBeamMaker)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString());
                 iBeamMaker.GetBeamWidthYRange(out minBeamSizeY, out maxBeamSizeY, out defBeamSizeY);
                 beamSizeY = iBeamMaker.BeamWidthY;
             }
@@ -361,7 +361,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
                 try
                 {
-                    IBeamMakerAccess iBeamMakerAccess = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.Access.ToString());
+                    IBeamMakerAccess iBeamMakerAccess = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKERACCESS.ToString());
                     
                     // Turn BeamSize on or off based on whether or not this control's visibility is on or off.
                     if (beamSizeVisible)
@@ -408,7 +408,7 @@ namespace Fenreria.Source.BeamMaker.UI
             //Possibly Called by user event therefore use try/catchs 
             try
             {
-                IBeamMaker iBeamMaker = (IBeamMaker) _bmTrunk.GetInterfaceX( BeamMakerInterfaces.BeamMaker.ToString() );
+                IBeamMaker iBeamMaker = (IBeamMaker) _bmTrunk.GetInterfaceX( BeamMakerInterfaces.BEAMMAKER.ToString() );
 
                 // Degrees to radians, e.g. 90 becomes pi/2.
                 iBeamMaker.BeamAngle = ( (double) e.NewValue * Math.PI / 180 ); 
@@ -470,7 +470,7 @@ namespace Fenreria.Source.BeamMaker.UI
             //Possibly Called by user event therefore use try/catchs 
             try
             {
-                IBeamMaker iBeamMaker = (IBeamMaker) _bmTrunk.GetInterfaceX( BeamMakerInterfaces.BeamMaker.ToString() );
+                IBeamMaker iBeamMaker = (IBeamMaker) _bmTrunk.GetInterfaceX( BeamMakerInterfaces.BEAMMAKER.ToString() );
 
                 // Percent back to a scale factor, e.g. 50 becomes 0.5.
                 iBeamMaker.BeamIntensityScale = (double) e.NewValue / 100.0;
@@ -532,7 +532,7 @@ namespace Fenreria.Source.BeamMaker.UI
             //Possibly Called by user event therefore use try/catchs 
             try
             {
-                IBeamMaker iBeamMaker = (IBeamMaker) _bmTrunk.GetInterfaceX( BeamMakerInterfaces.BeamMaker.ToString() );
+                IBeamMaker iBeamMaker = (IBeamMaker) _bmTrunk.GetInterfaceX( BeamMakerInterfaces.BEAMMAKER.ToString() );
 
                 // Width is passed through without unit conversion.
                 iBeamMaker.BeamWidthX = (double) e.NewValue;
@@ -557,7 +557,7 @@ namespace Fenreria.Source.BeamMaker.UI
             //Possibly Called by user event therefore use try/catchs 
             try
             {
-                IBeamMaker iBeamMaker = (IBeamMaker) _bmTrunk.GetInterfaceX( BeamMakerInterfaces.BeamMaker.ToString() );
+                IBeamMaker iBeamMaker = (IBeamMaker) _bmTrunk.GetInterfaceX( BeamMakerInterfaces.BEAMMAKER.ToString() );
 
                 iBeamMaker.BeamWidthY = (double) e.NewValue;
             }
@@ -636,7 +636,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
         public string VisibilityPersistenceString
         {
-            get { return Fenreria.Interfaces.BeamMaker.BeamMakerVisibility.BeamSize.ToString(); }
+            get { return Fenreria.Interfaces.BeamMaker.BeamMakerVisibility.BEAMSIZE.ToString(); }
         }
 
         #endregion

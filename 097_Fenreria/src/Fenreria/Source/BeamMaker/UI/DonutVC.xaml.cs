@@ -57,12 +57,12 @@ namespace Fenreria.Source.BeamMaker.UI
             _bmTrunk = trunk;
             // The "as" cast leaves _consumer null if the trunk returns another type. The error
             // handlers below would then throw instead of reporting the error.
-            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             _donutRouter.ThinChange += _donutRouter_ThinChanged;
 
             // Get Min/Max/Current for the Thin Percent Control
-            _donut = _bmTrunk.GetInterfaceX(BeamMakerInterfaces.Donut.ToString()) as IDonut;
+            _donut = _bmTrunk.GetInterfaceX(BeamMakerInterfaces.DONUT.ToString()) as IDonut;
             double min, max, current;
             _donut.GetThinRange(out min, out max, out current);
             // The flag is raised around the range and value assignments because each of them can
@@ -181,7 +181,7 @@ namespace Fenreria.Source.BeamMaker.UI
         /// </summary>
         public string VisibilityPersistenceString
         {
-            get { return BMVisibility.Donut.ToString(); }
+            get { return BMVisibility.DONUTVC.ToString(); }
         }
 
         #region PatternWizard Interface

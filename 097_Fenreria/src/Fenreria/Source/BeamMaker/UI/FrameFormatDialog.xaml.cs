@@ -61,7 +61,7 @@ namespace Fenreria.Source.BeamMaker.UI
             InitializeComponent();
 
             _bmTrunk = trunk;
-            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             // Subscribe to be notified when the source stops
             _startStopRouter.SourceStatusChange +=
@@ -174,28 +174,28 @@ namespace Fenreria.Source.BeamMaker.UI
         private DataEncoding ConvertDisplayNameToEncoding(string bppName)
         {
             if (Properties.Resources.bpp8 == bppName)
-                return DataEncoding.GRAY8;
+                return DataEncoding.L8;
 
             if (Properties.Resources.bpp10 == bppName)
-                return DataEncoding.GRAY10;
+                return DataEncoding.L16_10;
 
             if (Properties.Resources.bpp12 == bppName)
-                return DataEncoding.GRAY12;
+                return DataEncoding.L16_12;
 
             if (Properties.Resources.bpp14 == bppName)
-                return DataEncoding.GRAY14;
+                return DataEncoding.L16_14;
 
             if (Properties.Resources.bpp16 == bppName)
-                return DataEncoding.GRAY16;
+                return DataEncoding.L16;
 
             if (Properties.Resources.S32 == bppName)
                 return DataEncoding.S32;
 
-            if (DataEncoding.GRAYF.ToString() == bppName)
-                return DataEncoding.GRAYF;
+            if (DataEncoding.float32.ToString() == bppName)
+                return DataEncoding.float32;
 
-            if (DataEncoding.RGB.ToString() == bppName)
-                return DataEncoding.RGB;
+            if (DataEncoding.ColorRGB_8.ToString() == bppName)
+                return DataEncoding.ColorRGB_8;
 
             if (DataEncoding.RGB10.ToString() == bppName)
                 return DataEncoding.RGB10;
@@ -224,25 +224,25 @@ namespace Fenreria.Source.BeamMaker.UI
         {
             switch (encoding)
             {
-                case DataEncoding.GRAY8:
-                case DataEncoding.GRAYF:
-                case DataEncoding.RGB:
+                case DataEncoding.L8:
+                case DataEncoding.float32:
+                case DataEncoding.ColorRGB_8:
                     return Properties.Resources.bpp8;
 
-                case DataEncoding.GRAY10:
+                case DataEncoding.L16_10:
                 case DataEncoding.RGB10:
                     return Properties.Resources.bpp10;
 
-                case DataEncoding.GRAY12:
+                case DataEncoding.L16_12:
                 case DataEncoding.RGB12:
                     return Properties.Resources.bpp12;
 
-                case DataEncoding.GRAY14:
+                case DataEncoding.L16_14:
                 case DataEncoding.U32:
                 case DataEncoding.RGB14:
                     return Properties.Resources.bpp14;
 
-                case DataEncoding.GRAY16:
+                case DataEncoding.L16:
                 case DataEncoding.DOUBLE:
                     return Properties.Resources.bpp16;
 
@@ -380,7 +380,7 @@ namespace Fenreria.Source.BeamMaker.UI
             try
             {
                 rawSource =
-                    _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as IRawDataSource;
+                    _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
 
                 // get the current server format name to make sure we are not making a redundant change and 
                 // preventing a feedback loop
@@ -517,7 +517,7 @@ namespace Fenreria.Source.BeamMaker.UI
             try
             {
                 IRawDataSource rawSource =
-                    _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as
+                    _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as
                         IRawDataSource;
 
                 // SelectedValue is null when nothing is selected. That raises
@@ -569,7 +569,7 @@ namespace Fenreria.Source.BeamMaker.UI
             try
             {
                 IRawDataSource rawSource =
-                    this._bmTrunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as IRawDataSource;
+                    this._bmTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
 
                 // The tag already holds the server-format name, so no conversion is needed here. A
                 // sender that is not a Button throws, and the error is reported.
@@ -606,7 +606,7 @@ namespace Fenreria.Source.BeamMaker.UI
                 try
                 {
                     IRawDataSource rawSource =
-                        _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString())
+                        _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString())
                             as IRawDataSource;
                     rawSource.SetFrameFormatByName(selectedFormat);
                 }

@@ -45,7 +45,7 @@ namespace Fenreria.Source.BeamMaker.UI
             InitializeComponent();
 
             _bmTrunk = trunk ?? throw new ArgumentException("Valid trunk object required to create FrameFormatSelectVC");
-            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as Fenreria.Interfaces.DataServer.IConsumer;
+            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as Fenreria.Interfaces.DataServer.IConsumer;
             // Starts collapsed; the FrameSizeOn callback decides the real visibility.
             Visibility = Visibility.Collapsed;
             IsVisibleChanged += FrameFormatSelectVC_IsVisibleChanged;
@@ -99,7 +99,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
             try
             {
-                IBeamMaker beamMaker = _bmTrunk.GetInterfaceX(BeamMakerInterfaces.IBeamMaker.ToString()) as IBeamMaker;
+                IBeamMaker beamMaker = _bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString()) as IBeamMaker;
                 // One spin edit drives both axes, so X and Y are always set to the same scale.
                 beamMaker.PixelScaleX = (double) pixelScaleRSpinEdit.Value;
                 beamMaker.PixelScaleY = (double) pixelScaleRSpinEdit.Value;
@@ -194,7 +194,7 @@ namespace Fenreria.Source.BeamMaker.UI
                                             {
                                                 try
                                                 {
-                                                    IBeamMakerAccess access = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.IBeamMakerAccess.ToString());
+                                                    IBeamMakerAccess access = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKERACCESS.ToString());
                                                     access.FrameSizeOn = visible;
                                                 }
                                                 catch (System.Runtime.Remoting.RemotingException)
@@ -277,7 +277,7 @@ namespace Fenreria.Source.BeamMaker.UI
             string currentFrameFormatName;
             try
             {
-                ds = _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString()) as IRawDataSource;
+                ds = _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
                 currentFrameFormatName = ds.CurrentFrameFormatName;
             }
             catch (Exception re)
@@ -374,7 +374,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
         public string VisibilityPersistenceString
         {
-            get { return BeamMakerVisibility.FrameFormatSelectVC.ToString(); }
+            get { return BeamMakerVisibility.FRAMEFORMAT.ToString(); }
         }
 
         #endregion

@@ -40,13 +40,13 @@ namespace Fenreria.Source.BeamMaker.UI
 			InitializeComponent();
 
 			_bmTrunk = trunk ?? throw new ArgumentException("Valid trunk object required to create FrameRateVC");
-            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as Fenreria.Interfaces.DataServer.IConsumer;
+            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as Fenreria.Interfaces.DataServer.IConsumer;
 			Visibility = Visibility.Visible;
 			IsVisibleChanged+=FrameRateVC_IsVisibleChanged;
 
             // Range and step are read once, here. If the server's range changes later, the spin
             // edit keeps its old bounds.
-            IFrameRate rate = _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.IFrameRate.ToString()) as IFrameRate;
+            IFrameRate rate = _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IFrameRate;
             double minRate, maxRate, changeRate;
             rate.GetFrameRateRange(out minRate, out maxRate, out changeRate);
             // Setting Minimum, Maximum and Value raises ValueChanged; the flag stops those from
@@ -115,7 +115,7 @@ namespace Fenreria.Source.BeamMaker.UI
 				{
 					try
 					{
-						IBeamMakerAccess access = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.IBeamMakerAccess.ToString());
+						IBeamMakerAccess access = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKERACCESS.ToString());
 						access.FrameRateOn = visible;
 					}
 					catch (System.Runtime.Remoting.RemotingException)
@@ -144,7 +144,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
 			try
 			{
-			    IFrameRate rate = _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.IFrameRate.ToString()) as IFrameRate;
+			    IFrameRate rate = _bmTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()) as IFrameRate;
 			    rate.FrameRate = (double)e.NewValue;
 			}
 			catch (Exception re)
@@ -187,7 +187,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
 		public string VisibilityPersistenceString
 		{
-			get { return BeamMakerVisibility.FrameRateVC.ToString(); }
+			get { return BeamMakerVisibility.FRAMERATE.ToString(); }
 		}
 
 		#endregion

@@ -38,7 +38,7 @@ namespace Fenreria.Source.BeamMaker.UI
 			if (trunk==null)
 				throw new ArgumentException("Valid trunk object required to create HermiteVC");
 			_bmTrunk = trunk;
-            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as Fenreria.Interfaces.DataServer.IConsumer;
+            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as Fenreria.Interfaces.DataServer.IConsumer;
 
 			__hermiteRouter.NTermsChange += new Void_Object(__hermiteRouter_NTermsChanged);
 			__hermiteRouter.MTermsChange += new Void_Object(__hermiteRouter_MTermsChanged);
@@ -56,7 +56,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
 			try
 			{
-			    IHermite hermite = _bmTrunk.GetInterfaceX(BeamMakerInterfaces.IHermite.ToString()) as IHermite;
+			    IHermite hermite = _bmTrunk.GetInterfaceX(BeamMakerInterfaces.HERMITE.ToString()) as IHermite;
 				int curIndex = (sender as ComboBox).SelectedIndex;
 				// SelectedIndex is -1 when nothing is selected; that state is not sent to the
 				// server.
@@ -106,7 +106,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
 			try
 			{
-			    IHermite hermite = _bmTrunk.GetInterfaceX(BeamMakerInterfaces.IHermite.ToString()) as IHermite;
+			    IHermite hermite = _bmTrunk.GetInterfaceX(BeamMakerInterfaces.HERMITE.ToString()) as IHermite;
 				int curIndex = (sender as ComboBox).SelectedIndex;
 				// Index -1 means no selection and is never sent.
 				if (curIndex!=-1)
@@ -148,7 +148,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
 		public string VisibilityPersistenceString
 		{
-			get { return BeamMakerVisibility.HermiteVC.ToString(); }
+			get { return BeamMakerVisibility.HERMITEVC.ToString(); }
 		}
 
 		#endregion

@@ -51,7 +51,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
             // Get the server
             _consumer = (_bmTrunk as ISupportGetInterfaceX).GetInterfaceX
-                (DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+                (DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             // Hook the event functions
             __laguerreRouter.PTermsChange += __laguerreRouter_PTermsChanged;
@@ -82,7 +82,7 @@ namespace Fenreria.Source.BeamMaker.UI
                 // The ILaguerre is fetched per change rather than cached, so each edit goes to
                 // whatever the trunk currently returns.
                 ILaguerre laguerre = (ILaguerre)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX
-                        (BeamMakerInterfaces.BMCoordinates.ToString());
+                        (BeamMakerInterfaces.LAGUERRE.ToString());
 
                 // SelectedIndex doubles as the term count: index 0 means zero terms, 3 means
                 // three.
@@ -118,7 +118,7 @@ namespace Fenreria.Source.BeamMaker.UI
             try
             {
                 ILaguerre laguerre = (ILaguerre)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX
-                        (BeamMakerInterfaces.BMCoordinates.ToString());
+                        (BeamMakerInterfaces.LAGUERRE.ToString());
 
                 int newIndex = (sender as ComboBox).SelectedIndex;
 
@@ -208,7 +208,7 @@ namespace Fenreria.Source.BeamMaker.UI
         {
             get
             {
-                return BeamMakerVisibility.Laguerre.ToString();
+                return BeamMakerVisibility.LAGUERREVC.ToString();
             }
         }
         #endregion

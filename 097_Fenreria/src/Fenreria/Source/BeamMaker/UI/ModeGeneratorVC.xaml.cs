@@ -59,7 +59,7 @@ namespace Fenreria.Source.BeamMaker.UI
         throw new ArgumentException("Valid trunk object required to create ModeGeneratorVC");
       }
       _bmTrunk = trunk;
-      _consumer = (_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+      _consumer = (_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
       this.Visibility = Visibility.Collapsed;
       this.IsVisibleChanged += new System.Windows.DependencyPropertyChangedEventHandler(ModeGeneratorVC_IsVisibleChanged);
@@ -67,7 +67,7 @@ namespace Fenreria.Source.BeamMaker.UI
       // Raised while the combo box is filled so that adding items cannot send a beam type to the
       // server.
       _generatorTypeFiredByServer = true;
-      IBeamMaker beamMaker = (IBeamMaker)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.BeamMaker.ToString());
+      IBeamMaker beamMaker = (IBeamMaker)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString());
       _generatorTypes = beamMaker.SupportedGeneratorTypes;
       // Item order follows SupportedGeneratorTypes. The keys are both the display text and the
       // lookup key used in beamTypeComboBox_SelectionChanged.
@@ -123,7 +123,7 @@ namespace Fenreria.Source.BeamMaker.UI
       {
         try
         {
-          IBeamMakerAccess bmAccess = (IBeamMakerAccess)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.BeamMakerAccess.ToString());
+          IBeamMakerAccess bmAccess = (IBeamMakerAccess)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.BEAMMAKERACCESS.ToString());
           if (isVisible)
           {
             bmAccess.ModeGeneratorOn = true;
@@ -194,7 +194,7 @@ namespace Fenreria.Source.BeamMaker.UI
       String beamType = (String)e.AddedItems[0];
       try
       {
-        IBeamMaker bm = (IBeamMaker)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.BeamMaker.ToString());
+        IBeamMaker bm = (IBeamMaker)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString());
         bm.BeamType = _generatorTypes[beamType];
       }
       catch (Exception ex)
@@ -286,7 +286,7 @@ namespace Fenreria.Source.BeamMaker.UI
       }));
     }
 
-    public string VisibilityPersistenceString => (BeamMakerVisibility.ModeGenerator).ToString();
+    public string VisibilityPersistenceString => (BeamMakerVisibility.MODEGENERATOR).ToString();
     #endregion
 
 
@@ -299,7 +299,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
       try
       {
-        IHermite hermite = (IHermite)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.Hermite.ToString());
+        IHermite hermite = (IHermite)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.HERMITE.ToString());
         // The selected index is the term value, because the items are the digits 0 to 9 in order.
         // -1 means nothing is selected and is never sent.
         int nTerms = (sender as ComboBox).SelectedIndex;
@@ -350,7 +350,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
       try
       {
-        IHermite hermite = (IHermite)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.Hermite.ToString());
+        IHermite hermite = (IHermite)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.HERMITE.ToString());
         int mTerms = (sender as ComboBox).SelectedIndex;
         if (mTerms != -1)
         {
@@ -396,7 +396,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
       try
       {
-        ILaguerre laguerre = (ILaguerre)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.Laguerre.ToString());
+        ILaguerre laguerre = (ILaguerre)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.LAGUERRE.ToString());
         int pTerms = (sender as ComboBox).SelectedIndex;
         if (pTerms != -1)
         {
@@ -418,7 +418,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
       try
       {
-        ILaguerre laguerre = (ILaguerre)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.Laguerre.ToString());
+        ILaguerre laguerre = (ILaguerre)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.LAGUERRE.ToString());
         int lTerms = (sender as ComboBox).SelectedIndex;
         if (lTerms != -1)
         {
@@ -492,7 +492,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
       try
       {
-        IDonut donut = (IDonut)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.Donut.ToString());
+        IDonut donut = (IDonut)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.DONUT.ToString());
         // The SpinEdit works in decimal and the server in double. The conversion back in
         // _donutRouter_ThinChanged throws OverflowException when the value is NaN, infinite or
         // outside the decimal range.

@@ -55,7 +55,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
             // A null trunk is rejected at once, because every handler below dereferences it.
             _bmTrunk = trunk ?? throw new ArgumentException("Valid trunk object required to create NoiseVC");
-            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+            _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             // Starting Hidden before the handler is attached means construction never pushes
             // NoiseOn to the server. Only a later server callback or user action changes it.
@@ -65,7 +65,7 @@ namespace Fenreria.Source.BeamMaker.UI
             // The flag stays set while the list is filled so that no item change is sent back as a
             // user choice.
             _noiseTypeFiredByServer = true;
-            var noise = (INoise)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.INoise.ToString());
+            var noise = (INoise)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.NOISE.ToString());
             _noiseTypes = noise.SupportedNoiseTypes;
             foreach (var type in _noiseTypes)
             {
@@ -125,7 +125,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
             try
             {
-                var noise = (INoise)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.INoise.ToString());
+                var noise = (INoise)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.NOISE.ToString());
                 noise.NoiseDB = (double)e.NewValue;
             }
             catch (Exception ex)
@@ -186,7 +186,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
             try
             {
-                var noise = (INoise)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.INoise.ToString());
+                var noise = (INoise)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.NOISE.ToString());
                 // This converts percent back to a fraction. For example, 5.0 becomes 0.05.
                 noise.OffsetDC = (double)e.NewValue / 100;
             }
@@ -241,7 +241,7 @@ namespace Fenreria.Source.BeamMaker.UI
             var key = (string)e.AddedItems[0];
             try
             {
-                var noise = (INoise)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.INoise.ToString());
+                var noise = (INoise)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.NOISE.ToString());
                 noise.NoiseType = _noiseTypes[key];
             }
             catch (Exception ex)
@@ -293,7 +293,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
         public string VisibilityPersistenceString
         {
-            get { return BeamMakerVisibility.eNoiseVC.ToString(); }
+            get { return BeamMakerVisibility.NOISEGENERATOR.ToString(); }
         }
 
         private void NoiseVC_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -316,7 +316,7 @@ namespace Fenreria.Source.BeamMaker.UI
                 try
                 {
                     //If NoiseVC is visible then show noise! Else hide noise!
-                    var access = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.IBeamMakerAccess.ToString());
+                    var access = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKERACCESS.ToString());
                     access.NoiseOn = Visibility == Visibility.Visible;
                 }
                 //If we don't mount beammaker we will lose this connection; the last result is fine.
