@@ -3,7 +3,6 @@ using System;
 namespace Fenreria.Source.FileConsole.UI
 {
   using Fenreria.Interfaces.FileConsole;
-  using Fenreria.Interfaces.Support;
   using Fenreria.TreePattern;
   using Fenreria.TreePattern.Interfaces;
 

@@ -104,7 +104,7 @@ namespace Fenreria.Source.FileConsole.UI
       {
         try
         {
-          IFileConsoleAccess fcAccess = ((ISupportGetInterfaceX) _fcTrunk).GetInterfaceX(FileConsoleInterfaces.ACCESS.ToString()) as IFileConsoleAccess;
+          IFileConsoleAccess fcAccess = ((ISupportGetInterfaceX) _fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILECONSOLE_ACCESS.ToString()) as IFileConsoleAccess;
           if (isVisible)
           {
             fcAccess.CaptureSettingsOn = true;

@@ -2,7 +2,6 @@ namespace Fenreria.Source.FileConsole.UI
 {
   using System;
   using Fenreria.Interfaces.FileConsole;
-  using Fenreria.Interfaces.Support;
   using Fenreria.TreePattern;
   using Fenreria.TreePattern.Interfaces;
 

@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
-using Fenreria.Interfaces.Support;
 using Fenreria.Shared;
 using Fenreria.Shared.UI;
 using Fenreria.TreePattern;
@@ -126,7 +125,7 @@ namespace Fenreria.Source.FileConsole.UI
       // A running (ACTIVE) source disables every panel; any other status enables them again. The
       // change is marshalled to the application dispatcher because status can arrive on any
       // thread.
-      if ((sender as ISourceStartStop).Status == DataSourceStatus.ACTIVE)
+      if ((sender as ISourceStartStop).Status == DataSourceStatus.Running)
       {
         Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Render, new ThreadStart(() =>
         {

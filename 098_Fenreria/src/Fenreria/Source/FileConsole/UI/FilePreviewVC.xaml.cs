@@ -49,7 +49,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
     {
         InitializeComponent();
         _fcTrunk = trunk;
-        _consumer = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(DataSourceInterfaces.IDataConsumer.ToString()) as IConsumer;
+        _consumer = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
         // Starts hidden until the server reports whether file preview is on.
         base.Visibility = Visibility.Hidden;
         base.IsVisibleChanged += FilePreviewVC_IsVisibleChanged;
@@ -114,7 +114,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFileConsoleAccess fileConsoleAccess = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IFileConsoleAccess.ToString()) as IFileConsoleAccess;
+                IFileConsoleAccess fileConsoleAccess = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILECONSOLE_ACCESS.ToString()) as IFileConsoleAccess;
                 if (visible)
                 {
                     fileConsoleAccess.FilePreviewOn = true;
@@ -229,7 +229,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IPlaybackFilePreview.ToString()) as IFilePreview;
+                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 filePreview.First();
             }
             catch (Exception exception)
@@ -245,7 +245,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IPlaybackFilePreview.ToString()) as IFilePreview;
+                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 filePreview.Previous();
             }
             catch (Exception exception)
@@ -261,7 +261,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IPlaybackFilePreview.ToString()) as IFilePreview;
+                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 filePreview.Next();
             }
             catch (Exception exception)
@@ -277,7 +277,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IPlaybackFilePreview.ToString()) as IFilePreview;
+                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 filePreview.Last();
             }
             catch (Exception exception)
@@ -297,7 +297,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IPlaybackFilePreview.ToString()) as IFilePreview;
+                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 filePreview.CurrentFrameIndex = (ulong)(sender as Slider).Value;
             }
             catch (Exception exception)
@@ -326,7 +326,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
             // Only Enter commits the typed index.
             if (e.Key == Key.Return)
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IPlaybackFilePreview.ToString()) as IFilePreview;
+                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 try
                 {
                     filePreview.CurrentFrameIndex = Convert.ToUInt64((sender as TextBox).Text);
@@ -354,8 +354,8 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         }
         try
         {
-            IPlaybackFile playbackFileSource = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IPlaybackFileSource.ToString()) as IPlaybackFile;
-            IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IPlaybackFilePreview.ToString()) as IFilePreview;
+            IPlaybackFile playbackFileSource = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString()) as IPlaybackFile;
+            IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
             playbackFileSource.StartRecord = filePreview.CurrentFrameIndex;
         }
         catch (Exception exception)
@@ -376,8 +376,8 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         }
         try
         {
-            IPlaybackFile playbackFile = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IPlaybackFileSource.ToString()) as IPlaybackFile;
-            IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.IPlaybackFilePreview.ToString()) as IFilePreview;
+            IPlaybackFile playbackFile = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString()) as IPlaybackFile;
+            IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
             // Both values are ulong, so comparing first keeps the subtraction below from going
             // negative and wrapping.
             if (filePreview.CurrentFrameIndex >= playbackFile.StartRecord)

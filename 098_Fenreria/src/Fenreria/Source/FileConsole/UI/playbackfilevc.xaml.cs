@@ -76,9 +76,9 @@ namespace Fenreria.Source.FileConsole.UI
             InitializeComponent();
             _initializing = false;
 
-            _consumer = (IConsumer)trunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString());
-            _pbFile = (IPlaybackFile)trunk.GetInterfaceX(FileConsoleInterfaces.IPlaybackFile.ToString());
-            _fcAccess = (IFileConsoleAccess)trunk.GetInterfaceX(FileConsoleInterfaces.IFileConsoleAccess.ToString());
+            _consumer = (IConsumer)trunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString());
+            _pbFile = (IPlaybackFile)trunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString());
+            _fcAccess = (IFileConsoleAccess)trunk.GetInterfaceX(FileConsoleInterfaces.FILECONSOLE_ACCESS.ToString());
             // The panel starts hidden until the service reports PlaybackFileOn. The handler is
             // attached after this assignment, so this initial change is not sent to the service.
             Visibility = Visibility.Hidden;
@@ -97,7 +97,7 @@ namespace Fenreria.Source.FileConsole.UI
             trunk.EventRefresh(_accessRouter);
             trunk.AddCallback(_pbfRouter);
             trunk.EventRefresh(_pbfRouter);
-            _appInfo = trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.IApplicationInfo.ToString());
+            _appInfo = trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.ApplicationInfo.ToString());
             _defaultDir = _appInfo.DataFileInfo.DefaultDirectory;
         }
 
@@ -111,7 +111,7 @@ namespace Fenreria.Source.FileConsole.UI
             var fileName = (sender as IPlaybackFile).FailedFileName;
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new System.Threading.ThreadStart(delegate
             {
-                ErrorDisplay.DisplayBox(DisplayBoxMessage.FailedToOpen, fileName, "File Not Found", MessageBoxButton.OK, MessageBoxImage.Hand);
+                ErrorDisplay.DisplayBox(DisplayBoxMessage.NoFileFound, fileName, "File Not Found", MessageBoxButton.OK, MessageBoxImage.Hand);
 
                 // The editable text shows only the file name, so it is compared with the name part
                 // of the full path.
@@ -341,9 +341,9 @@ namespace Fenreria.Source.FileConsole.UI
                 fileDlg.Multiselect = false;
 
                 fileDlg.DefaultExt = "." + _appInfo.DataFileInfo.PrimaryExtension;
-                fileDlg.Filter = _appInfo.DataFileInfo.DisplayName + Resources.dataFiles + " (." + _appInfo.DataFileInfo.PrimaryExtension + ")" +
+                fileDlg.Filter = _appInfo.DataFileInfo.DisplayName + Properties.Resources.dataFiles + " (." + _appInfo.DataFileInfo.PrimaryExtension + ")" +
                                 "| *." + _appInfo.DataFileInfo.PrimaryExtension + "|" +
-                                Resources.allFiles + " (*.*)|*.*";
+                                Properties.Resources.allFiles + " (*.*)|*.*";
 
                 // Drops missing files from the top of the recent list, in step with the drop-down,
                 // so that the dialog opens in the folder of an existing file. The service is told
@@ -488,7 +488,7 @@ namespace Fenreria.Source.FileConsole.UI
         #region IVisibilityPersistence IMplementation
         public string VisibilityPersistenceString
         {
-            get { return FileConsoleVisibility.PlaybackFileOn.ToString(); }
+            get { return FileConsoleVisibility.PLAYBACK_FILE.ToString(); }
         }
         #endregion
         public void InitializeDone()

@@ -42,7 +42,7 @@ namespace Fenreria.Source.FileConsole.UI
         {
             InitializeComponent();
             _fcTrunk = trunk;
-            _consumer = _fcTrunk.GetInterfaceX(DataSourceInterfaces.IConsumer.ToString()) as IConsumer;
+            _consumer = _fcTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             // Like the file panel, this starts hidden until PlaybackRateOn is reported. The
             // IsVisibleChanged handler is attached after this assignment.
             Visibility = Visibility.Hidden;
@@ -146,7 +146,7 @@ namespace Fenreria.Source.FileConsole.UI
                                                          {
                                                              // The interface is fetched on each call rather than
                                                              // cached, so there is no stale reference.
-                                                             var faccess = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.IFileConsoleAccess.ToString()) as IFileConsoleAccess;
+                                                             var faccess = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILECONSOLE_ACCESS.ToString()) as IFileConsoleAccess;
                                                              if (faccess != null)
                                                              {
                                                                  faccess.PlaybackRateOn = (Visibility == Visibility.Visible);
@@ -169,7 +169,7 @@ namespace Fenreria.Source.FileConsole.UI
                 return;
             try
             {
-                var player = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.IPlaybackRate.ToString()) as IPlaybackRate;
+                var player = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_RATE.ToString()) as IPlaybackRate;
                 if (player != null)
                 {
                     // Toggles the value read from the service, not the button state, so the button
@@ -186,12 +186,12 @@ namespace Fenreria.Source.FileConsole.UI
                 return;
             try
             {
-                var pr = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.IFrameRate.ToString()) as IFrameRate;
+                var pr = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FRAME_RATE.ToString()) as IFrameRate;
                 if (pr != null)
                 {
                     pr.FrameRate = (double)(sender as SpinEdit).Value;
                 }
-                var throttle = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.IPlaybackRate.ToString()) as IPlaybackRate;
+                var throttle = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_RATE.ToString()) as IPlaybackRate;
                 if (throttle != null)
                 {
                     // A rate of 0 turns throttling off, so 0 means play unthrottled; any positive
@@ -205,7 +205,7 @@ namespace Fenreria.Source.FileConsole.UI
         #region IVisibilityPersistence IMplementation
         public string VisibilityPersistenceString
         {
-            get { return FileConsoleVisibility.PlaybackRateOn.ToString(); }
+            get { return FileConsoleVisibility.PLAYBACK_RATE.ToString(); }
         }
 
         #endregion
