@@ -94,16 +94,18 @@ namespace Fenreria.Tests.Cameras
     }
 
     /// <summary>
-    /// The cameras' user interfaces (101, 116, 120) as the main program's data source manager (060) loads
-    /// them: the assembly beside the plug-in, whose name adds UI to the plug-in's, names under
-    /// CONTROLS_RIBBON_SOURCE the class it creates on the data source trunk (no WPF type is touched).
+    /// The cameras' user interfaces (101, 116, 120), and the simulated beam and file sources' (097, 098), as
+    /// the main program's data source manager (060) loads them: the assembly beside the plug-in, whose name
+    /// adds UI to the plug-in's, names under CONTROLS_RIBBON_SOURCE the class it creates on the data source
+    /// trunk (no WPF type is touched).
     /// </summary>
     public sealed class CameraUITests
     {
         [Fact]
         public void TheUserInterfacesBesideThePlugins_NameTheirRibbonPanels_UnderTheManagersKey()
         {
-            foreach (var plugin in new[] { "Fenreria.Source.QuabevelCamera.dll", "Fenreria.Source.SPCamera.dll", "Fenreria.Source.TalnezoCamera.dll" })
+            foreach (var plugin in new[] { "Fenreria.Source.QuabevelCamera.dll", "Fenreria.Source.SPCamera.dll", "Fenreria.Source.TalnezoCamera.dll",
+                                           "Fenreria.Source.BeamMaker.dll", "Fenreria.Source.FileConsole.dll" })
             {
                 var assembly = Assembly.LoadFrom(Path.Combine(ProgramRunner.BinFolder, Path.GetFileNameWithoutExtension(plugin) + ".UI.dll"));
 
