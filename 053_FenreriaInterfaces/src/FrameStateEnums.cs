@@ -76,6 +76,14 @@ namespace Fenreria.Interfaces
         // A 16 bit Bayer mosaic, one of the pixel formats that the GigE camera core (108)
         // translates.
         BayerRG16 = Signed16Bit20 + 1,
+
+        // The colour, double and unsigned 32 bit encodings that the simulated beam source's frame format
+        // dialog (097) names, which have none above.
+        RGB10 = BayerRG16 + 1,
+        RGB12,
+        RGB14,
+        DOUBLE,
+        U32,
     }
 
     /// <summary>
