@@ -8,6 +8,8 @@ namespace Fenreria.Interfaces.DataSourceManager
     /// Paused is 0, so it is the default value of an unset status.
     /// </summary>
     public enum DataSourceStatus { Paused, Running, Unavailable,
+        // A source on its way to a stop, which the second program's ring-core processor (034) waits out.
+        Stopping,
         // The names that 033's consumer sets and its ultracal and exposure setup read: no source is
         // online, or one is there and not running.
         Offline = Unavailable, Ready = Paused, Stopped = Paused,
