@@ -67,7 +67,7 @@ namespace RingCoreProfiler.ResultEngine
             _resultEngine = resultEngine ?? throw new InvalidOperationException($"{this.GetType().Name} received a null result engine");
             // The shape is assigned for consistency only, since CoerceShape forces any shape to
             // circular.
-            this.Shape = ApertureShape.Circular;
+            this.Shape = ApertureShape.Circle;
             // The 0.2 width and height percentages give the manual starting size; in auto mode
             // ReceiveFrame replaces them with absolute sizes from the separation radius.
             this.WidthPercent = 0.2;
@@ -102,9 +102,9 @@ namespace RingCoreProfiler.ResultEngine
             {
                 // Each lookup may return null; ReceiveFrame then falls back to frame-derived
                 // defaults for that value.
-                _separationCenterX = _resultEngine.GetInterfaceX($"{ResultEngineInterfaces.ResultProcessor_Rings}.{nameof(ISeparationMethod.SeparationCenterX)}") as IResult;
-                _separationCenterY = _resultEngine.GetInterfaceX($"{ResultEngineInterfaces.ResultProcessor_Rings}.{nameof(ISeparationMethod.SeparationCenterY)}") as IResult;
-                _separationRadius = _resultEngine.GetInterfaceX($"{ResultEngineInterfaces.ResultProcessor_Rings}.{nameof(ISeparationMethod.SeparationRadius)}") as IResult;
+                _separationCenterX = _resultEngine.GetInterfaceX($"{nameof(ResultEngineInterfaces.RESULT)}.{RingCoreResultNames.SEPARATION_CENTER_X}") as IResult;
+                _separationCenterY = _resultEngine.GetInterfaceX($"{nameof(ResultEngineInterfaces.RESULT)}.{RingCoreResultNames.SEPARATION_CENTER_Y}") as IResult;
+                _separationRadius = _resultEngine.GetInterfaceX($"{nameof(ResultEngineInterfaces.RESULT)}.{RingCoreResultNames.SEPARATION_RADIUS}") as IResult;
                 // These subscriptions exist only to keep the separation results live and computed
                 // while auto mode is on; the router handles no events.
                 _separationCenterX?.AddCallback(_dummyRouter);
@@ -176,6 +176,6 @@ namespace RingCoreProfiler.ResultEngine
         /// <returns>
         /// Always the circular shape
         /// </returns>
-        protected override ApertureShape CoerceShape(ApertureShape value) => ApertureShape.Circular;
+        protected override ApertureShape CoerceShape(ApertureShape value) => ApertureShape.Circle;
     }
 }

@@ -73,10 +73,10 @@ namespace RingCoreProfiler.ResultEngine
             _partition = partition;
             // The core aperture is resolved from the engine the base constructor stored, and
             // construction fails if it is missing.
-            _coreAperture = (_engine.GetInterfaceX(RingCoreInterfaces.RingCoreResultEngine_CoreAperture.ToString()) as ICoreAperture) ?? throw new InvalidOperationException("The CoreResultsProcessor is unable to find the CoreAperture");
+            _coreAperture = (_engine.GetInterfaceX(nameof(RingCoreInterfaces.CORE_APERTURE)) as ICoreAperture) ?? throw new InvalidOperationException("The CoreResultsProcessor is unable to find the CoreAperture");
             // The data source manager lookup is cast without a null check, so it must exist; the
             // start/stop lookup may still yield null.
-            _sourceStartStop = ((resultEngineCLT.GetInterfaceX(ResultEngineInterfaces.ResultEngine_DataSourceManager.ToString()) as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.DataSourceSystem_SourceStartStop.ToString())) as ISourceStartStop;
+            _sourceStartStop = ((resultEngineCLT.GetInterfaceX(nameof(ResultEngineInterfaces.DATA_SOURCE_TRUNK)) as ISupportGetInterfaceX).GetInterfaceX(nameof(DataSourceInterfaces.START_STOP_SOURCE))) as ISourceStartStop;
             var callback = new ApertureChangeRouter();
             callback.DimensionsChange += CoreApertureChange;
             // A DimensionsChange on the aperture recalculates frozen data through
@@ -86,7 +86,7 @@ namespace RingCoreProfiler.ResultEngine
                 throw new InvalidOperationException("The CoreResultsProcessor is unable to register for CoreAperture changes");
             }
 
-            _settings = (_engine.GetInterfaceX(RingCoreInterfaces.RingCoreResultEngine_ApertureSettings.ToString()) as IRingCoreApertureSettings) ?? throw new InvalidOperationException("The CoreResultsProcessor is unable to find the RingCoreApertureSettings");
+            _settings = (_engine.GetInterfaceX(nameof(RingCoreInterfaces.RING_CORE_APERTURE_SETTINGS)) as IRingCoreApertureSettings) ?? throw new InvalidOperationException("The CoreResultsProcessor is unable to find the RingCoreApertureSettings");
             var cb = new RingCoreApertureSettingChangeRouter();
             if (!_settings.AddCallback(cb))
             {
@@ -111,7 +111,7 @@ namespace RingCoreProfiler.ResultEngine
             // Recalculation happens only for a held, frozen frame: a live source or a frame in
             // progress will recalculate anyway. A null start/stop source throws here once a frame
             // is held.
-            if (_currentFrame == null || _sourceStartStop.Status == DataSourceStatus.Started || _receivingFrame)
+            if (_currentFrame == null || _sourceStartStop.Status == DataSourceStatus.Running || _receivingFrame)
             {
                 return;
             }

@@ -110,7 +110,7 @@ namespace RingCoreProfiler.ResultEngine
 
             // The cross section always subscribes to the full-frame processor, whichever partition
             // it is tracking.
-            _resultProcessor = _engine.GetInterfaceX($"{ResultEngineInterfaces.ResultProcessor}.{"FULL_FRAME"}") as IResultProcessor ?? throw new InvalidOperationException("Crosshair/Cursor unable to find the partitioned processor");
+            _resultProcessor = _engine.GetInterfaceX($"{ResultEngineInterfaces.RESULT_PROCESSOR}.{"FULL_FRAME"}") as IResultProcessor ?? throw new InvalidOperationException("Crosshair/Cursor unable to find the partitioned processor");
             if (!_resultProcessor.AddCallback(this))
             {
                 throw new InvalidOperationException($"CrossSection unable to register for result changes");
@@ -119,7 +119,7 @@ namespace RingCoreProfiler.ResultEngine
             callback.OResultChange += OnPositionResultChange;
             // Setting Tracking subscribes to the core centroid at once; this works because the
             // default tracking value differs from Core.
-            Tracking = CrossSectionTracking.Core;
+            Tracking = CrossSectionTracking.CORE_CENTROID;
         }
 
         /// <summary>
@@ -179,17 +179,17 @@ namespace RingCoreProfiler.ResultEngine
 
                 switch (value)
                 {
-                    case CrossSectionTracking.Ring:
+                    case CrossSectionTracking.RING_CENTROID:
                         _partitionName = RING_PARTITION_NAME;
-                        _positionResult = _engine.GetInterfaceX($"{ResultEngineInterfaces.ResultProcessor_Rings}.{nameof(CrossSectionResults.RingCentroid)}.{_partitionName}") as IResult;
+                        _positionResult = _engine.GetInterfaceX($"{nameof(ResultEngineInterfaces.RESULT)}.{RingCoreResultNames.RING_CENTROID}.{_partitionName}") as IResult;
                         break;
-                    case CrossSectionTracking.Core:
+                    case CrossSectionTracking.CORE_CENTROID:
                         _partitionName = CORE_PARTITION_NAME;
-                        _positionResult = _engine.GetInterfaceX($"{ResultEngineInterfaces.ResultProcessor_Rings}.{nameof(CrossSectionResults.CoreCentroid)}.{_partitionName}") as IResult;
+                        _positionResult = _engine.GetInterfaceX($"{nameof(ResultEngineInterfaces.RESULT)}.{RingCoreResultNames.CORE_CENTROID}.{_partitionName}") as IResult;
                         break;
-                    case CrossSectionTracking.RingCircle:
+                    case CrossSectionTracking.RING_FITTED_CENTER:
                         _partitionName = "FULL_FRAME";
-                        _positionResult = _engine.GetInterfaceX($"{ResultEngineInterfaces.ResultProcessor_Rings}.{nameof(CrossSectionResults.RingFittedCenter)}.{_partitionName}") as IResult;
+                        _positionResult = _engine.GetInterfaceX($"{nameof(ResultEngineInterfaces.RESULT)}.{RingCoreResultNames.RING_FITTED_CENTER}.{_partitionName}") as IResult;
                         break;
                     // Other modes, such as FullFrame, track no result; the center is then pinned
                     // or left as it is.
@@ -271,7 +271,7 @@ namespace RingCoreProfiler.ResultEngine
             set
             {
                 // When in full frame mode, position ourself in the middle
-                if (_tracking == CrossSectionTracking.FullFrame)
+                if (_tracking == CrossSectionTracking.DISABLED)
                 {
                     // This write changes the field without notifying anyone; the percentage setter
                     // repeats the pinning and notifies when a size is known.
@@ -310,7 +310,7 @@ namespace RingCoreProfiler.ResultEngine
                 }
 
                 // When in full frame mode, position ourself in the middle
-                if (_tracking == CrossSectionTracking.FullFrame)
+                if (_tracking == CrossSectionTracking.DISABLED)
                 {
                     // In full frame mode any requested position is replaced by the middle of the
                     // frame.
@@ -348,7 +348,7 @@ namespace RingCoreProfiler.ResultEngine
         public IScanLine CrossSectionLine()
         {
             // No line is produced before a frame arrives or in full frame mode.
-            if (_currentFrame == null || this.Tracking == CrossSectionTracking.FullFrame)
+            if (_currentFrame == null || this.Tracking == CrossSectionTracking.DISABLED)
             {
                 return null;
             }
@@ -372,7 +372,7 @@ namespace RingCoreProfiler.ResultEngine
             }
 
             // "0" , it should never have more than 1 line...
-            return command.Lines[0];
+            return (IScanLine)command.Lines[0];
         }
 
         /// <summary>

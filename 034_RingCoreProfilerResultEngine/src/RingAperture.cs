@@ -1,4 +1,3 @@
-using RingCoreProfiler.Configuration;
 using RingCoreProfiler.Interfaces;
 using RingCoreProfiler.Interfaces.ResultEngine;
 using RingCoreProfiler.Shared;
@@ -38,7 +37,7 @@ namespace RingCoreProfiler.ResultEngine
         {
             _resultEngine = resultEngine ?? throw new InvalidOperationException("RingAperture received a null result engine");
 
-            Shape = ApertureShape.Oval;
+            Shape = ApertureShape.Ellipse;
             CenterXPercent = 0.5;
             CenterYPercent = 0.5;
             WidthPercent = 0.7;
@@ -66,9 +65,9 @@ namespace RingCoreProfiler.ResultEngine
             // below tolerate that and ReceiveFrame falls back to frame-based geometry.
             if ((sender as IRingCoreApertureSettings).AutoEnabled)
             {
-                _ringCenterX = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + $".{nameof(RCRD.RingFittedCenterX)}") as IResult;
-                _ringCenterY = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + $".{nameof(RCRD.RingFittedCenterY)}") as IResult;
-                _ringRadius = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + $".{nameof(RCRD.RingRadiusEstimate)}") as IResult;
+                _ringCenterX = _resultEngine.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT) + $".{nameof(RCRD.RingFittedCenterX)}") as IResult;
+                _ringCenterY = _resultEngine.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT) + $".{nameof(RCRD.RingFittedCenterY)}") as IResult;
+                _ringRadius = _resultEngine.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT) + $".{nameof(RCRD.RingRadiusEstimate)}") as IResult;
 
                 _ringCenterX?.AddCallback(_dummyRouter);
                 _ringCenterY?.AddCallback(_dummyRouter);
@@ -106,7 +105,7 @@ namespace RingCoreProfiler.ResultEngine
                 Width = _ringRadius?.Value * 4 ?? frame.Width / 4;
                 Height = Width;
             }
-            UnsupressEvents();
+            UnsupressEvents(true);
         }
 
         protected override bool CoerceEnabled(bool enabled)
@@ -116,7 +115,7 @@ namespace RingCoreProfiler.ResultEngine
 
         protected override ApertureShape CoerceShape(ApertureShape value)
         {
-            return ApertureShape.Oval;
+            return ApertureShape.Ellipse;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace RingCoreProfiler.ResultEngine
         public RingCoreApertureSettings()
         {
             _autoEnabled = true;
-            _mode = AutoApertureMode.RingCenter;
+            _mode = AutoApertureMode.Minima;
         }
 
         public bool AutoEnabled

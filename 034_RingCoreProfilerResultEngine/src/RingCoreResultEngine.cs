@@ -1,4 +1,4 @@
-using RingCoreProfiler.Configuration;
+using RingCoreProfiler.Interfaces;
 using RingCoreProfiler.Interfaces.ResultEngine;
 using RingCoreProfiler.Shared;
 using EvsaLix.Configuration;
@@ -35,7 +35,7 @@ namespace RingCoreProfiler.ResultEngine
         {
             // Partitions must exist before the apertures and processors are built, since they
             // resolve partitions and result names through this engine.
-            _ = PartitionManager.GetOrCreatePartition(PartitionNames.FULL_FRAME);
+            _ = PartitionManager.GetOrCreatePartition(PartitionNames.FULL_FRAME_NAME);
             _ = PartitionManager.GetOrCreatePartition(RingCoreResultPartitionInfoProvider.CORE_PARTITION_NAME);
             _ = PartitionManager.GetOrCreatePartition(RingCoreResultPartitionInfoProvider.RING_CORE_PARTITION_NAME);
 
@@ -69,7 +69,7 @@ namespace RingCoreProfiler.ResultEngine
             // and "0".
             var paramTokens = interfaceX.Split('.');
             var coreTypeString = paramTokens[0];
-            var partitionString = paramTokens.Length > 1 ? paramTokens[1] : MasterFrameName.FullFrame.ToString();
+            var partitionString = paramTokens.Length > 1 ? paramTokens[1] : nameof(MasterFrameName.FULL_FRAME);
             var numberingString = paramTokens.Length > 2 ? paramTokens[2] : "0";
             var coreType = paramTokens[0];
 
@@ -77,13 +77,13 @@ namespace RingCoreProfiler.ResultEngine
             // before falling through to the base lookup.
             if (coreType == nameof(ResultEngineInterfaces.RESULT))
             {
-                var resultPartitionInfoProvider = GetInterfaceX(nameof(RingCoreResultEngineInterfaces.RESULT_PARTITION_INFO_PROVIDER))
+                var resultPartitionInfoProvider = GetInterfaceX(nameof(RingCoreInterfaces.RESULT_PARTITION_INFO_PROVIDER))
                     as IRingCoreResultPartitionInfoProvider;
 
                 interfaceX = resultPartitionInfoProvider.CoerceResultPartitionInfo(interfaceX);
             }
 
-            if (coreTypeString == nameof(RingCoreResultEngineInterfaces.RING_CORE_APERTURE_SETTINGS))
+            if (coreTypeString == nameof(RingCoreInterfaces.RING_CORE_APERTURE_SETTINGS))
             {
                 if (_autoRingCoreApertureSettings == null)
                 {
@@ -93,21 +93,21 @@ namespace RingCoreProfiler.ResultEngine
                     }
                     // Also registered with the base so lookups that bypass this override find the
                     // same instance.
-                    AddInterfaceX(nameof(RingCoreResultEngineInterfaces.RING_CORE_APERTURE_SETTINGS), _autoRingCoreApertureSettings);
+                    AddInterfaceX(nameof(RingCoreInterfaces.RING_CORE_APERTURE_SETTINGS), _autoRingCoreApertureSettings);
                 }
 
                 return _autoRingCoreApertureSettings;
             }
 
-            if (coreTypeString == nameof(RingCoreResultEngineInterfaces.CORE_APERTURE))
+            if (coreTypeString == nameof(RingCoreInterfaces.CORE_APERTURE))
             {
                 return _coreAperture;
             }
-            if (coreTypeString == nameof(RingCoreResultEngineInterfaces.RING_APERTURE))
+            if (coreTypeString == nameof(RingCoreInterfaces.RING_APERTURE))
             {
                 return _ringAperture;
             }
-            if (coreTypeString == nameof(RingCoreResultEngineInterfaces.CROSS_SECTION))
+            if (coreTypeString == nameof(RingCoreInterfaces.CROSS_SECTION))
             {
                 if (_crossSection == null)
                 {
@@ -119,13 +119,13 @@ namespace RingCoreProfiler.ResultEngine
             if (coreTypeString == Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.CURSOR.ToString())
             {
                 // Unknown partitions make this return null rather than creating a cursor.
-                var resolvedPartition = GetPartitionInfo(partitionString, returnNullIfPartitionNotFound: false).Item2;
+                var resolvedPartition = GetPartitionInfo(partitionString, createIfMissing: false).Item2;
                 if (resolvedPartition != null)
                     return CreateCursorInternal(resolvedPartition);
 
                 return null;
             }
-            if (coreTypeString == nameof(RingCoreResultEngineInterfaces.RESULT_PARTITION_INFO_PROVIDER))
+            if (coreTypeString == nameof(RingCoreInterfaces.RESULT_PARTITION_INFO_PROVIDER))
             {
                 if (_ringCoreResultPartitionInfoProvider == null)
                 {
@@ -142,7 +142,7 @@ namespace RingCoreProfiler.ResultEngine
         {
             // Settings must be registered at construction; without the container the engine cannot
             // run, so it fails fast.
-            if (!(GetInterfaceX(RingCoreResultEngineInterfaces.RESULT_SETTINGS_CONTAINER.ToString()) is IProgrammableSettingsContainer settingsContainer))
+            if (!(GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_SETTINGS_CONTAINER)) is IProgrammableSettingsContainer settingsContainer))
             {
                 throw new InvalidOperationException("RingCoreResultEngine is unable to find the ProgrammableSettingsContainer");
             }

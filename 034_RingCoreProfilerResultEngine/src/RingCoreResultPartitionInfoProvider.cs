@@ -39,7 +39,7 @@ namespace RingCoreProfiler.ResultEngine
         {
             // Keys without RESULT, or with no result name after the first dot, are returned
             // unchanged.
-            if (string.IsNullOrWhiteSpace(interfaceX) || !interfaceX.CaseInsensitiveContains(ResultEngineInterfaces.RESULT.ToString()))
+            if (string.IsNullOrWhiteSpace(interfaceX) || !interfaceX.CaseInsensitiveContains(nameof(ResultEngineInterfaces.RESULT)))
                 return interfaceX;
 
             var tokens = interfaceX.Split('.');
@@ -76,7 +76,7 @@ namespace RingCoreProfiler.ResultEngine
                 return PartitionIds.CoreRegionOfInterest;
             if (partitionName == RING_CORE_PARTITION_NAME)
                 return PartitionIds.RingCoreRegion;
-            if (partitionName == PartitionNames.FULL_FRAME)
+            if (partitionName == PartitionNames.FULL_FRAME_NAME)
                 return PartitionIds.FULL_FRAME;
 
             return null;
@@ -91,7 +91,7 @@ namespace RingCoreProfiler.ResultEngine
             if (RingAndCoreResultNames.Contains(resultName))
                 return RING_CORE_PARTITION_NAME;
             if (FullFrameResultNames.Contains(resultName))
-                return PartitionNames.FULL_FRAME;
+                return PartitionNames.FULL_FRAME_NAME;
 
             return null; // no RCR12 result found
         }

@@ -7,7 +7,6 @@ using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.Events;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.ResultEngine;
-using Fenreria.Shared.Results;
 using Fenreria.Shared.Routers.Result_Engine;
 using Fenreria.Shared;
 using Fenreria.TreePattern.Interfaces;
@@ -55,8 +54,8 @@ namespace RingCoreProfiler.ResultEngine
 
             _coreAperture = _engine.GetInterfaceX(RingCoreInterfaces.CORE_APERTURE.ToString()) as ICoreAperture;
             _sourceStartStop = ((resultEngineCLT as ISupportGetInterfaceX)
-                .GetInterfaceX(ResultEngineInterfaces.MASTER_FRAME.ToString()) as ISupportGetInterfaceX)
-                .GetInterfaceX(DataSourceInterfaces.SOURCE_START_STOP.ToString()) as ISourceStartStop;
+                .GetInterfaceX(nameof(ResultEngineInterfaces.DATA_SOURCE_TRUNK)) as ISupportGetInterfaceX)
+                .GetInterfaceX(nameof(DataSourceInterfaces.START_STOP_SOURCE)) as ISourceStartStop;
 
             var aperture = new ApertureChangeRouter();
 

@@ -15,8 +15,8 @@ using Fenreria.Shared.ResultEngine;
 using Fenreria.Tests.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
-using RingCoreProfiler.Interfaces;
 using RingCoreProfiler.Interfaces.ResultEngine;
+using RingCoreProfiler.ResultEngine;
 using Xunit;
 
 namespace Fenreria.Tests.ResultEngine
@@ -43,7 +43,7 @@ namespace Fenreria.Tests.ResultEngine
 
         private IResult Listen(string resultName, ResultEngineCLT engine = null)
         {
-            var result = (IResult)(engine ?? _engine).GetInterfaceX($"{ResultEngineInterfaces.RESULT}.{resultName}");
+            var result = (IResult)(engine ?? _engine).GetInterfaceX($"{nameof(ResultEngineInterfaces.RESULT)}.{resultName}");
             Assert.NotNull(result);
             result.AddCallback(new ResultChangeRouter());
             return result;
@@ -200,32 +200,28 @@ namespace Fenreria.Tests.ResultEngine
         }
 
         [Fact]
-        public void RingCore_the_rings_mean_diameter_is_twice_its_mean_radius_about_the_fitted_centre()
+        public void RingCore_the_second_programs_engine_gives_the_rings_diameter_about_its_fitted_centre_apart_from_the_core()
         {
-            var engine = new RingCoreEngine(_dataSourceTrunk, new ResultFactory(EvsaLixApplication.FindApplicationInfo()));
+            var engine = new RingCoreResultEngine(_dataSourceTrunk, new ResultFactory(EvsaLixApplication.FindApplicationInfo()));
             var diameter = Listen(RingCoreResultNames.RING_DIAMETER, engine);
             var centreX = Listen(RingCoreResultNames.RING_FITTED_CENTER_X, engine);
             var centreY = Listen(RingCoreResultNames.RING_FITTED_CENTER_Y, engine);
+            // As the program's results window keeps them: the ring's total (ring-core partition) and the core's
+            // (core partition), whose processors move the ring and core apertures with each frame.
+            Listen(RingCoreResultNames.RING_TOTAL_PE, engine);
+            Listen(RingCoreResultNames.CORE_TOTAL_POWER, engine);
 
-            // A ring of radius 25 about (48, 48), 1.5 pixels σ across, its 8 bit levels scaled up as
-            // the data source normalizes them.
-            Func<int, int, double> ring = (x, y) => (int)Math.Round(255 * Math.Exp(-Math.Pow(Math.Sqrt((x - 48) * (x - 48) + (y - 48) * (y - 48)) - 25, 2) / 4.5)) << 23;
-            _frameComputers.Compute(Build(96, 96, ring, encoding: DataEncoding.L8));
-
-            // The mean radius is the total over the sum of each pixel's counts over its radius.
-            double total = 0, overRadius = 0;
-            for (var y = 0; y < 96; y++)
-            for (var x = 0; x < 96; x++)
-            {
-                var radius = Math.Sqrt((x - centreX.Value.Value) * (x - centreX.Value.Value) + (y - centreY.Value.Value) * (y - centreY.Value.Value));
-                total += ring(x, y);
-                overRadius += radius >= 0.5 ? ring(x, y) / radius : 0;
-            }
+            // A ring of radius 25 about (48, 48), 1.5 pixels σ across, and a core of σ 2 at its centre, their 8 bit
+            // levels scaled up as the data source normalizes them. With the core counted, the mean diameter would
+            // be some 35 pixels.
+            Func<int, int, double> ring = (x, y) => 255 * Math.Exp(-Math.Pow(Math.Sqrt((x - 48) * (x - 48) + (y - 48) * (y - 48)) - 25, 2) / 4.5);
+            var core = Spot(48, 48, 2, 255);
+            var frame = Build(96, 96, (x, y) => (int)Math.Round(ring(x, y) + core(x, y)) << 23, encoding: DataEncoding.L8);
+            _frameComputers.Compute(frame);
 
             Assert.Equal(48, centreX.Value.Value, 1);
             Assert.Equal(48, centreY.Value.Value, 1);
-            Assert.Equal(2 * total / overRadius, diameter.Value.Value, 6);
-            Assert.Equal(50, diameter.Value.Value, 0);
+            Assert.Equal(50, diameter.Value.Value, 1);
         }
 
         /// <summary>
@@ -240,32 +236,6 @@ namespace Fenreria.Tests.ResultEngine
             public bool AddCallback(IServerChange callback) => true;
             public bool RemoveCallback(IServerChange callback) => true;
             public void EventRefresh(IServerChange callback) { }
-        }
-
-        /// <summary>
-        /// The result engine with the ring and core aperture settings that the second program's
-        /// engine (034, not built yet) hands the ring-core estimate, in the mode that places the
-        /// core's aperture at the minimum between ring and core.
-        /// </summary>
-        private sealed class RingCoreEngine : ResultEngineCLT
-        {
-            private readonly ApertureSettings _apertureSettings = new ApertureSettings();
-
-            public RingCoreEngine(ICoreLogicTrunk dataSourceTrunk, IResultFactory factory) : base(dataSourceTrunk, factory)
-            {
-            }
-
-            public override object GetInterfaceX(string interfaceX) =>
-                interfaceX == RingCoreInterfaces.RING_CORE_APERTURE_SETTINGS.ToString() ? _apertureSettings : base.GetInterfaceX(interfaceX);
-
-            private sealed class ApertureSettings : IRingCoreApertureSettings
-            {
-                public bool AutoEnabled { get; set; } = true;
-                public AutoApertureMode Mode { get; set; } = AutoApertureMode.Minima;
-                public bool AddCallback(IServerChange callback) => true;
-                public bool RemoveCallback(IServerChange callback) => true;
-                public void EventRefresh(IServerChange callback) { }
-            }
         }
     }
 }
