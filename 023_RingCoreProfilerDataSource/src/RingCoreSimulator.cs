@@ -107,7 +107,7 @@ namespace RingCoreProfiler.DataSource
 
             // define and select a custom frame format for the simulated image
             rawDataSource.AddCustomFrameFormat(
-                new RawFrame( FRAME_WIDTH, FRAME_HEIGHT, DataEncoding.BitsPerPixel12, 1, 1, default(BinType))
+                new RawFrame( FRAME_WIDTH, FRAME_HEIGHT, DataEncoding.L16_12, 1, 1, default(BinType))
             );
 
             // The format is added first so this name lookup can find it; the name must match the
@@ -128,7 +128,7 @@ namespace RingCoreProfiler.DataSource
 
             // A Gauss beam with Laguerre terms L=0, P=1 gives the ring-shaped profile.
             _beamMaker.BeamSelect = 0; // single beam
-            _beamMaker.BeamType = GeneratorType.Gauss;
+            _beamMaker.BeamType = GeneratorType.Laguerre;
             _leguerre = sourceSelect.RawDataSourceTrunk.GetInterfaceX(nameof(IF.LAGUERRE)) as ILaguerre
                 ?? throw new InvalidOperationException(
                     $"{nameof(RingCoreSimulator)} could not find {nameof(ILaguerre)}");

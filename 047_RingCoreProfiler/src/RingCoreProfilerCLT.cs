@@ -4,7 +4,7 @@ using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Result.Factory;
 using Fenreria.Setup;
-using Fenreria.Setup.Interfaces.SetupManager;
+using Fenreria.Interfaces.Setup;
 using Fenreria.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
@@ -27,7 +27,7 @@ namespace RingCoreProfiler
         public RingCoreProfilerCLT()
         {
             _applicationInfo = EvsaLixApplication.FindApplicationInfo();
-            AddInterfaceX(ApplicationInterfaces.APPLICATION_INFO.ToString(), _applicationInfo);
+            AddInterfaceX(nameof(ApplicationInterfaces.APPLICATION_INFO), _applicationInfo);
             _wrapperLoggerFactory = new AppLoggerFactoryWrapper();
 
             // Runs after APPLICATION_INFO is registered and the logger wrapper exists, because the
@@ -102,7 +102,7 @@ namespace RingCoreProfiler
         private void ConfigureSettings()
         {
             // If SETUP_MANAGER already exists it this bootstrapping has already been completed.
-            if (GetInterfaceX(BootstrapInterfaces.SETUP_MANAGER.ToString()) != null)
+            if (GetInterfaceX(nameof(PersisterInterfaces.SETUP_MANAGER)) != null)
             {
                 // Bootstrapping already complete, do nothing...
                 return;

@@ -95,8 +95,9 @@ namespace Fenreria.Tests.DataServer
     /// </summary>
     public sealed class ProductKey : IDisposable
     {
-        public ProductKey(string root, Version version)
+        public ProductKey(string root, Version version, string prefix = null)
         {
+            Prefix = prefix ?? Prefix;
             using (var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
                 using (var map = hive.CreateSubKey(ConsoleRegistryHelper.CONSOLE_REGISTRY_NODE))
