@@ -136,7 +136,10 @@ namespace EvsaLix.Composition
             }
         }
 
-        public void Dispose() => Container.Dispose();
+        /// <summary>
+        /// Disposes the services that the graph made, those that dispose asynchronously (the shell's loaders) too.
+        /// </summary>
+        public void Dispose() => Container.DisposeContainerAsync().GetAwaiter().GetResult();
     }
 
     /// <summary>
