@@ -15,7 +15,12 @@ namespace EvsaLix.UI.Configuration
     public enum PersistenceType
     {
         Setup,
-        Data
+        Data,
+
+        /// <summary>
+        /// A data file played back through the file source.
+        /// </summary>
+        Playback
     }
 
     /// <summary>
@@ -97,6 +102,75 @@ namespace EvsaLix.UI.Configuration
         /// Each state being stored under the key; subscribers add their entries.
         /// </summary>
         IObservable<StateStoreNotification> StoreStateForKey(string key);
+
+        /// <summary>
+        /// True while a file is loaded (between NewLoadingContext and its disposal).
+        /// </summary>
+        bool IsLoading { get; }
+
+        IDisposable NewLoadingContext();
+
+        /// <summary>
+        /// Hands the state to those that load (LoadRequest); false when one of them cancels the load.
+        /// </summary>
+        bool LoadState(IPersistentStateDictionary state, string key);
+
+        /// <summary>
+        /// The state that those that store under the key (StoreStateForKey) put together.
+        /// </summary>
+        IPersistentStateDictionary StoreState(string key);
+    }
+
+    /// <summary>
+    /// Hands loaded state to the program's parts and gathers their state to store, under a key per kind of file.
+    /// </summary>
+    public sealed class StateBroadcaster : IStateBroadcaster
+    {
+        private readonly System.Reactive.Subjects.Subject<StateLoadRequest> _loadRequest = new System.Reactive.Subjects.Subject<StateLoadRequest>();
+        private readonly Dictionary<string, System.Reactive.Subjects.Subject<StateStoreNotification>> _store =
+            new Dictionary<string, System.Reactive.Subjects.Subject<StateStoreNotification>>();
+        private int _loading;
+
+        public IObservable<StateLoadRequest> LoadRequest => _loadRequest;
+
+        public bool IsLoading => _loading > 0;
+
+        public IObservable<StateStoreNotification> StoreStateForKey(string key)
+        {
+            lock (_store)
+            {
+                if (!_store.TryGetValue(key, out var subject))
+                {
+                    _store[key] = subject = new System.Reactive.Subjects.Subject<StateStoreNotification>();
+                }
+
+                return subject;
+            }
+        }
+
+        public IDisposable NewLoadingContext()
+        {
+            System.Threading.Interlocked.Increment(ref _loading);
+            return System.Reactive.Disposables.Disposable.Create(() => System.Threading.Interlocked.Decrement(ref _loading));
+        }
+
+        public bool LoadState(IPersistentStateDictionary state, string key)
+        {
+            var request = new StateLoadRequest(state);
+            using (NewLoadingContext())
+            {
+                _loadRequest.OnNext(request);
+            }
+
+            return !request.CancelLoad;
+        }
+
+        public IPersistentStateDictionary StoreState(string key)
+        {
+            var notification = new StateStoreNotification(new PersistentStateDictionary());
+            ((System.Reactive.Subjects.Subject<StateStoreNotification>)StoreStateForKey(key)).OnNext(notification);
+            return notification.State;
+        }
     }
 
     public class StateLoadRequest
