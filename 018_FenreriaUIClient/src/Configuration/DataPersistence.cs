@@ -34,6 +34,21 @@ namespace Fenreria.UI.Client.Configuration
 
         public FrameDataType FrameSaveFormat { get; set; } = FrameDataType.Binary;
 
+        /// <summary>
+        /// The frames from the first to the last.
+        /// </summary>
+        public int NumberOfFrames => LastFrame - FirstFrame + 1;
+
+        /// <summary>
+        /// The frame buffer takes the number of frames loaded as its size.
+        /// </summary>
+        public bool ResizeBuffer { get; set; }
+
+        /// <summary>
+        /// The place in the frame buffer (from 1) where the first frame loaded goes.
+        /// </summary>
+        public int BufferStart { get; set; } = 1;
+
         public static DataPersistenceConfiguration ForLoad(int firstFrame, int lastFrame, int frameInterval, bool includeResults, bool playback) =>
             new DataPersistenceConfiguration
             {

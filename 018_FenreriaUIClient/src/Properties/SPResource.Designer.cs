@@ -6,7 +6,7 @@ namespace Fenreria.UI.Client
     /// <summary>
     /// The neutral strings of SPResource.resx, beside this file.
     /// </summary>
-    public static class SPResource
+    internal static class SPResource
     {
         private static ResourceManager _resourceManager;
 

@@ -89,4 +89,15 @@ namespace Fenreria.UI.Client.ViewModels
         {
         }
     }
+
+    /// <summary>
+    /// Opens data files for playback through the file source (the playback handler, with the data files' tracker).
+    /// </summary>
+    public class DataPlaybackViewModel : PersistenceViewModel
+    {
+        public DataPlaybackViewModel(IPersistenceFactory persistenceFactory, IStateBroadcaster stateBroadcaster)
+            : base(persistenceFactory, stateBroadcaster, PersistenceType.Playback)
+        {
+        }
+    }
 }
