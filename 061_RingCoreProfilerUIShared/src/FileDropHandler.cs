@@ -1,3 +1,4 @@
+using EvsaLix;
 using EvsaLix.UI;
 using EvsaLix.UI.Configuration;
 using EvsaLix.UI.UserInput;
