@@ -50,7 +50,7 @@ public class RingCoreDataPersistenceManager : DataPersistenceManager
             Persister.Set(file);
 
             var dataState = new PersistentStateDictionary();
-            if (Persister.ReadData(dataState) == PersisterStatus.AllOk)
+            if (Persister.ReadData(dataState) == PersisterStatus.GOOD)
             {
                 _stateBroadcaster.LoadState(dataState, "Data");
             }
@@ -59,7 +59,7 @@ public class RingCoreDataPersistenceManager : DataPersistenceManager
             // extension.
             var extension = file.Substring(file.LastIndexOf('.') + 1);
 
-            if (_configuration != null && _configuration.IncludeSettings)
+            if (_configuration != null && _configuration.IncludeSetupOrPlayback)
             {
                // Settings are only restored from .rcData files, compared ignoring case, even when
                // the configuration asks for them.
@@ -67,7 +67,7 @@ public class RingCoreDataPersistenceManager : DataPersistenceManager
                     SetupPersistenceManager.Load(file, progressUpdater);
             }
 
-            var frameStart = _configuration?.FrameStart ?? 1;
+            var frameStart = _configuration?.FirstFrame ?? 1;
             var numberToLoad = _configuration?.NumberOfFrames ?? FrameCaptureController.FrameBufferSize;
 
             if (_configuration != null && _configuration.ResizeBuffer)

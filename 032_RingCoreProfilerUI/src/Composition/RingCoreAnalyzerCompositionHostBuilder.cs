@@ -8,9 +8,7 @@ namespace RingCoreProfiler.UI.Composition
   using EvsaLix.Configuration;
   using EvsaLix.Extensions;
   using EvsaLix.UI;
-  using EvsaLix.UI.Client;
   using EvsaLix.UI.Configuration;
-  using EvsaLix.UI.Regions;
   using EvsaLix.UI.Results;
   using EvsaLix.UI.Shell;
   using EvsaLix.UI.Shell.Composition;
@@ -28,12 +26,10 @@ namespace RingCoreProfiler.UI.Composition
   using Fenreria.Interfaces.ResultEngine;
   using Fenreria.TreePattern.Interfaces;
   using Fenreria.UI.Client.Configuration;
-  using Fenreria.UI.Client.Previews;
   using Fenreria.UI.Client.ViewModels;
   using Fenreria.UI.Shell.Composition;
   using System.Windows;
 
-  using IRingCorePropertyInspector = RingCoreProfiler.Interfaces.UI.IRingCorePropertyInspector;
   using ResultFilter = RingCoreProfiler.DataSource.UI.ResultFilter;
 
   /// <summary>

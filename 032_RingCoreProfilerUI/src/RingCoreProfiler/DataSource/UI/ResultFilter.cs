@@ -131,7 +131,7 @@ public class ResultFilter : IResultFilter
                  resultDefinition.ResultType,
                  resultDefinition.Calculation,
                  GetResultGroup(resultDefinition.Identifier.Name),
-                 resultDefinition.AreStatisticsSupported,
+                 resultDefinition.StatisticsSupported,
                  resultDefinition.IsHidden,
                  resultDefinition.IsoReference);
         }
