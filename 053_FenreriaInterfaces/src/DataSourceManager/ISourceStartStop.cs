@@ -10,6 +10,9 @@ namespace Fenreria.Interfaces.DataSourceManager
     public enum DataSourceStatus { Paused, Running, Unavailable,
         // A source on its way to a stop, which the second program's ring-core processor (034) waits out.
         Stopping,
+        // A source whose device lost its connection, and one being taken away (the second program's screens, 022).
+        DeviceConnectionError,
+        Ejecting,
         // The names that 033's consumer sets and its ultracal and exposure setup read: no source is
         // online, or one is there and not running.
         Offline = Unavailable, Ready = Paused, Stopped = Paused,
