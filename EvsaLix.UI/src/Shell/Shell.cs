@@ -256,13 +256,20 @@ namespace EvsaLix.UI.Shell
 
         public Task LaunchActionLightbox(Action<IActionLightbox> buildAction) => LaunchActionLightbox(l => { buildAction(l); return Task.CompletedTask; });
 
-        public Task LaunchActionLightbox(Func<IActionLightbox, Task> buildAction) => OnUI(async () =>
+        public Task LaunchActionLightbox(Func<IActionLightbox, Task> buildAction) => LaunchActionLightbox(buildAction, null);
+
+        public Task LaunchActionLightbox(Func<IActionLightbox, Task> buildAction, Func<IActionLightbox, Task> closedAction) => OnUI(async () =>
         {
             var lightbox = new Lightbox();
             await buildAction(lightbox);
             if (!lightbox.IsDismissed)
             {
                 lightbox.ShowDialog();
+            }
+
+            if (closedAction != null)
+            {
+                await closedAction(lightbox);
             }
         });
 

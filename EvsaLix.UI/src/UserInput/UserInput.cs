@@ -79,6 +79,11 @@ namespace EvsaLix.UI.UserInput
         Task LaunchActionLightbox(Func<IActionLightbox, Task> buildAction);
 
         Task LaunchActionLightbox(Action<IActionLightbox> buildAction);
+
+        /// <summary>
+        /// The closed action runs once the lightbox has closed.
+        /// </summary>
+        Task LaunchActionLightbox(Func<IActionLightbox, Task> buildAction, Func<IActionLightbox, Task> closedAction);
     }
 
     public interface IActionLightbox
