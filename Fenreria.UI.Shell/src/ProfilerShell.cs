@@ -261,6 +261,7 @@ namespace Fenreria.UI.Shell.Composition
             graph.RegisterSingleton<IFrameCaptureController, FrameCaptureController>();
             graph.RegisterSingleton<IFrameProcessingController, FrameProcessingController>();
             graph.RegisterSingleton<ILicensingController, LicensingController>();
+            graph.RegisterSingleton<IUltracalController, UltracalController>();
         }
 
         public void Configure(CompositionGraph graph, IConfiguration configuration)

@@ -174,6 +174,15 @@ namespace Fenreria.UI.Client.Controllers
         bool IsUltracalInProcess { get; }
         IObservable<bool> UltracalInProcessChange { get; }
         IObservable<bool> RequestBlockBeam { get; }
+
+        /// <summary>
+        /// Each time calibration finds the beam blocked.
+        /// </summary>
+        IObservable<System.Reactive.Unit> BeamBlocked { get; }
+
+        void ToggleUltracal();
+
+        void ForceUltracal();
     }
 
     public class UltracalEventArgs : EventArgs
