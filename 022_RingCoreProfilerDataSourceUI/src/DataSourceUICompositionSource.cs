@@ -1,5 +1,4 @@
 using EvsaLix.Composition;
-using EvsaLix.Extensions.Interfaces;
 using EvsaLix.UI.Controllers;
 using EvsaLix.UI.Themes;
 
@@ -9,14 +8,9 @@ using RingCoreProfiler.DataSource.UI.ViewModels;
 
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Shared;
-using Fenreria.Shared.ViewModels;
 using Fenreria.UI.Client;
 using Fenreria.UI.Client.Controllers;
-using Fenreria.UI.Client.Plugins;
 using Fenreria.UI.Client.ViewModels;
-using Fenreria.UI.Services;
-using Fenreria.UI.Services.EngineHostService;
-using Fenreria.UI.Themes;
 
 namespace RingCoreProfiler.DataSource.UI
 {

@@ -1,7 +1,5 @@
 using System.Threading.Tasks;
 
-using EvsaLix.Shared.ViewModels;
-using EvsaLix.UI.Events.EventParameters;
 using EvsaLix.UI.Views;
 
 using RingCoreProfiler.DataSource.UI.Properties;

@@ -1,15 +1,14 @@
 using System;
+using EvsaLix.Extensions;
 using System.Reactive.Linq;
 using System.Reactive;
 using System.Threading.Tasks;
 
-using EvsaLix.Reactive;
 using EvsaLix.UI.Controllers;
 using EvsaLix.UI.ViewModels;
 
 using ReactiveUI;
 
-using Fenreria.Interfaces.ApiHandle;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.UI.Client.Controllers;
 using Fenreria.UI.Client.ViewModels;

@@ -1,4 +1,5 @@
 using System;
+using EvsaLix.Extensions;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -62,7 +63,7 @@ namespace RingCoreProfiler.DataSource.UI.ViewModels
         {
             // Sorted by model, then serial. When more than 100 items change in one batch, the
             // whole list is re-sorted instead of each item being moved.
-            _cameras.Connect().Sort(SortExpressionComparer<CameraViewModel>.Ascending(d => d.DataSourceInfo.ModelNumber).ThenByAscending(d => d.DataSourceInfo.SerialNumber), resortItemThreshold: 100).Bind(out _sortedCameras).Subscribe().DisposeWith(this);
+            _cameras.Connect().Sort(SortExpressionComparer<CameraViewModel>.Ascending(d => d.DataSourceInfo.ModelNumber).ThenByAscending(d => d.DataSourceInfo.SerialNumber), resetThreshold: 100).Bind(out _sortedCameras).Subscribe().DisposeWith(this);
 
             HookDataSource();
 

@@ -1,4 +1,5 @@
 using System;
+using EvsaLix.Extensions;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
