@@ -1,7 +1,6 @@
 #nullable enable
 
 using System.Threading.Tasks;
-using EvsaLix.UI.Interfaces;
 using EvsaLix.UI.Views;
 using RingCoreProfiler.Aperture.UI.Properties;
 

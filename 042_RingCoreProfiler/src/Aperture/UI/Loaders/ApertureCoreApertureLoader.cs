@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
-using EvsaLix.UI.Contracts;
 using EvsaLix.UI.ViewModels;
 using EvsaLix.UI.Views;
-using EvsaLix.UI.Views.Descriptors;
 using RingCoreProfiler.Aperture.UI.Templates;
 using RingCoreProfiler.Aperture.UI.ViewModels;
 

@@ -91,10 +91,10 @@ public class AutoRingCoreApertureViewModel : ViewModelBase, IDisposable
             .Subscribe(v => Gamma = v)
             .DisposeWith(this);
 
-        // Written with raiseEvent false so the write does not come back through SettingChanged.
+        // Written with its event suppressed so the write does not come back through SettingChanged.
         this.WhenAnyValue(x => x.Gamma)
             .ObserveOnTaskScheduler()
-            .Subscribe(_ => settings.ChangeSettingValue(RCProgrammableSettings.ApertureGamma, Gamma, raiseEvent: false));
+            .Subscribe(_ => settings.ChangeSettingValue(RCProgrammableSettings.ApertureGamma, Gamma, suppressEvent: true));
         
 
         // Requests current values once every subscription is in place.
