@@ -48,7 +48,9 @@ namespace Fenreria.Interfaces.Frame
         Fixed = INTERPOLATED + 1, PYROELECTRIC,
         // The source that export (088) tells apart from all others: frames from it are not
         // calibrated, so their values are written as counts.
-        Analog }
+        Analog,
+        // Readings that frames played back from a data file carry (050's calibration is off for them).
+        FromFile }
 
 
     public interface IEnergy
