@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using EvsaLix.Composition;
 using EvsaLix.UI;
-using EvsaLix.UI.Resources;
 using EvsaLix.UI.Views;
 using RingCoreProfiler.Computation.UI.Properties;
 

@@ -16,7 +16,6 @@ using Fenreria.Interfaces.Events;
 using Fenreria.Interfaces.Frame;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Shared;
-using Fenreria.Shared.DataInput;
 using Fenreria.Shared.Routers;
 using Unit = System.Reactive.Unit;
 
@@ -50,7 +49,7 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
             // Starts on the watt unit with the shared prefix, which is null when no such entry
             // exists.
             SelectedUnit = UnitTypes.FirstOrDefault(u =>
-                u.Option.UnitBase == EnergyUnitBase.Watts &&
+                u.Option.UnitBase == EnergyUnitBase.Power &&
                 u.Option.UnitQuantifier == translatorState.PowerEnergyQuantifier);
 
             HookTranslatorState(translatorState);
@@ -63,7 +62,7 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
 
             // Clearing a calibration switches the monitor back to its sensor source rather than
             // resetting the stored value.
-            ClearCalibrationCommand = ReactiveCommand.CreateFromTask(() => Task.Run(() => _monitor.Source = EnergySource.Sensor)).DisposeWith(this);
+            ClearCalibrationCommand = ReactiveCommand.CreateFromTask(() => Task.Run(() => { _monitor.Source = EnergySource.POWER_METER; })).DisposeWith(this);
         }
 
         private void HookEnergyMonitor(IEnergyMonitor monitor)
@@ -83,7 +82,7 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
                     UpdatePowerEnergyUnits(em);
                     // Calibration is disabled while data comes from a file.
                     CalibrationEnabled = em.Source != EnergySource.FromFile;
-                    CalibrationApplied = em.Source == EnergySource.Calibration;
+                    CalibrationApplied = em.Source == EnergySource.INTERPOLATED;
                     // Shown with two decimals and the unit, for example 12.5 with a thermopile
                     // power monitor and a milli prefix gives "12.50 mW"; a pyroelectric monitor
                     // gives "12.50 " with no unit.
@@ -100,7 +99,7 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
                     // The monitor's stored setting replaces the edited value whenever its state
                     // changes.
                     PowerEnergyCalibration = em.Setting;
-                    CalibrationApplied = em.Source == EnergySource.Calibration;
+                    CalibrationApplied = em.Source == EnergySource.INTERPOLATED;
                     AppliedCalibration = CalibrationApplied ? PowerEnergyCalibration.ToString("F2") + @" " + GetUnitString(em.EMType) : string.Empty;
                 })
                 .DisposeWith(this);
@@ -114,7 +113,7 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
         {
             // A bare sensor source or a pyroelectric monitor gets every unit, and the previous
             // base and prefix are kept where that unit still exists.
-            if (monitor.Source == EnergySource.Sensor || monitor.EMType == EnergyMonitorType.Pyroelectric)
+            if (monitor.Source == EnergySource.POWER_METER || monitor.EMType == EnergyMonitorType.None)
             {
                 // Captured before the list is rebuilt, because clearing UnitTypes can make the
                 // bound selection change or go null.
@@ -127,13 +126,13 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
                     UnitTypes[0];
                 return;
             }
-            else if (monitor.EMType == EnergyMonitorType.ThermopileEnergy)
+            else if (monitor.EMType == EnergyMonitorType.Joules)
             {
-                UpdateUnitsList(GetFullUnitsList().Where(x => x.Option.UnitBase == EnergyUnitBase.Joules).ToList());
+                UpdateUnitsList(GetFullUnitsList().Where(x => x.Option.UnitBase == EnergyUnitBase.Energy).ToList());
             }
-            else if (monitor.EMType == EnergyMonitorType.ThermopilePower)
+            else if (monitor.EMType == EnergyMonitorType.Watts)
             {
-                UpdateUnitsList(GetFullUnitsList().Where(x => x.Option.UnitBase == EnergyUnitBase.Watts).ToList());
+                UpdateUnitsList(GetFullUnitsList().Where(x => x.Option.UnitBase == EnergyUnitBase.Power).ToList());
             }
 
             // Thermopile monitors pick the shared prefix paired with the monitor's own base; a
@@ -149,16 +148,16 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
         {
             switch (eMType)
             {
-                case EnergyMonitorType.Pyroelectric:
-                    return EnergyUnitBase.Pulsed;
-                case EnergyMonitorType.ThermopileEnergy:
-                    return EnergyUnitBase.Joules;
-                case EnergyMonitorType.ThermopilePower:
-                    return EnergyUnitBase.Watts;
+                case EnergyMonitorType.None:
+                    return EnergyUnitBase.None;
+                case EnergyMonitorType.Joules:
+                    return EnergyUnitBase.Energy;
+                case EnergyMonitorType.Watts:
+                    return EnergyUnitBase.Power;
             }
 
             // Any monitor type not listed maps to Pulsed.
-            return EnergyUnitBase.Pulsed;
+            return EnergyUnitBase.None;
         }
 
         /// <summary>
@@ -303,10 +302,10 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
             switch (unitBase)
             {
                 case 'J':
-                    energy.UnitBase = EnergyUnitBase.Joules;
+                    energy.UnitBase = EnergyUnitBase.Energy;
                     break;
                 case 'W':
-                    energy.UnitBase = EnergyUnitBase.Watts;
+                    energy.UnitBase = EnergyUnitBase.Power;
                     break;
                 default:
                     throw new InvalidOperationException($"Unknown base quantifier: {unitBase}");
@@ -315,7 +314,7 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
 
         private string GetUnitString(EnergyMonitorType type)
         {
-            if (type == EnergyMonitorType.Pyroelectric)
+            if (type == EnergyMonitorType.None)
                 return string.Empty;
 
             var quantifier = string.Empty;
@@ -346,10 +345,10 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
             var unitBase = string.Empty;
             switch (type)
             {
-                case EnergyMonitorType.ThermopileEnergy:
+                case EnergyMonitorType.Joules:
                     unitBase = "J";
                     break;
-                case EnergyMonitorType.ThermopilePower:
+                case EnergyMonitorType.Watts:
                     unitBase = "W";
                     break;
             }
