@@ -18,5 +18,11 @@ namespace EvsaLix.Configuration
         /// Disposing the result ends it.
         /// </summary>
         IDisposable Subscribe<T>(SettingPath path, string key, Func<T> getValue, Action<T> setValue, bool restoreNow);
+
+        /// <summary>
+        /// The values under the path are kept with these settings while the subscription lasts (a screen's settings
+        /// kept in the setup while the screen is there).
+        /// </summary>
+        IDisposable Subscribe(SettingPath path);
     }
 }
