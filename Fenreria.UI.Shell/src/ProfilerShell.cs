@@ -21,6 +21,8 @@ using Fenreria.Interfaces.Setup;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.UI.Client.Configuration;
 using Fenreria.UI.Client.Controllers;
+using Fenreria.UI.Client.DataSource;
+using Fenreria.Interfaces.RawDataSource;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.Configuration;
 using IAppSettings = EvsaLix.Configuration.IAppSettings;
@@ -96,17 +98,116 @@ namespace Fenreria.UI.Shell.Composition
             return Disposable.Create(() => SetValue(path, key, getValue()));
         }
 
-        private static string Key(SettingPath path, string key) => (path ?? SettingPath.Root).AbsolutePath + "/" + key;
+        /// <summary>
+        /// Every value is kept in the settings file: nothing to add.
+        /// </summary>
+        public IDisposable Subscribe(SettingPath path) => Disposable.Empty;
+
+        internal static string Key(SettingPath path, string key) => (path ?? SettingPath.Root).AbsolutePath + "/" + key;
+    }
+
+    /// <summary>
+    /// The settings kept in the setup file: the values under the paths subscribed are stored with the setup (under
+    /// "Settings") and read back from a setup loaded.
+    /// </summary>
+    public sealed class SetupAppSettings : IAppSettings
+    {
+        private const string StateKey = "Settings";
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+        private readonly List<string> _paths = new List<string>();
+
+        public SetupAppSettings(IStateBroadcaster stateBroadcaster)
+        {
+            stateBroadcaster.StoreStateForKey(SetupPersistenceManager.StateKey).Subscribe(n =>
+            {
+                var settings = new PersistentStateDictionary();
+                lock (_values)
+                {
+                    foreach (var value in _values.Where(v => _paths.Any(p => v.Key.StartsWith(p, StringComparison.Ordinal))))
+                    {
+                        settings.Add(value.Key, value.Value);
+                    }
+                }
+
+                n.State.Add(StateKey, settings);
+            });
+            stateBroadcaster.LoadRequest.Subscribe(r =>
+            {
+                if (r.State.TryGetValue(StateKey, out IPersistentStateDictionary settings))
+                {
+                    lock (_values)
+                    {
+                        foreach (var key in settings.Keys)
+                        {
+                            _values[key] = settings[key];
+                        }
+                    }
+                }
+            });
+        }
+
+        public bool TryGetValue<T>(SettingPath path, string key, out T value)
+        {
+            lock (_values)
+            {
+                var found = _values.TryGetValue(ProfilerAppSettings.Key(path, key), out var stored) && stored is T;
+                value = found ? (T)stored : default;
+                return found;
+            }
+        }
+
+        public void SetValue<T>(SettingPath path, string key, T value)
+        {
+            lock (_values)
+            {
+                _values[ProfilerAppSettings.Key(path, key)] = value;
+            }
+        }
+
+        public IDisposable Subscribe<T>(SettingPath path, string key, Func<T> getValue, Action<T> setValue, bool restoreNow)
+        {
+            if (restoreNow && TryGetValue(path, key, out T value))
+            {
+                setValue(value);
+            }
+
+            var paths = Subscribe(path);
+            return Disposable.Create(() =>
+            {
+                SetValue(path, key, getValue());
+                paths.Dispose();
+            });
+        }
+
+        public IDisposable Subscribe(SettingPath path)
+        {
+            var prefix = (path ?? SettingPath.Root).AbsolutePath + "/";
+            lock (_values)
+            {
+                _paths.Add(prefix);
+            }
+
+            return Disposable.Create(() =>
+            {
+                lock (_values)
+                {
+                    _paths.Remove(prefix);
+                }
+            });
+        }
     }
 
     public sealed class PersisterSelector : IPersisterSelector
     {
-        public PersisterSelector(IAppSettings appSettings)
+        public PersisterSelector(IAppSettings appSettings, SetupAppSettings setup)
         {
             AppSettings = appSettings;
+            Setup = setup;
         }
 
         public IAppSettings AppSettings { get; }
+
+        public IAppSettings Setup { get; }
 
         public IAppSettings DataSource => AppSettings;
 
@@ -258,6 +359,7 @@ namespace Fenreria.UI.Shell.Composition
             graph.RegisterSingleton(() => DataSource<IConsumer>(nameof(DataSourceInterfaces.CONSUMER)));
             graph.RegisterSingleton(() => DataSource<IProcessor>(nameof(DataSourceInterfaces.PROCESSOR)));
             graph.RegisterSingleton<IDataSourceController, DataSourceController>();
+            graph.RegisterDataSource(() => graph.GetInstance<IDataSourceController>().RawDataSourceTrunk?.GetInterface<IRawDataSource>(nameof(RawDataSourceInterfaces.RAW_DATA_SOURCE)));
             graph.RegisterSingleton<IFrameCaptureController, FrameCaptureController>();
             graph.RegisterSingleton<IFrameProcessingController, FrameProcessingController>();
             graph.RegisterSingleton<ILicensingController, LicensingController>();
@@ -378,6 +480,7 @@ namespace Fenreria.UI.Shell.Composition
                     graph.GetInstance<IApplicationInfo>().DirectoryInfo.UserSettings, "settings.json")));
                 graph.RegisterSingleton<IUserInputProvider, WpfUserInputProvider>();
                 graph.RegisterSingleton<IStateBroadcaster, StateBroadcaster>();
+                graph.RegisterSingleton<SetupAppSettings>();
                 graph.RegisterSingleton<IPersisterSelector, PersisterSelector>();
                 graph.RegisterBackgroundRunner<StartupFileRunner>();
             });

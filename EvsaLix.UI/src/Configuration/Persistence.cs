@@ -85,6 +85,11 @@ namespace EvsaLix.UI.Configuration
 
         IAppSettings DataSource { get; }
 
+        /// <summary>
+        /// The settings kept in the setup file.
+        /// </summary>
+        IAppSettings Setup { get; }
+
         IFileSystem FileSystem { get; }
     }
 

@@ -107,6 +107,15 @@ namespace EvsaLix.UI.ViewModels
         /// <summary>
         /// Ties the item to the view model, which disposes it when it is disposed itself.
         /// </summary>
+        /// <summary>
+        /// Disposed with the owner when the owner is a view model; otherwise left as it is.
+        /// </summary>
+        public static T TryDisposeWith<T>(this T item, object owner) where T : IDisposable
+        {
+            (owner as ViewModelBase)?.AddDisposable(item);
+            return item;
+        }
+
         public static T DisposeWith<T>(this T item, ViewModelBase owner) where T : IDisposable
         {
             if (owner == null) throw new ArgumentNullException(nameof(owner));
