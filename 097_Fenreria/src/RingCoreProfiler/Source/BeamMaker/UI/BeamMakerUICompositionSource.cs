@@ -24,7 +24,7 @@ namespace RingCoreProfiler.Source.BeamMaker.UI
             // Resolves the simulator through the logic trunk: first the ring-core data source
             // interface, then the "RINGCORESIMULATOR" interface beneath it.
             compositionGraph.RegisterSingleton<IRingCoreSimulator>(() => compositionGraph.GetInstance<Fenreria.TreePattern.Interfaces.ICoreLogicTrunk>()
-                .GetInterface<ISupportGetInterfaceX>(Fenreria.Interfaces.DataSource.DataSourceInterfaces.RingCoreSimulator.ToString())
+                .GetInterface<ISupportGetInterfaceX>(nameof(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK))
                 .GetInterface<IRingCoreSimulator>("RINGCORESIMULATOR"));
         }
     }

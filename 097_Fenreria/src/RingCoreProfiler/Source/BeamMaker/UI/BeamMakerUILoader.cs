@@ -1,7 +1,5 @@
 using RingCoreProfiler.Source.BeamMaker.UI.ViewModels;
 using EvsaLix.UI.Client;
-using EvsaLix.UI.Client.Resources;
-using EvsaLix.UI.Conductors;
 using EvsaLix.UI.Templating;
 using EvsaLix.UI.ViewModels;
 using System.Reactive.Linq;
