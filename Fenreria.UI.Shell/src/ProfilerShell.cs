@@ -21,7 +21,7 @@ using Fenreria.Interfaces.Setup;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.UI.Client.Configuration;
 using Fenreria.UI.Client.Controllers;
-using Fenreria.UI.Client.DataSource;
+using Fenreria.UI.Client;
 using Fenreria.Interfaces.RawDataSource;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.Configuration;
@@ -359,7 +359,9 @@ namespace Fenreria.UI.Shell.Composition
             graph.RegisterSingleton(() => DataSource<IConsumer>(nameof(DataSourceInterfaces.CONSUMER)));
             graph.RegisterSingleton(() => DataSource<IProcessor>(nameof(DataSourceInterfaces.PROCESSOR)));
             graph.RegisterSingleton<IDataSourceController, DataSourceController>();
+            DataSourceLifestyle.CurrentSource = () => graph.GetInstance<IDataSourceController>().CurrentDataSource;
             graph.RegisterDataSource(() => graph.GetInstance<IDataSourceController>().RawDataSourceTrunk?.GetInterface<IRawDataSource>(nameof(RawDataSourceInterfaces.RAW_DATA_SOURCE)));
+            graph.RegisterDataSource<IGammaController>(() => new GammaController(graph.GetInstance<IRawDataSource>()));
             graph.RegisterSingleton<IFrameCaptureController, FrameCaptureController>();
             graph.RegisterSingleton<IFrameProcessingController, FrameProcessingController>();
             graph.RegisterSingleton<ILicensingController, LicensingController>();

@@ -4,6 +4,7 @@ using System.Reactive.Linq;
 using EvsaLix.UI.ViewModels;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.RawDataSource.Config;
+using Fenreria.Interfaces.RawDataSource;
 using Fenreria.UI.Client.Controllers;
 using ReactiveUI;
 
@@ -146,5 +147,92 @@ namespace Fenreria.UI.Client.ViewModels
         }
 
         public bool IsSliderVisible => !(_hideSliderWhileCapturing && _frameCaptureController.IsCapturing);
+    }
+}
+
+namespace Fenreria.UI.Client.ViewModels
+{
+    /// <summary>
+    /// The connected camera's gamma (its gamma controller).
+    /// </summary>
+    public class GammaViewModel : ViewModelBase
+    {
+        private readonly IGammaController _gammaController;
+
+        public GammaViewModel(IGammaController gammaController)
+        {
+            _gammaController = gammaController ?? throw new ArgumentNullException(nameof(gammaController));
+            gammaController.GammaChange.Subscribe(_ => this.RaisePropertyChanged(nameof(Gamma))).DisposeWith(this);
+        }
+
+        public double Gamma
+        {
+            get => _gammaController.Gamma;
+            set => _gammaController.ChangeGamma(value);
+        }
+    }
+
+    /// <summary>
+    /// The connected camera's trigger (its raw data source's TRIGGER): in and out, their delays and the input's
+    /// polarity.
+    /// </summary>
+    public class TriggerViewModel : ViewModelBase
+    {
+        private readonly IDataSourceController _dataSourceController;
+
+        public TriggerViewModel(IDataSourceController dataSourceController)
+        {
+            _dataSourceController = dataSourceController ?? throw new ArgumentNullException(nameof(dataSourceController));
+            dataSourceController.DataSourceSelected.Subscribe(_ => this.RaisePropertyChanged(string.Empty)).DisposeWith(this);
+        }
+
+        private ITrigger Trigger => _dataSourceController.RawDataSourceTrunk?.GetInterfaceX("TRIGGER") as ITrigger;
+
+        public bool IsAvailable => Trigger != null;
+
+        public bool TriggerIn
+        {
+            get => Trigger?.TriggerIn ?? false;
+            set => Set(t => t.TriggerIn = value);
+        }
+
+        public double TriggerInDelay
+        {
+            get => Trigger?.TriggerInDelay ?? 0;
+            set => Set(t => t.TriggerInDelay = value);
+        }
+
+        public TriggerPolarity TriggerInPolarity
+        {
+            get => Trigger?.TriggerInPolarity ?? default;
+            set => Set(t => t.TriggerInPolarity = value);
+        }
+
+        public bool SupportsTriggerOut => Trigger?.SupportsTriggerOut ?? false;
+
+        /// <summary>
+        /// Which of the trigger's settings a camera's screens hide.
+        /// </summary>
+        public bool HideTriggerInPolarity { get; set; }
+
+        public bool HideTriggerInDelay { get; set; }
+
+        public bool HideOutTrigger { get; set; }
+
+        public bool TriggerOut
+        {
+            get => Trigger?.TriggerOut ?? false;
+            set => Set(t => t.TriggerOut = value);
+        }
+
+        private void Set(Action<ITrigger> set)
+        {
+            var trigger = Trigger;
+            if (trigger != null)
+            {
+                set(trigger);
+                this.RaisePropertyChanged(string.Empty);
+            }
+        }
     }
 }

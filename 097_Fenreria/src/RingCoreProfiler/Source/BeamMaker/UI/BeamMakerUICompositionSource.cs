@@ -6,7 +6,6 @@ using Fenreria.Interfaces.BeamMaker;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.UI.Client;
-using Fenreria.UI.Client.DataSource;
 
 namespace RingCoreProfiler.Source.BeamMaker.UI
 {
