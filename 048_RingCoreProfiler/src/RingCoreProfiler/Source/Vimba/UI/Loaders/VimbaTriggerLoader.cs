@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using EvsaLix.Disposables;
 using System.Reactive.Linq;
 using EvsaLix.UI.ViewModels;
 
