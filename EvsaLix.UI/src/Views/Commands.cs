@@ -58,6 +58,8 @@ namespace EvsaLix.UI.Views
         public static RoutedUICommand SaveData { get; } = new RoutedUICommand("Save Data", nameof(SaveData), typeof(DataCommands));
 
         public static RoutedUICommand SaveDataAs { get; } = new RoutedUICommand("Save Data As", nameof(SaveDataAs), typeof(DataCommands));
+
+        public static RoutedUICommand PlayBackFile { get; } = new RoutedUICommand("Play Back File", nameof(PlayBackFile), typeof(DataCommands));
     }
 
     /// <summary>
