@@ -44,7 +44,7 @@ namespace Fenreria.Source.QuabevelCamera
 			if (!_rds.AddCallback(cameraChangeRouter))
 				throw new InvalidOperationException("QuabevelBitsPerPixel unable to add callback to rds");
 
-			_lucamAPI = (trunk as ISupportGetInterfaceX).GetInterfaceX(QuabevelSourceInterfaces.LUCAM_CAMERA_API.ToString()) as IQuabevelAPI;
+			_lucamAPI = (trunk as ISupportGetInterfaceX).GetInterfaceX(QuabevelInterfaces.LUCAM_CAMERA_API.ToString()) as IQuabevelAPI;
 			if (_lucamAPI == null)
 				throw new InvalidOperationException("QuabevelBitsPerPixel unable to find QuabevelCameraAPI in trunk");
 		}
@@ -71,9 +71,9 @@ namespace Fenreria.Source.QuabevelCamera
 				// 12-bit-format depth is different cannot give an encoding.
 				switch (BitsPerPixel)
 				{
-					case (8): return DataEncoding.ENCODING_UINT;
-					case (12): return DataEncoding.ENCODING_UINT_LG12;
-					case (14): return DataEncoding.ENCODING_UINT_LG14;
+					case (8): return DataEncoding.L8;
+					case (12): return DataEncoding.L16_12;
+					case (14): return DataEncoding.L16_14;
 					default: throw new InvalidOperationException("Camera is reporting a bpp value that we have yet to know about");
 				}
 			}
@@ -85,7 +85,7 @@ namespace Fenreria.Source.QuabevelCamera
 			{
 				// Index 0 is always 8 and index 1 is the true depth found in FindBpps, so any
 				// encoding other than plain uint reports the higher depth.
-				if (_rds.CurrentFrameFormat.BitEncoding != DataEncoding.ENCODING_UINT)
+				if (_rds.CurrentFrameFormat.BitEncoding != DataEncoding.L8)
 					return _supportedBpp[1];
 
 				return _supportedBpp[0];
@@ -192,7 +192,7 @@ namespace Fenreria.Source.QuabevelCamera
 			IPersistentStateDictionary _treeStateInfo = new PersistentStateDictionary();
 			// This reads the live depth, so it throws if the camera has never come online and the
 			// list is still empty.
-			_treeStateInfo[QuabevelBPPState.BPP_Value.ToString()] = BitsPerPixel;
+			_treeStateInfo[QuabevelBitsPerPixelState.BPP_Value.ToString()] = BitsPerPixel;
 			return _treeStateInfo;
 		}
 
@@ -202,7 +202,7 @@ namespace Fenreria.Source.QuabevelCamera
 			{
 				// Restoring goes through the setter, so a saved depth the camera does not support
 				// is ignored, and so is any restore made before the list is filled.
-				BitsPerPixel = (int)nodes[QuabevelBPPState.BPP_Value.ToString()];
+				BitsPerPixel = (int)nodes[QuabevelBitsPerPixelState.BPP_Value.ToString()];
 			}
 			catch
 			{

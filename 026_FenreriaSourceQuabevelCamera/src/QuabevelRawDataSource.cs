@@ -344,17 +344,17 @@ namespace Fenreria.Source.QuabevelCamera
         {
             if (bpp == 8)
             {
-                if (CurrentFrameFormat.BitEncoding == DataEncoding.LUCAM_PF_8)
+                if (CurrentFrameFormat.BitEncoding == DataEncoding.L8)
                     return false;
 
-                CurrentFrameFormat.BitEncoding = DataEncoding.LUCAM_PF_8;
+                CurrentFrameFormat.BitEncoding = DataEncoding.L8;
             }
             else
             {
-                if (CurrentFrameFormat.BitEncoding != DataEncoding.LUCAM_PF_8)
+                if (CurrentFrameFormat.BitEncoding != DataEncoding.L8)
                     return false;
 
-                CurrentFrameFormat.BitEncoding = DataEncoding.LUCAM_PF_16;
+                CurrentFrameFormat.BitEncoding = DataEncoding.L16_12;
             }
 
             var result = SetFormat();

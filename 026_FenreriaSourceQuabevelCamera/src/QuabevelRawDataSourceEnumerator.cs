@@ -32,7 +32,7 @@ namespace Fenreria.Source.QuabevelCamera
                 throw new InvalidOperationException(
                     "QuabevelRawDataSourceEnumerator was unable to find QuabevelCameraAPI in trunk");
 
-            _logger = trunk.GetInterfaceX(LoggerInterfaces.SourceLogger.ToString()) as IAppLogger;
+            _logger = trunk.GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString()) as IAppLogger;
         }
 
         public IList<IDSInfo> EnumerateDataSources()
@@ -77,7 +77,7 @@ namespace Fenreria.Source.QuabevelCamera
                 LucamModel lucamModel = _lucamAPI.GetLucamModel();
                 // An unknown model skips the device without closing it and without caching it, so
                 // it is retried next time.
-                if (lucamModel == LucamModel.Unknown)
+                if (lucamModel == LucamModel.UNKNOWN)
                     continue;
 
                 _logger?.Debug($"Found lucam device with model {lucamModel} and serial {serialNumber}");

@@ -110,7 +110,10 @@ namespace EvsaLix.Results
         DateTimeType,
         ObjectResultType,
 
-        // The name that the second program's result listeners (018) use for results with an object value.
-        OValues = ObjectResultType,
+        /// <summary>
+        /// A result that describes a partition rather than measuring the beam (the automation's results, 075,
+        /// read no value of it).
+        /// </summary>
+        PartitionInfo,
     }
 }

@@ -196,7 +196,7 @@ namespace Fenreria.DataSource
 
             CheckResources();
 
-            if (_dsStatus == DataSourceStatus.Stopped)
+            if (_dsStatus == DataSourceStatus.Paused)
             {
                 _startSource.Start();
             }
@@ -367,7 +367,7 @@ namespace Fenreria.DataSource
 
             (_startSource as ISupportServerChange)?.RemoveCallback(_startStopRouter);
 
-            if (_dsStatus == DataSourceStatus.Stopped)
+            if (_dsStatus == DataSourceStatus.Paused)
             {
                 _startSource.Stop();
             }
@@ -432,7 +432,7 @@ namespace Fenreria.DataSource
             _processor.FrameAverageCount = 1;
             _processor.UltracalSubtractionOn = true;
 
-            while (((IRawFrame)_generatedFrame).Ultracaled != ProcessingStatus.Ultracaled)
+            while (((IRawFrame)_generatedFrame).Ultracaled != ProcessingStatus.Done)
             {
                 if (_abort)
                 {
@@ -853,7 +853,7 @@ namespace Fenreria.DataSource
 
         public FrameComputingPriority ComputingPriority
         {
-            get { return FrameComputingPriority.Preview; }
+            get { return FrameComputingPriority.DISPLAY; }
         }
 
         #endregion IFrameComputer implementation

@@ -24,14 +24,14 @@ namespace Fenreria.Logger.Manager
             _loggerCoreLogicTrunk = new LoggerCoreLogicTrunk(dataSourceTrunk);  
             // The data source trunk is registered under both the SA and SD keys, so either lookup
             // returns the same object.
-            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.Applications.ApplicationInterfaces.SA.ToString(), dataSourceTrunk);
+            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.Applications.ApplicationInterfaces.MAIN_APPLICATION.ToString(), dataSourceTrunk);
             // Needs acccess to SourceData
-            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.DataSource.DataSourceInterfaces.SD.ToString(), dataSourceTrunk);
+            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), dataSourceTrunk);
             // Needs access to the translated source data
-            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.ResultEngine.ResultEngineInterfaces.TRD.ToString(), translatedResultsTrunk);
+            _loggerCoreLogicTrunk.AddInterfaceX(Interfaces.ResultEngine.ResultEngineInterfaces.RESULT_TRANSLATOR.ToString(), translatedResultsTrunk);
 
             // This exposes the logic trunk under the LM key before the GUI is loaded.
-            _supportInterfaceDict.Add(Interfaces.Logger.LoggerInterfaces.LM.ToString(), _loggerCoreLogicTrunk);
+            _supportInterfaceDict.Add(Interfaces.Logger.LoggerInterfaces.LOG_TRUNK.ToString(), _loggerCoreLogicTrunk);
         }
 
         #endregion
@@ -44,10 +44,10 @@ namespace Fenreria.Logger.Manager
         public override void LoadGUIElements()
         {
             string fileName = SourcePath + "/" + "Fenreria.Logger.UI.dll";
-            Interfaces.IAbstractGUI logGUI = base.LoadAbstractGUI(fileName, Interfaces.Logger.LoggerUIInterfaces.LMUI.ToString(), _loggerCoreLogicTrunk);
+            Interfaces.IAbstractGUI logGUI = base.LoadAbstractGUI(fileName, Interfaces.Logger.LoggerUIInterfaces.CONTROLS_RIBBON_LOGGING.ToString(), _loggerCoreLogicTrunk);
             // Calling this twice adds the same key again, and Dictionary.Add throws on a duplicate
             // key.
-            _supportInterfaceDict.Add(Interfaces.Logger.LoggerUIInterfaces.LMUI.ToString(), logGUI);
+            _supportInterfaceDict.Add(Interfaces.Logger.LoggerUIInterfaces.CONTROLS_RIBBON_LOGGING.ToString(), logGUI);
         }
         
         public override object GetInterfaceX(string interfaceX)

@@ -841,7 +841,7 @@ namespace Fenreria.Source.QuabevelCamera.API
 			IntPtr returnValue = IntPtr.Zero;
 			// The cached model is cleared before the query, so a failed or unknown lookup never
 			// leaves a stale model behind for the exposure special case.
-			_currentModel = LucamModel.NONE;
+			_currentModel = LucamModel.UNKNOWN;
 			try
 			{
 				lucamGetCameraId(_lucamCamHandle, out returnValue);
@@ -941,7 +941,7 @@ namespace Fenreria.Source.QuabevelCamera.API
 		public bool LucamRunning { get; private set; }
 
 		private IntPtr _lucamCamHandle = IntPtr.Zero;
-		private LucamModel _currentModel = LucamModel.NONE;
+		private LucamModel _currentModel = LucamModel.UNKNOWN;
 		/// <summary>
 		/// This value is reported as both pixel scales in LucamQueryVersion.
 		/// </summary>

@@ -28,19 +28,19 @@ namespace Fenreria.Logger
 
         public override object GetInterfaceX(string interfaceX)
         {
-            if (interfaceX == LoggerInterfaces.ILOGGERPERSISTERFACTORY.ToString() ||
-                interfaceX == LoggerInterfaces.ILOGGERSUBSCRIPTION.ToString() ||
-                interfaceX == LoggerInterfaces.ILOGGER.ToString() ||
-                interfaceX == LoggerInterfaces.IPARTITIONLOGGER.ToString())
+            if (interfaceX == LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString() ||
+                interfaceX == LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString() ||
+                interfaceX == LoggerInterfaces.LOGGER.ToString() ||
+                interfaceX == LoggerInterfaces.PARTITION_LOGGER.ToString())
             {
                 // CreateLogger registers all four logger interfaces together, so the persister
                 // factory key stands for all of them. This check keeps repeated lookups from
                 // replacing instances that already exist.
-                if (!_interfaceDict.ContainsKey(LoggerInterfaces.ILOGGERPERSISTERFACTORY.ToString()))
+                if (!_interfaceDict.ContainsKey(LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString()))
                     CreateLogger();
             }
 
-            if (interfaceX == PrivilegeHelperInterfaces.IPRIVILEGEHELPER.ToString())
+            if (interfaceX == PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString())
                 CreatePrivilegeHelper();
 
             // The trunk implements IPrivilege itself, so it is returned directly rather than
@@ -59,16 +59,16 @@ namespace Fenreria.Logger
             // one bool per privilege key, so GetEnabled has something to read.
             SetPrivilege(new PrivilegeDictionary());
 
-            AddInterfaceX(LoggerInterfaces.ILOGGERPERSISTERFACTORY.ToString(), new LoggingPersisterFactory(this));
-            AddInterfaceX(LoggerInterfaces.ILOGGERSUBSCRIPTION.ToString(), new LoggerSubscription(this));
-            AddInterfaceX(LoggerInterfaces.IPARTITIONLOGGER.ToString(), new PartitionLogger(this));
-            AddInterfaceX(LoggerInterfaces.ILOGGER.ToString(), new Logger(this));
+            AddInterfaceX(LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString(), new LoggingPersisterFactory(this));
+            AddInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString(), new LoggerSubscription(this));
+            AddInterfaceX(LoggerInterfaces.PARTITION_LOGGER.ToString(), new PartitionLogger(this));
+            AddInterfaceX(LoggerInterfaces.LOGGER.ToString(), new Logger(this));
         }
 
         private void CreatePrivilegeHelper()
         {
-            if (!_interfaceDict.ContainsKey(PrivilegeHelperInterfaces.IPRIVILEGEHELPER.ToString()))
-                AddInterfaceX(PrivilegeHelperInterfaces.IPRIVILEGEHELPER.ToString(),
+            if (!_interfaceDict.ContainsKey(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()))
+                AddInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString(),
                               PrivilegeHelper.GetPrivilegeHelper());
         }
 
@@ -161,14 +161,14 @@ namespace Fenreria.Logger
                 }
             }
             // Requesting the helper through GetInterfaceX creates and registers it on first use.
-            var authChecker = GetInterfaceX(PrivilegeHelperInterfaces.IPRIVILEGEHELPER.ToString()) as IPrivilegeHelper;
+            var authChecker = GetInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
             foreach (string key in _appPrivilege.Keys)
             {
                 // With no helper available, every privilege key is treated as authorized.
                 var authorized = true;
                 if (authChecker != null)
                 {
-                    var cur = this.GetInterface<IApplicationInfo>(ApplicationInterfaces.IAPPLICATIONINFO.ToString());
+                    var cur = this.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
                     authorized = authChecker.IsAuthorized(cur.ApplicationType, _appPrivilege[key] as IPrivilegeDictionary,
                                                           _userPrivilege[key] as IPrivilegeDictionary);
                 }

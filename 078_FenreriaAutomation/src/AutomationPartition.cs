@@ -15,19 +15,19 @@ namespace Fenreria.Automation
 
         public AutomationPartition(ISupportGetInterfaceX trunk)
         {
-            _resultEngine = trunk.GetInterfaceX(ResultEngineInterfaces.Subtrunk.ToString()) as ISupportGetInterfaceX;
+            _resultEngine = trunk.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX;
             if (_resultEngine == null)
-                throw new AutomationCoreCorruptionException(ResultEngineInterfaces.Subtrunk.ToString());
+                throw new AutomationCoreCorruptionException(nameof(ResultEngineInterfaces.RESULT_ENGINE));
 
-            _partitionManager = _resultEngine.GetInterfaceX(ResultEngineInterfaces.PartitionManager.ToString()) as IPartitionManager;
+            _partitionManager = _resultEngine.GetInterfaceX(ResultEngineInterfaces.PARTITION_MANAGER.ToString()) as IPartitionManager;
             if (_partitionManager == null)
-                throw new AutomationCoreCorruptionException(ResultEngineInterfaces.PartitionManager.ToString());
+                throw new AutomationCoreCorruptionException(ResultEngineInterfaces.PARTITION_MANAGER.ToString());
 
         }
         public void Create(string name = null)
         {
             // Without an enabled manual aperture this overload silently does nothing.
-            var manualApertureComponent = (_resultEngine.GetInterfaceX(ResultEngineInterfaces.ManualAperture.ToString())) as IManualAperture;
+            var manualApertureComponent = (_resultEngine.GetInterfaceX(ResultEngineInterfaces.MANUAL_APERTURE.ToString())) as IManualAperture;
             if ((manualApertureComponent == null) || (manualApertureComponent.IsEnabled == false))
                 return;
 
@@ -51,14 +51,14 @@ namespace Fenreria.Automation
 
             // Frame size is needed to turn pixel arguments into fractions; if either size is
             // unavailable the call returns without creating anything.
-            w = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Results.ToString() + ".frameInfoWidth") as IResult;
+            w = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".frameInfoWidth") as IResult;
             if (w == null)
                 return;
             var frameWidth = w.Value;
             if (frameWidth.HasValue == false)
                 return;
 
-            h = _resultEngine.GetInterfaceX(ResultEngineInterfaces.Results.ToString() + ".frameInfoHeight") as IResult;
+            h = _resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".frameInfoHeight") as IResult;
             if (h == null)
                 return;
             var frameHeight = h.Value;

@@ -110,7 +110,7 @@ namespace Fenreria.Charts.UI
 
             await Task.Run(() =>
             {
-                IApplicationInfo applicationInfo = chartsEngineCLT.GetInterface<IApplicationInfo>(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO.ToString());
+                IApplicationInfo applicationInfo = chartsEngineCLT.GetInterface<IApplicationInfo>(nameof(Fenreria.Interfaces.Applications.ApplicationInterfaces.APPLICATION_INFO));
                 _defaultDirectory = applicationInfo.DataFileInfo.DefaultDirectory;
 
                 resultManager = chartsEngineCLT.GetInterfaceX(ResultManagerInterfaces.RESULT_MANAGER.ToString()) as IResultManager;
@@ -119,13 +119,13 @@ namespace Fenreria.Charts.UI
                     throw new InvalidOperationException("BeamDisplay2DDockWindow was unable to the the resultManager from the trunk");
                 }
 
-                _resultEngine = chartsEngineCLT.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportInterfaceX;
+                _resultEngine = chartsEngineCLT.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportInterfaceX;
                 if (_resultEngine == null)
                 {
                     throw new InvalidOperationException("StripChartWindow failed to get RESULT_TRANSLATOR from BeamGageTrunk");
                 }
 
-                _translator = chartsEngineCLT.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as IResultTranslator;
+                _translator = chartsEngineCLT.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as IResultTranslator;
                 if (_translator == null)
                 {
                     throw new InvalidOperationException("StripChartWindow failed to get RESULT_TRANSLATOR from BeamGageTrunk");
@@ -172,7 +172,7 @@ namespace Fenreria.Charts.UI
                 // This runs only after CreateChart, so any router handler it triggers already
                 // finds _chart in place.
                 _chartsMaster.EventRefresh(_chartMasterRouter);
-                _timestamp = _translator.GetInterfaceX(ResultEngineInterfaces.TRANSLATED_RESULT.ToString() + ".frameInfoTimestamp") as ITranslatedResult;
+                _timestamp = _translator.GetInterfaceX(ResultTranslatorInterfaces.RESULT.ToString() + ".frameInfoTimestamp") as ITranslatedResult;
                 _timestamp?.AddCallback(_dummyTimestampRouter);
             });
         }
@@ -186,7 +186,7 @@ namespace Fenreria.Charts.UI
         {
             // The bool argument is ignored and the current setting is read back from the charts
             // master. Moving mode is used when sample size is on, cumulative mode otherwise.
-            _masterStat.Mode = _chartsMaster.EnableSampleSize ? StatisticMode.STAT_MODE_MOVING : StatisticMode.STAT_MODE_CUMULATIVE;
+            _masterStat.Mode = _chartsMaster.EnableSampleSize ? StatisticMode.RunningWindow : StatisticMode.Continuous;
             UpdateCapacity();
         }
 
@@ -301,7 +301,7 @@ namespace Fenreria.Charts.UI
             }
             catch (Exception ex)
             {
-                ErrorDisplay.DisplayError(ErrorCriticality.DISPLAY_ONLY, ex, ErrorMessage.MESSAGE_FAILED_TO_SAVE);
+                ErrorDisplay.DisplayError(ErrorCriticality.Information, ex, ErrorMessage.UnableToSave);
             }
         }
 
@@ -332,17 +332,17 @@ namespace Fenreria.Charts.UI
                     switch (seriesResult)
                     {
                         case LoadSeriesDataResult.InvalidNameOrUnits:
-                            ErrorDisplay.DisplayError(ErrorCriticality.DISPLAY_ONLY, new Exception("File contained data for a different result/units."), ErrorMessage.MESSAGE_INVALID_DATA);
+                            ErrorDisplay.DisplayError(ErrorCriticality.Information, new Exception("File contained data for a different result/units."), ErrorMessage.BadDataFile);
                             break;
 
                         case LoadSeriesDataResult.NoData:
-                            ErrorDisplay.DisplayError(ErrorCriticality.DISPLAY_ONLY, new Exception("File contained no valid data."), ErrorMessage.MESSAGE_INVALID_DATA);
+                            ErrorDisplay.DisplayError(ErrorCriticality.Information, new Exception("File contained no valid data."), ErrorMessage.BadDataFile);
                             break;
                     }
                 }
                 catch (Exception ex)
                 {
-                    ErrorDisplay.DisplayError(ErrorCriticality.DISPLAY_ONLY, ex, ErrorMessage.MESSAGE_INVALID_DATA);
+                    ErrorDisplay.DisplayError(ErrorCriticality.Information, ex, ErrorMessage.BadDataFile);
                 }
             }
         }
@@ -665,9 +665,9 @@ namespace Fenreria.Charts.UI
         {
             // Strips the prefix together with its one-character separator. For example,
             // "TRANSLATED_RESULT.Width.Part1" becomes "Width.Part1".
-            if (resultInterfaceName.StartsWith(ResultEngineInterfaces.TRANSLATED_RESULT.ToString()))
+            if (resultInterfaceName.StartsWith(ResultTranslatorInterfaces.RESULT.ToString()))
             {
-                resultInterfaceName = resultInterfaceName.Remove(0, ResultEngineInterfaces.TRANSLATED_RESULT.ToString().Length + 1);
+                resultInterfaceName = resultInterfaceName.Remove(0, ResultTranslatorInterfaces.RESULT.ToString().Length + 1);
             }
 
             // The duplicate check runs on the stripped name, and a duplicate is ignored without
@@ -681,7 +681,7 @@ namespace Fenreria.Charts.UI
             // no partition MASTER_FRAME is used, and any later segments are ignored.
             string[] split = resultInterfaceName.Split('.');
             string resultOnlyName = split[0];
-            string partitionName = MasterFrameName.MASTER_FRAME.ToString();
+            string partitionName = nameof(MasterFrameName.FULL_FRAME);
             if (split.Length > 1)
             {
                 partitionName = split[1];

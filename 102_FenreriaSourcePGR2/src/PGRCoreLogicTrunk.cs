@@ -47,10 +47,10 @@ namespace Fenreria.Source.PGR2
             // cached by AddInterfaceX. Later requests fall through to the base lookup.
             if (!_interfaceDict.ContainsKey(interfaceX))
             {
-                if (interfaceX == PGRInterfaces.PGRAPI.ToString())
+                if (interfaceX == PGRInterfaces.PGR_CAMERA_API.ToString())
                 {
                     _pgr2Api = new PGR2API(this);
-                    AddInterfaceX(PGRInterfaces.PGRAPI.ToString(), _pgr2Api);
+                    AddInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString(), _pgr2Api);
                 }
 
                 if (interfaceX == RawDataSourceInterfaces.ENUMERATOR.ToString() ||
@@ -64,7 +64,8 @@ namespace Fenreria.Source.PGR2
                 if (interfaceX == RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ||
                     interfaceX == RawDataSourceInterfaces.RawDataSource.ToString() ||
                     interfaceX == RawDataSourceInterfaces.IRawDataSource.ToString() ||
-                    interfaceX == RawDataSourceInterfaces.RawCapture.ToString())
+                    interfaceX == RawDataSourceInterfaces.RawCapture.ToString() ||
+                    interfaceX == RawDataSourceInterfaces.RAW_CAPTURE.ToString())
                 {
                     // One instance serves all three keys, so loader, source and geometry share one
                     // state. Requesting any of the keys registers all of them.
@@ -74,6 +75,7 @@ namespace Fenreria.Source.PGR2
                     AddInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString(), rawDataSource);
                     AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), rawDataSource);
                     AddInterfaceX(RawDataSourceInterfaces.RawCapture.ToString(), rawDataSource);
+                    AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rawDataSource);
                 }
 
                 if (interfaceX == RawDataSourceInterfaces.BINNING.ToString())

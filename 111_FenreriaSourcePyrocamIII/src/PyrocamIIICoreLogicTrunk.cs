@@ -84,7 +84,7 @@ namespace Fenreria.Source.Pyrocam.III
       // Set before the registrations below, so any GetInterfaceX call made while they run is not
       // sent back into InitializeMembers.
       _initialized = true;
-      AddInterfaceX(PyrocamIIIInterfaces.API.ToString(), new PyrocamIIIAPI());
+      AddInterfaceX(PyrocamIIIInterfaces.PYROCAM_III_API.ToString(), new PyrocamIIIAPI());
 
       CreateRawDataSource();
 
@@ -103,6 +103,7 @@ namespace Fenreria.Source.Pyrocam.III
       AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), rawDataSource);
       AddInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString(), rawDataSource);
       AddInterfaceX(RawDataSourceInterfaces.RawCapture.ToString(), rawDataSource);
+      AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rawDataSource);
     }
 
     /// <summary>

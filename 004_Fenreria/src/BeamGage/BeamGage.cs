@@ -131,7 +131,7 @@ namespace Fenreria.BeamGage
                 return WrapperLoggerFactory;
             }
 
-            if (interfaceX == LoggerInterfaces.Logger.ToString() || interfaceX == "IAppLogger")
+            if (interfaceX == LoggerInterfaces.APP_LOGGER.ToString() || interfaceX == "IAppLogger")
             {
                 // Each request builds a new logger from the wrapper factory, falling back to an
                 // empty logger when no factory is available.
@@ -240,7 +240,7 @@ namespace Fenreria.BeamGage
             switch (ApplicationInfo.ApplicationType)
             {
                 case ApplicationTypes.BeamGage:
-                    return "Fenreria.BeamGage.Automation.dll";
+                    return "Fenreria.Automation.dll";
                 case ApplicationTypes.BeamMic:
                     return "Fenreria.BeamMic.Automation.dll";
                 default:
@@ -362,10 +362,10 @@ namespace Fenreria.BeamGage
             resultManagerCLT.AddInterfaceX("IAppLoggerFactory", WrapperLoggerFactory);
             ICoreLogicTrunk resultTranslatorCLT = new ResultTranslatorCLT(resultManagerCLT);
             _dataSourceCoreLogicTrunk.AddInterfaceX(ResultEngineInterfaces.ResultTranslatorTrunk.ToString(), resultTranslatorCLT);
-            _dataSourceCoreLogicTrunk.AddInterfaceX(ResultEngineInterfaces.ResultEngineTrunk.ToString(), resultManagerCLT);
+            _dataSourceCoreLogicTrunk.AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), resultManagerCLT);
 
             AddInterfaceX(ResultEngineInterfaces.ResultTranslatorTrunk.ToString(), resultTranslatorCLT);
-            AddInterfaceX(ResultEngineInterfaces.ResultEngineTrunk.ToString(), resultManagerCLT);
+            AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), resultManagerCLT);
 
             // The result manager must exist before the beam display trunk is given it, and before
             // charts and logger which depend on results.
@@ -384,7 +384,7 @@ namespace Fenreria.BeamGage
             //BeamProfileManagerUI inits on construction
             _beamProfileManager = new BeamProfileManager(this);
 
-            AddInterfaceX(ExportingInterfaces.Exporting.ToString(), new Exporting(beamDisplayCLT));
+            AddInterfaceX(ExportingInterfaces.EXPORTING.ToString(), new Exporting(beamDisplayCLT));
 
             _chartsManager = new ChartsManager(this);
             AddInterfaceX(ChartsInterfaces.ChartsManager.ToString(), _chartsManager);
@@ -1025,7 +1025,7 @@ namespace Fenreria.BeamGage
                     var compDict = nodes["Fenreria.Computations.dll"] as IPersistentStateDictionary;
                     if (compDict.ContainsKey("COMPUTATION_TRUNK"))
                     {
-                        var computationCLT = GetInterfaceX(ResultEngineInterfaces.ResultEngineTrunk.ToString())
+                        var computationCLT = GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString())
                             as ISupportGetInterfaceX;
                         var converterCLT = GetInterfaceX(ResultEngineInterfaces.ResultTranslatorTrunk.ToString())
                             as ICoreLogicTrunk;

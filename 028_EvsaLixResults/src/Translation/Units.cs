@@ -1,8 +1,7 @@
 namespace EvsaLix.Results.Translation
 {
     /// <summary>
-    /// Units of lengths. The values are saved with the setup: add new units at the end. The short
-    /// names are the same units under the names of the older translators.
+    /// Units of lengths. The values are saved with the setup: add new units at the end.
     /// </summary>
     public enum LengthUnits
     {
@@ -15,23 +14,10 @@ namespace EvsaLix.Results.Translation
         Mils,
         Nanometer,
 
-        MM = Millimeters,
-        CM = Centimeters,
-        Inch = Inches,
-        Mil = Mils,
-        // The names that the older setups' loader and the translators' unit conversions use.
-        pixels = Pixels,
-        microns = Microns,
-        millimeters = Millimeters,
-        centimeters = Centimeters,
-        meters = Meters,
-        inches = Inches,
-        mils = Mils,
         // The area units of the fixed area translator (011): square millimetres and microns; a beam
         // width in microns gives its areas in square microns.
         mm2 = 100,
         um2,
-        micron2 = Microns,
     }
 
     /// <summary>
@@ -61,8 +47,7 @@ namespace EvsaLix.Results.Translation
     }
 
     /// <summary>
-    /// SI prefix of power and energy values; saved with the setup. Unity, BASE and the upper case
-    /// names are the same prefixes under the names of the older result engine and translators.
+    /// SI prefix of power and energy values; saved with the setup. None is no prefix.
     /// </summary>
     public enum EnergyUnitQuantifier
     {
@@ -73,19 +58,6 @@ namespace EvsaLix.Results.Translation
         Micro,
         Nano,
         Pico,
-
-        Unity = None,
-        BASE = None,
-        MEGA = Mega,
-        KILO = Kilo,
-        MILLI = Milli,
-        MICRO = Micro,
-        NANO = Nano,
-        PICO = Pico,
-        // 039's energy with no meter: no prefix.
-        Unknown = None,
-        // The power meters' name (036): a unit of one letter has no prefix.
-        NONE = None,
     }
 
     /// <summary>
@@ -96,15 +68,6 @@ namespace EvsaLix.Results.Translation
         None,
         Energy,
         Power,
-
-        // The names that 039's energy uses: no meter, joules, watts.
-        Unknown = None,
-        J = Energy,
-        W = Power,
-        // The names that the power meters (036) use: no reading yet, joules, watts.
-        ERROR_UNIT = None,
-        JOULE = Energy,
-        WATT = Power,
     }
 
     /// <summary>

@@ -9,12 +9,6 @@ public enum PGRInterfaces
     BINNING,
     BITSPERPIXEL,
     FLYCAPTURE_CONTEXT,
-
-    // The names under which the PGR2 cameras (102, 103) keep and find their camera API.
-    PGRAPI = PGR_CAMERA_API,
-    IPGR2API = PGR_CAMERA_API,
-    PGR2API = PGR_CAMERA_API,
-    PgrApi = PGR_CAMERA_API,
 }
 
 /// <summary>
@@ -165,6 +159,9 @@ public enum FlyCaptureCameraModel
     FLYCAPTURE_BUMBLEBEEXB3,
     FLYCAPTURE_GRASSHOPPER,
     FLYCAPTURE_CHAMELEON3,
+    // The Firefly models that the PGR cameras' raw data source (105) tells apart.
+    FLYCAPTURE_FIREFLY,
+    FLYCAPTURE_FIREFLY_MV,
     /// <summary>
     /// -1 and int.MaxValue pin the enum to a full 32-bit signed range so it marshals as four bytes.
     /// </summary>
@@ -419,8 +416,9 @@ public struct FlyCapture2ImageSettings
     public int pixelFormat;
 
     /// <summary>
-    /// No MarshalAs size, so this field does not marshal inline like the other reserved arrays.
+    /// Eight reserved words inline, as the callers size it.
     /// </summary>
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
     public uint[] reserved;
 }
 

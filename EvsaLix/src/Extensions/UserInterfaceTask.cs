@@ -49,5 +49,47 @@ namespace EvsaLix.Extensions
             Dispatcher.PushFrame(frame);
             return task.GetAwaiter().GetResult();
         }
+
+        /// <summary>
+        /// Runs the asynchronous work on the user interface thread and waits until it is done.
+        /// </summary>
+        public void Invoke(Func<Task> work) => Invoke(async () => { await work(); return true; });
+
+        /// <summary>
+        /// Runs the work on the user interface thread and waits until it is done (the Talnezo
+        /// correction panel, 120, sets its controls so).
+        /// </summary>
+        public void Invoke(Action work) => Invoke(work, DispatcherPriority.Send);
+
+        /// <summary>
+        /// Runs the work on the user interface thread, at the priority given, and waits until it is done.
+        /// </summary>
+        public void Invoke(Action work, DispatcherPriority priority)
+        {
+            var dispatcher = ApplicationDispatcher;
+            if (dispatcher == null)
+                work();
+            else
+                dispatcher.Invoke(work, priority);
+        }
+
+        /// <summary>
+        /// Queues the work on the user interface thread without waiting for it; where there is no
+        /// application, it runs at once. The task ends with the work.
+        /// </summary>
+        public Task InvokeAsync(Action work)
+        {
+            var dispatcher = ApplicationDispatcher;
+            if (dispatcher != null)
+                return dispatcher.InvokeAsync(work).Task;
+            work();
+            return Task.CompletedTask;
+        }
+
+        public Task InvokeAsync(Func<Task> work)
+        {
+            var dispatcher = ApplicationDispatcher;
+            return dispatcher != null ? dispatcher.InvokeAsync(work).Task.Unwrap() : work();
+        }
     }
 }

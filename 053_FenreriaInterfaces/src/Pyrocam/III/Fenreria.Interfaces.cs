@@ -272,6 +272,9 @@ namespace Fenreria.Interfaces.Pyrocam.IV
 	{
 		PULSED = 0,
 		CHOPPED = 1,
+		// The name that the shared user interface's gain correction (095) gives the pulsed mode, whose
+		// frames come on the trigger's edge.
+		Edge = PULSED,
 	}
 
 	public enum SettingsNames : int
@@ -467,6 +470,12 @@ namespace Fenreria.Interfaces.RawDataSource
 		INVALID_DATA_FORMAT = 2,
 		CAMERA_WRITE_FAILED = 3,
 		CAMERA_READ_FAILED = 4,
+		// The names that the Quabevel plug-in's point spread (026) uses.
+		NoError = NO_ERROR,
+		NoFile = FILE_NOT_FOUND,
+		BlockLength = INVALID_DATA_FORMAT,
+		FlashWriteFailure = CAMERA_WRITE_FAILED,
+		FlashReadFailure = CAMERA_READ_FAILED,
 	}
 
 	public enum RawDataSourceInterfaces : int
@@ -484,8 +493,6 @@ namespace Fenreria.Interfaces.RawDataSource
 		IP_CONFIGURATOR = 10,
 		IP_INVALID = 11,
 		LICENSING = 12,
-		// The name that the second program's licensing controller (018) uses.
-		LICENSE = LICENSING,
 		MULTITAP = 13,
 		RAW_CAPTURE = 14,
 		RAW_DATA_SOURCE = 15,
@@ -507,6 +514,22 @@ namespace Fenreria.Interfaces.RawDataSource
 		// The names under which the Pyrocam III's raw data source (111) adds itself to its trunk.
 		ICameraSupportsTriggerMethod = 29,
 		ICameraSupportsPowerMeter = 30,
+		// The name that a camera plug-in's trunk (096) answers with no object.
+		CAMERA_LIST_REFRESH = 31,
+		// The names under which the SP cameras' trunk (114) holds its frame rate, its trigger and,
+		// beside RAW_DATA_SOURCE, its raw data source.
+		FRAME_RATE = 100,
+		FREERUN_TRIGGER = 101,
+		RAW_DATA_SOURCE_EX = 102,
+		RAW_DATA_SOURCE_0 = 103,
+		// The names under which the Talnezo cameras' trunk (119) holds its bits per pixel and, beside
+		// RAW_DATA_SOURCE, its raw data source.
+		BITS_PER_PIXEL = 104,
+		RAW_DATA_SOURCE_LICENSE_INFO = 105,
+		RAW_DATA_CRITICAL_SECTION = 106,
+		// A source that multiplexes others, whose licence the main program's data source manager
+		// (060) does not check.
+		RawDataSourceMultiplexer = 32,
 	}
 
 	public enum RawDataSourceState : int
@@ -877,16 +900,22 @@ namespace Fenreria.Interfaces.RawDataSource.Config
 		None = 0,
 		Single = 1,
 		Multitap = 2,
-		// The name that 039's frame metadata keys use.
-		Nothing = None,
-		// The name that 033's smear correction uses for a multi-tap frame.
-		Active = Multitap,
 	}
 
 	public enum TriggerPolarity : int
 	{
 		Negative = 0,
 		Positive = 1,
+		// The Quabevel trigger's (026) constant polarity, the enum's default.
+		OUTPUT_DEFAULT = Negative,
+		// The SP trigger's (114) edges.
+		EdgeFalling = Negative,
+		EdgeRising = Positive,
+		// The SP user interface's (116) names for them.
+		FALLING = Negative,
+		RISING = Positive,
+		// The Talnezo trigger's (119) constant polarity.
+		High = Positive,
 	}
 
 	public enum TriggerState : int
@@ -975,10 +1004,8 @@ namespace Fenreria.Interfaces.Report
 		REPORT_SETTINGS = 4,
 		REPORT_CREATOR = 5,
 
-		// The names that the report manager (013) keeps its trunk and its user interface under.
+		// The name that the report manager (013) keeps its user interface under.
 		REPORT_UI = 6,
-		ReportCoreLogicTrunk = REPORT_TRUNK,
-		ReportAbstractGui = REPORT_UI,
 	}
 
 	/// <summary>
@@ -1011,9 +1038,6 @@ namespace Fenreria.Interfaces.Report
 	public enum ReportStateNames : int
 	{
 		REPORT_TRUNK = 0,
-
-		// The name that the report manager (013) saves its trunk's state under.
-		ReportCoreLogicTrunk = REPORT_TRUNK,
 	}
 }
 
@@ -1054,8 +1078,6 @@ namespace Fenreria.Interfaces.ResultEngine
 	public enum BeamWidthBasisSettings : int
 	{
 		BEAM_WIDTH_TYPE = 0,
-		// The name that the second program's client (018) uses.
-		CurrentBasisType = BEAM_WIDTH_TYPE,
 	}
 
 	public enum CalculationStateNames : int

@@ -209,7 +209,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
 		public string VisibilityPersistenceString
 		{
-			get { return CapturePrivileges.BloomingCorrectionUI.ToString(); }
+			get { return CapturePrivileges.BLOOMING_CORRECTION_PRIVELEGE.ToString(); }
 		}
 	}
 }
