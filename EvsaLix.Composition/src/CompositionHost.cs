@@ -113,6 +113,7 @@ namespace EvsaLix.Composition
             var configuration = Configuration;
             graph.Container.RegisterInstance(configuration);
             graph.Container.RegisterInstance(new ProcessLifetime());
+            graph.Container.RegisterInstance(graph);
             _compose.ForEach(c => c(graph, configuration));
             return new CompositionHost(graph, configuration);
         }

@@ -431,7 +431,7 @@ namespace Fenreria.UI.Shell.Composition
 
     /// <summary>
     /// Opens the file that the program is started with (a setup, or data after the loader prepares for it), or else
-    /// the setup used last or the program's default one.
+    /// the setup used last or the program's default one; a setup that cannot be loaded is logged and the program goes on.
     /// </summary>
     public sealed class StartupFileRunner : IBackgroundRunner, ISequenceable
     {
@@ -449,9 +449,17 @@ namespace Fenreria.UI.Shell.Composition
             var type = file != null ? loader.GetPersistenceType(Path.GetExtension(file).TrimStart('.')) : null;
             if (type == null)
             {
-                using (var progress = _graph.GetInstance<IUserInputProvider>().MainDialogHost.NewProgressUpdater())
+                try
                 {
-                    _graph.GetInstance<ISetupTracker>().LoadLastOrDefault(progress);
+                    _graph.GetInstance<ISetupTracker>().LoadLastOrDefault(null);
+                }
+                catch (Exception exception)
+                {
+                    // The program starts with its settings as they are when no setup can be loaded.
+                    var logger = _graph.Container.GetRegistration(typeof(EvsaLix.Diagnostics.IAppLogger)) != null
+                        ? _graph.GetInstance<EvsaLix.Diagnostics.IAppLogger>()
+                        : EvsaLix.Diagnostics.EmptyAppLogger.Default;
+                    logger.Error(exception, "The last or default setup could not be loaded");
                 }
 
                 return;

@@ -102,9 +102,9 @@ namespace EvsaLix.UI.Shell.Composition
                 foreach (var assembly in CompositionHostBuilderExtensions.FindAssemblies(files))
                 {
                     var types = LoadableTypes(assembly).Where(t => t.IsPublic && t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters).ToList();
-                    graph.Compose(types.Where(t => typeof(ICompositionSource).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null)
+                    graph.Compose(types.Where(t => Is<ICompositionSource>(t) && t.GetConstructor(Type.EmptyTypes) != null)
                         .Select(t => (ICompositionSource)Activator.CreateInstance(t)), configuration);
-                    foreach (var loader in types.Where(t => typeof(RibbonUILoader).IsAssignableFrom(t)))
+                    foreach (var loader in types.Where(Is<RibbonUILoader>))
                     {
                         graph.Container.Collection.Append(typeof(RibbonUILoader), loader, Lifestyle.Singleton);
                     }
@@ -115,6 +115,18 @@ namespace EvsaLix.UI.Shell.Composition
         /// The assembly's types that load: where a type stands on an assembly that is not there (a control library), the
         /// others are still taken.
         /// </summary>
+        private static bool Is<T>(Type type)
+        {
+            try
+            {
+                return typeof(T).IsAssignableFrom(type);
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
+        }
+
         private static IEnumerable<Type> LoadableTypes(Assembly assembly)
         {
             try
