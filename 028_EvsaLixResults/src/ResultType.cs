@@ -115,5 +115,11 @@ namespace EvsaLix.Results
         /// read no value of it).
         /// </summary>
         PartitionInfo,
+
+        /// <summary>
+        /// An angle shown in degrees (the positional stability's orientation), where Angle follows the
+        /// unit chosen for the divergence.
+        /// </summary>
+        Degrees,
     }
 }
