@@ -78,7 +78,7 @@ namespace ResultsLib.PositionalStability
 			_positionalStabilityCentroidMeanY.Hide();
 			_positionalStabilityCentroidMeanY.ISO = false;
 
-			_positionalStabilityOrientation = AddResult("PositionalStabilityOrientation", ResultType.Angle);
+			_positionalStabilityOrientation = AddResult("PositionalStabilityOrientation", ResultType.Degrees);
 			_positionalStabilityOrientation.Hide();
 			_positionalStabilityOrientation.ISO = false;
 

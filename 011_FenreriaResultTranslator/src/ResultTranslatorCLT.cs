@@ -153,6 +153,7 @@ namespace Fenreria.Result.Translator {
                 case ResultTranslatorInterfaces.BLACKLEVEL_TRANSLATOR: return GetTranslator(parts, () => new BlacklevelTranslator());
                 case ResultTranslatorInterfaces.WAVELENGTH_TRANSLATOR: return GetTranslator(parts, () => new FixedTranslator("nm", "0.0"));
                 case ResultTranslatorInterfaces.TEMPERATURE_TRANSLATOR: return GetTranslator(parts, () => new TemperatureTranslator());
+                case ResultTranslatorInterfaces.OBJECT_TRANSLATOR: return GetTranslator(parts, () => new FixedTranslator());
                 default: break;
             }
             throw new InvalidOperationException("ResultTranslatorCLT objects must come from the names in ResultTranslatorInterfaces");

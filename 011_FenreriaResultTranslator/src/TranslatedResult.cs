@@ -326,8 +326,71 @@ namespace Fenreria.Result.Translator
 			}
 			// Each result type maps to a translator named "<kind>.<result name>". A type missing
 			// from this switch throws.
+			_myCalcType = CalcType.NORMAL;
 			switch (_myType)
 			{
+				// The kinds of the result libraries' results, each to the translator of its kind
+				// (widths, distances and sizes in pixels to the length translator, centroids to the
+				// coordinate translators, power/energy to the power/energy translator, a frame's
+				// counts to the intensity translator, ...).
+				case ResultType.BeamWidth: case ResultType.ResultBeamWidth: case ResultType.Distance: case ResultType.Distance1D:
+				case ResultType.Length: case ResultType.RADIUS: case ResultType.Bounds: case ResultType.Mm: case ResultType.Double:
+					_translator = GetTranslator(ResultTranslatorInterfaces.LENGTH_TRANSLATOR);
+					break;
+				case ResultType.XCoordinate: case ResultType.CentroidX: case ResultType.X_COORDINATE: case ResultType.PositionCoordinateX:
+				case ResultType.DisplayablePositionX: case ResultType.StatisticReadout:
+					_translator = GetTranslator(ResultTranslatorInterfaces.XCOORD_TRANSLATOR);
+					break;
+				case ResultType.YCoordinate: case ResultType.CentroidY: case ResultType.Y_COORDINATE: case ResultType.PositionCoordinateY:
+				case ResultType.DisplayablePositionY: case ResultType.Interval:
+					_translator = GetTranslator(ResultTranslatorInterfaces.YCOORD_TRANSLATOR);
+					break;
+				case ResultType.PowerEnergy: case ResultType.Power: case ResultType.POWER: case ResultType.Energy: case ResultType.DoublePower:
+				case ResultType.DoubleTotalPE: case ResultType.Counts:
+					_translator = GetTranslator(ResultTranslatorInterfaces.PE_TRANSLATOR);
+					break;
+				case ResultType.Intensity:
+					_translator = GetTranslator(ResultTranslatorInterfaces.INTENSITY_TRANSLATOR);
+					break;
+				case ResultType.Fluence: case ResultType.DoublePE:
+					_translator = GetTranslator(ResultTranslatorInterfaces.FLUENCE_TRANSLATOR);
+					break;
+				case ResultType.Density2D:
+					_translator = GetTranslator(ResultTranslatorInterfaces.STERADIAN_TRANSLATOR);
+					break;
+				case ResultType.Area: case ResultType.Mm2:
+					_translator = GetTranslator(ResultTranslatorInterfaces.AREA_TRANSLATOR);
+					break;
+				case ResultType.Percentage: case ResultType.Percent: case ResultType.RATIO:
+					_translator = GetTranslator(ResultTranslatorInterfaces.PERCENTAGE_TRANSLATOR);
+					break;
+				case ResultType.Angle:
+					_translator = GetTranslator(ResultTranslatorInterfaces.ANGLE_TRANSLATOR);
+					break;
+				case ResultType.Degrees:
+					_translator = GetTranslator(ResultTranslatorInterfaces.DEGREE_TRANSLATOR);
+					break;
+				case ResultType.ResultInt: case ResultType.ResultPixel: case ResultType.SimpleReadout:
+					_translator = GetTranslator(ResultTranslatorInterfaces.INT_TRANSLATOR);
+					break;
+				case ResultType.Fraction: case ResultType.Scalar: case ResultType.Long:
+					_translator = GetTranslator(ResultTranslatorInterfaces.BASE_TRANSLATOR);
+					break;
+				case ResultType.ResultPixelScale:
+					_translator = GetTranslator(ResultTranslatorInterfaces.SCALE_TRANSLATOR);
+					break;
+				case ResultType.ResultTakenExposure:
+					_translator = GetTranslator(ResultTranslatorInterfaces.EXPOSURE_TRANSLATOR);
+					break;
+				case ResultType.ResultGain:
+					_translator = GetTranslator(ResultTranslatorInterfaces.GAIN_TRANSLATOR);
+					break;
+				case ResultType.ResultBlackLevel:
+					_translator = GetTranslator(ResultTranslatorInterfaces.BLACKLEVEL_TRANSLATOR);
+					break;
+				case ResultType.ResultTemperature:
+					_translator = GetTranslator(ResultTranslatorInterfaces.TEMPERATURE_TRANSLATOR);
+					break;
 				case ResultType.NumberType:
 					_translator = _resultTranslatorCLT.GetInterfaceX(string.Format("{0}.{1}", ResultTranslatorInterfaces.IntASNUMBER, _resultOnlyName))
 					as ITranslateResults;
@@ -423,12 +486,16 @@ namespace Fenreria.Result.Translator
 				// Date/time results get no translator here, and CalcType.DATE_TIME routes their
 				// values through DateTime.FromBinary instead.
 				case ResultType.DateTimeType:
+				case ResultType.ResultTimestamp:
 					// This is sort of a hack to get the format right on read
 					// DateTime results don't have a translator per se, but we
 					// need to track a Format property in this class for visibility.
 					_myCalcType = CalcType.DATE_TIME;
 					break;
 				case ResultType.ObjectResultType:
+				case ResultType.StructValue: case ResultType.Text: case ResultType.ResultLines: case ResultType.Image: case ResultType.Histogram:
+				case ResultType.ArrayLine: case ResultType.LongArray: case ResultType.FixedPoints: case ResultType.POLAR: case ResultType.CENTROID:
+				case ResultType.Point:
 					_translator = _resultTranslatorCLT.GetInterfaceX(string.Format("{0}.{1}", ResultTranslatorInterfaces.OBJECT_TRANSLATOR, _resultOnlyName)) as ITranslateResults;
 					_myCalcType = CalcType.OBJECT;
 					// Object results show no numeric format, so the format starts empty.
@@ -441,6 +508,11 @@ namespace Fenreria.Result.Translator
 			{
 				_translator.AddCallback(_translatorStateChangeRouter);
 			}
+		}
+
+		private ITranslateResults GetTranslator(ResultTranslatorInterfaces kind)
+		{
+			return _resultTranslatorCLT.GetInterfaceX(string.Format("{0}.{1}", kind, _resultOnlyName)) as ITranslateResults;
 		}
 
 		private void ResultChange(double? dbl)
@@ -574,7 +646,7 @@ namespace Fenreria.Result.Translator
 		{
 			// Object results replay their last object value, and all other types replay the raw
 			// number. Nothing is sent before the first value arrives.
-			if (_myType == ResultType.ObjectResultType)
+			if (_myCalcType == CalcType.OBJECT)
 			{
 				if (_lastOResultValue != null)
 				{
@@ -618,11 +690,11 @@ namespace Fenreria.Result.Translator
 			var tr = callback as ITranslatedResultChange;
 			if (tr == null)
 				return;
-			if (_myType == ResultType.DateTimeType)
+			if (_myCalcType == CalcType.DATE_TIME)
 			{
 				tr.DateTimeResultChanged(_dateTimeValue);
 			}
-			else if (_myType == ResultType.ObjectResultType)
+			else if (_myCalcType == CalcType.OBJECT)
 			{
 				tr.OResultChanged(_lastOResultValue);
 			}

@@ -26,8 +26,8 @@ namespace ResultsLib.Spatial
         {
             Name = "Spatial";
             DefaultGroup = "spatial";
-            _total = AddResult(ResultNames.TOTAL, ResultType.Counts);
-            _peak = AddResult(ResultNames.PEAK, ResultType.Counts);
+            _total = AddResult(ResultNames.TOTAL, ResultType.Intensity);
+            _peak = AddResult(ResultNames.PEAK, ResultType.Intensity);
             _peakX = AddResult(ResultNames.PEAK_X, ResultType.CentroidX);
             _peakY = AddResult(ResultNames.PEAK_Y, ResultType.CentroidY);
             _centroidX = AddResult(ResultNames.CENTROID_X, ResultType.CentroidX);

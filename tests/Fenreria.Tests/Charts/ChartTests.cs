@@ -1,7 +1,14 @@
+using System;
 using System.Linq;
 using EvsaLix.Configuration;
+using EvsaLix.Results.Translation;
 using Fenreria.Charts;
 using Fenreria.Interfaces.Charts;
+using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.PositionalStability;
+using Fenreria.Interfaces.ResultEngine;
+using Fenreria.Result.Translator;
+using Fenreria.Tests.ResultEngine;
 using Fenreria.Tests.Shared;
 using Xunit;
 
@@ -29,6 +36,42 @@ namespace Fenreria.Tests.Charts
             var restored = engine.CreateChart("RESULT.CentroidX", "Centroid X");
             restored.SetState(state);
             Assert.Equal(new[] { "RESULT.CentroidX", "RESULT.CentroidY" }, restored.SeriesList.Select(s => s.ResultInterface));
+        }
+
+        /// <summary>
+        /// The positional stability chart's results, which it takes from the translator: the spread
+        /// of the centroids of a spot that moves 2 pixels of 5 µm right and 1 down a frame, its D4σ
+        /// width along the motion in the unit the user chose for widths, and the motion's
+        /// orientation in degrees.
+        /// </summary>
+        [Fact]
+        public void The_positional_stabilitys_results_are_the_translated_results_in_the_users_units()
+        {
+            var program = new MainProgramTrunk();
+            // The chart engine as the charts manager (083) makes it.
+            var engine = new ChartEngineCLT(program);
+            engine.AddInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK), program.DataSourceTrunk);
+            engine.AddInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE), program.Engine);
+            engine.AddInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR), program.Translator);
+            var stability = (IPositionalStability)engine.GetInterfaceX(ChartsInterfaces.POSITIONAL_STABILITY.ToString());
+            stability.Enabled = true;
+
+            // The calculation takes the chart's sample size with the first frame, and samples the
+            // five after it.
+            for (var i = 0; i < 6; i++)
+            {
+                program.FrameComputers.Compute(ResultsLibrariesTests.Build(64, 64, ResultsLibrariesTests.Spot(20 + 2 * i, 20 + i, 3), pixelScale: 5));
+            }
+
+            var pixels = (double)stability.Results["PositionalStabilityD4SigmaX"];
+            ((TranslatorState)program.Translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString())).BeamWidthUnits = LengthUnits.Millimeters;
+            var results = stability.Results;
+            Assert.Equal(5, results["PositionalStabilitySampleCount"]);
+            // The samples lie √5 pixels apart along the motion: their sample variance is 12.5.
+            Assert.Equal(4 * Math.Sqrt(12.5), pixels, 6);
+            Assert.Equal(pixels * 5 / 1000, (double)results["PositionalStabilityD4SigmaX"], 9);
+            Assert.Equal("mm", results["BEAM_WIDTH_UNITS"]);
+            Assert.Equal(Math.Atan(0.5) * 180 / Math.PI, Math.Abs((double)results["PositionalStabilityOrientation"]), 6);
         }
     }
 }

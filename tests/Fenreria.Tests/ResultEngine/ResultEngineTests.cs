@@ -10,6 +10,7 @@ using Fenreria.Result.Factory;
 using Fenreria.Result.Translator;
 using Fenreria.Shared;
 using Fenreria.Shared.ResultEngine;
+using Fenreria.Shared.Routers;
 using Fenreria.Tests.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
@@ -101,6 +102,49 @@ namespace Fenreria.Tests.ResultEngine
 
             Assert.Equal(2, distance.Translate(50.8), 6);
             Assert.Equal("in", distance.Units);
+        }
+
+        /// <summary>
+        /// A library's result read from the translator as the results window (094) reads it: the D4σ
+        /// width of a beam 16 pixels of 5 µm wide, in pixels until the user picks millimetres.
+        /// </summary>
+        [Fact]
+        public void A_library_width_read_through_the_translator_is_in_the_unit_the_user_chose()
+        {
+            var program = new MainProgramTrunk();
+            var width = (ITranslatedResult)program.Translator.GetInterfaceX(
+                $"{ResultTranslatorInterfaces.RESULT}.{ResultNames.D4SIGMA_X}.{nameof(MasterFrameName.FULL_FRAME)}.{ResultNames.DISPLAYED}");
+            width.AddCallback(new TranslatedResultChangeRouter());
+
+            program.FrameComputers.Compute(ResultsLibrariesTests.Build(64, 48, ResultsLibrariesTests.Spot(32, 24, 4), pixelScale: 5));
+
+            var pixels = width.Value.Value;
+            Assert.Equal(16, pixels, 1);
+            ((TranslatorState)program.Translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString())).BeamWidthUnits = LengthUnits.Millimeters;
+            Assert.Equal("mm", width.Units);
+            Assert.Equal(pixels * 5 / 1000, width.Value.Value, 9);
+        }
+
+        /// <summary>
+        /// A power/energy result read from the translator: the top hat's effective power, all of a
+        /// square beam that the user says carries 2 W, in the prefix the user chose.
+        /// </summary>
+        [Fact]
+        public void A_library_power_read_through_the_translator_is_in_the_calibrated_unit_the_user_chose()
+        {
+            var program = new MainProgramTrunk();
+            var power = (ITranslatedResult)program.Translator.GetInterfaceX(
+                $"{ResultTranslatorInterfaces.RESULT}.topHatEffective_PE_.{nameof(MasterFrameName.FULL_FRAME)}.{ResultNames.DISPLAYED}");
+            power.AddCallback(new TranslatedResultChangeRouter());
+            var beam = ResultsLibrariesTests.Build(40, 40, (x, y) => x >= 10 && x < 30 && y >= 10 && y < 30 ? 1000 : 0);
+            program.FrameComputers.Compute(beam);
+
+            ((IEnergyMonitor)program.Engine.GetInterfaceX(ResultEngineInterfaces.ENERGY_MONITOR.ToString())).SetUserSettings(2, EnergyUnitBase.Power, EnergyUnitQuantifier.None);
+            ((TranslatorState)program.Translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString())).PowerEnergyQuantifier = EnergyUnitQuantifier.Milli;
+            program.FrameComputers.Compute(beam);
+
+            Assert.Equal("mW", power.Units);
+            Assert.Equal(2000, power.Value.Value, 6);
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace Fenreria.Tests.ResultEngine
         /// <summary>
         /// A frame of the given size whose counts the function gives, binned as given.
         /// </summary>
-        private static Frame Build(int width, int height, Func<int, int, double> counts, int binning = 1, double pixelScale = 0, DataEncoding encoding = DataEncoding.S32)
+        internal static Frame Build(int width, int height, Func<int, int, double> counts, int binning = 1, double pixelScale = 0, DataEncoding encoding = DataEncoding.S32)
         {
             var frame = new Frame(new RawFrame(width, height, encoding, binning, binning, BinType.Binning))
             {
@@ -72,7 +72,7 @@ namespace Fenreria.Tests.ResultEngine
         /// <summary>
         /// A Gaussian spot of the given σ, centred on (cx, cy).
         /// </summary>
-        private static Func<int, int, double> Spot(double cx, double cy, double sigma, double peak = 1000) =>
+        internal static Func<int, int, double> Spot(double cx, double cy, double sigma, double peak = 1000) =>
             (x, y) => peak * Math.Exp(-((x - cx) * (x - cx) + (y - cy) * (y - cy)) / (2 * sigma * sigma));
 
         [Fact]
