@@ -83,7 +83,7 @@ namespace Fenreria.Logger
 				throw new InvalidOperationException("ResultsPersister failed find a the ResultEngine");
 			}
 
-			_timeStamp  = trunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString() + ".frameInfoTimestamp") as IResult;
+			_timeStamp  = trunk.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".frameInfoTimestamp") as IResult;
 			if (_timeStamp == null)
 			{
 				throw new InvalidOperationException("ResultPerssiter failed to get the timestamp result");
@@ -226,7 +226,7 @@ namespace Fenreria.Logger
                     {
                         // A lookup that fails yields null, and the cast on the next line then
                         // leaves watchingDad null, which throws when AddCallback is called on it.
-                        ITranslatedResult frankenRK = _translator.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString() + "." + name) as ITranslatedResult;
+                        ITranslatedResult frankenRK = _translator.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + "." + name) as ITranslatedResult;
                         ISupportServerChange watchingDad = frankenRK as ISupportServerChange;
                         watchingDad.AddCallback(_dummyRouter);
                         results.Add(frankenRK);
@@ -537,7 +537,7 @@ namespace Fenreria.Logger
                 {
                     // The timestamp is already shown as the date and time columns, so it is
                     // skipped here and in PushResultsIntoOutput to keep columns aligned.
-                    if (result.ResultName.StartsWith(ResultEngineInterfaces.RESULT_ENGINE.ToString() + ".frameInfoTimestamp") == true)
+                    if (result.ResultName.StartsWith(ResultEngineInterfaces.RESULT.ToString() + ".frameInfoTimestamp") == true)
                     {
                         continue;
                     }
@@ -568,12 +568,12 @@ namespace Fenreria.Logger
                     continue;
                 }
 
-                if (result.ResultName.StartsWith(ResultEngineInterfaces.RESULT_ENGINE.ToString() + ".frameInfoTimestamp"))
+                if (result.ResultName.StartsWith(ResultEngineInterfaces.RESULT.ToString() + ".frameInfoTimestamp"))
                 {
                     continue;
                 }
 
-                if (result.ResultName.StartsWith(ResultEngineInterfaces.RESULT_ENGINE.ToString() + ".frameInfoComment") == true)
+                if (result.ResultName.StartsWith(ResultEngineInterfaces.RESULT.ToString() + ".frameInfoComment") == true)
                 {
                     // The comment result is written from its object value as text, not through
                     // numeric formatting.
