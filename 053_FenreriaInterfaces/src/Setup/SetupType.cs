@@ -15,6 +15,10 @@ namespace Fenreria.Interfaces.Setup
         UserSaved,
         File,
 
+        // A setup that restores the data source and no screens' state, after which the main
+        // program's core (004) skips the display, profile, result, chart and report parts.
+        HeadlessResults,
+
         // The names that the data source manager (086) reads: a setup of all parts restores the
         // source, one of the source part keeps crop and capture, one without it (BG) no source state.
         NORMAL = ALL,
