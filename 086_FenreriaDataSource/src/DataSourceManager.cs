@@ -86,7 +86,7 @@ namespace Fenreria.DataSource
             // Dictionary.Add throws on a repeated key, so this method can run only once per
             // manager.
             IAbstractGUI ribbonDS = LoadAbstractGUI(SourcePath + "/Fenreria.DataSource.UI.dll", "CONTROLS_RIBBON_SOURCE_RESIDENT", DataSourceTrunk);
-            _supportInterfaceDict.Add(DataSourceRibbonPanels.SOURCE_SELECT_CONNECT.ToString(), ribbonDS);
+            _supportInterfaceDict.Add(DataSourceRibbonPanels.CONTROLS_RIBBON_SOURCE_RESIDENT.ToString(), ribbonDS);
             DataSourceTrunk.AddInterfaceX(DataSourceRibbonPanels.SOURCE_SELECT_CONNECT_RIBBON.ToString(), ribbonDS);
 
             IAbstractGUI ribbonCapture = LoadAbstractGUI(SourcePath + "/Fenreria.Capture.UI.dll", "CONTROLS_RIBBON_FRAME_SELECTION", DataSourceTrunk);
