@@ -17,7 +17,7 @@ namespace Fenreria.Result.UI
     {
         private enum ResultGroupUIStateNames
         {
-            Expanded
+            EXPANDED
         }
 
         private bool _expanded;
@@ -90,12 +90,12 @@ namespace Fenreria.Result.UI
 
         public IPersistentStateDictionary GetState() => new PersistentStateDictionary
         {
-            { ResultGroupUIStateNames.Expanded.ToString(), _expanded }
+            { ResultGroupUIStateNames.EXPANDED.ToString(), _expanded }
         };
 
         public void SetState(IPersistentStateDictionary nodes)
         {
-            if (nodes.TryGetValue(ResultGroupUIStateNames.Expanded.ToString(), out bool expanded))
+            if (nodes.TryGetValue(ResultGroupUIStateNames.EXPANDED.ToString(), out bool expanded))
             {
                 Expanded = expanded;
             }

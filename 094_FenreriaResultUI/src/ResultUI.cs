@@ -23,13 +23,6 @@ namespace Fenreria.Result.UI
     /// </summary>
     public class ResultUI : INotifyPropertyChanged, IPersistent
     {
-        private enum ResultUIStateNames
-        {
-            Visible,
-            Statistics,
-            DisplayOptions
-        }
-
         private readonly IResultTranslator _translator;
         private readonly SemaphoreSlim _onlineSemaphore = new SemaphoreSlim(1, 1);
         private readonly TranslatedResultChangeRouter _router = new TranslatedResultChangeRouter();
@@ -287,25 +280,25 @@ namespace Fenreria.Result.UI
 
             return new PersistentStateDictionary
             {
-                { ResultUIStateNames.Visible.ToString(), _visible },
-                { ResultUIStateNames.Statistics.ToString(), statistics },
-                { ResultUIStateNames.DisplayOptions.ToString(), ((IPersistent)DisplayOptions).GetState() },
+                { ResultUIStateNames.VISIBLE.ToString(), _visible },
+                { ResultUIStateNames.STATISTICS.ToString(), statistics },
+                { ResultUIStateNames.DISPLAY_OPTIONS.ToString(), ((IPersistent)DisplayOptions).GetState() },
             };
         }
 
         public void SetState(IPersistentStateDictionary nodes)
         {
-            if (nodes.TryGetValue(ResultUIStateNames.Visible.ToString(), out bool visible))
+            if (nodes.TryGetValue(ResultUIStateNames.VISIBLE.ToString(), out bool visible))
             {
                 Visible = visible;
             }
 
-            if (nodes.TryGetValue(ResultUIStateNames.DisplayOptions.ToString(), out IPersistentStateDictionary displayOptions))
+            if (nodes.TryGetValue(ResultUIStateNames.DISPLAY_OPTIONS.ToString(), out IPersistentStateDictionary displayOptions))
             {
                 ((IPersistent)DisplayOptions).SetState(displayOptions);
             }
 
-            if (nodes.TryGetValue(ResultUIStateNames.Statistics.ToString(), out IPersistentStateDictionary statistics))
+            if (nodes.TryGetValue(ResultUIStateNames.STATISTICS.ToString(), out IPersistentStateDictionary statistics))
             {
                 foreach (string statisticName in statistics.Keys)
                 {
