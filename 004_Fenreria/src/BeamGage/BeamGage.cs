@@ -1,5 +1,6 @@
 using EvsaLix.Application;
 using EvsaLix.Configuration;
+using EvsaLix.Configuration.HDF5;
 using EvsaLix.Diagnostics;
 using EvsaLix.Extensions;
 using BG.DataSourceManager;
@@ -7,8 +8,6 @@ using BG.ResultEngine;
 using BG.Setup;
 using DevComponents.WpfRibbon;
 using Fenreria.BeamDisplay.Manager;
-using Fenreria.BeamGage.Common;
-using Fenreria.BeamGage.Events;
 using Fenreria.BeamProfile.Manager;
 using Fenreria.Charts.Manager;
 using Fenreria.Export;
@@ -121,12 +120,12 @@ namespace Fenreria.BeamGage
         /// <returns></returns>
         public override object GetInterfaceX(string interfaceX)
         {
-            if (interfaceX == ApplicationInterfaces.BeamGage.ToString())
+            if (interfaceX == ApplicationInterfaces.APPLICATION_INFO.ToString())
             {
                 return ApplicationInfo;
             }
 
-            if (interfaceX == LoggerInterfaces.Factory.ToString() || interfaceX == "IAppLoggerFactory")
+            if (interfaceX == LoggerInterfaces.APP_LOGGER_FACTORY.ToString() || interfaceX == "IAppLoggerFactory")
             {
                 return WrapperLoggerFactory;
             }
@@ -135,19 +134,19 @@ namespace Fenreria.BeamGage
             {
                 // Each request builds a new logger from the wrapper factory, falling back to an
                 // empty logger when no factory is available.
-                return (GetInterfaceX(LoggerInterfaces.Factory.ToString())
+                return (GetInterfaceX(LoggerInterfaces.APP_LOGGER_FACTORY.ToString())
                         as IAppLoggerFactory)?.CreateLogger("BeamGageTrunk") ??
                        new EmptyAppLogger();
             }
 
             // Asking for setup or data manager interfaces creates them on demand, then falls
             // through to the base lookup to return them.
-            if (interfaceX == PersisterInterfaces.SaveLoadSetups.ToString())
+            if (interfaceX == PersisterInterfaces.SETUP_MANAGER.ToString())
             {
                 CreateSetupAndDataManager();
             }
 
-            if (interfaceX == PersisterInterfaces.DataManager.ToString())
+            if (interfaceX == PersisterInterfaces.DATA_MANAGER.ToString())
             {
                 CreateSetupAndDataManager();
             }
@@ -269,19 +268,19 @@ namespace Fenreria.BeamGage
         {
             // Setup registration runs once, keyed on the SaveLoadSetups entry; an existing
             // ProcessAPI is kept.
-            if (base.GetInterfaceX(PersisterInterfaces.SaveLoadSetups.ToString()) != null) return;
-            AddInterfaceX(PersisterInterfaces.Settings.ToString(), SettingsHelper);
+            if (base.GetInterfaceX(PersisterInterfaces.SETUP_MANAGER.ToString()) != null) return;
+            AddInterfaceX(PersisterInterfaces.SETTINGS_HELPER.ToString(), SettingsHelper);
             AddInterfaceX(nameof(IHDF5Serializer), new BGHDF5Serializer(_logger));
-            AddInterfaceX(PersisterInterfaces.InternalEngineCallback.ToString(), new Persister(this));
-            AddInterfaceX(ApplicationInterfaces.BeamGageSetupManager.ToString(), this);
+            AddInterfaceX(PersisterInterfaces.BG_PERSISTER.ToString(), new Persister(this));
+            AddInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString(), this);
 
-            if (!_interfaceDict.ContainsKey(SystemInterfaces.ProcessAPI.ToString()))
-                AddInterfaceX(SystemInterfaces.ProcessAPI.ToString(), new ProcessAPI());
+            if (!_interfaceDict.ContainsKey(SystemInterfaces.PROCESS.ToString()))
+                AddInterfaceX(SystemInterfaces.PROCESS.ToString(), new ProcessAPI());
 
-            AddInterfaceX(PersisterInterfaces.SaveLoadSetups.ToString(),
+            AddInterfaceX(PersisterInterfaces.SETUP_MANAGER.ToString(),
                 new BGSetupManager(this, DataSourceManager as IManageRibbonVisibility));
 
-            AddInterfaceX(PersisterInterfaces.DataManager.ToString(), new DataManager(this));
+            AddInterfaceX(PersisterInterfaces.DATA_MANAGER.ToString(), new DataManager(this));
         }
 
         /// <summary>
@@ -335,36 +334,36 @@ namespace Fenreria.BeamGage
             ApplicationInfo = EvsaLixApplication.FindApplicationInfo();
             SettingsHelper = ApplicationInfo.GetSettingsHelperForApplication();
             DataSourceManager = new BeamGageDataSourceManager(this, loggerFactory.CreateLogger<BeamGageDataSourceManager>());
-            _dataSourceCoreLogicTrunk = DataSourceManager.GetInterfaceX(DataSourceInterfaces.DataSourceCoreLogicTrunk.ToString()) as ICoreLogicTrunk;
+            _dataSourceCoreLogicTrunk = DataSourceManager.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
             var channelBuilder =
-                _dataSourceCoreLogicTrunk.GetInterface<IChannelBuilder>(DataSourceInterfaces.ConsoleServiceChannelBuilder
+                _dataSourceCoreLogicTrunk.GetInterface<IChannelBuilder>(DataSourceInterfaces.CHANNEL_BUILDER
                     .ToString());
             _channel = channelBuilder.BuildChannel("BeamGage");
 
-            _dataSourceCoreLogicTrunk.AddInterfaceX(LoggerInterfaces.Factory.ToString(), WrapperLoggerFactory);
+            _dataSourceCoreLogicTrunk.AddInterfaceX(LoggerInterfaces.APP_LOGGER_FACTORY.ToString(), WrapperLoggerFactory);
             _dataSourceCoreLogicTrunk.AddInterfaceX("IAppLoggerFactory", WrapperLoggerFactory);
 
             var datasourceFinderLogger = WrapperLoggerFactory.CreateLogger<BGDataSourceFinder>();
-            _dataSourceCoreLogicTrunk.AddInterfaceX(DataSourceInterfaces.DataSourceFinder.ToString(),
-                new BGDataSourceFinder(_dataSourceCoreLogicTrunk.GetInterface<IDataSourceFinder>(DataSourceInterfaces.DataSourceFinder.ToString()), 
+            _dataSourceCoreLogicTrunk.AddInterfaceX(DataSourceInterfaces.DATA_SOURCE_FINDER.ToString(),
+                new BGDataSourceFinder(_dataSourceCoreLogicTrunk.GetInterface<IDataSourceFinder>(DataSourceInterfaces.DATA_SOURCE_FINDER.ToString()), 
                     ApplicationInfo, datasourceFinderLogger));
 
-            AddInterfaceX(DataSourceInterfaces.DataSourceCoreLogicTrunk.ToString(), _dataSourceCoreLogicTrunk);
+            AddInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), _dataSourceCoreLogicTrunk);
             // Result engine and translator trunks are registered on both the data-source trunk and
             // this one so managers can find them from either.
             SourceSelectConnect =
-                _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.SourceSelectConnect.ToString()) as
+                _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as
                     ISourceSelectConnect;
 
             //ResultEngine
             ISupportInterfaceX resultManagerCLT = new BGResultEngineCLT(_dataSourceCoreLogicTrunk, new ResultFactory(ApplicationInfo));
-            resultManagerCLT.AddInterfaceX(LoggerInterfaces.Factory.ToString(), WrapperLoggerFactory);
+            resultManagerCLT.AddInterfaceX(LoggerInterfaces.APP_LOGGER_FACTORY.ToString(), WrapperLoggerFactory);
             resultManagerCLT.AddInterfaceX("IAppLoggerFactory", WrapperLoggerFactory);
             ICoreLogicTrunk resultTranslatorCLT = new ResultTranslatorCLT(resultManagerCLT);
-            _dataSourceCoreLogicTrunk.AddInterfaceX(ResultEngineInterfaces.ResultTranslatorTrunk.ToString(), resultTranslatorCLT);
+            _dataSourceCoreLogicTrunk.AddInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString(), resultTranslatorCLT);
             _dataSourceCoreLogicTrunk.AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), resultManagerCLT);
 
-            AddInterfaceX(ResultEngineInterfaces.ResultTranslatorTrunk.ToString(), resultTranslatorCLT);
+            AddInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString(), resultTranslatorCLT);
             AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), resultManagerCLT);
 
             // The result manager must exist before the beam display trunk is given it, and before
@@ -375,11 +374,11 @@ namespace Fenreria.BeamGage
             _beamDisplayManager = new BeamDisplayManager(this);
 
             var beamDisplayCLT =
-                _beamDisplayManager.GetInterfaceX(BeamDisplayInterfaces.BeamDisplyCoreLogicTrunk.ToString()) as
+                _beamDisplayManager.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_TRUNK.ToString()) as
                     ICoreLogicTrunk;
-            AddInterfaceX(BeamDisplayInterfaces.BeamDisplyCoreLogicTrunk.ToString(), beamDisplayCLT);
-            beamDisplayCLT.AddInterfaceX(ResultManagerInterfaces.ResultManager.ToString(), _resultManager);
-            AddInterfaceX(ResultManagerInterfaces.ResultManager.ToString(), _resultManager);
+            AddInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_TRUNK.ToString(), beamDisplayCLT);
+            beamDisplayCLT.AddInterfaceX(ResultManagerInterfaces.RESULT_MANAGER.ToString(), _resultManager);
+            AddInterfaceX(ResultManagerInterfaces.RESULT_MANAGER.ToString(), _resultManager);
 
             //BeamProfileManagerUI inits on construction
             _beamProfileManager = new BeamProfileManager(this);
@@ -387,14 +386,14 @@ namespace Fenreria.BeamGage
             AddInterfaceX(ExportingInterfaces.EXPORTING.ToString(), new Exporting(beamDisplayCLT));
 
             _chartsManager = new ChartsManager(this);
-            AddInterfaceX(ChartsInterfaces.ChartsManager.ToString(), _chartsManager);
+            AddInterfaceX(ChartsInterfaces.CHART_MANAGER.ToString(), _chartsManager);
 
             _statusBarUpdater = new StatusBarUpdater(this);
 
             _reportManager = new ReportManager(this);
             _loggerManager = new LoggerManager(this, resultTranslatorCLT);
-            AddInterfaceX(LoggerInterfaces.LoggerManager.ToString(),
-                _loggerManager.GetInterfaceX(LoggerInterfaces.LoggerManager.ToString()));
+            AddInterfaceX(LoggerInterfaces.LOG_TRUNK.ToString(),
+                _loggerManager.GetInterfaceX(LoggerInterfaces.LOG_TRUNK.ToString()));
         }
 
         /// <summary>
@@ -470,7 +469,7 @@ namespace Fenreria.BeamGage
         /// </summary>
         public List<UIElement> SourceResidentControls
         {
-            get { return GetUIElements(DataSourceManager, DataSourceRibbonPanels.SourceResidentPanels.ToString()); }
+            get { return GetUIElements(DataSourceManager, DataSourceRibbonPanels.CONTROLS_RIBBON_SOURCE_RESIDENT.ToString()); }
         }
 
         /// <summary>
@@ -485,36 +484,36 @@ namespace Fenreria.BeamGage
                 var datasManager = DataSourceManager;
 
                 var ribbonPanelElement =
-                    datasManager.GetInterfaceX(DataSourceRibbonPanels.SaveLoadPanel.ToString()) as UIElement;
+                    datasManager.GetInterfaceX(DataSourceRibbonPanels.LICENSE_RIBBON_PANEL.ToString()) as UIElement;
                 if (ribbonPanelElement != null)
                     retVal.Add(ribbonPanelElement);
-                ribbonPanelElement = datasManager.GetInterfaceX(DataSourceRibbonPanels.LivePanel.ToString()) as UIElement;
-                if (ribbonPanelElement != null)
-                    retVal.Add(ribbonPanelElement);
-                ribbonPanelElement =
-                    datasManager.GetInterfaceX(DataSourceRibbonPanels.RefSignalPanel.ToString()) as UIElement;
+                ribbonPanelElement = datasManager.GetInterfaceX(DataSourceRibbonPanels.STARTSTOP_RIBBON_PANEL.ToString()) as UIElement;
                 if (ribbonPanelElement != null)
                     retVal.Add(ribbonPanelElement);
                 ribbonPanelElement =
-                    datasManager.GetInterfaceX(DataSourceRibbonPanels.RefBeamPanel.ToString()) as UIElement;
+                    datasManager.GetInterfaceX(DataSourceRibbonPanels.POWER_METER_RIBBON_PANEL.ToString()) as UIElement;
                 if (ribbonPanelElement != null)
                     retVal.Add(ribbonPanelElement);
                 ribbonPanelElement =
-                    datasManager.GetInterfaceX(DataSourceRibbonPanels.BeamPositionPanel.ToString()) as UIElement;
+                    datasManager.GetInterfaceX(DataSourceRibbonPanels.ULTRACAL_RIBBON_PANEL.ToString()) as UIElement;
                 if (ribbonPanelElement != null)
                     retVal.Add(ribbonPanelElement);
                 ribbonPanelElement =
-                    datasManager.GetInterfaceX(DataSourceRibbonPanels.ExposuresPanel.ToString()) as UIElement;
+                    datasManager.GetInterfaceX(DataSourceRibbonPanels.FRAME_FORMAT_RIBBON_PANEL.ToString()) as UIElement;
                 if (ribbonPanelElement != null)
                     retVal.Add(ribbonPanelElement);
-                retVal.AddRange(GetUIElements(datasManager, DataSourceRibbonPanels.SetupRibbons.ToString()));
+                ribbonPanelElement =
+                    datasManager.GetInterfaceX(DataSourceRibbonPanels.AUTO_EXPOSURE_RIBBON_PANEL.ToString()) as UIElement;
+                if (ribbonPanelElement != null)
+                    retVal.Add(ribbonPanelElement);
+                retVal.AddRange(GetUIElements(datasManager, DataSourceRibbonPanels.CONTROLS_RIBBON_PANEL.ToString()));
 
                 ribbonPanelElement =
-                    datasManager.GetInterfaceX(DataSourceRibbonPanels.TimingPanel.ToString()) as UIElement;
+                    datasManager.GetInterfaceX(DataSourceRibbonPanels.VIDEO_TRIGGER_RIBBON_PANEL.ToString()) as UIElement;
                 if (ribbonPanelElement != null)
                     retVal.Add(ribbonPanelElement);
                 ribbonPanelElement =
-                    datasManager.GetInterfaceX(DataSourceRibbonPanels.QatButtons.ToString()) as UIElement;
+                    datasManager.GetInterfaceX("CONTROLS_QAT_SOURCE") as UIElement;
                 if (ribbonPanelElement != null)
                     retVal.Add(ribbonPanelElement);
 
@@ -553,15 +552,15 @@ namespace Fenreria.BeamGage
                 {
                     _primaryUIComponents = new List<IRibbonDockUI>
                     {
-                        _beamDisplayManager.GetInterfaceX(BeamDisplayUIInterfaces.BeamDisplayUI.ToString()) as IRibbonDockUI,
+                        _beamDisplayManager.GetInterfaceX(BeamDisplayUIInterfaces.RIBBON_DOCK_UI.ToString()) as IRibbonDockUI,
                         DataSourceManager.GetInterfaceX("CONTROLS_RIBBON_CAPTURE")
                             as IRibbonDockUI,
-                        _resultManager.GetInterfaceX(ComputationUIInterfaces.ResultUI.ToString()) as IRibbonDockUI,
-                        _resultManager.GetInterfaceX(ComputationUIInterfaces.ComputationUI.ToString()) as IRibbonDockUI,
-                        _beamProfileManager.GetInterfaceX(BeamProfileInterfaces.BeamProfileUI.ToString()) as IRibbonDockUI,
-                        _chartsManager.GetInterfaceX(ChartsUIInterfaces.ChartsUI.ToString()) as IRibbonDockUI,
-                        _loggerManager.GetInterfaceX(LoggerUIInterfaces.LoggerUI.ToString()) as IRibbonDockUI,
-                        _reportManager.GetInterfaceX(ReportInterfaces.ReportRibbonDockUI.ToString()) as IRibbonDockUI
+                        _resultManager.GetInterfaceX(ComputationUIInterfaces.COMPUTATION_UI.ToString()) as IRibbonDockUI,
+                        _resultManager.GetInterfaceX(ComputationUIInterfaces.APERTURE_UI.ToString()) as IRibbonDockUI,
+                        _beamProfileManager.GetInterfaceX(BeamProfileInterfaces.BEAM_PROFILE_UI.ToString()) as IRibbonDockUI,
+                        _chartsManager.GetInterfaceX(ChartsUIInterfaces.RIBBON_DOCK_UI.ToString()) as IRibbonDockUI,
+                        _loggerManager.GetInterfaceX(LoggerUIInterfaces.CONTROLS_RIBBON_LOGGING.ToString()) as IRibbonDockUI,
+                        _reportManager.GetInterfaceX(ReportInterfaces.REPORT_UI.ToString()) as IRibbonDockUI
                     };
 
 
@@ -569,7 +568,7 @@ namespace Fenreria.BeamGage
                     // would then throw.
                     if (_factoryManager != null)
                         _primaryUIComponents.Add(
-                            _factoryManager.GetInterfaceX(FactoryUIInterfaces.FactoryGUI.ToString()) as IRibbonDockUI);
+                            _factoryManager.GetInterfaceX(FactoryUIInterfaces.CONTROLS_RIBBON_FACTORY.ToString()) as IRibbonDockUI);
                 }
                 return _primaryUIComponents;
             }
@@ -589,7 +588,7 @@ namespace Fenreria.BeamGage
                 if (_sourceRibbonDockUI == null)
                 {
                     _sourceRibbonDockUI =
-                        (IRibbonDockUI)DataSourceManager.GetInterfaceX(DataSourceRibbonPanels.SourceResidentPanels.ToString());
+                        (IRibbonDockUI)DataSourceManager.GetInterfaceX(DataSourceRibbonPanels.CONTROLS_RIBBON_SOURCE_RESIDENT.ToString());
                     if (_sourceRibbonDockUI == null)
                         return null;
 
@@ -622,7 +621,7 @@ namespace Fenreria.BeamGage
                 // always visible.
                 _qatButtons = new List<UIElement>();
                 var privilegesTrunk =
-                    _dataSourceCoreLogicTrunk.GetInterfaceX(PrivilegeInterfaces.PrivilegesTrunk.ToString()) as
+                    _dataSourceCoreLogicTrunk.GetInterfaceX(PrivilegeInterfaces.IPRIVILEGE.ToString()) as
                         IPrivilege;
                 var abstractGUI =
                     DataSourceManager.GetInterfaceX("CONTROLS_QAT_SOURCE") as IAbstractGUI;
@@ -646,7 +645,7 @@ namespace Fenreria.BeamGage
                     _qatButtons.Add(element);
                 }
                 abstractGUI =
-                    _resultManager.GetInterfaceX(ComputationUIInterfaces.QatButtons.ToString()) as IAbstractGUI;
+                    _resultManager.GetInterfaceX(ComputationUIInterfaces.COMPUTATIONS_QAT.ToString()) as IAbstractGUI;
                 foreach (var element in abstractGUI.UICollection as List<UIElement>)
                 {
                     var buttonDropDown = element as ButtonDropDown;
@@ -704,7 +703,7 @@ namespace Fenreria.BeamGage
                     _factoryManager = new FactoryManager(this);
                     _factoryManager.LoadGUIElements();
                 }
-                return _factoryManager.GetInterfaceX(FactoryUIInterfaces.FactoryGUI.ToString()) as IRibbonDockUI;
+                return _factoryManager.GetInterfaceX(FactoryUIInterfaces.CONTROLS_RIBBON_FACTORY.ToString()) as IRibbonDockUI;
             }
         }
 
@@ -758,7 +757,7 @@ namespace Fenreria.BeamGage
         /// </summary>
         public IManageFrameComputers MFC
         {
-            get { return _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.FrameComputers.ToString()) as IManageFrameComputers; }
+            get { return _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers; }
         }
 
         /// <summary>
@@ -777,7 +776,7 @@ namespace Fenreria.BeamGage
         /// </summary>
         public ISourceStartStop SourceStartStop
         {
-            get { return _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as ISourceStartStop; }
+            get { return _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop; }
         }
 
         /// <summary>
@@ -1027,7 +1026,7 @@ namespace Fenreria.BeamGage
                     {
                         var computationCLT = GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString())
                             as ISupportGetInterfaceX;
-                        var converterCLT = GetInterfaceX(ResultEngineInterfaces.ResultTranslatorTrunk.ToString())
+                        var converterCLT = GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString())
                             as ICoreLogicTrunk;
                          computationsSetupLoader = new ComputationsSetupLoader(computationCLT, converterCLT);
                         computationsSetupLoader.SetState(compDict["COMPUTATION_TRUNK"] as IPersistentStateDictionary);
@@ -1067,7 +1066,7 @@ namespace Fenreria.BeamGage
                     {
                         resultState = new PersistentStateDictionary();
                     }
-                    resultState.Add(ResultPersistentState.ResultDict.ToString(), computationsSetupLoader.ResultUIState);
+                    resultState.Add(ResultPersistentState.RESULT_UI.ToString(), computationsSetupLoader.ResultUIState);
                     nodes[BeamGageStates.RESULTS_MANAGER.ToString()] = resultState;
 
                 }
@@ -1140,7 +1139,7 @@ namespace Fenreria.BeamGage
             try
             {
                 if (SetLayout != null)
-                    SetLayout(nodes[BeamGageInterfaces.BeamGageLayout.ToString()] as string);
+                    SetLayout(nodes[BeamGageInterfaces.BG_LAYOUT.ToString()] as string);
             }
             catch (Exception)
             {

@@ -3,8 +3,6 @@ using Fenreria.Shared;
 using Fenreria.Interfaces;
 using Fenreria.TreePattern;
 using System.Windows;
-using Fenreria.Interfaces.ResultsInterfaces;
-using Fenreria.TreePattern.Shared;
 
 namespace Fenreria.BeamGage
 {

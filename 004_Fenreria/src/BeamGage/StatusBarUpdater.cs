@@ -29,7 +29,7 @@ namespace Fenreria.BeamGage
                 }
                  // The status bar is looked up on every write, so it may appear or vanish between
                  // calls; a missing one just drops the update.
-                 IStatusBar statusBar = (IStatusBar)_BeamGage.GetInterfaceX(UIInterfaces.IStatusBar.ToString());
+                 IStatusBar statusBar = (IStatusBar)_BeamGage.GetInterfaceX(UIInterfaces.STATUS_BAR.ToString());
 
                 if(statusBar == null)
                 {
@@ -72,7 +72,7 @@ namespace Fenreria.BeamGage
                 {
                     return;
                 }
-                IStatusBar statusBar = (IStatusBar)_BeamGage.GetInterfaceX(UIInterfaces.IStatusBar.ToString());
+                IStatusBar statusBar = (IStatusBar)_BeamGage.GetInterfaceX(UIInterfaces.STATUS_BAR.ToString());
 
                 if (statusBar == null)
                 {
@@ -107,9 +107,9 @@ namespace Fenreria.BeamGage
             ultracalRouter.StatusChanged += new Interfaces.Events.Void_Object(router_StatusChanged);
             ultracalRouter.FiveFrames += new Interfaces.Events.Void_Object(router_FiveFrames);
             // The Ultracal notifier lives inside the data source trunk, not the top-level trunk.
-            TreePattern.Interfaces.ICoreLogicTrunk dsTrunk = _BeamGage.GetInterfaceX(DataSourceInterfaces.DataSourceManager.ToString()) as TreePattern.Interfaces.ICoreLogicTrunk;
+            TreePattern.Interfaces.ICoreLogicTrunk dsTrunk = _BeamGage.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as TreePattern.Interfaces.ICoreLogicTrunk;
             if (dsTrunk == null) { throw (new InvalidOperationException("StatusBarUpdater is unable to get the DataSource Trunk")); }
-            IUltracalNotification ultracalNotifier = dsTrunk.GetInterfaceX(DataSourceInterfaces.UltracalNotification.ToString()) as IUltracalNotification;
+            IUltracalNotification ultracalNotifier = dsTrunk.GetInterfaceX(DataSourceInterfaces.ULTRACAL_CLIENT.ToString()) as IUltracalNotification;
             if (ultracalNotifier == null) { throw (new InvalidOperationException("StatusBarUpdater is unable find an Ultracal Notifier in the DataSource Trunk")); }
             if (!ultracalNotifier.AddCallback(ultracalRouter)) { throw (new InvalidOperationException("StatusBarUpdater is unable to register with the Ultracal Notifier")); }
 
@@ -117,13 +117,13 @@ namespace Fenreria.BeamGage
             SetupManagerRouter setupRouter = new SetupManagerRouter();
             setupRouter.Working += new Interfaces.Events.Void_Object(setupRouter_Working);
             TreePattern.Interfaces.ISupportServerChange setupManager =
-                (TreePattern.Interfaces.ISupportServerChange)_BeamGage.GetInterfaceX(Fenreria.Interfaces.Setup.PersisterInterfaces.IPersistSetup.ToString());
+                (TreePattern.Interfaces.ISupportServerChange)_BeamGage.GetInterfaceX(Fenreria.Interfaces.Setup.PersisterInterfaces.SETUP_MANAGER.ToString());
             if (setupManager == null) { throw (new InvalidOperationException("StatusBarUpdater is unable to register for SetupManager events")); }
             if (!setupManager.AddCallback(setupRouter)) { throw (new InvalidOperationException("StatusBarUpdater is unable to register for SetupManager events")); }
 
             //Data Manager router
             TreePattern.Interfaces.ISupportServerChange dataManager =
-                (TreePattern.Interfaces.ISupportServerChange)_BeamGage.GetInterfaceX(Fenreria.Interfaces.Setup.PersisterInterfaces.IDataPeristence.ToString());
+                (TreePattern.Interfaces.ISupportServerChange)_BeamGage.GetInterfaceX(Fenreria.Interfaces.Setup.PersisterInterfaces.DATA_MANAGER.ToString());
             if (dataManager == null) { throw (new InvalidOperationException("StatusBarUpdater is unable to register for DataManager events")); }
             DataManagerRouter dataRouter = new DataManagerRouter();
             dataRouter.Working += new Interfaces.Events.Void_Object(dataRouter_Working);

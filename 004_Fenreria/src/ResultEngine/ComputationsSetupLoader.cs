@@ -124,12 +124,12 @@ namespace Fenreria.ResultEngine
                 manualAperture.Rotation = (double.Parse(manualApNode["ROTATION"].ToString()));
             }
 
-            IAperture offAutoAper = (_engine.GetInterfaceX(ResultEngineInterfaces.AUTO_APERTURE.ToString()) as IManageAutoApertures).CurrentAutoAperture;
+            IAperture offAutoAper = (_engine.GetInterfaceX(ResultEngineInterfaces.AUTO_APERTURE_MANAGER.ToString()) as IManageAutoApertures).CurrentAutoAperture;
             var autoApNode = nodes["AUTO_APERTURE"] as IPersistentStateDictionary;
             if (autoApNode.ContainsKey("ENABLED"))
                 offAutoAper.IsEnabled = bool.Parse(autoApNode["ENABLED"] as string);
 
-            IAperture offBWAper = (_engine.GetInterfaceX(ResultEngineInterfaces.BeamWidthMarker.ToString()) as IManageBeamWidthMarkers).CurrentBeamWidthMarker;
+            IAperture offBWAper = (_engine.GetInterfaceX(ResultEngineInterfaces.BEAM_WIDTH_MARKER_MANAGER.ToString()) as IManageBeamWidthMarkers).CurrentBeamWidthMarker;
             autoApNode = nodes["BEAM_WIDTH_APERTURE"] as IPersistentStateDictionary;
             if (autoApNode.ContainsKey("SHAPE"))
                 offBWAper.Shape = ComputationDeprecated.EApertureShapesToApertureShape((EApertureShapes)Enum.Parse(typeof(EApertureShapes), autoApNode["SHAPE"] as string));
@@ -162,8 +162,8 @@ namespace Fenreria.ResultEngine
         }
 
         /// <summary>
-        /// This copies the old calibration into the power/energy ribbon. The saved multiplier is
-        /// rescaled by the unit prefix found earlier. The ribbon gets a state only when a
+        /// This copies the old calibration into the engine's energy monitor. The saved multiplier is
+        /// rescaled by the unit prefix found earlier. The monitor gets a state only when a
         /// CALIBRATION key exists; if that entry is not a dictionary, the state it gets is empty.
         /// </summary>
         private void SetPowerEnergyRibbonSettings(IPersistentStateDictionary compSettings)
@@ -186,7 +186,7 @@ namespace Fenreria.ResultEngine
                             if (cal.ContainsKey("LAST_NUMBER"))
                             {
                                 lastNumber = (double)cal["LAST_NUMBER"];
-                                peStates.Add(EnergyMonitorStateNames.LAST_NUMBER.ToString(), lastNumber);
+                                peStates.Add(EnergyMonitorStateNames.CALIBRATION.ToString(), lastNumber);
                             }
                             if (cal.ContainsKey("MULTIPLIER"))
                             {
@@ -202,7 +202,7 @@ namespace Fenreria.ResultEngine
                             if (cal.ContainsKey("LAST_NUMBER"))
                             {
                                 lastNumber = double.Parse(cal["LAST_NUMBER"] as string);
-                                peStates.Add(EnergyMonitorStateNames.LAST_NUMBER.ToString(), lastNumber);
+                                peStates.Add(EnergyMonitorStateNames.CALIBRATION.ToString(), lastNumber);
                             }
                             if (cal.ContainsKey("MULTIPLIER"))
                             {
@@ -213,20 +213,20 @@ namespace Fenreria.ResultEngine
 
                         // The calibration counts as calibrated only when both values were read and
                         // both are nonzero. A missing key leaves its value at 0, which gives
-                        // Unknown.
+                        // NONE.
                         EnergySource source = (lastNumber == 0 || oldMultiplier == 0) ? EnergySource.NONE : EnergySource.INTERPOLATED;
-                        peStates.Add(EnergyMonitorStateNames.CALIBRATION_METHOD.ToString(), source);
-                        peStates.Add(EnergyMonitorStateNames.MONITOR_TYPE.ToString(), _energyMonitorType);
-                        peStates.Add(EnergyMonitorStateNames.IS_CALIBRATED.ToString(), (source == EnergySource.INTERPOLATED));
+                        peStates.Add(EnergyMonitorStateNames.STATUS.ToString(), source);
+                        peStates.Add(EnergyMonitorStateNames.TYPE.ToString(), _energyMonitorType);
+                        peStates.Add(EnergyMonitorStateNames.WAS_INTERPOLATED.ToString(), (source == EnergySource.INTERPOLATED));
                     }
                     catch
                     {
                         //swallow
                     }
                 }
-                // This also runs when the calibration could not be read, so the ribbon may receive
+                // This also runs when the calibration could not be read, so the monitor may receive
                 // an empty or partial state.
-                var peSource = _engine.GetInterfaceX(ResultEngineInterfaces.PowerEnergyRibbon.ToString()) as IPersistent;
+                var peSource = _engine.GetInterfaceX(ResultEngineInterfaces.ENERGY_MONITOR.ToString()) as IPersistent;
                 if(peSource != null)
                     peSource.SetState(peStates);
             }
@@ -240,7 +240,7 @@ namespace Fenreria.ResultEngine
         private void CreateResultUIDictionary(IPersistentStateDictionary uiSettings)
         {
             ICoreLogicTrunk cmo = _translator as ICoreLogicTrunk;
-            IEnumerateResultNames re = (IEnumerateResultNames)cmo.GetInterfaceX(ResultTranslatorInterfaces.IEnumerateResultNames.ToString());
+            IEnumerateResultNames re = (IEnumerateResultNames)cmo.GetInterfaceX(ResultTranslatorInterfaces.ENUMERATOR.ToString());
             IList<string> groups = re.EnumerateGroups;
             IPersistentStateDictionary resultStates = new PersistentStateDictionary();
             
@@ -295,16 +295,16 @@ namespace Fenreria.ResultEngine
                             {
                                 switch (statsType)
                                 {
-                                    case StatsEnabled.MAX:
+                                    case StatsEnabled.MAX_ENABLED:
                                         statsMax = (uiResultGroup[statsType.ToString()] as string == "True") ? true : false;
                                         break;
-                                    case StatsEnabled.MEAN:
+                                    case StatsEnabled.MEAN_ENABLED:
                                         statsMean = (uiResultGroup[statsType.ToString()] as string == "True") ? true : false;
                                         break;
-                                    case StatsEnabled.MIN:
+                                    case StatsEnabled.MIN_ENABLED:
                                         statsMin = (uiResultGroup[statsType.ToString()] as string == "True") ? true : false;
                                         break;
-                                    case StatsEnabled.STDDEV:
+                                    case StatsEnabled.STDDEV_ENABLED:
                                         statsStdDev = (uiResultGroup[statsType.ToString()] as string == "True") ? true : false;
                                         break;
                                 }
@@ -317,11 +317,11 @@ namespace Fenreria.ResultEngine
                             if (uiResultGroup.ContainsKey(resPriv.ToString()))
                             {
                                 IPersistentStateDictionary resDetails = uiResultGroup[resPriv.ToString()] as IPersistentStateDictionary;
-                                string isChecked = resDetails[ResultUIStateNames.IS_CHECKED.ToString()] as string;
+                                string isChecked = resDetails[ResultUIStateNames.VISIBLE.ToString()] as string;
                                 IPersistentStateDictionary newResDetails = new PersistentStateDictionary();
                                 // A missing IS_CHECKED means unchecked. Any value other than
                                 // "False" means checked.
-                                newResDetails.Add(ResultUIStateNames.IS_CHECKED.ToString(), (isChecked != null && isChecked != "False"));
+                                newResDetails.Add(ResultUIStateNames.VISIBLE.ToString(), (isChecked != null && isChecked != "False"));
 
                                 IPersistentStateDictionary statsActive = new PersistentStateDictionary();
                                 if (statsMax)
@@ -332,7 +332,7 @@ namespace Fenreria.ResultEngine
                                     statsActive["Min"] = "Min";
                                 if (statsStdDev)
                                     statsActive["StdDev"] = "StdDev";
-                                newResDetails.Add(ResultUIStateNames.STATS_ACTIVE.ToString(), statsActive);
+                                newResDetails.Add(ResultUIStateNames.STATISTICS.ToString(), statsActive);
 
                                 // Results with no entry in the lookup are dropped, because the new
                                 // window has no key for them.
@@ -347,10 +347,10 @@ namespace Fenreria.ResultEngine
             }
 
             IPersistentStateDictionary resultManagerState = new PersistentStateDictionary();
-            resultManagerState.Add(ResultsWindowManagerStateNames.GROUPS.ToString(), groupStates);
+            resultManagerState.Add(ResultsWindowManagerStateNames.RESULTGROUPS.ToString(), groupStates);
             resultManagerState.Add(ResultsWindowManagerStateNames.RESULTS.ToString(), resultStates);
             _resultUIState = new PersistentStateDictionary();
-            _resultUIState.Add(ResultsWindowStateNames.RESULT_MANAGER.ToString(), resultManagerState);
+            _resultUIState.Add(ResultsWindowStateNames.RESULT_WINDOW_MANAGER.ToString(), resultManagerState);
 
             // The old width keys are renamed to the column names the results window uses. A
             // missing key leaves that column out.
@@ -364,7 +364,7 @@ namespace Fenreria.ResultEngine
             ExtractValue(uiSettings, cellWidths, "MIN_WIDTH", "Min");
             ExtractValue(uiSettings, cellWidths, "UNITS_WIDTH", "Units");
 
-            _resultUIState.Add(ResultsWindowStateNames.CELL_VISIBILIITY.ToString(), cellWidths);
+            _resultUIState.Add(ResultsWindowStateNames.CELL_WIDTHS.ToString(), cellWidths);
         }
 
         /// <summary>
@@ -407,7 +407,7 @@ namespace Fenreria.ResultEngine
                     // "True" means the action trips on a pass. Any other string means it trips on
                     // a fail. A value that is not a string makes the cast throw, and the setting
                     // is skipped.
-                    mpfState[PassFailStateNames.OUT_OF_LIMITS_ACTION.ToString()] = ((string)mpf["ActionOnPass"] == "True") ? PassFailActionTrigger.TripActionOnPass : PassFailActionTrigger.TripActionOnFail;
+                    mpfState[PassFailStateNames.ACTION_ON_PASS.ToString()] = ((string)mpf["ActionOnPass"] == "True") ? PassFailActionTrigger.Pass : PassFailActionTrigger.Fail;
                 }
                 catch
                 {
@@ -463,7 +463,7 @@ namespace Fenreria.ResultEngine
             {
                 try
                 {
-                    mpfState[PassFailStateNames.TRIP_TTL.ToString()] = ((string)mpf["TTL"] == "True");
+                    mpfState[PassFailStateNames.TTL.ToString()] = ((string)mpf["TTL"] == "True");
                 }
                 catch
                 {
@@ -473,7 +473,7 @@ namespace Fenreria.ResultEngine
             #endregion
 
             #region Push state into pass/fail plugin
-            var mpfPlugin = _engine.GetInterfaceX(ResultEngineInterfaces.PassFailConfiguration.ToString()) as IPersistent;
+            var mpfPlugin = _engine.GetInterfaceX(ResultEngineInterfaces.MASTER_PASSFAIL.ToString()) as IPersistent;
 
             if (mpfPlugin != null)
                 mpfPlugin.SetState(mpfState);
@@ -489,9 +489,9 @@ namespace Fenreria.ResultEngine
             IPersistentStateDictionary stateInfo = new PersistentStateDictionary();
 
             #region Get mode
-            // Cumulative is the mode used when MODE is absent or not recognised. MODE is only
+            // Continuous is the mode used when MODE is absent or not recognised. MODE is only
             // written to the state when the key exists.
-            StatisticMode mode = StatisticMode.Cumulative;
+            StatisticMode mode = StatisticMode.Continuous;
 
             if (state.ContainsKey("MODE"))
             {
@@ -502,10 +502,11 @@ namespace Fenreria.ResultEngine
 
             #region Get number of frames or window size
             int numFrames;
-            // Continuous mode keeps its frame count under WINDOW_SIZE, while the other modes use
-            // NUM_FRAMES. Either value goes to the same NUMBER_OF_FRAMES entry. If the key is
+            // The old CONTINUOUS mode, a running window, keeps its frame count under WINDOW_SIZE,
+            // while the other modes use NUM_FRAMES. Either value goes to the same FRAME_COUNT
+            // entry. If the key is
             // missing or unparsable, the count is 0.
-            if (mode == StatisticMode.Continuous)
+            if (mode == StatisticMode.RunningWindow)
             {
                 numFrames = 0;
                 if (state.ContainsKey("WINDOW_SIZE"))
@@ -535,7 +536,7 @@ namespace Fenreria.ResultEngine
                     }
                 }
             }
-            stateInfo[MasterStatisticStateNames.NUMBER_OF_FRAMES.ToString()] = numFrames;
+            stateInfo[MasterStatisticStateNames.FRAME_COUNT.ToString()] = numFrames;
             #endregion
 
             #region Get time per stats epoch
@@ -544,7 +545,7 @@ namespace Fenreria.ResultEngine
                 try
                 {
                     // The limit is stored in milliseconds. For example, "00:00:05" becomes 5000.
-                    stateInfo[MasterStatisticStateNames.TIME_LIMIT.ToString()] = TimeSpan.Parse(state["TIME"] as string).TotalMilliseconds;
+                    stateInfo[MasterStatisticStateNames.TIME.ToString()] = TimeSpan.Parse(state["TIME"] as string).TotalMilliseconds;
                 }
                 catch
                 {
@@ -564,7 +565,7 @@ namespace Fenreria.ResultEngine
                 }
             }
             #endregion
-            var plugin = _engine.GetInterfaceX(ResultEngineInterfaces.MasterStatistic.ToString()) as IPersistent;
+            var plugin = _engine.GetInterfaceX(ResultEngineInterfaces.MASTER_STATISTIC.ToString()) as IPersistent;
 
             if (plugin != null)
                 plugin.SetState(stateInfo);
@@ -577,20 +578,20 @@ namespace Fenreria.ResultEngine
         /// <returns></returns>
         private StatisticMode TranslateStatsMode(string mode)
         {
-            // Any unknown or null mode string falls back to Cumulative.
+            // Any unknown or null mode string falls back to Continuous.
             switch (mode)
             {
                 case "TIME":
-                    return StatisticMode.Timed;
+                    return StatisticMode.Time;
 
                 case "NUMFRAMES":
-                    return StatisticMode.NumFrames;
+                    return StatisticMode.Frames;
 
                 case "CONTINUOUS":
-                    return StatisticMode.Continuous;
+                    return StatisticMode.RunningWindow;
 
                 default:
-                    return StatisticMode.Cumulative;
+                    return StatisticMode.Continuous;
             }
         }
 
@@ -610,7 +611,7 @@ namespace Fenreria.ResultEngine
             {
                 try
                 {
-                    spatialScaleState.Add(OpticalScaleState.enable.ToString(), ((spatialStates["SCALE_ENABLED"] as string) == "True"));
+                    spatialScaleState.Add(OpticalScaleState.ENABLED.ToString(), ((spatialStates["SCALE_ENABLED"] as string) == "True"));
                 }
                 catch
                 {
@@ -628,7 +629,7 @@ namespace Fenreria.ResultEngine
                     // If the text cannot be parsed, TryParse leaves tempX at 0, and that 0 is
                     // still stored.
                     double.TryParse(spatialStates["X_SCALE"] as string, out tempX);
-                    spatialScaleState.Add(OpticalScaleState.xScale.ToString(), tempX);
+                    spatialScaleState.Add(OpticalScaleState.SCALE_VALUE.ToString(), tempX);
                 }
                 catch
                 {
@@ -638,16 +639,16 @@ namespace Fenreria.ResultEngine
             #endregion
 
             IPersistentStateDictionary originTransState = new PersistentStateDictionary();
-            // The origin type stays UpperLeft unless MODE exists and parses. This decides which
+            // The origin type stays BOTTOM_LEFT unless MODE exists and parses. This decides which
             // point is written below.
-            OriginTypes orgType = OriginTypes.UpperLeft;
+            OriginTypes orgType = OriginTypes.BOTTOM_LEFT;
             #region Origin Type
             if (spatialStates.ContainsKey("MODE")) //the OriginMode previously
             {
                 try
                 {
                     orgType = TranslateOriginType(spatialStates["MODE"] as string);
-                    originTransState.Add(OriginStateNames.ORIGIN_MODE.ToString(), orgType);
+                    originTransState.Add(OriginStateNames.ORIGIN_TYPE.ToString(), orgType);
                 }
                 catch
                 {
@@ -657,8 +658,8 @@ namespace Fenreria.ResultEngine
             #endregion
 
             #region Pixel Origin
-            // An origin point is written only when CUSTOM_ORIGIN_PERCENT exists, even for Center
-            // and UpperLeft, which ignore its value. Center becomes (0.5, 0.5), and any other
+            // An origin point is written only when CUSTOM_ORIGIN_PERCENT exists, even for CENTER
+            // and BOTTOM_LEFT, which ignore its value. CENTER becomes (0.5, 0.5), and any other
             // non-custom type becomes (0, 1).
             if (spatialStates.ContainsKey("CUSTOM_ORIGIN_PERCENT"))
             {
@@ -667,10 +668,10 @@ namespace Fenreria.ResultEngine
                     Point pixelOrigin;
                     switch (orgType)
                     {
-                        case OriginTypes.Center:
+                        case OriginTypes.CENTER:
                             pixelOrigin = new Point(0.5, 0.5);
                             break;
-                        case OriginTypes.Custom:
+                        case OriginTypes.CURRENT_CROSSHAIR:
                             pixelOrigin = Point.Parse(spatialStates["CUSTOM_ORIGIN_PERCENT"] as string);
                             break;
                         default:
@@ -678,7 +679,7 @@ namespace Fenreria.ResultEngine
                             break;
                     }
 
-                    originTransState.Add(OriginStateNames.ORIGIN.ToString(), pixelOrigin);
+                    originTransState.Add(OriginStateNames.ORIGIN_POINT.ToString(), pixelOrigin);
                 }
                 catch
                 {
@@ -697,8 +698,8 @@ namespace Fenreria.ResultEngine
                     // Both unit entries share one try block. If SPATIAL or POWER_ENERGY is
                     // missing, neither is added. The power/energy translation also sets the
                     // calibration multiplier as a side effect.
-                    unitTypeState.Add(PersistedTranslationSettings.TranslatorStateNames.BEAMWIDTH_UNITS.ToString(), TranslateBeamWidthUnits(unitTypeNode["SPATIAL"] as string));
-                    unitTypeState.Add(PersistedTranslationSettings.TranslatorStateNames.POWERENERGY_UNITS.ToString(), TranslateEnergyUnitQuantifier(unitTypeNode["POWER_ENERGY"] as string));
+                    unitTypeState.Add(PersistedTranslationSettings.TranslatorStateNames.BEAM_WIDTH_UNITS.ToString(), TranslateBeamWidthUnits(unitTypeNode["SPATIAL"] as string));
+                    unitTypeState.Add(PersistedTranslationSettings.TranslatorStateNames.PE_QUANTIFIER.ToString(), TranslateEnergyUnitQuantifier(unitTypeNode["POWER_ENERGY"] as string));
                 }
                 catch
                 {
@@ -709,9 +710,9 @@ namespace Fenreria.ResultEngine
             #endregion
 
             IPersistentStateDictionary mainState = new PersistentStateDictionary();
-            mainState.Add(ResultTranslatorStateNames.SCALING.ToString(), spatialScaleState);
+            mainState.Add(ResultTranslatorStateNames.OPTICAL_SCALE.ToString(), spatialScaleState);
             mainState.Add(ResultTranslatorStateNames.ORIGIN.ToString(), originTransState);
-            mainState.Add(ResultTranslatorStateNames.UNITS.ToString(), unitTypeState);
+            mainState.Add(ResultTranslatorStateNames.RESULT_TRANSLATOR_STATE.ToString(), unitTypeState);
             (_translator as IPersistent).SetState(mainState);
         }
 
@@ -724,20 +725,20 @@ namespace Fenreria.ResultEngine
         {
             if (peUnits.Contains("cnts"))
             {
-                return EnergyUnitQuantifier.Normalized;
+                return EnergyUnitQuantifier.None;
             }
 
             char[] units = peUnits.ToCharArray();
 
             if (units.Length == 1)
             {
-                _energyMonitorType = (units[0] == 'J') ? EnergyMonitorType.EnergyMonitor : EnergyMonitorType.PowerMonitor;
-                return EnergyUnitQuantifier.Normalized;
+                _energyMonitorType = (units[0] == 'J') ? EnergyMonitorType.Joules : EnergyMonitorType.Watts;
+                return EnergyUnitQuantifier.None;
             }
 
             if (units.Length > 1)
             {
-                _energyMonitorType = (units[1] == 'J') ? EnergyMonitorType.EnergyMonitor : EnergyMonitorType.PowerMonitor;
+                _energyMonitorType = (units[1] == 'J') ? EnergyMonitorType.Joules : EnergyMonitorType.Watts;
             }
 
             switch (units[0])
@@ -754,9 +755,9 @@ namespace Fenreria.ResultEngine
                     _energyMonitorMultiplier = 0.000000001; return EnergyUnitQuantifier.Nano;
                 case 'p':
                     _energyMonitorMultiplier = 0.000000000001; return EnergyUnitQuantifier.Pico;
-                // An unknown prefix returns Normalized and leaves _energyMonitorMultiplier as it
+                // An unknown prefix returns None and leaves _energyMonitorMultiplier as it
                 // was.
-                default: return EnergyUnitQuantifier.Normalized;
+                default: return EnergyUnitQuantifier.None;
             }
         }
 
@@ -797,13 +798,13 @@ namespace Fenreria.ResultEngine
             switch (originType)
             {
                 case "CENTER":
-                    return OriginTypes.Center;
+                    return OriginTypes.CENTER;
 
                 case "CUSTOM":
-                    return OriginTypes.Custom;
+                    return OriginTypes.CURRENT_CROSSHAIR;
 
                 default:
-                    return OriginTypes.UpperLeft;
+                    return OriginTypes.BOTTOM_LEFT;
 
             }
         }
@@ -826,7 +827,7 @@ namespace Fenreria.ResultEngine
                 {
                     try
                     {
-                        stateHolder.Add(DivergenceSettings.BASIS.ToString(), TranslateDivergenceMethod(divergence["BASIS"] as string));
+                        stateHolder.Add(DivergenceSettings.DIVERGENCE_METHOD.ToString(), TranslateDivergenceMethod(divergence["BASIS"] as string));
                     }
                     catch
                     {
@@ -901,18 +902,18 @@ namespace Fenreria.ResultEngine
                         // earlier ones are already in stateHolder, and the text fallback's Add of
                         // the same key would then throw and be swallowed.
                         stateHolder.Add(DivergenceSettings.SEPARATION_DISTANCE.ToString(), ((double)twoPoint["SEPARATION_DISTANCE"])*1000);
-                        stateHolder.Add(DivergenceSettings.SECOND_WIDTH.ToString(), (double)twoPoint["DIAMETER1"]);
-                        stateHolder.Add(DivergenceSettings.FIRST_WIDTH.ToString(), (double)twoPoint["WIDTH1"]);
-                        stateHolder.Add(DivergenceSettings.SECOND_HEIGHT.ToString(), (double)twoPoint["HEIGHT1"]);
+                        stateHolder.Add(DivergenceSettings.FIRST_POINT_D.ToString(), (double)twoPoint["DIAMETER1"]);
+                        stateHolder.Add(DivergenceSettings.FIRST_POINT_X.ToString(), (double)twoPoint["WIDTH1"]);
+                        stateHolder.Add(DivergenceSettings.FIRST_POINT_Y.ToString(), (double)twoPoint["HEIGHT1"]);
                     }
                     catch
                     {
                         try
                         {
                             stateHolder.Add(DivergenceSettings.SEPARATION_DISTANCE.ToString(), (double.Parse(twoPoint["SEPARATION_DISTANCE"] as string))*1000);
-                            stateHolder.Add(DivergenceSettings.SECOND_WIDTH.ToString(), double.Parse(twoPoint["DIAMETER1"] as string));
-                            stateHolder.Add(DivergenceSettings.FIRST_WIDTH.ToString(), double.Parse(twoPoint["WIDTH1"] as string));
-                            stateHolder.Add(DivergenceSettings.SECOND_HEIGHT.ToString(), double.Parse(twoPoint["HEIGHT1"] as string));
+                            stateHolder.Add(DivergenceSettings.FIRST_POINT_D.ToString(), double.Parse(twoPoint["DIAMETER1"] as string));
+                            stateHolder.Add(DivergenceSettings.FIRST_POINT_X.ToString(), double.Parse(twoPoint["WIDTH1"] as string));
+                            stateHolder.Add(DivergenceSettings.FIRST_POINT_Y.ToString(), double.Parse(twoPoint["HEIGHT1"] as string));
                         }
                         catch
                         {
@@ -950,7 +951,7 @@ namespace Fenreria.ResultEngine
                     }
                 }
                 // PULSE_POWER is added whenever the key exists, even when no width could be read.
-                stateInfo.Add(ProgrammableCalculationNames.PULSE_POWER.ToString(), stateHolder);
+                stateInfo.Add(ProgrammableCalculationNames.PulseWidth.ToString(), stateHolder);
             }
             #endregion
 
@@ -963,13 +964,13 @@ namespace Fenreria.ResultEngine
                 {
                     try
                     {
-                        stateHolder.Add(PulseSettings.WIDTH_ENERGY.ToString(), (double)pulseAvePower["PULSE_RATE_HERTZ"]);
+                        stateHolder.Add(PulseSettings.RATE.ToString(), (double)pulseAvePower["PULSE_RATE_HERTZ"]);
                     }
                     catch
                     {
                         try
                         {
-                            stateHolder.Add(PulseSettings.WIDTH_ENERGY.ToString(), double.Parse(pulseAvePower["PULSE_RATE_HERTZ"] as string));
+                            stateHolder.Add(PulseSettings.RATE.ToString(), double.Parse(pulseAvePower["PULSE_RATE_HERTZ"] as string));
                         }
                         catch
                         {
@@ -977,7 +978,7 @@ namespace Fenreria.ResultEngine
                         }
                     }
                 }
-                stateInfo.Add(ProgrammableCalculationNames.AVERAGE_PULSE.ToString(), stateHolder);
+                stateInfo.Add(ProgrammableCalculationNames.PulseRate.ToString(), stateHolder);
             }
             #endregion
 
@@ -995,17 +996,17 @@ namespace Fenreria.ResultEngine
                         // still stored. A failure inside the nested fallback is caught by the
                         // outer try.
                         double.TryParse(topHatEnergy["CLIP_ENERGY"] as string, out tempClipE);
-                        stateHolder.Add(ThresholdPowerEnergySettings.PERCENT_AMOUNT.ToString(), tempClipE);
+                        stateHolder.Add(ThresholdPowerEnergySettings.ENERGY_CLIP.ToString(), tempClipE);
 
                         try
                         {
-                            stateHolder.Add(ThresholdPowerEnergySettings.PERCENT.ToString(), (double)topHatEnergy["CLIP_PERCENT"]);
-                            stateHolder.Add(ThresholdPowerEnergySettings.CLIP.ToString(), ((string)topHatEnergy["USE_PERCENT"] == "True") ? true : false);
+                            stateHolder.Add(ThresholdPowerEnergySettings.PERCENT_CLIP.ToString(), (double)topHatEnergy["CLIP_PERCENT"]);
+                            stateHolder.Add(ThresholdPowerEnergySettings.USE_PERCENT.ToString(), ((string)topHatEnergy["USE_PERCENT"] == "True") ? true : false);
                         }
                         catch
                         {
-                            stateHolder.Add(ThresholdPowerEnergySettings.PERCENT.ToString(), double.Parse(topHatEnergy["CLIP_PERCENT"] as string));
-                            stateHolder.Add(ThresholdPowerEnergySettings.CLIP.ToString(), ((string)topHatEnergy["USE_PERCENT"] == "True") ? true : false);
+                            stateHolder.Add(ThresholdPowerEnergySettings.PERCENT_CLIP.ToString(), double.Parse(topHatEnergy["CLIP_PERCENT"] as string));
+                            stateHolder.Add(ThresholdPowerEnergySettings.USE_PERCENT.ToString(), ((string)topHatEnergy["USE_PERCENT"] == "True") ? true : false);
                         }
 
                     }
@@ -1033,7 +1034,7 @@ namespace Fenreria.ResultEngine
                         double tempInput;
                         // An unparsable or missing input value is stored as 0.
                         double.TryParse(effic["INPUT_ENERGY"] as string, out tempInput);
-                        stateHolder.Add(EfficiencySettings.INPUT_POWERENERGY_VALUE.ToString(), tempInput);
+                        stateHolder.Add(EfficiencySettings.EXPECTED_OUTPUT.ToString(), tempInput);
                     }
                     catch
                     {
@@ -1050,8 +1051,8 @@ namespace Fenreria.ResultEngine
                     try
                     {
                         // The POWER_ENERGY text is passed in, but the translation below always
-                        // yields CalibratedEnergy.
-                        stateHolder.Add(EfficiencySettings.ENERGY_MONITOR_MODE.ToString(), TranslateEnergyMonitorType(unit["POWER_ENERGY"] as string));
+                        // yields Joules.
+                        stateHolder.Add(EfficiencySettings.POWER_ENERGY.ToString(), TranslateEnergyMonitorType(unit["POWER_ENERGY"] as string));
                     }
                     catch
                     {
@@ -1074,7 +1075,7 @@ namespace Fenreria.ResultEngine
                 {
                     try
                     {
-                        stateHolder.Add(BeamWidthBasisSettings.BEAM_WIDTH_BASIS.ToString(), TranslateBeamWidthBasis(beamBasis["BASIS"] as string));
+                        stateHolder.Add(BeamWidthBasisSettings.BEAM_WIDTH_TYPE.ToString(), TranslateBeamWidthBasis(beamBasis["BASIS"] as string));
                     }
                     catch
                     {
@@ -1097,14 +1098,14 @@ namespace Fenreria.ResultEngine
                 {
                     try
                     {
-                        stateHolder.Add(KnifeEdgeSettings.PERCENT_CLIP_LOW.ToString(), (double)knifeEdgeProg["CLIP_LOW"]);
+                        stateHolder.Add(KnifeEdgeSettings.CLIP_LEVEL.ToString(), (double)knifeEdgeProg["CLIP_LOW"]);
                         stateHolder.Add(KnifeEdgeSettings.MULTIPLIER.ToString(), (double)knifeEdgeProg["MULTIPLIER"]);
                     }
                     catch
                     {
                         try
                         {
-                            stateHolder.Add(KnifeEdgeSettings.PERCENT_CLIP_LOW.ToString(), double.Parse(knifeEdgeProg["CLIP_LOW"] as string));
+                            stateHolder.Add(KnifeEdgeSettings.CLIP_LEVEL.ToString(), double.Parse(knifeEdgeProg["CLIP_LOW"] as string));
                             stateHolder.Add(KnifeEdgeSettings.MULTIPLIER.ToString(), double.Parse(knifeEdgeProg["MULTIPLIER"] as string));
                         }
                         catch
@@ -1180,13 +1181,13 @@ namespace Fenreria.ResultEngine
                 {
                     try
                     {
-                        stateHolder.Add(MovingSlitSettings.PERCENT_PEAK.ToString(), (double)moveSlit["PERCENT_OF_PEAK"]);
+                        stateHolder.Add(MovingSlitSettings.CLIP_LEVEL.ToString(), (double)moveSlit["PERCENT_OF_PEAK"]);
                     }
                     catch
                     {
                         try
                         {
-                            stateHolder.Add(MovingSlitSettings.PERCENT_PEAK.ToString(), double.Parse(moveSlit["PERCENT_OF_PEAK"] as string));
+                            stateHolder.Add(MovingSlitSettings.CLIP_LEVEL.ToString(), double.Parse(moveSlit["PERCENT_OF_PEAK"] as string));
                         }
                         catch
                         {
@@ -1207,13 +1208,13 @@ namespace Fenreria.ResultEngine
                 {
                     try
                     {
-                        stateHolder.Add(SmallestApertureSettings.PERCENT.ToString(), (double)smallestAperature["PERCENT"]);
+                        stateHolder.Add(SmallestApertureSettings.CLIP_LEVEL.ToString(), (double)smallestAperature["PERCENT"]);
                     }
                     catch
                     {
                         try
                         {
-                            stateHolder.Add(SmallestApertureSettings.PERCENT.ToString(), double.Parse(smallestAperature["PERCENT"] as string));
+                            stateHolder.Add(SmallestApertureSettings.CLIP_LEVEL.ToString(), double.Parse(smallestAperature["PERCENT"] as string));
                         }
                         catch
                         {
@@ -1225,7 +1226,7 @@ namespace Fenreria.ResultEngine
             }
             #endregion
 
-            var plugin = _engine.GetInterfaceX(ResultEngineInterfaces.ProgrammableCalculations.ToString()) as IPersistent;
+            var plugin = _engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString()) as IPersistent;
             // The plugin is cast without a null check, so this interface must be available from
             // the engine.
             plugin.SetState(stateInfo);
@@ -1241,24 +1242,24 @@ namespace Fenreria.ResultEngine
         private DivergenceMethod TranslateDivergenceMethod(string dMethod)
         {
             // Only the two far-field names are recognised. Everything else, including null, maps
-            // to Threshold.
+            // to FocalLength.
             switch (dMethod)
             {
                 case "FARFIELD_WIDEANGLE":
-                    return DivergenceMethod.WideAngle;
+                    return DivergenceMethod.FarFieldWideAngle;
                 case "FARFIELD_TWOPOINT":
-                    return DivergenceMethod.TwoPoint;
+                    return DivergenceMethod.FarField2Point;
                 default:
-                    return DivergenceMethod.Threshold;
+                    return DivergenceMethod.FocalLength;
             }
         }
 
         /// <summary>
-        /// The argument is not used, and the result is always CalibratedEnergy.
+        /// The argument is not used, and the result is always Joules.
         /// </summary>
         private EnergyMonitorType TranslateEnergyMonitorType(string energyUnits)
         {
-            return EnergyMonitorType.CalibratedEnergy;
+            return EnergyMonitorType.Joules;
         }
 
         /// <summary>
@@ -1271,17 +1272,17 @@ namespace Fenreria.ResultEngine
             switch (basis)
             {
                 case "SMALLEST_SLIT":
-                    return BeamWidthBasisType.SmallestSlit;
+                    return BeamWidthBasisType.EPSS954;
                 case "KNIFE_EDGE_ISO":
-                    return BeamWidthBasisType.IsoKnifeEdge;
+                    return BeamWidthBasisType.KnifeEdge1684;
                 case "KNIFE_EDGE_1090":
-                    return BeamWidthBasisType.TenNinetyKnifeEdge;
+                    return BeamWidthBasisType.KnifeEdge1090;
                 case "KNIFE_EDGE_PROG":
-                    return BeamWidthBasisType.KnifeEdgeProgrammable;
+                    return BeamWidthBasisType.KnifeEdgeProg;
                 case "PERCENT_ENERGY_BEAM_WIDTH":
-                    return BeamWidthBasisType.PercentTotal;
+                    return BeamWidthBasisType.PercentEnergy;
                 case "PERCENT_PEAK_BEAM_WIDTH":
-                    return BeamWidthBasisType.PercentAxis;
+                    return BeamWidthBasisType.PercentPeak;
                 case "MOVING_SLIT_BEAM_WIDTH":
                     return BeamWidthBasisType.MovingSlit;
                 default:
