@@ -18,7 +18,7 @@ namespace Fenreria.ResultEngine
     /// frame pixels and frame fractions. When tracking is not CenterStationary it registers with
     /// the partition's result processor and follows centroid or peak results.
     /// </summary>
-    public class Crosshair : ICrosshair, ICalculate, IUniqueKey, IDisposable
+    public class Crosshair : ICrosshair, ICalculate, IUniqueKey, IDisposable, IPersistent
     {
         #region Fields
 

@@ -19,7 +19,7 @@ namespace Fenreria.ResultEngine
     /// <summary>
     /// This calss monitors for energy/power in a frame.
     /// </summary>
-    public class EnergyMonitor : IEnergyMonitor
+    public class EnergyMonitor : IEnergyMonitor, IPersistent
     {
         /// <summary>
         /// The callbacks.

@@ -13,7 +13,7 @@ using Fenreria.TreePattern.Interfaces;
 namespace Fenreria.ResultEngine
 {
     /// <summary> Manages all the partitions on the result engine.  </summary>
-    public class PartitionManager : SingletonRefObject, IPartitionManager
+    public class PartitionManager : SingletonRefObject, IPartitionManager, IPersistent
     {
         #region Fields
 

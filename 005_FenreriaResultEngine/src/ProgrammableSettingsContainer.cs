@@ -73,7 +73,7 @@ namespace Fenreria.ResultEngine
     /// Holds one settings dictionary per programmable calculation, keyed by the enum name as text,
     /// and notifies subscribers per calculation when a dictionary is replaced.
     /// </summary>
-    public class ProgrammableSettingsManager : IManageProgrammableSettings
+    public class ProgrammableSettingsManager : IManageProgrammableSettings, IPersistent
     {
         #region Member Fields
 

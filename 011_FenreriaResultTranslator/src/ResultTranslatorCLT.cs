@@ -9,7 +9,7 @@ namespace Fenreria.Result.Translator {
     using System.Collections.Generic;
     using System.Collections.Immutable;
 
-    public class ResultTranslatorCLT : IResultTranslator {
+    public class ResultTranslatorCLT : IResultTranslator, IPersistent {
         private readonly IResultFactory _resultFactory;
         private readonly ISupportInterfaceX _resultEngine;
         private readonly IOpticalScale _opticalScale;
