@@ -31,6 +31,9 @@ namespace DevComponents.WpfDock
         /// <summary>Raised when an auto-hidden window slides open or shut.</summary>
         public event RoutedEventHandler AutoHideOpenChanged;
 
+        /// <summary>The picture that stands beside the window's header (121's start page sets its icon).</summary>
+        public object Image { get; set; }
+
         /// <summary>The group that holds the window; setting it moves the window there (null takes it out).</summary>
         public DockWindowGroup ParentGroup
         {

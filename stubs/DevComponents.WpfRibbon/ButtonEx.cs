@@ -88,6 +88,9 @@ namespace DevComponents.WpfRibbon
             }
         }
 
+        /// <summary>Whether the popup with the items is open.</summary>
+        public bool IsPopupOpen => IsSubmenuOpen;
+
         /// <summary>Raised when the popup with the items opens.</summary>
         public event RoutedEventHandler PopupOpened;
 

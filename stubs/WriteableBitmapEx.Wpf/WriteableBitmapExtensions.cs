@@ -1,5 +1,5 @@
 // Stand-in for the WriteableBitmapEx library, which no registry serves: only the members that the
-// suite calls (072's BitmapSourceExtensions, 039's FrameExtensions), written from those callers.
+// suite calls (072's BitmapSourceExtensions, 039's FrameExtensions, 121's splash screen), written from those callers.
 // Bitmaps are handled as 32-bit pixels (Pbgra32, as BitmapFactory.New makes them); interpolation
 // works on each of the four bytes of a pixel.
 using System;
@@ -157,6 +157,14 @@ namespace System.Windows.Media.Imaging
                 }
             }
             Write(bmp, dst);
+        }
+
+        /// <summary> The colour of one pixel (121's splash screen takes its background from it). </summary>
+        public static Color GetPixel(this WriteableBitmap bmp, int x, int y)
+        {
+            var c = new int[1];
+            new FormatConvertedBitmap(bmp, PixelFormats.Bgra32, null, 0).CopyPixels(new Int32Rect(x, y, 1, 1), c, 4, 0);
+            return Color.FromArgb((byte)(c[0] >> 24), (byte)(c[0] >> 16), (byte)(c[0] >> 8), (byte)c[0]);
         }
 
         private static int[] Read(BitmapSource bmp)
