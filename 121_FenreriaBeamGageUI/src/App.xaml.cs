@@ -12,7 +12,6 @@ using EvsaLix.Extensions;
 using Fenreria.BeamGage.UI.Properties;
 using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.Setup;
-using Fenreria.Interfaces.Splash;
 using Fenreria.Shared;
 using Fenreria.Shared.UI;
 using Fenreria.TreePattern;
@@ -39,7 +38,7 @@ namespace Fenreria.BeamGage.UI
             _loggerFactory = Fenreria.Logger.Serilog.SerilogFactory.BuildLogger("BeamGage", logPath,
                 "[{Timestamp:yyyyMMdd:HH:mm:ss.fff}][{Level}][{ProcessId:D5}][{ThreadId:D4}][{SourceContext}] {Message}{NewLine}{Exception}",
                 10485760, 15, AppLogLevel.Debug);
-            EvsaLix.Diagnostics.SerilogFactory.SetDefaultFactory(_loggerFactory);
+            Fenreria.Logger.Serilog.SerilogFactory.SetDefaultFactory(_loggerFactory);
             Logger = _loggerFactory.CreateLogger(GetType());
 
             // Add event handler to handle unhandled exceptions at the highest level in the AppDomain
@@ -118,44 +117,18 @@ namespace Fenreria.BeamGage.UI
             mut.WaitOne();
             _appId = Guid.NewGuid().ToString();
 
-            // Check to see if user wants verbose startup logging
-            // See if the setup filename is provided
-            for (int i = 0; i < e.Args.Length; i++)
+            var switches = new StartSwitches(e.Args, _appId);
+            _verbose = switches.Verbose;
+            _safeMode = switches.SafeMode;
+            _showGui = switches.ShowGui;
+            _automated = switches.Automated;
+            _appId = switches.AppId;
+            _fileName = switches.FileName;
+            if (_automated)
             {
-                // This is a substring test, so any argument containing "-v" turns on verbose mode.
-                // The same holds for "-s" and safe mode.
-                if (e.Args[i].Contains("-v"))
-                {
-                    _verbose = true;
-                }
-                if (e.Args[i].Contains("-s"))
-                {
-                    _safeMode = true;
-                }
-                //Past in value is -no_gui or -yes_gui
-                if (e.Args[i] == "-no_gui" || e.Args[i] == "-yes_gui")
-                {
-                    if (e.Args[i] == "-no_gui")
-                    {
-                        _showGui = false;
-                    }
-                    _automated = true;
-                    // The event starts signalled. Resetting it makes Load block after start-up
-                    // until automation signals shutdown.
-                    _shutdownEvent.Reset();
-                    try
-                    {
-                        // The argument after the switch becomes the app id. A trailing switch
-                        // throws here and keeps the generated GUID.
-                        _appId = e.Args[i + 1];
-                    }
-                    catch { }
-                }
-                if (System.IO.File.Exists(e.Args[i]))
-                {
-                    // If several arguments are existing files, the last one wins.
-                    _fileName = e.Args[i];
-                }
+                // The event starts signalled. Resetting it makes Load block after start-up
+                // until automation signals shutdown.
+                _shutdownEvent.Reset();
             }
 
             if (_automated && !_showGui) //set the Main form to not show, trying to show it causes issues.
@@ -209,11 +182,11 @@ namespace Fenreria.BeamGage.UI
                     _mainForm.IsAutomated(_automated, _appId);
                 }));
             }
-            _beamGage.AddInterfaceX(ApplicationInterfaces.MainWindow.ToString(), this);
+            _beamGage.AddInterfaceX(ApplicationInterfaces.GUI_MANAGER.ToString(), this);
             _setupManager =
-                _beamGage.GetInterfaceX(PersisterInterfaces.SetupManager.ToString()) as ISetupManager;
+                _beamGage.GetInterfaceX(PersisterInterfaces.SETUP_MANAGER.ToString()) as ISetupManager;
             IDataManager persisterTrunk =
-                (IDataManager) _beamGage.GetInterfaceX(PersisterInterfaces.FileManager.ToString());
+                (IDataManager) _beamGage.GetInterfaceX(PersisterInterfaces.DATA_MANAGER.ToString());
 
             if (!_safeMode)
             {
@@ -384,7 +357,7 @@ namespace Fenreria.BeamGage.UI
                 _mainForm.SetupLoadErrored = true;
                 var compatibleDataSourcesUI =
                     new CompatibleDataSourcesUI(
-                        _beamGage.DataSourceManager.GetInterfaceX(DataSourceInterfaces.SourceBase.ToString()) as
+                        _beamGage.DataSourceManager.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as
                         ICoreLogicTrunk)
                     {
                         // Owner is the splash or the main form, depending on how far start-up has

@@ -27,7 +27,7 @@ namespace Fenreria.BeamGage.UI
                 case ApplicationTypes.Demo:
                     // Only the BeamGage and Demo application types get the logo text in front of
                     // the link text.
-                    _additionalText1.Text = Resources.beamGageLogo + "  " + _additionalText1.Text;
+                    _additionalText1.Text = Properties.Resources.beamGageLogo + "  " + _additionalText1.Text;
                     break;
             }
 

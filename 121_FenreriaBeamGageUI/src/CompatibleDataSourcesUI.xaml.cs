@@ -39,7 +39,7 @@ namespace Fenreria.BeamGage.UI
                 if (dataSource_listBox.SelectedItem != null)
                 {
                     var compatibleDs =
-                        (_dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.SourceSelectConnect.ToString()) as
+                        (_dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as
                          ISourceSelectConnect);
                     compatibleDs.SelectDataSource(_dataSources[index]);
                 }
@@ -52,7 +52,7 @@ namespace Fenreria.BeamGage.UI
         private void InitializeDataSourceList()
         {
             _dataSources =
-                (_dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.SourceSelectConnect.ToString()) as
+                (_dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as
                  ISourceSelectConnect).CompatibleDataSources;
 
             foreach (IDSInfo dsInfo in _dataSources)

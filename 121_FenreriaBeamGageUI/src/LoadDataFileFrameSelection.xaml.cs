@@ -66,7 +66,7 @@ namespace Fenreria.BeamGage.UI
 
 
             _dataManager =
-                (IDataManager)trunk.GetInterfaceX(PersisterInterfaces.IDataManager.ToString());
+                (IDataManager)trunk.GetInterfaceX(PersisterInterfaces.DATA_MANAGER.ToString());
 
             if (_dataManager == null)
             {
@@ -246,12 +246,12 @@ namespace Fenreria.BeamGage.UI
                 // names the rejected one. The handlers reassign FileName from _fileToLoad before
                 // they read anything. The message box is posted rather than shown here, so it
                 // appears after this handler returns.
-                if (_dataManager.Status != FileManagerStatus.OK)
+                if (_dataManager.Status != FileManagerStatus.SUCCESS)
                 {
                     Dispatcher.BeginInvoke(
                         DispatcherPriority.Send,
                         new ThreadStart(() => ErrorDisplay.DisplayBox(
-                            DisplayBoxMessage.MB_CantRead,
+                            DisplayBoxMessage.ErrorReadingData,
                             "",
                             Fenreria.BeamGage.UI.Properties.Resources.loadErrorCaption,
                             MessageBoxButton.OK,
@@ -263,7 +263,7 @@ namespace Fenreria.BeamGage.UI
                     Dispatcher.BeginInvoke(
                         DispatcherPriority.Send,
                         new ThreadStart(() => ErrorDisplay.DisplayBox(
-                            DisplayBoxMessage.MB_EmptyFile,
+                            DisplayBoxMessage.NotValidDataFile,
                             "",
                             Fenreria.BeamGage.UI.Properties.Resources.loadErrorCaption,
                             MessageBoxButton.OK,

@@ -83,13 +83,13 @@ namespace Fenreria.BeamGage.UI
             Title = info.DisplayName + " " + Title.Replace("BeamGage", "");
          }
 
-         _settingsHelper = _beamGage.GetInterfaceX(PersisterInterfaces.UserSettingsManagerTrunk.ToString()) as ISettingsHelper;
+         _settingsHelper = _beamGage.GetInterfaceX(PersisterInterfaces.SETTINGS_HELPER.ToString()) as ISettingsHelper;
          if (_settingsHelper == null)
          {
             throw new InvalidOperationException("Expecting an ISettingsHelper from _BeamGage trunk");
          }
 
-         _setupManager = _beamGage.GetInterfaceX(PersisterInterfaces.SetupManagerTrunk.ToString()) as ISetupManager;
+         _setupManager = _beamGage.GetInterfaceX(PersisterInterfaces.SETUP_MANAGER.ToString()) as ISetupManager;
          if (_setupManager == null)
          {
             throw new InvalidOperationException("Expecting an ISetupManager from _BeamGage trunk");
@@ -101,13 +101,13 @@ namespace Fenreria.BeamGage.UI
             throw new InvalidOperationException("Expecting an ICoreLogicTrunk for DSTrunk from _BeamGage trunk");
          }
 
-         _sourceStartStop = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.SourceStartStop.ToString()) as ISourceStartStop;
+         _sourceStartStop = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
          if (_sourceStartStop == null)
          {
             throw new InvalidOperationException("Expecting an ISourceStartStop from DSTrunk");
          }
 
-         _sourceSelectConnect = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.SourceSelectConnect.ToString()) as ISourceSelectConnect;
+         _sourceSelectConnect = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as ISourceSelectConnect;
          // The raw data source is optional. Any failure leaves _rawDataSource null, and the About
          // text then reports that no data source is selected.
          if (_sourceSelectConnect != null && _sourceSelectConnect.RawDataSourceTrunk != null)
@@ -198,7 +198,7 @@ namespace Fenreria.BeamGage.UI
             // The current source is captured before Reset so that the same source can be selected
             // again afterwards.
             var rawDataSourceInfo = _rawDataSource.DataSourceInfo;
-            var consumer = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.Consumer.ToString()) as IConsumer;
+            var consumer = _dataSourceCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             // This snapshot is taken before Reset so that a drop in the process count can be
             // detected.
             var processes = Process.GetProcessesByName("Fenreria.DataServer");

@@ -67,7 +67,7 @@ namespace Fenreria.BeamGage.UI
             // no change notice, so setting it after load does not update the check box.
             DataContext = this;
             // Every other step needs the data manager, so the dialog cannot be built without it.
-            _dataManager = (IDataManager) beamGage.GetInterfaceX(PersisterInterfaces.Data.ToString());
+            _dataManager = (IDataManager) beamGage.GetInterfaceX(PersisterInterfaces.DATA_MANAGER.ToString());
 
             if (_dataManager == null)
                 throw new InvalidOperationException("SaveDataFileFrameSelection dialog unable to find DataManager in trunk");

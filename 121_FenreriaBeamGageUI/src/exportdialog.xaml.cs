@@ -178,7 +178,7 @@ namespace Fenreria.BeamGage.UI
             // frame.
             this._numRecords.Maximum = MaxFrames;
 
-            this._overwrite.IsChecked = this._exporting.ExistingLogFileAccessMode == LogFileAccessMode.OverwriteLog;
+            this._overwrite.IsChecked = this._exporting.ExistingLogFileAccessMode == LogFileAccessMode.OVERWRITE;
             this.SetExportOverwriteToolTip();
 
             this.InitializeFileTypes();
@@ -205,7 +205,7 @@ namespace Fenreria.BeamGage.UI
             if (Application.Current != null)
             {
                 this._fileExistsResult = ErrorDisplay.DisplayBoxResult(
-                                                 DisplayBoxResultMessage.ExportDialogFileExists,
+                                                 DisplayBoxResultMessage.ImageBaseFile,
                                                  (sender as IExporting).StatusMessage,
                                                  Properties.Resources.exportFileExists,
                                                  MessageBoxButton.YesNo,
@@ -229,7 +229,7 @@ namespace Fenreria.BeamGage.UI
             if (Application.Current != null)
             {
                 ErrorDisplay.DisplayBox(
-                       DisplayBoxMessage.ExportDialogExportFileError,
+                       DisplayBoxMessage.ExportingBadFile,
                        this._recentBaseName.Text,
                        Properties.Resources.exportFileError,
                        MessageBoxButton.OK,
@@ -248,7 +248,7 @@ namespace Fenreria.BeamGage.UI
             if (Application.Current != null)
             {
                 reply = ErrorDisplay.DisplayBoxResult(
-                    DisplayBoxResultMessage.ExportDialogExportFileReadOnly,
+                    DisplayBoxResultMessage.ImageBaseFileReadOnly,
                     (sender as IExporting).StatusMessage,
                     Properties.Resources.exportFileReadOnly,
                     MessageBoxButton.OK,
@@ -337,14 +337,14 @@ namespace Fenreria.BeamGage.UI
 
             this._exporting.ExportFileName = this._recentBaseName.ToolTip.ToString();
 
-            if (this._exporting.Status == ExportingStatus.Busy)
+            if (this._exporting.Status == ExportingStatus.Running)
             {
                 return;
             }
 
             // The user declined to overwrite or the file is read-only: both flags are reset so the
             // next attempt starts fresh, and the dialog stays open.
-            if ((this._exporting.Status != ExportingStatus.Idle && this._fileExistsResult == MessageBoxResult.No) || this._exportReadOnlyErrorThrown)
+            if ((this._exporting.Status != ExportingStatus.Ready && this._fileExistsResult == MessageBoxResult.No) || this._exportReadOnlyErrorThrown)
             {
                 this._fileExistsResult = MessageBoxResult.None;
                 this._exportReadOnlyErrorThrown = false;
@@ -354,13 +354,13 @@ namespace Fenreria.BeamGage.UI
             // The name is assigned again with UseExistingLog, the same sequence the browse loop
             // uses after a Yes, and the previous mode is put back afterwards.
             LogFileAccessMode lfa = this._exporting.ExistingLogFileAccessMode;
-            this._exporting.ExistingLogFileAccessMode = LogFileAccessMode.UseExistingLog;
+            this._exporting.ExistingLogFileAccessMode = LogFileAccessMode.APPEND;
             this._exporting.ExportFileName = this._recentBaseName.ToolTip.ToString();
             this.ShortenFileName(this._recentBaseName.ToolTip.ToString());
             this._exporting.ExistingLogFileAccessMode = lfa;
 
             // The overwrite button decides the final access mode.
-            this._exporting.ExistingLogFileAccessMode = this._overwrite.IsChecked ? LogFileAccessMode.OverwriteLog : LogFileAccessMode.UseExistingLog;
+            this._exporting.ExistingLogFileAccessMode = this._overwrite.IsChecked ? LogFileAccessMode.OVERWRITE : LogFileAccessMode.APPEND;
 
             // Set before Close so OnClosing does not restore the original all-frames setting.
             this._okCalled = true;
@@ -431,7 +431,7 @@ namespace Fenreria.BeamGage.UI
                     }
 
                     this._exporting.ExportFileName = fileName;
-                    loop = !(this._exporting.Status == ExportingStatus.Idle);
+                    loop = !(this._exporting.Status == ExportingStatus.Ready);
                 }
                 else
                 {
@@ -448,7 +448,7 @@ namespace Fenreria.BeamGage.UI
                     if (this._fileExistsResult == MessageBoxResult.Yes)
                     {
                         LogFileAccessMode lfa = this._exporting.ExistingLogFileAccessMode;
-                        this._exporting.ExistingLogFileAccessMode = LogFileAccessMode.UseExistingLog;
+                        this._exporting.ExistingLogFileAccessMode = LogFileAccessMode.APPEND;
                         this._exporting.ExportFileName = fileName;
                         this._exporting.ExistingLogFileAccessMode = lfa;
                         loop = false;
@@ -597,7 +597,7 @@ namespace Fenreria.BeamGage.UI
             // The button's check state is toggled by this handler, and the access mode is written
             // to _exporting at once.
             this._overwrite.IsChecked = !this._overwrite.IsChecked;
-            this._exporting.ExistingLogFileAccessMode = this._overwrite.IsChecked ? LogFileAccessMode.OverwriteLog : LogFileAccessMode.UseExistingLog;
+            this._exporting.ExistingLogFileAccessMode = this._overwrite.IsChecked ? LogFileAccessMode.OVERWRITE : LogFileAccessMode.APPEND;
             this.SetExportOverwriteToolTip();
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -63,6 +64,17 @@ namespace DevComponents.WpfDock
         public static IEnumerable<SplitPanel> EmptyDockSplitPanels(this DockSite dockSite)
         {
             return dockSite.DockSplitPanels().Where(sp => sp.Children.Count == 0);
+        }
+
+        /// <summary>The item and, depth first, the items below it that children gives.</summary>
+        private static IEnumerable<T> Flatten<T>(this T item, Func<T, IEnumerable<T>> children)
+        {
+            return new[] { item }.Flatten(children);
+        }
+
+        private static IEnumerable<T> Flatten<T>(this IEnumerable<T> items, Func<T, IEnumerable<T>> children)
+        {
+            return items.SelectMany(item => new[] { item }.Concat(children(item).Flatten(children)));
         }
 
         public static IEnumerable<FloatingWindow> EmptyFloatingWindows(this DockSite dockSite)
