@@ -130,6 +130,14 @@ namespace EvsaLix.Extensions
         }
     }
 
+    /// <summary>
+    /// Something that disposes what is tied to it when it is disposed itself (a view model).
+    /// </summary>
+    public interface IDisposableOwner
+    {
+        void AddDisposable(IDisposable disposable);
+    }
+
     public static class DisposableExtensions
     {
         /// <summary>
@@ -146,6 +154,13 @@ namespace EvsaLix.Extensions
         {
             if (owner == null) throw new ArgumentNullException(nameof(owner));
             owner.Own(item);
+            return item;
+        }
+
+        public static T DisposeWith<T>(this T item, IDisposableOwner owner) where T : IDisposable
+        {
+            if (owner == null) throw new ArgumentNullException(nameof(owner));
+            owner.AddDisposable(item);
             return item;
         }
 
