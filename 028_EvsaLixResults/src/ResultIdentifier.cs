@@ -20,6 +20,11 @@ namespace EvsaLix.Results
         /// </summary>
         public ResultValueIdentifier ForAperture(ApertureName apertureName) => new ResultValueIdentifier(this, apertureName);
 
+        /// <summary>
+        /// The key of this result's value for the whole frame.
+        /// </summary>
+        public ResultValueIdentifier ForAperture() => ForAperture(ApertureName.Full);
+
         public bool Equals(ResultIdentifier other) => other != null && string.Equals(Name, other.Name, StringComparison.Ordinal);
 
         public override bool Equals(object obj) => Equals(obj as ResultIdentifier);
@@ -59,6 +64,14 @@ namespace EvsaLix.Results
         {
             ResultIdentifier = resultIdentifier ?? throw new ArgumentNullException(nameof(resultIdentifier));
             ApertureName = apertureName ?? throw new ArgumentNullException(nameof(apertureName));
+        }
+
+        /// <summary>
+        /// The key of the named result for the whole frame.
+        /// </summary>
+        public ResultValueIdentifier(string resultName)
+            : this(new ResultIdentifier(resultName), ApertureName.Full)
+        {
         }
 
         public ResultIdentifier ResultIdentifier { get; }
