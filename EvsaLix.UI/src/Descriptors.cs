@@ -1,4 +1,5 @@
 using System;
+using ReactiveUI;
 
 namespace EvsaLix.UI
 {
@@ -23,8 +24,10 @@ namespace EvsaLix.UI
     /// <summary>
     /// One choice of a list that a screen offers: the value, the text shown for it and an optional description.
     /// </summary>
-    public class OptionDescriptor<T>
+    public class OptionDescriptor<T> : ReactiveObject
     {
+        private bool _isSelected;
+
         public OptionDescriptor(T option, string displayName, string description = null)
         {
             Option = option;
@@ -37,6 +40,15 @@ namespace EvsaLix.UI
         public string DisplayName { get; }
 
         public string Description { get; }
+
+        /// <summary>
+        /// Whether the screen shows this choice as the one chosen.
+        /// </summary>
+        public bool IsSelected
+        {
+            get => _isSelected;
+            set => this.RaiseAndSetIfChanged(ref _isSelected, value);
+        }
 
         public override string ToString() => DisplayName;
     }

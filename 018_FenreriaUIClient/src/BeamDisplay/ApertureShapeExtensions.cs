@@ -9,7 +9,7 @@ namespace Fenreria.UI.Client.BeamDisplay
         /// How the beam display draws an aperture of the shape: squares and rectangles as rectangles, circles and
         /// ellipses as ellipses.
         /// </summary>
-        public static DisplayApertureType ToDisplayApertureType(this ApertureShape shape) =>
-            shape == ApertureShape.Circle || shape == ApertureShape.Ellipse ? DisplayApertureType.Ellipse : DisplayApertureType.Rectangle;
+        public static BeamDisplayApertureOverlayType ToDisplayApertureType(this ApertureShape shape) =>
+            shape == ApertureShape.Circle || shape == ApertureShape.Ellipse ? BeamDisplayApertureOverlayType.Ellipse : BeamDisplayApertureOverlayType.Rectangle;
     }
 }

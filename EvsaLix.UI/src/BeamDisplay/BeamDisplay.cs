@@ -48,46 +48,13 @@ namespace EvsaLix.UI.BeamDisplay
         public int[] GetData() => _data;
     }
 
-    public enum DisplayApertureType
-    {
-        Rectangle,
-        Ellipse
-    }
-
-    /// <summary>
-    /// An aperture drawn over the beam display, in frame pixels; a rotation in degrees, or none.
-    /// </summary>
-    public sealed class BeamDisplayApertureOverlay
-    {
-        public BeamDisplayApertureOverlay(string id, DisplayApertureType type, Point center, double width, double height)
-        {
-            Id = id;
-            Type = type;
-            Center = center;
-            Width = width;
-            Height = height;
-        }
-
-        public string Id { get; }
-
-        public DisplayApertureType Type { get; }
-
-        public Point Center { get; }
-
-        public double Width { get; }
-
-        public double Height { get; }
-
-        public double? Rotation { get; set; }
-    }
-
     /// <summary>
     /// The reading at a place of the frame: the place in pixels and in the user's units, and the pixel's value raw
-    /// and in the user's units.
+    /// and in the user's units (no value where the frame holds none).
     /// </summary>
     public sealed class PositionalIntensity
     {
-        public PositionalIntensity(Point? position, Point translatedPosition, string positionUnits, int value, double translatedValue, string valueUnits)
+        public PositionalIntensity(Point? position, Point translatedPosition, string positionUnits, int? value, double? translatedValue, string valueUnits)
         {
             Position = position;
             TranslatedPosition = translatedPosition;
@@ -103,9 +70,9 @@ namespace EvsaLix.UI.BeamDisplay
 
         public string PositionUnits { get; }
 
-        public int Value { get; }
+        public int? Value { get; }
 
-        public double TranslatedValue { get; }
+        public double? TranslatedValue { get; }
 
         public string ValueUnits { get; }
     }
@@ -132,7 +99,7 @@ namespace EvsaLix.UI.Adapters
 
         double CursorAngle { get; }
 
-        IObservable<(Point, double)> CursorPositionChanged { get; }
+        IObservable<(Point Position, double Angle)> CursorPositionChanged { get; }
 
         bool IsCursorEnabled { get; }
 

@@ -192,11 +192,13 @@ namespace EvsaLix.UI.Shell.Composition
         private readonly ProcessLifetime _lifetime;
         private readonly ShellOptions _shellOptions;
         private readonly WpfOptions _wpfOptions;
+        private readonly ThemeOptions _themeOptions;
         private System.Windows.Application _application;
         private Window _window;
 
-        public RibbonShell(CompositionGraph graph, ProcessLifetime lifetime, ShellOptions shellOptions, WpfOptions wpfOptions)
+        public RibbonShell(CompositionGraph graph, ProcessLifetime lifetime, ShellOptions shellOptions, WpfOptions wpfOptions, ThemeOptions themeOptions)
         {
+            _themeOptions = themeOptions;
             _graph = graph;
             _lifetime = lifetime;
             _shellOptions = shellOptions;
@@ -260,7 +262,9 @@ namespace EvsaLix.UI.Shell.Composition
         private async Task ShowWindowAsync()
         {
             var host = new RibbonHostViewModel();
-            var builder = new RibbonUIBuilder(host, _graph.GetInstance, _graph.GetInstance<IPersisterSelector>());
+            var persisterSelector = _graph.GetInstance<IPersisterSelector>();
+            ThemeLoader.Load(persisterSelector.AppSettings.GetThemeIdentifier(_themeOptions.DefaultThemeIdentifier));
+            var builder = new RibbonUIBuilder(host, _graph.GetInstance, persisterSelector);
             var loaders = _graph.GetAll<RibbonUILoader>();
             foreach (var loader in loaders)
             {

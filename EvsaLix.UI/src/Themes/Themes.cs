@@ -40,6 +40,29 @@ namespace EvsaLix.UI.Themes
         public AccentHue AccentHue { get; }
     }
 
+    /// <summary>
+    /// A theme that the shell shows.
+    /// </summary>
+    public sealed class Theme
+    {
+        public Theme(ThemeIdentifier identifier)
+        {
+            Identifier = identifier;
+        }
+
+        public ThemeIdentifier Identifier { get; }
+    }
+
+    /// <summary>
+    /// The theme that the shell shows now (none before the shell has loaded one).
+    /// </summary>
+    public static class ThemeLoader
+    {
+        public static Theme ActiveTheme { get; private set; }
+
+        public static void Load(ThemeIdentifier identifier) => ActiveTheme = new Theme(identifier);
+    }
+
     public static class ThemeColors
     {
         /// <summary>

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using EvsaLix.Configuration;
 using EvsaLix.UI.Themes;
 
@@ -37,9 +40,42 @@ namespace EvsaLix.UI.ViewModels
             {
                 if (UpdateProperty(ref _selectedTheme, value) && value != null)
                 {
-                    _appSettings?.SetValue(ThemePath, nameof(PaperStyle), value.Option);
+                    _appSettings?.SetPaperStyle(value.Option);
                 }
             }
+        }
+    }
+
+    public static class ThemeSettingsExtensions
+    {
+        private static readonly Subject<IAppSettings> ThemeChanges = new Subject<IAppSettings>();
+
+        /// <summary>
+        /// The theme that the settings hold: the paper chosen on the Options tab with the hues of the theme given (by
+        /// default the shell's).
+        /// </summary>
+        public static ThemeIdentifier GetThemeIdentifier(this IAppSettings settings, ThemeIdentifier defaultIdentifier = null)
+        {
+            var theme = defaultIdentifier ?? ThemeLoader.ActiveTheme?.Identifier ?? new ThemeIdentifier(PaperStyle.Light, PrimaryHue.White, AccentHue.Red);
+            return settings.TryGetValue(ThemeOptionsGroupViewModel.ThemePath, nameof(PaperStyle), out PaperStyle paper)
+                ? new ThemeIdentifier(paper, theme.PrimaryHue, theme.AccentHue)
+                : theme;
+        }
+
+        /// <summary>
+        /// The settings' theme each time the user chooses another paper.
+        /// </summary>
+        public static IObservable<ThemeIdentifier> ObserveThemeIdentifier(this IAppSettings settings, ThemeIdentifier defaultIdentifier) =>
+            ThemeChanges.Where(s => s == settings).Select(s => s.GetThemeIdentifier(defaultIdentifier));
+
+        /// <summary>
+        /// Keeps the paper chosen in the settings and makes it the shell's.
+        /// </summary>
+        public static void SetPaperStyle(this IAppSettings settings, PaperStyle paperStyle)
+        {
+            settings.SetValue(ThemeOptionsGroupViewModel.ThemePath, nameof(PaperStyle), paperStyle);
+            ThemeLoader.Load(settings.GetThemeIdentifier());
+            ThemeChanges.OnNext(settings);
         }
     }
 

@@ -2,7 +2,7 @@ using System;
 using System.Reactive.Linq;
 using ReactiveUI;
 
-namespace EvsaLix.UI.ViewModels
+namespace System.Reactive.Linq
 {
     public static class UIObservableExtensions
     {

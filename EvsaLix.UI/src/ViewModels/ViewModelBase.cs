@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using EvsaLix.Extensions;
 using EvsaLix.UI.UserInput;
 using ReactiveUI;
 using Serilog;
@@ -14,7 +15,7 @@ namespace EvsaLix.UI.ViewModels
     /// each view model it builds, a logger for the derived type, and what was tied to it with DisposeWith, disposed in
     /// the reverse order of tying when it is disposed.
     /// </summary>
-    public abstract class ViewModelBase : ReactiveObject, IDisposable, IAsyncDisposable
+    public abstract class ViewModelBase : ReactiveObject, IDisposable, IAsyncDisposable, IDisposableOwner
     {
         private readonly List<IDisposable> _owned = new List<IDisposable>();
         private bool _disposed;

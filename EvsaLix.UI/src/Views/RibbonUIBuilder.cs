@@ -7,10 +7,12 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using EvsaLix.Configuration;
 using EvsaLix.UI.Configuration;
+using EvsaLix.UI.Docking;
 using EvsaLix.UI.Ribbon;
 using EvsaLix.UI.Templating;
 using EvsaLix.UI.ViewModels;
 using EvsaLix.UI.ViewModels.Ribbon;
+using ReactiveUI;
 
 namespace EvsaLix.UI.Views
 {
@@ -76,6 +78,22 @@ namespace EvsaLix.UI.Views
             itemBuilder.Complete(content);
             Place(_host.StatusItems, item, created);
             return Task.CompletedTask;
+        }
+
+        public Task BuildWorkspace<T>(string name, Action<IWorkspaceBuilder<T>> buildAction) where T : class =>
+            BuildWorkspace<T>(name, b =>
+            {
+                buildAction(b);
+                return Task.CompletedTask;
+            });
+
+        public async Task BuildWorkspace<T>(string name, Func<IWorkspaceBuilder<T>, Task> buildAction) where T : class
+        {
+            var created = GetOrCreate(_host.Dock.Workspaces, name, () => new WorkspaceViewModel<T>(name), out var workspace);
+            var workspaceBuilder = new WorkspaceBuilder<T>(this, (WorkspaceViewModel<T>)workspace);
+            await buildAction(workspaceBuilder).ConfigureAwait(false);
+            workspaceBuilder.Complete(null);
+            Place(_host.Dock.Workspaces, workspace, created);
         }
 
         public void AddAccelerator(Accelerator accelerator) => Accelerators.Add(accelerator ?? throw new ArgumentNullException(nameof(accelerator)));
@@ -332,6 +350,78 @@ namespace EvsaLix.UI.Views
                 foreach (var action in _contentActions)
                 {
                     action(Item.Content);
+                }
+            }
+        }
+
+        private sealed class WorkspaceBuilder<T> : ContentBuilder<T>, IWorkspaceBuilder<T> where T : class
+        {
+            private readonly List<Action<WorkspaceViewModel<T>>> _workspaceActions = new List<Action<WorkspaceViewModel<T>>>();
+            private Func<SettingPath, IDisposable> _subscribeVisibility;
+            private bool _synchronizeVisibility;
+
+            public WorkspaceBuilder(RibbonUIBuilder builder, WorkspaceViewModel<T> workspace)
+                : base(builder, workspace)
+            {
+            }
+
+            private WorkspaceViewModel<T> Workspace => (WorkspaceViewModel<T>)Item;
+
+            public IWorkspaceBuilder<T> WithCaption(string caption)
+            {
+                Workspace.Caption = caption;
+                return this;
+            }
+
+            public new IWorkspaceBuilder<T> WithTemplate(UITemplate template)
+            {
+                base.WithTemplate(template);
+                return this;
+            }
+
+            public IWorkspaceBuilder<T> RememberVisibility(Func<SettingPath, IDisposable> subscribe)
+            {
+                _subscribeVisibility = subscribe;
+                return this;
+            }
+
+            public IWorkspaceBuilder<T> SynchronizeVisibility()
+            {
+                _synchronizeVisibility = true;
+                return this;
+            }
+
+            public IWorkspaceBuilder<T> ConfigureWorkspace(Action<WorkspaceViewModel<T>> configure)
+            {
+                _workspaceActions.Add(configure);
+                return this;
+            }
+
+            /// <summary>
+            /// The content is tied to the workspace's visibility first, so that the visibility restored from the
+            /// settings reaches the content too.
+            /// </summary>
+            public override void Complete(T content)
+            {
+                base.Complete(content);
+                var workspace = Workspace;
+                if (_synchronizeVisibility && workspace.Content is IVisibleAware display)
+                {
+                    workspace.AddDisposable(display.VisibleChange.Subscribe(v => workspace.IsVisible = v));
+                    workspace.AddDisposable(workspace.WhenAnyValue(w => w.IsVisible).Subscribe(v => display.IsVisible = v));
+                }
+
+                var settings = Builder.PersisterSelector?.AppSettings;
+                if (_subscribeVisibility != null && settings != null)
+                {
+                    var path = SettingPath.Create("Workspaces", workspace.Name);
+                    workspace.AddDisposable(_subscribeVisibility(path));
+                    workspace.AddDisposable(settings.Subscribe(path, nameof(workspace.IsVisible), () => workspace.IsVisible, v => workspace.IsVisible = v, true));
+                }
+
+                foreach (var action in _workspaceActions)
+                {
+                    action(workspace);
                 }
             }
         }

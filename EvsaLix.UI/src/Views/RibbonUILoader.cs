@@ -53,6 +53,13 @@ namespace EvsaLix.UI.Views
 
         Task BuildStatusItem<T>(string name, RibbonStatusSide side, T content, Action<IRibbonItemBuilder<T>> buildAction) where T : class;
 
+        /// <summary>
+        /// A workspace of the window that shows a view model (a display).
+        /// </summary>
+        Task BuildWorkspace<T>(string name, Action<IWorkspaceBuilder<T>> buildAction) where T : class;
+
+        Task BuildWorkspace<T>(string name, Func<IWorkspaceBuilder<T>, Task> buildAction) where T : class;
+
         void AddAccelerator(Accelerator accelerator);
 
         /// <summary>
@@ -135,6 +142,30 @@ namespace EvsaLix.UI.Views
         IRibbonItemBuilder<T> WithTemplate(Templating.UITemplate template);
 
         IRibbonItemBuilder<T> ConfigureContent(Action<T> configure);
+    }
+
+    public interface IWorkspaceBuilder<T> where T : class
+    {
+        IWorkspaceBuilder<T> WithCaption(string caption);
+
+        IWorkspaceBuilder<T> WithTemplate(Templating.UITemplate template);
+
+        /// <summary>
+        /// Whether the workspace is shown is kept in the program's settings, under a path that the function subscribes
+        /// (the settings that keep it).
+        /// </summary>
+        IWorkspaceBuilder<T> RememberVisibility(Func<SettingPath, IDisposable> subscribe);
+
+        /// <summary>
+        /// The workspace is shown while its content is, and the other way round (content that knows whether it is
+        /// visible).
+        /// </summary>
+        IWorkspaceBuilder<T> SynchronizeVisibility();
+
+        /// <summary>
+        /// Configures the workspace once its content is resolved.
+        /// </summary>
+        IWorkspaceBuilder<T> ConfigureWorkspace(Action<ViewModels.Ribbon.WorkspaceViewModel<T>> configure);
     }
 
     public interface IRibbonGroupBuilder<T> where T : class

@@ -207,6 +207,17 @@ namespace EvsaLix.UI.ViewModels.Ribbon
     }
 
     /// <summary>
+    /// A workspace of the shell's window: a display (its content) under its caption, shown or hidden.
+    /// </summary>
+    public class WorkspaceViewModel<T> : RibbonItemViewModel<T> where T : class
+    {
+        public WorkspaceViewModel(string name)
+            : base(name)
+        {
+        }
+    }
+
+    /// <summary>
     /// The docked workspaces (the displays that a toggle shows or hides) and the layout they stand in.
     /// </summary>
     public class DockViewModel : ViewModelBase
