@@ -228,6 +228,17 @@ namespace Fenreria.UI.Client.Controllers
         IBasisConfigurer GetConfigurer(BeamWidthBasisType basisType);
     }
 
+    /// <summary>
+    /// Whether the result engine's energy monitor has a power or energy source (a power meter's readings or the
+    /// user's calibration), by which the power and energy results have a value in watts or joules.
+    /// </summary>
+    public interface IPowerEnergyController
+    {
+        bool IsPowerEnergySource { get; }
+
+        IObservable<bool> PowerEnergySourceChanged { get; }
+    }
+
     public interface IBeamWidthBasisNotifier
     {
         BeamWidthBasisType CurrentBasis { get; }
