@@ -72,10 +72,10 @@ public class RingCoreBeamDisplayAdapter : AsyncDisposableBase, IBeamDisplayAdapt
         _crossSectionChangeRouter.CrossSectionPositionChange += WhenCursorPositionChanges;
         _crossSectionChangeRouter.CrossSectionTrackingChange += WhenCursorTrackingChanges;
 
-        Translator = resultsProvider.GetTranslator<IPETranslator>(ResultTranslatorInterfaces.PE.ToString());
-        _xTranslator = resultsProvider.GetTranslator<IXCoordTranslator>(ResultTranslatorInterfaces.X.ToString());
-        _yTranslator = resultsProvider.GetTranslator<IYCoordTranslator>(ResultTranslatorInterfaces.Y.ToString());
-        _degreeTranslator = resultsProvider.GetTranslator<ITranslateResults>(ResultTranslatorInterfaces.Degrees.ToString());
+        Translator = resultsProvider.GetTranslator<IPETranslator>(ResultTranslatorInterfaces.PE_TRANSLATOR.ToString());
+        _xTranslator = resultsProvider.GetTranslator<IXCoordTranslator>(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString());
+        _yTranslator = resultsProvider.GetTranslator<IYCoordTranslator>(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString());
+        _degreeTranslator = resultsProvider.GetTranslator<ITranslateResults>(ResultTranslatorInterfaces.DEGREE_TRANSLATOR.ToString());
     }
 
     protected IResultsProvider ResultsProvider { get; }

@@ -86,11 +86,11 @@ public class BeamDisplay2DViewModel : TwoDimensionalBeamDisplayViewModel<IBeamDi
         
         TrackingOptions = new ObservableCollectionExtended<OptionDescriptor<CrossSectionTracking>>
         {
-            new(CrossSectionTracking.Disabled, "Disabled"),
-            new(CrossSectionTracking.Manual, "Manual"),
-            new(CrossSectionTracking.CoreCentroid, "Core Centroid"),
-            new(CrossSectionTracking.RingCentroid, "Ring Centroid"),
-            new(CrossSectionTracking.RingFittedCenter, "Ring Fitted Center")
+            new(CrossSectionTracking.DISABLED, "Disabled"),
+            new(CrossSectionTracking.MANUAL, "Manual"),
+            new(CrossSectionTracking.CORE_CENTROID, "Core Centroid"),
+            new(CrossSectionTracking.RING_CENTROID, "Ring Centroid"),
+            new(CrossSectionTracking.RING_FITTED_CENTER, "Ring Fitted Center")
         };
         // The Where skips values the cross section already holds, which stops a loop with
         // OnTrackingChange. The cursor is clickable only while tracking is enabled.
@@ -101,7 +101,7 @@ public class BeamDisplay2DViewModel : TwoDimensionalBeamDisplayViewModel<IBeamDi
             .Subscribe(tracking =>
                 {
                     crossSection.Tracking = tracking;
-                    CursorMode = crossSection.Tracking == CrossSectionTracking.Disabled ? CursorMode.None : CursorMode.Click;
+                    CursorMode = crossSection.Tracking == CrossSectionTracking.DISABLED ? CursorMode.None : CursorMode.Click;
                 })
             .DisposeWith(this);
         
@@ -119,7 +119,7 @@ public class BeamDisplay2DViewModel : TwoDimensionalBeamDisplayViewModel<IBeamDi
         // Loads the current tracking and position before callbacks are attached.
         crossSection.EventRefresh(_crossSectionRouter);
         _crossSection.AddCallback(_crossSectionRouter);
-        CursorMode = crossSection.Tracking == CrossSectionTracking.Disabled ? CursorMode.None : CursorMode.Click;
+        CursorMode = crossSection.Tracking == CrossSectionTracking.DISABLED ? CursorMode.None : CursorMode.Click;
         IsVisible = true;
         
         async Task Reset()
@@ -252,7 +252,7 @@ public class BeamDisplay2DViewModel : TwoDimensionalBeamDisplayViewModel<IBeamDi
         try
         {
             // A null Tracking does not hide the profiles; it falls through to drawing.
-            if (Tracking?.Option == CrossSectionTracking.Disabled)
+            if (Tracking?.Option == CrossSectionTracking.DISABLED)
             {
                 HideOverlay(RingProfileLeftID);
                 HideOverlay(RingProfileRightID);

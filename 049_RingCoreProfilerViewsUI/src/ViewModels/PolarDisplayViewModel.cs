@@ -171,7 +171,7 @@ public class PolarDisplayViewModel : EvsaLix.UI.ViewModels.ViewModelBase, IVisib
         ringDiameterListener.Enable();
 
         var pixelPitchListener = _resultsProvider.GetTranslatedListener(
-            EvsaLix.Results.ResultNames.PixelPitch.ForAperture(),
+            EvsaLix.Results.ResultIdentifiers.PixelScale.ForAperture(),
             false);
         pixelPitchListener.ValueChange
             .Where(value => value.HasValue)
