@@ -9,7 +9,7 @@ namespace Fenreria.Result.Translator {
     using System.Collections.Generic;
     using System.Collections.Immutable;
 
-    public class ResultTranslatorCLT : IResultTranslator {
+    public class ResultTranslatorCLT : IResultTranslator, IPersistent {
         private readonly IResultFactory _resultFactory;
         private readonly ISupportInterfaceX _resultEngine;
         private readonly IOpticalScale _opticalScale;
@@ -153,6 +153,7 @@ namespace Fenreria.Result.Translator {
                 case ResultTranslatorInterfaces.BLACKLEVEL_TRANSLATOR: return GetTranslator(parts, () => new BlacklevelTranslator());
                 case ResultTranslatorInterfaces.WAVELENGTH_TRANSLATOR: return GetTranslator(parts, () => new FixedTranslator("nm", "0.0"));
                 case ResultTranslatorInterfaces.TEMPERATURE_TRANSLATOR: return GetTranslator(parts, () => new TemperatureTranslator());
+                case ResultTranslatorInterfaces.OBJECT_TRANSLATOR: return GetTranslator(parts, () => new FixedTranslator());
                 default: break;
             }
             throw new InvalidOperationException("ResultTranslatorCLT objects must come from the names in ResultTranslatorInterfaces");
