@@ -24,7 +24,7 @@ namespace Fenreria.ResultEngine
     /// pass/fail is registered and enabled, and while PassFailEnabled has at least one outstanding
     /// request.
     /// </summary>
-    public class Result : IResult
+    public class Result : IResult, IPersistent
     {
         private readonly MasterPassFailChangeRouter _passFailRouter = new MasterPassFailChangeRouter();
         private readonly ServerChangeCollection<IResultChange> _resultCallbacks =
