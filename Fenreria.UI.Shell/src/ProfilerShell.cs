@@ -10,18 +10,22 @@ using EvsaLix;
 using EvsaLix.Application;
 using EvsaLix.Composition;
 using EvsaLix.Configuration;
+using EvsaLix.Results.Translation;
 using EvsaLix.UI.Configuration;
+using EvsaLix.UI.Results;
 using EvsaLix.UI.Shell;
 using EvsaLix.UI.UserInput;
 using EvsaLix.UI.Views;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
+using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Interfaces.Setup;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.UI.Client.Configuration;
 using Fenreria.UI.Client.Controllers;
 using Fenreria.UI.Client;
+using Fenreria.UI.Client.Results;
 using Fenreria.Interfaces.RawDataSource;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.Configuration;
@@ -324,7 +328,8 @@ namespace Fenreria.UI.Shell.Composition
 
     /// <summary>
     /// The program's main trunk (T, made once) and the trunks under it (ITrunkFactory), with what the program's
-    /// screens ask the trunk for: its persister, its data source trunk's selection and start and stop.
+    /// screens ask the trunk for: its persister, the result engine's settings, the translator's state and optical scale,
+    /// the beam width basis and the results (ResultsProvider).
     /// </summary>
     public class TrunkDependencyConfigurator<TTrunk> : ICompositionSource where TTrunk : class, ICoreLogicTrunk, new()
     {
@@ -333,6 +338,22 @@ namespace Fenreria.UI.Shell.Composition
             graph.RegisterSingleton<ICoreLogicTrunk>(() => new TTrunk());
             graph.RegisterSingleton<ITrunkFactory>(() => new TrunkFactory(graph.GetInstance<ICoreLogicTrunk>()));
             graph.RegisterSingleton(() => graph.GetInstance<ICoreLogicTrunk>().GetInterface<IPersistSettings>(nameof(PersisterInterfaces.BG_PERSISTER)));
+
+            // The result engine's and translator's objects that the screens take, and the results as they reach them.
+            T Engine<T>(ResultEngineInterfaces key) where T : class =>
+                graph.GetInstance<ICoreLogicTrunk>().GetInterface<ISupportGetInterfaceX>(nameof(ResultEngineInterfaces.RESULT_ENGINE)).GetInterfaceX(key.ToString()) as T;
+            T Translator<T>(ResultTranslatorInterfaces key) where T : class =>
+                graph.GetInstance<ICoreLogicTrunk>().GetInterface<ISupportGetInterfaceX>(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)).GetInterfaceX(key.ToString()) as T;
+            graph.RegisterSingleton(() => Engine<IManageProgrammableSettings>(ResultEngineInterfaces.RESULT_SETTINGS));
+            graph.RegisterSingleton(() => Engine<IProgrammableSettingsContainer>(ResultEngineInterfaces.RESULT_SETTINGS_CONTAINER));
+            graph.RegisterSingleton(() => Translator<TranslationSettings>(ResultTranslatorInterfaces.STATE));
+            graph.RegisterSingleton(() => Translator<ITranslatorState>(ResultTranslatorInterfaces.STATE));
+            graph.RegisterSingleton(() => Translator<IOpticalScale>(ResultTranslatorInterfaces.OPTICAL_SCALE));
+            graph.RegisterSingleton<IBeamWidthBasisNotifier, BeamWidthBasisNotifier>();
+            graph.RegisterSingleton<ResultsProvider>();
+            graph.RegisterSingleton<IResultsProvider>(() => graph.GetInstance<ResultsProvider>());
+            graph.RegisterSingleton<IResultDisplayInfoProvider2>(() => graph.GetInstance<ResultsProvider>());
+            graph.RegisterSingleton<IResultDisplayProvider>(() => graph.GetInstance<ResultsProvider>());
         }
 
         public void Configure(CompositionGraph graph, IConfiguration configuration)
@@ -355,6 +376,7 @@ namespace Fenreria.UI.Shell.Composition
             graph.RegisterSingleton(() => DataSource<ISourceStartStop>(nameof(DataSourceInterfaces.START_STOP_SOURCE)));
             graph.RegisterSingleton(() => DataSource<IFrameBuffer>(nameof(DataSourceInterfaces.FRAMEBUFFER)));
             graph.RegisterSingleton(() => DataSource<IManageFrameComputers>(nameof(DataSourceInterfaces.CAPTURE)));
+            graph.RegisterSingleton(() => DataSource<IManageFrameComputersImmediate>(nameof(DataSourceInterfaces.CAPTURE)));
             graph.RegisterSingleton(() => DataSource<ICapture>(nameof(DataSourceInterfaces.CAPTURE)));
             graph.RegisterSingleton(() => DataSource<IConsumer>(nameof(DataSourceInterfaces.CONSUMER)));
             graph.RegisterSingleton(() => DataSource<IProcessor>(nameof(DataSourceInterfaces.PROCESSOR)));

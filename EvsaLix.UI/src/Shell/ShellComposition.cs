@@ -102,8 +102,10 @@ namespace EvsaLix.UI.Shell.Composition
                 foreach (var assembly in CompositionHostBuilderExtensions.FindAssemblies(files))
                 {
                     var types = LoadableTypes(assembly).Where(t => t.IsPublic && t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters).ToList();
-                    graph.Compose(types.Where(t => Is<ICompositionSource>(t) && t.GetConstructor(Type.EmptyTypes) != null)
-                        .Select(t => (ICompositionSource)Activator.CreateInstance(t)), configuration);
+                    var composed = types.Where(t => Is<ICompositionSource>(t) && t.GetConstructor(Type.EmptyTypes) != null)
+                        .Select(t => (ICompositionSource)Activator.CreateInstance(t))
+                        .Where(source => Composes(source, graph, configuration)).ToList();
+                    composed.ForEach(source => source.Configure(graph, configuration));
                     foreach (var loader in types.Where(Is<RibbonUILoader>))
                     {
                         graph.Container.Collection.Append(typeof(RibbonUILoader), loader, Lifestyle.Singleton);
@@ -120,6 +122,22 @@ namespace EvsaLix.UI.Shell.Composition
             try
             {
                 return typeof(T).IsAssignableFrom(type);
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A source whose services stand on an assembly that is not there (WPF's under Mono) is passed over.
+        /// </summary>
+        private static bool Composes(ICompositionSource source, CompositionGraph graph, Microsoft.Extensions.Configuration.IConfiguration configuration)
+        {
+            try
+            {
+                source.Compose(graph, configuration);
+                return true;
             }
             catch (TypeLoadException)
             {
