@@ -33,7 +33,8 @@ namespace Fenreria.Tests.ConsoleService
             {
                 if (args.Data == null) return;
                 lock (_output) _output.AppendLine(args.Data);
-                if (args.Data.Contains("Server is running with channel")) ready.Set();
+                // The service logs its channel, and its host says that it runs once the service's start returned.
+                if (args.Data.Contains("Server is running with channel") || args.Data.Contains("service is now running")) ready.Set();
             };
             _service.OutputDataReceived += collect;
             _service.ErrorDataReceived += collect;
