@@ -192,7 +192,7 @@ namespace Fenreria.DataSource
                     frame.ReferenceSubtracted = ProcessingStatus.NotDoneAutoX;
                 else if (rawFrame.BitsPerPixel != referenceFrame.OriginalBitsPerPixel)
                 {
-                    if (rawFrame.Options != RawFrameOptions.Color24)
+                    if (rawFrame.Options != RawFrameOptions.FileConsoleFrame)
                     {
                         frame.ReferenceSubtracted = ProcessingStatus.NotDoneBitsPerPixel;
                     }
@@ -1522,11 +1522,12 @@ namespace Fenreria.DataSource
             frame.Energy.UnitBase = rawFrame.Energy.UnitBase;
             frame.Energy.UnitQuantifier = rawFrame.Energy.UnitQuantifier;
             frame.HasData = false;
-            // The original encoding is saved before Color24 input is relabelled as Mono32bpp, so
-            // the bits-per-pixel check for the reference and the OriginalEncoding of the output
-            // still refer to the real source format.
+            // The original encoding is saved before a file console frame (027's, one 32-bit int a
+            // pixel under the saved frame's encoding) is relabelled as S32, so the bits-per-pixel
+            // check for the reference and the OriginalEncoding of the output still refer to the
+            // real source format.
             _originalEncoding = rawFrame.BitEncoding;
-            if (rawFrame.Options == RawFrameOptions.Color24)
+            if (rawFrame.Options == RawFrameOptions.FileConsoleFrame)
                 rawFrame.BitEncoding = DataEncoding.S32;
 
         

@@ -214,8 +214,6 @@ namespace Fenreria.Interfaces
     {
         None,
         FileConsoleFrame,
-        // A colour frame of 24 bit pixels, which 033's processor takes as 32 bit data.
-        Color24,
     }
 
     /// <summary>

@@ -5,15 +5,23 @@ using System.Linq;
 using System.Threading;
 using EvsaLix.Application;
 using EvsaLix.Configuration;
+using Fenreria.DataSource;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.Applications;
+using Fenreria.Interfaces.BeamMaker;
+using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.FileConsole;
 using Fenreria.Interfaces.RawDataSource;
+using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Interfaces.Setup;
 using Fenreria.Shared;
+using Fenreria.Shared.ResultEngine;
 using Fenreria.Source.FileConsole;
+using Fenreria.Tests.BeamMaker;
+using Fenreria.Tests.DataSource;
+using Fenreria.Tests.Shared;
 using Fenreria.TreePattern.Interfaces;
 using Xunit;
 
@@ -39,12 +47,29 @@ namespace Fenreria.Tests.FileSource
             return trunk;
         }
 
-        /// <summary> A frame of the program's frame buffer, its pixels counting up from a first value. </summary>
-        private static Frame NewFrame(int first)
+        /// <summary>
+        /// A frame as the main program's data source trunk (033) takes it from its consumer into its frame buffer, processed;
+        /// copied, as the buffer takes the next frame into the same place.
+        /// </summary>
+        private static Frame Process(DataSourceCoreLogicTrunk program, IRawFrame raw)
         {
-            var frame = new Frame(4, 3) { HasData = true };
-            for (var i = 0; i < 12; i++) frame.Data[i] = first + i;
-            return frame;
+            program.GetInterface<IConsumer>("CONSUMER").ReceiveData(raw);
+            var buffer = program.GetInterface<IFrameBuffer>("FRAMEBUFFER");
+            var frame = buffer.GetFrame(buffer.CurrentFrameNum);
+            var copy = new Frame(frame);
+            copy.CopyFrameData(frame);
+            Assert.True(copy.HasData);
+            return copy;
+        }
+
+        /// <summary> The total, peak, centroid and D4σ widths that the program's result engine gives a frame. </summary>
+        private static double?[] Results(MainProgramTrunk program, Frame frame)
+        {
+            var results = new[] { ResultNames.TOTAL, ResultNames.PEAK, ResultNames.CENTROID_X, ResultNames.CENTROID_Y, ResultNames.D4SIGMA_X, ResultNames.D4SIGMA_Y }
+                .Select(name => (IResult)program.Engine.GetInterfaceX($"{ResultEngineInterfaces.RESULT}.{name}")).ToArray();
+            foreach (var result in results) result.AddCallback(new ResultChangeRouter());
+            program.FrameComputers.Compute(frame);
+            return results.Select(r => r.Value).ToArray();
         }
 
         /// <summary> As the data manager (041) saves frames: the setup first, then each frame under its number. </summary>
@@ -59,11 +84,29 @@ namespace Fenreria.Tests.FileSource
             }
         }
 
+        /// <summary>
+        /// Frames of the simulated source (021), which the program's processor puts on its 31 bit scale, saved and played
+        /// back: the file holds one int a pixel, which the processor takes as they are under the saved frame's encoding.
+        /// </summary>
         [Fact]
-        public void AFileOfThreeFramesSavedByTheProgram_PlaysBackInOrder_WithTheirPixels()
+        public void FramesOfTheSimulatedSourceSavedByTheProgram_PlayBackInOrder_AndTheProcessorGivesTheirPixelsAndResults()
         {
+            var simulated = BeamGeneratorTests.CreateTrunk();
+            var format = ((IRawDataSource)simulated.GetInterfaceX("RAW_DATA_SOURCE")).CurrentFrameFormat;
+            var saved = new List<Frame>();
+            using (var program = ProcessingTests.NewTrunk(EvsaLixApplication.FindApplicationInfo()))
+            {
+                Assert.NotNull(program.GetInterfaceX("CAPTURE"));
+                foreach (var x in new[] { 0.3, 0.5, 0.7 })
+                {
+                    ((IBeamMaker)simulated.GetInterfaceX("BEAMMAKER")).XLoc = x;
+                    IRawFrame raw = new RawFrame(format.Width, format.Height, format.BitEncoding, 1, 1, format.BinningType, format.ExtraBufferBytes);
+                    Assert.True(((IRawCapture)simulated.GetInterfaceX("RAW_CAPTURE")).Read(ref raw));
+                    saved.Add(Process(program, raw));
+                }
+            }
             var file = Path.Combine(_folder, "three.bgData");
-            Save(file, NewFrame(100), NewFrame(200), NewFrame(300));
+            Save(file, saved.ToArray());
             var trunk = NewTrunk();
             var source = (IRawDataSource)trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
             Assert.True(source.Connect(KnownDataSources.FileConsole));
@@ -71,10 +114,23 @@ namespace Fenreria.Tests.FileSource
             playbackFile.PlaybackFileName = file;
             Assert.Equal(3ul, playbackFile.TotalRecords);
 
-            var played = new Provider(trunk).Play(3);
+            var played = new List<Frame>();
+            using (var program = ProcessingTests.NewTrunk(EvsaLixApplication.FindApplicationInfo()))
+            {
+                Assert.NotNull(program.GetInterfaceX("CAPTURE"));
+                new Provider(trunk).Play(3, raw => played.Add(Process(program, raw)));
+            }
 
-            Assert.Equal(new[] { 100, 200, 300 }, played.Select(p => p[0]));
-            Assert.Equal(Enumerable.Range(200, 12), played[1]);
+            Assert.Equal(3, played.Count);
+            var results = new MainProgramTrunk();
+            for (var i = 0; i < 3; i++)
+            {
+                Assert.Equal(DataEncoding.L16_12, played[i].OriginalEncoding);
+                Assert.Equal(saved[i].Data, played[i].Data);
+                var original = Results(results, saved[i]);
+                Assert.DoesNotContain(null, original);
+                Assert.Equal(original, Results(results, played[i]));
+            }
         }
 
         [Fact]
@@ -173,19 +229,17 @@ namespace Fenreria.Tests.FileSource
                 _capture.Start();
             }
 
-            /// <summary> The pixels of the frames read, in the order read. </summary>
-            public List<int[]> Play(int count)
+            /// <summary> Hands on each frame read, in the order read, as the data server hands it to the program's consumer. </summary>
+            public void Play(int count, Action<IRawFrame> played)
             {
-                var played = new List<int[]>();
                 var until = DateTime.UtcNow.AddSeconds(30);
-                while (played.Count < count && DateTime.UtcNow < until)
+                for (var read = 0; read < count && DateTime.UtcNow < until;)
                 {
                     var frame = _buffer;
-                    if (_capture.Read(ref frame)) played.Add(frame.Data.Take(frame.Width * frame.Height).ToArray());
+                    if (_capture.Read(ref frame)) { played(frame); read++; }
                     else Thread.Sleep(1);
                 }
                 _capture.Stop();
-                return played;
             }
         }
 
