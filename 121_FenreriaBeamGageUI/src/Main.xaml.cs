@@ -68,6 +68,10 @@ namespace Fenreria.BeamGage.UI
         public void IntitializeUI()
         {
             _beamGage.AddInterfaceX(UIInterfaces.STATUS_BAR.ToString(), this);
+            // The ribbon and its tabs by name, which the reports tab (017) realizes for the report's setup page.
+            var tabs = new Dictionary<string, RibbonTab> { [_beamGage.SourceRibbonDockUI.RibbonTabName] = _sourceTab };
+            _beamGage.AddInterfaceX("APP_RIBBON_BAR", _ribbon);
+            _beamGage.AddInterfaceX("APP_RIBBON_TABS", tabs);
             _beamGage.AddPrimaryDockSite(_dockSite);
             _documents.Items.Add(new BGStartPage(_beamGage.ApplicationInfo));
 
@@ -75,7 +79,9 @@ namespace Fenreria.BeamGage.UI
             {
                 var bars = new StackPanel { Orientation = Orientation.Horizontal };
                 (ui.RibbonBars ?? new List<UIElement>()).ForEach(bar => bars.Children.Add(bar));
-                _ribbon.Items.Add(new RibbonTab { Header = ui.RibbonTabName, Content = bars, Visibility = ui.Visibility });
+                var tab = new RibbonTab { Header = ui.RibbonTabName, Content = bars, Visibility = ui.Visibility };
+                _ribbon.Items.Add(tab);
+                tabs[ui.RibbonTabName] = tab;
                 var group = ui.ToString().Contains(nameof(RibbonTabState.BeamDisplay)) ? _documents : _tools;
                 (ui.DockWindows ?? new List<UIElement>()).ForEach(window => group.Items.Add(window));
             }

@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Linq;
+using System.Resources;
 using EvsaLix.Application;
 using Fenreria.BeamGage;
 using Fenreria.BeamGage.UI;
@@ -9,7 +12,8 @@ namespace Fenreria.Tests.MainProgram
 {
     /// <summary>
     /// The main program's start (121) beneath its windows: the switches App reads from its command
-    /// line, and the folders and shipped setups that the core's InstallSetup (004) installs.
+    /// line, the art that its windows load, and the folders and shipped setups that the core's
+    /// InstallSetup (004) installs.
     /// </summary>
     public class StartTests : IDisposable
     {
@@ -54,6 +58,33 @@ namespace Fenreria.Tests.MainProgram
             Assert.Equal(data, switches.FileName);
             Assert.True(switches.Verbose && switches.SafeMode);
             Assert.False(switches.Automated);
+        }
+
+        /// <summary>
+        /// The art that the running program's description (015) names by pack URI, as the splash screen, the start
+        /// page and the dialogs load it on Windows: each is a resource of the assembly that the URI names, which is
+        /// the main program's. (Mono lacks WPF's pack scheme, so the test registers it as WPF does.)
+        /// </summary>
+        [Fact]
+        public void TheArtThatTheProgramsDescriptionNames_IsInTheMainProgramsResources()
+        {
+            if (!UriParser.IsKnownScheme("pack"))
+            {
+                UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
+            }
+            var graphics = EvsaLixApplication.FindApplicationInfo().GraphicsInfo;
+            var program = typeof(StartSwitches).Assembly;
+            var name = program.GetName().Name;
+            using (var reader = new ResourceReader(program.GetManifestResourceStream(name + ".g.resources")))
+            {
+                var resources = reader.Cast<DictionaryEntry>().Select(entry => (string)entry.Key).ToList();
+                foreach (var uri in new[] { graphics.IconSource, graphics.LogoSource, graphics.SplashSource, graphics.MenuIconSource })
+                {
+                    var path = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/');
+                    Assert.StartsWith(name + ";component/", path);
+                    Assert.Contains(path.Substring(path.IndexOf('/') + 1).ToLowerInvariant(), resources);
+                }
+            }
         }
 
         /// <summary>
