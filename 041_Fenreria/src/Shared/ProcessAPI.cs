@@ -1,6 +1,6 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 using Fenreria.Interfaces;
 
 namespace Fenreria.Setup
@@ -12,8 +12,23 @@ namespace Fenreria.Setup
     public class ProcessAPI : IProcessAPI
     {
         /// <summary>
-        /// The names of the processes running now.
+        /// The names of the processes running now; one that ends while they are read has no name left and is passed over.
         /// </summary>
-        public List<string> EnumerateProcesses() => Process.GetProcesses().Select(p => p.ProcessName).ToList();
+        public List<string> EnumerateProcesses()
+        {
+            var names = new List<string>();
+            foreach (var process in Process.GetProcesses())
+            {
+                try
+                {
+                    names.Add(process.ProcessName);
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
+
+            return names;
+        }
     }
 }
