@@ -1,16 +1,24 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Threading;
 using DevComponents.WpfRibbon;
+using EvsaLix.Application;
 using Fenreria.Capture.UI;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.Exporting;
+using Fenreria.Interfaces.Setup;
 using Fenreria.Shared;
+using Fenreria.Shared.UI;
 using Fenreria.TreePattern.Interfaces;
+using Microsoft.Win32;
 
 namespace Fenreria.BeamGage.UI
 {
@@ -25,7 +33,8 @@ namespace Fenreria.BeamGage.UI
     /// The main window: a ribbon with the source's tab and the tabs of the core's managers, a dock
     /// site that holds the start page and the managers' windows, the quick access buttons and a
     /// status bar (the core's status text and progress, the frame selection, the beam display's
-    /// locations and the capture's status items). Disabled until the start has finished.
+    /// locations and the capture's status items), and a menu of the setup and data files, the export
+    /// and the options. Disabled until the start has finished.
     /// </summary>
     public partial class Main : Window, IStatusBar
     {
@@ -120,9 +129,212 @@ namespace Fenreria.BeamGage.UI
 
         protected override void OnClosing(CancelEventArgs e)
         {
-            e.Cancel = _automated;
+            e.Cancel = _automated || !AskToSaveSetup();
             base.OnClosing(e);
         }
+
+        /// <summary>
+        /// Where the setup manager holds the program's state different from its setup's, asks whether to save
+        /// it: to that setup (Yes) or under a name that the user gives (No); Cancel keeps the window open. With
+        /// no setup, asks whether to save one. A file dialog that the user cancels saves nothing.
+        /// </summary>
+        private bool AskToSaveSetup()
+        {
+            var setup = FileCommands.SetupToSave(SetupManager);
+            if (setup == null)
+            {
+                return true;
+            }
+
+            if (setup == string.Empty)
+            {
+                if (ErrorDisplay.DisplayBoxResult(DisplayBoxResultMessage.MainClosingNoSetupSaveCurrent, string.Empty, Title,
+                                                  MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                {
+                    SaveSetupAs();
+                }
+
+                return true;
+            }
+
+            switch (ErrorDisplay.DisplayBoxResult(DisplayBoxResultMessage.MainClosingChangeDetected, setup, Title,
+                                                  MessageBoxButton.YesNoCancel, MessageBoxImage.Question))
+            {
+                case MessageBoxResult.Yes:
+                    SetupManager.Save(setup);
+                    return true;
+                case MessageBoxResult.No:
+                    SaveSetupAs();
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        private ISetupManager SetupManager => (ISetupManager)_beamGage.GetInterfaceX(PersisterInterfaces.SETUP_MANAGER.ToString());
+
+        private IDataManager DataManager => (IDataManager)_beamGage.GetInterfaceX(PersisterInterfaces.DATA_MANAGER.ToString());
+
+        private IFrameBuffer FrameBuffer =>
+            (IFrameBuffer)((ICoreLogicTrunk)_beamGage.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()))
+                .GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
+
+        /// <summary>The parameter of the menu's Open and Save items that are the data file's; without it they are the setup's.</summary>
+        private static bool ForDataFile(ExecutedRoutedEventArgs e) => Equals(e.Parameter, "DataFile");
+
+        /// <summary>A file dialog's filter of the description's file type (its extensions) and of all files.</summary>
+        private static string Filter(ApplicationFileInfo files) =>
+            string.Join("|", files.Extensions.Select(extension => $"{files.DisplayName} (*.{extension})|*.{extension}"))
+            + "|" + Properties.Resources.allFiles + " (*.*)|*.*";
+
+        private void Open_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (ForDataFile(e))
+            {
+                var frames = new LoadDataFileFrameSelection(_beamGage, true, _beamGage.ApplicationInfo) { Owner = this };
+                if (frames.ShowDialog() == true)
+                {
+                    FileCommands.LoadData(DataManager, frames.FileToLoad, frames._loadAllFrames.IsChecked == true,
+                                          (ulong)frames._startRecord.Value, (ulong)frames._numRecords.Value, (int)frames._startFrame.Value);
+                }
+
+                return;
+            }
+
+            var setups = _beamGage.ApplicationInfo.SetupFileInfo;
+            var open = new OpenFileDialog
+            {
+                Filter = Filter(setups), DefaultExt = "." + setups.PrimaryExtension, InitialDirectory = SetupManager.CurrentWorkingDir
+            };
+            if (open.ShowDialog(this) == true)
+            {
+                SetupManager.Load(open.FileName, false);
+            }
+        }
+
+        private void Save_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (ForDataFile(e))
+            {
+                var dataFile = DataManager.CurrentWorkingFile;
+                if (dataFile == string.Empty)
+                {
+                    SaveDataFileAs_Executed(sender, e);
+                }
+                else
+                {
+                    FileCommands.SaveData(DataManager, dataFile, true, DataManager.CurrentFrame, 0, DataManager.DataType == FrameDataType.Tiff,
+                                          AskAppendOrOverwrite);
+                }
+
+                return;
+            }
+
+            var setup = SetupManager.CurrentWorkingFile;
+            if (setup == string.Empty)
+            {
+                SaveSetupAs();
+            }
+            else
+            {
+                SetupManager.Save(setup);
+            }
+        }
+
+        private void SaveAs_Executed(object sender, ExecutedRoutedEventArgs e) => SaveSetupAs();
+
+        /// <summary>Saves the setup under the name that the user gives.</summary>
+        private void SaveSetupAs()
+        {
+            var setups = _beamGage.ApplicationInfo.SetupFileInfo;
+            var save = new SaveFileDialog
+            {
+                Filter = Filter(setups), DefaultExt = "." + setups.PrimaryExtension, InitialDirectory = SetupManager.CurrentWorkingDir,
+                FileName = Path.GetFileName(SetupManager.CurrentWorkingFile)
+            };
+            if (save.ShowDialog(this) == true)
+            {
+                SetupManager.Save(save.FileName);
+            }
+        }
+
+        /// <summary>The recent setups, under the menu's Recent Setups, each of which loads its setup.</summary>
+        private void File_SubmenuOpened(object sender, RoutedEventArgs e)
+        {
+            if (e.OriginalSource != sender)
+            {
+                return;
+            }
+
+            _recentSetups.Items.Clear();
+            foreach (var setup in SetupManager.RecentFileList)
+            {
+                _recentSetups.Items.Add(new MenuItem { Header = setup, Command = BGCommands.MostRecentlyUsed, CommandParameter = setup });
+            }
+
+            _recentSetups.IsEnabled = _recentSetups.HasItems;
+        }
+
+        private void MostRecentlyUsed_Executed(object sender, ExecutedRoutedEventArgs e) => SetupManager.Load((string)e.Parameter, false);
+
+        private void SaveDataFileAs_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            var frames = new SaveDataFileFrameSelection(_beamGage, _beamGage.ApplicationInfo) { Owner = this };
+            if (frames.ShowDialog() == true)
+            {
+                FileCommands.SaveData(DataManager, frames.SaveFileName, frames._saveAllRecords.IsChecked == true, (int)frames._startFrame.Value,
+                                      (ulong)frames._numRecords.Value, frames.SaveAsTiff, AskAppendOrOverwrite);
+            }
+        }
+
+        /// <summary>Whether a data file that exists is appended to or overwritten; none where the user cancels.</summary>
+        private AppendOverwrite? AskAppendOrOverwrite()
+        {
+            var dialog = new AppendOrOverwriteDataFileDialog(_beamGage.ApplicationInfo) { Owner = this };
+            return dialog.ShowDialog() == true ? dialog.UserSelection : (AppendOverwrite?)null;
+        }
+
+        /// <summary>
+        /// The export dialog sets the exporter's file, images and formats; then each frame that it chose (from its start
+        /// frame, the whole buffer where it exports all frames) is exported, numbered from 1: its 2D image in each format
+        /// chosen and its ASCII file, its 3D image in each format.
+        /// </summary>
+        private void Export_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            var exporting = (IExporting)_beamGage.GetInterfaceX(ExportingInterfaces.EXPORTING.ToString());
+            var frameBuffer = FrameBuffer;
+            var dialog = new ExportDialog(exporting, _beamGage.ApplicationInfo, frameBuffer.NumFrames, frameBuffer.CurrentFrameNum) { Owner = this };
+            if (dialog.ShowDialog() != true)
+            {
+                return;
+            }
+
+            var formats = new[]
+            {
+                (exporting.Bmp, ImageFormat.Bmp), (exporting.Gif, ImageFormat.Gif), (exporting.Jpeg, ImageFormat.Jpeg),
+                (exporting.Png, ImageFormat.Png), (exporting.Tiff, ImageFormat.Tiff)
+            }.Where(format => format.Item1).Select(format => format.Item2).ToList();
+            for (var frame = 1; frame <= (int)dialog._numRecords.Value; frame++)
+            {
+                var slot = ((int)dialog._startFrame.Value + frame - 2) % frameBuffer.NumFrames + 1;
+                if (exporting.Export2D)
+                {
+                    formats.ForEach(format => exporting.Save2DImage(frame, slot, format));
+                    if (exporting.Ascii)
+                    {
+                        exporting.SaveAscii(frame, slot);
+                    }
+                }
+
+                if (exporting.Export3D)
+                {
+                    formats.ForEach(format => exporting.Save3DImage(frame, slot, format));
+                }
+            }
+        }
+
+        private void WindowOptionsMenuClick_Executed(object sender, ExecutedRoutedEventArgs e) =>
+            new OptionsScreen(_beamGage) { Owner = this }.ShowDialog();
 
         public void UpdateStatus(string statusText) => _statusText.Text = statusText;
 
