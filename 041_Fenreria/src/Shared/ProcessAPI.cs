@@ -12,8 +12,21 @@ namespace Fenreria.Setup
     public class ProcessAPI : IProcessAPI
     {
         /// <summary>
-        /// The names of the processes running now.
+        /// The names of the processes running now; one that ends while the list is read has no name
+        /// to read, and is left out.
         /// </summary>
-        public List<string> EnumerateProcesses() => Process.GetProcesses().Select(p => p.ProcessName).ToList();
+        public List<string> EnumerateProcesses() => Process.GetProcesses().Select(NameOf).Where(name => name != null).ToList();
+
+        private static string NameOf(Process process)
+        {
+            try
+            {
+                return process.ProcessName;
+            }
+            catch (System.InvalidOperationException)
+            {
+                return null;
+            }
+        }
     }
 }
