@@ -56,7 +56,8 @@ namespace EvsaLix.Application
 
     /// <summary>
     /// The names that the applications and their plug-ins use, each with its own number after the
-    /// ones above.
+    /// ones above; the names that the setup and data managers give one edition are that edition's
+    /// program's value, so that a file written under one name is read under the other.
     /// </summary>
     AnalysisApp = 11,
     Analyzer = 12,
@@ -72,8 +73,8 @@ namespace EvsaLix.Application
     BeamGageSb = 22,
     BeamGageSi = 23,
     BeamGageStandard = 24,
-    BeamMapMic = 25,
-    BeamMapProto = 26,
+    BeamMapMic = BeamMic,
+    BeamMapProto = Standard,
     BeamMaster = 27,
     BeamMic = 28,
     BeamOn = 29,
@@ -110,15 +111,15 @@ namespace EvsaLix.Application
     MAIN = 60,
     MODE_EXPLORER = 61,
     MPD = 62,
-    Microscope = 63,
+    Microscope = BeamMic,
     Modified = 64,
     Monitors_Plugin = 65,
     NA = 66,
     None = 67,
     Oscilloscope = 68,
     Portable = 69,
-    Pro = 70,
-    Profiler = 71,
+    Pro = BeamGage,
+    Profiler = BeamGage,
     Propagator = 72,
     PtrAnalyzer = 73,
     PtrInspector = 74,
