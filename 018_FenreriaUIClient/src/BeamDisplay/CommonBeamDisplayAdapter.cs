@@ -15,7 +15,6 @@ using Fenreria.Shared;
 using Fenreria.Shared.Routers.Result_Engine;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.UI.Client.Results;
-using IPETranslator = EvsaLix.Results.Translation.IPETranslator;
 
 
 namespace Fenreria.UI.Client.BeamDisplay
@@ -106,7 +105,7 @@ namespace Fenreria.UI.Client.BeamDisplay
 
             // Translators are fetched once here. Later unit changes reach this adapter only
             // through the length router.
-            Translator = resultsProvider.GetTranslator<IPETranslator>(ResultTranslatorInterfaces.INTENSITY_TRANSLATOR.ToString());
+            Translator = resultsProvider.GetTranslator<ITranslateResults>(ResultTranslatorInterfaces.INTENSITY_TRANSLATOR.ToString());
             _xTranslator = resultsProvider.GetTranslator<IXCoordTranslator>(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString());
             _yTranslator = resultsProvider.GetTranslator<IYCoordTranslator>(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString());
             _degreeTranslator = resultsProvider.GetTranslator<ITranslateResults>(ResultTranslatorInterfaces.DEGREE_TRANSLATOR.ToString());
@@ -150,7 +149,7 @@ namespace Fenreria.UI.Client.BeamDisplay
         public Point CursorPosition { get; private set; }
         public double CursorAngle { get; private set; }
         public bool IsCursorEnabled { get; private set; }
-        public IPETranslator Translator { get; }
+        public ITranslateResults Translator { get; }
         #endregion
 
         #region Subscribable

@@ -60,9 +60,9 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
             ApplyCalibrationCommand = ReactiveCommand.CreateFromTask(() => Task.Run(() =>
                 _monitor.SetUserSettings(PowerEnergyCalibration, SelectedUnit.Option.UnitBase, SelectedUnit.Option.UnitQuantifier))).DisposeWith(this);
 
-            // Clearing a calibration switches the monitor back to its sensor source rather than
-            // resetting the stored value.
-            ClearCalibrationCommand = ReactiveCommand.CreateFromTask(() => Task.Run(() => { _monitor.Source = EnergySource.POWER_METER; })).DisposeWith(this);
+            // Clearing a calibration switches the monitor back to its sensor source (NONE: the frames
+            // decide it again) rather than resetting the stored value.
+            ClearCalibrationCommand = ReactiveCommand.CreateFromTask(() => Task.Run(() => { _monitor.Source = EnergySource.NONE; })).DisposeWith(this);
         }
 
         private void HookEnergyMonitor(IEnergyMonitor monitor)
@@ -113,7 +113,7 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
         {
             // A bare sensor source or a pyroelectric monitor gets every unit, and the previous
             // base and prefix are kept where that unit still exists.
-            if (monitor.Source == EnergySource.POWER_METER || monitor.EMType == EnergyMonitorType.None)
+            if (monitor.Source == EnergySource.NONE || monitor.Source == EnergySource.PYROELECTRIC)
             {
                 // Captured before the list is rebuilt, because clearing UnitTypes can make the
                 // bound selection change or go null.
