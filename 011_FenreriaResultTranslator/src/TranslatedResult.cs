@@ -334,7 +334,7 @@ namespace Fenreria.Result.Translator
 				// coordinate translators, power/energy to the power/energy translator, a frame's
 				// counts to the intensity translator, ...).
 				case ResultType.BeamWidth: case ResultType.ResultBeamWidth: case ResultType.Distance: case ResultType.Distance1D:
-				case ResultType.Length: case ResultType.RADIUS: case ResultType.Bounds: case ResultType.Mm: case ResultType.Double:
+				case ResultType.Length: case ResultType.RADIUS: case ResultType.Bounds: case ResultType.Mm:
 					_translator = GetTranslator(ResultTranslatorInterfaces.LENGTH_TRANSLATOR);
 					break;
 				case ResultType.XCoordinate: case ResultType.CentroidX: case ResultType.X_COORDINATE: case ResultType.PositionCoordinateX:
@@ -373,7 +373,7 @@ namespace Fenreria.Result.Translator
 				case ResultType.ResultInt: case ResultType.ResultPixel: case ResultType.SimpleReadout:
 					_translator = GetTranslator(ResultTranslatorInterfaces.INT_TRANSLATOR);
 					break;
-				case ResultType.Fraction: case ResultType.Scalar: case ResultType.Long:
+				case ResultType.Fraction: case ResultType.Scalar: case ResultType.Long: case ResultType.Double:
 					_translator = GetTranslator(ResultTranslatorInterfaces.BASE_TRANSLATOR);
 					break;
 				case ResultType.ResultPixelScale:

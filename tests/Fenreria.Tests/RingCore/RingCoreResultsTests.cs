@@ -91,6 +91,31 @@ namespace Fenreria.Tests.RingCore
         }
 
         /// <summary>
+        /// The ring's power tolerance and two-root-two-sigma are relative to the ring's total power (056): plain numbers,
+        /// which the user's length unit leaves as they are, where the ring's diameter follows the pixel pitch.
+        /// </summary>
+        [Fact]
+        public void TheRingsPowerTolerance_IsAPlainNumber_WhichTheLengthUnitLeavesAsItIs()
+        {
+            using (var diameter = _provider.GetTranslatedListener(new ResultValueIdentifier(RingCoreResultNames.RING_DIAMETER), true))
+            using (var tolerance = _provider.GetTranslatedListener(new ResultValueIdentifier(RingCoreResultNames.RING_POWER_TOLERANCE), true))
+            using (var twoRootTwoSigma = _provider.GetTranslatedListener(new ResultValueIdentifier(RingCoreResultNames.RING_POWER_2R2_SIGMA), true))
+            {
+                diameter.Enable();
+                tolerance.Enable();
+                twoRootTwoSigma.Enable();
+                _frameComputers.Compute(RingAndCore(pixelScale: 5));
+                var inPixels = (Diameter: diameter.Value.Value, Tolerance: tolerance.Value.Value, Sigma: twoRootTwoSigma.Value.Value);
+
+                ((TranslatorState)_translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString())).BeamWidthUnits = LengthUnits.Millimeters;
+
+                Assert.Equal(inPixels.Diameter * 5 / 1000, diameter.Value.Value, 9);
+                Assert.Equal(inPixels.Tolerance, tolerance.Value.Value);
+                Assert.Equal(inPixels.Sigma, twoRootTwoSigma.Value.Value);
+            }
+        }
+
+        /// <summary>
         /// 018's beam display adapter, as the 2D beam display reads the intensity under its cursor: the pixel's value
         /// and, through the translator's intensity translator, its counts.
         /// </summary>
