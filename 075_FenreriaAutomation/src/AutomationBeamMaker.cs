@@ -77,7 +77,7 @@ namespace Fenreria.Automation
             var noise = _ssc.RawDataSourceTrunk.GetInterfaceX("NOISE") as INoise;
             // A 320 by 320 single-channel 16-bit unbinned frame is registered as a custom format,
             // then selected by its name.
-            IRawFrame frameFormat = new RawFrame(320, 320, DataEncoding.S16, 1, 1, BinType.None);
+            IRawFrame frameFormat = new RawFrame(320, 320, DataEncoding.L16, 1, 1, BinType.None);
 
             switch (cameraName)
             {
@@ -97,7 +97,7 @@ namespace Fenreria.Automation
                     break;
                 case AutomationBeamMakerCameras.NOISY_PYROCAM_IV:
                     {
-                        frameFormat = new RawFrame(320, 320, DataEncoding.S16, 1, 1, BinType.None);
+                        frameFormat = new RawFrame(320, 320, DataEncoding.L16, 1, 1, BinType.None);
                         frameFormat.PixelScaleXum = 80.0;
                         frameFormat.PixelScaleYum = 80.0;
                         raw.AddCustomFrameFormat(frameFormat);

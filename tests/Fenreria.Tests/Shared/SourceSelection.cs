@@ -35,7 +35,8 @@ namespace Fenreria.Tests.Shared
         public void EventRefresh(IServerChange callback) => (callback as IDataSourceChange)?.DataSourceChanged(this);
 
         public IList<IDSInfo> CompatibleDataSources => new List<IDSInfo>();
-        public ICoreLogicTrunk RawDataSourceTrunk => null;
+        /// <summary> The selected source's trunk, as its data server holds it (none unless a test gives one). </summary>
+        public ICoreLogicTrunk RawDataSourceTrunk { get; set; }
         public bool ProviderConnected => false;
         public bool Online => false;
         public void Dispose() { }
