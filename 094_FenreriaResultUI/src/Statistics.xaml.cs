@@ -124,8 +124,9 @@ namespace Fenreria.Result.UI
         }
 
         /// <summary>
-        /// Checks only the item whose Tag equals the current mode, so the Tags 0 to 3 in the XAML
-        /// must stay in StatisticMode order. With no match the header keeps its old text.
+        /// Checks only the item whose Tag equals the current mode, so each Tag in the XAML is the
+        /// number of its StatisticMode (Off is Continuous, 4: no frame count or time limits it, the
+        /// engine's default). With no match the header keeps its old text.
         /// </summary>
         void UpdateStatisticsModeButtons()
         {

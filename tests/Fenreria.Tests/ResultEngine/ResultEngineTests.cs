@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using BG.ResultEngine;
 using EvsaLix.Application;
 using EvsaLix.Results.Translation;
@@ -133,6 +136,27 @@ namespace Fenreria.Tests.ResultEngine
             Assert.Equal(pixels * 5 / 1000, width.Value.Value, 9);
             Assert.Equal("mm", gaussian.Units);
             Assert.Equal(gaussianPixels * 5 / 1000, gaussian.Value.Value, 9);
+        }
+
+        /// <summary>
+        /// The results tab's statistics menu (094) sends the engine's master statistic the mode that
+        /// each item's Tag numbers: each is one of the engine's modes, and Off, whose item the menu
+        /// shows first, is the engine's own, under which no frame count bounds the statistics.
+        /// </summary>
+        [Fact]
+        public void The_statistics_menu_sends_the_engines_modes_and_Off_bounds_the_statistics_by_no_frame_count()
+        {
+            var statistic = (IMasterStatistic)new MainProgramTrunk().Engine.GetInterfaceX(ResultEngineInterfaces.MASTER_STATISTIC.ToString());
+            var menu = XDocument.Load(Path.Combine(ProgramRunner.RepositoryRoot, "094_FenreriaResultUI", "src", "Statistics.xaml"));
+            var modes = menu.Descendants().Where(item => item.Attribute("Tag") != null)
+                .ToDictionary(item => (string)item.Attribute("Header"), item => (StatisticMode)int.Parse((string)item.Attribute("Tag")));
+
+            Assert.All(modes.Values, mode => Assert.True(Enum.IsDefined(typeof(StatisticMode), mode), mode.ToString()));
+            Assert.Equal(statistic.Mode, modes["Off"]);
+            statistic.Mode = modes["Fixed Frame Count"];
+            Assert.Equal(statistic.FrameCount, statistic.Capacity);
+            statistic.Mode = modes["Off"];
+            Assert.Null(statistic.Capacity);
         }
 
         /// <summary>
