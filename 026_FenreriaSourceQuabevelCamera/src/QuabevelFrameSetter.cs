@@ -147,7 +147,9 @@ namespace Fenreria.Source.QuabevelCamera
             _height = (int)format.height / _binningY;
             _offsetX = (int)format.xOffset / _binningX;
             _offsetY = (int)format.yOffset / _binningY;
-            _bitEncoding = format.pixelFormat == LucamPixelFormat.LUCAM_PF_8 ? DataEncoding.L8 : DataEncoding.L16_12;
+            // A 16 bit format carries the camera's true depth, as its bits per pixel (QuabevelBitsPerPixel) maps it.
+            _bitEncoding = format.pixelFormat == LucamPixelFormat.LUCAM_PF_8 ? DataEncoding.L8
+                : api.LucamGetTruePixelDepth(out var depth) && depth == 14 ? DataEncoding.L16_14 : DataEncoding.L16_12;
             MaxRoiWidth = (int)api.LucamGetProperty(LucamCameraProperties.LUCAM_PROP_MAX_WIDTH);
             MaxRoiHeight = (int)api.LucamGetProperty(LucamCameraProperties.LUCAM_PROP_MAX_HEIGHT);
         }

@@ -354,7 +354,7 @@ namespace Fenreria.Source.QuabevelCamera
                 if (CurrentFrameFormat.BitEncoding != DataEncoding.L8)
                     return false;
 
-                CurrentFrameFormat.BitEncoding = DataEncoding.L16_12;
+                CurrentFrameFormat.BitEncoding = bpp == 14 ? DataEncoding.L16_14 : DataEncoding.L16_12;
             }
 
             var result = SetFormat();
