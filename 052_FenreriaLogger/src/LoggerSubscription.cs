@@ -173,15 +173,16 @@ namespace Fenreria.Logger
             if (start == null)
                 throw new InvalidOperationException("Expecting a ISourceStartStop here");
 
-            // Any status other than DS_START counts as not running.
+            // Any status other than Running counts as not running.
             _running = start.Status == DataSourceStatus.Running;
 
             if (!_running)
             {
                 _timer.Stop();
-                // A stop restores the full count or time. A pause keeps the seconds left, so a 10
-                // s run paused with 4 s left resumes as a 4 s run.
-                if (start.Status == DataSourceStatus.Paused)
+                // A stop (the source gone: Unavailable) restores the full count or time. A pause
+                // (Paused, what the source's Stop, its Pause button, leaves) keeps the seconds left,
+                // so a 10 s run paused with 4 s left resumes as a 4 s run.
+                if (start.Status == DataSourceStatus.Unavailable)
                     Reset();
                 if (start.Status == DataSourceStatus.Paused)
                     _timeToLog = _remaining;

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using EvsaLix.Configuration;
 using EvsaLix.Configuration.HDF5;
 using EvsaLix.Diagnostics;
 using Fenreria.HDF5Persister;
+using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.Logger;
 using Fenreria.Interfaces.Setup;
 using Fenreria.Logger.Manager;
@@ -176,6 +178,43 @@ namespace Fenreria.Tests.Logging
             Assert.Equal(name + Logger.SUM_FILE_EXTENSION, logger.ErrorFileName);
             Assert.Equal(1, _errors);
             Assert.False(File.Exists(name + Logger.SUM_FILE_EXTENSION));
+        }
+
+        /// <summary>
+        /// A timed log (052's subscription) as the source stops and pauses it: a stop (the source gone) gives the next
+        /// run its full time again; a pause (what the source's Stop leaves, its button's Pause) keeps the seconds left.
+        /// </summary>
+        [Fact]
+        public void ATimedLog_StartsAgainInFullAfterAStop_AndKeepsTheSecondsLeftAfterAPause()
+        {
+            var subscription = (ILoggerSubscription)_trunk.GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString());
+            subscription.LogMode = LogSubscriptionModes.TIMED;
+            subscription.Time = 10;
+            var logger = ProgramLogger();
+            logger.SummingFileName = Path.Combine(_folder, "timed");
+            logger.ExistingLogFileAccessMode = LogFileAccessMode.OverWriteExistingFile;
+
+            void RunASecond()
+            {
+                logger.SummingLoggingOn = true;
+                _program.Source.Start();
+                var waited = Stopwatch.StartNew();
+                while (subscription.Remainder == 10 && waited.Elapsed < TimeSpan.FromSeconds(5))
+                {
+                    Thread.Sleep(50);
+                }
+                Assert.InRange(subscription.Remainder, 1u, 9u);
+            }
+
+            RunASecond();
+            // The logger turns every log off when its source is gone; the user turns it on again.
+            _program.Source.SetStatus(DataSourceStatus.Unavailable);
+            Assert.Equal((10u, 10u), (subscription.Time, subscription.Remainder));
+
+            RunASecond();
+            _program.Source.Stop();
+            Assert.InRange(subscription.Time, 1u, 9u);
+            Assert.Equal(subscription.Time, subscription.Remainder);
         }
 
         [Fact]
