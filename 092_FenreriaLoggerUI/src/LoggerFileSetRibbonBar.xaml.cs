@@ -172,7 +172,7 @@ namespace Fenreria.Logger.UI
                     custom = true;
                     break;
                 case LogStatus.CanNotCreateFile:
-                    logResult = DisplayBoxResultMessage.LogReadOnly;
+                    logResult = DisplayBoxResultMessage.LogFileError;
                     break;
                 case LogStatus.NO_FILE_NAME:
                     logResult = DisplayBoxResultMessage.LogNoFileName;
@@ -184,7 +184,7 @@ namespace Fenreria.Logger.UI
                     logResult = DisplayBoxResultMessage.LogFileInUse;
                     break;
                 case LogStatus.NoSelection:
-                    logResult = DisplayBoxResultMessage.LogDefault;
+                    logResult = DisplayBoxResultMessage.LogNoSelection;
                     break;
                 default:
                     logResult = DisplayBoxResultMessage.LogDefault;

@@ -306,6 +306,8 @@ namespace Fenreria.Shared.UI
                 case DisplayBoxResultMessage.LogInvalidFileName:    return Resources.LoggerMsgTheFile + " \"" + msg + "\" " + Resources.LoggerMsgInvalidFileName + "\n" + Resources.LoggerMsgEndingA + "\n" + Resources.LoggerMsgEndingB;
                 case DisplayBoxResultMessage.LogNoFileName:         return Resources.LoggerMsgNoFileName + "\n" + Resources.LoggerMsgEndingA + "\n" + Resources.LoggerMsgEndingB;
                 case DisplayBoxResultMessage.LogReadOnly:           return Resources.LoggerMsgTheFile + " \"" + msg + "\" " + Resources.LoggerMsgReadOnly + "\n" + Resources.LoggerMsgEndingA + "\n" + Resources.LoggerMsgEndingB;
+                case DisplayBoxResultMessage.LogFileError:          return Resources.LoggerMsgFileError + " \"" + msg + "\"\n" + Resources.LoggerMsgEndingA + "\n" + Resources.LoggerMsgEndingB;
+                case DisplayBoxResultMessage.LogNoSelection:        return Resources.LoggerMsgNoSelection + "\n" + Resources.LoggerMsgEndingA + "\n" + Resources.LoggerMsgEndingB;
                 case DisplayBoxResultMessage.MainClosingChangeDetected: 
                 {
                     // msg holds "setup file$extra text". The part before the first '$' is quoted

@@ -61,6 +61,11 @@ namespace Fenreria.Shared.UI
         SetupFileCorrupt,
         SetupFileNotFound,
         LaterVersionLine,
+
+        // The logger's file set bar (092): a log file that could not be made or written, and no kind
+        // of log chosen.
+        LogFileError,
+        LogNoSelection,
     }
 
     /// <summary>

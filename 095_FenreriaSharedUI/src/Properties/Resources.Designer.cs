@@ -531,6 +531,15 @@ namespace Fenreria.Shared.UI.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to The log file could not be created or written:.
+        /// </summary>
+        public static string LoggerMsgFileError {
+            get {
+                return ResourceManager.GetString("LoggerMsgFileError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to It seems that file is in use and can not be selected..
         /// </summary>
         public static string LoggerMsgFileInUse {
@@ -554,6 +563,15 @@ namespace Fenreria.Shared.UI.Properties {
         public static string LoggerMsgNoFileName {
             get {
                 return ResourceManager.GetString("LoggerMsgNoFileName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No kind of log is selected..
+        /// </summary>
+        public static string LoggerMsgNoSelection {
+            get {
+                return ResourceManager.GetString("LoggerMsgNoSelection", resourceCulture);
             }
         }
         
