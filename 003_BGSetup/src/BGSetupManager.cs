@@ -88,9 +88,10 @@ namespace BG.Setup
                 // one.
                 if (fileName != string.Empty && _status != FileManagerStatus.INCOMPATIBLE_APPTYPE)
                 {
+                    // Translated first, so that the listeners of the error read what went wrong.
+                    TranslateStatus(status);
                     _callbackImp.CallAll(cb => cb.SetupManagerLoadError(this));
                 }
-                TranslateStatus(status);
                 (_mainApplication as Fenreria.Interfaces.Applications.IMVCManager).SetupType = SetupType.Default;
             }
 

@@ -96,7 +96,7 @@ namespace Fenreria.Tests.MainProgram
         }
 
         /// <summary>The program's description with its data, setup and document folders under one folder.</summary>
-        private sealed class Program : IApplicationInfo
+        internal sealed class Program : IApplicationInfo
         {
             public Program(string folder)
             {
