@@ -48,13 +48,13 @@ namespace ResultsLib.Gaussian
 
             _gaussHeightZg = AddResult("gaussianHeightCounts", ResultType.Long); // in counts
             _gaussHeightZg.Hide();
-            _dgX = AddResult("gaussianWidth_XM_", ResultType.Length);
-            _dgY = AddResult("gaussianWidth_Ym_", ResultType.Length);
+            _dgX = AddResult("gaussianWidth_XM_", ResultType.Double);
+            _dgY = AddResult("gaussianWidth_Ym_", ResultType.Double);
             _gausCentroidX = AddResult("gaussianCentroidX", ResultType.CentroidX); // Gaussian fit X centroid 
             _gausCentroidY = AddResult("gaussianCentroidY", ResultType.CentroidY); // Gaussian fit Y centroid 
-            _deltaCentroidX = AddResult("gaussianDeltaCentroidX", ResultType.Distance); // Units pixels
-            _deltaCentroidY = AddResult("gaussianDeltaCentroidY", ResultType.Distance); // Units pixels
-            _deltaCentroid = AddResult("gaussianDeltaCentroid", ResultType.Distance); // Units pixels
+            _deltaCentroidX = AddResult("gaussianDeltaCentroidX", ResultType.Double); // Units pixels
+            _deltaCentroidY = AddResult("gaussianDeltaCentroidY", ResultType.Double); // Units pixels
+            _deltaCentroid = AddResult("gaussianDeltaCentroid", ResultType.Double); // Units pixels
             _gaussData = AddResult("GaussData", ResultType.LongArray); // Holds the original Gaussian fit array
             _gaussData.Hide();
         }

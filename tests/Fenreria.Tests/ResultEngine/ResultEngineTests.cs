@@ -109,33 +109,23 @@ namespace Fenreria.Tests.ResultEngine
 
         /// <summary>
         /// A library's result read from the translator as the results window (094) reads it: the D4σ
-        /// width of a beam 16 pixels of 5 µm wide, in pixels until the user picks millimetres; the
-        /// Gaussian fit's width (063) too.
+        /// width of a beam 16 pixels of 5 µm wide, in pixels until the user picks millimetres.
         /// </summary>
         [Fact]
         public void A_library_width_read_through_the_translator_is_in_the_unit_the_user_chose()
         {
             var program = new MainProgramTrunk();
-            ITranslatedResult Read(string name)
-            {
-                var result = (ITranslatedResult)program.Translator.GetInterfaceX(
-                    $"{ResultTranslatorInterfaces.RESULT}.{name}.{nameof(MasterFrameName.FULL_FRAME)}.{ResultNames.DISPLAYED}");
-                result.AddCallback(new TranslatedResultChangeRouter());
-                return result;
-            }
-            var width = Read(ResultNames.D4SIGMA_X);
-            var gaussian = Read(ResultNames.DG_X);
+            var width = (ITranslatedResult)program.Translator.GetInterfaceX(
+                $"{ResultTranslatorInterfaces.RESULT}.{ResultNames.D4SIGMA_X}.{nameof(MasterFrameName.FULL_FRAME)}.{ResultNames.DISPLAYED}");
+            width.AddCallback(new TranslatedResultChangeRouter());
 
             program.FrameComputers.Compute(ResultsLibrariesTests.Build(64, 48, ResultsLibrariesTests.Spot(32, 24, 4), pixelScale: 5));
 
             var pixels = width.Value.Value;
-            var gaussianPixels = gaussian.Value.Value;
             Assert.Equal(16, pixels, 1);
             ((TranslatorState)program.Translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString())).BeamWidthUnits = LengthUnits.Millimeters;
             Assert.Equal("mm", width.Units);
             Assert.Equal(pixels * 5 / 1000, width.Value.Value, 9);
-            Assert.Equal("mm", gaussian.Units);
-            Assert.Equal(gaussianPixels * 5 / 1000, gaussian.Value.Value, 9);
         }
 
         /// <summary>
