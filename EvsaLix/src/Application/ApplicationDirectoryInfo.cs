@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 
 namespace EvsaLix.Application
 {
@@ -19,7 +20,20 @@ namespace EvsaLix.Application
     /// <param name="logs">Location where logs are stored. If not specified, defaults to $applicationData$/Logs</param>
     public ApplicationDirectoryInfo(string applicationData, string userSettings, string userDocuments = null, string logs = null)
     {
-      // The lambda captures the constructor argument; a null or invalid path fails only on the
+      _folders = new[] { applicationData, userSettings, userDocuments, logs };
+      CreateFolders(applicationData, userSettings, userDocuments, logs);
+    }
+
+    /// <summary>
+    /// Mono's Lazy can't be serialized: a copy sent over Remoting (the data server's description of
+    /// the program) takes the folders' names and makes its own first reads.
+    /// </summary>
+    [OnDeserialized]
+    private void OnDeserialized(StreamingContext context) => CreateFolders(_folders[0], _folders[1], _folders[2], _folders[3]);
+
+    private void CreateFolders(string applicationData, string userSettings, string userDocuments, string logs)
+    {
+      // The lambda captures the argument; a null or invalid path fails only on the
       // first read of ApplicationData, and Lazy then caches that exception.
       _lazyApplicationData = new Lazy<string>(() =>
         {
@@ -68,9 +82,10 @@ namespace EvsaLix.Application
     public string UserDocuments => _lazyUserDocuments.Value;
     public string Logs => _lazyLogs.Value;
 
-    private readonly Lazy<string> _lazyApplicationData;
-    private readonly Lazy<string> _lazyLogs;
-    private readonly Lazy<string> _lazyUserSettings;
-    private readonly Lazy<string> _lazyUserDocuments;
+    private readonly string[] _folders;
+    [NonSerialized] private Lazy<string> _lazyApplicationData;
+    [NonSerialized] private Lazy<string> _lazyLogs;
+    [NonSerialized] private Lazy<string> _lazyUserSettings;
+    [NonSerialized] private Lazy<string> _lazyUserDocuments;
   }
 }
