@@ -64,8 +64,8 @@ namespace Fenreria.Source.Vimba
             }
 
             // An alias, not a separate object: the core-logic request resolves to the same raw
-            // data source instance, created on first use if needed.
-            if (interfaceX == RawDataSourceInterfaces.RawDataSource.ToString())
+            // data source instance, created on first use if needed; so does the licence (LICENSING), which it keeps.
+            if (interfaceX == RawDataSourceInterfaces.RawDataSource.ToString() || interfaceX == RawDataSourceInterfaces.LICENSING.ToString())
             {
                 return GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
             }

@@ -65,10 +65,11 @@ namespace Fenreria.Source.PGR2
                     interfaceX == RawDataSourceInterfaces.RawDataSource.ToString() ||
                     interfaceX == RawDataSourceInterfaces.IRawDataSource.ToString() ||
                     interfaceX == RawDataSourceInterfaces.RawCapture.ToString() ||
-                    interfaceX == RawDataSourceInterfaces.RAW_CAPTURE.ToString())
+                    interfaceX == RawDataSourceInterfaces.RAW_CAPTURE.ToString() ||
+                    interfaceX == RawDataSourceInterfaces.LICENSING.ToString())
                 {
-                    // One instance serves all three keys, so loader, source and geometry share one
-                    // state. Requesting any of the keys registers all of them.
+                    // One instance serves all these keys (its licence under LICENSING), so loader,
+                    // source and geometry share one state. Requesting any of the keys registers all of them.
                     object rawDataSource = new PGRRawDataSource(this);
 
                     AddInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString(), rawDataSource);
@@ -76,6 +77,7 @@ namespace Fenreria.Source.PGR2
                     AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), rawDataSource);
                     AddInterfaceX(RawDataSourceInterfaces.RawCapture.ToString(), rawDataSource);
                     AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rawDataSource);
+                    AddInterfaceX(RawDataSourceInterfaces.LICENSING.ToString(), rawDataSource);
                 }
 
                 if (interfaceX == RawDataSourceInterfaces.BINNING.ToString())

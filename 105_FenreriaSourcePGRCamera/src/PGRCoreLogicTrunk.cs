@@ -70,6 +70,7 @@ namespace Fenreria.Source.PGRCamera
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_CAPTURE.ToString()) ||
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataSource.ToString()) ||
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) ||
+                    (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.LICENSING.ToString()) ||
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.ENUMERATOR.ToString()) ||
                     (interfaceX == Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSourceEnumerator.ToString())
                     )
@@ -172,6 +173,7 @@ namespace Fenreria.Source.PGRCamera
                 AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RawCapture.ToString(), rds);
                 AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rds);
                 AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString(), rds);
+                AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.LICENSING.ToString(), rds);
                 // The raw data source enumerates the cameras too, as the data server asks its trunk.
                 AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.ENUMERATOR.ToString(), rds);
                 AddInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSourceEnumerator.ToString(), rds);

@@ -104,6 +104,7 @@ namespace Fenreria.Source.Pyrocam.III
       AddInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString(), rawDataSource);
       AddInterfaceX(RawDataSourceInterfaces.RawCapture.ToString(), rawDataSource);
       AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rawDataSource);
+      AddInterfaceX(RawDataSourceInterfaces.LICENSING.ToString(), rawDataSource);
     }
 
     /// <summary>

@@ -42,11 +42,13 @@ namespace Fenreria.Source.TalnezoCamera
 			AddInterfaceX( RawDataSourceInterfaces.FRAME_RATE.ToString(), new TalnezoFrameRate(this) );
 			AddInterfaceX( RawDataSourceInterfaces.TRIGGER.ToString(), new TalnezoTrigger(this) );
 
-			// One raw capture object serves three keys. It is kept in a field so SetState can stop
+			// One raw capture object serves several keys, its licence under LICENSING, the name that the
+			// consumer and the panels' choice read. It is kept in a field so SetState can stop
 			// and restart streaming.
 			_rawcap = new TalnezoRawDataSource(this);
 			AddInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), _rawcap );
 			AddInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE_LICENSE_INFO.ToString(), _rawcap ); 
+			AddInterfaceX( RawDataSourceInterfaces.LICENSING.ToString(), _rawcap );
 			AddInterfaceX( RawDataSourceInterfaces.RAW_DATA_CRITICAL_SECTION.ToString(), _rawcap ); 
 			// The raw data source is also the capture, through which the data server's provider and the trigger read frames.
 			AddInterfaceX( RawDataSourceInterfaces.RAW_CAPTURE.ToString(), _rawcap );
