@@ -40,13 +40,16 @@ namespace Fenreria.Source.SPCamera
             AddInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString(), new SPFrameRate(this));
             AddInterfaceX(RawDataSourceInterfaces.FREERUN_TRIGGER.ToString(), new SPTrigger(this));
 
-            // One raw data source instance is registered under three keys. Callbacks and state
+            // One raw data source instance is registered under several keys (the capture panel asks
+            // IRawDataSource, the consumer and the panels' choice LICENSING). Callbacks and state
             // handled through RAW_DATA_SOURCE therefore affect the object returned for the other
-            // two keys as well.
+            // keys as well.
             SPRawDataSource ds = new SPRawDataSource(this);
             AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), ds);
             AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_EX.ToString(), ds);
             AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_0.ToString(), ds);
+            AddInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString(), ds);
+            AddInterfaceX(RawDataSourceInterfaces.LICENSING.ToString(), ds);
             // The raw data source is also the capture, through which the data server's provider reads frames.
             AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), ds);
 
