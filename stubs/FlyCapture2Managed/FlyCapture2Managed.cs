@@ -2,6 +2,7 @@
 // attached here): the bus manager, camera, image, properties, Format7 modes, trigger and registers that 103's
 // PGR2API calls, over one plain camera (StandInCamera.cs). An SDK error is an FC2Exception with its ErrorType.
 using System;
+using System.Runtime.Serialization;
 using System.Threading;
 
 namespace FlyCapture2Managed
@@ -22,6 +23,8 @@ namespace FlyCapture2Managed
         IsochNotStarted = 32,
     }
 
+    /// <summary> Serializable, as the SDK's error reaches the program from the data server over Remoting. </summary>
+    [Serializable]
     public class FC2Exception : Exception
     {
         public FC2Exception(ErrorType type, string message) : base(message)
@@ -29,7 +32,18 @@ namespace FlyCapture2Managed
             Type = type;
         }
 
+        protected FC2Exception(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            Type = (ErrorType)info.GetInt32(nameof(Type));
+        }
+
         public ErrorType Type { get; }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue(nameof(Type), (int)Type);
+        }
     }
 
     public enum Mode { Mode0, Mode1, Mode2, Mode3, Mode4, Mode5, Mode6, Mode7 }
