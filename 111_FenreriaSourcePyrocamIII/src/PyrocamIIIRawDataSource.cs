@@ -184,7 +184,7 @@ namespace Fenreria.Source.Pyrocam.III
 
         public override IDSInfo DataSourceInfo
         {
-            get { return new DataSourceInfo(Environment.MachineName, "Pyrocam III", _factoryStruct.SerialNumber.ToString(), "Fenreria.Source.Pyrocam.III.dll", "PyrocamIII"); }
+            get { return new DataSourceInfo(Environment.MachineName, Fenreria.Shared.ReservedDataSourceNames.PYROCAM_IIIHR_MODEL_NAME, _factoryStruct.SerialNumber.ToString(), "Fenreria.Source.Pyrocam.III.dll", Fenreria.Shared.ReservedDataSourceNames.PYROCAM_IIIHR_MODEL_NAME); }
         }
 
         public override int VideoTriggerLevel

@@ -59,10 +59,11 @@ namespace Fenreria.Source.Pyrocam.III
 			foreach (IPyrocamFactory camera in cameras)
 			{
 				// Entries differ only by serial number; the machine name, model text, assembly
-				// file and source key are the same for every camera.
+				// file and source key are the same for every camera: the model's name that the
+				// program's lists hold.
 				Fenreria.Shared.DataSourceInfo dataSourceInfo = new Fenreria.Shared.DataSourceInfo(
-					System.Environment.MachineName, "Pyrocam III", camera.SerialNumber.ToString(),
-					"Fenreria.Source.Pyrocam.III.dll", "PyrocamIII");
+					System.Environment.MachineName, Fenreria.Shared.ReservedDataSourceNames.PYROCAM_IIIHR_MODEL_NAME, camera.SerialNumber.ToString(),
+					"Fenreria.Source.Pyrocam.III.dll", Fenreria.Shared.ReservedDataSourceNames.PYROCAM_IIIHR_MODEL_NAME);
 				dataSources.Add(dataSourceInfo);
 			}
 			

@@ -49,7 +49,7 @@ namespace Fenreria.Tests.Cameras
             Environment.SetEnvironmentVariable("PYROCAM3_SERIAL", "3105");
             var server = new Fenreria.DataServer.DataServer(new ManualResetEventSlim(), new ConsoleChannel(), ChannelBuilder.Default);
             var camera = Assert.Single(server.EnumerateParentDll(new FileInfo(typeof(PyrocamIIICoreLogicTrunk).Assembly.Location)));
-            Assert.Equal(("PyrocamIII", "3105", "Fenreria.Source.Pyrocam.III.dll"), (camera.ModelNumber, camera.SerialNumber, camera.FileName));
+            Assert.Equal(("Pyrocam_III_HR", "3105", "Fenreria.Source.Pyrocam.III.dll"), (camera.ModelNumber, camera.SerialNumber, camera.FileName));
 
             var source = Connect("3105");
             var frame = ReadFrame((IRawCapture)_trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString()), source.CurrentFrameFormat);
