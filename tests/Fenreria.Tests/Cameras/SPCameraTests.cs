@@ -88,6 +88,26 @@ namespace Fenreria.Tests.Cameras
         }
 
         [Fact]
+        public void TheCapturePanelsLensAndGamma_ReachTheCamerasFrames_ThroughTheSourceThatTheTrunkNamesIRawDataSource()
+        {
+            Assert.True(Source.Connect(Camera(Serial)));
+            // The capture panel (116) sets them on the source that the trunk gives under this name.
+            var panelSource = (IRawDataSource)_trunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSource.ToString());
+            panelSource.Lens = true;
+            panelSource.Gamma = 2.5;
+
+            var frame = CameraFrames.Allocate(Source.CurrentFrameFormat);
+            var capture = (IRawCapture)_trunk.GetInterfaceX("RAW_CAPTURE");
+            capture.SetSharedBuffers(new[] { frame });
+            capture.Start();
+            var read = capture.Read(ref frame);
+            capture.Stop();
+
+            Assert.True(read);
+            Assert.Equal((true, 2.5), (frame.Lens, frame.Gamma));
+        }
+
+        [Fact]
         public void ACameraNotOnTheBus_FailsToConnect_WithTheAPIsError()
         {
             var refused = Assert.Throws<SPAPIException>(() => Source.Connect(Camera("99999")));

@@ -9,14 +9,15 @@ namespace Fenreria.Tests.ConsoleService
 {
     /// <summary>
     /// The console service as a user starts it here (mono Fenreria.ConsoleService.exe --nokill), from
-    /// the tests' output folder, serving until it is disposed; what it prints is kept.
+    /// the tests' output folder, serving until it is disposed; what it prints is kept. Its environment
+    /// (NAME=value), which the data servers that it starts take, may name the device stand-ins' cameras.
     /// </summary>
     public sealed class ConsoleServiceProcess : IDisposable
     {
         private readonly StringBuilder _output = new StringBuilder();
         private readonly Process _service;
 
-        public ConsoleServiceProcess()
+        public ConsoleServiceProcess(params string[] environment)
         {
             var info = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "Fenreria.ConsoleService.exe")}\" --nokill")
             {
@@ -27,6 +28,10 @@ namespace Fenreria.Tests.ConsoleService
                 RedirectStandardError = true,
             };
             info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + ProgramRunner.NewTempFolder();
+            foreach (var setting in environment)
+            {
+                info.EnvironmentVariables[setting.Split('=')[0]] = setting.Substring(setting.IndexOf('=') + 1);
+            }
             var ready = new ManualResetEventSlim();
             _service = Process.Start(info);
             DataReceivedEventHandler collect = (sender, args) =>
