@@ -46,8 +46,9 @@ namespace Fenreria.Shared
         }
 
         /// <summary>
-        /// Adds a listener once. Null (a listener of another change interface, after the owner's
-        /// as-cast) and a listener already held give false.
+        /// Adds a listener once: one already held stays held once and gives true, as an owner may
+        /// register its router again for each of its own listeners (011's TranslatedResult). Null
+        /// (a listener of another change interface, after the owner's as-cast) gives false.
         /// </summary>
         public bool AddCallback(T callback)
         {
@@ -59,7 +60,7 @@ namespace Fenreria.Shared
             {
                 if (IndexOf(callback) >= 0)
                 {
-                    return false;
+                    return true;
                 }
                 _callbacks.Add(callback);
                 if (_callbacks.Count > 1)

@@ -126,6 +126,30 @@ namespace Fenreria.Tests.ResultEngine
         }
 
         /// <summary>
+        /// One result read from the translator by two listeners, as the results window and the
+        /// results log (or the automation's SpatialResults and then its Result) read it: each is
+        /// told of the value of the next frame.
+        /// </summary>
+        [Fact]
+        public void A_result_read_through_the_translator_by_two_listeners_tells_both_of_its_value()
+        {
+            var program = new MainProgramTrunk();
+            var centroid = (ITranslatedResult)program.Translator.GetInterfaceX(
+                $"{ResultTranslatorInterfaces.RESULT}.{ResultNames.CENTROID_X}.{nameof(MasterFrameName.FULL_FRAME)}.{ResultNames.DISPLAYED}");
+            var heard = new List<double?>[] { new List<double?>(), new List<double?>() };
+            foreach (var values in heard)
+            {
+                var router = new TranslatedResultChangeRouter();
+                router.ResultChange += values.Add;
+                Assert.True(centroid.AddCallback(router));
+            }
+
+            program.FrameComputers.Compute(ResultsLibrariesTests.Build(64, 48, ResultsLibrariesTests.Spot(20, 24, 4)));
+
+            Assert.All(heard, values => Assert.Equal(20, values[values.Count - 1].Value, 1));
+        }
+
+        /// <summary>
         /// A power/energy result read from the translator: the top hat's effective power, all of a
         /// square beam that the user says carries 2 W, in the prefix the user chose.
         /// </summary>
