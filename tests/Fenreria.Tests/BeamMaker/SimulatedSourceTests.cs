@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using EvsaLix.Configuration;
 using Fenreria.DataSource;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.BeamMaker;
@@ -8,8 +11,10 @@ using Fenreria.Interfaces.ConsoleService;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
+using Fenreria.Interfaces.Setup;
 using Fenreria.Tests.ConsoleService;
 using Fenreria.Tests.DataSource;
+using Fenreria.Tests.Setup;
 using Fenreria.TreePattern.Interfaces;
 using Xunit;
 
@@ -45,6 +50,39 @@ namespace Fenreria.Tests.BeamMaker
             _product.Dispose();
             _ports.Dispose();
         }
+
+        /// <summary>
+        /// A setup saved while the simulated source is connected, as the data source manager (086)
+        /// saves and loads the trunk's state: AutoX's state among it goes to a setup file and, read
+        /// back, the state connects the source again with its settings.
+        /// </summary>
+        [Fact]
+        public void ASetupWithTheSourceConnected_IsSavedWithAutoXsState_AndConnectsTheSourceAgainWithItsSettings()
+        {
+            // The program keeps the source plug-ins beside it: the source's state names their types.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+                new AssemblyName(e.Name).Name == "Fenreria.Source.BeamMaker" ? Assembly.LoadFrom(Path.Combine(ProgramRunner.BinFolder, "Fenreria.Source.BeamMaker.dll")) : null;
+            var select = _trunk.GetInterface<ISourceSelectConnect>("SOURCE_SELECT_CONNECT");
+            var beamMaker = _trunk.GetInterface<IDataSourceFinder>("DATA_SOURCE_FINDER").EnumerateDataSources().Single(s => s.DataSourceName == "BeamMaker");
+            select.SelectDataSource(beamMaker);
+            BeamMakerOf(select).XLoc = 0.25;
+            var persister = SetupFileTests.NewPersister();
+            persister.Set(Path.Combine(ProgramRunner.NewTempFolder(), "connected.bgSetup"));
+
+            Assert.Equal(PersisterStatus.GOOD, persister.WriteSetup(_trunk.GetState()));
+            select.SelectDataSource(null);
+            var setup = new PersistentStateDictionary();
+            Assert.Equal(PersisterStatus.GOOD, persister.ReadSetup(setup));
+            _trunk.SetState(setup);
+            ((IPersistentUpdate)select).UpdateState((IPersistentStateDictionary)setup["SOURCE_SELECT_CONNECT"]);
+
+            var autoX = (IPersistentStateDictionary)setup["AUTOX"];
+            Assert.Equal((false, true), ((bool)autoX["ON"], (bool)autoX["ENABLED"]));
+            Assert.Equal(beamMaker, select.DataSourceInfo);
+            Assert.Equal(0.25, BeamMakerOf(select).XLoc);
+        }
+
+        private static IBeamMaker BeamMakerOf(ISourceSelectConnect select) => (IBeamMaker)select.RawDataSourceTrunk.GetInterfaceX("BEAMMAKER");
 
         [Fact]
         public void TheDataServerListsTheSimulatedSource_WhichSendsTheClientTheFramesOfItsSettings()

@@ -864,7 +864,7 @@ namespace Fenreria.Interfaces.RawDataSource.Config
 		void UnwireCallbacks();
 	}
 
-	public interface IVideoTrigger : IPersistent
+	public interface IVideoTrigger : IPersistent, ISupportServerChange
 	{
 		/// <summary>
 		/// Read-only position of VideoTriggerLevel within the list from
