@@ -67,11 +67,12 @@ namespace Fenreria.Factory.BadPixelFinder
             if (_frame == null)
                 return null;
 
-            // Converts a row-major index to sensor coordinates, flipping rows so that y grows
-            // upward. Example: width 4, height 3, index 5 gives row 1, x = 1, y = 3 - 1 - 1 = 1,
+            // Converts a row-major index to sensor coordinates, flipping the rows of a frame from a
+            // source without a lens, as the processor flips them (033's Processor, !lens). Example:
+            // width 4, height 3, index 1 gives row 0, x = 1, y = 3 - 0 - 1 = 2 (with a lens y = 0),
             // both plus the offsets.
             var x = (index % _frame.Width) + _frame.OffsetX;
-            var y = (_frame.Height - (index / _frame.Width)) - 1 + _frame.OffsetY;
+            var y = (_frame.OriginalLens ? index / _frame.Width : _frame.Height - (index / _frame.Width) - 1) + _frame.OffsetY;
 
             return new Pixel(x, y);
         }

@@ -190,16 +190,14 @@ namespace Fenreria.Factory.BadPixelFinder
         private void ComputeSectionMedian(double[] frameData, IFrame frame, MedianFilter medianFilter)
         {
             int filterSize = medianFilter.Size;
-            // i steps along the first index and j along the second, with width and height as
-            // bounds. Since rows are multiplied by Width, this matches only for square frames, as
-            // the reflection helper assumes.
+            // i steps down the rows (bounded by the height) and j along the columns (by the width).
             int columnEnd = frame.Width - filterSize;
             int rowEnd = frame.Height - filterSize;
             int row, col, frameIndex, filterIndex, medianValue;
 
-            for (int i = 0; i <= columnEnd; i += filterSize)
+            for (int i = 0; i <= rowEnd; i += filterSize)
             {
-                for (int j = 0; j <= rowEnd; j += filterSize)
+                for (int j = 0; j <= columnEnd; j += filterSize)
                 {
                     for (int k = 0; k < filterSize; k++)
                     {
@@ -271,8 +269,6 @@ namespace Fenreria.Factory.BadPixelFinder
                 {
                     if (!BadIndexes.Contains(index1d))
                     {
-                        // These use Width for both row and column, so the reflection below relies
-                        // on a square frame.
                         var index2dRow = index1d / frame.Width;
                         var index2dCol = index1d % frame.Width;
 
@@ -309,12 +305,12 @@ namespace Fenreria.Factory.BadPixelFinder
 
         /// <summary>
         /// Applies mirroring to the outside of frame data(0<-n<size) indexes.
-        /// The 2d frame data is always a square, therefore, the filter scanning it is always the same size
-        /// with respect to each dimension, which allows the same sizeOfDim to be used for both bounds. 
+        /// sizeOfDim is the frame's size along the index's dimension: its height for a row, its width
+        /// for a column.
         /// </summary>
         /// <param name="location">Original Index</param>
         /// <param name="shift">The shift of the filter from the index on the dimension</param>
-        /// <param name="sizeOfDim">The size of the 2d frame data, it is always a square</param>
+        /// <param name="sizeOfDim">The size of the 2d frame data along that dimension</param>
         /// <returns></returns>
         private int GetIndexWithReflectedBoundary(int location, int shift, int sizeOfDim)
         {

@@ -1,14 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using EvsaLix.Application;
 using Fenreria.DataSource;
 using Fenreria.Factory.BadPixelFinder;
+using Fenreria.Interfaces;
 using Fenreria.Interfaces.Applications;
+using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Shared;
+using Fenreria.Tests.DataSource;
 using Fenreria.TreePattern;
+using Fenreria.TreePattern.Interfaces;
 using Xunit;
 
 namespace Fenreria.Tests.Factory
@@ -19,29 +24,31 @@ namespace Fenreria.Tests.Factory
     /// </summary>
     public class BadPixelFinderTests
     {
-        private const int Size = 32;
+        // Frames wider than high, as most cameras give them.
+        private const int Width = 40;
+        private const int Height = 30;
         private const int Base = 1000;
         // A hot pixel: far brighter than the rest in every frame.
-        private const int Hot = 16 * Size + 16;
+        private const int Hot = 16 * Width + 16;
         private const int HotValue = 300000000;
         // A stuck pixel: dark in every frame, within every finder's range of the mean.
-        private const int Stuck = 3 * Size + 3;
+        private const int Stuck = 3 * Width + 3;
 
         /// <summary>
         /// Frame k: the planted pixels, and one pixel a little brighter and one a little darker that
-        /// move from frame to frame (rows 24 to 31 and 6 to 9, away from the planted ones), as a
+        /// move from frame to frame (rows 24 to 28 and 6 to 9, away from the planted ones), as a
         /// camera's noise moves the brightest and darkest of its other pixels.
         /// </summary>
         private static Frame MakeFrame(int k)
         {
-            var frame = new Frame(Size, Size) { HasData = true };
+            var frame = new Frame(Width, Height) { HasData = true };
             var data = frame.Data;
             for (var i = 0; i < data.Length; i++)
                 data[i] = Base;
             data[Hot] = HotValue;
             data[Stuck] = 0;
-            data[24 * Size + k % 256] = Base + 100;
-            data[6 * Size + k % 128] = Base - 100;
+            data[24 * Width + k % 256] = Base + 100;
+            data[6 * Width + k % 128] = Base - 100;
             return frame;
         }
 
@@ -58,14 +65,14 @@ namespace Fenreria.Tests.Factory
         /// Starts the finder with the pixels known bad and hands the capture frames until it
         /// finishes (the capture registers it on a worker thread, so the first frames may pass it by).
         /// </summary>
-        private static bool Run(BadPixelFinderBase finder, IManageFrameComputers capture, HashSet<int> known, Func<int, Frame> frames, int count)
+        private static bool Run(BadPixelFinderBase finder, HashSet<int> known, Action<int> sendFrame, int count)
         {
             var finished = new ManualResetEventSlim();
             finder.Finished += (s, e) => finished.Set();
             finder.Start(known);
             Thread.Sleep(200);
             for (var k = 0; k < count && !finished.IsSet; k++)
-                capture.ComputeFrame(frames(k));
+                sendFrame(k);
             return finished.IsSet;
         }
 
@@ -87,14 +94,52 @@ namespace Fenreria.Tests.Factory
         {
             var (finder, capture) = Create(finderType);
 
-            Assert.True(Run(finder, capture, new HashSet<int>(known), k => MakeFrame(k), 200));
+            Assert.True(Run(finder, new HashSet<int>(known), k => capture.ComputeFrame(MakeFrame(k)), 200));
 
             Assert.Equal(expected.OrderBy(i => i), finder.BadIndexes.OrderBy(i => i));
             Assert.False(finder.Finding);
-            // As the data source's bad pixel correction lists them: columns from the left, rows
-            // from the bottom.
-            Assert.Equal(expected.Select(i => new Pixel(i % Size, Size - 1 - i / Size)).OrderBy(p => p.Y * Size + p.X),
-                finder.GetBadPixels().OrderBy(p => p.Y * Size + p.X));
+            // As the data source's bad pixel correction lists them: columns from the left, and the
+            // rows of a frame with a lens as they are.
+            Assert.Equal(expected.Select(i => new Pixel(i % Width, i / Width)).OrderBy(p => p.Y * Width + p.X),
+                finder.GetBadPixels().OrderBy(p => p.Y * Width + p.X));
+        }
+
+        /// <summary>
+        /// A finder on the frames that the consumer takes from a source with a lens and from one
+        /// without (whose rows the processor flips): it lists the hot pixel where the sensor has it,
+        /// and the processor's correction, given that list, replaces it and not its mirror image.
+        /// </summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheProcessor_CorrectsThePixelsThatAFinderListed_OfAFrameWithALensOrWithout(bool lens)
+        {
+            using (var trunk = ProcessingTests.NewTrunk(EvsaLixApplication.FindApplicationInfo()))
+            {
+                Assert.NotNull(trunk.GetInterfaceX("CAPTURE"));
+                var consumer = trunk.GetInterface<IConsumer>("CONSUMER");
+                // 12 bit pixels of 1000, and 4000 on the sensor's row 5, column 16.
+                RawFrame Raw()
+                {
+                    var raw = new RawFrame(Width, Height, DataEncoding.L16_12, 1, 1, BinType.None) { Lens = lens };
+                    for (var i = 0; i < Width * Height; i++)
+                        raw.Data[i / 2] |= (i == 5 * Width + 16 ? 4000 : 1000) << (16 * (i % 2));
+                    return raw;
+                }
+                var finder = new ResponseLevelPixelFinder(trunk);
+
+                Assert.True(Run(finder, new HashSet<int>(), k => consumer.ReceiveData(Raw()), 100));
+                Assert.Equal(new[] { new Pixel(16, 5) }, finder.GetBadPixels());
+
+                var list = Path.Combine(ProgramRunner.NewTempFolder(), "badpixels.txt");
+                File.WriteAllLines(list, finder.GetBadPixels().Select(p => $"{p.X},{p.Y}"));
+                trunk.GetInterface<ISWBadPixelCorrection>("BAD_PIXEL_CORRECTION").Read(list);
+                trunk.GetInterface<IProcessor>("PROCESSOR").BadPixelCorrection = true;
+                consumer.ReceiveData(Raw());
+
+                var buffer = trunk.GetInterface<IFrameBuffer>("FRAMEBUFFER");
+                Assert.Equal(1000 << 19, buffer.GetFrame(buffer.CurrentFrameNum).Data.Max());
+            }
         }
 
         [Fact]
@@ -113,7 +158,7 @@ namespace Fenreria.Tests.Factory
                 return frame;
             }
 
-            Assert.True(Run(finder, capture, new HashSet<int>(), MakeSmallFrame, 100));
+            Assert.True(Run(finder, new HashSet<int>(), k => capture.ComputeFrame(MakeSmallFrame(k)), 100));
 
             Assert.Contains(9, finder.BadIndexes);
             // Sixteen values: the median is the mean of the eighth and ninth, 108 and 109 with the
@@ -135,7 +180,7 @@ namespace Fenreria.Tests.Factory
             }
 
             // Twenty frames without data and fifteen with: too few for its sixteen.
-            Assert.False(Run(finder, capture, new HashSet<int>(), k => k < 20 ? Empty(k) : MakeFrame(k), 35));
+            Assert.False(Run(finder, new HashSet<int>(), k => capture.ComputeFrame(k < 20 ? Empty(k) : MakeFrame(k)), 35));
             Assert.True(finder.Finding);
             Assert.Empty(finder.BadIndexes);
 
