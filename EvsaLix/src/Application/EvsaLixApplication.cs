@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -11,7 +12,12 @@ namespace EvsaLix.Application
     public static class EvsaLixApplication
     {
         private const string FENRERIA_APPLICATION_DLL_NAME = "Fenreria.Application.dll";
+        private const string APPLICATION_INFO_SETTING = "ApplicationInfo";
 
+        /// <summary>
+        /// The description that the program's configuration file names (appSettings "ApplicationInfo", a type's
+        /// full name), else the first exported one.
+        /// </summary>
         public static IApplicationInfo FindApplicationInfo()
         {
             // Only the exact file name is searched, in the folder of this library; a missing file
@@ -25,9 +31,10 @@ namespace EvsaLix.Application
             try
             {
                 var assembly = Assembly.LoadFrom(file);
-                // The first exported type implementing the interface wins; with several, order
-                // decides.
-                var type = assembly.ExportedTypes.FirstOrDefault(t => t.ImplementsInterface<IApplicationInfo>())?.FullName;
+                // Without a name, the first exported type implementing the interface wins; with
+                // several, order decides.
+                var named = ConfigurationManager.AppSettings[APPLICATION_INFO_SETTING];
+                var type = assembly.ExportedTypes.FirstOrDefault(t => t.ImplementsInterface<IApplicationInfo>() && (named == null || t.FullName == named))?.FullName;
                 if (type == null)
                 {
                     throw new InvalidOperationException("A valid application info implementation was not found. " +

@@ -1,11 +1,19 @@
+using System;
+using System.IO;
 using System.Linq;
+using EvsaLix.Application;
 using EvsaLix.Composition;
+using EvsaLix.UI.Configuration;
 using EvsaLix.UI.Shell.Composition;
 using EvsaLix.UI.Views;
+using Fenreria.Application.RingCore;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.TreePattern.Interfaces;
+using Fenreria.UI.Client.Configuration;
 using Fenreria.UI.Client.Controllers;
+using Fenreria.UI.Shell.Composition;
 using RingCoreProfiler;
+using RingCoreProfiler.Core.Properties;
 using RingCoreProfiler.Interfaces.ResultEngine;
 using RingCoreProfiler.UI.Composition;
 using RingCoreProfiler.UI.Shared.Loaders;
@@ -50,6 +58,47 @@ namespace Fenreria.Tests.RingCore
                 Assert.Contains(typeof(PersistenceBackstageLoader), loaders);
                 Assert.Contains(typeof(OptionsUILoader), loaders);
             }
+        }
+
+        /// <summary>
+        /// In an application domain of each program's configuration file beside it: the second program's names its own
+        /// description, which its setup options take its default setup's place from and its setup tracker loads that
+        /// setup (047's) under; the main program's names none and keeps the first of Fenreria.Application.dll.
+        /// </summary>
+        [Fact]
+        public void EachProgramRunsUnderItsOwnDescription_AndTheSecondProgramLoadsItsDefaultSetup()
+        {
+            string Run(string program, CrossAppDomainDelegate run)
+            {
+                var bin = AppDomain.CurrentDomain.BaseDirectory;
+                var domain = AppDomain.CreateDomain(program, null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = Path.Combine(bin, program + ".config") });
+                try
+                {
+                    domain.DoCallBack(run);
+                    return (string)domain.GetData("found");
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                }
+            }
+
+            Assert.Equal("BGP", Run("Fenreria.BeamGage.UI.exe", () => AppDomain.CurrentDomain.SetData("found", EvsaLixApplication.FindApplicationInfo().Prefix)));
+            var setup = Run("RingCoreProfiler.UI.exe", () =>
+            {
+                using (var host = BuildHost("--IsAutomated=true", "--IsHeadless=true"))
+                {
+                    var file = Path.GetTempFileName();
+                    File.WriteAllBytes(file, CoreResource.DefaultSetup);
+                    var tracker = host.Graph.GetInstance<ISetupTracker>();
+                    var loaded = false;
+                    host.Graph.GetInstance<IStateBroadcaster>().LoadRequest.Subscribe(request => loaded = !request.CancelLoad);
+                    tracker.Load(file, null);
+                    File.Delete(file);
+                    AppDomain.CurrentDomain.SetData("found", loaded ? (string)host.Graph.GetInstance<SetupOptions>().DefaultSetupPath : "refused");
+                }
+            });
+            Assert.Equal(new RingCoreApplicationInfo().DefaultSetupPath, setup);
         }
 
         [Fact]
