@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using EvsaLix;
@@ -27,6 +28,7 @@ using Fenreria.UI.Client.Controllers;
 using Fenreria.UI.Client;
 using Fenreria.UI.Client.Results;
 using Fenreria.Interfaces.RawDataSource;
+using Fenreria.Interfaces.RawDataSource.Config;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.Configuration;
 using IAppSettings = EvsaLix.Configuration.IAppSettings;
@@ -363,7 +365,8 @@ namespace Fenreria.UI.Shell.Composition
 
     /// <summary>
     /// The data source's controllers over the program's data source trunk: source selection, start and stop, frame
-    /// capture, processing and licensing.
+    /// capture, processing, licensing, AutoX and the connected source's frame format; the on-demand loaders follow the
+    /// source connected.
     /// </summary>
     public class DataSourcePackage : ICompositionSource
     {
@@ -384,6 +387,11 @@ namespace Fenreria.UI.Shell.Composition
             DataSourceLifestyle.CurrentSource = () => graph.GetInstance<IDataSourceController>().CurrentDataSource;
             graph.RegisterDataSource(() => graph.GetInstance<IDataSourceController>().RawDataSourceTrunk?.GetInterface<IRawDataSource>(nameof(RawDataSourceInterfaces.RAW_DATA_SOURCE)));
             graph.RegisterDataSource<IGammaController>(() => new GammaController(graph.GetInstance<IRawDataSource>()));
+            graph.RegisterDataSource(() => graph.GetInstance<IDataSourceController>().RawDataSourceTrunk?.GetInterface<IBitsPerPixel>(nameof(RawDataSourceInterfaces.BITSPERPIXEL)));
+            graph.RegisterDataSource<IFrameFormatController>(() => new FrameFormatController(graph.GetInstance<IRawDataSource>(), graph.GetInstance<IBitsPerPixel>()));
+            graph.RegisterSingleton(() => DataSource<IAutoX>(nameof(DataSourceInterfaces.AUTOX)));
+            graph.RegisterSingleton<IAutoXController, AutoXController>();
+            graph.Container.Collection.Append<IOnDemandLoaderTrigger, DataSourceLoaderTrigger>(Lifestyle.Singleton);
             graph.RegisterSingleton<IFrameCaptureController, FrameCaptureController>();
             graph.RegisterSingleton<IFrameProcessingController, FrameProcessingController>();
             graph.RegisterSingleton<ILicensingController, LicensingController>();
@@ -393,6 +401,28 @@ namespace Fenreria.UI.Shell.Composition
         public void Configure(CompositionGraph graph, IConfiguration configuration)
         {
         }
+    }
+
+    /// <summary>
+    /// The on-demand loaders that the connected data source takes: those of its user interface's assembly (its
+    /// plug-in's name with .UI, as the main program's data source manager finds it) and those of no source's; none
+    /// once the source is disconnected.
+    /// </summary>
+    public sealed class DataSourceLoaderTrigger : IOnDemandLoaderTrigger
+    {
+        private readonly IDataSourceController _controller;
+
+        public DataSourceLoaderTrigger(IDataSourceController controller) => _controller = controller;
+
+        public IObservable<Func<OnDemandRibbonUILoader, bool>> SourceConnected =>
+            _controller.DataSourceSelected.Merge(_controller.DataSourceSelecting.Where(source => source == null))
+                .StartWith(_controller.CurrentDataSource).Select(source => source == null ? null : Takes(source));
+
+        private static Func<OnDemandRibbonUILoader, bool> Takes(IDSInfo source) => loader =>
+        {
+            var assembly = loader.GetType().Assembly.GetName().Name;
+            return assembly == Path.GetFileNameWithoutExtension(source.FileName) + ".UI" || !assembly.StartsWith("Fenreria.Source.", StringComparison.Ordinal);
+        };
     }
 
     /// <summary>

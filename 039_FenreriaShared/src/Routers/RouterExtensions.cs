@@ -377,7 +377,7 @@ namespace Fenreria.Shared.Routers
         public static IObservable<bool> ObserveInProcessChange(this AutoXRouter router) => Observable.Create<bool>(obs =>
         {
             Fenreria.Interfaces.Events.Void_Object handler = s =>
-                obs.OnNext(((IUltracalNotification)((IUltracal)s)).UltracalInProcess);
+                obs.OnNext(((IAutoXNotification)s).AutoXInProcess);
             router.AutoXChanged += handler;
             return () => router.AutoXChanged -= handler;
         });

@@ -201,8 +201,8 @@ namespace EvsaLix.UI.Shell.Composition
 
     /// <summary>
     /// Runs the WPF application on its own STA thread: builds the ribbon host with every loader (all PreLoads, then
-    /// all Loads), shows the ribbon window, asks the shutdown handlers before it closes, and ends the program when it
-    /// has closed.
+    /// all Loads; an on-demand one as its data source connects), shows the ribbon window, asks the shutdown handlers
+    /// before it closes, and ends the program when it has closed.
     /// </summary>
     internal sealed class RibbonShell : IShell, IBackgroundRunner, ISequenceable
     {
@@ -282,17 +282,8 @@ namespace EvsaLix.UI.Shell.Composition
             var host = new RibbonHostViewModel();
             var persisterSelector = _graph.GetInstance<IPersisterSelector>();
             ThemeLoader.Load(persisterSelector.AppSettings.GetThemeIdentifier(_themeOptions.DefaultThemeIdentifier));
-            var builder = new RibbonUIBuilder(host, _graph.GetInstance, persisterSelector);
-            var loaders = _graph.GetAll<RibbonUILoader>();
-            foreach (var loader in loaders)
-            {
-                await loader.PreLoad(builder).ConfigureAwait(true);
-            }
-
-            foreach (var loader in loaders)
-            {
-                await loader.Load(builder).ConfigureAwait(true);
-            }
+            var loaders = new RibbonLoaders(_graph.GetAll<RibbonUILoader>(), new RibbonUIBuilder(host, _graph.GetInstance, persisterSelector));
+            await loaders.LoadAsync().ConfigureAwait(true);
 
             var window = new ShellRibbonWindow(host)
             {
@@ -337,6 +328,10 @@ namespace EvsaLix.UI.Shell.Composition
             window.Closed += (s, e) => _lifetime.StopApplication();
             _window = window;
             window.Show();
+            foreach (var trigger in _graph.GetAll<IOnDemandLoaderTrigger>())
+            {
+                host.AddDisposable(trigger.SourceConnected.Subscribe(takes => window.Dispatcher.InvokeAsync(() => loaders.ConnectAsync(takes))));
+            }
         }
     }
 }

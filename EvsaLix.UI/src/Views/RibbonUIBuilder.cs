@@ -40,6 +40,11 @@ namespace EvsaLix.UI.Views
 
         public List<IToolTipBuilder> ToolTipBuilders { get; } = new List<IToolTipBuilder>();
 
+        /// <summary>
+        /// While set, what takes each item built away again (the items that a data source's loaders build).
+        /// </summary>
+        public Stack<Action> Removals { get; set; }
+
         public T BuildViewModel<T>() where T : class => (T)_resolve(typeof(T));
 
         public Task BuildPage(string name, Func<IRibbonPageBuilder, Task> buildAction) =>
@@ -143,7 +148,7 @@ namespace EvsaLix.UI.Views
             return true;
         }
 
-        private static void Place<TItem>(ObservableCollection<TItem> items, TItem item, bool created) where TItem : RibbonItemViewModel
+        private void Place<TItem>(ObservableCollection<TItem> items, TItem item, bool created) where TItem : RibbonItemViewModel
         {
             if (!created)
             {
@@ -157,6 +162,11 @@ namespace EvsaLix.UI.Views
             }
 
             items.Insert(index, item);
+            Removals?.Push(() =>
+            {
+                items.Remove(item);
+                item.Dispose();
+            });
         }
 
         private abstract class ItemBuilder<TBuilder, TItem> : IRibbonItemBuilderBase<TBuilder>

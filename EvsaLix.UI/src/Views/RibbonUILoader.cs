@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using EvsaLix.Configuration;
 using EvsaLix.Extensions;
@@ -10,7 +12,7 @@ namespace EvsaLix.UI.Views
 {
     /// <summary>
     /// A part's contribution to the ribbon shell. The shell creates every loader of the shell assemblies, calls all
-    /// their PreLoads, then all their Loads, and disposes them when it closes.
+    /// their PreLoads, then all their Loads (RibbonLoaders), and disposes them when it closes.
     /// </summary>
     public abstract class RibbonUILoader : AsyncDisposableBase
     {
@@ -28,6 +30,70 @@ namespace EvsaLix.UI.Views
     /// </summary>
     public abstract class OnDemandRibbonUILoader : RibbonUILoader
     {
+    }
+
+    /// <summary>
+    /// The data sources as the shell's on-demand loaders follow them: each value, as a source connects, tells which
+    /// loaders that source takes (null when none is connected).
+    /// </summary>
+    public interface IOnDemandLoaderTrigger
+    {
+        IObservable<Func<OnDemandRibbonUILoader, bool>> SourceConnected { get; }
+    }
+
+    /// <summary>
+    /// The shell's pass over its loaders: at start every loader but the on-demand ones (all PreLoads, then all Loads);
+    /// as a data source connects, the on-demand loaders that it takes, after what the last source's built is taken away.
+    /// </summary>
+    public sealed class RibbonLoaders
+    {
+        private readonly IReadOnlyList<RibbonUILoader> _loaders;
+        private readonly RibbonUIBuilder _builder;
+        private readonly Stack<Action> _built = new Stack<Action>();
+
+        public RibbonLoaders(IReadOnlyList<RibbonUILoader> loaders, RibbonUIBuilder builder)
+        {
+            _loaders = loaders;
+            _builder = builder;
+        }
+
+        public Task LoadAsync() => LoadAsync(_loaders.Where(l => !(l is OnDemandRibbonUILoader)).ToList());
+
+        public async Task ConnectAsync(Func<OnDemandRibbonUILoader, bool> takes)
+        {
+            while (_built.Count > 0)
+            {
+                _built.Pop()();
+            }
+
+            if (takes == null)
+            {
+                return;
+            }
+
+            _builder.Removals = _built;
+            try
+            {
+                await LoadAsync(_loaders.OfType<OnDemandRibbonUILoader>().Where(takes).ToList()).ConfigureAwait(true);
+            }
+            finally
+            {
+                _builder.Removals = null;
+            }
+        }
+
+        private async Task LoadAsync(IReadOnlyList<RibbonUILoader> loaders)
+        {
+            foreach (var loader in loaders)
+            {
+                await loader.PreLoad(_builder).ConfigureAwait(true);
+            }
+
+            foreach (var loader in loaders)
+            {
+                await loader.Load(_builder).ConfigureAwait(true);
+            }
+        }
     }
 
     /// <summary>

@@ -2,6 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using EvsaLix.Application;
+using EvsaLix.Composition;
+using EvsaLix.UI.Configuration;
+using EvsaLix.UI.Shell.Composition;
+using EvsaLix.UI.ViewModels.Ribbon;
+using EvsaLix.UI.Views;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
@@ -9,16 +14,21 @@ using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Tests.ConsoleService;
 using Fenreria.Tests.DataServer;
 using Fenreria.TreePattern.Interfaces;
+using Fenreria.UI.Client.Controllers;
+using Fenreria.UI.Client.ViewModels;
 using RingCoreProfiler;
 using RingCoreProfiler.DataSource;
+using RingCoreProfiler.DataSource.UI.Loaders;
 using RingCoreProfiler.Interfaces.DataSource;
+using RingCoreProfiler.UI.Composition;
 using Xunit;
 
 namespace Fenreria.Tests.RingCore
 {
     /// <summary>
     /// The second program's data source trunk (023) under its main trunk (047), reaching the data servers that the
-    /// console service starts from bin/ for the program's own product, whose registry entry the test writes.
+    /// console service starts from bin/ for the program's own product, whose registry entry the test writes; and the
+    /// screens that its shell builds over it.
     /// </summary>
     [Collection(PortSettings.Collection)]
     public sealed class RingCoreDataSourceTests : IDisposable
@@ -70,6 +80,44 @@ namespace Fenreria.Tests.RingCore
             var ring = Math.Min(mean(250, 290), mean(510, 550));
             var gap = Math.Max(mean(320, 340), mean(460, 480));
             Assert.True(core > ring && ring > 2 * gap, $"core {core}, ring {ring}, between them {gap}");
+        }
+
+        /// <summary>
+        /// The shell's pass over the loaders of the assemblies beside the program, as its ribbon shell runs them on its
+        /// builder: AutoX's group at start, the Vimba camera's groups (048, and 022's exposure group of any source) when
+        /// it connects, taken away when it is disconnected. The templates' pack URIs are WPF's scheme, which WPF registers.
+        /// </summary>
+        [Fact]
+        public void TheShellLoadsItsLoadersAtStart_AndACamerasOnDemandLoadersWhenItConnects()
+        {
+            if (!UriParser.IsKnownScheme("pack"))
+            {
+                UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
+            }
+
+            using (var host = RingCoreAnalyzerCompositionHostBuilder.BuildRingCoreShell(new CompositionHostBuilder("RingCoreProfiler", new[] { "--IsAutomated=true", "--IsHeadless=true" })).Build())
+            {
+                var graph = host.Graph;
+                var ribbon = new RibbonHostViewModel();
+                var loaders = new RibbonLoaders(graph.GetAll<RibbonUILoader>().Where(l => l is OnDemandRibbonUILoader || l is AutoXGroupLoader).ToList(),
+                    new RibbonUIBuilder(ribbon, graph.GetInstance, graph.GetInstance<IPersisterSelector>()));
+                Func<string[]> groups = () => ribbon.Ribbon.Pages.Single(p => p.Name == "DataSource").Groups.Select(g => g.Name).ToArray();
+                loaders.LoadAsync().GetAwaiter().GetResult();
+                Assert.Equal(new[] { "AutoXGroup" }, groups());
+
+                var controller = graph.GetInstance<IDataSourceController>();
+                var camera = ((IDataSourceFinder)graph.GetInstance<ITrunkFactory>().GetTrunk(CoreLogicType.DataSource).GetInterfaceX("DATA_SOURCE_FINDER"))
+                    .EnumerateDataSources().Single(s => s.DataSourceName == "SP504S");
+                using (graph.GetAll<IOnDemandLoaderTrigger>().Single().SourceConnected.Subscribe(takes => loaders.ConnectAsync(takes).GetAwaiter().GetResult()))
+                {
+                    controller.ConnectToDataSource(camera);
+                    Assert.Equal(new[] { "AutoXGroup", "FrameFormatGroup", "EGBGroup", "GammaGroup", "TriggerGroup", "InfoGroup" }, groups());
+                    Assert.IsType<FrameFormatViewModel>(ribbon.Ribbon.Pages.Single(p => p.Name == "DataSource").Groups.OfType<RibbonGroupViewModel<FrameFormatViewModel>>().Single().Content);
+
+                    controller.DisconnectDataSource();
+                    Assert.Equal(new[] { "AutoXGroup" }, groups());
+                }
+            }
         }
     }
 }
