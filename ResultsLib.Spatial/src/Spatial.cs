@@ -8,7 +8,8 @@ namespace ResultsLib.Spatial
     /// <summary>
     /// The beam's basic results from the pixels inside the partition or aperture: its total and
     /// peak counts, where the peak lies, its centroid, and its second-moment (D4σ) widths along
-    /// x and y and diameter, all in pixels. The other libraries depend on these (ResultNames gives the names).
+    /// x and y and diameter, all in pixels, with the orientation of its principal axes and its
+    /// ellipticity and eccentricity. The other libraries depend on these (ResultNames gives the names).
     /// </summary>
     public class Spatial : Calculation2D
     {
@@ -21,6 +22,9 @@ namespace ResultsLib.Spatial
         private readonly IResult _d4SigmaX;
         private readonly IResult _d4SigmaY;
         private readonly IResult _d4Sigma;
+        private readonly IResult _orientation;
+        private readonly IResult _ellipticity;
+        private readonly IResult _eccentricity;
 
         public Spatial()
         {
@@ -35,6 +39,9 @@ namespace ResultsLib.Spatial
             _d4SigmaX = AddResult(ResultNames.D4SIGMA_X, ResultType.ResultBeamWidth);
             _d4SigmaY = AddResult(ResultNames.D4SIGMA_Y, ResultType.ResultBeamWidth);
             _d4Sigma = AddResult(ResultNames.D4SIGMA, ResultType.ResultBeamWidth);
+            _orientation = AddResult(ResultNames.ORIENTATION, ResultType.Degrees);
+            _ellipticity = AddResult(ResultNames.ELLIPTICITY, ResultType.Fraction);
+            _eccentricity = AddResult(ResultNames.ECCENTRICITY, ResultType.Fraction);
         }
 
         /// <summary>
@@ -45,7 +52,7 @@ namespace ResultsLib.Spatial
         {
             var data = _lines.Data;
             var width = _lines.FrameWidth;
-            double total = 0, sumX = 0, sumY = 0, sumXX = 0, sumYY = 0;
+            double total = 0, sumX = 0, sumY = 0, sumXX = 0, sumYY = 0, sumXY = 0;
             var peak = int.MinValue;
             int peakX = 0, peakY = 0;
             _lines.Direction = Orientation.Horizontal;
@@ -68,6 +75,7 @@ namespace ResultsLib.Spatial
                     sumY += (double)value * y;
                     sumXX += (double)value * x * x;
                     sumYY += (double)value * y * y;
+                    sumXY += (double)value * x * y;
                 }
             }
 
@@ -78,6 +86,7 @@ namespace ResultsLib.Spatial
             if (total <= 0)
             {
                 _centroidX.Value = _centroidY.Value = _d4SigmaX.Value = _d4SigmaY.Value = _d4Sigma.Value = null;
+                _orientation.Value = _ellipticity.Value = _eccentricity.Value = null;
                 return;
             }
 
@@ -92,6 +101,16 @@ namespace ResultsLib.Spatial
             _d4SigmaX.Value = 4 * Math.Sqrt(varianceX);
             _d4SigmaY.Value = 4 * Math.Sqrt(varianceY);
             _d4Sigma.Value = 2 * Math.Sqrt(2) * Math.Sqrt(varianceX + varianceY);
+
+            // The principal axes (ISO 11146): the major axis lies at the orientation (radians from the
+            // x axis); the ellipticity is the minor width over the major, the eccentricity √(1 - ε²).
+            var covariance = sumXY / total - cx * cy;
+            var spread = Math.Sqrt((varianceX - varianceY) * (varianceX - varianceY) + 4 * covariance * covariance);
+            var major = varianceX + varianceY + spread;
+            var ratio = Math.Max(0, varianceX + varianceY - spread) / major;
+            _orientation.Value = 0.5 * Math.Atan2(2 * covariance, varianceX - varianceY);
+            _ellipticity.Value = major > 0 ? Math.Sqrt(ratio) : (double?)null;
+            _eccentricity.Value = major > 0 ? Math.Sqrt(1 - ratio) : (double?)null;
         }
     }
 }

@@ -85,6 +85,31 @@ namespace Fenreria.Tests.ResultEngine
             Assert.Equal(11, pitch.Value.Value, 9);
         }
 
+        /// <summary>
+        /// 012's ellipticity, which the second program's results view shows, republishes the base library's, from the
+        /// principal axes of the beam's second moments.
+        /// </summary>
+        [Fact]
+        public void Static_the_ellipticity_is_the_ratio_of_the_beams_principal_widths()
+        {
+            var ellipticity = Listen("ellipticity");
+            var eccentricity = Listen(ResultNames.ECCENTRICITY);
+            var orientation = Listen(ResultNames.ORIENTATION);
+
+            // σ 6 along an axis 30° from x, σ 3 across it.
+            var angle = Math.PI / 6;
+            _frameComputers.Compute(Build(64, 64, (x, y) =>
+            {
+                var along = (x - 32) * Math.Cos(angle) + (y - 32) * Math.Sin(angle);
+                var across = (y - 32) * Math.Cos(angle) - (x - 32) * Math.Sin(angle);
+                return 1000 * Math.Exp(-along * along / 72 - across * across / 18);
+            }));
+
+            Assert.Equal(0.5, ellipticity.Value.Value, 2);
+            Assert.Equal(Math.Sqrt(0.75), eccentricity.Value.Value, 2);
+            Assert.Equal(angle, orientation.Value.Value, 2);
+        }
+
         [Fact]
         public void PositionalStability_gives_the_mean_and_spread_of_the_centroids_of_frames_that_move()
         {
