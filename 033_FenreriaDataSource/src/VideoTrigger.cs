@@ -17,7 +17,7 @@ namespace Fenreria.DataSource
 	/// Holds the video trigger level of the active raw data source as an index into a fixed list of
 	/// display strings, and passes changes on to registered listeners.
 	/// </summary>
-	public class VideoTrigger : TreePattern.SingletonRefObject, Interfaces.RawDataSource.Config.IVideoTrigger, ISupportServerChange
+	public class VideoTrigger : TreePattern.SingletonRefObject, Interfaces.RawDataSource.Config.IVideoTrigger
 	{
 		private readonly ICoreLogicTrunk _dataSourceCoreLogicTrunk;
 		private int _videoTriggerLevel;
