@@ -92,11 +92,13 @@ namespace Fenreria.UI.Client.ViewModels
     public class LicensingViewModel : ViewModelBase
     {
         private readonly ILicensingController _licensingController;
+        private string _message;
 
         public LicensingViewModel(ILicensingController licensingController)
         {
             _licensingController = licensingController ?? throw new ArgumentNullException(nameof(licensingController));
             VisibleChange = licensingController.LicenseChange.Select(_ => IsVisible);
+            LicenseCommand = ReactiveCommand.Create(() => { Message = Validate() ?? _licensingController.License(LicenseKey).Message; }).DisposeWith(this);
         }
 
         public bool IsVisible => _licensingController.IsLicensed() == false;
@@ -109,6 +111,17 @@ namespace Fenreria.UI.Client.ViewModels
         /// The source's answer to the key entered.
         /// </summary>
         public string Validate() => _licensingController.ValidateLicenseKey(LicenseKey);
+
+        /// <summary>
+        /// Licenses the source with the key entered, once the key is valid; Message tells the outcome.
+        /// </summary>
+        public ReactiveCommand<Unit, Unit> LicenseCommand { get; }
+
+        public string Message
+        {
+            get => _message;
+            private set => this.RaiseAndSetIfChanged(ref _message, value);
+        }
     }
 
     /// <summary>
