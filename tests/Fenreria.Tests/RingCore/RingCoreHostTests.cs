@@ -84,7 +84,7 @@ namespace Fenreria.Tests.RingCore
             }
 
             Assert.Equal("BGP", Run("Fenreria.BeamGage.UI.exe", () => AppDomain.CurrentDomain.SetData("found", EvsaLixApplication.FindApplicationInfo().Prefix)));
-            var setup = Run("RingCoreProfiler.UI.exe", () =>
+            var setup = Run("RingCore.UI.exe", () =>
             {
                 using (var host = BuildHost("--IsAutomated=true", "--IsHeadless=true"))
                 {
