@@ -1,6 +1,10 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Resources;
 
 namespace Fenreria.Tests
 {
@@ -18,6 +22,27 @@ namespace Fenreria.Tests
         }
 
         public static string BinFolder => Path.Combine(RepositoryRoot, "bin");
+
+        /// <summary> WPF's pack scheme, which Mono lacks, registered as WPF does. </summary>
+        public static void RegisterPackScheme()
+        {
+            if (!UriParser.IsKnownScheme("pack"))
+            {
+                UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
+            }
+        }
+
+        /// <summary>
+        /// The names of the assembly's WPF resources (its &lt;Name&gt;.g.resources), which a pack URI
+        /// (/Name;component/path) names.
+        /// </summary>
+        public static string[] ComponentResources(Assembly assembly)
+        {
+            using (var reader = new ResourceReader(assembly.GetManifestResourceStream(assembly.GetName().Name + ".g.resources")))
+            {
+                return reader.Cast<DictionaryEntry>().Select(entry => (string)entry.Key).ToArray();
+            }
+        }
 
         public static string NewTempFolder()
         {

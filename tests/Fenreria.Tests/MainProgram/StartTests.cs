@@ -63,27 +63,21 @@ namespace Fenreria.Tests.MainProgram
         /// <summary>
         /// The art that the running program's description (015) names by pack URI, as the splash screen, the start
         /// page and the dialogs load it on Windows: each is a resource of the assembly that the URI names, which is
-        /// the main program's. (Mono lacks WPF's pack scheme, so the test registers it as WPF does.)
+        /// the main program's.
         /// </summary>
         [Fact]
         public void TheArtThatTheProgramsDescriptionNames_IsInTheMainProgramsResources()
         {
-            if (!UriParser.IsKnownScheme("pack"))
-            {
-                UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
-            }
-            var graphics = EvsaLixApplication.FindApplicationInfo().GraphicsInfo;
+            ProgramRunner.RegisterPackScheme();
             var program = typeof(StartSwitches).Assembly;
             var name = program.GetName().Name;
-            using (var reader = new ResourceReader(program.GetManifestResourceStream(name + ".g.resources")))
+            var resources = ProgramRunner.ComponentResources(program);
+            var graphics = EvsaLixApplication.FindApplicationInfo().GraphicsInfo;
+            foreach (var uri in new[] { graphics.IconSource, graphics.LogoSource, graphics.SplashSource, graphics.MenuIconSource })
             {
-                var resources = reader.Cast<DictionaryEntry>().Select(entry => (string)entry.Key).ToList();
-                foreach (var uri in new[] { graphics.IconSource, graphics.LogoSource, graphics.SplashSource, graphics.MenuIconSource })
-                {
-                    var path = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/');
-                    Assert.StartsWith(name + ";component/", path);
-                    Assert.Contains(path.Substring(path.IndexOf('/') + 1).ToLowerInvariant(), resources);
-                }
+                var path = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/');
+                Assert.StartsWith(name + ";component/", path);
+                Assert.Contains(path.Substring(path.IndexOf('/') + 1).ToLowerInvariant(), resources);
             }
         }
 

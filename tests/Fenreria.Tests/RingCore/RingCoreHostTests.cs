@@ -83,7 +83,7 @@ namespace Fenreria.Tests.RingCore
                 }
             }
 
-            Assert.Equal("BGP", Run("Fenreria.BeamGage.UI.exe", () => AppDomain.CurrentDomain.SetData("found", EvsaLixApplication.FindApplicationInfo().Prefix)));
+            Assert.Equal("BGP", Run("Fenreria.Version5.exe", () => AppDomain.CurrentDomain.SetData("found", EvsaLixApplication.FindApplicationInfo().Prefix)));
             var setup = Run("RingCore.UI.exe", () =>
             {
                 using (var host = BuildHost("--IsAutomated=true", "--IsHeadless=true"))
