@@ -1,21 +1,13 @@
 using System;
 using System.IO;
-using BG.ResultEngine;
 using BG.Setup;
-using EvsaLix.Application;
-using EvsaLix.Configuration;
-using EvsaLix.Configuration.HDF5;
-using EvsaLix.Diagnostics;
 using Fenreria.BeamGage.UI;
-using Fenreria.DataSource;
 using Fenreria.Interfaces;
-using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.Setup;
-using Fenreria.Result.Factory;
 using Fenreria.Setup;
 using Fenreria.Shared;
-using Fenreria.TreePattern;
+using Fenreria.Tests.Setup;
 using Xunit;
 
 namespace Fenreria.Tests.MainProgram
@@ -27,12 +19,12 @@ namespace Fenreria.Tests.MainProgram
     public class FileMenuTests : IDisposable
     {
         private readonly string _folder = ProgramRunner.NewTempFolder();
-        private readonly Core _core;
+        private readonly ProgramCore _core;
         private readonly DataManager _data;
 
         public FileMenuTests()
         {
-            _core = new Core(_folder);
+            _core = new ProgramCore(_folder);
             _data = new DataManager(_core);
             // The buffer of four frames that the capture filled, frame k of the value k.
             Buffer.NumFrames = 4;
@@ -45,11 +37,11 @@ namespace Fenreria.Tests.MainProgram
 
         public void Dispose()
         {
-            _core.DataSource.Dispose();
+            _core.DataSourceTrunk.Dispose();
             Directory.Delete(_folder, true);
         }
 
-        private IFrameBuffer Buffer => (IFrameBuffer)_core.DataSource.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
+        private IFrameBuffer Buffer => (IFrameBuffer)_core.DataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString());
 
         private static void Fill(Frame frame, int value)
         {
@@ -129,66 +121,8 @@ namespace Fenreria.Tests.MainProgram
             setups.Save(file);
             Assert.Null(FileCommands.SetupToSave(setups));
 
-            _core.State = new PersistentStateDictionary { ["Exposure"] = 3.5 };
+            _core.Digits = 4;
             Assert.Equal(file, FileCommands.SetupToSave(setups));
-        }
-
-        /// <summary>
-        /// The main program's core as its setup and data managers take it (004's CreateSetupAndDataManager): the data
-        /// source trunk (033) and the BG result engine on it, the settings helper, serializer and persister, the process
-        /// list, and itself as the main application, whose state a setup holds; its description is the program's, its
-        /// folders under the test's.
-        /// </summary>
-        private sealed class Core : CoreLogicTrunk, IPersistentUpdate, IMVCManager
-        {
-            public readonly DataSourceCoreLogicTrunk DataSource;
-
-            public Core(string folder)
-            {
-                var description = new Description(folder);
-                AddInterfaceX(ApplicationInterfaces.APPLICATION_INFO.ToString(), description);
-                DataSource = new DataSourceCoreLogicTrunk(this);
-                AddInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), DataSource);
-                AddInterfaceX("RESULT_ENGINE", new BGResultEngineCLT(DataSource, new ResultFactory(description)));
-                AddInterfaceX(PersisterInterfaces.SETTINGS_HELPER.ToString(), new SettingsHelper(folder));
-                AddInterfaceX(nameof(IHDF5Serializer), new HDF5Serializer(EmptyAppLogger.Default, new HDF5SerializationBinder()));
-                AddInterfaceX(PersisterInterfaces.BG_PERSISTER.ToString(), new Persister(this));
-                AddInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString(), this);
-                AddInterfaceX("PROCESS", new ProcessAPI());
-            }
-
-            public IPersistentStateDictionary State { get; set; } = new PersistentStateDictionary { ["Exposure"] = 2.5 };
-
-            public SetupType SetupType { get; set; }
-
-            public void LoadGUIElements() { }
-
-            public IPersistentStateDictionary GetState() => State;
-
-            public void SetState(IPersistentStateDictionary nodes) => State = nodes;
-
-            public void UpdateState(IPersistentStateDictionary nodes) { }
-        }
-
-        /// <summary>The program's description, its folders under the test's (the setup manager clears the user settings' setups).</summary>
-        private sealed class Description : IApplicationInfo
-        {
-            private readonly IApplicationInfo _program = EvsaLixApplication.FindApplicationInfo();
-
-            public Description(string folder) => DirectoryInfo = new ApplicationDirectoryInfo(folder, folder);
-
-            public ApplicationDirectoryInfo DirectoryInfo { get; }
-            public ApplicationTypes ApplicationType => _program.ApplicationType;
-            public CompanyInfo CompanyInfo => _program.CompanyInfo;
-            public string DisplayName => _program.DisplayName;
-            public string Prefix => _program.Prefix;
-            public ApplicationVersionInfo VersionInfo => _program.VersionInfo;
-            public string Copyright => _program.Copyright;
-            public ApplicationFileInfo DataFileInfo => _program.DataFileInfo;
-            public ApplicationFileInfo SetupFileInfo => _program.SetupFileInfo;
-            public ApplicationUserGuideInfo UserGuideInfo => _program.UserGuideInfo;
-            public string ReadMeInfo => _program.ReadMeInfo;
-            public ApplicationGraphicsInfo GraphicsInfo => _program.GraphicsInfo;
         }
     }
 }

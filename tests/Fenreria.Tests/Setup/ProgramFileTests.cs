@@ -1,21 +1,12 @@
 using System;
 using System.IO;
-using BG.ResultEngine;
 using BG.Setup;
 using EvsaLix.Application;
-using EvsaLix.Configuration;
-using EvsaLix.Configuration.HDF5;
-using EvsaLix.Diagnostics;
 using Fenreria.Interfaces;
-using Fenreria.Interfaces.Applications;
 using Fenreria.Interfaces.DataSource;
-using Fenreria.DataSource;
-using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Interfaces.Setup;
-using Fenreria.Result.Factory;
 using Fenreria.Setup;
 using Fenreria.Shared;
-using Fenreria.Tests.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
 using Xunit;
@@ -31,9 +22,9 @@ namespace Fenreria.Tests.Setup
     public class ProgramFileTests : IDisposable
     {
         private readonly string _folder = ProgramRunner.NewTempFolder();
-        private readonly Program _program;
+        private readonly ProgramCore _program;
 
-        public ProgramFileTests() => _program = new Program(_folder);
+        public ProgramFileTests() => _program = new ProgramCore(_folder);
 
         public void Dispose()
         {
@@ -101,57 +92,6 @@ namespace Fenreria.Tests.Setup
             Assert.Equal(FileManagerStatus.INCOMPATIBLE_APPTYPE, refused);
             Assert.Equal(ApplicationTypes.BeamWatch, manager.PersistedAppType);
             Assert.Equal(3, _program.Digits);
-        }
-
-        /// <summary>
-        /// The program's core as the managers see it: its trunk, filled as the core's constructor and
-        /// CreateSetupAndDataManager fill it (the data source trunk, whose source selection is the
-        /// tests' own, and the result engine on it), and its state, which starts as the core's
-        /// GetState (version, the program's type, file version) and holds one of its managers'
-        /// settings; an empty state changes nothing.
-        /// </summary>
-        private sealed class Program : CoreLogicTrunk, IMVCManager, IPersistentUpdate
-        {
-            public readonly DataSourceCoreLogicTrunk DataSourceTrunk;
-            public string Type;
-            public int Digits = 3;
-
-            public Program(string folder)
-            {
-                AddInterfaceX("APPLICATION_INFO", EvsaLixApplication.FindApplicationInfo());
-                Type = Info.ApplicationType.ToString();
-                DataSourceTrunk = new DataSourceCoreLogicTrunk(this);
-                DataSourceTrunk.AddInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString(), new SourceSelection());
-                AddInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), DataSourceTrunk);
-                AddInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString(), new BGResultEngineCLT(DataSourceTrunk, new ResultFactory(Info)));
-                AddInterfaceX(PersisterInterfaces.SETTINGS_HELPER.ToString(), new SettingsHelper(folder));
-                AddInterfaceX(nameof(IHDF5Serializer), new BGHDF5Serializer(EmptyAppLogger.Default));
-                AddInterfaceX(PersisterInterfaces.BG_PERSISTER.ToString(), new Persister(this));
-                AddInterfaceX(ApplicationInterfaces.MAIN_APPLICATION.ToString(), this);
-                AddInterfaceX("PROCESS", new ProcessAPI());
-            }
-
-            private IApplicationInfo Info => this.GetInterface<IApplicationInfo>("APPLICATION_INFO");
-
-            public SetupType SetupType { get; set; }
-
-            public void LoadGUIElements() { }
-
-            public IPersistentStateDictionary GetState() => new PersistentStateDictionary
-            {
-                ["VERSION_NUMBER"] = Info.GetFullVersion(),
-                ["SETUP_APPLICATION_TYPE"] = Type,
-                ["StateVersion"] = Info.VersionInfo.FileVersion.ToString(),
-                ["RESULTS_MANAGER"] = new PersistentStateDictionary { ["Digits"] = Digits },
-            };
-
-            public void SetState(IPersistentStateDictionary nodes)
-            {
-                if (nodes.TryGetValue("RESULTS_MANAGER", out IPersistentStateDictionary results))
-                    Digits = (int)results["Digits"];
-            }
-
-            public void UpdateState(IPersistentStateDictionary nodes) { }
         }
     }
 }
