@@ -21,7 +21,7 @@ namespace Fenreria.DataSource
 	/// <summary>
 	/// Help provide consistent implementation of Data Source services
 	/// </summary>
-	public abstract class RawDataSourceBase : SingletonRefObject, IRawDataSource, IFactoryLicense, IRawDataSourceLicenseKey
+	public abstract class RawDataSourceBase : SingletonRefObject, IRawDataSource, IFactoryLicense, IRawDataSourceLicenseKey, IDisposable
 	{
 		#region private/protected Members
 		private const string SALT = "<LICENSE_SALT>";
