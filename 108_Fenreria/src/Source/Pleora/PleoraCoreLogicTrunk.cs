@@ -111,6 +111,8 @@ namespace Fenreria.Source.Pleora
         {
             if (disposing)
             {
+                // The raw data source disconnects (its Dispose) while the device it stops is still open.
+                (_interfaceDict.TryGetValue(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), out var source) ? source : null).TryDispose();
                 // Only objects kept in fields are disposed here; the enumerator, installer and IP
                 // configurator are stored only in the dictionary.
                 _system?.Dispose();
