@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using BG.DataSourceManager;
 using BG.Setup;
 using Fenreria.DataSource;
@@ -9,6 +10,7 @@ using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
+using Fenreria.Remoting;
 using Fenreria.Source.PGR2.API;
 using Fenreria.Tests.ConsoleService;
 using Fenreria.Tests.DataSource;
@@ -74,10 +76,24 @@ namespace Fenreria.Tests.Cameras
 
         [Theory]
         [MemberData(nameof(Cameras))]
-        public void EachCameraKind_ListedByTheMainProgram_Connects_AndIsRefusedByItsLicenceCheck(string plugin, string settings, bool listed)
+        public void EachCameraKind_ListedByTheMainProgram_Connects_IsRefusedByItsLicenceCheck_AndItsDataServerEndsWhenAnotherSourceIsSelected(string plugin, string settings, bool listed)
         {
-            Connect(plugin, settings, listed);
+            var camera = Connect(plugin, settings, listed);
+            AssertRefusedByItsLicence();
+            var dataServer = Process.GetProcessById(Assert.Single(new ConsoleChannel().GetServiceAgent().ActiveDataServers).ProcessId);
 
+            Select.SelectDataSource(Assert.Single(_dataServersFinder.LastEnumeratedDataSources, s => s.DataSourceName == "BeamMaker"));
+
+            var exited = dataServer.WaitForExit(20000);
+            if (!exited) dataServer.Kill();
+            Assert.True(exited, "the camera's data server still runs:\n" + _service.Output);
+            Select.SelectDataSource(camera);
+            Assert.Equal(camera.SerialNumber, Select.DataSourceInfo.SerialNumber);
+            AssertRefusedByItsLicence();
+        }
+
+        private void AssertRefusedByItsLicence()
+        {
             var refused = Assert.Throws<InvalidDataSourceException>(() => _trunk.GetInterface<ISourceStartStop>("START_STOP_SOURCE").Start());
             Assert.Equal("License is invalid for the selected Data Source", refused.Message);
             var panels = BeamGageDataSourceManager.SourcePanels(Select.RawDataSourceTrunk, _product.ApplicationType, false, out _);
@@ -99,7 +115,7 @@ namespace Fenreria.Tests.Cameras
         /// Starts the console service with the stand-in's settings (NAME=value;…), has the main program list
         /// the sources and selects the plug-in's one camera among those that the data server found.
         /// </summary>
-        private void Connect(string plugin, string settings, bool listed)
+        private IDSInfo Connect(string plugin, string settings, bool listed)
         {
             _service = new ConsoleServiceProcess(settings.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
             var sources = _trunk.GetInterface<IDataSourceFinder>("DATA_SOURCE_FINDER").EnumerateDataSources();
@@ -109,6 +125,7 @@ namespace Fenreria.Tests.Cameras
             Select.SelectDataSource(camera);
 
             Assert.Equal(camera.SerialNumber, Select.DataSourceInfo.SerialNumber);
+            return camera;
         }
     }
 }
