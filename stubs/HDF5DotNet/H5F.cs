@@ -13,14 +13,14 @@ namespace HDF5DotNet
 
         public static H5FileId create(string filename, CreateMode mode, H5PropertyListId creationPropertyList, H5PropertyListId accessPropertyList)
         {
-            return new H5FileId(Native.Check(Native.H5Fcreate(filename, (uint)mode, Native.P(creationPropertyList), Native.P(accessPropertyList)), "H5Fcreate", filename));
+            return new H5FileId(Native.Check(Native.H5Fcreate(Native.FileName(filename), (uint)mode, Native.P(creationPropertyList), Native.P(accessPropertyList)), "H5Fcreate", filename));
         }
 
         public static H5FileId open(string filename, OpenMode mode) => open(filename, mode, null);
 
         public static H5FileId open(string filename, OpenMode mode, H5PropertyListId accessPropertyList)
         {
-            return new H5FileId(Native.Check(Native.H5Fopen(filename, (uint)mode, Native.P(accessPropertyList)), "H5Fopen", filename));
+            return new H5FileId(Native.Check(Native.H5Fopen(Native.FileName(filename), (uint)mode, Native.P(accessPropertyList)), "H5Fopen", filename));
         }
 
         public static void close(H5FileId fileId) => Native.Check(Native.H5Fclose(fileId.Id), "H5Fclose");

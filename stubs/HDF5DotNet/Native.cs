@@ -30,6 +30,12 @@ namespace HDF5DotNet
             return Marshal.ReadInt64(symbol);
         }
 
+        /// <summary>
+        /// A file's name as managed IO takes it: under Mono's IO mapping (MONO_IOMAP, as the tests run) a backslash
+        /// separates folders, so libhdf5 opens the file that File and Directory name.
+        /// </summary>
+        internal static string FileName(string name) => Environment.GetEnvironmentVariable("MONO_IOMAP") == null ? name : name.Replace('\\', '/');
+
         /// <summary> A null property list is the library's default (H5P_DEFAULT). </summary>
         internal static long P(H5PropertyListId propertyList) => propertyList?.Id ?? 0;
 

@@ -61,7 +61,6 @@ namespace Fenreria.UI.Client.Configuration
         public void Save(string path, IProgressUpdater progressUpdater)
         {
             Persister.Set(path);
-            Persister.Set(DataSourceController.CurrentDataSource);
             var status = Persister.WriteSetup(GetStateToSave());
             if (status != PersisterStatus.GOOD)
             {
