@@ -65,13 +65,13 @@ namespace Fenreria.Tests
             using (var process = Process.Start(info))
             {
                 var stderr = process.StandardError.ReadToEndAsync();
-                var stdout = process.StandardOutput.ReadToEnd();
+                var stdout = process.StandardOutput.ReadToEndAsync();
                 if (!process.WaitForExit(timeoutMs))
                 {
                     process.Kill();
                     throw new TimeoutException($"{exePath} did not end");
                 }
-                return (process.ExitCode, stdout + stderr.Result);
+                return (process.ExitCode, stdout.Result + stderr.Result);
             }
         }
     }

@@ -1,47 +1,50 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
-using System.Threading;
 
 namespace EvsaLix.Extensions
 {
     /// <summary>
-    /// One running copy of a program: the first to Lock holds a named mutex (machine-wide when global, else for the
-    /// user's session) until it is disposed.
+    /// One running copy of a program: the first to Lock holds an exclusive lock on a file of the program's name (in the
+    /// common application data when global, else in the user's) until it is disposed. Unlike a mutex, the lock is the
+    /// process's, not the thread's: it may be released from whichever thread ends the program; and under Mono, whose
+    /// named mutexes only their own process sees, another process finds it held.
     /// </summary>
     public sealed class SingleInstanceApplication : IDisposable
     {
-        private readonly Mutex _mutex;
-        private bool _locked;
+        private readonly string _path;
+        private FileStream _file;
 
         public SingleInstanceApplication(string name, bool global)
         {
-            _mutex = new Mutex(false, (global ? @"Global\" : @"Local\") + name);
+            var folder = global ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.LocalApplicationData;
+            _path = Path.Combine(Environment.GetFolderPath(folder), name + ".lock");
         }
 
         public bool Lock()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+            FileStream file = null;
             try
             {
-                _locked = _mutex.WaitOne(0);
+                // Windows refuses a second open of the file; Mono refuses a second process its byte lock.
+                file = new FileStream(_path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                file.Lock(0, 1);
+                _file = file;
+                return true;
             }
-            catch (AbandonedMutexException)
+            catch (IOException)
             {
-                _locked = true;
+                file?.Dispose();
+                return false;
             }
-
-            return _locked;
         }
 
         public void Dispose()
         {
-            if (_locked)
-            {
-                _mutex.ReleaseMutex();
-                _locked = false;
-            }
-
-            _mutex.Dispose();
+            _file?.Dispose();
+            _file = null;
         }
     }
 

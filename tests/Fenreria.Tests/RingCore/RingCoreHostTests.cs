@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using EvsaLix.Application;
 using EvsaLix.Composition;
 using EvsaLix.UI.Configuration;
@@ -99,6 +101,67 @@ namespace Fenreria.Tests.RingCore
                 }
             });
             Assert.Equal(new RingCoreApplicationInfo().DefaultSetupPath, setup);
+        }
+
+        /// <summary>
+        /// The program as the README starts it in a terminal (script's, in which Mono hands Ctrl+C to the program), in
+        /// folders of its own: while it runs, a second copy finds its single-instance lock held and ends with 2; Ctrl+C
+        /// stops its host and ends Main on another thread than the one that took the lock, with 0, and it starts again.
+        /// </summary>
+        [Fact]
+        public void TheSecondProgramEndsOnCtrlCWithCode0_AndStartsAgainAtOnce()
+        {
+            var folder = ProgramRunner.NewTempFolder();
+            var config = Path.Combine(folder, "config");
+            var exe = Path.Combine(ProgramRunner.BinFolder, "RingCore.UI.exe");
+            const string arguments = "--IsAutomated=true --IsHeadless=true";
+            void Folders(ProcessStartInfo info)
+            {
+                info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(folder, "data");
+                info.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
+            }
+
+            for (var run = 0; run < 2; run++)
+            {
+                if (Directory.Exists(config)) Directory.Delete(config, true);
+                var info = new ProcessStartInfo("script", $"-qec \"exec mono '{exe}' {arguments}\" /dev/null")
+                {
+                    WorkingDirectory = folder,
+                    UseShellExecute = false,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                };
+                Folders(info);
+                using (var terminal = Process.Start(info))
+                {
+                    try
+                    {
+                        terminal.BeginOutputReadLine();
+                        terminal.BeginErrorReadLine();
+
+                        // The host has started, and so listens for Ctrl+C, once it has loaded its setup, the default
+                        // one that it writes at first run.
+                        var deadline = DateTime.UtcNow.AddMinutes(1);
+                        while (!Directory.Exists(config) || !Directory.EnumerateFiles(config, "settings.rcSetup", SearchOption.AllDirectories).Any())
+                        {
+                            Assert.True(DateTime.UtcNow < deadline && !terminal.HasExited, "the program did not start");
+                            Thread.Sleep(200);
+                        }
+
+                        Assert.Equal(2, ProgramRunner.Run(exe, arguments, folder, Folders).ExitCode);
+
+                        var program = File.ReadAllText($"/proc/{terminal.Id}/task/{terminal.Id}/children").Trim();
+                        Process.Start("kill", "-INT " + program).WaitForExit();
+                        Assert.True(terminal.WaitForExit(30000), "Ctrl+C did not end the program");
+                        Assert.Equal(0, terminal.ExitCode);
+                    }
+                    finally
+                    {
+                        if (!terminal.HasExited) terminal.Kill();
+                    }
+                }
+            }
         }
 
         [Fact]
