@@ -31,7 +31,7 @@ namespace Fenreria.Tests.RingCore
     /// </summary>
     public class RingCoreHostTests
     {
-        private static ICompositionHost BuildHost(params string[] arguments) =>
+        internal static ICompositionHost BuildHost(params string[] arguments) =>
             RingCoreAnalyzerCompositionHostBuilder.BuildRingCoreShell(new CompositionHostBuilder("RingCoreProfiler", arguments)).Build();
 
         [Fact]
@@ -67,24 +67,29 @@ namespace Fenreria.Tests.RingCore
         /// description, which its setup options take its default setup's place from and its setup tracker loads that
         /// setup (047's) under; the main program's names none and keeps the first of Fenreria.Application.dll.
         /// </summary>
+        /// <summary>
+        /// Runs in an application domain of the program's configuration file beside it, given data set there first;
+        /// returns what the run set as "found".
+        /// </summary>
+        internal static string Run(string program, CrossAppDomainDelegate run, Action<AppDomain> prepare = null)
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var domain = AppDomain.CreateDomain(program, null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = Path.Combine(bin, program + ".config") });
+            try
+            {
+                prepare?.Invoke(domain);
+                domain.DoCallBack(run);
+                return (string)domain.GetData("found");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
         [Fact]
         public void EachProgramRunsUnderItsOwnDescription_AndTheSecondProgramLoadsItsDefaultSetup()
         {
-            string Run(string program, CrossAppDomainDelegate run)
-            {
-                var bin = AppDomain.CurrentDomain.BaseDirectory;
-                var domain = AppDomain.CreateDomain(program, null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = Path.Combine(bin, program + ".config") });
-                try
-                {
-                    domain.DoCallBack(run);
-                    return (string)domain.GetData("found");
-                }
-                finally
-                {
-                    AppDomain.Unload(domain);
-                }
-            }
-
             Assert.Equal("BGP", Run("Fenreria.Version5.exe", () => AppDomain.CurrentDomain.SetData("found", EvsaLixApplication.FindApplicationInfo().Prefix)));
             var setup = Run("RingCore.UI.exe", () =>
             {

@@ -16,7 +16,6 @@ using Fenreria.Tests.ConsoleService;
 using Fenreria.Tests.DataServer;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.UI.Client.Controllers;
-using RingCoreProfiler.UI.Composition;
 using Xunit;
 
 namespace Fenreria.Tests.RingCore
@@ -33,31 +32,21 @@ namespace Fenreria.Tests.RingCore
         public void TheCloseSavesTheSetupInUse_WithNoSourceAndWithTheSimulatedSource_AndTheNextStartLoadsIt()
         {
             var program = new RingCoreApplicationInfo();
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
             using (new PortSettings(start: PortSettings.DefaultChannelPort))
             using (new ProductKey(ProgramRunner.BinFolder, Version.Parse(program.GetDataServerVersion()), program.Prefix))
             using (var service = new ConsoleServiceProcess())
             {
                 foreach (var source in new[] { "", "BeamMaker" })
                 {
-                    var domain = AppDomain.CreateDomain("RingCore.UI.exe", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = Path.Combine(bin, "RingCore.UI.exe.config") });
-                    try
-                    {
-                        domain.SetData("source", source);
-                        domain.DoCallBack(CloseThenStart);
-                        Assert.True(source + " loaded " + program.ApplicationType == (string)domain.GetData("found"), domain.GetData("found") + "\n" + service.Output);
-                    }
-                    finally
-                    {
-                        AppDomain.Unload(domain);
-                    }
+                    var found = RingCoreHostTests.Run("RingCore.UI.exe", CloseThenStart, domain => domain.SetData("source", source));
+                    Assert.True(source + " loaded " + program.ApplicationType == found, found + "\n" + service.Output);
                 }
             }
         }
 
         private static ICompositionHost Start(Action<CompositionGraph> beforeStart)
         {
-            var host = RingCoreAnalyzerCompositionHostBuilder.BuildRingCoreShell(new CompositionHostBuilder("RingCoreProfiler", "--IsAutomated=true", "--IsHeadless=true")).Build();
+            var host = RingCoreHostTests.BuildHost("--IsAutomated=true", "--IsHeadless=true");
             beforeStart(host.Graph);
             host.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
             return host;
