@@ -69,6 +69,7 @@ namespace DriverManager
                 Logger.Information(DriverManager.Properties.Resources.CommandLineHelp);
                 Logger.Information($"Shutting down with exit code {replyCode}");
                 Shutdown(replyCode);
+                return;
             }
 
             MainWindow window = new MainWindow(Logger);
