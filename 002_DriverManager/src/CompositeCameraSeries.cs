@@ -190,7 +190,8 @@ namespace DriverManager
                 foreach (var cameraSeries in TargetCameraSeries)
                 {
                     if (cameraSeries.Version == null ||
-                        cameraSeries.InstalledDriverState != DriverState.NotInstalled) continue;
+                        cameraSeries.InstalledDriverState != DriverState.NotInstalled ||
+                        !ValidBitness(cameraSeries.SupportedPlatformBitness)) continue;
                     // Pleora members proceed only when AllowInstallation agrees, and other types
                     // always proceed.
                     if (!(cameraSeries is Pleora pleora) || pleora.AllowInstallation())
