@@ -47,19 +47,26 @@ namespace Fenreria.BeamGage
                      {
                         // System.Version compares component by component, so "5.11" means minor
                         // 11: 5.2 is older, and 5.11 itself and 5.11.0 both fail. Note "5.11"
-                        // leaves build and revision undefined (-1), so 5.11.0 counts as greater.
-                        return applicationInfo.VersionInfo.Version > new System.Version("5.11");
+                        // leaves build and revision undefined (-1), so both sides are padded with zeros.
+                        return IsNewerThan(applicationInfo.VersionInfo.Version, 5, 11);
                      }
                 case ApplicationTypes.EBeamGage:
                      {
                         // EBeamGage has its own numbering, so it is checked against 1.11 instead
                         // of 5.11.
-                        return applicationInfo.VersionInfo.Version > new System.Version("1.11");
+                        return IsNewerThan(applicationInfo.VersionInfo.Version, 1, 11);
                      }
 
                 default:
                     return false;
             }
+        }
+
+        private static bool IsNewerThan(System.Version version, int major, int minor)
+        {
+            System.Version padded = new System.Version(version.Major, version.Minor,
+                System.Math.Max(version.Build, 0), System.Math.Max(version.Revision, 0));
+            return padded > new System.Version(major, minor, 0, 0);
         }
     }
 }
