@@ -49,6 +49,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Runtime.Remoting;
 using System.Threading;
 using System.Windows;
@@ -812,8 +813,11 @@ namespace Fenreria.BeamGage
                 var threadEvent = new ManualResetEvent(false);
                 var dataSourceUI = SourceRibbonDockUI;
                 var persistentStateDictionary = new PersistentStateDictionary();
+                Exception threadException = null;
                 var thread = new Thread(() =>
                 {
+                    try
+                    {
                     persistentStateDictionary.Add("RIBBON_VISIBILITY_" + dataSourceUI.VisibilityPersistenceString,
                         dataSourceUI.Visibility);
 
@@ -836,10 +840,20 @@ namespace Fenreria.BeamGage
                             }
                         }
                     }
-                    threadEvent.Set();
+                    }
+                    catch (Exception ex)
+                    {
+                        threadException = ex;
+                    }
+                    finally
+                    {
+                        threadEvent.Set();
+                    }
                 }) { Name = nameof(BeamGage) + ":" + nameof(GetState) + "() " + DateTime.Now.ToString("o") };
                 thread.Start();
                 threadEvent.WaitOne();
+                if (threadException != null)
+                    ExceptionDispatchInfo.Capture(threadException).Throw();
                 retVal.Add(RibbonTabState.Source.ToString(), persistentStateDictionary);
                 // This iterates the cached field, not RibbonDockUIs, so it depends on
                 // RibbonDockUIs having been read earlier; on a null list this throws.
