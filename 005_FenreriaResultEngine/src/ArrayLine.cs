@@ -59,7 +59,7 @@ namespace Fenreria.ResultEngine
 			{
 				// Reading past the end yields 0 instead of throwing, so callers may step one
 				// beyond Count.
-				if (_currentIndex < _dataLength)
+				if (_currentIndex < _dataLength && _currentIndex < _data.Length)
 				{
 					return _data[_currentIndex];
 				}
@@ -69,7 +69,7 @@ namespace Fenreria.ResultEngine
 
 		public int GetValueAndAdvance()
 		{
-			if (_currentIndex < _dataLength)
+			if (_currentIndex < _dataLength && _currentIndex < _data.Length)
 			{
 				return _data[_currentIndex++];
 			}
