@@ -86,10 +86,9 @@ namespace Fenreria.ResultEngine
 			IsEnabled = false;
 			IsEnabled = true;
 			// Passing true first drops any orientation subscription and sets Rotation to 0;
-			// passing false then subscribes again, because the off axis router is not yet raising
-			// events for the new state.
+			// refreshing the off axis indicator then subscribes again only when the beam is on axis.
 			AxisChange(true);
-			AxisChange(false);
+			_offAxisIndicator.EventRefresh(_axisRouter);
 		}
 
 		#region IAperture interface
@@ -105,24 +104,25 @@ namespace Fenreria.ResultEngine
 			set
 			{
 				// Comparing before taking the lock skips repeated sets without notifying anyone.
-				// Two threads can both get past this check, so the lock alone does not stop the
-				// work from running twice.
+				// The check is repeated under the lock, so two threads that both get past this one
+				// do not both run the work.
 				if (_isEnabled == value) { return; }
 				lock (_enabledLock)
 				{
+					if (_isEnabled == value) { return; }
 					_isEnabled = value;
 					if (!_isEnabled)
 					{
 						// destroy all interface points
-						_beamWidthX.RemoveCallback(_beamWidthXRouter);
+						if (_beamWidthX != null) { _beamWidthX.RemoveCallback(_beamWidthXRouter); }
 						_beamWidthX = null;
-						_beamWidthY.RemoveCallback(_beamWidthYRouter);
+						if (_beamWidthY != null) { _beamWidthY.RemoveCallback(_beamWidthYRouter); }
 						_beamWidthY = null;
-						_centroidX.RemoveCallback(_centroidXRouter);
+						if (_centroidX != null) { _centroidX.RemoveCallback(_centroidXRouter); }
 						_centroidX = null;
-						_centroidY.RemoveCallback(_centroidYRouter);
+						if (_centroidY != null) { _centroidY.RemoveCallback(_centroidYRouter); }
 						_centroidY = null;
-						_offAxisIndicator.RemoveCallback(_axisRouter);
+						if (_offAxisIndicator != null) { _offAxisIndicator.RemoveCallback(_axisRouter); }
 						_offAxisIndicator = null;
 						if (_orientation != null)
 						{
@@ -131,6 +131,7 @@ namespace Fenreria.ResultEngine
 						}
 					}
 					else  // create the interface points;  make sure there aren't more than one
+					try
 					{
 						// The null check on _beamWidthX keeps a second enable from registering the
 						// routers twice.
@@ -207,6 +208,11 @@ namespace Fenreria.ResultEngine
 						}
 
 
+					}
+					catch
+					{
+						IsEnabled = false;
+						throw;
 					}
 					// Subscribers are notified inside the lock, and only when the enabled state
 					// actually changed.
