@@ -37,11 +37,12 @@ namespace Fenreria.ResultEngine
             if (_lines.LineCount == 0)
             {
                 HorizontalLine = null;
-                // With no horizontal line VerticalLine keeps its value from the previous frame.
-                return;
+                // With no horizontal line VerticalLine is still read for this frame.
             }
-
-            HorizontalLine = (IScanLine)_lines.Lines[0];
+            else
+            {
+                HorizontalLine = (IScanLine)_lines.Lines[0];
+            }
 
             _lines.Direction = Orientation.Vertical;
             if (_lines.LineCount == 0)
