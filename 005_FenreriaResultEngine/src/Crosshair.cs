@@ -483,6 +483,7 @@ namespace Fenreria.ResultEngine
             {
                 // Errors on detach are swallowed so Dispose never throws.
                 _partitionManager?.RemoveCallback(_partitionRouter);
+                UnregisterWithProcessor();
             }
             catch
             {
