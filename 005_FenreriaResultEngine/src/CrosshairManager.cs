@@ -71,6 +71,7 @@ namespace Fenreria.ResultEngine
 
             // we always have the default one
             var c = _engine.GetInterfaceX("CROSSHAIR." + NEW_CROSSHAIR_KEY) as ICrosshair;
+            c.AddCallback(_router);
             _crosshairs["FULL_FRAME"] = c;
         }
 
