@@ -73,13 +73,17 @@ namespace Fenreria.ResultEngine {
                 _processMonitor.EventRefresh(_processingRouter);
             };
 
-            // When the last listener leaves, dependent results are released before unsubscribing,
-            // so no partition event can re-acquire them afterwards.
+            // When the last listener leaves, events are unsubscribed before dependent results are
+            // released, so no partition event can re-acquire them afterwards.
             _callbacks.Empty += delegate
             {
-                ReleaseAllDependentResults();
                 _partitionManager.RemoveCallback(_partitionsChangeRouter);
                 _processMonitor.RemoveCallback(_processingRouter);
+                lock (_calculateLock)
+                {
+                    _partitionIds = _partitionIds.Clear();
+                    ReleaseAllDependentResults();
+                }
             };
         }
 
@@ -185,18 +189,20 @@ namespace Fenreria.ResultEngine {
         private void _partitionsChangeRouter_NumPartitionsChange(object sender)
         {
             IList<string> n = null;
-            // The lambda may run more than once if another thread swaps the list meanwhile, so the
-            // result updates and name fetch inside it are repeated; the names are published only
-            // after the swap succeeds.
-            ImmutableInterlocked.Update(ref _partitionIds, list =>
+            // The swap runs under the calculate lock, so Calculate never reads ids whose dependent
+            // results are being acquired or released; the names are published with the ids.
+            lock (_calculateLock)
             {
-                var partitions = list.Clear().AddRange(_partitionManager.PartitionIDs);
-                UpdateDependentResults(partitions);
-                UpdateOutputResults(partitions);
-                n = _partitionManager.GetPartitionNames();
-                return partitions;
-            });
-            PartitionNames = n;
+                ImmutableInterlocked.Update(ref _partitionIds, list =>
+                {
+                    var partitions = list.Clear().AddRange(_partitionManager.PartitionIDs);
+                    UpdateDependentResults(partitions);
+                    UpdateOutputResults(partitions);
+                    n = _partitionManager.GetPartitionNames();
+                    return partitions;
+                });
+                PartitionNames = n;
+            }
             // Listeners are told after the new names are stored, so they read the updated list.
             _callbacks.CallAll(cb => cb.NumResultsChanged(this));
         }
