@@ -182,7 +182,7 @@ namespace Fenreria.ResultEngine
                 }
                 bool c = _suspendCallback;
                 _suspendCallback = true;
-                p = NewPartition(name);
+                p = NewPartition(String.IsNullOrWhiteSpace(name) ? null : name);
                 _suspendCallback = c;
             }
             if (!_suspendCallback)
