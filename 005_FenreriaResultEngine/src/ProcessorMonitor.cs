@@ -80,10 +80,14 @@ namespace Fenreria.ResultEngine
             }
             lock (_processingLock)
             {
+                bool idle = Processing == false;
                 ++_numRegistered;
-                // A new processor counts as already finished, so registering while idle does not
-                // make Processing true.
-                ++_numFinished;
+                // A new processor counts as already finished when idle, so registering while idle
+                // does not make Processing true.
+                if (idle)
+                {
+                    ++_numFinished;
+                }
             }
         }
 
@@ -91,11 +95,22 @@ namespace Fenreria.ResultEngine
         {
             if (processor.RemoveCallback(_router))
             {
+                bool finished = false;
                 lock (_processingLock)
                 {
+                    bool wasProcessing = Processing;
                     // Only the registered count drops. If the processor had finished this frame,
                     // the finished count can then exceed it, and Processing stays false.
                     --_numRegistered;
+                    if (wasProcessing && Processing == false)
+                    {
+                        _currDatetime = null;
+                        finished = true;
+                    }
+                }
+                if (finished)
+                {
+                    _monitors.CallAll(cb => cb.ProcessingFinished(this));
                 }
             }
         }
@@ -119,7 +134,7 @@ namespace Fenreria.ResultEngine
             {
                 // The sender is the frame timestamp. A finish for any frame other than the current
                 // one is not counted.
-                DateTime dTime = (DateTime)sender;
+                DateTime dTime = sender as DateTime? ?? DateTime.MinValue;
                 DateTime? currTime = _currDatetime;
                 if (dTime == currTime)
                 {
