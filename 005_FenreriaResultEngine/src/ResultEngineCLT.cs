@@ -504,10 +504,9 @@ namespace Fenreria.ResultEngine
             // because we want to avoid creating calculation objects that don't exist
             lock (_calculationStateLock)
             {
-                // Calculation state is written only when the table already has entries, so a
-                // session that never restored or destroyed a calculation saves no calculation
-                // section.
-                if (_calculationState.Keys.Count > 0)
+                // Calculation state is written when the table has entries or calculations are
+                // alive, so a session with no calculations at all saves no calculation section.
+                if (_calculationState.Keys.Count > 0 || _calculations.Count > 0)
                 {
                     foreach (var kvp in _calculations)
                     {
@@ -615,16 +614,23 @@ namespace Fenreria.ResultEngine
 
                             var calculationKey = GetCalculationKey(calculationName, actualPartition);
 
-                            calculation = BuildCalculation(calculationName, actualPartition);
+                            _calculationLocker.Value.LockCalculation(() =>
+                                {
+                                    if (!_calculations.TryGetValue(calculationKey, out calculation) || calculation == null)
+                                    {
+                                        calculation = BuildCalculation(calculationName, actualPartition);
 
-                            if (calculation != null)
-                            {
-                                // Stored under the partition id, not the requested name, so later
-                                // requests by name or id both resolve to one calculation.
-                                _calculations = _calculations.SetItem(calculationKey, calculation);
+                                        if (calculation != null)
+                                        {
+                                            // Stored under the partition id, not the requested name, so later
+                                            // requests by name or id both resolve to one calculation.
+                                            _calculations = _calculations.SetItem(calculationKey, calculation);
 
-                                newCalculationCreated = true;
-                            }
+                                            newCalculationCreated = true;
+                                        }
+                                    }
+                                }
+                            );
                         }
 
                         if (calculation == null)
