@@ -127,7 +127,7 @@ namespace Fenreria.ResultEngine
             {
                 throw new InvalidOperationException("The ResultProcessor failed to register for onAxis change events");
             }
-            var rtr = new EnergyMonitorChangeRouter();
+            var rtr = _energyRouter = new EnergyMonitorChangeRouter();
             var energy = _engine.GetInterfaceX("ENERGY_MONITOR") as ISupportServerChange;
             if (energy == null)
             {
@@ -381,6 +381,10 @@ namespace Fenreria.ResultEngine
                     // reachable.
                     CursorChanged();
                     cursor.RemoveCallback(_cursorRouter);
+                    _locker.LockCalculation(() =>
+                    {
+                        if (ReferenceEquals(_cursor, cursor)) _cursor = null;
+                    });
                 }
                 var result = _calculates.RemoveCallback(calculate);
                 if (cursor != null)
@@ -602,6 +606,8 @@ namespace Fenreria.ResultEngine
 
         protected IEnergyMonitor _energyMonitor;
 
+        private EnergyMonitorChangeRouter _energyRouter;
+
         protected ISupportInterfaceX _engine;
 
         protected IManualAperture _manualAperture;
@@ -636,6 +642,7 @@ namespace Fenreria.ResultEngine
                 _settingsManager.RemoveCallbackSafe(_settingChangeRouter);
                 _settingsContainer.RemoveCallbackSafe(_settingContainerRouter);
                 _processor.RemoveCallbackSafe(_processorRouter);
+                (_engine.GetInterfaceX("ENERGY_MONITOR") as ISupportServerChange)?.RemoveCallbackSafe(_energyRouter);
                 
                 ((ISupportServerChange)_manualAperture).RemoveCallbackSafe(_manualApertureChangeRouter);
                 ((ISupportServerChange)_autoAperture).RemoveCallbackSafe(_autoApertureChangeRouter);
@@ -845,9 +852,12 @@ namespace Fenreria.ResultEngine
         /// </summary>
         private void DSChanged(object sender)
         {
-            _scanLines = null;
-            _aperturedLines = null;
-            _cursorLines = null;
+            _locker.LockCalculation(() =>
+            {
+                _scanLines = null;
+                _aperturedLines = null;
+                _cursorLines = null;
+            });
             var dataSourceEvents = (sender as ISourceSelectConnect)?.RawDataSourceTrunk?.GetInterfaceX("RAW_DATA_SOURCE") as ISupportServerChange;
             if (dataSourceEvents != null)
             {
@@ -891,9 +901,12 @@ namespace Fenreria.ResultEngine
         /// </summary>
         private void FrameFormatChange(object sender)
         {
-            _scanLines = null;
-            _aperturedLines = null;
-            _cursorLines = null;
+            _locker.LockCalculation(() =>
+            {
+                _scanLines = null;
+                _aperturedLines = null;
+                _cursorLines = null;
+            });
         }
         /// <summary>
         /// Used when a consumer is added. It reprocesses the current frame only if the lines were
@@ -910,16 +923,22 @@ namespace Fenreria.ResultEngine
         }
         private void LimitingFormatChange(object sender)
         {
-            _scanLines = null;
-            _aperturedLines = null;
-            _cursorLines = null;
+            _locker.LockCalculation(() =>
+            {
+                _scanLines = null;
+                _aperturedLines = null;
+                _cursorLines = null;
+            });
         }
 
         private void OffsetAngleChange(object sender)
         {
-            _scanLines = null;
-            _aperturedLines = null;
-            _cursorLines = null;
+            _locker.LockCalculation(() =>
+            {
+                _scanLines = null;
+                _aperturedLines = null;
+                _cursorLines = null;
+            });
         }
 
         /// <summary>
