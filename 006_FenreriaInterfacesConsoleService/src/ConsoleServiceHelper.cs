@@ -276,7 +276,9 @@ namespace Fenreria.Interfaces.ConsoleService
                 return;
             }
 
-            using (var process = new Process())
+            // The process object is not disposed here, so its output keeps being read after this
+            // method returns.
+            var process = new Process();
             using (var consoleReadyEvent = new ManualResetEventSlim())
             {
                 process.StartInfo.FileName = consoleServicePath;
@@ -287,12 +289,11 @@ namespace Fenreria.Interfaces.ConsoleService
                 process.OutputDataReceived += (sender, args) =>
                 {
                     // Readiness is detected by the console printing this banner, compared in upper
-                    // case. Reading stops after it appears so the pipe is no longer drained.
+                    // case. Reading continues after it appears so the pipe keeps being drained.
                     var hasStartedListening = args.Data?.ToUpperInvariant()?.Contains("SERVER IS RUNNING WITH CHANNEL") == true;
                     if (hasStartedListening)
                     {
                         consoleReadyEvent.Set();
-                        process.CancelOutputRead();
                     }
                 };
 
