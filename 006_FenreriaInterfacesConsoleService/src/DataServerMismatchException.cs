@@ -7,7 +7,7 @@ namespace Fenreria.Interfaces.ConsoleService
     /// An exception indicating a request for a Data Server encountered an unexpected version mismatch
     /// </summary>
     [Serializable]
-    public class DataServerMismatchException : NullReferenceException
+    public class DataServerMismatchException : Exception
     {
         /// <summary>
         /// Creates a new instance of <see cref="DataServerMismatchException"/>
