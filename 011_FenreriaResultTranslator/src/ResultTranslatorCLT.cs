@@ -183,10 +183,11 @@ namespace Fenreria.Result.Translator {
 
         /// <summary>
         /// The comparison takes everything from the last dot onward, so "A.B.Displayed" matches. A
-        /// name with no dot gives LastIndexOf -1, and Substring(-1) throws.
+        /// name with no dot is not displayed.
         /// </summary>
         private bool IsDisplayed(string interfaceX) {
-            return interfaceX.Substring(interfaceX.LastIndexOf('.')) == ".Displayed";
+            var dot = interfaceX.LastIndexOf('.');
+            return dot >= 0 && interfaceX.Substring(dot) == ".Displayed";
         }
 
         protected virtual IEnumerateResultNames CreateEnumerator(ISupportGetInterfaceX resultEngine) {
