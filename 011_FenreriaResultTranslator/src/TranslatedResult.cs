@@ -202,7 +202,7 @@ namespace Fenreria.Result.Translator
 					}
 					// The coerced format is what gets stored and persisted.
 					_format = coercedValue;
-					_callbacks.CallAll(cb => cb.FormatChanged(value));
+					_callbacks.CallAll(cb => cb.FormatChanged(_format));
 					UpdateValue();
 					_resultTranslatorCLT?.TranslatedResultStateChanged(this);
 				}
@@ -323,6 +323,7 @@ namespace Fenreria.Result.Translator
 			if (_translator != null)
 			{
 				_translator.RemoveCallback(_translatorStateChangeRouter);
+				_translator = null;
 			}
 			// Each result type maps to a translator named "<kind>.<result name>". A type missing
 			// from this switch throws.
