@@ -120,6 +120,7 @@ namespace ResultsLib.Static
 			{
 				// A settings dictionary without the type key means the manager has nothing yet, so
 				// this calculation's current settings are published as the defaults.
+				BeamWidthType = _beamWidthType;
 				bSetDefaults = true;
 			}
 

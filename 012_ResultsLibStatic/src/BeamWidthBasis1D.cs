@@ -102,6 +102,7 @@ namespace ResultsLib.Static
 			{
 				// Missing type key means no stored settings yet, so this calculation's current
 				// settings are published as defaults.
+				BeamWidthType = _beamWidthType;
 				bSetDefaults = true;
 			}
 
