@@ -220,7 +220,7 @@ namespace Fenreria.DataServer
                 {
                     try
                     {
-                        (Consumer.RawDataSourceTrunk as ISupportServerChange).RemoveCallback(_frameRateChangedRouter);
+                        (_provider.RawDataSourceTrunk as ISupportServerChange).RemoveCallback(_frameRateChangedRouter);
                     }
                     catch (Exception x)
                     {
