@@ -583,17 +583,14 @@ namespace Fenreria.Report.UI
     private async Task UpdatePartitionsList(IPartitionManager pm)
     {
       // Update the list of partitions.
-      await Task.Run(() =>
+      // The names are read off the UI thread. The list is rebuilt after the await, back on the
+      // calling context, and UpdateOptionsList then runs there too.
+      var partitions = await Task.Run(() => new List<string>(pm.GetPartitionNames()));
+      _partitionsList.Clear();
+      foreach (var partition in partitions)
       {
-        // The list is rebuilt off the UI thread. UpdateOptionsList then runs after the await, back
-        // on the calling context.
-        _partitionsList.Clear();
-        var partitions = pm.GetPartitionNames();
-        foreach (var partition in partitions)
-        {
-          _partitionsList.Add(partition);
-        }
-      });
+        _partitionsList.Add(partition);
+      }
 
       // Find the different partitions and update the options menu.
       UpdateOptionsList(FindDifferencesInPartionsList());
@@ -1980,9 +1977,9 @@ namespace Fenreria.Report.UI
         if (imageHeight > height - PAGE_Y_START - _pageYpos)
         {
           // If the image is still taller than the space left, its height becomes the page height
-          // less 180. The width shrinks by the ratio of that height to the page height.
+          // less 180. The width shrinks by the ratio of that height to the previous image height.
+          var scale = (height - (PAGE_Y_START * 3)) / imageHeight;
           imageHeight = (int)(height - (PAGE_Y_START * 3));
-          var scale = imageHeight / (double)height;
           imageWidth = (int)(scale * imageWidth);
         }
 
@@ -2150,7 +2147,11 @@ namespace Fenreria.Report.UI
           // add a white row to separate each group
           table.AddHtml("_");
           _masterDoc.Doc.Color.String = currentForeColor;
-          CurrentPositionBelowPageMin();
+          if (CurrentPositionBelowPageMin())
+          {
+            table.FrameColumns();
+            table = AddTableToPage(fontIndex, 20, stats);
+          }
         }
 
         // add the group name, underlined
