@@ -45,6 +45,8 @@ namespace Fenreria.UI.Client.Controllers
       _uniqueId = Guid.NewGuid();
       _manageFrameComputers = manageFrameComputers ?? throw new ArgumentNullException(nameof(manageFrameComputers));
       _manageFrameComputers.AddFrameComputer(this);
+      Disposable.Create(() => _manageFrameComputers.RemoveFrameComputer(this))
+          .DisposeWith(this);
     }
 
     public event EventHandler AutoXStatus;
