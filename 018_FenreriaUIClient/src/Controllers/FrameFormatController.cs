@@ -35,7 +35,7 @@ namespace Fenreria.UI.Client.Controllers {
             var router = new RawDataSourceRouter(nameof(FrameFormatController));
 
             //need to dispose of the connect so that we don't have a memory leak
-            var observable = router.ObserveFrameFormatChange().Publish();
+            var observable = router.ObserveFrameFormatChange().Replay(1);
             // Connected at once so the router is subscribed before EventRefresh, letting the
             // initial refresh reach FormatChange.
             observable.Connect().DisposeWith(this);
