@@ -137,8 +137,9 @@ public class FrameFormatViewModel : ViewModelBase
         if (string.IsNullOrEmpty(format) || rawFormat == null)
             return false;
 
-        // Only the first five fields are compared (width, height, offsets, X binning); Y binning
-        // and the fields after it are ignored.
+        // The first five fields are compared (width, height, offsets, X binning), plus Y binning
+        // and binning type when the name has them (a sixth field that is no number, as in
+        // "2064,1544,0,0,1,Binning", is a binning type and is not compared).
         var parts = format.Split(',');
         if (parts.Length < 5)
             return false;
@@ -152,6 +153,10 @@ public class FrameFormatViewModel : ViewModelBase
         if (!int.TryParse(parts[3], out var offsetY) || offsetY != rawFormat.OffsetY)
             return false;
         if (!int.TryParse(parts[4], out var binningX) || binningX != rawFormat.BinningX)
+            return false;
+        if (parts.Length > 5 && int.TryParse(parts[5], out var binningY) && binningY != rawFormat.BinningY)
+            return false;
+        if (parts.Length > 6 && parts[6] != $"{rawFormat.BinningType}")
             return false;
 
         return true;
