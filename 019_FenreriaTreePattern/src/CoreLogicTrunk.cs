@@ -60,9 +60,9 @@ namespace Fenreria.TreePattern
             bool ret = false;
             foreach (Object obj in _interfaceDict.Values)
             {
-                // Unlike AddCallback, no trunk is excluded here, so a registered trunk also gets
-                // the removal.
-                if (obj is ISupportServerChange)
+                // As in AddCallback, the trunk itself is skipped so that a registered trunk does not
+                // receive the removal forwarded back to itself.
+                if (obj is ISupportServerChange && !(obj is ICoreLogicTrunk))
                     try
                     {
                         ret |= (obj as ISupportServerChange).RemoveCallback(callback);
