@@ -171,6 +171,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
             this._hermite.NTerms = (this._beamShapeStructs[this._currentBeam] as HermiteStruct).NTerms;
             break;
           case GeneratorType.Laguerre:
+            this._laguerre.ModeType = (this._beamShapeStructs[this._currentBeam] as LaguerreStruct).ModeType;
             this._laguerre.LTerms = (this._beamShapeStructs[this._currentBeam] as LaguerreStruct).LTerms;
             this._laguerre.PTerms = (this._beamShapeStructs[this._currentBeam] as LaguerreStruct).PTerms;
             break;
@@ -758,13 +759,13 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
         this.BeamSelect = 0;
         if (nodes.ContainsKey("M_TERMS"))
         {
-          (this._beamShapeStructs[0] as HermiteStruct).NTerms = (int) nodes["M_TERMS"];
-          this._hermite.NTerms = (int) nodes["M_TERMS"];
+          (this._beamShapeStructs[0] as HermiteStruct).MTerms = (int) nodes["M_TERMS"];
+          this._hermite.MTerms = (int) nodes["M_TERMS"];
         }
         if (nodes.ContainsKey("N_TERMS"))
         {
-          (this._beamShapeStructs[0] as HermiteStruct).MTerms = (int) nodes["N_TERMS"];
-          this._hermite.MTerms = (int) nodes["N_TERMS"];
+          (this._beamShapeStructs[0] as HermiteStruct).NTerms = (int) nodes["N_TERMS"];
+          this._hermite.NTerms = (int) nodes["N_TERMS"];
         }
       }
     }
