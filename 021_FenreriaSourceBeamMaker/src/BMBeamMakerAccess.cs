@@ -35,7 +35,7 @@ namespace Fenreria.Source.BeamMaker
         /// Set once the saved intensity has been put back, so repeated "not in process" notices do
         /// not overwrite later user changes with the old value.
         /// </summary>
-        private bool _intensityWasRestored;
+        private bool _intensityWasRestored = true;
 
         public BMBeamMakerAccess(ICoreLogicTrunk trunk)
         {
@@ -202,12 +202,15 @@ namespace Fenreria.Source.BeamMaker
                 // or restored.
                 if (_autoZeroIntensity)
                 {
-                    // Each "in process" notice saves the current scale before zeroing it. A second
-                    // such notice in a row would save 0 and overwrite the earlier value.
+                    // The first "in process" notice saves the current scale before zeroing it.
+                    // Further such notices in a row keep the earlier saved value.
                     if (ultracalInfo.UltracalInProcess)
                     {
                         // Saves the intensity scale value before setting it to 0
-                        this._beamIntensity = beamMaker.BeamIntensityScale;
+                        if (_intensityWasRestored)
+                        {
+                            this._beamIntensity = beamMaker.BeamIntensityScale;
+                        }
                         beamMaker.BeamIntensityScale = 0;
                         _intensityWasRestored = false;
                     }
