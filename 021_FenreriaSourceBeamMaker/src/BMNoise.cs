@@ -151,13 +151,14 @@ namespace Fenreria.Source.BeamMaker
       // the EGB lock.
       lock (_noiseCallbacks)
       {
+        var added = false;
         if (callback is INoiseChange)
-          return _noiseCallbacks.AddCallback(callback as INoiseChange);
+          added = _noiseCallbacks.AddCallback(callback as INoiseChange);
 
         if (callback is IEGBChange)
-          return _egbCallbacks.AddCallback(callback as IEGBChange);
+          added |= _egbCallbacks.AddCallback(callback as IEGBChange);
 
-        return false;
+        return added;
       }
     }
 
@@ -165,13 +166,14 @@ namespace Fenreria.Source.BeamMaker
     {
       lock (_noiseCallbacks)
       {
+        var removed = false;
         if (callback is INoiseChange)
-          return _noiseCallbacks.RemoveCallback(callback as INoiseChange);
+          removed = _noiseCallbacks.RemoveCallback(callback as INoiseChange);
 
         if (callback is IEGBChange)
-          return _egbCallbacks.RemoveCallback(callback as IEGBChange);
+          removed |= _egbCallbacks.RemoveCallback(callback as IEGBChange);
 
-        return false;
+        return removed;
       }
     }
 
