@@ -83,7 +83,8 @@ namespace Fenreria.Source.BeamMaker
       if (_running && _spinCount <= 0)
       {
         _returnFrameOnRateEvent.Reset();
-        _returnFrameOnRateEvent.WaitOne();
+        if (_running && _spinCount <= 0)
+          _returnFrameOnRateEvent.WaitOne();
       }
 
       // May go negative when not running, which makes later reads wait until ticks restore the
