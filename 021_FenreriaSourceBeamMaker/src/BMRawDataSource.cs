@@ -308,8 +308,9 @@ namespace Fenreria.Source.BeamMaker
                     primitiveDictionary[BMRawDataSourceState.FRAME_FORMAT_OBJECT + i.ToString()] = (f as IPersistent).GetState();
                     ++i;
                 }
-                primitiveDictionary[BMRawDataSourceState.CURRENT_FORMAT_NAME + ""] =
-                    _currFrameSetterObj.ToString();
+                if (_currFrameSetterObj != null)
+                    primitiveDictionary[BMRawDataSourceState.CURRENT_FORMAT_NAME + ""] =
+                        _currFrameSetterObj.ToString();
             }
             return primitiveDictionary;
         }
@@ -319,7 +320,8 @@ namespace Fenreria.Source.BeamMaker
             lock (_frameFormatCallbacks)
             {
                 //Clear the list of frameformat objects
-                _frameSetterObjDict.Remove(_currFrameSetterObj.ToString());
+                if (_currFrameSetterObj != null)
+                    _frameSetterObjDict.Remove(_currFrameSetterObj.ToString());
 
                 // With no count key, zero placeholders are made and the format list comes out
                 // empty.
@@ -372,7 +374,8 @@ namespace Fenreria.Source.BeamMaker
                 }
                 //Make sure we can put the config back to what it was if we can't change it here.
                 if (nodes.ContainsKey(BMRawDataSourceState.CURRENT_FORMAT_NAME + "") &&
-                    !SetFrameFormatByName((string)nodes[BMRawDataSourceState.CURRENT_FORMAT_NAME + ""]))
+                    !SetFrameFormatByName((string)nodes[BMRawDataSourceState.CURRENT_FORMAT_NAME + ""]) &&
+                    _currFrameSetterObj != null)
                 {
                     _frameSetterObjDict.Add(_currFrameSetterObj.ToString(), _currFrameSetterObj);
                 }
