@@ -64,6 +64,15 @@ namespace RingCoreProfiler.DataSource.UI.ViewModels {
                                                 lightbox.Dismiss();
                                             }
                                         });
+                                    // Keep a handle so a later request or teardown closes this prompt.
+                                    lock (_ultracalLightboxLock) {
+                                        _ultracalLightbox = Disposable.Create(() =>
+                                            Observable.Return(Unit.Default).ObserveOnUIScheduler().Subscribe(_ => {
+                                                if (!lightbox.IsDismissed) {
+                                                    lightbox.Dismiss();
+                                                }
+                                            }));
+                                    }
                                     return Task.CompletedTask;
                                 }, lightbox => {
                                     autoDismiss?.Dispose();
