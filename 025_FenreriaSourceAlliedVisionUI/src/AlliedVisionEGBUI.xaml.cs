@@ -31,7 +31,7 @@ namespace Fenreria.Source.AlliedVision.UI
         private readonly IConsumer _consumer;
         private readonly ManualResetEvent _exposureEvent = new ManualResetEvent(false);
         private readonly ManualResetEvent _gainEvent = new ManualResetEvent(false);
-        private readonly ManualResetEvent _blacklevelEvent = new ManualResetEvent(false);
+        private readonly ManualResetEvent _blacklevelEvent = new ManualResetEvent(true);
         /// <summary>
         /// Stays true for the whole constructor so that control changes raised while the controls
         /// are being built and filled are not written back to the camera.
@@ -311,9 +311,10 @@ namespace Fenreria.Source.AlliedVision.UI
         #region IInitialized Members
 
         /// <summary>
-        /// Waits up to 10 s per handle, so up to 30 s in all, and returns whether or not they were
-        /// signalled. The handles are set from dispatcher callbacks, so a wait made on the UI
-        /// thread cannot be satisfied by them.
+        /// Waits up to 10 s per handle, so up to 20 s in all (the black-level handle starts set, as
+        /// this bar has no black-level control), and returns whether or not they were signalled.
+        /// The other handles are set from dispatcher callbacks, so a wait made on the UI thread
+        /// cannot be satisfied by them.
         /// </summary>
         public void InitializeDone()
         {
