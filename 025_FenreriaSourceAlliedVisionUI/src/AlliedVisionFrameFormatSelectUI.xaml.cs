@@ -40,6 +40,7 @@ namespace Fenreria.Source.AlliedVision.UI
             // The frame format header is read once here. No change notification for it is
             // subscribed.
             UpdateFrameFormatHeader();
+            _frameFormatOnEvent.Set();
 
            
 
@@ -286,8 +287,8 @@ namespace Fenreria.Source.AlliedVision.UI
         #region IInitialized Members
 
         /// <summary>
-        /// Waits up to 10 s per handle, so up to 30 s in all, and returns whether or not they were
-        /// signalled.
+        /// Waits up to 10 s per handle, so up to 20 s in all (the frame format handle is set once
+        /// the constructor has read the header), and returns whether or not they were signalled.
         /// </summary>
         public void InitializeDone()
         {
