@@ -207,7 +207,14 @@ namespace Fenreria.Source.AlliedVision.UI
                         _polarityStack.Visibility = Visibility.Collapsed;
                     }
                     // The range is refreshed before the delay value is written into the spin box.
-                    UpdateTriggerInDelayRange(trig);
+                    try
+                    {
+                        UpdateTriggerInDelayRange(trig);
+                    }
+                    catch (Exception ex)
+                    {
+                        _consumer.CoreErrorHandler(ex);
+                    }
                     spinTriggerInDelay.Value = (decimal)triggerDelay;
                     _polaritySelection.SelectedIndex = polarity == TriggerPolarity.Positive ? 0 : 1;
                     _bTriggerFiredFromServer = false;
