@@ -86,9 +86,18 @@ namespace Fenreria.DataSource.Quabevel
 
          using (BinaryReader reader = new BinaryReader(File.Open(FullFilePath, FileMode.Open)))
          {
-            // An empty file throws EndOfStreamException here, because the first word is read
-            // outside the loop.
-            ushort val1 = (ushort)reader.ReadUInt16();
+            // An empty or one-byte file is reported as an invalid block length, because the first
+            // word is read outside the loop.
+            ushort val1;
+            try
+            {
+               val1 = (ushort)reader.ReadUInt16();
+            }
+            catch (EndOfStreamException)
+            {
+               Error = new PointSpreadError(PointSpreadErrors.BlockLength, BLOCK_LENGTH);
+               return false;
+            }
             List<ushort> list = new List<ushort>() { val1 };
 
             while (true)
