@@ -403,7 +403,7 @@ namespace Fenreria.Source.QuabevelCamera
 
         public override bool ModelSupportsROI
         {
-            get { return _currentDSInfo.ModelNumber != "LW230"; }
+            get { return _currentDSInfo != null && _currentDSInfo.ModelNumber != "LW230"; }
         }
         #endregion // IRawDataSource
 
@@ -707,16 +707,17 @@ namespace Fenreria.Source.QuabevelCamera
             {
                 try
                 {
-                    _lucamOffLineMRE = new ManualResetEvent(false);
-                    _lucamOnOffLineHdl = _lucamAPI.LucamRegisterEventNotification(LucamRegisteredEventFlags.LUCAM_EVENT_DISCONNECT, _lucamOffLineMRE.SafeWaitHandle.DangerousGetHandle());
-                    _lucamOffLineMRE.WaitOne();
+                    var mre = new ManualResetEvent(false);
+                    _lucamOffLineMRE = mre;
+                    _lucamOnOffLineHdl = _lucamAPI.LucamRegisterEventNotification(LucamRegisteredEventFlags.LUCAM_EVENT_DISCONNECT, mre.SafeWaitHandle.DangerousGetHandle());
+                    mre.WaitOne();
                     if (!_lucamDisposing)
                     {
                         CameraOfflineEvent();
 
                         if (WaitForReturnOfCamera())
                         {
-                            _lucamOffLineMRE.Close();
+                            mre.Close();
                         }
                     }
                 }
