@@ -67,12 +67,17 @@ namespace Fenreria.Source.FileConsole
         throw new ArgumentException("Expecting IPlaybackFile");
       }
       // A null name leaves the range as it was; otherwise the preview goes back to frame 1 and the
-      // last index becomes the file's record count.
+      // last index becomes the file's record count. A newly opened playback file has already gone
+      // back to record 1 itself. No lock here: this runs inside the playback file's lock, which
+      // Next and the others take inside this one.
       if ((sender as IPlaybackFile).PlaybackFileName != null)
       {
         _lastFrameIndex = _playbackFile.TotalRecords;
         _firstFrameIndex = 1;
         _currentFrameIndex = 1;
+        _callbackImp.CallAll(cb => cb.FirstFrameIndexChanged(this));
+        _callbackImp.CallAll(cb => cb.LastFrameIndexChanged(this));
+        _callbackImp.CallAll(cb => cb.CurrentFrameIndexChanged(this));
       }
     }
 
