@@ -83,8 +83,8 @@ namespace Fenreria.Source.FileConsole
 					return;
 				}
 
-				// Clamped to the range 0 to 250. Zero means unlimited, and then the interval is
-				// left as it was.
+				// Clamped to the range 0 to 250. Zero means unlimited, and then the clock ticks
+				// every 1 ms.
 				_frameRate = Math.Max(value, 0.00); // min of 0
 				_frameRate = Math.Min(_frameRate, 250.00); // max of 250
 
@@ -92,6 +92,10 @@ namespace Fenreria.Source.FileConsole
 				{
 					// Interval is in milliseconds, so 25 fps gives 1000 / 25 = 40 ms.
 					_frameClock.Interval = 1000 / _frameRate;
+				}
+				else
+				{
+					_frameClock.Interval = 1;
 				}
 
 				_callbacks.CallAll(cb =>
