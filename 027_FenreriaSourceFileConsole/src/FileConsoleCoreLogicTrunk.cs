@@ -404,8 +404,8 @@ namespace Fenreria.Source.FileConsole
 			state.Add(FileConsoleCoreLogicTrunkState.FILE_PREVIEW.ToString(), (GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview).GetState());
 			state.Add(FileConsoleCoreLogicTrunkState.PLAYBACK_FILE.ToString(), (GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString()) as IPlaybackFile).GetState());
 			state.Add(FileConsoleCoreLogicTrunkState.PLAYBACK_RATE.ToString(), (GetInterfaceX(FileConsoleInterfaces.PLAYBACK_RATE.ToString()) as IPlaybackRate).GetState());
-			// Raw data source state is saved, but SetState does not read the RAWDATASOURCE key
-			// back.
+			// Raw data source state is saved under the RAWDATASOURCE key and read back in
+			// SetState.
 			state.Add(FileConsoleCoreLogicTrunkState.RAWDATASOURCE.ToString(), (GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IPersistent).GetState());
 
 			return state;
@@ -423,6 +423,7 @@ namespace Fenreria.Source.FileConsole
 			nodes.TryApplyValue(FileConsoleCoreLogicTrunkState.FILE_PREVIEW.ToString(), v => this.GetInterface<IFilePreview>(FileConsoleInterfaces.FILE_PREVIEW.ToString()).SetState(v));
 			nodes.TryApplyValue(FileConsoleCoreLogicTrunkState.PLAYBACK_FILE.ToString(), v => this.GetInterface<IPlaybackFile>(FileConsoleInterfaces.PLAYBACK_FILE.ToString()).SetState(v));
 			nodes.TryApplyValue(FileConsoleCoreLogicTrunkState.PLAYBACK_RATE.ToString(), v => this.GetInterface<IPlaybackRate>(FileConsoleInterfaces.PLAYBACK_RATE.ToString()).SetState(v));
+			nodes.TryApplyValue(FileConsoleCoreLogicTrunkState.RAWDATASOURCE.ToString(), v => this.GetInterface<IPersistent>(RawDataSourceInterfaces.RawDataSource.ToString()).SetState(v));
 		}
 	}
 }
