@@ -83,7 +83,9 @@ namespace EvsaLix.Results
                 var resourceName = resourceNames.FirstOrDefault(r => r.CaseInsensitiveContains(ResourceClassName));
                 if (resourceName != null)
                 {
-                    resourceName = resourceName.CaseInsensitiveReplace(".resources", string.Empty);
+                    resourceName = resourceName.EndsWith(".resources", StringComparison.OrdinalIgnoreCase)
+                        ? resourceName.Substring(0, resourceName.Length - ".resources".Length)
+                        : resourceName;
                     return new ResourceManager(resourceName, resultLibraryAssembly);
                 }
 
