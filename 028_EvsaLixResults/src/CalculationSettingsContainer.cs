@@ -86,7 +86,7 @@ namespace EvsaLix.Results
             ImportSettings(nodes);
             // Exportable settings absent from the imported state are reset to their defaults, so
             // restoring is a full replace rather than a merge.
-            var settingsNotFound = _settingValues.Keys.Except(keysFoundInNodes).ToList();
+            var settingsNotFound = _settingValues.Keys.Except(keysFoundInNodes, StringComparer.OrdinalIgnoreCase).ToList();
             foreach (var missingSetting in settingsNotFound)
             {
                 var newSettingKey = _settings.Keys.FirstOrDefault(k => string.Equals(missingSetting, k.Value, StringComparison.OrdinalIgnoreCase));
