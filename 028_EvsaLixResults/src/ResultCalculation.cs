@@ -52,11 +52,12 @@ namespace EvsaLix.Results
             {
                 _calculationEventSource.Begin();
             
-                // When nothing changed since the last run, the earlier values are first copied
-                // into the new collection.
+                // When nothing changed since the last run, the earlier values are copied
+                // into the new collection and no recalculation is done.
                 if (_upToDate)
                 {
                     _resultValueCache.AddCached(resultValues);
+                    return;
                 }
 
                 // Only the replay list is emptied; the shared collection keeps the values other
@@ -133,6 +134,8 @@ namespace EvsaLix.Results
                 // Dispose managed state
                 _calculationEventSource?.Dispose();
                 _calculationEventSource = null;
+                _data?.Dispose();
+                _data = null;
             }
         }
 
