@@ -113,6 +113,8 @@ namespace EvsaLix.Results
                     _resultCalculations = _resultCalculations.Clear();
                     _fullFrameCalculations?.Dispose();
                     _fullFrameCalculations = null;
+                    _crossApertureCalculations?.Dispose();
+                    _crossApertureCalculations = null;
                 }
                 _aperturesLock.Dispose();
             }
@@ -152,6 +154,7 @@ namespace EvsaLix.Results
                 ApertureScanLineBuilder,
                 _calculationFactory.CreateGraph(CalculationMode.FullFrame));
                 
+            _crossApertureCalculations?.Dispose();
             _crossApertureCalculations = new ApertureCalculation(
                     _fullAperture,
                     ApertureScanLineBuilder,
