@@ -12,7 +12,7 @@ namespace EvsaLix.Results
 	public sealed class ResultValueCollection : IResultValueCollection
 	{
 		/// <summary>
-		/// Reads of this dictionary are not locked; only adding and the cached sets take the lock.
+		/// Reads and writes of this dictionary, and the cached sets, take the lock.
 		/// </summary>
 		private readonly IDictionary<ResultValueIdentifier, IResultValue> _values;
 		private readonly object _valuesLock = new object();
@@ -52,7 +52,9 @@ namespace EvsaLix.Results
 		{
 			// Values are copied to a list first so adding during enumeration does not break the
 			// loop.
-			var valueSet = _values.Values.ToList();
+			List<IResultValue> valueSet;
+			lock (_valuesLock)
+				valueSet = _values.Values.ToList();
 			foreach (var value in valueSet)
 			{
 				yield return value;
@@ -69,7 +71,10 @@ namespace EvsaLix.Results
 			where T: IResultValue
 		{
 			// A stored value of another type gives false, the same as a missing key.
-			if (_values.TryGetValue(key, out var result) && result is T typedResult)
+			IResultValue result;
+			lock (_valuesLock)
+				_values.TryGetValue(key, out result);
+			if (result is T typedResult)
 			{
 				value = typedResult;
 				return true;
@@ -96,13 +101,17 @@ namespace EvsaLix.Results
 
 		public void AddRange(ResultValueCollection resultValueCollection)
 		{
-			// Reads the other collection's dictionary without taking its lock.
-			resultValueCollection._values.Values.ForEach(AddInLock);
+			// Copies the other collection's values under its lock, then adds them under this lock.
+			List<IResultValue> otherValues;
+			lock (resultValueCollection._valuesLock)
+				otherValues = resultValueCollection._values.Values.ToList();
+			otherValues.ForEach(AddInLock);
 		}
 
 		public bool ContainsKey(ResultValueIdentifier key)
 		{
-			return _values.ContainsKey(key);
+			lock (_valuesLock)
+				return _values.ContainsKey(key);
 		}
 
 		private void AddInLock(IResultValue resultValue)
