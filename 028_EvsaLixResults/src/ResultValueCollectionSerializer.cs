@@ -148,6 +148,7 @@ internal sealed class ResultValueCollectionMessagePackFormatter : IMessagePackFo
         // Values that fail to deserialize come back as null and are dropped, so the result can
         // hold fewer entries than the array header says. Add throws on a duplicate identifier.
         var dictionary = new Dictionary<ResultValueIdentifier, IResultValue>(numberOfValues);
+        options.Security.DepthStep(ref reader);
 
         try
         {
@@ -162,7 +163,7 @@ internal sealed class ResultValueCollectionMessagePackFormatter : IMessagePackFo
         }
         finally
         {
-            // This decrement has no DepthStep before it in this method.
+            // This decrement undoes the DepthStep taken above.
             reader.Depth--;
         }
 
@@ -274,6 +275,7 @@ internal sealed class GenericResultValueMessagePackFormatter : IMessagePackForma
         // DepthStep raises reader.Depth and enforces the depth limit. The finally block undoes it
         // on every path, including failures.
         options.Security.DepthStep(ref reader);
+        var valueStart = reader;
         
         ResultValueSerializedTypeCode? resultValueSerializedTypeCode = null;
         IMessagePackFormatter<IResultValue>? resultValueTypeFormatter = null;
@@ -420,6 +422,7 @@ internal sealed class GenericResultValueMessagePackFormatter : IMessagePackForma
                                     .Deserialize(ref reader, options);
                                 break;
                             default:
+                                reader.Skip();
                                 break;
                         }
 
@@ -447,6 +450,10 @@ internal sealed class GenericResultValueMessagePackFormatter : IMessagePackForma
         {
             ResultValueCollectionSerializer.Logger?.Error(ex,
                 $"Failed to deserialize result value with type code {resultValueSerializedTypeCode?.ToString() ?? "Unknown"}");
+            // The whole value is skipped from its start, so the next value is read from its own
+            // start.
+            reader = valueStart;
+            reader.Skip();
         }
         finally
         {
