@@ -99,9 +99,10 @@ namespace EvsaLix.Results
 
 		public IReadOnlyList<CalculationDependencyRelationship> GetDependencyCalculations(Type calculationType)
 		{
-			// Throws when no graph knows the type; cross aperture types are not looked up here.
+			// Throws when no graph knows the type.
 			return _frameInfoGraph.GetDependencyCalculations(calculationType)
 				?? _perApertureGraph.GetDependencyCalculations(calculationType)
+				?? _crossApertureGraph.GetDependencyCalculations(calculationType)
 				?? throw new ArgumentException("The specified calculation type is not known");
 		}
 	}
