@@ -6,10 +6,10 @@ namespace EvsaLix.Results.Translation
     public class PercentageTranslator : IResultValueTranslator
     {
         /// <summary>
-        /// The "p" format itself multiplies by 100 when formatting, so it applies on top of
-        /// Translate.
+        /// The "f" format does not scale the value, so Translate alone gives the
+        /// percentage.
         /// </summary>
-        public string DefaultFormat => "p5";
+        public string DefaultFormat => "f5";
 
         public string Units => "%";
 
