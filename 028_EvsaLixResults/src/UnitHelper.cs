@@ -261,10 +261,10 @@ namespace EvsaLix.Results
                     return Resources.CountsSymbol;
             }
 
-            // With no quantifier a watt or joule monitor gets an empty label, not the bare unit.
+            // With no quantifier a watt or joule monitor gets the bare unit.
             if (quantifier == null)
             {
-                return String.Empty;
+                return unit;
             }
 
             switch(quantifier.Value)

@@ -76,7 +76,7 @@ namespace EvsaLix.Results.Translation
         public void ChangeShift(int shift) => Shift = shift;
 
         /// <summary>
-        /// Unlike GetPowerEnergyString, a missing prefix gives the bare unit rather than an empty
+        /// As in GetPowerEnergyString, a missing prefix gives the bare unit rather than an empty
         /// string.
         /// </summary>
         protected static string GetUnitString(EnergyMonitorType monitorType, EnergyUnitQuantifier quantifier)
