@@ -41,7 +41,7 @@ public class RingCoreDataPersistenceManager : DataPersistenceManager
         { 
             using (_stateBroadcaster.NewLoadingContext())
             {
-                if ((_configuration.DisconnectCurrentSource) && (_dataSourceController.CurrentDataSource != null))
+                if (_configuration != null && _configuration.DisconnectCurrentSource && (_dataSourceController.CurrentDataSource != null))
                 {
                     _dataSourceController.ConnectToDataSource(null);
                 }
