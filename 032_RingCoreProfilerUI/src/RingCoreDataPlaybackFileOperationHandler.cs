@@ -32,9 +32,9 @@ public class RingCoreDataPlaybackFileOperationHandler : FileOperationHandler
 
     public override bool CanOpenFile(IFileProxy fileProxy, string path)
     {
-        // Refuses to open when every available source is a file console, and also when the list is
-        // empty, because All returns true on an empty sequence.
-        if (_dataSourceController.AvailableDataSources.All(ds => ds.IsFileConsole()))
+        // Refuses to open when no available source is a file console, including when the list is
+        // empty.
+        if (!_dataSourceController.AvailableDataSources.Any(ds => ds.IsFileConsole()))
         {
             return false;
         }
