@@ -59,7 +59,7 @@ public class RingCoreSetupPersistenceManager : SetupPersistenceManager
     protected override IPersistentStateDictionary GetStateToSave()
     {
         var dataState = base.GetStateToSave();
-        // With no current data source, the setup is saved without a "DataSource" entry.
+        // With no current data source, the "DataSource" section from the last load is saved again.
         if (DataSourceController.CurrentDataSource != null)
         {
             var dsState = GetDataSourceStateToSave();
@@ -69,6 +69,10 @@ public class RingCoreSetupPersistenceManager : SetupPersistenceManager
                 // GetSavedState reads back.
                 dataState.SetKeyAtPath(SettingPath.Create("DataSource"), DataSourceController.CurrentDataSource.DataSourceName, dsState);
             }
+        }
+        else if (_dataSourceState != null)
+        {
+            dataState["DataSource"] = _dataSourceState;
         }
         return dataState;
     }
