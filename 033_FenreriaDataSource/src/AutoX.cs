@@ -98,7 +98,7 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
             return;
         }
         AutoXEnabled = true;
-        AutoXOn = _autoXPrevious;
+        TurnOnOff(_autoXPrevious);
     }
     private void autoXRouter_AutoXChanged(object sender)
     {
