@@ -147,7 +147,7 @@ public class BloomingCorrection : IBloomingCorrection, IPersistent, ISupportServ
         {
             Enabled = (bool)state["ENABLED"];
             // Remembered so the enable can be applied later, once WavelengthLimits is set.
-            _enabledTemp = (bool)state["ENABLED"];
+            _enabledTemp = (bool)state["ENABLED"] && !Enabled;
         }
     }
 }
