@@ -365,7 +365,7 @@ namespace Fenreria.DataSource
                         if (x < Nx / 2 && x >= -Nx / 2)
                         {
                             if (x < 0) x += Nx;
-                            PSF[y * Nx + x] = Scratch[2 * (row * Nb + col)];
+                            PSF[y * Nx + x] = Scratch[2 * (col * Nb + row)];
                         }
                     }
                 }
