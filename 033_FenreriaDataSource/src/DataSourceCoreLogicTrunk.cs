@@ -138,11 +138,10 @@ namespace Fenreria.DataSource
                     _interfaceDict["CAPTURE_RATE"] = new CaptureRate(this);
                 }
 
-                // Indexing the dictionary throws KeyNotFoundException if CONSUMER has never been
-                // created, since the key check above only covers SUBSCRIPTION_RATE itself. The
-                // rate is returned live and not cached, so it reflects the current consumer each
-                // time.
-                if (interfaceX == "SUBSCRIPTION_RATE" && _interfaceDict["CONSUMER"] != null)
+                // If CONSUMER has never been created, the request falls through to the base or
+                // main trunk. The rate is returned live and not cached, so it reflects the current
+                // consumer each time.
+                if (interfaceX == "SUBSCRIPTION_RATE" && _interfaceDict.ContainsKey("CONSUMER") && _interfaceDict["CONSUMER"] != null)
                     return ((IConsumer)_interfaceDict["CONSUMER"]).SubscriptionRate;
 
                 if (interfaceX == "ULTRACAL")
@@ -158,10 +157,10 @@ namespace Fenreria.DataSource
                 if (interfaceX == "REFERENCE_SUBTRACT")
                     _interfaceDict[interfaceX] = new ReferenceSubtract(this);
 
-                // As with SUBSCRIPTION_RATE, this throws if CONSUMER was never requested. The raw
+                // As with SUBSCRIPTION_RATE, this falls through if CONSUMER was never requested. The raw
                 // source trunk is read from the consumer on every call, so it follows whichever
                 // source the consumer currently holds.
-                if (interfaceX == "RAW_DATA_SOURCE_TRUNK" && _interfaceDict["CONSUMER"] != null)
+                if (interfaceX == "RAW_DATA_SOURCE_TRUNK" && _interfaceDict.ContainsKey("CONSUMER") && _interfaceDict["CONSUMER"] != null)
                     return ((IConsumer)_interfaceDict["CONSUMER"]).RawDataSourceTrunk;
 
 
