@@ -168,12 +168,12 @@ namespace Fenreria.DataSource
 
 			// The wavelength is recorded even while disabled so enabling later uses the current
 			// value.
-			if ( !_correctionEnabled)
+			if ( !_correctionEnabled || !BloomingCorrectionIsSupported)
 			{
 				return;
 			}
 
-			// Called only after correction was enabled, which needs a supported source and so a
+			// Reached only with correction enabled and a supported source, and so a
 			// point spread set.
 			_bloomingCorrector.SetPointSpread( _pointSpread!, WaveLength);
 		}
