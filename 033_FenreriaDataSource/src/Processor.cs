@@ -202,7 +202,7 @@ namespace Fenreria.DataSource
                             frame.ReferenceSubtracted = ProcessingStatus.NotDoneBitsPerPixel;
                     }
                 }
-                else
+                if (frame.ReferenceSubtracted == ProcessingStatus.Done)
                 {
                     switch (CompressAxis)
                     {
@@ -1243,6 +1243,9 @@ namespace Fenreria.DataSource
                             int* temp = (int*)thisSP;
                             long word = ((*temp) & _mask) << _shift;
 
+                            if (word >= _saturationLimit)
+                                saturated = true;
+
                             if (isUltracaled)
                             {
                                 long subtractor = *thisUH++;
@@ -2147,6 +2150,8 @@ namespace Fenreria.DataSource
                     Convolution = (ConvolutionAlgorithm)nodes["CONVOLUTION"];
                 if (nodes.ContainsKey("INVERT"))
                     Invert = (bool)nodes["INVERT"];
+                if (nodes.ContainsKey("BAD_PIXEL_CORRECT"))
+                    BadPixelCorrection = (bool)nodes["BAD_PIXEL_CORRECT"];
                 if (nodes.ContainsKey("SUMMING_COUNT"))
                     FrameSummingCount = (ushort)nodes["SUMMING_COUNT"];
                 if (nodes.ContainsKey("OFFSET_ANGLE"))
