@@ -95,7 +95,7 @@ namespace Fenreria.DataSource
                         {
                         // _previousFormat was captured in binned units; it is scaled back to
                         // sensor pixels before being handed to the camera.
-                        if (_binning > 1)
+                        if (_previousFormat.Binning > 1)
                             {
                             // binning was set originally on the _previousFormat
                             _previousFormat.Width *= _previousFormat.Binning;
