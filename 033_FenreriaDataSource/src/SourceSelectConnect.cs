@@ -315,8 +315,12 @@ namespace Fenreria.DataSource
 			_callbacks.CallAll(cb => cb.DataSourceChanging(this));
 
 			// DataSourceChanging has already been raised at this point. Returning early for an
-			// already connected source leaves listeners without a matching DataSourceChanged.
-			if (IsAlreadyConnected(dsInfo)) return;
+			// already connected source still raises the matching DataSourceChanged.
+			if (IsAlreadyConnected(dsInfo))
+			{
+				UpdateMonitors();
+				return;
+			}
 
 			var subsState = TryGetSubscriptionRateState();
 
