@@ -48,8 +48,10 @@ namespace Fenreria.DataSource
 
 		public void Dispose()
 		{
+			_plugInWatcher?.Stop();
 			_plugInWatcher?.Dispose();
 			_plugInWatcher = null;
+			_unplugWatcher?.Stop();
 			_unplugWatcher?.Dispose();
 			_unplugWatcher = null;
 		}
