@@ -203,10 +203,16 @@ namespace Fenreria.DataSource
             _frameReceived.Reset();
             _frameComputerManager.AddFrameComputer(this);
 
-            // The first wait has no timeout and returns only once a frame has arrived. The frame
-            // after it is then awaited so that the frame checked comes after the settings changed
-            // in CheckResources.
-            _frameReceived.WaitOne();
+            // The first wait returns once a frame has arrived or on abort. The frame after it is
+            // then awaited so that the frame checked comes after the settings changed in
+            // CheckResources.
+            while (!_frameReceived.WaitOne(1000, false))
+            {
+                if (_abort)
+                {
+                    break;
+                }
+            }
             _frameReceived.Reset();
 
             while (!_frameReceived.WaitOne(1000, false))
@@ -622,12 +628,14 @@ namespace Fenreria.DataSource
             _egb = _rawDSTrunk.GetInterfaceX("EGB") as IEGB;
             if (_egb == null)
             {
+                SetInitialStates();
                 Exit(new UltracalException("Data source does not support EGB interface"));
             }
 
             _startSource = _dataSourceCoreLogicTrunk.GetInterfaceX("START_STOP_SOURCE") as ISourceStartStop;
             if (_startSource == null)
             {
+                SetInitialStates();
                 Exit(new UltracalException("Source Start Stop unavailable"));
             }
 
@@ -639,12 +647,14 @@ namespace Fenreria.DataSource
             _frameComputerManager = _dataSourceCoreLogicTrunk.GetInterfaceX("FRAME_COMPUTER_MANAGER") as IManageFrameComputers;
             if (_frameComputerManager == null)
             {
+                SetInitialStates();
                 Exit(new UltracalException("Frame Computer Manager unavailable"));
             }
 
             _beamDetector = _dataSourceCoreLogicTrunk.GetInterfaceX("BEAM_DETECTOR") as IBeamDetector;
             if (_beamDetector == null)
             {
+                SetInitialStates();
                 Exit(new UltracalException("Unable to get beam detection online"));
             }
         }
@@ -827,7 +837,7 @@ namespace Fenreria.DataSource
         /// </summary>
         protected virtual void SetInitialStates()
         {
-            _frameComputerManager.RemoveFrameComputer(this);
+            _frameComputerManager?.RemoveFrameComputer(this);
             _rawDataSource.RemoveCallback(_formatChangeRouter);
 
             (_processor as IPersistent).SetState(_processorState);
