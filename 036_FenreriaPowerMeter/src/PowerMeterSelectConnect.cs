@@ -394,10 +394,10 @@ namespace Fenreria.PowerMeter
             }
             catch
             {
-                // Any failure while restoring ends here. SelectPowerMeter(null) returns quietly if
-                // no meter is selected, and throws ArgumentNullException otherwise, so the
-                // exception can escape SetState.
-                SelectPowerMeter(null);
+                // Any failure while restoring ends here. A selected meter is disconnected; if no
+                // meter is selected, nothing more is done.
+                if (_powerMeterSelectConnect != null)
+                    Disconnect();
             }
         }
         
