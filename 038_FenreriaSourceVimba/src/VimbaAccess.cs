@@ -30,13 +30,13 @@ namespace Fenreria.Source.Vimba
 
         }
 
-        public bool FrameFormatOn { get; set; }
-        public bool FrameRateOn { get; set; }
-        public bool EGBOn { get; set; }
-        public bool TriggerOn { get; set; }
-        public bool CaptureOn { get; set; }
-        public bool VimbaCamInfoOn { get; set; }
-        public bool VimbaFWInfoOn { get; set; }
+        public bool FrameFormatOn { get { return _frameFormatOn; } set { _frameFormatOn = value; _accessCallbacks.CallAll(EventRefresh); } }
+        public bool FrameRateOn { get { return _frameRateOn; } set { _frameRateOn = value; _accessCallbacks.CallAll(EventRefresh); } }
+        public bool EGBOn { get { return _EGBOn; } set { _EGBOn = value; _accessCallbacks.CallAll(EventRefresh); } }
+        public bool TriggerOn { get { return _triggerOn; } set { _triggerOn = value; _accessCallbacks.CallAll(EventRefresh); } }
+        public bool CaptureOn { get { return _captureOn; } set { _captureOn = value; _accessCallbacks.CallAll(EventRefresh); } }
+        public bool VimbaCamInfoOn { get { return _vimbaInfoOn; } set { _vimbaInfoOn = value; _accessCallbacks.CallAll(EventRefresh); } }
+        public bool VimbaFWInfoOn { get { return _vimbaFWInfoOn; } set { _vimbaFWInfoOn = value; _accessCallbacks.CallAll(EventRefresh); } }
 
         public bool AddCallback(IServerChange callback)
         {
