@@ -61,10 +61,10 @@ namespace Fenreria.Source.Vimba
             set
             {
                 // A value that is already set, or not 8, 10 or 12, is ignored. Nothing happens
-                // when the camera supports none of the mapped formats.
+                // when the camera does not support the mapped format for the value.
                 if (value == StringToBPP(_vimbaAPI.GetVimbaEnum(VimbaFeature.PixelFormat)) || !BPPSettings.ContainsValue(value)) return;
                 List<int> supportedBPPs = GetSupportedBitsPerPixel();
-                if (supportedBPPs == null || supportedBPPs.Count() == 0) return;
+                if (supportedBPPs == null || supportedBPPs.Count() == 0 || !supportedBPPs.Contains(value)) return;
                 var rds = (_trunk as ISupportGetInterfaceX).GetInterfaceX(
                         RawDataSourceInterfaces.RawDataSource.ToString()
                         ) as IVimbaRawDataSource;
