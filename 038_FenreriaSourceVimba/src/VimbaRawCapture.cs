@@ -75,7 +75,7 @@ namespace Fenreria.Source.Vimba
             {
                 foreach (IRawFrame frame in _sharedBuffers)
                 {
-                    var pointer = MemoryMap.GetMemoryPointer(frame,FileMapAccessType.Read);
+                    var pointer = MemoryMap.GetMemoryPointer(frame,FileMapAccessType.Write);
                     // Each block is handed to acquisition on Start as a capture buffer, so there
                     // is one per shared frame.
                     byte[] block = new byte[_buffSize];
