@@ -125,8 +125,8 @@ namespace Fenreria.Shared
         }
 
         /// <summary>
-        /// Returns 0 only when both ToString forms match; any other IDSInfo gives 1, so this gives
-        /// no real ordering.
+        /// Returns 0 only when both ToString forms match; other IDSInfo objects are ordered by
+        /// their ToString forms.
         /// </summary>
         public int CompareTo(object obj)
         {
@@ -136,7 +136,7 @@ namespace Fenreria.Shared
                 return -2;
 
             if (obj is IDSInfo)
-				return ToString() == obj.ToString() ? 0 : 1;
+				return string.CompareOrdinal(ToString(), obj.ToString());
 
 			return -1;
 		}
