@@ -19,7 +19,7 @@ namespace Fenreria.Shared
     {
         static readonly object FindLock = new object();
 
-        static readonly Policy TimeoutPolicy = Policy.Timeout(_ => TimeSpan.FromMinutes(2));
+        static readonly Policy TimeoutPolicy = Policy.Timeout(_ => TimeSpan.FromMinutes(2), TimeoutStrategy.Pessimistic);
 
         static readonly Policy RetryPolicy = Policy.Handle<InvalidDataSourceException>()
                                                                  .Or<RemotingException>()
@@ -46,11 +46,11 @@ namespace Fenreria.Shared
                     Filter = "(objectClass=computer)"
                 };
 
-                var forest = Forest.GetCurrentForest();
-                var domains = forest.Domains;
-
                 try
                 {
+                    var forest = Forest.GetCurrentForest();
+                    var domains = forest.Domains;
+
                     using (var compnames = machineSearcher.FindAll())
                     {
                         foreach (SearchResult snName in compnames)
@@ -162,6 +162,7 @@ namespace Fenreria.Shared
             }
             catch (Exception e) when (e is RemotingException || e is SocketException)
             {
+                throw;
             }
             finally
             {
