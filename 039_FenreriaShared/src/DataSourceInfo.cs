@@ -92,7 +92,7 @@ namespace Fenreria.Shared
                 return -1;
 
             if (ToString() != obj.ToString())
-                return 1;
+                return string.CompareOrdinal(ToString(), obj.ToString());
 
             return 0;
         }
@@ -160,7 +160,6 @@ namespace Fenreria.Shared
             var hashCode = 357877619;
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(MachineName);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(DataSourceName);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ModelNumber);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(SerialNumber);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FileName);
             return hashCode;
