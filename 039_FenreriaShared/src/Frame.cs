@@ -248,6 +248,7 @@ namespace Fenreria.Shared
                 _gammaCorrected = frame.GammaCorrected;
                 _referenceSubtracted = frame.ReferenceSubtracted;
                 _gainCorrected = frame.GainCorrected;
+                _badPixelCorrected = frame.BadPixelCorrected;
             _subtractionOffset = rawFrame.SubtractionOffset;
         }
         }
