@@ -36,10 +36,35 @@ namespace Fenreria.Shared
             {
                 // Bilinear resize changes the pixel values, so a resized bitmap does not
                 // round-trip exactly to frame data.
-                backingBitmap = backingBitmap.Resize(width, height, System.Windows.Media.Imaging.WriteableBitmapExtensions.Interpolation.Bilinear);
+                var resized = new WriteableBitmap(width, height, 96.0, 96.0, PixelFormats.Gray32Float, null);
+                FillBitmapWithFrame(resized, width, height, ResizeBilinear(frame.Data, frame.Width, frame.Height, width, height));
+                backingBitmap = resized;
             }
 
             return backingBitmap;
+        }
+
+        private static int[] ResizeBilinear(int[] data, int srcWidth, int srcHeight, int dstWidth, int dstHeight)
+        {
+            var result = new int[dstWidth * dstHeight];
+            for (int y = 0; y < dstHeight; y++)
+            {
+                double sy = dstHeight > 1 ? y * (srcHeight - 1) / (double)(dstHeight - 1) : 0;
+                int y0 = (int)sy;
+                int y1 = Math.Min(y0 + 1, srcHeight - 1);
+                double fy = sy - y0;
+                for (int x = 0; x < dstWidth; x++)
+                {
+                    double sx = dstWidth > 1 ? x * (srcWidth - 1) / (double)(dstWidth - 1) : 0;
+                    int x0 = (int)sx;
+                    int x1 = Math.Min(x0 + 1, srcWidth - 1);
+                    double fx = sx - x0;
+                    double top = data[y0 * srcWidth + x0] * (1 - fx) + data[y0 * srcWidth + x1] * fx;
+                    double bottom = data[y1 * srcWidth + x0] * (1 - fx) + data[y1 * srcWidth + x1] * fx;
+                    result[y * dstWidth + x] = (int)(top * (1 - fy) + bottom * fy);
+                }
+            }
+            return result;
         }
 
         /// <summary>
