@@ -89,7 +89,7 @@ namespace Fenreria.Shared
             if( _bpp > 16 )
             {
                 _shift += _bpp - 16;    // Shift to 16 bit
-                _bpp -= 16;             // Reset to 16 as max
+                _bpp = 16;              // Reset to 16 as max
             }
 
             // offset for signed int32
@@ -188,6 +188,7 @@ namespace Fenreria.Shared
 
             _sampleSize = 0;
             _minValue = Int32.MaxValue;
+            Array.Clear(_fullHistory, 0, _fullHistory.Length);
 
             var data = lines.Data;
             var frameWidth = lines.FrameWidth;
