@@ -22,6 +22,7 @@ namespace Fenreria.Shared
 		private int _allocatedWidth;
 		private int _allocatedHeight;
 		private int[] _data;
+		private static readonly object _pairLock = new object();
 		#endregion
 		#region Constructors
 		public LineCollection(IFrame f, ILimitingFormat format = null)
@@ -633,7 +634,8 @@ namespace Fenreria.Shared
 			if (lines1 == null || lines2 == null)
 				throw new InvalidOperationException("Cannot add a null LineCollection");
 
-			// Locks are taken in argument order, first lines1 and then lines2.
+			// A shared lock is taken first, then lines1 and then lines2.
+			lock (_pairLock)
 			lock (lines1)
 			{
 				lock (lines2)
@@ -764,6 +766,8 @@ namespace Fenreria.Shared
 			if (lines2 == null)
 				return lines1;
 
+			// The same shared lock as + is taken first, then lines1 and then lines2.
+			lock (_pairLock)
 			lock (lines1)
 			{
 				lock (lines2)
