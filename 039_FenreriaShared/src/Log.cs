@@ -47,7 +47,7 @@ namespace Fenreria.Shared
 				FileSecurity fsec;
 				FileSystemAccessRule allowRule = new FileSystemAccessRule(
 						new SecurityIdentifier( WellKnownSidType.WorldSid, null ),
-						FileSystemRights.FullControl, AccessControlType.Allow );
+						FileSystemRights.Read | FileSystemRights.Write, AccessControlType.Allow );
 				fsec = File.GetAccessControl( _logFileName );
 				fsec.SetAccessRule( allowRule );
 				File.SetAccessControl( _logFileName, fsec );
