@@ -20,9 +20,9 @@ namespace Fenreria.Shared
     {
         public uint dwOemId;
         public uint dwPageSize;
-        public uint lpMinimumApplicationAddress;
-        public uint lpMaximumApplicationAddress;
-        public uint dwActiveProcessorMask;
+        public UIntPtr lpMinimumApplicationAddress;
+        public UIntPtr lpMaximumApplicationAddress;
+        public UIntPtr dwActiveProcessorMask;
         public uint dwNumberOfProcessors;
         public uint dwProcessorType;
         public uint dwAllocationGranularity;
