@@ -102,9 +102,10 @@ namespace Fenreria.Setup
 		{
 			lock (_gate)
 			{
+				var container = GetPersistedContainer() ?? new Dictionary<string, object>();
 				_container.Clear();
 				_container = null;
-				_container = GetPersistedContainer() ?? new Dictionary<string, object>();
+				_container = container;
 				_changes.Clear();
 			}
 			_changedSubject.OnNext(new SettingChange(SettingPath.Root, null));
