@@ -108,6 +108,7 @@ namespace Fenreria.Setup
                 _status = FileManagerStatus.FUTURE_VERSION;
                 _failedFileName = PersistedApplicationVersion(settings).ToString();
                 _callbackImp.CallAll(cb => cb.DataManagerLoadError(this));
+                return;
             }
 
             ulong numFrames = _persister.NumFramesPersisted;
