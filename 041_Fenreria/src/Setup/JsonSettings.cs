@@ -30,6 +30,7 @@ namespace Fenreria.Setup
 					{
 						TypeNameHandling = TypeNameHandling.Auto,
 						TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple,
+						SerializationBinder = new SettingsTypeBinder(),
 						Error = (sender, args) =>
 						{
 							args.ErrorContext.Handled = true;
@@ -55,6 +56,41 @@ namespace Fenreria.Setup
 			}
 			catch (IOException) { }
 			catch (UnauthorizedAccessException) { }
+		}
+
+		private sealed class SettingsTypeBinder : DefaultSerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				var type = base.BindToType(assemblyName, typeName);
+				if (!IsAllowed(type))
+					throw new JsonSerializationException("Type not permitted in settings: " + typeName);
+				return type;
+			}
+
+			private static bool IsAllowed(Type type)
+			{
+				if (type.IsArray)
+					return IsAllowed(type.GetElementType());
+				if (type.IsGenericType)
+				{
+					var definition = type.GetGenericTypeDefinition();
+					if (definition.Namespace != "System.Collections.Generic" && definition != typeof(Nullable<>) && !IsAppType(definition))
+						return false;
+					foreach (var argument in type.GetGenericArguments())
+						if (!IsAllowed(argument))
+							return false;
+					return true;
+				}
+				return type == typeof(object) || type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
+					|| type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan)
+					|| type == typeof(Guid) || IsAppType(type);
+			}
+
+			private static bool IsAppType(Type type)
+			{
+				return type.Assembly == typeof(JsonSettings).Assembly || type.Assembly == typeof(AppSettings).Assembly;
+			}
 		}
 	}
 }
