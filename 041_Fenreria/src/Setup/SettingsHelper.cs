@@ -2,6 +2,7 @@ using EvsaLix.Configuration;
 using Fenreria.Interfaces.Setup;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Drawing;                                                               // We need this ONLY for Rectangle
 using System.IO;
 using System.IO.IsolatedStorage;
@@ -172,7 +173,7 @@ namespace Fenreria.Setup
 
                 try
                 {
-                    window.Top = Convert.ToDouble(array[0]);
+                    window.Top = Convert.ToDouble(array[0], CultureInfo.InvariantCulture);
                 }
                 catch (Exception)  // It doesn't matter
                 {
@@ -180,7 +181,7 @@ namespace Fenreria.Setup
 
                 try
                 {
-                    window.Left = Convert.ToDouble(array[1]);
+                    window.Left = Convert.ToDouble(array[1], CultureInfo.InvariantCulture);
                 }
                 catch (Exception)  // It doesn't matter
                 {
@@ -188,7 +189,7 @@ namespace Fenreria.Setup
 
                 try
                 {
-                    double Width = Convert.ToDouble(array[2]);
+                    double Width = Convert.ToDouble(array[2], CultureInfo.InvariantCulture);
                     // A zero or negative size is ignored and the window keeps its current size.
                     if (Width > 0)
                         window.Width = Width;
@@ -199,7 +200,7 @@ namespace Fenreria.Setup
 
                 try
                 {
-                    double Height = Convert.ToDouble(array[3]);
+                    double Height = Convert.ToDouble(array[3], CultureInfo.InvariantCulture);
                     if (Height > 0)
                         window.Height = Height;
                 }
@@ -267,11 +268,11 @@ namespace Fenreria.Setup
                 string coord;
                 if (window.RestoreBounds == Rect.Empty)     // not sure why this is relevant
                 {
-                    coord = window.Top + "," + window.Left + "," + window.Width + "," + window.Height;
+                    coord = window.Top.ToString(CultureInfo.InvariantCulture) + "," + window.Left.ToString(CultureInfo.InvariantCulture) + "," + window.Width.ToString(CultureInfo.InvariantCulture) + "," + window.Height.ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    coord = window.RestoreBounds.Top + "," + window.RestoreBounds.Left + "," + window.RestoreBounds.Width + "," + window.RestoreBounds.Height;
+                    coord = window.RestoreBounds.Top.ToString(CultureInfo.InvariantCulture) + "," + window.RestoreBounds.Left.ToString(CultureInfo.InvariantCulture) + "," + window.RestoreBounds.Width.ToString(CultureInfo.InvariantCulture) + "," + window.RestoreBounds.Height.ToString(CultureInfo.InvariantCulture);
                 }
                 WriteString(window.Name, coord);
 
