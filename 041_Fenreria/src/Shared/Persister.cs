@@ -208,6 +208,6 @@ namespace Fenreria.Shared
         /// Gets the size of the frame data buffer in bytes
         /// </summary>
         public int PersistedFrameBufferSize
-        { get { return _persister.PersistedFrameBufferSize; } }
+        { get { return HardPersister.PersistedFrameBufferSize; } }
     }
 }
