@@ -182,8 +182,8 @@ namespace Fenreria.Source.QuabevelCamera.API
 				throw new LucamAPIException("LucamAPI.LucamEnumCameras failed to enumerate available quabevel cameras");
 			}
 
-			var theArray = new LucamVersion[num];
-			for (uint i = 0; i < num; i++)
+			var theArray = new LucamVersion[Math.Min(num, (int)arrayCount)];
+			for (uint i = 0; i < theArray.Length; i++)
 			{
 				IntPtr indx = IntPtr.Add(infoArray, (int)(versionSize * i));
 				theArray[i] = (LucamVersion)Marshal.PtrToStructure(indx,typeof(LucamVersion));
@@ -492,6 +492,8 @@ namespace Fenreria.Source.QuabevelCamera.API
 				// change together or offsets drift by 8 and 4 on each round trip.
 				format.xOffset += 8;
 				format.yOffset += 4;
+				currentFormat.xOffset += 8;
+				currentFormat.yOffset += 4;
 			}
 			
 			int formatSize = Marshal.SizeOf(format);
