@@ -266,7 +266,7 @@ namespace Fenreria.Source.Vimba.UI
 
             try
             {
-                EGB.Gain = gain + 0.5;
+                EGB.Gain = gain;
             }
             catch (System.Exception ex)
             {
