@@ -474,6 +474,7 @@ public class BeamDisplay2DViewModel : TwoDimensionalBeamDisplayViewModel<IBeamDi
         }
         catch (Exception)
         {
+            _suppressUpdates = false;
         }
     }
 
@@ -494,6 +495,7 @@ public class BeamDisplay2DViewModel : TwoDimensionalBeamDisplayViewModel<IBeamDi
         }
         catch (Exception)
         {
+            _suppressUpdates = false;
         }
         
         // This runs even when the update threw, so listeners receive the core's current
