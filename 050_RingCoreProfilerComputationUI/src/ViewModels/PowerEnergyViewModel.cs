@@ -57,8 +57,12 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
 
             // The monitor call runs on a pool thread so the UI stays responsive; it sends the
             // value together with the chosen base and prefix.
-            ApplyCalibrationCommand = ReactiveCommand.CreateFromTask(() => Task.Run(() =>
-                _monitor.SetUserSettings(PowerEnergyCalibration, SelectedUnit.Option.UnitBase, SelectedUnit.Option.UnitQuantifier))).DisposeWith(this);
+            ApplyCalibrationCommand = ReactiveCommand.CreateFromTask(() =>
+            {
+                var unit = SelectedUnit;
+                return unit == null ? Task.CompletedTask : Task.Run(() =>
+                    _monitor.SetUserSettings(PowerEnergyCalibration, unit.Option.UnitBase, unit.Option.UnitQuantifier));
+            }).DisposeWith(this);
 
             // Clearing a calibration switches the monitor back to its sensor source (NONE: the frames
             // decide it again) rather than resetting the stored value.
@@ -117,10 +121,11 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
             {
                 // Captured before the list is rebuilt, because clearing UnitTypes can make the
                 // bound selection change or go null.
-                var currentSelection = SelectedUnit.Option;
+                var currentSelection = SelectedUnit?.Option;
                 UpdateUnitsList(GetFullUnitsList().ToList());
 
                 SelectedUnit = UnitTypes.FirstOrDefault(x =>
+                    currentSelection != null &&
                     x.Option.UnitQuantifier == currentSelection.UnitQuantifier &&
                     x.Option.UnitBase == currentSelection.UnitBase) ??
                     UnitTypes[0];
@@ -184,7 +189,7 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
                 {
                     // Keeps the current base and takes the new shared prefix; if the current list
                     // lacks that pair the selection becomes null.
-                    var option = UnitTypes.FirstOrDefault(x => x != null && x.Option.UnitBase == SelectedUnit.Option.UnitBase && x.Option.UnitQuantifier == ((ts as ITranslatorState).PowerEnergyQuantifier));
+                    var option = UnitTypes.FirstOrDefault(x => x != null && x.Option.UnitBase == SelectedUnit?.Option.UnitBase && x.Option.UnitQuantifier == ((ts as ITranslatorState).PowerEnergyQuantifier));
                     SelectedUnit = option;
                 }).DisposeWith(this);
 
