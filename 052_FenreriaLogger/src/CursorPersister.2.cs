@@ -81,9 +81,9 @@ namespace Fenreria.Logger
 		private string CreateLine(IScanLine line)
 		{
 			string cursorData = String.Empty;
-			// Formats starting with "n" are replaced by "f", which leaves out the group separators
+			// Formats starting with "n" have the "n" replaced by "f", which leaves out the group separators
 			// the "n" format adds.
-			string format = _translator.DefaultFormat.StartsWith("n") ? "f" : _translator.DefaultFormat;
+			string format = _translator.DefaultFormat.StartsWith("n") ? "f" + _translator.DefaultFormat.Substring(1) : _translator.DefaultFormat;
 
 			// Every value ends with the list separator, and the units close the line, e.g.
 			// "1.20,3.40,mW".

@@ -117,10 +117,9 @@ namespace Fenreria.Logger
         private string CreateLine(IScanLine line)
         {
             string s = String.Empty;
-            // Only a lowercase "n" format becomes plain "f", so no group separators fall between
-            // list-separated values. For example, "n3" becomes "f", whose digit count follows the
-            // culture default.
-            string fmt = this._translator.DefaultFormat.StartsWith("n") ? "f" : this._translator.DefaultFormat;
+            // Only a lowercase "n" format has its "n" replaced by "f", so no group separators fall
+            // between list-separated values. For example, "n3" becomes "f3".
+            string fmt = this._translator.DefaultFormat.StartsWith("n") ? "f" + this._translator.DefaultFormat.Substring(1) : this._translator.DefaultFormat;
             for (int i = 0; i < line.Count; i++)
             {
                 // Every value, including the last, is followed by the separator, and the units
