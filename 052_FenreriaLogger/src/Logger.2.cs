@@ -263,10 +263,9 @@ namespace Fenreria.Logger
 
         private void InitFile(ILoggingPersister persister, IDictionary<string, object> header, string fileName)
         {
-            // The status is cleared first, so each file's initialization result replaces the
-            // status left by an earlier one.
-            Status = LogStatus.Ok;
-            if (persister == null)
+            // Once an earlier file has left an error status, later files are not initialized, so
+            // that error and its file name are kept.
+            if (Status != LogStatus.Ok || persister == null)
             {
                 return;
             }
@@ -950,6 +949,7 @@ namespace Fenreria.Logger
                 // Frames wait on this event until every enabled file below is initialized.
                 _filesInitialized.Reset();
                 _loggingErrorFired = false;
+                Status = LogStatus.Ok;
                 _binaryPersister?.ResetCount();
                 if (_loggingBinary)
                 {
