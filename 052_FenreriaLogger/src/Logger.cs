@@ -292,12 +292,16 @@ namespace Fenreria.Logger
         }
 
         /// <summary>
-        /// Status is reset before each file, so the result of this file alone decides Status and
-        /// ErrorFileName. A null persister counts as success.
+        /// Status is reset once before the files of a run are set up, so the first failing file
+        /// decides Status and ErrorFileName and later files are skipped. A null persister counts
+        /// as success.
         /// </summary>
         private void InitFile(ILoggingPersister persister, IDictionary<string, object> header, string fileName)
         {
-            Status = LogStatus.OK;
+            if (Status != LogStatus.OK)
+            {
+                return;
+            }
             if (persister == null)
             {
                 return;
@@ -529,6 +533,7 @@ namespace Fenreria.Logger
                 }
                 _dsInfoBeforeOffline = null;
             }
+            Status = LogStatus.OK;
             // Counts restart for a new run. In matching-data mode they are kept so appended data
             // carries on from the existing count.
             SetPersisterFileCount(_binaryPersister);
