@@ -51,10 +51,9 @@ namespace Fenreria.Interfaces.PowerMeter
         EnergyOver,                      // Energy over limit, Value and Peak behond int range
         XPositionOK = 0x00010000,        // XPosition Valid
         /// <summary>
-        /// Has value 1, the same as OverRange, so it cannot be told apart from OverRange by value
-        /// alone.
+        /// Sits in the XPosition group, so it is distinct from OverRange.
         /// </summary>
-        XPositionError = 0x00000001,     // XPosition Invalid
+        XPositionError = 0x00010001,     // XPosition Invalid
         YPositionOK = 0x00020000,        // YPosition Valid
         /// <summary>
         /// The low bits 1 and 2 mark error and warning within each position or size group.
