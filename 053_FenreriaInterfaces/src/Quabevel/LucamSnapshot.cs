@@ -96,10 +96,10 @@ namespace Fenreria.Interfaces.Quabevel
             this.rgb = new rgb(1.0f, 1.0f, 1.0f, 1.0f);
             this.mcy = new mcy(1.0f, 1.0f, 1.0f, 1.0f);
             
+            // The order matters here: strobeFlags overlays useStrobe, so the flags are cleared
+            // first and useStrobe is assigned last to carry the caller's strobe choice.
+            this.strobeFlags = 0;
             this.useStrobe = strobe;
-            // The order matters here: strobeFlags overlays useStrobe, which was just assigned, so
-            // the strobe state depends on the low byte of this flag value.
-            this.strobeFlags = LucamCameraPropFlags.LUCAM_PROP_FLAG_DUAL_TAP_CORR_DISABLED;
             this.strobeDelay = 0.0f;
             
             this.useHwTrigger = hwTrigger;
