@@ -183,16 +183,17 @@ namespace ResultsLib.RingCore
                     vals.Add(v);
                 }
 
-                // Max and Min run over the whole buffer row, including entries beyond lengths[i].
-                int max = vals.Max();
-                int delta = max - vals.Min();
+                // Max and Min run over the filled entries of the buffer row only.
+                var filled = vals.Take(lengths[i]).DefaultIfEmpty().ToList();
+                int max = filled.Max();
+                int delta = max - filled.Min();
 
                 if (delta < FLAT_LIMIT)
                 {
-                    // Flat spoke: take points at fixed 3% and 5% of the buffer length rather than
-                    // searching.
-                    firstPts.Add(pts[(int)(pts.Length * 0.03)].pt);
-                    lastPts.Add(pts[(int)(pts.Length * 0.05)].pt);
+                    // Flat spoke: take points at fixed 3% and 5% of the buffer length, kept within
+                    // the filled entries, rather than searching.
+                    firstPts.Add(pts[Math.Min((int)(pts.Length * 0.03), Math.Max(lengths[i] - 1, 0))].pt);
+                    lastPts.Add(pts[Math.Min((int)(pts.Length * 0.05), Math.Max(lengths[i] - 1, 0))].pt);
                     continue;
                 }
 
@@ -228,8 +229,15 @@ namespace ResultsLib.RingCore
                     weight += pts[j].val;
                 }
 
-                p.X = p.X / weight;
-                p.Y = p.Y / weight;
+                if (weight > 0)
+                {
+                    p.X = p.X / weight;
+                    p.Y = p.Y / weight;
+                }
+                else
+                {
+                    p = pts[index].pt;
+                }
 
                 lastPts.Add(p);
             }
