@@ -144,6 +144,7 @@ namespace ResultsLib.RingCore
             _settingsContainer.SettingChanged += WhenSettingValueChanges;
             _travelSpeed = _settingsContainer.GetSettingValue<double>(RCProgrammableSettings.TravelSpeed);
             _thermalDiffusivity = _settingsContainer.GetSettingValue<double>(RCProgrammableSettings.ThermalDiffusivity);
+            _simEnabled = _settingsContainer.GetSettingValue<bool>(RCProgrammableSettings.HeatDiffusionSimEnabled);
         }
 
         public override void ReceiveData(Fenreria.Interfaces.IFrame frame, ILineCollection lines)
@@ -186,6 +187,10 @@ namespace ResultsLib.RingCore
             }
             else
             {
+                if (coefficients < COEFFICIENTS)
+                {
+                    _updatePointsOnly = false;
+                }
                 coefficients = COEFFICIENTS;
             }
 
