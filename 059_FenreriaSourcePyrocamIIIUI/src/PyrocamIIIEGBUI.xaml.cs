@@ -63,6 +63,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
 			try
 			{
 				((ISupportServerChange)_pyrocamIIICoreLogicTrunk).AddCallback(er);
+				((ISupportServerChange)_pyrocamIIICoreLogicTrunk).EventRefresh(er);
 				((ISupportServerChange)_pyrocamIIICoreLogicTrunk).AddCallback(tmr);
 				((ISupportServerChange)_pyrocamIIICoreLogicTrunk).EventRefresh(tmr);
 			}

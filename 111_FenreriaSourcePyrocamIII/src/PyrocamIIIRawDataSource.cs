@@ -1123,6 +1123,11 @@ namespace Fenreria.Source.Pyrocam.III
                     }
             if (callback as IFrameRateChange != null)
                 (callback as IFrameRateChange).FrameRateChanged(this);
+            if (callback as IEGBChange != null)
+            {
+                (callback as IEGBChange).ExposureChanged(this);
+                (callback as IEGBChange).GainChanged(this);
+            }
             if(callback as ITriggerMethodChange != null)
                 (callback as ITriggerMethodChange).TriggerMethodChanged(this);
             if(callback as IChopperChange != null)
