@@ -141,6 +141,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
             }
             catch (Exception ex)
             {
+                if (header == Properties.Resources.chopped) IsEnabled = true;
                 _consumer.CoreErrorHandler(ex);
             }
         }
@@ -304,7 +305,6 @@ namespace Fenreria.Source.Pyrocam.III.UI
                 catch (Exception ex)
                 {
                     _consumer.CoreErrorHandler(ex);
-                    return;
                 }
                 _bLockinFiredFromServer = false;
                 _lockinEvent.Set();
