@@ -533,7 +533,7 @@ namespace ResultsLib.Gaussian
             double wy3 = matrix4 * matrix4 * matrix4;
             double temp7 = 4.0 * sinsq / wy3;
             double temp8 = 4.0 * cossq / wx3;
-            double temp9 = 4.0 * sinsq / wy3;
+            double temp9 = 4.0 * sin2angle / wy3;
             double temp10 = 4.0 * sin2angle / wx3;
 
 
@@ -566,7 +566,7 @@ namespace ResultsLib.Gaussian
                         // centroid.
                         calcFrame[j, y, INDEX_CENTROIDX] = tempFactor * (temp13 + 8 * temp1 * deltaX); // x centroid
                         calcFrame[j, y, INDEX_CENTROIDY] = tempFactor * (8 * temp6 * deltaX + temp15); // y centroid
-                        calcFrame[j, y, INDEX_WIDTHX] = tempFactor * (temp16 + temp8 * deltaXsquared + temp10 * deltaX * bottom); // x width
+                        calcFrame[j, y, INDEX_WIDTHX] = tempFactor * (temp16 + temp8 * deltaXsquared - temp10 * deltaX * bottom); // x width
                         calcFrame[j, y, INDEX_WIDTHY] = tempFactor * (temp17 + temp7 * deltaXsquared + temp9 * deltaX * bottom); // y width
                         // Dividing out the height gives the derivative of the value with respect
                         // to height.
