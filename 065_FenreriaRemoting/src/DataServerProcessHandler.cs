@@ -28,6 +28,7 @@ namespace Fenreria.Remoting
     private bool _exited;
     private bool _crashed;
     private bool _disposed;
+    private Process _dataServerProcess;
     private readonly object _notifierGate = new object();
     #endregion
 
@@ -302,6 +303,7 @@ namespace Fenreria.Remoting
 
           var channel = new DataServerChannel(serverId);
           object dataServerReference = channel.GetDataServer();
+          _dataServerProcess = dataServerProcess;
           Instance = new DataServerInstance(Request, serverId, dataServerProcess.Id, dataServerReference);
           return Instance;
         }
@@ -338,13 +340,15 @@ namespace Fenreria.Remoting
     {
       try
       {
-        if (Instance == null)
+        if (Instance == null || _dataServerProcess == null)
         {
           return;
         }
 
-        Process processById = Process.GetProcessById(Instance.ProcessId);
-        processById.Kill();
+        if (!_dataServerProcess.HasExited)
+        {
+          _dataServerProcess.Kill();
+        }
       }
       catch
       {
