@@ -28,7 +28,7 @@ namespace Fenreria.Remoting
         lastPort = lastPort + 1;
       }
 
-      return GetPort(true, lastPort);
+      return GetPort(true, Math.Max(lastPort, 0));
     }
 
     /// <summary>
