@@ -77,7 +77,7 @@ namespace Fenreria.Remoting
             ITransportHeaders headers,
             Stream stream)
         {
-            NextChannelSink.AsyncProcessResponse(sinkStack, state, headers, stream);
+            sinkStack.AsyncProcessResponse(headers, stream);
 
             RemotingTrace.Source.Information(() => RemotingTrace.GetMessageTrace(null, headers) ?? "");
         }
