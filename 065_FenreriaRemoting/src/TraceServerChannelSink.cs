@@ -43,14 +43,21 @@ namespace Fenreria.Remoting
                 $"request{Environment.NewLine}" + RemotingTrace.GetMessageTrace(requestMessage, requestHeaders));
 
             // Pushing puts this sink on the response path while the next sink runs. It is popped
-            // once the call returns.
+            // once the call returns, or stored when the result is Async.
             stack.Push(this, null);
 
             var result = NextChannelSink.ProcessMessage(stack, requestMessage, requestHeaders, requestStream,
                 out responseMessage,
                 out responseHeaders, out responseStream);
 
-            stack.Pop(this);
+            if (result == ServerProcessing.Async)
+            {
+                stack.Store(this, null);
+            }
+            else
+            {
+                stack.Pop(this);
+            }
 
             // Complete stamps completion time on the response headers. OneWay has no response, so
             // it stamps the request headers instead. Async is only traced here.
@@ -92,16 +99,16 @@ namespace Fenreria.Remoting
             ITransportHeaders headers,
             Stream stream)
         {
-            NextChannelSink.AsyncProcessResponse(sinkStack, state, message, headers, stream);
-
             if (headers != null)
             {
-                // Completion time is set after the next sink has handled the response.
+                // Completion time is set before the response is passed up the sink stack.
                 headers[SERVER_COMPLETION_TIME_KEY] = DateTime.UtcNow.ToString("O");
             }
 
             RemotingTrace.Source.Information(
                 () => RemotingTrace.GetMessageTrace(message, headers) ?? "");
+
+            sinkStack.AsyncProcessResponse(message, headers, stream);
         }
 
         public Stream GetResponseStream(IServerResponseChannelSinkStack sinkStack, object state, IMessage message,
@@ -110,7 +117,7 @@ namespace Fenreria.Remoting
             RemotingTrace.Source.Information(
                 () => RemotingTrace.GetMessageTrace(message, headers) ?? "");
 
-            return NextChannelSink.GetResponseStream(sinkStack, state, message, headers);
+            return sinkStack.GetResponseStream(message, headers);
         }
 
         public IServerChannelSink NextChannelSink { get; }
