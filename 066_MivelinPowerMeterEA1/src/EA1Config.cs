@@ -77,7 +77,7 @@ namespace Mivelin.PowerMeter.EA1
 				InitRanges();
 				// A value that is empty, not in the cached list, or equal to the current range is
 				// ignored, so listeners hear only real changes.
-				if (!String.IsNullOrEmpty(value) && _availableRanges.Contains(value) && value != Range)
+				if (!String.IsNullOrEmpty(value) && _availableRanges != null && _availableRanges.Contains(value) && value != Range)
 				{
 					_ea1PowerMeter.Range = value;
 					// Listeners are called after the device has been updated, so they read the new
@@ -94,10 +94,11 @@ namespace Mivelin.PowerMeter.EA1
 		{
 			get
 			{
-				// Unlike AvailableRanges, a null array from the device is not guarded here, and
-				// Where throws on it.
+				// As with AvailableRanges, a null array from the device yields an empty list.
 				_availableWavelengths = _ea1PowerMeter.AvailableWaveLengths;
 				waveLengthInitialized = true;
+				if (_availableWavelengths == null)
+					return new string[0];
 				return _availableWavelengths.Where(a => !String.IsNullOrEmpty(a)).ToArray();
 			}
 		}
@@ -121,7 +122,7 @@ namespace Mivelin.PowerMeter.EA1
 				InitWaveLengths();
 				// When wavelengths are not discrete, any non-empty value is passed to the device
 				// without checking it against the list.
-				if (!String.IsNullOrEmpty(value) && (_availableWavelengths.Contains(value) || !WavelengthsAreDiscrete) && value != WaveLength)
+				if (!String.IsNullOrEmpty(value) && ((_availableWavelengths != null && _availableWavelengths.Contains(value)) || !WavelengthsAreDiscrete) && value != WaveLength)
 				{
 					_ea1PowerMeter.WaveLength = value;
 					_powerMeterChangeCallbacks.CallAll(cb => cb.WavelengthChange(this));
