@@ -520,13 +520,13 @@ namespace Mivelin.PowerMeter.EA1
 						}
 
 						// Did we take too long and are discarding the response?
-						if (DateTime.Now.Subtract(lastBroadcast).TotalMilliseconds > ResponseInterval)
+						string message = EA1_ENCODING.GetString(response);
+						if (message.StartsWith(BROADCAST_RESPONSE) && DateTime.Now.Subtract(lastBroadcast).TotalMilliseconds > ResponseInterval)
 						{
-							break;
+							continue;
 						}
 
 						// Is it a discovery response?
-						string message = EA1_ENCODING.GetString(response);
 						if (message.StartsWith(BROADCAST_RESPONSE))
 						{
 							ParseResponse(message);
@@ -580,7 +580,7 @@ namespace Mivelin.PowerMeter.EA1
 
 				// Some models include the serial number in the device name between parenthesis at the end
 				Regex nameRegex = new Regex(@"\(S/N:(?<serial>\d+?)\)$");
-				string serial = "";
+				string serial = macAddress.ToString();
 				MatchCollection matches = nameRegex.Matches(name);
 				if (matches.Count == 1)
 				{
