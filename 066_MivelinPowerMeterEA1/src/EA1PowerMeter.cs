@@ -5,6 +5,7 @@ using System.Net;
 using System.Threading;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Globalization;
 
 using Fenreria.Interfaces.PowerMeter;
 
@@ -232,9 +233,9 @@ namespace Mivelin.PowerMeter.EA1
         {
             get
             {
-                // An index of 0 or below is treated as having no known range, so an empty string
-                // is returned instead.
-                if (this.AvailableRanges == null || _currentRangeIndex <= 0)
+                // A negative index is treated as having no known range, so an empty string is
+                // returned instead.
+                if (this.AvailableRanges == null || _currentRangeIndex < 0)
                 {
                     return string.Empty;
                 }
@@ -439,14 +440,12 @@ namespace Mivelin.PowerMeter.EA1
         {
             // If polling is already running, only the period changes and no second thread is
             // started.
-            if (_readPeriod > -1)
+            if (Interlocked.Exchange(ref _readPeriod, readPeriod) > -1)
             {
-                _readPeriod = readPeriod;
                 return;
             }
             Thread readThread = new Thread(new ThreadStart(delegate
             {
-                this._readPeriod = readPeriod;
                 while ((this._tcpClient != null) && (this._readPeriod >= 0))
                 {
 
@@ -627,7 +626,7 @@ namespace Mivelin.PowerMeter.EA1
                 return Double.NaN;
 
             double fPower;
-            if (!Double.TryParse(response, out fPower))
+            if (!Double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out fPower))
                 return Double.NaN;
 
             var args = new MeasureArrivedEventArgs();
