@@ -251,9 +251,9 @@ namespace Mivelin.PowerMeter.EA1
             }
             catch { }
 
-            // This indexer throws if the saved state has no CONFIG key, unlike the channel and
-            // scale steps above it.
-            if ((((IDictionary<string, object>)nodes)["CONFIG"] as EvsaLix.Configuration.IPersistentStateDictionary) != null)
+            // A missing CONFIG key is skipped, like the channel and scale steps above it.
+            object configNode;
+            if (((IDictionary<string, object>)nodes).TryGetValue("CONFIG", out configNode) && (configNode as EvsaLix.Configuration.IPersistentStateDictionary) != null)
             {
                 var stateNode = ((IDictionary<string, object>)nodes)["CONFIG"] as EvsaLix.Configuration.IPersistentStateDictionary;
                 var bscState = ((ISupportGetInterfaceX)this.PowerMeterCoreLogicTrunk).GetInterfaceX("POWERMETER_CONFIG") as EvsaLix.Configuration.IPersistent;
