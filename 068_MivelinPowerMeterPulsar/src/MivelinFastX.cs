@@ -23,6 +23,7 @@ namespace Mivelin.PowerMeter.Pulsar
         private short _numberOfDevices = 0;
         private short _deviceIndex = 0;
         private short _deviceHandle = 0;
+        private short _csDeviceHandle = 0;
         private int _serialNumber = 0;
         private object _nameString = null;
         private short _channel = 0;
@@ -52,8 +53,8 @@ namespace Mivelin.PowerMeter.Pulsar
             _staThreadResponseEvent = new ManualResetEvent(false);
             _staThreadResponseEvent.Reset();
             _staThread.Start();
-            // Returns only once the STA thread sets this event, which it does in its finally
-            // block.
+            // Returns only once the STA thread sets this event, which it does once the container
+            // exists or its creation has failed.
             _staThreadResponseEvent.WaitOne();
             // A failure while creating the container on the STA thread is rethrown here, so
             // construction fails on the caller's thread.
@@ -81,6 +82,7 @@ namespace Mivelin.PowerMeter.Pulsar
             try
             {
                 _mivelinFastXLibContainer = new MivelinFastXLibContainer();
+                _staThreadResponseEvent.Set();
                 System.Windows.Forms.Application.Run();
             }
             catch (Exception error)
@@ -163,7 +165,7 @@ namespace Mivelin.PowerMeter.Pulsar
                     break;
                 case STAThreadTasks.RefreshAllDevices:
                     // Streaming is stopped around the refresh and afterwards restarted only on the
-                    // handle currently in _deviceHandle. _returnValue holds the refresh status
+                    // handle last passed to StartCS. _returnValue holds the refresh status
                     // alone.
                     if (_startCS == true)
                     {
@@ -172,7 +174,7 @@ namespace Mivelin.PowerMeter.Pulsar
                     _returnValue = _mivelinFastXLibContainer.axMivelinFastX.RefreshAllDevices();
                     if (_startCS == true)
                     {
-                        _mivelinFastXLibContainer.axMivelinFastX.StartCS(_deviceHandle);
+                        _mivelinFastXLibContainer.axMivelinFastX.StartCS(_csDeviceHandle);
                     }
                     break;
                 case STAThreadTasks._CloseUSB:
@@ -329,11 +331,12 @@ namespace Mivelin.PowerMeter.Pulsar
         public int StartCS(short deviceHandle)
         {
             _deviceHandle = deviceHandle;
+            _csDeviceHandle = deviceHandle;
             _mivelinFastXLibContainer.Invoke(
                 new InvokeMivelinFastXLibContainer(MivelinFastXLibContainerTask),
                 new object[] { STAThreadTasks.StartCS });
             // Set whatever StartCS returned; RefreshAllDevices relies on this flag to restart
-            // streaming on _deviceHandle.
+            // streaming on the handle passed here.
             _startCS = true;
             return _returnValue;
         }
