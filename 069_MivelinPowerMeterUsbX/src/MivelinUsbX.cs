@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Globalization;
 
 using System.Text.RegularExpressions;
 
@@ -134,8 +135,8 @@ namespace Mivelin.PowerMeter.UsbX
             // an exception occurs.
 
             _staThreadResponseEvent.WaitOne();
-            // STAThread sets the response event only in its finally. A non-null error therefore
-            // means it left through the catch, and Join waits for it to end before rethrowing.
+            // STAThread sets the response event once the container is built, or in its finally. A
+            // non-null error means it left through the catch, and Join waits for it to end before rethrowing.
             if (_staError != null)
             {
                 _staThread.Join();
@@ -157,6 +158,7 @@ namespace Mivelin.PowerMeter.UsbX
             try
             {
                 _mivelinUsbXLibContainer = new MivelinUsbXLibContainer();
+                _staThreadResponseEvent.Set();
 
                 System.Windows.Forms.Application.Run();
             }
@@ -381,7 +383,12 @@ namespace Mivelin.PowerMeter.UsbX
                             String str = ilvalue as String;
                             // Any reply containing "J" gives mode 0, anything else gives 1. In
                             // mode 0, stream events are ignored and GetData polls energy instead.
-                            if (str.Contains("J"))
+                            _returnValue = ret;
+                            if (str == null)
+                            {
+                                // Without a reply the mode keeps the value the caller passed in.
+                            }
+                            else if (str.Contains("J"))
                             {
                                 _measurementMode = 0; // Stream to Java applet mode.
                             }
@@ -436,9 +443,9 @@ namespace Mivelin.PowerMeter.UsbX
                             String str = ilvalue as String;
                             try
                             {
-                                // Double.Parse uses the current culture, so the decimal separator
-                                // follows the machine's regional settings.
-                                _energy = Double.Parse(str.Substring(1));
+                                // The reply is parsed with the invariant culture, so the decimal
+                                // separator does not follow the machine's regional settings.
+                                _energy = Double.Parse(str.Substring(1), CultureInfo.InvariantCulture);
                             }
                             catch { }
                         }
@@ -458,7 +465,7 @@ namespace Mivelin.PowerMeter.UsbX
                             String str = ilvalue as String;
                             try
                             {
-                                _power = Double.Parse(str.Substring(1));
+                                _power = Double.Parse(str.Substring(1), CultureInfo.InvariantCulture);
                             }
                             catch { }
                         }
@@ -637,7 +644,7 @@ namespace Mivelin.PowerMeter.UsbX
                     // DateTime.Now.ToFileTime.
                     args.Measurement.Channel = 0;
                     args.Measurement.Time = DateTime.Now.ToFileTime();
-                    args.Measurement.Value = Double.Parse(measure);
+                    args.Measurement.Value = Double.Parse(measure, CultureInfo.InvariantCulture);
                     _callbacks.CallAll((cb) => { cb.MeasureArrived(args); });
                 }
                 catch { }
