@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows.Media.Imaging;
 using Image = System.Windows.Controls.Image;
 
@@ -6,6 +7,8 @@ namespace System.Windows.Media
 {
     public static class ImageSourceExtensions
     {
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool DestroyIcon(IntPtr hIcon);
         public static System.Drawing.Icon ToIcon(this ImageSource imageSource)
         {
             if (imageSource == null)
@@ -25,13 +28,28 @@ namespace System.Windows.Media
             BmpBitmapEncoder bitmapEncoder = new BmpBitmapEncoder();
             bitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
 
-            MemoryStream memoryStream = new MemoryStream();
-            bitmapEncoder.Save(memoryStream);
+            using (MemoryStream memoryStream = new MemoryStream())
+            {
+                bitmapEncoder.Save(memoryStream);
 
-            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(memoryStream);
-            // FromHandle does not take ownership of the HICON, and the bitmap and stream are never
-            // disposed here.
-            return System.Drawing.Icon.FromHandle(bitmap.GetHicon());
+                using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(memoryStream))
+                {
+                    // FromHandle does not take ownership of the HICON, so an owning copy is returned
+                    // and the original handle is destroyed here.
+                    IntPtr hIcon = bitmap.GetHicon();
+                    try
+                    {
+                        using (System.Drawing.Icon icon = System.Drawing.Icon.FromHandle(hIcon))
+                        {
+                            return (System.Drawing.Icon)icon.Clone();
+                        }
+                    }
+                    finally
+                    {
+                        DestroyIcon(hIcon);
+                    }
+                }
+            }
         }
     }
 }
