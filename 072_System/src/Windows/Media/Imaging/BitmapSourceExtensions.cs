@@ -39,9 +39,9 @@ namespace System.Windows.Media.Imaging
         {
             var source2 = new WriteableBitmap(source);
             var overlay2 = new WriteableBitmap(overlay);
-            // Blit takes sizes from Width and Height, which are in device-independent units. These
-            // match pixels only at 96 DPI.
-            source2.Blit(overlayArea, overlay2, new Rect(new Size(overlay.Width, overlay.Height)));
+            // Blit takes sizes in pixels, so PixelWidth and PixelHeight are used rather than the
+            // device-independent Width and Height.
+            source2.Blit(overlayArea, overlay2, new Rect(new Size(overlay.PixelWidth, overlay.PixelHeight)));
             source2.Freeze();
             return source2;
         }
@@ -181,8 +181,8 @@ namespace System.Windows.Media.Imaging
         {
             // The stitchee goes below the source. Width is the larger of the two, and the gap is
             // filled with the background colour. For example, 100x50 over 80x30 gives 100x80.
-            var height = (int) (source.Height + stitchee.Height);
-            var stitchedBitmap = BitmapFactory.New((int) Math.Max(source.Width, stitchee.Width), height);
+            var height = (int) (source.PixelHeight + stitchee.PixelHeight);
+            var stitchedBitmap = BitmapFactory.New((int) Math.Max(source.PixelWidth, stitchee.PixelWidth), height);
             var color = backgroundColor ?? Colors.Transparent;
 
             var sourceWriteable = new WriteableBitmap(source);
@@ -193,8 +193,8 @@ namespace System.Windows.Media.Imaging
             using (var context = stitchedBitmap.GetBitmapContext())
             {
                 stitchedBitmap.Clear(color);
-                stitchedBitmap.Blit(new Rect(new Size(source.Width, source.Height)), sourceWriteable, new Rect(new Size(source.Width, source.Height)));
-                stitchedBitmap.Blit(new Rect(new Point(0, sourceWriteable.Height), new Size(stitcheeWriteable.Width, stitcheeWriteable.Height)), stitcheeWriteable, new Rect(new Size(stitcheeWriteable.Width, stitcheeWriteable.Height)));
+                stitchedBitmap.Blit(new Rect(new Size(source.PixelWidth, source.PixelHeight)), sourceWriteable, new Rect(new Size(source.PixelWidth, source.PixelHeight)));
+                stitchedBitmap.Blit(new Rect(new Point(0, sourceWriteable.PixelHeight), new Size(stitcheeWriteable.PixelWidth, stitcheeWriteable.PixelHeight)), stitcheeWriteable, new Rect(new Size(stitcheeWriteable.PixelWidth, stitcheeWriteable.PixelHeight)));
             }
 
             stitchedBitmap.Freeze();
@@ -205,8 +205,8 @@ namespace System.Windows.Media.Imaging
         {
             // The stitchee goes to the right of the source. For example, 100x50 beside 80x30 gives
             // 180x50.
-            var width = (int) (source.Width + stitchee.Width);
-            var height = (int) Math.Max(source.Height, stitchee.Height);
+            var width = (int) (source.PixelWidth + stitchee.PixelWidth);
+            var height = (int) Math.Max(source.PixelHeight, stitchee.PixelHeight);
             var stitchedBitmap = BitmapFactory.New(width, height);
             var color = backgroundColor ?? Colors.Transparent;
 
@@ -216,8 +216,8 @@ namespace System.Windows.Media.Imaging
             using (var context = stitchedBitmap.GetBitmapContext())
             {
                 stitchedBitmap.Clear(color);
-                stitchedBitmap.Blit(new Rect(new Size(source.Width, source.Height)), sourceWriteable, new Rect(new Size(source.Width, source.Height)));
-                stitchedBitmap.Blit(new Rect(new Point(sourceWriteable.Width, 0), new Size(stitcheeWriteable.Width, stitcheeWriteable.Height)), stitcheeWriteable, new Rect(new Size(stitcheeWriteable.Width, stitcheeWriteable.Height)));
+                stitchedBitmap.Blit(new Rect(new Size(source.PixelWidth, source.PixelHeight)), sourceWriteable, new Rect(new Size(source.PixelWidth, source.PixelHeight)));
+                stitchedBitmap.Blit(new Rect(new Point(sourceWriteable.PixelWidth, 0), new Size(stitcheeWriteable.PixelWidth, stitcheeWriteable.PixelHeight)), stitcheeWriteable, new Rect(new Size(stitcheeWriteable.PixelWidth, stitcheeWriteable.PixelHeight)));
             }
 
             stitchedBitmap.Freeze();
@@ -239,7 +239,8 @@ namespace System.Windows.Media.Imaging
         private static System.Drawing.Bitmap ConvertToBitmap(BitmapSource source)
         {
             // The target is PArgb 32 bpp. CopyPixels does not convert formats, so the source is
-            // expected to be Pbgra32 or Bgra32.
+            // converted to Pbgra32 first.
+            source = source.ConvertToFormat(PixelFormats.Pbgra32);
             var bmp = new System.Drawing.Bitmap(source.PixelWidth, source.PixelHeight, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
             var data = bmp.LockBits(new System.Drawing.Rectangle(System.Drawing.Point.Empty, bmp.Size), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
             // Int32Rect.Empty copies the whole image. The buffer size is the row count times the
