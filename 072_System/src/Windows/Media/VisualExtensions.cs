@@ -30,10 +30,10 @@ namespace System.Windows.Media
             }
 
             var targetDpi = dpi ?? DEFAULT_DPI;
-            // For example, width 300 with target 96 DPI on a 144 DPI screen gives 300*96/144=200
+            // For example, width 300 with target 144 DPI gives 300*144/96=450
             // pixels. The result is truncated by the later cast.
-            var scaledWidth = width*targetDpi/sourceDpiX;
-            var scaledHeight = height*targetDpi/sourceDpiY;
+            var scaledWidth = width*targetDpi/DEFAULT_DPI;
+            var scaledHeight = height*targetDpi/DEFAULT_DPI;
 
             var brush = new VisualBrush(visual);
             var drawingVisual = new DrawingVisual();
