@@ -34,6 +34,11 @@ namespace Fenreria.Aperture.UI
         private ITranslateResults _yCoordTranslator;
         private ITranslateResults _lengthTranslator;
         private bool _firedFromCore;
+        private readonly object _apertureWriteLock = new object();
+        private int _centerWriteSeq;
+        private int _widthWriteSeq;
+        private int _heightWriteSeq;
+        private int _rotationWriteSeq;
 
         #endregion Private Data Members
 
@@ -187,10 +192,15 @@ namespace Fenreria.Aperture.UI
             // The aperture is written on a new thread rather than on the UI thread. Its change
             // callbacks then return through DimensionsToUI and ShapeToUI, which marshal back to
             // the dispatcher.
+            int seq = Interlocked.Increment(ref _centerWriteSeq);
             Thread thread = new Thread(delegate ()
             {
-                _aperture.CenterX = centerX;
-                _aperture.CenterY = centerY;
+                lock (_apertureWriteLock)
+                {
+                    if (seq != _centerWriteSeq) { return; }
+                    _aperture.CenterX = centerX;
+                    _aperture.CenterY = centerY;
+                }
             });
             thread.Start();
 
@@ -205,7 +215,8 @@ namespace Fenreria.Aperture.UI
             // take into account misplaced zero
             double width = _lengthTranslator.TranslateToBase(decimalveri);
 
-            Thread thread = new Thread(delegate () { _aperture.Width = width; });
+            int seq = Interlocked.Increment(ref _widthWriteSeq);
+            Thread thread = new Thread(delegate () { lock (_apertureWriteLock) { if (seq == _widthWriteSeq) { _aperture.Width = width; } } });
             thread.Start();
         }
         private void updateHeight(object sender, RoutedEventArgs e)
@@ -215,7 +226,8 @@ namespace Fenreria.Aperture.UI
             // take into account misplaced zero
             double height = _lengthTranslator.TranslateToBase(decimalcoords);
 
-            Thread thread = new Thread(delegate () { _aperture.Height = height; });
+            int seq = Interlocked.Increment(ref _heightWriteSeq);
+            Thread thread = new Thread(delegate () { lock (_apertureWriteLock) { if (seq == _heightWriteSeq) { _aperture.Height = height; } } });
             thread.Start();
         }
         private void updateRotation(object sender, RoutedEventArgs e)
@@ -227,7 +239,8 @@ namespace Fenreria.Aperture.UI
             // PI/2.
             double angle = (((double)_angle.Value) * Math.PI) / 180;
 
-            Thread thread = new Thread(delegate () { _aperture.Rotation = angle; });
+            int seq = Interlocked.Increment(ref _rotationWriteSeq);
+            Thread thread = new Thread(delegate () { lock (_apertureWriteLock) { if (seq == _rotationWriteSeq) { _aperture.Rotation = angle; } } });
             thread.Start();
         }
 
