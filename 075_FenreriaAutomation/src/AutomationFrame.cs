@@ -61,14 +61,18 @@ namespace Fenreria.Automation
 		/// </summary>
 		public void ComputeFrame()
 		{
-			if (OnNewFrame == null) return;
-			try
+			newFrame handlers = OnNewFrame;
+			if (handlers == null) return;
+			foreach (newFrame handler in handlers.GetInvocationList())
 			{
-				OnNewFrame();
-			}
-			catch (Exception)
-			{
-				OnNewFrame = null;
+				try
+				{
+					handler();
+				}
+				catch (Exception)
+				{
+					OnNewFrame -= handler;
+				}
 			}
 		}
 
