@@ -319,7 +319,7 @@ namespace Fenreria.BeamDisplay
             }
 
             // The image is rebuilt immediately so the restored palette and scale take effect.
-            UserInterfaceTask.OnMain.Invoke(async () => await ConstructImage(true));
+            UserInterfaceTask.OnMain.Invoke(async () => await ConstructImage(false));
             _beamDisplay2DChangeCallbacks.CallAll(cb => cb.PaletteChanged(this));
 
             try
