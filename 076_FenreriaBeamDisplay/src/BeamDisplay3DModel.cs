@@ -367,9 +367,9 @@ namespace Fenreria.BeamDisplay
             {
                 // Replays the current state to a newly attached listener. All three notifications
                 // are sent regardless of values.
-                cb.ResolutionChanged(callback);
-                cb.Show2DElementsChanged(callback);
-                cb.ShowBackplanesChanged(callback);
+                cb.ResolutionChanged(this);
+                cb.Show2DElementsChanged(this);
+                cb.ShowBackplanesChanged(this);
             }
         }
         #endregion
