@@ -122,6 +122,8 @@ namespace Fenreria.BeamDisplay.UI
         private void RangeTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             _rangeTimer.Enabled = false;
+            UserInterfaceTask.OnMain.Invoke(() =>
+            {
             double prevMax = _max;
             double availableHeight = scaleGrid.ActualHeight - 8;
             double topActualHeight = topPanel.ActualHeight - MIN_PANEL_HEIGHT;
@@ -135,6 +137,7 @@ namespace Fenreria.BeamDisplay.UI
             _min = Math.Round(100 - (((availableHeight - bottomActualHeight) / availableHeight) * 100));
             _beamDisplay2D.ScaleBy(_max - prevMax);
             UpdateZScale();
+            });
         }
 
         private readonly IPETranslator _zTranslator;
