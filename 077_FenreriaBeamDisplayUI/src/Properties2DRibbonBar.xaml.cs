@@ -75,7 +75,7 @@ namespace Fenreria.BeamDisplay.UI
         private readonly ManualResetEvent _show2DElementsChangeEvent = new ManualResetEvent(false);
         private readonly ManualResetEvent _showBackplanesChangeEvent = new ManualResetEvent(false);
         private readonly ManualResetEvent _resolutionChangeEvent = new ManualResetEvent(false);
-        private readonly ManualResetEvent _spatialSettingsChangeEvent = new ManualResetEvent(false);
+        private readonly ManualResetEvent _spatialSettingsChangeEvent = new ManualResetEvent(true);
 
         /// <summary>
         /// Reference and current frame sizes stay 0 until the frame buffer or raw data source
@@ -593,7 +593,7 @@ namespace Fenreria.BeamDisplay.UI
 
         public void InitializeDone()
         {
-            // The waits run one after another for up to 10 s each, so the worst case is 70 s. A
+            // The waits run one after another for up to 10 s each, so the worst case is 60 s. A
             // timed-out wait is ignored and initialization simply continues.
             const int timeout = 10000;
             _showDisplayProfilesChangeEvent.WaitOne(timeout);
