@@ -156,7 +156,7 @@ namespace Fenreria.Automation
             {
                 // The selected meter's file name keys its own subtrunk, which holds its
                 // configuration.
-                var selectedPM = PowerMeterConnector.SelectedPowerMeterInfo;
+                var selectedPM = PowerMeterConnector?.SelectedPowerMeterInfo;
                 if(selectedPM != null)
                 {
                     var subtrunk = PowerMeterTrunk.GetInterfaceX(selectedPM.FileName) as ISupportGetInterfaceX;
