@@ -44,6 +44,7 @@ namespace Fenreria.BeamProfile
         private double _beamCentroidX;
         private double _beamCentroidY;
         private Point[] _gaussData;
+        private Point[] _gaussPoints;
         private double _tophatClip;
         private ISupportGetInterfaceX _resultTranslator;
         private IResult _beamWidthResult;
@@ -364,7 +365,7 @@ namespace Fenreria.BeamProfile
         private void _lengthTranslatorStateChangeRouter_StateChange(object sender)
         {
             TranslateScanLine(_profileScanLine, ref _profileData, ref _profilePoints);
-            TranslateScanLine(_gaussScanLine, ref _gaussData, ref _profilePoints);
+            TranslateScanLine(_gaussScanLine, ref _gaussData, ref _gaussPoints);
             UpdateRange();
             _callbacks.CallAll(cb => { cb.LengthStateChanged(this); });
         }
@@ -372,7 +373,7 @@ namespace Fenreria.BeamProfile
         private void _fluenceTranslatorStateChangeRouter_StateChange(object sender)
         {
             TranslateScanLine(_profileScanLine, ref _profileData, ref _profilePoints);
-            TranslateScanLine(_gaussScanLine, ref _gaussData, ref _profilePoints);
+            TranslateScanLine(_gaussScanLine, ref _gaussData, ref _gaussPoints);
             UpdateRange();
             _callbacks.CallAll(cb => { cb.PowerStateChanged(this); });
         }
@@ -445,14 +446,14 @@ namespace Fenreria.BeamProfile
 
                 for (int i = 0; i < sampleCount; i++)
                 {
-                    // For a steep line the X values are written from the end of the array
+                    // For a steep line the samples are written from the end of the array
                     // backwards, so X still runs in the reverse order of the scan. UpdateRange
                     // relies on this, because it takes the range from the first and last entries.
                     index = (_isSlopeHorizontal) ? i : sampleCount - 1 - i;
                     nativeLength = (_isSlopeHorizontal) ? scanLine.CurrentPoint.X : scanLine.CurrentPoint.Y;
 
                     data[index].X = xTranslator.Translate(nativeLength);
-                    data[i].Y = powerTranslator.Translate(scanLine.Value);
+                    data[index].Y = powerTranslator.Translate(scanLine.Value);
 
                     points[i] = scanLine.CurrentPoint;
                     scanLine.Advance();
@@ -855,12 +856,12 @@ namespace Fenreria.BeamProfile
 
             TranslateScanLine(_profileScanLine, ref _profileData, ref _profilePoints);
 
-            // The Gauss line is only fetched while the fit is shown. It shares _profilePoints with
-            // the profile, so the positions of whichever line was translated last remain there.
+            // The Gauss line is only fetched while the fit is shown. It keeps its own points
+            // array, so the profile positions in _profilePoints are left as they are.
             if (_gauss1DResult != null)
             {
                 _gaussScanLine = _gauss1DResult.OValue as IScanLine;
-                TranslateScanLine(_gaussScanLine, ref _gaussData, ref _profilePoints);
+                TranslateScanLine(_gaussScanLine, ref _gaussData, ref _gaussPoints);
             }
 
             // The range is recomputed after translation, because it is read from the first and
