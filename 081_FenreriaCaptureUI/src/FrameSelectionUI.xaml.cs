@@ -102,7 +102,8 @@ namespace Fenreria.Capture.UI
 
 		private void ReferenceEnable()
 		{
-			_referenceMenuItem.IsEnabled = true;
+			if( _referenceMenuItem != null )
+				_referenceMenuItem.IsEnabled = true;
 		}
 
 		private void EventRouter_UltracalAvailable( object sender )
