@@ -536,7 +536,8 @@ namespace Fenreria.Capture.UI
             // Writes the stop count straight to the camera interface on every change of the spin
             // control.
             ICapture patrakken = (ICapture)_coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.CAPTURE));
-            patrakken.NumFramesToProcess = (int)StopNum.Value;
+            if (patrakken != null)
+                patrakken.NumFramesToProcess = (int)StopNum.Value;
         }
 
         public void InitializeDone()
