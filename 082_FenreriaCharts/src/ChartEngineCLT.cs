@@ -180,8 +180,11 @@ namespace Fenreria.Charts
                 nodes[CHARTS_MASTER.ToString()] = _chartsMaster.GetState();
             }
 
-            // This call needs the histogram view model to exist.
-            nodes[HISTOGRAM.ToString()] = (_histogramViewModel as IPersistent).GetState();
+            // The histogram view model exists only once it was requested or restored.
+            if (_histogramViewModel != null)
+            {
+                nodes[HISTOGRAM.ToString()] = (_histogramViewModel as IPersistent).GetState();
+            }
 
             return nodes;
         }
