@@ -222,9 +222,12 @@ namespace Fenreria.Charts
                 IFrame loadFrame;
                 double? pixelPitch;
                 double opticalScale;
+                var originalScale = _opticalScale.ScaleValue;
+                var originalUnits = _translatorState.BeamWidthUnits;
                 // Takes the same lock as the Results getter, so results are never read while the
                 // loaded state is half built.
                 lock (this)
+                try
                 {
                     string listseparator = Thread.CurrentThread.CurrentCulture.TextInfo.ListSeparator;
                     TextReader file = new StreamReader(fileName);
@@ -383,6 +386,12 @@ namespace Fenreria.Charts
                     _origin.OriginCenter = new Point(0, this._loadHeight - 1);
                     _pixelPitch.Value = _loadScale;
                 }
+                catch
+                {
+                    _opticalScale.ScaleValue = originalScale;
+                    _translatorState.BeamWidthUnits = originalUnits;
+                    throw;
+                }
 
                 //Go through a recalulate cycle
                 (_origin as ICalculate).ReceiveData(loadFrame, null);
@@ -514,11 +523,11 @@ namespace Fenreria.Charts
             file.WriteLine(Properties.Resources.lastX + listseparator + " " + Properties.Resources.lastY);
 
             string doubleStr;
-            doubleStr = this._lastX.Value.ToString(format) + units + listseparator + this._lastY.Value.ToString(format) + units;
             // Until at least one sample exists, a default Point is written instead of the stored
             // coordinates.
             if (this._sampleCount > 0)
             {
+                doubleStr = this._lastX.Value.ToString(format) + units + listseparator + this._lastY.Value.ToString(format) + units;
                 file.WriteLine(doubleStr);
             }
             else
@@ -527,9 +536,9 @@ namespace Fenreria.Charts
             }
 
             file.WriteLine(Properties.Resources.centerX + listseparator + " " + Properties.Resources.centerY);
-            doubleStr = this._centerX.Value.ToString(format) + units + listseparator + this._centerY.Value.ToString(format) + units;
             if (this._sampleCount > 0)
             {
+                doubleStr = this._centerX.Value.ToString(format) + units + listseparator + this._centerY.Value.ToString(format) + units;
                 file.WriteLine(doubleStr);
             }
             else
@@ -543,7 +552,7 @@ namespace Fenreria.Charts
             file.WriteLine(Properties.Resources.azimuth);
             // Written as a whole number with a degree sign. LoadMap accepts it only after
             // CleanLine strips the sign.
-            file.WriteLine(this._azimuth.Value.ToString("n0") + " °");
+            file.WriteLine(this._azimuth.GetValueOrDefault().ToString("n0") + " °");
 
             // An extra summary block that LoadMap does not parse. It is skipped while searching
             // for the "X, Y" marker.
