@@ -255,11 +255,11 @@ namespace Fenreria.Charts.Manager
                                                             // The chart key is the full stored result name and
                                                             // the second dotted segment is passed as the result
                                                             // name, so "A.B.C" becomes key "A.B.C" with result
-                                                            // "B". Every series of a chart calls CreateChart
-                                                            // again, so a chart with two series is restored as
-                                                            // two charts, the second keyed "A.B.C_2".
+                                                            // "B". Only the first usable series creates the
+                                                            // chart; the chart state restores all its series.
                                                             IChart chart = CreateChart(contextNames[1], resultName);
                                                             chart.SetState(chartNode);
+                                                            break;
                                                         }
                                                     }
                                                 }
