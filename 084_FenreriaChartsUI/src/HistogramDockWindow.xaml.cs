@@ -875,7 +875,7 @@ namespace Fenreria.Charts.UI
         private int GetBinCounts(double binValue)
         {
             int index = (int)Math.Round((binValue - _minBucketWithData) / _binWidth);
-            if (index > 0 && index < _lines.Length)
+            if (index >= 0 && index < _lines.Length)
             {
                 return (int)_lines[index].BX;
             }
