@@ -51,7 +51,7 @@ namespace Fenreria.Charts.UI
   {
     #region Private Fields
 
-    private readonly bool _BeamStabilityEnabled;
+    private bool _BeamStabilityEnabled;
     private const string DEGREE_SYMBOL = "°";
     private bool _autoPanZoom = true;
     private Point _bsCenter = new Point(0, 0);
@@ -328,10 +328,11 @@ namespace Fenreria.Charts.UI
 
     private void PositionalStabilityEnableChanged(bool enabled)
     {
-      // _BeamStabilityEnabled is never assigned here, so it stays false: every true notification
-      // subscribes again, and false notifications always unsubscribe.
+      // _BeamStabilityEnabled holds the last applied state, so repeated notifications with the
+      // same value do not subscribe or unsubscribe again.
       if (_BeamStabilityEnabled == enabled)
         return;
+      _BeamStabilityEnabled = enabled;
 
       if (enabled)
       {
@@ -679,11 +680,14 @@ namespace Fenreria.Charts.UI
 
     private void ScaleChanged(object sender)
     {
-      double scale = _zoom.Scale;
-      _scaleTransform.ScaleX = scale;
-      _scaleTransform.ScaleY = scale;
-      SetMinMaxTranslation();
-      UpdateElements();
+      Dispatcher.BeginInvoke((ThreadStart)(() =>
+      {
+        double scale = _zoom.Scale;
+        _scaleTransform.ScaleX = scale;
+        _scaleTransform.ScaleY = scale;
+        SetMinMaxTranslation();
+        UpdateElements();
+      }), DispatcherPriority.Normal);
     }
 
     private async Task Pan(Point fromPoint, Point toPoint)
@@ -707,16 +711,19 @@ namespace Fenreria.Charts.UI
 
     private void TranslationChanged(object sender)
     {
-      if (Visibility != Visibility.Visible)
+      Dispatcher.BeginInvoke((ThreadStart)(() =>
       {
-        return;
-      }
+        if (Visibility != Visibility.Visible)
+        {
+          return;
+        }
 
-      _translateTransform.X = _pan.Translation.X;
-      _translateTransform.Y = _pan.Translation.Y;
-      _scaleTransform.CenterX = -_translateTransform.X;
-      _scaleTransform.CenterY = -_translateTransform.Y;
-      UpdateElements();
+        _translateTransform.X = _pan.Translation.X;
+        _translateTransform.Y = _pan.Translation.Y;
+        _scaleTransform.CenterX = -_translateTransform.X;
+        _scaleTransform.CenterY = -_translateTransform.Y;
+        UpdateElements();
+      }), DispatcherPriority.Normal);
     }
 
     private void UpdateAperture(Size size, Point center, double angle, Image image, RotateTransform rotation)
