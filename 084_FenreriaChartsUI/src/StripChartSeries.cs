@@ -223,12 +223,12 @@ namespace Fenreria.Charts.UI
 				if (ChartSeries.PointCount == currentPointCount)
 				{
 					var index = 1;
-					// Assumes a point with a larger X follows; if all remaining points share one X
-					// the index runs past PointCount.
-					while (ChartSeries.Points[index].X == minPoint)
+					// If all remaining points share one X, no larger X exists and nothing is deleted.
+					while (index < ChartSeries.PointCount && ChartSeries.Points[index].X == minPoint)
 						index++;
 
-					ChartSeries.DeletePointsBeforeX(ChartSeries.Points[index].X);
+					if (index < ChartSeries.PointCount)
+						ChartSeries.DeletePointsBeforeX(ChartSeries.Points[index].X);
 				}
 
 				// If a pass removes nothing the loop would never end, so it stops and may leave
@@ -242,6 +242,8 @@ namespace Fenreria.Charts.UI
 		{
 			var result = LoadSeriesDataResult.NoData;
 			var fileReader = new StreamReader(filename);
+			try
+			{
 			var line = fileReader.ReadLine();
 			var listSeparator = Thread.CurrentThread.CurrentCulture.TextInfo.ListSeparator;
 			if (line != null)
@@ -256,9 +258,11 @@ namespace Fenreria.Charts.UI
 				}
 
 				// The statistic is disabled during the load so replayed values are not mixed with
-				// live updates; it is only re-enabled if parsing does not throw.
+				// live updates; it is re-enabled once the load ends.
 				Stat.Enabled = false;
 				_chart.BeginUpdate();
+				try
+				{
 				line = fileReader.ReadLine();
 				while (line != null)
 				{
@@ -292,12 +296,20 @@ namespace Fenreria.Charts.UI
 
 					line = fileReader.ReadLine();
 				}
+				}
+				finally
+				{
 				_chart.EndUpdate();
 				Stat.Enabled = true;
+				}
 			}
 
-			fileReader.Close();
 			return result;
+			}
+			finally
+			{
+			fileReader.Close();
+			}
 		}
 
 		internal void Reset()
