@@ -207,6 +207,7 @@ namespace Fenreria.Charts.UI
             Task.Run(() =>
             {
                 _timestamp?.RemoveCallback(_dummyTimestampRouter);
+                _chartsMaster?.RemoveCallback(_chartMasterRouter);
 
                 _meanTranslatedResult?.RemoveCallback(_meanRouter);
                 _maxTranslatedResult?.RemoveCallback(_maxRouter);
