@@ -38,15 +38,18 @@ namespace Fenreria.ConsoleService
         /// </summary>
         public void AddV5Instance(string id, object client)
         {
-            if (_appInstanceDict.Keys.Contains(id))
+            lock (_appInstanceDict)
             {
-                var error = $"Automation client with id {id} has already been added.";
-                _logger?.Error(error);
-                throw new V5AppServerException(error);
-            }
+                if (_appInstanceDict.Keys.Contains(id))
+                {
+                    var error = $"Automation client with id {id} has already been added.";
+                    _logger?.Error(error);
+                    throw new V5AppServerException(error);
+                }
 
-            _logger?.Information($"Adding automation client with instance id {id}");
-            _appInstanceDict[id] = client;
+                _logger?.Information($"Adding automation client with instance id {id}");
+                _appInstanceDict[id] = client;
+            }
 
             List<IAutomationClient> automationClients;
             // The callbacks are copied under the lock so they run without holding it. A callback
@@ -91,14 +94,17 @@ namespace Fenreria.ConsoleService
         public void DeleteV5Instance(string id)
         {
             // Deleting an unknown id does nothing, and callbacks are never told about deletions.
-            if (!_appInstanceDict.ContainsKey(id))
+            lock (_appInstanceDict)
             {
-                return;
+                if (!_appInstanceDict.ContainsKey(id))
+                {
+                    return;
+                }
+
+                _logger?.Information($"Removing automation client with instance id {id}");
+
+                _appInstanceDict.Remove(id);
             }
-
-            _logger?.Information($"Removing automation client with instance id {id}");
-
-            _appInstanceDict.Remove(id);
         }
 
         public void AddCallback(IAutomationClient client)
