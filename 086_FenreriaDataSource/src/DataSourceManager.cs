@@ -194,7 +194,7 @@ namespace Fenreria.DataSource
                     // both sides, might still be an issue if server went away.   TCPclient/Tcpd/TCP Remoting -- this error
                     // is avaiable at both place - this is client probably better place to catch
                     // repeat this block but catch SocketException
-                    if ((e is SocketException || e is RemotingException) && attempt < attempts)
+                    if ((e is SocketException || e is RemotingException) && attempt < attempts - 1)
                     {
                         System.Threading.Thread.Sleep(100);
                         continue;
