@@ -22,6 +22,7 @@ namespace Fenreria.DataSource.UI
 		/// removes the previous one before adding its own.
 		/// </summary>
 		private static SourceStartStopChangeRouter _startStopRouter;
+		private SourceStartStopChangeRouter _ownRouter;
 		#endregion
 
 		public SourceStartStopRibbonBar(ICoreLogicTrunk dataSourceTrunk)
@@ -36,6 +37,7 @@ namespace Fenreria.DataSource.UI
             if (_startStopRouter != null)
                 _sourceStartStop.RemoveCallback(_startStopRouter);
             _startStopRouter = new SourceStartStopChangeRouter();
+            _ownRouter = _startStopRouter;
 
             _startStopRouter.SourceStatusChange += UpdateStatus;
 			_startStopRouter.SourceExcepted += SourceExcepted;
@@ -121,7 +123,7 @@ namespace Fenreria.DataSource.UI
 			try
 			{
                 if (_sourceStartStop != null)
-                    _sourceStartStop.RemoveCallback(_startStopRouter);
+                    _sourceStartStop.RemoveCallback(_ownRouter);
             }
             catch
             {
