@@ -76,8 +76,12 @@ namespace Fenreria.DataSource.UI
                 }
                 else
                 {
-                    // A new dialog replaces _dlg without closing any dialog that is still open, so
-                    // two unblocked notifications in a row leave the first window showing.
+                    // A dialog that is still open is kept, so repeated unblocked notifications
+                    // show a single window.
+                    if (_dlg != null)
+                    {
+                        return;
+                    }
                     _dlg = new BlockBeamDialog();
                     _dlg.Owner = Application.Current.MainWindow;
                     _dlg.Closed += closing;
