@@ -451,7 +451,7 @@ namespace Fenreria.Export
                     return;
                 }
                 //  existing file append
-                if (readOnly && this.ExistingLogFileAccessMode == LogFileAccessMode.Append)
+                if (!readOnly && this.ExistingLogFileAccessMode == LogFileAccessMode.Append)
                 {
                     this._baseFileName = value;
                     this.Status = ExportingStatus.Ready;
@@ -627,13 +627,14 @@ namespace Fenreria.Export
             }
             catch (Exception e)
             {
-                // Other exceptions are swallowed, which leaves directoryInfo null when GetFiles is
-                // called below.
+                // Other exceptions report their own message and also stop before GetFiles below.
                 if (e is DirectoryNotFoundException || e is ArgumentOutOfRangeException)
                 {
                     this.StatusMessage = fileName + " Cannot be created or path does not exist";
                     return false;
                 }
+                this.StatusMessage = e.Message;
+                return false;
             }
             var pureFileName = fileName.Substring(fileName.LastIndexOf('\\'));
             pureFileName = pureFileName.TrimStart('\\');
