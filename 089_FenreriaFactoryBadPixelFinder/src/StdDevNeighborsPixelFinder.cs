@@ -80,7 +80,7 @@ namespace Fenreria.Factory.BadPixelFinder
 
         private double CalculateStdDev(long[] data)
         {
-            double size = data.Length;
+            double size = 0.0;
             double squared = 0.0;
             double sum = 0.0;
             var length = data.Length;
@@ -89,6 +89,7 @@ namespace Fenreria.Factory.BadPixelFinder
                 if (!BadIndexes.Contains(i))
                 {
                     double value = data[i];
+                    size++;
                     sum += value;
                     squared += value * value;
                 }
