@@ -279,7 +279,7 @@ namespace Fenreria.HDF5Persister
             }
             else if (t == typeof(Int64))
             {
-                dataTypeId = _h5t.copy(H5T.H5Type.NATIVE_LONG);
+                dataTypeId = _h5t.copy(H5T.H5Type.NATIVE_LLONG);
                 dataSetId = _h5d.create(id, dataSetName, dataTypeId, dataSpaceId);
 
                 long d = (long)o;
@@ -287,7 +287,7 @@ namespace Fenreria.HDF5Persister
             }
             else if (t == typeof(UInt64))
             {
-                dataTypeId = _h5t.copy(H5T.H5Type.NATIVE_ULONG);
+                dataTypeId = _h5t.copy(H5T.H5Type.NATIVE_ULLONG);
                 dataSetId = _h5d.create(id, dataSetName, dataTypeId, dataSpaceId);
 
                 ulong d = (ulong)o;
@@ -369,8 +369,23 @@ namespace Fenreria.HDF5Persister
 
         private string RemoveStrongName(string p)
         {
-            string[] split = p.Split(new[] { ',' });
-            return split[0] + ", " + split[1];
+            int typeEnd = TopLevelComma(p, 0);
+            if (typeEnd < 0) { return p; }
+            int asmEnd = p.IndexOf(',', typeEnd + 1);
+            string asm = asmEnd < 0 ? p.Substring(typeEnd + 1) : p.Substring(typeEnd + 1, asmEnd - typeEnd - 1);
+            return p.Substring(0, typeEnd) + ", " + asm;
+        }
+
+        private static int TopLevelComma(string p, int start)
+        {
+            int depth = 0;
+            for (int i = start; i < p.Length; i++)
+            {
+                if (p[i] == '[') { depth++; }
+                else if (p[i] == ']') { depth--; }
+                else if (p[i] == ',' && depth == 0) { return i; }
+            }
+            return -1;
         }
 
         #endregion
@@ -438,7 +453,8 @@ namespace Fenreria.HDF5Persister
                 try
                 {
                     var assemblyName = attributes["Assembly"];
-                    string[] split = assemblyName.Split(new[] { ',' });
+                    int comma = TopLevelComma(assemblyName, 0);
+                    string[] split = comma < 0 ? new[] { assemblyName } : new[] { assemblyName.Substring(0, comma), assemblyName.Substring(comma + 1) };
                     string assemblyPart, typePart;
                     if (split.Length == 2)
                     {
@@ -538,19 +554,19 @@ namespace Fenreria.HDF5Persister
                         outputValue = o;
                     }
                     // To read in a signed long
-                    // has to match write type NATIVE_LONG
+                    // has to match write type NATIVE_LLONG
                     else if (type == typeof(Int64))
                     {
-                        dataTypeId = _h5t.copy(H5T.H5Type.NATIVE_LONG);
+                        dataTypeId = _h5t.copy(H5T.H5Type.NATIVE_LLONG);
                         Int64 o = 0;
                         _h5d.readScalar(dataSetId, dataTypeId, ref o);
                         outputValue = o;
                     }
                     // To read in an unsigned long
-                    // has to match write type NATIVE_ULONG
+                    // has to match write type NATIVE_ULLONG
                     else if (type == typeof(UInt64))
                     {
-                        dataTypeId = _h5t.copy(H5T.H5Type.NATIVE_ULONG);
+                        dataTypeId = _h5t.copy(H5T.H5Type.NATIVE_ULLONG);
                         UInt64 o = 0;
                         _h5d.readScalar(dataSetId, dataTypeId, ref o);
                         outputValue = o;
