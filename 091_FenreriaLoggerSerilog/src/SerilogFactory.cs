@@ -39,9 +39,9 @@ namespace Fenreria.Logger.Serilog
                     return logNameTemplate.Replace("{LogName}", logFileUniqueName);
                 }
 
-                // Without the placeholder the name is built from logName, not from
-                // logFileUniqueName, so both sinks get the same path.
-                return Path.Combine(Path.GetFileNameWithoutExtension(logNameTemplate), $"-{logName}.{Path.GetExtension(logNameTemplate)}");
+                // Without the placeholder logFileUniqueName is appended to the file stem, so each
+                // sink gets its own path in the template's directory.
+                return Path.Combine(Path.GetDirectoryName(logNameTemplate) ?? string.Empty, $"{Path.GetFileNameWithoutExtension(logNameTemplate)}-{logFileUniqueName}{Path.GetExtension(logNameTemplate)}");
             }
 
             // Defaults to Information when no minimum level is given; the one switch controls both
@@ -93,9 +93,10 @@ namespace Fenreria.Logger.Serilog
 
         public static void FinalizeLogs()
         {
-            // Flushes only the static Log.Logger, which SetDefaultFactory points at the default
-            // factory's logger; the async sinks of other factories are not flushed here.
+            // Flushes the static Log.Logger and the default factory's root logger; the async
+            // sinks of other factories are not flushed here.
             Log.CloseAndFlush();
+            (DefaultFactory?.Logger as IDisposable)?.Dispose();
         }
 
         public static void SetDefaultFactory(SerilogAppLoggerFactory factory)
