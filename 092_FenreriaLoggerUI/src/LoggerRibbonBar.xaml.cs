@@ -156,6 +156,10 @@ namespace Fenreria.Logger.UI
 			if (pl == null)
 				throw new InvalidOperationException("Expecting a IPartitionLogger here");
 
+			// The scripting application has no partition manager and no per-partition items.
+			if (_partitionManager == null)
+				return;
+
 			//get the names
 			IList<String> loggingNames = new List<string>();
 			foreach (string id in pl.LoggingPartitions)
