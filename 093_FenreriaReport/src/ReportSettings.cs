@@ -334,6 +334,7 @@ public class ReportSettings : IReportSettings, ISupportServerChange, IPersistent
 		// value throws.
 		set
 		{
+			value = new Dictionary<string, bool>(value);
 			_partitionsDictionary.Clear();
 			foreach (string key in value.Keys)
 			{
