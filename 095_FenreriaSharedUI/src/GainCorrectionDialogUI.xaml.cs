@@ -703,6 +703,7 @@ namespace Fenreria.Shared.UI
             // closed dialog.
             raw.RemoveCallback(_lensRouter);
             raw.RemoveCallback(_rdsRouter);
+            _cursor.RemoveCallback(_cursorRouter);
 
             //Stop listening to the dsc bus.
             var sscTrunk = _dsTrunk.GetInterfaceX("SOURCE_SELECT_CONNECT") as ISupportServerChange;
