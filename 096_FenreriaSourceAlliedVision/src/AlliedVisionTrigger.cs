@@ -52,9 +52,9 @@ namespace Fenreria.Source.AlliedVision
                 // Any value other than Line2 is written as FixedRate when trigger-in is disabled.
                 _triggerSource = value ? TriggerSource.Line2 : TriggerSource.FixedRate;
                 WithTriggerSource(p => { p.Value = (int)_triggerSource; });
-                // Callbacks fire only when switching to Line2 from another source, not when
-                // trigger-in is turned off.
-                if (_triggerSource == TRIGGER_SOURCE && _triggerSource != previousTriggerSource)
+                // Callbacks fire only when the source actually changes, whether trigger-in is
+                // turned on or off.
+                if (_triggerSource != previousTriggerSource)
                 {
                     _triggerCallbackList.CallAll(cb => cb.TriggerInChanged(this));
                 }
