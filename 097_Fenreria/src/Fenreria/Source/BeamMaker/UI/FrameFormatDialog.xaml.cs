@@ -551,6 +551,15 @@ namespace Fenreria.Source.BeamMaker.UI
             // Clears the ribbon bar's flag on every close path, including the close that follows a
             // source start.
             _ribbonBar.FrameFormatDialogShowing = false;
+
+            // The dialog is going away, so stop receiving raw data source pushes.
+            try
+            {
+                (_bmTrunk as ISupportServerChange).RemoveCallback(_bmRouter);
+            }
+            catch
+            {
+            }
         }
 
         /// <summary>
