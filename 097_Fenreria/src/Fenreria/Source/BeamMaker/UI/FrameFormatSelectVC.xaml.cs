@@ -288,7 +288,8 @@ namespace Fenreria.Source.BeamMaker.UI
 
             string frameformat = (string)args.AddedItems[0];
             // Choosing the format that is already active is not sent again.
-            if (frameformat.CompareTo(ConvertFormatToDisplayName(currentFrameFormatName)) == 0)
+            if (currentFrameFormatName.Split(':').Length >= 3 &&
+                frameformat.CompareTo(ConvertFormatToDisplayName(currentFrameFormatName)) == 0)
                 return;
             (new Thread(new ThreadStart(delegate
                                             {
