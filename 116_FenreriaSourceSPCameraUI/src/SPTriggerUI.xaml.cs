@@ -64,12 +64,13 @@ namespace Fenreria.Source.SPCamera.UI
             if (null == _spTrunk) return;
             // Remoting and socket errors are ignored because the server may be unreachable while
             // the panel is shown or hidden; other errors go to the core error handler.
+            var visible = Visibility == System.Windows.Visibility.Visible;
             new Thread(() =>
             {
                 try
                 {
                     ISPAccess sa = (ISPAccess)_spTrunk.GetInterfaceX(SPCameraInterfaces.SP_ACCESS.ToString());
-                    sa.TriggerOn = Visibility == System.Windows.Visibility.Visible;
+                    sa.TriggerOn = visible;
                 }
                 catch (System.Runtime.Remoting.RemotingException)
                 {

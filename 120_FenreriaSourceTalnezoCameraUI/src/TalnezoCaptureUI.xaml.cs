@@ -87,14 +87,15 @@ namespace Fenreria.Source.TalnezoCamera.UI
 
             // The remote call runs on its own thread to keep the UI responsive. The thread name
             // carries a timestamp so threads can be told apart.
+            var visible = Visibility == Visibility.Visible;
             new Thread(() =>
             {
                 try
                 {
                     ITalnezoAccess xenAccess = (ITalnezoAccess)_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_ACCESS.ToString());
 
-                    // Visibility is read from this worker thread, not from the UI thread.
-                    xenAccess.CaptureOn = (Visibility == Visibility.Visible);
+                    // Visibility was read on the UI thread, before this worker started.
+                    xenAccess.CaptureOn = visible;
                 }
                 catch (System.Runtime.Remoting.RemotingException)
                 {

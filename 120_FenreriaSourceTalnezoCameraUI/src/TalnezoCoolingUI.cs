@@ -88,6 +88,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
             if (null == _xenTrunk)
                 return;
 
+            var visible = Visibility == Visibility.Visible;
             new Thread(() =>
             {
                 try
@@ -95,7 +96,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
                     ITalnezoAccess xenAccess = (ITalnezoAccess)_xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_ACCESS.ToString());
                     // Hiding the panel switches the service's cooling flag off, and showing it
                     // switches the flag on; this is the same pattern the capture panel uses.
-                    xenAccess.TalnezoCoolingOn = (Visibility == Visibility.Visible);
+                    xenAccess.TalnezoCoolingOn = visible;
                 }
                 catch (System.Runtime.Remoting.RemotingException)
                 {

@@ -311,13 +311,14 @@ namespace Fenreria.Source.BeamMaker.UI
 
             // The remote call runs on its own thread so that a slow or dropped connection does not
             // block the UI thread.
+            var noiseOn = Visibility == Visibility.Visible;
             new Thread(() =>
             {
                 try
                 {
                     //If NoiseVC is visible then show noise! Else hide noise!
                     var access = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKERACCESS.ToString());
-                    access.NoiseOn = Visibility == Visibility.Visible;
+                    access.NoiseOn = noiseOn;
                 }
                 //If we don't mount beammaker we will lose this connection; the last result is fine.
                 catch (RemotingException) { }

@@ -98,6 +98,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 			if (_lucamTrunk == null)
 				return;
 			// Runs on its own thread so the server call does not block the UI thread.
+			var visible = Visibility == Visibility.Visible;
 			new Thread(() =>
 			{
 				try
@@ -105,7 +106,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 					var quabevel = (IQuabevelAccess)_lucamTrunk.GetInterfaceX(QuabevelInterfaces.QUABEVEL_ACCESS.ToString());
 					// Showing the panel turns capture on and hiding or collapsing it turns capture
 					// off.
-					quabevel.CaptureOn = Visibility == Visibility.Visible;
+					quabevel.CaptureOn = visible;
 				}
 				catch (System.Runtime.Remoting.RemotingException)
 				{

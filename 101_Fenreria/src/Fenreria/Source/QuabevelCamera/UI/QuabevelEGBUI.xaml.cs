@@ -139,14 +139,15 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
             // The server call runs off the UI thread. It may be remote, and a slow or dead
             // connection would otherwise freeze the ribbon.
+            var visible = Visibility == Visibility.Visible;
             var t = new Thread(() =>
             {
                 try
                 {
                     var lucamAccess = (IQuabevelAccess) _lucamTrunk.GetInterfaceX(QuabevelInterfaces.QUABEVEL_ACCESS.ToString());
-                    // Visibility is read on the worker thread when it runs, so it gives the state
-                    // at that moment and not at the time of the event.
-                    lucamAccess.EGBOn = Visibility == Visibility.Visible;
+                    // Visibility was read on the UI thread, so it gives the state at the time of
+                    // the event.
+                    lucamAccess.EGBOn = visible;
                 }
                 catch (System.Runtime.Remoting.RemotingException)
                 {

@@ -75,12 +75,13 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
             // The visibility push runs on its own thread so a remote call cannot block the UI. The
             // thread name carries a timestamp to tell instances apart.
+            var visible = Visibility == System.Windows.Visibility.Visible;
             Thread t = new Thread(() =>
             {
                 try
                 {
                     var lucamAccess = (IQuabevelAccess)_lucamTrunk.GetInterfaceX(QuabevelInterfaces.QUABEVEL_ACCESS.ToString());
-                    lucamAccess.LucamInfoOn = Visibility == System.Windows.Visibility.Visible;
+                    lucamAccess.LucamInfoOn = visible;
                 }
                 catch (System.Runtime.Remoting.RemotingException)
                 {
