@@ -152,10 +152,12 @@ namespace BeamWatch.Source.FileConsole.UI.Controllers {
             Void_Object                failHandler        =  sender => tcs.SetException(new FileNotFoundException("The playback file could not be loaded.", file));
 
             try {
-                // Reloading the current name raises no name-change event of its own. The zero
-                // delay is kept as it stands before the handlers are attached.
-                if (file==File)
+                // Reloading the current name raises no name-change event of its own, so the call
+                // returns at once. The zero delay is kept as it stands before the handlers are attached.
+                if (file==File) {
                     await Task.Delay(0); //hacks arounds that the file doesn't fire FileChangeHandler if the file name doesn't change
+                    return;
+                }
 
                 _playbackFileRouter.PlaybackFileNameChange += fileChangedHandler;
                 _playbackFileRouter.FileNotFoundChange     += failHandler;
