@@ -26,6 +26,8 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
 
     private bool _visibilityFiredByServer;
 
+    private bool _frameIndexFiredByServer;
+
     private FilePreviewRouter _filePreviewRouter = new FilePreviewRouter();
 
     private PlaybackFileRouter _pbFileRouter = new PlaybackFileRouter();
@@ -188,8 +190,11 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         }
         base.Dispatcher.BeginInvoke(DispatcherPriority.Render, (ThreadStart)delegate
         {
-            // Setting Value raises ValueChanged, which writes the same index back to the server.
+            // Setting Value raises ValueChanged; the guard flag keeps it from writing the index
+            // back to the server.
+            _frameIndexFiredByServer = true;
             _currentFrameIndexSlider.Value = curIndex;
+            _frameIndexFiredByServer = false;
             // Text comes from the slider, so an index outside the slider range shows as the
             // clamped value.
             _currentFrameIndexTextBox.Text = _currentFrameIndexSlider.Value.ToString();
@@ -293,7 +298,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
     /// </summary>
     private void _currentFrameIndexSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
-        if (_fcTrunk != null)
+        if (_fcTrunk != null && !_frameIndexFiredByServer)
         {
             try
             {
