@@ -184,13 +184,14 @@ namespace Fenreria.Source.FileConsole.UI
             if (_visibilityFiredByServer)
                 return;
 
+            bool isVisible = Visibility == System.Windows.Visibility.Visible;
             Thread hack = new Thread(new ThreadStart(() =>
             {
                 try
                 {
-                    // Visibility is read from the worker thread. This is a dependency property
-                    // owned by the UI thread.
-                    if (Visibility == System.Windows.Visibility.Visible)
+                    // Visibility is read on the UI thread before the worker starts. This is a
+                    // dependency property owned by the UI thread.
+                    if (isVisible)
                     {
                         _fcAccess.PlaybackFileOn = true;
                     }
@@ -405,6 +406,7 @@ namespace Fenreria.Source.FileConsole.UI
             }
             if (_noFileFired)
             {
+                _noFileFired = false;
                 _pbFile.AbortRun();
             }
             return false;
