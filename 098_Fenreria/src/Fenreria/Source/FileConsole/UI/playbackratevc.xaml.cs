@@ -140,6 +140,7 @@ namespace Fenreria.Source.FileConsole.UI
             if (_fcTrunk == null)
                 return;
 
+            var visible = (Visibility == Visibility.Visible);
             var hack = new Thread(() =>
                                                      {
                                                          try
@@ -149,7 +150,7 @@ namespace Fenreria.Source.FileConsole.UI
                                                              var faccess = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILECONSOLE_ACCESS.ToString()) as IFileConsoleAccess;
                                                              if (faccess != null)
                                                              {
-                                                                 faccess.PlaybackRateOn = (Visibility == Visibility.Visible);
+                                                                 faccess.PlaybackRateOn = visible;
                                                              }
                                                          }
                                                          catch (RemotingException)
