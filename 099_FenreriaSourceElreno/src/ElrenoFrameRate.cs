@@ -186,12 +186,14 @@ namespace Fenreria.Source.Elreno
           case (int)PleoraExposureModes.TIMED:
             if (Math.Abs(value - 7.5) > double.Epsilon)
             {
+              _formatIsAlreadyChanging = false;
               return;
             }
             break;
           case (int)PleoraExposureModes.INTERNAL_TRIGGER:
             if (Math.Abs(value - 7.5) < double.Epsilon)
             {
+              _formatIsAlreadyChanging = false;
               return;
             }
             break;
