@@ -11,9 +11,11 @@ using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Result.Factory;
 using Fenreria.Result.Translator;
+using Fenreria.ResultEngine;
 using Fenreria.Shared;
 using Fenreria.Shared.ResultEngine;
 using Fenreria.Shared.Routers;
+using Fenreria.Shared.Routers.ResultEngine;
 using Fenreria.Tests.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
@@ -193,6 +195,56 @@ namespace Fenreria.Tests.ResultEngine
 
             Assert.Equal("mW", power.Units);
             Assert.Equal(2000, power.Value.Value, 6);
+        }
+
+        /// <summary>
+        /// The processor monitor, which PartitionDelta and MasterPassFail wait on: when the one
+        /// processor that has not finished the frame leaves it, the frame ends and its listeners
+        /// are told so.
+        /// </summary>
+        [Fact]
+        public void The_processor_monitor_tells_of_the_frames_end_when_its_last_unfinished_processor_leaves()
+        {
+            var monitor = new ProcessorMonitor();
+            var first = new Announcer();
+            var second = new Announcer();
+            monitor.Register(first);
+            monitor.Register(second);
+            var heard = new List<string>();
+            var router = new ResultProcessingChangeRouter();
+            router.ProcessingStart += _ => heard.Add("start");
+            router.ProcessingFinish += _ => heard.Add("finish");
+            monitor.AddCallback(router);
+            var frame = new DateTime(2020, 1, 1);
+
+            first.Callback.ProcessingStarted(frame);
+            first.Callback.ProcessingFinished(frame);
+            second.Callback.ProcessingStarted(frame);
+            monitor.UnRegister(second);
+
+            Assert.False(monitor.Processing);
+            Assert.Equal(new[] { "start", "finish" }, heard);
+        }
+
+        /// <summary>
+        /// A result processor as the monitor sees it: it keeps the monitor's callback to tell it of
+        /// a frame's start and end.
+        /// </summary>
+        private sealed class Announcer : ISupportServerChange
+        {
+            public IResultProcessingChange Callback { get; private set; }
+
+            public bool AddCallback(IServerChange callback)
+            {
+                Callback = (IResultProcessingChange)callback;
+                return true;
+            }
+
+            public bool RemoveCallback(IServerChange callback) => true;
+
+            public void EventRefresh(IServerChange callback)
+            {
+            }
         }
 
         /// <summary>
