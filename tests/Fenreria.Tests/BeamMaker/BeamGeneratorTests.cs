@@ -4,7 +4,9 @@ using System.Linq;
 using System.Reflection;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.BeamMaker;
+using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.RawDataSource;
+using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Shared;
 using Fenreria.TreePattern.Interfaces;
 using Xunit;
@@ -120,6 +122,63 @@ namespace Fenreria.Tests.BeamMaker
             Assert.Throws<ArgumentException>(() => Source.AddCustomFrameFormat("640x480"));
 
             Assert.Equal(formats, Source.GetSupportedFrameFormats());
+        }
+
+        [Fact]
+        public void TwoLaguerreBeams_EachGetTheirOwnModeTypeBack_WhenSelectedInTurn()
+        {
+            var beamMaker = Get<IBeamMaker>("BEAMMAKER");
+            var laguerre = Get<ILaguerre>("LAGUERRE");
+            beamMaker.BeamType = GeneratorType.Laguerre;
+            laguerre.ModeType = LModeType.Laguerre;
+            beamMaker.BeamSelect = 1;
+            beamMaker.BeamType = GeneratorType.Laguerre;
+            laguerre.ModeType = LModeType.SinSqrCosSqr;
+
+            beamMaker.BeamSelect = 0;
+
+            Assert.Equal(LModeType.Laguerre, laguerre.ModeType);
+        }
+
+        /// <summary>
+        /// The data server hands the source its EGB server, whose ultracal notices reach the beam
+        /// maker: the beam is dark while a calibration runs and comes back as it was after it.
+        /// </summary>
+        [Fact]
+        public void Ultracal_DarkensTheBeamWhileItRuns_AndPutsItsIntensityBack_ANoticeOfNoneRunningLeavesItAlone()
+        {
+            var beamMaker = Get<IBeamMaker>("BEAMMAKER");
+            beamMaker.BeamIntensityScale = 0.8;
+            var egb = new EgbServer();
+            _trunk.AddInterfaceX("EGB_SERVER", egb);
+
+            egb.Notify(inProcess: false);
+            Assert.Equal(0.8, beamMaker.BeamIntensityScale);
+            egb.Notify(inProcess: true);
+            egb.Notify(inProcess: true);
+            Assert.Equal(0, beamMaker.BeamIntensityScale);
+            egb.Notify(inProcess: false);
+            Assert.Equal(0.8, beamMaker.BeamIntensityScale);
+        }
+
+        private sealed class EgbServer : IUltracalNotification
+        {
+            private IUltracalChange _callback;
+
+            public bool UltracalInProcess { get; private set; }
+            public int PercentAveraged => 0;
+            public double SNR => 0;
+            public IFrame UltracalFrame => null;
+
+            public void Notify(bool inProcess)
+            {
+                UltracalInProcess = inProcess;
+                _callback.StatusChange(this);
+            }
+
+            public bool AddCallback(IServerChange callback) => (_callback = callback as IUltracalChange) != null;
+            public bool RemoveCallback(IServerChange callback) => true;
+            public void EventRefresh(IServerChange callback) { }
         }
     }
 }
