@@ -9,6 +9,7 @@ using EvsaLix;
 using EvsaLix.Configuration;
 using EvsaLix.UI.Configuration;
 using EvsaLix.UI.UserInput;
+using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Shared;
@@ -72,6 +73,39 @@ namespace Fenreria.Tests.UI
                 Assert.Null(viewModel.DataSource);
                 Assert.Equal(new[] { selection.Listed[1], null }, selecting);
             }
+        }
+
+        /// <summary>
+        /// A camera whose formats differ only in their Y binning (Vimba's names): the format that
+        /// the camera is in is the one selected, so none is sent back to it.
+        /// </summary>
+        [Fact]
+        public void TheFrameFormatViewModelSelectsTheCamerasFormat_AmongFormatsThatDifferOnlyInTheirYBinning()
+        {
+            var controller = new FrameFormats(new RawFrame(1280, 960, DataEncoding.L16, 2, 2, BinType.Binning),
+                "1280,960,0,0,2,1,Binning", "1280,960,0,0,2,2,Binning");
+            using (var viewModel = new FrameFormatViewModel(controller))
+            {
+                Assert.Equal("1280,960,0,0,2,2,Binning", viewModel.SelectedFormat.Option);
+            }
+        }
+
+        private sealed class FrameFormats : IFrameFormatController
+        {
+            public FrameFormats(IRawFrameFormat current, params string[] supported)
+            {
+                CurrentFormat = current;
+                SupportedFormats = supported;
+            }
+
+            public IRawFrameFormat CurrentFormat { get; }
+            public IObservable<IRawFrameFormat> FormatChange => Observable.Never<IRawFrameFormat>();
+            public IList<string> SupportedFormats { get; }
+            public int CurrentBitsPerPixel => 16;
+            public IList<int> SupportedBitsPerPixel => new[] { 16 };
+            public IObservable<int> BitsPerPixelChange => Observable.Never<int>();
+            public Task<bool> SetBitsPerPixel(int bitsPerPixel) => Task.FromResult(true);
+            public Task<bool> SetFrameFormat(string formatName) => Task.FromResult(true);
         }
 
         private sealed class Selection : ISourceSelectConnect
