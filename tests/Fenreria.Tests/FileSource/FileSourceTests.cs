@@ -111,8 +111,12 @@ namespace Fenreria.Tests.FileSource
             var source = (IRawDataSource)trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
             Assert.True(source.Connect(KnownDataSources.FileConsole));
             var playbackFile = (IPlaybackFile)trunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString());
+            var preview = new PreviewListener();
+            ((IFilePreview)trunk.GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString())).AddCallback(preview);
             playbackFile.PlaybackFileName = file;
             Assert.Equal(3ul, playbackFile.TotalRecords);
+            // The preview's listeners learn the new file's frame range.
+            Assert.Equal(3ul, preview.LastFrameIndex);
 
             var played = new List<Frame>();
             using (var program = ProcessingTests.NewTrunk(EvsaLixApplication.FindApplicationInfo()))
@@ -160,6 +164,10 @@ namespace Fenreria.Tests.FileSource
             }
             Assert.InRange(DueInASecond(), 5, 11);
             rate.Throttle = false;
+            Assert.True(DueInASecond() > 50);
+            // Throttled at a rate of 0, unlimited again.
+            rate.Throttle = true;
+            rate.FrameRate = 0;
             Assert.True(DueInASecond() > 50);
         }
 
@@ -241,6 +249,16 @@ namespace Fenreria.Tests.FileSource
                 }
                 _capture.Stop();
             }
+        }
+
+        /// <summary> A preview panel's listener (098's FilePreviewVC): the last frame index it was told. </summary>
+        private sealed class PreviewListener : IFilePreviewChange
+        {
+            public ulong LastFrameIndex;
+            public string UniqueKey => "preview";
+            public void CurrentFrameIndexChanged(object sender) { }
+            public void FirstFrameIndexChanged(object sender) { }
+            public void LastFrameIndexChanged(object sender) => LastFrameIndex = ((IFilePreview)sender).LastFrameIndex;
         }
 
         /// <summary> The main program's start and stop of its source, as the file console panels hand it on. </summary>
