@@ -37,6 +37,10 @@ namespace Fenreria.Tests.Results
             restored.RegisterSetting(CalculationSetting.Create(TravelSpeed, new DoubleSettingValueDefinition(25.0, 0.1, 1000.0)));
             Assert.Equal(1000.0, restored.GetSettingValue(TravelSpeed));
 
+            // A saved key that differs only in letter case restores the setting too.
+            restored.SetState(new PersistentStateDictionary { ["POLARSPEED"] = 500.0 });
+            Assert.Equal(500.0, restored.GetSettingValue(TravelSpeed));
+
             restored.SetState(new PersistentStateDictionary());
             Assert.Equal(25.0, restored.GetSettingValue(TravelSpeed));
         }

@@ -76,6 +76,26 @@ namespace Fenreria.Tests.Results
             Assert.Contains(typeof(PointValue).FullName, error.Details);
         }
 
+        [Fact]
+        public void A_value_that_cannot_be_read_is_dropped_and_the_next_value_still_comes_back()
+        {
+            byte[] one;
+            using (var stream = new MemoryStream())
+            {
+                new ResultValueCollection { ResultValue.Create(Key("d4SigmaX"), 123.25) }.Serialize(stream);
+                one = stream.ToArray();
+            }
+            // Before the one value (its array header 0x91 cut off): a value of a kind this reader
+            // does not know, [99, [1, 2]], and a numeric one whose payload is a string, [0, "ab"].
+            var bytes = new byte[] { 0x93, 0x92, 99, 0x92, 1, 2, 0x92, 0, 0xa2, (byte)'a', (byte)'b' }.Concat(one.Skip(1)).ToArray();
+
+            var read = ResultValueCollectionSerializer.Deserialize(bytes);
+
+            Assert.True(read.TryGetValue(Key("d4SigmaX"), out NumericResultValue width));
+            Assert.Equal(123.25, width.Value);
+            Assert.Equal(1, read.Count);
+        }
+
         private sealed class PointValue : IResultValue
         {
             public PointValue(ResultValueIdentifier resultValueIdentifier)

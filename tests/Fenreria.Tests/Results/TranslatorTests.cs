@@ -76,5 +76,15 @@ namespace Fenreria.Tests.Results
             Assert.Equal(5e-6, pe.TranslateToBase(5, EnergyUnitQuantifier.Micro), 15);
             Assert.Equal("mJ", pe.Units);
         }
+
+        [Fact]
+        public async Task A_fraction_is_shown_as_a_percentage_in_its_default_format()
+        {
+            var provider = await ProviderWith(1, 0);
+            var percent = provider.GetTranslator(ResultType.Percentage);
+
+            Assert.Equal(25.0.ToString("f5"), percent.Translate(0.25).ToString(percent.DefaultFormat));
+            Assert.Equal("%", percent.Units);
+        }
     }
 }
