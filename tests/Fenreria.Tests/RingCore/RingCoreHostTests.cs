@@ -7,6 +7,7 @@ using EvsaLix.Application;
 using EvsaLix.Composition;
 using EvsaLix.UI.Configuration;
 using EvsaLix.UI.Shell.Composition;
+using EvsaLix.UI.UserInput;
 using EvsaLix.UI.Views;
 using Fenreria.Application.RingCore;
 using Fenreria.Interfaces.DataSource;
@@ -106,6 +107,53 @@ namespace Fenreria.Tests.RingCore
                 }
             });
             Assert.Equal(new RingCoreApplicationInfo().DefaultSetupPath, setup);
+        }
+
+        /// <summary>
+        /// A data file that is loaded with no load configured first (the configuration is optional) gives its data
+        /// state to the program.
+        /// </summary>
+        [Fact]
+        public void ADataFile_IsLoadedWithNoLoadConfiguredFirst()
+        {
+            var found = Run("RingCore.UI.exe", () =>
+            {
+                var file = Path.Combine(ProgramRunner.NewTempFolder(), "data.rcData");
+                try
+                {
+                    using (var host = BuildHost("--IsAutomated=true", "--IsHeadless=true"))
+                    {
+                        var manager = host.Graph.GetInstance<IDataPersistenceManager>();
+                        manager.Save(file, null);
+                        var loaded = "nothing loaded";
+                        host.Graph.GetInstance<IStateBroadcaster>().LoadRequest.Subscribe(request => loaded = "loaded");
+                        manager.Load(file, new SilentProgress());
+                        AppDomain.CurrentDomain.SetData("found", loaded);
+                    }
+                }
+                catch (Exception exception)
+                {
+                    AppDomain.CurrentDomain.SetData("found", exception.ToString());
+                }
+            });
+            Assert.Equal("loaded", found);
+        }
+
+        private sealed class SilentProgress : IProgressUpdater
+        {
+            public bool Indeterminate { get; set; }
+
+            public double Progress { get; set; }
+
+            public string ProgressMessage { get; set; }
+
+            public void Show()
+            {
+            }
+
+            public void Dispose()
+            {
+            }
         }
 
         /// <summary>
