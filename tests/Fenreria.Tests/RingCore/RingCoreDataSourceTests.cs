@@ -11,6 +11,7 @@ using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
+using Fenreria.Shared;
 using Fenreria.Tests.ConsoleService;
 using Fenreria.Tests.DataServer;
 using Fenreria.TreePattern.Interfaces;
@@ -80,6 +81,23 @@ namespace Fenreria.Tests.RingCore
             var ring = Math.Min(mean(250, 290), mean(510, 550));
             var gap = Math.Max(mean(320, 340), mean(460, 480));
             Assert.True(core > ring && ring > 2 * gap, $"core {core}, ring {ring}, between them {gap}");
+        }
+
+        [Fact]
+        public void SelectingTheConnectedSourceAgain_ByItsNameSerialAndModel_EndsTheChangeItAnnounces()
+        {
+            var select = Trunk.GetInterface<ISourceSelectConnect>("SOURCE_SELECT_CONNECT");
+            var beamMaker = Assert.Single(Trunk.GetInterface<IDataSourceFinder>("DATA_SOURCE_FINDER").EnumerateDataSources(), s => s.DataSourceName == "BeamMaker");
+            select.SelectDataSource(beamMaker);
+            int changing = 0, changed = 0;
+            var router = new DataSourceChangeRouter();
+            router.DSChanging += sender => changing++;
+            router.DSChanged += sender => changed++;
+            select.AddCallback(router);
+
+            select.SelectDataSource(new DataSourceInfo(beamMaker.DataSourceName, beamMaker.SerialNumber, beamMaker.ModelNumber));
+
+            Assert.Equal((1, 1), (changing, changed));
         }
 
         /// <summary>
