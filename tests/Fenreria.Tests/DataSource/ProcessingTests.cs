@@ -125,6 +125,20 @@ namespace Fenreria.Tests.DataSource
         }
 
         [Fact]
+        public void BloomingCorrection_RestoredOnThenSwitchedOff_StaysOffWhenTheNextSourceSetsItsLimits()
+        {
+            var blooming = _trunk.GetInterface<IBloomingCorrection>("BLOOMING_CORRECTION");
+            blooming.WavelengthLimits = (400, 1100);
+            blooming.SetState(new PersistentStateDictionary { ["WAVELENGTH"] = 633, ["ENABLED"] = true });
+            Assert.True(blooming.Enabled);
+            blooming.Enabled = false;
+
+            blooming.WavelengthLimits = (400, 1000);
+
+            Assert.False(blooming.Enabled);
+        }
+
+        [Fact]
         public void ReferenceOfTheCurrentFrame_IsSubtractedFromLaterFrames()
         {
             var first = Receive(Raw(Enumerable.Repeat(100, 15).ToArray()));
