@@ -32,12 +32,14 @@ namespace Fenreria.Tests.Setup
     {
         public readonly DataSourceCoreLogicTrunk DataSourceTrunk;
         public string Type;
+        public string Version;
         public int Digits = 3;
 
         public ProgramCore(string folder)
         {
             AddInterfaceX("APPLICATION_INFO", new Description(folder));
             Type = Info.ApplicationType.ToString();
+            Version = Info.GetFullVersion();
             DataSourceTrunk = new DataSourceCoreLogicTrunk(this);
             DataSourceTrunk.AddInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString(), new SourceSelection());
             AddInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString(), DataSourceTrunk);
@@ -57,7 +59,7 @@ namespace Fenreria.Tests.Setup
 
         public IPersistentStateDictionary GetState() => new PersistentStateDictionary
         {
-            ["VERSION_NUMBER"] = Info.GetFullVersion(),
+            ["VERSION_NUMBER"] = Version,
             ["SETUP_APPLICATION_TYPE"] = Type,
             ["StateVersion"] = Info.VersionInfo.FileVersion.ToString(),
             ["RESULTS_MANAGER"] = new PersistentStateDictionary { ["Digits"] = Digits },

@@ -93,5 +93,26 @@ namespace Fenreria.Tests.Setup
             Assert.Equal(ApplicationTypes.BeamWatch, manager.PersistedAppType);
             Assert.Equal(3, _program.Digits);
         }
+
+        [Fact]
+        public void ADataFileThatANewerVersionSaved_IsRefused_WithoutTakingItsSettings()
+        {
+            var buffer = _program.DataSourceTrunk.GetInterface<IFrameBuffer>(DataSourceInterfaces.FRAMEBUFFER.ToString());
+            buffer.GetFrame(new RawFrame(4, 2, DataEncoding.L16_12, 1, 1, BinType.None)).HasData = true;
+            var manager = new DataManager(_program) { LoadSettings = true };
+            var refused = new FileManagerStatus?();
+            var router = new DataManagerRouter();
+            router.DataManagerLoadErred += sender => refused = ((IDataManager)sender).Status;
+            manager.AddCallback(router);
+            var newer = Path.Combine(_folder, "newer.bgData");
+            _program.Version = "99.0.0.0";
+            _program.Digits = 7;
+            manager.Save(newer);
+            _program.Digits = 2;
+
+            manager.Load(newer);
+            Assert.Equal(FileManagerStatus.FUTURE_VERSION, refused);
+            Assert.Equal(2, _program.Digits);
+        }
     }
 }
