@@ -146,6 +146,26 @@ namespace Fenreria.Tests.ResultEngine
             Assert.Equal(64, counts[2]);
         }
 
+        /// <summary>
+        /// The histogram result counts its lines again (a binning change recalculates the frame it has) without a new
+        /// InitForLines: the counts are the frame's, not added to the last ones.
+        /// </summary>
+        [Fact]
+        public void Histogram_counted_twice_from_the_same_lines_holds_the_frames_counts_once()
+        {
+            var frame = Build(16, 10, (x, y) => (y < 6 ? 50 : 200) << 23, encoding: DataEncoding.L8);
+            var histogram = new Histogram { BinsPerBucket = 128 };
+            histogram.InitForLines(frame);
+            var lines = new LineCollection(frame) { Data = frame.Data };
+
+            histogram.Set(lines);
+            histogram.Set(lines);
+
+            Assert.Equal(160, histogram.SampleSize);
+            Assert.Equal(96, histogram[1]);
+            Assert.Equal(64, histogram[2]);
+        }
+
         [Fact]
         public void OneD_the_D4Sigma_of_the_profile_along_the_cursors_horizontal_line()
         {
