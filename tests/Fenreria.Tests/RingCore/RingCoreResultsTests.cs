@@ -162,5 +162,32 @@ namespace Fenreria.Tests.RingCore
                 Assert.Equal(every, viewModel.UnitTypes.Count);
             }
         }
+
+        /// <summary>
+        /// With no unit selected (a shared prefix that no unit of the list has), applying a calibration does nothing,
+        /// and the monitor's source change then offers every unit again and selects one.
+        /// </summary>
+        [Fact]
+        public async Task WithNoUnitSelected_ApplyingDoesNothing_AndClearingSelectsAUnitAgain()
+        {
+            var monitor = (IEnergyMonitor)_engine.GetInterfaceX(ResultEngineInterfaces.ENERGY_MONITOR.ToString());
+            using (var viewModel = new PowerEnergyViewModel(monitor, (ITranslatorState)_translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString())))
+            {
+                var every = viewModel.UnitTypes.Count;
+                _frameComputers.Compute(RingAndCore());
+                viewModel.SelectedUnit = viewModel.UnitTypes.First(u => u.Option.UnitBase == EnergyUnitBase.Energy);
+                viewModel.PowerEnergyCalibration = 2;
+                await viewModel.ApplyCalibrationCommand.Execute();
+
+                viewModel.SelectedUnit = null;
+                viewModel.PowerEnergyCalibration = 3;
+                await viewModel.ApplyCalibrationCommand.Execute();
+                Assert.Equal(2, monitor.Setting);
+
+                await viewModel.ClearCalibrationCommand.Execute();
+                Assert.Equal(every, viewModel.UnitTypes.Count);
+                Assert.NotNull(viewModel.SelectedUnit);
+            }
+        }
     }
 }
