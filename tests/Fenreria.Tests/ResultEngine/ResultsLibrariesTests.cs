@@ -214,6 +214,30 @@ namespace Fenreria.Tests.ResultEngine
             Assert.Equal(12, widthY.Value.Value, 1);
         }
 
+        /// <summary>
+        /// Off axis (once the ellipticity is asked for) the fit turns with the beam's orientation. At 45° its axes lie
+        /// along and across the beam whichever way it turns them.
+        /// </summary>
+        [Fact]
+        public void Gaussian_fit_off_axis_gives_the_1_over_e2_widths_along_and_across_a_turned_beam()
+        {
+            var widthX = Listen(ResultNames.DG_X);
+            var widthY = Listen(ResultNames.DG_Y);
+            Listen("ellipticity");
+
+            // σ 5 along an axis 45° from x, σ 3 across it: the 1/e² widths are 20 and 12.
+            var angle = Math.PI / 4;
+            _frameComputers.Compute(Build(64, 64, (x, y) =>
+            {
+                var along = (x - 32) * Math.Cos(angle) + (y - 32) * Math.Sin(angle);
+                var across = (y - 32) * Math.Cos(angle) - (x - 32) * Math.Sin(angle);
+                return 1000 * Math.Exp(-along * along / 50 - across * across / 18);
+            }));
+
+            Assert.Equal(12, Math.Min(widthX.Value.Value, widthY.Value.Value), 1);
+            Assert.Equal(20, Math.Max(widthX.Value.Value, widthY.Value.Value), 1);
+        }
+
         [Fact]
         public void Divergence_from_two_planes_is_the_full_angle_of_the_widths_growth_over_their_separation()
         {
