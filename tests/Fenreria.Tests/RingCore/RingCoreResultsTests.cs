@@ -21,6 +21,7 @@ using RingCoreProfiler.Computation.UI.ViewModels;
 using RingCoreProfiler.DataSource.UI;
 using RingCoreProfiler.Interfaces.ResultEngine;
 using RingCoreProfiler.ResultEngine;
+using RingCoreProfiler.Shared;
 using Xunit;
 
 namespace Fenreria.Tests.RingCore
@@ -112,6 +113,26 @@ namespace Fenreria.Tests.RingCore
                 Assert.Equal(inPixels.Diameter * 5 / 1000, diameter.Value.Value, 9);
                 Assert.Equal(inPixels.Tolerance, tolerance.Value.Value);
                 Assert.Equal(inPixels.Sigma, twoRootTwoSigma.Value.Value);
+            }
+        }
+
+        /// <summary>
+        /// A heat diffusion simulation that the settings already enable when the ring's power curve is first asked for (as
+        /// a saved setup restores them) smooths that curve from the first frame: at the highest diffusivity only the
+        /// ring's mean power is left, so the tolerance is 0.
+        /// </summary>
+        [Fact]
+        public void AHeatSimulationEnabledBeforeTheFirstFrame_SmoothsTheRingsPowerCurve()
+        {
+            var settings = (ICalculationSettingsContainer)_engine.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_SETTINGS_CONTAINER));
+            settings.ChangeSettingValue(RCProgrammableSettings.ThermalDiffusivity, 200.0);
+            settings.ChangeSettingValue(RCProgrammableSettings.HeatDiffusionSimEnabled, true);
+            using (var tolerance = _provider.GetTranslatedListener(new ResultValueIdentifier(RingCoreResultNames.RING_POWER_TOLERANCE), true))
+            {
+                tolerance.Enable();
+                _frameComputers.Compute(RingAndCore(pixelScale: 5));
+
+                Assert.Equal(0, tolerance.Value.Value, 9);
             }
         }
 
