@@ -7,6 +7,7 @@ using Fenreria.Interfaces;
 using Fenreria.Interfaces.Pyrocam.III;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Remoting;
+using Fenreria.Shared;
 using Fenreria.Source.Pyrocam.III;
 using Xunit;
 
@@ -86,6 +87,26 @@ namespace Fenreria.Tests.Cameras
             source.TriggerMethod = PyrocamConsoleStructTriggerMethod.CHOPPER;
             ReadFrame(capture, source.CurrentFrameFormat);
             Assert.False(source.BadPixValid);
+        }
+
+        /// <summary>
+        /// A listener for gain and exposure changes, such as 059's gain and exposure bar registers (its start waits for
+        /// both), is handed both on its refresh.
+        /// </summary>
+        [Fact]
+        public void AGainAndExposureListener_IsHandedBothOnItsRefresh()
+        {
+            var source = Connect("3108");
+            var router = new EGBRouter("test");
+            object gainFrom = null, exposureFrom = null;
+            router.GainChange += sender => gainFrom = sender;
+            router.ExposureChange += sender => exposureFrom = sender;
+
+            Assert.True(_trunk.AddCallback(router));
+            _trunk.EventRefresh(router);
+
+            Assert.Same(source, gainFrom);
+            Assert.Same(source, exposureFrom);
         }
 
         [Fact]
