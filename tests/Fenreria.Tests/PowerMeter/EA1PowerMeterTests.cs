@@ -1,11 +1,13 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using EvsaLix.Results.Translation;
 using Fenreria.Interfaces.PowerMeter;
 using Fenreria.PowerMeter;
+using Fenreria.TreePattern.Interfaces;
 using Xunit;
 
 namespace Fenreria.Tests.PowerMeter
@@ -13,8 +15,10 @@ namespace Fenreria.Tests.PowerMeter
     /// <summary>
     /// The power meters as the program joins them: the power meter trunk that the data source (033)
     /// creates, its enumerator over the driver libraries beside it and its selector. The EA-1 meter is
-    /// the stand-in (stubs/EA1) on loopback, where EA1_DISCOVERY_ADDRESS points the driver.
+    /// the stand-in (stubs/EA1) on loopback, where EA1_DISCOVERY_ADDRESS points the driver. Its culture
+    /// case sets the culture of every new thread, so the class runs alone, as the camera stand-ins do.
     /// </summary>
+    [Collection(Cameras.CameraSettings.Collection)]
     public sealed class EA1PowerMeterTests : IDisposable
     {
         private readonly PowerMeterCoreLogicTrunk _trunk = new PowerMeterCoreLogicTrunk();
@@ -90,6 +94,36 @@ namespace Fenreria.Tests.PowerMeter
 
             Selector.Disconnect();
             Assert.Null(Selector.SelectedPowerMeter);
+        }
+
+        /// <summary>
+        /// On a machine whose decimal separator is a comma the meter's replies ("1.000E-003") still read in watts, and the
+        /// driver's start in the AUTO range, the first of the meter's ranges, is what the range reads.
+        /// </summary>
+        [Fact]
+        public void UnderACommaDecimalCulture_TheMeterReadsWatts_AndItsAutoRangeIsReported()
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                StartMeter("100003");
+                var found = FindMeter("100003");
+                Selector.SelectPowerMeter(found);
+                var meter = Selector.SelectedPowerMeter;
+                var config = (IPowerMeterConfig)((ICoreLogicTrunk)_trunk.GetInterfaceX(found.FileName))
+                    .GetInterfaceX(PowerMeterInterfaces.POWERMETER_CONFIG.ToString());
+
+                Assert.Equal("AUTO", config.Range);
+                // The ramp starts at 1 mW and climbs 1 mW a poll; read with a comma separator its k mW were k W.
+                var reading = WaitFor(() => meter.PowerMeterReading(DateTime.Now) is var watts && watts > 0 ? (double?)watts : null).Value;
+                Assert.InRange(reading, 0.001, 0.5);
+                Selector.Disconnect();
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
         }
 
         [Fact]
