@@ -39,6 +39,27 @@ namespace Fenreria.Tests.Charts
         }
 
         /// <summary>
+        /// The chart engine's settings as the charts manager (083) saves them with the program's,
+        /// before any histogram was opened: an engine restored from them has the charts master's
+        /// sample size.
+        /// </summary>
+        [Fact]
+        public void The_chart_engines_settings_are_saved_and_restored_before_any_histogram_is_opened()
+        {
+            var program = new MainProgramTrunk();
+            var engine = new ChartEngineCLT(program);
+            engine.AddInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK), program.DataSourceTrunk);
+            ((IChartsMaster)engine.GetInterfaceX(ChartsInterfaces.CHARTS_MASTER.ToString())).SampleSize = 50;
+
+            var state = engine.GetState();
+
+            var restored = new ChartEngineCLT(program);
+            restored.AddInterfaceX(nameof(DataSourceInterfaces.DATA_SOURCE_TRUNK), program.DataSourceTrunk);
+            restored.SetState(state);
+            Assert.Equal(50, ((IChartsMaster)restored.GetInterfaceX(ChartsInterfaces.CHARTS_MASTER.ToString())).SampleSize);
+        }
+
+        /// <summary>
         /// The positional stability chart's results, which it takes from the translator: the spread
         /// of the centroids of a spot that moves 2 pixels of 5 µm right and 1 down a frame, its D4σ
         /// width along the motion in the unit the user chose for widths, and the motion's
