@@ -133,6 +133,41 @@ namespace Fenreria.Tests.Automation
             }
         }
 
+        /// <summary>
+        /// The automation's frame (075) on the core's frame computer manager tells each client of a new
+        /// frame: a client whose handler fails is dropped, and the others still hear of every frame.
+        /// </summary>
+        [Fact]
+        public void A_failing_frame_client_is_dropped_and_the_other_clients_still_hear_of_each_new_frame()
+        {
+            var frame = new AutomationFrameCapture(_core);
+            var failed = 0;
+            var heard = 0;
+            frame.OnNewFrame += () => { failed++; throw new InvalidOperationException("client gone"); };
+            frame.OnNewFrame += () => heard++;
+
+            frame.ComputeFrame();
+            frame.ComputeFrame();
+
+            Assert.Equal(1, failed);
+            Assert.Equal(2, heard);
+        }
+
+        /// <summary>
+        /// The automation's power meter (078) while no source, and so no power meter, is connected: it
+        /// has no wavelength and offers none, and a wavelength asked for is left alone.
+        /// </summary>
+        [Fact]
+        public void Without_a_power_meter_the_automation_has_no_wavelength_and_offers_none()
+        {
+            var powerMeter = new AutomationPowerMeter(_core);
+
+            Assert.Null(powerMeter.WaveLength);
+            Assert.Empty(powerMeter.AvailableWaveLengths);
+            powerMeter.WaveLength = "1064 nm";
+            Assert.Null(powerMeter.WaveLength);
+        }
+
         /// <summary> A program that drives the main program by its id, as a script does. </summary>
         public sealed class Client : MarshalByRefObject
         {
