@@ -10,6 +10,7 @@ using Fenreria.Interfaces.Report;
 using Fenreria.Interfaces.Setup;
 using Fenreria.Report.Manager;
 using Fenreria.Shared;
+using Fenreria.Shared.Routers;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
 using Xunit;
@@ -65,6 +66,29 @@ namespace Fenreria.Tests.Report
             Assert.False(restored.BeamDisplay3D);
             Assert.True(restored.BeamDisplay2D);
             Assert.Equal(new Dictionary<string, bool> { ["Left"] = true, ["Right"] = false }, restored.Partitions);
+        }
+
+        /// <summary>
+        /// A listener that edits the dictionary that the getter gives and hands it back, as the report
+        /// panel hands back its partitions, keeps every partition and is told of them.
+        /// </summary>
+        [Fact]
+        public void Partitions_EditedAndHandedBack_AreKept_AndSentToListeners()
+        {
+            var (_, settings) = NewReport();
+            settings.Partitions = new Dictionary<string, bool> { ["Left"] = true, ["Right"] = false };
+            var told = new List<IDictionary<string, bool>>();
+            var router = new ReportRouter();
+            router.ReportPartitionsDictChange += sender => told.Add(new Dictionary<string, bool>((IDictionary<string, bool>)sender));
+            ((ISupportServerChange)settings).AddCallback(router);
+
+            var partitions = settings.Partitions;
+            partitions["Right"] = true;
+            settings.Partitions = partitions;
+
+            var expected = new Dictionary<string, bool> { ["Left"] = true, ["Right"] = true };
+            Assert.Equal(expected, settings.Partitions);
+            Assert.Equal(expected, Assert.Single(told));
         }
     }
 }
