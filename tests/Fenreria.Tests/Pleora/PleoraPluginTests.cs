@@ -50,6 +50,22 @@ namespace Fenreria.Tests.Pleora
         }
 
         [Fact]
+        public void AlliedVision_TellsItsListenersWhenTriggerInIsTurnedOnAndWhenOff()
+        {
+            Connect("Allied Vision Technologies", "Goldeye G-008", "AV0012345", "Fenreria.Source.AlliedVision.dll");
+            var trigger = (ITrigger)_trunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
+            var told = new System.Collections.Generic.List<bool>();
+            var router = new TriggerRouter("test");
+            router.TriggerInChange += sender => told.Add(((ITrigger)sender).TriggerIn);
+            Assert.True(((ISupportServerChange)trigger).AddCallback(router));
+
+            trigger.TriggerIn = true;
+            trigger.TriggerIn = false;
+
+            Assert.Equal(new[] { true, false }, told);
+        }
+
+        [Fact]
         public void Elreno_TakesTheCameraAndBinsAFrameFormatOfHalfItsWidth()
         {
             var source = Connect("Elreno", "EL1600", "EL0067", "Fenreria.Source.Elreno.dll");
