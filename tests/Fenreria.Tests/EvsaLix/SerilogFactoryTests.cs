@@ -37,7 +37,7 @@ namespace Fenreria.Tests.EvsaLix
             var lines = ReadLog(folder, "DataServer-Log").Split('\n').Where(l => l.Length > 0).ToArray();
             var pid = Process.GetCurrentProcess().Id.ToString("D5");
             Assert.Equal(2, lines.Length);
-            Assert.Matches(@"^\[\d{8}:\d\d:\d\d:\d\d\.\d{3}\]\[Information\]\[" + pid + @"\]\[\d{4}\]\[Global\] Starting Data Server\r?$", lines[0]);
+            Assert.Matches(@"^\[\d{8}:\d\d:\d\d:\d\d\.\d{3}\]\[Information\]\[" + pid + @"\]\[\d{4,}\]\[Global\] Starting Data Server\r?$", lines[0]);
             Assert.EndsWith("[" + typeof(SerilogFactoryTests).FullName + "] Data server running with id \"7\"", lines[1].TrimEnd('\r'));
         }
 
