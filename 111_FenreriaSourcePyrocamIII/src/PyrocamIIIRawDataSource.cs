@@ -466,6 +466,11 @@ namespace Fenreria.Source.Pyrocam.III
         /// <param name="state"></param>
         public void ChopSyncTimerCallback(object state) //Interoperability rules limit the type of the delegate which is executed by the timer helper thread so the compiler knows it takes (object state).
         {
+            // Like the trigger rate timer's, a callback that fires once Dispose has started leaves
+            // the closed device alone.
+            if (_disposing)
+                return;
+
             // Chop sync counts as achieved once none of the freeze, TEC power or
             // external-trigger-wait flags are set. The timer then stops itself after one
             // notification.
@@ -507,7 +512,7 @@ namespace Fenreria.Source.Pyrocam.III
                 {
                     TimerCallback chopSyncTimerCallback = ChopSyncTimerCallback;
                     // Polls every second until ChopSyncTimerCallback sees chop sync and disposes
-                    // the timer.
+                    // the timer, or the source is disposed.
                     _chopSyncTimer = new Timer(chopSyncTimerCallback, null, 1000, 1000);
                 }
 
@@ -975,6 +980,8 @@ namespace Fenreria.Source.Pyrocam.III
                 _disposed = true;
                 if(_triggerRateTimer != null)
                     _triggerRateTimer.Dispose();
+                if(_chopSyncTimer != null)
+                    _chopSyncTimer.Dispose();
                 if(_pyrocamIIIAPI as IDisposable != null)
                     ((IDisposable)_pyrocamIIIAPI).Dispose();
             }
