@@ -144,10 +144,17 @@ namespace Fenreria.Tests.Logging
             var name = Path.Combine(_folder, "run");
             File.WriteAllText(name + Logger.DATA_FILE_EXTENSION, "older run");
             logger.BinaryFileName = name;
+            logger.SummingFileName = name;
             logger.BinaryLoggingOn = true;
+            logger.SummingLoggingOn = true;
 
+            // The sums file, set up well after the data file, leaves the run failed with the data file's error.
             _program.Source.Start();
+            _program.Source.ComputeFrame(NewFrame(1));
             Assert.Equal(LogStatus.MatchingFileNameFound, logger.Status);
+            Assert.Equal(name + Logger.DATA_FILE_EXTENSION, logger.ErrorFileName);
+            Assert.Equal(1, _errors);
+            Assert.False(File.Exists(name + Logger.SUM_FILE_EXTENSION) && File.ReadAllText(name + Logger.SUM_FILE_EXTENSION).Length > 0);
             _program.Source.Stop();
 
             logger.ExistingLogFileAccessMode = LogFileAccessMode.OverWriteExistingFile;
@@ -159,30 +166,6 @@ namespace Fenreria.Tests.Logging
             Assert.Equal(LogStatus.OK, logger.Status);
             var reader = Reader(name + Logger.DATA_FILE_EXTENSION);
             Assert.Equal(1ul, reader.NumFramesPersisted);
-        }
-
-        /// <summary>
-        /// The data file is refused, and the sums file after it is set up well: the run still fails
-        /// with the data file's error, and the frames are not logged to the sums file.
-        /// </summary>
-        [Fact]
-        public void ARefusedDataFile_FailsTheRun_ThoughTheSumsFileAfterItIsSetUp()
-        {
-            var logger = ProgramLogger();
-            var name = Path.Combine(_folder, "run");
-            File.WriteAllText(name + Logger.DATA_FILE_EXTENSION, "older run");
-            logger.BinaryFileName = name;
-            logger.SummingFileName = name;
-            logger.BinaryLoggingOn = true;
-            logger.SummingLoggingOn = true;
-
-            _program.Source.Start();
-            _program.Source.ComputeFrame(NewFrame(1));
-
-            Assert.Equal(LogStatus.MatchingFileNameFound, logger.Status);
-            Assert.Equal(name + Logger.DATA_FILE_EXTENSION, logger.ErrorFileName);
-            Assert.Equal(1, _errors);
-            Assert.False(File.Exists(name + Logger.SUM_FILE_EXTENSION) && File.ReadAllText(name + Logger.SUM_FILE_EXTENSION).Length > 0);
         }
 
         [Fact]

@@ -158,7 +158,8 @@ namespace Fenreria.Tests.RingCore
 
         /// <summary>
         /// The power/energy screen (050): a calibration the user applies makes the monitor's source the calibration,
-        /// whose base alone the unit list then offers; Clear Calibration hands the monitor back to its sensor.
+        /// whose base alone the unit list then offers; Clear Calibration hands the monitor back to its sensor, and
+        /// the unit list, which then offers every unit again, selects one.
         /// </summary>
         [Fact]
         public async Task ClearCalibration_HandsTheMonitorBackToItsSensor_AndTheUnitListOffersEveryUnitAgain()
@@ -177,35 +178,15 @@ namespace Fenreria.Tests.RingCore
                 Assert.True(viewModel.CalibrationApplied);
                 Assert.All(viewModel.UnitTypes, u => Assert.Equal(EnergyUnitBase.Energy, u.Option.UnitBase));
 
-                await viewModel.ClearCalibrationCommand.Execute();
-                Assert.Equal(EnergySource.NONE, monitor.Source);
-                Assert.False(viewModel.CalibrationApplied);
-                Assert.Equal(every, viewModel.UnitTypes.Count);
-            }
-        }
-
-        /// <summary>
-        /// With no unit selected (a shared prefix that no unit of the list has), applying a calibration does nothing,
-        /// and the monitor's source change then offers every unit again and selects one.
-        /// </summary>
-        [Fact]
-        public async Task WithNoUnitSelected_ApplyingDoesNothing_AndClearingSelectsAUnitAgain()
-        {
-            var monitor = (IEnergyMonitor)_engine.GetInterfaceX(ResultEngineInterfaces.ENERGY_MONITOR.ToString());
-            using (var viewModel = new PowerEnergyViewModel(monitor, (ITranslatorState)_translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString())))
-            {
-                var every = viewModel.UnitTypes.Count;
-                _frameComputers.Compute(RingAndCore());
-                viewModel.SelectedUnit = viewModel.UnitTypes.First(u => u.Option.UnitBase == EnergyUnitBase.Energy);
-                viewModel.PowerEnergyCalibration = 2;
-                await viewModel.ApplyCalibrationCommand.Execute();
-
+                // With no unit selected (a shared prefix that no unit of the list has), applying does nothing.
                 viewModel.SelectedUnit = null;
                 viewModel.PowerEnergyCalibration = 3;
                 await viewModel.ApplyCalibrationCommand.Execute();
                 Assert.Equal(2, monitor.Setting);
 
                 await viewModel.ClearCalibrationCommand.Execute();
+                Assert.Equal(EnergySource.NONE, monitor.Source);
+                Assert.False(viewModel.CalibrationApplied);
                 Assert.Equal(every, viewModel.UnitTypes.Count);
                 Assert.NotNull(viewModel.SelectedUnit);
             }

@@ -69,13 +69,8 @@ namespace Fenreria.Tests.Setup
         [Fact]
         public void ADataFileThatTheProgramSaved_LoadsBackWithItsSettings_AndAnotherProgramsFileIsRefused()
         {
-            var buffer = _program.DataSourceTrunk.GetInterface<IFrameBuffer>(DataSourceInterfaces.FRAMEBUFFER.ToString());
-            buffer.GetFrame(new RawFrame(4, 2, DataEncoding.L16_12, 1, 1, BinType.None)).HasData = true;
-            var manager = new DataManager(_program) { LoadSettings = true };
             var refused = new FileManagerStatus?();
-            var router = new DataManagerRouter();
-            router.DataManagerLoadErred += sender => refused = ((IDataManager)sender).Status;
-            manager.AddCallback(router);
+            var manager = DataManagerOfAFrame(status => refused = status);
             var mine = Path.Combine(_folder, "mine.bgData");
             var other = Path.Combine(_folder, "other.bgData");
             manager.Save(mine);
@@ -97,13 +92,8 @@ namespace Fenreria.Tests.Setup
         [Fact]
         public void ADataFileThatANewerVersionSaved_IsRefused_WithoutTakingItsSettings()
         {
-            var buffer = _program.DataSourceTrunk.GetInterface<IFrameBuffer>(DataSourceInterfaces.FRAMEBUFFER.ToString());
-            buffer.GetFrame(new RawFrame(4, 2, DataEncoding.L16_12, 1, 1, BinType.None)).HasData = true;
-            var manager = new DataManager(_program) { LoadSettings = true };
             var refused = new FileManagerStatus?();
-            var router = new DataManagerRouter();
-            router.DataManagerLoadErred += sender => refused = ((IDataManager)sender).Status;
-            manager.AddCallback(router);
+            var manager = DataManagerOfAFrame(status => refused = status);
             var newer = Path.Combine(_folder, "newer.bgData");
             _program.Version = "99.0.0.0";
             _program.Digits = 7;
@@ -113,6 +103,20 @@ namespace Fenreria.Tests.Setup
             manager.Load(newer);
             Assert.Equal(FileManagerStatus.FUTURE_VERSION, refused);
             Assert.Equal(2, _program.Digits);
+        }
+
+        /// <summary>
+        /// The program's data manager, with a frame in the buffer to save, telling of each load that it refuses.
+        /// </summary>
+        private DataManager DataManagerOfAFrame(Action<FileManagerStatus> refused)
+        {
+            var buffer = _program.DataSourceTrunk.GetInterface<IFrameBuffer>(DataSourceInterfaces.FRAMEBUFFER.ToString());
+            buffer.GetFrame(new RawFrame(4, 2, DataEncoding.L16_12, 1, 1, BinType.None)).HasData = true;
+            var manager = new DataManager(_program) { LoadSettings = true };
+            var router = new DataManagerRouter();
+            router.DataManagerLoadErred += sender => refused(((IDataManager)sender).Status);
+            manager.AddCallback(router);
+            return manager;
         }
     }
 }
