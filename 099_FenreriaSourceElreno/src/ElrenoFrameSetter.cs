@@ -68,9 +68,6 @@ namespace Fenreria.Source.Elreno
                                 throw new System.InvalidOperationException("May need to set the frame rate here");
                             
 
-                            _offsetX = 0;
-                            _offsetY = 0;
-
                             var scaling = 1;
 
                             // Each fixed width selects a binning mode, a scale factor and a 17 fps
