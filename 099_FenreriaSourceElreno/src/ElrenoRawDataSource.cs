@@ -92,9 +92,9 @@ namespace Fenreria.Source.Elreno
         {
             var formats = new List<string>();
 
-            // The four binned sizes are offered only when the current width is exactly 1600. Any
+            // The four binned sizes are offered only when the current width is one of these sizes. Any
             // other width offers just the maximum frame size.
-            if (_currentFormat.Width == 1600)
+            if (_currentFormat.Width == 1600 || _currentFormat.Width == 800 || _currentFormat.Width == 532 || _currentFormat.Width == 400)
             {
                 formats.Add("1600,1200,0,0");
                 formats.Add("800,600,0,0");
