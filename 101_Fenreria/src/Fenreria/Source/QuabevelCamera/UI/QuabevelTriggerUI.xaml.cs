@@ -225,9 +225,19 @@ namespace Fenreria.Source.QuabevelCamera.UI
 			{
 				var value = (double)changeValue;
 				var mode = Trigger.TriggerMode;
-				// The delay is sent only when the current mode is LevelHi.
-				if (mode == QuabevelTriggerMode.LevelHi)
-					new Thread(() => Trigger.TriggerInDelay = value).Start();
+				// The delay is sent only when the current mode is LevelHi or LevelLo.
+				if (mode == QuabevelTriggerMode.LevelHi || mode == QuabevelTriggerMode.LevelLo)
+					new Thread(() =>
+					{
+						try
+						{
+							Trigger.TriggerInDelay = value;
+						}
+						catch (Exception x)
+						{
+							_consumer.CoreErrorHandler(x);
+						}
+					}).Start();
 			}
 			catch(Exception ex)
 			{
