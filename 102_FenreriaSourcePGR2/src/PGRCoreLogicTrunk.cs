@@ -257,7 +257,8 @@ namespace Fenreria.Source.PGR2
                 (GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString()) as ISupportServerChange)?.EventRefresh(callback);
             }
             if (callback is IRawDataSourceChange ||
-                callback is IGammaChange)
+                callback is IGammaChange ||
+                callback is ILensChange)
             {
                 (GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ISupportServerChange)?.EventRefresh(callback);
             }
