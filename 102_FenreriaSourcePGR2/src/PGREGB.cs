@@ -73,7 +73,11 @@ namespace Fenreria.Source.PGR2
 
             var ourRouter = new EGBRouter(nameof(PGREGB));
             //Wire up the EGB interface so external changes are handled
-            ourRouter.ExposureRangeChange += _ => _callbacks.CallAll(cb => cb.ExposureRangeChanged(this));
+            ourRouter.ExposureRangeChange += _ =>
+            {
+                UpdateRanges();
+                _callbacks.CallAll(cb => cb.ExposureRangeChanged(this));
+            };
             // External exposure changes go through the Exposure setter, so listeners are notified
             // twice: once by the setter and once here.
             ourRouter.ExposureChange += _ =>
@@ -116,8 +120,14 @@ namespace Fenreria.Source.PGR2
                 // The mutex is static, so it serialises exposure writes across every instance in
                 // the process, not only this one.
                 ExposureMutex.WaitOne();
-                _pgr2API.Exposure = value;
-                ExposureMutex.ReleaseMutex();
+                try
+                {
+                    _pgr2API.Exposure = value;
+                }
+                finally
+                {
+                    ExposureMutex.ReleaseMutex();
+                }
                 // Caches the value read back from the camera rather than the requested one, since
                 // the camera may adjust it to its own limits.
                 _exposure.value = (float) _pgr2API.Exposure; 
@@ -172,8 +182,14 @@ namespace Fenreria.Source.PGR2
             set
             {
                 gainMutex.WaitOne();
-                _pgr2API.Gain = value;
-                gainMutex.ReleaseMutex();
+                try
+                {
+                    _pgr2API.Gain = value;
+                }
+                finally
+                {
+                    gainMutex.ReleaseMutex();
+                }
                 _gain.value = (float)_pgr2API.Gain;
                 _callbacks.CallAll(cb => cb.GainChanged(this));
             }
@@ -194,8 +210,14 @@ namespace Fenreria.Source.PGR2
             set
             {
                 blacklevelMutex.WaitOne();
-                _pgr2API.Blacklevel = value;
-                blacklevelMutex.ReleaseMutex();
+                try
+                {
+                    _pgr2API.Blacklevel = value;
+                }
+                finally
+                {
+                    blacklevelMutex.ReleaseMutex();
+                }
                 _blackLevel.value = _pgr2API.Blacklevel;
                 _callbacks.CallAll(cb => cb.BlacklevelChanged(this));
             }
