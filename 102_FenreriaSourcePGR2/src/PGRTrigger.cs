@@ -48,6 +48,7 @@ namespace Fenreria.Source.PGR2
 
         void OnPGR2ApiTriggerInChanged(object sender)
         {
+            _triggerIn = _pgr2API.TriggerIn;
             _callbacks.CallAll(cb => cb.TriggerInChanged(this));
         }
 
