@@ -241,7 +241,14 @@ namespace Fenreria.Source.PGR2.UI
 
                       // The range is updated before the value, so the new delay is not clamped to
                       // a range from an earlier state.
-                      UpdateTriggerInDelayRange(trig);
+                      try
+                      {
+                          UpdateTriggerInDelayRange(trig);
+                      }
+                      catch (Exception ex)
+                      {
+                          _consumer.CoreErrorHandler(ex);
+                      }
 
                       spinTriggerInDelay.Value = (decimal)triggerDelay;
 
