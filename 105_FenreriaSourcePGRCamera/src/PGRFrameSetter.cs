@@ -459,9 +459,9 @@ namespace Fenreria.Source.PGRCamera
                 if (rds == null) throw new InvalidOperationException("No Raw data source available");
                 _pgrCamAPI.Fc2GetFormat7Configuration(rds.DataSourceInfo.SerialNumber,
                     out FlyCapture2ImageSettings imageSettings, out _, out _);
-                // Mode 0 is always written, whatever _rawVideoMode holds. Offset and size are sent
-                // in sensor pixels exactly as stored.
-                imageSettings.mode = 0;
+                // The mode held in _rawVideoMode is written. Offset and size are sent exactly as
+                // stored.
+                imageSettings.mode = (int)_rawVideoMode;
                 imageSettings.pixelFormat = (int)PixelFormat(rds);
                 imageSettings.offsetX = (uint)_offsetX;
                 imageSettings.offsetY = (uint)_offsetY;
@@ -549,6 +549,7 @@ namespace Fenreria.Source.PGRCamera
                 _offsetY = offy;
                 _width = wid;
                 _height = hei;
+                _frameByteSize = _width * _height * _pixelByteSize;
             }
             catch { }
 
