@@ -45,6 +45,7 @@ namespace Fenreria.Source.PGRCamera
         private IEGB _pgrEGB;
         private IPGRFrameRate _pgrFrameRate;
         private ITrigger _pgrTrigger;
+        private FrameRateRouter _frameRateRouter;
         private readonly ServerChangeCollection<IServerChange> _interfaceCallbackImp;
         private readonly ServerChangeCollection<IRawDataSourceChange> _frameFormatCallbackImp;
         private readonly ServerChangeCollection<IRawDataSourceLicenseChange> _licenseCallbackImp;
@@ -942,6 +943,7 @@ namespace Fenreria.Source.PGRCamera
                 throw new InvalidOperationException("Unable to register for framerate change events");
             }
             frameRateRouter.FrameRateChange += FrameRateChange;
+            this._frameRateRouter = frameRateRouter;
             EnsureContextCallbacks();
             return true;
         }
@@ -959,6 +961,12 @@ namespace Fenreria.Source.PGRCamera
                 return;
             }
             Stop();
+            if (this._frameRateRouter != null)
+            {
+                (this._pgrFrameRate as ISupportServerChange)?.RemoveCallback(this._frameRateRouter);
+                this._frameRateRouter.FrameRateChange -= FrameRateChange;
+                this._frameRateRouter = null;
+            }
             flyCaptureError = this._pgrCamAPI.FlycaptureDestroyContext(this._flyCaptureContext);
             if (flyCaptureError != 0)
             {
