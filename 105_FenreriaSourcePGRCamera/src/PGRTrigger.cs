@@ -194,10 +194,10 @@ namespace Fenreria.Source.PGRCamera
 				newDelay *=  10;
 			}
 			bool sendTrigger = (3 * newDelay > 4 * oldDelay || 3 * oldDelay > 4 * newDelay);
-			// Only bits 9-16 (the option flags, the 10 ms flag and the top delay bit) decide
-			// whether the word is resent; a change in delay bits 0-8 alone sends nothing.
+			// The word is resent when the delay changes by more than a third, or when bits 9-16
+			// (the option flags, the 10 ms flag and the top delay bit) change.
 			int mask = 0x1FE00;
-			sendTrigger = (triggerSetupWord & mask) != (_triggerSetupWord & mask);
+			sendTrigger = sendTrigger || (triggerSetupWord & mask) != (_triggerSetupWord & mask);
 			if(sendTrigger)
 			{
 				// Stored before clocking because the send loops and the read-back compare use the
@@ -473,9 +473,9 @@ namespace Fenreria.Source.PGRCamera
 			set
 			{
 				_preTrigger = value;
-				// When the trigger is off, the value is only stored; the next setup word built
-				// picks it up.
-				if (TriggerIn)
+				// When the trigger is off or the camera is not FX, the value is only stored; the
+				// next setup word built picks it up.
+				if (TriggerIn && IsFX)
 				{
 					int triggerSetupWord = BuildTriggerSetupWord();
 					SendTriggerSetupWord(triggerSetupWord);
@@ -496,9 +496,9 @@ namespace Fenreria.Source.PGRCamera
 			set
 			{
 				_photoDiode = value;
-				// When the trigger is off, the value is only stored; the next setup word built
-				// picks it up.
-				if (TriggerIn)
+				// When the trigger is off or the camera is not FX, the value is only stored; the
+				// next setup word built picks it up.
+				if (TriggerIn && IsFX)
 				{
 					int triggerSetupWord = BuildTriggerSetupWord();
 					SendTriggerSetupWord(triggerSetupWord);
@@ -625,7 +625,7 @@ namespace Fenreria.Source.PGRCamera
 
 			try
 			{
-				PreTrigger = bool.Parse(nodes[ PGRTriggerState.FX_PRETRIGGER.ToString()] as string);
+				PreTrigger = bool.Parse(nodes[ PGRTriggerState.FX_PRETRIGGER.ToString()].ToString());
 			}
 			catch
 			{
@@ -634,7 +634,7 @@ namespace Fenreria.Source.PGRCamera
 
 			try
 			{
-				PhotodiodeAccessory = bool.Parse(nodes[PGRTriggerState.FX_PHOTODIODEACCESSORY.ToString()] as string);
+				PhotodiodeAccessory = bool.Parse(nodes[PGRTriggerState.FX_PHOTODIODEACCESSORY.ToString()].ToString());
 			}
 			catch
 			{
