@@ -132,8 +132,8 @@ namespace Fenreria.Source.PGRCamera
         private static extern FlyCaptureError flycaptureSetCameraProperty(
            IntPtr context,
            FlyCaptureProperty cameraProperty,
-           Int64 lValueA,
-           Int64 lValueB,
+           Int32 lValueA,
+           Int32 lValueB,
            bool bAuto);
 
         // FlyCapture DLL Wrapper Method - flycaptureGetCameraPropertyEx
@@ -632,11 +632,11 @@ namespace Fenreria.Source.PGRCamera
            Int64 lValueB,
            bool bAuto)
         {
-            // The values are passed to the native call as 64-bit integers.
+            // The values are passed to the native call as 32-bit integers, matching the native long.
             return flycaptureSetCameraProperty(context,
                cameraProperty,
-               lValueA,
-               lValueB,
+               (Int32)lValueA,
+               (Int32)lValueB,
                bAuto);
         }
 
@@ -1055,11 +1055,11 @@ namespace Fenreria.Source.PGRCamera
             // The reserved array is sized to eight before the call so the marshaled settings
             // struct carries all its reserved slots.
             imageSettings.reserved = new uint[8];
-            result = fc2GetFormat7Configuration(context, ref imageSettings, out packetSize, out percentage);
+            FlyCapture2Error readResult = fc2GetFormat7Configuration(context, ref imageSettings, out packetSize, out percentage);
             // The context is destroyed after the read, so every call starts from a fresh
             // connection.
             result = fc2DestroyContext(context);
-            return result;
+            return readResult;
         }
 
         /// <summary>

@@ -324,10 +324,10 @@ int flycaptureGetCameraProperty(void *context, int id, int *valueA, int *valueB,
     return flycaptureGetCameraPropertyEx(context, id, &onePush, &onOff, autoMode, valueA, valueB);
 }
 
-int flycaptureSetCameraProperty(void *context, int id, int64_t valueA, int64_t valueB, int autoMode)
+int flycaptureSetCameraProperty(void *context, int id, int valueA, int valueB, int autoMode)
 {
     Property *p = property_of(id);
-    return flycaptureSetCameraPropertyEx(context, id, 0, p ? p->onOff : 0, autoMode, (int)valueA, (int)valueB);
+    return flycaptureSetCameraPropertyEx(context, id, 0, p ? p->onOff : 0, autoMode, valueA, valueB);
 }
 
 int flycaptureGetCameraPropertyRangeEx(void *context, int id, int *present, int *onePush, int *readOut, int *onOff,
