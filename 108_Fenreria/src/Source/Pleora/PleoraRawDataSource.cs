@@ -179,6 +179,10 @@ namespace Fenreria.Source.Pleora
                 {
                     ((IPersistent)_dsTrunk).SetState(_saveCameraState);
                 }
+                else
+                {
+                    _isOnline = false;
+                }
 
                 _inRecovery = false;
                 // Set even when every attempt failed, so Read stops waiting on it.
@@ -262,6 +266,8 @@ namespace Fenreria.Source.Pleora
                     dsInfo.Gateway = info.GetDefaultGateway;
                 }           
                 (_device as ISupportServerChange)?.AddCallback(_onOffRouter);
+                // Online again also after a recovery that gave up, so the next loss is heard.
+                _isOnline = true;
                 _currentDSInfo = dsInfo;
             }
             
@@ -324,6 +330,7 @@ namespace Fenreria.Source.Pleora
             if (_connected)
             {
                 (_device as ISupportServerChange)?.AddCallback(_onOffRouter);
+                _isOnline = true;
 
                 string impName;
                 // Picks the implementation assembly by a case-insensitive vendor name match, with
@@ -437,6 +444,7 @@ namespace Fenreria.Source.Pleora
             _searchingForLostDevice = false;
             if (!_connected)
             {
+                _disconnecting = false;
                 return;
             }
             try
@@ -738,7 +746,13 @@ namespace Fenreria.Source.Pleora
                 throw new InvalidOperationException("The device failed to negotiate packet size");
             }
 
-            if (!_stream.Open(_currentDSInfo.MachineName).OK)
+            string streamAddress = _currentDSInfo.MachineName;
+            if (streamAddress[0] == '_')
+            {
+                streamAddress = streamAddress.Split('_')[1];
+            }
+
+            if (!_stream.Open(streamAddress).OK)
             {
                 throw new InvalidOperationException("The Stream failed to open");
             }
