@@ -370,6 +370,7 @@ namespace Fenreria.Source.Pleora.API {
         /// each drop only once per connection.
         /// </summary>
         private void OnLinkDisconnected(PvDevice aDevice) {
+            _connected = false;
             if (!_onLine) return;
             _onLine = false;
             _onOffChangeCallbacks.CallAll(cb => cb.CameraOnlineChanged(this));
@@ -415,7 +416,7 @@ namespace Fenreria.Source.Pleora.API {
         }
 
         /// <summary>
-        /// Disconnect always returns true unless ExecuteAndWrap reports a failure; nothing here
+        /// Disconnect always returns true unless ExecuteAndWrap reports a failure; it also
         /// resets _connected.
         /// </summary>
         public bool Disconnect() {
@@ -435,6 +436,7 @@ namespace Fenreria.Source.Pleora.API {
                             _device.OnLinkDisconnected -= OnLinkDisconnected;
                             _parameters                = null;
                         }
+                    _connected = false;
                 }
                 return new PleoraResult(new PvResult(PvResultCode.OK));
             }).OK;
