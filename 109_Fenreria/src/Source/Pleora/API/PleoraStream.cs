@@ -161,9 +161,11 @@ namespace Fenreria.Source.Pleora.API
             {
                 // Shares _stopLock with RetrieveBuffer, so a close waits for a retrieve in
                 // progress.
+                lock (_streamLock)
                 lock (_stopLock)
                 {
                     _stream?.Close();
+                    _stream?.Dispose();
                     _stream = null;
                     // The cached parameters are disposed along with the stream, so a later
                     // Parameters call builds new ones for the next stream.
