@@ -21,8 +21,8 @@ namespace Fenreria.Source.Pleora {
         }
 
         /// <summary>
-        /// Returns the requested address once the call to the SDK has been made, the camera's
-        /// current address when ipAddress does not parse, and a message string when no camera
+        /// Returns the requested address once the SDK has accepted it, the camera's current
+        /// address when ipAddress does not parse or the SDK rejects it, and a message string when no camera
         /// matches the serial number.
         /// </summary>
         public string SetIP(string serialNumber, string ipAddress, string subnetMask, string defaultGateway) {
@@ -55,7 +55,8 @@ namespace Fenreria.Source.Pleora {
                 catch (PvException exception) {
                     PleoraResult result = new PleoraResult(exception.Result);
                     if (!result.OK) {
-                        _logger?.Error("connectedDeviceInfo == null");
+                        _logger?.Error("PleoraResult = " + result.Result.CodeString);
+                        return connectedDeviceInfo.IPAddress;
                     }
                 }
             }
