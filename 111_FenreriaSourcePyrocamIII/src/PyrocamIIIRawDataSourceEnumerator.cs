@@ -51,7 +51,6 @@ namespace Fenreria.Source.Pyrocam.III
 			// The camera API is resolved from the same trunk by its PyrocamIIIAPI interface name.
 			IPyrocamIIIAPI pIIIAPI = _pIIITrunk.GetInterfaceX(PyrocamIIIInterfaces.PYROCAM_III_API.ToString()) as IPyrocamIIIAPI;
 			IList<IPyrocamFactory> cameras = pIIIAPI.EnumerateCameras();
-			(_pIIITrunk as System.IDisposable)?.Dispose();
 
 			IList<IDSInfo> dataSources = new List<IDSInfo>();
 
