@@ -129,6 +129,7 @@ namespace Fenreria.Source.Pyrocam.IV
                     val = (short)pix.Y;
                     if (Modify(ref val))
                     {
+                        --j;
                         break;
                     }
                     bad[j++] = val;
