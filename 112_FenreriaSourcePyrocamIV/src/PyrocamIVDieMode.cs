@@ -81,8 +81,8 @@ namespace Fenreria.Source.Pyrocam.IV
 
         public void EventRefresh(IServerChange callback)
         {
-            // A direct cast throws for a callback of another type instead of yielding null.
-            IPyrocamIVDieModeChange cb = (IPyrocamIVDieModeChange)callback;
+            // A callback of another type yields null and is ignored.
+            IPyrocamIVDieModeChange cb = callback as IPyrocamIVDieModeChange;
             if (cb == null)
             {
                 return;
