@@ -662,6 +662,7 @@ namespace Fenreria.Source.Pyrocam.IV
 				// Alloc FactoryInfo, read PyrocamIVInfofrom file.
 				GCHandle gch = GCHandle.Alloc(data, GCHandleType.Pinned); 
 				_factoryInfo = (PyrocamIVInfoStruct)Marshal.PtrToStructure(gch.AddrOfPinnedObject(), typeof(PyrocamIVInfoStruct));
+				_infoRead = true;
 				gch.Free();
 				f.Close();
 			}
