@@ -39,7 +39,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
         /// Manual reset event triggered when the bad pixel correction comes from the server
         /// Ensures all client UIs are updated to the same state
         /// </summary>
-        private readonly ManualResetEvent _badPixCorrectionEvent = new ManualResetEvent(false);
+        private readonly ManualResetEvent _badPixCorrectionEvent = new ManualResetEvent(true);
 
         /// <summary>
         /// Manual reset event triggered when the gain correction comes from the server
@@ -158,7 +158,7 @@ namespace Fenreria.Source.Pyrocam.IV.UI
                 _bGainCorrectionFiredFromServer = true;
                 this._gainCorrectionBtn.IsEnabled = correctionAvailable;
                 _bGainCorrectionFiredFromServer = false;
-                _gainCorrectionEvent.Set();
+                _triggerMethodEvent.Set();
             }));
 
             // Runs on the callback thread without waiting for the UI: whenever the trigger
@@ -246,8 +246,8 @@ namespace Fenreria.Source.Pyrocam.IV.UI
         /// </summary>
         public void InitializeDone()
         {
-            // Each wait gives up after 10 seconds; nothing in this class sets _triggerMethodEvent
-            // or _badPixCorrectionEvent, so those two waits always take the full 10 seconds.
+            // Each wait gives up after 10 seconds; nothing in this class sets
+            // _badPixCorrectionEvent, so it starts signalled and its wait returns at once.
             _triggerMethodEvent.WaitOne(10000);
             _badPixCorrectionEvent.WaitOne(10000);
             _gainCorrectionEvent.WaitOne(10000);
