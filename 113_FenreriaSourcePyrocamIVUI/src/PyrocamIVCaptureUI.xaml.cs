@@ -84,8 +84,18 @@ namespace Fenreria.Source.Pyrocam.IV.UI
                 {
                     var fire = (bool)Lens.IsChecked;
                     // The lens is set on a new thread so a slow device call does not block the UI
-                    // thread; any exception thrown there does not reach the catch below.
-                    new Thread(()=>dataSource!.Lens = fire).Start();
+                    // thread; an exception thrown there goes to the error handler from that thread.
+                    new Thread(() =>
+                    {
+                        try
+                        {
+                            dataSource!.Lens = fire;
+                        }
+                        catch (Exception ex)
+                        {
+                            _consumer.CoreErrorHandler(ex);
+                        }
+                    }).Start();
                 }
             }
             catch (Exception e)
