@@ -132,12 +132,13 @@ namespace Fenreria.Source.SPCamera
                 var rds = _spTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ISPRawDataSource;
                 SPCaptureVideoMode videoMode = 0;
                 SPCaptureFrameRate frameRate = 0;
+                bool found = false;
                 lock (_supportedBitsPerPixel)
                 {
                     foreach (var item in _supportedBitsPerPixel)
                     {
                         // A value that is not in the supported list leaves videoMode at 0, and
-                        // that mode is still sent to the data source below.
+                        // the set is then ignored below.
                         if (item == value)
                         {
                             //we are good to set the video mode now
@@ -152,10 +153,13 @@ namespace Fenreria.Source.SPCamera
                             // format. If the call below fails, the cache already holds the new
                             // value.
                             _currentBitsPerPixel = item;
+                            found = true;
                             break;
                         }
                     }
                 }
+                if (!found)
+                    return;
                 //Now we are ready to set the video mode....
                 var custom = videoMode.ToString().Contains(Resources.CustomROI.Split(' ')[0].ToUpper());
                 if (!(
@@ -252,7 +256,8 @@ namespace Fenreria.Source.SPCamera
             catch
             {
                  //The current video mode could not be converted, so fall back to the last supported bit depth
-                _currentBitsPerPixel = _supportedBitsPerPixel[_supportedBitsPerPixel.Count - 1];
+                if (_supportedBitsPerPixel.Count > 0)
+                    _currentBitsPerPixel = _supportedBitsPerPixel[_supportedBitsPerPixel.Count - 1];
                 _bitsPerPixelCallbacks.CallAll(cb => cb.BitsPerPixelChanged(this));
             }
 
