@@ -261,6 +261,10 @@ namespace Fenreria.Source.SPCamera
                 // applied.
                 if (validation != SPCustomValidation.SP_CAPTURE_CUSTOM_OK)
                 {
+                    if (camWasRunning)
+                    {
+                        _camAPI.SPCaptureStart();
+                    }
                     return false;
                 }
             }
