@@ -352,6 +352,9 @@ namespace Fenreria.Source.SPCamera
             // Every dependent interface is fetched again from the trunk on each connect, so a
             // reconnect picks up the current instances.
             _isOnline = false;
+            _doNotify = true;
+            _reconnectEvent.Reset();
+            _reconnectNotifyEvent.Reset();
             _camAPI = _dsTrunk.GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
             _egb = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
             _trigger =
@@ -505,8 +508,8 @@ namespace Fenreria.Source.SPCamera
         }
 
         /// <summary>
-        /// Releases both waiting threads without notifying anyone. Because _doNotify is never set
-        /// back to true, later reconnects stay silent as well.
+        /// Releases both waiting threads without notifying anyone. The next Connect sets _doNotify
+        /// back to true and resets both events, so later reconnects notify again.
         /// </summary>
         public override void Disconnect()
         {
