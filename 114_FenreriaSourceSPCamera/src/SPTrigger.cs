@@ -716,7 +716,7 @@ namespace Fenreria.Source.SPCamera
 
             try
             {
-                TriggerInPolarity = (bool.Parse(nodes[SPTriggerState.TRIGGER_POLARITY.ToString()] as string)) ? TriggerPolarity.EdgeFalling : TriggerPolarity.EdgeRising;
+                TriggerInPolarity = (bool.Parse(nodes[SPTriggerState.TRIGGER_POLARITY.ToString()].ToString())) ? TriggerPolarity.EdgeFalling : TriggerPolarity.EdgeRising;
             }
             catch (Exception) { }
 
