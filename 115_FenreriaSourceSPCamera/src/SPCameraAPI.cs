@@ -192,9 +192,9 @@ namespace Fenreria.Source.SPCamera
             string converted;
             try
             {
-                // A native string return is marshalled by the interop layer, which may free the
-                // returned pointer. Any exception from this is caught below.
-                converted = sPCaptureErrorToString(error);
+                // The native pointer is read as-is and left to the library that owns it. Any
+                // exception from this is caught below.
+                converted = Marshal.PtrToStringAnsi(sPCaptureErrorToString(error));
                 if (converted == null)
                 {
                     return error.ToString();
@@ -452,7 +452,7 @@ namespace Fenreria.Source.SPCamera
         static extern bool sPCaptureCameraStarted(IntPtr context);
 
         [DllImport(APIDLL, EntryPoint = "bsusbcaptureErrorToString")]
-        static extern string sPCaptureErrorToString(SPCaptureError error);
+        static extern IntPtr sPCaptureErrorToString(SPCaptureError error);
 
         [DllImport(APIDLL, EntryPoint = "bsusbcaptureCheckVideoMode")]
         static extern SPCaptureError sPCaptureCheckVideoMode(IntPtr context, SPCaptureVideoMode videoMode, SPCaptureFrameRate frameRate, ref bool supported);
