@@ -224,8 +224,8 @@ namespace Fenreria.Source.Swir
                 return new byte[8];
             }
 
-            // An empty reply is turned into zeros; a null reply is passed through unchanged.
-            return result != null && result.Length == 0x00 ? new byte[8] : result;
+            // A null reply, or one too short to hold RESPONSE_INDEX, is turned into zeros.
+            return result == null || result.Length <= RESPONSE_INDEX ? new byte[8] : result;
         }
 
         /// <summary>
