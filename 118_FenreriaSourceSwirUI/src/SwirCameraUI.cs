@@ -47,7 +47,7 @@ namespace Fenreria.Source.Swir.UI
                                                        ISourceStartStop;
             // Detaching the previous router first stops the old instance's UpdateStatus from still
             // being called next to the new one.
-            if (_sourceStartStopChangeRouter != null)
+            if (_sourceStartStopChangeRouter != null && cameraStartStop != null)
             {
                 ((ISupportServerChange)cameraStartStop).RemoveCallback(_sourceStartStopChangeRouter);
             }
