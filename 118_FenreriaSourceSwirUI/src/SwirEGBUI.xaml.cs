@@ -27,7 +27,7 @@ namespace Fenreria.Source.Swir.UI
         private bool _constructing;
         private bool _exposureFiredByServer;
         private readonly System.Threading.ManualResetEvent _exposureEvent = new System.Threading.ManualResetEvent(false);
-        private readonly System.Threading.ManualResetEvent _gainEvent = new System.Threading.ManualResetEvent(false);
+        private readonly System.Threading.ManualResetEvent _gainEvent = new System.Threading.ManualResetEvent(true);
 
         #endregion Fields 
 
