@@ -76,6 +76,7 @@ namespace Fenreria.Source.TalnezoCamera
 
                 // The SDK calls XStatusCallback during construction while logic and data are
                 // loading.
+                CloseCamera();
                 _connectedCamera = new XCamera(camUri, XStatusCallback);
 
                 return IsInitialized;
