@@ -66,9 +66,8 @@ namespace Fenreria.Source.TalnezoCamera
                 _logger?.Debug("No compatible devices found", Array.Empty<object>());
                 return dsInfoList;
             }
-            // Steps two at a time. With an odd part count the last index + 1 runs past the end and
-            // throws IndexOutOfRangeException.
-            for (var index = 0; index < strArray.Length; index += 2)
+            // Steps two at a time. With an odd part count the last unpaired part is skipped.
+            for (var index = 0; index + 1 < strArray.Length; index += 2)
             {
                 var str1 = strArray[index + 1];
                 if (!string.IsNullOrEmpty(str1))
