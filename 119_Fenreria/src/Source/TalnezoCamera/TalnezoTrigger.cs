@@ -59,13 +59,12 @@ namespace Fenreria.Source.TalnezoCamera
         /// </summary>
         public bool TriggerIn
         {
-            // The getter reads the camera's capture mode, but the setter compares against the
-            // cached _triggerIn. After an outside mode change the two can differ, and a set can be
-            // skipped.
+            // The getter reads the camera's capture mode, and the setter compares against that
+            // same reading.
             get { return _camAPI.GetCaptureMode() == CaptureMode.ExternalTrigger; }
             set
             {
-                if (value == _triggerIn) return;
+                if (value == TriggerIn) return;
 
                 //ensure that you set to the ext mode during a restart.
                 if (_cap == null) _cap = ((ISupportGetInterfaceX) _xenTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString()) as ITalnezoRawCapture;                
