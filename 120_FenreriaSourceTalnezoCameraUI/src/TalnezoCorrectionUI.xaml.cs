@@ -226,6 +226,16 @@ namespace Fenreria.Source.TalnezoCamera.UI
         {
             if (!(sender is ITalnezoExControl talnezoControl))
                 throw new ArgumentException("ITalnezoExControl Expected!");
+            string nucFileName;
+            try
+            {
+                nucFileName = talnezoControl.NUCFileName;
+            }
+            catch (Exception e)
+            {
+                _consumer.CoreErrorHandler(e);
+                return;
+            }
 
             Dispatcher.BeginInvoke(DispatcherPriority.Render, (ThreadStart)delegate
             {
@@ -233,7 +243,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
 
                 // Only the file name is shown, without its path. _lastSelection remembers it so a
                 // cancelled browse can restore it.
-                _correctionFileDropDown.Text = Path.GetFileName(talnezoControl.NUCFileName);
+                _correctionFileDropDown.Text = Path.GetFileName(nucFileName);
                 _lastSelection = _correctionFileDropDown.Text;
 
                 _calFileFiredByServer = false;
@@ -415,9 +425,11 @@ namespace Fenreria.Source.TalnezoCamera.UI
             if (!(sender is ITalnezoExControl exControl))
                 throw new ArgumentException("ITalnezoExControl Expected");
             bool useTwoPnt;
+            bool hasNucFile;
             try
             {
                 useTwoPnt = exControl.Correction == CorrectionType.TwoPoint;
+                hasNucFile = exControl.NUCFileName != null;
             }
             catch (Exception e)
             {
@@ -433,7 +445,7 @@ namespace Fenreria.Source.TalnezoCamera.UI
                 _twoPointCorrectCheckBox.IsChecked = useTwoPnt;
                 // Two-point correction can only be toggled while a NUC file is loaded. A null file
                 // name disables the checkbox.
-                _twoPointCorrectCheckBox.IsEnabled = exControl.NUCFileName != null;
+                _twoPointCorrectCheckBox.IsEnabled = hasNucFile;
                 _correctFiredByServer = false;
                 _correctEvent.Set();
             });
