@@ -537,6 +537,7 @@ namespace Fenreria.BeamGage.UI
         }
         private void SaveExtensionsUsed()
         {
+            if (_exporting.ExtensionsUsed == null) return;
             _exporting.ExtensionsUsed[ExportingExtensions.Ascii.ToString()] = _exporting.Ascii;
             _exporting.ExtensionsUsed[ExportingExtensions.Bmp.ToString()] = _exporting.Bmp;
             _exporting.ExtensionsUsed[ExportingExtensions.Gif.ToString()] = _exporting.Gif;
