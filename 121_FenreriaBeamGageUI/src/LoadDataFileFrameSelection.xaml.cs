@@ -228,9 +228,9 @@ namespace Fenreria.BeamGage.UI
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
-                // Only this exact message text leads to a retry from the default directory. Any
-                // other Win32Exception leaves result false, and nothing is loaded.
-                if (ex.Message.Contains("The system cannot find the drive specified"))
+                // Only a missing drive (ERROR_INVALID_DRIVE, 15) leads to a retry from the default
+                // directory. Any other Win32Exception leaves result false, and nothing is loaded.
+                if (ex.NativeErrorCode == 15)
                 {
                     //Open file to the default directory
                     dlg.InitialDirectory = _appInfo.DataFileInfo.DefaultDirectory;
