@@ -203,14 +203,15 @@ namespace Fenreria.BeamGage.UI
             // detected.
             var processes = Process.GetProcessesByName("Fenreria.DataServer");
             consumer.Reset();
-            // The loop only ends once fewer Fenreria.DataServer processes exist than before Reset.
-            while (processes.Length <= Process.GetProcessesByName("Fenreria.DataServer").Length)
+            // The loop only ends once one of the Fenreria.DataServer processes seen before Reset has exited.
+            while (processes.Length > 0 && !Array.Exists(processes, p => p.HasExited))
             {
                Thread.Sleep(50);
             }
             
             _sourceSelectConnect.SelectDataSource(rawDataSourceInfo);
          });
+         thread.IsBackground = true;
          thread.Start();
       }
 
