@@ -215,9 +215,10 @@ namespace Fenreria.BeamGage.UI
             }
             catch (Win32Exception w)
             {
-                // Only a missing drive gets a retry, from the default directory with no file name.
-                // Any other Win32Exception leaves result false, so nothing changes.
-                if (w.Message.Contains("The system cannot find the drive specified"))
+                // Only a missing drive (ERROR_INVALID_DRIVE, 15) gets a retry, from the default
+                // directory with no file name. Any other Win32Exception leaves result false, so
+                // nothing changes.
+                if (w.NativeErrorCode == 15)
                 {
                     saveFileDialog.InitialDirectory = _appInfo.DataFileInfo.DefaultDirectory;
                     saveFileDialog.FileName = string.Empty;
