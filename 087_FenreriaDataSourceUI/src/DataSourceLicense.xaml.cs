@@ -66,14 +66,14 @@ namespace Fenreria.DataSource.UI
                 ISourceSelectConnect sourceSelectConnect = (ISourceSelectConnect)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString());
                 Fenreria.Interfaces.DataServer.IConsumer dataServer = (Fenreria.Interfaces.DataServer.IConsumer)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString());
 
-                // Counts the running DataServer processes before deselecting.
-                int n = System.Diagnostics.Process.GetProcessesByName("Fenreria.DataServer").Length;
+                // Takes the running DataServer processes before deselecting.
+                var processes = System.Diagnostics.Process.GetProcessesByName("Fenreria.DataServer");
 
                 sourceSelectConnect.SelectDataSource(null);
 
-                // Polls every 50 ms until the process count drops below the count taken before, so
-                // the new licence is picked up on reselection; it has no timeout.
-                while (n <= System.Diagnostics.Process.GetProcessesByName("Fenreria.DataServer").Length)
+                // Polls every 50 ms until one of the processes taken before has exited, so the new
+                // licence is picked up on reselection; it has no timeout.
+                while (processes.Length > 0 && !System.Array.Exists(processes, p => p.HasExited))
                     Thread.Sleep(50);
 
                 try
