@@ -238,7 +238,7 @@ namespace Fenreria.Source.Elreno.UI
             
             var ds = (IRawDataSource)((ISupportGetInterfaceX)_elrenoTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
-            new Thread(() => { if(!ds.SetFrameFormatByName(newWidthByHeight)) _consumer.CoreErrorHandler(new InvalidOperationException("Failed to set format: "+newWidthByHeight)); }).Start();
+            new Thread(() => { try { if(!ds.SetFrameFormatByName(newWidthByHeight)) _consumer.CoreErrorHandler(new InvalidOperationException("Failed to set format: "+newWidthByHeight)); } catch (Exception e) { _consumer.CoreErrorHandler(e); } }).Start();
         }
 
         /// <summary>
