@@ -88,6 +88,22 @@ namespace Fenreria.Tests.Cameras
         }
 
         [Fact]
+        public void TriggerInTurnedOnAgainAfterAReconnect_PutsTheCameraBackOnItsTrigger()
+        {
+            Connect();
+            var trigger = (ITrigger)_trunk.GetInterfaceX("TRIGGER");
+            trigger.TriggerIn = true;
+            Source.Disconnect();
+
+            // Connecting puts the camera back into continuous capture.
+            Connect();
+            Assert.False(trigger.TriggerIn);
+            trigger.TriggerIn = true;
+
+            Assert.True(trigger.TriggerIn);
+        }
+
+        [Fact]
         public void ACalibrationPackThatIsNotThere_FailsWithTheSDKsMessage()
         {
             Connect();
