@@ -79,6 +79,18 @@ namespace Fenreria.Tests.Pleora
         }
 
         [Fact]
+        public void Elreno_CentresAFormatNamedWithoutOffsets_AndStillOffersEachFormatOnceBinned()
+        {
+            var source = Connect("Elreno", "EL1600", "EL0067", "Fenreria.Source.Elreno.dll");
+
+            // Width and height alone, as the Elreno's ribbon names a format: 400 at 4x4 covers 1600 of the 2048 across.
+            Assert.True(source.SetFrameFormatByName("400,300"));
+
+            Assert.Equal((224, 424), (source.CurrentFrameFormat.OffsetX, source.CurrentFrameFormat.OffsetY));
+            Assert.Equal(new[] { "1600,1200,0,0", "800,600,0,0", "532,400,0,0", "400,300,0,0" }, source.GetSupportedFrameFormats());
+        }
+
+        [Fact]
         public void Swir_TakesTheCameraAndHoldsItsExposureInItsRange()
         {
             var source = Connect("SWIR Vision Systems", "Acuros CQD 640", "SW0042", "Fenreria.Source.Swir.dll");
