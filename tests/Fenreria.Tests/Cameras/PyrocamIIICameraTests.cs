@@ -65,6 +65,18 @@ namespace Fenreria.Tests.Cameras
         }
 
         [Fact]
+        public void EnumeratingThroughTheTrunk_LeavesItsConnectedCameraDelivering()
+        {
+            var source = Connect("3109");
+            var enumerator = (IRawDataSourceEnumerator)_trunk.GetInterfaceX(RawDataSourceInterfaces.IRawDataSourceEnumerator.ToString());
+            Assert.Equal("3109", Assert.Single(enumerator.EnumerateDataSources()).SerialNumber);
+
+            var frame = ReadFrame(source, source.CurrentFrameFormat);
+
+            Assert.Equal((124, 124), (frame.Width, frame.Height));
+        }
+
+        [Fact]
         public void Calibrating_LeavesValidFrames_WhichTheCameraThenCorrects()
         {
             var source = Connect("3106");

@@ -20,7 +20,7 @@ namespace Fenreria.Tests.Pleora
     public sealed class PleoraCameraTests : IDisposable
     {
         private const string Serial = "40123";
-        private static readonly string[] Settings = { "PVDOTNET_VENDOR", "PVDOTNET_MODEL", "PVDOTNET_SERIAL" };
+        private static readonly string[] Settings = { "PVDOTNET_VENDOR", "PVDOTNET_MODEL", "PVDOTNET_SERIAL", "PVDOTNET_ADDRESS" };
         private readonly PleoraCoreLogicTrunk _trunk = new PleoraCoreLogicTrunk();
 
         public PleoraCameraTests()
@@ -50,6 +50,25 @@ namespace Fenreria.Tests.Pleora
             Assert.Equal("Pyrocam IV", camera.ModelNumber);
             Assert.Equal(Serial, camera.SerialNumber);
             Assert.Equal("Fenreria.Source.Pyrocam.IV.dll", camera.FileName);
+        }
+
+        [Fact]
+        public void CameraOutsideTheAdapterSubnet_FoundByTheDataServer_ConnectsAndStartsItsStream()
+        {
+            // A new camera at an address that the loopback adapter's subnet does not hold: its entry is marked.
+            Environment.SetEnvironmentVariable("PVDOTNET_SERIAL", "40124");
+            Environment.SetEnvironmentVariable("PVDOTNET_ADDRESS", "10.0.0.5");
+            using var server = new Fenreria.DataServer.DataServer(new ManualResetEventSlim(), new ConsoleChannel(), ChannelBuilder.Default);
+            var camera = Assert.Single(server.EnumerateParentDll(new FileInfo(typeof(PleoraCoreLogicTrunk).Assembly.Location)));
+            Assert.StartsWith("_10.0.0.5_", camera.MachineName);
+
+            var source = new PleoraRawDataSource(_trunk);
+            Assert.True(source.Connect(camera));
+            ((IRawCapture)source).Start();
+            var streaming = ((IPleoraStream)_trunk.GetInterfaceX("STREAM")).IsOpen;
+            source.Disconnect();
+
+            Assert.True(streaming);
         }
 
         [Fact]
