@@ -408,7 +408,7 @@ namespace Fenreria.Source.SPCamera.UI
                 // The value is copied before starting the thread so the worker never reads the
                 // spin edit from outside the UI thread.
                 double newValue = (double)_spinTriggerInDelay.Value * 1000;
-                new Thread(() => { Trigger.TriggerInDelay = newValue; }).Start();
+                new Thread(() => { try { Trigger.TriggerInDelay = newValue; } catch (Exception ex) { _consumer.CoreErrorHandler(ex); } }).Start();
             }
             catch (Exception ex)
             {
@@ -426,7 +426,7 @@ namespace Fenreria.Source.SPCamera.UI
             try
             {
                 double newValue = (double)_spinStrobeOutDelay.Value * 1000;
-                new Thread(() => { Trigger.TriggerOutDelay = newValue; }).Start();
+                new Thread(() => { try { Trigger.TriggerOutDelay = newValue; } catch (Exception ex) { _consumer.CoreErrorHandler(ex); } }).Start();
             }
             catch (Exception ex)
             {
