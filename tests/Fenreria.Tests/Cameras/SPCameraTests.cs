@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using Fenreria.Interfaces;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Interfaces.SP;
@@ -105,6 +106,33 @@ namespace Fenreria.Tests.Cameras
 
             Assert.True(read);
             Assert.Equal((true, 2.5), (frame.Lens, frame.Gamma));
+        }
+
+        [Fact]
+        public void ADepthNotInTheSupportedList_LeavesTheCamerasFormatAsItWas()
+        {
+            Assert.True(Source.Connect(Camera(Serial)));
+            Assert.True(Source.SetFrameFormatByName("800X600:1s:12bpp"));
+            var bitsPerPixel = (IBitsPerPixel)_trunk.GetInterfaceX("BITS_PER_PIXEL");
+            Assert.DoesNotContain(16, bitsPerPixel.GetSupportedBitsPerPixel());
+
+            bitsPerPixel.BitsPerPixel = 16;
+
+            Assert.Equal((800, 600, 12), (Source.CurrentFrameFormat.Width, Source.CurrentFrameFormat.Height, Source.CurrentFrameFormat.BitsPerPixel));
+        }
+
+        [Fact]
+        public void ACustomRegionThatTheCameraRejects_IsRefused_AndARunningCameraRunsOn()
+        {
+            Assert.True(Source.Connect(Camera(Serial)));
+            var capture = (IRawCapture)_trunk.GetInterfaceX("RAW_CAPTURE");
+            capture.Start();
+
+            // Wider than the camera's 1600 pixel sensor.
+            Assert.False(Source.AddCustomFrameFormat(new RawFrame(2000, 600, DataEncoding.L16_12)));
+
+            Assert.True(((ISPAPI)_trunk.GetInterfaceX("SP_CAMERA_API")).SPCaptureCameraStarted());
+            capture.Stop();
         }
 
         [Fact]
