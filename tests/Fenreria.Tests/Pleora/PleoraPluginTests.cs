@@ -125,6 +125,39 @@ namespace Fenreria.Tests.Pleora
         }
 
         [Fact]
+        public void PyrocamIV_KeepsAFactoryRecordLoadedFromAFileUntilItIsWritten()
+        {
+            Connect("Fenreria", "Pyrocam IV", "40077", "Fenreria.Source.Pyrocam.IV.dll");
+            var info = (IPyrocamIVInfo)_trunk.GetInterfaceX(Source.Pyrocam.IV.PIVDataSourceInterfaces.CAMERA_INFO.ToString());
+            var file = Path.GetTempFileName();
+            try
+            {
+                info.ModelName = PIVModelNames.PYIV_P;
+                Assert.True(info.WriteInfo(file));
+                info.ForceReadFromFlash();
+
+                info.ReadInfo(file);
+                Assert.Equal(PIVModelNames.PYIV_P, info.ModelName);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void PyrocamIV_EndsTheBadPixelListBeforeAPixelWhoseRowIsOffTheSensor()
+        {
+            Connect("Fenreria", "Pyrocam IV", "40077", "Fenreria.Source.Pyrocam.IV.dll");
+            var correction = (IBadPixelCorrection)_trunk.GetInterfaceX(RawDataSourceInterfaces.BAD_PIXEL_CORRECTION.ToString());
+
+            correction.PixelList = new System.Collections.Generic.List<Fenreria.Interfaces.IPixel> { new Pixel(5, 6), new Pixel(7, 400) };
+
+            var pixel = Assert.Single(correction.PixelList);
+            Assert.Equal((5, 6), (pixel.X, pixel.Y));
+        }
+
+        [Fact]
         public void UnrecognisedModel_IsTakenByNoPlugin()
         {
             Present("Stand-in", "GigE camera", "100001");
