@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
@@ -91,6 +92,20 @@ namespace Fenreria.Tests.Cameras
             var error = Assert.Throws<PGR2Exception>(() => egb.Exposure = 5000);
 
             Assert.Equal(ErrorType.InvalidParameter, Assert.IsType<FC2Exception>(error.InnerException).Type);
+        }
+
+        [Fact]
+        public void AfterARefusedExposure_AnotherThreadCanSetOne()
+        {
+            Connect();
+            var egb = (IEGB)_trunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString());
+            Assert.Throws<PGR2Exception>(() => egb.Exposure = 5000);
+
+            // Exposure writes are serialised by a process-wide mutex, which the refused write must release.
+            var write = Task.Run(() => egb.Exposure = 10);
+
+            Assert.True(write.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(10, egb.Exposure, 1);
         }
     }
 }
