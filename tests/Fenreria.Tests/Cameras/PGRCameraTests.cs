@@ -86,6 +86,34 @@ namespace Fenreria.Tests.Cameras
         }
 
         [Fact]
+        public void ABinnedRegion_PutsTheCameraInItsBinnedFormat7Mode()
+        {
+            var source = Connect();
+            Assert.True(source.SetFrameFormatByName("CustomROI"));
+            Assert.True(source.SetROIFormat(new ROIFormat(200, 120, 40, 20, 2)));
+
+            var api = (IPGRAPI)_trunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString());
+            api.Fc2GetFormat7Configuration(Serial, out var settings, out _, out _);
+            Assert.Equal((1, 100u, 60u), (settings.mode, settings.width, settings.height));
+        }
+
+        [Fact]
+        public void TheTriggerOptionsSaved_AreRestored()
+        {
+            Connect();
+            var trigger = (IPGRTrigger)_trunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
+            trigger.PreTrigger = true;
+            trigger.PhotodiodeAccessory = true;
+            var state = trigger.GetState();
+            trigger.PreTrigger = false;
+            trigger.PhotodiodeAccessory = false;
+
+            trigger.SetState(state);
+
+            Assert.Equal((true, true), (trigger.PreTrigger, trigger.PhotodiodeAccessory));
+        }
+
+        [Fact]
         public void AStartThatTheLibraryRefuses_IsTheSourcesExceptionNamingTheError()
         {
             Connect();
