@@ -76,16 +76,11 @@ namespace Fenreria.Tests.RingCore
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
             var domain = AppDomain.CreateDomain(program, null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = Path.Combine(bin, program + ".config") });
-            try
-            {
-                prepare?.Invoke(domain);
-                domain.DoCallBack(run);
-                return (string)domain.GetData("found");
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            // The domain stays loaded: Mono frees, on its unload, what the generic Rx types that the host used there
+            // share with this domain, and a later test's subscription then crashed the test host.
+            prepare?.Invoke(domain);
+            domain.DoCallBack(run);
+            return (string)domain.GetData("found");
         }
 
         [Fact]
