@@ -62,5 +62,24 @@ namespace Fenreria.Tests.BeamDisplay
             var row = (int)cursor.Center.Y;
             Assert.Equal(Enumerable.Range(0, 64).Select(x => (double)Level(x, row)), profile.ProfileData.Select(p => p.Y));
         }
+
+        /// <summary>
+        /// The vertical profile's line is steeper than 45 degrees: its points run in the reverse
+        /// order of the scan, and each pairs a row's translated position with that row's value.
+        /// </summary>
+        [Fact]
+        public void The_vertical_profile_pairs_each_rows_position_with_that_rows_value()
+        {
+            var profile = (IBeamProfile)_profiles.GetInterfaceX(BeamProfileInterfaces.BEAM_PROFILE_Y.ToString());
+            profile.Enable();
+            var cursor = (ICursor)_program.Engine.GetInterfaceX(ResultEngineInterfaces.CURSOR.ToString());
+            var rows = (ITranslateResults)_program.Translator.GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString());
+
+            _program.FrameComputers.Compute(Known());
+
+            var column = (int)cursor.Center.X;
+            var expected = Enumerable.Range(0, 48).Select(y => (rows.Translate(y), (double)Level(column, y))).OrderBy(p => p.Item1);
+            Assert.Equal(expected, profile.ProfileData.Select(p => (p.X, p.Y)).OrderBy(p => p.Item1));
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using EvsaLix.Application;
+using EvsaLix.Configuration;
 using Fenreria.DataSource;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataServer;
@@ -93,6 +94,48 @@ namespace Fenreria.Tests.DataSource
 
             Assert.Equal(100 << Scale, frame.Data[7]);
             Assert.Equal(90 << Scale, frame.Data[6]);
+        }
+
+        [Fact]
+        public void SummedFrames_AreMarkedSaturated_WhenAPixelOfTheLastOneSaturates()
+        {
+            Processor.FrameSummingCount = 2;
+            var pixels = Enumerable.Repeat(100, 15).ToArray();
+            pixels[7] = 4095;
+
+            _trunk.GetInterface<IConsumer>("CONSUMER").ReceiveData(Raw(pixels));
+            var frame = Receive(Raw(pixels));
+
+            Assert.True(((IFrameExtended)frame).GetMetadata(FrameMetadataKeys.Saturated));
+        }
+
+        [Fact]
+        public void BadPixelCorrection_SavedOn_IsOnAgainAfterTheSettingsAreRestored()
+        {
+            var list = Path.Combine(ProgramRunner.NewTempFolder(), "badpixels.txt");
+            File.WriteAllText(list, "2,1\n");
+            _trunk.GetInterface<ISWBadPixelCorrection>("BAD_PIXEL_CORRECTION").Read(list);
+            Processor.BadPixelCorrection = true;
+            var saved = ((IPersistent)Processor).GetState();
+            Processor.BadPixelCorrection = false;
+
+            ((IPersistent)Processor).SetState(saved);
+
+            Assert.True(Processor.BadPixelCorrection);
+        }
+
+        [Fact]
+        public void BloomingCorrection_RestoredOnThenSwitchedOff_StaysOffWhenTheNextSourceSetsItsLimits()
+        {
+            var blooming = _trunk.GetInterface<IBloomingCorrection>("BLOOMING_CORRECTION");
+            blooming.WavelengthLimits = (400, 1100);
+            blooming.SetState(new PersistentStateDictionary { ["WAVELENGTH"] = 633, ["ENABLED"] = true });
+            Assert.True(blooming.Enabled);
+            blooming.Enabled = false;
+
+            blooming.WavelengthLimits = (400, 1000);
+
+            Assert.False(blooming.Enabled);
         }
 
         [Fact]

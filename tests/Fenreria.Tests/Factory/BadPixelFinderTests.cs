@@ -142,6 +142,27 @@ namespace Fenreria.Tests.Factory
             }
         }
 
+        /// <summary>
+        /// The pixels known bad stay out of the frame's σ, so a pixel 300 above its neighbours (far
+        /// over 16 σ of the rest) is found beside them.
+        /// </summary>
+        [Fact]
+        public void TheNeighboursFinder_GivenKnownBadPixels_StillFindsAWarmPixel()
+        {
+            var (finder, capture) = Create(typeof(StdDevNeighborsPixelFinder));
+            const int warm = 10 * Width + 30;
+            Frame Warm(int k)
+            {
+                var frame = MakeFrame(k);
+                frame.Data[warm] = Base + 300;
+                return frame;
+            }
+
+            Assert.True(Run(finder, new HashSet<int> { Hot, Stuck }, k => capture.ComputeFrame(Warm(k)), 200));
+
+            Assert.Equal(new[] { Stuck, warm, Hot }, finder.BadIndexes.OrderBy(i => i));
+        }
+
         [Fact]
         public void TheResponseLevelFinder_CorrectsAFoundPixelWithTheMedianOfItsBlock()
         {
