@@ -197,6 +197,15 @@ namespace Fenreria.Source.Pleora
 
         #region IRawDataSource Members
         #region Initialization and Disconnection
+        /// <summary>
+        /// An address starting with '_' has a prefix; the part after the first underscore is the
+        /// address used. DataSourceInfo hides such entries while not connected.
+        /// </summary>
+        private static string AddressOf(string machineName)
+        {
+            return machineName[0] == '_' ? machineName.Split('_')[1] : machineName;
+        }
+
         public override bool Connect(IDSInfo dsInfo)
         {
             _searchingForLostDevice = false;
@@ -235,13 +244,7 @@ namespace Fenreria.Source.Pleora
             _logger?.Information("dsInfo.SerialNumber = " + dsInfo.SerialNumber);
             _logger?.Information("dsInfo.ModelNumber = " + dsInfo.ModelNumber);
 
-            string ip = dsInfo.MachineName;
-            // An address starting with '_' has a prefix; the part after the first underscore is
-            // the address used. DataSourceInfo hides such entries while not connected.
-            if (dsInfo.MachineName[0] == '_')
-            {
-                ip = dsInfo.MachineName.Split('_')[1];
-            }
+            string ip = AddressOf(dsInfo.MachineName);
 
             _device = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("DEVICE") as IPleoraDevice;
             if (_device == null)
@@ -746,13 +749,7 @@ namespace Fenreria.Source.Pleora
                 throw new InvalidOperationException("The device failed to negotiate packet size");
             }
 
-            string streamAddress = _currentDSInfo.MachineName;
-            if (streamAddress[0] == '_')
-            {
-                streamAddress = streamAddress.Split('_')[1];
-            }
-
-            if (!_stream.Open(streamAddress).OK)
+            if (!_stream.Open(AddressOf(_currentDSInfo.MachineName)).OK)
             {
                 throw new InvalidOperationException("The Stream failed to open");
             }
