@@ -139,7 +139,7 @@ namespace Fenreria.Tests.ResultEngine
         public void The_statistics_menu_sends_the_engines_modes_and_Off_bounds_the_statistics_by_no_frame_count()
         {
             var statistic = (IMasterStatistic)new MainProgramTrunk().Engine.GetInterfaceX(ResultEngineInterfaces.MASTER_STATISTIC.ToString());
-            var menu = XDocument.Load(Path.Combine(ProgramRunner.RepositoryRoot, "094_FenreriaResultUI", "src", "Statistics.xaml"));
+            var menu = XDocument.Load(Path.Combine(ProgramRunner.RepositoryRoot, "Fenreria.Result.UI", "src", "Statistics.xaml"));
             var modes = menu.Descendants().Where(item => item.Attribute("Tag") != null)
                 .ToDictionary(item => (string)item.Attribute("Header"), item => (StatisticMode)int.Parse((string)item.Attribute("Tag")));
 
