@@ -294,15 +294,14 @@ namespace Fenreria.ResultEngine
 					}
 					// Wraps the angle into [-pi/2, pi/2] in steps of pi, since a shape turned by
 					// pi looks the same. Example: 2.0 rad becomes 2.0 - pi, about -1.14.
-					const double num = Math.PI / 2.0;
-					const double num2 = Math.PI;
-					while (value > num)
+					const double halfPi = Math.PI / 2.0;
+					while (value > halfPi)
 					{
-						value -= num2;
+						value -= Math.PI;
 					}
-					while (value < 0.0 - num)
+					while (value < -halfPi)
 					{
-						value += num2;
+						value += Math.PI;
 					}
 					_rotation = value;
 					UpdateLimitingFormat();
