@@ -344,15 +344,15 @@ namespace Fenreria.ResultEngine
 			{
 				lock (_enableLock)
 				{
-					bool flag = CoerceEnabled(value);
-					if (flag == _isEnabled)
+					bool enabled = CoerceEnabled(value);
+					if (enabled == _isEnabled)
 					{
 						return;
 					}
 					// The subclass hook runs before the stored flag changes, so it can still read
 					// the previous state.
-					SetEnabledState(flag);
-					_isEnabled = flag;
+					SetEnabledState(enabled);
+					_isEnabled = enabled;
 				}
 				if (_supressingEvents)
 				{
