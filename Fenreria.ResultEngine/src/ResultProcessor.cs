@@ -806,8 +806,8 @@ namespace Fenreria.ResultEngine
             {
                 calc.SupressResultEvents = false;
             }
-            double num = 0.78539816339744828;
-            if (orientationResult > num || orientationResult < 0.0 - num)
+            double quarterPi = Math.PI / 4.0;
+            if (orientationResult > quarterPi || orientationResult < -quarterPi)
             {
                 SwapCursorLines(ref _cursorLines);
             }
