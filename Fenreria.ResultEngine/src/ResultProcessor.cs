@@ -31,8 +31,7 @@ namespace Fenreria.ResultEngine
         /// </summary>
         public ResultProcessor(ISupportInterfaceX resultEngineCLT, ICalculationLocker locker, IPartition partition)
         {
-            var val = Guid.NewGuid();
-            UniqueKey = val.ToString();
+            UniqueKey = Guid.NewGuid().ToString();
             if (partition == null)
                 throw new ArgumentNullException("partition");
             _engine = resultEngineCLT ?? throw new InvalidOperationException("ResultProcessor construction requires a ResultEngineCLT");
