@@ -42,9 +42,9 @@ public class DoubleSettingValueDefinition : SettingValueDefinition<double>
         
         // Invariant culture means a string such as "1.5" always parses with a dot decimal
         // separator.
-        var num1 = Convert.ToDouble(value1, CultureInfo.InvariantCulture);
-        var num2 = Convert.ToDouble(value2, CultureInfo.InvariantCulture);
-        return AreEqual(num1, num2);
+        var value1Double = Convert.ToDouble(value1, CultureInfo.InvariantCulture);
+        var value2Double = Convert.ToDouble(value2, CultureInfo.InvariantCulture);
+        return AreEqual(value1Double, value2Double);
     }
 
     public override double CoerceValue(double value)
