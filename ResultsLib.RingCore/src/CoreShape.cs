@@ -21,7 +21,7 @@ namespace ResultsLib.RingCore
         /// <summary>
         /// Step of 2π/50, so 50 steps cover one full turn of the ellipse parameter.
         /// </summary>
-        private const double ANGLE = 0.12566370614359174d;
+        private const double ANGLE = 2 * Math.PI / POINTS;
 
         private Fenreria.Interfaces.ResultEngine.IResult _centroidX;
         private Fenreria.Interfaces.ResultEngine.IResult _centroidY;
