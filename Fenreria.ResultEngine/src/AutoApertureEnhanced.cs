@@ -58,7 +58,7 @@ namespace Fenreria.ResultEngine
 		private int[,] _lineXBounds;
 
 		/// <summary>
-		/// Matches the 6.0 written inline for the first-pass limiting rectangle.
+		/// Scales the first-pass widths into the sides of the second pass's limiting rectangle.
 		/// </summary>
 		private const double FIRST_PASS_LIMITING_MULTIPLIER = 6.0;
 
@@ -151,8 +151,8 @@ namespace Fenreria.ResultEngine
 			manualAperture.IsEnabled = true;
 			// The second pass is limited to a rectangle six times the first-pass widths around the
 			// thresholded centroid, aligned with the beam rotation.
-			manualAperture.Width = _1090X * 6.0;
-			manualAperture.Height = _1090Y * 6.0;
+			manualAperture.Width = _1090X * FIRST_PASS_LIMITING_MULTIPLIER;
+			manualAperture.Height = _1090Y * FIRST_PASS_LIMITING_MULTIPLIER;
 			manualAperture.Rotation = base.Rotation;
 			_lines = new LineCollection(frame, manualAperture.LimitingFormat)
 			{
