@@ -463,12 +463,12 @@ namespace Fenreria.ResultEngine
 		{
 			// Both edges share the running total and index, so the 90% search continues from where
 			// the 10% search stopped.
-			double val = frameTotal * low;
-			double val2 = frameTotal * (1.0 - low);
+			double lowBoundary = frameTotal * low;
+			double highBoundary = frameTotal * (1.0 - low);
 			int counter = -1;
 			long total = 0L;
-			double lowEdge = FindEdge(val, lineSum, ref total, ref counter);
-			double highEdge = FindEdge(val2, lineSum, ref total, ref counter);
+			double lowEdge = FindEdge(lowBoundary, lineSum, ref total, ref counter);
+			double highEdge = FindEdge(highBoundary, lineSum, ref total, ref counter);
 			return highEdge - lowEdge;
 		}
 
