@@ -252,11 +252,11 @@ namespace Fenreria.ResultEngine
 			// Switching Direction changes what Lines returns: first column lines for left/right,
 			// then row lines for top/bottom; it is left vertical afterwards.
 			_lines.Direction = Orientation.HorizontalScanLine;
-			int count = _lines.Lines.Count;
+			int columnCount = _lines.Lines.Count;
 			_left = (int)_lines.Lines[0].Start.X;
 			_right = (int)_lines.Lines[_lines.Lines.Count - 1].Start.X;
 			_lines.Direction = Orientation.VerticalScanLine;
-			int count2 = _lines.Lines.Count;
+			int rowCount = _lines.Lines.Count;
 			_top = (int)_lines.Lines[0].Start.Y;
 			_bottom = (int)_lines.Lines[_lines.Lines.Count - 1].Start.Y;
 			double angle = base.Rotation;
@@ -268,10 +268,10 @@ namespace Fenreria.ResultEngine
 			double slope = Math.Tan(angle);
 			// One strip per step of the sheared sweep across the box, plus one to cover the last
 			// partial strip.
-			int iterations = Math.Max(GetIterationCount(count, count2, slope), GetIterationCount(count2, count, slope)) + 1;
+			int iterations = Math.Max(GetIterationCount(columnCount, rowCount, slope), GetIterationCount(rowCount, columnCount, slope)) + 1;
 			_topLeftTotals = new long[iterations];
 			_topRightTotals = new long[iterations];
-			int advanceLength = Math.Max(count, count2);
+			int advanceLength = Math.Max(columnCount, rowCount);
 			bool[] moveOver = GetAdvanceArray(advanceLength, slope);
 			int lineCount = _lines.LineCount;
 			_lineXBounds = new int[2, lineCount];
