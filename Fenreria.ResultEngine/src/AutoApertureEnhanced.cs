@@ -233,13 +233,13 @@ namespace Fenreria.ResultEngine
 			LoadTotalArraysOffAxis(out var rowDistance);
 			// Scaling by 1.561 converts the 10-90 distance to a full beam width; rowDistance
 			// converts diagonal strip steps into pixels.
-			double distance = GetDistance(0.1, _topRightTotals, _total) * rowDistance * 1.561;
-			double distance2 = GetDistance(0.1, _topLeftTotals, _total) * rowDistance * 1.561;
+			double topRightDistance = GetDistance(0.1, _topRightTotals, _total) * rowDistance * 1.561;
+			double topLeftDistance = GetDistance(0.1, _topLeftTotals, _total) * rowDistance * 1.561;
 			bool notRotated = Math.Abs(base.Rotation) < double.Epsilon;
 			// Unrotated, the diagonal sums map straight to X and Y; rotated, the larger width is
 			// taken as X.
-			_1090X = (notRotated ? distance : Math.Max(distance, distance2));
-			_1090Y = (notRotated ? distance2 : Math.Min(distance, distance2));
+			_1090X = (notRotated ? topRightDistance : Math.Max(topRightDistance, topLeftDistance));
+			_1090Y = (notRotated ? topLeftDistance : Math.Min(topRightDistance, topLeftDistance));
 		}
 
 		private void LoadTotalArraysOffAxis(out double rowDistance)
