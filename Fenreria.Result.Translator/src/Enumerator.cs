@@ -524,7 +524,7 @@ namespace Fenreria.Result.Translator
         /// <summary>
         /// The new axis value is ignored; listeners re-query names, which read the current state.
         /// </summary>
-        void _axisChangeRouter_AxisChange(bool b)
+        void _axisChangeRouter_AxisChange(bool onAxis)
         {
             _callbacks.CallAll(cb => cb.OnDisplayNamesChanged(this));
         }

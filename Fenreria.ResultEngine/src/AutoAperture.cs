@@ -214,9 +214,9 @@ namespace Fenreria.ResultEngine
 			}
 		}
 
-		private void AxisChange(bool b)
+		private void AxisChange(bool onAxis)
 		{
-			_onAxis = b;
+			_onAxis = onAxis;
 			// Off axis the orientation result is subscribed at most once; the early return also
 			// skips the rotation refresh below.
 			if (!_onAxis)

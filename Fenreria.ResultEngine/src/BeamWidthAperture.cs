@@ -367,12 +367,12 @@ namespace Fenreria.ResultEngine
 		}
 
 		/// <summary>
-		/// b is true when the beam is forced off axis. In that case orientation is not followed and
+		/// onAxis is true when the beam is on axis. In that case orientation is not followed and
 		/// Rotation is held at 0.
 		/// </summary>
-		private void AxisChange(bool b)
+		private void AxisChange(bool onAxis)
 		{
-            switch (b)
+            switch (onAxis)
             {
                 case false:
                     //make sure current server is available

@@ -153,14 +153,14 @@ namespace Fenreria.ResultEngine
         /// <summary>
         /// Called when the beam parameters are detected to be on or off-axis.
         /// </summary>
-        /// <param name="b">
+        /// <param name="onAxis">
         /// True if the beam is on-axis.
         /// </param>
-        private void OnAxisChanged(bool b)
+        private void OnAxisChanged(bool onAxis)
         {
             // _onAxis is stored before branching because SetPositionalResults and Calculate both
             // read it to choose their path.
-            _onAxis = b;
+            _onAxis = onAxis;
             if (_onAxis == true)
             {
                 if (_orientation != null)

@@ -742,7 +742,7 @@ namespace Fenreria.ResultEngine
             StateChanged();
         }
 
-        protected virtual void AxisChangeDistributed(bool b)
+        protected virtual void AxisChangeDistributed(bool onAxis)
         {
             StateChanged();
         }

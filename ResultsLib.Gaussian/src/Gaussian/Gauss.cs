@@ -100,7 +100,7 @@ namespace ResultsLib.Gaussian
             frameHeight = frame.Height;
         }
 
-        private void _axisChangeRouter_AxisChange(bool b)
+        private void _axisChangeRouter_AxisChange(bool onAxis)
         {
             // Off axis, the fit needs the beam orientation as its rotation angle. On axis the
             // angle is fixed at 0, so the dependency is released.
