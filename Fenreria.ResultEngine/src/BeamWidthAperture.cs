@@ -86,7 +86,7 @@ namespace Fenreria.ResultEngine
 			IsEnabled = false;
 			IsEnabled = true;
 			// Passing true first drops any orientation subscription and sets Rotation to 0;
-			// refreshing the off axis indicator then subscribes again only when the beam is on axis.
+			// refreshing the off axis indicator then subscribes again only when the beam is off axis.
 			AxisChange(true);
 			_offAxisIndicator.EventRefresh(_axisRouter);
 		}
