@@ -199,7 +199,7 @@ namespace Fenreria.ResultEngine
 			if (!Enabled) return;
 			switch (ActionTrigger)
 			{
-				// OnAnyChange acts only on a passing run, and OnFail only on a failing one.
+				// Pass acts only on a passing run, and Fail only on a failing one.
 				case PassFailActionTrigger.Pass:
 					if (Passed)
 						doActions();
