@@ -108,14 +108,13 @@ namespace Fenreria.ResultEngine
 			get => _ttlManager.IsOpen();
 			set
 			{
-				// This holds the previous open state, not a change flag; subscribers are notified
-				// only if open/closed actually flips.
-				bool hasChanged = IsTTLEnabled;
+				// Subscribers are notified only if open/closed actually flips.
+				bool wasOpen = IsTTLEnabled;
 				if (value)
 				{ _ttlManager.Initialize(); }
 				else
 				{ _ttlManager.Close(); }
-				if (hasChanged != IsTTLEnabled)
+				if (wasOpen != IsTTLEnabled)
 				_callbacks.CallAll(cb => cb.IsTTLEnabledChanged(this));
 			}
 		}
