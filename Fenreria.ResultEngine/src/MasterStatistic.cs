@@ -165,7 +165,7 @@ namespace Fenreria.ResultEngine
 		{
 			get { return _capacity; }
 			set {
-				// In UnlimitedAccumulation and Time modes the capacity is always null, whatever
+				// In Continuous and Time modes the capacity is always null, whatever
 				// value is given.
 				if (_mode == StatisticMode.Continuous || _mode == StatisticMode.Time) value = null;
 				if (value == _capacity) return;
