@@ -271,7 +271,7 @@ namespace Fenreria.ResultEngine
 					// Stored in milliseconds, and one millisecond is 10000 ticks. For example,
 					// 60000.0 ms gives 600000000 ticks, which is one minute. Fractions of a
 					// millisecond are rounded away.
-					long nTicks = (10000 * Convert.ToInt64(ms));
+					long nTicks = (TimeSpan.TicksPerMillisecond * Convert.ToInt64(ms));
 					Time = new TimeSpan(nTicks);
 				}
 			}
