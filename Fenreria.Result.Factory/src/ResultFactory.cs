@@ -47,8 +47,7 @@ namespace Fenreria.Result.Factory
 
             if (!_groupToResultList.ContainsKey(groupName))
             {
-                IList<GroupedResultDefinition> empty = new List<GroupedResultDefinition>();
-                return empty;
+                return new List<GroupedResultDefinition>();
             }
             return _groupToResultList[groupName];
         }
