@@ -331,8 +331,7 @@ namespace Fenreria.ResultEngine
 
         protected virtual IResult CreateResult(string name, ResultType type)
         {
-            IResult result = new Result(this, name, type);
-            return result;
+            return new Result(this, name, type);
         }
 
         protected IResult AddResult(string name, Func<IResult> resultCreator)
