@@ -352,7 +352,7 @@ namespace ResultsLib.PositionalStability
 					// From here on, sampleSize is n-1 so that the variances use the sample
 					// (Bessel) divisor. Later results add 1 back to report n.
 					sampleSize--;
-					var sums2 = _psPoints.Aggregate(new PointSum(), (pointSum, point) =>
+					var deviationSums = _psPoints.Aggregate(new PointSum(), (pointSum, point) =>
 					{
 						pointSum.XSum += (point.X - xAvg) * (point.X - xAvg);
 						pointSum.YSum += (point.Y - yAvg) * (point.Y - yAvg);
@@ -360,9 +360,9 @@ namespace ResultsLib.PositionalStability
 						return pointSum;
 					});
 
-					var xsquareAvg = sums2.XSum / sampleSize;
-					var ysquareAvg = sums2.YSum / sampleSize;
-					var xyAvg = sums2.XYSum / sampleSize;
+					var xsquareAvg = deviationSums.XSum / sampleSize;
+					var ysquareAvg = deviationSums.YSum / sampleSize;
+					var xyAvg = deviationSums.XYSum / sampleSize;
 
 					// The principal-axis angle is ½·atan(2σxy/(σx²−σy²)). When the two variances
 					// are equal the ratio is undefined, so the angle is set to π/2.
@@ -379,7 +379,7 @@ namespace ResultsLib.PositionalStability
 						azimuth += Math.PI / 2;
 					}
 
-					var sums3 = _psPoints.Aggregate(new PointSum(), (pointSum, point) =>
+					var rotatedSums = _psPoints.Aggregate(new PointSum(), (pointSum, point) =>
 					{
 						var x = point.X - xAvg;
 						var y = point.Y - yAvg;
@@ -392,11 +392,11 @@ namespace ResultsLib.PositionalStability
 						pointSum.XYSum += x * x + y * y;
 						return pointSum;
 					});
-					d4sigmaX = 4 * Math.Sqrt(sums3.XSum / sampleSize);
-					d4sigmaY = 4 * Math.Sqrt(sums3.YSum / sampleSize);
+					d4sigmaX = 4 * Math.Sqrt(rotatedSums.XSum / sampleSize);
+					d4sigmaY = 4 * Math.Sqrt(rotatedSums.YSum / sampleSize);
 					// The combined width is 2√2·sqrt(σx²+σy²). For example, if both variances are
 					// 1, the result is 2√2·√2 = 4.
-					d4sigmaXY = 2 * Math.Sqrt(2) * Math.Sqrt((sums3.XYSum / sampleSize));
+					d4sigmaXY = 2 * Math.Sqrt(2) * Math.Sqrt((rotatedSums.XYSum / sampleSize));
 				}
 
 				_positionalStabilityCentroidX.Value = _centroidX.Value;
