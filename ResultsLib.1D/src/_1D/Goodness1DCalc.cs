@@ -451,7 +451,7 @@ namespace ResultsLib._1D
 		public static void CalcTopHat(IScanLine line, IResult total, IResult peak, IResult effective, IResult effectiveArea, IResult effectiveAvgFluence, IResult flatness,
 			IResult fractional, IResult edgeSteepness, IResult clip)
 		{
-			long total2 = 0;
+			long clippedTotal = 0;
 			double rCount = 0;
 
 			double peakValue = peak.Value.Value;
@@ -476,7 +476,7 @@ namespace ResultsLib._1D
 					//for total
 					if (value >= clipVal)
 					{
-						total2 += value;
+						clippedTotal += value;
 						rCount++;
 					}
 
@@ -489,11 +489,11 @@ namespace ResultsLib._1D
 			// The effective "area" is the number of samples at or above the clip level, stored as
 			// a double.
 			effectiveArea.Value = (double)rCount;
-			effective.Value = total2;
+			effective.Value = clippedTotal;
 			double effAvg = 0;
 			if (rCount > 0)
 			{
-				effAvg = (double)total2 / (double)rCount;
+				effAvg = (double)clippedTotal / (double)rCount;
 				effectiveAvgFluence.Value = effAvg;
 			}
 			else effectiveAvgFluence.Value = null;
@@ -507,7 +507,7 @@ namespace ResultsLib._1D
 			// The fractional energy is the share of the full line total that lies at or above the
 			// clip level.
 			if (total.Value > 0)
-				fractional.Value = (double)total2 / (double)total.Value;
+				fractional.Value = (double)clippedTotal / (double)total.Value;
 			else fractional.Value = null;
 
 			// The edge share is the fraction of samples at or above 10% of peak that are still
