@@ -665,7 +665,7 @@ namespace ResultsLib._1D
 			// This is the RMS deviation of the clipped samples, relative to their average. rCount
 			// comes from the effective area, and a decimal division by zero throws. For example, a
 			// sum of 400 over 4 samples with an average of 50 gives sqrt(100) / 50 = 0.2.
-			uniformity.Value = (double)Math.Sqrt((double)(resultVal / rCount)) / effAvg;
+			uniformity.Value = Math.Sqrt((double)(resultVal / rCount)) / effAvg;
 
 			// If every sample rounds into bin 0, plateau uniformity is published as 0 and the rest
 			// is skipped.
