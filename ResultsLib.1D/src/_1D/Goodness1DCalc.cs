@@ -488,12 +488,12 @@ namespace ResultsLib._1D
 
 			// The effective "area" is the number of samples at or above the clip level, stored as
 			// a double.
-			effectiveArea.Value = (double)rCount;
+			effectiveArea.Value = rCount;
 			effective.Value = clippedTotal;
 			double effAvg = 0;
 			if (rCount > 0)
 			{
-				effAvg = (double)clippedTotal / (double)rCount;
+				effAvg = (double)clippedTotal / rCount;
 				effectiveAvgFluence.Value = effAvg;
 			}
 			else effectiveAvgFluence.Value = null;
@@ -514,7 +514,7 @@ namespace ResultsLib._1D
 			// below 90% of peak. For example, with peak 1000, 20 samples at or above 100 and 15 at
 			// or above 900, the result is (20 - 15) / 20 = 0.25.
 			if (lineLenPeak > 0)
-				edgeSteepness.Value = (double)(lineLenPeak - lineLenEdge) / (double)lineLenPeak;
+				edgeSteepness.Value = (lineLenPeak - lineLenEdge) / lineLenPeak;
 			else
 				edgeSteepness.Value = null;
 		}
