@@ -55,7 +55,7 @@ namespace Fenreria.ResultEngine
         /// <summary>
         /// The last received frame.
         /// </summary>
-        private IFrame _f;
+        private IFrame _lastFrame;
 
         /// <summary>
         /// the multiplier value that is multiplied by the measured frame total to make the reading.
@@ -170,9 +170,9 @@ namespace Fenreria.ResultEngine
                 // straight away.
                 _multiplier = value;
 
-                if (_f != null)
+                if (_lastFrame != null)
                 {
-                    _f.Energy.PowerCalibrationMultiplier = _multiplier;
+                    _lastFrame.Energy.PowerCalibrationMultiplier = _multiplier;
                 }
 
                 _callbacks.CallAll(cbl => cbl.StateChanged(this));
@@ -272,7 +272,7 @@ namespace Fenreria.ResultEngine
         {
             // The frame is kept even without energy data so later multiplier changes and
             // SetUserSettings apply to it.
-            _f = frame;
+            _lastFrame = frame;
             var e = frame.Energy;
 
             if (e == null)
@@ -306,8 +306,8 @@ namespace Fenreria.ResultEngine
                         case EnergySource.INTERPOLATED:
                             // With a user source each reading-less frame is stamped with the user
                             // multiplier and status.
-                            _f.Energy.PowerCalibrationMultiplier = _multiplier;
-                            _f.Energy.Status = EnergySource.INTERPOLATED;
+                            _lastFrame.Energy.PowerCalibrationMultiplier = _multiplier;
+                            _lastFrame.Energy.Status = EnergySource.INTERPOLATED;
                             return;
                     }
 
@@ -321,13 +321,13 @@ namespace Fenreria.ResultEngine
                     break;
                 case EnergySource.POWER_METER:
                     SetSource(EnergySource.POWER_METER);
-                    Reading = _f.Energy.Beam * _converters[e.UnitQuantifier];
+                    Reading = _lastFrame.Energy.Beam * _converters[e.UnitQuantifier];
 
                     var total = FrameTotal;
                     // The multiplier maps the measured total onto the monitor reading; for example
                     // a reading of 2e-3 over a total of 4000 gives 5e-7. A zero total or no data
                     // falls back to 1 instead of dividing by zero.
-                    Multiplier = total == 0 || !_f.HasData ? 1.0 : Reading / FrameTotal;
+                    Multiplier = total == 0 || !_lastFrame.HasData ? 1.0 : Reading / FrameTotal;
                     switch (e.UnitBase)
                     {
                         case EnergyUnitBase.Power:
