@@ -120,13 +120,13 @@ namespace Fenreria.Result.Factory
                 return String.Empty;
             }
 
-            var fulLCalcName = _givenCalcNameToFullCalcName[calcName];
-            if (!_fullCalcNameToAssembly.ContainsKey(fulLCalcName))
+            var fullCalcName = _givenCalcNameToFullCalcName[calcName];
+            if (!_fullCalcNameToAssembly.ContainsKey(fullCalcName))
             {
                 return String.Empty;
             }
 
-            Assembly assembly = _fullCalcNameToAssembly[fulLCalcName];
+            Assembly assembly = _fullCalcNameToAssembly[fullCalcName];
             AssemblyName assemblyName = assembly.GetName();
             return assemblyName.Name.Replace("ResultsLib.", string.Empty);
         }
