@@ -340,22 +340,22 @@ namespace Fenreria.ResultEngine {
                         continue;
 
                     var deltaKey = GetDeltaKey(p1, p2);
-                    var deltaKey2 = GetDeltaKey(p2, p1);
+                    var reverseDeltaKey = GetDeltaKey(p2, p1);
                     if (oldResults.Contains(deltaKey))
                         oldResults.Remove(deltaKey);
-                    if (oldResults.Contains(deltaKey2))
-                        oldResults.Remove(deltaKey2);
+                    if (oldResults.Contains(reverseDeltaKey))
+                        oldResults.Remove(reverseDeltaKey);
 
                     // Both directions are always created together, so finding either one means the
                     // pair exists.
-                    if (_results.ContainsKey(deltaKey) || _results.ContainsKey(deltaKey2))
+                    if (_results.ContainsKey(deltaKey) || _results.ContainsKey(reverseDeltaKey))
                         continue;
 
                     var result = AddResult(deltaKey, ResultType);
                     // An empty partition name is still set on each result; the line's own comment
                     // gives why.
                     result.SetPartitionName(_engine, ""); // Cal Results don't appear properly in the Openset path if there is not a partition name set
-                    result = AddResult(deltaKey2, ResultType);
+                    result = AddResult(reverseDeltaKey, ResultType);
                     result.SetPartitionName(_engine, "");
                 }
             }
