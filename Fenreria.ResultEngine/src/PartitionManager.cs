@@ -583,16 +583,16 @@ namespace Fenreria.ResultEngine
                 _nameToPartition[NameOf(p)] = p;
             }
 
-            var newPtoId = new Dictionary<IPartition, string>();
+            var partitionToId = new Dictionary<IPartition, string>();
             foreach (string id in _idToPartition.Keys)
             {
-                newPtoId[_idToPartition[id]] = id;
+                partitionToId[_idToPartition[id]] = id;
             }
             _idToPartition = new Dictionary<string, IPartition>();
-            foreach(IPartition p in newPtoId.Keys)
+            foreach(IPartition p in partitionToId.Keys)
             {
                 if(_partitionToName.ContainsKey(p))
-                    _idToPartition[newPtoId[p]] = p;
+                    _idToPartition[partitionToId[p]] = p;
             }
         }
     }
