@@ -226,7 +226,7 @@ namespace Fenreria.Result.Factory
                     {
                         Type[] types = myAssembly.GetTypes();
 
-                        var retvalResultToLib = new Dictionary<string, string>();
+                        var resultToGivenCalcName = new Dictionary<string, string>();
                         var resultInfos = new List<GroupedResultDefinition>();
                         var fullCalcNames = new List<string>();
                         var givenToFullCalcName = new Dictionary<string, string>();
@@ -288,7 +288,7 @@ namespace Fenreria.Result.Factory
                                         throw new DuplicateException("Duplicate result name found: \"" + calculationResult.Name + "\" All results found in the lib \"" + myAssembly.FullName + "\" will be omitted");
                                     }
 
-                                    retvalResultToLib.Add(calculationResult.Name, calc.Name);
+                                    resultToGivenCalcName.Add(calculationResult.Name, calc.Name);
 
                                     // Results that are not displayable are still mapped to their
                                     // calculation, but they are not added to any group.
@@ -326,11 +326,11 @@ namespace Fenreria.Result.Factory
 
                         // A library whose calculations produce no results adds nothing, not even
                         // its calculation names, so GetInterfaceX cannot create them.
-                        if (retvalResultToLib.Count > 0)
+                        if (resultToGivenCalcName.Count > 0)
                         {
-                            foreach (var result in retvalResultToLib.Keys)
+                            foreach (var result in resultToGivenCalcName.Keys)
                             {
-                                _resultToGivenCalcName[result] = retvalResultToLib[result];
+                                _resultToGivenCalcName[result] = resultToGivenCalcName[result];
                             }
 
                             foreach (var result in resultInfos)
