@@ -72,7 +72,7 @@ namespace ResultsLib.Divergence
 
             // The settings manager is only reachable through the engine's string-keyed interface
             // lookup, so a null means the host lacks it.
-            _settingsManager = (IManageProgrammableSettings)((ISupportGetInterfaceX)_engine).GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
+            _settingsManager = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
             if (_settingsManager == null)
             {
                 throw (new InvalidOperationException(Name + " calculation is unable to find the result settings"));

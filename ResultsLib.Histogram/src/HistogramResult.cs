@@ -152,7 +152,7 @@ namespace ResultsLib.HistogramResult
     /// </summary>
     public override void InitializeDependentResults()
     {
-      _settingsManager = ( (ISupportGetInterfaceX)_engine ).GetInterfaceX( ResultEngineInterfaces.RESULT_SETTINGS.ToString() ) as IManageProgrammableSettings;
+      _settingsManager = _engine.GetInterfaceX( ResultEngineInterfaces.RESULT_SETTINGS.ToString() ) as IManageProgrammableSettings;
 
       if ( _settingsManager == null )
       {

@@ -94,11 +94,11 @@ namespace ResultsLib.RingCore
             _peakCnts = GetDependentResult("powerEnergyPeak");
 
             // User settings
-            _settingsContainer = ((ISupportGetInterfaceX)_engine).GetInterfaceX("RESULT_SETTINGS_CONTAINER") as ICalculationSettingsContainer ?? throw new System.InvalidOperationException("RingCoreEstimate could not get RESULT_SETTINGS_CONTAINER");
+            _settingsContainer = _engine.GetInterfaceX("RESULT_SETTINGS_CONTAINER") as ICalculationSettingsContainer ?? throw new System.InvalidOperationException("RingCoreEstimate could not get RESULT_SETTINGS_CONTAINER");
             _settingsContainer.SettingChanged += WhenSettingValueChanges;
 
             // Aperture settings
-            _ringApertureSettings = ((ISupportGetInterfaceX)_engine).GetInterfaceX("RING_CORE_APERTURE_SETTINGS") as IRingCoreApertureSettings;
+            _ringApertureSettings = _engine.GetInterfaceX("RING_CORE_APERTURE_SETTINGS") as IRingCoreApertureSettings;
             _apSettingRouter = new RingCoreApertureSettingChangeRouter();
 
             ((ISupportServerChange)_ringApertureSettings).AddCallback(_apSettingRouter);
@@ -118,7 +118,7 @@ namespace ResultsLib.RingCore
                 }
             }
 
-            _ringApertureSettings = ((ISupportGetInterfaceX)_engine).GetInterfaceX("RING_CORE_APERTURE_SETTINGS") as IRingCoreApertureSettings;
+            _ringApertureSettings = _engine.GetInterfaceX("RING_CORE_APERTURE_SETTINGS") as IRingCoreApertureSettings;
 
             // A weak or missing peak reading skips the search and publishes fixed defaults centred
             // in the frame. A null peak gives a ratio of 1, so the search still runs.

@@ -49,7 +49,7 @@ namespace ResultsLib.TopHat
 
             //Programmable Settings related
             _settingsChangeRouter.ThresholdPercentEnergySettingsChange += ThresholdPercentEnergySettingsChange;
-            _settingsManager = (ISupportServerChange)((ISupportGetInterfaceX)_engine).
+            _settingsManager = (ISupportServerChange)_engine.
                                                         GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.
                                                         ToString());
             // Initialization cannot continue without the settings manager, so a missing manager or

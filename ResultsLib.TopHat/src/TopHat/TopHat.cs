@@ -183,7 +183,7 @@ namespace ResultsLib.TopHat
 
             // Settings must be reachable before registering; a missing manager fails
             // initialization rather than running with stale defaults.
-            _settingsManager = (ISupportServerChange)((ISupportGetInterfaceX)_engine).GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
+            _settingsManager = (ISupportServerChange)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
             if (_settingsManager == null)
             {
                 throw new InvalidOperationException(Name + " calculation is unable to find the result settings manager");
