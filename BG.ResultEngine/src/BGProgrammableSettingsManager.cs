@@ -16,24 +16,24 @@ namespace BG.ResultEngine
         public BGProgrammableSettingsManager(IResultFactory factory)
             : base(factory)
         {
-            IProgrammableCalculation calc = ((ISupportGetInterfaceX)factory).GetInterfaceX(BGProgrammableCalculationNames.DIVERGENCE.ToString()) as IProgrammableCalculation;
+            IProgrammableCalculation calc = factory.GetInterfaceX(BGProgrammableCalculationNames.DIVERGENCE.ToString()) as IProgrammableCalculation;
             if (calc != null)
             {
                 _settings[BGProgrammableCalculationNames.DIVERGENCE.ToString()] = calc.GetProgrammableSettings();
             }
-            calc = ((ISupportGetInterfaceX)factory).GetInterfaceX(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString()) as IProgrammableCalculation;
+            calc = factory.GetInterfaceX(BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString()) as IProgrammableCalculation;
             if (calc != null)
             {
                 _settings[BGProgrammableCalculationNames.THRESHOLDPERCENTENERGY.ToString()] = calc.GetProgrammableSettings();
             }
-            calc = ((ISupportGetInterfaceX)factory).GetInterfaceX(BGProgrammableCalculationNames.HISTOGRAM.ToString()) as IProgrammableCalculation;
+            calc = factory.GetInterfaceX(BGProgrammableCalculationNames.HISTOGRAM.ToString()) as IProgrammableCalculation;
             if (calc != null)
             {
                 _settings[BGProgrammableCalculationNames.HISTOGRAM.ToString()] = calc.GetProgrammableSettings();
             }
             // The USER1 calculation's settings are stored under both USER1 and REFERENCESPOT, so
             // both keys start from the same settings.
-            calc = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.USER1.ToString()) as IProgrammableCalculation;
+            calc = factory.GetInterfaceX(ProgrammableCalculationNames.USER1.ToString()) as IProgrammableCalculation;
             if (calc != null)
             {
                 _settings[ProgrammableCalculationNames.USER1.ToString()] = calc.GetProgrammableSettings();
