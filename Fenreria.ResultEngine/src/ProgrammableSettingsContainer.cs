@@ -94,55 +94,55 @@ namespace Fenreria.ResultEngine
         {
             // not all result types have result settings
 
-            IProgrammableCalculation currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString()) as IProgrammableCalculation;
+            IProgrammableCalculation currentCalculation = factory.GetInterfaceX(ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
                 _settings[ProgrammableCalculationNames.BEAM_WIDTH_BASIS.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.KNIFE_EDGE.ToString()) as IProgrammableCalculation;
+            currentCalculation = factory.GetInterfaceX(ProgrammableCalculationNames.KNIFE_EDGE.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
                 _settings[ProgrammableCalculationNames.KNIFE_EDGE.ToString()] = currentCalculation.GetProgrammableSettings();
             }
             
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.PERCENT_TOTAL_CLIP.ToString()) as IProgrammableCalculation;
+            currentCalculation = factory.GetInterfaceX(ProgrammableCalculationNames.PERCENT_TOTAL_CLIP.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
                 _settings[ProgrammableCalculationNames.PERCENT_TOTAL_CLIP.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.PERCENT_PEAK_CLIP.ToString()) as IProgrammableCalculation;
+            currentCalculation = factory.GetInterfaceX(ProgrammableCalculationNames.PERCENT_PEAK_CLIP.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
                 _settings[ProgrammableCalculationNames.PERCENT_PEAK_CLIP.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.MOVING_SLIT.ToString()) as IProgrammableCalculation;
+            currentCalculation = factory.GetInterfaceX(ProgrammableCalculationNames.MOVING_SLIT.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
                 _settings[ProgrammableCalculationNames.MOVING_SLIT.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.SMALLEST_APERTURE.ToString()) as IProgrammableCalculation;
+            currentCalculation = factory.GetInterfaceX(ProgrammableCalculationNames.SMALLEST_APERTURE.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
                 _settings[ProgrammableCalculationNames.SMALLEST_APERTURE.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.EFFICIENCY.ToString()) as IProgrammableCalculation;
+            currentCalculation = factory.GetInterfaceX(ProgrammableCalculationNames.EFFICIENCY.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
                 _settings[ProgrammableCalculationNames.EFFICIENCY.ToString()] = currentCalculation.GetProgrammableSettings();
             }
             
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.PulseWidth.ToString()) as IProgrammableCalculation;
+            currentCalculation = factory.GetInterfaceX(ProgrammableCalculationNames.PulseWidth.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
                 _settings[ProgrammableCalculationNames.PulseWidth.ToString()] = currentCalculation.GetProgrammableSettings();
             }
 
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.PulseRate.ToString()) as IProgrammableCalculation;
+            currentCalculation = factory.GetInterfaceX(ProgrammableCalculationNames.PulseRate.ToString()) as IProgrammableCalculation;
             if (currentCalculation != null)
             {
                 _settings[ProgrammableCalculationNames.PulseRate.ToString()] = currentCalculation.GetProgrammableSettings();
@@ -150,7 +150,7 @@ namespace Fenreria.ResultEngine
 
             // The optical scale entry is always created with a scale factor of 1.0, whether or not
             // the factory returned a calculation.
-            currentCalculation = ((ISupportGetInterfaceX)factory).GetInterfaceX(ProgrammableCalculationNames.OPTICAL_SCALE.ToString()) as IProgrammableCalculation;           
+            currentCalculation = factory.GetInterfaceX(ProgrammableCalculationNames.OPTICAL_SCALE.ToString()) as IProgrammableCalculation;           
             IPersistentStateDictionary node = new PersistentStateDictionary();
             _settings[ProgrammableCalculationNames.OPTICAL_SCALE.ToString()] = node;
             node[OpticalScaleSettings.OPTICAL_SCALE.ToString()] = 1.0;
