@@ -43,7 +43,7 @@ namespace Fenreria.Result.Translator
             {
                 throw new InvalidOperationException("AngleTranslator needs a valid translator trunk");
             }
-            _translatorState = ((ISupportGetInterfaceX)translatorTrunk).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ISupportServerChange;
+            _translatorState = translatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ISupportServerChange;
             if (_translatorState == null)
             {
                 throw new InvalidOperationException("The TranslatedResult was unable to get the TranslatorState from the ResultTranslatorCLT");

@@ -43,7 +43,7 @@ namespace Fenreria.Result.Translator
         public FluenceTranslator(ISupportInterfaceX resultEngine, ISupportInterfaceX translatorTrunk)
             : base(resultEngine, translatorTrunk)
         {
-            _translatorState = ((ISupportGetInterfaceX)translatorTrunk).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ISupportServerChange;
+            _translatorState = translatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ISupportServerChange;
             if (_translatorState == null)
             {
                 throw new InvalidOperationException("The TranslatedResult was unable to get the TranslatorState from the ResultTranslatorCLT");
@@ -53,7 +53,7 @@ namespace Fenreria.Result.Translator
             {
                 throw new InvalidOperationException("TranslatedResult was unable to register for TranslatorState change events");
             }
-            _areaTranslator = ((ISupportGetInterfaceX)translatorTrunk).GetInterfaceX(ResultTranslatorInterfaces.FIXED_AREA_TRANSLATOR.ToString()) as ILengthTranslator;
+            _areaTranslator = translatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.FIXED_AREA_TRANSLATOR.ToString()) as ILengthTranslator;
             if(_areaTranslator == null)
             {
                 throw new InvalidOperationException("AreaPETranslator needs to use the fixed area Translator");

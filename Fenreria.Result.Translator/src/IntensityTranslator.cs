@@ -30,7 +30,7 @@ namespace Fenreria.Result.Translator
             {
                 throw new InvalidOperationException("PETranslator needs a valid ResultEngine Trunk");
             }
-            _shift = ((ISupportGetInterfaceX)resultEngine).GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".Shift") as IResult;
+            _shift = resultEngine.GetInterfaceX(ResultEngineInterfaces.RESULT.ToString() + ".Shift") as IResult;
             _router.ResultChange += _shiftChangeRouter_ResultChange;
             _shift.AddCallback(_router);
         }

@@ -46,7 +46,7 @@ namespace Fenreria.Result.Translator
             {
                 throw new InvalidOperationException("LengthTranslator needs a the Result engine trunk to get the pixel pitch value");
             }
-            _pixelPitchResult = ((ISupportGetInterfaceX)resultEngine).GetInterfaceX(string.Format("{0}.{1}", ResultEngineInterfaces.RESULT, ResultNames.PIXEL_PITCH)) as IResult;
+            _pixelPitchResult = resultEngine.GetInterfaceX(string.Format("{0}.{1}", ResultEngineInterfaces.RESULT, ResultNames.PIXEL_PITCH)) as IResult;
             if (_pixelPitchResult == null)
             {
                 throw new InvalidOperationException("LengthTranslator is unable to get the pixel pitch value");
@@ -54,7 +54,7 @@ namespace Fenreria.Result.Translator
             // Registers with the pixel pitch result through a router that has no handler. The
             // return value is not checked.
             _pixelPitchResult.AddCallback(_dummyCallback);
-            _translatorState = ((ISupportGetInterfaceX)translatorTrunk).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ISupportServerChange;
+            _translatorState = translatorTrunk.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ISupportServerChange;
             if (_translatorState == null)
             {
                 throw new InvalidOperationException("The TranslatedResult was unable to get the TranslatorState from the ResultTranslatorCLT");

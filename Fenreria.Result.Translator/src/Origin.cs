@@ -202,7 +202,7 @@ namespace Fenreria.Result.Translator
                 throw new InvalidOperationException("Origin is unable to get the RawDataSource trunk from SourceSelectConnect");
 
             ISupportServerChange rds =
-                (ISupportServerChange)((ISupportGetInterfaceX)rdsTrunk).GetInterfaceX("RAW_DATA_SOURCE");
+                (ISupportServerChange)rdsTrunk.GetInterfaceX("RAW_DATA_SOURCE");
 
             if(rds == null)
                 throw new InvalidOperationException("Origin is unable to get the RawDataSource from the RawDataSource trunk");

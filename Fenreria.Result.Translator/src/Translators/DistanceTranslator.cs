@@ -24,7 +24,7 @@ namespace Fenreria.Result.Translator.Translators
         {
             // The trunk must expose a "STATE" interface that raises change events; without it no
             // unit updates could arrive, so construction fails.
-            this._translatorState = ((ISupportGetInterfaceX)translatorTrunk).GetInterfaceX("STATE") as ISupportServerChange;
+            this._translatorState = translatorTrunk.GetInterfaceX("STATE") as ISupportServerChange;
             if (this._translatorState == null)
             {
                 throw new InvalidOperationException("The TranslatedResult was unable to get the TranslatorState from the ResultTranslatorCLT");
