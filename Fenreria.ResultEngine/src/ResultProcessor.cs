@@ -58,11 +58,11 @@ namespace Fenreria.ResultEngine
             _dscr.DSChanged += DSChanged;
             // EventRefresh right after registration pushes the current source state into _dscr. A
             // source that is already connected is then seen without waiting for a change.
-            if (!(_ssc as ISupportServerChange).AddCallback(_dscr))
+            if (!_ssc.AddCallback(_dscr))
             {
                 throw new InvalidOperationException("ResultProcessor unable to register with SourceSelectConnect for DataSouce events");
             }
-            (_ssc as ISupportServerChange).EventRefresh(_dscr);
+            _ssc.EventRefresh(_dscr);
             this._fcm = _dsTrunk.GetInterfaceX("FRAME_COMPUTER_MANAGER") as IManageFrameComputersImmediate;
             if (_fcm == null)
             {
@@ -156,7 +156,7 @@ namespace Fenreria.ResultEngine
             // added again here after the constructor already added them.
             _calculations.NotEmpty += (sender, args) =>
             {
-                (_manualAperture as ISupportServerChange).AddCallback(_manualApertureChangeRouter);
+                _manualAperture.AddCallback(_manualApertureChangeRouter);
                 _settingsManager.AddCallback(_settingChangeRouter);
                 _settingsContainer.AddCallback(_settingContainerRouter);
                 _fcm.AddFrameComputerImmediate(this);
@@ -164,7 +164,7 @@ namespace Fenreria.ResultEngine
             };
             _calculations.Empty += (sender, args) =>
             {
-                (_manualAperture as ISupportServerChange).RemoveCallback(_manualApertureChangeRouter);
+                _manualAperture.RemoveCallback(_manualApertureChangeRouter);
                 _settingsManager.RemoveCallback(_settingChangeRouter);
                 _settingsContainer.RemoveCallback(_settingContainerRouter);
                 _fcm.RemoveFrameComputerImmediate(this);
@@ -635,7 +635,7 @@ namespace Fenreria.ResultEngine
             _fcm?.RemoveFrameComputerImmediate(this);
             try
             {
-                ((ISupportServerChange)_ssc).RemoveCallbackSafe(_dscr);
+                _ssc.RemoveCallbackSafe(_dscr);
 
                 
                 _settingsManager.RemoveCallbackSafe(_settingChangeRouter);
@@ -643,8 +643,8 @@ namespace Fenreria.ResultEngine
                 _processor.RemoveCallbackSafe(_processorRouter);
                 (_engine.GetInterfaceX("ENERGY_MONITOR") as ISupportServerChange)?.RemoveCallbackSafe(_energyRouter);
                 
-                ((ISupportServerChange)_manualAperture).RemoveCallbackSafe(_manualApertureChangeRouter);
-                ((ISupportServerChange)_autoAperture).RemoveCallbackSafe(_autoApertureChangeRouter);
+                _manualAperture.RemoveCallbackSafe(_manualApertureChangeRouter);
+                _autoAperture.RemoveCallbackSafe(_autoApertureChangeRouter);
                 _axisIndicator?.RemoveCallbackSafe(_axisChangeRouter);
                 
                 _mp.UnRegister(this);
@@ -728,8 +728,8 @@ namespace Fenreria.ResultEngine
             {
                 throw new InvalidOperationException("The ResultProcessor is unable to find the AutoAperture");
             }
-            ((ISupportServerChange)_autoAperture).AddCallback(_autoApertureChangeRouter);
-            ((ISupportServerChange)_autoAperture).EventRefresh(_autoApertureChangeRouter);
+            _autoAperture.AddCallback(_autoApertureChangeRouter);
+            _autoAperture.EventRefresh(_autoApertureChangeRouter);
         }
 
         private void AutoApertureDimensionsChanged(object sender)
