@@ -45,13 +45,13 @@ namespace Fenreria.Result.Translator
                 throw new InvalidOperationException("PETranslator is unable to register for Power Energy changes");
 
             // Shift is fetched without a null check. Translate and TranslateToBase read
-            // _shift.Value on the counts path, and the cast just below needs it non-null.
+            // _shift.Value on the counts path, and the AddCallback just below needs it non-null.
             _shift =
                 resultEngine.GetInterfaceX(
                     ResultEngineInterfaces.RESULT + "." + ResultNames.SHIFT) as IResult;
 
             _router.ResultChange += _shiftChangeRouter_ResultChange;
-            ((ISupportServerChange) _shift).AddCallback(_router);
+            _shift.AddCallback(_router);
 
 
             // The handlers are attached after registration but before EventRefresh, so the refresh
