@@ -182,7 +182,7 @@ namespace ResultsLib.HistogramResult
     public override void Dispose()
     {
       //Remove the callback since disposing the settings manager will trigger a settings changed
-      ( (ISupportServerChange)_settingsManager ).RemoveCallback( _settingsChangeRouter );
+      _settingsManager.RemoveCallback( _settingsChangeRouter );
 
       base.Dispose();
     }

@@ -101,7 +101,7 @@ namespace ResultsLib.RingCore
             _ringApertureSettings = _engine.GetInterfaceX("RING_CORE_APERTURE_SETTINGS") as IRingCoreApertureSettings;
             _apSettingRouter = new RingCoreApertureSettingChangeRouter();
 
-            ((ISupportServerChange)_ringApertureSettings).AddCallback(_apSettingRouter);
+            _ringApertureSettings.AddCallback(_apSettingRouter);
             // An aperture mode change forces a recalculation on the next pass.
             _apSettingRouter.ModeChange += (object sender) => { _upToDate = false; };
         }
