@@ -104,7 +104,7 @@ namespace ResultsLib.Static
         {
             double? value = (double)0;
 
-            _results["frameInfoTimestamp"].Value = ((IRawFrame)frame).TimeStamp.ToBinary();
+            _results["frameInfoTimestamp"].Value = frame.TimeStamp.ToBinary();
 
             value = (double)frame.NormalizedShift;
             if (value != _shift)
@@ -113,14 +113,14 @@ namespace ResultsLib.Static
                 _shift = value;
             }
 
-            value = ((IRawFrameFormat)frame).BinningX;
+            value = frame.BinningX;
             if (value != _binning)
             {
                 _results["frameInfoBinning"].Value = value;
                 _binning = value;
             }
 
-            double scale = ((IRawFrame)frame).PixelScaleXum;
+            double scale = frame.PixelScaleXum;
 
             // Pixel scale is the per-pixel scale times X binning, e.g. 5.5 um with binning 2 gives
             // 11 um; it stays null until binning is known.
@@ -134,7 +134,7 @@ namespace ResultsLib.Static
 
             _results["frameInfoComment"].OValue = frame.Comment;
 
-            value = ((IRawFrame) frame).ExposureStamp;
+            value = frame.ExposureStamp;
             if (value != _exposureStamp)
             {
                 // A negative stamp means the value is unavailable, so the result is cleared to
@@ -143,14 +143,14 @@ namespace ResultsLib.Static
                 _exposureStamp = value;
             }
 
-            value = ((IRawFrame) frame).GainStamp;
+            value = frame.GainStamp;
             if (value != _gainStamp)
             {
                 _results["frameInfoGain"].Value = value >= 0.0 ? value : (double?)null;
                 _gainStamp = value;
             }
 
-            value = ((IRawFrame) frame).BlacklevelStamp;
+            value = frame.BlacklevelStamp;
             if (value != _blackLevelStamp)
             {
                 _results["frameInfoBlackLevel"].Value = value >= 0.0 ? value : (double?)null;
