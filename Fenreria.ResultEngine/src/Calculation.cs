@@ -148,7 +148,7 @@ namespace Fenreria.ResultEngine
         {
             // Frames without data leave the lines with null Data, which Calculation2D treats as
             // nothing to calculate.
-            var data = frame.HasData ? ((IRawFrame)frame).Data : null;
+            var data = frame.HasData ? frame.Data : null;
             _lines = lines;
             if (_lines != null)
                 _lines.Data = data;
