@@ -101,7 +101,7 @@ namespace ResultsLib._1D
             for (int i = 0; i < count; ++i)
                 {
                 // Column 3 of the frame is the model value, rounded to whole counts.
-                clippedValue = (int)Math.Round(calcFrame[i, 3]);
+                clippedValue = (int)Math.Round(calcFrame[i, LevenbergMarquardtFitter1D.INDEX_VALUE]);
                 ordinates[i] = clippedValue >= 0 ? clippedValue : int.MaxValue; // if < 0, use maxvalue so it is out of plot
                 points[i] = line.CurrentPoint;
                 line.Advance();
@@ -371,7 +371,7 @@ namespace ResultsLib._1D
             for (i = 0; i < _lineCount; i++)
                 {
                 double v = _line.GetValueAndAdvance();
-                ymod = _calcFrame[i, 3];
+                ymod = _calcFrame[i, INDEX_VALUE];
                 dy = v - ymod;
                 for (j = 0; j < size; ++j)
                     {
@@ -601,10 +601,10 @@ namespace ResultsLib._1D
                 double x_x = x * x;
                 double exponent = -2.0 * x_x * oneOverWidth_2;
                 expity = Math.Exp(exponent);
-                calcFrame[k, 2] = 4.0 * peak * x_x * oneOverWidth_3 * expity;    //partial of v WRT width
-                calcFrame[k, 1] = 4.0 * peak * x * oneOverWidth_2 * expity;        //partial deriv of v WRT centroid
-                calcFrame[k, 0] = expity;                        //partial of v WRT height
-                calcFrame[k, 3] = peak * expity;
+                calcFrame[k, INDEX_WIDTH] = 4.0 * peak * x_x * oneOverWidth_3 * expity;    //partial of v WRT width
+                calcFrame[k, INDEX_CENTROID] = 4.0 * peak * x * oneOverWidth_2 * expity;        //partial deriv of v WRT centroid
+                calcFrame[k, INDEX_HEIGHT] = expity;                        //partial of v WRT height
+                calcFrame[k, INDEX_VALUE] = peak * expity;
                 ++k;
                 }
             }
