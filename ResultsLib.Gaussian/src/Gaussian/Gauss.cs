@@ -131,8 +131,8 @@ namespace ResultsLib.Gaussian
         public override void Calculate()
         {
             double[] initialCoefficients = new double[5];
-            // The fit works with half the beam width (the 1/e² radius in Fitmrq's model), and 214
-            // doubles it back. Example: BeamWidthX 400 starts the fit at 200, and a fitted 210
+            // The fit works with half the beam width (the 1/e² radius in Fitmrq's model), and the
+            // reported widths double it back. Example: BeamWidthX 400 starts the fit at 200, and a fitted 210
             // reports 420.
             initialCoefficients[2] = (double)_beamWidthX.Value / 2;
             initialCoefficients[4] = (double)_beamWidthY.Value / 2;
