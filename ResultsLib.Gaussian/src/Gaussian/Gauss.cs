@@ -160,7 +160,7 @@ namespace ResultsLib.Gaussian
 
             // Fitmrq keeps this array and writes the fitted parameters back into it. From here on
             // initialCoefficients holds fitted values, not the starting guess.
-            var debug_iters = gaussFit.fit();
+            gaussFit.fit();
 
             var frameData = gaussFit.CalcFrame;
 
