@@ -134,13 +134,13 @@ namespace ResultsLib.Gaussian
             // The fit works with half the beam width (the 1/e² radius in Fitmrq's model), and the
             // reported widths double it back. Example: BeamWidthX 400 starts the fit at 200, and a fitted 210
             // reports 420.
-            initialCoefficients[2] = (double)_beamWidthX.Value / 2;
-            initialCoefficients[4] = (double)_beamWidthY.Value / 2;
-            initialCoefficients[1] = (double)_centroidX.Value;
-            initialCoefficients[3] = (double)_centroidY.Value;
+            initialCoefficients[Fitmrq.INDEX_WIDTHX] = (double)_beamWidthX.Value / 2;
+            initialCoefficients[Fitmrq.INDEX_WIDTHY] = (double)_beamWidthY.Value / 2;
+            initialCoefficients[Fitmrq.INDEX_CENTROIDX] = (double)_centroidX.Value;
+            initialCoefficients[Fitmrq.INDEX_CENTROIDY] = (double)_centroidY.Value;
             // The starting height is the measured peak, and the centroids start at the measured
             // centroid.
-            initialCoefficients[0] = (double)_peak.Value;
+            initialCoefficients[Fitmrq.INDEX_HEIGHT] = (double)_peak.Value;
 
             double angle = 0; // angle is taken as 0 when on axis
             if(!_axisIndicator.OnAxis)
@@ -164,25 +164,25 @@ namespace ResultsLib.Gaussian
 
             var frameData = gaussFit.CalcFrame;
 
-            _gaussHeightZg.Value = initialCoefficients[0];
+            _gaussHeightZg.Value = initialCoefficients[Fitmrq.INDEX_HEIGHT];
             // A negative fitted width on either axis makes both reported widths 0.
-            if (initialCoefficients[2] < 0 || initialCoefficients[4] < 0)
+            if (initialCoefficients[Fitmrq.INDEX_WIDTHX] < 0 || initialCoefficients[Fitmrq.INDEX_WIDTHY] < 0)
             {
                 _dgX.Value = 0;
                 _dgY.Value = 0;
             }
             else
             {
-                _dgX.Value = initialCoefficients[2] * 2;
-                _dgY.Value = initialCoefficients[4] * 2;
+                _dgX.Value = initialCoefficients[Fitmrq.INDEX_WIDTHX] * 2;
+                _dgY.Value = initialCoefficients[Fitmrq.INDEX_WIDTHY] * 2;
             }
-            _gausCentroidX.Value = initialCoefficients[1];
-            _gausCentroidY.Value = initialCoefficients[3];
+            _gausCentroidX.Value = initialCoefficients[Fitmrq.INDEX_CENTROIDX];
+            _gausCentroidY.Value = initialCoefficients[Fitmrq.INDEX_CENTROIDY];
             // Calculate the Delta Centroids
-            var deltaCentroidX = initialCoefficients[1] - (double)_centroidX.Value;
+            var deltaCentroidX = initialCoefficients[Fitmrq.INDEX_CENTROIDX] - (double)_centroidX.Value;
             // Y is negated so that a positive delta means the fitted centre sits at a smaller row
             // number than the measured centroid. Example: fit 98 and centroid 100 give +2.
-            var deltaCentroidY = -(initialCoefficients[3] - (double)_centroidY.Value);
+            var deltaCentroidY = -(initialCoefficients[Fitmrq.INDEX_CENTROIDY] - (double)_centroidY.Value);
             _deltaCentroidX.Value = deltaCentroidX;
             _deltaCentroidY.Value = deltaCentroidY;
             // Example: deltas of 3 and 4 pixels give a total of 5.
