@@ -515,7 +515,7 @@ namespace Fenreria.ResultEngine
                 if (_zoomToCursor != value)
                 {
                     _zoomToCursor = value;
-                    _cursorChangeCallbacks.CallAll(eb => eb.ZoomToCursorChanged(this));
+                    _cursorChangeCallbacks.CallAll(cb => cb.ZoomToCursorChanged(this));
                 }
             }
         }
@@ -562,7 +562,7 @@ namespace Fenreria.ResultEngine
                 if (_showRefProfiles != value)
                 {
                     _showRefProfiles = value;
-                    _cursorChangeCallbacks.CallAll(nbg => nbg.ShowRefProfilesChanged(this));
+                    _cursorChangeCallbacks.CallAll(cb => cb.ShowRefProfilesChanged(this));
                 }
             }
         }
