@@ -156,12 +156,12 @@ namespace Fenreria.ResultEngine
                 // Notifications are held off while the partition is built and named, so listeners
                 // get one count change instead of several; the caller's earlier state is restored
                 // afterwards.
-                bool c = _suspendCallback;
+                bool wasSuspended = _suspendCallback;
                 _suspendCallback = true;
                 p = NewPartition(frameWidth, frameHeight, width, height, offsetX, offsetY);
                 if (!String.IsNullOrWhiteSpace(name))
                     RenamePartition(p, name);
-                _suspendCallback = c;
+                _suspendCallback = wasSuspended;
             }
             // This reads the restored state, so nested suspensions stay silent.
             if (!_suspendCallback)
@@ -180,10 +180,10 @@ namespace Fenreria.ResultEngine
                     if (p != null)
                         return p;
                 }
-                bool c = _suspendCallback;
+                bool wasSuspended = _suspendCallback;
                 _suspendCallback = true;
                 p = NewPartition(String.IsNullOrWhiteSpace(name) ? null : name);
-                _suspendCallback = c;
+                _suspendCallback = wasSuspended;
             }
             if (!_suspendCallback)
                 _callbacks.CallAll(cb => cb.NumPartitionsChanged(this));
