@@ -504,10 +504,9 @@ namespace Fenreria.ResultEngine
         {
             get
             {
-                var r = _resultEngine.GetInterfaceX(string.Format("{0}.{1}", ResultEngineInterfaces.RESULT, "powerEnergyTotal"));
-                var t = r as IResult;
+                var totalResult = _resultEngine.GetInterfaceX(string.Format("{0}.{1}", ResultEngineInterfaces.RESULT, "powerEnergyTotal")) as IResult;
                 // A missing or null total counts as 0, which callers treat as no total yet.
-                return t?.Value ?? 0.0;
+                return totalResult?.Value ?? 0.0;
             }
         }
 
