@@ -58,47 +58,47 @@ namespace Fenreria.Source.TalnezoCamera
             _logger?.Debug($"Xeneth found the following devices: {stringBuilder}", Array.Empty<object>());
             // The list is read as pairs split on '|': the device string sits at each odd index,
             // after the entry at the even index before it.
-            var strArray = stringBuilder.ToString().Split(new char[] { '|' });
+            var deviceListParts = stringBuilder.ToString().Split(new char[] { '|' });
             // With fewer than two parts there is no complete pair, so nothing can be parsed and
             // the empty list is returned.
-            if (strArray.Length < 2)
+            if (deviceListParts.Length < 2)
             {
                 _logger?.Debug("No compatible devices found", Array.Empty<object>());
                 return dsInfoList;
             }
             // Steps two at a time. With an odd part count the last unpaired part is skipped.
-            for (var index = 0; index + 1 < strArray.Length; index += 2)
+            for (var index = 0; index + 1 < deviceListParts.Length; index += 2)
             {
-                var str1 = strArray[index + 1];
-                if (!string.IsNullOrEmpty(str1))
+                var deviceString = deviceListParts[index + 1];
+                if (!string.IsNullOrEmpty(deviceString))
                 {
-                    _logger?.Debug("Processing device with string " + str1, Array.Empty<object>());
+                    _logger?.Debug("Processing device with string " + deviceString, Array.Empty<object>());
                     // Only strings containing one of these model tokens are turned into data
                     // sources. Everything else is logged and skipped.
-                    var flag = str1.Contains("XS-USB");
-                    flag |= str1.Contains("XEVA-USB");
-                    flag |= str1.Contains("XEVA-CL");
-                    if (!flag)
+                    var isXevaDevice = deviceString.Contains("XS-USB");
+                    isXevaDevice |= deviceString.Contains("XEVA-USB");
+                    isXevaDevice |= deviceString.Contains("XEVA-CL");
+                    if (!isXevaDevice)
                     {
-                        _logger?.Debug(str1 + " is not a Xeva device and will be ignored", Array.Empty<object>());
+                        _logger?.Debug(deviceString + " is not a Xeva device and will be ignored", Array.Empty<object>());
                     }
                     else
                     {
                         // Model name is the text before the first '-'. For "XEVA-USB ..." that
                         // gives "TalneZo-XEVA".
-                        var num = str1.IndexOf("-", StringComparison.OrdinalIgnoreCase);
-                        var str2 = "TalneZo-" + str1.Substring(0, num);
+                        var dashIndex = deviceString.IndexOf("-", StringComparison.OrdinalIgnoreCase);
+                        var modelName = "TalneZo-" + deviceString.Substring(0, dashIndex);
                         // The serial starts four characters after "SER", which skips "SER" plus
                         // one separator. It runs up to the first ')' and is read as hex, so "SER
                         // 1A2B)" gives 6699. If "SER" or ')' is missing, Substring or Convert
                         // throws, and the whole enumeration fails.
-                        var num2 = str1.IndexOf("SER", StringComparison.OrdinalIgnoreCase) + 4;
-                        var num3 = str1.IndexOf(")", StringComparison.OrdinalIgnoreCase);
-                        var int32 = Convert.ToInt32(str1.Substring(num2, num3 - num2), 16);
-                        _logger?.Debug($"Found Talnezo device with model {str1} and serial {int32}", Array.Empty<object>());
+                        var serialStart = deviceString.IndexOf("SER", StringComparison.OrdinalIgnoreCase) + 4;
+                        var serialEnd = deviceString.IndexOf(")", StringComparison.OrdinalIgnoreCase);
+                        var serialNumber = Convert.ToInt32(deviceString.Substring(serialStart, serialEnd - serialStart), 16);
+                        _logger?.Debug($"Found Talnezo device with model {deviceString} and serial {serialNumber}", Array.Empty<object>());
                         // The serial is stored in decimal form, and the model name fills both the
                         // name slot and the last field.
-                        IDSInfo idsInfo = (IDSInfo)new DataSourceInfo(Environment.MachineName, str2, int32.ToString(), "Fenreria.Source.TalnezoCamera.dll", str2);
+                        IDSInfo idsInfo = (IDSInfo)new DataSourceInfo(Environment.MachineName, modelName, serialNumber.ToString(), "Fenreria.Source.TalnezoCamera.dll", modelName);
                         dsInfoList.Add(idsInfo);
                     }
                 }
