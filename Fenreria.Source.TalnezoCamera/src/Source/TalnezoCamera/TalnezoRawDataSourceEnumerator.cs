@@ -98,7 +98,7 @@ namespace Fenreria.Source.TalnezoCamera
                         _logger?.Debug($"Found Talnezo device with model {deviceString} and serial {serialNumber}", Array.Empty<object>());
                         // The serial is stored in decimal form, and the model name fills both the
                         // name slot and the last field.
-                        IDSInfo idsInfo = (IDSInfo)new DataSourceInfo(Environment.MachineName, modelName, serialNumber.ToString(), "Fenreria.Source.TalnezoCamera.dll", modelName);
+                        IDSInfo idsInfo = new DataSourceInfo(Environment.MachineName, modelName, serialNumber.ToString(), "Fenreria.Source.TalnezoCamera.dll", modelName);
                         dsInfoList.Add(idsInfo);
                     }
                 }
