@@ -209,7 +209,7 @@ namespace Fenreria.Source.PGRCamera
                 _blacklevel.value = value;
                 // The brightness is written as a raw integer with the second value 0 and the flag
                 // false.
-                _pgrCamAPI.FlycaptureSetCameraProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_BRIGHTNESS, _blacklevel.value, (int) 0,false);
+                _pgrCamAPI.FlycaptureSetCameraProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_BRIGHTNESS, _blacklevel.value, 0,false);
 
                 // refresh
                 int d1;
