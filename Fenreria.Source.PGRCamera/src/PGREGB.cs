@@ -238,8 +238,8 @@ namespace Fenreria.Source.PGRCamera
                     out _exposure.bPresent,
                 out _exposure.min,
                     out _exposure.max,
-                    out IntPtr ptr1,
-                    out IntPtr ptr2
+                    out IntPtr unitsPointer,
+                    out IntPtr unitsAbbrPointer
                 );
             _exposure.units = "millseconds";
             _exposure.unitsAbbr = "ms";
@@ -295,8 +295,8 @@ namespace Fenreria.Source.PGRCamera
                          FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_GAIN,
                             out _gain.bPresent,
                             out _gain.min, out _gain.max,
-                            out IntPtr bla1,
-                            out IntPtr bla2
+                            out IntPtr unitsPointer,
+                            out IntPtr unitsAbbrPointer
                         );
             _gain.units = "dB";
             _gain.unitsAbbr = "dB";
