@@ -569,29 +569,29 @@ namespace Fenreria.Source.PGRCamera
 		public void SetState(IPersistentStateDictionary nodes)
 		{
 			// A missing or unparsable flag counts as false.
-			bool flag = false;
+			bool savedTriggerIn = false;
 			try
 			{
-				flag = bool.Parse(nodes[PGRTriggerState.TRIGGERIN.ToString()] as string);
+				savedTriggerIn = bool.Parse(nodes[PGRTriggerState.TRIGGERIN.ToString()] as string);
 			}
 			catch
 			{
 			}
-			bool flag2 = false;
+			bool savedTriggerOut = false;
 			try
 			{
-				flag2 = bool.Parse(nodes[PGRTriggerState.TRIGGEROUT.ToString()] as string);
+				savedTriggerOut = bool.Parse(nodes[PGRTriggerState.TRIGGEROUT.ToString()] as string);
 			}
 			catch
 			{
 			}
 			// Trigger in wins when both are saved as on; trigger out is switched off first.
-			if (flag)
+			if (savedTriggerIn)
 			{
 				TriggerOut = false;
 				TriggerIn = true;
 			}
-			else if (flag2)
+			else if (savedTriggerOut)
 			{
 				TriggerIn = false;
 				TriggerOut = true;
