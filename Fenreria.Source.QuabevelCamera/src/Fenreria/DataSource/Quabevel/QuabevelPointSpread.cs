@@ -88,17 +88,17 @@ namespace Fenreria.DataSource.Quabevel
          {
             // An empty or one-byte file is reported as an invalid block length, because the first
             // word is read outside the loop.
-            ushort val1;
+            ushort firstWord;
             try
             {
-               val1 = (ushort)reader.ReadUInt16();
+               firstWord = (ushort)reader.ReadUInt16();
             }
             catch (EndOfStreamException)
             {
                Error = new PointSpreadError(PointSpreadErrors.BlockLength, BLOCK_LENGTH);
                return false;
             }
-            List<ushort> list = new List<ushort>() { val1 };
+            List<ushort> list = new List<ushort>() { firstWord };
 
             while (true)
             {
@@ -112,7 +112,7 @@ namespace Fenreria.DataSource.Quabevel
 
             // A leading 0 marks an empty block and skips both the length and content checks, so a
             // zeroed file is still accepted and written to flash.
-            if (val1 != 0)
+            if (firstWord != 0)
             {
                // Word 0 counts every word including itself, e.g. a 10-word file must start with
                // 10.
