@@ -91,7 +91,7 @@ namespace Fenreria.DataSource.Quabevel
             ushort firstWord;
             try
             {
-               firstWord = (ushort)reader.ReadUInt16();
+               firstWord = reader.ReadUInt16();
             }
             catch (EndOfStreamException)
             {
