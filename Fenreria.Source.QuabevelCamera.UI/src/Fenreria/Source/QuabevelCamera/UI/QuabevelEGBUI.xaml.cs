@@ -207,11 +207,11 @@ namespace Fenreria.Source.QuabevelCamera.UI
                 return;
 
             // The spin edit holds decimal and the server API takes double.
-            var value2 = (double)value;
+            var exposure = (double)value;
 
             try
             {
-                Egb.Exposure = value2;
+                Egb.Exposure = exposure;
             }
             catch (Exception e)
             {
@@ -296,14 +296,14 @@ namespace Fenreria.Source.QuabevelCamera.UI
             if (_lucamTrunk == null)
                 return;
 
-            var value2 = (double)value;
+            var gain = (double)value;
             
             try
             {
                 // This fetches IEGB from the trunk on every write instead of using the cached Egb
                 // property. Both reach the same interface name.
                 var gainAccess = (IEGB) _lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString());
-                gainAccess.Gain = value2;
+                gainAccess.Gain = gain;
             }
             catch (Exception e)
             {
@@ -380,11 +380,11 @@ namespace Fenreria.Source.QuabevelCamera.UI
 
             // The cast truncates toward zero, so 3.9 becomes 3. The step is 1, so values are
             // normally whole already.
-            var value2 = (int)value;
+            var blackLevel = (int)value;
             
             try
             {
-                Egb.Blacklevel = value2;
+                Egb.Blacklevel = blackLevel;
             }
             catch (Exception e)
             {
