@@ -24,10 +24,9 @@ namespace Fenreria.Source.PGR2.UI
             if (trunk == null)
                 throw new ArgumentException("Valid ICoreLogicTrunk object required to create PGRInfoVC");
 
-            var ct = trunk;
             Visibility = Visibility.Visible;
             var rawdata =
-                ct.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString()) as
+                trunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString()) as
                     IPGRRawDataSource;
             if (rawdata == null)
                 throw new ArgumentException("Valid IPGRRawDataSource object required to create PGRInfoVC");
