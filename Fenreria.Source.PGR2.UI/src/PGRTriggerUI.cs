@@ -51,8 +51,7 @@ namespace Fenreria.Source.PGR2.UI
             InitializeComponent();
 
             // Get our trunk.
-            var sgi = trunk;
-            _pgrCoreLogicTrunk = (ICoreLogicTrunk)(sgi.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()));
+            _pgrCoreLogicTrunk = (ICoreLogicTrunk)(trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()));
 
             _consumer = _pgrCoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
