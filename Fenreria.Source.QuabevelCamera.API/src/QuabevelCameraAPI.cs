@@ -814,8 +814,7 @@ namespace Fenreria.Source.QuabevelCamera.API
 		/// <returns></returns>
 		public IntPtr LucamRegisterEventNotification(LucamRegisteredEventFlags eventId, IntPtr eventHdl)
 		{
-			var hdl = lucamRegisterEventNotification(_lucamCamHandle, eventId, eventHdl);
-			return hdl;
+			return lucamRegisterEventNotification(_lucamCamHandle, eventId, eventHdl);
 		}
 
 		/// <summary>
