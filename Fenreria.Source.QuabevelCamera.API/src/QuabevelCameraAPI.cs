@@ -310,8 +310,7 @@ namespace Fenreria.Source.QuabevelCamera.API
 		{
 		    try
 		    {
-                var setStatus = lucamSetProperty(_lucamCamHandle, property, value, flags);
-                return setStatus;
+                return lucamSetProperty(_lucamCamHandle, property, value, flags);
             }
 		    catch
 		    {
@@ -789,8 +788,7 @@ namespace Fenreria.Source.QuabevelCamera.API
 		{
 			// Zero is passed in and the driver overwrites it on success.
 			pixelDepth = 0;
-			var depthSuccess = lucamGetTruePixelDepth(_lucamCamHandle, ref pixelDepth);
-			return depthSuccess;
+			return lucamGetTruePixelDepth(_lucamCamHandle, ref pixelDepth);
 		}
 
 		/// <summary>
