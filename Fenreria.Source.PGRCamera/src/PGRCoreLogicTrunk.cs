@@ -326,15 +326,14 @@ namespace Fenreria.Source.PGRCamera
             nodesCLT[PGRCoreLogicTrunkState.FRAMERATE.ToString()] = (GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.FRAMERATE.ToString()) as Configuration.IPersistent)?.GetState();
 
             //Store the values that are handled by the base
-            var nodes = nodesCLT;
             // Base entries are copied in after the trunk's own, so a base key with the same name
             // overwrites the trunk's value.
             var parentNodes = base.GetState();
             foreach (var k in parentNodes.Keys)
             {
-                nodes[k] = parentNodes[k];
+                nodesCLT[k] = parentNodes[k];
             }
-            return nodes;
+            return nodesCLT;
         }
 
         /// <summary>
