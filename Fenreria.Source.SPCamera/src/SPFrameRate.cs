@@ -258,12 +258,12 @@ namespace Fenreria.Source.SPCamera
                 // just skip that entry, so the list follows enum declaration order.
                 foreach (var item in result)
                 {
-                    var temp = false;
+                    var supported = false;
                     try
                     {
                         maxRate = (SPCaptureFrameRate) Enum.Parse(maxRate.GetType(), item);
-                        ret = _camAPI.SPCaptureCheckVideoMode(video, maxRate, ref temp);
-                        if ((ret == SPCaptureError.SP_CAPTURE_OK) && temp)
+                        ret = _camAPI.SPCaptureCheckVideoMode(video, maxRate, ref supported);
+                        if ((ret == SPCaptureError.SP_CAPTURE_OK) && supported)
                         {
                             double parsed;
                             try

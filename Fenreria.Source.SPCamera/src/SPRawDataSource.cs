@@ -221,14 +221,14 @@ namespace Fenreria.Source.SPCamera
                     {
                         var videoMode = (SPCaptureVideoMode)Enum.Parse(profile.GetType(), pfn);
                         var frameRate = (SPCaptureFrameRate)Enum.Parse(rate.GetType(), rfn);
-                        var b = false;
+                        var supported = false;
 
-                        SPCaptureError ret = _camAPI.SPCaptureCheckVideoMode(videoMode, frameRate, ref b);
+                        SPCaptureError ret = _camAPI.SPCaptureCheckVideoMode(videoMode, frameRate, ref supported);
 
                         //Check the error code to filter if the sub-mode is unique or not supported by the camera
                         if (ret != SPCaptureError.SP_CAPTURE_SUCCESS) 
                             continue;
-                        if (b == false) //If the camera does not support the current videomode then do not create a framesetter
+                        if (supported == false) //If the camera does not support the current videomode then do not create a framesetter
                             continue;
                         candidateFormat = ConvertToFrameSetter(videoMode);
                         // When a candidate matches the current format, the existing instance is
