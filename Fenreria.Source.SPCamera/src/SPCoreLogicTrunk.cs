@@ -276,16 +276,15 @@ namespace Fenreria.Source.SPCamera
             key = SPCoreLogicTrunkState.FRAME_RATE.ToString();
             nodes[key] = (GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as IPersistent).GetState(); 
 
-            IPersistentStateDictionary ipd = nodes;
             IPersistentStateDictionary ipd2 = base.GetState();
 
             // Base state is copied in last, so a base key equal to a member key overwrites the
             // member's entry.
             foreach (string spct_key in ipd2.Keys)
             {
-                ipd[spct_key] = ipd2[spct_key];
+                nodes[spct_key] = ipd2[spct_key];
             }
-            return ipd;
+            return nodes;
         }
 
         /// <summary>
