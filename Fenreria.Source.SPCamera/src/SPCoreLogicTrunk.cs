@@ -276,13 +276,13 @@ namespace Fenreria.Source.SPCamera
             key = SPCoreLogicTrunkState.FRAME_RATE.ToString();
             nodes[key] = (GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as IPersistent).GetState(); 
 
-            IPersistentStateDictionary ipd2 = base.GetState();
+            IPersistentStateDictionary parentNodes = base.GetState();
 
             // Base state is copied in last, so a base key equal to a member key overwrites the
             // member's entry.
-            foreach (string spct_key in ipd2.Keys)
+            foreach (string spct_key in parentNodes.Keys)
             {
-                nodes[spct_key] = ipd2[spct_key];
+                nodes[spct_key] = parentNodes[spct_key];
             }
             return nodes;
         }
