@@ -240,10 +240,10 @@ namespace Fenreria.Source.TalnezoCamera
          dict[TalnezoCoreLogicTrunkState.FRAME_RATE.ToString()] = ((IPersistent) GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString())).GetState();
          dict[TalnezoCoreLogicTrunkState.EX_CONTROL.ToString()] = ((IPersistent) GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_EXCONTROL.ToString())).GetState();
          // Base entries are copied last, so a base key equal to one above overwrites it.
-         var df =   base.GetState();
-         foreach(string key in df.Keys)
+         var parentNodes =   base.GetState();
+         foreach(string key in parentNodes.Keys)
          {
-            dict[key] = df[key];
+            dict[key] = parentNodes[key];
          }
          return dict;
 		}
