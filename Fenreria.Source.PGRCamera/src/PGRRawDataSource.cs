@@ -867,15 +867,15 @@ namespace Fenreria.Source.PGRCamera
             this._currentSerialNumber = serialNumber;
             this._strCamInfo = BuildDSInfo(this._cameraList[serialNumber]._cameraName,
                 this._currentSerialNumber.ToString(), this._cameraList[serialNumber]._cameraName);
-            this._pgrCamAPI.FlycaptureSetCameraRegister(this._flyCaptureContext, 0u, 2147483648u);
-            this._pgrCamAPI.FlycaptureSetCameraRegister(this._flyCaptureContext, 4168u, 2147483648u);
+            this._pgrCamAPI.FlycaptureSetCameraRegister(this._flyCaptureContext, PGRDef.INITIALIZE, PGRDef._Initialize);
+            this._pgrCamAPI.FlycaptureSetCameraRegister(this._flyCaptureContext, PGRDef.IMAGE_DATA_FORMAT, PGRDef.Y16_DataFormat);
             switch (this._cameraList[serialNumber]._cameraModel)
             {
                 case 5242893u:
-                    this._pgrCamAPI.FlycaptureSetCameraRegister(this._flyCaptureContext, 6532u, 667u);
+                    this._pgrCamAPI.FlycaptureSetCameraRegister(this._flyCaptureContext, PGRDef.CLOCK_RATE, PGRDef.CLOCK_RATE_HIGH);
                     break;
                 case 29360141u:
-                    this._pgrCamAPI.FlycaptureGetCameraRegister(this._flyCaptureContext, 4676u, out uint reg);
+                    this._pgrCamAPI.FlycaptureGetCameraRegister(this._flyCaptureContext, PGRDef.DATA_FLASH_DATA, out uint reg);
                     byte[] buffer = new byte[4];
                     flyCaptureError = this._pgrCamAPI.FlycaptureReadRegisterBlock(this._flyCaptureContext, 65535, 4026531840u + reg * 4 + 16, out buffer, 4u);
                     // The block bytes are put together little-endian. The value is copied to
@@ -883,7 +883,7 @@ namespace Fenreria.Source.PGRCamera
                     uint registerValue = ((uint)buffer[3] << 24) | ((uint)buffer[2] << 16) | ((uint)buffer[1] << 8) | (uint)buffer[0];
                     if ((registerValue & 0x83000000u) == 2181038080u)
                     {
-                        this._pgrCamAPI.FlycaptureSetCameraRegister(this._flyCaptureContext, 6408u, registerValue);
+                        this._pgrCamAPI.FlycaptureSetCameraRegister(this._flyCaptureContext, PGRDef.TAP_BALANCE, registerValue);
                     }
                     break;
             }
