@@ -682,7 +682,7 @@ namespace Fenreria.Source.PGRCamera
             {
                 // This model exposes only one custom setter, so every format found earlier is
                 // dropped. It starts 480 pixels wide and centred horizontally.
-                case 8u:
+                case PGRDef.FIREFLY_MV:
                     this._pgrFrameFormatObjectDictionary.Clear();
                     this.Binning.MaxBinning = 1;
                     // The PGRDef table is shared, and each PGRFrameSetter is built from the values
@@ -698,7 +698,7 @@ namespace Fenreria.Source.PGRCamera
                     frameSetter.OffsetX = (frameSetter.MaxWidth - 480) / 2;
                     this._pgrFrameFormatObjectDictionary.Add(frameSetter.ToFormatString(), frameSetter);
                     break;
-                case 29360141u:
+                case PGRDef.GS3_U3_28S4M:
                     this.Binning.MaxBinning = 1;
                     PGRDef.V_MODE_INQ[7][0][1] = maxWidth;
                     PGRDef.V_MODE_INQ[7][0][2] = maxHeight;
@@ -716,7 +716,7 @@ namespace Fenreria.Source.PGRCamera
                     frameSetter = new PGRFrameSetter(_dsTrunk, masterEncoding, 7u, 0u);
                     this._pgrFrameFormatObjectDictionary.Add(frameSetter.ToFormatString(), frameSetter);
                     break;
-                case 8388621u:
+                case PGRDef.GRASSHOPPER_03:
                     this.Binning.MaxBinning = 2;
                     PGRDef.V_MODE_INQ[7][0][1] = maxWidth;
                     PGRDef.V_MODE_INQ[7][0][2] = maxHeight;
@@ -739,7 +739,7 @@ namespace Fenreria.Source.PGRCamera
                     frameSetter = new PGRFrameSetter(_dsTrunk, masterEncoding, 7u, 1u);
                     this._pgrFrameFormatObjectDictionary.Add(frameSetter.ToFormatString(), frameSetter);
                     break;
-                case 5242893u:
+                case PGRDef.GRASSHOPPER_20:
                     this.Binning.MaxBinning = 2;
                     PGRDef.V_MODE_INQ[7][0][1] = maxWidth;
                     PGRDef.V_MODE_INQ[7][0][2] = maxHeight;
@@ -760,7 +760,7 @@ namespace Fenreria.Source.PGRCamera
                     frameSetter = new PGRFrameSetter(_dsTrunk, masterEncoding, 7u, 1u);
                     this._pgrFrameFormatObjectDictionary.Add(frameSetter.ToFormatString(), frameSetter);
                     break;
-                case 8388611u:
+                case PGRDef.SCORPION_03:
                     this.Binning.MaxBinning = 2;
                     PGRDef.V_MODE_INQ[7][0][1] = maxWidth;
                     PGRDef.V_MODE_INQ[7][0][2] = maxHeight;
@@ -781,7 +781,7 @@ namespace Fenreria.Source.PGRCamera
                     frameSetter = new PGRFrameSetter(_dsTrunk, masterEncoding, 7u, 1u);
                     this._pgrFrameFormatObjectDictionary.Add(frameSetter.ToFormatString(), frameSetter);
                     break;
-                case 5242883u:
+                case PGRDef.SCORPION_20:
                     this.Binning.MaxBinning = 2;
                     PGRDef.V_MODE_INQ[7][7][1] = maxWidth;
                     PGRDef.V_MODE_INQ[7][7][2] = maxHeight;
@@ -871,10 +871,10 @@ namespace Fenreria.Source.PGRCamera
             this._pgrCamAPI.FlycaptureSetCameraRegister(this._flyCaptureContext, PGRDef.IMAGE_DATA_FORMAT, PGRDef.Y16_DataFormat);
             switch (this._cameraList[serialNumber]._cameraModel)
             {
-                case 5242893u:
+                case PGRDef.GRASSHOPPER_20:
                     this._pgrCamAPI.FlycaptureSetCameraRegister(this._flyCaptureContext, PGRDef.CLOCK_RATE, PGRDef.CLOCK_RATE_HIGH);
                     break;
-                case 29360141u:
+                case PGRDef.GS3_U3_28S4M:
                     this._pgrCamAPI.FlycaptureGetCameraRegister(this._flyCaptureContext, PGRDef.DATA_FLASH_DATA, out uint reg);
                     byte[] buffer = new byte[4];
                     flyCaptureError = this._pgrCamAPI.FlycaptureReadRegisterBlock(this._flyCaptureContext, 65535, 4026531840u + reg * 4 + 16, out buffer, 4u);
@@ -889,7 +889,7 @@ namespace Fenreria.Source.PGRCamera
             }
             bool isOnePush, isOn, isAuto;
             int valueA, valueB;
-            if (this._cameraList[serialNumber]._cameraModel == 29360141u)
+            if (this._cameraList[serialNumber]._cameraModel == PGRDef.GS3_U3_28S4M)
             {
                 this._pgrCamAPI.FlycaptureGetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_FRAME_RATE, out isOnePush, out isOn, out isAuto, out valueA, out valueB);
                 this._pgrCamAPI.FlycaptureSetCameraPropertyEx(this._flyCaptureContext, FlyCaptureProperty.FLYCAPTURE_FRAME_RATE, false, true, true, valueA,
@@ -919,7 +919,7 @@ namespace Fenreria.Source.PGRCamera
                     valueB);
             }
             this.InitializeFrameFormats(serialNumber);
-            if (_cameraList[serialNumber]._cameraModel == 8)
+            if (_cameraList[serialNumber]._cameraModel == PGRDef.FIREFLY_MV)
             {
                 BPP.DefaultBitsPerPixel = 8;
                 _gamma = 1.35;
