@@ -192,7 +192,7 @@ namespace Fenreria.Source.PGRCamera
                                 // of register 0x600. For example, 30 fps is index 4, which becomes
                                 // 0x80000000.
                                 uint rateBit = (uint)f.FlyCaptureFrameRate << 29;
-                                _pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, 0x600u, rateBit);
+                                _pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, PGRDef.CURRENT_FRAME_RATE, rateBit);
                                 break;
                             }
                             _frameRate = value;

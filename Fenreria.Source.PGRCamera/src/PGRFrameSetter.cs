@@ -447,8 +447,8 @@ namespace Fenreria.Source.PGRCamera
                 uint rvf = _rawVideoFormat << 29;
                 uint rvm = _rawVideoMode << 29;
 
-                _pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, 0x608u, rvf);
-                _pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, 0x604u, rvm);
+                _pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, PGRDef.CURRENT_VIDEO_FORMAT, rvf);
+                _pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, PGRDef.CURRENT_VIDEO_MODE, rvm);
 
                 _pgrCamAPI.FlycaptureStart(FlyCaptureContext, _flyCaptureVideoMode, FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_ANY);
                 _pgrCamAPI.FlycaptureStop(FlyCaptureContext);

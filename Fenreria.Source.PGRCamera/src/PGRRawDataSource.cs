@@ -646,7 +646,7 @@ namespace Fenreria.Source.PGRCamera
             // Register 0x100 carries one inquiry bit per standard format, starting at bit 28 for
             // format 3. The mask is shifted left each step while the format index counts down, so
             // format 0 is tested against bit 31.
-            _pgrCamAPI.FlycaptureGetCameraRegister(_flyCaptureContext, 0x100u, out uint formatInquiry);
+            _pgrCamAPI.FlycaptureGetCameraRegister(_flyCaptureContext, PGRDef.V_FORMAT_INQ, out uint formatInquiry);
             uint formatBit = 268435456u;
             PGRFrameSetter frameSetter = null;
             for (int format = 3; format >= 0; format--)
@@ -1609,9 +1609,9 @@ namespace Fenreria.Source.PGRCamera
             {
                 // The three status registers are read before throwing, but their values are not
                 // used.
-                this._pgrCamAPI.FlycaptureGetCameraRegister(this._flyCaptureCaptureContext, 1544u, out uint value);
-                this._pgrCamAPI.FlycaptureGetCameraRegister(this._flyCaptureCaptureContext, 1540u, out value);
-                this._pgrCamAPI.FlycaptureGetCameraRegister(this._flyCaptureCaptureContext, 1536u, out value);
+                this._pgrCamAPI.FlycaptureGetCameraRegister(this._flyCaptureCaptureContext, PGRDef.CURRENT_VIDEO_FORMAT, out uint value);
+                this._pgrCamAPI.FlycaptureGetCameraRegister(this._flyCaptureCaptureContext, PGRDef.CURRENT_VIDEO_MODE, out value);
+                this._pgrCamAPI.FlycaptureGetCameraRegister(this._flyCaptureCaptureContext, PGRDef.CURRENT_FRAME_RATE, out value);
                 throw new Exception("PGRRawDataSource::Start - " + flyCaptureError);
             }
             this._baseTime = DateTime.Now;
