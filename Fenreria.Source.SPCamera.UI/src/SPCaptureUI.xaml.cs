@@ -86,7 +86,7 @@ namespace Fenreria.Source.SPCamera.UI
                 try
                 {
                     ISPAccess spAccess1 = (ISPAccess)_spTrunk.GetInterfaceX(Interfaces.SP.SPCameraInterfaces.SP_ACCESS.ToString());
-                    ((ISPAccess)spAccess1).CaptureOn = captureOn;
+                    spAccess1.CaptureOn = captureOn;
                 }
                 catch (RemotingException)
                 {
