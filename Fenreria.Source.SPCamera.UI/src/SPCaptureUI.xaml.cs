@@ -85,8 +85,8 @@ namespace Fenreria.Source.SPCamera.UI
             {
                 try
                 {
-                    ISPAccess spAccess1 = (ISPAccess)_spTrunk.GetInterfaceX(Interfaces.SP.SPCameraInterfaces.SP_ACCESS.ToString());
-                    spAccess1.CaptureOn = captureOn;
+                    ISPAccess spAccess = (ISPAccess)_spTrunk.GetInterfaceX(Interfaces.SP.SPCameraInterfaces.SP_ACCESS.ToString());
+                    spAccess.CaptureOn = captureOn;
                 }
                 catch (RemotingException)
                 {
