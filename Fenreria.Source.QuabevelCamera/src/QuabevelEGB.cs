@@ -290,7 +290,7 @@ namespace Fenreria.Source.QuabevelCamera
                     // in the case of the master gain, the API will not step the master
                     // gain.  So, this code needs to handle the case where the API does
                     // not act in an acceptable manner.
-                    var behavior3 = _model == LucamModel.LT38 || _model == LucamModel.LT25;
+                    var keepStepping = _model == LucamModel.LT38 || _model == LucamModel.LT25;
                     // LT38 and LT25 may ignore a request, so the value is stepped by the gain
                     // increment until the read-back changes or a limit is reached.
                     do        // Try to set to the value desired.  Increment where desired
@@ -299,17 +299,17 @@ namespace Fenreria.Source.QuabevelCamera
                         value = Math.Min(_gain.max, value);
                         // Red gain and master gain are written to the same value, and GainRed is
                         // read back as the gain.
-                        var gainset1 = _lucamAPI.LucamSetProperty(LucamCameraProperties.GainRed, (float)value, LucamCameraPropFlags.IsAbsoluteValue);
-                        var gainset2 = _lucamAPI.LucamSetProperty(LucamCameraProperties.Gain, (float)value, LucamCameraPropFlags.IsAbsoluteValue);
-                        if (!gainset1 || !gainset2)
+                        var redGainSet = _lucamAPI.LucamSetProperty(LucamCameraProperties.GainRed, (float)value, LucamCameraPropFlags.IsAbsoluteValue);
+                        var masterGainSet = _lucamAPI.LucamSetProperty(LucamCameraProperties.Gain, (float)value, LucamCameraPropFlags.IsAbsoluteValue);
+                        if (!redGainSet || !masterGainSet)
                         {
                             throw new LucamAPIException("QuabevelCameraAPI.LucamSetProperty failed to set value for: Gain");
                         }
 
                         _gain.value = GetGain();
                         done = Math.Abs(_gain.value - tmpGain) > 0.001;
-                        behavior3 = behavior3 && !done && value > _gain.min && value < _gain.max;
-                        if (behavior3)
+                        keepStepping = keepStepping && !done && value > _gain.min && value < _gain.max;
+                        if (keepStepping)
                         {
                             if (value > tmpGain)
                                 value += _gain.increment;
@@ -317,7 +317,7 @@ namespace Fenreria.Source.QuabevelCamera
                                 value -= _gain.increment;
                         }
                     }
-                    while (behavior3);
+                    while (keepStepping);
                 }
 
                 // A request clamped to a limit still notifies, even if the read-back did not
