@@ -189,11 +189,11 @@ namespace Fenreria.Source.PGR2
 
             var key = PGRTriggerState.TRIGGERIN.ToString();
             nodes[key] = TriggerIn.ToString();
-            var key1 = PGRTriggerState.TRIGGERINDELAY.ToString();
+            var delayKey = PGRTriggerState.TRIGGERINDELAY.ToString();
             // The delay is stored as a double while the other two entries are stored as strings.
-            nodes[key1] = TriggerInDelay;
-            var key2 = PGRTriggerState.TRIGGERINPOLARITY.ToString();
-            nodes[key2] = TriggerInPolarity.ToString();
+            nodes[delayKey] = TriggerInDelay;
+            var polarityKey = PGRTriggerState.TRIGGERINPOLARITY.ToString();
+            nodes[polarityKey] = TriggerInPolarity.ToString();
 
             return nodes;
         }
