@@ -1762,14 +1762,14 @@ namespace Fenreria.Source.PGRCamera
             IPrivilegeHelper privilegeHelper = this._dsTrunk.GetInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
             if (privilegeHelper != null)
             {
-                foreach (string key2 in this._appPrivilege.Keys)
+                foreach (string key in this._appPrivilege.Keys)
                 {
-                    bool authorized = privilegeHelper.IsAuthorized(ApplicationTypes.MAIN, this._appPrivilege[key2] as IPrivilegeDictionary, this._userPrivilege[key2] as IPrivilegeDictionary);
-                    this._dsTrunk.AddInterfaceX(ApplicationTypes.MAIN + "_" + key2, authorized);
-                    authorized = privilegeHelper.IsAuthorized(ApplicationTypes.CONSOLE, this._appPrivilege[key2] as IPrivilegeDictionary, this._userPrivilege[key2] as IPrivilegeDictionary);
-                    this._dsTrunk.AddInterfaceX(ApplicationTypes.CONSOLE + "_" + key2, authorized);
-                    authorized = privilegeHelper.IsAuthorized(ApplicationTypes.HEADLESS, this._appPrivilege[key2] as IPrivilegeDictionary, this._userPrivilege[key2] as IPrivilegeDictionary);
-                    this._dsTrunk.AddInterfaceX(ApplicationTypes.HEADLESS + "_" + key2, authorized);
+                    bool authorized = privilegeHelper.IsAuthorized(ApplicationTypes.MAIN, this._appPrivilege[key] as IPrivilegeDictionary, this._userPrivilege[key] as IPrivilegeDictionary);
+                    this._dsTrunk.AddInterfaceX(ApplicationTypes.MAIN + "_" + key, authorized);
+                    authorized = privilegeHelper.IsAuthorized(ApplicationTypes.CONSOLE, this._appPrivilege[key] as IPrivilegeDictionary, this._userPrivilege[key] as IPrivilegeDictionary);
+                    this._dsTrunk.AddInterfaceX(ApplicationTypes.CONSOLE + "_" + key, authorized);
+                    authorized = privilegeHelper.IsAuthorized(ApplicationTypes.HEADLESS, this._appPrivilege[key] as IPrivilegeDictionary, this._userPrivilege[key] as IPrivilegeDictionary);
+                    this._dsTrunk.AddInterfaceX(ApplicationTypes.HEADLESS + "_" + key, authorized);
                 }
             }
         }
