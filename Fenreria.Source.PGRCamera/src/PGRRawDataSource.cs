@@ -994,8 +994,8 @@ namespace Fenreria.Source.PGRCamera
             currentFrameFormat.Height = Math.Min((int)(format.Height / binning / (double)roiPixelUnitVert + 0.5) * roiPixelUnitVert, this._pgrCurrentFrameFormat.MaxHeight / binning);
             currentFrameFormat.OffsetX = Math.Min((int)(format.XOffset / binning / (double)roiOffsetUnitHorz + 0.5) * roiOffsetUnitHorz, currentFrameFormat.MaxWidth / binning - currentFrameFormat.Width);
             currentFrameFormat.OffsetY = Math.Min((int)(format.YOffset / binning / (double)roiOffsetUnitVert + 0.5) * roiOffsetUnitVert, currentFrameFormat.MaxHeight / binning - currentFrameFormat.Height);
-            IBinning binning2 = (IBinning)this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString());
-            binning2.Binning = format.Binning.ToString() + "x" + format.Binning;
+            IBinning binningControl = (IBinning)this._dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString());
+            binningControl.Binning = format.Binning.ToString() + "x" + format.Binning;
             return this.SetFrameFormatByName(Resources.CustomROI);
         }
 
