@@ -27,7 +27,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 		public QuabevelTriggerUI(ISupportGetInterfaceX trunk)
 		{
 			InitializeComponent();
-			_lucamTrunk = (ICoreLogicTrunk) ((ISupportGetInterfaceX) trunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+			_lucamTrunk = (ICoreLogicTrunk) trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 			if (_lucamTrunk == null)
 			{
 				throw new ArgumentException("LucamTriggerUI unable to get RawDataSourceTrunk out of trunk");
