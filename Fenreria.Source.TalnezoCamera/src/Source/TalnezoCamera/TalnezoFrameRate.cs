@@ -106,7 +106,7 @@ namespace Fenreria.Source.TalnezoCamera
             var xCam = ((ISupportGetInterfaceX)_xenTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ITalnezoRawDataSource;
             _productID = xCam.ProductID;
 
-            switch ((ushort)_productID)
+            switch (_productID)
             {
                 case 34345:
                     {
