@@ -149,15 +149,15 @@ namespace Fenreria.Source.QuabevelCamera.API
 
 		public uint LucamNumCameras()
 		{
-			int num = lucamNumCameras();
+			int cameraCount = lucamNumCameras();
 			// The driver reports -1 as a failure, and that is turned into an exception. Any other
 			// value, including zero, is returned as a count.
-			if (num == -1)
+			if (cameraCount == -1)
 			{
 				throw new LucamAPIException("No quabevel cameras attached");
 			}
 			else
-				return (uint)num;
+				return (uint)cameraCount;
 		}
 
 		// Return:
@@ -168,21 +168,21 @@ namespace Fenreria.Source.QuabevelCamera.API
 		{
 			versionsArray = null;
 			int versionSize = Marshal.SizeOf(default(LucamVersion));
-			// The native buffer holds arrayCount entries, and the returned array holds the num
+			// The native buffer holds arrayCount entries, and the returned array holds the cameraCount
 			// entries the driver reported.
 			int arraySize = versionSize*(int) arrayCount;
 			IntPtr infoArray = Marshal.AllocHGlobal(arraySize);
 
-			int num = lucamEnumCameras(infoArray, arrayCount);
+			int cameraCount = lucamEnumCameras(infoArray, arrayCount);
 
 			// The native buffer is freed on both the failure path and the success path.
-			if (num == -1)
+			if (cameraCount == -1)
 			{
 				Marshal.FreeHGlobal(infoArray);
 				throw new LucamAPIException("LucamAPI.LucamEnumCameras failed to enumerate available quabevel cameras");
 			}
 
-			var theArray = new LucamVersion[Math.Min(num, (int)arrayCount)];
+			var theArray = new LucamVersion[Math.Min(cameraCount, (int)arrayCount)];
 			for (uint i = 0; i < theArray.Length; i++)
 			{
 				IntPtr indx = IntPtr.Add(infoArray, (int)(versionSize * i));
@@ -192,7 +192,7 @@ namespace Fenreria.Source.QuabevelCamera.API
 
 			Marshal.FreeHGlobal(infoArray);
 
-			return (uint)num;
+			return (uint)cameraCount;
 		}
 
 		public IntPtr LucamCameraOpen(uint cameraNum)
