@@ -408,8 +408,8 @@ namespace Fenreria.Source.PGRCamera
             var gainStr = PGREGBState.GAIN.ToString();
             state[gainStr] = _gain.value;
 
-            var bbstr = PGREGBState.BLACKLEVEL.ToString();
-            state[bbstr] = _blacklevel.value;
+            var blacklevelStr = PGREGBState.BLACKLEVEL.ToString();
+            state[blacklevelStr] = _blacklevel.value;
 
             return state;
         }
