@@ -302,9 +302,9 @@ namespace Fenreria.Source.SPCamera
                 return;
             }
 
-            var profiletemp = (SPCaptureVideoMode)0;
-            var ratetemp = (SPCaptureFrameRate)0;
-            SPCaptureError result = _camAPI.SPCaptureGetCurrentVideoMode(ref profiletemp, ref ratetemp);
+            var currentVideoMode = (SPCaptureVideoMode)0;
+            var currentFrameRate = (SPCaptureFrameRate)0;
+            SPCaptureError result = _camAPI.SPCaptureGetCurrentVideoMode(ref currentVideoMode, ref currentFrameRate);
             if (result != SPCaptureError.SP_CAPTURE_SUCCESS)
             {
                 throw new SPAPIException("Failed call to \"SPCaptureGetCurrentVideoMode()\" returned " + result);
@@ -312,7 +312,7 @@ namespace Fenreria.Source.SPCamera
 
             // This looks up the hardware's current mode by its text. It throws
             // KeyNotFoundException if the probe did not list that mode.
-            _currentFrameFormat = _supportedFormats[ConvertToFrameSetter(profiletemp).ToString()];
+            _currentFrameFormat = _supportedFormats[ConvertToFrameSetter(currentVideoMode).ToString()];
         }
 
         public ISPFrameSetter GetCustomFormat()
