@@ -43,8 +43,7 @@ namespace Fenreria.Source.PGR2.UI
 
         public PGRCameraUI(ICoreLogicTrunk trunk) : base(trunk)
         {
-            var g = Guid.NewGuid();
-            _uniqueKey = g.ToString();
+            _uniqueKey = Guid.NewGuid().ToString();
             var sssc = trunk.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.START_STOP_SOURCE.ToString())
                 as ISourceStartStop;
             // Always false here, because nothing assigns _router before this point in the
