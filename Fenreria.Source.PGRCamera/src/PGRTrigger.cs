@@ -615,8 +615,8 @@ namespace Fenreria.Source.PGRCamera
 
 			try
 			{
-				string pgrP = nodes[PGRTriggerState.TRIGGERINPOLARITY.ToString()] as string;
-				TriggerInPolarity = (TriggerPolarity)Enum.Parse(typeof(TriggerPolarity), pgrP, true);
+				string triggerInPolarity = nodes[PGRTriggerState.TRIGGERINPOLARITY.ToString()] as string;
+				TriggerInPolarity = (TriggerPolarity)Enum.Parse(typeof(TriggerPolarity), triggerInPolarity, true);
 			}
 			catch
 			{
