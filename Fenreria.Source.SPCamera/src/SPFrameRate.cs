@@ -240,11 +240,11 @@ namespace Fenreria.Source.SPCamera
             // the equal-value check.
             _frameRate = 0;
             SPCaptureVideoMode video = 0;
-            SPCaptureFrameRate fram = 0, maxRate = 0;
-            var result = Enum.GetNames(fram.GetType());
+            SPCaptureFrameRate currentFrameRate = 0, maxRate = 0;
+            var rateNames = Enum.GetNames(currentFrameRate.GetType());
             
             // on every sync, try and get what the hardware is capable of...
-            var ret = _camAPI.SPCaptureGetCurrentVideoMode(ref video, ref fram);
+            var ret = _camAPI.SPCaptureGetCurrentVideoMode(ref video, ref currentFrameRate);
             if (ret != SPCaptureError.SP_CAPTURE_OK)
             {
                 throw new SPAPIException("Failed call to \"SPCaptureGetCurrentVideoMode()\" returned");
@@ -256,7 +256,7 @@ namespace Fenreria.Source.SPCamera
                 _supportedRates.Clear();
                 // Every enum name is probed against the current video mode. Parse or SDK failures
                 // just skip that entry, so the list follows enum declaration order.
-                foreach (var item in result)
+                foreach (var item in rateNames)
                 {
                     var supported = false;
                     try
@@ -295,7 +295,7 @@ namespace Fenreria.Source.SPCamera
                 // A configured default is used unless it equals the value 10, in which case the
                 // mode's current rate is used. If the chosen rate does not convert, the fallback
                 // below applies.
-                FrameRate = DefaultFrameRate != (SPCaptureFrameRate)10 ? ConvertToDouble(DefaultFrameRate) : ConvertToDouble(fram);
+                FrameRate = DefaultFrameRate != (SPCaptureFrameRate)10 ? ConvertToDouble(DefaultFrameRate) : ConvertToDouble(currentFrameRate);
             }
             catch
             {
