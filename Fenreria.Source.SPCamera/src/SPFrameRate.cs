@@ -295,7 +295,7 @@ namespace Fenreria.Source.SPCamera
                 // A configured default is used unless it equals the value 10, in which case the
                 // mode's current rate is used. If the chosen rate does not convert, the fallback
                 // below applies.
-                FrameRate = DefaultFrameRate != (SPCaptureFrameRate)10 ? ConvertToDouble(DefaultFrameRate) : ConvertToDouble(currentFrameRate);
+                FrameRate = DefaultFrameRate != SPCaptureFrameRate.SP_CAPTURE_FRAMERATE_CONTINUOUS ? ConvertToDouble(DefaultFrameRate) : ConvertToDouble(currentFrameRate);
             }
             catch
             {
