@@ -95,25 +95,25 @@ namespace Fenreria.Source.PGRCamera
 			if (_triggerInPolarity == TriggerPolarity.Negative)
 			{
 				// prepare polarity setting to trigger setup word
-				triggerWord |= (int)Convert.ChangeType(0x400,typeof(int));
+				triggerWord |= 0x400;
 			}
 			if(_preTrigger)
 			{
 				// prepare pretrigger to trigger setup word
-				triggerWord |= (int)Convert.ChangeType(0x800,typeof(int));
+				triggerWord |= 0x800;
 			}
 			if(PhotodiodeAccessory)
 			{
 				// prepare photodiode to trigger setup word
-				triggerWord |= (int)Convert.ChangeType(0x1000,typeof(int));
+				triggerWord |= 0x1000;
 			}
 			if(bigDelay)
 			{
-				triggerWord |= (int)Convert.ChangeType(0x2000,typeof(int));
+				triggerWord |= 0x2000;
 			}
 			if(_triggerOut)
 			{
-				triggerWord |= (int)Convert.ChangeType(0x10000,typeof(int));
+				triggerWord |= 0x10000;
 			}
 			return triggerWord;
 		}
