@@ -274,13 +274,13 @@ namespace Fenreria.Source.QuabevelCamera
                if (_fanSetOn)
                {
                   _lucamAPI?.LucamGpioRead(out dummy, out status);
-                  int a = (status & 1);
+                  int firstFanBit = (status & 1);
 
                   for (int i = 0; i < 5; i++)
                   {
                      Thread.Sleep(1);
                      _lucamAPI?.LucamGpioRead(out dummy, out status);
-                     fan = (a != (status & 1));
+                     fan = (firstFanBit != (status & 1));
                      if (fan) { break; }
                   }
                }
