@@ -273,8 +273,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 			{
 				if (_trigger != null)
 					return _trigger;
-				var o = _lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
-				_trigger = o as IQuabevelTrigger;
+				_trigger = _lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IQuabevelTrigger;
 				if (_trigger == null)
 					throw new InvalidOperationException("Unable to get the trigger");
 				return _trigger;
