@@ -398,7 +398,7 @@ namespace Fenreria.Source.QuabevelCamera
 
             // LT38 uses twice the computed gain increment, which is also the step used when
             // stepping the gain.
-            if (_model == LucamModel.LT38)  // PR27984
+            if (_model == LucamModel.LT38)
                 increment = increment * 2;
             _gain.increment = increment;
         }
