@@ -129,14 +129,14 @@ namespace Fenreria.Source.PGRCamera
         private void ChangeExposureByOne(bool up)
         {
             int val;
-            int min;
-            bool test;
-            _pgrCamAPI.FlycaptureGetCameraProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_SHUTTER, out val, out min, out test);
+            int valueB;
+            bool auto;
+            _pgrCamAPI.FlycaptureGetCameraProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_SHUTTER, out val, out valueB, out auto);
             if (up)
                 val++;
             else
                 val--;
-            _pgrCamAPI.FlycaptureSetCameraProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_SHUTTER, val, min, test);
+            _pgrCamAPI.FlycaptureSetCameraProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_SHUTTER, val, valueB, auto);
 
             float ms;
             _pgrCamAPI.FlycaptureGetCameraAbsProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_SHUTTER, out ms);
@@ -179,14 +179,14 @@ namespace Fenreria.Source.PGRCamera
         private float ChangeGainByOne(bool up)
         {
             int val;
-            int min;
-            bool test;
-            _pgrCamAPI.FlycaptureGetCameraProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_GAIN, out val, out min, out test);
+            int valueB;
+            bool auto;
+            _pgrCamAPI.FlycaptureGetCameraProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_GAIN, out val, out valueB, out auto);
             if (up)
                 val++;
             else
                 val--;
-            _pgrCamAPI.FlycaptureSetCameraProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_GAIN, val, min, test);
+            _pgrCamAPI.FlycaptureSetCameraProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_GAIN, val, valueB, auto);
             float result;
             _pgrCamAPI.FlycaptureGetCameraAbsProperty(FlyCaptureContext, FlyCaptureProperty.FLYCAPTURE_GAIN, out result);
             return result;
