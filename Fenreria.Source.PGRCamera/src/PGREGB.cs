@@ -231,7 +231,7 @@ namespace Fenreria.Source.PGRCamera
             var oldinc = _exposure.increment;
 
             FlyCaptureError status;
-            bool test1;
+            bool present;
             status = _pgrCamAPI.FlycaptureGetCameraAbsPropertyRange(
                     FlyCaptureContext, 
                     FlyCaptureProperty.FLYCAPTURE_SHUTTER,
@@ -248,17 +248,17 @@ namespace Fenreria.Source.PGRCamera
             // parameters.
             if (status != FlyCaptureError.FLYCAPTURE_OK)
                 return;
-            bool test2,test3,test4,test5,test6;
+            bool onePush,readOut,onOff,auto,manual;
             int min, max;
             status = _pgrCamAPI.FlycaptureGetCameraPropertyRangeEx(
                 FlyCaptureContext,
                 FlyCaptureProperty.FLYCAPTURE_SHUTTER,
-                out test1,
-                out test2,
-                out test3,
-                out test4,
-                out test5,
-                out test6,
+                out present,
+                out onePush,
+                out readOut,
+                out onOff,
+                out auto,
+                out manual,
                 out min,
                 out max);
 
