@@ -59,7 +59,7 @@ namespace Fenreria.Source.PGRCamera
             {
                 // Register 0x200 plus 0x20 per format plus 4 per mode holds the frame rate bits
                 // for that format and mode. For example, format 1 and mode 2 read register 0x228.
-                uint offset = (uint)(PGRDef.V_RATE_INQ_0_0 + _rawVideoFormat * 0x20 + _rawVideoMode * 4);
+                uint offset = PGRDef.V_RATE_INQ_0_0 + _rawVideoFormat * 0x20 + _rawVideoMode * 4;
                 _pgrCamAPI.FlycaptureGetCameraRegister(FlyCaptureContext, offset, out _frameRateBitMask);
             }
 
