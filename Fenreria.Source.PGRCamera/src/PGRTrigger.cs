@@ -142,7 +142,7 @@ namespace Fenreria.Source.PGRCamera
 				return;
 			}
 			// Any nonzero value drives the pin high, so a masked bit such as 1 << 5 counts as 1.
-			_pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, gpioReg, 0x80010000 + ((uint)(value == 0? 0:1)));
+			_pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, gpioReg, PGRDef.GPIO_OUTPUT + ((uint)(value == 0? 0:1)));
 		}
 
 		/// <summary>
@@ -170,7 +170,7 @@ namespace Fenreria.Source.PGRCamera
 				return 0;
 			}
 			// Set the MSB (bit 31) of the GPIO register
-			_pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, gpioReg, 0x80000000 );
+			_pgrCamAPI.FlycaptureSetCameraRegister(FlyCaptureContext, gpioReg, PGRDef.GPIO_INPUT );
 
 			// Read the camera pin and return as an unsigned int
 			uint result;
