@@ -693,14 +693,14 @@ namespace Fenreria.Source.PGR2
                 {
                     string[] fields = roiFormat.Split( ',' );
 
-                    var width = int.Parse( fields[4] );
+                    var binning = int.Parse( fields[4] );
 
-                    int w = int.Parse( fields[0] ) * width;
-                    int h = int.Parse( fields[1] ) * width;
-                    int x = int.Parse( fields[2] ) * width;
-                    int y = int.Parse( fields[3] ) * width;
+                    int w = int.Parse( fields[0] ) * binning;
+                    int h = int.Parse( fields[1] ) * binning;
+                    int x = int.Parse( fields[2] ) * binning;
+                    int y = int.Parse( fields[3] ) * binning;
 
-                    var rf = new ROIFormat( w, h, x, y, width );
+                    var rf = new ROIFormat( w, h, x, y, binning );
 
                     _ = SetROIFormat( rf );
                 }
