@@ -357,9 +357,7 @@ namespace Fenreria.Source.QuabevelCamera
                 CurrentFrameFormat.BitEncoding = bpp == 14 ? DataEncoding.L16_14 : DataEncoding.L16_12;
             }
 
-            var result = SetFormat();
-
-            return result;
+            return SetFormat();
         }
         #endregion // IFrameSetter
 
