@@ -270,8 +270,7 @@ namespace Fenreria.Source.SPCamera
         private int ConvertPixelFormatStringToBpp(String item)
         { 
             string[] tempSplit = item.Split('Y');
-            int retVal = Int32.Parse(tempSplit[1]);
-            return retVal;
+            return Int32.Parse(tempSplit[1]);
         }
         #endregion
 
