@@ -49,8 +49,7 @@ namespace Fenreria.Source.SPCamera
 
         public SPCaptureError SPCaptureBusCameraCount(ref uint camCount)
         {
-            SPCaptureError error = spCaptureBusCameraCount(ref camCount);
-            return error;
+            return spCaptureBusCameraCount(ref camCount);
         }
 
         /// <summary>
