@@ -794,8 +794,7 @@ namespace Fenreria.Source.PGR2
         public override bool RemoveCallback(IServerChange callback)
         {
             // Forget the callback is interested in
-            bool ok = _frameFormatCallbacks.RemoveCallback( callback as IRawDataSourceChange );
-            return ok;
+            return _frameFormatCallbacks.RemoveCallback( callback as IRawDataSourceChange );
         }
 
         public override void EventRefresh(IServerChange callback)
