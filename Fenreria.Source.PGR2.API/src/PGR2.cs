@@ -299,7 +299,7 @@ namespace Fenreria.Source.PGR2.API
         public PGRRawDataSourceEnumerator(ICoreLogicTrunk trunk)
         {
             _trunk = trunk;
-            _api = ((ISupportGetInterfaceX)_trunk).GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGR2API;
+            _api = _trunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGR2API;
         }
 
         /// <summary>
