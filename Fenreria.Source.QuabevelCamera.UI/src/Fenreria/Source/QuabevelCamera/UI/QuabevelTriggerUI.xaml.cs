@@ -196,7 +196,7 @@ namespace Fenreria.Source.QuabevelCamera.UI
 			           		try
 			           		{
 			           			var access =
-			           				((ISupportGetInterfaceX) _lucamTrunk).GetInterfaceX(QuabevelInterfaces.QUABEVEL_ACCESS.ToString()) as
+			           				_lucamTrunk.GetInterfaceX(QuabevelInterfaces.QUABEVEL_ACCESS.ToString()) as
 			           				IQuabevelAccess;
 			           			access.TriggerOn = visible;
 			           		}
