@@ -61,14 +61,14 @@ namespace Fenreria.Source.QuabevelCamera
             _isOnline = false;
 
             // datasource trunk specific
-            _lucamAPI = (IQuabevelAPI)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("LUCAM_CAMERA_API") ?? throw new InvalidOperationException("QuabevelCameraAPI not found in datasource trunk");
-            _lucamEnumerator = (IRawDataSourceEnumerator)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("ENUMERATOR") ?? throw new InvalidOperationException("QuabevelRawDataSource is unable to find IRawDataSourceEnumerator in trunk");
+            _lucamAPI = (IQuabevelAPI)_dsTrunk.GetInterfaceX("LUCAM_CAMERA_API") ?? throw new InvalidOperationException("QuabevelCameraAPI not found in datasource trunk");
+            _lucamEnumerator = (IRawDataSourceEnumerator)_dsTrunk.GetInterfaceX("ENUMERATOR") ?? throw new InvalidOperationException("QuabevelRawDataSource is unable to find IRawDataSourceEnumerator in trunk");
         }
 
         #region IQuabevelRawDataSource
         public override bool Connect(string dsSerial)
         {
-            _frameSetter = (IQuabevelFrameSetter)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("QUABEVEL_FRAMESETTER") ?? throw new InvalidOperationException("QuabevelFrameSetter not found in datasource trunk");
+            _frameSetter = (IQuabevelFrameSetter)_dsTrunk.GetInterfaceX("QUABEVEL_FRAMESETTER") ?? throw new InvalidOperationException("QuabevelFrameSetter not found in datasource trunk");
             if (string.IsNullOrEmpty(dsSerial)) return false;
             lock (_connectionLock)
             {
@@ -120,8 +120,8 @@ namespace Fenreria.Source.QuabevelCamera
 
         private void SetupCameraComponents()
         {
-            IAMHardwareControl hwControl = ((ISupportGetInterfaceX)_rawDSTrunk).GetInterfaceX("QUABEVEL_AM_CONTROL") as IAMHardwareControl;
-            AMROIControl amRoiControl = ((ISupportGetInterfaceX)_rawDSTrunk).GetInterfaceX("ROI_CONTROL") as AMROIControl;
+            IAMHardwareControl hwControl = _rawDSTrunk.GetInterfaceX("QUABEVEL_AM_CONTROL") as IAMHardwareControl;
+            AMROIControl amRoiControl = _rawDSTrunk.GetInterfaceX("ROI_CONTROL") as AMROIControl;
 
             ((ISupportInterfaceX)_rawDSTrunk).AddInterfaceX("POINT_SPREAD", null);
             ((ISupportInterfaceX)_rawDSTrunk).AddInterfaceX("QUABEVEL_AM_CONTROL", null);
@@ -201,7 +201,7 @@ namespace Fenreria.Source.QuabevelCamera
 
         public override void Disconnect()
         {
-            IAMHardwareControl hwControl = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("QUABEVEL_AM_CONTROL") as IAMHardwareControl;
+            IAMHardwareControl hwControl = _dsTrunk.GetInterfaceX("QUABEVEL_AM_CONTROL") as IAMHardwareControl;
             if (hwControl != null)
             {
                 hwControl.Disconnect();
@@ -492,7 +492,7 @@ namespace Fenreria.Source.QuabevelCamera
         {
             get
             {
-                var bitsPerPixel = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("BITSPERPIXEL");
+                var bitsPerPixel = _dsTrunk.GetInterfaceX("BITSPERPIXEL");
                 return bitsPerPixel as IPersistent ?? throw new InvalidOperationException("QuabevelRawDataSource is unable to find BPP object in trunk");
             }
         }
@@ -742,7 +742,7 @@ namespace Fenreria.Source.QuabevelCamera
 		    while (!found)
 		    {
 		        Thread.Sleep(1000);
-		        var enumerator = (IRawDataSourceEnumerator)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("ENUMERATOR");
+		        var enumerator = (IRawDataSourceEnumerator)_dsTrunk.GetInterfaceX("ENUMERATOR");
 		        var lucamInfo = enumerator.EnumerateDataSources();
 		        foreach (IDSInfo info in lucamInfo)
 		        {
