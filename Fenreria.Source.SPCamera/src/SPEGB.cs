@@ -56,7 +56,7 @@ namespace Fenreria.Source.SPCamera
             Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
             // The trunk must implement both ISupportGetInterfaceX and ISupportServerChange, or
             // these casts throw.
-            _camAPI = ((ISupportGetInterfaceX)trunk).GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
+            _camAPI = trunk.GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
 
             _callbacks = new ServerChangeCollection<IEGBChange>();
 
