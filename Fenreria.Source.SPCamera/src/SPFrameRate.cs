@@ -47,7 +47,7 @@ namespace Fenreria.Source.SPCamera
 
             _supportedRates = new List<double>();
 
-            _camAPI = ((ISupportGetInterfaceX) trunk).GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
+            _camAPI = trunk.GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
         }
         
         /// <summary>
@@ -143,10 +143,10 @@ namespace Fenreria.Source.SPCamera
                             if (rateValue != value) continue;
                             
                             // try and get the corresponding exposure and blacklevel components...
-                            var egb =  ((ISupportGetInterfaceX)_spTrunk)
+                            var egb =  _spTrunk
                                 .GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
                             
-                            var bits = ((ISupportGetInterfaceX)_spTrunk)
+                            var bits = _spTrunk
                                 .GetInterfaceX(SPCameraInterfaces.BITS_PER_PIXEL.ToString()) as IBitsPerPixel;
                             
                             SPCaptureVideoMode video = 0;
