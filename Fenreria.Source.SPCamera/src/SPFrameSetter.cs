@@ -80,7 +80,7 @@ namespace Fenreria.Source.SPCamera
         {
             // Every camera call and every lock in this class uses _camAPI, so the trunk must
             // expose the API interface as ISPAPI. Otherwise the as-cast leaves it null.
-            _camAPI = ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
+            _camAPI = _spTrunk.GetInterfaceX(SPCameraInterfaces.SP_CAMERA_API.ToString()) as ISPAPI;
         }
 
         /// <summary>
@@ -117,11 +117,11 @@ namespace Fenreria.Source.SPCamera
         {
             // cache instances of the various interfaces
             ISPFrameRate frameRate =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as ISPFrameRate;
+                _spTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as ISPFrameRate;
             IBitsPerPixel bitsPixel =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.BITS_PER_PIXEL.ToString()) as IBitsPerPixel;
+                _spTrunk.GetInterfaceX(SPCameraInterfaces.BITS_PER_PIXEL.ToString()) as IBitsPerPixel;
             IBinning binning =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.BINNING.ToString()) as IBinning;
+                _spTrunk.GetInterfaceX(SPCameraInterfaces.BINNING.ToString()) as IBinning;
 
             SPCaptureVideoMode currVideoMode = 0;
             SPCaptureFrameRate currVideoFR = 0;
@@ -215,13 +215,13 @@ namespace Fenreria.Source.SPCamera
         public bool SetCustomFormat()
         {
             ISPFrameRate frameRate =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as ISPFrameRate;
+                _spTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as ISPFrameRate;
             IBitsPerPixel bitsPixel =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.BITS_PER_PIXEL.ToString()) as IBitsPerPixel;
+                _spTrunk.GetInterfaceX(SPCameraInterfaces.BITS_PER_PIXEL.ToString()) as IBitsPerPixel;
             IBinning binning =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(SPCameraInterfaces.BINNING.ToString()) as IBinning;
+                _spTrunk.GetInterfaceX(SPCameraInterfaces.BINNING.ToString()) as IBinning;
             ISPTrigger trigger =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.FREERUN_TRIGGER.ToString()) as ISPTrigger;
+                _spTrunk.GetInterfaceX(RawDataSourceInterfaces.FREERUN_TRIGGER.ToString()) as ISPTrigger;
 
             var validation = SPCustomValidation.SP_CAPTURE_CUSTOM_OK;
             SPCaptureVideoMode currVideoMode = 0;
@@ -370,7 +370,7 @@ namespace Fenreria.Source.SPCamera
         public bool CheckCustomFormat()
         {
             ISPFrameRate frameRate =
-                ((ISupportGetInterfaceX)_spTrunk).GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as ISPFrameRate;
+                _spTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAME_RATE.ToString()) as ISPFrameRate;
 
             var validation = SPCustomValidation.SP_CAPTURE_CUSTOM_OK;
             SPCaptureVideoMode currVideoMode = 0;
