@@ -61,11 +61,11 @@ namespace Fenreria.Source.TalnezoCamera.UI
         {
             // The camera trunk is resolved from the shared trunk, and every later interface lookup
             // goes through it.
-            _xenTrunk = (ICoreLogicTrunk)((ISupportGetInterfaceX)trunk)
+            _xenTrunk = (ICoreLogicTrunk)trunk
                             .GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             Properties.Resources.Culture = SPGlobalization.GetGlobalization().GetCulture;
             InitializeComponent();
-            _consumer = (IConsumer)((ISupportGetInterfaceX)trunk).GetInterfaceX(
+            _consumer = (IConsumer)trunk.GetInterfaceX(
                 Fenreria.Interfaces.DataSource.DataSourceInterfaces.CONSUMER.ToString());
             //Try to broadcast only when the UI is visible
             IsVisibleChanged += TalnezoCorrectionUI_IsVisibleChanged;
