@@ -27,7 +27,7 @@ namespace Fenreria.Source.TalnezoCamera
         public TalnezoFrameRate(ICoreLogicTrunk trunk)
         {
             _xenTrunk = trunk;
-            this._camAPI = ((ISupportGetInterfaceX)_xenTrunk).GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
+            this._camAPI = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
             _callbackImp = new ServerChangeCollection<IFrameRateChange>();
 
             if (this._camAPI != null)
@@ -103,7 +103,7 @@ namespace Fenreria.Source.TalnezoCamera
         /// </summary>
         public void SyncToHardware()
         {
-            var xCam = ((ISupportGetInterfaceX)_xenTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ITalnezoRawDataSource;
+            var xCam = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as ITalnezoRawDataSource;
             _productID = xCam.ProductID;
 
             switch (_productID)
