@@ -23,7 +23,7 @@ namespace Fenreria.Source.TalnezoCamera
             : base(width, height, bitEncoding, 1, 1, BinType.UserSet)
         {
             _xenTrunk = trunk;
-            _camAPI = ((ISupportGetInterfaceX)_xenTrunk).GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
+            _camAPI = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
 
             // camID must be a key in the camera metrics list, or construction throws. The pixel
             // pitch is picked by the model's display name.
