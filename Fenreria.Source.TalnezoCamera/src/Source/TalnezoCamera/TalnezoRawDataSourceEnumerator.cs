@@ -22,7 +22,7 @@ namespace Fenreria.Source.TalnezoCamera
         public TalnezoRawDataSourceEnumerator(ICoreLogicTrunk trunk)
         {
             _xenTrunk = trunk;
-            _logger = ((ISupportGetInterfaceX)trunk).GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString()) as IAppLogger;
+            _logger = trunk.GetInterfaceX(LoggerInterfaces.APP_LOGGER.ToString()) as IAppLogger;
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace Fenreria.Source.TalnezoCamera
         /// </summary>
         public IList<IDSInfo> EnumerateDataSources(bool force)
         {
-            var camAPI = ((ISupportGetInterfaceX)_xenTrunk).GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
+            var camAPI = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
             if (camAPI == null) { throw new InvalidOperationException("Could not find the Talnezo API in the Talnezo trunk."); }
 
             IList<IDSInfo> dsInfoList = new List<IDSInfo>();
