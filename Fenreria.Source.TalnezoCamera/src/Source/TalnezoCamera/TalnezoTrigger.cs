@@ -44,7 +44,7 @@ namespace Fenreria.Source.TalnezoCamera
         public TalnezoTrigger(ICoreLogicTrunk trunk)
         {
             _xenTrunk = trunk;
-            _camAPI = ((ISupportGetInterfaceX)_xenTrunk).GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
+            _camAPI = _xenTrunk.GetInterfaceX(TalnezoCameraInterfaces.TALNEZO_API.ToString()) as ITalnezoAPI;
 
             _callbackImp = new ServerChangeCollection<ITriggerChange>();
             _xenCallbackImp = new ServerChangeCollection<ITalnezoTriggerChange>();
@@ -67,7 +67,7 @@ namespace Fenreria.Source.TalnezoCamera
                 if (value == TriggerIn) return;
 
                 //ensure that you set to the ext mode during a restart.
-                if (_cap == null) _cap = ((ISupportGetInterfaceX) _xenTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString()) as ITalnezoRawCapture;                
+                if (_cap == null) _cap = _xenTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString()) as ITalnezoRawCapture;                
 
                 // Changing capture mode while streaming is wrapped in a stop/start so capture
                 // resumes in the new mode. The capture object is looked up lazily and may still be
