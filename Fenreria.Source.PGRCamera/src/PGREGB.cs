@@ -25,8 +25,8 @@ namespace Fenreria.Source.PGRCamera
         public PGREGB(ICoreLogicTrunk trunk)
         {
             _pgrCoreLogicTrunk = trunk;
-            _pgrCamAPI =  (_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGRAPI;
-            _isFX = ((_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString()) as IPGRRawDataSource).IsFX;
+            _pgrCamAPI =  _pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.PGR_CAMERA_API.ToString()) as IPGRAPI;
+            _isFX = (_pgrCoreLogicTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString()) as IPGRRawDataSource).IsFX;
 
             // Publishing privileges needs _pgrCamAPI and the trunk in place. An empty dictionary
             // keeps only the application-level defaults.
@@ -39,7 +39,7 @@ namespace Fenreria.Source.PGRCamera
             Gain = _gain.min;
             GetExposureRange();
             // Firefly cameras start at 13.5 ms; all other cameras start at the maximum exposure.
-            Exposure = ((_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString()) as IPGRRawDataSource).IsFirefly ? 13.5f : _exposure.max;
+            Exposure = (_pgrCoreLogicTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.IRawDataSource.ToString()) as IPGRRawDataSource).IsFirefly ? 13.5f : _exposure.max;
             Blacklevel = 0;
 
             _frameRateRouter.FrameRateChange    += ProcessChange;
@@ -76,7 +76,7 @@ namespace Fenreria.Source.PGRCamera
 
         private IntPtr FlyCaptureContext
         {
-            get { return (IntPtr)(_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(PGRInterfaces.FLYCAPTURE_CONTEXT.ToString()); }
+            get { return (IntPtr)_pgrCoreLogicTrunk.GetInterfaceX(PGRInterfaces.FLYCAPTURE_CONTEXT.ToString()); }
         }
 
         private readonly PropertyFloatStruct _exposure = new PropertyFloatStruct();
@@ -492,7 +492,7 @@ namespace Fenreria.Source.PGRCamera
                         
                     }
             }
-            var helper = (_pgrCoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
+            var helper = _pgrCoreLogicTrunk.GetInterfaceX(PrivilegeHelperInterfaces.PRIVILEGE_HELPER.ToString()) as IPrivilegeHelper;
             if (helper != null)
             {
                 foreach (string key in _appPrivilege.Keys)
