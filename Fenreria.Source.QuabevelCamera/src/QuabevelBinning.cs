@@ -25,7 +25,7 @@ namespace Fenreria.Source.QuabevelCamera
 		{
 			// A missing raw data source fails here at construction, so the members that follow can
 			// use _rds without a null check.
-			_rds = (trunk as ISupportGetInterfaceX).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IQuabevelRawDataSource;
+			_rds = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IQuabevelRawDataSource;
 
 			if (_rds == null)
 				throw new InvalidOperationException("QuabevelBinning unable to find RawDataSource in trunk");
