@@ -33,7 +33,7 @@ namespace Fenreria.Source.QuabevelCamera
 		// INITIALIZATION ////////////////////////////////////////////
 		public QuabevelBitsPerPixel(ICoreLogicTrunk trunk) : base()
 		{
-			_rds = (trunk as ISupportGetInterfaceX).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IQuabevelRawDataSource;
+			_rds = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IQuabevelRawDataSource;
 			if (_rds == null)
 				throw new InvalidOperationException("QuabevelBitsPerPixel unable to find IQuabevelRawDataSource in trunk");
 
@@ -44,7 +44,7 @@ namespace Fenreria.Source.QuabevelCamera
 			if (!_rds.AddCallback(cameraChangeRouter))
 				throw new InvalidOperationException("QuabevelBitsPerPixel unable to add callback to rds");
 
-			_lucamAPI = (trunk as ISupportGetInterfaceX).GetInterfaceX(QuabevelInterfaces.LUCAM_CAMERA_API.ToString()) as IQuabevelAPI;
+			_lucamAPI = trunk.GetInterfaceX(QuabevelInterfaces.LUCAM_CAMERA_API.ToString()) as IQuabevelAPI;
 			if (_lucamAPI == null)
 				throw new InvalidOperationException("QuabevelBitsPerPixel unable to find QuabevelCameraAPI in trunk");
 		}
