@@ -281,12 +281,12 @@ namespace Fenreria.Source.PGRCamera
                     return flyCaptureContext;
                 }
                 FlyCaptureError flyCaptureError = this._pgrCamAPI.FlycaptureCreateContext(out flyCaptureContext);
-                if (flyCaptureError != 0)
+                if (flyCaptureError != FlyCaptureError.FLYCAPTURE_OK)
                 {
                     return flyCaptureContext;
                 }
                 flyCaptureError = this._pgrCamAPI.FlycaptureInitialize(flyCaptureContext, (uint)flyCaptureInfo.iBusNum);
-                if (flyCaptureError != 0)
+                if (flyCaptureError != FlyCaptureError.FLYCAPTURE_OK)
                 {
                     this._pgrCamAPI.FlycaptureDestroyContext(flyCaptureContext);
                     flyCaptureContext = IntPtr.Zero;
@@ -860,7 +860,7 @@ namespace Fenreria.Source.PGRCamera
                 return false;
             }
             FlyCaptureError flyCaptureError = this._pgrCamAPI.FlycaptureInitialize(this._flyCaptureContext, this._cameraList[serialNumber]._busIndex);
-            if (flyCaptureError != 0)
+            if (flyCaptureError != FlyCaptureError.FLYCAPTURE_OK)
             {
                 return false;
             }
@@ -968,7 +968,7 @@ namespace Fenreria.Source.PGRCamera
                 this._frameRateRouter = null;
             }
             flyCaptureError = this._pgrCamAPI.FlycaptureDestroyContext(this._flyCaptureContext);
-            if (flyCaptureError != 0)
+            if (flyCaptureError != FlyCaptureError.FLYCAPTURE_OK)
             {
                 throw new Exception("Error during disconnect!");
             }
@@ -1605,7 +1605,7 @@ namespace Fenreria.Source.PGRCamera
         {
             FlyCaptureError flyCaptureError = this._pgrCamAPI.FlycaptureStart(this._flyCaptureCaptureContext, FlyCaptureVideoMode.FLYCAPTURE_VIDEOMODE_ANY,
                 FlyCaptureFrameRate.FLYCAPTURE_FRAMERATE_ANY);
-            if (flyCaptureError != 0)
+            if (flyCaptureError != FlyCaptureError.FLYCAPTURE_OK)
             {
                 // The three status registers are read before throwing, but their values are not
                 // used.
