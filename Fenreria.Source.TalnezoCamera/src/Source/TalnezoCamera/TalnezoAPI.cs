@@ -697,9 +697,9 @@ namespace Fenreria.Source.TalnezoCamera
 
         public uint GetCameraRate() => UseCamera(camera =>
         {
-            long l = 0;
-            camera.GetPropertyValueL(FRAMERATE_PROPERTY_NAME, ref l);
-            return (uint)l;
+            long frameRate = 0;
+            camera.GetPropertyValueL(FRAMERATE_PROPERTY_NAME, ref frameRate);
+            return (uint)frameRate;
         });
 
         /// <summary>
