@@ -200,7 +200,6 @@ namespace Fenreria.Source.Elreno
         }
 
         _frameRate = value;
-        var dnamer = _ds;
         // When a format change is already in progress the exposure registers are set directly;
         // otherwise a format change is forced so the pre-change hook runs.
         if (_formatIsAlreadyChanging)
@@ -210,12 +209,12 @@ namespace Fenreria.Source.Elreno
         else
         {
           // It appears as though we need to update the format registers
-          if (!dnamer.AddCallback(_rawDataSourceRouter))
+          if (!_ds.AddCallback(_rawDataSourceRouter))
           {
             throw new InvalidOperationException("ElrenoFrameRate was unable to register for RawDataSource change evnets");
           }
           _ds.SetFrameFormatByName(_ds.CurrentFrameFormatName);
-          if (!dnamer.RemoveCallback(_rawDataSourceRouter))
+          if (!_ds.RemoveCallback(_rawDataSourceRouter))
           {
             throw new InvalidOperationException("ElrenoFrameRate was unable to un-register for RawDataSource change events");
           }
