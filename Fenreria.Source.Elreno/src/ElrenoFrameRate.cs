@@ -41,26 +41,26 @@ namespace Fenreria.Source.Elreno
 
       // Determine if we have to limit our choice of frame rates because we are binning
       var brouter = new BinningRouter("ElrenoFrameRate");
-      var cbAbleb = (ISupportServerChange)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString());
+      var binningNotifier = (ISupportServerChange)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString());
       brouter.BinningChange += binRouter_BinningChange;
-      if (cbAbleb == null)
+      if (binningNotifier == null)
       {
         throw new InvalidOperationException("ElrenoFrameRate needs to register for binning change events");
       }
-      if (!cbAbleb.AddCallback(brouter))
+      if (!binningNotifier.AddCallback(brouter))
       {
         throw new InvalidOperationException("ElrenoFrameRate was unable to register for binning change events");
       }
 
       // Determine if we have to limit our choice of frame rates because we are triggering
-      var cbAbler = (ISupportServerChange)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
-      if (cbAbler == null)
+      var triggerNotifier = (ISupportServerChange)_dsTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
+      if (triggerNotifier == null)
       {
         throw new InvalidOperationException("ElrenoFrameRate needs to register for trigger change events");
       }
       var trouter = new TriggerRouter("ElrenoFrameRate");
       trouter.TriggerInChange += trigRouter_TriggerInChange;
-      if (!cbAbler.AddCallback(trouter))
+      if (!triggerNotifier.AddCallback(trouter))
       {
         throw new InvalidOperationException("ElrenoFrameRate was unable to register for trigger change events");
       }
@@ -79,15 +79,15 @@ namespace Fenreria.Source.Elreno
 
     private void binRouter_BinningChange(object sender)
     {
-      var bincer = sender as IBinning;
-      if (bincer == null)
+      var binning = sender as IBinning;
+      if (binning == null)
       {
         throw new InvalidOperationException("Expected an IBinning here");
       }
       var before = _binning;
       // Anything but "1x1" counts as binning; listeners hear only on a switch between binned and
       // unbinned.
-      _binning = bincer.Binning != "1x1";
+      _binning = binning.Binning != "1x1";
       if (before != _binning)
       {
         _callbacks.CallAll(cb => cb.SupportedFrameRatesChanged(this));
