@@ -57,13 +57,13 @@ namespace Fenreria.Source.Elreno.UI
             // Both lens and gamma notifications come from the frame format interface; failing to
             // register for either makes the panel unusable, so the constructor throws.
             _lensRouter.LensChange += LensChanged;
-            var ac = (ISupportServerChange)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
-            if (!ac.AddCallback(_lensRouter))
+            var rawDataSource = (ISupportServerChange)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
+            if (!rawDataSource.AddCallback(_lensRouter))
             {
                 throw new InvalidOperationException("Unable to register for lens change events for ElrenoCaptureUI");
             }
             _gammaRouter.GammaChange += GammaChanged;
-            if (!ac.AddCallback(_gammaRouter))
+            if (!rawDataSource.AddCallback(_gammaRouter))
             {
                 throw new InvalidOperationException("Unable to register for gamma change events for ElrenoCaptureUI");
             }
@@ -122,11 +122,11 @@ namespace Fenreria.Source.Elreno.UI
 
             try
             {
-                var k = (IRawDataSource)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
+                var rawDataSource = (IRawDataSource)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
                 // A three-state checkbox can report null, and then nothing is sent to the camera.
                 if (_lens.IsChecked != null)
                 {
-                    k.Lens = (bool)_lens.IsChecked;
+                    rawDataSource.Lens = (bool)_lens.IsChecked;
                 }
             }
             catch (Exception ex)
@@ -178,13 +178,13 @@ namespace Fenreria.Source.Elreno.UI
 
             try
             {
-                var k = (IRawDataSource)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
+                var rawDataSource = (IRawDataSource)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
                 // Reading Gamma back after setting it shows whether the camera took the new value.
-                var oldVal = k.Gamma;
-                k.Gamma = (double)_spinGamma.Value;
+                var oldVal = rawDataSource.Gamma;
+                rawDataSource.Gamma = (double)_spinGamma.Value;
                 // If the read-back equals the old value, the request counts as refused and the
                 // spin edit is set back to the camera's value.
-                if (oldVal == k.Gamma)
+                if (oldVal == rawDataSource.Gamma)
                 {
                     _spinGamma.Value = (decimal)oldVal; // if it didn't work, try resetting things
                 }
