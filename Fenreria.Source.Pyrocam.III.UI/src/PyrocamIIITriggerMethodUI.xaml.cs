@@ -152,14 +152,14 @@ namespace Fenreria.Source.Pyrocam.III.UI
             if (!(sender is IPyrocamIIIRawDataSource))
                 throw new ArgumentException("PyrocamIIITriggerMethodUI::TriggerMethodChanged() - IPyrocamIIIRawDataSource Expected!");
 
-            var triggerMethodBlah = sender as IPyrocamIIIRawDataSource;
+            var rawDataSource = sender as IPyrocamIIIRawDataSource;
 
             PyrocamConsoleStructTriggerMethod triggerMethod;
             try
             {
                 // The value is read on the calling thread before marshalling. If the read fails,
                 // the error is reported and the UI keeps its previous state.
-                triggerMethod = triggerMethodBlah.TriggerMethod;
+                triggerMethod = rawDataSource.TriggerMethod;
             }
             catch (Exception ex)
             {
