@@ -39,17 +39,17 @@ namespace Fenreria.Source.Vimba.UI
 
             Visibility = Visibility.Visible;
 
-            var vVimbaCLT = ((ISupportGetInterfaceX)trunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IVimbaRawDataSource;
+            var rawDataSource = ((ISupportGetInterfaceX)trunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IVimbaRawDataSource;
 
             // Pixel scale and firmware are read once at construction. Nothing registers for
             // changes, so the panel keeps these first values.
-            var fmt = (IRawFrame)vVimbaCLT.CurrentFrameFormat;
+            var fmt = (IRawFrame)rawDataSource.CurrentFrameFormat;
 
             // Shown in the current culture's number format plus the unit, e.g. 3.45 becomes "3.45
             // µm".
             _pixelScaleXString.Text = fmt.PixelScaleXum + " µm";
             _pixelScaleYString.Text = fmt.PixelScaleYum + " µm";
-            _firmwareVersion.Content = vVimbaCLT.FirmwareVersion;
+            _firmwareVersion.Content = rawDataSource.FirmwareVersion;
         }
     }
 }
