@@ -147,10 +147,10 @@ namespace Fenreria.Source.Pyrocam.IV
         {
             IPersistentStateDictionary node = new PersistentStateDictionary();
 
-            var pic = GetInterfaceX(RAW_DATA_SOURCE.ToString()) as IRawDataSource;
+            var rawDataSource = GetInterfaceX(RAW_DATA_SOURCE.ToString()) as IRawDataSource;
             // While the camera is offline an empty state is returned, so nothing is saved for the
             // components.
-            if (!pic.IsOnline)
+            if (!rawDataSource.IsOnline)
             {
                 return node;
             }
@@ -159,7 +159,7 @@ namespace Fenreria.Source.Pyrocam.IV
             node[PyrocamIVCoreLogicTrunkState.EGB.ToString()] = (GetInterfaceX(EGB.ToString()) as IPersistent).GetState();
             node[PyrocamIVCoreLogicTrunkState.BAD_PIXEL_CORRECTION.ToString()] = (GetInterfaceX(BAD_PIXEL_CORRECTION.ToString()) as IPersistent).GetState();
             node[PyrocamIVCoreLogicTrunkState.GAIN_CORRECTION.ToString()] = (GetInterfaceX(GAIN_CORRECTION.ToString()) as IPersistent).GetState();
-            node[PyrocamIVCoreLogicTrunkState.RAWDATASOURCE.ToString()] = (pic as IPersistent).GetState();
+            node[PyrocamIVCoreLogicTrunkState.RAWDATASOURCE.ToString()] = (rawDataSource as IPersistent).GetState();
 
             // Base trunk keys are copied in last and overwrite any key with the same name.
             var basestate = base.GetState();
