@@ -149,12 +149,12 @@ namespace Fenreria.Source.AlliedVision
                 return true;
             }
 
-            var tsb = 0.0;
-            this.UseFloatParameter("DeviceTemperature", p => tsb = p.Value);
+            var temperature = 0.0;
+            this.UseFloatParameter("DeviceTemperature", p => temperature = p.Value);
 
             // Example: the 1201 model at 50.0° gives d = 5.0 and adjustment = 3 × 5 = 15. The
             // other model at 45.0° gives d = 5.0 and adjustment = -7 × 5 = -35.
-            double d = tsb - _referenceTemperature;
+            double d = temperature - _referenceTemperature;
 
             // The cast to short truncates toward zero, so 2.9 degrees on the 1201 model gives
             // (short)8.7 = 8.
