@@ -38,11 +38,11 @@ namespace Fenreria.Source.Vimba
             // The constructor starts exposure, gain and black level at the minimum of their
             // ranges; these setters do nothing while the camera is offline.
             double min, max, inc;
-            string unite;
-            GetExposureRange(out min, out max, out inc, out unite);
+            string units;
+            GetExposureRange(out min, out max, out inc, out units);
             Exposure = min;
 
-            GetGainRange(out min, out max, out inc, out unite);
+            GetGainRange(out min, out max, out inc, out units);
             Gain = min;
 
             GetBlacklevelRange(out var minI, out var maxI);
