@@ -82,14 +82,14 @@ namespace Fenreria.Source.Pyrocam.IV.UI
                 var dataSource = _pyrocamIVCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
                 if (Lens.IsChecked != null)
                 {
-                    var fire = (bool)Lens.IsChecked;
+                    var lensChecked = (bool)Lens.IsChecked;
                     // The lens is set on a new thread so a slow device call does not block the UI
                     // thread; an exception thrown there goes to the error handler from that thread.
                     new Thread(() =>
                     {
                         try
                         {
-                            dataSource!.Lens = fire;
+                            dataSource!.Lens = lensChecked;
                         }
                         catch (Exception ex)
                         {
