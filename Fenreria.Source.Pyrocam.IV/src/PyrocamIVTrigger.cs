@@ -244,15 +244,15 @@ namespace Fenreria.Source.Pyrocam.IV
 		{
 			// Only trigger-change listeners get a refresh; rate listeners get their update on the
 			// next timer tick.
-			var netObj = callback as ITriggerChange;
+			var triggerChange = callback as ITriggerChange;
 
 			// Check to see if we have to bail, bad object
-			if (netObj is null)
+			if (triggerChange is null)
 				return;
 
 			// Event everything
-			netObj.TriggerInChanged(this);
-			netObj.TriggerTypeChanged(this);
+			triggerChange.TriggerInChanged(this);
+			triggerChange.TriggerTypeChanged(this);
 		}
 
 		public bool RemoveCallback(IServerChange callback)
