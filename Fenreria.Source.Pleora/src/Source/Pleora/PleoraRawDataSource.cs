@@ -564,14 +564,14 @@ namespace Fenreria.Source.Pleora
                 // reconnect thread owns the stream then.
                 if (!_accessViolation && !_inRecovery)
                 {
-                    var sss = (ISourceStartStop)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("CONSUMER");
+                    var consumer = (ISourceStartStop)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("CONSUMER");
                     // The consumer is restarted on its own thread so Read can return at once
                     // instead of stopping its own caller.
                     new Thread(() =>
                     {
                         _accessViolation = true;
-                        sss.Stop();
-                        sss.Start();
+                        consumer.Stop();
+                        consumer.Start();
                         _accessViolation = false;
                     }).Start();
                 }
