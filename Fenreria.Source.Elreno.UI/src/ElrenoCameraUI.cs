@@ -29,19 +29,19 @@ namespace Fenreria.Source.Elreno.UI
         {
             _panels = new List<UIElement>();
 
-            var isss = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
+            var startStop = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             // _router is readonly and only assigned below, so inside the constructor it is always
             // null here and this removal never runs.
             if (_router != null)
             {
-                isss.RemoveCallback(_router);
+                startStop.RemoveCallback(_router);
             }
             _router = new SourceStartStopChangeRouter();
             _router.SourceStatusChange += UpdateStatus;
-            isss.AddCallback(_router);
+            startStop.AddCallback(_router);
             // EventRefresh pushes the current status through the router straight away, so the
             // panels begin in the right enabled state instead of waiting for the first change.
-            isss.EventRefresh(_router);
+            startStop.EventRefresh(_router);
 
             _elrenoCoreLogicTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
             // Panels created later look up the consumer on the raw data source trunk, so it is

@@ -63,7 +63,7 @@ namespace Fenreria.Source.Swir.UI
 
         private void OnDataSourceStatusChange(object sender)
         {
-            if (!(sender is ISourceStartStop sss))
+            if (!(sender is ISourceStartStop startStop))
                 return;
 
             // Status events can come from a non-UI thread, so the enable state is marshalled onto
@@ -72,7 +72,7 @@ namespace Fenreria.Source.Swir.UI
             {
                 // The delay can only be edited while acquisition is stopped; any other status
                 // disables the spin edit.
-                spinTriggerInDelay.IsEnabled = (sss.Status == DataSourceStatus.Paused);
+                spinTriggerInDelay.IsEnabled = (startStop.Status == DataSourceStatus.Paused);
             }));
         }
 
