@@ -348,8 +348,7 @@ namespace Fenreria.Source.AlliedVision
 
         public EvsaLix.Configuration.IPersistentStateDictionary GetState()
         {
-            EvsaLix.Configuration.IPersistentStateDictionary state = new EvsaLix.Configuration.PersistentStateDictionary();
-            return state;
+            return new EvsaLix.Configuration.PersistentStateDictionary();
         }
 
         #endregion
