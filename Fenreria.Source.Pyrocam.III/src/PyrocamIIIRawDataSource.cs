@@ -159,8 +159,7 @@ namespace Fenreria.Source.Pyrocam.III
 
         public override IList<string> GetSupportedFrameFormats()
         {
-            IList<string> frameFormats = new List<string> { _rawFrameFormat.ToString() };
-            return frameFormats;
+            return new List<string> { _rawFrameFormat.ToString() };
         }
 
 
