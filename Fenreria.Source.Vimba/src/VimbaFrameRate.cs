@@ -71,8 +71,7 @@ namespace Fenreria.Source.Vimba
 
         public List<double> GetSupportedFrameRates()
         {
-            var ret = new List<double>();
-            return ret;
+            return new List<double>();
         }
 
         #endregion
