@@ -580,11 +580,11 @@ namespace Fenreria.Source.Pleora
             }
 
             // The caller's frame must map to the same index as the buffer the stream returned. On
-            // a mismatch the buffer goes straight back to the stream; 0xFFFF is the code this
+            // a mismatch the buffer goes straight back to the stream; PENDING is the code this
             // class treats as a successful queue, and that case only skips the frame.
             if (_frameKeyToIndex[rawFrame.UniqueKey] != buffer.ID)
             {
-                if (_stream.QueueBuffer(_buffers[buffer.ID]).Code == 0xFFFF)
+                if (_stream.QueueBuffer(_buffers[buffer.ID]).Code == (uint)PleoraResultCodes.PENDING)
                 {
                     return false;
                 }
@@ -894,8 +894,8 @@ namespace Fenreria.Source.Pleora
                 throw new InvalidOperationException("Buffer already unlocked: " + bufID);
             }
 
-            // 0xFFFF is the code this class treats as a successful queue.
-            if (_stream.QueueBuffer(_buffers[bufID]).Code != 0xFFFF)
+            // PENDING is the code this class treats as a successful queue.
+            if (_stream.QueueBuffer(_buffers[bufID]).Code != (uint)PleoraResultCodes.PENDING)
             {
                 throw new InvalidOperationException("Enqueue buffer failure");
             }
