@@ -58,18 +58,18 @@ namespace Fenreria.Source.AlliedVision
             _pleoraRawDataSource.UseEnumParameter("FileStatus", p => fileStatus = p.Value);
             // A file left open by an earlier operation is closed first so the open below starts
             // from a known state.
-            if (fileStatus == 1/*FileStatus_Opened*/)
+            if (fileStatus == (int)FileStatus.Open)
             {
-                _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = 1/*FileOperationSelector_Close*/);
+                _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = (int)FileOperationSelector.Close);
                 _pleoraRawDataSource.UseCommandParameter("FileOperationExecute", p => p.Execute());
             }
             _pleoraRawDataSource.UseEnumParameter("FileSelector", p => p.Value = 1/*FileSelector_BadPixel*/);
             _pleoraRawDataSource.UseEnumParameter("FileOpenMode", p => p.Value = 0/*FileOff*/);
-            _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = 0/*FileOperationSelector_Open*/);
+            _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = (int)FileOperationSelector.Open);
             _pleoraRawDataSource.UseCommandParameter("FileOperationExecute", p => p.Execute());
             int status = -1;
             _pleoraRawDataSource.UseEnumParameter("FileOperationStatus", p => status = p.Value);
-            if (status != 0/*FileOperationStatus_Success*/)
+            if (status != (int)FileOperationStatus.Success)
             {
                 return badPixelList;
             }
@@ -114,10 +114,10 @@ namespace Fenreria.Source.AlliedVision
 
                 // Read the data.
 
-                _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = 2/*FileOperationSelector_Read*/);
+                _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = (int)FileOperationSelector.Read);
                 _pleoraRawDataSource.UseCommandParameter("FileOperationExecute", p => p.Execute());
                 _pleoraRawDataSource.UseEnumParameter("FileOperationStatus", p => status = p.Value);
-                if (status != 0/*FileOperationStatus_Success*/)
+                if (status != (int)FileOperationStatus.Success)
                 {
                     throw new InvalidOperationException("FileOperationExecute failed");
                 }
@@ -153,7 +153,7 @@ namespace Fenreria.Source.AlliedVision
 
             // Close the file.
 
-            _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = 1/*FileOperationSelector_Close*/);
+            _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = (int)FileOperationSelector.Close);
             _pleoraRawDataSource.UseCommandParameter("FileOperationExecute", p => p.Execute());
 
             // Check the guard bytes.
@@ -185,18 +185,18 @@ namespace Fenreria.Source.AlliedVision
 
             int fileStatus = -1;
             _pleoraRawDataSource.UseEnumParameter("FileStatus", p => fileStatus = p.Value);
-            if (fileStatus == 1/*FileStatus_Opened*/)
+            if (fileStatus == (int)FileStatus.Open)
             {
-                _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = 1/*FileOperationSelector_Close*/);
+                _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = (int)FileOperationSelector.Close);
                 _pleoraRawDataSource.UseCommandParameter("FileOperationExecute", p => p.Execute());
             }
             _pleoraRawDataSource.UseEnumParameter("FileSelector", p => p.Value = 1/*FileSelector_BadPixel*/);
             _pleoraRawDataSource.UseEnumParameter("FileOpenMode", p => p.Value = 1/*FileReadWrite*/);
-            _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = 0/*FileOperationSelector_Open*/);
+            _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = (int)FileOperationSelector.Open);
             _pleoraRawDataSource.UseCommandParameter("FileOperationExecute", p => p.Execute());
             int status = -1;
             _pleoraRawDataSource.UseEnumParameter("FileOperationStatus", p => status = p.Value);
-            if (status != 0/*FileOperationStatus_Success*/)
+            if (status != (int)FileOperationStatus.Success)
             {
                 // Unlike reading, a failed open when writing throws instead of returning quietly.
                 throw new InvalidOperationException("FileOperationExecute failed");
@@ -247,10 +247,10 @@ namespace Fenreria.Source.AlliedVision
 
                 // Write that data.
 
-                _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = 3/*FileOperationSelector_Write*/);
+                _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = (int)FileOperationSelector.Write);
                 _pleoraRawDataSource.UseCommandParameter("FileOperationExecute", p => p.Execute());
                 _pleoraRawDataSource.UseEnumParameter("FileOperationStatus", p => status = p.Value);
-                if (status != 0/*FileOperationStatus_Success*/)
+                if (status != (int)FileOperationStatus.Success)
                 {
                     throw new InvalidOperationException("FileOperationExecute failed");
                 }
@@ -271,7 +271,7 @@ namespace Fenreria.Source.AlliedVision
 
             // Close the file.
 
-            _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = 1/*FileOperationSelector_Close*/);
+            _pleoraRawDataSource.UseEnumParameter("FileOperationSelector", p => p.Value = (int)FileOperationSelector.Close);
             _pleoraRawDataSource.UseCommandParameter("FileOperationExecute", p => p.Execute());
 
             return badPixelList;
