@@ -134,7 +134,7 @@ namespace Fenreria.Source.AlliedVision
 
                 // If this is the first block, check the guard bytes.
 
-                if (fileAccessOffset == 0 && (data[0] != unchecked((int)0xFACEFEED) || data[1] != unchecked((int)0xDEADBEEF)))
+                if (fileAccessOffset == 0 && (data[0] != (int)CheckBytes.FACEFEED || data[1] != (int)CheckBytes.DEADBEEF))
                 {
                     // A bad header stops the reading after the first block. The file is still
                     // closed below, and the check after closing returns an empty list.
@@ -158,7 +158,7 @@ namespace Fenreria.Source.AlliedVision
 
             // Check the guard bytes.
 
-            if (data[0] != unchecked((int)0xFACEFEED) || data[1] != unchecked((int)0xDEADBEEF))
+            if (data[0] != (int)CheckBytes.FACEFEED || data[1] != (int)CheckBytes.DEADBEEF)
             {
                 return badPixelList;
             }
@@ -206,8 +206,8 @@ namespace Fenreria.Source.AlliedVision
 
             var data = new int[badPixelList.Count + 2];
 
-            data[0] = unchecked((int)0xFACEFEED);
-            data[1] = unchecked((int)0xDEADBEEF);
+            data[0] = (int)CheckBytes.FACEFEED;
+            data[1] = (int)CheckBytes.DEADBEEF;
 
             var j = 2;
             for (var i = 0; i < badPixelList.Count; i++)
