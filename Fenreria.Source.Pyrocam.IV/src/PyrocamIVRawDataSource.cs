@@ -189,7 +189,7 @@ namespace Fenreria.Source.Pyrocam.IV
 				rawFrame.ExposureStamp /= 1000.0;
 			else
 			{
-				rawFrame.FrameRate = (double)(_trigger.ChopperSpeed == PyrocamChopperSpeeds.CHOPPER_SPEED_50 ? 25 : 50);
+				rawFrame.FrameRate = _trigger.ChopperSpeed == PyrocamChopperSpeeds.CHOPPER_SPEED_50 ? 25 : 50;
 				rawFrame.ExposureStamp = -1.0;
 			}
 
