@@ -281,8 +281,8 @@ namespace Fenreria.Source.Swir
 
             // Both axes are fixed at 15 um, and the same value is stored in the shared x and y
             // scale fields.
-            _currentFrameFormat.PixelScaleYum = (double)(_xScale= _yScale = 15d);
-            _currentFrameFormat.PixelScaleXum = (double)(_xScale = _yScale = 15d);
+            _currentFrameFormat.PixelScaleYum = _xScale= _yScale = 15d;
+            _currentFrameFormat.PixelScaleXum = _xScale = _yScale = 15d;
         }
 
         #endregion
