@@ -132,7 +132,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
             {
                 // The spin value is decimal while the source takes double; precision beyond double
                 // is dropped.
-                RawDataSource.Gamma = (double)(decimal)spinGamma.Value;
+                RawDataSource.Gamma = (double)spinGamma.Value;
             }
             catch (Exception ex)
             {

@@ -128,7 +128,7 @@ namespace Fenreria.Source.Vimba.UI
             {
                 // The spin edit holds a decimal, so it goes through decimal before becoming the
                 // double gamma.
-                _rawDataSourceBase.Gamma = (double)(decimal)spinGamma.Value;
+                _rawDataSourceBase.Gamma = (double)spinGamma.Value;
             }
             catch (System.Exception ex)
             {
