@@ -140,7 +140,7 @@ namespace Fenreria.Source.Elreno
             try
             {
                 // The binning mode is passed as both the X and the Y binning factor.
-                binningMode = (int)this.UseEnumParameter("BinningMode", p => p.Value);
+                binningMode = this.UseEnumParameter("BinningMode", p => p.Value);
             }
             catch
             {
