@@ -107,7 +107,7 @@ namespace Fenreria.Source.Elreno
             var y_high = _serialPort.ReadChar(addr + 2);
             var y_low = _serialPort.ReadChar(addr + 3);
 
-            return new Pixel((int)((x_high<<8) | x_low), (int)((y_high<<8) | y_low));
+            return new Pixel((x_high<<8) | x_low, (y_high<<8) | y_low);
         }
 
         private bool SetMappedPixel(IList<IPixel> pixels)
