@@ -22,7 +22,7 @@ namespace Fenreria.Source.AlliedVision.UI
             Visibility = System.Windows.Visibility.Visible;
             // If there is no raw data source or no IRawFrame, the null-conditionals give null and
             // each label shows only " µm".
-            var rawDataSource = (trunk as ISupportGetInterfaceX).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
+            var rawDataSource = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IRawDataSource;
             _pixelScaleXString.Text = (rawDataSource?.CurrentFrameFormat as IRawFrame)?.PixelScaleXum.ToString() + " µm";
             _pixelScaleYString.Text = (rawDataSource?.CurrentFrameFormat as IRawFrame)?.PixelScaleYum.ToString() + " µm";
         }
