@@ -43,7 +43,7 @@ namespace Fenreria.Source.AlliedVision
                 throw new ArgumentNullException(nameof(alliedVisionCoreLogicTrunk));
             }
 
-            _pleoraPleoraRawDataSource = ((ISupportGetInterfaceX)alliedVisionCoreLogicTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPleoraRawDataSource;
+            _pleoraPleoraRawDataSource = alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPleoraRawDataSource;
             if (_pleoraPleoraRawDataSource == null)
             {
                 throw new ArgumentNullException($"{nameof(alliedVisionCoreLogicTrunk)} missing {RawDataSourceInterfaces.RAW_DATA_SOURCE}");
