@@ -41,10 +41,10 @@ namespace Fenreria.Source.Elreno.UI
         {
             InitializeComponent();
 
-            _elrenoTrunk = (ICoreLogicTrunk) ((ISupportGetInterfaceX) trunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+            _elrenoTrunk = (ICoreLogicTrunk) trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             if (_elrenoTrunk == null) throw new InvalidOperationException("No Raw Data Source Trunk found");
 
-            _consumer = ((ISupportGetInterfaceX)_elrenoTrunk).GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
+            _consumer = _elrenoTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
             if (_consumer == null) throw new InvalidOperationException("Unable to find the consumer");
 
             InitFrameFormat();
@@ -62,8 +62,8 @@ namespace Fenreria.Source.Elreno.UI
 
         private void InitFrameFormat()
         {
-            var rds = (IRawDataSource)((ISupportGetInterfaceX)_elrenoTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
-            var rateConfig = (IFrameRate) ((ISupportGetInterfaceX) _elrenoTrunk).GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
+            var rds = (IRawDataSource)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
+            var rateConfig = (IFrameRate) _elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
 
             var rdsrouter = new RawDataSourceRouter(GetType().Name);
             var ratesrouter = new FrameRateRouter(GetType().Name);
@@ -103,7 +103,7 @@ namespace Fenreria.Source.Elreno.UI
 
             // The rate menu is built before EventRefresh, so the first rate update can check an
             // existing item.
-            InitRateButton((IFrameRate)((ISupportGetInterfaceX)_elrenoTrunk).GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()));
+            InitRateButton((IFrameRate)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()));
 
             // The refresh runs after the callbacks are registered and the menus are filled. The
             // current values then arrive through the normal change handlers and set the ready
@@ -205,7 +205,7 @@ namespace Fenreria.Source.Elreno.UI
             // The Tag holds the exact double from GetSupportedFrameRates, so the value sent does
             // not depend on the rounded or maxRate label.
             var rate = (double) (sender as ButtonDropDown).Tag;
-            var rateConfig = (IFrameRate)((ISupportGetInterfaceX)_elrenoTrunk).GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
+            var rateConfig = (IFrameRate)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
 
             // The camera is set on a worker thread so the UI stays responsive. The header is
             // updated only when the server reports the change.
@@ -236,7 +236,7 @@ namespace Fenreria.Source.Elreno.UI
             var split = newFormat.Split('x');
             var newWidthByHeight = split[0] + "," + split[1];
             
-            var ds = (IRawDataSource)((ISupportGetInterfaceX)_elrenoTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
+            var ds = (IRawDataSource)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
 
             new Thread(() => { try { if(!ds.SetFrameFormatByName(newWidthByHeight)) _consumer.CoreErrorHandler(new InvalidOperationException("Failed to set format: "+newWidthByHeight)); } catch (Exception e) { _consumer.CoreErrorHandler(e); } }).Start();
         }
@@ -253,7 +253,7 @@ namespace Fenreria.Source.Elreno.UI
                 UpdateFrameFormatHeader(sender as IRawDataSource);
                 // rateRouter_FrameRateChange only queues a further dispatcher call. Its own flag
                 // and its _frameRateEvent.Set run later, not inside this block.
-                rateRouter_FrameRateChange(((ISupportGetInterfaceX) _elrenoTrunk).GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()));
+                rateRouter_FrameRateChange(_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString()));
                 _frameFormatFiredFromServer = false;
                 _frameFormatEvent.Set();
             });
@@ -277,7 +277,7 @@ namespace Fenreria.Source.Elreno.UI
             {
 
                 // Get the binning, we may need it below
-                var binningConfig = ((ISupportGetInterfaceX)_elrenoTrunk).GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString()) as IBinning;
+                var binningConfig = _elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString()) as IBinning;
                 if (binningConfig == null) throw new InvalidOperationException("Unable to get binning for updating frame format string");
 
                 // Format the binning to be formatted for a button label
@@ -297,7 +297,7 @@ namespace Fenreria.Source.Elreno.UI
 
         private void InitializeBitsPerPixel()
         {
-            var bitsPerPixel = (IBitsPerPixel) ((ISupportGetInterfaceX) _elrenoTrunk).GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString());
+            var bitsPerPixel = (IBitsPerPixel) _elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString());
 
             var bitsPerPixSupported = bitsPerPixel.GetSupportedBitsPerPixel();
 
@@ -363,7 +363,7 @@ namespace Fenreria.Source.Elreno.UI
             var buttonHeader = (sender as ButtonDropDown).Header.ToString();
             try
             {
-                var selectedBitsPer = ((ISupportGetInterfaceX) _elrenoTrunk).GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IBitsPerPixel;
+                var selectedBitsPer = _elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.BITSPERPIXEL.ToString()) as IBitsPerPixel;
                 // The number is the text before the localized bitsPerPixel suffix. "12 bits" gives
                 // 12. A header without the suffix makes IndexOf return -1, and Substring then
                 // throws into the catch below.
