@@ -20,7 +20,7 @@ namespace Fenreria.Source.Elreno.UI
 
             // Scale and firmware are read once at construction. Later format changes do not update
             // this bar.
-            var rds = (IRawDataSource)((ISupportGetInterfaceX)trunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
+            var rds = (IRawDataSource)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
             if (rds == null) throw new InvalidOperationException(GetType().Name+" was unable to get the raw data source");
 
             // The cast assumes the current format is an IRawFrame. Any other type throws here,
