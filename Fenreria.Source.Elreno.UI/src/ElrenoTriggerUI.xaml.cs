@@ -29,8 +29,8 @@ namespace Fenreria.Source.Elreno.UI
         public ElrenoTriggerUI(ICoreLogicTrunk trunk)
         {
             InitializeComponent();
-            var rds = (ICoreLogicTrunk)((ISupportGetInterfaceX)trunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
-            _trigger = (ITrigger) ((ISupportGetInterfaceX) rds).GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
+            var rds = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+            _trigger = (ITrigger) rds.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString());
             if (_trigger == null) throw new InvalidOperationException(GetType().Name+" was unable to get the trigger from the raw data source");
 
             var triggerRouter = new TriggerRouter(GetType().Name);
