@@ -34,7 +34,7 @@ namespace Fenreria.Source.Pleora
         public PleoraRawDataSource(ICoreLogicTrunk trunk)
             : base(trunk)
         {
-            _stream = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("STREAM") as IPleoraStream;
+            _stream = _dsTrunk.GetInterfaceX("STREAM") as IPleoraStream;
             if (_stream == null)
             {
                 throw new InvalidOperationException("No Stream object found in the trunk");
@@ -134,7 +134,7 @@ namespace Fenreria.Source.Pleora
             _searchingForLostDevice = true;
             new Thread(() =>
             {
-                var sys = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("SYSTEM") as IPleoraSystem;
+                var sys = _dsTrunk.GetInterfaceX("SYSTEM") as IPleoraSystem;
                 if (sys == null)
                 {
                     // This throws on the background thread, not to whoever lost the camera.
@@ -229,7 +229,7 @@ namespace Fenreria.Source.Pleora
             if (dsInfo.MachineName == Environment.MachineName)
             {
                 _logger?.Information("Enumerating to get IP address");
-                var enumerator = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("DEVICE_ENUMERATOR") as IPleoraDSEnumerator;
+                var enumerator = _dsTrunk.GetInterfaceX("DEVICE_ENUMERATOR") as IPleoraDSEnumerator;
                 string host = enumerator.EnumerateDataSources().FirstOrDefault(x => x.SerialNumber.Equals(dsInfo.SerialNumber))?.MachineName;
                 if (host == null)
                 {
@@ -246,7 +246,7 @@ namespace Fenreria.Source.Pleora
 
             string ip = AddressOf(dsInfo.MachineName);
 
-            _device = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("DEVICE") as IPleoraDevice;
+            _device = _dsTrunk.GetInterfaceX("DEVICE") as IPleoraDevice;
             if (_device == null)
             {
                 throw new InvalidOperationException("No PleoraDevice was found in the trunk");
@@ -258,7 +258,7 @@ namespace Fenreria.Source.Pleora
             _logger?.Information("_device.Connect(_connectedDeviceInfo)=" + _connected);
             if (_connected)
             {
-                var enumer = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("DEVICE_ENUMERATOR") as IPleoraDSEnumerator;
+                var enumer = _dsTrunk.GetInterfaceX("DEVICE_ENUMERATOR") as IPleoraDSEnumerator;
                 var info = enumer?.GetDeviceInfo(dsInfo.SerialNumber);
                 if (info != null)
                 {
@@ -295,7 +295,7 @@ namespace Fenreria.Source.Pleora
             _connected = false;
             _running = false;
 
-            var enumer = (IPleoraDSEnumerator)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("DEVICE_ENUMERATOR");
+            var enumer = (IPleoraDSEnumerator)_dsTrunk.GetInterfaceX("DEVICE_ENUMERATOR");
             if (enumer == null)
             {
                 throw new InvalidOperationException("No Pleora Enumerator was found in the trunk");
@@ -321,7 +321,7 @@ namespace Fenreria.Source.Pleora
                 return false;
             }
 
-            _device = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("DEVICE") as IPleoraDevice;
+            _device = _dsTrunk.GetInterfaceX("DEVICE") as IPleoraDevice;
             if (_device == null)
             {
                 throw new InvalidOperationException("No PleoraDevice was found in the trunk");
@@ -564,7 +564,7 @@ namespace Fenreria.Source.Pleora
                 // reconnect thread owns the stream then.
                 if (!_accessViolation && !_inRecovery)
                 {
-                    var consumer = (ISourceStartStop)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("CONSUMER");
+                    var consumer = (ISourceStartStop)_dsTrunk.GetInterfaceX("CONSUMER");
                     // The consumer is restarted on its own thread so Read can return at once
                     // instead of stopping its own caller.
                     new Thread(() =>
@@ -679,7 +679,7 @@ namespace Fenreria.Source.Pleora
         /// </summary>
         public void SetSharedBuffers(IRawFrame[] sharedBuffers)
         {
-            IPleoraBufferFactory bufferFactory = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("BUFFER_FACTORY") as IPleoraBufferFactory;
+            IPleoraBufferFactory bufferFactory = _dsTrunk.GetInterfaceX("BUFFER_FACTORY") as IPleoraBufferFactory;
             if (bufferFactory == null)
             {
                 throw new InvalidOperationException("No BufferFactory object found in the trunk");
@@ -998,7 +998,7 @@ namespace Fenreria.Source.Pleora
             try
             {
                 Disconnect();
-                var ipconfig = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("IP_CONFIGURATOR") as IIPConfigurator;
+                var ipconfig = _dsTrunk.GetInterfaceX("IP_CONFIGURATOR") as IIPConfigurator;
                 ipconfig.SetIP(_currentDSInfo.SerialNumber, address, subnetMask, defaultGateway);
                 _currentDSInfo.MachineName = address;
                 if (!Connect(DataSourceInfo))
@@ -1087,7 +1087,7 @@ namespace Fenreria.Source.Pleora
         {
             get
             {
-                IPleoraSystem sys = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("SYSTEM") as IPleoraSystem;
+                IPleoraSystem sys = _dsTrunk.GetInterfaceX("SYSTEM") as IPleoraSystem;
                 if (sys == null)
                 {
                     throw new InvalidOperationException("No PleoraSystem found in the trunk");
@@ -1120,13 +1120,13 @@ namespace Fenreria.Source.Pleora
         {
             get
             {
-                return _egb ?? (_egb = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("EGB") as IEGB);
+                return _egb ?? (_egb = _dsTrunk.GetInterfaceX("EGB") as IEGB);
             }
         }
 
         private IFrameRate FrameRate
         {
-            get { return _frameRate ?? (_frameRate = ((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX("FRAMERATE") as IFrameRate); }
+            get { return _frameRate ?? (_frameRate = _dsTrunk.GetInterfaceX("FRAMERATE") as IFrameRate); }
         }
         protected DataEncoding TranslateBitEncoding(int val)
         {
