@@ -40,7 +40,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
 			_pyrocamIIICoreLogicTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
             // The consumer is resolved through the trunk, so it is null if the trunk lacks a
             // consumer interface; every error path below calls into it.
-            _consumer = ((ISupportGetInterfaceX)_pyrocamIIICoreLogicTrunk)
+            _consumer = _pyrocamIIICoreLogicTrunk
                 .GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
 			// Handlers are attached before the Init calls, so the initial Value assignments raise
@@ -365,7 +365,7 @@ namespace Fenreria.Source.Pyrocam.III.UI
 					return _egb;
 				}
 
-				_egb = ((ISupportGetInterfaceX)_pyrocamIIICoreLogicTrunk).GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
+				_egb = _pyrocamIIICoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString()) as IEGB;
 				if (_egb == null)
 				{
 					throw new InvalidOperationException("Unable to find the EGB object");
