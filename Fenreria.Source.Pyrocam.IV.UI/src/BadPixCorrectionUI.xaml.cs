@@ -72,13 +72,13 @@ namespace Fenreria.Source.Pyrocam.IV.UI
             _trunk = trunk;
 
             // Bad Pixel Correction
-            var ds = (ICoreLogicTrunk)((ISupportGetInterfaceX)_trunk).GetInterfaceX(
+            var ds = (ICoreLogicTrunk)_trunk.GetInterfaceX(
                 Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
             // The correction object is reached through the data source trunk, not through the
             // trunk passed in, so both lookups must succeed before any callback can be registered.
             _pyrocamIVBadPixelCorrection = (Interfaces.RawDataSource.IBadPixelCorrection)
-                ((ISupportGetInterfaceX)ds).GetInterfaceX(
+                ds.GetInterfaceX(
                     Interfaces.RawDataSource.RawDataSourceInterfaces.BAD_PIXEL_CORRECTION.ToString());
 
             // Failing here stops the panel from being built at all, rather than leaving a button
