@@ -70,11 +70,11 @@ namespace Fenreria.Source.Pyrocam.IV.UI
             _dsTrunk = trunk;
 
             // Gain Correction
-            var ds = (ICoreLogicTrunk)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(
+            var ds = (ICoreLogicTrunk)_dsTrunk.GetInterfaceX(
                 Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
             _pyrocamIVGainCorrection = (IPyrocamIVGainCorrection)
-                                           ((ISupportGetInterfaceX)ds).GetInterfaceX(
+                                           ds.GetInterfaceX(
                                                Interfaces.RawDataSource.RawDataSourceInterfaces.GAIN_CORRECTION.ToString());
             if (_pyrocamIVGainCorrection == null)
             {
@@ -114,10 +114,10 @@ namespace Fenreria.Source.Pyrocam.IV.UI
             serverChange.EventRefresh(gainCorrectionRouter);
 
             // Trigger
-            var ds2 = (ICoreLogicTrunk)((ISupportGetInterfaceX)_dsTrunk).GetInterfaceX(
+            var ds2 = (ICoreLogicTrunk)_dsTrunk.GetInterfaceX(
                 Interfaces.RawDataSource.RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
 
-            IPyrocamTrigger trigger = (IPyrocamTrigger)((ISupportGetInterfaceX)ds2).GetInterfaceX(
+            IPyrocamTrigger trigger = (IPyrocamTrigger)ds2.GetInterfaceX(
                 Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString());
             if (trigger == null)
             {
