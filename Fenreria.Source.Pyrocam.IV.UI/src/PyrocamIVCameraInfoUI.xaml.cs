@@ -22,9 +22,9 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 
             var consumer = trunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
-            var pleoraRDS = (IPleoraRawDataSource)((ISupportGetInterfaceX)consumer!.RawDataSourceTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString())!;
+            var pleoraRDS = (IPleoraRawDataSource)consumer!.RawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString())!;
             var rdsCLT = consumer.RawDataSourceTrunk;
-            var info = (IPyrocamIVInfo)((ISupportGetInterfaceX)rdsCLT).GetInterfaceX(PIVDataSourceInterfaces.CAMERA_INFO.ToString())!;
+            var info = (IPyrocamIVInfo)rdsCLT.GetInterfaceX(PIVDataSourceInterfaces.CAMERA_INFO.ToString())!;
 
             try
             {
