@@ -43,7 +43,7 @@ namespace Fenreria.Source.Swir.UI
             // remove the old callback from the start/stop router object and do the new callback
             // setup in its place. The router is static so that a rehook can be recognised.
             ISourceStartStop cameraStartStop =
-            ((ISupportGetInterfaceX)dataSourcecoreLogicTrunk).GetInterfaceX("START_STOP_SOURCE") as
+            dataSourcecoreLogicTrunk.GetInterfaceX("START_STOP_SOURCE") as
                                                        ISourceStartStop;
             // Detaching the previous router first stops the old instance's UpdateStatus from still
             // being called next to the new one.
@@ -77,10 +77,10 @@ namespace Fenreria.Source.Swir.UI
             // so that errors from the panels reach the same handler.
             _swirCoreLogicTrunk =
                 (ICoreLogicTrunk)
-                ((ISupportGetInterfaceX)dataSourcecoreLogicTrunk).
+                dataSourcecoreLogicTrunk.
                     GetInterfaceX("RAW_DATA_SOURCE_TRUNK");
             ((ISupportInterfaceX)_swirCoreLogicTrunk).AddInterfaceX("CONSUMER",
-                                                             ((ISupportGetInterfaceX)dataSourcecoreLogicTrunk).
+                                                             dataSourcecoreLogicTrunk.
                                                                  GetInterfaceX("CONSUMER"));
             _panels = new List<UIElement>();
 
