@@ -40,8 +40,8 @@ namespace Fenreria.Source.Swir.UI
         {
             InitializeComponent();
 
-            _rawDataSourceBase = ((ISupportGetInterfaceX)swirCoreLogicTrunk).GetInterfaceX("RAW_DATA_SOURCE") as RawDataSourceBase ?? throw new ArgumentNullException("SwirCoreLogicTrunk missing RawDataSourceBase");
-            _consumer = ((ISupportGetInterfaceX)swirCoreLogicTrunk).GetInterfaceX("CONSUMER") as IConsumer;
+            _rawDataSourceBase = swirCoreLogicTrunk.GetInterfaceX("RAW_DATA_SOURCE") as RawDataSourceBase ?? throw new ArgumentNullException("SwirCoreLogicTrunk missing RawDataSourceBase");
+            _consumer = swirCoreLogicTrunk.GetInterfaceX("CONSUMER") as IConsumer;
 
             // Callbacks are registered before EventRefresh, so the refreshed values arrive through
             // the same handlers as later device changes.
