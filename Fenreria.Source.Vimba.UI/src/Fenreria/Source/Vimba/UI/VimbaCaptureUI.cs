@@ -57,9 +57,9 @@ namespace Fenreria.Source.Vimba.UI
             InitializeComponent();
             // Throws if the trunk has no RawDataSourceBase. _consumer uses an 'as' cast and may be
             // null.
-            _rawDataSourceBase = ((ISupportGetInterfaceX)trunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as RawDataSourceBase ?? throw new System.ArgumentNullException("VimbaCLT missing RawDataSourceBase");
+            _rawDataSourceBase = trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as RawDataSourceBase ?? throw new System.ArgumentNullException("VimbaCLT missing RawDataSourceBase");
 
-            _consumer = ((ISupportGetInterfaceX)trunk).GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
+            _consumer = trunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             _lensRouter.LensChange += LensChange;
             _rawDataSourceBase.AddCallback(_lensRouter);
