@@ -39,7 +39,7 @@ namespace Fenreria.Source.Vimba.UI
 
             Visibility = Visibility.Visible;
 
-            var rawDataSource = ((ISupportGetInterfaceX)trunk).GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IVimbaRawDataSource;
+            var rawDataSource = trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString()) as IVimbaRawDataSource;
 
             // Pixel scale and firmware are read once at construction. Nothing registers for
             // changes, so the panel keeps these first values.
