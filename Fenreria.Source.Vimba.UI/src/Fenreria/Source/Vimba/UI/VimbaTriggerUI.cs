@@ -43,7 +43,7 @@ namespace Fenreria.Source.Vimba.UI
             // instance.
             DataContext = this;
 
-            _trigger = (((ISupportGetInterfaceX)vimbaCoreLogicTrunk)
+            _trigger = (vimbaCoreLogicTrunk
                 .GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IVimbaTrigger);
 
             if (_trigger == null)
