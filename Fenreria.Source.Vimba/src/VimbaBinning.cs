@@ -27,17 +27,17 @@ namespace Fenreria.Source.Vimba
             // Both IVimbaAPI and the raw data source are needed. Construction fails at once if
             // either one is missing from the trunk.
             _vimbaTrunk = trunk;
-            _vimbaAPI = (_vimbaTrunk as ISupportGetInterfaceX).GetInterfaceX(VimbaInterfaces.API.ToString()) as IVimbaAPI;
+            _vimbaAPI = _vimbaTrunk.GetInterfaceX(VimbaInterfaces.API.ToString()) as IVimbaAPI;
             if (_vimbaAPI == null) { throw new ArgumentException("VimbaBinning is unable to retrieve IVimbaAPI from trunk"); }
 
             _binningCallbacks = new ServerChangeCollection<IBinningChange>();
 
-            _rds = (_vimbaTrunk as ISupportGetInterfaceX).GetInterfaceX(
+            _rds = _vimbaTrunk.GetInterfaceX(
                     RawDataSourceInterfaces.RawDataSource.ToString()
                     ) as IVimbaRawDataSource;
             if (_rds == null)
             { throw new InvalidOperationException("VimbaBinning is unable to get RawDataSource from trunk"); }
-            _vimbaDevice = (_vimbaTrunk as ISupportGetInterfaceX).GetInterfaceX
+            _vimbaDevice = _vimbaTrunk.GetInterfaceX
                 (VimbaInterfaces.ACQUISITION.ToString()) as IVimbaFrameAcquisition;
 
             _rdsRouter = new RawDataSourceRouter("VimbaBitsPerPixel");
