@@ -40,7 +40,7 @@ namespace Fenreria.Source.Vimba
         public VimbaBitsPerPixel(ICoreLogicTrunk trunk)
         {
             _trunk = trunk;
-            _vimbaAPI = (_trunk as ISupportGetInterfaceX).GetInterfaceX
+            _vimbaAPI = _trunk.GetInterfaceX
                 (VimbaInterfaces.API.ToString()) as IVimbaAPI;
 
             _bppCallbacks = new ServerChangeCollection<IBitsPerPixelChange>();
@@ -65,7 +65,7 @@ namespace Fenreria.Source.Vimba
                 if (value == StringToBPP(_vimbaAPI.GetVimbaEnum(VimbaFeature.PixelFormat)) || !BPPSettings.ContainsValue(value)) return;
                 List<int> supportedBPPs = GetSupportedBitsPerPixel();
                 if (supportedBPPs == null || supportedBPPs.Count() == 0 || !supportedBPPs.Contains(value)) return;
-                var rds = (_trunk as ISupportGetInterfaceX).GetInterfaceX(
+                var rds = _trunk.GetInterfaceX(
                         RawDataSourceInterfaces.RawDataSource.ToString()
                         ) as IVimbaRawDataSource;
                 int originalValue = BitsPerPixel;
