@@ -21,9 +21,9 @@ namespace Fenreria.Source.Vimba
             _vimbaTrunk = trunk;
             // The trunk lookups use "as", so a missing or mismatched interface leaves the field
             // null and the first use below throws.
-            _vimbaAPI = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(VimbaInterfaces.API.ToString()) as IVimbaAPI;
-            _vimbaFrameAcquisition = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(VimbaInterfaces.ACQUISITION.ToString()) as IVimbaFrameAcquisition;
-            _vimbaBinning = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BINNING.ToString()) as IVimbaBinning;
+            _vimbaAPI = _vimbaTrunk.GetInterfaceX(VimbaInterfaces.API.ToString()) as IVimbaAPI;
+            _vimbaFrameAcquisition = _vimbaTrunk.GetInterfaceX(VimbaInterfaces.ACQUISITION.ToString()) as IVimbaFrameAcquisition;
+            _vimbaBinning = _vimbaTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.BINNING.ToString()) as IVimbaBinning;
             
             //  Synchronize with connected camera on invocation.
             if (_vimbaAPI.VimbaCameraIsOnline)
