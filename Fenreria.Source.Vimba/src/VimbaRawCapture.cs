@@ -38,9 +38,9 @@ namespace Fenreria.Source.Vimba
         public VimbaRawCapture(ICoreLogicTrunk trunk)
         {
             _vimbaTrunk = trunk;
-            _frameAcquistion = ((ISupportGetInterfaceX)trunk).GetInterfaceX(VimbaInterfaces.ACQUISITION.ToString()) as IVimbaFrameAcquisition;
-            _egb = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.EGB.ToString()) as IVimbaEGB;
-            _rds = ((ISupportGetInterfaceX)_vimbaTrunk).GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataSource.ToString()) as IVimbaRawDataSource;
+            _frameAcquistion = trunk.GetInterfaceX(VimbaInterfaces.ACQUISITION.ToString()) as IVimbaFrameAcquisition;
+            _egb = _vimbaTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.EGB.ToString()) as IVimbaEGB;
+            _rds = _vimbaTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.RawDataSource.ToString()) as IVimbaRawDataSource;
             _blackLevelStamp = _egb.Blacklevel;
             EGBRouter routerEGb = new EGBRouter("VimbaRawCapture");
             _egb.AddCallback(routerEGb);
