@@ -40,7 +40,7 @@ namespace Fenreria.Source.Pleora
                 throw new InvalidOperationException("No Stream object found in the trunk");
             }
 
-            ((ISupportInterfaceX)_dsTrunk).AddInterfaceX("RAW_DATA_SOURCE", this);
+            _dsTrunk.AddInterfaceX("RAW_DATA_SOURCE", this);
             _frameFormatCallbackImp = new ServerChangeCollection<IRawDataSourceChange>();
             _gammaCallbacks = new ServerChangeCollection<IGammaChange>();
             _onOffRouter.CameraOnlineChange += CameraOnlineChange;
