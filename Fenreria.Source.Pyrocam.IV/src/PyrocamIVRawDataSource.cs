@@ -40,7 +40,7 @@ namespace Fenreria.Source.Pyrocam.IV
 			if (_stream == null)
 				throw new InvalidOperationException("No Stream object found in the trunk");
 
-			(_dsTrunk as ISupportInterfaceX).AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), this);
+			_dsTrunk.AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), this);
 
 			_trigger = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.TRIGGER.ToString()) as IPyrocamTrigger;
 
