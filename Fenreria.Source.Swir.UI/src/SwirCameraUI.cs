@@ -79,7 +79,7 @@ namespace Fenreria.Source.Swir.UI
                 (ICoreLogicTrunk)
                 dataSourcecoreLogicTrunk.
                     GetInterfaceX("RAW_DATA_SOURCE_TRUNK");
-            ((ISupportInterfaceX)_swirCoreLogicTrunk).AddInterfaceX("CONSUMER",
+            _swirCoreLogicTrunk.AddInterfaceX("CONSUMER",
                                                              dataSourcecoreLogicTrunk.
                                                                  GetInterfaceX("CONSUMER"));
             _panels = new List<UIElement>();
