@@ -62,10 +62,10 @@ namespace Fenreria.Source.Pyrocam.III.UI
 			
 			try
 			{
-				((ISupportServerChange)_pyrocamIIICoreLogicTrunk).AddCallback(er);
-				((ISupportServerChange)_pyrocamIIICoreLogicTrunk).EventRefresh(er);
-				((ISupportServerChange)_pyrocamIIICoreLogicTrunk).AddCallback(tmr);
-				((ISupportServerChange)_pyrocamIIICoreLogicTrunk).EventRefresh(tmr);
+				_pyrocamIIICoreLogicTrunk.AddCallback(er);
+				_pyrocamIIICoreLogicTrunk.EventRefresh(er);
+				_pyrocamIIICoreLogicTrunk.AddCallback(tmr);
+				_pyrocamIIICoreLogicTrunk.EventRefresh(tmr);
 			}
 			catch (Exception x)
 			{
