@@ -32,7 +32,7 @@ namespace Fenreria.Source.AlliedVision
         private readonly Dictionary<int, int>  _enumToBitsPerPixel         = new();
 
         // Pleora variables
-        private IPleoraRawDataSource _pleoraPleoraRawDataSource;
+        private IPleoraRawDataSource _pleoraRawDataSource;
         private List<int> _bitsPerPixelList;
         private int _bitsPerPixel;
 
@@ -43,8 +43,8 @@ namespace Fenreria.Source.AlliedVision
                 throw new ArgumentNullException(nameof(alliedVisionCoreLogicTrunk));
             }
 
-            _pleoraPleoraRawDataSource = alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPleoraRawDataSource;
-            if (_pleoraPleoraRawDataSource == null)
+            _pleoraRawDataSource = alliedVisionCoreLogicTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPleoraRawDataSource;
+            if (_pleoraRawDataSource == null)
             {
                 throw new ArgumentNullException($"{nameof(alliedVisionCoreLogicTrunk)} missing {RawDataSourceInterfaces.RAW_DATA_SOURCE}");
             }
@@ -67,7 +67,7 @@ namespace Fenreria.Source.AlliedVision
             _rawDataSourceRouter.FrameFormatPreChange += FrameFormatPreChange;
             // Any other PixelFormat value the camera reports makes the dictionary lookup throw
             // KeyNotFoundException, so construction fails.
-            _bitsPerPixel = _enumToBitsPerPixel[_pleoraPleoraRawDataSource!.UseEnumParameter<int>("PixelFormat", p => p.Value)];
+            _bitsPerPixel = _enumToBitsPerPixel[_pleoraRawDataSource!.UseEnumParameter<int>("PixelFormat", p => p.Value)];
         }
 
         private void FrameFormatPreChange(object sender)
@@ -85,14 +85,14 @@ namespace Fenreria.Source.AlliedVision
             // needed for the higher frame rate. Since this is not acceptable we must
             // preserve user bit depth.
             //
-            if (!_pleoraPleoraRawDataSource!.IsConnected)
+            if (!_pleoraRawDataSource!.IsConnected)
             {
                 return;
             }
 
             // If _bitsPerPixel is 0, from enum 0, this lookup throws KeyNotFoundException, because
             // only 8 and 14 have enum values.
-            _pleoraPleoraRawDataSource.UseEnumParameter("PixelFormat", p => p.Value = _bitsPerPixelToEnum[_bitsPerPixel]);
+            _pleoraRawDataSource.UseEnumParameter("PixelFormat", p => p.Value = _bitsPerPixelToEnum[_bitsPerPixel]);
         }
 
         #endregion
@@ -120,7 +120,7 @@ namespace Fenreria.Source.AlliedVision
                 }
 
                 // Causes us to switch to new pixle format if if we are searching or active.
-                ISupportServerChange scRdsIf = _pleoraPleoraRawDataSource;
+                ISupportServerChange scRdsIf = _pleoraRawDataSource;
                 // The router is attached only while the frame format is being reapplied. That way
                 // FrameFormatPreChange writes PixelFormat only for changes made from this setter.
                 if (!scRdsIf.AddCallback(_rawDataSourceRouter))
@@ -130,7 +130,7 @@ namespace Fenreria.Source.AlliedVision
 
                 // to be consistent with other types of RawDataSource devices we defregister AFTER we switch to
                 // new pixel format.
-                _pleoraPleoraRawDataSource.SetFrameFormatByName(_pleoraPleoraRawDataSource.CurrentFrameFormatName);
+                _pleoraRawDataSource.SetFrameFormatByName(_pleoraRawDataSource.CurrentFrameFormatName);
 
                 // If SetFrameFormatByName throws, this line is never reached and the router stays
                 // registered.
