@@ -28,10 +28,10 @@ namespace Fenreria.Source.Pyrocam.IV
         {
             get
             {
-                var test = (IPyrocamTrigger)_dsTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString());
+                var trigger = (IPyrocamTrigger)_dsTrunk.GetInterfaceX(Interfaces.RawDataSource.RawDataSourceInterfaces.TRIGGER.ToString());
 
                 // No trigger interface reads as 0 rather than throwing.
-                var newRate = test != null ? test.TriggerRate : 0;
+                var newRate = trigger != null ? trigger.TriggerRate : 0;
 
                 var delta = newRate - _oldRate;
 
