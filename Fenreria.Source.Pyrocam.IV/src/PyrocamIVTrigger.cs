@@ -44,11 +44,11 @@ namespace Fenreria.Source.Pyrocam.IV
 			_rateCallbacks = new ServerChangeCollection<ITriggerRateChange>();
 			_rawDsTrunk = trunk ?? throw new ArgumentNullException("trunk");
 
-			var nameResolver = new RawDataSourceRouter("PyrocamIVTrigger");
-			nameResolver.CameraOnlineChange += CameraOnlineChanged;
+			var onlineRouter = new RawDataSourceRouter("PyrocamIVTrigger");
+			onlineRouter.CameraOnlineChange += CameraOnlineChanged;
 
-			PleoraRawDataSource.AddCallback(nameResolver);
-			PleoraRawDataSource.EventRefresh(nameResolver);
+			PleoraRawDataSource.AddCallback(onlineRouter);
+			PleoraRawDataSource.EventRefresh(onlineRouter);
 
 			// Add a timer to update the Trigger rate, can't use callbacks for this
 			TimerCallback timerCallback = TriggerRateTimerCallback;
