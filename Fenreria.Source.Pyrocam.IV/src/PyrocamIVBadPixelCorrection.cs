@@ -63,10 +63,10 @@ namespace Fenreria.Source.Pyrocam.IV
 
             get
             {
-                var pl = new List<IPixel>();
+                var pixels = new List<IPixel>();
                 if (_serial == null)
                 {
-                    return pl;
+                    return pixels;
                 }
 
                 //pairs of values, signed 16 bit integers
@@ -91,14 +91,14 @@ namespace Fenreria.Source.Pyrocam.IV
                     {
                         break;
                     }
-                    pl.Add(new Pixel(buf[sub], buf[sub+1]));
+                    pixels.Add(new Pixel(buf[sub], buf[sub+1]));
                 }
                 Marshal.FreeHGlobal(iptr);
 
                 // Listeners are told the list is current after every read, even when it is empty.
                 _badPixCallbacks.CallAll((IBadPixelCorrectionChange cb) => { cb.BadPixelListIsCurrent(this); });
 
-                return pl;
+                return pixels;
             }
             set { 
                 
