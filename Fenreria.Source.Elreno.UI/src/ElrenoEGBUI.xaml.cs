@@ -61,12 +61,12 @@ namespace Fenreria.Source.Elreno.UI
 
             var router = new FrameRateRouter("ElrenoEGBUI");
             router.FrameRateChange += rateRouter_FrameRateChange;
-            var sch = (ISupportServerChange) _elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
-            if (sch == null)
+            var frameRateNotifier = (ISupportServerChange) _elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
+            if (frameRateNotifier == null)
             {
                 throw new InvalidOperationException("ElrenoEGBUI needs to register for FrameRate changes");
             }
-            if (!sch.AddCallback(router))
+            if (!frameRateNotifier.AddCallback(router))
             {
                 throw new InvalidOperationException("ElrenoEGBUI failed to register for FrameRate changes");
             }
@@ -75,12 +75,12 @@ namespace Fenreria.Source.Elreno.UI
             // A binning change is handled like a frame-rate change: both reload the exposure range
             // and value.
             binningRouter.BinningChange += rateRouter_FrameRateChange;
-            var schb = (ISupportServerChange)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString());
-            if (schb == null)
+            var binningNotifier = (ISupportServerChange)_elrenoTrunk.GetInterfaceX(RawDataSourceInterfaces.BINNING.ToString());
+            if (binningNotifier == null)
             {
                 throw new InvalidOperationException("ElrenoEGB UI needs to register for binning changes");
             }
-            if (!schb.AddCallback(binningRouter))
+            if (!binningNotifier.AddCallback(binningRouter))
             {
                 throw new InvalidOperationException("ElrenoEGB UI failed to register for binning changes");
             }
@@ -89,7 +89,7 @@ namespace Fenreria.Source.Elreno.UI
             InitExposureControl();
             spinEditExposure.ValueChanged += spinEditExposure_ValueChanged;
 
-            var schg = (ISupportServerChange)EGB;
+            var egbNotifier = (ISupportServerChange)EGB;
             _egbRouter.BlacklevelChange += BlacklevelChange;
             _egbRouter.GainChange += GainChange;
             _egbRouter.ExposureChange += ExposureChange;
@@ -98,8 +98,8 @@ namespace Fenreria.Source.Elreno.UI
             {
                 // A thrown registration is reported and then still ends in the exception below,
                 // because add stays false.
-                add = schg.AddCallback(_egbRouter);
-                schg.EventRefresh(_egbRouter);
+                add = egbNotifier.AddCallback(_egbRouter);
+                egbNotifier.EventRefresh(_egbRouter);
             }
             catch (Exception ex)
             {
