@@ -24,10 +24,7 @@ namespace Fenreria.Source.Elreno
                 throw new ArgumentNullException("trunk");
             _dsTrunk = trunk;
 
-            var sgx = (TreePattern.Interfaces.ISupportGetInterfaceX)trunk;
-            // The trunk must implement ISupportGetInterfaceX, or this cast throws
-            // InvalidCastException before the null check.
-            _ds = (IPleoraRawDataSource)sgx.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
+            _ds = (IPleoraRawDataSource)trunk.GetInterfaceX(RawDataSourceInterfaces.RawDataSource.ToString());
             if (_ds == null)
                 throw new InvalidOperationException("No raw data source found in the trunk");
         }
@@ -71,11 +68,10 @@ namespace Fenreria.Source.Elreno
                 // touching the device, and no callback fires.
                 if (!testSet) return;
 
-                var sgx = (TreePattern.Interfaces.ISupportGetInterfaceX)_dsTrunk;
-                var fr = (IFrameRate) sgx.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
+                var fr = (IFrameRate) _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.FRAMERATE.ToString());
                 if (fr == null)
                     throw new InvalidOperationException("Trigger is unable to get FrameRate control");
-                var egb = (IEGB) sgx.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString());
+                var egb = (IEGB) _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.EGB.ToString());
                 if (egb == null)
                     throw new InvalidOperationException("Trigger unable to get the EGB object");
 
