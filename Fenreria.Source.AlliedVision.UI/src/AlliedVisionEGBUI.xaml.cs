@@ -68,7 +68,7 @@ namespace Fenreria.Source.AlliedVision.UI
 
             // EGB throws if the trunk has no IEGB. The cast throws if that object does not support
             // server change callbacks.
-            var req = (ISupportServerChange)EGB;
+            var egbNotifier = (ISupportServerChange)EGB;
 
             // Subscribe before AddCallback and EventRefresh so the values pushed by the refresh
             // are not missed.
@@ -78,10 +78,10 @@ namespace Fenreria.Source.AlliedVision.UI
 
             try
             {
-                success = req.AddCallback(_egbRouter);
+                success = egbNotifier.AddCallback(_egbRouter);
                 // Pushes the current camera values through the router. That fills the controls and
                 // eventually signals the wait handles.
-                req.EventRefresh(_egbRouter);
+                egbNotifier.EventRefresh(_egbRouter);
             }
             catch (Exception ex)
             {
