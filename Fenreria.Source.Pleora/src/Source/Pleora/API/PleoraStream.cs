@@ -126,13 +126,13 @@ namespace Fenreria.Source.Pleora.API
             operationResult = new PleoraResult(rawOpResult);
             var result = PleoraErrorHelper.ExecuteAndWrap(() =>
             {
-                // tmpRs is the result of the call itself; rawOpResult is the state of the frame
+                // retrieveResult is the result of the call itself; rawOpResult is the state of the frame
                 // that came back.
-                var tmpRs = rawOpResult;
+                var retrieveResult = rawOpResult;
                 // Takes _stopLock, not _streamLock, so a retrieve blocks Close but never blocks
                 // queueing or counter reads. _stream is not null-checked here.
                 lock (_stopLock)
-                    tmpRs = _stream.RetrieveBuffer(ref pvBuffer, ref rawOpResult);
+                    retrieveResult = _stream.RetrieveBuffer(ref pvBuffer, ref rawOpResult);
                 wrappedOpResult = new PleoraResult(rawOpResult);
                 // Other failed frames go straight back to the queue, so the pool does not shrink.
                 // Timeout, resend and aborted frames are handed to the caller, and the caller must
@@ -143,7 +143,7 @@ namespace Fenreria.Source.Pleora.API
                 wrappedPvBuffer = new PleoraBuffer(pvBuffer);
                 // An SDK exception skips the assignments above, so the caller gets a null
                 // operationResult and buffer.
-                return new PleoraResult(tmpRs);
+                return new PleoraResult(retrieveResult);
             });
             // Null if the lambda failed before its result was set.
             operationResult = wrappedOpResult;
