@@ -185,7 +185,7 @@ namespace Fenreria.Source.Pleora.API
         {
             // Only this library's buffer type can be queued, because the SDK needs the underlying
             // PvBuffer.
-            if (buffer is PleoraBuffer socBuffer)
+            if (buffer is PleoraBuffer pleoraBuffer)
             {
                 return PleoraErrorHelper.ExecuteAndWrap(() =>
                 {
@@ -195,7 +195,7 @@ namespace Fenreria.Source.Pleora.API
                         // ExecuteAndWrap catches only PvException.
                         if (!IsOpen)
                             throw new InvalidOperationException("The stream is not open");
-                        return new PleoraResult(_stream.QueueBuffer(socBuffer.Buffer));
+                        return new PleoraResult(_stream.QueueBuffer(pleoraBuffer.Buffer));
                     }
                 });
             }
