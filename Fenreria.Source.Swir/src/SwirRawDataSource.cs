@@ -211,8 +211,8 @@ namespace Fenreria.Source.Swir
                     (byte) ((command >> 8) & 0xff),
                     (byte) value, 0x00, 0x00
                 };
-                var wr = _serialPort.Write(commandArray.ToArray());
-                if (!wr)
+                var written = _serialPort.Write(commandArray.ToArray());
+                if (!written)
                 {
                     return new byte[8];
                 }
