@@ -124,7 +124,7 @@ namespace Fenreria.Source.Elreno
         public List<int> GetSupportedBitsPerPixel()
         {
             var values = new List<int>();
-            if (!(bool)_ds.IsConnected)
+            if (!_ds.IsConnected)
             {
                 return values;
             }
