@@ -38,7 +38,7 @@ namespace Fenreria.Source.Elreno
                 // A disconnected device reads as not triggered, so GetState then saves false.
                 if (!_ds.IsConnected) return false;
                 return _ds.UseEnumParameter("ExposureMode", 
-                        p => p.Value == 3);
+                        p => p.Value == (int)PleoraExposureModes.TRIGGER_CONTROLLED);
             }
             // Hack - since there isn't a real TriggerIn on the device, we pull this together out of exposure mode
             // and PLC_I0, plus track the FormatChanging bit of the DataSourceBase so we can suppress frames
@@ -59,10 +59,10 @@ namespace Fenreria.Source.Elreno
                 // Requesting true only proceeds from ExposureMode 4 or 1. Requesting false only
                 // proceeds from mode 3, and this overrides the first test, so a false request from
                 // 4 or 1 does nothing.
-                if (curExpMode == 4 || curExpMode == 1)
+                if (curExpMode == (int)PleoraExposureModes.INTERNAL_TRIGGER || curExpMode == (int)PleoraExposureModes.TIMED)
                     testSet = value;
                 if (!value)
-                    testSet = (curExpMode == 3);
+                    testSet = (curExpMode == (int)PleoraExposureModes.TRIGGER_CONTROLLED);
 
                 // Any other combination, such as true while already in mode 3, returns before
                 // touching the device, and no callback fires.
@@ -86,7 +86,7 @@ namespace Fenreria.Source.Elreno
                             // The frame rate is written before ExposureMode switches to 3.
                             fr.FrameRate = 17; // Gigabit camera limitation for trigger mode
                             plc_I0.Value = 0;
-                            expMode.Value = 3;
+                            expMode.Value = (int)PleoraExposureModes.TRIGGER_CONTROLLED;
                             lineInverter.Value = true;  // Positive polarity for trigger
                             // Assigning the exposure to itself writes the current value back to
                             // the device after the mode change.
@@ -95,7 +95,7 @@ namespace Fenreria.Source.Elreno
                         else  // Go back to normal freerun operating mode
                         {
                             plc_I0.Value = 11;
-                            expMode.Value = 1;
+                            expMode.Value = (int)PleoraExposureModes.TIMED;
                             // Since we're potentially about to change formats, we're really just going from
                             // one trigger to the other, for all intents and purposes.
                             (fr as IAmConcernedWithFormatChanges).FormatChanging = true;
