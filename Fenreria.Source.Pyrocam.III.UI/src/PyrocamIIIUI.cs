@@ -24,15 +24,15 @@ namespace Fenreria.Source.Pyrocam.III.UI
         public PyrocamIIIUI(ICoreLogicTrunk trunk) : base(trunk)
         {
             // Add a message router incase the camera is started/stopped by an outside source
-            var dataSourceManager = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
+            var startStop = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             if (_router != null)
-                dataSourceManager.RemoveCallback(_router);
+                startStop.RemoveCallback(_router);
             // The refresh queues UpdateStatus at once. It only affects panels already in _panels,
             // which is empty until UICollection is first read.
             _router = new SourceStartStopChangeRouter();
             _router.SourceStatusChange += UpdateStatus;
-            dataSourceManager.AddCallback(_router);
-            dataSourceManager.EventRefresh(_router);
+            startStop.AddCallback(_router);
+            startStop.EventRefresh(_router);
 
             _pyrocamIIICoreLogicTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
             // The panels take the data source's consumer (their error handler) from the camera's trunk.
