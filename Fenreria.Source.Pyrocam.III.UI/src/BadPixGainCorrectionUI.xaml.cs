@@ -38,8 +38,8 @@ namespace Fenreria.Source.Pyrocam.III.UI
 
             // The trunk must expose IRawDataSource as an ICoreLogicTrunk; the cast throws
             // InvalidCastException otherwise.
-            var rawDataSource = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
-            _pyrocamIIIRawDataSource = rawDataSource.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPyrocamIIIRawDataSource;
+            var rawDataSourceTrunk = (ICoreLogicTrunk)trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString());
+            _pyrocamIIIRawDataSource = rawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as IPyrocamIIIRawDataSource;
             if (_pyrocamIIIRawDataSource == null)
             {
                 throw new NullReferenceException("PyrocamIIITriggerMethodUI::PyrocamIIITriggerMethodUI() - IPyrocamIIIRawDataSource is null");
@@ -47,10 +47,10 @@ namespace Fenreria.Source.Pyrocam.III.UI
 
             var triggerMethodRouter = new TriggerMethodRouter("BadPixGainCorrectionUI");
             triggerMethodRouter.TriggerMethodChange += TriggerMethodChanged;
-            rawDataSource.AddCallback(triggerMethodRouter);
+            rawDataSourceTrunk.AddCallback(triggerMethodRouter);
             // EventRefresh after AddCallback pushes the current state at once, so the buttons are
             // enabled without waiting for a real trigger change.
-            rawDataSource.EventRefresh(triggerMethodRouter);
+            rawDataSourceTrunk.EventRefresh(triggerMethodRouter);
             var server = _pyrocamIIIRawDataSource as ISupportServerChange;
             if (server == null)
             {
