@@ -90,8 +90,8 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 
             // The router is the object the server calls back on; this control only subscribes to
             // its OnOffChange event.
-            var badPixelCorrectionHome = new BadPixelCorrectionRouter("BadPixCorrectionUI");
-            badPixelCorrectionHome.OnOffChange += BadPixCorrectionChanged;
+            var badPixelCorrectionRouter = new BadPixelCorrectionRouter("BadPixCorrectionUI");
+            badPixelCorrectionRouter.OnOffChange += BadPixCorrectionChanged;
 
             // A direct cast throws InvalidCastException when the interface is missing, so this
             // null check only catches a null reference, which the check above already rules out.
@@ -104,14 +104,14 @@ namespace Fenreria.Source.Pyrocam.IV.UI
 
             // AddCallback returning false is treated as fatal, because without the callback this
             // client would never follow changes made from other clients.
-            if (!serverChange.AddCallback(badPixelCorrectionHome))
+            if (!serverChange.AddCallback(badPixelCorrectionRouter))
             {
                 throw new InvalidOperationException("BadPixCorrectionUI is unable to register for Bad Pixel change events");
             }
 
             // Asks the server to replay the current state now, so the button starts in step with
             // the server instead of unchecked.
-            serverChange.EventRefresh(badPixelCorrectionHome);
+            serverChange.EventRefresh(badPixelCorrectionRouter);
         }
 
         /// <summary>
