@@ -62,8 +62,6 @@ namespace Fenreria.Source.Vimba.UI
 
             router.TriggerTypeChange += (s) =>
             {
-                var triggerSource = s as IVimbaTrigger;
-
                 if (s == null)
                     throw new System.InvalidOperationException(
                         "Expected trigger mode change event to come from IVimbaTrigger");
