@@ -27,9 +27,9 @@ namespace Fenreria.Source.Vimba
             // returns what was just added.
             if (interfaceX == RawDataSourceInterfaces.ENUMERATOR.ToString())
             {
-                IRawDataSourceEnumerator rds = new VimbaRawDataSourceEnumerator(this);
-                AddInterfaceX(RawDataSourceInterfaces.ENUMERATOR.ToString(), rds);
-                return rds;
+                IRawDataSourceEnumerator enumerator = new VimbaRawDataSourceEnumerator(this);
+                AddInterfaceX(RawDataSourceInterfaces.ENUMERATOR.ToString(), enumerator);
+                return enumerator;
             }
 
             if (interfaceX == VimbaInterfaces.API.ToString())
