@@ -23,9 +23,9 @@ namespace Fenreria.Source.AlliedVision
 				// One AlliedVisionRawDataSource instance is registered under both
 				// RAW_CAPTURE and LICENSING, so both names resolve to
 				// the same object.
-				var realPleoraRawDataSourceIntf = new AlliedVisionRawDataSource(this);
-				AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), realPleoraRawDataSourceIntf);
-				AddInterfaceX(RawDataSourceInterfaces.LICENSING.ToString(), realPleoraRawDataSourceIntf);
+				var rawDataSource = new AlliedVisionRawDataSource(this);
+				AddInterfaceX(RawDataSourceInterfaces.RAW_CAPTURE.ToString(), rawDataSource);
+				AddInterfaceX(RawDataSourceInterfaces.LICENSING.ToString(), rawDataSource);
 			}
 
 			// The EGB constructor looks up RAW_DATA_SOURCE and MODEL_NUMBER through this
