@@ -223,24 +223,24 @@ namespace Fenreria.Source.Vimba
         /// </summary>
         public void EventRefresh(IServerChange callback)
         {
-            if (callback is IEGBChange egbCb)
+            if (callback is IEGBChange exposureChange)
             {
-                egbCb.ExposureChanged(this);
+                exposureChange.ExposureChanged(this);
             }
 
-            if (callback is IEGBChange egbCb1)
+            if (callback is IEGBChange exposureRangeChange)
             {
-                egbCb1.ExposureRangeChanged(this);
+                exposureRangeChange.ExposureRangeChanged(this);
             }
 
-            if (callback is IEGBChange egbCb2)
+            if (callback is IEGBChange gainChange)
             {
-                egbCb2.GainChanged(this);
+                gainChange.GainChanged(this);
             }
 
-            if (callback is IEGBChange egbCb4)
+            if (callback is IEGBChange blacklevelChange)
             {
-                egbCb4.BlacklevelChanged(this);
+                blacklevelChange.BlacklevelChanged(this);
             }
         }
 
