@@ -779,10 +779,10 @@ namespace Fenreria.Source.Pleora
                 {
                     param.Value = 0;
                 }
-                var param2 = pa.GetBooleanParameter("RequestMissingPackets");
-                if (param2 != null)
+                var requestMissingPackets = pa.GetBooleanParameter("RequestMissingPackets");
+                if (requestMissingPackets != null)
                 {
-                    param2.Value = true;
+                    requestMissingPackets.Value = true;
                 }
                 param = pa.GetIntegerParameter("FirstPacketTimeout");
                 if (param != null)
