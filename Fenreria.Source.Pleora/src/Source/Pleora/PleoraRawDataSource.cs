@@ -858,8 +858,8 @@ namespace Fenreria.Source.Pleora
             // stream.
             while (_queuedBufID.Count > 0 && _stream.QueuedBufferCount > 0)
             {
-                IPleoraResult res2;
-                if (!_stream.RetrieveBuffer(ref buffer, out res2).OK)
+                IPleoraResult retrieveResult;
+                if (!_stream.RetrieveBuffer(ref buffer, out retrieveResult).OK)
                 {
                     throw new InvalidOperationException("Buffer retrieve failed while attempting to dequeue");
                 }
