@@ -24,17 +24,17 @@ namespace Fenreria.Remoting
     private const string LOCALHOST = "localhost";
     private static readonly object PortLock = new object();
     private static int _lastUsedPort;
-    private static readonly Lazy<ChannelBuilder> DefaultInstance = new Lazy<ChannelBuilder>((Func<ChannelBuilder>) (() => new ChannelBuilder()));
+    private static readonly Lazy<ChannelBuilder> DefaultInstance = new Lazy<ChannelBuilder>(() => new ChannelBuilder());
     private readonly Lazy<ChannelMode> _channelMode;
 
     public ChannelBuilder()
     {
-      this._channelMode = new Lazy<ChannelMode>((Func<ChannelMode>) (() =>
+      this._channelMode = new Lazy<ChannelMode>(() =>
       {
         ChannelMode mode = ChannelRegistryHelper.GetChannelMode(ChannelMode.Tcp);
-        RemotingTrace.Source.Information(() => string.Format("channel mode={0}", (object) mode));
+        RemotingTrace.Source.Information(() => string.Format("channel mode={0}", mode));
         return mode;
-      }));
+      });
     }
 
     public static ChannelBuilder Default => ChannelBuilder.DefaultInstance.Value;
@@ -74,14 +74,14 @@ namespace Fenreria.Remoting
         case ChannelMode.Tcp:
           string tcpHostName = ChannelBuilder.GetTcpHostName();
           int port = int.Parse(portName);
-          return (IRemotingChannel) new MultiChannel(channelName + "@tcp://" + tcpHostName + ":" + portName, new IChannel[2]
+          return new MultiChannel(channelName + "@tcp://" + tcpHostName + ":" + portName, new IChannel[2]
           {
             this.BuildTcpChannel(fullChannelName + "." + tcpHostName + ".ipv4", port, tcpHostName, IPAddress.Loopback),
             this.BuildTcpChannel(fullChannelName + "." + tcpHostName + ".ipv6", port, tcpHostName, IPAddress.IPv6Loopback)
           });
         case ChannelMode.Ipc:
           string str = "fenreria." + channelName + "." + portName;
-          return (IRemotingChannel) new MultiChannel(channelName + "@ipc://" + str, new IChannel[2]
+          return new MultiChannel(channelName + "@ipc://" + str, new IChannel[2]
           {
             this.BuildIpcChannel(fullChannelName + ".1", str),
             this.BuildIpcChannel(fullChannelName + ".2", str)
@@ -96,7 +96,7 @@ namespace Fenreria.Remoting
       switch (this._channelMode.Value)
       {
         case ChannelMode.Tcp:
-          return string.Format("tcp://{0}:{1}", (object) ChannelBuilder.GetTcpHostName(), (object) int.Parse(portName));
+          return string.Format("tcp://{0}:{1}", ChannelBuilder.GetTcpHostName(), int.Parse(portName));
         case ChannelMode.Ipc:
           return "ipc://fenreria." + channelName + "." + portName;
         default:
@@ -115,7 +115,7 @@ namespace Fenreria.Remoting
 
     internal static string GetTcpHostName() => ChannelBuilder.LOCALHOST;
 
-    internal bool IsChannelRegistered(string channelName, string portName) => ((IEnumerable<IChannel>) ChannelServices.RegisteredChannels).FirstOrDefault<IChannel>((Func<IChannel, bool>) (c => c.ChannelName.StartsWith(ChannelBuilder.GetFullChannelName(channelName, portName)))) != null;
+    internal bool IsChannelRegistered(string channelName, string portName) => ChannelServices.RegisteredChannels.FirstOrDefault<IChannel>(c => c.ChannelName.StartsWith(ChannelBuilder.GetFullChannelName(channelName, portName))) != null;
 
     private IChannel BuildIpcChannel(string channelName, string portName)
     {
@@ -128,17 +128,17 @@ namespace Fenreria.Remoting
       }
       Hashtable props = new Hashtable()
       {
-        ["name"] = (object) channelName,
-        ["portName"] = (object) portName,
-        ["authorizedGroup"] = (object) "Everyone",
-        ["exclusiveAddressUse"] = (object) false,
-        ["connectionTimeout"] = (object) 100
+        ["name"] = channelName,
+        ["portName"] = portName,
+        ["authorizedGroup"] = "Everyone",
+        ["exclusiveAddressUse"] = false,
+        ["connectionTimeout"] = 100
       };
       BinaryClientFormatterSinkProvider formatterSinkProvider = new BinaryClientFormatterSinkProvider();
       BinaryServerFormatterSinkProvider formatterSinkProvider2 = new BinaryServerFormatterSinkProvider();
       formatterSinkProvider2.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
-      RemotingTrace.Source.Information(() => "built channel=" + channelName + Environment.NewLine + RemotingTrace.GetMessageTrace((IDictionary) props));
-      return (IChannel) new IpcChannel((IDictionary) props, ChannelBuilder.Trace((IClientChannelSinkProvider) formatterSinkProvider), ChannelBuilder.Trace((IServerChannelSinkProvider) formatterSinkProvider2));
+      RemotingTrace.Source.Information(() => "built channel=" + channelName + Environment.NewLine + RemotingTrace.GetMessageTrace(props));
+      return new IpcChannel(props, ChannelBuilder.Trace(formatterSinkProvider), ChannelBuilder.Trace(formatterSinkProvider2));
     }
 
     private IChannel BuildTcpChannel(
@@ -147,25 +147,25 @@ namespace Fenreria.Remoting
       string machineName,
       IPAddress bindAddress)
     {
-      RemotingTrace.Source.Information((Func<string>) (() => string.Format("request build channel={0} port={1}", (object) channelName, (object) port)));
+      RemotingTrace.Source.Information(() => string.Format("request build channel={0} port={1}", channelName, port));
       IChannel channel = ChannelServices.GetChannel(channelName);
       if (channel != null)
       {
-        RemotingTrace.Source.Information((Func<string>) (() => "removing existing channel with name " + channelName));
+        RemotingTrace.Source.Information(() => "removing existing channel with name " + channelName);
         ChannelServices.UnregisterChannel(channel);
       }
       Hashtable props = new Hashtable()
       {
-        ["name"] = (object) channelName,
-        ["port"] = (object) port,
-        ["machineName"] = (object) machineName,
-        ["bindTo"] = (object) bindAddress.ToString()
+        ["name"] = channelName,
+        ["port"] = port,
+        ["machineName"] = machineName,
+        ["bindTo"] = bindAddress.ToString()
       };
       BinaryClientFormatterSinkProvider formatterSinkProvider = new BinaryClientFormatterSinkProvider();
       BinaryServerFormatterSinkProvider formatterSinkProvider2 = new BinaryServerFormatterSinkProvider();
       formatterSinkProvider2.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
-      RemotingTrace.Source.Information((Func<string>) (() => "built channel=" + channelName + Environment.NewLine + RemotingTrace.GetMessageTrace((IDictionary) props)));
-      return (IChannel) new TcpChannel((IDictionary) props, ChannelBuilder.Trace((IClientChannelSinkProvider) formatterSinkProvider), ChannelBuilder.Trace((IServerChannelSinkProvider) formatterSinkProvider2));
+      RemotingTrace.Source.Information(() => "built channel=" + channelName + Environment.NewLine + RemotingTrace.GetMessageTrace(props));
+      return new TcpChannel(props, ChannelBuilder.Trace(formatterSinkProvider), ChannelBuilder.Trace(formatterSinkProvider2));
     }
 
     private static string GetFullChannelName(string channelName, string portName) => "fenreria." + channelName + "." + portName;
@@ -176,8 +176,8 @@ namespace Fenreria.Remoting
       if (!RemotingTrace.Source.IsEnabled)
         return provider;
       TraceClientSinkProvider clientSinkProvider = new TraceClientSinkProvider(provider);
-      provider.Next = (IClientChannelSinkProvider) new TraceClientSinkProvider(null);
-      return (IClientChannelSinkProvider) clientSinkProvider;
+      provider.Next = new TraceClientSinkProvider(null);
+      return clientSinkProvider;
     }
 
     private static IServerChannelSinkProvider Trace(
@@ -185,7 +185,7 @@ namespace Fenreria.Remoting
     {
       if (!RemotingTrace.Source.IsEnabled)
         return provider;
-      provider.Next = (IServerChannelSinkProvider) new TraceServerSinkProvider(null);
+      provider.Next = new TraceServerSinkProvider(null);
       return provider;
     }
   }
