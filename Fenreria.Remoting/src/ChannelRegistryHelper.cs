@@ -16,8 +16,8 @@ namespace Fenreria.Remoting
         {
           if (registryKey2 == null)
             return defaultMode;
-          int num = (int) registryKey2.GetValue("ChannelMode", (object) (int) defaultMode);
-          return !Enum.IsDefined(typeof (ChannelMode), (object) num) ? defaultMode : (ChannelMode) Enum.ToObject(typeof (ChannelMode), num);
+          int num = (int) registryKey2.GetValue("ChannelMode", (int) defaultMode);
+          return !Enum.IsDefined(typeof (ChannelMode), num) ? defaultMode : (ChannelMode) Enum.ToObject(typeof (ChannelMode), num);
         }
       }
     }
