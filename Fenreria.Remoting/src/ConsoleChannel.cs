@@ -10,21 +10,21 @@ namespace Fenreria.Remoting
     public const string PORT_NAME = "master";
     public const string APP_SERVER_NAME = "AppServer.rem";
     public const string SERVICE_AGENT_NAME = "ServiceAgent.rem";
-    private static readonly Lazy<IConsoleChannel> DefaultInstance = new Lazy<IConsoleChannel>((Func<IConsoleChannel>) (() => (IConsoleChannel) new ConsoleChannel()));
+    private static readonly Lazy<IConsoleChannel> DefaultInstance = new Lazy<IConsoleChannel>(() => new ConsoleChannel());
     private readonly Lazy<string> _appServerUri;
     private readonly Lazy<ChannelMode> _channelMode;
     private readonly Lazy<string> _serviceAgentUri;
 
     public ConsoleChannel()
     {
-      this._channelMode = new Lazy<ChannelMode>((Func<ChannelMode>) (() =>
+      this._channelMode = new Lazy<ChannelMode>(() =>
       {
         ChannelMode mode = ChannelRegistryHelper.GetChannelMode(ChannelMode.Tcp);
-        RemotingTrace.Source.Information(() => string.Format("console channel mode={0}", (object) mode));
+        RemotingTrace.Source.Information(() => string.Format("console channel mode={0}", mode));
         return mode;
-      }));
-      this._appServerUri = new Lazy<string>((Func<string>) (() => this.GetUri() + "/AppServer.rem"));
-      this._serviceAgentUri = new Lazy<string>((Func<string>) (() => this.GetUri() + "/ServiceAgent.rem"));
+      });
+      this._appServerUri = new Lazy<string>(() => this.GetUri() + "/AppServer.rem");
+      this._serviceAgentUri = new Lazy<string>(() => this.GetUri() + "/ServiceAgent.rem");
     }
 
     public static IConsoleChannel Default => ConsoleChannel.DefaultInstance.Value;

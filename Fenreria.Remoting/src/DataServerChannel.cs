@@ -12,7 +12,7 @@ namespace Fenreria.Remoting
     public DataServerChannel(string portName)
     {
       this.PortName = portName;
-      this._uri = new Lazy<string>((Func<string>) (() => ChannelBuilder.Default.GetChannelUri("dataserver", this.PortName) + "/" + this.PortName + "/CCC_VCC.rem"));
+      this._uri = new Lazy<string>(() => ChannelBuilder.Default.GetChannelUri("dataserver", this.PortName) + "/" + this.PortName + "/CCC_VCC.rem");
     }
 
     public string PortName { get; }
