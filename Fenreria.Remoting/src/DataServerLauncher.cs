@@ -28,7 +28,7 @@ namespace Fenreria.Remoting
       for (int index = 1; index <= 5; ++index)
       {
         string uniquePortName = this._channelBuilder.GetUniquePortName();
-        this._logger.Information(string.Format("Attempting to start a data server for {0} {1} at {2} with id {3}", (object) request.AppPrefix, (object) request.AppVersion, (object) path2, (object) uniquePortName));
+        this._logger.Information(string.Format("Attempting to start a data server for {0} {1} at {2} with id {3}", request.AppPrefix, request.AppVersion, path2, uniquePortName));
         try
         {
           serverProcessHandler.GetDataServerInstance(uniquePortName);
@@ -36,7 +36,7 @@ namespace Fenreria.Remoting
         }
         catch
         {
-          this._logger.Error(string.Format("Starting a data server for {0} {1} at {2} with id {3} was unsuccessful.", (object) request.AppPrefix, (object) request.AppVersion, (object) path2, (object) uniquePortName));
+          this._logger.Error(string.Format("Starting a data server for {0} {1} at {2} with id {3} was unsuccessful.", request.AppPrefix, request.AppVersion, path2, uniquePortName));
         }
       }
       throw new InvalidDataSourceException("A data server could not be provided for the request");
