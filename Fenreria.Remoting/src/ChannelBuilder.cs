@@ -80,11 +80,11 @@ namespace Fenreria.Remoting
             this.BuildTcpChannel(fullChannelName + "." + tcpHostName + ".ipv6", port, tcpHostName, IPAddress.IPv6Loopback)
           });
         case ChannelMode.Ipc:
-          string str = "fenreria." + channelName + "." + portName;
-          return new MultiChannel(channelName + "@ipc://" + str, new IChannel[2]
+          string ipcPortName = "fenreria." + channelName + "." + portName;
+          return new MultiChannel(channelName + "@ipc://" + ipcPortName, new IChannel[2]
           {
-            this.BuildIpcChannel(fullChannelName + ".1", str),
-            this.BuildIpcChannel(fullChannelName + ".2", str)
+            this.BuildIpcChannel(fullChannelName + ".1", ipcPortName),
+            this.BuildIpcChannel(fullChannelName + ".2", ipcPortName)
           });
         default:
           throw new ArgumentOutOfRangeException();
@@ -134,11 +134,11 @@ namespace Fenreria.Remoting
         ["exclusiveAddressUse"] = false,
         ["connectionTimeout"] = 100
       };
-      BinaryClientFormatterSinkProvider formatterSinkProvider = new BinaryClientFormatterSinkProvider();
-      BinaryServerFormatterSinkProvider formatterSinkProvider2 = new BinaryServerFormatterSinkProvider();
-      formatterSinkProvider2.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+      BinaryClientFormatterSinkProvider clientFormatterProvider = new BinaryClientFormatterSinkProvider();
+      BinaryServerFormatterSinkProvider serverFormatterProvider = new BinaryServerFormatterSinkProvider();
+      serverFormatterProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
       RemotingTrace.Source.Information(() => "built channel=" + channelName + Environment.NewLine + RemotingTrace.GetMessageTrace(props));
-      return new IpcChannel(props, ChannelBuilder.Trace(formatterSinkProvider), ChannelBuilder.Trace(formatterSinkProvider2));
+      return new IpcChannel(props, ChannelBuilder.Trace(clientFormatterProvider), ChannelBuilder.Trace(serverFormatterProvider));
     }
 
     private IChannel BuildTcpChannel(
@@ -161,11 +161,11 @@ namespace Fenreria.Remoting
         ["machineName"] = machineName,
         ["bindTo"] = bindAddress.ToString()
       };
-      BinaryClientFormatterSinkProvider formatterSinkProvider = new BinaryClientFormatterSinkProvider();
-      BinaryServerFormatterSinkProvider formatterSinkProvider2 = new BinaryServerFormatterSinkProvider();
-      formatterSinkProvider2.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+      BinaryClientFormatterSinkProvider clientFormatterProvider = new BinaryClientFormatterSinkProvider();
+      BinaryServerFormatterSinkProvider serverFormatterProvider = new BinaryServerFormatterSinkProvider();
+      serverFormatterProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
       RemotingTrace.Source.Information(() => "built channel=" + channelName + Environment.NewLine + RemotingTrace.GetMessageTrace(props));
-      return new TcpChannel(props, ChannelBuilder.Trace(formatterSinkProvider), ChannelBuilder.Trace(formatterSinkProvider2));
+      return new TcpChannel(props, ChannelBuilder.Trace(clientFormatterProvider), ChannelBuilder.Trace(serverFormatterProvider));
     }
 
     private static string GetFullChannelName(string channelName, string portName) => "fenreria." + channelName + "." + portName;
