@@ -10,14 +10,14 @@ namespace Fenreria.Remoting
 
     public static ChannelMode GetChannelMode(ChannelMode defaultMode = ChannelMode.Tcp)
     {
-      using (RegistryKey registryKey1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+      using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
       {
-        using (RegistryKey registryKey2 = registryKey1.OpenSubKey("Software\\Fenreria\\ConsoleService"))
+        using (RegistryKey consoleKey = baseKey.OpenSubKey("Software\\Fenreria\\ConsoleService"))
         {
-          if (registryKey2 == null)
+          if (consoleKey == null)
             return defaultMode;
-          int num = (int) registryKey2.GetValue("ChannelMode", (int) defaultMode);
-          return !Enum.IsDefined(typeof (ChannelMode), num) ? defaultMode : (ChannelMode) Enum.ToObject(typeof (ChannelMode), num);
+          int channelModeValue = (int) consoleKey.GetValue("ChannelMode", (int) defaultMode);
+          return !Enum.IsDefined(typeof (ChannelMode), channelModeValue) ? defaultMode : (ChannelMode) Enum.ToObject(typeof (ChannelMode), channelModeValue);
         }
       }
     }
