@@ -18,17 +18,17 @@ namespace Fenreria.Remoting
 
     public DataServerProcessHandler LaunchDataServer(DataServerRequest request)
     {
-      string str = ConsoleRegistryHelper.TryFindProductRoot(request.AppPrefix, request.AppVersion);
-      if (string.IsNullOrEmpty(str))
+      string productRoot = ConsoleRegistryHelper.TryFindProductRoot(request.AppPrefix, request.AppVersion);
+      if (string.IsNullOrEmpty(productRoot))
         throw new InvalidDataSourceException("\nUnable to find version " + request.AppPrefix + " of the Fenreria application installed on target machine");
-      string path2 = Path.Combine(str, "Fenreria.DataServer.exe");
-      if (!File.Exists(path2))
+      string dataServerPath = Path.Combine(productRoot, "Fenreria.DataServer.exe");
+      if (!File.Exists(dataServerPath))
         throw new InvalidDataSourceException("The product app root does not contain a data server.");
-      DataServerProcessHandler serverProcessHandler = new DataServerProcessHandler(path2, request, this._logger);
+      DataServerProcessHandler serverProcessHandler = new DataServerProcessHandler(dataServerPath, request, this._logger);
       for (int index = 1; index <= 5; ++index)
       {
         string uniquePortName = this._channelBuilder.GetUniquePortName();
-        this._logger.Information(string.Format("Attempting to start a data server for {0} {1} at {2} with id {3}", request.AppPrefix, request.AppVersion, path2, uniquePortName));
+        this._logger.Information(string.Format("Attempting to start a data server for {0} {1} at {2} with id {3}", request.AppPrefix, request.AppVersion, dataServerPath, uniquePortName));
         try
         {
           serverProcessHandler.GetDataServerInstance(uniquePortName);
@@ -36,7 +36,7 @@ namespace Fenreria.Remoting
         }
         catch
         {
-          this._logger.Error(string.Format("Starting a data server for {0} {1} at {2} with id {3} was unsuccessful.", request.AppPrefix, request.AppVersion, path2, uniquePortName));
+          this._logger.Error(string.Format("Starting a data server for {0} {1} at {2} with id {3} was unsuccessful.", request.AppPrefix, request.AppVersion, dataServerPath, uniquePortName));
         }
       }
       throw new InvalidDataSourceException("A data server could not be provided for the request");
