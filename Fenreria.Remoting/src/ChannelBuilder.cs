@@ -132,7 +132,7 @@ namespace Fenreria.Remoting
         ["portName"] = portName,
         ["authorizedGroup"] = "Everyone",
         ["exclusiveAddressUse"] = false,
-        ["connectionTimeout"] = 100
+        ["connectionTimeout"] = CONNECTION_TIMEOUT
       };
       BinaryClientFormatterSinkProvider clientFormatterProvider = new BinaryClientFormatterSinkProvider();
       BinaryServerFormatterSinkProvider serverFormatterProvider = new BinaryServerFormatterSinkProvider();

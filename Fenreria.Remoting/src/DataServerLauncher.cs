@@ -25,7 +25,7 @@ namespace Fenreria.Remoting
       if (!File.Exists(dataServerPath))
         throw new InvalidDataSourceException("The product app root does not contain a data server.");
       DataServerProcessHandler serverProcessHandler = new DataServerProcessHandler(dataServerPath, request, this._logger);
-      for (int index = 1; index <= 5; ++index)
+      for (int index = 1; index <= MAX_DATASERVER_SPAWN_TRIES; ++index)
       {
         string uniquePortName = this._channelBuilder.GetUniquePortName();
         this._logger.Information(string.Format("Attempting to start a data server for {0} {1} at {2} with id {3}", request.AppPrefix, request.AppVersion, dataServerPath, uniquePortName));
