@@ -36,8 +36,7 @@ namespace Fenreria.Remoting
     /// </summary>
     public static int GetConsoleServicePort()
     {
-      int consoleStartPort = GetKeyValue("start");
-      return consoleStartPort;
+      return GetKeyValue("start");
     }
 
     private static XmlDocument GetPortFinderXml()
