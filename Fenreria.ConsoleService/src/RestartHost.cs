@@ -69,7 +69,7 @@ namespace Fenreria.ConsoleService
                 {
                     var error = $"The {_settings.ServiceName} service can only be started by an administrator.";
                     _logger.Error(error);
-                    _log.ErrorFormat("The {0} service can only be started by an administrator", (object)_settings.ServiceName);
+                    _log.ErrorFormat("The {0} service can only be started by an administrator", _settings.ServiceName);
                 }
                 return TopshelfExitCode.SudoRequired;
             }
@@ -79,15 +79,15 @@ namespace Fenreria.ConsoleService
             {
                 var message = $"The {_settings.ServiceName} service is not installed.";
                 _logger.Error(message);
-                _log.ErrorFormat("The {0} service is not installed.", (object)_settings.ServiceName);
+                _log.ErrorFormat("The {0} service is not installed.", _settings.ServiceName);
                 return TopshelfExitCode.ServiceNotInstalled;
             }
             _logger.Information($"Restarting {_settings.ServiceName}");
-            _log.InfoFormat("Restarting {0}", (object)_settings.ServiceName);
+            _log.InfoFormat("Restarting {0}", _settings.ServiceName);
             try
             {
                 _logger.Information($"Stopping {_settings.ServiceName}");
-                _log.InfoFormat("Stopping {0}", (object)_settings.ServiceName);
+                _log.InfoFormat("Stopping {0}", _settings.ServiceName);
                 // A failed stop returns StopServiceFailed and no start is attempted. The timeouts
                 // come from the host settings: 1 minute to stop and 30 s to start, as set in
                 // Program.
@@ -96,22 +96,22 @@ namespace Fenreria.ConsoleService
             catch (Exception ex)
             {
                 _logger.Error($"Restarting {_settings.ServiceName} was not successful: {ex}");
-                _log.Error((object)"The service failed to stop.", ex);
+                _log.Error("The service failed to stop.", ex);
                 return TopshelfExitCode.StopServiceFailed;
             }
             try
             {
                 _logger.Information($"Starting {_settings.ServiceName}");
-                _log.InfoFormat("Starting {0}", (object)_settings.ServiceName);
+                _log.InfoFormat("Starting {0}", _settings.ServiceName);
                 _environment.StartService(_settings.ServiceName, _settings.StartTimeOut);
                 _logger.Information($"The {_settings.ServiceName} was successfully restarted.");
-                _log.InfoFormat("The {0} service was successfully restarted.", (object)_settings.ServiceName);
+                _log.InfoFormat("The {0} service was successfully restarted.", _settings.ServiceName);
                 return TopshelfExitCode.Ok;
             }
             catch (Exception ex2)
             {
                 _logger.Error($"Restarting {_settings.ServiceName} was not successful: {ex2}");
-                _log.Error((object)"The service failed to start.", ex2);
+                _log.Error("The service failed to start.", ex2);
                 return TopshelfExitCode.StartServiceFailed;
             }
         }
