@@ -108,10 +108,10 @@ namespace Fenreria.ConsoleService
                 _log.InfoFormat("The {0} service was successfully restarted.", _settings.ServiceName);
                 return TopshelfExitCode.Ok;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _logger.Error($"Restarting {_settings.ServiceName} was not successful: {ex2}");
-                _log.Error("The service failed to start.", ex2);
+                _logger.Error($"Restarting {_settings.ServiceName} was not successful: {ex}");
+                _log.Error("The service failed to start.", ex);
                 return TopshelfExitCode.StartServiceFailed;
             }
         }
