@@ -189,7 +189,7 @@ namespace Fenreria.Automation
 		public void Dispose()
 		{
 			if (this._appReady != null) this._appReady.Dispose();
-			((IDisposable)this._channel).Dispose();
+			this._channel.Dispose();
 		}
 
 		private bool IsAlive(IAutomationCLT remotingInterface)

@@ -54,7 +54,7 @@ namespace Fenreria.ConsoleService
         {
             // Both fields are null-checked, so Stop also works when Start failed early.
             _serviceAgent?.Dispose();
-            ((IDisposable)_channel)?.Dispose();
+            _channel?.Dispose();
             
             return true;
         }
