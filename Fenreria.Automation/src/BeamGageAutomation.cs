@@ -53,11 +53,11 @@ namespace Fenreria.Automation
 				throw new V5AppServerException("Application ID must not contain white space!");
 			}
 
-			IAutomationCLT getinstance = this.GetV5Instance(id);
+			IAutomationCLT runningInstance = this.GetV5Instance(id);
 
 			// An instance that is already running and answering is reused, and no process is
 			// started.
-			if (getinstance != null) return getinstance;
+			if (runningInstance != null) return runningInstance;
 
 			string exe = this.GetExe(appType);
 			if (string.IsNullOrEmpty(exe) || !File.Exists(exe))
@@ -134,13 +134,13 @@ namespace Fenreria.Automation
 		/// <returns>Returns the interface to the specified BeamGage instance.</returns>
 		public IAutomationCLT GetV5Instance(string id)
 		{
-			IAutomationCLT l_ret = this.AppManager.GetV5Instance(id) as IAutomationCLT;
+			IAutomationCLT instance = this.AppManager.GetV5Instance(id) as IAutomationCLT;
 
-			if (l_ret != null)
+			if (instance != null)
 			{
-				if (this.IsAlive(l_ret))
+				if (this.IsAlive(instance))
 				{
-					return l_ret;
+					return instance;
 				}
 
 				// The registered entry did not answer, so it is removed and the caller sees null.
