@@ -226,8 +226,8 @@ namespace Fenreria.DataServer
             }
 
             ICoreLogicTrunk result = null;
-            var combine = Path.Combine(runningDirectory, assemblyName);
-            var assembly = Assembly.LoadFrom(combine);
+            var assemblyPath = Path.Combine(runningDirectory, assemblyName);
+            var assembly = Assembly.LoadFrom(assemblyPath);
             // The first named object that can be created as an ICoreLogicTrunk wins; if none can,
             // null is returned and Connect fails with a NullReferenceException that its catch
             // handles.
@@ -250,7 +250,7 @@ namespace Fenreria.DataServer
                 }
                 catch (Exception ex)
                 {
-                    Logger?.Error(ex, "Failed to load the data source from {DataSourceAssembly}", combine);
+                    Logger?.Error(ex, "Failed to load the data source from {DataSourceAssembly}", assemblyPath);
                 }
             }
 
