@@ -257,10 +257,8 @@ namespace Fenreria.DataServer
             if (RawDataSourceTrunk == null)
                 throw new ProviderUnavailableException("Valid data source required in ProviderBase.AllocateNewBuffers()");
 
-            var auxTrunk = RawDataSourceTrunk;
-
             IRawDataSource ids =
-                ((ISupportGetInterfaceX)auxTrunk).GetInterfaceX(
+                RawDataSourceTrunk.GetInterfaceX(
                          RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString()) as
                              IRawDataSource;
 
