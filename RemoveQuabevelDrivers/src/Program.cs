@@ -46,11 +46,11 @@ namespace RemoveQuabevelDrivers
             string valueName = "PROCESSOR_ARCHITECTURE";
             // GetValue returns null if the value is missing, and the Contains call below would
             // then throw.
-            string path = subkey.GetValue(valueName) as string;
+            string architecture = subkey.GetValue(valueName) as string;
 
             // When the value contains "x86", the dpinst32 tool runs; any other value, such as
             // "AMD64", runs dpinst64.
-            bool x64 = path.Contains("x86");
+            bool x86 = architecture.Contains("x86");
 
             string[] folders = Directory.GetDirectories(driverpath);
             foreach (string dir in folders)
@@ -64,7 +64,7 @@ namespace RemoveQuabevelDrivers
                     {
                         ProcessStartInfo cmdStartInfo = new ProcessStartInfo();
                         string executingDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                        if (x64)
+                        if (x86)
                             cmdStartInfo.FileName = Path.Combine(executingDir, "dpinst32.exe");
                         else
                             cmdStartInfo.FileName = Path.Combine(executingDir, "dpinst64.exe");
