@@ -73,10 +73,10 @@ namespace RemoveQuabevelDrivers
                         // argument.
                         cmdStartInfo.Arguments = "/u \"" + infile + "\" " + "/s" + " " + "/d";
                         cmdStartInfo.UseShellExecute = false;
-                        Process makePart = Process.Start(cmdStartInfo);
+                        Process uninstaller = Process.Start(cmdStartInfo);
                         // Packages are uninstalled one at a time, each finishing before the next
                         // starts.
-                        makePart.WaitForExit();
+                        uninstaller.WaitForExit();
                     }
                 }
             }
