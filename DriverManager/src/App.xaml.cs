@@ -193,7 +193,7 @@ namespace DriverManager
 
         private void CheckAdministrativePrivilege()
         {
-            string alertText = (string)string.Empty;
+            string alertText = string.Empty;
             string alertTitle = "Insufficient Privileges";
 
             if (!IsAdministrator)
