@@ -328,10 +328,10 @@ namespace DriverManager
 
                     if (cameraSeries is Pleora pleora)
                     {
-                        Paragraph par2 = pleora.GetCompatibilityBlock();
-                        if (par2 != null)
+                        Paragraph compatibilityParagraph = pleora.GetCompatibilityBlock();
+                        if (compatibilityParagraph != null)
                         {
-                            DetailText.Blocks.Add(par2);
+                            DetailText.Blocks.Add(compatibilityParagraph);
                         }
                     }
                 }
