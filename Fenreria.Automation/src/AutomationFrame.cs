@@ -123,7 +123,7 @@ namespace Fenreria.Automation
 			ValidateCoordinate(X, Y);
 
 			double nsDivisor = (1 << _frame.NormalizedShift);
-			return (double)_frame.Data[(Y * Width) + X] / nsDivisor;
+			return _frame.Data[(Y * Width) + X] / nsDivisor;
 		}
 
 		public double[] CalibratedData
