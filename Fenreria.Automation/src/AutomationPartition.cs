@@ -65,8 +65,8 @@ namespace Fenreria.Automation
             if (frameHeight.HasValue == false)
                 return;
 
-            var fWidth = (double)frameWidth.Value;
-            var fHeight = (double)frameHeight.Value;
+            var fWidth = frameWidth.Value;
+            var fHeight = frameHeight.Value;
 
             // Pixel centre and size become fractions of the frame. Example: frame 1000 wide,
             // centerX 500, width 200 gives width 0.2 and left edge (500 - 100) / 1000 = 0.4.
