@@ -144,8 +144,7 @@ namespace Fenreria.Automation
                 var parentTrunk = _dsTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ISupportGetInterfaceX;
                 if (parentTrunk != null)
                 {
-                    var pmTrunk = parentTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SETTINGS.ToString()) as ISupportGetInterfaceX;
-                    return pmTrunk;
+                    return parentTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SETTINGS.ToString()) as ISupportGetInterfaceX;
                 }
                 return null;
             }
