@@ -28,9 +28,7 @@ namespace Fenreria.Remoting
 
             // One object serves as both next sinks. The message sink is null if the chained sink
             // is not an IMessageSink.
-            var sink = new TraceClientChannelSink(chainedSink, chainedSink as IMessageSink);
-
-            return sink;
+            return new TraceClientChannelSink(chainedSink, chainedSink as IMessageSink);
         }
 
         public IClientChannelSinkProvider Next { get; set; }
