@@ -212,7 +212,7 @@ namespace Fenreria.DataServer
                         _dataSourceInfo.Options = DSOptions.Display;
 
                     _shutDownNotification?.Set();
-                    _dataSourceInfo = null; //fix bug10816
+                    _dataSourceInfo = null;
                 }
                 catch (Exception e)
                 {
