@@ -453,7 +453,7 @@ namespace Fenreria.DataServer
                 }
             }
 
-            //If you want to stop send outside of the lock due to bugzID 17170.
+            //The sponsors are stopped outside of the lock.
             //Conceptually, we believe that it is OK to stop sponsors and then remove them all out of the lock
             //What happens is that, because we call "Display/Stop Sending" from within StopSend(), this causes
             //A call back to Disconnect() which also uses the same lock (why we need this sponser list to unlock.
