@@ -239,8 +239,8 @@ public class RingCoreBeamDisplayAdapter : AsyncDisposableBase, IBeamDisplayAdapt
             return;
         }
 
-        // Any non-zero tracking value counts as enabled.
-        IsCursorEnabled = _crossSection.Tracking != 0;
+        // Any tracking other than DISABLED counts as enabled.
+        IsCursorEnabled = _crossSection.Tracking != CrossSectionTracking.DISABLED;
         _cursorEnabled.OnNext(IsCursorEnabled);
     }
 
