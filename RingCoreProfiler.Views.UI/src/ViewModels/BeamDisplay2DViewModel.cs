@@ -167,9 +167,9 @@ public class BeamDisplay2DViewModel : TwoDimensionalBeamDisplayViewModel<IBeamDi
                 return;
             }
             UpdateProperty(ref _crossSectionTracking, value);
-            foreach(var kvp in TrackingOptions)
+            foreach(var option in TrackingOptions)
             {
-                kvp.IsSelected = kvp == value;
+                option.IsSelected = option == value;
             }
             UpdateCursorProfileOverlays();
         }
