@@ -248,7 +248,7 @@ public class BeamDisplay2DViewModel : TwoDimensionalBeamDisplayViewModel<IBeamDi
     //Break it up into 3 series: Ring Left, Core, and Ring Right
     private void UpdateCursorProfileOverlays()
     {
-        const int BYTES_PER_SAMPLE = int.MaxValue;
+        const int MAX_SAMPLE_VALUE = int.MaxValue;
         try
         {
             // A null Tracking does not hide the profiles; it falls through to drawing.
@@ -314,7 +314,7 @@ public class BeamDisplay2DViewModel : TwoDimensionalBeamDisplayViewModel<IBeamDi
             // series.
             while (scanline.CurrentPoint != scanline.End)
             {
-                var y = (double)scanline.GetValueAndAdvance() / BYTES_PER_SAMPLE;
+                var y = (double)scanline.GetValueAndAdvance() / MAX_SAMPLE_VALUE;
                 offset += multiplier;
                     
                 if (inEllipse(scanline.CurrentPoint, _coreAperture.LimitingFormat))
