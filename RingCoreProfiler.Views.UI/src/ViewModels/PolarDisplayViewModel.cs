@@ -365,7 +365,7 @@ public class PolarDisplayViewModel : EvsaLix.UI.ViewModels.ViewModelBase, IVisib
         
         double scale = newPixelPitch / oldPixelPitch;
         
-        var newPowerPoints = new List<Tuple<double, double>>();
+        var newMeanPoints = new List<Tuple<double, double>>();
         var newRangePoints = new List<RingRangePoint>();
         var newCoreShapePoints = new List<RingRangePoint>();
 
@@ -373,7 +373,7 @@ public class PolarDisplayViewModel : EvsaLix.UI.ViewModels.ViewModelBase, IVisib
         // rather than the pitch.
         foreach (var meanPoint in _ringFourierMeanPoints)
         {
-            newPowerPoints.Add(Tuple.Create(meanPoint.Item1, meanPoint.Item2 * scale));
+            newMeanPoints.Add(Tuple.Create(meanPoint.Item1, meanPoint.Item2 * scale));
         }
 
         foreach (var rangePoint in _ringFourierRangeData)
@@ -396,7 +396,7 @@ public class PolarDisplayViewModel : EvsaLix.UI.ViewModels.ViewModelBase, IVisib
             });
         }
 
-        RingFourierMeanPoints = newPowerPoints;
+        RingFourierMeanPoints = newMeanPoints;
         RingFourierRangeData = newRangePoints;
         CoreShapePoints = newCoreShapePoints;
     }
