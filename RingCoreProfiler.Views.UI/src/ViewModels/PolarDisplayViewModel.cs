@@ -179,8 +179,7 @@ public class PolarDisplayViewModel : EvsaLix.UI.ViewModels.ViewModelBase, IVisib
             {
                 // Existing points are rescaled from the old pitch before the new one is stored,
                 // since the rescale needs both values.
-                double oldpp =_pixelPitch;
-                OpticalRescale(oldpp, value ?? 4);
+                OpticalRescale(_pixelPitch, value ?? 4);
                 
                 _pixelPitch = value ?? 4;
             })
@@ -348,7 +347,7 @@ public class PolarDisplayViewModel : EvsaLix.UI.ViewModels.ViewModelBase, IVisib
     private void HookSettings(IAppSettings appSettings)
     {
         // This will track theme changes
-        var isDarkTheme = appSettings.ObserveThemeIdentifier(EvsaLix.UI.Themes.ThemeLoader.ActiveTheme?.Identifier)
+        appSettings.ObserveThemeIdentifier(EvsaLix.UI.Themes.ThemeLoader.ActiveTheme?.Identifier)
             .StartWith(appSettings.GetThemeIdentifier())
             .Subscribe(x => _useDarkTheme = x.PaperStyle == EvsaLix.UI.Themes.PaperStyle.Dark)
             .DisposeWith(this);
