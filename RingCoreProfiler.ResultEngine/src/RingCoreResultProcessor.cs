@@ -53,7 +53,7 @@ namespace RingCoreProfiler.ResultEngine
                 ?? throw new InvalidOperationException($"The {nameof(ResultProcessor)} is unable to find the {nameof(RingAperture)}");
 
             _coreAperture = _engine.GetInterfaceX(RingCoreInterfaces.CORE_APERTURE.ToString()) as ICoreAperture;
-            _sourceStartStop = ((resultEngineCLT as ISupportGetInterfaceX)
+            _sourceStartStop = (resultEngineCLT
                 .GetInterfaceX(nameof(ResultEngineInterfaces.DATA_SOURCE_TRUNK)) as ISupportGetInterfaceX)
                 .GetInterfaceX(nameof(DataSourceInterfaces.START_STOP_SOURCE)) as ISourceStartStop;
 
