@@ -57,16 +57,16 @@ namespace RingCoreProfiler.ResultEngine
                 .GetInterfaceX(nameof(ResultEngineInterfaces.DATA_SOURCE_TRUNK)) as ISupportGetInterfaceX)
                 .GetInterfaceX(nameof(DataSourceInterfaces.START_STOP_SOURCE)) as ISourceStartStop;
 
-            var aperture = new ApertureChangeRouter();
+            var apertureRouter = new ApertureChangeRouter();
 
-            if (!_coreAperture.AddCallback(aperture))
+            if (!_coreAperture.AddCallback(apertureRouter))
                 throw new InvalidOperationException($"The {nameof(ResultProcessor)} is unable to register for {nameof(CoreAperture)} changes");
-            if (!_ringAperture.AddCallback(aperture))
+            if (!_ringAperture.AddCallback(apertureRouter))
                 throw new InvalidOperationException($"The {nameof(ResultProcessor)} is unable to register for {nameof(RingAperture)} changes");
 
             // Any core or ring dimension change, and any auto or mode setting change, invalidates
             // calculations for the current frame.
-            aperture.DimensionsChange += RingCoreApertureChange;
+            apertureRouter.DimensionsChange += RingCoreApertureChange;
 
             var settingsRouter = new RingCoreApertureSettingChangeRouter();
             _settings = _engine.GetInterfaceX(RingCoreInterfaces.RING_CORE_APERTURE_SETTINGS.ToString()) as IRingCoreApertureSettings;
