@@ -264,8 +264,7 @@ namespace RingCoreProfiler.ResultEngine
 
                 // For example, a percentage center of (0.5, 0.25) on a 640 by 480 frame gives
                 // (320, 120).
-                var centers = new System.Windows.Point((percenters.X * _currentWidth), (percenters.Y * _currentHeight));
-                return centers;
+                return new System.Windows.Point((percenters.X * _currentWidth), (percenters.Y * _currentHeight));
             }
 
             set
