@@ -86,9 +86,7 @@ namespace RingCoreProfiler
         /// </summary>
         public IPersistentStateDictionary GetState()
         {
-            var returnState = new PersistentStateDictionary();
-
-            return returnState;
+            return new PersistentStateDictionary();
         }
 
         public void SetState(IPersistentStateDictionary state)
