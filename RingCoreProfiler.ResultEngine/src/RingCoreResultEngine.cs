@@ -71,11 +71,10 @@ namespace RingCoreProfiler.ResultEngine
             var coreTypeString = paramTokens[0];
             var partitionString = paramTokens.Length > 1 ? paramTokens[1] : nameof(MasterFrameName.FULL_FRAME);
             var numberingString = paramTokens.Length > 2 ? paramTokens[2] : "0";
-            var coreType = paramTokens[0];
 
             // RESULT keys are rewritten so a result name routes to the partition that computes it,
             // before falling through to the base lookup.
-            if (coreType == nameof(ResultEngineInterfaces.RESULT))
+            if (coreTypeString == nameof(ResultEngineInterfaces.RESULT))
             {
                 var resultPartitionInfoProvider = GetInterfaceX(nameof(RingCoreInterfaces.RESULT_PARTITION_INFO_PROVIDER))
                     as IRingCoreResultPartitionInfoProvider;
