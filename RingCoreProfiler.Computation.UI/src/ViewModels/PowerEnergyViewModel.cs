@@ -189,8 +189,7 @@ namespace RingCoreProfiler.Computation.UI.ViewModels
                 {
                     // Keeps the current base and takes the new shared prefix; if the current list
                     // lacks that pair the selection becomes null.
-                    var option = UnitTypes.FirstOrDefault(x => x != null && x.Option.UnitBase == SelectedUnit?.Option.UnitBase && x.Option.UnitQuantifier == ((ts as ITranslatorState).PowerEnergyQuantifier));
-                    SelectedUnit = option;
+                    SelectedUnit = UnitTypes.FirstOrDefault(x => x != null && x.Option.UnitBase == SelectedUnit?.Option.UnitBase && x.Option.UnitQuantifier == ((ts as ITranslatorState).PowerEnergyQuantifier));
                 }).DisposeWith(this);
 
             translatorState.AddCallback(router);
