@@ -24,20 +24,20 @@ namespace RingCoreProfiler.DataSource.UI.Loaders {
                             // gain, black level order, e.g. with gain hidden it reads "Exposure |
                             // Black Level"; with all three hidden it is empty.
                             v.Content.WhenAny(x => x.HideBlackLevel, x => x.HideGain, x => x.HideExposure, (bl, g, e) => {
-                                var l = new List<string>();
+                                var labels = new List<string>();
                                 if (!e.Value) {
-                                    l.Add(SPResource.Exposure);
+                                    labels.Add(SPResource.Exposure);
                                 }
 
                                 if (!g.Value) {
-                                    l.Add(SPResource.Gain);
+                                    labels.Add(SPResource.Gain);
                                 }
 
                                 if (!bl.Value) {
-                                    l.Add(SPResource.BlackLevel);
+                                    labels.Add(SPResource.BlackLevel);
                                 }
 
-                                return string.Join(" | ", l);
+                                return string.Join(" | ", labels);
                             }).Subscribe(c => {
                                     groupBuilder.WithCaption(c);
                             }).DisposeWith(v.Content);
