@@ -95,10 +95,10 @@ public class PolarDisplayViewModel : EvsaLix.UI.ViewModels.ViewModelBase, IVisib
 
         // DefaultIfEmpty(0) lets either list be empty without Max throwing; the larger outer
         // radius of band and core sets the scale.
-        double maxRad_f = Math.Max(RingFourierRangeData.Select((RingRangePoint point) => point.OuterRadius).DefaultIfEmpty(0).Max(), CoreShapePoints.Select((RingRangePoint point) => point.OuterRadius).DefaultIfEmpty(0).Max());
+        double maxOuterRadius = Math.Max(RingFourierRangeData.Select((RingRangePoint point) => point.OuterRadius).DefaultIfEmpty(0).Max(), CoreShapePoints.Select((RingRangePoint point) => point.OuterRadius).DefaultIfEmpty(0).Max());
 
         // A 10% margin keeps the outermost point off the chart edge, e.g. 500 gives 550.
-        MaxRad = maxRad_f*1.1;
+        MaxRad = maxOuterRadius*1.1;
         MinRad = MaxRad / 10;
     }
         private bool IsMouseOverLegend(DependencyObject? source)
