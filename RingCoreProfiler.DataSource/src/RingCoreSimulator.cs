@@ -32,7 +32,7 @@ namespace RingCoreProfiler.DataSource
 
         private IBeamMaker? _beamMaker;         // 2d-gaussian
         private INoise? _noise;
-        private ILaguerre? _leguerre;           // circular hole
+        private ILaguerre? _laguerre;           // circular hole
 
         /// <summary>
         /// Notified for intensity, noise level and noise type changes; entries are added as
@@ -129,12 +129,12 @@ namespace RingCoreProfiler.DataSource
             // A Gauss beam with Laguerre terms L=0, P=1 gives the ring-shaped profile.
             _beamMaker.BeamSelect = 0; // single beam
             _beamMaker.BeamType = GeneratorType.Laguerre;
-            _leguerre = sourceSelect.RawDataSourceTrunk.GetInterfaceX(nameof(IF.LAGUERRE)) as ILaguerre
+            _laguerre = sourceSelect.RawDataSourceTrunk.GetInterfaceX(nameof(IF.LAGUERRE)) as ILaguerre
                 ?? throw new InvalidOperationException(
                     $"{nameof(RingCoreSimulator)} could not find {nameof(ILaguerre)}");
 
-            _leguerre.LTerms = 0;
-            _leguerre.PTerms = 1;
+            _laguerre.LTerms = 0;
+            _laguerre.PTerms = 1;
 
             // Set before EventRefresh so the refresh forwards this 0.8 starting value to
             // listeners.
