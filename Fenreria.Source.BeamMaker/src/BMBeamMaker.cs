@@ -109,17 +109,17 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     // indexes the lists before they are filled.
     this.BeamSelect = 0;
     this._beamMakerStructs.Clear();
-    for (int index = 0; index < 6; ++index)
+    for (int index = 0; index < BEAM_COUNT; ++index)
       this._beamMakerStructs.Add(new BeamMakerSettings(this._default.BeamToFrameScaleX, this._default.BeamToFrameScaleY, this._default.BeamIntensityScale, this._default.BeamAngle, this._default.CenterX, this._default.CenterY, this._default.Power, this._default.Phase));
     this.Beams.Clear();
     // Only beam 0 starts with a generator (the current _beamType). Beams 1 to 5 start as None with
     // a null shape struct.
     this.Beams.Add(this._beamType);
-    for (int index = 1; index < 6; ++index)
+    for (int index = 1; index < BEAM_COUNT; ++index)
       this.Beams.Add(GeneratorType.None);
     this._beamShapeStructs.Clear();
     this._beamShapeStructs.Add((object) new HermiteStruct(this._hermite.MTerms, this._hermite.NTerms));
-    for (int index = 1; index < 6; ++index)
+    for (int index = 1; index < BEAM_COUNT; ++index)
       this._beamShapeStructs.Add((object) null);
   }
 
@@ -127,7 +127,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
   {
     // The reset goes through the public setters so listeners hear about each beam. BeamSelect is
     // set first so that each following setter acts on that beam.
-    for (int count = 0; count < 6; ++count)
+    for (int count = 0; count < BEAM_COUNT; ++count)
     {
       this.BeamSelect = count;
       // This also replaces the beam's shape struct with one built from the generator's current
@@ -715,7 +715,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     state["PIXEL_SCALE_X"] = (object) this.PixelScaleX;
     state["PIXEL_SCALE_Y"] = (object) this.PixelScaleY;
     state["PIXEL_BITS"] = (object) this.PixelBits;
-    for (int index = 0; index < 6; ++index)
+    for (int index = 0; index < BEAM_COUNT; ++index)
     {
       // The stored objects are the live settings instances. Each key is added only once per fresh
       // dictionary.
@@ -795,7 +795,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     }
     try
     {
-      for (int index = 0; index < 6; ++index)
+      for (int index = 0; index < BEAM_COUNT; ++index)
       {
         if (nodes.ContainsKey("BEAM_MAKER_STRUCTS" + index.ToString()))
         {
@@ -824,7 +824,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     }
     try
     {
-      for (int index = 0; index < 6; ++index)
+      for (int index = 0; index < BEAM_COUNT; ++index)
       {
         if (nodes.ContainsKey("BEAM_TYPES" + index.ToString()))
           this.Beams[index] = (GeneratorType) nodes["BEAM_TYPES" + index.ToString()];
@@ -835,7 +835,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     }
     try
     {
-      for (int index = 0; index < 6; ++index)
+      for (int index = 0; index < BEAM_COUNT; ++index)
       {
         if (nodes.ContainsKey("BEAM_SHAPE_STRUCTS" + index.ToString()))
           this._beamShapeStructs[index] = nodes["BEAM_SHAPE_STRUCTS" + index.ToString()];
