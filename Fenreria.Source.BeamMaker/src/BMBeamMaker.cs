@@ -61,12 +61,12 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     this._rds = this._bmTrunk.GetInterfaceX("RAW_DATA_SOURCE") as IRawDataSource;
     // PixelScaleX and PixelScaleY are set through their setters, so the values are clamped to
     // 0.01..100 and listeners are notified.
-    this.PixelScaleX = (double) (this._rds.CurrentFrameFormat as IRawFrame).PixelScaleXum;
-    this.PixelScaleY = (double) (this._rds.CurrentFrameFormat as IRawFrame).PixelScaleYum;
+    this.PixelScaleX = (this._rds.CurrentFrameFormat as IRawFrame).PixelScaleXum;
+    this.PixelScaleY = (this._rds.CurrentFrameFormat as IRawFrame).PixelScaleYum;
     RawDataSourceRouter router = new RawDataSourceRouter(nameof (BMBeamMaker));
     router.FrameFormatChange += new Void_Object(this.OnFrameFormatChange);
-    this._rds.AddCallback((IServerChange) router);
-    this._rds.EventRefresh((IServerChange) router);
+    this._rds.AddCallback(router);
+    this._rds.EventRefresh(router);
     this._hermite = (IHermite) this._bmTrunk.GetInterfaceX("HERMITE");
     BMHermiteRouter bmHermiteRouter = new BMHermiteRouter(nameof (BMBeamMaker));
     // These handlers write into the shape struct of whichever beam is currently selected. The `as`
@@ -76,7 +76,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     // Same rule as above: the current beam's shape struct must be a HermiteStruct when the N terms
     // change.
     bmHermiteRouter.NTermsChange += new Void_Object(sender => (this._beamShapeStructs[this._currentBeam] as HermiteStruct).NTerms = this._hermite.NTerms);
-    this._hermite.AddCallback((IServerChange) bmHermiteRouter);
+    this._hermite.AddCallback(bmHermiteRouter);
     this._laguerre = (ILaguerre) this._bmTrunk.GetInterfaceX("LAGUERRE");
     BMLaguerreRouter bmLaguerreRouter = new BMLaguerreRouter(nameof (BMBeamMaker));
     // The Laguerre handlers require the current beam's shape struct to be a LaguerreStruct when
@@ -84,13 +84,13 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     bmLaguerreRouter.PTermsChange += new Void_Object(sender => (this._beamShapeStructs[this._currentBeam] as LaguerreStruct).PTerms = this._laguerre.PTerms);
     bmLaguerreRouter.LTermsChange += new Void_Object(sender => (this._beamShapeStructs[this._currentBeam] as LaguerreStruct).LTerms = this._laguerre.LTerms);
     bmLaguerreRouter.ModeTypeChange += new Void_Object(sender => (this._beamShapeStructs[this._currentBeam] as LaguerreStruct).ModeType = this._laguerre.ModeType);
-    this._laguerre.AddCallback((IServerChange) bmLaguerreRouter);
+    this._laguerre.AddCallback(bmLaguerreRouter);
     this._donut = (IDonut) this._bmTrunk.GetInterfaceX("DONUT");
     BMDonutRouter bmDonutRouter = new BMDonutRouter(nameof (BMBeamMaker));
     // The Donut handler requires the current beam's shape struct to be a DonutStruct when Thin
     // changes.
     bmDonutRouter.ThinChange += new Void_Object(sender => (this._beamShapeStructs[this._currentBeam] as DonutStruct).Thin = this._donut.Thin);
-    this._donut.AddCallback((IServerChange) bmDonutRouter);
+    this._donut.AddCallback(bmDonutRouter);
     // This must run after the generators are fetched, because beam 0's HermiteStruct is seeded
     // from the live Hermite M and N terms.
     this.SetupDefaultBeams();
@@ -118,9 +118,9 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     for (int index = 1; index < BEAM_COUNT; ++index)
       this.Beams.Add(GeneratorType.None);
     this._beamShapeStructs.Clear();
-    this._beamShapeStructs.Add((object) new HermiteStruct(this._hermite.MTerms, this._hermite.NTerms));
+    this._beamShapeStructs.Add(new HermiteStruct(this._hermite.MTerms, this._hermite.NTerms));
     for (int index = 1; index < BEAM_COUNT; ++index)
-      this._beamShapeStructs.Add((object) null);
+      this._beamShapeStructs.Add(null);
   }
 
   private void ResetToDefaultBeams()
@@ -179,7 +179,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
             this._donut.Thin = (this._beamShapeStructs[this._currentBeam] as DonutStruct).Thin;
             break;
         }
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamSelectedChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamSelectedChanged(this)));
       }
     }
   }
@@ -204,16 +204,16 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
   private void OnFrameFormatChange(object sender)
   {
     // The frame format has changed, so the pixel scale is re-read from it.
-    this.PixelScaleX = (double) (this._rds.CurrentFrameFormat as IRawFrame).PixelScaleXum;
-    this.PixelScaleY = (double) (this._rds.CurrentFrameFormat as IRawFrame).PixelScaleYum;
+    this.PixelScaleX = (this._rds.CurrentFrameFormat as IRawFrame).PixelScaleXum;
+    this.PixelScaleY = (this._rds.CurrentFrameFormat as IRawFrame).PixelScaleYum;
     lock (this._callbackImp)
     {
       // Widths in microns depend on frame size and pixel scale, so width events are raised even if
       // the scale values stay the same.
-      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthXChanged((object) this)));
-      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthYChanged((object) this)));
-      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.PixelScaleXChanged((object) this)));
-      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.PixelScaleYChanged((object) this)));
+      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthXChanged(this)));
+      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthYChanged(this)));
+      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.PixelScaleXChanged(this)));
+      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.PixelScaleYChanged(this)));
     }
   }
 
@@ -238,7 +238,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       this._beamShapeStructs[this._currentBeam] = value != GeneratorType.Hermite ? (value != GeneratorType.Laguerre ? (value != GeneratorType.Donut ? (object) null : (object) new DonutStruct(this._donut.Thin)) : (object) new LaguerreStruct(this._laguerre.LTerms, this._laguerre.PTerms, this._laguerre.ModeType)) : (object) new HermiteStruct(this._hermite.MTerms, this._hermite.NTerms);
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamTypeChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamTypeChanged(this)));
       }
     }
   }
@@ -251,7 +251,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     get
     {
       // A new dictionary is built on each call. Its keys are the localized display names.
-      return (IDictionary<string, GeneratorType>) new Dictionary<string, GeneratorType>()
+      return new Dictionary<string, GeneratorType>()
       {
         {
           Resources.None,
@@ -280,7 +280,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
   {
     // Width in microns is the frame fraction times the frame pixels times the microns per pixel.
     // For example, 0.25 × 1024 × 4.5 = 1152.
-    get => this._beamMakerStructs[this._currentBeam].BeamToFrameScaleX * (double) this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
+    get => this._beamMakerStructs[this._currentBeam].BeamToFrameScaleX * this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
     set
     {
       if (value == this.BeamWidthX)
@@ -291,17 +291,17 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
         this.BeamWidthY = value;
       // The limits are the min and max frame fractions converted to microns. For example, with
       // 1024 px at 4.5 µm the range is 46.08 to 4608.
-      double num1 = this._min.BeamToFrameScaleX * (double) this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
-      double num2 = this._max.BeamToFrameScaleX * (double) this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
+      double num1 = this._min.BeamToFrameScaleX * this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
+      double num2 = this._max.BeamToFrameScaleX * this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
       double num3 = Math.Max(num1, value);
       value = Math.Min(num2, num3);
       // Only the fraction is stored, so the width in microns changes whenever the frame size or
       // pixel scale changes.
-      this._beamMakerStructs[this.BeamSelect].BeamToFrameScaleX = value / ((double) this._rds.CurrentFrameFormat.Width * this.PixelScaleX);
+      this._beamMakerStructs[this.BeamSelect].BeamToFrameScaleX = value / (this._rds.CurrentFrameFormat.Width * this.PixelScaleX);
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthXChanged((object) this)));
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamToFrameScaleXChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthXChanged(this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamToFrameScaleXChanged(this)));
       }
     }
   }
@@ -311,22 +311,22 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
   /// </summary>
   public double BeamWidthY
   {
-    get => this._beamMakerStructs[this._currentBeam].BeamToFrameScaleY * (double) this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
+    get => this._beamMakerStructs[this._currentBeam].BeamToFrameScaleY * this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
     set
     {
       // The value is clamped before the equality check, so an out-of-range value that clamps to
       // the current width raises no events.
-      double num1 = this._min.BeamToFrameScaleY * (double) this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
-      double num2 = this._max.BeamToFrameScaleY * (double) this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
+      double num1 = this._min.BeamToFrameScaleY * this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
+      double num2 = this._max.BeamToFrameScaleY * this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
       double num3 = Math.Max(num1, value);
       value = Math.Min(num2, num3);
       if (value == this.BeamWidthY)
         return;
-      this._beamMakerStructs[this.BeamSelect].BeamToFrameScaleY = value / ((double) this._rds.CurrentFrameFormat.Height * this.PixelScaleY);
+      this._beamMakerStructs[this.BeamSelect].BeamToFrameScaleY = value / (this._rds.CurrentFrameFormat.Height * this.PixelScaleY);
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthYChanged((object) this)));
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamToFrameScaleYChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthYChanged(this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamToFrameScaleYChanged(this)));
       }
     }
   }
@@ -345,7 +345,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       this._beamMakerStructs[this.BeamSelect].BeamAngle = value;
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamAngleChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamAngleChanged(this)));
       }
     }
   }
@@ -364,7 +364,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       this._beamMakerStructs[this.BeamSelect].Phase = value;
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamPhaseChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamPhaseChanged(this)));
       }
     }
   }
@@ -385,7 +385,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       this._pixelBits = value;
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.PixelBitsChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.PixelBitsChanged(this)));
       }
     }
   }
@@ -404,9 +404,9 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       this._beamMakerStructs[this.BeamSelect].BeamToFrameScaleX = value;
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamToFrameScaleXChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamToFrameScaleXChanged(this)));
         // A scale change also changes the width in microns, so both events are raised.
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthXChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthXChanged(this)));
       }
     }
   }
@@ -424,8 +424,8 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       this._beamMakerStructs[this.BeamSelect].BeamToFrameScaleY = value;
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamToFrameScaleYChanged((object) this)));
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthYChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamToFrameScaleYChanged(this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthYChanged(this)));
       }
     }
   }
@@ -448,7 +448,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       this._beamMakerStructs[this.BeamSelect].BeamIntensityScale = value;
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamIntensityScaleChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamIntensityScaleChanged(this)));
       }
     }
   }
@@ -469,7 +469,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       this._beamMakerStructs[this.BeamSelect].Power = value;
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamPowerChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamPowerChanged(this)));
       }
     }
   }
@@ -488,10 +488,10 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       this._pixelScaleX = value;
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.PixelScaleXChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.PixelScaleXChanged(this)));
         // The width in microns depends on pixel scale, so listeners are told that the width has
         // changed too.
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthXChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthXChanged(this)));
       }
     }
   }
@@ -509,8 +509,8 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       this._pixelScaleY = value;
       lock (this._callbackImp)
       {
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.PixelScaleYChanged((object) this)));
-        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthYChanged((object) this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.PixelScaleYChanged(this)));
+        this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamWidthYChanged(this)));
       }
     }
   }
@@ -529,7 +529,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       value = Math.Min(1.0, value);
       value = Math.Max(0.0, value);
       this._beamMakerStructs[this._currentBeam].CenterX = value;
-      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamMakerLocationChanged((object) this)));
+      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamMakerLocationChanged(this)));
     }
   }
 
@@ -544,7 +544,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
       value = Math.Min(1.0, value);
       value = Math.Max(0.0, value);
       this._beamMakerStructs[this._currentBeam].CenterY = value;
-      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamMakerLocationChanged((object) this)));
+      this._callbackImp.CallAll(new Action<IBeamMakerChange>(cb => cb.BeamMakerLocationChanged(this)));
     }
   }
 
@@ -565,9 +565,9 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
   /// <param name="dDefault">Initial</param>
   public void GetBeamWidthXRange(out double dMin, out double dMax, out double dDefault)
   {
-    dMin = this._min.BeamToFrameScaleX * (double) this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
-    dMax = this._max.BeamToFrameScaleX * (double) this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
-    dDefault = this._default.BeamToFrameScaleX * (double) this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
+    dMin = this._min.BeamToFrameScaleX * this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
+    dMax = this._max.BeamToFrameScaleX * this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
+    dDefault = this._default.BeamToFrameScaleX * this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
   }
 
   /// <summary>Get the range of valid beam widths (Width defined as 6 sigma).</summary>
@@ -576,9 +576,9 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
   /// <param name="dDefault">Initial</param>
   public void GetBeamWidthYRange(out double dMin, out double dMax, out double dDefault)
   {
-    dMin = this._min.BeamToFrameScaleY * (double) this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
-    dMax = this._max.BeamToFrameScaleY * (double) this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
-    dDefault = this._default.BeamToFrameScaleY * (double) this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
+    dMin = this._min.BeamToFrameScaleY * this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
+    dMax = this._max.BeamToFrameScaleY * this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
+    dDefault = this._default.BeamToFrameScaleY * this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
   }
 
   /// <summary>Get the range of valid pixel bits.</summary>
@@ -669,7 +669,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
   {
     // A callback that is not an IBeamMakerChange is passed on as null.
     lock (this._callbackImp)
-      return this._callbackImp.AddCallback((object) callback as IBeamMakerChange);
+      return this._callbackImp.AddCallback(callback as IBeamMakerChange);
   }
 
   /// <summary>
@@ -680,7 +680,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
   public bool RemoveCallback(IServerChange callback)
   {
     lock (this._callbackImp)
-      return this._callbackImp.RemoveCallback((object) callback as IBeamMakerChange);
+      return this._callbackImp.RemoveCallback(callback as IBeamMakerChange);
   }
 
   /// <summary>Handle one of the properties that needs refreshed.</summary>
@@ -690,40 +690,40 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     // one router only.
     if (!(yourRouter is IBeamMakerChange beamMakerChange))
       return;
-    beamMakerChange.BeamSelectedChanged((object) this);
-    beamMakerChange.BeamTypeChanged((object) this);
-    beamMakerChange.BeamAngleChanged((object) this);
-    beamMakerChange.BeamPhaseChanged((object) this);
-    beamMakerChange.BeamWidthXChanged((object) this);
-    beamMakerChange.BeamWidthYChanged((object) this);
-    beamMakerChange.BeamToFrameScaleXChanged((object) this);
-    beamMakerChange.BeamToFrameScaleYChanged((object) this);
-    beamMakerChange.BeamIntensityScaleChanged((object) this);
-    beamMakerChange.BeamPowerChanged((object) this);
-    beamMakerChange.PixelScaleXChanged((object) this);
-    beamMakerChange.PixelScaleYChanged((object) this);
-    beamMakerChange.PixelBitsChanged((object) this);
-    beamMakerChange.BeamMakerLocationChanged((object) this);
+    beamMakerChange.BeamSelectedChanged(this);
+    beamMakerChange.BeamTypeChanged(this);
+    beamMakerChange.BeamAngleChanged(this);
+    beamMakerChange.BeamPhaseChanged(this);
+    beamMakerChange.BeamWidthXChanged(this);
+    beamMakerChange.BeamWidthYChanged(this);
+    beamMakerChange.BeamToFrameScaleXChanged(this);
+    beamMakerChange.BeamToFrameScaleYChanged(this);
+    beamMakerChange.BeamIntensityScaleChanged(this);
+    beamMakerChange.BeamPowerChanged(this);
+    beamMakerChange.PixelScaleXChanged(this);
+    beamMakerChange.PixelScaleYChanged(this);
+    beamMakerChange.PixelBitsChanged(this);
+    beamMakerChange.BeamMakerLocationChanged(this);
   }
 
   public IPersistentStateDictionary GetState()
   {
     PersistentStateDictionary state = new PersistentStateDictionary();
     // The top-level values describe the selected beam. Keys with a 0..5 suffix hold every beam.
-    state["BEAM_SELECTED"] = (object) this.BeamSelect;
-    state["BEAM_TYPE"] = (object) this.BeamType;
-    state["PIXEL_SCALE_X"] = (object) this.PixelScaleX;
-    state["PIXEL_SCALE_Y"] = (object) this.PixelScaleY;
-    state["PIXEL_BITS"] = (object) this.PixelBits;
+    state["BEAM_SELECTED"] = this.BeamSelect;
+    state["BEAM_TYPE"] = this.BeamType;
+    state["PIXEL_SCALE_X"] = this.PixelScaleX;
+    state["PIXEL_SCALE_Y"] = this.PixelScaleY;
+    state["PIXEL_BITS"] = this.PixelBits;
     for (int index = 0; index < BEAM_COUNT; ++index)
     {
       // The stored objects are the live settings instances. Each key is added only once per fresh
       // dictionary.
-      state.Add("BEAM_MAKER_STRUCTS" + index.ToString(), (object) this._beamMakerStructs[index]);
-      state.Add("BEAM_TYPES" + index.ToString(), (object) this.Beams[index]);
+      state.Add("BEAM_MAKER_STRUCTS" + index.ToString(), this._beamMakerStructs[index]);
+      state.Add("BEAM_TYPES" + index.ToString(), this.Beams[index]);
       state.Add("BEAM_SHAPE_STRUCTS" + index.ToString(), this._beamShapeStructs[index]);
     }
-    return (IPersistentStateDictionary) state;
+    return state;
   }
 
   public void SetState(IPersistentStateDictionary nodes)
