@@ -291,10 +291,9 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
         this.BeamWidthY = value;
       // The limits are the min and max frame fractions converted to microns. For example, with
       // 1024 px at 4.5 µm the range is 46.08 to 4608.
-      double num1 = this._min.BeamToFrameScaleX * this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
-      double num2 = this._max.BeamToFrameScaleX * this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
-      double num3 = Math.Max(num1, value);
-      value = Math.Min(num2, num3);
+      double minWidth = this._min.BeamToFrameScaleX * this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
+      double maxWidth = this._max.BeamToFrameScaleX * this._rds.CurrentFrameFormat.Width * this.PixelScaleX;
+      value = Math.Min(maxWidth, Math.Max(minWidth, value));
       // Only the fraction is stored, so the width in microns changes whenever the frame size or
       // pixel scale changes.
       this._beamMakerStructs[this.BeamSelect].BeamToFrameScaleX = value / (this._rds.CurrentFrameFormat.Width * this.PixelScaleX);
@@ -316,10 +315,9 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     {
       // The value is clamped before the equality check, so an out-of-range value that clamps to
       // the current width raises no events.
-      double num1 = this._min.BeamToFrameScaleY * this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
-      double num2 = this._max.BeamToFrameScaleY * this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
-      double num3 = Math.Max(num1, value);
-      value = Math.Min(num2, num3);
+      double minWidth = this._min.BeamToFrameScaleY * this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
+      double maxWidth = this._max.BeamToFrameScaleY * this._rds.CurrentFrameFormat.Height * this.PixelScaleY;
+      value = Math.Min(maxWidth, Math.Max(minWidth, value));
       if (value == this.BeamWidthY)
         return;
       this._beamMakerStructs[this.BeamSelect].BeamToFrameScaleY = value / (this._rds.CurrentFrameFormat.Height * this.PixelScaleY);
