@@ -196,25 +196,25 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
         _numFramesToIgnore = 1;
         _egCalculator.Calculate(maxValue, out status);
         _egb.GetGainRange(out var minGain, out var _, out var _, out var _);
-        // The black-level window widens with gain above minimum. With GainStamp - minGain = 1: num
-        // = 0.16, upper limit num2 = 0.16*2*20971520 + 25165824 = 31876710.4, target num3 =
+        // The black-level window widens with gain above minimum. With GainStamp - minGain = 1:
+        // widening = 0.16, upperLimit = 0.16*2*20971520 + 25165824 = 31876710.4, target =
         // 24326963.2.
-        double num = 0.16 * ((double)frame.GainStamp - minGain);
-        double num2 = num * 2.0 * 20971520.0 + 25165824.0;
-        double num3 = 20971520.0 * num + 20971520.0;
+        double widening = 0.16 * ((double)frame.GainStamp - minGain);
+        double upperLimit = widening * 2.0 * 20971520.0 + 25165824.0;
+        double target = 20971520.0 * widening + 20971520.0;
         // Only corrects once the frame shows the black level last asked for, so no second step is
         // taken before the first takes effect.
         if (frame.BlacklevelStamp == _desiredBl)
         {
-            if ((double)minValue > num2)
+            if ((double)minValue > upperLimit)
             {
                 status = ProcessingStatus.LowLightConditions;
-                ReduceBl(minValue, num3);
+                ReduceBl(minValue, target);
             }
             if (minValue < 16777216)
             {
                 status = ProcessingStatus.LowLightConditions;
-                AugmentBl(minValue, num3);
+                AugmentBl(minValue, target);
             }
         }
         // Kept so that frames which skip the calculation report the last status.
