@@ -200,8 +200,8 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
         // widening = 0.16, upperLimit = 0.16*2*20971520 + 25165824 = 31876710.4, target =
         // 24326963.2.
         double widening = 0.16 * ((double)frame.GainStamp - minGain);
-        double upperLimit = widening * 2.0 * 20971520.0 + 25165824.0;
-        double target = 20971520.0 * widening + 20971520.0;
+        double upperLimit = widening * 2.0 * TARGET_BLACKLEVEL + MAX_BLACKLEVEL;
+        double target = TARGET_BLACKLEVEL * widening + TARGET_BLACKLEVEL;
         // Only corrects once the frame shows the black level last asked for, so no second step is
         // taken before the first takes effect.
         if (frame.BlacklevelStamp == _desiredBl)
@@ -211,7 +211,7 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
                 status = ProcessingStatus.LowLightConditions;
                 ReduceBl(minValue, target);
             }
-            if (minValue < 16777216)
+            if (minValue < MIN_BLACKLEVEL)
             {
                 status = ProcessingStatus.LowLightConditions;
                 AugmentBl(minValue, target);
