@@ -19,19 +19,19 @@ public class BeamDetector : IBeamDetector
         int count = 0;
         int[] data = f.Data;
         // Only Width*Height pixels are scanned, not the allocated size.
-        int num = f.Width * f.Height;
-        int num2 = int.MaxValue;
-        for (int i = 0; i < num; i++)
+        int pixelCount = f.Width * f.Height;
+        int minimum = int.MaxValue;
+        for (int i = 0; i < pixelCount; i++)
         {
-            if (data[i] < num2)
+            if (data[i] < minimum)
             {
-                num2 = data[i];
+                minimum = data[i];
             }
         }
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < pixelCount; i++)
         {
              // The subtraction is unchecked so an extreme difference wraps rather than throwing.
-             if (unchecked(data[i] - num2) >= Threshold)
+             if (unchecked(data[i] - minimum) >= Threshold)
              {
                 if (++count == 50)
                 {
