@@ -185,8 +185,8 @@ namespace Fenreria.Logger
         {
             // The three export flags are saved and then forced to ASCII only. That way setting
             // ExportFileName below is judged for text export.
-            bool a2 = _exporting.Export2D;
-            bool a3d = _exporting.Export3D;
+            bool export2d = _exporting.Export2D;
+            bool export3d = _exporting.Export3D;
             bool ascii = _exporting.Ascii;
 
             _fileAccessMode = logFileAccessMode;
@@ -204,8 +204,8 @@ namespace Fenreria.Logger
                 return _status;
             }
 
-            _exporting.Export2D = a2;
-            _exporting.Export3D = a3d;
+            _exporting.Export2D = export2d;
+            _exporting.Export3D = export3d;
             _exporting.Ascii = ascii;
 
             // RecordFile reports OK unless the status is ReadOnly. SaveEach always reports OK.

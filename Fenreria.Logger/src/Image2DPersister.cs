@@ -217,10 +217,10 @@ namespace Fenreria.Logger
         /// <returns></returns>
         public override PersisterStatus InitializeFile(IDictionary<string, object> header, LogFileAccessMode logFileAccessMode)
         {
-            // The three export flags are saved, with a2 holding Ascii, and then forced to 2D only.
+            // The three export flags are saved and then forced to 2D only.
             // That way setting ExportFileName is judged for image export.
-            bool a2 = _exporting.Ascii;
-            bool a3d = _exporting.Export3D;
+            bool ascii = _exporting.Ascii;
+            bool export3d = _exporting.Export3D;
             bool export2d = _exporting.Export2D;
 
             _fileAccessMode = logFileAccessMode;
@@ -238,8 +238,8 @@ namespace Fenreria.Logger
                 return _status;
             }
 
-            _exporting.Ascii = a2;
-            _exporting.Export3D = a3d;
+            _exporting.Ascii = ascii;
+            _exporting.Export3D = export3d;
             _exporting.Export2D = export2d;
             // RecordFile reports OK unless the status is ReadOnly. SaveEach always reports OK.
             // Other modes return the translated status.
