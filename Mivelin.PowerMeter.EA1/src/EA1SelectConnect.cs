@@ -158,8 +158,7 @@ namespace Mivelin.PowerMeter.EA1
                     return null;
                 }
 
-                IPowerMeter current = (IPowerMeter)this;
-                return current;
+                return this;
             }
         }
 
