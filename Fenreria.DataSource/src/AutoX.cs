@@ -63,7 +63,7 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
         AutoXRouter autoXRouter = new AutoXRouter();
         autoXRouter.AutoXChanged += autoXRouter_AutoXChanged;
         autoXRouter.AutoXEnableChanged += autoXRouter_AutoXEnableChanged;
-        ISupportServerChange supportServerChange2 = (ISupportServerChange)(object)trunk.GetInterfaceX("AUTOX_CLIENT");
+        ISupportServerChange supportServerChange2 = (ISupportServerChange)trunk.GetInterfaceX("AUTOX_CLIENT");
         if (supportServerChange2 == null)
         {
             throw new InvalidOperationException("No AutoX Client found");
@@ -130,7 +130,7 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
     }
     private void DataSourceChanged(object sender)
     {
-        _vt = (ISupportServerChange)(object)_coreObs.GetInterfaceX("VIDEO_TRIGGER");
+        _vt = (ISupportServerChange)_coreObs.GetInterfaceX("VIDEO_TRIGGER");
         if (_vt == null)
         {
             throw new InvalidOperationException("No Video Trigger Client found");
@@ -199,14 +199,14 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
         // The black-level window widens with gain above minimum. With GainStamp - minGain = 1:
         // widening = 0.16, upperLimit = 0.16*2*20971520 + 25165824 = 31876710.4, target =
         // 24326963.2.
-        double widening = 0.16 * ((double)frame.GainStamp - minGain);
+        double widening = 0.16 * (frame.GainStamp - minGain);
         double upperLimit = widening * 2.0 * TARGET_BLACKLEVEL + MAX_BLACKLEVEL;
         double target = TARGET_BLACKLEVEL * widening + TARGET_BLACKLEVEL;
         // Only corrects once the frame shows the black level last asked for, so no second step is
         // taken before the first takes effect.
         if (frame.BlacklevelStamp == _desiredBl)
         {
-            if ((double)minValue > upperLimit)
+            if (minValue > upperLimit)
             {
                 status = ProcessingStatus.LowLightConditions;
                 ReduceBl(minValue, target);
@@ -256,7 +256,7 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
         else
         {
             // Always lowers by at least 1, and the result is clamped to _bMin.
-            _desiredBl = _egb.Blacklevel - Math.Max((int)(target / (double)minValue * (double)(_egb.Blacklevel - _bMin) + (double)_bMin), 1);
+            _desiredBl = _egb.Blacklevel - Math.Max((int)(target / minValue * (_egb.Blacklevel - _bMin) + _bMin), 1);
             if (_desiredBl == _egb.Blacklevel)
             {
                 _desiredBl--;
@@ -279,7 +279,7 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
         }
         else
         {
-            _desiredBl = _egb.Blacklevel + Math.Max((int)((1.0 - (double)minValue / target) * (double)(_egb.Blacklevel - _bMin) + (double)_bMin), 1);
+            _desiredBl = _egb.Blacklevel + Math.Max((int)((1.0 - minValue / target) * (_egb.Blacklevel - _bMin) + _bMin), 1);
         }
         // The result is clamped to the range read in GetControls.
         if (_desiredBl > _bMax)
@@ -322,7 +322,7 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
     private void GetControls()
     {
         GetRawDsTrunk();
-        _egb = (IEGB)(object)_rawDsTrunk.GetInterfaceX("EGB");
+        _egb = (IEGB)_rawDsTrunk.GetInterfaceX("EGB");
         if (_egb == null)
         {
             throw new AutoXException("Data Source has no EGB");
