@@ -482,9 +482,9 @@ namespace Fenreria.DataSource
           copyResultComputers = new List<IFrameComputer>();
           if (!_toDisplayOnly)
           {
-            foreach (var frame2 in _resultComputers)
+            foreach (var resultComputer in _resultComputers)
             {
-              copyResultComputers.Add(frame2);
+              copyResultComputers.Add(resultComputer);
             }
 
             ReceiveFrame(copyResultComputers, _lowPriorityFrame);
