@@ -126,15 +126,15 @@ namespace Fenreria.PowerMeter
                 }
 
                 // Find the closest match:
-                double time1 = time.ToFileTime();
+                double requestedTime = time.ToFileTime();
                 // Search runs from the newest entry backwards and assumes readings were added in
                 // time order. Ties keep the newer entry; the loop stops at the first entry that is
                 // farther away.
                 int index = _readingsList.Count - 1;
-                double delta = Math.Abs(((_MeasureArrivedStruct)_readingsList[index]).Time - time1);
+                double delta = Math.Abs(((_MeasureArrivedStruct)_readingsList[index]).Time - requestedTime);
                 for(int i = index - 1; i >= 0; i--)
                 {
-                    double d = Math.Abs(((_MeasureArrivedStruct)_readingsList[i]).Time - time1);
+                    double d = Math.Abs(((_MeasureArrivedStruct)_readingsList[i]).Time - requestedTime);
 
                     // Example: requested time 100, entry times 40, 90, 120. The deltas from newest
                     // are 20, 10, 60, so index 1 (time 90) is chosen and the walk stops at 60.
