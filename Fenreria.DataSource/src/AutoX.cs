@@ -63,16 +63,16 @@ public class AutoX : SingletonRefObject, IAutoX, IAutoXNotification, ISupportSer
         AutoXRouter autoXRouter = new AutoXRouter();
         autoXRouter.AutoXChanged += autoXRouter_AutoXChanged;
         autoXRouter.AutoXEnableChanged += autoXRouter_AutoXEnableChanged;
-        ISupportServerChange supportServerChange2 = (ISupportServerChange)trunk.GetInterfaceX("AUTOX_CLIENT");
-        if (supportServerChange2 == null)
+        ISupportServerChange autoXClient = (ISupportServerChange)trunk.GetInterfaceX("AUTOX_CLIENT");
+        if (autoXClient == null)
         {
             throw new InvalidOperationException("No AutoX Client found");
         }
-        if (!supportServerChange2.AddCallback(autoXRouter))
+        if (!autoXClient.AddCallback(autoXRouter))
         {
             throw new InvalidOperationException("AutoX unable to register for needed events");
         }
-        supportServerChange2.EventRefresh(autoXRouter);
+        autoXClient.EventRefresh(autoXRouter);
     }
     private void VideoTriggerChange(object sender)
     {
