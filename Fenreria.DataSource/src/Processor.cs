@@ -29,36 +29,36 @@ namespace Fenreria.DataSource
             _frameBuffer = _dataSourceTrunk.GetInterfaceX("FRAMEBUFFER") as IFrameBuffer;
     
             _callbackImp = new ServerChangeCollection<IProcessorChange>();
-            AutoXRouter router = new AutoXRouter();
-            router.AutoXChanged += new Fenreria.Interfaces.Events.Void_Object(autoXRouter_AutoXChanged);
-            TreePattern.Interfaces.ISupportServerChange client = _dataSourceTrunk.GetInterfaceX("AUTOX_CLIENT") as TreePattern.Interfaces.ISupportServerChange;
+            AutoXRouter autoXRouter = new AutoXRouter();
+            autoXRouter.AutoXChanged += new Fenreria.Interfaces.Events.Void_Object(autoXRouter_AutoXChanged);
+            TreePattern.Interfaces.ISupportServerChange autoXClient = _dataSourceTrunk.GetInterfaceX("AUTOX_CLIENT") as TreePattern.Interfaces.ISupportServerChange;
 
-            if (client == null)
+            if (autoXClient == null)
                 throw new InvalidOperationException("Processor unable to register for AutoX events");
             
-            if (client.AddCallback(router) == false)
+            if (autoXClient.AddCallback(autoXRouter) == false)
                 throw new InvalidOperationException("Processor failed to register for AutoX events");
             
             // A refresh sends the current AutoX state to the router so the flag starts out
             // correct.
-            client.EventRefresh(router);
+            autoXClient.EventRefresh(autoXRouter);
 
-            DataSourceChangeRouter router2 = new DataSourceChangeRouter();
-            router2.DSChanging += new Fenreria.Interfaces.Events.Void_Object(DataSourceChanging);
-            router2.DSChanged += new Fenreria.Interfaces.Events.Void_Object(DataSourceChanged);
-            TreePattern.Interfaces.ISupportServerChange client2 = _dataSourceTrunk.GetInterfaceX("SOURCE_SELECT_CONNECT") as TreePattern.Interfaces.ISupportServerChange;
-            if (client2 == null)
+            DataSourceChangeRouter dataSourceChangeRouter = new DataSourceChangeRouter();
+            dataSourceChangeRouter.DSChanging += new Fenreria.Interfaces.Events.Void_Object(DataSourceChanging);
+            dataSourceChangeRouter.DSChanged += new Fenreria.Interfaces.Events.Void_Object(DataSourceChanged);
+            TreePattern.Interfaces.ISupportServerChange sourceSelectConnect = _dataSourceTrunk.GetInterfaceX("SOURCE_SELECT_CONNECT") as TreePattern.Interfaces.ISupportServerChange;
+            if (sourceSelectConnect == null)
                 throw new InvalidOperationException("Processor unable to register for Data Source Change events");
-            if (client2.AddCallback(router2) == false)
+            if (sourceSelectConnect.AddCallback(dataSourceChangeRouter) == false)
                 throw new InvalidOperationException("Processor failed to register for Data Source Change events");
-            client2.EventRefresh(router2);
+            sourceSelectConnect.EventRefresh(dataSourceChangeRouter);
 
-            SourceStartStopChangeRouter router3 = new SourceStartStopChangeRouter();
-            router3.SourceStatusChange += new Fenreria.Interfaces.Events.Void_Object(SourceStatusChange);
-            ISourceStartStop client3 = _dataSourceTrunk.GetInterfaceX("START_STOP_SOURCE") as ISourceStartStop;
-            if (client3 == null)
+            SourceStartStopChangeRouter startStopRouter = new SourceStartStopChangeRouter();
+            startStopRouter.SourceStatusChange += new Fenreria.Interfaces.Events.Void_Object(SourceStatusChange);
+            ISourceStartStop sourceStartStop = _dataSourceTrunk.GetInterfaceX("START_STOP_SOURCE") as ISourceStartStop;
+            if (sourceStartStop == null)
                 throw new InvalidOperationException("Processor unable to register for Source Start Stop events");
-            if (((TreePattern.Interfaces.ISupportServerChange)client3).AddCallback(router3) == false)
+            if (((TreePattern.Interfaces.ISupportServerChange)sourceStartStop).AddCallback(startStopRouter) == false)
                 throw new InvalidOperationException("Processor failed to register for Source Start Stop events");
         }
 
