@@ -89,11 +89,11 @@ namespace Fenreria.DataSource
             _supportInterfaceDict.Add(DataSourceRibbonPanels.CONTROLS_RIBBON_SOURCE_RESIDENT.ToString(), ribbonDS);
             DataSourceTrunk.AddInterfaceX(DataSourceRibbonPanels.SOURCE_SELECT_CONNECT_RIBBON.ToString(), ribbonDS);
 
-            IAbstractGUI ribbonCapture = LoadAbstractGUI(SourcePath + "/Fenreria.Capture.UI.dll", "CONTROLS_RIBBON_FRAME_SELECTION", DataSourceTrunk);
-            _supportInterfaceDict.Add("CONTROLS_RIBBON_FRAME_SELECTION", ribbonCapture);
-            IAbstractGUI ribbonCapture2 = LoadAbstractGUI(SourcePath + "/Fenreria.Capture.UI.dll", "CONTROLS_RIBBON_CAPTURE", DataSourceTrunk);
-            _supportInterfaceDict.Add("CONTROLS_RIBBON_CAPTURE", ribbonCapture2);
-            DataSourceTrunk.AddInterfaceX(DataSourceRibbonPanels.CAPTURE_RIBBON.ToString(), ribbonCapture2);
+            IAbstractGUI ribbonFrameSelection = LoadAbstractGUI(SourcePath + "/Fenreria.Capture.UI.dll", "CONTROLS_RIBBON_FRAME_SELECTION", DataSourceTrunk);
+            _supportInterfaceDict.Add("CONTROLS_RIBBON_FRAME_SELECTION", ribbonFrameSelection);
+            IAbstractGUI ribbonCapture = LoadAbstractGUI(SourcePath + "/Fenreria.Capture.UI.dll", "CONTROLS_RIBBON_CAPTURE", DataSourceTrunk);
+            _supportInterfaceDict.Add("CONTROLS_RIBBON_CAPTURE", ribbonCapture);
+            DataSourceTrunk.AddInterfaceX(DataSourceRibbonPanels.CAPTURE_RIBBON.ToString(), ribbonCapture);
 
             IAbstractGUI qat = LoadAbstractGUI(SourcePath + "/Fenreria.DataSource.UI.dll", "CONTROLS_QAT_SOURCE", DataSourceTrunk);
             _supportInterfaceDict.Add("CONTROLS_QAT_SOURCE", qat);
