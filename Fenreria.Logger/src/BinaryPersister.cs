@@ -66,8 +66,8 @@ namespace Fenreria.Logger
             if (System.IO.File.Exists(fileName))
             {
                 _status = PersisterStatus.FILE_EXISTS;
-                FileInfo fi2 = new FileInfo(fileName);
-                if (fi2.IsReadOnly)
+                FileInfo fileInfo = new FileInfo(fileName);
+                if (fileInfo.IsReadOnly)
                 {
                     _status = PersisterStatus.READ_ONLY;
                 }

@@ -293,16 +293,16 @@ namespace Fenreria.Logger
             foreach (KeyValuePair<string, int> groupEntry in _groupOrderMap)
             {
                 int resultCount = _resultsOrderByGroupMap[groupEntry.Key].Count;
-                ITranslatedResult[] results2 = new ITranslatedResult[resultCount];
+                ITranslatedResult[] resultsOfGroup = new ITranslatedResult[resultCount];
                 // Groups are added in dictionary order, which may not match their index. Insert
                 // puts a group at the index it owns when lower slots are already filled.
                 if (groupedResults.Count <= groupEntry.Value)
                 {
-                    groupedResults.Add(results2);
+                    groupedResults.Add(resultsOfGroup);
                 }
                 else
                 {
-                    groupedResults.Insert(groupEntry.Value, results2); 
+                    groupedResults.Insert(groupEntry.Value, resultsOfGroup); 
                 }
             }
 
