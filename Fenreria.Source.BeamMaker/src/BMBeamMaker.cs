@@ -376,7 +376,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
     set
     {
       // Pixel depth is held to 8..32 bits, the same range that GetPixelBitsRange reports.
-      value = Math.Min(value, 32 /*0x20*/);
+      value = Math.Min(value, 32);
       value = Math.Max(value, 8);
       if (value == this._pixelBits)
         return;
@@ -586,7 +586,7 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
   public void GetPixelBitsRange(out int iMin, out int iMax, out int iDefault)
   {
     iMin = 8;
-    iMax = 32 /*0x20*/;
+    iMax = 32;
     iDefault = 12;
   }
 
