@@ -98,7 +98,7 @@ namespace Fenreria.Source.BeamMaker
 
             // Sorts by width, then height: 640x480 gives 640000480.0, so it precedes 640x512
             // (640000512.0) and follows 500x500.
-            foreach (var f in frameSetterObjs.OrderBy(f => (double)f.Width * 1000000.0 + (double)f.Height))
+            foreach (var f in frameSetterObjs.OrderBy(f => f.Width * 1000000.0 + f.Height))
             {
                 _frameSetterObjDict.Add(f.ToString(), f);
             }
