@@ -376,11 +376,11 @@ namespace Fenreria.Source.BeamMaker
                             // saturationThresh.
                             if (noisePixel < -32767.0f)
                             {
-                                *pixPreSigned2 = (short)(-32767);
+                                *pixPreSigned2 = -short.MaxValue;
                             }
                             else if (noisePixel > 32767)
                             {
-                                *pixPreSigned2 = (short)32767;
+                                *pixPreSigned2 = short.MaxValue;
                             }
                             else
                             {
@@ -403,7 +403,7 @@ namespace Fenreria.Source.BeamMaker
 
                             if (unshifted < -2147483647.0f)
                             {
-                                *pixPreSigned3 = (int)-2147483647;
+                                *pixPreSigned3 = -int.MaxValue;
                             }
                             else if (unshifted > 2147483647.0f)
                             {
