@@ -174,7 +174,7 @@ namespace Fenreria.Source.BeamMaker
             // Keeps the top code one below 2^bpp, e.g. 4095 at 12 bits.
             _satAdjust = 1;
             _shift = ComputeShift(rawFrame.BitEncoding);
-            _digitalRange = Math.Pow(2.0, (double)rawFrame.BitsPerPixel);
+            _digitalRange = Math.Pow(2.0, rawFrame.BitsPerPixel);
 
             // Encodings not listed keep the previous threshold.
             switch (rawFrame.BitEncoding)
@@ -1002,7 +1002,7 @@ namespace Fenreria.Source.BeamMaker
             {
                 _stdOfNoise = _noise.StdDevNoise;
                 // Offset in counts. Example: 12 bits and OffsetDC 0.01 give 4096 × 0.01 = 40.96.
-                _countsOfOffset = Math.Pow(2.0, (double)frame.BitsPerPixel) * (_noise.OffsetDC);
+                _countsOfOffset = Math.Pow(2.0, frame.BitsPerPixel) * (_noise.OffsetDC);
                 _lastNSettings = _noise.ToString();
                 _lastBitsPerPixel = frame.BitsPerPixel;
             }
