@@ -102,7 +102,7 @@ namespace Fenreria.DataSource
                 throw new InvalidOperationException("Unable to find RawDataSource in RDSTrunk");
             }
 
-            var flag = false;
+            var listChanged = false;
             // In ColumnMode or RowMode one pixel stands for its whole column or row at the current
             // frame size. For example, ColumnMode with height 4 and pixel (5,2) adds (5,0) to
             // (5,3). Entries already listed are skipped.
@@ -116,7 +116,7 @@ namespace Fenreria.DataSource
                             if (!_badPixels.Contains(new Pixel(p.X, y)))
                             {
                                 _badPixels.Add(new Pixel(p.X, y));
-                                flag = true;
+                                listChanged = true;
                             }
                         }
 
@@ -131,7 +131,7 @@ namespace Fenreria.DataSource
                             if (!_badPixels.Contains(new Pixel(x, p.Y)))
                             {
                                 _badPixels.Add(new Pixel(x, p.Y));
-                                flag = true;
+                                listChanged = true;
                             }
                         }
 
@@ -145,12 +145,12 @@ namespace Fenreria.DataSource
                     }
 
                     _badPixels.Add(p);
-                    flag = true;
+                    listChanged = true;
                     break;
             }
 
             // Only a real change marks the list as not current and notifies listeners.
-            if (flag)
+            if (listChanged)
             {
                 Current = false;
             }
@@ -161,7 +161,7 @@ namespace Fenreria.DataSource
             var rdsTrunk = (ICoreLogicTrunk)((ISupportGetInterfaceX)_dataSourceTrunk).GetInterfaceX("RAW_DATA_SOURCE_TRUNK");
             var ds = (IRawDataSource)((ISupportGetInterfaceX)rdsTrunk).GetInterfaceX("RAW_DATA_SOURCE") ?? throw new InvalidOperationException("Unable to find RawDataSource in RDSTrunk");
 
-            var flag = false;
+            var listChanged = false;
             switch (_correctionMode)
             {
                 case SWBadPixelCorrectionMode.ColumnMode:
@@ -171,7 +171,7 @@ namespace Fenreria.DataSource
                         {
                             // The flag accumulates, so removing any one pixel of the column or row
                             // counts as a change.
-                            flag |= _badPixels.Remove(new Pixel(p.X, y));
+                            listChanged |= _badPixels.Remove(new Pixel(p.X, y));
                         }
 
                         break;
@@ -182,18 +182,18 @@ namespace Fenreria.DataSource
                         var width = ds.CurrentFrameFormat.Width;
                         for (var x = 0; x < width; ++x)
                         {
-                            flag |= _badPixels.Remove(new Pixel(x, p.Y));
+                            listChanged |= _badPixels.Remove(new Pixel(x, p.Y));
                         }
 
                         break;
                     }
 
                 default:
-                    flag = _badPixels.Remove(p);
+                    listChanged = _badPixels.Remove(p);
                     break;
             }
 
-            if (flag)
+            if (listChanged)
             {
                 Current = false;
             }
