@@ -46,9 +46,9 @@ namespace Mivelin.PowerMeter.EA1
 
 			if (interfaceX == PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString())
 			{
-				object obj = new EA1SelectConnect(this);
-				AddInterfaceX(interfaceX, obj);
-				return obj;
+				object selectConnect = new EA1SelectConnect(this);
+				AddInterfaceX(interfaceX, selectConnect);
+				return selectConnect;
 			}
 
 			if (interfaceX == PowerMeterInterfaces.POWERMETER_CONFIG.ToString())
