@@ -499,15 +499,15 @@ namespace Fenreria.Logger
 
         public bool AddCallback(IServerChange callback)
         {
-            var awc = callback as ILoggerSubscriptionChange;
-            return _callbackImp.AddCallback(awc);
+            var lsc = callback as ILoggerSubscriptionChange;
+            return _callbackImp.AddCallback(lsc);
         }
 
         public bool RemoveCallback(IServerChange callback)
         {
-            var awc = callback as ILoggerSubscriptionChange;
+            var lsc = callback as ILoggerSubscriptionChange;
 
-            return _callbackImp.RemoveCallback(awc);
+            return _callbackImp.RemoveCallback(lsc);
         }
 
         /// <summary>

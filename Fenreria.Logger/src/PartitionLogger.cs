@@ -187,8 +187,8 @@ namespace Fenreria.Logger
         {
             if (callback is IPartitionLoggingChange)
             {
-                IPartitionLoggingChange temp = (IPartitionLoggingChange)callback;
-                temp.PartitionLoggingChanged(this);
+                IPartitionLoggingChange partitionChange = (IPartitionLoggingChange)callback;
+                partitionChange.PartitionLoggingChanged(this);
             }
         }
 
