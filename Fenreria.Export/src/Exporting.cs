@@ -363,15 +363,15 @@ namespace Fenreria.Export
                     // Leading separators shift each row right by its start offset. Example: minX
                     // 10 and a line starting at X 13 gives three empty cells before the first
                     // value.
-                    double yValue = (line.Start.X - minX);
-                    for (int pos = 0; pos < yValue; pos++)
+                    double xOffset = (line.Start.X - minX);
+                    for (int pos = 0; pos < xOffset; pos++)
                         builder.Append(csvSeperator); // Pad out request in the ASCII file.
-                    var index = line.Start;
-                    int y = (int)index.Y;
+                    var start = line.Start;
+                    int y = (int)start.Y;
                     // End.X is inclusive, so one is added to make the loop bound exclusive. A line
                     // from X 5 to X 8 writes four values.
                     int endX = (int)line.End.X + 1;
-                    for (int x = (int)index.X; x < endX; x++)
+                    for (int x = (int)start.X; x < endX; x++)
                     {
                         // Data is row-major, so the pixel at (x, y) sits at y times the frame
                         // width plus x. Example: width 640, y 2, x 5 gives index 1285.
