@@ -83,7 +83,7 @@ namespace Fenreria.DataSource
                 return WrapperLoggerFactory;
 
             if (interfaceX == "APP_LOGGER" || interfaceX == nameof(IAppLogger))
-                return (GetInterfaceX( "APP_LOGGER_FACTORY" ) as IAppLoggerFactory)?.CreateLogger( "DataSource" ) ?? (object)new EmptyAppLogger();
+                return (GetInterfaceX( "APP_LOGGER_FACTORY" ) as IAppLoggerFactory)?.CreateLogger( "DataSource" ) ?? new EmptyAppLogger();
 #pragma warning restore CS0618 // Type or member is obsolete
 
             if (!_interfaceDict.ContainsKey(interfaceX))
