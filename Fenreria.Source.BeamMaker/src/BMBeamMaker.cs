@@ -127,12 +127,12 @@ public class BMBeamMaker : SingletonRefObject, IBeamMaker, ISupportServerChange,
   {
     // The reset goes through the public setters so listeners hear about each beam. BeamSelect is
     // set first so that each following setter acts on that beam.
-    for (int count = 0; count < BEAM_COUNT; ++count)
+    for (int index = 0; index < BEAM_COUNT; ++index)
     {
-      this.BeamSelect = count;
+      this.BeamSelect = index;
       // This also replaces the beam's shape struct with one built from the generator's current
       // terms, or with null for None.
-      this.BeamType = count == 0 ? GeneratorType.Hermite : GeneratorType.None;
+      this.BeamType = index == 0 ? GeneratorType.Hermite : GeneratorType.None;
       this.BeamAngle = this._default.BeamAngle;
       this.BeamToFrameScaleX = this._default.BeamToFrameScaleX;
       this.BeamToFrameScaleY = this._default.BeamToFrameScaleY;
