@@ -483,17 +483,17 @@ namespace Mivelin.PowerMeter.EA1
 		private string GetCommandKey()
 		{
 			// Command key must be between 0 and 0xFFFFFF
-			int temp = nextCommandKey++;
+			int keyNumber = nextCommandKey++;
 			if (nextCommandKey > maxCommandKey)
 				nextCommandKey = 0;
 
-			byte[] array = new byte[3];
+			byte[] keyBytes = new byte[3];
 			for (int i = 0; i < 3; i++)
 			{
-				array[2 - i] = (byte)((temp >> (8 * i)) & 0xFF);
+				keyBytes[2 - i] = (byte)((keyNumber >> (8 * i)) & 0xFF);
 			}
 
-			return Convert.ToBase64String(array);
+			return Convert.ToBase64String(keyBytes);
 		}
 
 		private void HandleDiscoveryResponse()
