@@ -133,9 +133,7 @@ namespace Fenreria.Shared
         /// </summary>
         public PersisterStatus ReadSetup(IPersistentStateDictionary state)
         {
-            // The cast requires every chosen handler to also implement IRestoreSettings, otherwise
-            // it throws InvalidCastException.
-            return ((IRestoreSettings)HardPersister).ReadSetup(state);
+            return HardPersister.ReadSetup(state);
         }
 
         /// <summary>
@@ -143,7 +141,7 @@ namespace Fenreria.Shared
         /// </summary>
         public PersisterStatus ReadFrame(ulong key, IPersistentStateDictionary state)
         {
-            return ((IRestoreSettings)HardPersister).ReadFrame(key, state);
+            return HardPersister.ReadFrame(key, state);
         }
 
         /// <summary>
@@ -151,7 +149,7 @@ namespace Fenreria.Shared
         /// </summary>
         public PersisterStatus ReadData(IPersistentStateDictionary state)
         {
-            return ((IRestoreSettings)HardPersister).ReadData(state);
+            return HardPersister.ReadData(state);
         }
 
         /// <summary>
@@ -175,7 +173,7 @@ namespace Fenreria.Shared
                     _persister = new M2Persister(_trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString()));
                     break;
             }
-            ((IRestoreSettings)_persister).Set(fileName);
+            _persister.Set(fileName);
         }
 
         /// <summary>
@@ -202,7 +200,7 @@ namespace Fenreria.Shared
         /// Gets the number of frames persisted.
         /// </summary>
         public ulong NumFramesPersisted
-        { get { return ((IRestoreSettings)HardPersister).NumFramesPersisted; } }
+        { get { return HardPersister.NumFramesPersisted; } }
 
         /// <summary>
         /// Gets the size of the frame data buffer in bytes
