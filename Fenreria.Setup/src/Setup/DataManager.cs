@@ -530,7 +530,7 @@ namespace Fenreria.Setup
                 }
                 if (overWrite == AppendOverwrite.Configuration)
                 {
-                    IPersistentStateDictionary mvmApplicationState = ((IPersistent)_mainApp).GetState();
+                    IPersistentStateDictionary mvmApplicationState = _mainApp.GetState();
                     TranslateStatus(_persister.WriteSetup(mvmApplicationState));
                     if (_status != FileManagerStatus.SUCCESS)
                     {
