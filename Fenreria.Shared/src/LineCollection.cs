@@ -100,10 +100,10 @@ namespace Fenreria.Shared
 			            // line per column, all of the same length, in increasing Y and X order.
 			            // The + and - operators rely on that order.
 			            for (var i = 0; i < numLines; i++)
-						    _horizontalLines.Add((ILineDef) new LineDef(new Point(startX, startY + i), cols, Orientation.Horizontal));
+						    _horizontalLines.Add(new LineDef(new Point(startX, startY + i), cols, Orientation.Horizontal));
 
 					    for (var i = 0; i < cols; i++)
-						    _verticalLines.Add((ILineDef) new LineDef(new Point(startX + i, startY), numLines, Orientation.Vertical));
+						    _verticalLines.Add(new LineDef(new Point(startX + i, startY), numLines, Orientation.Vertical));
 
 				        break;
                     }
