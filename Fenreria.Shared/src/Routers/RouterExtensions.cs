@@ -279,7 +279,7 @@ namespace Fenreria.Shared.Routers
             Observable.Create<bool>(obs =>
             {
                 Fenreria.Interfaces.Events.Void_Object handler =
-                    s => obs.OnNext(((IUltracalNotification)((IUltracal)s)).UltracalInProcess);
+                    s => obs.OnNext(((IUltracal)s).UltracalInProcess);
                 router.UltracalFailure += handler;
                 return () => router.UltracalFailure -= handler;
             });
@@ -369,7 +369,7 @@ namespace Fenreria.Shared.Routers
       public static IObservable<bool> ObserveInProcessChange(this UltracalRouter router) => Observable.Create<bool>(obs =>
         {
             Fenreria.Interfaces.Events.Void_Object handler = s =>
-                obs.OnNext(((IUltracalNotification)((IUltracal)s)).UltracalInProcess);
+                obs.OnNext(((IUltracal)s).UltracalInProcess);
             router.StatusChanged += handler;
             return () => router.StatusChanged -= handler;
         });
