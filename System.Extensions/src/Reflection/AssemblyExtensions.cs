@@ -70,7 +70,7 @@ namespace System.Reflection
 		{
 			// The matching rule is by interface full name, so a same-named interface from another
 			// assembly also matches.
-			var types = assembly.GetTypes() as Type[];
+			var types = assembly.GetTypes();
 			var genericType = typeof(T);
 			// Only concrete public or nested-public types are kept, so every returned type can be
 			// instantiated from outside the assembly.
