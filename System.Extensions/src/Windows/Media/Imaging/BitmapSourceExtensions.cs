@@ -181,8 +181,8 @@ namespace System.Windows.Media.Imaging
         {
             // The stitchee goes below the source. Width is the larger of the two, and the gap is
             // filled with the background colour. For example, 100x50 over 80x30 gives 100x80.
-            var height = (int) (source.PixelHeight + stitchee.PixelHeight);
-            var stitchedBitmap = BitmapFactory.New((int) Math.Max(source.PixelWidth, stitchee.PixelWidth), height);
+            var height = source.PixelHeight + stitchee.PixelHeight;
+            var stitchedBitmap = BitmapFactory.New(Math.Max(source.PixelWidth, stitchee.PixelWidth), height);
             var color = backgroundColor ?? Colors.Transparent;
 
             var sourceWriteable = new WriteableBitmap(source);
@@ -205,8 +205,8 @@ namespace System.Windows.Media.Imaging
         {
             // The stitchee goes to the right of the source. For example, 100x50 beside 80x30 gives
             // 180x50.
-            var width = (int) (source.PixelWidth + stitchee.PixelWidth);
-            var height = (int) Math.Max(source.PixelHeight, stitchee.PixelHeight);
+            var width = source.PixelWidth + stitchee.PixelWidth;
+            var height = Math.Max(source.PixelHeight, stitchee.PixelHeight);
             var stitchedBitmap = BitmapFactory.New(width, height);
             var color = backgroundColor ?? Colors.Transparent;
 
