@@ -12,8 +12,7 @@ namespace BG.Setup
     {
         protected override SerializationTypeIdentifier CleanType(SerializationTypeIdentifier serializationTypeIdentifier)
         {
-            var result = base.CleanType(serializationTypeIdentifier);
-            return result;
+            return base.CleanType(serializationTypeIdentifier);
         }
 
     }
