@@ -27,8 +27,7 @@ namespace Fenreria.TreePattern.Interfaces
             }
             // A found object of the wrong type also gives null, so null alone cannot tell
             // "missing" apart from "wrong type".
-            T interface_object = coreLogicTrunk.GetInterfaceX(interfaceX) as T;
-            return interface_object;
+            return coreLogicTrunk.GetInterfaceX(interfaceX) as T;
         }
 
         /// <summary>
