@@ -248,21 +248,21 @@ namespace Fenreria.Shared
         {
             get
             {
-                int valsPerInt = 2;
+                int bytesPerPixel = 2;
                 switch (_bitEncoding)
                 {
                     case DataEncoding.L8:
-                        valsPerInt = 1;
+                        bytesPerPixel = 1;
                         break;
                     case DataEncoding.S32:
-                        valsPerInt = 4;
+                        bytesPerPixel = 4;
                         break;
                     default:
                         break;
                 }
-                // The fraction here is ints per pixel, which is the inverse of the name
-                // valsPerInt: 1 gives a quarter int per pixel, 4 gives one whole int.
-                double frameSize = (double)valsPerInt / 4.0;
+                // The fraction here is ints per pixel: 1 byte gives a quarter int per pixel, 4
+                // give one whole int.
+                double frameSize = (double)bytesPerPixel / 4.0;
                 // The pixel count is multiplied as ints before it becomes a double, so a very
                 // large width times height can overflow.
                 frameSize *= _width * _height;
