@@ -20,11 +20,8 @@ namespace Fenreria.Interfaces.Pyrocam.III
         {
         }
 
-        /// <summary>
-        /// Despite its name, errorCode is the inner exception.
-        /// </summary>
-        public PyrocamIIIException(string message, Exception errorCode)
-            : base(message, errorCode)
+        public PyrocamIIIException(string message, Exception innerException)
+            : base(message, innerException)
         {
         }
     }
