@@ -4,9 +4,7 @@ namespace Fenreria.Sys;
 /// Wraps one underlying process object; starting it again overwrites its file name and arguments.
 /// </summary>
 public class Process : IProcess {
-#pragma warning disable IDE1006 // Naming Styles
-    private System.Diagnostics.Process p = new();
-#pragma warning restore IDE1006 // Naming Styles
+    private System.Diagnostics.Process _process = new();
     private StartInformation _info = new();
 
     public class StartInformation {
@@ -28,11 +26,11 @@ public class Process : IProcess {
     /// exit code zero.
     /// </summary>
     public bool Start() {
-        p.StartInfo.FileName = _info.FileName;
-        p.StartInfo.Arguments = _info.Arguments;
-        if (!p.Start())
+        _process.StartInfo.FileName = _info.FileName;
+        _process.StartInfo.Arguments = _info.Arguments;
+        if (!_process.Start())
             return false;
-        p.WaitForExit();
+        _process.WaitForExit();
         return ExitCode == 0;
     }
 
@@ -41,5 +39,5 @@ public class Process : IProcess {
     /// <summary>
     /// Reading this before the program has exited throws.
     /// </summary>
-    public int ExitCode => p.ExitCode;
+    public int ExitCode => _process.ExitCode;
 }
