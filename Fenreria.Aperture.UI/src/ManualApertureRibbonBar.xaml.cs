@@ -57,14 +57,14 @@ namespace Fenreria.Aperture.UI
             _apertureChangeRouter.DimensionsChange += ApertureDimensionsChange;
             _apertureChangeRouter.ShapeChange += ApertureShapeChange;
             _apertureChangeRouter.IsEnabledChange += IsEnabledChange;
-            (_aperture as ISupportServerChange).AddCallback(_apertureChangeRouter);
+            _aperture.AddCallback(_apertureChangeRouter);
 
             _translatorState = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString()) as ITranslatorState;
             if (_translatorState == null) { throw new InvalidOperationException("ManualApertureRibbonBar was unable to get the TranslatorState from the ResultTranslatorCLT"); }
 
             _translatorStateRouter = new TranslatorStateRouter();
             _translatorStateRouter.BeamWidthUnitsChange += BeamWidthUnitsChange;
-            if (!(_translatorState as ISupportServerChange).AddCallback(_translatorStateRouter)) { throw new InvalidOperationException("ManualApertureRibbonBar was uanble to register for TranslatorState changes"); }
+            if (!_translatorState.AddCallback(_translatorStateRouter)) { throw new InvalidOperationException("ManualApertureRibbonBar was uanble to register for TranslatorState changes"); }
 
             _xCoordTranslator = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString()) as ITranslateResults;
             if (_xCoordTranslator == null) { throw new InvalidOperationException("ManualApertureRibbonBar was unable to get the XCoordTranslator from the ResultTranslator"); }
@@ -83,8 +83,8 @@ namespace Fenreria.Aperture.UI
             // coordinates are displayed, so the fields are simply redrawn.
             originChangeRouter.OriginChange += OriginChange;
 
-            (_translatorState as ISupportServerChange).EventRefresh(_translatorStateRouter);
-            (_aperture as ISupportServerChange).EventRefresh(_apertureChangeRouter);
+            _translatorState.EventRefresh(_translatorStateRouter);
+            _aperture.EventRefresh(_apertureChangeRouter);
         }
 
         #endregion Constructor
