@@ -35,7 +35,7 @@ namespace Fenreria.Application
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), APPLICATION_RELATIVE_PATH),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), APPLICATION_RELATIVE_PATH),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), FILE_TYPE_DISPLAY_NAME),
-                (string)null);
+                null);
         }
 
         protected override ApplicationGraphicsInfo BuildGraphicsInfo()
@@ -64,7 +64,7 @@ namespace Fenreria.Application
                 new Uri(CombinePathWithRunningDirectory("BeamGage User Guide.pdf")),
                 new Uri(CombinePathWithRunningDirectory("BeamGage User Guide Japanese.pdf")),
                 new Uri(CombinePathWithRunningDirectory("BeamGage User Guide Chinese.pdf")),
-                (Uri)null);
+                null);
         }
 
         protected override string BuildReadMeInfo()
