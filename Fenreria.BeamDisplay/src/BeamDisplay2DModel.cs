@@ -683,7 +683,7 @@ namespace Fenreria.BeamDisplay
             renderBitmap.Render(_layoutRoot);
 
             var rtBitmap = GetNewBitmapEncoder();
-            rtBitmap.Frames.Add(BitmapFrame.Create((BitmapSource)renderBitmap));
+            rtBitmap.Frames.Add(BitmapFrame.Create(renderBitmap));
 
             return rtBitmap;
         }

@@ -30,8 +30,8 @@ namespace Fenreria.BeamDisplay
 			_beamDisplayTrunk = beamDisplayTrunk;
 			// The trunk must be an ISupportGetInterfaceX whose image data source offers frame
 			// computer management; otherwise this constructor throws.
-			ICoreLogicTrunk dataSource = (_beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(nameof(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
-			((dataSource as ISupportGetInterfaceX).GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers).AddFrameComputer(this);
+			ICoreLogicTrunk dataSource = _beamDisplayTrunk.GetInterfaceX(nameof(Fenreria.Interfaces.DataSource.DataSourceInterfaces.DATA_SOURCE_TRUNK)) as ICoreLogicTrunk;
+			(dataSource.GetInterfaceX(Fenreria.Interfaces.DataSource.DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers).AddFrameComputer(this);
 		}
 
 
