@@ -48,7 +48,7 @@ namespace Fenreria.BeamDisplay.UI {
             //Get the ResultEngine
             //Get Translators
             //Get TranslatorState
-            ISupportGetInterfaceX beamDisplayGIX = (ISupportGetInterfaceX)beamDisplayTrunk;
+            ISupportGetInterfaceX beamDisplayGIX = beamDisplayTrunk;
             // The crosshair is fetched from the ResultEngine. The translator lookup that follows
             // has no null check, so a missing translator fails at the cast on the next call.
             ISupportGetInterfaceX resultEngineGIX = (beamDisplayGIX.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX)
@@ -56,7 +56,7 @@ namespace Fenreria.BeamDisplay.UI {
             IResultTranslator resultTrns = beamDisplayGIX.GetInterfaceX(nameof(ResultEngineInterfaces.RESULT_TRANSLATOR)) as IResultTranslator;
 
             //Get the Translatorstate            
-            _translatorState = (ITranslatorState)((ISupportGetInterfaceX)resultTrns).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
+            _translatorState = (ITranslatorState)resultTrns.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
             if (_translatorState == null)
             {
                 throw new InvalidOperationException("CrosshairRibbonBar was unable to get the TranslatorState from the ResultTranslatorCLT");

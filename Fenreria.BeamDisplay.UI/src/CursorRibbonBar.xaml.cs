@@ -56,14 +56,14 @@ namespace Fenreria.BeamDisplay.UI
             InitializeComponent();
 
             //Step One: Get an ISupportGetInterfaceX for the ResultEngine
-            var supportGetInterfaceXCursor = ((ISupportGetInterfaceX)beamDisplayTrunk).GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
+            var supportGetInterfaceXCursor = beamDisplayTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
             if (supportGetInterfaceXCursor == null)
             {
                 throw new InvalidOperationException("CursorRibbonBar was unable to get the ResultEngine from the BeamDisplayTrunk");
             }
 
-            IResultTranslator translator = ((ISupportGetInterfaceX)beamDisplayTrunk).GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as IResultTranslator;
-            _translatorState = (ITranslatorState)((ISupportGetInterfaceX)translator).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
+            IResultTranslator translator = beamDisplayTrunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as IResultTranslator;
+            _translatorState = (ITranslatorState)translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
 
             if (_translatorState == null)
             {
@@ -80,7 +80,7 @@ namespace Fenreria.BeamDisplay.UI
             }
 
             _translatorRouter = new TranslatedResultStateChangeRouter();
-            _xCoordTranslator = ((ISupportGetInterfaceX) translator).GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString()) as ITranslateResults;
+            _xCoordTranslator = translator.GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString()) as ITranslateResults;
             if (_xCoordTranslator == null)
             {
                 throw new InvalidOperationException("CursorRibbonBar was unable to get the XCoord Translator from the ResultTranslator");
@@ -90,7 +90,7 @@ namespace Fenreria.BeamDisplay.UI
                 throw new InvalidOperationException("CursorRibbonBar was unable to register for XCoordTranslator change events");
             }
 
-            _yCoordTranslator = ((ISupportGetInterfaceX) translator).GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString()) as ITranslateResults;
+            _yCoordTranslator = translator.GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString()) as ITranslateResults;
             if (_yCoordTranslator == null)
             {
                 throw new InvalidOperationException("CursorRibbonBar was unable to get the YCoord Translator from the ResultTranslator");
@@ -239,10 +239,10 @@ namespace Fenreria.BeamDisplay.UI
                 newTracking = CrosshairTracking.Peak;
             }
 
-            new Thread((ThreadStart)(() =>
+            new Thread(() =>
             {
                 _cursor.Tracking = newTracking;
-            })).Start();
+            }).Start();
         }
 
         private void _cursorTrackingButton_PopupOpened(object sender, RoutedEventArgs e)
@@ -284,7 +284,7 @@ namespace Fenreria.BeamDisplay.UI
 
             // The cursor is updated on a new thread rather than the UI thread; each edit starts
             // its own thread, so their order of completion is not guaranteed.
-            new Thread((ThreadStart)(() =>
+            new Thread(() =>
             {
                 // A manual edit under Centroid or Peak tracking would be overwritten by the next
                 // tracked position, so tracking is switched to Manual before the new center is
@@ -295,7 +295,7 @@ namespace Fenreria.BeamDisplay.UI
                     _cursor.Tracking = CrosshairTracking.Manual;
                 }
                 _cursor.Center = p;
-            })).Start();
+            }).Start();
         }
 
         private void CursorRibbonBar_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)

@@ -56,7 +56,7 @@ namespace Fenreria.BeamDisplay.UI
             // The display interface is looked up by the enum name's string. If the trunk has no
             // such entry, the field stays null and the server-change calls below are skipped by
             // the null-conditional.
-            _beamDisplay2D = (beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IBeamDisplay2D;
+            _beamDisplay2D = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IBeamDisplay2D;
             _upTimer.Enabled = false;
             _upTimer.Elapsed += UpTimer_Elapsed;
             _downTimer.Enabled = false;
@@ -70,12 +70,12 @@ namespace Fenreria.BeamDisplay.UI
             _beamDisplay2DChangeRouter.PaletteChange += _beamDisplay2DChangeRouter_PaletteChange;
             ((ISupportServerChange)_beamDisplay2D)?.EventRefresh(_beamDisplay2DChangeRouter);
 
-            ISupportInterfaceX resultTranslatorSupport = (beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportInterfaceX;
+            ISupportInterfaceX resultTranslatorSupport = beamDisplayTrunk.GetInterfaceX(Fenreria.Interfaces.ResultEngine.ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportInterfaceX;
             if (resultTranslatorSupport == null)
                 throw new InvalidOperationException("PaletteScaleDialog was unable to get the ResultTranslator from the BeamDisplayTrunk");
             // Both lookups throw rather than leave the translator null, because every label update
             // dereferences it.
-            _zTranslator = (resultTranslatorSupport as ISupportGetInterfaceX).GetInterfaceX(ResultTranslatorInterfaces.FLUENCE_TRANSLATOR.ToString()) as IPETranslator;
+            _zTranslator = resultTranslatorSupport.GetInterfaceX(ResultTranslatorInterfaces.FLUENCE_TRANSLATOR.ToString()) as IPETranslator;
             if (_zTranslator == null) throw new InvalidOperationException("PaletteScaleDialog was unable to get the Fluence Translator from the ResultTranslator");
             _zTranslator.ApplyEnergyMultiplier = true;
         }
@@ -184,15 +184,15 @@ namespace Fenreria.BeamDisplay.UI
                         topRow.Height = new GridLength(topPosition);
                         bottomRow.Height = new GridLength(bottomPosition);
 
-                        IResultValueTranslator z = (_zTranslator as IResultValueTranslator);
+                        IResultValueTranslator z = _zTranslator;
                         string unit = z.Units;
                         // Counts are shown with two decimals and every other unit in scientific
                         // notation.
                         string format = (unit == "cnts") ? "n2" : "0.00e+00";
                         // The end value is _max percent of MAX_VALUE, computed in decimal before
                         // translation. Negative translated values are shown as 0.
-                        topTextBox.Text = Math.Max(0, z.Translate((double)(((decimal)MAX_VALUE * (decimal)_max) / 100))).ToString(format) + " " + unit;
-                        bottomTextBox.Text = Math.Max(0, z.Translate((double)(((decimal)MAX_VALUE * (decimal)_min) / 100))).ToString(format) + " " + unit;
+                        topTextBox.Text = Math.Max(0, z.Translate((double)((MAX_VALUE * (decimal)_max) / 100))).ToString(format) + " " + unit;
+                        bottomTextBox.Text = Math.Max(0, z.Translate((double)((MAX_VALUE * (decimal)_min) / 100))).ToString(format) + " " + unit;
                     }
                 })
             );
@@ -208,7 +208,7 @@ namespace Fenreria.BeamDisplay.UI
             // This is positive when the mouse moves up, because screen Y grows downward.
             double moveAmount = _lastPoint.Y - pos.Y;
 
-            IResultValueTranslator z = (_zTranslator as IResultValueTranslator);
+            IResultValueTranslator z = _zTranslator;
             string unit = z.Units;
             string format = (unit == "cnts") ? "n2" : "0.00e+00";
 
@@ -240,7 +240,7 @@ namespace Fenreria.BeamDisplay.UI
                 double actualPanelHeight = topPanel.ActualHeight - MIN_PANEL_HEIGHT;
                 _max = Math.Round(((availableHeight - actualPanelHeight) / availableHeight) * 100);
                 // The label updates live while the display itself waits for _upTimer.
-                topTextBox.Text = Math.Max(0, z.Translate((double)(((decimal)MAX_VALUE * (decimal)_max) / 100))).ToString(format) + " " + unit;
+                topTextBox.Text = Math.Max(0, z.Translate((double)((MAX_VALUE * (decimal)_max) / 100))).ToString(format) + " " + unit;
 
                 _upTimer.Enabled = true;
                 _upTimer.Interval = 500.00;
@@ -255,7 +255,7 @@ namespace Fenreria.BeamDisplay.UI
                 double availableHeight = scaleGrid.ActualHeight - 8;
                 double actualPanelHeight = bottomPanel.ActualHeight - MIN_PANEL_HEIGHT;
                 _min = Math.Round(100 - (((availableHeight - actualPanelHeight) / availableHeight) * 100));
-                bottomTextBox.Text = Math.Max(0, z.Translate((double)(((decimal)MAX_VALUE * (decimal)_min) / 100))).ToString(format) + " " + unit;
+                bottomTextBox.Text = Math.Max(0, z.Translate((double)((MAX_VALUE * (decimal)_min) / 100))).ToString(format) + " " + unit;
 
                 _downTimer.Enabled = true;
                 _downTimer.Interval = 500.0;

@@ -44,9 +44,9 @@ namespace Fenreria.BeamDisplay.UI
         public PanZoomRibbonBar(ICoreLogicTrunk beamDisplayTrunk)
         {
             InitializeComponent();
-            _pan = (beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamDisplayInterfaces.PAN2D.ToString()) as IPan2D;
-            _zoom = (beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamDisplayInterfaces.ZOOM2D.ToString()) as IZoom;
-            _beamDisplay2D = (beamDisplayTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IBeamDisplay2D;
+            _pan = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.PAN2D.ToString()) as IPan2D;
+            _zoom = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.ZOOM2D.ToString()) as IZoom;
+            _beamDisplay2D = beamDisplayTrunk.GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) as IBeamDisplay2D;
 
             ((ISupportServerChange)_zoom)?.AddCallback(_zoomRouter);
             _zoomRouter.ScaleChange += zoomRouter_ScaleChange;

@@ -268,7 +268,7 @@ namespace Fenreria.BeamDisplay.UI
             {
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new ThreadStart(delegate
                 {
-                    _showReferenceProfilesButton.IsEnabled = ReferenceFrameValid() && (int)_cursor.Tracking !=0;
+                    _showReferenceProfilesButton.IsEnabled = ReferenceFrameValid() && _cursor.Tracking != 0;
                 }));
             }
         }
@@ -298,7 +298,7 @@ namespace Fenreria.BeamDisplay.UI
                 {
                     // The current-crosshair origin choice is offered only while the crosshair is
                     // tracking.
-                    _currentCrosshair.IsEnabled = ((int)_crosshair.Tracking!= 0);
+                    _currentCrosshair.IsEnabled = (_crosshair.Tracking != 0);
                 }));
             }
         }
@@ -360,7 +360,7 @@ namespace Fenreria.BeamDisplay.UI
         {
             // Tracking is read on the calling thread and captured, so the dispatched block uses
             // the value from the moment of the event.
-            bool cursorTrackingEnabled = (int)_cursor.Tracking != 0;
+            bool cursorTrackingEnabled = _cursor.Tracking != 0;
             if (System.Windows.Application.Current != null && System.Windows.Application.Current.Dispatcher != null)
             {
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new ThreadStart(delegate
@@ -419,7 +419,7 @@ namespace Fenreria.BeamDisplay.UI
 
             base.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new ThreadStart(delegate
             {
-                _showReferenceProfilesButton.IsEnabled = ReferenceFrameValid() && (int)_cursor.Tracking != 0;
+                _showReferenceProfilesButton.IsEnabled = ReferenceFrameValid() && _cursor.Tracking != 0;
             }));
 
         }
