@@ -239,7 +239,7 @@ namespace Fenreria.ResultEngine
         /// <param name="uiSettings"></param>
         private void CreateResultUIDictionary(IPersistentStateDictionary uiSettings)
         {
-            ICoreLogicTrunk cmo = _translator as ICoreLogicTrunk;
+            ICoreLogicTrunk cmo = _translator;
             IEnumerateResultNames re = (IEnumerateResultNames)cmo.GetInterfaceX(ResultTranslatorInterfaces.ENUMERATOR.ToString());
             IList<string> groups = re.EnumerateGroups;
             IPersistentStateDictionary resultStates = new PersistentStateDictionary();
