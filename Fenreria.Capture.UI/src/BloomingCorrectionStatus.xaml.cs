@@ -136,7 +136,7 @@ namespace Fenreria.Capture.UI
             if (!(sender is ISourceSelectConnect))
                 return;
 
-            Dispatcher.BeginInvoke((Action)BloomingCorrectionSupported);
+            Dispatcher.BeginInvoke(BloomingCorrectionSupported);
         }
 
 

@@ -29,7 +29,7 @@ namespace Fenreria.Capture.UI
 
             // A trunk that does not support ISupportGetInterfaceX makes this line throw a
             // NullReferenceException before the null check below.
-            var proc =  (ISupportServerChange)(dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString());
+            var proc =  (ISupportServerChange)dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString());
             if (proc == null) { throw new InvalidOperationException("Unable to get the processor for axis change events"); }
 #pragma warning disable 618
             var evtRouter = new ProcessorRouter();

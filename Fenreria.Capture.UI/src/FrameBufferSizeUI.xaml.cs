@@ -47,22 +47,22 @@ namespace Fenreria.Capture.UI
             _frameFormatChangedRouter.FrameFormatChange += FrameFormatChanged;
             var frameBufferRouter = new FrameBufferRouter();
             frameBufferRouter.BufferSize += FrameFormatChanged;
-            if (!(dataSourceTrunk as ISupportServerChange).AddCallback(frameBufferRouter))
+            if (!dataSourceTrunk.AddCallback(frameBufferRouter))
             {
                 throw new InvalidOperationException(
                     "No data source objects registered the callback for a FrameFormatRouter");
             }
-            (dataSourceTrunk as ISupportServerChange).EventRefresh(frameBufferRouter);
+            dataSourceTrunk.EventRefresh(frameBufferRouter);
             var eventRouter = new SourceStartStopChangeRouter();
             eventRouter.SourceStatusChange += UpdateStatus;
             var source =
-                (dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as
+                dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as
                 ISourceStartStop;
-            if (!(source as ISupportServerChange).AddCallback(eventRouter))
+            if (!source.AddCallback(eventRouter))
             {
                 throw new InvalidOperationException("Unable to register the callback for Data Source Status");
             }
-            (source as ISupportServerChange).EventRefresh(eventRouter);
+            source.EventRefresh(eventRouter);
             // Set before InitializeNumFrameSpinEdit so the frame count cannot wrap past its
             // limits.
             numFrameSpinEdit.RolloverChange = false;

@@ -32,14 +32,14 @@ namespace Fenreria.Capture.UI
             var statusRouter = new SourceStartStopChangeRouter();
             statusRouter.SourceStatusChange += UpdateStatus;
             var source =
-                (dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as
+                dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as
                 ISourceStartStop;
 
-            if (!(source as ISupportServerChange).AddCallback(statusRouter))
+            if (!source.AddCallback(statusRouter))
             {
                 throw new InvalidOperationException("FrameComment UI anable to register for SourceChange events");
             }
-            (source as ISupportServerChange).EventRefresh(statusRouter);
+            source.EventRefresh(statusRouter);
 
             (_coreObs.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers).AddFrameComputer(this);
             // Sender is null here, so this only loads the "comment new frames" state; the enables
@@ -104,7 +104,7 @@ namespace Fenreria.Capture.UI
                         // added again on every pause event, and the router is registered again
                         // each time.
                         _eventRouter.FrameServe += UpdateCommentEnabled;
-                        if (!((ISupportServerChange)_coreObs).AddCallback(_eventRouter))
+                        if (!_coreObs.AddCallback(_eventRouter))
                         {
                             throw new Exception("FrameCommentUI unable to register for needed events");
                         }

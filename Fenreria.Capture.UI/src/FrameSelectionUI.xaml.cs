@@ -56,14 +56,14 @@ namespace Fenreria.Capture.UI
 
 			SourceStartStopChangeRouter ssr = new SourceStartStopChangeRouter();
 			ssr.SourceStatusChange += UpdateStatus;
-			var ss = ( (ISupportGetInterfaceX)_dataSourceTrunk ).GetInterfaceX( DataSourceInterfaces.START_STOP_SOURCE.ToString() ) as ISourceStartStop;
-			if( !( (ISupportServerChange)ss ).AddCallback( ssr ) )
+			var ss = _dataSourceTrunk.GetInterfaceX( DataSourceInterfaces.START_STOP_SOURCE.ToString() ) as ISourceStartStop;
+			if( !ss.AddCallback( ssr ) )
 			{
 				throw new InvalidOperationException( "FrameSelectionUI unable to register for SourceStatus changes" );
 			}
 
 			// Tell them to refresh the current status so we don't need to wait for a status change to initialize ourselves
-			( (ISupportServerChange)ss ).EventRefresh( ssr );
+			ss.EventRefresh( ssr );
 
 			InitializeSpinControl();
 			InitializeComboBox();
@@ -74,12 +74,12 @@ namespace Fenreria.Capture.UI
 			router.UltracalAvailable += EventRouter_UltracalAvailable;
 			router.ReferenceAvailable += EventRouter_ReferenceAvailable;
 
-			if( !( (ISupportServerChange)_dataSourceTrunk ).AddCallback( router ) )
+			if( !_dataSourceTrunk.AddCallback( router ) )
 			{
 				throw new Exception( "FrameSelectionUI unable to register for needed events" );
 			}
 
-			( (ISupportServerChange)( ( (ISupportGetInterfaceX)_dataSourceTrunk ).GetInterfaceX( DataSourceInterfaces.FRAMEBUFFER.ToString() ) as ISupportServerChange ) ).EventRefresh( router );
+			(_dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as ISupportServerChange).EventRefresh( router );
 			// From here on, spin edit changes not wrapped by SetCurrentFrameNumber are treated as
 			// user input.
 			_currentFrameValueChangefiredByServer = false;

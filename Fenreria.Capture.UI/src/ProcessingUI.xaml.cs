@@ -57,12 +57,12 @@ namespace Fenreria.Capture.UI
 
             // AddCallback returning false means no data source took the router, so no server
             // change would ever reach this bar.
-            if (!(dataSourceTrunk as ISupportServerChange).AddCallback(processorRouter))
+            if (!dataSourceTrunk.AddCallback(processorRouter))
             {
                 throw new System.InvalidOperationException("No data source objects register the callback for a processorRouter");
             }
 
-            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as ISupportServerChange).EventRefresh(processorRouter);
+            (_dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as ISupportServerChange).EventRefresh(processorRouter);
         }
 
         public void SummingChanged(object sender)
@@ -119,7 +119,7 @@ namespace Fenreria.Capture.UI
             SummingSpinEdit.Value = Math.Max(SummingSpinEdit.Value, 1);
             SummingSpinEdit.Value = Math.Min(SummingSpinEdit.Value, ushort.MaxValue);
 
-            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor).FrameSummingCount = (ushort)SummingSpinEdit.Value;
+            (_dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor).FrameSummingCount = (ushort)SummingSpinEdit.Value;
         }
 
         void AveragingChanged(object sender, RoutedEventArgs e)
@@ -127,7 +127,7 @@ namespace Fenreria.Capture.UI
             AveragingSpinEdit.Value = Math.Max(AveragingSpinEdit.Value, 1);
             AveragingSpinEdit.Value = Math.Min(AveragingSpinEdit.Value, ushort.MaxValue);
 
-            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor).FrameAverageCount = (ushort)AveragingSpinEdit.Value;
+            (_dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor).FrameAverageCount = (ushort)AveragingSpinEdit.Value;
         }
 
         private delegate void UpdateConvolution(ConvolutionAlgorithm alg);
@@ -200,7 +200,7 @@ namespace Fenreria.Capture.UI
         {
             get
             {
-                return (_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor;
+                return _dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor;
             }
         }
 

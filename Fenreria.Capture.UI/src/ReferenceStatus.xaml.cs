@@ -112,7 +112,7 @@ namespace Fenreria.Capture.UI
         /// </summary>
         private void RegisterAsFrameComputer()
         {
-            ((_trunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers)?.AddFrameComputer(this);
+            (_trunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers)?.AddFrameComputer(this);
         }
     }
 }

@@ -38,19 +38,19 @@ namespace Fenreria.Capture.UI
             ProcessorRouter processorRouter = new ProcessorRouter();
             processorRouter.ReferenceChange += new Void_Object(processorRouter_ReferenceChange);
 
-            if (!(_dataSourceTrunk as ISupportServerChange).AddCallback(processorRouter))
+            if (!_dataSourceTrunk.AddCallback(processorRouter))
             {
                 throw new System.InvalidOperationException("No data source objects registered the callback for a processorRouter");
             }
             FrameBufferRouter fbRouter = new FrameBufferRouter();
             fbRouter.ReferenceAvailable += new Void_Object(FBRouter_ReferenceAvailable);
 
-            if (!(_dataSourceTrunk as ISupportServerChange).AddCallback(fbRouter))
+            if (!_dataSourceTrunk.AddCallback(fbRouter))
             {
                 throw new System.InvalidOperationException("No data source objects registered the callback for a FBRouter");
             }
             
-            ((_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as ISupportServerChange)?.EventRefresh(fbRouter);
+            (_dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAMEBUFFER.ToString()) as ISupportServerChange)?.EventRefresh(fbRouter);
             (Processor as ISupportServerChange).EventRefresh(processorRouter);
 
             // Added after the other routers. A false return throws, because without it the
@@ -166,7 +166,7 @@ namespace Fenreria.Capture.UI
         {
             get
             {
-                return (_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor;
+                return _dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString()) as IProcessor;
             }
         }
 
@@ -174,7 +174,7 @@ namespace Fenreria.Capture.UI
         {
             get
             {
-                return (_dataSourceTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.REFERENCE_SUBTRACT.ToString()) as IReferenceSubtract;
+                return _dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.REFERENCE_SUBTRACT.ToString()) as IReferenceSubtract;
             }
         }
 

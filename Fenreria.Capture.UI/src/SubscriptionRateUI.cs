@@ -74,14 +74,14 @@ namespace Fenreria.Capture.UI
             // Start/stop events come from the start/stop interface rather than from the trunk
             // itself. Failing to register is fatal for the panel.
             var ssc = _coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.START_STOP_SOURCE)) as ISourceStartStop;
-            if (!(ssc as ISupportServerChange).AddCallback(startStopChange))
+            if (!ssc.AddCallback(startStopChange))
             {
                 throw new InvalidOperationException("SubscriptionRateUI unable to register for source start/stop events");
             }
-            (ssc as ISupportServerChange).EventRefresh(startStopChange);
+            ssc.EventRefresh(startStopChange);
 
             // add the callback to the event for SubscriptionRate
-            if (!(_coreObs as ISupportServerChange).AddCallback(sr))
+            if (!_coreObs.AddCallback(sr))
             {
                 throw new Exception("Nobody in the DataSource CoreLogicTrunk is handling the SubscriptionRate change events");
             }
@@ -95,7 +95,7 @@ namespace Fenreria.Capture.UI
                 ssc2.EventRefresh(sr);
             }
 
-            if (!(_coreObs as ISupportServerChange).AddCallback(capRouter))
+            if (!_coreObs.AddCallback(capRouter))
             {
                 throw new Exception("Nobody in the DataSource CoreLogicTrunk is handling the Priority change events");
             }
