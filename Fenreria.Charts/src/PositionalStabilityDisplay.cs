@@ -179,7 +179,7 @@ namespace Fenreria.Charts
     var maxValue = (_maxPaletteScale / 100) * MAX_VALUE - subtractionOffset;
     // Needs at least three colours, for the same reason as the render divisor.
     var intervalSpan = (maxValue - minValue) / (numOfColors - 2);
-    var paletteValues = new List<Range>((int)numOfColors) { new Range((int)(minValue - 1 - subtractionOffset), (int)(minValue - 1)) };
+    var paletteValues = new List<Range>(numOfColors) { new Range((int)(minValue - 1 - subtractionOffset), (int)(minValue - 1)) };
     for (var i = 1; i < numOfColors - 1; i++)
     {
      paletteValues.Add(new Range((int)((i - 1) * intervalSpan + minValue), (int)(i * intervalSpan + minValue - 1)));
