@@ -491,7 +491,7 @@ namespace Fenreria.Charts.Manager
                 IDictionary<IChart, UIElement> retVal = new Dictionary<IChart, UIElement>();
 
                 foreach (IChart chart in stripChartWindows.Keys)
-                    retVal.Add(chart, stripChartWindows[chart] as UIElement);
+                    retVal.Add(chart, stripChartWindows[chart]);
 
                 return retVal;
             }
