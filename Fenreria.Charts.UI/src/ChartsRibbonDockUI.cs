@@ -32,7 +32,7 @@ namespace Fenreria.Charts.UI
 
             // The chart engine is looked up once here; if the charts logic or engine is not
             // registered, the casts yield null and later use of the engine fails.
-            var chartsLogic = (trunk as ISupportGetInterfaceX).GetInterfaceX(
+            var chartsLogic = trunk.GetInterfaceX(
                 ChartsInterfaces.CHART_MANAGER.ToString()) as ISupportGetInterfaceX;
             _chartEngine = chartsLogic.GetInterfaceX(ChartsInterfaces.CHART_ENGINE.ToString()) as ICoreLogicTrunk;
 
@@ -100,7 +100,7 @@ namespace Fenreria.Charts.UI
                     // the chart engine for the view model.
                     _ribbonBars.Add(new PositionalStabilityControls(_chartEngine));
                     _ribbonBars.Add(new StripChartSettingsDockRibbon(_chartEngine));
-                    _ribbonBars.Add(new HistogramControls((CoreLogicTrunk as ISupportGetInterfaceX).GetInterfaceX(
+                    _ribbonBars.Add(new HistogramControls(CoreLogicTrunk.GetInterfaceX(
                         nameof(ResultEngineInterfaces.RESULT_ENGINE)) as ISupportGetInterfaceX, _chartEngine));
                 }
                 return _ribbonBars;

@@ -36,7 +36,7 @@ namespace Fenreria.Charts.UI
 
 			InitializeComponent();
 
-			_positionalStability = ((ISupportGetInterfaceX)chartsTrunk).GetInterfaceX(ChartsInterfaces.POSITIONAL_STABILITY.ToString()) as IPositionalStability;
+			_positionalStability = chartsTrunk.GetInterfaceX(ChartsInterfaces.POSITIONAL_STABILITY.ToString()) as IPositionalStability;
 			if (_positionalStability == null)
 			{
 				throw new InvalidOperationException(
@@ -55,7 +55,7 @@ namespace Fenreria.Charts.UI
 			_positionalStability.EventRefresh(prouter);
 
 			_positionalStabilityDisplay =
-			((ISupportGetInterfaceX)chartsTrunk).GetInterfaceX(ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY.ToString()) as IBeamDisplay;
+			chartsTrunk.GetInterfaceX(ChartsInterfaces.POSITIONAL_STABILITY_DISPLAY.ToString()) as IBeamDisplay;
 			if (_positionalStabilityDisplay == null)
 			{
 				throw new InvalidOperationException(
@@ -99,7 +99,7 @@ namespace Fenreria.Charts.UI
 			var image = await _positionalStabilityDisplay.GetImage();
 			if (image == null)
 				return;
-			var bitmapSource = image as BitmapSource;
+			var bitmapSource = image;
 
 			var displayAsIPan2D = _positionalStabilityDisplay as IPan2D;
 			if (displayAsIPan2D == null)

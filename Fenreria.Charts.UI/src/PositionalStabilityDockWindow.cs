@@ -1020,7 +1020,7 @@ namespace Fenreria.Charts.UI
 
       // The value is read at the truncated pixel index. The shown coordinates are moved back by
       // half a pixel before they are translated.
-      decimal value = (decimal)_positionalStabilityDisplay.GetPixelValue((int)x, (int)y);
+      decimal value = _positionalStabilityDisplay.GetPixelValue((int)x, (int)y);
 
       x = x - 0.5;
       y = y - 0.5;
