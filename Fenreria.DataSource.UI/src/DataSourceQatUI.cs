@@ -18,8 +18,8 @@ namespace Fenreria.DataSource.UI
             : base(trunk)
         {
 
-            ISourceSelectConnect selectCon = ((ISupportGetInterfaceX) trunk).GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as ISourceSelectConnect;
-            ISourceStartStop sourceStartStop = ((ISupportGetInterfaceX) trunk).GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
+            ISourceSelectConnect selectCon = trunk.GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as ISourceSelectConnect;
+            ISourceStartStop sourceStartStop = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             // Both interfaces are required; construction fails early without them.
             if (selectCon == null || sourceStartStop == null)
             {

@@ -27,8 +27,8 @@ namespace Fenreria.DataSource.UI
             Thread.CurrentThread.CurrentCulture = cultureInfo;
             Thread.CurrentThread.CurrentUICulture = cultureInfo;
 
-            ISourceSelectConnect selectCon = ((ISupportGetInterfaceX) trunk).GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString())as ISourceSelectConnect;
-            ISourceStartStop sourceStartStop = ((ISupportGetInterfaceX)trunk).GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
+            ISourceSelectConnect selectCon = trunk.GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString())as ISourceSelectConnect;
+            ISourceStartStop sourceStartStop = trunk.GetInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString()) as ISourceStartStop;
             // Both interfaces are required; construction fails early without them.
             if (selectCon == null || sourceStartStop == null)
             {
@@ -76,7 +76,7 @@ namespace Fenreria.DataSource.UI
                 _uiElements.Add(sourceSelectRibbonBar);
                 // The video trigger bar is added only when a raw data source trunk is present at
                 // the first build.
-                if ((((ISupportGetInterfaceX) CoreLogicTrunk).GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as ISourceSelectConnect).RawDataSourceTrunk != null)
+                if ((CoreLogicTrunk.GetInterfaceX(DataSourceInterfaces.SOURCE_SELECT_CONNECT.ToString()) as ISourceSelectConnect).RawDataSourceTrunk != null)
                 {
                     _uiElements.Add(new VideoTriggerUI(CoreLogicTrunk));
                 }

@@ -90,8 +90,8 @@ namespace Fenreria.DataSource.UI
                     {
                         // Found computers that were saved before start ticked.
                         if (computers.Contains(saved))
-                            (((myStackPanel.Children[computers.IndexOf(saved)]
-                                    as CheckBox)) as CheckBox).IsChecked = true;
+                            (myStackPanel.Children[computers.IndexOf(saved)]
+                                    as CheckBox).IsChecked = true;
                         else
                         {
                             // Saved names not seen now are kept, ticked, with the template's inner

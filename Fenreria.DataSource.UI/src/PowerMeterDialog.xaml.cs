@@ -31,11 +31,11 @@ namespace Fenreria.DataSource.UI
 
             // Walks trunk, RawX, power meter, selection connect, then the selected meter's own
             // trunk; any step giving null leaves _powerMeter null and the list empty.
-            ICoreLogicTrunk rawXTrunk = ((ISupportGetInterfaceX)dataSourceTrunk).GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+            ICoreLogicTrunk rawXTrunk = dataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
 
             if (rawXTrunk != null)
             {
-                ISupportGetInterfaceX GetInterfaceXRawXTrunk = ((ISupportGetInterfaceX)rawXTrunk).GetInterfaceX(PowerMeterInterfaces.POWERMETER_SETTINGS.ToString()) as ISupportGetInterfaceX;
+                ISupportGetInterfaceX GetInterfaceXRawXTrunk = rawXTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SETTINGS.ToString()) as ISupportGetInterfaceX;
 
                 if (GetInterfaceXRawXTrunk != null)
                 {
