@@ -246,7 +246,7 @@ namespace Fenreria.Logger.UI
             {
                 _fileAccessMode = logger.ExistingLogFileAccessMode;
                 WarningOnFileExisted.IsChecked = (_fileAccessMode == LogFileAccessMode.NONE);
-                if ((bool)WarningOnFileExisted.IsChecked)
+                if (WarningOnFileExisted.IsChecked)
                 {
                     FileExistedNotificationTip.Header = Properties.Resources.FileExistedWarningTipHeaderEnabled;
                     FileExistedNotificationTip.Content = Properties.Resources.FileExistedWarningTipContentDisable;
@@ -267,7 +267,7 @@ namespace Fenreria.Logger.UI
         /// </summary>
         private void FileExistedWarning_Click(object sender, RoutedEventArgs e)
         {
-            if ((bool)WarningOnFileExisted.IsChecked)
+            if (WarningOnFileExisted.IsChecked)
             {
                 WarningOnFileExisted.IsChecked = false;
                 _logger.ExistingLogFileAccessMode = LogFileAccessMode.OVERWRITE;

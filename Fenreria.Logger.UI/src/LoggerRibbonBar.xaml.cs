@@ -44,7 +44,7 @@ namespace Fenreria.Logger.UI
 			InitializeComponent();
 
 			/* Logger interface */
-			_logger = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.LOGGER.ToString()) as Fenreria.Interfaces.Logger.ILogger;
+			_logger = trunk.GetInterfaceX(LoggerInterfaces.LOGGER.ToString()) as Fenreria.Interfaces.Logger.ILogger;
 			if (_logger == null)
 			{
 				throw new InvalidOperationException("Logging Data panel not able to get the logger");
@@ -52,7 +52,7 @@ namespace Fenreria.Logger.UI
 
 			/* partition logger interface */
 			_partitionLogger =
-				(trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.PARTITION_LOGGER.ToString()) as
+				trunk.GetInterfaceX(LoggerInterfaces.PARTITION_LOGGER.ToString()) as
 				IPartitionLogger;
 
 			if (_partitionLogger == null)
@@ -78,7 +78,7 @@ namespace Fenreria.Logger.UI
 
 
 			/* persister factory interface */
-			var factory = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString()) as ILoggingPersisterFactory;
+			var factory = trunk.GetInterfaceX(LoggerInterfaces.LOGGING_PERSISTER_FACTORY.ToString()) as ILoggingPersisterFactory;
 			if (factory == null)
 			{
 				throw new InvalidOperationException("Logging Data panel not able to get logging persister factory");
@@ -102,14 +102,14 @@ namespace Fenreria.Logger.UI
 
 
 			/* subscription interface */
-			_lSubscription = (trunk as ISupportGetInterfaceX).GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString()) as ILoggerSubscription;
+			_lSubscription = trunk.GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString()) as ILoggerSubscription;
 			if (_lSubscription == null)
 			{
 				throw new InvalidOperationException("Logging Controls panel not able to get the loggerSupscription");
 			}
 
 			/* get the app interface */
-			IApplicationInfo appInfo = (trunk as ISupportGetInterfaceX).GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
+			IApplicationInfo appInfo = trunk.GetInterface<IApplicationInfo>(ApplicationInterfaces.APPLICATION_INFO.ToString());
 			// In the scripting application only Results stays visible, and _partitionManager is
 			// not set.
 			if (appInfo.ApplicationType == ApplicationTypes.Scripting)
@@ -123,7 +123,7 @@ namespace Fenreria.Logger.UI
 			else
 			{
 				/* grab the partition manager */
-				var trans = (trunk as ISupportGetInterfaceX).GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportGetInterfaceX;
+				var trans = trunk.GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString()) as ISupportGetInterfaceX;
 				if (trans == null)
 					throw new InvalidOperationException("LoggerRibbonBar is unable to get the translator trunk");
 
@@ -143,9 +143,9 @@ namespace Fenreria.Logger.UI
 				rtCallback.NumPartitionsChange += SetPartitionList;
 				rtCallback.PartitionNameChange += SetPartitionList;
 
-				(_partitionManager as ISupportServerChange).EventRefresh(rtCallback);
+				_partitionManager.EventRefresh(rtCallback);
 
-				if (!(_partitionManager as ISupportServerChange).AddCallback(rtCallback))
+				if (!_partitionManager.AddCallback(rtCallback))
 					throw new InvalidOperationException("LoggerRibbonBar is unable to register for partition change events");
 			}
 		}

@@ -95,33 +95,33 @@ namespace Fenreria.Logger.UI
           // Once shown unchecked, the stored choice is cleared too. Turning logging back on
           // elsewhere does not restore any format.
           if (!logBmp.IsChecked)
-            _logBmp = (Boolean)logBmp.IsChecked;
-          logBmpTip.Header = (Boolean)logBmp.IsChecked ? Properties.Resources.bmpLogOn : Properties.Resources.bmpLogOff;
-          logBmpTip.Content = (Boolean)logBmp.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
+            _logBmp = logBmp.IsChecked;
+          logBmpTip.Header = logBmp.IsChecked ? Properties.Resources.bmpLogOn : Properties.Resources.bmpLogOff;
+          logBmpTip.Content = logBmp.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
 
           logGif.IsChecked = _logGif && logger.Image2DLoggingOn;
           if (!logGif.IsChecked)
-            _logGif = (Boolean)logGif.IsChecked;
-          logGifTip.Header = (Boolean)logGif.IsChecked ? Properties.Resources.gifLogOn : Properties.Resources.gifLogOff;
-          logGifTip.Content = (Boolean)logGif.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
+            _logGif = logGif.IsChecked;
+          logGifTip.Header = logGif.IsChecked ? Properties.Resources.gifLogOn : Properties.Resources.gifLogOff;
+          logGifTip.Content = logGif.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
 
           logJpeg.IsChecked = _logJpeg && logger.Image2DLoggingOn;
           if (!logJpeg.IsChecked)
-            _logJpeg = (Boolean)logJpeg.IsChecked;
-          logJpegTip.Header = (Boolean)logJpeg.IsChecked ? Properties.Resources.jpgLogOn : Properties.Resources.jpgLogOff;
-          logJpegTip.Content = (Boolean)logJpeg.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
+            _logJpeg = logJpeg.IsChecked;
+          logJpegTip.Header = logJpeg.IsChecked ? Properties.Resources.jpgLogOn : Properties.Resources.jpgLogOff;
+          logJpegTip.Content = logJpeg.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
 
           logPng.IsChecked = _logPng && logger.Image2DLoggingOn;
           if (!logPng.IsChecked)
-            _logPng = (Boolean)logPng.IsChecked;
-          logPngTip.Header = (Boolean)logPng.IsChecked ? Properties.Resources.pngLogOn : Properties.Resources.pngLogOff;
-          logPngTip.Content = (Boolean)logPng.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
+            _logPng = logPng.IsChecked;
+          logPngTip.Header = logPng.IsChecked ? Properties.Resources.pngLogOn : Properties.Resources.pngLogOff;
+          logPngTip.Content = logPng.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
 
           logTiff.IsChecked = _logTiff && logger.Image2DLoggingOn;
           if (!logTiff.IsChecked)
-            _logTiff = (Boolean)logTiff.IsChecked;
-          logTiffTip.Header = (Boolean)logTiff.IsChecked ? Properties.Resources.tiffLogOn : Properties.Resources.tiffLogOff;
-          logTiffTip.Content = (Boolean)logTiff.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
+            _logTiff = logTiff.IsChecked;
+          logTiffTip.Header = logTiff.IsChecked ? Properties.Resources.tiffLogOn : Properties.Resources.tiffLogOff;
+          logTiffTip.Content = logTiff.IsChecked ? Properties.Resources.click_disable : Properties.Resources.click_enable;
 
           // Signalled after every refresh. Only the first Set matters for InitializeDone.
           _loggingChangeInited.Set();

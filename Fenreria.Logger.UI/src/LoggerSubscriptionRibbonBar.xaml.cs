@@ -112,7 +112,7 @@ namespace Fenreria.Logger.UI
                 Time.SelectedHour = hours;
                 Time.SelectedMinute = minutes;
                 Time.SelectedSecond = seconds;
-                Frames.Value = (decimal)remainingVal;
+                Frames.Value = remainingVal;
                 _firedFromServer = false;
                 _subscriptionInited.Set();
             }));
