@@ -1024,7 +1024,7 @@ namespace Fenreria.Report.UI
       _processRouter.ProcessingFinish += _processRouter_ProcessingFinish;
 
       // Save the number of frames until the current frame if it is different than the first.
-      int? ff = _fromFrameEdit.Value != currentFrameNum ? (int)_fromFrameEdit.Value : (int?)null;
+      int? ff = _fromFrameEdit.Value != currentFrameNum ? (int)_fromFrameEdit.Value : null;
 
       // Compute the frame
       await Task.Run(() => 
@@ -1439,7 +1439,7 @@ namespace Fenreria.Report.UI
                                                    "." + resultName + "." + rString) as IResult;
             
             // Set the delta result we are using.
-            double? resultDelta = result == null ? (double?)null : result.Value;
+            double? resultDelta = result == null ? null : result.Value;
             // A result that is missing or has no value shows "---". Any other value goes through
             // the length translator and its DefaultFormat, so the delta table follows the user's
             // length units.
@@ -2521,7 +2521,7 @@ namespace Fenreria.Report.UI
       }
 
       // Enclose the element tree composition so that we can query for the area that needs to be rendered.
-      var bounds = VisualTreeHelper.GetDescendantBounds((System.Windows.Media.Visual)element);
+      var bounds = VisualTreeHelper.GetDescendantBounds(element);
 
       // Ensure the bounds are correct and start from 0,0.
       bounds.X = 0;
