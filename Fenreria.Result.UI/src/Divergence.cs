@@ -64,24 +64,24 @@ namespace Fenreria.Result.UI
 
 			axisRouter.AxisChange += new Fenreria.Interfaces.Events.Void_Bool(axisRouter_AxisChange);
 
-			_translatorState = (ITranslatorState)((ISupportGetInterfaceX)resultTranslator).GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
+			_translatorState = (ITranslatorState)resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
 			if (_translatorState == null)
 				throw new InvalidOperationException("DivergenceUI was unable to get the TranslatorState from the ResultTranslatorCLT");
 			// The router is created and wired before it is registered, so no units notification is
 			// missed.
 			_translatorStateRouter = new TranslatorStateRouter();
 			_translatorStateRouter.DivergenceAngleUnitsChange += new Fenreria.Interfaces.Events.Void_Object(_translatorStateRouter_DivergenceAngleUnitsChange);
-			if(!((ISupportServerChange)_translatorState).AddCallback(_translatorStateRouter))
+			if(!_translatorState.AddCallback(_translatorStateRouter))
 				throw new InvalidOperationException("DivergenceUI was unable to register for TranslatorState changes");
 
-			_lengthTranslator = ((ISupportGetInterfaceX)resultTranslator).GetInterfaceX(ResultTranslatorInterfaces.LENGTH_TRANSLATOR.ToString()) as ITranslateResults;
+			_lengthTranslator = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.LENGTH_TRANSLATOR.ToString()) as ITranslateResults;
 			TranslatedResultStateChangeRouter tranLengthRouter = new TranslatedResultStateChangeRouter();
 			tranLengthRouter.StateChange += new Fenreria.Interfaces.Events.Void_Object(translatedResultStateChangeRouter_StateChange);
-			((ISupportServerChange)_lengthTranslator).AddCallback(tranLengthRouter);
+			_lengthTranslator.AddCallback(tranLengthRouter);
 
-			((ISupportServerChange)_lengthTranslator).EventRefresh(tranLengthRouter);
+			_lengthTranslator.EventRefresh(tranLengthRouter);
 
-			((ISupportServerChange)_translatorState).EventRefresh(_translatorStateRouter);
+			_translatorState.EventRefresh(_translatorStateRouter);
 		}
 
 		private void settingsRouter_DivergenceSettingsChange(object sender)
@@ -364,23 +364,23 @@ namespace Fenreria.Result.UI
 
 						if (beamWidthXResult != null)
 						{
-							((ISupportServerChange)beamWidthXResult).AddCallback(routernofire);
+							beamWidthXResult.AddCallback(routernofire);
 							x = beamWidthXResult.Value;
-							((ISupportServerChange)beamWidthXResult).RemoveCallback(routernofire);
+							beamWidthXResult.RemoveCallback(routernofire);
 						}
 
 						if (beamWidthYResult != null)
 						{
-							((ISupportServerChange)beamWidthYResult).AddCallback(routernofire);
+							beamWidthYResult.AddCallback(routernofire);
 							y = beamWidthYResult.Value;
-							((ISupportServerChange)beamWidthYResult).RemoveCallback(routernofire);
+							beamWidthYResult.RemoveCallback(routernofire);
 						}
 
 						if (maxDiameterResult != null)
 						{
-							((ISupportServerChange)maxDiameterResult).AddCallback(routernofire);
+							maxDiameterResult.AddCallback(routernofire);
 							d = maxDiameterResult.Value;
-							((ISupportServerChange)maxDiameterResult).RemoveCallback(routernofire);
+							maxDiameterResult.RemoveCallback(routernofire);
 						}
 					}
 

@@ -58,8 +58,8 @@ namespace Fenreria.Result.UI
                 return;
             }
 
-            _translatedResult.PassFailMin = _minEnabled ? _min : (double?)null;
-            _translatedResult.PassFailMax = _maxEnabled ? _max : (double?)null;
+            _translatedResult.PassFailMin = _minEnabled ? _min : null;
+            _translatedResult.PassFailMax = _maxEnabled ? _max : null;
         }
 
         private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)

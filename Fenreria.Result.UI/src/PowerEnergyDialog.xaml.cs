@@ -137,7 +137,7 @@ namespace Fenreria.Result.UI
             // Example: stored 100 with _shift 4 becomes 1600 counts before translation. In counts
             // mode the stored value is shown as is.
             _clipEnergy.Value = (decimal)(_isPowerEnergy ? 
-                _peTranslator.Translate((Double)((Int32)thresholdValue << _shift)) : 
+                _peTranslator.Translate((Int32)thresholdValue << _shift) : 
                 thresholdValue); 
 
             _calibrationErrorImage.Visibility = CheckSettings(_energyMonitor.EMType,InitializeExpected(b,q));
@@ -303,7 +303,7 @@ namespace Fenreria.Result.UI
                     // with _shift 4 stores 100.
                     var energy = (Int32)_peTranslator.TranslateToBase((Double)this._clipEnergy.Value);
                     settings[ThresholdPowerEnergySettings.ENERGY_CLIP.ToString()] = (Double)(this._isPowerEnergy ? 
-                        (Decimal)(energy >> this._shift) : 
+                        energy >> this._shift : 
                         this._clipEnergy.Value);
                 }
                 else if (calc == ProgrammableCalculationNames.EFFICIENCY.ToString())

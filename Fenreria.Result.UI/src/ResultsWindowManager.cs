@@ -136,11 +136,11 @@ namespace Fenreria.Result.UI
 				_fromCore = false;
 
 			});
-			if (! ((ISupportServerChange)_partitionManager).AddCallback(_partitionChangeRouter))
+			if (!_partitionManager.AddCallback(_partitionChangeRouter))
 			{
 				throw new System.InvalidOperationException("Failed to add partitionChangeRouter as Callback to partitionManager");
 			}
-			((ISupportServerChange)_partitionManager).EventRefresh(_partitionChangeRouter);
+			_partitionManager.EventRefresh(_partitionChangeRouter);
 		}
 
 		public string PartitionName
@@ -183,7 +183,7 @@ namespace Fenreria.Result.UI
 		}
 		private void createGroups()
 		{
-			IEnumerateResultNames resultNames = (IEnumerateResultNames)((ISupportGetInterfaceX)_translator).
+			IEnumerateResultNames resultNames = (IEnumerateResultNames)_translator.
 				GetInterfaceX(ResultTranslatorInterfaces.ENUMERATOR.ToString());
 			// adds tree, but tree might be null or empty
 			IList<string> groupNames = resultNames.EnumerateGroups;
@@ -475,7 +475,7 @@ namespace Fenreria.Result.UI
 
 		public void DetachFromPartitionManager()
 		{
-			((ISupportServerChange)_partitionManager).RemoveCallback(_partitionChangeRouter);
+			_partitionManager.RemoveCallback(_partitionChangeRouter);
 		}
 		/// <summary>
 		/// Reattaching does not call EventRefresh, so partition changes made while detached are not
@@ -483,7 +483,7 @@ namespace Fenreria.Result.UI
 		/// </summary>
 		public void AttachToPartitionManager()
 		{
-			((ISupportServerChange)_partitionManager).AddCallback(_partitionChangeRouter);
+			_partitionManager.AddCallback(_partitionChangeRouter);
 		}
 
 	}
