@@ -128,7 +128,7 @@ namespace Fenreria.Shared.UI
 
             // Taken from the frame width alone and used for both axes, so both spin edits share
             // the range 0..Width-1.
-            _maxVal = (int)rawds.CurrentFrameFormat.Width - 1;
+            _maxVal = rawds.CurrentFrameFormat.Width - 1;
 
 			_gainCorrection = _dsTrunk.GetInterfaceX("GAIN_CORRECTION") as ISWGainCorrection;
 			if (_gainCorrection == null)
