@@ -35,16 +35,16 @@ namespace Fenreria.Source.BeamMaker.UI
             // check if a router already exists
             if (__router != null)
             {
-                (sss as ISupportServerChange).RemoveCallback(__router);
+                sss.RemoveCallback(__router);
             }
             // add a new one
             __router = new SourceStartStopChangeRouter();
             // Status changes are sent from the start/stop interface, which is separate from the
             // raw-data trunk the panels use.
             __router.SourceStatusChange += UpdateStatus;
-            (sss as ISupportServerChange).AddCallback(__router);
+            sss.AddCallback(__router);
 
-            (sss as ISupportServerChange).EventRefresh(__router);  // refresh the data
+            sss.EventRefresh(__router);  // refresh the data
 
             //get the RawDataSource.
             _bmTrunk = trunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;

@@ -128,7 +128,7 @@ namespace Fenreria.Source.BeamMaker.UI
             // We're going to close this dialog, remove the router that led us here.
             try
             {
-                (sourceStartStop as ISupportServerChange).RemoveCallback(_startStopRouter);
+                sourceStartStop.RemoveCallback(_startStopRouter);
             }
             catch
             {
@@ -555,7 +555,7 @@ namespace Fenreria.Source.BeamMaker.UI
             // The dialog is going away, so stop receiving raw data source pushes.
             try
             {
-                (_bmTrunk as ISupportServerChange).RemoveCallback(_bmRouter);
+                _bmTrunk.RemoveCallback(_bmRouter);
             }
             catch
             {

@@ -50,7 +50,7 @@ namespace Fenreria.Source.BeamMaker.UI
             _bmTrunk = trunk;
 
             // Get the server
-            _consumer = (_bmTrunk as ISupportGetInterfaceX).GetInterfaceX
+            _consumer = _bmTrunk.GetInterfaceX
                 (DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
             // Hook the event functions
@@ -58,8 +58,8 @@ namespace Fenreria.Source.BeamMaker.UI
             __laguerreRouter.LTermsChange += __laguerreRouter_LTermsChanged;
 
             // And the event router for change notifications
-            (_bmTrunk as ISupportServerChange).AddCallback(__laguerreRouter);
-            (_bmTrunk as ISupportServerChange).EventRefresh(__laguerreRouter);
+            _bmTrunk.AddCallback(__laguerreRouter);
+            _bmTrunk.EventRefresh(__laguerreRouter);
         }
         #endregion
 
@@ -81,7 +81,7 @@ namespace Fenreria.Source.BeamMaker.UI
             {
                 // The ILaguerre is fetched per change rather than cached, so each edit goes to
                 // whatever the trunk currently returns.
-                ILaguerre laguerre = (ILaguerre)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX
+                ILaguerre laguerre = (ILaguerre)_bmTrunk.GetInterfaceX
                         (BeamMakerInterfaces.LAGUERRE.ToString());
 
                 // SelectedIndex doubles as the term count: index 0 means zero terms, 3 means
@@ -117,7 +117,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
             try
             {
-                ILaguerre laguerre = (ILaguerre)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX
+                ILaguerre laguerre = (ILaguerre)_bmTrunk.GetInterfaceX
                         (BeamMakerInterfaces.LAGUERRE.ToString());
 
                 int newIndex = (sender as ComboBox).SelectedIndex;

@@ -59,7 +59,7 @@ namespace Fenreria.Source.BeamMaker.UI
         throw new ArgumentException("Valid trunk object required to create ModeGeneratorVC");
       }
       _bmTrunk = trunk;
-      _consumer = (_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
+      _consumer = _bmTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
       this.Visibility = Visibility.Collapsed;
       this.IsVisibleChanged += new System.Windows.DependencyPropertyChangedEventHandler(ModeGeneratorVC_IsVisibleChanged);
@@ -67,7 +67,7 @@ namespace Fenreria.Source.BeamMaker.UI
       // Raised while the combo box is filled so that adding items cannot send a beam type to the
       // server.
       _generatorTypeFiredByServer = true;
-      IBeamMaker beamMaker = (IBeamMaker)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString());
+      IBeamMaker beamMaker = (IBeamMaker)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString());
       _generatorTypes = beamMaker.SupportedGeneratorTypes;
       // Item order follows SupportedGeneratorTypes. The keys are both the display text and the
       // lookup key used in beamTypeComboBox_SelectionChanged.
@@ -90,16 +90,16 @@ namespace Fenreria.Source.BeamMaker.UI
       // need the panel layout rebuilt from the current BeamType.
       _beamMakerRouter.BeamSelectedChange += new Fenreria.Interfaces.Events.Void_Object(_beamMakerRouter_BeamTypeChanged);
 
-      (_bmTrunk as ISupportServerChange).AddCallback(_accessRouter);
-      (_bmTrunk as ISupportServerChange).EventRefresh(_accessRouter);
-      (_bmTrunk as ISupportServerChange).AddCallback(_beamMakerRouter);
-      (_bmTrunk as ISupportServerChange).EventRefresh(_beamMakerRouter);
-      (_bmTrunk as ISupportServerChange).AddCallback(_hermiteRouter);
-      (_bmTrunk as ISupportServerChange).EventRefresh(_hermiteRouter);
-      (_bmTrunk as ISupportServerChange).AddCallback(_laguerreRouter);
-      (_bmTrunk as ISupportServerChange).EventRefresh(_laguerreRouter);
-      (_bmTrunk as ISupportServerChange).AddCallback(_donutRouter);
-      (_bmTrunk as ISupportServerChange).EventRefresh(_donutRouter);
+      _bmTrunk.AddCallback(_accessRouter);
+      _bmTrunk.EventRefresh(_accessRouter);
+      _bmTrunk.AddCallback(_beamMakerRouter);
+      _bmTrunk.EventRefresh(_beamMakerRouter);
+      _bmTrunk.AddCallback(_hermiteRouter);
+      _bmTrunk.EventRefresh(_hermiteRouter);
+      _bmTrunk.AddCallback(_laguerreRouter);
+      _bmTrunk.EventRefresh(_laguerreRouter);
+      _bmTrunk.AddCallback(_donutRouter);
+      _bmTrunk.EventRefresh(_donutRouter);
     }
 
     #region Visibility
@@ -123,7 +123,7 @@ namespace Fenreria.Source.BeamMaker.UI
       {
         try
         {
-          IBeamMakerAccess bmAccess = (IBeamMakerAccess)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.BEAMMAKERACCESS.ToString());
+          IBeamMakerAccess bmAccess = (IBeamMakerAccess)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKERACCESS.ToString());
           if (isVisible)
           {
             bmAccess.ModeGeneratorOn = true;
@@ -194,7 +194,7 @@ namespace Fenreria.Source.BeamMaker.UI
       String beamType = (String)e.AddedItems[0];
       try
       {
-        IBeamMaker bm = (IBeamMaker)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString());
+        IBeamMaker bm = (IBeamMaker)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.BEAMMAKER.ToString());
         bm.BeamType = _generatorTypes[beamType];
       }
       catch (Exception ex)
@@ -299,7 +299,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
       try
       {
-        IHermite hermite = (IHermite)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.HERMITE.ToString());
+        IHermite hermite = (IHermite)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.HERMITE.ToString());
         // The selected index is the term value, because the items are the digits 0 to 9 in order.
         // -1 means nothing is selected and is never sent.
         int nTerms = (sender as ComboBox).SelectedIndex;
@@ -350,7 +350,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
       try
       {
-        IHermite hermite = (IHermite)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.HERMITE.ToString());
+        IHermite hermite = (IHermite)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.HERMITE.ToString());
         int mTerms = (sender as ComboBox).SelectedIndex;
         if (mTerms != -1)
         {
@@ -396,7 +396,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
       try
       {
-        ILaguerre laguerre = (ILaguerre)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.LAGUERRE.ToString());
+        ILaguerre laguerre = (ILaguerre)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.LAGUERRE.ToString());
         int pTerms = (sender as ComboBox).SelectedIndex;
         if (pTerms != -1)
         {
@@ -418,7 +418,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
       try
       {
-        ILaguerre laguerre = (ILaguerre)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.LAGUERRE.ToString());
+        ILaguerre laguerre = (ILaguerre)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.LAGUERRE.ToString());
         int lTerms = (sender as ComboBox).SelectedIndex;
         if (lTerms != -1)
         {
@@ -492,7 +492,7 @@ namespace Fenreria.Source.BeamMaker.UI
 
       try
       {
-        IDonut donut = (IDonut)(_bmTrunk as ISupportGetInterfaceX).GetInterfaceX(BeamMakerInterfaces.DONUT.ToString());
+        IDonut donut = (IDonut)_bmTrunk.GetInterfaceX(BeamMakerInterfaces.DONUT.ToString());
         // The SpinEdit works in decimal and the server in double. The conversion back in
         // _donutRouter_ThinChanged throws OverflowException when the value is NaN, infinite or
         // outside the decimal range.
