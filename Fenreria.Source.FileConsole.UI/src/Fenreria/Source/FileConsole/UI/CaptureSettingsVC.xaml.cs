@@ -31,7 +31,7 @@ namespace Fenreria.Source.FileConsole.UI
     {
       InitializeComponent();
       _fcTrunk = trunk;
-      _consumer = ((ISupportGetInterfaceX) _fcTrunk).GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
+      _consumer = _fcTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
 
       // Starts hidden; the server's current state arrives through the refresh below and decides
       // whether the bar shows.
@@ -43,8 +43,8 @@ namespace Fenreria.Source.FileConsole.UI
       // lost.
       _accessRouter.CaptureSettingsOnChange += _accessRouter_CaptureSettingsOnChange;
 
-      ((ISupportServerChange) _fcTrunk).AddCallback(_accessRouter);
-      ((ISupportServerChange) _fcTrunk).EventRefresh(_accessRouter);
+      _fcTrunk.AddCallback(_accessRouter);
+      _fcTrunk.EventRefresh(_accessRouter);
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ namespace Fenreria.Source.FileConsole.UI
       {
         try
         {
-          IFileConsoleAccess fcAccess = ((ISupportGetInterfaceX) _fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILECONSOLE_ACCESS.ToString()) as IFileConsoleAccess;
+          IFileConsoleAccess fcAccess = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILECONSOLE_ACCESS.ToString()) as IFileConsoleAccess;
           if (isVisible)
           {
             fcAccess.CaptureSettingsOn = true;

@@ -39,7 +39,7 @@ namespace Fenreria.Source.FileConsole.UI
       : base(trunk)
     {
       _panels = new List<UIElement>();
-      _sss = (ISourceStartStop) ((ISupportGetInterfaceX) trunk).GetInterfaceX("START_STOP_SOURCE");
+      _sss = (ISourceStartStop)trunk.GetInterfaceX("START_STOP_SOURCE");
       // The router field is still null during construction, so this removal never takes place
       // here.
       if (_sssRouter != null)
@@ -57,11 +57,11 @@ namespace Fenreria.Source.FileConsole.UI
       // The playback panels get the raw data source trunk; CONSUMER and START_STOP_SOURCE are
       // copied into it because the panels and CaptureSettingsVC fetch those from the trunk they
       // are given.
-      _fcTrunk = ((ISupportGetInterfaceX) trunk).GetInterfaceX("RAW_DATA_SOURCE_TRUNK") as ICoreLogicTrunk;
-      ((ISupportInterfaceX) _fcTrunk).AddInterfaceX("CONSUMER", ((ISupportGetInterfaceX) trunk).GetInterfaceX("CONSUMER"));
-      ((ISupportInterfaceX) _fcTrunk).AddInterfaceX("START_STOP_SOURCE", ((ISupportGetInterfaceX) trunk).GetInterfaceX("START_STOP_SOURCE"));
+      _fcTrunk = trunk.GetInterfaceX("RAW_DATA_SOURCE_TRUNK") as ICoreLogicTrunk;
+      _fcTrunk.AddInterfaceX("CONSUMER", trunk.GetInterfaceX("CONSUMER"));
+      _fcTrunk.AddInterfaceX("START_STOP_SOURCE", trunk.GetInterfaceX("START_STOP_SOURCE"));
 
-      _ssc = (ISupportServerChange) ((ISupportGetInterfaceX) trunk).GetInterfaceX("SOURCE_SELECT_CONNECT");
+      _ssc = (ISupportServerChange)trunk.GetInterfaceX("SOURCE_SELECT_CONNECT");
       if (_ssc == null)
       {
         throw new InvalidOperationException("SourceSelectConnect was not found in the FileConsoleCoreLogicTrunk");

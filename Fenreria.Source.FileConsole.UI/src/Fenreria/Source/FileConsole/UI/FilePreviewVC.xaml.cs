@@ -51,7 +51,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
     {
         InitializeComponent();
         _fcTrunk = trunk;
-        _consumer = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
+        _consumer = _fcTrunk.GetInterfaceX(DataSourceInterfaces.CONSUMER.ToString()) as IConsumer;
         // Starts hidden until the server reports whether file preview is on.
         base.Visibility = Visibility.Hidden;
         base.IsVisibleChanged += FilePreviewVC_IsVisibleChanged;
@@ -59,12 +59,12 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         _filePreviewRouter.CurrentFrameIndexChange += _fileConsoleRouter_CurrentFrameIndexChange;
         _pbFileRouter.PlaybackFileNameChange += _fileConsoleRouter_PlaybackFileNameChange;
         _accessRouter.FilePreviewOnChange += _accessRouter_FilePreviewOnChange;
-        ((ISupportServerChange)_fcTrunk).AddCallback(_pbFileRouter);
-        ((ISupportServerChange)_fcTrunk).AddCallback(_filePreviewRouter);
-        ((ISupportServerChange)_fcTrunk).AddCallback(_accessRouter);
-        ((ISupportServerChange)_fcTrunk).EventRefresh(_pbFileRouter);
-        ((ISupportServerChange)_fcTrunk).EventRefresh(_filePreviewRouter);
-        ((ISupportServerChange)_fcTrunk).EventRefresh(_accessRouter);
+        _fcTrunk.AddCallback(_pbFileRouter);
+        _fcTrunk.AddCallback(_filePreviewRouter);
+        _fcTrunk.AddCallback(_accessRouter);
+        _fcTrunk.EventRefresh(_pbFileRouter);
+        _fcTrunk.EventRefresh(_filePreviewRouter);
+        _fcTrunk.EventRefresh(_accessRouter);
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFileConsoleAccess fileConsoleAccess = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILECONSOLE_ACCESS.ToString()) as IFileConsoleAccess;
+                IFileConsoleAccess fileConsoleAccess = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILECONSOLE_ACCESS.ToString()) as IFileConsoleAccess;
                 if (visible)
                 {
                     fileConsoleAccess.FilePreviewOn = true;
@@ -234,7 +234,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
+                IFilePreview filePreview = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 filePreview.First();
             }
             catch (Exception exception)
@@ -250,7 +250,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
+                IFilePreview filePreview = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 filePreview.Previous();
             }
             catch (Exception exception)
@@ -266,7 +266,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
+                IFilePreview filePreview = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 filePreview.Next();
             }
             catch (Exception exception)
@@ -282,7 +282,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
+                IFilePreview filePreview = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 filePreview.Last();
             }
             catch (Exception exception)
@@ -302,7 +302,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         {
             try
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
+                IFilePreview filePreview = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 filePreview.CurrentFrameIndex = (ulong)(sender as Slider).Value;
             }
             catch (Exception exception)
@@ -331,7 +331,7 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
             // Only Enter commits the typed index.
             if (e.Key == Key.Return)
             {
-                IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
+                IFilePreview filePreview = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
                 try
                 {
                     filePreview.CurrentFrameIndex = Convert.ToUInt64((sender as TextBox).Text);
@@ -359,8 +359,8 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         }
         try
         {
-            IPlaybackFile playbackFileSource = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString()) as IPlaybackFile;
-            IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
+            IPlaybackFile playbackFileSource = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString()) as IPlaybackFile;
+            IFilePreview filePreview = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
             playbackFileSource.StartRecord = filePreview.CurrentFrameIndex;
         }
         catch (Exception exception)
@@ -381,8 +381,8 @@ public partial class FilePreviewVC : RibbonBar, IInitialized
         }
         try
         {
-            IPlaybackFile playbackFile = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString()) as IPlaybackFile;
-            IFilePreview filePreview = ((ISupportGetInterfaceX)_fcTrunk).GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
+            IPlaybackFile playbackFile = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.PLAYBACK_FILE.ToString()) as IPlaybackFile;
+            IFilePreview filePreview = _fcTrunk.GetInterfaceX(FileConsoleInterfaces.FILE_PREVIEW.ToString()) as IFilePreview;
             // Both values are ulong, so comparing first keeps the subtraction below from going
             // negative and wrapping.
             if (filePreview.CurrentFrameIndex >= playbackFile.StartRecord)

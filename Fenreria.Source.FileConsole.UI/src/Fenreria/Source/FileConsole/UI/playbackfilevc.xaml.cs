@@ -236,7 +236,7 @@ namespace Fenreria.Source.FileConsole.UI
                        {
                            // An unsigned 64-bit value is converted to decimal without loss. The
                            // spin control's own limits may still reject the value.
-                           _numberOfFramesSpin.Value = (decimal)numberOfRecord;
+                           _numberOfFramesSpin.Value = numberOfRecord;
                            _numberOfRecordsEvent.Set();
                        }
                            ));
@@ -261,7 +261,7 @@ namespace Fenreria.Source.FileConsole.UI
 
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new System.Threading.ThreadStart(delegate
                        {
-                           _startFramesSpin.Value = (decimal)startRecord;
+                           _startFramesSpin.Value = startRecord;
                            _startRecordEvent.Set();
                        }
                            ));
