@@ -466,7 +466,7 @@ namespace Fenreria.UI.Client.BeamDisplay
             UpdateAutoAperture(new Point(autoAperture.CenterX, autoAperture.CenterY),
                 new Size(autoAperture.Width, autoAperture.Height),
                 autoAperture.Shape,
-                Math.Abs(rotation) > double.Epsilon ? rotation : (double?)null);
+                Math.Abs(rotation) > double.Epsilon ? rotation : null);
         }
 
         void WhenCursorPositionChanges(Point p, double angle)
@@ -491,7 +491,7 @@ namespace Fenreria.UI.Client.BeamDisplay
             UpdateManualAperture(new Point(manualAperture.CenterX, manualAperture.CenterY),
                 new Size(manualAperture.Width, manualAperture.Height),
                 manualAperture.Shape,
-                Math.Abs(rotation) > double.Epsilon ? rotation : (double?)null);
+                Math.Abs(rotation) > double.Epsilon ? rotation : null);
         }
 
         #endregion
