@@ -316,7 +316,7 @@ namespace Fenreria.UI.Shell.Composition
                 type => handlers.TryGetValue(type, out var handler) && handler != null
                     ? (IFileOperationHandler)graph.GetInstance(handler)
                     : throw new InvalidOperationException($"No handler of {type} files was named."),
-                type => type == PersistenceType.Setup ? (IFileTracker)graph.GetInstance<ISetupTracker>() : graph.GetInstance<FileTracker>()));
+                type => type == PersistenceType.Setup ? graph.GetInstance<ISetupTracker>() : graph.GetInstance<FileTracker>()));
             foreach (var handler in handlers.Values.Where(h => h != null))
             {
                 container.RegisterSingleton(handler, handler);
