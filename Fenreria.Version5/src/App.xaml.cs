@@ -208,7 +208,7 @@ namespace Fenreria.BeamGage.UI
                     // No command line setup file, load setting file provided during install.
                     // This is for a phsample only argument
                     // it will not have a .pha file with it, but may have a setup file
-                    ((IFileManager) _setupManager).Load();
+                    _setupManager.Load();
                 }
                 else
                 {

@@ -108,7 +108,7 @@ namespace Fenreria.BeamGage.UI
 
             ShowSource();
             _sourceChange.DSChanged += sender => Dispatcher.BeginInvoke(DispatcherPriority.Normal, new System.Action(ShowSource));
-            ((ISupportServerChange)_beamGage.SourceSelectConnect).AddCallback(_sourceChange);
+            _beamGage.SourceSelectConnect.AddCallback(_sourceChange);
             _ribbon.SelectedIndex = 0;
         }
 
@@ -291,7 +291,7 @@ namespace Fenreria.BeamGage.UI
         private AppendOverwrite? AskAppendOrOverwrite()
         {
             var dialog = new AppendOrOverwriteDataFileDialog(_beamGage.ApplicationInfo) { Owner = this };
-            return dialog.ShowDialog() == true ? dialog.UserSelection : (AppendOverwrite?)null;
+            return dialog.ShowDialog() == true ? dialog.UserSelection : null;
         }
 
         /// <summary>
