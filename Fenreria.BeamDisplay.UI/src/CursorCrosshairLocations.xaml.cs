@@ -75,17 +75,17 @@ namespace Fenreria.BeamDisplay.UI
                     .GetInterfaceX(BeamDisplayInterfaces.BEAM_DISPLAY_2D.ToString()) 
                         as IBeamDisplay2D;
 
-                var tmp = beamDisplayTrunk
+                var resultTranslator = beamDisplayTrunk
                     .GetInterfaceX(ResultEngineInterfaces.RESULT_TRANSLATOR.ToString())
                         as ISupportInterfaceX;
 
-                if (tmp == null)
+                if (resultTranslator == null)
                 {
                     throw new InvalidOperationException(
                         "CursorCrosshairLocations was unable to get the ResultTranslator from the BeamDisplayTrunk");
                 }
 
-                _zConverter = tmp.GetInterfaceX(ResultTranslatorInterfaces.FLUENCE_TRANSLATOR.ToString())
+                _zConverter = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.FLUENCE_TRANSLATOR.ToString())
                                       as IPETranslator;
 
                 if (_zConverter == null)
@@ -98,7 +98,7 @@ namespace Fenreria.BeamDisplay.UI
                 // the cursor and crosshair is in user units.
                 _zConverter.ApplyEnergyMultiplier = true;
 
-                _xCoordConverter = tmp.GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString())
+                _xCoordConverter = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.XCOORD_TRANSLATOR.ToString())
                                       as ITranslateResults;
                 
                 if (_xCoordConverter == null)
@@ -111,7 +111,7 @@ namespace Fenreria.BeamDisplay.UI
                 _coordFormat = _xCoordConverter.DefaultFormat;
 
 
-                _yCoordConverter = tmp.GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString())
+                _yCoordConverter = resultTranslator.GetInterfaceX(ResultTranslatorInterfaces.YCOORD_TRANSLATOR.ToString())
                                       as ITranslateResults;
                 if (_yCoordConverter == null)
                 {
@@ -119,10 +119,10 @@ namespace Fenreria.BeamDisplay.UI
                         "CursorCrosshairLocations was unable to get the YCoordTranslator from the ResultTranslator");
                 }
 
-                var tmp2 = beamDisplayTrunk
+                var resultEngine = beamDisplayTrunk
                     .GetInterfaceX(ResultEngineInterfaces.RESULT_ENGINE.ToString()) as ISupportGetInterfaceX;
 
-                if (tmp2 == null)
+                if (resultEngine == null)
                 {
                     throw new InvalidOperationException(
                         "CursorCrosshairLocations was unable to get the ResultEngine from the BeamDisplayTrunk");
@@ -133,7 +133,7 @@ namespace Fenreria.BeamDisplay.UI
                 // reach this control at once.
                 var crosshairChanged = new CrosshairChangeRouter();
 
-                _crosshair = tmp2.GetInterfaceX(ResultEngineInterfaces.CROSSHAIR.ToString()) as ICrosshair;
+                _crosshair = resultEngine.GetInterfaceX(ResultEngineInterfaces.CROSSHAIR.ToString()) as ICrosshair;
 
                 if (!_crosshair.AddCallback(crosshairChanged))
                 {
@@ -151,7 +151,7 @@ namespace Fenreria.BeamDisplay.UI
                 // router, attach handlers, then ask for a refresh.
                 var cursorChanged = new CursorChangeRouter();
 
-                _cursor = tmp2.GetInterfaceX(ResultEngineInterfaces.CURSOR.ToString()) as ICursor;
+                _cursor = resultEngine.GetInterfaceX(ResultEngineInterfaces.CURSOR.ToString()) as ICursor;
 
                 if (!_cursor.AddCallback(cursorChanged))
                 {
@@ -164,8 +164,8 @@ namespace Fenreria.BeamDisplay.UI
 
                 _cursor.EventRefresh(cursorChanged);
 
-                var tmp3 = beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
-                var frameComputingManager = tmp3.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
+                var dataSourceTrunk = beamDisplayTrunk.GetInterfaceX(DataSourceInterfaces.DATA_SOURCE_TRUNK.ToString()) as ICoreLogicTrunk;
+                var frameComputingManager = dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.FRAME_COMPUTER_MANAGER.ToString()) as IManageFrameComputers;
                 // Registering as a frame computer comes last, so ReceiveFrame and ComputeFrame can
                 // only be called once every converter and source above has been obtained.
                 frameComputingManager.AddFrameComputer(this);
