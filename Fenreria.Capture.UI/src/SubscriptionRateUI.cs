@@ -255,12 +255,12 @@ namespace Fenreria.Capture.UI
 
         private void Control_PriorityTypeChanged(object sender, RoutedEventArgs args)
         {
-            var patrakken = _coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.FRAME_COMPUTER_MANAGER)) as IManageFrameComputers;
-            if (patrakken != null)
+            var frameComputerManager = _coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.FRAME_COMPUTER_MANAGER)) as IManageFrameComputers;
+            if (frameComputerManager != null)
             {
                 // The choice is identified by comparing the header text with the localized
                 // resource, so the two priority headers must stay distinct strings.
-                patrakken.FramePriority = ((sender as ButtonDropDown).Header.ToString() == Properties.Resources.framePriorityHeader);
+                frameComputerManager.FramePriority = ((sender as ButtonDropDown).Header.ToString() == Properties.Resources.framePriorityHeader);
             }
         }
         /// <summary>
@@ -535,9 +535,9 @@ namespace Fenreria.Capture.UI
         {
             // Writes the stop count straight to the camera interface on every change of the spin
             // control.
-            ICapture patrakken = (ICapture)_coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.CAPTURE));
-            if (patrakken != null)
-                patrakken.NumFramesToProcess = (int)StopNum.Value;
+            ICapture capture = (ICapture)_coreObs.GetInterfaceX(Enum.GetName(typeof(DataSourceInterfaces), DataSourceInterfaces.CAPTURE));
+            if (capture != null)
+                capture.NumFramesToProcess = (int)StopNum.Value;
         }
 
         public void InitializeDone()
