@@ -457,10 +457,10 @@ namespace Fenreria.Charts
     var frameWidth = _currentFrame.Width;
     var frameHeight = _currentFrame.Height;
     var frameData = _currentFrame.Data;
-    var held = frameWidth + 1;
-    var hemd = -1;
-    var vemu = frameHeight + 1;
-    var vemd = -1;
+    var boxLeft = frameWidth + 1;
+    var boxRight = -1;
+    var boxTop = frameHeight + 1;
+    var boxBottom = -1;
     // If no pixel is nonzero, the box stays inverted (min above max), and the centre and scale
     // computed from it are meaningless.
     for (var y = 0; y < frameHeight; y++)
@@ -469,10 +469,10 @@ namespace Fenreria.Charts
      {
       if (frameData[y * frameWidth + x] > 0)
       {
-       held = Math.Min(held, x);
-       hemd = Math.Max(hemd, x);
-       vemu = Math.Min(vemu, y);
-       vemd = Math.Max(vemd, y);
+       boxLeft = Math.Min(boxLeft, x);
+       boxRight = Math.Max(boxRight, x);
+       boxTop = Math.Min(boxTop, y);
+       boxBottom = Math.Max(boxBottom, y);
       }
      }
     }
@@ -480,21 +480,21 @@ namespace Fenreria.Charts
     double minX, maxX, minY, maxY;
     // While a map is loading, the translation limits are also narrowed to the pixel extents scaled
     // by PixelScaleXum.
-    int xMin = _loadingMap ? (int)(held / imageScaleXum) : -int.MaxValue;
-    int xMax = _loadingMap ? (int)(hemd * imageScaleXum) : int.MaxValue;
-    int yMin = _loadingMap ? (int)(vemu / imageScaleXum) : -int.MaxValue;
-    int yMax = _loadingMap ? (int)(vemd * imageScaleXum) : int.MaxValue;
+    int xMin = _loadingMap ? (int)(boxLeft / imageScaleXum) : -int.MaxValue;
+    int xMax = _loadingMap ? (int)(boxRight * imageScaleXum) : int.MaxValue;
+    int yMin = _loadingMap ? (int)(boxTop / imageScaleXum) : -int.MaxValue;
+    int yMax = _loadingMap ? (int)(boxBottom * imageScaleXum) : int.MaxValue;
     GetTranslationXRange(out minX, out maxX, xMin, xMax);
     GetTranslationYRange(out minY, out maxY, yMin, yMax);
     var imageCenterX = frameWidth / 2.0;
     var imageCenterY = frameHeight / 2.0;
-    var eCenterX = (hemd + held) / 2.0;
-    var eCenterY = (vemd + vemu) / 2.0;
+    var eCenterX = (boxRight + boxLeft) / 2.0;
+    var eCenterY = (boxBottom + boxTop) / 2.0;
     // Maps the box centre to a translation that is linear in offset: a centred box gives 0, and a
     // box at the left or top edge gives maxX or maxY.
     Translation = new Point(maxX - (maxX * eCenterX / imageCenterX), maxY - (maxY * eCenterY / imageCenterY));
-    var eWidth = hemd - held;
-    var eHeight = vemd - vemu;
+    var eWidth = boxRight - boxLeft;
+    var eHeight = boxBottom - boxTop;
     double size;
     int imageSize;
     if (eWidth > eHeight)
