@@ -410,10 +410,10 @@ namespace Fenreria.BeamDisplay.UI
             {
                 throw new ArgumentException("Expecting and IFrameBuffer here");
             }
-            var souce = sender as IFrameBuffer;
+            var frameBuffer = sender as IFrameBuffer;
             // GetSpecialFrame("Reference") is used without a null check. The frame it returns is
             // assumed to exist when this event fires.
-            var referenceFormat = souce.GetSpecialFrame("Reference");
+            var referenceFormat = frameBuffer.GetSpecialFrame("Reference");
             _referenceFrameHeight = referenceFormat.Height;
             _referenceFrameWidth = referenceFormat.Width;
 
