@@ -640,13 +640,13 @@ namespace Fenreria.Charts.UI
             yValue = 0;
             try
             {
-                var solveReult = pointLineSeries.SolveYValueAtXValue(xValue);
-                if (solveReult.SolveStatus == LineSeriesSolveStatus.OK)
+                var solveResult = pointLineSeries.SolveYValueAtXValue(xValue);
+                if (solveResult.SolveStatus == LineSeriesSolveStatus.OK)
                 {
                     // The solver returns a Y range at that X, and its midpoint is shown. For
                     // example, YMin 2.0 and YMax 2.4 show as 2.2. A non-OK status or any exception
                     // from the solver counts as no value and is shown as "---".
-                    yValue = (solveReult.YMax + solveReult.YMin) / 2;
+                    yValue = (solveResult.YMax + solveResult.YMin) / 2;
                     return true;
                 }
             }
