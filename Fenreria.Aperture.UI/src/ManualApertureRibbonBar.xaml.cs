@@ -210,10 +210,10 @@ namespace Fenreria.Aperture.UI
         private void updateWidth(object sender, RoutedEventArgs e)
         {
             if (_firedFromCore) { return; }
-            double decimalveri = Convert.ToDouble(_width.Value);
+            double decimalWidth = Convert.ToDouble(_width.Value);
 
             // take into account misplaced zero
-            double width = _lengthTranslator.TranslateToBase(decimalveri);
+            double width = _lengthTranslator.TranslateToBase(decimalWidth);
 
             int seq = Interlocked.Increment(ref _widthWriteSeq);
             Thread thread = new Thread(delegate () { lock (_apertureWriteLock) { if (seq == _widthWriteSeq) { _aperture.Width = width; } } });
@@ -222,9 +222,9 @@ namespace Fenreria.Aperture.UI
         private void updateHeight(object sender, RoutedEventArgs e)
         {
             if (_firedFromCore) { return; }
-            double decimalcoords = Convert.ToDouble(_height.Value);
+            double decimalHeight = Convert.ToDouble(_height.Value);
             // take into account misplaced zero
-            double height = _lengthTranslator.TranslateToBase(decimalcoords);
+            double height = _lengthTranslator.TranslateToBase(decimalHeight);
 
             int seq = Interlocked.Increment(ref _heightWriteSeq);
             Thread thread = new Thread(delegate () { lock (_apertureWriteLock) { if (seq == _heightWriteSeq) { _aperture.Height = height; } } });
