@@ -34,7 +34,7 @@ namespace Fenreria.BeamDisplay
         private readonly IManageFrameComputers _frameComputerManager;
         private BitmapSource _image;
         private bool _imageExported = false;
-        private readonly SemaphoreSlim _imageLock2 = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim _imageLock = new SemaphoreSlim(1, 1);
 
         // Tracks if the image is up to date with the current frame
         private bool _imageUpToDate = false;
@@ -70,7 +70,7 @@ namespace Fenreria.BeamDisplay
         /// </summary>
         public void ReceiveFrame(IFrame frame)
         {
-            var disposable = _imageLock2.WaitAsDisposable();
+            var disposable = _imageLock.WaitAsDisposable();
             using (disposable)
             {
                 _currentFrame = frame;
@@ -518,13 +518,13 @@ namespace Fenreria.BeamDisplay
         }
 
         /// <summary>
-        /// Rebuilds _image under _imageLock2, so it never overlaps ReceiveFrame swapping the frame.
+        /// Rebuilds _image under _imageLock, so it never overlaps ReceiveFrame swapping the frame.
         /// When doNotConstructIfImageUpToDate is true, an image already built for the current frame
         /// is reused. Palette and scale changes pass false to force a rebuild.
         /// </summary>
         private async Task ConstructImage(bool doNotConstructIfImageUpToDate = false)
         {
-            await _imageLock2.WaitAsync();
+            await _imageLock.WaitAsync();
             try
             {
                 if (doNotConstructIfImageUpToDate && _imageUpToDate)
@@ -553,7 +553,7 @@ namespace Fenreria.BeamDisplay
             }
             finally
             {
-                _imageLock2.Release();
+                _imageLock.Release();
             }
             
             // ImageChanged is raised after the lock is released and off the calling thread, so
