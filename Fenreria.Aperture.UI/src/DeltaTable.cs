@@ -168,7 +168,7 @@ namespace Fenreria.Aperture.UI
             _grid.Children.Clear();
 
             var items = new List<String>(partitionNames);
-            var dblicateItems = new List<String>(partitionNames);
+            var duplicateItems = new List<String>(partitionNames);
 
             System.Windows.Controls.RowDefinition rowDef1 = new System.Windows.Controls.RowDefinition();
             rowDef1.Height = System.Windows.GridLength.Auto;
@@ -203,7 +203,7 @@ namespace Fenreria.Aperture.UI
                _grid.Children.Add(CreatePartitionNameTextBlock(rowName, 0, rowi));
 
                int coli = 1;
-               foreach(string colName in dblicateItems)
+               foreach(string colName in duplicateItems)
                {
                   if(token.IsCancellationRequested)
                   {
