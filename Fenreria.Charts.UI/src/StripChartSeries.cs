@@ -275,12 +275,12 @@ namespace Fenreria.Charts.UI
 						string date = strArray[0];
 						string time = strArray[1];
 						string val = strArray[resultIndex];
-						double ndeVal;
+						double parsedValue;
 
 						if (val.Contains("e"))
-							ndeVal = double.Parse(val);
+							parsedValue = double.Parse(val);
 						else
-							ndeVal = double.Parse(val);
+							parsedValue = double.Parse(val);
 
 						// Time and date are parsed with the current culture, which must match the
 						// culture used when saving.
@@ -288,8 +288,8 @@ namespace Fenreria.Charts.UI
 							Thread.CurrentThread.CurrentCulture);
 						// The statistic receives the base-unit value while the chart plots the
 						// displayed value.
-						Stat.NextValue(_translatedResult.Translator.TranslateToBase(ndeVal));
-						AddPoint(timestamp, ndeVal);
+						Stat.NextValue(_translatedResult.Translator.TranslateToBase(parsedValue));
+						AddPoint(timestamp, parsedValue);
 
 						result = LoadSeriesDataResult.Success;
 					}
