@@ -114,13 +114,13 @@ namespace Fenreria.Source.FileConsole.UI
 
         private void FrameRateChange(object sender)
         {
-            var fraFace = sender as IFrameRate;
-            if (fraFace == null)
+            var frameRateSource = sender as IFrameRate;
+            if (frameRateSource == null)
                 throw new ArgumentException("IPlaybackRate Expected for FrameRateChange");
             // If the read fails, 0 is still pushed to the spin control and the init event is still
             // set.
             double frameRate = 0;
-            try { frameRate = fraFace.FrameRate; }
+            try { frameRate = frameRateSource.FrameRate; }
             catch (Exception error) { _consumer.CoreErrorHandler(error); }
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new ThreadStart(() =>
                                                                                                         {
