@@ -695,8 +695,7 @@ namespace Fenreria.BeamDisplay
                 // The stream stays open because System.Drawing.Image requires its source stream to
                 // remain available for the image's lifetime.
                 var memoStream = new MemoryStream(bytes);
-                var returnVal = Image.FromStream(memoStream);
-                return returnVal;
+                return Image.FromStream(memoStream);
             });
         }
 
