@@ -420,8 +420,7 @@ namespace Fenreria.BeamDisplay
             {
                 return null;
             }
-            Image beamDisplayImage = await ConvertLayoutRootToImage();
-            return beamDisplayImage;
+            return await ConvertLayoutRootToImage();
         }
 
         public ImageFormat FormatType
@@ -447,8 +446,7 @@ namespace Fenreria.BeamDisplay
         {
             var bitmapEncoder = GetImageFromControl();
             byte[] bytes = BitmapToArray(bitmapEncoder);
-            Image image = await ConvertByteArrayToImage(bytes);
-            return image;
+            return await ConvertByteArrayToImage(bytes);
         }
 
         private static byte[] BitmapToArray(BitmapEncoder bitmapEncoder)
@@ -483,8 +481,7 @@ namespace Fenreria.BeamDisplay
                 // Image.FromStream needs its stream to stay open for the image's lifetime, so the
                 // stream is left for the image to use.
                 var stream = new MemoryStream(bytes);
-                var beamDisplayImage = Image.FromStream(stream);
-                return beamDisplayImage;
+                return Image.FromStream(stream);
             });
         }
 
