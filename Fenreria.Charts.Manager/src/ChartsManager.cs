@@ -380,8 +380,7 @@ namespace Fenreria.Charts.Manager
 
             if (element is DockWindowGroup)
             {
-                DockWindowGroup windowGroup = element as DockWindowGroup;
-                return windowGroup;
+                return element as DockWindowGroup;
             }
 
             if (element is SplitPanel)
