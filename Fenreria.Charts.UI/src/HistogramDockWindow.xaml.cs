@@ -833,8 +833,7 @@ namespace Fenreria.Charts.UI
         {
             double padding = _maxCounts + (_maxCounts + 1) * 0.1;  // Pads 5% for axis line and 5% for readability
             double zoomFactor = Math.Pow(1.5, _histogramViewModel.XZoom);
-            double max = padding / zoomFactor;
-            return max;
+            return padding / zoomFactor;
         }
 
         #endregion
