@@ -2429,8 +2429,7 @@ namespace Fenreria.Report.UI
       // Null or empty text gives an empty cell with no font tag. The colour is written as #RRGGBB
       // with alpha ignored, so Colors.Red becomes #FF0000. The language attribute makes ABCpdf
       // render the text in the report's language.
-      var language1 = string.IsNullOrEmpty(s) ? string.Empty : "<font color=\"" + color + "\" language=\"" + language + "\">" + s + "</font>";
-      return language1;
+      return string.IsNullOrEmpty(s) ? string.Empty : "<font color=\"" + color + "\" language=\"" + language + "\">" + s + "</font>";
     }
 
     /// <summary>
