@@ -149,8 +149,7 @@ namespace Fenreria.Source.BeamMaker.UI
             char[] delim = ":".ToCharArray();
             string[] dims = formatName.Split(delim);
 
-            string newString = dims[0] + " " + dims[2];
-            return newString;
+            return dims[0] + " " + dims[2];
         } // end method ConvertFormatToDisplayName
 
         /// <summary>
@@ -163,8 +162,7 @@ namespace Fenreria.Source.BeamMaker.UI
             char[] delim = " ".ToCharArray();
             string[] dims = displayName.Split(delim);
 
-            string newString = dims[0] + ":1s:" + dims[1];
-            return newString;
+            return dims[0] + ":1s:" + dims[1];
         } // end method ConvertDisplayNameToFormatName
 
         /// <summary>
