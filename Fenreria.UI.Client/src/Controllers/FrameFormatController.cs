@@ -88,8 +88,7 @@ namespace Fenreria.UI.Client.Controllers {
         }
 
         public async Task<bool> SetFrameFormat(string formatName) {
-            var returnvalue = await Task.Run(() => _rawDataSource.SetFrameFormatByName(formatName));
-            return returnvalue;
+            return await Task.Run(() => _rawDataSource.SetFrameFormatByName(formatName));
         }
     }
 }
