@@ -178,9 +178,9 @@ namespace Fenreria.BeamDisplay.UI
                         double availableHeight = scaleGrid.ActualHeight - 8;
                         // This inverts the formula in RangeTimer_Elapsed. With 200 usable and _max
                         // 80, the top row is 200 − (160 − 4) = 44.
-                        double topPosition = availableHeight - (((availableHeight * _max) / 100) - 4);
+                        double topPosition = availableHeight - (((availableHeight * _max) / 100) - MIN_PANEL_HEIGHT);
                         // With _min 30 the bottom row is 60 + 4 = 64.
-                        double bottomPosition = ((availableHeight * _min) / 100) + 4;
+                        double bottomPosition = ((availableHeight * _min) / 100) + MIN_PANEL_HEIGHT;
                         topRow.Height = new GridLength(topPosition);
                         bottomRow.Height = new GridLength(bottomPosition);
 
