@@ -272,14 +272,14 @@ namespace Fenreria.Result.UI
 			//Grab the values from the controls
 			double convertUnitsMultiplier = EvsaLix.Results.UnitHelper.GetLengthUnitToMicronMultiplier(EvsaLix.Results.Translation.LengthUnits.Inches);
 			DivergenceMethod divergenceMethod = _currDivergenceMethod;
-			double focalLength = (double)(double)_focalLengthValue.Value * convertUnitsMultiplier;
-			double detectorDistance = (double)(double)_distanceValue.Value * convertUnitsMultiplier;
-			double separationDistance = (double)(double)_twoPointValue.Value * convertUnitsMultiplier;
+			double focalLength = (double)_focalLengthValue.Value * convertUnitsMultiplier;
+			double detectorDistance = (double)_distanceValue.Value * convertUnitsMultiplier;
+			double separationDistance = (double)_twoPointValue.Value * convertUnitsMultiplier;
 
 			convertUnitsMultiplier = EvsaLix.Results.UnitHelper.GetLengthUnitToMicronMultiplier(_translatorState.BeamWidthUnits);
-			double twoPointX = (double)(double)_twoPointXMValue.Value * convertUnitsMultiplier;
-			double twoPointY = (double)(double)_twoPointYMValue.Value * convertUnitsMultiplier;
-			double twoPointD = (double)(double)_twoPointDiameterValue.Value * convertUnitsMultiplier;
+			double twoPointX = (double)_twoPointXMValue.Value * convertUnitsMultiplier;
+			double twoPointY = (double)_twoPointYMValue.Value * convertUnitsMultiplier;
+			double twoPointD = (double)_twoPointDiameterValue.Value * convertUnitsMultiplier;
 
 			//Send them to the core
 			new System.Threading.Thread(new System.Threading.ThreadStart(() =>
