@@ -634,11 +634,11 @@ namespace Fenreria.BeamDisplay
 
         private async Task<Image> ConvertLayoutRootToImage()
         {
-            byte[] imageBytes = NewMethod(GetImageFromControl());
+            byte[] imageBytes = EncodeToArray(GetImageFromControl());
             return await ConvertByteArrayToImage(imageBytes);
         }
 
-        private static byte[] NewMethod(BitmapEncoder bitmapEncoder)
+        private static byte[] EncodeToArray(BitmapEncoder bitmapEncoder)
         {
             return BitmapToArray(bitmapEncoder);
         }
@@ -646,7 +646,7 @@ namespace Fenreria.BeamDisplay
         private async Task<Image> ConvertBitmapSourceToImage()
         {
             var bitmapEncoder = GetNewBitmapEncoder();
-            var memoryStream = NewMethod1();
+            var memoryStream = CreateMemoryStream();
             
             bitmapEncoder.Frames.Add(BitmapFrame.Create(await GetImage()));
             bitmapEncoder.Save(memoryStream);
@@ -655,7 +655,7 @@ namespace Fenreria.BeamDisplay
             return await ConvertByteArrayToImage(bytes);
         }
 
-        private static MemoryStream NewMethod1()
+        private static MemoryStream CreateMemoryStream()
         {
             return new MemoryStream();
         }
