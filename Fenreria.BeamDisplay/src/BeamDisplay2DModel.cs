@@ -662,9 +662,8 @@ namespace Fenreria.BeamDisplay
 
         private static byte[] BitmapToArray(BitmapEncoder bitmapEncoder)
         {
-            var target = bitmapEncoder;
             var result = new MemoryStream();
-            target.Save(result);
+            bitmapEncoder.Save(result);
             return result.ToArray();
         }
 
