@@ -185,7 +185,7 @@ namespace Fenreria.Source.FileConsole.UI
                 return;
 
             bool isVisible = Visibility == System.Windows.Visibility.Visible;
-            Thread hack = new Thread(new ThreadStart(() =>
+            Thread worker = new Thread(new ThreadStart(() =>
             {
                 try
                 {
@@ -211,8 +211,8 @@ namespace Fenreria.Source.FileConsole.UI
             }));
             // The timestamp makes each thread name unique, which helps to tell repeated toggles
             // apart.
-            hack.Name = "PlaybackFileVC_IsVisibleChanged() " + DateTime.Now.ToString("o");
-            hack.Start();
+            worker.Name = "PlaybackFileVC_IsVisibleChanged() " + DateTime.Now.ToString("o");
+            worker.Start();
         }
 
         private void _fileConsoleRouter_NumberOfRecordsChange(object sender)

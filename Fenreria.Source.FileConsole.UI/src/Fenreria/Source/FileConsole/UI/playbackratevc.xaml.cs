@@ -141,7 +141,7 @@ namespace Fenreria.Source.FileConsole.UI
                 return;
 
             var visible = (Visibility == Visibility.Visible);
-            var hack = new Thread(() =>
+            var worker = new Thread(() =>
                                                      {
                                                          try
                                                          {
@@ -161,7 +161,7 @@ namespace Fenreria.Source.FileConsole.UI
                                                          {
                                                              _consumer.CoreErrorHandler(error);
                                                          }
-                                                     }); hack.Name = "PlaybackRateVC_IsVisibleChanged() " + DateTime.Now.ToString("o"); hack.Start();
+                                                     }); worker.Name = "PlaybackRateVC_IsVisibleChanged() " + DateTime.Now.ToString("o"); worker.Start();
         }
 
         private void _loopContinuouslyCheckBox_Clicked(object sender, RoutedEventArgs e)
