@@ -89,13 +89,13 @@ namespace Fenreria.Shared.UI
  
             // The detail text is appended only when one was found; with an empty string the dialog
             // shows the exception message alone.
-            string ptemp = exc.Message;
+            string messageText = exc.Message;
             if (errorString != string.Empty)
-                ptemp += ":\n" + errorString;
+                messageText += ":\n" + errorString;
 
             // Display the MessageBox from UI thread.
             System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new ErrorDelegate(DisplayBox),
-                                                        DisplayBoxMessage.None, ptemp, caption,
+                                                        DisplayBoxMessage.None, messageText, caption,
                                                         MessageBoxButton.OK, icon);
         }
 
