@@ -1024,13 +1024,13 @@ namespace Fenreria.Report.UI
       _processRouter.ProcessingFinish += _processRouter_ProcessingFinish;
 
       // Save the number of frames until the current frame if it is different than the first.
-      int? ff = _fromFrameEdit.Value != currentFrameNum ? (int)_fromFrameEdit.Value : null;
+      int? fromFrame = _fromFrameEdit.Value != currentFrameNum ? (int)_fromFrameEdit.Value : null;
 
       // Compute the frame
       await Task.Run(() => 
       {
         // if starting frame is different than current start recomputing
-        if (ff != null)
+        if (fromFrame != null)
         {
           // ComputeFrame only starts processing; the worker waits on _processFinished, which
           // _processRouter_ProcessingFinish sets. That handler is subscribed just above, before
@@ -1038,7 +1038,7 @@ namespace Fenreria.Report.UI
           // ComputeFrame so that a Set left over from earlier processing does not release WaitOne
           // early. The same Reset, ComputeFrame, WaitOne order is repeated when moving to the next
           // frame below.
-          startFrame = (int)ff;
+          startFrame = (int)fromFrame;
 
           // Reset the event we use to determine if the frame is processed.
           _processFinished.Reset();
