@@ -145,11 +145,11 @@ namespace Fenreria.BeamGage.UI
             var installSetup = new InstallSetup(_applicationInfo);
 
             // Now kick off the creation of GUI elements and settings load
-            var tdg = new ThreadStart(Load);
-            var td = new Thread(tdg) { Name = "Fenreria.BeamGage.AppStartup" };
+            var loadStart = new ThreadStart(Load);
+            var loadThread = new Thread(loadStart) { Name = "Fenreria.BeamGage.AppStartup" };
             // Load runs off the UI thread so the splash stays responsive. Any UI work it does goes
             // through the dispatcher.
-            td.Start();
+            loadThread.Start();
         }
 
         private void Load()
