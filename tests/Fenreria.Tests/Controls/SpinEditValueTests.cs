@@ -24,8 +24,8 @@ namespace Fenreria.Tests.Controls
         [Fact]
         public void TypedText_IsRoundedToThePrecision_KeptWithinTheLimits_AndRefusedWhenNoNumber()
         {
-            Assert.True(SpinEditValue.TryParse("2.5", 0, false, 1m, 50m, Invariant, out var frame));
-            Assert.Equal(3m, frame);
+            Assert.True(SpinEditValue.TryParse("2.5", 0, false, 1m, 50m, Invariant, out var rounded));
+            Assert.Equal(3m, rounded);
             Assert.True(SpinEditValue.TryParse("75", 0, false, 1m, 50m, Invariant, out var high));
             Assert.Equal(50m, high);
             Assert.True(SpinEditValue.TryParse("1.2345E-3", 2, true, 0m, 1m, Invariant, out var scientific));
