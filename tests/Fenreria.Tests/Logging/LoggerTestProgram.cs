@@ -18,8 +18,8 @@ namespace Fenreria.Tests.Logging
 {
     /// <summary>
     /// The main program's trunk as the logger manager (035) is handed it: the application with its
-    /// description, state and application log, a data source and a result engine (parts not built
-    /// yet, played by <see cref="TestSource"/> and <see cref="TestPartitions"/>), and the
+    /// description, state and application log, a data source and a result engine (played by
+    /// <see cref="TestSource"/> and <see cref="TestPartitions"/>), and the
     /// translator trunk with a power/energy translator that counts as it is.
     /// </summary>
     internal sealed class TestProgram : CoreLogicTrunk, IPersistentUpdate
