@@ -64,11 +64,6 @@ namespace Fenreria.Tests.RingCore
         }
 
         /// <summary>
-        /// In an application domain of each program's configuration file beside it: the second program's names its own
-        /// description, which its setup options take its default setup's place from and its setup tracker loads that
-        /// setup (047's) under; the main program's names none and keeps the first of Fenreria.Application.dll.
-        /// </summary>
-        /// <summary>
         /// Runs in an application domain of the program's configuration file beside it, given data set there first;
         /// returns what the run set as "found".
         /// </summary>
@@ -83,6 +78,11 @@ namespace Fenreria.Tests.RingCore
             return (string)domain.GetData("found");
         }
 
+        /// <summary>
+        /// In an application domain of each program's configuration file beside it: the second program's names its own
+        /// description, which its setup options take its default setup's place from and its setup tracker loads that
+        /// setup (047's) under; the main program's names none and keeps the first of Fenreria.Application.dll.
+        /// </summary>
         [Fact]
         public void EachProgramRunsUnderItsOwnDescription_AndTheSecondProgramLoadsItsDefaultSetup()
         {
