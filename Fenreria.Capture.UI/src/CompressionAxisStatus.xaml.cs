@@ -27,8 +27,6 @@ namespace Fenreria.Capture.UI
             _xAxisImage = new Lazy<ImageSource>(() => (TryFindResource("XAxis") as Image)?.Source);
             _yAxisImage = new Lazy<ImageSource>(() => (TryFindResource("YAxis") as Image)?.Source);
 
-            // A trunk that does not support ISupportGetInterfaceX makes this line throw a
-            // NullReferenceException before the null check below.
             var proc =  (ISupportServerChange)dataSourceTrunk.GetInterfaceX(DataSourceInterfaces.PROCESSOR.ToString());
             if (proc == null) { throw new InvalidOperationException("Unable to get the processor for axis change events"); }
 #pragma warning disable 618
