@@ -83,9 +83,8 @@ namespace Fenreria.ResultEngine
                 throw new InvalidOperationException("Expecting an ISourceStartStop here");
 
             // Only non-started statuses can be deferred. A Started status is applied at once and
-            // keeps any earlier waiting flag.
-            if( sss.Status != DataSourceStatus.Running )
-                waitingForProcessing = (_pm as IMonitorProcesses).Processing;
+            // drops a stop that is still waiting, which it supersedes.
+            waitingForProcessing = sss.Status != DataSourceStatus.Running && (_pm as IMonitorProcesses).Processing;
 
             // While processing is pending the new status is held back, so subscribers never see a
             // stop before the pending results are processed.

@@ -8,6 +8,7 @@ using EvsaLix.Application;
 using EvsaLix.Results.Translation;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Result.Factory;
 using Fenreria.Result.Translator;
@@ -15,7 +16,9 @@ using Fenreria.ResultEngine;
 using Fenreria.Shared;
 using Fenreria.Shared.ResultEngine;
 using Fenreria.Shared.Routers;
+using Fenreria.Shared.Routers.Result_Engine;
 using Fenreria.Shared.Routers.ResultEngine;
+using Fenreria.Tests.Logging;
 using Fenreria.Tests.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
@@ -224,6 +227,35 @@ namespace Fenreria.Tests.ResultEngine
 
             Assert.False(monitor.Processing);
             Assert.Equal(new[] { "start", "finish" }, heard);
+        }
+
+        /// <summary>
+        /// The source monitor holds a stop back while a frame is processed: a start that comes
+        /// before the frame ends is told at once, and the frame's end then tells of no stop.
+        /// </summary>
+        [Fact]
+        public void A_source_stopped_and_started_again_while_a_frame_is_processed_stays_running()
+        {
+            var monitor = new ProcessorMonitor();
+            var processor = new Announcer();
+            monitor.Register(processor);
+            var source = new TestSource();
+            source.Start();
+            var dataSourceTrunk = new CoreLogicTrunk();
+            dataSourceTrunk.AddInterfaceX(DataSourceInterfaces.START_STOP_SOURCE.ToString(), source);
+            var engine = new CoreLogicTrunk();
+            engine.AddInterfaceX(ResultEngineInterfaces.DATA_SOURCE_TRUNK.ToString(), dataSourceTrunk);
+            engine.AddInterfaceX(ResultEngineInterfaces.PROCESSOR_MONITOR.ToString(), monitor);
+            var sourceMonitor = new SourceStartStopMonitor(engine);
+            sourceMonitor.AddCallback(new SourceStartStopMonitorChangeRouter());
+            var frame = new DateTime(2020, 1, 1);
+
+            processor.Callback.ProcessingStarted(frame);
+            source.Stop();
+            source.Start();
+            processor.Callback.ProcessingFinished(frame);
+
+            Assert.Equal(DataSourceStatus.Running, sourceMonitor.Status);
         }
 
         /// <summary>
