@@ -140,7 +140,6 @@ namespace ResultsLib.PositionalStability
 
 		private void PositionalStabilityLoadMap(object sender)
 		{
-			_loadingMap = true;
 			if (!(sender is IManageProgrammableSettings settingsManager))
 			{
 				throw new InvalidOperationException("Expecting a ProgrammableSettingsManager here");
@@ -157,6 +156,7 @@ namespace ResultsLib.PositionalStability
 				throw new InvalidOperationException("Expecting a queue of PositionalStability points in the settings, none found or not a queue");
 			}
 
+			_loadingMap = true;
 			lock (this)
 			{
 				// ReceiveData runs while _loadingMap is true, so it always resets state and

@@ -129,6 +129,25 @@ namespace Fenreria.Tests.ResultEngine
             Assert.Equal(4 * Math.Sqrt(10), widthX.Value.Value, 6);
         }
 
+        /// <summary>
+        /// A map load whose settings hold no frame is refused, and the centroids of the next
+        /// frames are still sampled.
+        /// </summary>
+        [Fact]
+        public void PositionalStability_goes_on_sampling_after_a_map_load_without_a_frame_is_refused()
+        {
+            var count = Listen(PositionalStabilityResultNames.POSITIONAL_STABILITY_SAMPLE_COUNT);
+            var settings = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
+
+            Assert.Throws<InvalidOperationException>(() => settings.AddSettings(ProgrammableCalculationNames.POSITIONAL_STABILITY_LOAD.ToString(), new PersistentStateDictionary()));
+            for (var i = 0; i < 3; i++)
+            {
+                _frameComputers.Compute(Build(64, 32, Spot(20 + 2 * i, 16, 3)));
+            }
+
+            Assert.Equal(3, count.Value);
+        }
+
         [Fact]
         public void Histogram_counts_the_pixels_in_buckets_of_128_levels()
         {
