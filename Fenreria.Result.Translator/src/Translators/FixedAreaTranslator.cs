@@ -8,8 +8,8 @@ namespace Fenreria.Result.Translator.Translators
     using Fenreria.TreePattern.Interfaces;
 
     /// <summary>
-    /// Squares the length scale for areas. The unit starts at mm2 and follows the beam width unit
-    /// setting in area form.
+    /// Squares the length scale for areas. The unit follows the beam width unit setting in area
+    /// form, from the setting at construction on.
     /// </summary>
     public class FixedAreaTranslator : Fenreria.Result.Translator.LengthTranslator
     {
@@ -19,9 +19,9 @@ namespace Fenreria.Result.Translator.Translators
         public FixedAreaTranslator(ISupportInterfaceX resultEngine, ISupportInterfaceX translatorTrunk)
             : base(resultEngine, translatorTrunk)
         {
-            LengthUnitOverride = LengthUnits.mm2;
-            // _unitsStr is set here because the override is applied after the base constructor has
-            // run.
+            // The base constructor's refresh has already set the override from the beam width
+            // units; mm2 stands only if it did not.
+            LengthUnitOverride = LengthUnitOverride ?? LengthUnits.mm2;
             _unitsStr = LengthUnits.GetLengthUnitString();
         }
 

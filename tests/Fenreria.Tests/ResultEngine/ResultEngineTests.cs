@@ -113,6 +113,21 @@ namespace Fenreria.Tests.ResultEngine
         }
 
         /// <summary>
+        /// An area translator first asked for after the user chose microns gives square microns.
+        /// </summary>
+        [Fact]
+        public void An_area_translator_made_after_the_user_chose_microns_is_in_square_microns()
+        {
+            var state = (TranslatorState)_translator.GetInterfaceX(ResultTranslatorInterfaces.STATE.ToString());
+            state.BeamWidthUnits = LengthUnits.Microns;
+
+            var area = (ITranslateResults)_translator.GetInterfaceX($"{ResultTranslatorInterfaces.FIXED_AREA_TRANSLATOR}.area");
+
+            Assert.Equal("um2", area.Units);
+            Assert.Equal(3, area.Translate(3), 9);
+        }
+
+        /// <summary>
         /// A library's result read from the translator as the results window (094) reads it: the D4σ
         /// width of a beam 16 pixels of 5 µm wide, in pixels until the user picks millimetres.
         /// </summary>
