@@ -77,13 +77,13 @@ namespace Fenreria.Shared
                 if (_maxWidth == 0) return _maxWidth;
                 return (double)_width / _maxWidth;
             }
-            // Setting adds rather than assigns: the fraction is scaled by the maximum and
-            // truncated. With a maximum of 640, setting 0.25 adds 160 to the width. PercentHeight
-            // and both offset percentages work the same way.
+            // Setting scales the fraction by the maximum and rounds it to whole pixels. With a
+            // maximum of 640, setting 0.25 sets the width to 160. PercentHeight and both offset
+            // percentages work the same way.
             set
             {
-                var i = (int)(_maxWidth * value);
-                _width += i;
+                var i = (int)Math.Round(_maxWidth * value);
+                _width = i;
             }
         }
 
@@ -116,8 +116,8 @@ namespace Fenreria.Shared
             }
             set
             {
-                var i = (int)(_maxHeight * value);
-                _height += i;
+                var i = (int)Math.Round(_maxHeight * value);
+                _height = i;
             }
         }
 
@@ -142,8 +142,8 @@ namespace Fenreria.Shared
             }
             set
             {
-                var i = (int)(_maxWidth * value);
-                _offsetX += i;
+                var i = (int)Math.Round(_maxWidth * value);
+                _offsetX = i;
             }
         }
 
@@ -168,8 +168,8 @@ namespace Fenreria.Shared
             }
             set
             {
-                var i = (int)(_maxHeight * value);
-                _offsetY += i;
+                var i = (int)Math.Round(_maxHeight * value);
+                _offsetY = i;
             }
         }
     }
