@@ -127,8 +127,8 @@ namespace Fenreria.DataServer
                 }
                 return;
             }
-            _setupEGB = setupEGB;
             RemoveCallbacks();
+            _setupEGB = setupEGB;
             (setupEGB as ISupportServerChange).AddCallback(_setupRouter); //client call
             setupEGB.StartEGB(); //client call
         }
@@ -166,8 +166,8 @@ namespace Fenreria.DataServer
                 return;
             }
 
-            _autoX = autoX;
             RemoveCallbacks();
+            _autoX = autoX;
             autoX.AddCallback(_autoXRouter); //client call
             autoX.AutoXOn = true;  //client call
         }

@@ -3,11 +3,16 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using Fenreria.DataServer;
+using Fenreria.Interfaces;
 using Fenreria.Interfaces.ConsoleService;
 using Fenreria.Interfaces.DataServer;
+using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.RawDataSource;
+using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Remoting;
 using Fenreria.Tests.ConsoleService;
+using Fenreria.TreePattern.Interfaces;
 using Microsoft.Win32;
 using Xunit;
 
@@ -85,6 +90,89 @@ namespace Fenreria.Tests.DataServer
 
             Assert.Equal(0, exitCode);
             Assert.Equal("DataServer Failed", output.Trim());
+        }
+    }
+
+    /// <summary>
+    /// The data server's shared parts on their own, with stand-ins for the clients and camera that
+    /// call them over remoting.
+    /// </summary>
+    public sealed class DataServerPartsTests
+    {
+        [Fact]
+        public void EGBServer_DetachesThePreviousAutoExposureClient_WhenAnotherStartsIt()
+        {
+            var server = new EGBServer();
+            var first = new RoutineClient();
+            var second = new RoutineClient();
+            server.ToggleStartStop((IAutoX)first);
+            server.ToggleStartStop((IAutoX)second);
+
+            first.Report(true);
+
+            Assert.False(server.AutoXInProcess);
+        }
+
+        [Fact]
+        public void EGBServer_DetachesThePreviousSetupClient_WhenAnotherStartsIt()
+        {
+            var server = new EGBServer();
+            var first = new RoutineClient();
+            var second = new RoutineClient();
+            server.ToggleStartStop((ISetupEGB)first);
+            server.ToggleStartStop((ISetupEGB)second);
+
+            first.Report(true);
+
+            Assert.False(server.SetupEGBInProcess);
+        }
+
+        /// <summary>
+        /// A data source's auto exposure or EGB setup: it keeps the server's router that subscribes to
+        /// it and reports its state through that router, as the client's routine does.
+        /// </summary>
+        private sealed class RoutineClient : IAutoX, ISetupEGB, ISupportServerChange
+        {
+            private IServerChange _callback;
+
+            public bool AutoXInProcess { get; private set; }
+
+            public bool SetupEGBInProcess { get; private set; }
+
+            public bool AutoXEnabled { get; set; } = true;
+
+            public bool AutoXOn { get; set; }
+
+            public void Report(bool inProcess)
+            {
+                AutoXInProcess = SetupEGBInProcess = inProcess;
+                (_callback as IAutoXChange)?.AutoXChange(this);
+                (_callback as ISetupEGBChange)?.SetupEGBStatusChange(this);
+            }
+
+            public bool AddCallback(IServerChange callback)
+            {
+                _callback = callback;
+                return true;
+            }
+
+            public bool RemoveCallback(IServerChange callback)
+            {
+                if (_callback != callback)
+                {
+                    return false;
+                }
+                _callback = null;
+                return true;
+            }
+
+            public void EventRefresh(IServerChange callback) { }
+
+            public void ToggleStart() { }
+
+            public void StartEGB() { }
+
+            public IRawFrame ProcessFrame(IFrame frame, int minValue, int maxValue, ref int avg, out ProcessingStatus status) => throw new NotSupportedException();
         }
     }
 
