@@ -72,6 +72,7 @@ namespace Fenreria.DataServer
             // The desired and camera rates go back to their unreduced values, so InitMask can
             // reduce and normalize them again without doing it twice.
             _desiredWholeNumFrames = _origFrames;
+            _desiredWholeNumSeconds = _origSeconds;
             _camWholeNumFrames = _adjCamFrames;
             SetBurst();
         }

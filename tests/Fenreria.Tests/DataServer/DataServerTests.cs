@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -100,6 +101,25 @@ namespace Fenreria.Tests.DataServer
     public sealed class DataServerPartsTests
     {
         [Fact]
+        public void SubscriptionRate_KeepsTheRequestedRate_WhenTheCameraRateIsSetAgain()
+        {
+            var rate = new SubscriptionRate(null);
+            rate.CameraRate = new CameraFrameRate { FrameRate = 1 };
+            rate.SetRate(2, 4, false);
+
+            // The camera reports its rate again, as it does when a client connects or the rate changes.
+            rate.CameraRate = new CameraFrameRate { FrameRate = 1 };
+
+            // Two frames in four seconds of a camera at one frame a second: every second frame.
+            var passed = 0;
+            for (ulong id = 1; id <= 10; id++)
+            {
+                passed += rate.ConsumeFrame(id) ? 1 : 0;
+            }
+            Assert.Equal(5, passed);
+        }
+
+        [Fact]
         public void EGBServer_DetachesThePreviousAutoExposureClient_WhenAnotherStartsIt()
         {
             var server = new EGBServer();
@@ -125,6 +145,15 @@ namespace Fenreria.Tests.DataServer
             first.Report(true);
 
             Assert.False(server.SetupEGBInProcess);
+        }
+
+        private sealed class CameraFrameRate : IFrameRate
+        {
+            public double FrameRate { get; set; }
+
+            public List<double> GetSupportedFrameRates() => throw new NotSupportedException();
+
+            public void GetFrameRateRange(out double iMin, out double iMax, out double iDefault) => throw new NotSupportedException();
         }
 
         /// <summary>
