@@ -36,7 +36,9 @@ namespace Fenreria.DataServer
             {
                 _startStop = consumer as ISourceStartStop;
                 _sourceStartRouter = new SourceStartStopChangeRouter();
-                _sourceStartRouter.SourceStatusChange += Reset;
+                // Reset puts the rates back to their unreduced values, so a start, stop or frame
+                // format change builds the mask again rather than only resetting.
+                _sourceStartRouter.SourceStatusChange += sender => InitMask();
                 // _startStop is null if the consumer does not implement ISourceStartStop, and this
                 // call then throws a NullReferenceException.
                 if( !_startStop.AddCallback( _sourceStartRouter ) )
@@ -45,7 +47,7 @@ namespace Fenreria.DataServer
                 }
 
                 _rawDataSourceRouter = new RawDataSourceRouter("SubscriptionRate");
-                _rawDataSourceRouter.FrameFormatChange += Reset;
+                _rawDataSourceRouter.FrameFormatChange += sender => InitMask();
                 var frameFormatChangeCallback = ( consumer.RawDataSourceTrunk.GetInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ) as ISupportServerChange );
                 if( !( consumer.RawDataSourceTrunk.GetInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ) as ISupportServerChange ).AddCallback( _rawDataSourceRouter ) )
                 {

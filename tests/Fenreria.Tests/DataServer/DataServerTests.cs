@@ -9,10 +9,12 @@ using Fenreria.Interfaces;
 using Fenreria.Interfaces.ConsoleService;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.DataSourceManager;
 using Fenreria.Interfaces.RawDataSource;
 using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Remoting;
 using Fenreria.Tests.ConsoleService;
+using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
 using Microsoft.Win32;
 using Xunit;
@@ -120,6 +122,25 @@ namespace Fenreria.Tests.DataServer
         }
 
         [Fact]
+        public void SubscriptionRate_KeepsTheRequestedRate_WhenTheSourceStarts()
+        {
+            var consumer = new StartStopConsumer();
+            var rate = new SubscriptionRate(consumer);
+            rate.CameraRate = new CameraFrameRate { FrameRate = 30 };
+            rate.SetRate(1, 2, false);
+
+            consumer.Start();
+
+            // One frame in two seconds of a camera at thirty frames a second: frames 1 and 61.
+            var passed = 0;
+            for (ulong id = 1; id <= 120; id++)
+            {
+                passed += rate.ConsumeFrame(id) ? 1 : 0;
+            }
+            Assert.Equal(2, passed);
+        }
+
+        [Fact]
         public void EGBServer_DetachesThePreviousAutoExposureClient_WhenAnotherStartsIt()
         {
             var server = new EGBServer();
@@ -154,6 +175,62 @@ namespace Fenreria.Tests.DataServer
             public List<double> GetSupportedFrameRates() => throw new NotSupportedException();
 
             public void GetFrameRateRange(out double iMin, out double iMax, out double iDefault) => throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// A client's consumer: its start reports the new status to the subscribers, and its raw data
+        /// source takes any subscriber.
+        /// </summary>
+        private sealed class StartStopConsumer : IConsumer, ISourceStartStop
+        {
+            private IServerChange _callback;
+
+            public StartStopConsumer()
+            {
+                var trunk = new CoreLogicTrunk();
+                trunk.AddInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString(), new RoutineClient());
+                RawDataSourceTrunk = trunk;
+            }
+
+            public event DataServerEvents._IRawFrame NewFrame { add { } remove { } }
+
+            public ICoreLogicTrunk RawDataSourceTrunk { get; }
+
+            public IProvider Provider { get; set; }
+
+            public ISubscriptionRate SubscriptionRate { get; set; }
+
+            public DataSourceStatus Status { get; private set; } = DataSourceStatus.Paused;
+
+            public Exception Exception => null;
+
+            public bool IsReceiving => Status == DataSourceStatus.Running;
+
+            public string UniqueKey { get; } = Guid.NewGuid().ToString();
+
+            public void Start()
+            {
+                Status = DataSourceStatus.Running;
+                (_callback as ISourceStartStopChange).SourceStatusChanged(this);
+            }
+
+            public void Stop() => throw new NotSupportedException();
+
+            public void ReceiveData(IRawFrame frame) => throw new NotSupportedException();
+
+            public void Reset() => throw new NotSupportedException();
+
+            public void CoreErrorHandler(Exception e) => throw new NotSupportedException();
+
+            public bool AddCallback(IServerChange callback)
+            {
+                _callback = callback;
+                return true;
+            }
+
+            public bool RemoveCallback(IServerChange callback) => true;
+
+            public void EventRefresh(IServerChange callback) { }
         }
 
         /// <summary>
