@@ -14,8 +14,8 @@ using Process = Fenreria.Sys.Process;
 namespace Fenreria.DataSource
 {
     /// <summary>
-    /// Starts external programs through the trunk's process object and passes user messages on to
-    /// registered callbacks.
+    /// Starts external programs through the trunk's process object, or one of its own without a
+    /// trunk, and passes user messages on to registered callbacks.
     /// </summary>
     public class ExecutableLauncher :  SingletonRefObject, IExecutableLauncher, ISupportServerChange
     {
@@ -46,10 +46,7 @@ namespace Fenreria.DataSource
         /// <param name="arguments">The arguments to be submitted to the executable</param>
         public bool Launch(string executableName, string arguments)
         {
-            // Launch needs the trunk to supply the process object, so a launcher built without a
-            // trunk throws here.
-            if (_trunk == null) throw new InvalidOperationException("No Fenreria.Process object was found in the trunk");
-
+            // A launcher built without a trunk starts the program on a process object of its own.
             var process = _trunk != null
                               ? (_trunk as ISupportGetInterfaceX).GetInterfaceX(SysInterfaces.PROCESS.ToString()) as IProcess
                               : new Process();

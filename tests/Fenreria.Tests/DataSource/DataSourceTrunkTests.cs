@@ -79,6 +79,20 @@ namespace Fenreria.Tests.DataSource
             Assert.Equal(1, failures);
         }
 
+        /// <summary>
+        /// The launcher that the selection hands each connected source's trunk has no trunk of its own:
+        /// it starts the program on a process object of its own and tells its exit code.
+        /// </summary>
+        [Fact]
+        public void TheLauncherHandedToAConnectedSource_StartsAProgramWithoutATrunk()
+        {
+            var launcher = new ExecutableLauncher();
+
+            Assert.True(launcher.Launch("true"));
+            Assert.False(launcher.Launch("false"));
+            Assert.Equal("Process returned the a non-zero exitcode: 1", launcher.FailureDescription);
+        }
+
         /// <summary> The data source manager of the main program, without its user interface. </summary>
         private sealed class Manager : DataSourceManager
         {
