@@ -440,9 +440,6 @@ namespace Fenreria.DataSource
 			if (callback is IVideoTriggerChange)
 			{
 				((IVideoTriggerChange)callback).VideoTriggerChanged(this);
-				// A callback that implements the video trigger interface returns here, so it
-				// receives no lens or gamma refresh.
-				return;
 			}
 
 			if (callback is ILensChange)

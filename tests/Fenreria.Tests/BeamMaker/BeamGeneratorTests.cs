@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -159,6 +160,31 @@ namespace Fenreria.Tests.BeamMaker
             Assert.Equal(0, beamMaker.BeamIntensityScale);
             egb.Notify(inProcess: false);
             Assert.Equal(0.8, beamMaker.BeamIntensityScale);
+        }
+
+        /// <summary>
+        /// A client's callback that listens for the video trigger, the lens and the gamma at once is
+        /// brought up to date on all three when it asks the source for a refresh.
+        /// </summary>
+        [Fact]
+        public void ARefresh_BringsACallbackUpToDateOnTheTriggerTheLensAndTheGamma()
+        {
+            var callback = new SourceCallback();
+
+            Source.EventRefresh(callback);
+
+            Assert.Equal(new[] { "VideoTrigger", "Lens", "Enabled", "Gamma" }, callback.Heard);
+        }
+
+        private sealed class SourceCallback : IVideoTriggerChange, ILensChange, IGammaChange
+        {
+            public readonly List<string> Heard = new List<string>();
+
+            public string UniqueKey { get; } = Guid.NewGuid().ToString();
+            public void VideoTriggerChanged(object sender) => Heard.Add("VideoTrigger");
+            public void LensChanged(object sender) => Heard.Add("Lens");
+            public void EnabledChanged(object sender) => Heard.Add("Enabled");
+            public void GammaChanged(object sender) => Heard.Add("Gamma");
         }
 
         private sealed class EgbServer : IUltracalNotification
