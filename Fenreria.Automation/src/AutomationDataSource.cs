@@ -18,6 +18,7 @@ namespace Fenreria.Automation
     /// </summary>
     public class AutomationDataSource : SingletonRefObject, IADataSource
     {
+        private static readonly TimeSpan DataServerExitTimeout = TimeSpan.FromSeconds(5);
         private ICoreLogicTrunk _coreTrunk;
         private ICoreLogicTrunk _coreDSTrunk;
         private IDataSourceFinder _dsFinder;
@@ -54,8 +55,9 @@ namespace Fenreria.Automation
             get
             {
                 // Enumeration can launch extra DataServer processes; the loop waits until their
-                // count is no longer above the starting count before returning. Example: 1 before
-                // and 2 during means it waits until it drops back to 1.
+                // count is no longer above the starting count before returning, or at most
+                // DataServerExitTimeout, as a server or another process so named may run on.
+                // Example: 1 before and 2 during means it waits until it drops back to 1.
                 int preNumServers = NumDataServers;
                 _dsInfos = CoreDSFinder.EnumerateDataSources();
                 var rtn = new string[_dsInfos.Count];
@@ -65,7 +67,8 @@ namespace Fenreria.Automation
                     rtn[count++] = info.DisplayName(false);
                 }
 
-                while (NumDataServers > preNumServers)
+                var waited = Stopwatch.StartNew();
+                while (NumDataServers > preNumServers && waited.Elapsed < DataServerExitTimeout)
                 {
                     Thread.Sleep(1);
                 }

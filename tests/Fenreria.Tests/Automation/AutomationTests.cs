@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting;
 using System.Threading;
+using System.Threading.Tasks;
 using BG.ResultEngine;
 using EvsaLix.Application;
 using Fenreria.Automation;
@@ -166,6 +168,54 @@ namespace Fenreria.Tests.Automation
             Assert.Empty(powerMeter.AvailableWaveLengths);
             powerMeter.WaveLength = "1064 nm";
             Assert.Null(powerMeter.WaveLength);
+        }
+
+        /// <summary>
+        /// Listing the sources waits for the data servers that the enumeration started to end, but not
+        /// for ever: a process named like one that starts meanwhile and keeps running holds it back a while.
+        /// </summary>
+        [Fact]
+        public void Listing_the_sources_returns_while_a_process_named_like_a_data_server_that_started_meanwhile_keeps_running()
+        {
+            using (var finder = new FinderStartingAProcess())
+            {
+                _dataSource.AddInterfaceX("DATA_SOURCE_FINDER", finder);
+
+                var listing = Task.Run(() => new AutomationDataSource(_core).DataSourceList);
+
+                Assert.True(listing.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Empty(listing.Result);
+            }
+        }
+
+        /// <summary> A finder whose enumeration starts a program named like a data server, which runs on. </summary>
+        private sealed class FinderStartingAProcess : IDataSourceFinder, IDisposable
+        {
+            private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            private Process _process;
+
+            public IReadOnlyList<IDSInfo> LastEnumeratedDataSources => new List<IDSInfo>();
+            public IList<string> EnumerateComputersOnNetwork(string domain) => new List<string>();
+            public IList<IDSInfo> EnumerateDataSources() => EnumerateDataSources(Environment.MachineName);
+            public IList<string> ModelFilter() => new List<string>();
+            public bool AddCallback(IServerChange callback) => true;
+            public bool RemoveCallback(IServerChange callback) => true;
+            public void EventRefresh(IServerChange callback) { }
+
+            public IList<IDSInfo> EnumerateDataSources(string computer)
+            {
+                Directory.CreateDirectory(_folder);
+                var program = Path.Combine(_folder, "OtherDataServer");
+                File.Copy("/bin/sleep", program);
+                _process = Process.Start(program, "600");
+                return new List<IDSInfo>();
+            }
+
+            public void Dispose()
+            {
+                _process?.Kill();
+                Directory.Delete(_folder, true);
+            }
         }
 
         /// <summary> A program that drives the main program by its id, as a script does. </summary>
