@@ -47,7 +47,8 @@ namespace Fenreria.Logger
         private uint _remaining = 1;
 
         /// <summary>
-        /// Length of a timed run in seconds. A pause overwrites it with the seconds left.
+        /// Length of a timed run in seconds. A pause leaves it as set; the seconds left stay in
+        /// _remaining.
         /// </summary>
         private uint _timeToLog = 10;
 
@@ -145,8 +146,9 @@ namespace Fenreria.Logger
                 || logger.SummingLoggingOn || logger.Image2DLoggingOn || logger.Image3DLoggingOn)
             {
                 // The start time is kept so the remainder comes from wall-clock time rather than
-                // from counting ticks.
-                _startTime = DateTime.Now;
+                // from counting ticks. After a pause it is set back by the seconds already logged,
+                // so the run goes on with the seconds left.
+                _startTime = DateTime.Now.AddSeconds((double)_remaining - _timeToLog);
                 _timer.Start();
             }
         }
@@ -180,12 +182,11 @@ namespace Fenreria.Logger
             {
                 _timer.Stop();
                 // A stop (the source gone: Unavailable) restores the full count or time. A pause
-                // (Paused, what the source's Stop, its Pause button, leaves) keeps the seconds left,
-                // so a 10 s run paused with 4 s left resumes as a 4 s run.
+                // (Paused, what the source's Stop, its Pause button, leaves) keeps the count or
+                // seconds left, so a 10 s run paused with 4 s left resumes with 4 s to go, and
+                // the time to log stays 10 s.
                 if (start.Status == DataSourceStatus.Unavailable)
                     Reset();
-                if (start.Status == DataSourceStatus.Paused)
-                    _timeToLog = _remaining;
 
                 _stopping = false;
                 return;

@@ -189,7 +189,8 @@ namespace Fenreria.Tests.Logging
 
         /// <summary>
         /// A timed log (052's subscription) as the source stops and pauses it: a stop (the source gone) gives the next
-        /// run its full time again; a pause (what the source's Stop leaves, its button's Pause) keeps the seconds left.
+        /// run its full time again; a pause (what the source's Stop leaves, its button's Pause) keeps the seconds left,
+        /// and the time to log as set, which a stop after the pause gives back in full.
         /// </summary>
         [Fact]
         public void ATimedLog_StartsAgainInFullAfterAStop_AndKeepsTheSecondsLeftAfterAPause()
@@ -220,8 +221,28 @@ namespace Fenreria.Tests.Logging
 
             RunASecond();
             _program.Source.Stop();
-            Assert.InRange(subscription.Time, 1u, 9u);
-            Assert.Equal(subscription.Time, subscription.Remainder);
+            Assert.Equal(10u, subscription.Time);
+            Assert.InRange(subscription.Remainder, 1u, 9u);
+            _program.Source.SetStatus(DataSourceStatus.Unavailable);
+            Assert.Equal((10u, 10u), (subscription.Time, subscription.Remainder));
+        }
+
+        [Fact]
+        public void ACountedLog_PausedPartWay_KeepsTheFramesLeft_AndLeavesTheTimeToLogAsSet()
+        {
+            var subscription = (ILoggerSubscription)_trunk.GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString());
+            subscription.Time = 20;
+            subscription.LogMode = LogSubscriptionModes.NUM_FRAMES;
+            subscription.NumFrames = 3;
+            var logger = ProgramLogger();
+            logger.SummingFileName = Path.Combine(_folder, "counted");
+            logger.SummingLoggingOn = true;
+
+            _program.Source.Start();
+            _program.Source.ComputeFrame(NewFrame(1));
+            _program.Source.Stop();
+
+            Assert.Equal((20u, 2u), (subscription.Time, subscription.Remainder));
         }
 
         [Fact]
