@@ -281,7 +281,8 @@ namespace Fenreria.Logger
                 if (value == 0 || _numFrames == value) return;
 
                 _numFrames = value;
-                _remaining = _numFrames;
+                if (_currMode == LogSubscriptionModes.NumFrames)
+                    _remaining = _numFrames;
                 _callbackImp.CallAll(cb => { cb.LogSubscriptionChanged(this); });
             }
         }
@@ -297,7 +298,8 @@ namespace Fenreria.Logger
                 value = Math.Max(value, 1);
 
                 _timeToLog = value;
-                _remaining = _timeToLog;
+                if (_currMode == LogSubscriptionModes.Time)
+                    _remaining = _timeToLog;
                 _callbackImp.CallAll(cb => { cb.LogSubscriptionChanged(this); });
             }
         }

@@ -372,7 +372,8 @@ namespace Fenreria.Logger
                     return;
 
                 _numFrames = value;
-                _remaining = _numFrames;
+                if (_currMode == LogSubscriptionModes.NUM_FRAMES)
+                    _remaining = _numFrames;
                 _callbackImp.CallAll(cb => cb.LogSubscriptionChanged(this));
             }
         }
@@ -393,7 +394,8 @@ namespace Fenreria.Logger
                 // notifies.
                 value = Math.Max(value, 1);
                 _timeToLog = value;
-                _remaining = _timeToLog;
+                if (_currMode == LogSubscriptionModes.TIMED)
+                    _remaining = _timeToLog;
                 _callbackImp.CallAll(cb => cb.LogSubscriptionChanged(this));
             }
         }

@@ -198,6 +198,7 @@ namespace Fenreria.Tests.Logging
             var subscription = (ILoggerSubscription)_trunk.GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString());
             subscription.LogMode = LogSubscriptionModes.TIMED;
             subscription.Time = 10;
+            subscription.NumFrames = 100;
             var logger = ProgramLogger();
             logger.SummingFileName = Path.Combine(_folder, "timed");
             logger.ExistingLogFileAccessMode = LogFileAccessMode.OverWriteExistingFile;
@@ -228,12 +229,12 @@ namespace Fenreria.Tests.Logging
         }
 
         [Fact]
-        public void ACountedLog_PausedPartWay_KeepsTheFramesLeft_AndLeavesTheTimeToLogAsSet()
+        public void ACountedLog_CountsItsFramesThoughATimeIsSet_AndAPausePartWayLeavesTheTimeToLogAsSet()
         {
             var subscription = (ILoggerSubscription)_trunk.GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString());
-            subscription.Time = 20;
             subscription.LogMode = LogSubscriptionModes.NUM_FRAMES;
             subscription.NumFrames = 3;
+            subscription.Time = 20;
             var logger = ProgramLogger();
             logger.SummingFileName = Path.Combine(_folder, "counted");
             logger.SummingLoggingOn = true;
