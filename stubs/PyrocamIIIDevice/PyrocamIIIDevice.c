@@ -82,6 +82,7 @@ static void power_on(uint16_t serial)
 {
     memset(&console, 0, sizeof console);
     memset(&factory, 0, sizeof factory);
+    frames = 0;
     factory.SerialNumber = be16(serial);
     factory.HardwareRevision = 3;
     factory.DetectorWidth = be16(SIDE);
