@@ -139,6 +139,7 @@ namespace Fenreria.Source.Pyrocam.III
         public override void Disconnect()
         {
             _isOnline = false;
+            _running = false;
              // Throws a NullReferenceException if Connect never succeeded, because the timer is
              // only created there.
              _triggerRateTimer.Dispose();

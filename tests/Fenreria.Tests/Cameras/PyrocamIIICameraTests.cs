@@ -122,6 +122,20 @@ namespace Fenreria.Tests.Cameras
         }
 
         [Fact]
+        public void ACameraDisconnectedWhileCapturing_CapturesAgainOnceReconnectedAndStarted()
+        {
+            var source = Connect("3110");
+            var capture = (IRawCapture)source;
+            capture.Start();
+            source.Disconnect();
+
+            Assert.True(source.Connect("3110"));
+            var frame = ReadFrame(capture, source.CurrentFrameFormat);
+
+            Assert.Equal((124, 124), (frame.Width, frame.Height));
+        }
+
+        [Fact]
         public void ADeviceCallOnAClosedCamera_IsAPyrocamIIIExceptionCarryingTheWin32Error()
         {
             var source = Connect("3107");
