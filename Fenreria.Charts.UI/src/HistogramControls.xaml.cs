@@ -147,20 +147,20 @@ namespace Fenreria.Charts.UI
                 return;
             }
 
-            // Falls back to the current control value when the Binning key is absent, so the
-            // comparison below makes no change.
-            decimal workingBinning = histogramSettings.ContainsKey(HistorgramSettings.BINNING.ToString())
-                                       ? (int)histogramSettings[HistorgramSettings.BINNING.ToString()]
-                                       : this._bucketSize.Value;
+            // Null when the Binning key is absent, so the control below is left unchanged; the
+            // control itself is read only on the UI thread.
+            decimal? workingBinning = histogramSettings.ContainsKey(HistorgramSettings.BINNING.ToString())
+                                        ? (int)histogramSettings[HistorgramSettings.BINNING.ToString()]
+                                        : (decimal?)null;
 
             this._updateFromCore = true;
             System.Windows.Application.Current.Dispatcher.Invoke(
                 System.Windows.Threading.DispatcherPriority.Send,
                 new ThreadStart(() =>
                 {
-                    if (workingBinning != this._bucketSize.Value)
+                    if (workingBinning.HasValue && workingBinning.Value != this._bucketSize.Value)
                     {
-                        this._bucketSize.Value = workingBinning;
+                        this._bucketSize.Value = workingBinning.Value;
                     }
                     this._updateFromCore = false;
                 }));
