@@ -143,9 +143,9 @@ namespace Fenreria.Result.UI
             _calibrationErrorImage.Visibility = CheckSettings(_energyMonitor.EMType,InitializeExpected(b,q));
             SetBorder(_calibrationErrorImage.Visibility, this._efficiencyBorder);
 
-            // Records the meter type written with the efficiency settings on OK; Watts maps to
+            // Records the meter type written with the efficiency settings on OK; an energy base maps to
             // EnergyMeter and every other base to PowerMeter.
-            this._energyMonitorType = b == EnergyUnitBase.Power ? EnergyMonitorType.Joules : EnergyMonitorType.Watts;
+            this._energyMonitorType = b == EnergyUnitBase.Energy ? EnergyMonitorType.Joules : EnergyMonitorType.Watts;
             settings = this._manager.GetSettings(ProgrammableCalculationNames.PulseRate.ToString());
             this._pulseRate.Value = (Decimal)(Double)settings[PulseSettings.RATE.ToString()];
             // The pulse rate and pulse width warnings are shown for every meter type except
