@@ -118,5 +118,20 @@ namespace Fenreria.Tests.Pleora
             var missing = Assert.Throws<ArgumentException>(() => source.UseFloatParameter("DeviceTemperature", p => p.Value = 1));
             Assert.Equal("DeviceTemperature", missing.ParamName);
         }
+
+        [Fact]
+        public void CoreException_KeepsItsResultAcrossSerialization()
+        {
+            var thrown = new PleoraException("Nothing was received", new PvDotNet.PvResult(PvDotNet.PvResultCode.TIMEOUT, "Nothing was received"));
+
+            var stream = new MemoryStream();
+            var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            formatter.Serialize(stream, thrown);
+            stream.Position = 0;
+            var received = (PleoraException)formatter.Deserialize(stream);
+
+            Assert.Equal(PvDotNet.PvResultCode.TIMEOUT, received.Result.Code);
+            Assert.Equal("Nothing was received", received.Result.Description);
+        }
     }
 }

@@ -49,6 +49,23 @@ namespace Fenreria.Source.Pleora.API
         /// <exception cref="T:System.Runtime.Serialization.SerializationException">The class name is null or <see cref="P:System.Exception.HResult" /> is zero (0).</exception>
         protected PleoraException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
+            // The result is rebuilt from the code and text that GetObjectData wrote.
+            var code = info.GetValue(nameof(Result) + "Code", typeof(object));
+            if (code != null)
+            {
+                Result = new PvResult((PvResultCode)code, info.GetString(nameof(Result) + "Description"));
+            }
+        }
+
+        /// <summary>Sets the <see cref="T:System.Runtime.Serialization.SerializationInfo" /> with information about the exception, the wrapped result included.</summary>
+        /// <param name="info">The <see cref="T:System.Runtime.Serialization.SerializationInfo" /> that holds the serialized object data about the exception being thrown.</param>
+        /// <param name="context">The <see cref="T:System.Runtime.Serialization.StreamingContext" /> that contains contextual information about the source or destination.</param>
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            // The SDK result is written as its code and text, which rebuild it on the other side.
+            info.AddValue(nameof(Result) + "Code", Result?.Code);
+            info.AddValue(nameof(Result) + "Description", Result?.Description);
         }
     }
 }
