@@ -133,5 +133,28 @@ namespace Fenreria.Tests.Pleora
             Assert.Equal(PvDotNet.PvResultCode.TIMEOUT, received.Result.Code);
             Assert.Equal("Nothing was received", received.Result.Description);
         }
+
+        [Fact]
+        public void SerialPortWrite_WaitingForTheSerialChannel_LeavesTheEngineToTheReadThatHoldsIt()
+        {
+            Assert.True(new PleoraRawDataSource(_trunk).Connect(Serial));
+            var engine = (IPleoraSerialPortIPEngine)_trunk.GetInterfaceX(PleoraInterfaces.SERIAL_PORT.ToString());
+
+            // A read has taken the serial channel and is about to lock the engine, as Read does, when a write comes in.
+            SerialMutex.Wait();
+            var writer = new Thread(() => engine.WriteChar(0x10, 'x'));
+            writer.Start();
+            Thread.Sleep(300);
+            var free = Monitor.TryEnter(engine, 1000);
+            if (free)
+            {
+                Monitor.Exit(engine);
+            }
+            SerialMutex.Release();
+
+            Assert.True(writer.Join(5000));
+            Assert.True(free);
+            Assert.Equal('x', engine.ReadChar(0x10));
+        }
     }
 }

@@ -44,7 +44,7 @@ namespace Fenreria.Source.Pleora.API
             if (!dev.Connected) return false;
             // SerialMutex is taken before the instance lock and released in the finally, so a
             // thrown InvalidOperationException never leaves the channel held; the wrapper
-            // overloads lock this again, which is fine because Monitor locks are re-entrant.
+            // overloads take neither before calling here, so the order is the same as Read's.
             SerialMutex.Wait();
             try
             {
@@ -176,10 +176,9 @@ namespace Fenreria.Source.Pleora.API
             if (dev == null) return success;
             if (!dev.Connected) return success;
             GCHandle gch = GCHandle.Alloc(data, GCHandleType.Pinned);
-            lock (this)
-            {
-                success = this.Write(addr, gch.AddrOfPinnedObject(), count);
-            }
+            // The pointer overload takes SerialMutex and then the instance lock itself; locking this
+            // here first would reverse that order against Read and deadlock both.
+            success = this.Write(addr, gch.AddrOfPinnedObject(), count);
             // Free runs only when Write returns; if Write throws, this handle stays allocated.
             gch.Free();
             return success;
@@ -193,10 +192,7 @@ namespace Fenreria.Source.Pleora.API
             // The char is truncated to its low byte, so only characters up to 0xFF survive
             // unchanged.
             byte[] data = new byte[1] { (byte)ch };
-            lock (this)
-            {
-                success = this.Write(addr, data, 1);
-            }
+            success = this.Write(addr, data, 1);
             return success;
         }
         public bool Read(UInt32 addr, IntPtr data, Int32 count)
