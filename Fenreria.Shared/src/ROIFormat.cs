@@ -82,8 +82,7 @@ namespace Fenreria.Shared
             // percentages work the same way.
             set
             {
-                var i = (int)Math.Round(_maxWidth * value);
-                _width = i;
+                _width = (int)Math.Round(_maxWidth * value);
             }
         }
 
@@ -116,8 +115,7 @@ namespace Fenreria.Shared
             }
             set
             {
-                var i = (int)Math.Round(_maxHeight * value);
-                _height = i;
+                _height = (int)Math.Round(_maxHeight * value);
             }
         }
 
@@ -142,8 +140,7 @@ namespace Fenreria.Shared
             }
             set
             {
-                var i = (int)Math.Round(_maxWidth * value);
-                _offsetX = i;
+                _offsetX = (int)Math.Round(_maxWidth * value);
             }
         }
 
@@ -168,8 +165,7 @@ namespace Fenreria.Shared
             }
             set
             {
-                var i = (int)Math.Round(_maxHeight * value);
-                _offsetY = i;
+                _offsetY = (int)Math.Round(_maxHeight * value);
             }
         }
     }
