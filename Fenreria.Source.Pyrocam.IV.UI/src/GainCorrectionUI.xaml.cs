@@ -162,8 +162,8 @@ namespace Fenreria.Source.Pyrocam.IV.UI
             }));
 
             // Runs on the callback thread without waiting for the UI: whenever the trigger
-            // changes, gain correction is switched on if available and off if not.
-            _pyrocamIVGainCorrection.GainCorrection = correctionAvailable;
+            // changes, gain correction is switched off if not available and otherwise left as set.
+            _pyrocamIVGainCorrection.GainCorrection = correctionAvailable && _pyrocamIVGainCorrection.GainCorrection;
         }
 
         /// <summary>
