@@ -560,7 +560,7 @@ namespace Fenreria.Source.SPCamera
         /// The entry point spelling must match the native export exactly, or the first call throws
         /// EntryPointNotFoundException.
         /// </summary>
-        [DllImport(APIDLL, EntryPoint = "bsbusbcuptureCheckCustomImage")]
+        [DllImport(APIDLL, EntryPoint = "bsusbcaptureCheckCustomImage")]
         static extern SPCaptureError sPCaptureCheckCustomImage(IntPtr context, uint imagePosLeft, uint imagePosTop, uint width, uint height, uint binningMode, SPCapturePixelFormat format, SPCaptureFrameRate frameRate,
                                                                 ref SPCustomValidation customValidation);
 

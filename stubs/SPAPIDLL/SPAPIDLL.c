@@ -177,8 +177,8 @@ static int32_t validate(uint32_t left, uint32_t top, uint32_t width, uint32_t he
     return *validation == CUSTOM_OK;
 }
 
-int32_t bsbusbcuptureCheckCustomImage(void *context, uint32_t left, uint32_t top, uint32_t width, uint32_t height,
-                                      uint32_t binning, int32_t format, int32_t rate, int32_t *validation)
+int32_t bsusbcaptureCheckCustomImage(void *context, uint32_t left, uint32_t top, uint32_t width, uint32_t height,
+                                     uint32_t binning, int32_t format, int32_t rate, int32_t *validation)
 {
     int32_t result = check(context);
     if (result == SP_OK) validate(left, top, width, height, binning, format, validation);
