@@ -382,10 +382,10 @@ namespace Fenreria.Source.SPCamera
                 throw new SPAPIException("Failed call to \"SPCaptureGetCurrentVideoMode()\" returned " + rc.ToString());
             }
 
-            // This check sends 2 as the 2x2 binning code. It validates against the camera's
-            // current frame rate rather than continuous, and it neither stops capture nor takes
-            // the API lock.
-            uint spBinning = (uint)(BinningX == 1 ? 0 : 2); // 0 == 1x1, 2 == 2x2;
+            // This check sends 1 as the 2x2 binning code, as SetCustomFormat does. It validates
+            // against the camera's current frame rate rather than continuous, and it neither stops
+            // capture nor takes the API lock.
+            uint spBinning = (uint)(BinningX == 1 ? 0 : 1); // 0 == 1x1, 1 == 2x2;
             SPCapturePixelFormat spFormat = BitsPerPixel == 8 ? SPCapturePixelFormat.SP_CAPTURE_PIXEL_FORMAT_M08 : SPCapturePixelFormat.SP_CAPTURE_PIXEL_FORMAT_M12;
             rc = _camAPI.SPCaptureCheckCustomImage((uint)OffsetX, (uint)OffsetY, (uint)Width, (uint)Height, spBinning, spFormat, currVideoFR, ref validation);
             if (rc != SPCaptureError.ERROR_SUCCESS)
