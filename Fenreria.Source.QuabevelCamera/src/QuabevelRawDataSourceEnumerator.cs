@@ -75,10 +75,13 @@ namespace Fenreria.Source.QuabevelCamera
 
                 // Get Lucam model and create IDSInfo
                 LucamModel lucamModel = _lucamAPI.GetLucamModel();
-                // An unknown model skips the device without closing it and without caching it, so
-                // it is retried next time.
+                // An unknown model closes and skips the device without caching it, so it is
+                // retried next time.
                 if (lucamModel == LucamModel.UNKNOWN)
+                {
+                    _lucamAPI.LucamCameraClose();
                     continue;
+                }
 
                 _logger?.Debug($"Found lucam device with model {lucamModel} and serial {serialNumber}");
                 IDSInfo newDataSource = KnownDataSources.CreateQuabevelDataSource(lucamModel, serialNumber);

@@ -64,6 +64,24 @@ namespace Fenreria.Tests.Cameras
         }
 
         [Fact]
+        public void ACameraOfAModelNotKnown_IsNotListed_AndIsNotLeftOpen()
+        {
+            Environment.SetEnvironmentVariable("LUCAMAPI_CAMERA_ID", "999");
+            try
+            {
+                var enumerator = (IRawDataSourceEnumerator)_trunk.GetInterfaceX("ENUMERATOR");
+
+                Assert.Empty(enumerator.EnumerateDataSources());
+                // The enumeration closed the camera it opened, so the API holds nothing to close.
+                Assert.False(((IQuabevelAPI)_trunk.GetInterfaceX("LUCAM_CAMERA_API")).LucamCameraClose());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LUCAMAPI_CAMERA_ID", null);
+            }
+        }
+
+        [Fact]
         public void Binning_TakesOnlyTheModelsModes_KeepingTheFramesSizeInBinnedPixels()
         {
             Connect();
