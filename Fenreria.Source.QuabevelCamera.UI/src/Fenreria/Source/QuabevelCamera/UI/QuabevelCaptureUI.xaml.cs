@@ -352,18 +352,23 @@ namespace Fenreria.Source.QuabevelCamera.UI
 			{
 				if (_multiTap.IsChecked != null)
 				{
-					// Capture is stopped before the mode changes and started again afterwards.
+					// Running capture is stopped before the mode changes and started again afterwards.
 					// Both run off the UI thread so it stays responsive.
+					var wasRunning = false;
 					await Task.Run(() =>
 					{
 						if (_sourceStartStop.Status == DataSourceStatus.Running)
+						{
+							wasRunning = true;
 							_sourceStartStop.Stop();
+						}
 					});
 					var multiTap =
 						(IMultiTap)_lucamTrunk.GetInterfaceX(RawDataSourceInterfaces.MULTITAP.ToString());
 					// Starting multitap capture mode can take a bit of time
 					multiTap.MultiTap = (bool)_multiTap.IsChecked;
-					await Task.Run(() => _sourceStartStop.Start());
+					if (wasRunning)
+						await Task.Run(() => _sourceStartStop.Start());
 				}
 			}
 			catch (Exception ex)
