@@ -218,6 +218,9 @@ namespace Fenreria.Logger
                 if (_currMode == value) return;
 
                 _currMode = value;
+                // A timed run's timer stops when the mode is left, so it cannot end a run of
+                // another mode; coming back to timed starts it again if logging is on.
+                _timer.Stop();
                 switch (_currMode)
                 {
                     case LogSubscriptionModes.NumFrames:
@@ -225,6 +228,8 @@ namespace Fenreria.Logger
                         break;
                     case LogSubscriptionModes.Time:
                         _remaining = _timeToLog;
+                        if (_logger != null)
+                            _loggerRouter_LoggingChange(_logger);
                         break;
                 }
                 _callbackImp.CallAll(cb => { cb.LogSubscriptionChanged(this); });

@@ -273,6 +273,9 @@ namespace Fenreria.Logger
                     return;
 
                 _currMode = value;
+                // A timed run's timer stops when the mode is left, so it cannot end a run of
+                // another mode; coming back to timed starts it again if logging is on.
+                _timer.Stop();
                 switch (_currMode)
                 {
                     case LogSubscriptionModes.NUM_FRAMES:
@@ -282,6 +285,8 @@ namespace Fenreria.Logger
                         break;
                     case LogSubscriptionModes.TIMED:
                         _remaining = _timeToLog;
+                        if (_logger != null)
+                            _loggerRouter_LoggingChange(_logger);
                         break;
                 }
 

@@ -229,6 +229,27 @@ namespace Fenreria.Tests.Logging
         }
 
         [Fact]
+        public void ATimedLog_SwitchedToCountedPartWay_IsNotEndedByTheTimeToLog()
+        {
+            var subscription = (ILoggerSubscription)_trunk.GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString());
+            subscription.LogMode = LogSubscriptionModes.TIMED;
+            subscription.Time = 1;
+            subscription.NumFrames = 100;
+            var logger = ProgramLogger();
+            logger.SummingFileName = Path.Combine(_folder, "switched");
+            logger.SummingLoggingOn = true;
+
+            _program.Source.Start();
+            subscription.LogMode = LogSubscriptionModes.NUM_FRAMES;
+            Thread.Sleep(2500);
+            _program.Source.ComputeFrame(NewFrame(1));
+
+            Assert.True(logger.SummingLoggingOn);
+            Assert.Equal(DataSourceStatus.Running, _program.Source.Status);
+            Assert.Equal(99u, subscription.Remainder);
+        }
+
+        [Fact]
         public void ACountedLog_CountsItsFramesThoughATimeIsSet_AndAPausePartWayLeavesTheTimeToLogAsSet()
         {
             var subscription = (ILoggerSubscription)_trunk.GetInterfaceX(LoggerInterfaces.LOGGER_SUBSCRIPTION.ToString());
