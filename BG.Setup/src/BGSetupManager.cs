@@ -145,7 +145,9 @@ namespace BG.Setup
                 }
             }
 
-            if (status == PersisterStatus.GOOD)
+            // A refused file that was not replaced by the defaults applies nothing and keeps its
+            // error status.
+            if (status == PersisterStatus.GOOD && _status != FileManagerStatus.INCOMPATIBLE_APPTYPE)
             {
                 _mainApplication.SetState(settings);
                 _mainApplication.UpdateState(settings);

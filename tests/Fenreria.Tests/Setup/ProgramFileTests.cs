@@ -67,6 +67,21 @@ namespace Fenreria.Tests.Setup
         }
 
         [Fact]
+        public void AnotherProgramsSetup_LoadedWithoutFallingBackToDefaults_EndsRefused_AndAppliesNothing()
+        {
+            var manager = new BGSetupManager(_program);
+            var other = Path.Combine(_folder, "other.bgSetup");
+            _program.Type = ApplicationTypes.BeamWatch.ToString();
+            manager.Save(other);
+            _program.SetupType = SetupType.File;
+
+            manager.Load(other, false);
+
+            Assert.Equal(FileManagerStatus.INCOMPATIBLE_APPTYPE, manager.Status);
+            Assert.Equal(SetupType.File, _program.SetupType);
+        }
+
+        [Fact]
         public void ADataFileThatTheProgramSaved_LoadsBackWithItsSettings_AndAnotherProgramsFileIsRefused()
         {
             var refused = new FileManagerStatus?();
