@@ -37,15 +37,24 @@ namespace Mivelin.PowerMeter.Pulsar
         {
             var pmEnum = _pulsarCoreLogicTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_ENUMERATOR.ToString()) as IPowerMeterEnumerator;
             var list = pmEnum != null ? pmEnum.EnumeratePowerMeters() : new List<IPMInfo>();
-            // The position in the enumerated list is used as the device index, so it must match
-            // the order the device handles use.
+            // The enumerator leaves out meters with no head, so the position in its list is not
+            // the device index; the device index is that of the device with the same serial number.
             for (Int16 i = 0; i < list.Count; i++)
             {
                 if (pmInfo.SerialNumber == list[i].SerialNumber)
                 {
-                    _deviceIndex = i;
-                    _pmInfo = list[_deviceIndex];
-                    _mivelinFastX.GetDeviceHandle(_deviceIndex, ref _deviceHandle);
+                    _pmInfo = list[i];
+                    Int16 numberOfDevices = 0;
+                    _mivelinFastX.GetNumberOfDevices(ref numberOfDevices);
+                    for (_deviceIndex = 0; _deviceIndex < numberOfDevices; _deviceIndex++)
+                    {
+                        Int32 serialNumber = 0;
+                        Object nameString = null;
+                        _mivelinFastX.GetDeviceHandle(_deviceIndex, ref _deviceHandle);
+                        _mivelinFastX.GetDeviceInfo(_deviceHandle, ref serialNumber, ref nameString);
+                        if (serialNumber.ToString() == _pmInfo.SerialNumber)
+                            break;
+                    }
                     Int16 channel = 0;
                     // The channel is the index of the first channel with a non-empty ID string. If
                     // none has one, it ends at the channel count, and the setter ignores any value

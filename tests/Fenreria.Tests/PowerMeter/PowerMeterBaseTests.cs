@@ -2,12 +2,16 @@ using System;
 using EvsaLix.Results.Translation;
 using Fenreria.Interfaces.PowerMeter;
 using Fenreria.PowerMeter;
+using Fenreria.Shared;
+using Fenreria.TreePattern.Interfaces;
+using Mivelin.PowerMeter.Pulsar;
 using Xunit;
 
 namespace Fenreria.Tests.PowerMeter
 {
     /// <summary>
-    /// PowerMeterBase's units, which the drivers' readings carry (068 and 069 prefix them, "mJ", "kW").
+    /// PowerMeterBase's units, which the drivers' readings carry (068 and 069 prefix them, "mJ", "kW"),
+    /// and the device that 068's selector, a PowerMeterBase, streams from.
     /// </summary>
     public class PowerMeterBaseTests
     {
@@ -26,6 +30,59 @@ namespace Fenreria.Tests.PowerMeter
             Assert.Equal(EnergyUnitQuantifier.None, bare.PowerMeterUnitQuantifier);
 
             Assert.Throws<InvalidOperationException>(() => MeterReading("mV").PowerMeterUnitBase);
+        }
+
+        /// <summary>
+        /// The Pulsar control (068) with two meters: device 0, serial 11, has no head, so the
+        /// enumerator leaves it out; device 1, serial 22, has a head on channel 0.
+        /// </summary>
+        private sealed class TwoPulsarMeters : IMivelinFastX
+        {
+            public short StreamedDevice = -1;
+            public int OpenUSB(ref int warning) { warning = 0; return 0; }
+            public int RefreshAllDevices() => 0;
+            public int CloseUSB() => 0;
+            public int GetNumberOfDevices(ref short numberOfDevices) { numberOfDevices = 2; return 0; }
+            public int GetDeviceHandle(short deviceIndex, ref short deviceHandle) { deviceHandle = deviceIndex; return 0; }
+            public int GetDeviceInfo(short deviceHandle, ref int serialNumber, ref object nameString)
+            {
+                serialNumber = deviceHandle == 0 ? 11 : 22;
+                nameString = "Pulsar";
+                return 0;
+            }
+            public int GetChannelInfo(short deviceHandle, short channel, ref int serialNumber, ref object idString, ref object nameString)
+            {
+                if (deviceHandle == 0 || channel != 0)
+                    return unchecked((int)0x80040212);
+                idString = "PE";
+                nameString = "Head";
+                return 0;
+            }
+            public int GetMeasurementMode(short deviceHandle, short channel, ref short mode) => 0;
+            public int GetRanges(short deviceHandle, short channel, ref short rangeIndex, ref object rangeStrings) => 0;
+            public int SetExtTrigOnOff(short deviceHandle, short channel, short extTrigOnOff) => 0;
+            public int StartCS(short deviceHandle) { StreamedDevice = deviceHandle; return 0; }
+            public int StopCS(short deviceHandle) => 0;
+            public int StopAllCS() => 0;
+            public int EnableDisableChannelForCS(short deviceHandle, short channel, short enable) => 0;
+            public int GetData() => 0;
+            public bool AddCallback(IServerChange callback) => true;
+            public bool RemoveCallback(IServerChange callback) => true;
+            public void EventRefresh(IServerChange callback) { }
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void SelectingAPulsarMeter_AfterOneWithNoHead_StreamsFromThatMeter()
+        {
+            var meters = new TwoPulsarMeters();
+            var trunk = new PulsarCoreLogicTrunk();
+            trunk.AddInterfaceX(MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString(), meters);
+            var selector = (IPowerMeterSelectConnect)trunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString());
+
+            selector.SelectPowerMeter(new PMInfo { SerialNumber = "22" });
+
+            Assert.Equal(1, meters.StreamedDevice);
         }
     }
 }
