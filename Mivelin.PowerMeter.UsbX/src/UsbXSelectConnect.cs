@@ -49,15 +49,25 @@ namespace Mivelin.PowerMeter.UsbX
                                  IPowerMeterEnumerator;
 
             pmInfoList = usbXEnumerator.EnumeratePowerMeters();
-            // Matching is by serial number only. The short index is what the driver takes as the
-            // device index.
+            // Matching is by serial number only. The enumerator leaves out meters with no head, so
+            // the position in its list is not the device index; the device index is that of the
+            // device with the same serial number.
             for (short i = 0; i < pmInfoList.Count; i++)
             {
                 if (pmInfo.SerialNumber == pmInfoList[i].SerialNumber)
                 {
-                    _deviceIndex = i;
-                    _pmInfo = pmInfoList[_deviceIndex];
-                    _mivelinUsbX.GetDeviceHandle(_deviceIndex, ref _deviceHandle);
+                    _pmInfo = pmInfoList[i];
+                    short numberOfDevices = 0;
+                    _mivelinUsbX.GetNumberOfDevices(ref numberOfDevices);
+                    for (_deviceIndex = 0; _deviceIndex < numberOfDevices; _deviceIndex++)
+                    {
+                        int serialNumber = 0;
+                        object nameString = null;
+                        _mivelinUsbX.GetDeviceHandle(_deviceIndex, ref _deviceHandle);
+                        _mivelinUsbX.GetDeviceInfo(_deviceHandle, ref serialNumber, ref nameString);
+                        if (serialNumber.ToString() == _pmInfo.SerialNumber)
+                            break;
+                    }
                     // The chosen channel is the first one whose ID string is set. If none is set,
                     // ch ends at the channel count.
                     short ch = 0;

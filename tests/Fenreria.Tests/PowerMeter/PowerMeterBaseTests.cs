@@ -5,13 +5,14 @@ using Fenreria.PowerMeter;
 using Fenreria.Shared;
 using Fenreria.TreePattern.Interfaces;
 using Mivelin.PowerMeter.Pulsar;
+using Mivelin.PowerMeter.UsbX;
 using Xunit;
 
 namespace Fenreria.Tests.PowerMeter
 {
     /// <summary>
     /// PowerMeterBase's units, which the drivers' readings carry (068 and 069 prefix them, "mJ", "kW"),
-    /// and the device that 068's selector, a PowerMeterBase, streams from.
+    /// and the device that 068's and 069's selectors, each a PowerMeterBase, stream from.
     /// </summary>
     public class PowerMeterBaseTests
     {
@@ -33,10 +34,10 @@ namespace Fenreria.Tests.PowerMeter
         }
 
         /// <summary>
-        /// The Pulsar control (068) with two meters: device 0, serial 11, has no head, so the
-        /// enumerator leaves it out; device 1, serial 22, has a head on channel 0.
+        /// The Pulsar (068) or USB (069) control with two meters: device 0, serial 11, has no head,
+        /// so the enumerator leaves it out; device 1, serial 22, has a head on channel 0.
         /// </summary>
-        private sealed class TwoPulsarMeters : IMivelinFastX
+        private sealed class TwoMeters : IMivelinFastX, IMivelinUsbX
         {
             public short StreamedDevice = -1;
             public int OpenUSB(ref int warning) { warning = 0; return 0; }
@@ -73,16 +74,22 @@ namespace Fenreria.Tests.PowerMeter
         }
 
         [Fact]
-        public void SelectingAPulsarMeter_AfterOneWithNoHead_StreamsFromThatMeter()
+        public void SelectingAMeter_AfterOneWithNoHead_StreamsFromThatMeter()
         {
-            var meters = new TwoPulsarMeters();
-            var trunk = new PulsarCoreLogicTrunk();
-            trunk.AddInterfaceX(MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString(), meters);
-            var selector = (IPowerMeterSelectConnect)trunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString());
+            var pulsarMeters = new TwoMeters();
+            var pulsarTrunk = new PulsarCoreLogicTrunk();
+            pulsarTrunk.AddInterfaceX(MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString(), pulsarMeters);
+            var usbXMeters = new TwoMeters();
+            var usbXTrunk = new UsbXCoreLogicTrunk();
+            usbXTrunk.AddInterfaceX(MivelinPowerMeterInterfaces.MIVELIN_USBX.ToString(), usbXMeters);
 
-            selector.SelectPowerMeter(new PMInfo { SerialNumber = "22" });
+            ((IPowerMeterSelectConnect)pulsarTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()))
+                .SelectPowerMeter(new PMInfo { SerialNumber = "22" });
+            ((IPowerMeterSelectConnect)usbXTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SELECT_CONNECT.ToString()))
+                .SelectPowerMeter(new PMInfo { SerialNumber = "22" });
 
-            Assert.Equal(1, meters.StreamedDevice);
+            Assert.Equal(1, pulsarMeters.StreamedDevice);
+            Assert.Equal(1, usbXMeters.StreamedDevice);
         }
     }
 }
