@@ -503,16 +503,27 @@ namespace Fenreria.DataSource
 
           var thread = new Thread( delegate()
           {
-            if (!_toDisplayOnly)
+            try
             {
-              ComputeFrame(copyResultComputers);
+              if (!_toDisplayOnly)
+              {
+                ComputeFrame(copyResultComputers);
+              }
+              if (!_suspend)
+              {
+                ComputeFrame(copyDisplayComputers);
+              }
             }
-            if (!_suspend)
+            catch (Exception e)
             {
-              ComputeFrame(copyDisplayComputers);
+              // Traced as Forget traces a fault of the other background passes, so a computer that
+              // throws neither ends the program nor stops later passes.
+              System.Diagnostics.Trace.TraceError(e.ToString());
             }
-
-            _resultsRunning = false;
+            finally
+            {
+              _resultsRunning = false;
+            }
           } );
 
           if ( !inWriteProtect )

@@ -8,6 +8,8 @@ using Fenreria.DataSource;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataServer;
 using Fenreria.Interfaces.DataSource;
+using Fenreria.Interfaces.DataSourceManager;
+using Fenreria.Interfaces.RawDataSource.Config;
 using Fenreria.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
@@ -151,6 +153,66 @@ namespace Fenreria.Tests.DataSource
 
             Assert.Same(first, frame);
             Assert.Equal(Enumerable.Range(0, 15).Select(i => i << Scale), frame.Data.Take(15));
+        }
+
+        /// <summary>
+        /// With frame priority on and the source running, capture leaves the results computers to one
+        /// background pass at a time; a pass whose computer throws on a frame lets later frames through.
+        /// </summary>
+        [Fact]
+        public void PriorityPass_WhoseResultsComputerThrows_LetsTheNextFramesThrough()
+        {
+            var source = new RunningSource();
+            var capture = new Fenreria.DataSource.Capture(source, Buffer, Processor, _trunk.GetInterface<IConsumer>("CONSUMER"),
+                                      _trunk.GetInterface<IUltracalNotification>("ULTRACAL_CLIENT")) { FramePriority = true };
+            source.Report();
+            var computer = new FailingOnceComputer();
+            ((IManageFrameComputersImmediate)capture).AddFrameComputerImmediate(computer);
+            var frame = new Frame(Raw(Enumerable.Repeat(100, 15).ToArray())) { HasData = true };
+
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                capture.ComputeFrame(frame);
+                return computer.Computed > 1;
+            }, TimeSpan.FromSeconds(10)));
+        }
+
+        /// <summary> The data source's start and stop, reporting that it runs. </summary>
+        private sealed class RunningSource : ISourceStartStop
+        {
+            private IServerChange _callback;
+
+            public DataSourceStatus Status => DataSourceStatus.Running;
+            public Exception Exception => null;
+            public void Start() { }
+            public void Stop() { }
+            public void Report() => ((ISourceStartStopChange)_callback).SourceStatusChanged(this);
+
+            public bool AddCallback(IServerChange callback)
+            {
+                _callback = callback;
+                return true;
+            }
+
+            public bool RemoveCallback(IServerChange callback) => true;
+            public void EventRefresh(IServerChange callback) { }
+        }
+
+        /// <summary> A results computer whose first computation fails. </summary>
+        private sealed class FailingOnceComputer : IFrameComputer
+        {
+            private int _computed;
+
+            public int Computed => _computed;
+            public FrameComputingPriority ComputingPriority => FrameComputingPriority.RESULT;
+            public string UniqueKey { get; } = Guid.NewGuid().ToString();
+            public void ReceiveFrame(IFrame frame) { }
+
+            public void ComputeFrame()
+            {
+                if (Interlocked.Increment(ref _computed) == 1)
+                    throw new InvalidOperationException("No result for this frame");
+            }
         }
     }
 }
