@@ -299,8 +299,13 @@ namespace Fenreria.DataServer
             var i = _mask.IndexOf( normal );
             if( i == -1 )
             {
-                // this means someone changed our mask without calling us back.
-                i = _mask.IndexOf( _expectedID );
+                // A frame was skipped, so this one falls between mask positions. The last position
+                // before it counts as read; a 0 marks the end of the cycle, after every position.
+                i = _mask.Count - 1;
+                while( normal != 0 && ( _mask[i] == 0 || _mask[i] > normal ) )
+                {
+                    i--;
+                }
             }
             // which our index to the next mask bit
             i++;
@@ -316,7 +321,7 @@ namespace Fenreria.DataServer
                 {
                     // Wraps into the next cycle. This covers the rest of this cycle plus the
                     // distance to the first position of the next one.
-                    inc = ( _camWholeNumFrames - _mask[i - 1] + _mask[0] );
+                    inc = ( _camWholeNumFrames - normal ) % _camWholeNumFrames + _mask[0];
                 }
             }
             else

@@ -141,6 +141,23 @@ namespace Fenreria.Tests.DataServer
         }
 
         [Fact]
+        public void SubscriptionRate_KeepsTheRequestedRate_WhenAFrameIsSkipped()
+        {
+            var rate = new SubscriptionRate(null);
+            rate.CameraRate = new CameraFrameRate { FrameRate = 30 };
+            rate.SetRate(10, 1, false);
+
+            // Ten frames a second of a camera at thirty: 101, 103, 106, 110 and so on, twenty in two seconds. Frame
+            // 103 never arrives, so 104 is passed in its place and the schedule goes on at 106.
+            var passed = 0;
+            for (ulong id = 101; id <= 160; id++)
+            {
+                passed += id != 103 && rate.ConsumeFrame(id) ? 1 : 0;
+            }
+            Assert.Equal(20, passed);
+        }
+
+        [Fact]
         public void EGBServer_DetachesThePreviousAutoExposureClient_WhenAnotherStartsIt()
         {
             var server = new EGBServer();
