@@ -322,9 +322,9 @@ namespace ResultsLib.PositionalStability
 					value = --_psFrame.Data[(int)Math.Round(frontCentroid.X) + (int)Math.Round(frontCentroid.Y) * width];
 
 					// Decrementing the count of the dropped sample changes the peak only if that
-					// pixel held the peak before the decrement (value + 1 >= peak). The new peak
-					// is then taken to be that pixel's new count.
-					if (value + 1 >= _highestCentroidPixelPeakValue)
+					// pixel held the peak before the decrement (value + 1 >= peak) and no other
+					// pixel still holds it. The new peak is then that pixel's new count.
+					if (value + 1 >= _highestCentroidPixelPeakValue && Array.IndexOf(_psFrame.Data, value + 1) < 0)
 					{
 						_highestCentroidPixelPeakValue = value;
 					}

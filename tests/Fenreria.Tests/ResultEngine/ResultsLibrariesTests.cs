@@ -130,6 +130,33 @@ namespace Fenreria.Tests.ResultEngine
         }
 
         /// <summary>
+        /// With a window of three samples, the oldest sample leaves a pixel that another pixel ties at the peak: the
+        /// peak stays with that other pixel.
+        /// </summary>
+        [Fact]
+        public void PositionalStability_keeps_the_peak_of_a_tied_pixel_when_the_oldest_sample_is_dropped()
+        {
+            var peak = Listen(PositionalStabilityResultNames.POSITIONAL_STABILITY_PEAK);
+            var count = Listen(PositionalStabilityResultNames.POSITIONAL_STABILITY_SAMPLE_COUNT);
+            var settings = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
+            settings.AddSettings(ProgrammableCalculationNames.POSITIONAL_STABILITY.ToString(), new PersistentStateDictionary
+            {
+                [PositionalStabilitySettings.SAMPLE_SIZE.ToString()] = 3,
+                [PositionalStabilitySettings.USE_SAMPLE_SIZE.ToString()] = true,
+            });
+
+            // The frame after the settings change is not sampled; then centroids on pixels 30, 20, 30 and 20. The last
+            // brings 20 to two samples beside 30's two, and dropping the oldest leaves 30 one and 20 two.
+            foreach (var x in new[] { 20, 30, 20, 30, 20 })
+            {
+                _frameComputers.Compute(Build(64, 32, Spot(x, 16, 3)));
+            }
+
+            Assert.Equal(3, count.Value);
+            Assert.Equal(2, peak.Value);
+        }
+
+        /// <summary>
         /// A map load whose settings hold no frame is refused, and the centroids of the next
         /// frames are still sampled.
         /// </summary>
