@@ -827,10 +827,10 @@ namespace Fenreria.Source.Pyrocam.III
             // seconds, rounded to whole milliseconds. Example: 2.0004 s elapsed adds 2000 ms.
             rawFrame.TimeStamp = _baseTime.Add(new TimeSpan(0, 0, 0, 0, (int)((_hiPerfTimerObj.Elapsed * 1000.0) + 0.5)));
             // The stamp is moved back by one trigger period, so it marks the start of the frame
-            // rather than its arrival. Example: at 25 Hz, 1000/25 = 40 ms is subtracted. If
-            // TriggerRate is 0 the division gives infinity and the conversion to int does not give
-            // a usable span.
-            rawFrame.TimeStamp = rawFrame.TimeStamp.Subtract(new TimeSpan(0, 0, 0, 0, (int)Math.Round(1000.0 / TriggerRate)));
+            // rather than its arrival. Example: at 25 Hz, 1000/25 = 40 ms is subtracted. While no
+            // pulse period is known yet, TriggerRate is 0 and the stamp keeps the arrival time.
+            if (TriggerRate > 0)
+                rawFrame.TimeStamp = rawFrame.TimeStamp.Subtract(new TimeSpan(0, 0, 0, 0, (int)Math.Round(1000.0 / TriggerRate)));
             rawFrame.SequenceID = _sequenceId++;
 
             // Let's create a console structure View of the block coming in from the Pyrocam
