@@ -214,9 +214,10 @@ namespace Fenreria.Source.Pyrocam.III
                 return;
 
             // The flag is set before Connect, so a second arrival event during reconnect returns
-            // early.
+            // early, and then takes Connect's result, so after a failed reconnect the next arrival
+            // tries again.
             _isOnline = true;
-            Connect(_factoryStruct.SerialNumber);
+            _isOnline = Connect(_factoryStruct.SerialNumber);
             // Settings saved at removal are reapplied after reconnecting. SetState tolerates
             // missing or mistyped entries.
             SetState(_saveCameraState);
