@@ -238,8 +238,10 @@ namespace Fenreria.Capture.UI
             if (_constructing) { return;  }
 
             // Turns memory back into a frame count, for example 8 × 1000 / 2500 = 3.2, rounded to
-            // 3. A frame size of 0 makes this divide by zero.
-            FB.NumFrames = (int)Math.Round((double)memorySizeSpinEdit.Value * 1000d / frameSize());
+            // 3. While the frame size cannot be read (0), the frame count is left as it is.
+            var size = frameSize();
+            if (size == 0) { return; }
+            FB.NumFrames = (int)Math.Round((double)memorySizeSpinEdit.Value * 1000d / size);
         }
 
         public void UpdateStatus(Object sender)
