@@ -40,7 +40,7 @@ namespace Fenreria.UI.Client.Controllers
         return null;
 
       // The manual key uses the same name-dot-id form as the automatic one.
-      return _resultEngine.GetInterface<IAutoAperture>(ResultEngineInterfaces.MANUAL_APERTURE + "." + partition.Id);
+      return _resultEngine.GetInterface<IManualAperture>(ResultEngineInterfaces.MANUAL_APERTURE + "." + partition.Id);
     }
   }
 }

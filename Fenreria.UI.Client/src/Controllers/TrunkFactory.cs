@@ -36,7 +36,9 @@ namespace Fenreria.UI.Client.Controllers
             }
         }
 
-        public ISupportGetInterfaceX GetSupportInterface(CoreLogicType type) => GetTrunk(type);
+        // The result engine is no trunk, so GetTrunk cannot hand it out; it is fetched by its own interface.
+        public ISupportGetInterfaceX GetSupportInterface(CoreLogicType type) =>
+            type == CoreLogicType.ResultEngine ? _instanceTrunk.GetInterface<ISupportGetInterfaceX>(ResultEngineKey) : GetTrunk(type);
 
         public ISupportServerChange GetSupportServer(CoreLogicType type) => GetTrunk(type);
     }

@@ -12,7 +12,9 @@ using EvsaLix.UI.UserInput;
 using Fenreria.Interfaces;
 using Fenreria.Interfaces.DataSource;
 using Fenreria.Interfaces.DataSourceManager;
+using Fenreria.Interfaces.ResultEngine;
 using Fenreria.Shared;
+using Fenreria.Tests.Shared;
 using Fenreria.TreePattern;
 using Fenreria.TreePattern.Interfaces;
 using Fenreria.UI.Client.Controllers;
@@ -88,6 +90,25 @@ namespace Fenreria.Tests.UI
             {
                 Assert.Equal("1280,960,0,0,2,2,Binning", viewModel.SelectedFormat.Option);
             }
+        }
+
+        [Fact]
+        public void TheApertureProviderFindsThePartitionsManualApertureInTheMainProgramsResultEngine()
+        {
+            var program = new MainProgramTrunk();
+            var provider = new ApertureProvider(new TrunkFactory(program),
+                new Partitions { Manager = (IPartitionManager)program.Engine.GetInterfaceX(nameof(ResultEngineInterfaces.PARTITION_MANAGER)) });
+
+            var manual = provider.GetManualAperture();
+
+            Assert.NotNull(manual);
+            Assert.Same(program.Engine.GetInterfaceX($"{ResultEngineInterfaces.MANUAL_APERTURE}.{MasterFrameName.FULL_FRAME}"), manual);
+        }
+
+        private sealed class Partitions : IPartitionsController
+        {
+            public IPartitionManager Manager;
+            public IPartition GetPartitionByName(string name) => Manager.GetPartition(name);
         }
 
         private sealed class FrameFormats : IFrameFormatController
