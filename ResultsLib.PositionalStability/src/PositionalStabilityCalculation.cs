@@ -447,10 +447,11 @@ namespace ResultsLib.PositionalStability
 				_settingsChangeRouter.PositionalStabilityLoadMap += PositionalStabilityLoadMap;
 			}
 
-			// A key that is still absent leaves the field at its default. The default is
-			// _sampleSize 1000 and _useSampleSize true.
-			nodes.TryGetValue(PositionalStabilitySettings.SAMPLE_SIZE.ToString(), out _sampleSize);
-			nodes.TryGetValue(PositionalStabilitySettings.USE_SAMPLE_SIZE.ToString(), out _useSampleSize);
+			// The generic TryGetValue extension writes its type's default to the out value when a
+			// key is absent or holds another type, so each is read into a local and a key that is
+			// absent leaves the field as it was (at first _sampleSize 1000 and _useSampleSize true).
+			if (nodes.TryGetValue(PositionalStabilitySettings.SAMPLE_SIZE.ToString(), out int sampleSize)) _sampleSize = sampleSize;
+			if (nodes.TryGetValue(PositionalStabilitySettings.USE_SAMPLE_SIZE.ToString(), out bool useSampleSize)) _useSampleSize = useSampleSize;
 
 			// A larger window than the current sample count needs no recalculation, since nothing
 			// would be dropped. A smaller one leaves _upToDate false, so the next Calculate trims

@@ -117,8 +117,9 @@ namespace Fenreria.Tests.ResultEngine
             var widthX = Listen(PositionalStabilityResultNames.POSITIONAL_STABILITY_D4_SIGMA_X);
             var count = Listen(PositionalStabilityResultNames.POSITIONAL_STABILITY_SAMPLE_COUNT);
 
-            // The spot moves along x by 2 pixels a frame: centroids 20, 22, 24, 26, 28.
-            for (var i = 0; i < 5; i++)
+            // The frame after the settings that the calculation takes at start is not sampled; then the spot moves along
+            // x by 2 pixels a frame: centroids 20, 22, 24, 26, 28.
+            for (var i = -1; i < 5; i++)
             {
                 _frameComputers.Compute(Build(64, 32, Spot(20 + 2 * i, 16, 3)));
             }
@@ -157,6 +158,29 @@ namespace Fenreria.Tests.ResultEngine
         }
 
         /// <summary>
+        /// Settings without the sample-size keys keep the window of three samples set before them.
+        /// </summary>
+        [Fact]
+        public void PositionalStability_keeps_its_window_when_the_settings_lack_the_sample_size()
+        {
+            var count = Listen(PositionalStabilityResultNames.POSITIONAL_STABILITY_SAMPLE_COUNT);
+            var settings = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
+            settings.AddSettings(ProgrammableCalculationNames.POSITIONAL_STABILITY.ToString(), new PersistentStateDictionary
+            {
+                [PositionalStabilitySettings.SAMPLE_SIZE.ToString()] = 3,
+                [PositionalStabilitySettings.USE_SAMPLE_SIZE.ToString()] = true,
+            });
+            settings.AddSettings(ProgrammableCalculationNames.POSITIONAL_STABILITY.ToString(), new PersistentStateDictionary());
+
+            for (var i = 0; i < 5; i++)
+            {
+                _frameComputers.Compute(Build(64, 32, Spot(20 + 2 * i, 16, 3)));
+            }
+
+            Assert.Equal(3, count.Value);
+        }
+
+        /// <summary>
         /// A map load whose settings hold no frame is refused, and the centroids of the next
         /// frames are still sampled.
         /// </summary>
@@ -167,7 +191,8 @@ namespace Fenreria.Tests.ResultEngine
             var settings = (IManageProgrammableSettings)_engine.GetInterfaceX(ResultEngineInterfaces.RESULT_SETTINGS.ToString());
 
             Assert.Throws<InvalidOperationException>(() => settings.AddSettings(ProgrammableCalculationNames.POSITIONAL_STABILITY_LOAD.ToString(), new PersistentStateDictionary()));
-            for (var i = 0; i < 3; i++)
+            // The first frame, after the settings that the calculation takes at start, is not sampled.
+            for (var i = -1; i < 3; i++)
             {
                 _frameComputers.Compute(Build(64, 32, Spot(20 + 2 * i, 16, 3)));
             }
