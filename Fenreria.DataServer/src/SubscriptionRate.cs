@@ -48,7 +48,7 @@ namespace Fenreria.DataServer
 
                 _rawDataSourceRouter = new RawDataSourceRouter("SubscriptionRate");
                 _rawDataSourceRouter.FrameFormatChange += sender => InitMask();
-                var frameFormatChangeCallback = ( consumer.RawDataSourceTrunk.GetInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ) as ISupportServerChange );
+                _frameFormatChangeCallback = ( consumer.RawDataSourceTrunk.GetInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ) as ISupportServerChange );
                 if( !( consumer.RawDataSourceTrunk.GetInterfaceX( RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString() ) as ISupportServerChange ).AddCallback( _rawDataSourceRouter ) )
                 {
                     throw new System.Exception( "SubscriptionRate unable to register for FrameFormatChange Events" );
@@ -435,10 +435,12 @@ namespace Fenreria.DataServer
         //__________________________________________________________________________ implemnent IDisposable
         public void Dispose()
         {
+            // The burst timer is released, and both routers that the constructor registered are
+            // removed, so neither keeps this object alive.
+            _timer.Dispose();
             if( _startStop != null )
             {
-                // Only the start/stop callback is removed here; the frame-format router stays
-                // registered.
+                _frameFormatChangeCallback.RemoveCallback( _rawDataSourceRouter );
                 _startStop.RemoveCallback( _sourceStartRouter );
             }
         }
@@ -497,6 +499,7 @@ namespace Fenreria.DataServer
         private ServerChangeCollection<ISubscriptionRateChange> _callbackImp;
         private SourceStartStopChangeRouter _sourceStartRouter;
         private RawDataSourceRouter _rawDataSourceRouter;
+        private ISupportServerChange _frameFormatChangeCallback;
         private System.Timers.Timer _timer = new System.Timers.Timer();
         private uint _numConsumed;
     }

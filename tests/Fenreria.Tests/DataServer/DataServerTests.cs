@@ -158,6 +158,17 @@ namespace Fenreria.Tests.DataServer
         }
 
         [Fact]
+        public void SubscriptionRate_LeavesTheRawDataSource_WhenDisposed()
+        {
+            var consumer = new StartStopConsumer();
+            var source = (RoutineClient)consumer.RawDataSourceTrunk.GetInterfaceX(RawDataSourceInterfaces.RAW_DATA_SOURCE.ToString());
+
+            new SubscriptionRate(consumer).Dispose();
+
+            Assert.False(source.HasCallback);
+        }
+
+        [Fact]
         public void EGBServer_DetachesThePreviousAutoExposureClient_WhenAnotherStartsIt()
         {
             var server = new EGBServer();
@@ -261,6 +272,8 @@ namespace Fenreria.Tests.DataServer
             public bool AutoXInProcess { get; private set; }
 
             public bool SetupEGBInProcess { get; private set; }
+
+            public bool HasCallback => _callback != null;
 
             public bool AutoXEnabled { get; set; } = true;
 
