@@ -77,11 +77,9 @@ namespace Mivelin.PowerMeter.Pulsar
         #endregion
         #region IDisposable methods
         /// <summary>
-        /// Declared with new, this hides the base Dispose, so it runs only when called through a
-        /// PulsarCoreLogicTrunk reference. It disposes only the MivelinFastX instance, and only if
-        /// one was created.
+        /// Disposes only the MivelinFastX instance, and only if one was created.
         /// </summary>
-        public new void Dispose()
+        public void Dispose()
         {
             if (!_interfaceDict.ContainsKey(MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString()))
             {

@@ -62,9 +62,10 @@ namespace Fenreria.Interfaces.PowerMeter
 
     /// <summary>
     /// The trunk of a power meter driver library: the power meter trunk loads one per library and
-    /// hands out its services by name.
+    /// hands out its services by name. It is disposed with the trunk that holds it, which releases
+    /// what the driver holds.
     /// </summary>
-    public interface IPowerMeterCoreLogicTrunk : ICoreLogicTrunk
+    public interface IPowerMeterCoreLogicTrunk : ICoreLogicTrunk, IDisposable
     {
     }
 

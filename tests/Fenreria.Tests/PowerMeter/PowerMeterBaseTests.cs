@@ -1,6 +1,7 @@
 using System;
 using EvsaLix.Results.Translation;
 using Fenreria.Interfaces.PowerMeter;
+using Fenreria.DataSource;
 using Fenreria.PowerMeter;
 using Fenreria.Shared;
 using Fenreria.TreePattern.Interfaces;
@@ -70,7 +71,8 @@ namespace Fenreria.Tests.PowerMeter
             public bool AddCallback(IServerChange callback) => true;
             public bool RemoveCallback(IServerChange callback) => true;
             public void EventRefresh(IServerChange callback) { }
-            public void Dispose() { }
+            public bool Disposed;
+            public void Dispose() { Disposed = true; }
         }
 
         [Fact]
@@ -90,6 +92,25 @@ namespace Fenreria.Tests.PowerMeter
 
             Assert.Equal(1, pulsarMeters.StreamedDevice);
             Assert.Equal(1, usbXMeters.StreamedDevice);
+        }
+
+        /// <summary>
+        /// A source's trunk, disposed as the data server drops the source, disposes its power meters'
+        /// trunk and through it each driver's trunk, which releases its control.
+        /// </summary>
+        [Fact]
+        public void DisposingTheSourceTrunk_ReleasesThePulsarControl()
+        {
+            var pulsarMeters = new TwoMeters();
+            var pulsarTrunk = new PulsarCoreLogicTrunk();
+            pulsarTrunk.AddInterfaceX(MivelinPowerMeterInterfaces.MIVELIN_FASTX.ToString(), pulsarMeters);
+            var sourceTrunk = new DataServerCoreLogicTrunk();
+            ((ICoreLogicTrunk)sourceTrunk.GetInterfaceX(PowerMeterInterfaces.POWERMETER_SETTINGS.ToString()))
+                .AddInterfaceX("Mivelin.PowerMeter.Pulsar.dll", pulsarTrunk);
+
+            sourceTrunk.Dispose();
+
+            Assert.True(pulsarMeters.Disposed);
         }
     }
 }
