@@ -634,9 +634,9 @@ namespace Mivelin.PowerMeter.UsbX
                     // "\n", throws here and is skipped.
                     string measure = str.Substring(1);
 
-                    // Example: the line "x0.5 abc" becomes "0.5 abc". In any mode but 1 it is cut
-                    // to "0.5" and parsed. In mode 1 the parse fails and the line is dropped.
-                    if ((_measurementMode != 1) && measure.Contains(" "))
+                    // Example: the line "x0.5 abc" becomes "0.5 abc", which is cut to "0.5" and
+                    // parsed.
+                    if (measure.Contains(" "))
                         measure = measure.Remove(measure.IndexOf(" "));
 
                     var args = new MeasureArrivedEventArgs();
